@@ -1,0 +1,5 @@
+namespace MimeNo.Engine.Bermuda;
+
+public sealed partial class BermudaBscrEngine
+{
+}

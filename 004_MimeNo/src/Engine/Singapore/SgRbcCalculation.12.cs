@@ -1,0 +1,5 @@
+namespace MimeNo.Engine.Singapore;
+
+internal sealed partial class SgRbcCalculation
+{
+}

@@ -1,0 +1,5 @@
+namespace MimeNo.Engine.SouthAfrica;
+
+internal sealed partial class SamCalculation
+{
+}

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using MimeNo.Engine.Switzerland.Toolkit;
+using MimeNo.Models;
+namespace MimeNo.Engine.Switzerland;
+/// <summary>
+/// The SST aggregation: the modelled liabilities are scaled, the Life factors shocked,
+/// non-life lines given their payout patterns and ceded reinsurance charged for credit risk.
+/// Pure computation over in-memory inputs.
+/// </summary>
+internal sealed partial class SstCalculation
+{
+	private sealed partial class yz
+	{
+		internal void kvg(int factor, string shockText, SstLifeShock shock, bool adverseOnly)
+		{
+			double change = kvf(shock, out var shockedPv);
+			// With adverseOnly, only a negative change counts; a favourable shock is still
+			// recorded but contributes zero.
+			bool counted = !adverseOnly || change < 0.0;
+			double countedChange = (counted ? change : 0.0);
+			kvd.kvc._out.LifeBlocks.Add(new SstLifeBlockResult
+			{
+				Order = ++kvd.order,
+				LiabilityId = l.Id,
+				Factor = LifeFactorNames[factor],
+				Shock = shockText,
+				BasePresentValue = baseline.PresentValue * scale * kvd.kvc.RepPer(l.Currency),
+				ShockedPresentValue = shockedPv * scale * kvd.kvc.RepPer(l.Currency),
+				ChangeInRtk = kvd.kvc.Rep(change),
+				Counted = counted && Math.Abs(change) > 0.0,
+				Note = (counted ? string.Empty : "Favourable: not counted (MortalityAdverseOnly, template Life!D7:D8)")
+			});
+			// A zero change leaves totals, block counts and drivers untouched, so a factor with no
+			// counted shock keeps a zero block count.
+			if (Math.Abs(countedChange) > 0.0)
+			{
+				kvd.modelled[factor] += countedChange;
+				kvd.blocks[factor]++;
+				double[] driver = factor switch
+				{
+					0 => baseline.CapitalAtRisk, 
+					1 => baseline.AnnuityPayments, 
+					2 => baseline.DisabilityRiskPremium, 
+					3 => baseline.DisabilityClaims, 
+					4 => baseline.Expenses, 
+					7 => baseline.Expenses, 
+					_ => baseline.Surrenders, 
+				};
+				// Only the first 50 years of the driver are accumulated; a longer driver array is
+				// truncated and a shorter one adds to the first Length years only.
+				for (int i = 0; i < Math.Min(50, driver.Length); i++)
+				{
+					kvd.drivers[factor][i] += driver[i] * fx;
+				}
+			}
+		}
+		internal bool kvh(MimeNo.Models.SstLifeBlockResult x)
+		{ return x.LiabilityId == l.Id && x.Counted;}
+	}
+	private sealed class zb
+	{
+		internal Dictionary<string, SstNonLifeLineData> lines;
+		internal SstCalculation kvk;
+		internal SstNonLifeLineData kvl(string name)
+		{
+			string key = MimeNo.Models.SstItemCatalog.NonLifeLineCode(name);
+			if (!lines.TryGetValue(key, out var value))
+			{
+				double[] cyPattern = SstCalibration.NonLifePattern(key);
+				double[] urrPattern = new double[50];
+				// The unexpired-risk pattern is the current-year pattern shifted one year later,
+				// so year 0 stays zero. This assumes the calibrated pattern has at least 49
+				// entries.
+				for (int i = 1; i < 50; i++)
+				{
+					urrPattern[i] = cyPattern[i - 1];
+				}
+				value = new SstNonLifeLineData
+				{
+					Code = key,
+					Name = name,
+					CyPattern = cyPattern,
+					UrrPattern = urrPattern
+				};
+				// Cached by line code, so two names mapping to one code share the first name's
+				// data.
+				lines[key] = value;
+			}
+			return value;
+		}
+		internal double kvm(int t)
+		{return kvk.Df(kvk._sst, t);}
+		internal double kvn(LiabilityProfile x)
+		{return kvk._model.Num("param_creditRiskFactor") * SstFactors.CorporateRiskWeight(kvk._book, kvk.ReinsurerClass(x)) * x.CededPv;}
+	}
+	private sealed class zf
+	{
+		internal double largeMean;
+		/// <summary>
+		/// Negated deviation from largeMean: with largeMean 10, x = 12 gives -2.
+		/// </summary>
+		internal double kvs(double x)
+		{return -(x - largeMean);}
+	}
+	[StructLayout(LayoutKind.Auto)]
+	private struct xn
+	{public string name;}
+}

@@ -1,0 +1,328 @@
+using System.Collections.Concurrent;
+using ClosedXML.Excel;
+using MimeNo.Models;
+using MimeNo.Optimiser;
+using MimeNo.Services;
+
+namespace MimeNo.Services
+{
+    internal sealed partial class ItemCalculationWorkbook : IDisposable
+    {
+        private void BuildContractPlans(ExplanationReport report)
+        {
+            List<ContractPayment> valuationRows;
+            ContractKeys keys;
+            double up;
+            double down;
+            double adjustment;
+            if (Derivative is { } derivative)
+            {
+                valuationRows = derivative.Rows.Select(r => new ContractPayment(
+                    ItemReportSheet.Plain(r.LegLabel), r.TimeYears, (r.Currency ?? string.Empty).Trim().ToUpperInvariant(),
+                    r.BaseLocalCashflow, r.UpLocalCashflow, r.DownLocalCashflow, r.FxRateToBase,
+                    r.BaseDiscountRate, r.UpDiscountRate, r.DownDiscountRate,
+                    r.BaseDiscountFactor, r.UpDiscountFactor, r.DownDiscountFactor, r.BasePv, r.UpPv, r.DownPv)).ToList();
+                keys = DerivativeKeys;
+                up = derivative.Result.InterestUpValue;
+                down = derivative.Result.InterestDownValue;
+                adjustment = derivative.Result.CalibrationAdjustmentBase;
+            }
+            else if (Sft is { } sft)
+            {
+                var currency = (sft.Input.Currency ?? string.Empty).Trim().ToUpperInvariant();
+                valuationRows = sft.Rows.Select(r => new ContractPayment(
+                    ItemReportSheet.Plain(r.EventType), r.TimeYears, currency,
+                    r.BaseLocalCashflow, r.UpLocalCashflow, r.DownLocalCashflow, r.FxRateToBase,
+                    r.BaseDiscountRate, r.UpDiscountRate, r.DownDiscountRate,
+                    r.BaseDiscountFactor, r.UpDiscountFactor, r.DownDiscountFactor, r.BasePv, r.UpPv, r.DownPv)).ToList();
+                keys = FinancingKeys;
+                up = sft.Result.InterestUpValue;
+                down = sft.Result.InterestDownValue;
+                adjustment = sft.Result.CalibrationAdjustmentBase;
+            }
+            else return;
+            // Payments that are zero in all three scenarios add nothing to any present value. They
+            // are removed so they produce no table rows, and a contract left with none gets no
+            // plans.
+            valuationRows = valuationRows.Where(r => r.Base != 0 || r.Up != 0 || r.Down != 0).ToList();
+            if (valuationRows.Count == 0) return;
+            var valuation = _explanation?.Section("VAL");
+            if (valuation is null) return;
+            var valuationPlan = ContractValuationPlan(valuationRows, keys, valuation);
+            if (valuationPlan is null) return;
+            report.Plans["VAL"] = valuationPlan;
+            // The Valuation plan is built first. The ALVIRIO and BSCR plans reuse the same rows and
+            // are attempted only when it succeeded.
+            var section = _explanation!.Section("ALVIRIO");
+            if (section is not null)
+            {
+                var alvirioPlan = ContractAlvirioPlan(valuationRows, keys, section, up, down, adjustment);
+                if (alvirioPlan is not null) { report.Plans["ALVIRIO"] = alvirioPlan; _selfContained.Add("ALVIRIO"); }
+            }
+
+            var bscr = _explanation.Section("BSCR");
+            if (bscr is not null)
+            {
+                var bscrPlan = ContractBermudaPlan(valuationRows, keys, bscr, adjustment);
+                if (bscrPlan is not null) report.Plans["BSCR"] = bscrPlan;
+            }
+            // The ICS interest plan applies only to derivatives; financing transactions never get
+            // one here.
+            if (Derivative is not null && _explanation.Section("ICS") is { } ics)
+            {
+                var icsPlan = IcsDerivativeInterestPlan(ics);
+                if (icsPlan is not null) report.Plans["ICS"] = icsPlan;
+            }
+        }
+
+        private SectionPlan? ContractBermudaPlan(
+            List<ContractPayment> valuationRows,
+            ContractKeys keys,
+            ExplanationSection section,
+            double adjustment)
+        {
+            var saved = _snapshot.BermudaValuation;
+            if (!saved.Reconciled || section.Find("bscr.int.up.value") is not { IsInput: true }
+                || section.Find("bscr.int.down.value") is not { IsInput: true }) return null;
+
+            // Only a single fixed adjustment is supported: the first scenario's value is used, or
+            // 0 when there are no scenarios. Any variable adjustment makes the table unable to
+            // reproduce the saved values, so no plan is built.
+            var bmaAdjustment = saved.Scenarios.Select(x => x.FixedAdjustment).DefaultIfEmpty(0).First();
+            if (saved.Scenarios.Any(x => x.VariableAdjustments.Count != 0)) return null;
+            // A BMA adjustment that differs from the Valuation adjustment means it was
+            // recalibrated on the BMA base curve. In that case it must be shown as its own footer
+            // and checked against the market value.
+            var recalibrated = !Close(bmaAdjustment, adjustment, 1e-12);
+            double? baseValue; double? up; double? down; List<ContractPayment> rows;
+            if (BmaDerivative is { } derivative)
+            {
+                baseValue = derivative.InterestBaseValue; up = derivative.InterestUpValue; down = derivative.InterestDownValue;
+                rows = saved.DerivativeConstruction.Select(r => new ContractPayment(
+                    ItemReportSheet.Plain(r.LegLabel), r.TimeYears, (r.Currency ?? string.Empty).Trim().ToUpperInvariant(),
+                    r.BaseLocalCashflow, r.UpLocalCashflow, r.DownLocalCashflow, r.FxRateToBase,
+                    r.BaseDiscountRate, r.UpDiscountRate, r.DownDiscountRate,
+                    r.BaseDiscountFactor, r.UpDiscountFactor, r.DownDiscountFactor, r.BasePv, r.UpPv, r.DownPv)).ToList();
+            }
+            else if (BmaSft is { } financing && Sft is { } transaction)
+            {
+                baseValue = financing.InterestBaseValue; up = financing.InterestUpValue; down = financing.InterestDownValue;
+                var currency = (transaction.Input.Currency ?? string.Empty).Trim().ToUpperInvariant();
+                rows = saved.FinancingConstruction.Select(r => new ContractPayment(
+                    ItemReportSheet.Plain(r.EventType), r.TimeYears, currency,
+                    r.BaseLocalCashflow, r.UpLocalCashflow, r.DownLocalCashflow, r.FxRateToBase,
+                    r.BaseDiscountRate, r.UpDiscountRate, r.DownDiscountRate,
+                    r.BaseDiscountFactor, r.UpDiscountFactor, r.DownDiscountFactor, r.BasePv, r.UpPv, r.DownPv)).ToList();
+            }
+            else return null;
+            // Zero rows are dropped before the checks. They would otherwise block matching against
+            // the Valuation rows, which were filtered the same way.
+            rows = rows.Where(r => r.Base != 0 || r.Up != 0 || r.Down != 0).ToList();
+            if (rows.Count == 0 || baseValue is not { } bitmapBase || up is not { } bitmapUp || down is not { } bitmapDown) return null;
+            if (recalibrated)
+            {
+                // When recalibrated, the BMA base value should equal the market value. If the base
+                // present values plus the adjustment do not reach that market value, the table
+                // could not explain it, so the plan is dropped.
+                var marketValue = _explanation?.Section("VAL")?.Find(keys.Value)?.Value;
+                if (marketValue is not { } bitmapMarket
+                    || !Close(rows.Sum(r => r.BasePv) + bmaAdjustment, bitmapMarket, WorkTolerance)) return null;
+            }
+            // Rebuild each discount factor as (1 + rate)^-time and each present value as payment ×
+            // factor × exchange rate, and require both to agree with the saved rows. The BMA plan
+            // is only offered when every printed figure can be reproduced from the table.
+            if (!rows.All(r => Close(ContractFactor(r.BaseRate, r.Time), r.BaseDf, LiveTolerance)
+                   && Close(ContractFactor(r.UpRate, r.Time), r.UpDf, LiveTolerance)
+                   && Close(ContractFactor(r.DownRate, r.Time), r.DownDf, LiveTolerance)
+                   && Close(r.Base * r.BaseDf * r.Fx, r.BasePv, ContractFloor)
+                   && Close(r.Up * r.UpDf * r.Fx, r.UpPv, ContractFloor)
+                   && Close(r.Down * r.DownDf * r.Fx, r.DownPv, ContractFloor))
+                || !Close(rows.Sum(r => r.BasePv) + bmaAdjustment, bitmapBase, WorkTolerance)
+                || !Close(rows.Sum(r => r.UpPv) + bmaAdjustment, bitmapUp, WorkTolerance)
+                || !Close(rows.Sum(r => r.DownPv) + bmaAdjustment, bitmapDown, WorkTolerance)) return null;
+
+            var currencies = rows.Where(r => r.Time > 0).Select(r => r.Currency)
+                .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.Ordinal).ToList();
+            var curves = new Dictionary<string, (double T, double R)[][]>(StringComparer.OrdinalIgnoreCase);
+            foreach (var currency in currencies)
+            {
+                var paymentRows = rows.Where(r => r.Time > 0 && string.Equals(r.Currency, currency, StringComparison.OrdinalIgnoreCase)).ToList();
+                var maxTime = paymentRows.Max(r => r.Time);
+                var tableCurves = new[] { BermudaCurveNodes(currency, CurveScenario.Base, maxTime), BermudaCurveNodes(currency, CurveScenario.UpwardShock, maxTime), BermudaCurveNodes(currency, CurveScenario.DownwardShock, maxTime) };
+                // All three curves for a currency must share the same tenors as the base curve and
+                // must reproduce every payment's rates. One failing currency clears every curve,
+                // so the rates fall back to per-row inputs for all currencies rather than a mix.
+                if (tableCurves[0].Length == 0 || tableCurves.Any(x => x.Length != tableCurves[0].Length
+                    || x.Select((p, i) => Close(p.T, tableCurves[0][i].T, LiveTolerance)).Any(same => !same))
+                    || !paymentRows.All(r => Close(Interpolate(tableCurves[0], r.Time), r.BaseRate, LiveTolerance)
+                        && Close(Interpolate(tableCurves[1], r.Time), r.UpRate, LiveTolerance)
+                        && Close(Interpolate(tableCurves[2], r.Time), r.DownRate, LiveTolerance))) { curves.Clear(); break; }
+                curves[currency] = tableCurves;
+            }
+            // The curve tables are live only when every paying currency has verified curves. With
+            // no payments after time 0 there are no curves, and the rate columns become editable
+            // inputs.
+            var live = curves.Count == currencies.Count && currencies.Count > 0;
+            var used = new HashSet<int>();
+            var map = new int[rows.Count];
+            for (var i = 0; i < rows.Count; i++)
+            {
+                var r = rows[i];
+                // Each BMA row is paired with at most one unused Valuation row by currency, time,
+                // payments and exchange rate, so duplicate payments pair one-to-one. A row left
+                // unmatched stays at -1.
+                map[i] = Enumerable.Range(0, valuationRows.Count).FirstOrDefault(v => !used.Contains(v)
+                    && string.Equals(valuationRows[v].Currency, r.Currency, StringComparison.OrdinalIgnoreCase)
+                    && Close(valuationRows[v].Time, r.Time, LiveTolerance)
+                    && Close(valuationRows[v].Base, r.Base, LiveTolerance)
+                    && Close(valuationRows[v].Up, r.Up, LiveTolerance)
+                    && Close(valuationRows[v].Down, r.Down, LiveTolerance)
+                    && Close(valuationRows[v].Fx, r.Fx, 1e-12), -1);
+                if (map[i] >= 0) used.Add(map[i]);
+            }
+            // A single payment column is used only when every row matched and its base, upward and
+            // downward payments agree. Otherwise floating payments differ per curve and need three
+            // columns.
+            var single = rows.Select((r, i) => map[i] >= 0
+                && Close(valuationRows[map[i]].Base, valuationRows[map[i]].Up, LiveTolerance)
+                && Close(valuationRows[map[i]].Base, valuationRows[map[i]].Down, LiveTolerance)).All(x => x);
+            var columns = new List<LiveColumn> { new(keys.LabelHeader), new("Time (years)", ExplanationFormat.Time), new("Currency") };
+            int[] paidColumns;
+            if (single)
+            {
+                // All three scenarios read the same column index, so the cell switch still
+                // resolves base, up and down to that one column.
+                paidColumns = [3, 3, 3];
+                columns.Add(new("Payment (local)", ExplanationFormat.Value));
+            }
+            else
+            {
+                paidColumns = [3, 4, 5];
+                columns.Add(new("Payment, base (local)", ExplanationFormat.Value));
+                columns.Add(new("Payment, upward shock (local)", ExplanationFormat.Value));
+                columns.Add(new("Payment, downward shock (local)", ExplanationFormat.Value));
+            }
+            var fxColumn = columns.Count;
+            columns.Add(new("Exchange rate", ExplanationFormat.Fx));
+            var rate = columns.Count;
+            columns.Add(new("BMA base rate", ExplanationFormat.BigRate, Editable: !live));
+            columns.Add(new("BMA rate, upward shock", ExplanationFormat.BigRate, Editable: !live));
+            columns.Add(new("BMA rate, downward shock", ExplanationFormat.BigRate, Editable: !live));
+            var pv = columns.Count;
+            columns.Add(new("Present value, base", ExplanationFormat.Value, MoneyUnit, Total: true));
+            columns.Add(new("Present value, upward shock", ExplanationFormat.Value, MoneyUnit, Total: true));
+            columns.Add(new("Present value, downward shock", ExplanationFormat.Value, MoneyUnit, Total: true));
+            var plan = new SectionPlan();
+            // The tables recalculate into the base value when the section has one. Otherwise they
+            // recalculate into the downward value.
+            var intermediate = section.Find("bscr.int.base.value") is not null ? "bscr.int.base.value" : "bscr.int.down.value";
+            if (live)
+            {
+                for (var c = 0; c < currencies.Count; c++)
+                {
+                    var curveSet = curves[currencies[c]];
+                    plan.Tables.Add(new LiveTable(CurveTable(BmaCurves, c), intermediate,
+                        "BMA interest rate curves — " + currencies[c] + " (BMA curves)", new[]
+                        {
+                            new LiveColumn("Tenor (years)", ExplanationFormat.Time, Editable: true),
+                            new LiveColumn("Base", ExplanationFormat.BigRate, Editable: true),
+                            new LiveColumn("After the upward shock", ExplanationFormat.BigRate, Editable: true),
+                            new LiveColumn("After the downward shock", ExplanationFormat.BigRate, Editable: true)
+                        }, curveSet[0].Length, (i, col) => LiveCell.Of(col == 0 ? curveSet[0][i].T : curveSet[col - 1][i].R))
+                    { Note = "Input: the BMA base curve and the curves after the prescribed upward and downward shocks." });
+                }
+            }
+            // Columns after the payment columns are located by index. The indices are captured as
+            // columns are added because the payment block is either 1 or 3 wide.
+            plan.Tables.Add(new LiveTable(BmaPayments, intermediate,
+                "Each payment projected and discounted on the three BMA curves", columns, rows.Count, (i, col) => col switch
+                {
+                    0 => LiveCell.Of(rows[i].Label),
+                    1 => LiveCell.Of(rows[i].Time),
+                    2 => LiveCell.Of(rows[i].Currency),
+                    _ when col == paidColumns[0] => LiveCell.Of(rows[i].Base),
+                    _ when col == paidColumns[1] => LiveCell.Of(rows[i].Up),
+                    _ when col == paidColumns[2] => LiveCell.Of(rows[i].Down),
+                    _ when col == fxColumn => LiveCell.Of(rows[i].Fx),
+                    _ when col == rate => LiveCell.Of(rows[i].BaseRate),
+                    _ when col == rate + 1 => LiveCell.Of(rows[i].UpRate),
+                    _ when col == rate + 2 => LiveCell.Of(rows[i].DownRate),
+                    _ when col == pv => LiveCell.Of(rows[i].BasePv),
+                    _ when col == pv + 1 => LiveCell.Of(rows[i].UpPv),
+                    _ => LiveCell.Of(rows[i].DownPv),
+                })
+            {
+                Note = (single
+                    ? "Times, payments and exchange rates come from the cashflow table of the Valuation sheet. "
+                    : "Times, exchange rates and base payments come from the cashflow table of the Valuation sheet where they agree with it; the model projects the payments again on each BMA curve (floating coupons follow the curve), so a payment that differs is an input. ")
+                    + (live ? "Each BMA rate is read from the curves of the payment's currency above; " : "BMA rates: the BMA curves at each payment's time (inputs); ")
+                    + "present value = payment ÷ (1 + rate)^time × exchange rate; each value adds the calibration adjustment, held fixed."
+            });
+            var table = plan.Tables[^1];
+            if (recalibrated)
+            {
+                table.Footers.Add(new LiveFooter("adjustment", "Calibration adjustment on the BMA curves",
+                    ExplanationFormat.Value, cells => keys.TableTotalPrefix + " (calibration) + calibration adjustment",
+                    bmaAdjustment, "Market value (Valuation sheet) − present value on the BMA base curve, so the base value is the market value; held fixed on the shocked curves."));
+            }
+            // The tail names whichever adjustment was actually added: the BMA one when
+            // recalibrated, none when the Valuation adjustment is exactly 0, otherwise the
+            // Valuation one.
+            var intermediateTail = recalibrated
+                ? " (table above) + calibration adjustment on the BMA curves"
+                : adjustment == 0 ? " (table above)" : " (table above) + calibration adjustment (Valuation sheet)";
+            if (section.Find("bscr.int.base.value") is { IsInput: true }) { plan.Formulas["bscr.int.base.value"] = _ => intermediate + intermediateTail; plan.Notes["bscr.int.base.value"] = "Sum of the present values on the BMA base curve" + intermediateTail; }
+            plan.Formulas["bscr.int.up.value"] = _ => "INT(up)" + intermediateTail; plan.Notes["bscr.int.up.value"] = "Sum of the present values on the upward-shock curve" + intermediateTail;
+            plan.Formulas["bscr.int.down.value"] = _ => "INT(down)" + intermediateTail; plan.Notes["bscr.int.down.value"] = "Sum of the present values on the downward-shock curve" + intermediateTail;
+            // These replace the generic BMA tables for this section, so the same figures are not
+            // shown twice.
+            plan.OmitTables.Add("Revaluation by BMA curve");
+            plan.OmitTables.Add("Payments discounted on each BMA curve");
+            _selfContained.Add("BSCR");
+            return plan;
+        }
+
+        private Dictionary<string, (double T, double R)[]>? ContractCurves(List<ContractPayment> rows, CurveScenario scenario,
+            Func<ContractPayment, double> rate, Dictionary<string, CurveType>? types = null)
+        {
+            var curves = new Dictionary<string, (double T, double R)[]>(StringComparer.OrdinalIgnoreCase);
+            // Payments at time 0 or earlier are not discounted, so they place no demand on a
+            // curve.
+            foreach (var group in rows.Where(r => r.Time > 0).GroupBy(r => r.Currency, StringComparer.OrdinalIgnoreCase))
+            {
+                var maxTime = group.Max(r => r.Time);
+                // A curve type already chosen for this currency is tried alone, so every scenario
+                // uses the same type. Otherwise the known types are tried in order, and the first
+                // one that reproduces every payment's rate wins.
+                var candidates = types is not null && types.TryGetValue(group.Key, out var chosen)
+                    ? [chosen] : new[] { CurveType.Sonia, CurveType.Euribor, CurveType.German };
+                var solved = false;
+                foreach (var type in candidates)
+                {
+                    var nodes = NodesFor(
+                        Run.Curves.Where(p => p.Regime == Run.Regime
+                            && p.CurveType == type && p.Scenario == scenario
+                            && string.Equals(p.Currency?.Trim(), group.Key, StringComparison.OrdinalIgnoreCase))
+                        .OrderBy(p => p.TenorYears).Select(p => (p.TenorYears, p.Rate)).ToArray(), maxTime);
+                    if (nodes.Length == 0 || !group.All(r => Close(Interpolate(nodes, r.Time), rate(r), LiveTolerance))) continue;
+                    curves[group.Key] = nodes;
+                    // The chosen type is recorded so that later scenario calls for the same
+                    // currency are held to it.
+                    if (types is not null) types[group.Key] = type;
+                    solved = true;
+                    break;
+                }
+                // One currency with no matching curve fails the whole set, so the caller gets null
+                // rather than a partial dictionary.
+                if (!solved) return null;
+            }
+            return curves;
+        }
+
+        /// <summary>
+        /// The invariant culture keeps the key as plain digits, for example prefix "BMA" with index
+        /// 2 gives "BMA.2".
+        /// </summary>
+        private static string CurveTable(string prefix, int index) => prefix + "." + index.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+}

@@ -1,0 +1,5 @@
+namespace MimeNo.Services;
+
+internal static partial class WorkbookImportDiagnosticsBuilder
+{
+}

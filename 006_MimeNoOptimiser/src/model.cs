@@ -1,0 +1,56 @@
+using System.Globalization; using System.IO; using System.Text.Json; using System.Text.Json.Serialization; namespace MimeNo.Optimiser;
+// Core calculation objects.
+public sealed record BondFlow(DateTime Date,double CouponPer100,double PrincipalPer100,double UnsplitPer100=0);
+/// <summary>
+/// ExcelRow defaults to 0 when the point does not come from a workbook row.
+/// </summary>
+public sealed record CreditCostPoint(string TableId,int TenorYear,double AnnualCost,string Description="",int ExcelRow=0);
+/// <summary>
+/// Bond lookups upper-case the field name. T returns an empty string and N returns 0 when the field
+/// is absent, but D throws KeyNotFoundException for a missing date. B treats any nonzero number as
+/// true. Id is empty when LOT_ID is absent.
+/// </summary>
+public sealed class Bond{public int ExcelRow{get;set;} public Dictionary<string,string>Text{get;set;}=new(StringComparer.OrdinalIgnoreCase);public Dictionary<string,double>Numbers{get;set;}=new(StringComparer.OrdinalIgnoreCase);public Dictionary<string,DateTime>Dates{get;set;}=new(StringComparer.OrdinalIgnoreCase); public string T(string field)=>Text.GetValueOrDefault(field.ToUpperInvariant(),""); public double N(string field)=>Numbers.GetValueOrDefault(field.ToUpperInvariant()); public DateTime D(string field)=>Dates[field.ToUpperInvariant()]; public bool B(string field)=>N(field)!=0; public string Id=>T("LOT_ID"); }
+/// <summary>
+/// Lower and Upper are nullable so that a missing bound means no limit on that side. Basis defaults
+/// to MARKET_VALUE and HardSoft defaults to HARD with a Penalty of 1.
+/// </summary>
+public sealed class ConstraintRule{public bool Enabled{get;set;}public DateTime?Start{get;set;}public DateTime?End{get;set;}public double?Lower{get;set;}public double?Upper{get;set;}public string CheckFrequency{get;set;}="CALENDAR";public string Currency{get;set;}="";public string BoundSchedule{get;set;}="";public int ExcelRow{get;set;}public string Id{get;set;}="";public string Type{get;set;}="";public string Filter{get;set;}="";public string GroupBy{get;set;}="";public string Basis{get;set;}="MARKET_VALUE";public string Metric{get;set;}="";public string Scenario{get;set;}="";public string HardSoft{get;set;}="HARD";public double Penalty{get;set;}=1; public string Description{get;set;}="";public List<ConstraintGroupOverride>GroupOverrides{get;set;}=[];}
+/// <summary>
+/// S throws InvalidDataException for a missing setting, and N and B build on S, so they throw too.
+/// The Optional accessors fall back instead of throwing. FxFor uses Single, so a currency with zero
+/// or several FX rows throws. Horizon is the last day of the month Months months after the first of
+/// the AsOf month. For example, AsOf 15 Mar with 12 months gives the first of Mar plus 12 months,
+/// which is 1 Mar the next year, less one day, giving the last day of Feb. FieldType returns null
+/// for a field that is neither a schema field nor a custom field.
+/// </summary>
+public sealed class PortfolioInput{public string S(string key)=>Settings.TryGetValue(key,out var v)?v:throw new InvalidDataException("Missing setting "+key+".");public double N(string key)=>double.Parse(S(key),CultureInfo.InvariantCulture);public bool B(string key)=>S(key).Equals("TRUE",StringComparison.OrdinalIgnoreCase)||S(key)=="1";[JsonIgnore]public DateTime AsOf=>WorkbookDates.Parse(S("AsOfDate"),"Settings AsOfDate"); public string FieldType(string field){field=field.Trim().ToUpperInvariant();if(Schema.TextFields.Contains(field)||Schema.OptionalTextFields.Contains(field)||field=="CASHFLOW_SOURCE")return"TEXT";if(Schema.NumericFields.Contains(field)||Schema.OptionalNumericFields.Contains(field))return"NUMBER";if(Schema.DateFields.Contains(field))return"DATE";if(Schema.BoolFields.Contains(field)||Schema.OptionalBoolFields.Contains(field))return"BOOLEAN";return CustomFields.FirstOrDefault(f=>f.Name.Equals(field,StringComparison.OrdinalIgnoreCase))?.DataType;} [JsonIgnore]public string BaseCurrency=>S("BaseCurrency").ToUpperInvariant();[JsonIgnore]public double Scale=>N("NormalizationValue");[JsonIgnore]public int Months=>(int)N("CashflowHorizonMonths");public double FxFor(string currency)=>Fx.Single(x=>x.Currency.Equals(currency,StringComparison.OrdinalIgnoreCase)).Rate; public string OptionalS(string key,string fallback)=>Settings.GetValueOrDefault(key,fallback).Trim().ToUpperInvariant(); public double OptionalN(string key,double fallback)=>Settings.TryGetValue(key,out var v)?double.Parse(v,CultureInfo.InvariantCulture):fallback; [JsonIgnore]public bool PlanningEnabled=>S("SchemaVersion")is"2.0"or"2.1"or"2.2";[JsonIgnore]public string LiabilityCurrencyMode=>OptionalS("LiabilityCurrencyMode","LEGACY");[JsonIgnore]public bool PooledCash=>LiabilityCurrencyMode=="POOLED_BASE";[JsonIgnore]public DateTime Horizon=>new DateTime(AsOf.Year,AsOf.Month,1).AddMonths(Months).AddDays(-1);[JsonIgnore]public bool CreditCostsOn=>OptionalS("CreditCostHaircuts","ON") is "ON" or "TRUE" or "1";public string ScenarioName{get;set;}="Workbook settings";public string ScenarioHash{get;set;}="";public List<ScenarioChange>ScenarioChanges{get;set;}=[];public Dictionary<string,string>Settings{get;set;}=new(StringComparer.OrdinalIgnoreCase);public List<Bond>Bonds{get;set;}=[];public List<CurvePoint>Curves{get;set;}=[];public List<FxRate>Fx{get;set;}=[];public List<Scenario>Scenarios{get;set;}=[];public List<Liability>Liabilities{get;set;}=[];public List<FlowOverride>CashflowOverrides{get;set;}=[]; public List<CustomTerm>CustomTerms{get;set;}=[]; public List<RiskFactor>RiskFactors{get;set;}=[];public List<SectorDefinition>Sectors{get;set;}=[];public List<SectorCorrelation>SectorCorrelations{get;set;}=[];public List<SectorRiskLimit>SectorRiskLimits{get;set;}=[];public List<CurveInterpolationSpec>CurveOptions{get;set;}=[]; public List<SwapLadderSpec>SwapLadders{get;set;}=[];public List<ConstraintRule>Constraints{get;set;}=[]; public List<BondFieldDefinition>CustomFields{get;set;}=[]; public List<CalendarPeriod>Calendar{get;set;}=[];public List<MatrixFlow>MatrixFlows{get;set;}=[];public HashSet<string>CouponMatrixLots{get;set;}=new(StringComparer.OrdinalIgnoreCase);public HashSet<string>PrincipalMatrixLots{get;set;}=new(StringComparer.OrdinalIgnoreCase);public HashSet<string>TotalMatrixLots{get;set;}=new(StringComparer.OrdinalIgnoreCase);public List<CurvePoint>FinanceCurves{get;set;}=[];public List<FxPoint>FxCurves{get;set;}=[];public List<CashAccountSpec>CashAccounts{get;set;}=[];public List<FutureRule>FutureRules{get;set;}=[];public List<FxHedgeSpec>FxHedges{get;set;}=[];public List<BoundPoint>BoundSchedules{get;set;}=[]; public List<CoefficientDefinition>CoefficientDefinitions{get;set;}=[];public List<CoefficientValue>Coefficients{get;set;}=[]; public List<BondTerms>BondTerms{get;set;}=[]; public List<InflationPoint>InflationCurves{get;set;}=[];public List<SwapSpec>Swaps{get;set;}=[];public List<SwapLegSpec>SwapLegs{get;set;}=[];public List<SwapMatrixFlow>SwapMatrixFlows{get;set;}=[];public HashSet<string>SwapMatrixLegs{get;set;}=new(StringComparer.OrdinalIgnoreCase);public List<CreditCostPoint>CreditCostTables{get;set;}=[];public string SourcePath{get;set;}="";public string SourceHash{get;set;}="";}
+// Fully prepared bond result. Flows are native-ccy per 100 original nominal.
+public sealed class BondAnalytics{public required Bond Bond{get;init;}public double Fx{get;init;}public double UnitNominal{get;init;}public double MarketPerUnit{get;init;}public double BookPerUnit{get;init;}public double ParPerUnit{get;init;}=1_000_000;public double CurvePrice{get;init;}public double CurveDuration{get;init;}public required List<BondFlow>Flows{get;init;}public PortfolioInput Input{get;init;}public List<BondFlow> HaircutFlows{get;init;} public List<BondFlow> LedgerFlows=>HaircutFlows??Flows; // credit-haircut-adjusted flows
+/// <summary>
+/// Flow sums dated flows with start and end both inclusive, so adjacent periods that share a
+/// boundary date count a flow twice. COUPON and PRINCIPAL take only their split columns, and any
+/// other metric adds the unsplit amount too. Per-100 amounts are scaled by UnitNominal and FX, then
+/// divided by 100. In planning mode FX is read at each flow's date, and otherwise the fixed Fx is
+/// used. Basis throws on any name except MARKET_VALUE, BOOK_VALUE and PAR.
+/// </summary>
+public Dictionary<string,double>ScenarioLossPerUnit{get;init;}=new();public Dictionary<string,double>KeyRateDv01PerUnit{get;init;}=new(); public double Ie01PerUnit{get;init;} public double Basis(string basis)=>basis switch{"MARKET_VALUE"=>MarketPerUnit,"BOOK_VALUE"=>BookPerUnit,"PAR"=>ParPerUnit,_=>throw new InvalidDataException("Unsupported basis "+basis+".")}; public double Flow(DateTime start,DateTime end,string metric)=>LedgerFlows.Where(f=>f.Date>=start&&f.Date<=end).Sum(f=>((metric=="COUPON"?f.CouponPer100:metric=="PRINCIPAL"?f.PrincipalPer100:f.CouponPer100+f.PrincipalPer100+f.UnsplitPer100)*UnitNominal*(Input?.PlanningEnabled==true?PlanningMath.Fx(Input,Bond.T("CRNCY"),f.Date):Fx)/100));
+// Run-off value: remaining flows discounted on the bond's curve plus OAS, relative to the discount at the run-off date,
+// scaled by the dirty price over the curve price and converted at the run-off date's FX.
+public double Runoff(DateTime date,string basis){if(Input==null)return basis=="RUNOFF_PAR"?ParPerUnit:MarketPerUnit;var input=Input;var currency=this.Bond.T("CRNCY");if(date<=input.AsOf)return basis=="RUNOFF_PAR"?ParPerUnit:MarketPerUnit;double f2=input.PlanningEnabled?PlanningMath.Fx(input,currency,date):Fx;if(basis=="RUNOFF_PAR")return ParPerUnit*Flows.Where(f=>f.Date>date).Sum(f=>f.PrincipalPer100)/100*f2/Fx;
+// Discounted flows are computed once and cached.
+_discounted??=Flows.Select(f=>(f.Date,(f.CouponPer100+f.PrincipalPer100+f.UnsplitPer100)*PlanningMath.Discount(input,currency,f.Date,"")*Math.Exp(-Bond.N("OAS_SPREAD_BP")/10000*(f.Date-input.AsOf).TotalDays/365))).ToArray();var target=PlanningMath.Discount(input,currency,date,"")*Math.Exp(-Bond.N("OAS_SPREAD_BP")/10000*(date-input.AsOf).TotalDays/365);double impliedYield=_discounted.Where(f=>f.Item1>date).Sum(f=>f.Item2)/target;return CurvePrice<=0?0:UnitNominal/100*impliedYield*Bond.N("PX_DIRTY")/CurvePrice*f2;
+} private ValueTuple<DateTime,double>[]?_discounted;
+}
+/// <summary>
+/// Upper defaults to 1e30, which acts as an unbounded sentinel, and Lower defaults to 0, so
+/// variables are non-negative unless set otherwise.
+/// </summary>
+public sealed class ModelVariable{public required string Name{get;init;}public double Lower{get;set;}public double Upper{get;set;}=1e30;public int Integer{get;set;}public double Cost{get;set;}public double QDiagonal{get;set;}}
+/// <summary>
+/// Row bounds default to plus and minus 1e30, which leaves the row free until a bound is set.
+/// Coefficient keys are variable indices into the solution vector.
+/// </summary>
+public sealed class ModelRow{public required string Name{get;init;}public string RuleId{get;set;}="SYSTEM";public Dictionary<int,double>Coefficients{get;set;}=new();public double Lower{get;set;}=-1e30;public double Upper{get;set;}=1e30;
+// Coefficients for one row are linear by construction.
+public double Activity(double[] x)=>Coefficients.Sum(kv=>kv.Value*x[kv.Key]);}
