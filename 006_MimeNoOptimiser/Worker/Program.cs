@@ -1,0 +1,3 @@
+using MimeNo.Optimiser;
+
+return await OptimiserWorkerProgram.RunWithStandardStreamsAsync(args);
