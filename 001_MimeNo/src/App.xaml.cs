@@ -339,7 +339,7 @@ public partial class App : Application
         // additional second-chance fault.
         if (_sessionEnding || Dispatcher.HasShutdownStarted) return;
         var report = ErrorReport.Create(e.Exception, new(
-            Activity: activity, LogPath: file, ClosingSaveOffered: false));
+            Activity: activity, LogPath: file));
         Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             // The window is restored first, so the report is shown over a usable window.
@@ -398,7 +398,7 @@ public partial class App : Application
         var file = AppErrorLog.Write("Unexpected error in background work", exception);
         e.SetObserved();
         if (_sessionEnding || Dispatcher.HasShutdownStarted) return;
-        var report = ErrorReport.Create(exception, new(LogPath: file, UnawaitedBackgroundWork: true));
+        var report = ErrorReport.Create(exception, new(LogPath: file, Background: true));
         Dispatcher.BeginInvoke(DispatcherPriority.Background, () => ShowRecoverableError(report));
     }
 

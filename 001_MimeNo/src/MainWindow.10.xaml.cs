@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Windows;
-using MimeNo.Connectors;
 using MimeNo.Models;
 using MimeNo.Services;
 using MimeNo.ViewModels;

@@ -11,11 +11,7 @@ using ClosedXML.Excel;
 using Microsoft.Win32;
 
 #region Usings
-using CoreDocuments = global::MimeNo.Models.Documents;
 using CoreEngine = global::MimeNo.Engine;
-using CoreMetadata = global::MimeNo.Metadata;
-using CoreRequirements = global::MimeNo.Requirements;
-using Maths = global::MimeNo.Engine.Maths;
 using System.Windows.Threading;
 using MimeNo.Models;
 using MimeNo.Help;
@@ -323,11 +319,11 @@ namespace MimeNo
             // The portfolio optimiser has its own input and output workbook formats.
             // Open it rather than telling the user to drag it onto this pane.
             var optimiserKind = OptimiserWorkbookDetection.Detect(path);
-            if (optimiserKind != OptimiserWorkbookKind.Unrecognised)
+            if (optimiserKind != OptimiserWorkbookKind.None)
             {
-                // The flag is true only for an optimiser Results workbook, and it is passed to
+                // The flag is true only for an optimiser output workbook (a proposal), and it is passed to
                 // OpenWorkbookAsync as its second argument.
-                var input = optimiserKind == OptimiserWorkbookKind.Results;
+                var input = optimiserKind == OptimiserWorkbookKind.Output;
                 if (MessageBox.Show(
                         this,
                         (input
@@ -358,7 +354,7 @@ namespace MimeNo
                     MessageBoxImage.Information);
                 return;
             }
-            if (bratedorKind == BratedorWorkbookKind.Inputs)
+            if (bratedorKind == BratedorWorkbookKind.Input)
             {
                 if (MessageBox.Show(
                         this,
@@ -392,8 +388,8 @@ namespace MimeNo
                 using (var reading = _vm.BeginBusy(
                     "import-read",
                     "Reading " + Path.GetFileName(path) + "…",
-                    indeterminate: null,
-                    totalWorkUnits: fileSizeKilobytes))
+                    detail: null,
+                    size: fileSizeKilobytes))
                 {
                     // The workbook is read on a thread-pool thread so the window keeps painting;
                     // only the diagnostics and run come back to the UI thread.
@@ -450,8 +446,8 @@ namespace MimeNo
                 using (var calculating = _vm.BeginBusy(
                     "import-calculate",
                     "Calculating the imported run…",
-                    indeterminate: null,
-                    totalWorkUnits: run.Assets.Count + run.Liabilities.Count + run.Derivatives.Count
+                    detail: null,
+                    size: run.Assets.Count + run.Liabilities.Count + run.Derivatives.Count
                         + run.SecuritiesFinancingTransactions.Count))
                 {
                     await SetImportProgressAsync("Calculating imported run…", 68);
@@ -475,7 +471,7 @@ namespace MimeNo
                     await Dispatcher.Yield(DispatcherPriority.Background);
                     // Loading the run must come before the page refreshes below, because they read
                     // the newly loaded run.
-                    _vm.LoadImportedRun(run, package, Path.GetFileName(path), canUndo: true, regimeDefaults);
+                    _vm.LoadImportedRun(run, package, Path.GetFileName(path), regimesFromWorkbook: true, regimeDefaults);
                     // The imported file also becomes the supporting workbook that the Bermuda SBA
                     // page falls back on.
                     _supportingInputWorkbookPath = path;
@@ -603,7 +599,7 @@ namespace MimeNo
                 return;
             }
 
-            var window = new WorkbookImportReviewWindow(_lastImportDiagnostics, readOnly: true)
+            var window = new WorkbookImportReviewWindow(_lastImportDiagnostics, reviewOnly: true)
             {
                 Owner = this
             };

@@ -200,11 +200,11 @@ namespace MimeNo
                 tptBusy = _vm.BeginBusy("tpt", sourcePaths.Length > 1
                     ? $"Reading and converting {sourcePaths.Length} TPT reports…"
                     : "Reading and converting the TPT report…",
-                    workUnits: (int)Math.Min(int.MaxValue, sourcePaths.Sum(path => new FileInfo(path).Length) / 1024L));
-                // The conversion runs on a worker so the window stays responsive; zero-value lines
-                // are left out, and the SCR contribution fields are asked for so that the
-                // completion step below has them to fill.
-                var summary = await Task.Run(() => TptWorkbookAdapter.Convert(sourcePaths, templatePath, saveDialog.FileName, new TptImportOptions(IncludeZeroLines: false, VantageOutputMultiplier: 0.01, WriteScrFields: true)));
+                    size: (int)Math.Min(int.MaxValue, sourcePaths.Sum(path => new FileInfo(path).Length) / 1024L));
+                // The conversion runs on a worker so the window stays responsive; its summary
+                // keeps the report's layout, in which the completion step below writes the SCR
+                // contribution fields.
+                var summary = await Task.Run(() => TptWorkbookAdapter.Convert(sourcePaths, templatePath, saveDialog.FileName, new TptImportOptions()));
                 await SetImportProgressAsync("Reading the converted workbook…", 58);
                 tptBusy.Update("Reading the converted workbook…");
                 var converted = await Task.Run(() => _excel.Import(saveDialog.FileName));
@@ -249,7 +249,7 @@ namespace MimeNo
                 // Loading deliberately does nothing to the regimes: the checkboxes and the
                 // studies keep the customer's standing selection rather than the run's.
                 _vm.LoadImportedRun(converted, package, Path.GetFileName(saveDialog.FileName),
-                    restoreRegulatoryDefaults: false);
+                    regimesFromWorkbook: false);
                 OptimiserView.ViewModel.RunChanged();
                 MatchingAdjustmentPage.ViewModel.RunChanged();
                 // When the summary has no source path, the name falls back to the first file

@@ -11,7 +11,6 @@ using MimeNo.Automation;
 using MimeNo.Models;
 using MimeNo.Services;
 using MimeNo.ViewModels;
-using MimeNo.Charts;
 using MimeNo.Engine;
 using MimeNo.Optimiser;
 using MimeNo.Help;

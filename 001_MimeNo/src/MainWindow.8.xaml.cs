@@ -369,8 +369,8 @@ public partial class MainWindow : Window, IUserGuideHost
         // Both explicit outcomes store the suite's rows as an explicit schedule. Reverting stores
         // the "Generated" basis with no rows. Any other outcome leaves the owner's cashflows
         // unchanged.
-        if (suite.Outcome == CashflowSuiteOutcome.ForceExplicitGeneratedSchedules
-            || suite.Outcome == CashflowSuiteOutcome.ImportedExplicitSchedules)
+        if (suite.Outcome == CashflowSuiteOutcome.ConvertedToExplicitSchedule
+            || suite.Outcome == CashflowSuiteOutcome.SavedExplicitSchedule)
         {
             // The rows are cloned so the stored schedule shares no instances with the closed suite
             // window.

@@ -11,7 +11,6 @@ using MimeNo.Engine.Ics;
 using MimeNo.Help;
 using MimeNo.Infrastructure;
 using MimeNo.Models;
-using MimeNo.Providers;
 using MimeNo.ViewModels;
 
 namespace MimeNo

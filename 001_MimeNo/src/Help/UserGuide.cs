@@ -4,10 +4,8 @@ using System.Security;
 namespace MimeNo.Help;
 #pragma warning disable IDE1006
 
-public enum GuideInlineKind { Text, Emphasis, Code, Math, Link }
 public sealed record GuideInline(GuideInlineKind Kind, string Text, string? Target = null);
 
-public enum GuideBlockKind { Paragraph, Heading, Step, Bullet, Table, Math, Code, Example, Warning }
 public sealed record GuideTableRow(bool IsHeader, IReadOnlyList<IReadOnlyList<GuideInline>> Cells);
 public sealed record GuideBlock(GuideBlockKind Kind, IReadOnlyList<IReadOnlyList<GuideInline>>? Items, IReadOnlyList<GuideTableRow>? Rows);
 

@@ -78,7 +78,7 @@ public static class UserGuideHelp
         }
         if (window is MainWindow main)
         {
-            return main.OpenUserGuide(context: true, main);
+            return main.OpenUserGuide(fromF1: true, main);
         }
         if (window is ModulePageWindow page)
         {
@@ -99,6 +99,6 @@ public static class UserGuideHelp
         }
         // With no topic and no main window, false is returned, so the Help command stays unhandled
         // and is passed on.
-        return owner?.OpenUserGuide(context: true, window) == true;
+        return owner?.OpenUserGuide(fromF1: true, window) == true;
     }
 }

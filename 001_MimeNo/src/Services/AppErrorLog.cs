@@ -62,6 +62,65 @@ public static class AppErrorLog
         return string.IsNullOrWhiteSpace(message) ? "an unexpected error occurred" : message;
     }
 
+    /// <summary>
+    /// Appends the error to today's log file, with the full details of an error report, and
+    /// returns the file's path; null when the log could not be written. The same error (the same
+    /// context, kind and message) is written at most <see cref="MaxRepeatsPerMinute"/> times a
+    /// minute: later repeats within that minute are only counted (their path is returned, since
+    /// the file holds the same details), and the next entry written says how many were left out.
+    /// </summary>
+    /// <param name="context">What failed, for example "Opening workbook Book1.xlsx".</param>
+    /// <param name="exception">The error.</param>
+    /// <param name="activity">What the user was doing, when known.</param>
+    /// <param name="fatal">Whether the app has to close because of it.</param>
+    public static string? Write(string context, Exception exception, string? activity = null, bool fatal = false)
+    {
+        ArgumentNullException.ThrowIfNull(exception);
+        var file = TodaysFile;
+        var key = context + "\n" + ErrorReport.Innermost(exception).GetType().FullName + "\n" + ShortMessage(exception);
+        lock (Gate)
+        {
+            var now = Clock();
+            var leftOut = 0;
+            if (Repeats.TryGetValue(key, out var seen) && now - seen.Window < TimeSpan.FromMinutes(1))
+            {
+                if (seen.Count >= MaxRepeatsPerMinute)
+                {
+                    Repeats[key] = (seen.Window, seen.Count, seen.Suppressed + 1);
+                    return file;
+                }
+                Repeats[key] = (seen.Window, seen.Count + 1, seen.Suppressed);
+            }
+            else
+            {
+                // A new minute starts; the repeats left out in the last one are reported now.
+                leftOut = seen.Suppressed;
+                Repeats[key] = (now, 1, 0);
+            }
+
+            try
+            {
+                var report = ErrorReport.Create(exception, new ErrorContext(activity, file, fatal));
+                var entry = new System.Text.StringBuilder()
+                    .AppendLine(System.Globalization.CultureInfo.InvariantCulture,
+                        $"=== {DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz} {(fatal ? "FATAL " : string.Empty)}{context}");
+                if (leftOut > 0)
+                    entry.AppendLine(System.Globalization.CultureInfo.InvariantCulture,
+                        $"({leftOut} more of the same error in the minute before were not written.)");
+                entry.AppendLine(report.Details).AppendLine();
+                Directory.CreateDirectory(Folder);
+                File.AppendAllText(file, entry.ToString());
+                return file;
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException
+                                              or System.Security.SecurityException or NotSupportedException)
+            {
+                System.Diagnostics.Trace.TraceWarning("The error log could not be written: {0}", error.Message);
+                return null;
+            }
+        }
+    }
+
     /// <summary>The body for a report for which the user can safely retry the current work.</summary>
     public static string RecoverableMessage(Exception exception, string? logPath) =>
         $"Something went wrong: {ShortMessage(exception)}. Your inputs are unchanged; "

@@ -14,7 +14,6 @@ using ClosedXML.Excel;
 using Microsoft.Win32;
 using MimeNo.ViewModels;
 using MimeNo.Licensing;
-using MessageBox = MimeNo.MessageBox;
 
 namespace MimeNo.Services
 {

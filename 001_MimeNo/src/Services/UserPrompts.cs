@@ -1,5 +1,4 @@
 using System.Windows;
-using MimeNo.Views;
 
 namespace MimeNo.Services
 {

@@ -1,26 +1,14 @@
 using System.IO;
 using System.Collections.ObjectModel;
-using MimeNo.Calculation;
-using MimeNo.Compare;
-using MimeNo.Diagnostics;
-using MimeNo.Engine.Balance;
 using MimeNo.Engine.CurveBuilding;
 using MimeNo.Engine.CurveBuilding.Ics;
 using MimeNo.Automation;
-using MimeNo.Excel;
-using MimeNo.Indicators;
 using MimeNo.Infrastructure;
 using MimeNo.Models;
 using MimeNo.Optimiser;
-using MimeNo.Optimisation;
-using MimeNo.Rules;
 using MimeNo.Services;
-using MimeNo.Validation;
-using MimeNo.Engine.Scr;
-using MimeNo.Engine.BratedorValidation;
 using MimeNo.Controls;
 using System.Text.Json;
-using MimeNo.Reports;
 using MimeNo.Bratedor;
 
 namespace MimeNo.ViewModels;

@@ -4,8 +4,6 @@ using MimeNo.Automation;
 using MimeNo.Infrastructure;
 using MimeNo.Models;
 using MimeNo.Bratedor;
-using MimeNo.Scr;
-using MimeNo.Storage;
 using MimeNo.Services;
 
 namespace MimeNo.ViewModels;

@@ -7,12 +7,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
 using MimeNo.Automation;
-using MimeNo.Curves;
 using System.Windows.Threading;
-using MimeNo.ICS;
 using MimeNo.Infrastructure;
 using MimeNo.Models;
-using MimeNo.Ore;
 using MimeNo.Bratedor;
 using MimeNo.Services;
 

@@ -1,12 +1,10 @@
 using MimeNo.Automation;
 using MimeNo.Engine;
-using MimeNo.Engine.Automation;
 using MimeNo.Engine.Naic;
 using MimeNo.Infrastructure;
 using MimeNo.Models;
 using MimeNo.Bratedor;
 using MimeNo.Services;
-using MimeNo.Stochastic;
 
 namespace MimeNo.ViewModels;
 

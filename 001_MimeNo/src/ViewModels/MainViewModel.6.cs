@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 using Microsoft.Win32;
-using MimeNo.Calculators;
 using MimeNo.Infrastructure;
 using MimeNo.Models;
-using MimeNo.Reporting;
 using MimeNo.Services;
 
 namespace MimeNo.ViewModels

@@ -1,8 +1,6 @@
 using Microsoft.Win32;
-using MimeNo.Bermuda;
 using MimeNo.Engine;
 using MimeNo.Engine.CurveBuilding;
-using MimeNo.Engine.SettingsExport;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -13,14 +11,6 @@ using System.Windows.Threading;
 using System.ComponentModel;
 using MimeNo.Infrastructure;
 using MimeNo.Models;
-using MimeNo.Regimes;
-using MimeNo.Regimes.CrossBorder;
-using MimeNo.Regimes.Lagic;
-using MimeNo.Regimes.HkRbc;
-using MimeNo.Regimes.SgRbc;
-using MimeNo.Regimes.Sst;
-using MimeNo.Regimes.Solvency2Generic;
-using MimeNo.Reporting;
 using MimeNo.Services;
 
 namespace MimeNo.ViewModels

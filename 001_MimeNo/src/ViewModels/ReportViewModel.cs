@@ -1,7 +1,6 @@
 using MimeNo.Infrastructure;
 using MimeNo.Models;
 using MimeNo.Bratedor;
-using static MimeNo.Bratedor.BratedorCli;
 
 namespace MimeNo.ViewModels;
 

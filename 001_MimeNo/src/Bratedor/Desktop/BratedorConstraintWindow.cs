@@ -65,15 +65,15 @@ namespace MimeNo.Bratedor.Desktop
             BratedorUi.AutomationName(rules, "Portfolio rules");
             foreach (var (header, path, width) in new (string Header, string Path, double Width)[]
             {
-                ("Name", nameof(BratedorConstraintRuleDraft.Name), 200),
-                ("Enabled", nameof(BratedorConstraintRuleDraft.Enabled), 70),
-                ("Type", nameof(BratedorConstraintRuleDraft.Type), 95),
-                ("Selection", nameof(BratedorConstraintRuleDraft.Selection), 280),
-                ("Metric", nameof(BratedorConstraintRuleDraft.Metric), 120),
-                ("Aggregation", nameof(BratedorConstraintRuleDraft.Aggregation), 120),
+                ("Name", nameof(BratedorRuleRow.Name), 200),
+                ("Enabled", nameof(BratedorRuleRow.Enabled), 70),
+                ("Type", nameof(BratedorRuleRow.Type), 95),
+                ("Selection", nameof(BratedorRuleRow.Selection), 280),
+                ("Metric", nameof(BratedorRuleRow.Metric), 120),
+                ("Aggregation", nameof(BratedorRuleRow.Aggregation), 120),
                 ("Minimum", "Minimum", 80),
                 ("Maximum", "Maximum", 80),
-                ("Relationship", nameof(BratedorConstraintRuleDraft.Relationship), 300),
+                ("Relationship", nameof(BratedorRuleRow.Relationship), 300),
             })
             {
                 rules.Columns.Add(new DataGridTextColumn
