@@ -141,7 +141,7 @@ namespace MimeNo.ViewModels
             l.Id, l.Pool, l.Currency, "Signed cashflows", "", l.Cashflows.Sum(c => c.NetOutgo), l.Cashflows.Count,
             l.Cashflows.FirstOrDefault()?.Date ?? "", l.Cashflows.LastOrDefault()?.Date ?? "")).ToArray()
             ?? Array.Empty<SbaDisplayItem>();
-        public IReadOnlyList<SbaHedgeEvent> Hedges => _snapshot?.Input.Hedges ?? Array.Empty<SbaHedgeEvent>();
+        public IReadOnlyList<SbaHedgeEvent> Hedges => _snapshot?.Input.Hedges ?? [];
         public IReadOnlyList<SbaPolicyRow> Policy
         {
             get
@@ -183,19 +183,19 @@ namespace MimeNo.ViewModels
                 // last.
                 rows.AddRange((_snapshot?.Notes ?? new List<string>()).Select(n => new SbaNoteRow("Input basis", n)));
                 rows.AddRange((_result?.CurveWarnings ?? new List<string>()).Select(n => new SbaNoteRow("Curve assumption", n)));
-                rows.AddRange((_result?.Limitations ?? new List<string>()).Select(n => new SbaNoteRow("Limitation", n)));
-                rows.AddRange((_result?.ComplianceChecks ?? Array.Empty<SbaComplianceCheck>()).Where(x => x.Status != "Ready")
+                rows.AddRange((_result?.Limitations ?? []).Select(n => new SbaNoteRow("Limitation", n)));
+                rows.AddRange((_result?.ComplianceChecks ?? []).Where(x => x.Status != "Ready")
                     .Select(n => new SbaNoteRow($"Evidence incomplete — {n.Area}", n.Evidence)));
                 if (_error.Length > 0) rows.Add(new SbaNoteRow("Error", _error));
                 return rows;
             }
         }
-        public IReadOnlyList<SbaPoolResult> Pools => _result?.Pools ?? Array.Empty<SbaPoolResult>();
-        public IReadOnlyList<SbaLiquidityProjectionResult> LiquidityProjection => _result?.LiquidityProjection ?? Array.Empty<SbaLiquidityProjectionResult>();
-        public IReadOnlyList<SbaLiquiditySourceResult> LiquiditySources => _result?.LiquiditySources ?? Array.Empty<SbaLiquiditySourceResult>();
-        public IReadOnlyList<SbaShockSensitivityResult> ShockSensitivities => _result?.BscrShockSensitivities ?? Array.Empty<SbaShockSensitivityResult>();
+        public IReadOnlyList<SbaPoolResult> Pools => _result?.Pools ?? [];
+        public IReadOnlyList<SbaLiquidityProjectionResult> LiquidityProjection => _result?.LiquidityProjection ?? [];
+        public IReadOnlyList<SbaLiquiditySourceResult> LiquiditySources => _result?.LiquiditySources ?? [];
+        public IReadOnlyList<SbaShockSensitivityResult> ShockSensitivities => _result?.BscrShockSensitivities ?? [];
         public bool HasShockSensitivity => ShockSensitivities.Count > 0;
-        public IReadOnlyList<SbaComplianceCheck> ComplianceChecks => _result?.ComplianceChecks ?? Array.Empty<SbaComplianceCheck>();
+        public IReadOnlyList<SbaComplianceCheck> ComplianceChecks => _result?.ComplianceChecks ?? [];
         /// <summary>
         /// Reference equality is used because rows are rebuilt as new objects on each run. Changing
         /// the selection also changes the ledger-derived properties, so those are notified too.

@@ -60,7 +60,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
             var assetsBeforeRecalculation = Assets.ToList();
             // The snapshot is serialized on the UI thread, so the background run works from a
             // frozen copy, and later edits can't change inputs mid-calculation.
-            var (package, recalculatedAssets, derivedSnapshots, buildNotes) = await Task.Run(() => AutomationRunner.Recalculate(snapshotJson));
+            var (package, recalculatedAssets, derivedSnapshots, buildNotes) = await Task.Run(() => RunCalculator.CalculateDetached(snapshotJson));
             if (recalculationVersion != _recalculationVersion)
             {
                 return false;

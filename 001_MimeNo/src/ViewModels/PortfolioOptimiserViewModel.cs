@@ -229,7 +229,7 @@ public sealed class PortfolioOptimiserViewModel : INotifyPropertyChanged, IDispo
 
     public M.PortfolioInput? Imported => _imported;
     public M.ScenarioWorkspace? Workspace => _workspace;
-    public IReadOnlyList<M.EditorPage> EditorPages => _workspace?.Pages ?? Array.Empty<M.EditorPage>();
+    public IReadOnlyList<M.EditorPage> EditorPages => _workspace?.Pages ?? [];
     public bool HasResult => _result is not null;
     public M.RunResult? Result => _result;
     public M.RunResult? LastSuccessfulResult => _lastSuccessfulResult;
