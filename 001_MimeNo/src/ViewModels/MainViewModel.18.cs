@@ -19,24 +19,6 @@ namespace MimeNo.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, IExplanationContextSource
 {
-    private RunModel _run;
-    private IReadOnlyList<RegimeParameterSection> _sstParameterSections = Array.Empty<RegimeParameterSection>();
-    private ObservableCollection<CanadaFactorOverrideInput> _sstFactorOverrides = new();
-    private ObservableCollection<SstAssetLineInput> _sstAssetLines = new();
-    private ObservableCollection<SstLiabilityLineInput> _sstLiabilityLines = new();
-    private ObservableCollection<SstOtherLiabilityLineInput> _sstOtherLiabilityLines = new();
-    private ObservableCollection<SstTradeLineInput> _sstTradeLines = new();
-    private ObservableCollection<SstNonLifeLineInput> _sstNonLifeLines = new();
-    private ObservableCollection<SstScenarioInput> _sstScenarioLines = new();
-    private ObservableCollection<SstBaselExposureInput> _sstBaselExposures = new();
-    private ObservableCollection<SstDistributionPointInput> _sstDistributionPoints = new();
-
-    public string ActiveScenario { get; set; } = "Base";
-
-    public string ActiveKeyRateBucket { get; set; } = "MidLow";
-
-    public string SstFactorFlagSummary { get; private set; } = string.Empty;
-
     /// <summary>
     /// Every table is copied into a fresh collection, so sections built earlier still point at the
     /// old collections until RefreshSstParameters rebuilds them. A missing Sst block or list is
@@ -218,14 +200,14 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
     /// </summary>
     private static double SumComponentCapital(string key, IEnumerable<List<ItemScrComponentRow>> rows) => rows.Sum(r => r.FirstOrDefault(x => x.Key.Equals(key, StringComparison.OrdinalIgnoreCase))?.Capital ?? 0);
     internal static string FormatAmount(double value) => value.ToString("N0", CultureInfo.CurrentCulture);
-    internal static string FormatPercent(double value) => value.ToString("P0", CultureInfo.CurrentCulture);
+    internal static string FormatShare(double value) => value.ToString("P0", CultureInfo.CurrentCulture);
 
     /// <summary>
     /// The difference column is other minus ics, for example 1,200 and 1,000 show 200.
     /// </summary>
-    private static IcsFamilyComparisonRow FamilyAmountRow(string family, string item, double ics, double other) => new(family, item, FormatAmount(ics), FormatAmount(other), FormatAmount(other - ics));
+    private static IcsFamilyComparisonRow AmountComparisonRow(string item, double ics, double other, string family) => new(family, item, FormatAmount(ics), FormatAmount(other), FormatAmount(other - ics));
 
-    private static IcsFamilyComparisonRow FamilyTextRow(string family, string item, string ics, string other, string note) => new(family, item, ics, other, note);
+    private static IcsFamilyComparisonRow TextComparisonRow(string item, string ics, string other, string note, string family) => new(family, item, ics, other, note);
 
     /// <summary>
     /// A null ratio shows as N/A. Otherwise one decimal percent is used, so 1.234 shows as 123.4 %

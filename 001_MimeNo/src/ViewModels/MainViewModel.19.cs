@@ -24,7 +24,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
     /// Because this is an iterator, nothing is computed until the caller enumerates it, and each
     /// enumeration recomputes the family package.
     /// </summary>
-    private static IEnumerable<IcsFamilyComparisonRow> IcsFamilyComparisonRows(CalculationPackage package, IcsBasis basis)
+    private static IEnumerable<IcsFamilyComparisonRow> ComparisonRows(CalculationPackage package, IcsBasis basis)
     {
         var ics = package.InsuranceCapitalStandard.Summary;
         var familyPackage = IcsFamilyPackage(package, basis);
