@@ -517,6 +517,112 @@ private readonly RunRepository _repository = new();
     public ObservableCollection<CanadaCoverageIssue> SstCoverageIssues { get; } = [];
     public ObservableCollection<CanadaFactorUsed> SstFactors { get; } = [];
 
+    /// <summary>The status line: what was done last, or what to do next.</summary>
+    public string Status
+    {
+        get => _status;
+        set => SetProperty(ref _status, value ?? string.Empty);
+    }
+
+    public CalculationSummary Summary
+    {
+        get => _summary;
+        private set
+        {
+            _summary = value;
+            RaisePropertyChanged(nameof(Summary));
+        }
+    }
+
+    public IcsCalculationSummary IcsSummary
+    {
+        get => _icsSummary;
+        private set
+        {
+            _icsSummary = value;
+            RaisePropertyChanged(nameof(IcsSummary));
+        }
+    }
+
+    public BermudaCalculationSummary BermudaBscrSummary
+    {
+        get => _bermudaBscrSummary;
+        private set
+        {
+            _bermudaBscrSummary = value;
+            RaisePropertyChanged(nameof(BermudaBscrSummary));
+        }
+    }
+
+    public NaicRbcSummary NaicRbcSummary
+    {
+        get => _naicRbcSummary;
+        private set
+        {
+            _naicRbcSummary = value;
+            RaisePropertyChanged(nameof(NaicRbcSummary));
+        }
+    }
+
+    public AssetPortfolioMetrics AssetMetrics
+    {
+        get => _assetMetrics;
+        private set
+        {
+            _assetMetrics = value;
+            RaisePropertyChanged(nameof(AssetMetrics));
+        }
+    }
+
+    public LiabilityPortfolioMetrics LiabilityMetrics
+    {
+        get => _liabilityMetrics;
+        private set
+        {
+            _liabilityMetrics = value;
+            RaisePropertyChanged(nameof(LiabilityMetrics));
+        }
+    }
+
+    /// <summary>The five keys of the curve table's sort, highest priority first.</summary>
+    public string CurveSort1 { get => _curveSort1; set => SetProperty(ref _curveSort1, value); }
+    public string CurveSort2 { get => _curveSort2; set => SetProperty(ref _curveSort2, value); }
+    public string CurveSort3 { get => _curveSort3; set => SetProperty(ref _curveSort3, value); }
+    public string CurveSort4 { get => _curveSort4; set => SetProperty(ref _curveSort4, value); }
+    public string CurveSort5 { get => _curveSort5; set => SetProperty(ref _curveSort5, value); }
+
+    /// <summary>The structure whose linked holdings are listed; empty lists the holdings linked to any structure.</summary>
+    public string SelectedSecuritisationStructureId => _selectedSecuritisationStructureId;
+
+    /// <summary>What the list of linked holdings shows.</summary>
+    public string SecuritisationStructureSummary => string.IsNullOrWhiteSpace(_selectedSecuritisationStructureId)
+        ? $"{SecuritisationLinkedAssets.Count} Assets holding(s) linked to a securitisation structure."
+        : $"{SecuritisationLinkedAssets.Count} Assets holding(s) with Sec structure = '{_selectedSecuritisationStructureId}'.";
+
+    /// <summary>
+    /// Set when securitisation inputs change, cleared by the next recalculation: valuations wait for
+    /// the user's Recalculate.
+    /// </summary>
+    public bool IsSecuritisationRecalculationRequired
+    {
+        get => _isSecuritisationRecalculationRequired;
+        private set
+        {
+            if (SetProperty(ref _isSecuritisationRecalculationRequired, value))
+                RaisePropertyChanged(nameof(SecuritisationPendingText));
+        }
+    }
+
+    public string SecuritisationPendingText => _isSecuritisationRecalculationRequired
+        ? "Securitisation inputs changed. Click Recalculate to update valuations and SCR."
+        : string.Empty;
+
+    /// <summary>Whether the last projection failed in the engine, rather than on its inputs.</summary>
+    public bool ProjectionEngineFailed => _projectionEngineFailed;
+
+    /// <summary>The inputs the last projection batch ran from, as JSON; null before a batch.</summary>
+    public string? ProjectionBatchInputsJson => _projectionBatchInputsJson;
+
     public MainViewModel(IRegimeActivationService regimeActivationService)
     {
         // A null service throws here, before the timer or any run state is set up, so a half-built

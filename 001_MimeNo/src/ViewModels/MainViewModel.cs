@@ -81,6 +81,18 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
     private bool _isSensitivityResultStale;
     private Task? _sensitivityWorker;
 
+    /// <summary>
+    /// What the explanation windows explain: the current run and its last calculation (with the
+    /// SBA result the Bermuda figures used), built on first use after each calculation; null before
+    /// any.
+    /// </summary>
+    public ExplanationContext? ExplanationContext => _lastCalculationPackage is null
+        ? null
+        : _explanationContext ??= new ExplanationContext(_run, _lastCalculationPackage, _explanationSbaResult, _engine);
+
+    /// <summary>Drops the explanation context, so the next explanation is built from the new results.</summary>
+    private void InvalidateExplanations() => _explanationContext = null;
+
     public bool LagicEnabled
     {
         get => _run.RegulatoryCalculations?.AustraliaLagic ?? false;
