@@ -164,7 +164,7 @@ namespace MimeNo
 
         private void TestBatchImport_Click(object sender, RoutedEventArgs e)
         {
-            if (!LicenceAllows(MimeNo.Licensing.LicenceFeature.BatchImportExport)) return;
+            if (!LicenceAllows(MimeNo.Licensing.LicenceFeature.Batch)) return;
 
             var window = new BatchImportTestWindow(GetInitialWorkbookDirectory())
             {

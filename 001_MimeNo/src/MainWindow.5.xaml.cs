@@ -32,7 +32,7 @@ namespace MimeNo
             var hasSupportingWorkbook = !string.IsNullOrWhiteSpace(_supportingInputWorkbookPath) && File.Exists(_supportingInputWorkbookPath);
             // A null tooltip means the licence allows the feature; any other value is the reason
             // it is blocked, and that reason replaces the normal tooltip.
-            var tptBlock = LicenceTooltip(MimeNo.Licensing.LicenceFeature.TptConversion);
+            var tptBlock = LicenceTooltip(MimeNo.Licensing.LicenceFeature.Tpt);
             // The item needs both the feature licence and an existing supporting workbook on disk,
             // since a path that was moved or deleted cannot supply curves.
             ImportTptMenuItem.IsEnabled = hasSupportingWorkbook && tptBlock is null;
@@ -40,7 +40,7 @@ namespace MimeNo
                 ? $"Converts a TPT v7 or v6 holdings report into an input workbook and opens it, with the curves, parameters and assumptions of {Path.GetFileName(_supportingInputWorkbookPath)}."
                 : "Open a calculator workbook first: a TPT report holds the holdings but not the curves, parameters and assumptions, which come from the open workbook.");
 
-            var batchBlock = LicenceTooltip(MimeNo.Licensing.LicenceFeature.BatchValidation);
+            var batchBlock = LicenceTooltip(MimeNo.Licensing.LicenceFeature.Batch);
             BatchImportTestMenuItem.IsEnabled = batchBlock is null;
             BatchImportTestMenuItem.ToolTip = batchBlock
                 ?? "Opens a group of workbooks one after another without loading them, and saves every import error, warning and note (and, if chosen, each regime's result) as one text report.";
@@ -140,7 +140,7 @@ namespace MimeNo
 
         private async void ImportTpt_Click(object sender, RoutedEventArgs e)
         {
-            if (!LicenceAllows(MimeNo.Licensing.LicenceFeature.TptConversion)) return;
+            if (!LicenceAllows(MimeNo.Licensing.LicenceFeature.Tpt)) return;
             // The check is repeated here because the menu state can be stale, or the workbook can
             // have been removed since the menu opened.
             if (string.IsNullOrWhiteSpace(_supportingInputWorkbookPath)

@@ -23,7 +23,7 @@ public enum LicenceProblem
     /// <summary>
     /// Verify never raises this value; it is the only member the verifier has no check for.
     /// </summary>
-    Missing,
+    MissingForCurrentHost,
 }
 
 public enum LicenceServerFailure
@@ -35,11 +35,16 @@ public enum LicenceServerFailure
     DeviceLimit,
     RateLimited,
     ServerError,
+    /// <summary>The server refused to grant a licence.</summary>
+    RefusedLicence,
+    /// <summary>The server, asked about a licence already held, refused it.</summary>
+    RefusedProbe,
 }
 
 public enum LicenceSource
 {
-    Environment,
+    /// <summary>Handed to the program from outside: the capture mode's SCRCALC_LICENCE.</summary>
+    Injected,
     Saved,
     Website,
     SavedOffline,
