@@ -319,7 +319,7 @@ public static class DerivativeAnalytics
             // Notional bounds are divided by it, so the bounds are in model units.
             double unitBase = p.Scale / p.FxFor(swap.NotionalCurrency);
             int idx = b.Model.AddVariable("SWAP_" + swap.Id, swap.MinimumNotional / unitBase,
-                swap.MaximumNotional / unitBase, 0.0);
+                swap.MaximumNotional / unitBase, 0);
             b.Swaps.Add(new BuiltSwap(swap, idx, unitBase, upfront, pv, terminal, flows));
             unitsByRow[idx] = 1.0;
             foreach (SwapMatrixFlow f in flows)

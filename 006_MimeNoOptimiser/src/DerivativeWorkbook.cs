@@ -29,7 +29,7 @@ public static class DerivativeWorkbook
       // dates.
       var projected = new List<SwapMatrixFlow>(); if(refreshProjected && input!=null){input.Calendar=periods;foreach(var s in input.Swaps.Where(s=>s.CashflowSource=="PROJECTED"))projected.AddRange(DerivativeAnalytics.ProjectSwap(input,s));} if(input!=null) CalendarWorkbook.Write(wb,input,periods);
       // Everything read from the old sheet is held in memory before it is cleared here.
-      ws.Clear(XLClearOptions.All & ~XLClearOptions.DataType); ws.Cell(2,1).Value="Signed swap cashflows per 100 anchor nominal";
+      ws.Clear(XLClearOptions.All); ws.Cell(2,1).Value="Signed swap cashflows per 100 anchor nominal";
       ws.Cell(4,1).Value="Each row is one leg. Amounts are signed local cash and already include NOTIONAL_RATIO. MATRIX rows retain entered values by date; PROJECTED rows can be refreshed from terms.";
       foreach(var (n,c) in LegMatrixHeaders.Select((n,c)=>(n,c))) ws.Cell(6,c+1).Value=n;
       foreach(var p in periods){ws.Cell(6,p.PeriodId+4).FormulaA1=CalendarWorkbook.Header(p.PeriodId); ws.Cell(6,p.PeriodId+4).Style.DateFormat.Format="yyyy-mm-dd";}

@@ -242,7 +242,7 @@ namespace MimeNo.Optimiser
             }
             list.Reverse(); return list;
         }
-        public static (double clean, double accrued, double ytm, double modDur, double convexity, DateTime next, DateTime last) Price(
+        public static (double DirtyPrice, double Accrued, double Yield, double ModifiedDuration, double Convexity, DateTime NextCoupon, DateTime last) Price(
             DateTime asOf, DateTime maturity, double coupon, int frequency, Func<double, double> zero, double spreadBp)
         {
             var dates = CouponDates(asOf, maturity, frequency);

@@ -51,7 +51,7 @@ public static class HighsSolver
     [DllImport("highs", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true)] private static extern int Highs_getDoubleInfoValue(IntPtr h, string name, out double value);
     [DllImport("highs", CallingConvention = CallingConvention.Cdecl)] private static extern int Highs_getSolution(IntPtr h, [Out] double[] x, [Out] double[] colDual, [Out] double[] rowValue, [Out] double[] rowDual);
     [DllImport("highs", CallingConvention = CallingConvention.Cdecl)] private static extern double Highs_getObjectiveValue(IntPtr h);
-    public static SolverOutcome Solve(LinearModel model, PortfolioInput p, double seconds, Action<string> log, double[]? mipStart = null, bool primaryObjective = true)
+    public static SolverOutcome Solve(LinearModel model, PortfolioInput p, double seconds, Action<string> log, double[]? warmStart = null, bool primaryObjective = true, bool progress = true)
     {
         // Quadratic integer models are refused up front, so every later branch is LP, convex QP or
         // MILP.
@@ -79,6 +79,7 @@ public static class HighsSolver
             // The time left after the hot-start LP is the limit, floored at 1 ms so a spent budget
             // still gives HiGHS a positive limit.
             SetOptions(highs, p, Math.Max(.001, seconds - clock.Elapsed.TotalSeconds), primaryObjective);
+            if (!progress) Check(Highs_setBoolOptionValue(highs, "output_flag", 0), "output_flag");
             int n = model.Variables.Count, rows = model.Rows.Count;
             var (start, index, value) = Rows(model);
             var hStart = new List<int> { 0 }; var hIndex = new List<int>(); var hValue = new List<double>();
@@ -112,7 +113,7 @@ public static class HighsSolver
             }
             // A MIP start is used only when its length equals the column count; any other length
             // is dropped without a message.
-            double[]? startingPoint = model.IsMip && mipStart is { Length: var startLength } && startLength == n ? mipStart : null;
+            double[]? startingPoint = model.IsMip && warmStart is { Length: var startLength } && startLength == n ? warmStart : null;
             if (startingPoint != null)
                 Check(Highs_setSolution(highs, startingPoint, null, null, null), "setSolution");
             log($"HiGHS {version}: {n:N0} variables, {rows:N0} rows, {index.Length:N0} nonzero coefficients. {(model.IsMip ? "MILP" : model.IsQp ? "Convex QP" : "LP")}.");

@@ -283,7 +283,7 @@ public static class MarketDataStyle
         // otherwise leave the tail of the old XML behind it.
         using var output = entry.Open();
         output.SetLength(0);
-        document.Save(output, SaveOptions.DisableFormatting);
+        document.Save(output, System.Xml.Linq.SaveOptions.DisableFormatting);
     }
 
     /// <summary>An attribute as an index; 0 when absent or unreadable.</summary>

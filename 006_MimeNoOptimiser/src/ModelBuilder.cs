@@ -1,7 +1,4 @@
 using System.Globalization;
-using MimeNo.Data;
-using MimeNo.Domain;
-using MimeNo.Metrics;
 
 namespace MimeNo.Optimiser;
 

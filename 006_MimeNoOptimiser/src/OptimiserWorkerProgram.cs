@@ -181,7 +181,7 @@ public static class OptimiserWorkerProgram
             ReadResult read = request is not null
                 ? new ReadResult(request.Input, new List<Issue>(request.ImportIssues))
                 : WorkbookReader.Read(inputPath!, ArgumentValue("--objective"),
-                    applySavedRunner: !importScenario);
+                    validate: !importScenario);
             if (importScenario && read.Input is not null) Event("imported", new { read.Input, read.Issues });
             // Full validation runs only when import produced no errors, so it never works on input
             // that is already known to be broken.

@@ -605,7 +605,7 @@ public static class Optimizer
         }
 
         var objectiveScale = ShadowPrices.ObjectiveScale(b, outcome.Values);
-        objectiveUnits = objectiveScale.Units;
+        objectiveUnits = objectiveScale.Label;
         if (ShadowPrices.Available(p, b))
         {
             if (!outcome.ProvenOptimal)

@@ -1,4 +1,4 @@
 namespace MimeNo.Optimiser;
 
 /// <summary>Immutable reader result shared by preflight, solver, and test mutations.</summary>
-public sealed record ReadResult(PortfolioInput Input, List<Issue> Issues);
+public sealed record ReadResult(PortfolioInput? Input, List<Issue> Issues);

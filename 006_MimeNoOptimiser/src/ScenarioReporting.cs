@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using NLoptNet;
 using System.Text.Json;
 namespace MimeNo.Optimiser;
 

@@ -1,5 +1,3 @@
-using NLoptNet;
-
 namespace MimeNo.Optimiser;
 
 public static class ShadowPrices

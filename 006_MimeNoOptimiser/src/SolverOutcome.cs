@@ -1,5 +1,3 @@
-using NLoptNet;
-
 namespace MimeNo.Optimiser;
 
 /// <summary>

@@ -65,7 +65,7 @@ public static class SwapLadders
             // Otherwise simple growth per year: growth 1.02 over 0.5 years gives 4%.
             double rate = l.FixedRate ?? (l.Type == "INFLATION"
                 ? Math.Pow(DerivativeAnalytics.IndexLevel(p, l.InflationCurveId, end.AddMonths(-l.IndexLagMonths)) / indexBase, 1 / year) - 1
-                : (PlanningMath.Growth(p, l.AnchorCurrency, start, end, l.AnchorCurveId) - 1) / year);
+                : (PlanningMath.Growth(p, l.AnchorCurrency, start, end, l.AnchorCurveId, 0) - 1) / year);
             foreach (bool reverse in l.IncludeReverse ? new[] { false, true } : new[] { false })
             {
                 // IDs follow the pattern LADDER_Pnnn_Pmmm_PAY/RECEIVE. Refresh finds generated
@@ -236,7 +236,7 @@ public static class WorkbookDates
                             .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                         cell.SetAttributeValue("t", "str");
                     }
-                    doc.Save(outStream, SaveOptions.DisableFormatting);
+                    doc.Save(outStream, System.Xml.Linq.SaveOptions.DisableFormatting);
                 }
             memory.Position = 0; return memory;
             }

@@ -5,8 +5,6 @@ using ClosedXML.Excel;
 
 namespace MimeNo.Optimiser;
 
-public sealed record ReadResult(PortfolioInput? Input, IReadOnlyList<Issue> Issues);
-
 public static class WorkbookReader
 {
     static readonly SearchValues<char> s_myChars = SearchValues.Create("[];|=><");

@@ -106,7 +106,7 @@ public static class WorkbookTemplate
             // Only contents and overlays are cleared, so sheet-level styles stay while stale rows
             // and columns beyond the new shape are removed.
             existing.Clear(XLClearOptions.Contents | XLClearOptions.DataValidation |
-                           XLClearOptions.NormalFormats | XLClearOptions.Hyperlinks | XLClearOptions.ConditionalFormats |
+                           XLClearOptions.NormalFormats | XLClearOptions.ConditionalFormats |
                            XLClearOptions.Comments | XLClearOptions.Sparklines);
             existing.Cell(2, 1).Value = name + " local cashflows per 100 nominal";
             existing.Cell(4, 1).Value = "Blank means zero in an explicitly selected matrix row. " +
