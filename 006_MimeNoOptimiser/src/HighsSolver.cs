@@ -107,7 +107,9 @@ public static class HighsSolver
                 // feasible and optimal by the LP, and its basis. Whatever
                 // time the LP did not use belongs to the quadratic solve.
                 Check(Highs_setDoubleOptionValue(highs, "qp_regularization_value", 0), "qp_regularization_value");
-                Check(Highs_setBoolOptionValue(highs, "qp_allow_hot_start", 1), "qp_allow_hot_start");
+                // HiGHS builds without this option (1.12 among them) refuse it; the quadratic
+                // solve then starts from the point and basis below alone.
+                Highs_setBoolOptionValue(highs, "qp_allow_hot_start", 1);
                 Check(Highs_setSolution(highs, seed.Columns, seed.RowValues, null, null), "setSolution");
                 Check(Highs_setBasis(highs, seed.ColumnStatus, seed.RowStatus), "setBasis");
             }
