@@ -557,11 +557,5 @@ public sealed partial class ProjectionScenarioEngine
         return amount > 1e-9 ? weightedLife / amount : null;
     }
 
-    /// <summary>
-    /// Holds the liability response to up and down stresses at each time point. The three arrays
-    /// are read by index.
-    /// </summary>
-    internal sealed record LiabilityStressResponse(double[] Times, double[] Up, double[] Down);
-
     internal readonly record struct NewBusinessStep(double Premium, double Bel, double AnnualPayment, string LiabilityId);
 }

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using MimeNo.Engine.Analytics;
 using MimeNo.Engine.Ics;
-using MimeNo.Engine.Alvirio;
 using MimeNo.Models;
 
 namespace MimeNo.Engine

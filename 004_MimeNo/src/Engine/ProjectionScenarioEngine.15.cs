@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using MimeNo.Models;
-using MimeNo.Serialization;
 
 namespace MimeNo.Engine;
 

@@ -363,10 +363,10 @@ public sealed partial class ProjectionScenarioEngine
             catch (InvalidDataException) { return 0d; }
         }
     }
-    internal sealed partial class StatutoryReserveLedger(NaicLineItemProjection naic, ProjectionCurveSurface surface)
+    internal sealed partial class StatutoryReserveLedger
     {
-        private readonly NaicLineItemProjection _naic = naic;
-        private readonly ProjectionCurveSurface _surface = surface;
+        private readonly NaicLineItemProjection _naic;
+        private readonly ProjectionCurveSurface _surface;
         private DateTime _date;
         private double _interestGains; private double _creditLosses;
         private double _soldValue; private double _soldLifeWeighted;

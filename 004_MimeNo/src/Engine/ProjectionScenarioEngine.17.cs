@@ -1,5 +1,4 @@
 using MimeNo.Engine.Naic;
-using MimeNo.Internal;
 using MimeNo.Models;
 using System.Linq;
 using System.Runtime.CompilerServices;

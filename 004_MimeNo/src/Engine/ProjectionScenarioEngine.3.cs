@@ -5,8 +5,6 @@ namespace MimeNo.Engine;
 
 public sealed partial class ProjectionScenarioEngine
 {
-    private readonly SolvencyCalculationEngine _valuationEngine;
-
     private static void CountRegimeFailure(Dictionary<string, (int Count, string Message)> failures, string regime, string message)
     {
         // The first message for each regime is kept; later failures only raise the count.

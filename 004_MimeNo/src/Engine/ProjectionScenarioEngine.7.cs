@@ -1,5 +1,3 @@
-using MimeNo.Applicability;
-using MimeNo.Dependencies;
 using MimeNo.Engine.Bermuda;
 using MimeNo.Engine.Ics;
 using MimeNo.Models;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using MimeNo.Common;
 using MimeNo.Models;
 
 namespace MimeNo.Engine;

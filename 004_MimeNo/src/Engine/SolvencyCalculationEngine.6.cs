@@ -1,4 +1,3 @@
-using MimeNo.Data;
 using MimeNo.Models;
 
 namespace MimeNo.Engine;

@@ -1,4 +1,3 @@
-using MimeNo.Helpers;
 using MimeNo.Models;
 
 namespace MimeNo.Engine;

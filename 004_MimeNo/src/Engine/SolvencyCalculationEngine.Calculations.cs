@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MimeNo.Models;
-using MimeNo.Engine.ImpliedVolatility;
 using MimeNo.Engine.MatchingAdjustment;
 using System.Linq;
 

@@ -1,4 +1,3 @@
-using MimeNo.Validation;
 
 namespace MimeNo.Models;
 

@@ -43,25 +43,6 @@ public sealed class MarkerDateResult
     public double TimeYears { get; set; }
 }
 
-/// <summary>A cash flow in the format consumed by the matching-PV formula:
-/// the amount (signed, inflow +), the date, and the year fraction from valuation.</summary>
-public sealed class Cashflow
-{
-    /// <summary>
-    /// A signed amount: inflows are positive and outflows negative.
-    /// </summary>
-    public double Amount { get; set; }
-
-    /// <summary>The date when drop-cashflow-before-valuation is off.
-    /// Otherwise the amounts paid at or before the valuation date are moved to it
-    /// (undoing their discounting), so they do not enter the discounted value.</summary>
-    public DateTime Date { get; set; }
-
-    /// <summary>Year fraction from the valuation date to the cashflow date,
-    /// on the time-axis basis (DaycountTimes).</summary>
-    public double TimeYears { get; set; }
-}
-
 /// <summary>Which input block a calculation is built from.</summary>
 public enum CalculationKind
 {

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using MimeNo.Calculations;
 using MimeNo.Infrastructure;
 
 namespace MimeNo.Models;

@@ -1,5 +1,4 @@
 using MimeNo.Infrastructure;
-using MimeNo.Validation;
 
 namespace MimeNo.Models;
 

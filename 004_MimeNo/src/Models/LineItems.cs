@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using MimeNo.Rates;
 
 namespace MimeNo.Models;
 

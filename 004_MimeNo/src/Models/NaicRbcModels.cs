@@ -1,4 +1,3 @@
-using MimeNo.Services;
 
 namespace MimeNo.Models;
 

@@ -1,7 +1,6 @@
 using MimeNo.Engine.CurveBuilding.Ics;
 using MimeNo.Engine.CurveBuilding.SolvencyIi;
 using MimeNo.Infrastructure;
-using MimeNo.Services;
 
 namespace MimeNo.Models;
 

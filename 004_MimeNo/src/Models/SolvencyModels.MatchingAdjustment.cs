@@ -101,40 +101,6 @@ public sealed class MatchingAdjustmentStressAssetRow
     public string Note { get; init; } = string.Empty;
 }
 
-/// <summary>Bond/account-level output; liability columns are filled after portfolio hedging check.</summary>
-public sealed class MatchingAdjustmentBondRow
-{
-    public string AssetId { get; init; } = string.Empty;
-    public string Name { get; init; } = string.Empty;
-    public string Portfolio { get; init; } = string.Empty;
-    public int Cqs { get; init; }
-    public bool HighlyPredictable { get; init; }
-    public double MarketValue { get; init; }
-    public double SpreadDuration { get; init; }
-    public double Weight { get; init; }
-    /// <summary>
-    /// UK and EU results are kept as separate objects, so either basis can be read without mixing
-    /// in the other.
-    /// </summary>
-    public MatchingAdjustmentBondResult Uk { get; init; } = new();
-    public MatchingAdjustmentBondResult Eu { get; init; } = new();
-}
-
-public sealed class MatchingAdjustmentBondResult
-{
-    public bool IncludedInEu { get; init; }
-    public string TableSource { get; init; } = "UK";
-    public double Spread { get; init; }
-    public double EffectiveSpreadBp { get; init; }
-    public double FundamentalSpreadBp { get; init; }
-    public double MaBp { get; init; }
-    public double MaGross { get; init; }
-    public double LiabilityPvFullSpread { get; init; }
-    public double LiabilityPvSuppliedReducedSpread { get; init; }
-    public double ImpliedBondInputSpreadBp { get; init; }
-    public double NegativeSpreadAfterMaBp { get; init; }
-    public double ReportWeightedMaContributionBp { get; init; }
-}
 /// <summary>Complete separated UK/EU report for one valuation date.</summary>
 public sealed class MatchingAdjustmentReport
 {

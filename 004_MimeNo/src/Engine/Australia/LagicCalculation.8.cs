@@ -6,9 +6,6 @@ namespace MimeNo.Engine.Australia;
 
 internal sealed partial class LagicCalculation
 {
-    private sealed partial record LifeBlock(LagicLiabilityChargeResult Row, LiabilityInput Input,
-        LicatModelKind Kind, double Rate, double RiskFreeRate, double Scale, LifeStresses Stresses);
-
     // The LAGIC life stresses: six insurance risks plus the
     // two-direction persistency stress.
     private sealed record LifeStresses(double MortalityFuture, double MortalityRandom,

@@ -1,5 +1,3 @@
-using MimeNo.Engine.Regulatory;
-using MimeNo.Engine.Standard;
 using MimeNo.Models;
 
 namespace MimeNo.Engine.Bermuda;

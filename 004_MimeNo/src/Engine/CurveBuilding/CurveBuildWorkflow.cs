@@ -554,31 +554,3 @@ public static class CurveBuildWorkflow
         };
     }
 }
-
-// The curve data workbook sheets by sheet; shown on the curve builder page.
-public sealed record CurveDataSheetGuideRow(
-    string Sheet, string Section, string Holds,
-    string SolvencyII, string Ics, string Bermuda, string Licat, string Mct, string Naic, string Cross,
-    string Lagic, string HkRbc, string SgRbc, string Sst, string Sam)
-{
-    // Required / Optional / — for one regime.
-    public string For(CurveBuildRegime regime) => regime switch
-    {
-        CurveBuildRegime.SolvencyII => SolvencyII,
-        CurveBuildRegime.Ics => Ics,
-        CurveBuildRegime.Bermuda => Bermuda,
-        CurveBuildRegime.Licat => Licat,
-        CurveBuildRegime.Mct => Mct,
-        CurveBuildRegime.Naic => Naic,
-        CurveBuildRegime.Cross => Cross,
-        CurveBuildRegime.Lagic => Lagic,
-        CurveBuildRegime.HkRbc => HkRbc,
-        CurveBuildRegime.SgRbc => SgRbc,
-        CurveBuildRegime.Sst => Sst,
-        CurveBuildRegime.Sam => Sam,
-        _ => CurveBuildWorkflow.None
-    };
-}
-
-// Which regime a market data source serves; shown on the curve builder page.
-public sealed record CurveBuildMarketDataGuideRow(string Data, string Serves, string Sheet);

@@ -1,4 +1,3 @@
-using MimeNo.Engine.Spreads;
 using MimeNo.Models;
 
 namespace MimeNo.Engine.Explanations;

@@ -144,15 +144,4 @@ public sealed partial class HkRbcExplainer
         builder.Headline(headline);
         return builder.Build();
     }
-
-    /// <summary>The life stress behind one block of a life risk.</summary>
-    private static double LifeStress(HkRbcLiabilityChargeResult x, string risk) => risk switch
-    {
-        "Mortality" => x.Mortality,
-        "Longevity" => x.Longevity,
-        "Life catastrophe" => x.Catastrophe,
-        "Morbidity" => x.Morbidity,
-        "Lapse" => x.Lapse,
-        _ => x.Expense,
-    };
 }

@@ -1,5 +1,4 @@
 using MimeNo.Models;
-using MimeNo.Rates;
 
 namespace MimeNo.Engine.Explanations;
 

@@ -1,4 +1,3 @@
-using Regulation.Lagic;
 using MimeNo.Models;
 
 namespace MimeNo.Engine.Explanations;

@@ -1,7 +1,5 @@
-using MimeNo.Engine.Reporting;
-using MimeNo.Engine.Valuation;
 using MimeNo.Models;
-using MimeNo.Regulation.Lagic;
+using Citations = MimeNo.Engine.Explanations.Regulation.Lagic.Citations;
 
 namespace MimeNo.Engine.Explanations;
 

@@ -1,3 +1,6 @@
+using MimeNo.Models;
+using MimeNo.Engine.Canada;
+using MimeNo.Engine.Australia;
 using ExplanationStatus = MimeNo.Models.ExplanationStatus;
 using ExplanationFormat = MimeNo.Models.ExplanationFormat;
 using ExplanationValueFormatter = MimeNo.Models.ExplanationValueFormatter;

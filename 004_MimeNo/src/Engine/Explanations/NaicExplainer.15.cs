@@ -1,5 +1,4 @@
 using MimeNo.Models;
-using MimeNo.Financial;
 using static MimeNo.Engine.Explanations.ExplanationText;
 namespace MimeNo.Engine.Explanations;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using MimeNo.Core.Persistence;
-using MimeNo.Core.Reference;
 using MimeNo.Models;
 
 namespace MimeNo.Engine.Explanations;

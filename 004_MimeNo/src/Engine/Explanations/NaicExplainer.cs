@@ -286,21 +286,6 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
 
     // ===== the factor lookup tables the run used =====
 
-    /// <summary>One factor as the run looked it up: key, value, and what the key identifies.</summary>
-    private sealed record FactorRow(string Key, double? Factor, string Tab, string Line, string Category,
-        string Designation, string Source, string Note, string Group, double? Lower, double? Upper);
-
-    /// <summary>
-    /// The factor set behind the active basis: the built-in factor table of the year, or, when the
-    /// factors are entered as grid rows, the enabled factors entered for the run. <paramref name="BuiltIn"/>
-    /// is false for the entered factors.
-    /// </summary>
-    private sealed record FactorTable(NaicRbcFormulaType Formula, int Year, bool BuiltIn)
-    {
-        public List<FactorRow> Rows { get; } = [];
-        public void Add(FactorRow row) => Rows.Add(row);
-    }
-
     /// <summary>
     /// The factor lookup tables the run consumed: the asset factors, the formula factors, and the P/C
     /// and health factors, cached per explanation context.

@@ -1,9 +1,6 @@
-using MimeNo.Engine.Aggregation;
 using MimeNo.Engine.Canada;
 using MimeNo.Engine.SouthAfrica;
 using MimeNo.Models;
-using MimeNo.Rules;
-using MimeNo.Rules.Registry;
 
 namespace MimeNo.Engine.Explanations;
 

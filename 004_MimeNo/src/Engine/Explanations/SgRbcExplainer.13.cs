@@ -1,7 +1,4 @@
 using MimeNo.Core;
-using MimeNo.Core.Projections;
-using MimeNo.Core.Serialization;
-using MimeNo.Engine.Streams;
 
 namespace MimeNo.Engine.Explanations;
 

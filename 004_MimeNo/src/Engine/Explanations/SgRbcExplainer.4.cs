@@ -1,6 +1,4 @@
 using MimeNo.Engine.Canada;
-using MimeNo.Engine.Rbc;
-using MimeNo.Engine.Regulatory;
 using MimeNo.Engine.Singapore;
 using MimeNo.Models;
 

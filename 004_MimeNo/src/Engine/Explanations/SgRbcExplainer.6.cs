@@ -1,7 +1,7 @@
 using MimeNo.Engine.Canada;
 using MimeNo.Engine.Singapore;
 using MimeNo.Models;
-using static MimeNo.Engine.Canada.CanadaExplainerSupport;
+using static MimeNo.Engine.Explanations.CanadaExplainerSupport;
 
 namespace MimeNo.Engine.Explanations;
 

@@ -11,8 +11,6 @@ using MimeNo.Models;
 /// </summary>
 public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
 {
-    private static string Title => WorkbookConstants.Outputs.SgRbc;
-
     private static ExplanationSection BuildFund(SgRbcFundResult row, ExplanationContext ctx)
     {
         var p = Package(ctx);

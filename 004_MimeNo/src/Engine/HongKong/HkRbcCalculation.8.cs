@@ -1,6 +1,5 @@
 using MimeNo.Engine.Canada;
 using MimeNo.Engine.CurveBuilding.Regulatory;
-using MimeNo.Engine.Insurance;
 using MimeNo.Models;
 
 namespace MimeNo.Engine.HongKong;
@@ -359,7 +358,7 @@ internal sealed partial class HkRbcCalculation
         positions[key] = (value.Assets + assets, value.AssetsWithout + assetsWithout, value.Liabilities + liabilities, value.Derivatives + derivatives);
     }
 
-    private static (double Assets, double Liabilities) InterestChanges(bool up, bool withLac, IEnumerable<HkRbcAssetChargeResult> assets,
+    private static (double Assets, double Liabilities) Interest(bool up, bool withLac, IEnumerable<HkRbcAssetChargeResult> assets,
         IEnumerable<HkRbcDerivativeChargeResult> derivatives, IEnumerable<HkRbcSftChargeResult> sfts, IEnumerable<HkRbcLiabilityChargeResult> liabilities) =>
         (assets.Sum(x => (up ? x.InterestUpChange : x.InterestDownChange).GetValueOrDefault() * Keep(x, withLac)) +
          derivatives.Sum(x => (up ? x.InterestUpChange : x.InterestDownChange).GetValueOrDefault()) +
@@ -440,10 +439,20 @@ internal sealed partial class HkRbcCalculation
         return factor * contribution;
     }
 
-    private sealed partial record MarketPart(
-        string Part,
-        (double Assets, double Liabilities) UpWith,
-        (double Assets, double Liabilities) DownWith,
-        (double Assets, double Liabilities) UpWithout,
-        (double Assets, double Liabilities) DownWithout);
+    /// <summary>
+    /// One part's interest rate changes: up and down shocks, each run with and without
+    /// loss-absorbing capacity, as (interest-sensitive assets, liabilities) changes.
+    /// </summary>
+    private sealed record MarketPart(
+        string Name,
+        (double InterestChange, double LiabilityChange) UpWith,
+        (double InterestChange, double LiabilityChange) DownWith,
+        (double InterestChange, double LiabilityChange) UpWithout,
+        (double InterestChange, double LiabilityChange) DownWithout);
+
+    /// <summary>
+    /// The loss under one interest rate shock: the rise in liabilities less the change in the
+    /// interest-sensitive assets, floored at 0.
+    /// </summary>
+    private static double Loss((double InterestChange, double LiabilityChange) c) => Math.Max(0, c.LiabilityChange - c.InterestChange);
 }

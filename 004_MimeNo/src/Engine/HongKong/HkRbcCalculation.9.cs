@@ -1,25 +1,12 @@
 using System;
 using System.Linq;
 using MimeNo;
-using MimeNo.Enums;
 using MimeNo.Models;
-using MimeNo.Utilities;
 
 namespace MimeNo.Engine.HongKong;
 
 internal sealed partial class HkRbcCalculation
 {
-    /// <summary>
-    /// Each shock direction carries a (With, Without) pair, so one part holds four pairs: up and
-    /// down shocks, each run with and without loss-absorbing capacity.
-    /// </summary>
-    private sealed record MarketPart(
-        string Part,
-        (double With, double Without) UpWith,
-        (double With, double Without) DownWith,
-        (double With, double Without) UpWithout,
-        (double With, double Without) DownWithout);
-
     /// <summary>
     /// Per-part Risk Module accumulator.
     /// </summary>

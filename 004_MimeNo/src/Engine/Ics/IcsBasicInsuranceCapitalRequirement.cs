@@ -1,5 +1,3 @@
-using MimeNo.Rates;
-using MimeNo.Results;
 
 namespace MimeNo.Engine.Ics;
 

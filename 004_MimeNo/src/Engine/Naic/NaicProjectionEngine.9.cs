@@ -6,18 +6,6 @@ namespace MimeNo.Engine.Naic;
 
 public sealed partial class NaicProjectionEngine
 {
-    private readonly record struct ProjectionConstants(
-        double OperationalRisk,
-        double PrimarySecurityMultiplier,
-        double AuthorizedControlLevel,
-        double MandatoryControlLevel,
-        double RegulatoryActionLevel,
-        double CompanyActionLevel,
-        double TrendApplicability,
-        double TrendTrigger,
-        double DividendCredit,
-        double CapitalNoteLimit);
-
     public NaicRbcProjectionSummary? BuildSummary(
         RunModel run,
         bool includeHistory,

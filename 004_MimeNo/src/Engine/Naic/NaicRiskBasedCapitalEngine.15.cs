@@ -129,8 +129,6 @@ public sealed partial class NaicRiskBasedCapitalEngine
     ];
     private static readonly NaicPcComponentLineType[] RequiredPcComponentLines = Enum.GetValues<NaicPcComponentLineType>();
     private static readonly NaicPcRiskComponent[] RequiredPcComponents = Enum.GetValues<NaicPcRiskComponent>();
-    private static readonly NaicPcCapitalLineType[] RequiredPcCapitalLines = Enum.GetValues<NaicPcCapitalLineType>();
-
     /// <summary>
     /// Line identifiers match case-insensitively and ignore surrounding whitespace. Two nulls
     /// match, since both trim to null.

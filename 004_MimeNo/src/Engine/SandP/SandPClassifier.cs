@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using MimeNo.Engine.Canada;
-using MimeNo.Engine.Securitisations;
 using MimeNo.Models;
 
 namespace MimeNo.Engine.SandP;

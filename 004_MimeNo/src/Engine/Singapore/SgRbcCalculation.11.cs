@@ -1,7 +1,5 @@
 using MimeNo.Engine.Canada;
-using MimeNo.Engine.Common;
 using MimeNo.Models;
-using MimeNo.Validation;
 
 namespace MimeNo.Engine.Singapore;
 
@@ -651,7 +649,7 @@ internal sealed partial class SgRbcCalculation
         /// share-based limits whose share of the base fell below the minimum, so the floor set the
         /// limit.
         /// </summary>
-        internal void ApplyLimit(string label, string subject, System.Collections.Generic.List<MimeNo.Models.SgRbcAssetChargeResult> set, double share, string note, double? absolute, ref SgRbcCalculation.ada a)
+        internal void ApplyLimit(string label, string subject, System.Collections.Generic.List<MimeNo.Models.SgRbcAssetChargeResult> set, double share, string note, double? absolute, ref (double baseValue, System.Collections.Generic.Dictionary<string, double> allocation) a)
         {
             // An empty set returns before summing, so a limit with no assets adds no result row
             // and no allocation.

@@ -15,8 +15,6 @@ internal sealed partial class SgRbcCalculation
         row.CoverageNote = (row.CoverageNote + " " + text).Trim();
     }
 
-    private SgRbcSummary S { get; }
-
     private readonly RunModel _run;
     private readonly CalculationPackage _shared;
     private readonly SgRbcInputs _inputs;
@@ -28,7 +26,6 @@ internal sealed partial class SgRbcCalculation
     private bool _reinsurersShareRows;
     private double _curveValuationAdjustment;
     private double _ip;
-    private readonly SgRbcCalculationPackage _out;
 
     // ------------------------------------------------------------------
     // Statement C — Capital requirements for asset risk (C2)

@@ -1,6 +1,5 @@
 namespace MimeNo.Engine.Singapore;
 using MimeNo.Models;
-using static MimeNo.Engine.Canada.BcarMath;
 
 public sealed record SgRbcC2Parts(double Equity, double InterestRate, double CreditSpread, double Property,
     double Currency, double Counterparty, double Miscellaneous);

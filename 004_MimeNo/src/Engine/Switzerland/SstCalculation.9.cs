@@ -199,5 +199,4 @@ internal sealed partial class SstCalculation
     }
 
     private sealed record BaselPosition(Position Position, string Description, string PositionClass, double Exposure, double RiskWeight, bool Mortgage, string Note);
-    private sealed record ForwardTerms(int Time, double Nominal, double Rate, string Foreign, bool Long);
 }

@@ -1,7 +1,5 @@
 namespace MimeNo.Models.BuiltIn;
 
-using MimeNo.Models.Capital;
-using MimeNo.Models.Nbb;
 
 /// <summary>
 /// One row of the spread-risk parameter table: a regime's treatment of an asset class.

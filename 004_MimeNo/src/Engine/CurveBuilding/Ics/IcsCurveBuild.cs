@@ -1,4 +1,3 @@
-using MimeNo.Engine.Validation;
 
 namespace MimeNo.Engine.CurveBuilding.Ics;
 

@@ -1,4 +1,3 @@
-using MimeNo.Engine.EnginePrimitives;
 using System.Globalization;
 
 namespace MimeNo.Engine.CurveBuilding.Ics;

@@ -1,4 +1,3 @@
-using MimeNo.Engine.ALVIRIO;
 
 namespace MimeNo.Engine.CurveBuilding.SolvencyIi;
 

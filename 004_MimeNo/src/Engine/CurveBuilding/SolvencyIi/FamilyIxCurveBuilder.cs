@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using MimeNo.Results;
 
 namespace MimeNo.Engine.CurveBuilding.SolvencyIi;
 

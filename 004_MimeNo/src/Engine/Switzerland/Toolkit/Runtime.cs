@@ -2,16 +2,6 @@ using System.Globalization;
 
 namespace MimeNo.Engine.Switzerland.Toolkit;
 
-/// <summary>How serious a toolkit diagnostic is.</summary>
-public enum SstSeverity
-{
-    /// <summary>The input cannot be used until the diagnostic is resolved.</summary>
-    Error,
-
-    /// <summary>The input can run, but a row or value was ignored or defaulted.</summary>
-    Warning,
-}
-
 /// <summary>One validation result produced before a calculation or I/O operation starts.</summary>
 public sealed record SstDiagnostic(SstSeverity Severity, string Keyword, string Message);
 
