@@ -16,6 +16,26 @@ public enum YearEndConvention
     YE30_JUN = 1
 }
 
+/// <summary>Day-count basis of a year fraction, as written in the RunParameter columns.</summary>
+public enum DaycountBasis
+{
+    /// <summary>No day count applied (no date detail).</summary>
+    NONE,
+    ACT_365,
+    D30_360
+}
+
+/// <summary>Outcome of the hedge effectiveness test of a derivative.</summary>
+public enum HedgeEffectiveness
+{
+    /// <summary>Fewer than two scenarios were available.</summary>
+    Untested,
+    Effective,
+    Ineffective,
+    /// <summary>The offset regression found a whole-number slope, which is negated.</summary>
+    WholeNumberSlope
+}
+
 /// <summary>The date conventions used when date detail is present in the run.</summary>
 public sealed class ConventionSet
 {

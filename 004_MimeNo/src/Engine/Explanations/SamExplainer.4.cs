@@ -2,7 +2,6 @@ using MimeNo.Engine.Canada;
 using MimeNo.Engine.SouthAfrica;
 using MimeNo.Models;
 namespace MimeNo.Engine.Explanations;
-using Regulation = MimeNo.Engine.Explanations.Regulation;
 
 /// <summary>
 /// Explains a South African SAM run. One explanation per row of the "SA_Solvency" tab: the
