@@ -93,7 +93,7 @@ namespace MimeNo.Engine.CurveBuilding
             AlvirioCurveBuildInputs inputs = run.CurveBuild?.SolvencyII;
             if (inputs is null
                 || !inputs.LinkVolatilityAdjustment
-                || inputs.Source is AlvirioCurveDataSource.Off
+                || inputs.Source is CurveSource.Supplied
                 || run.Regime != Regime.EUPostReform)
             {
                 return false;

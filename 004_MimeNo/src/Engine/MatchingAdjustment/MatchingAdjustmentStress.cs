@@ -39,7 +39,7 @@ public static class MatchingAdjustmentStress
     {
         // Any regime other than the enum default is treated as EU, so the default value alone
         // means UK.
-        return run.Regime != default(SolvencyRegime) ? "EU" : "UK";
+        return run.Regime != default(Regime) ? "EU" : "UK";
     }
 
     public static bool MovesInScenarios(RunModel run)

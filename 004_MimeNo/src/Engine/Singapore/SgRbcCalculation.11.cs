@@ -529,10 +529,10 @@ internal sealed partial class SgRbcCalculation
         {
             return negativeByFund.GetValueOrDefault(x.Fund);
         }
-        internal void AddCapitalLine(string id, string text, string tier, double amount, string source)
+        internal void AddStep(string id, string text, string tier, double amount, string source)
         {
             // The Order value increments before each line is added, so lines are numbered from 1
-            // in the sequence AddCapitalLine is called.
+            // in the sequence AddStep is called.
             calculation._out.CapitalLines.Add(
                 new MimeNo.Models.CanadaCapitalLineResult
                 {

@@ -266,7 +266,7 @@ internal sealed partial class SgRbcCalculation
             Issue("Information", "Financial resources", string.Empty, $"The fund surpluses ({S.SurplusBeforeAdjustments:N0}) differ from the bridge of the shared net assets ({impliedSurplusBridge:N0}) by {S.SurplusBeforeAdjustments - impliedSurplusBridge:N0}.");
         }
 
-        StepBuilder step = StepBuilder.Start(this);
+        var step = new CapitalLineScope { calculation = this };
         step.AddStep("NetAssets", "Net assets of the shared valuation", string.Empty, netAssets,
             $"Assets with the reinsurers' share of the best estimates ({compositeShortfall:N0}), less the risk-free best estimate (gross), other, derivative and financing liabilities");
         step.AddStep("ReinsurersShare", "Add: reinsurers' share less the shared one", string.Empty, S.ReinsurersShareAdded,

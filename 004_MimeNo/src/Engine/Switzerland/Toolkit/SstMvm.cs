@@ -179,7 +179,7 @@ public static class SstMvm
         // The life simulation count is used as the sample size for every module's expected
         // shortfall.
         var simulations = modules["life"].Sim.Count;
-        double Es(SstSimulatedTails t, string key) => SstNumerics.ExpectedShortfall(t[key], simulations, 0.01);
+        double Es(SstSimulationTable t, string key) => SstNumerics.ExpectedShortfall(t[key], simulations, 0.01);
         var life99 = Es(modules["life"].Sim, "all");
         var nonLife99 = Es(modules["nonlife"].Sim, "all");
         var health99 = Es(modules["health"].Sim, "all");
