@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 
 using MimeNo;
-using MimeNo.Data;
 
 namespace MimeNo.Bratedor;
 

@@ -108,7 +108,7 @@ public static class ChartData
                 // therefore the lowest-risk efficient candidate.
                 var efficient = pointsAtHorizon.Where(r => r.TrainingEfficient).OrderBy(r => r.TrainingRisk)
                     .ThenBy(r => r.TrainingMean).DistinctBy(r => (r.TrainingRisk, r.TrainingMean)).ToArray();
-                var trainingLine = efficient.Select(r => new ChartSample(r.TrainingRisk, r.TrainingMean, Detail: r.Policy, Index: r.PolicyIndex)).ToArray();
+                var trainingLine = efficient.Select(r => new ChartSample(r.TrainingRisk, r.TrainingMean, Detail: r.Policy, PolicyIndex: r.PolicyIndex)).ToArray();
                 // Only this policy gets the minimum-risk label. It stays null when no candidate is
                 // training-efficient.
                 int? minimumIndex = efficient.Length == 0 ? null : efficient[0].PolicyIndex;
@@ -178,7 +178,7 @@ public static class ChartData
                         // carries the sampling interval whiskers.
                         return new[] {
                             new ChartBar("var" + t.Confidence, tag + " · VaR", t.Var, detail, 2),
-                            new ChartBar("es" + t.Confidence, tag + " · CVaR", t.Cvar, detail, 0, Low: t.CvarLower, High: t.CvarUpper)
+                            new ChartBar("es" + t.Confidence, tag + " · CVaR", t.Cvar, detail, 0, Lower: t.CvarLower, Upper: t.CvarUpper)
                         };
                     }).ToArray(),
                     EmptyMessage = "No risk profile is available for this horizon. Configure it in risk_horizons_months and rerun."
@@ -261,7 +261,7 @@ public static class ChartData
                         string detail = Detail(x.p, m) + "\nCVaR sampling interval: " + (m.CvarLower is double lo && m.CvarUpper is double hi ? $"{lo:P2} to {hi:P2}" : "Not calculated") + "\nPoint estimates determine budget PASS/FAIL.";
                         // The bar carries its policy index and feasibility so a click can select
                         // the candidate.
-                        return new ChartBar(x.p.Policy.Name, x.p.Policy.Name, m.PeakDeficitCvar, detail, 0, Low: m.CvarLower, High: m.CvarUpper, Index: x.i, Feasible: Feasible(x.p), Selected: x.i == policyIndex);
+                        return new ChartBar(x.p.Policy.Name, x.p.Policy.Name, m.PeakDeficitCvar, detail, 0, Lower: m.CvarLower, Upper: m.CvarUpper, PolicyIndex: x.i, Feasible: Feasible(x.p), Selected: x.i == policyIndex);
                     }).OrderBy(b => b.Value).ToArray(),
                     Reference = c.Optional("max_peak_deficit_cvar"),
                     ReferenceLabel = "CVaR budget", FixedMinimum = 0,
@@ -390,7 +390,7 @@ public static class ChartData
                 bucket.Indices.Sum(k => shares[i][k]),
                 Detail: Detail(i) + "\n" + (groupingColumn ?? "asset") + ": " + bucket.Label + "; grouped NAV " +
                     bucket.Indices.Sum(k => weights[i][k]).ToString("P2"),
-                Index: r.PolicyIndex)).ToArray(), a)).ToArray();
+                PolicyIndex: r.PolicyIndex)).ToArray(), a)).ToArray();
         string Detail(int i) => $"{displayed[i].Policy}\n{model} · {month} months · {perspective}\n" +
             $"Expected gain: {(training ? displayed[i].TrainingMean : displayed[i].ValidationMean):P3}\n" +
             $"{measure}: {(training ? displayed[i].TrainingRisk : displayed[i].ValidationRisk):P3}\n" +
@@ -405,13 +405,13 @@ public static class ChartData
         for (int i = 0; i < displayed.Length; i++)
             points[i] = new ChartSample(training ? displayed[i].TrainingMean : displayed[i].ValidationMean,
                 new double?(training ? displayed[i].TrainingRisk : displayed[i].ValidationRisk),
-                Detail: Detail(i), Index: displayed[i].PolicyIndex);
+                Detail: Detail(i), PolicyIndex: displayed[i].PolicyIndex);
         return new ChartSpec("Allocation composition and risk", $"{model} · {perspective} · {month} months · " +
             $"{(training ? "Training" : "Frozen training candidates in validation")} · {(trainingClosed ? "training nondominated candidates" : "no feasible envelope; diagnostic candidates")}",
             "Expected cumulative gain at the selected horizon", "Positive funded allocation · 100%", ChartScale.Percent, ChartScale.Percent)
         {
             Stacks = stacks,
-            RightSeries = new[] { new ChartSeries("Risk · " + measure, points, LowHigh: false) },
+            RightSeries = new[] { new ChartSeries("Risk · " + measure, points, Envelope: false) },
             RightLabel = measure + (measure == "volatility" ? "" : $" ({confidence:P1})"),
             FixedMinimum = 0, FixedMaximum = 1,
             EmptyMessage = "No comparable candidates. Rerun with captured risk profiles or clear the feasibility filter."

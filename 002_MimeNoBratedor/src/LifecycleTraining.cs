@@ -54,6 +54,6 @@ public static class LifecycleTraining
     }
     bool feasible2 = bestViolation <= s.Tolerance;
     // The evaluation count adds one final evaluation per start.
-    return [new("Lifecycle / glidepath", bestPlan![0], feasible2 ? "Training-feasible precommitted lifecycle; local alternating search" : "Lifecycle candidate fails dated or global budgets", Preference: risk, TrainingObjective: bestObjective, Evaluations: runs.Sum(r => r.Evaluations) + s.Integer("lifecycle_multi_starts", 1), TrainingViolation: bestViolation, TrainingFeasible: feasible2, SearchTrace: [.. runs], ObjectiveMode: "lifecycle_schedule", UncertaintyMode: uncertainty, Family: "lifecycle", Controller: new LifecycleController(input.Glidepath, bestPlan))];
+    return [new("Lifecycle / glidepath", bestPlan![0], feasible2 ? "Training-feasible precommitted lifecycle; local alternating search" : "Lifecycle candidate fails dated or global budgets", RiskAversion: risk, TrainingObjective: bestObjective, Evaluations: runs.Sum(r => r.Evaluations) + s.Integer("lifecycle_multi_starts", 1), TrainingViolation: bestViolation, TrainingFeasible: feasible2, Searches: [.. runs], ObjectiveMode: "lifecycle_schedule", UncertaintyMode: uncertainty, Method: "lifecycle", Controller: new LifecycleController(input.Glidepath, bestPlan))];
   }
 }

@@ -194,4 +194,63 @@ public static class MethodOptions
             "Use at most 24 uniquely named goals.");
         return (views, goals);
     }
+    /// <summary>
+    /// Checks the method settings against their choices and ranges, then the run and institutional
+    /// settings; with the assembled input it also checks what the enabled methods need from it.
+    /// </summary>
+    public static void Validate(Settings c, StudyInput? input)
+    {
+        static void Ensure(bool b, string m) { if (!b) throw new InputException(m); }
+        string Choice(string key, IEnumerable<string> choices)
+        {
+            string value = c.Text(key, Defaults[key]);
+            Ensure(choices.Contains(value), $"{key}: choose one of {string.Join(", ", choices)}.");
+            return value;
+        }
+        // An open range excludes its lower end; blank values take the defaults.
+        void Within(string key, double low, double high, bool open = false)
+        {
+            double value = c.Number(key, double.Parse(Defaults[key], CultureInfo.InvariantCulture));
+            Ensure(open ? value > low && value <= high : value >= low && value <= high, $"{key} must be in {(open ? "(" : "[")}{low.ToString(CultureInfo.InvariantCulture)}, {high.ToString(CultureInfo.InvariantCulture)}].");
+        }
+        Ensure(Configured(c).All(Methods.Contains), $"enabled_methods: use none or a comma-separated list of {string.Join(", ", Methods)}.");
+        Choice("forecast_mode", BratedorExplanations.ForecastModes.Select(m => m.Id));
+        Choice("bl_prior", ["asset_priors", "equilibrium"]);
+        Choice("scenario_generator", BratedorExplanations.ScenarioGenerators.Select(m => m.Id));
+        string objective = Choice("objective_mode", LifecycleOptions.Modes);
+        string uncertainty = Choice("uncertainty_mode", BratedorExplanations.UncertaintyModes.Select(m => m.Id));
+        Ensure(uncertainty != "parameter_robust" || objective == "surplus_cvar", "uncertainty_mode parameter_robust is allowed with the surplus_cvar objective only.");
+        Ensure(c.Integer("bayesian_predictive_errors", 0) is 0 or 1 && c.Integer("enable_entropy_pooling", 0) is 0 or 1, "bayesian_predictive_errors and enable_entropy_pooling: use 0 or 1.");
+        foreach (var key in new[] { "bl_tau", "bl_equilibrium_risk_aversion", "bl_view_noise_floor", "entropy_tolerance", "utility_gamma", "utility_floor", "vae_learning_rate" })
+            Within(key, 0, 1000, true);
+        foreach (var key in new[] { "kl_radius", "parameter_radius", "benchmark_regularization", "mpc_risk_aversion", "vae_kl_weight" }) Within(key, 0, 1000);
+        foreach (var key in new[] { "benchmark_cash_weight", "rl_discount", "rl_epsilon" }) Within(key, 0, 1);
+        Within("entropy_min_ess_ratio", 0, 1, true); Within("rl_learning_rate", 0, 1, true);
+        Within("copula_tail_df", 3, 100);
+        foreach (var key in new[] { "entropy_max_iterations", "vae_epochs", "vae_hidden", "vae_latent", "adaptive_search_candidates", "mpc_lookahead_months", "mpc_rollouts", "rl_training_episodes" })
+            Ensure(c.Integer(key, int.Parse(Defaults[key], CultureInfo.InvariantCulture)) is >= 1 and <= 100000, $"{key} must be a whole number from 1.");
+        if (input is not null)
+            Ensure(!(Enabled(c).Contains("goals") || objective == "goals") || input.Goals.Length > 0, "The goals method and objective require Goals rows.");
+        RunOptions.Validate(c, input);
+        InstitutionalOptions.Validate(c, input);
+    }
+
+    /// <summary>
+    /// The nonblank rows of an optional sheet by their header, with their worksheet row number; a
+    /// missing sheet has none.
+    /// </summary>
+    private static IEnumerable<(int Row, Dictionary<string, object?> Values)> Rows(this Dictionary<string, SheetData> sheets, string name, params string[] required)
+    {
+        if (!sheets.TryGetValue(name, out var sheet) || sheet.Rows.Count == 0) yield break;
+        var headers = sheet.Rows[0].Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)?.Trim() ?? "").ToArray();
+        foreach (var column in required)
+            if (!headers.Contains(column)) throw new InputException($"{name}: missing column {column}.");
+        for (int i = 1; i < sheet.Rows.Count; i++)
+        {
+            var row = sheet.Rows[i];
+            if (row.All(v => v is null || v.ToString() == "")) continue;
+            if (row.Length > headers.Length && row.Skip(headers.Length).Any(v => v is not null)) throw new InputException($"{name}: values beyond the headers at row {i + 1}.");
+            yield return (i + 1, headers.Select((h, k) => (h, k < row.Length ? row[k] : null)).Where(x => x.h != "").DistinctBy(x => x.h).ToDictionary(x => x.h, x => x.Item2));
+        }
+    }
 }

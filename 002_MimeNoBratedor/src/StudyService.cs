@@ -342,7 +342,7 @@ public static class StudyService
             new object[] { "Nearby portfolios requested", settings.Integer("stability_candidates", 24) }, new object[] { "Nearby objective tolerance", settings.Number("stability_objective_tolerance", 0.01) }, new object[] { "Nearby random radius", settings.Number("stability_weight_radius", 0.04) },
             new object[] { "Nearby candidate seed convention", "training_seed + 0x57AB1E + risk-grid index; training-frozen projected blends and perturbations; anchor is additional" },
             new object[] { "Search trace", "Every start and endpoint retained; trace thinned to roughly 50 passes per run, including initial and final; stride disclosed" },
-        }));
+        }.ToList()));
         sheets.Add(new("Warnings", new object[][] { new object[] { "message" } }.Concat(result.Warnings.Select(w => new object[] { w })).ToList()));
         // Every source sheet except "Guide" is copied back with an "Input_" prefix, so the output
         // reproduces the inputs that were run.
