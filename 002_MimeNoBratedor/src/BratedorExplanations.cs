@@ -296,7 +296,7 @@ public static class BratedorExplanations
     /// Keys are output table names, matched ordinally. The FanPercentiles text lists the same seven
     /// percentiles as the FundingPaths chart note, so change the two together.
     /// </summary>
-    static readonly Dictionary<string,string> TableNotes=new(StringComparer.Ordinal)
+    internal static readonly Dictionary<string,string> TableNotes=new(StringComparer.Ordinal)
     {
         ["RiskMetrics"]="Asset and surplus gain statistics by horizon and sample: mean gain, volatility, downside deviation, Omega, real wealth percentiles, loss probability, drawdown, peak deficit and conditional funding ratios.",
         ["TailRisk"]="VaR and CVaR for each loss surface, horizon and confidence, normalised and in currency, with sampling intervals, expected and effective tail paths and a support status.",
@@ -342,7 +342,7 @@ public static class BratedorExplanations
     /// Keys are input worksheet names, matched ordinally. The Factors text names the same five
     /// tenors as max_key_rate_gap_years and KRDGaps.
     /// </summary>
-    static readonly Dictionary<string,string> WorksheetNotes=new(StringComparer.Ordinal)
+    internal static readonly Dictionary<string,string> WorksheetNotes=new(StringComparer.Ordinal)
     {
         ["Guide"]="The workbook's own notes. Read only here.",
         ["Settings"]="Every study control as a key, a value and a description: horizon, paths, seeds, objective, robustness, forecasts, scenarios, budgets, frontier, leverage and lifecycle. Select a row to see what the setting does.",

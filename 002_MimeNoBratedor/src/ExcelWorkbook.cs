@@ -169,7 +169,10 @@ public static class ExcelWorkbook
                     new XElement(S + "fill", new XElement(S + "patternFill", new XAttribute("patternType", "gray125")))),
                 new XElement(S + "borders", new XAttribute("count", 1), new XElement(S + "border", new XElement(S + "left"), new XElement(S + "right"),
                     new XElement(S + "top"), new XElement(S + "bottom"), new XElement(S + "diagonal"))),
-                new XElement(S + "cellXfs", new XAttribute("count", 3), Format(0, 0), Format(0, 1), Format(164, 0))));
+                new XElement(S + "cellStyleXfs", new XAttribute("count", 1), new XElement(S + "xf", new XAttribute("numFmtId", 0), new XAttribute("fontId", 0),
+                    new XAttribute("fillId", 0), new XAttribute("borderId", 0))),
+                new XElement(S + "cellXfs", new XAttribute("count", 3), Format(0, 0), Format(0, 1), Format(164, 0)),
+                new XElement(S + "cellStyles", new XAttribute("count", 1), new XElement(S + "cellStyle", new XAttribute("name", "Normal"), new XAttribute("xfId", 0), new XAttribute("builtinId", 0)))));
             for (int i = 0; i < list.Count; i++)
             {
                 var rules = validations is not null && validations.TryGetValue(list[i].Name, out var found) ? found : [];

@@ -53,7 +53,7 @@ public static class HighsQuadratic
         if (name != "highs") return nint.Zero;
         string[] files = OperatingSystem.IsWindows() ? new[] { "highs.dll", "libhighs.dll" } :
             OperatingSystem.IsMacOS() ? new[] { "libhighs.dylib", "highs.dylib" } :
-            new[] { "libhighs.so", "highs.so" };
+            new[] { "libhighs.so", "libhighs.so.1", "highs.so" };
         // The runtime identifier may not match an existing runtimes folder, so an OS-architecture
         // name such as linux-x64 is tried next.
         string rid = RuntimeInformation.RuntimeIdentifier;
