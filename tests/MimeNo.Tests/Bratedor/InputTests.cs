@@ -10,6 +10,7 @@ public sealed class InputTests
     [InlineData("copula_tail_df", "1", "copula_tail_df")]
     [InlineData("enabled_methods", "mean_variance,black_box", "enabled_methods")]
     [InlineData("horizon_months", "130", "horizon_months")]
+    [InlineData("run_mode", "parallel", "run_mode")]
     [InlineData("spare_setting", "1", "spare_setting")]
     public void ABadSettingIsRefusedByName(string key, string value, string named)
     {
