@@ -751,18 +751,18 @@ public sealed class PortfolioOptimiserViewModel : INotifyPropertyChanged, IDispo
             switch (item.Type)
             {
                 case "phase":
-                    _status = item.Text("name");
+                    _status = item.Text("phase");
                     _activity = _status;
                     AppendLog("Phase: " + _status);
                     Changed(nameof(Status));
                     Changed(nameof(Activity));
                     break;
                 case "log":
-                    AppendLog(item.Text("message"));
+                    AppendLog(item.Text("line"));
                     break;
                 case "imported":
                     M.PortfolioInput input = item.ImportedInput() ?? throw new InvalidDataException("Empty import.");
-                    _importIssues = item.Read<List<M.Issue>>("importIssues") ?? new List<M.Issue>();
+                    _importIssues = item.Read<List<M.Issue>>("issues") ?? new List<M.Issue>();
                     LoadWorkspace(input);
                     SectionRequested?.Invoke(this, OptimiserSection.ImportedInputs);
                     break;
@@ -780,15 +780,15 @@ public sealed class PortfolioOptimiserViewModel : INotifyPropertyChanged, IDispo
                 case "validated":
                     // The hash is kept only when a scenario was captured for this run. An
                     // import-only session leaves it null, so the next solve validates again.
-                    _validatedHash = _runInput is null ? null : item.Text("hash");
-                    _status = string.Create(Culture, $"Inputs checked for {item.Int("bondCount"):N0} bonds. Ready to optimise.");
+                    _validatedHash = _runInput is null ? null : item.Text("scenarioHash");
+                    _status = string.Create(Culture, $"Inputs checked for {item.Int("bonds"):N0} bonds. Ready to optimise.");
                     _scenarioStatus = "The imported workbook remains unchanged. Current scenario settings are used for the next run.";
                     Changed(nameof(Status));
                     Changed(nameof(ScenarioStatus));
                     Changed(nameof(HasScenarioStatus));
                     break;
                 case "calendar":
-                    _generatedInput = item.Text("path");
+                    _generatedInput = item.Text("output");
                     _receivedResult = true;
                     break;
                 case "failure":
