@@ -55,7 +55,7 @@ public static class BratedorChartLayout
     {
         if (!double.IsFinite(v)) return "Unavailable";
         if (scale == ChartScale.Percent) return v.ToString(compact ? "0.#%" : "P2", Culture);
-        if (scale == ChartScale.Level) return v.ToString("0.#", Culture);
+        if (scale == ChartScale.Months) return v.ToString("0.#", Culture);
         if (compact)
         {
             var a = Math.Abs(v);
@@ -64,7 +64,7 @@ public static class BratedorChartLayout
             if (a >= 1e6) return (v / 1e6).ToString("0.##", Culture) + "M";
             if (a >= 1000) return (v / 1000).ToString("0.##", Culture) + "k";
         }
-        return v.ToString(scale == ChartScale.Currency ? "N0" : "0.##", Culture);
+        return v.ToString(scale == ChartScale.Money ? "N0" : "0.##", Culture);
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using MimeNo.Bratedor;
 
@@ -258,6 +259,49 @@ public sealed partial class BratedorConstraintEditorModel : INotifyPropertyChang
         RaiseFields(); RefreshPreview(); _dirty = false; Raise(nameof(IsEditingExisting));
     }
 
+    /// <summary>
+    /// Opens a rule of the list in the editor. As in NewRule, the fields are assigned inside the
+    /// _refreshing block and notified at once, so loading a rule is not an edit. A rule the editor
+    /// cannot show (a number outside its ranges, or a selection the catalog refuses) is not opened:
+    /// the status says why and a new rule starts instead.
+    /// </summary>
+    private void LoadRule(int index)
+    {
+        var rule = _rules[index];
+        try
+        {
+            if (rule.Minimum is double minimum) CheckRange(minimum, -1_000_000, 1_000_000);
+            if (rule.Maximum is double maximum) CheckRange(maximum, -1_000_000, 1_000_000);
+            CheckRange(rule.Multiplier, 0, 1_000);
+            CheckRange(rule.Offset, -100, 100);
+            CheckRange(rule.MinimumSelectedWeight, 0.000001, 5);
+            var left = Choose(SelectionChoices, Catalog, rule.Left);
+            var right = rule.Right is null ? RightChoices[0] : Choose(RightChoices, Catalog, rule.Right);
+            _refreshing = true;
+            try
+            {
+                _editing = index;
+                _name = rule.Name; _enabled = rule.Enabled;
+                _typeIndex = rule.Type switch { "metric" => 1, "relationship" => 2, _ => 0 };
+                _left = left; _right = right;
+                if (rule.Metric.Length > 0) _metric = rule.Metric;
+                _aggregationIndex = rule.Aggregation == "selected_average" ? 1 : 0;
+                _useMinimum = rule.Minimum is not null; _minimum = Format(rule.Minimum ?? 0);
+                _useMaximum = rule.Maximum is not null; _maximum = Format(rule.Maximum ?? 1);
+                _relationIndex = Math.Max(0, Relations.ToList().IndexOf(rule.Relation));
+                _multiplier = Format(rule.Multiplier); _offset = Format(rule.Offset); _sleeveFloor = Format(rule.MinimumSelectedWeight);
+            }
+            finally { _refreshing = false; }
+        }
+        catch (InputException exception)
+        {
+            NewRule();
+            Status = exception.Message;
+            return;
+        }
+        RaiseFields(); RefreshPreview(); _dirty = false; Raise(nameof(IsEditingExisting));
+    }
+
     public bool StartNewRule()
     {
         if (_dirty && Confirm?.Invoke("Discard the unadded edits?", "Unapplied rule") == false)
@@ -507,7 +551,7 @@ public sealed class BratedorAssetFilterModel : INotifyPropertyChanged
     {
         Filters.Clear();
         foreach (var term in _terms)
-            Filters.Add(Catalog.Describe(new(term)));
+            Filters.Add(Catalog.Describe(new([term])));
         try
         {
             var selection = new AssetSelection([.. _terms]);

@@ -15,7 +15,7 @@ public sealed record BratedorLine(
     BratedorPoint From,
     BratedorPoint To,
     BratedorPaint Stroke,
-    double Thickness,
+    double Thickness = 1,
     bool Dashed = false,
     bool Dotted = false
 ) : BratedorShape;

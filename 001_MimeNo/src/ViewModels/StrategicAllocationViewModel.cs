@@ -294,7 +294,7 @@ namespace MimeNo.ViewModels {
             var basis = Basis;
             AllocationChart = new ChartSpec(
                 "Optimised allocation", policy.Policy.Name + " · " + Grouping + " · " + basis.Label,
-                "Positive funded share", "Groups", ChartScale.Percent, ChartScale.Linear) {
+                "Positive funded share", "Groups", ChartScale.Percent, ChartScale.Number) {
                 Bars = presentation.Groups.Select(g => new ChartBar(
                     g.Group, g.Group, g.FundedShare,
                     g.Group + "\nTarget NAV: " + g.NavWeight.ToString("P2", Culture)
@@ -307,20 +307,20 @@ namespace MimeNo.ViewModels {
         }
         // Chart options.
         public static IReadOnlyList<(MimeNo.Bratedor.ChartView View, string Label)> ChartViewCatalogue { get; } = new[] {
-            (MimeNo.Bratedor.ChartView.Frontier, "Efficient frontier"),
-            (MimeNo.Bratedor.ChartView.CriterionFrontier, "Objective-aware plot"),
-            (MimeNo.Bratedor.ChartView.AllocationRiskReturn, "Allocation / return / risk"),
+            (MimeNo.Bratedor.ChartView.EfficientFrontier, "Efficient frontier"),
+            (MimeNo.Bratedor.ChartView.Objective, "Objective-aware plot"),
+            (MimeNo.Bratedor.ChartView.AllocationFrontier, "Allocation / return / risk"),
             (MimeNo.Bratedor.ChartView.LifecycleAllocation, "Lifecycle allocation"),
             (MimeNo.Bratedor.ChartView.TailProfile, "VaR / CVaR profile"),
-            (MimeNo.Bratedor.ChartView.Comparison, "Compare portfolios"),
-            (MimeNo.Bratedor.ChartView.Paths, "Funding / wealth paths"),
+            (MimeNo.Bratedor.ChartView.PortfolioComparison, "Compare portfolios"),
+            (MimeNo.Bratedor.ChartView.FundingPaths, "Funding / wealth paths"),
             (MimeNo.Bratedor.ChartView.Allocation, "Allocation versus reference"),
             (MimeNo.Bratedor.ChartView.TailRisk, "Tail risk and budgets"),
             (MimeNo.Bratedor.ChartView.Goals, "Goal achievement"),
-            (MimeNo.Bratedor.ChartView.Adaptive, "Adaptive targets"),
+            (MimeNo.Bratedor.ChartView.AdaptiveTargets, "Adaptive targets"),
             (MimeNo.Bratedor.ChartView.RiskContributions, "Risk contributions"),
             (MimeNo.Bratedor.ChartView.Stress, "Stress diagnostics"),
-            (MimeNo.Bratedor.ChartView.Returns, "Return views")
+            (MimeNo.Bratedor.ChartView.Forecasts, "Return views")
         };
         public static IReadOnlyList<string> ChartViews { get; } = ChartViewCatalogue.Select(v => v.Label).ToArray();
         public static IReadOnlyList<string> PathMeasures { get; } = new[] { "Funding ratio", "Nominal assets", "Real surplus" };
@@ -356,9 +356,9 @@ namespace MimeNo.ViewModels {
         public bool FeasibleOnly { get => _feasibleOnly; set { if (Set(ref _feasibleOnly, value)) RefreshExplorer(); } }
 
         MimeNo.Bratedor.ChartView View => ChartViewCatalogue[_chartView].View;
-        public bool ShowPathMeasure => View == MimeNo.Bratedor.ChartView.Paths;
-        public bool ShowAsset => View is MimeNo.Bratedor.ChartView.Adaptive or MimeNo.Bratedor.ChartView.Returns;
-        public bool ShowFeasibleOnly => View is MimeNo.Bratedor.ChartView.Comparison or MimeNo.Bratedor.ChartView.TailRisk or MimeNo.Bratedor.ChartView.Frontier;
+        public bool ShowPathMeasure => View == MimeNo.Bratedor.ChartView.FundingPaths;
+        public bool ShowAsset => View is MimeNo.Bratedor.ChartView.AdaptiveTargets or MimeNo.Bratedor.ChartView.Forecasts;
+        public bool ShowFeasibleOnly => View is MimeNo.Bratedor.ChartView.PortfolioComparison or MimeNo.Bratedor.ChartView.TailRisk or MimeNo.Bratedor.ChartView.EfficientFrontier;
         public bool ShowRiskMeasure => View != MimeNo.Bratedor.ChartView.TailProfile;
         public bool ShowTailSurface => View == MimeNo.Bratedor.ChartView.TailProfile;
         public string ChartExplanation => BratedorExplanations.Chart(View);
@@ -448,7 +448,7 @@ namespace MimeNo.ViewModels {
             // For the objective-aware plot, the companion chart follows the policy's own objective
             // and ignores the perspective and risk selectors. Goals and lifecycle-schedule
             // objectives keep the selectors.
-            if (kind == MimeNo.Bratedor.ChartView.CriterionFrontier && policyObjective is not ("goals" or "lifecycle_schedule")) {
+            if (kind == MimeNo.Bratedor.ChartView.Objective && policyObjective is not ("goals" or "lifecycle_schedule")) {
                 // For example, "asset_variance" maps to asset and volatility, "surplus_cvar" maps
                 // to surplus and peak_deficit, and "expected_utility" maps to asset and
                 // peak_deficit. Any other objective ending in neither suffix maps to cvar.
@@ -459,14 +459,14 @@ namespace MimeNo.ViewModels {
             }
             CompanionChart = Chart(() => ChartData.AllocationFrontier(study, _modelIndex, areaPerspective, areaRisk,
                 horizon ?? study.Input.Settings.Horizon,
-                kind == MimeNo.Bratedor.ChartView.CriterionFrontier ? study.Input.Settings.Number("cvar_confidence", null) : level ?? .95,
+                kind == MimeNo.Bratedor.ChartView.Objective ? study.Input.Settings.Number("cvar_confidence", null) : level ?? .95,
                 _sample == 0, _feasibleOnly, grouping));
         }
 
         static ChartSpec Chart(Func<ChartSpec> build) {
             try { return build(); }
             catch (Exception exception) when (exception is InputException or ArgumentException or InvalidOperationException or IndexOutOfRangeException) {
-                return new ChartSpec("Chart unavailable", exception.Message, "", "", ChartScale.Linear, ChartScale.Linear) { EmptyMessage = exception.Message };
+                return new ChartSpec("Chart unavailable", exception.Message, "", "", ChartScale.Number, ChartScale.Number) { EmptyMessage = exception.Message };
             }
         }
 
@@ -527,7 +527,7 @@ namespace MimeNo.ViewModels {
                 + "Expected terminal real surplus: " + metric.MeanRealSurplus.ToString("N0", Culture) + " " + settings.Currency
                 + "    Funding success: " + (metric.FundingProbability?.ToString("P1", Culture) ?? "n.a.")
                 + Environment.NewLine + adaptive;
-            FundingChart = Chart(() => ChartData.Build(_result, _policyIndex, _modelIndex, MimeNo.Bratedor.ChartView.Paths, false, null,
+            FundingChart = Chart(() => ChartData.Build(_result, _policyIndex, _modelIndex, MimeNo.Bratedor.ChartView.FundingPaths, false, null,
                 settings.Mode == "asset_only" ? MimeNo.Bratedor.PathMeasure.NominalAssets : MimeNo.Bratedor.PathMeasure.FundingRatio,
                 "surplus", "volatility"));
             RefreshWeights(); RefreshExplorer();
@@ -542,7 +542,7 @@ namespace MimeNo.ViewModels {
             : "A comparison runs the main simulation search for every risk preference in risk_aversion_grid, plus the methods listed in enabled_methods (Inputs, Settings). Objective values are comparable only between policies with the same objective.";
         public string MethodTitle => IsSingleRun ? _method.Label : "Workbook method comparison";
         public string RunDetail => (IsSingleRun
-            ? RunOptions.Methods.FirstOrDefault(m => m.Id == _method.Id).Detail ?? ""
+            ? RunOptions.Methods.FirstOrDefault(m => m.Id == _method.Id).Explanation ?? ""
             : "Runs the static risk grid plus enabled_methods from Settings.") + " The efficient frontier and the standalone asset-class points are included in every study; independent validation, stress tests and tail metrics always run. Adjust frontier_points, frontier_iterations and frontier_horizon_months in Inputs, Settings.";
         bool _legacyDraft;
         /// <summary>
