@@ -294,7 +294,7 @@ public partial class ConstraintBuilderWindow
             // bucket, and an empty bucket is a row of its own.
             var keys = seed.GroupBy == "" ? new[] { "ALL" } : ScenarioInputs.Groups(_builder.Input, seed).ToArray();
             if (keys.Length == 0) throw new InvalidDataException("There are no buckets for this attribute.");
-            var kind = ConstraintBuilder.IsFraction(seed) ? CellKind.Fraction : CellKind.Amount;
+            var kind = ConstraintBuilder.IsFraction(seed) ? CellKind.Fraction : CellKind.Number;
             var rows = new List<ConstraintBoundRow>();
             var notes = new HashSet<string>(StringComparer.Ordinal);
             foreach (var group in keys)
