@@ -403,6 +403,30 @@ namespace MimeNo.ViewModels
             if (CashflowScenarios.IsTailored(ActiveScenario)) RecalculateScenarioAsync();
         }
 
+        /// <summary>The tailored stress being edited; its components are listed beside it.</summary>
+        public TailoredMarketStressInput? SelectedTailoredMarketStress
+        {
+            get => _selectedTailoredMarketStress;
+            set
+            {
+                if (ReferenceEquals(_selectedTailoredMarketStress, value)) return;
+                _selectedTailoredMarketStress = value!;
+                RaisePropertyChanged(nameof(SelectedTailoredMarketStress));
+                RefreshSelectedTailoredMarketStressComponents();
+            }
+        }
+
+        /// <summary>The kinds of market stress a tailored stress can combine.</summary>
+        public IReadOnlyList<string> TailoredStressTypes => TailoredMarketStressTypes.All;
+
+        /// <summary>The selected stress in one line: its name, whether it is on, and its components in order.</summary>
+        public string SelectedTailoredMarketStressSummary => SelectedTailoredMarketStress is not { } stress
+            ? "Select or add a tailored stress."
+            : $"{stress.Name} ({stress.Id}, {(stress.Enabled ? "enabled" : "disabled")}): "
+              + (SelectedTailoredMarketStressComponents.Count == 0
+                  ? "no components."
+                  : string.Join("; ", SelectedTailoredMarketStressComponents.Select(c => $"{c.Sequence}. {c.StressType} {c.Magnitude:G6} {c.Unit}".TrimEnd())) + ".");
+
         private void RefreshSelectedTailoredMarketStressComponents()
         {
             SelectedTailoredMarketStressComponents.Clear();
