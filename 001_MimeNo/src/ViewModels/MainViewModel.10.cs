@@ -129,6 +129,9 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
         };
     }
 
+    /// <summary>The names of the run's key-rate buckets, in the order of the bucket table.</summary>
+    public IReadOnlyList<string> KeyRateBucketNames => KeyRateBuckets.Select(x => x.Name).ToList();
+
     private void KeyRateBuckets_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         // A Reset carries no OldItems, so the sensitivity selection is rebuilt as a whole instead

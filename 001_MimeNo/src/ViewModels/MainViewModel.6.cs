@@ -123,6 +123,9 @@ namespace MimeNo.ViewModels
             Recalculate();
         }
 
+        /// <summary>The currencies the input screens offer.</summary>
+        public IReadOnlyList<string> Currencies => InputCatalog.Currencies;
+
         public void AddIcsCurrencyStress()
         {
             // Defaults the foreign side to the first known currency that differs from the
