@@ -198,7 +198,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
     /// Each row list adds the capital of its first row whose key matches, ignoring case. A list
     /// with no match adds 0, and an empty input gives 0.
     /// </summary>
-    private static double SumComponentCapital(string key, IEnumerable<List<ItemScrComponentRow>> rows) => rows.Sum(r => r.FirstOrDefault(x => x.Key.Equals(key, StringComparison.OrdinalIgnoreCase))?.Capital ?? 0);
+    private static double Component(string key, IEnumerable<List<ItemScrComponentRow>> rows) => rows.Sum(r => r.FirstOrDefault(x => x.Key.Equals(key, StringComparison.OrdinalIgnoreCase))?.Capital ?? 0);
     internal static string FormatAmount(double value) => value.ToString("N0", CultureInfo.CurrentCulture);
     internal static string FormatShare(double value) => value.ToString("P0", CultureInfo.CurrentCulture);
 
