@@ -1,13 +1,13 @@
 using System.IO;
-using System.IO.Compression;
 using System.Xml;
 using MimeNo.Bratedor;
+using MimeNo.Services.Optimiser;
 
 namespace MimeNo.Services;
 
 /// <summary>
 /// Tells the strategic asset allocation study's input and results workbooks apart from their
-/// sheets alone, as <see cref="MimeNo.Services.Optimiser.OptimiserWorkbookDetection"/> does for the
+/// sheets alone, as <see cref="OptimiserWorkbookDetection"/> does for the
 /// optimiser's.
 /// </summary>
 public static class BratedorWorkbookDetection
@@ -30,7 +30,7 @@ public static class BratedorWorkbookDetection
         {
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete);
-            return Detect(SheetNames(stream));
+            return Detect(OptimiserWorkbookDetection.SheetNames(stream));
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException
@@ -52,26 +52,5 @@ public static class BratedorWorkbookDetection
         if (InputSheets.All(present.Contains))
             return BratedorWorkbookKind.Input;
         return BratedorWorkbookKind.None;
-    }
-
-    private static List<string> SheetNames(Stream stream)
-    {
-        using var archive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: true);
-        var part = (archive.GetEntry("xl/workbook.xml")
-            ?? throw new InvalidDataException("No workbook part.")).Open();
-        // A DOCTYPE is refused and no external entity is resolved.
-        using var reader = XmlReader.Create(part, new XmlReaderSettings
-        {
-            DtdProcessing = DtdProcessing.Prohibit,
-            XmlResolver = null,
-        });
-        var names = new List<string>();
-        while (reader.Read())
-        {
-            if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "sheet"
-                && reader.GetAttribute("name") is { } name)
-                names.Add(name);
-        }
-        return names;
     }
 }

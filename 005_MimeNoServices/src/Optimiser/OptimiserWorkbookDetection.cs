@@ -49,7 +49,7 @@ public static class OptimiserWorkbookDetection
         return OptimiserWorkbookKind.None;
     }
 
-    private static List<string> SheetNames(Stream stream)
+    public static List<string> SheetNames(Stream stream)
     {
         using var archive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: true);
         // The part stream is not in a using; it goes when the archive is disposed, and the file
