@@ -14,6 +14,13 @@ namespace MimeNo.Engine.Switzerland;
 /// </summary>
 public static class SstCalibration
 {
+    // The annex holds a plain calibration of realistic size written for this application, not
+    // FINMA's published template figures: the curves and FX at 31 December 2025 (the JPY rows
+    // carry the USD curve), the 39 market factors' volatilities, correlations and macroeconomic
+    // shocks, the non-life patterns and correlations, the migration matrix and the spread curve.
+    // Where a citation in SstFactors states a figure (6% cost of capital, 25% participation
+    // volatility, ρ 0.45, the 8% Basel factor, the LGDs, EK–KTG 0.25), the annex uses it. A filing
+    // enters FINMA's figures as factor overrides and the curves as SST RiskFree curves.
     public const string ResourceName = "Switzerland.SstCalibration2026.json";
 
     /// <summary>
