@@ -188,36 +188,36 @@ internal sealed partial class SstCalculation
     {
         foreach (SstModuleResult module in this._out.Modules.Where(x => x.Module == "Market" && x.Key != "market.all"))
         {
-            this.dbn("Market." + module.Component.Replace(" ", string.Empty, StringComparison.Ordinal), "Market risk (expected shortfall 1%)", module.Component, module.ExpectedShortfall, module.Note);
+            this.AddComponent("Market." + module.Component.Replace(" ", string.Empty, StringComparison.Ordinal), "Market risk (expected shortfall 1%)", module.Component, module.ExpectedShortfall, module.Note);
         }
-        this.dbn("MarketRisk", "Market risk (expected shortfall 1%)", "Market risk", this.S.MarketRisk, "Instruments and immaterial participations, comonotone (Marktrisiko §3)");
-        this.dbn("CreditDefault", "Credit risk", "One-factor model — default", this.S.CreditDefault, "Centred default losses (Kreditrisiko §2.2)");
-        this.dbn("CreditMigration", "Credit risk", "One-factor model — migration", this.S.CreditMigration, "Centred migration losses");
-        this.dbn("CreditOneFactor", "Credit risk", "One-factor model", this.S.CreditOneFactor, "");
-        this.dbn("CreditBaselRest", "Credit risk", "Basel III — other positions", this.S.CreditBaselRest, "8% of the risk-weighted exposure as a centred normal");
-        this.dbn("MortgageCapital", "Credit risk", "Basel III — mortgages", this.S.MortgageCapital, "8% of the risk-weighted mortgages (deterministic)");
-        this.dbn("CreditRisk", "Credit risk", "Credit risk", this.S.CreditRisk, "One-factor and Basel parts at 95% (Kreditrisiko §2.9)");
-        this.dbn("LifeRisk", "Insurance risk", "Life", this.S.LifeRisk, "Nine factors, Leben Table 1 correlation");
-        this.dbn("NonLifeRisk", "Insurance risk", "Non-life", this.S.NonLifeRisk, this.S.NonLifeMode);
-        this.dbn("HealthRisk", "Insurance risk", "Health", this.S.HealthRisk, "EK and KTG with their scenarios");
-        this.dbn("InsuranceRisk", "Insurance risk", "Insurance risk", this.S.InsuranceRisk, "Life + non-life + health, after the rank reordering");
-        this.dbn("MarketInsuranceCredit", "Target capital", "Market, insurance and credit risk", this.S.MarketInsuranceCredit, "Rank reordering with the aggregation matrix (Aggregation §4.1)");
-        this.dbn("Diversification", "Target capital", "Diversification", this.S.Diversification, "ES(all) − ES(market) − ES(insurance) − ES(credit)");
-        this.dbn("ScenarioImpact", "Target capital", "Scenario impact", this.S.ScenarioImpact, "Scenarios aggregated with their probabilities (Aggregation §5)");
-        this.dbn("ExpectedFinancialResult", "Target capital", "Less: expected financial result", -this.S.ExpectedFinancialResult, "γ × Σ excess return × exposure (Marktrisiko §4.2)");
-        this.dbn("ExpectedInsuranceResult", "Target capital", "Less: expected insurance result", -this.S.ExpectedInsuranceResult, "");
-        this.dbn("AdditionalEffects", "Target capital", "Additional effects", this.S.AdditionalEffects, "RTK going concern − run-off + other effects");
-        this.dbn("CostOfCapital", "Target capital", "Less: cost of capital of the current year (in the MVM)", -this.S.CostOfCapitalCurrentYear, this.S.CostOfCapitalSource);
-        this.dbn("ValueRak", "Target capital", "Risk-absorbing capital maturing within 12 months", this.S.ValueRak, "ValueRak on the SST tab");
-        this.dbn("TargetCapital", "Target capital", "Target capital", this.S.TargetCapital, $"ES at 1% of ΔRTK, {this._simulations:N0} simulations, seed {this._seed}");
-        this.dbn("AssetsTotal", "Risk-bearing capital", "Assets (market-consistent)", this.S.AssetsTotal, "");
-        this.dbn("LiabilitiesBeforeMvm", "Risk-bearing capital", "Liabilities before the MVM", -this.S.LiabilitiesBeforeMvm, "");
-        this.dbn("Mvm", "Risk-bearing capital", "Market value margin", -this.S.Mvm, $"Life {this.S.MvmLife:N0}, non-life {this.S.MvmNonLife:N0}, health {this.S.MvmHealth:N0}, non-hedgeable market {this.S.MvmNonHedgeableMarket:N0} and the current-year cost of capital {this.S.CostOfCapitalCurrentYear:N0}");
-        this.dbn("RtkMarketConsistent", "Risk-bearing capital", "Market-consistent net assets", this.S.RtkMarketConsistent, "");
-        this.dbn("Deductions", "Risk-bearing capital", "Deductions", this.S.Deductions, "");
-        this.dbn("Tier1RacCore", "Risk-bearing capital", "Risk-absorbing capital in the core capital", this.S.Tier1RacCore, "");
-        this.dbn("SupplementaryCapital", "Risk-bearing capital", "Supplementary capital", this.S.SupplementaryCapital, "");
-        this.dbn("Rtk", "Risk-bearing capital", "Risk-bearing capital (RTK)", this.S.Rtk, "");
+        this.AddComponent("MarketRisk", "Market risk (expected shortfall 1%)", "Market risk", this.S.MarketRisk, "Instruments and immaterial participations, comonotone (Marktrisiko §3)");
+        this.AddComponent("CreditDefault", "Credit risk", "One-factor model — default", this.S.CreditDefault, "Centred default losses (Kreditrisiko §2.2)");
+        this.AddComponent("CreditMigration", "Credit risk", "One-factor model — migration", this.S.CreditMigration, "Centred migration losses");
+        this.AddComponent("CreditOneFactor", "Credit risk", "One-factor model", this.S.CreditOneFactor, "");
+        this.AddComponent("CreditBaselRest", "Credit risk", "Basel III — other positions", this.S.CreditBaselRest, "8% of the risk-weighted exposure as a centred normal");
+        this.AddComponent("MortgageCapital", "Credit risk", "Basel III — mortgages", this.S.MortgageCapital, "8% of the risk-weighted mortgages (deterministic)");
+        this.AddComponent("CreditRisk", "Credit risk", "Credit risk", this.S.CreditRisk, "One-factor and Basel parts at 95% (Kreditrisiko §2.9)");
+        this.AddComponent("LifeRisk", "Insurance risk", "Life", this.S.LifeRisk, "Nine factors, Leben Table 1 correlation");
+        this.AddComponent("NonLifeRisk", "Insurance risk", "Non-life", this.S.NonLifeRisk, this.S.NonLifeMode);
+        this.AddComponent("HealthRisk", "Insurance risk", "Health", this.S.HealthRisk, "EK and KTG with their scenarios");
+        this.AddComponent("InsuranceRisk", "Insurance risk", "Insurance risk", this.S.InsuranceRisk, "Life + non-life + health, after the rank reordering");
+        this.AddComponent("MarketInsuranceCredit", "Target capital", "Market, insurance and credit risk", this.S.MarketInsuranceCredit, "Rank reordering with the aggregation matrix (Aggregation §4.1)");
+        this.AddComponent("Diversification", "Target capital", "Diversification", this.S.Diversification, "ES(all) − ES(market) − ES(insurance) − ES(credit)");
+        this.AddComponent("ScenarioImpact", "Target capital", "Scenario impact", this.S.ScenarioImpact, "Scenarios aggregated with their probabilities (Aggregation §5)");
+        this.AddComponent("ExpectedFinancialResult", "Target capital", "Less: expected financial result", -this.S.ExpectedFinancialResult, "γ × Σ excess return × exposure (Marktrisiko §4.2)");
+        this.AddComponent("ExpectedInsuranceResult", "Target capital", "Less: expected insurance result", -this.S.ExpectedInsuranceResult, "");
+        this.AddComponent("AdditionalEffects", "Target capital", "Additional effects", this.S.AdditionalEffects, "RTK going concern − run-off + other effects");
+        this.AddComponent("CostOfCapital", "Target capital", "Less: cost of capital of the current year (in the MVM)", -this.S.CostOfCapitalCurrentYear, this.S.CostOfCapitalSource);
+        this.AddComponent("ValueRak", "Target capital", "Risk-absorbing capital maturing within 12 months", this.S.ValueRak, "ValueRak on the SST tab");
+        this.AddComponent("TargetCapital", "Target capital", "Target capital", this.S.TargetCapital, $"ES at 1% of ΔRTK, {this._simulations:N0} simulations, seed {this._seed}");
+        this.AddComponent("AssetsTotal", "Risk-bearing capital", "Assets (market-consistent)", this.S.AssetsTotal, "");
+        this.AddComponent("LiabilitiesBeforeMvm", "Risk-bearing capital", "Liabilities before the MVM", -this.S.LiabilitiesBeforeMvm, "");
+        this.AddComponent("Mvm", "Risk-bearing capital", "Market value margin", -this.S.Mvm, $"Life {this.S.MvmLife:N0}, non-life {this.S.MvmNonLife:N0}, health {this.S.MvmHealth:N0}, non-hedgeable market {this.S.MvmNonHedgeableMarket:N0} and the current-year cost of capital {this.S.CostOfCapitalCurrentYear:N0}");
+        this.AddComponent("RtkMarketConsistent", "Risk-bearing capital", "Market-consistent net assets", this.S.RtkMarketConsistent, "");
+        this.AddComponent("Deductions", "Risk-bearing capital", "Deductions", this.S.Deductions, "");
+        this.AddComponent("Tier1RacCore", "Risk-bearing capital", "Risk-absorbing capital in the core capital", this.S.Tier1RacCore, "");
+        this.AddComponent("SupplementaryCapital", "Risk-bearing capital", "Supplementary capital", this.S.SupplementaryCapital, "");
+        this.AddComponent("Rtk", "Risk-bearing capital", "Risk-bearing capital (RTK)", this.S.Rtk, "");
     }
 
     private void AddLiabilityCashflows(Position p, string type, string rowCurrency, double[] cf)

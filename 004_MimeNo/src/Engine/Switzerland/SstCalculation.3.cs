@@ -21,7 +21,7 @@ private void BuildLife()
     var occasionalOnly = _inputs.Settings.MortalityAdverseOnly;
     var lapseBothWays = _inputs.Settings.LapseAdverseDirection;
 
-    var order = 0;
+    var life = new LifeRun { kvc = this, modelled = modelled, blocks = blocks, drivers = drivers };
     foreach (var l in _liabilities.Where(x => SstItemCatalog.IsLifeBusiness(x.Business)))
     {
         _ct.ThrowIfCancellationRequested();
@@ -32,7 +32,7 @@ private void BuildLife()
 
         // The life risks of an aggregate block (no component terms) are not measured: the row is
         // marked Partial and no driver is created.
-        if (kind == MimeNo.Engine.Canada.LicatModelKind.Aggregate)
+        if (kind == MimeNo.Engine.Canada.LicatModelKind.None)
         {
             row.Status = "Partial";
             row.CoverageNote = ("No insurance component terms (ProjectionMode 'Insurance component projection' with a policy count): the life risks of this block are not measured (enter them as LifeAddition items). " + row.CoverageNote).Trim();
@@ -45,7 +45,7 @@ private void BuildLife()
         // A participating block with a guaranteed bonus is projected as non-participating; a
         // missing line counts as not guaranteed.
         var participating = kind == LicatModelKind.Participating && line?.GuaranteedBonus != true;
-        var baseline = SstLifeModel.Project(_run, input, kind, SstLifeShock.None, t => baseDf(rowCurrency, t), participating);
+        var baseline = SstLifeModel.Project(_run, input, kind, SstLifeShock.None, t => ModelDf(rowCurrency, t), participating);
 
         // Scale to the booked valuation: the modelled profile is scaled by the present value of
         // the valued outflows over that of the modelled outflows.
@@ -58,10 +58,11 @@ private void BuildLife()
         var fx = RepPer(input.Currency) / _repPerSst / 1e6 * scale;
         var foreign = SstItemCatalog.NormalizeCountry(line?.Country) == "Foreign";
         var terms = input.InsuranceTerms;
+        var block = new yz { kvd = life, l = input, kind = kind, participating = participating, rowCurrency = rowCurrency, baseline = baseline, scale = scale, fx = fx };
 
         void c(int f, string desc, SstLifeShock shock, bool occ)
         {
-            Accumulate(f, desc, shock, occ);
+            block.kvg(f, desc, shock, occ);
         }
 
         if (kind != LicatModelKind.Annuity)
@@ -96,8 +97,7 @@ private void BuildLife()
             var factor = bvg ? SstFactors.LapseBvgShock(_book, false) : SstFactors.LapseShock(_book, foreign, false);
             double pv(SstLifeShock k, out double outflow)
             {
-                outflow = LifeOutflowPv(input, baseline, k, fx, participating);
-                return outflow;
+                return block.kvf(k, out outflow);
             }
 
             var pvAdverse = pv(new SstLifeShock { Lapse = factor }, out _);
@@ -107,7 +107,7 @@ private void BuildLife()
             {
                 alternative = bvg ? SstFactors.LapseBvgShock(_book, true) : SstFactors.LapseShock(_book, foreign, true);
                 // Only when lapse is tested both ways: the alternative factor is taken when its
-                // present value is lower than the adverse one's.
+                // change in RTK is lower (more adverse) than the adverse one's.
                 bothWays = pv(new SstLifeShock { Lapse = alternative }, out _) < pvAdverse;
             }
 
@@ -124,25 +124,11 @@ private void BuildLife()
             posAll[t] += Math.Max(0d, baseline.NetOutflow[t] * fx);
         }
 
-        row.LifeExposure = _out.LifeBlocks.Where(x => x.Line == input.Id).Sum(x => x.ChangeInRtk);
+        row.LifeExposure = _out.LifeBlocks.Where(block.kvh).Sum(x => x.ChangeInRtk);
         row.CoverageNote = ($"Life shocks on the component projection (annual, year-end, SST curve {rowCurrency}), scale {scale:0.####}." + " " + row.CoverageNote).Trim();
         if (MimeNo.Engine.Canada.LicatLiabilityModel.NonProportionalTreaty(terms))
         {
             row.CoverageNote += " " + terms.ReinsuranceTreatyType + ": non-proportional cover is not deducted from the shocked cash flows.";
-        }
-
-        void Accumulate(int factor, string shockLabel, SstLifeShock shock, bool occasional)
-        {
-            var pv = LifeOutflowPv(input, baseline, shock, fx, participating);
-            modelled[factor] += pv;
-            blocks[factor]++;
-            for (var t = 0; t < 50; t++)
-            {
-                // The driver for year t is the drop in present value when the shock applies only
-                // from year t+1, divided by the year's discount factor, so it is the share of the
-                // shock that runs off in that year on an undiscounted basis.
-                drivers[factor][t] += (pv - LifeOutflowPv(input, baseline, shock.WithYear(t + 1, _book), fx, participating)) / YearDf(fx, 1, t + 1, occasional);
-            }
         }
     }
 

@@ -18,15 +18,9 @@ internal sealed partial class SstCalculation
         var itemLines = new Dictionary<string, SstNonLifeLineData>(StringComparer.Ordinal);
         var itemPattern = new Dictionary<string, double[]>(StringComparer.Ordinal);
         var itemPremiumProv = new Dictionary<string, double>(StringComparer.Ordinal);
-        SstNonLifeLineData LineData(string line)
-        {
-            if (!itemLines.TryGetValue(line, out var data))
-            {
-                data = new SstNonLifeLineData { Code = line, Name = line };
-                itemLines[line] = data;
-            }
-            return data;
-        }
+        // The lines by their code, each with the calibrated current-year and unexpired-risk patterns.
+        var lookup = new zb { lines = itemLines, kvk = this };
+        SstNonLifeLineData LineData(string line) => lookup.kvl(line);
         foreach (var item in _liabilities.Where(x => x.Business == "Non-life"))
         {
             var data = LineData(item.Row.Line);
@@ -216,13 +210,13 @@ internal sealed partial class SstCalculation
         _model.Objects["PYrisk"] = _nonLife.PyEs;
         _model.Objects["CYrisk"] = _nonLife.CyNormalEs + largeEs;
         _nonLifeExpectedResult = _nonLife.Lines.Sum(x => x.ExpectedResult);
-        // An explicit NonLifeCreditRisk item wins. Otherwise each ceded present value is
-        // multiplied by the book's CoC, 0.06 when that parameter is absent. For example, a ceded
-        // PV of 10 gives 0.6.
+        // An explicit NonLifeCreditRisk item wins. Otherwise each ceded present value is charged
+        // the credit risk factor at the risk weight of the reinsurer's class. For example, a ceded
+        // PV of 10 at 8% and a 100% weight gives 0.8.
         _nonLifeCreditRisk = _inputs.Item("NonLifeCreditRisk") is { } nlcr
             ? Mio(nlcr)
             : _liabilities.Where(x => x.Business == "Non-life" && x.CededPv > 0)
-                .Sum(x => x.CededPv * _book.Parameters.GetValueOrDefault("CoC", 0.06));
+                .Sum(lookup.kvn);
         (_mvmNonLife, double[] mvmProf, _nonLifeMvmNote) = _nonLife.Mvm(_nonLife.PyEs,
             _nonLife.CyNormalEs + largeEs, _nonLife.UrrEs, _nonLifeCreditRisk,
             _model.Num("param_costOfCapital"));

@@ -65,7 +65,7 @@ internal sealed partial class SstCalculation
                 {
                     // A regime calculation failure skips just this currency and band and is
                     // recorded; any other exception propagates.
-                    result = Canada.CanadaInterestRevaluation.Revalue(run, _shared, builder, trackFailures: true);
+                    result = Canada.CanadaInterestRevaluation.Revalue(run, _shared, builder, null);
                 }
                 catch (Exception ex) when (SolvencyCalculationEngine.IsRegimeCalculationFailure(ex))
                 {
@@ -84,6 +84,15 @@ internal sealed partial class SstCalculation
                 AddDelta("Securities financing", result.Sfts, 1, term);
                 AddDelta("Other liability", result.OtherLiabilities, -1, term);
             }
+
+            // The delta term of each revalued item is its change in value per unit move of the
+            // rate, the central difference of the up and down revaluations over twice the shift.
+            void AddDelta(string kind, Dictionary<string, Canada.CanadaRevaluedValue> values, int sign, string term)
+            {
+                foreach (var (id, value) in values)
+                    if (_positionByOwner.TryGetValue(kind + "|" + id, out var p))
+                        this.AddDelta(p, term, sign * Mio(value.Up - value.Down) / (2 * shift));
+            }
         }
         // Currencies without a risk-free curve are reported once each, however many bands hit
         // them.
@@ -93,6 +102,19 @@ internal sealed partial class SstCalculation
         // At most ten distinct failure messages are reported, to keep the issue list short.
         foreach (var failure in failures.Take(10))
             Issue("Warning", "Delta terms", string.Empty, "Not revalued for the rate delta terms: " + failure);
+    }
+
+    /// <summary>
+    /// The rate of a curve point on the curves of one delta revaluation: the curves whose rate
+    /// delta currency is the target are moved up and down by the shift on the maturities of the
+    /// band [from, to); every other point keeps the market rate.
+    /// </summary>
+    private static (double Base, double Up, double Down) ShiftedCurve(string currency, double term,
+        Func<double, double> marketRiskFree, string target, double shift, double from, double to)
+    {
+        double rate = marketRiskFree(term);
+        bool shifted = RateCurrency(SstFactors.RowCurrency(currency)) == target && term >= from && term < to;
+        return (rate, shifted ? rate + shift : rate, shifted ? rate - shift : rate);
     }
 
     /// <summary>
@@ -137,7 +159,7 @@ internal sealed partial class SstCalculation
         var liabilities = new List<SstRow>();
         // Liability flows are ordered by kind, then currency, so the row numbers drawn from
         // _nextRow follow a stable order from run to run.
-        foreach (var ((kind, currency), cf) in _liabilityCf.OrderBy(x => x.Key.kind, StringComparer.Ordinal).ThenBy(x => x.Key.currency))
+        foreach (var ((kind, currency), cf) in _liabilityCf.OrderBy(x => x.Key.Business, StringComparer.Ordinal).ThenBy(x => x.Key.Currency))
         {
             for (int t = 1; t <= 50; t++)
                 if (cf[t] != 0)
@@ -155,7 +177,7 @@ internal sealed partial class SstCalculation
         {
             // Each member's share is its value over the group sum; a group summing to exactly zero
             // adds no pieces, since the shares would be undefined.
-            double sum = members.Sum(x => x.value);
+            double sum = members.Sum(x => x.Weight);
             if (sum is 0) continue;
             foreach (var (m, v) in members)
                 m.Pieces.Add(("LI|" + kind + "|" + r, v / sum));
@@ -196,7 +218,7 @@ internal sealed partial class SstCalculation
         _model.Objects["instrumentGamma"] = _gamma
             .Where(x => !x.Key.StartsWith("Own:", StringComparison.Ordinal))
             .OrderBy(x => x.Key, StringComparer.Ordinal)
-            .Select(x => new SstRow { RowNumber = gammaRow++, ["name"] = x.Key, ["value"] = 1.0 * x.Value })
+            .Select(x => new SstRow { RowNumber = gammaRow++, ["name"] = x.Key, ["gamma"] = 1.0 * x.Value })
             .ToList();
         _model.Objects["gammaTerms"] = _inputs.Settings.DerivativeGammaTerms;
         _model.Objects["participationValue"] = _participationValue + Mio(Item("ParticipationValue"));
@@ -221,10 +243,10 @@ internal sealed partial class SstCalculation
             // occurrence of a label wins.
             if (label.Length is 0 || !seenScenarios.Add(label)) continue;
             var effect = Mio(input.Effect ?? 0);
-            var known = SstItemCatalog.FinmaScenarios.FirstOrDefault(x => x.code == label);
+            var known = SstItemCatalog.FinmaScenarios.FirstOrDefault(x => x.Label == label);
             // A label not found in the catalogue, or any label starting with "U2.", counts as an
             // own scenario.
-            bool own = known.code is null || label.StartsWith("U2.", StringComparison.OrdinalIgnoreCase);
+            bool own = known.Label is null || label.StartsWith("U2.", StringComparison.OrdinalIgnoreCase);
             // A given finite probability is taken as it is; a catalogue scenario with an
             // effect falls back to its default probability; otherwise the probability is 0.
             double probability;
@@ -232,7 +254,7 @@ internal sealed partial class SstCalculation
                 probability = given;
             else if (!own && effect != 0)
             {
-                probability = known.probability;
+                probability = known.Probability;
                 _scenarioDefaultProbability.Add(label);
             }
             else probability = 0;
@@ -254,7 +276,7 @@ internal sealed partial class SstCalculation
             if (probability > 0 && effect == 0 && label is not ("S4.1" or "S4.2"))
                 Issue("Information", "Scenarios", label, label + ": a probability without an effect.");
             var name = !string.IsNullOrWhiteSpace(input.Name) ? input.Name.Trim()
-                : SstItemCatalog.FinmaScenarios.FirstOrDefault(x => x.code == label).name ?? label;
+                : SstItemCatalog.FinmaScenarios.FirstOrDefault(x => x.Label == label).Description ?? label;
             _scenarioInputs.Add((label, name, effect, probability));
             var source = new SstRow { RowNumber = scenarioRow++ };
             source["label"] = label;
@@ -263,7 +285,7 @@ internal sealed partial class SstCalculation
             source["probability"] = probability;
             scenarios.Add(source);
         }
-        double probabilitySum = _scenarioInputs.Sum(x => x.probability);
+        double probabilitySum = _scenarioInputs.Sum(x => x.Probability);
         // The sum uses the probabilities after own scenarios with a positive effect were set to 0.
         if (probabilitySum >= 1)
             throw new InvalidDataException(

@@ -213,7 +213,7 @@ internal sealed partial class SstCalculation
 
         // Scenarios: the entered insurance effects and the aggregated market-model effects.
         order = 0;
-        var scenarioNames = SstItemCatalog.MacroScenarios.ToDictionary(x => x.Effect, x => x.Name, StringComparer.Ordinal);
+        var scenarioNames = SstItemCatalog.MacroScenarios.ToDictionary(x => x.Label, x => x.Description, StringComparer.Ordinal);
         // Entered scenarios are aggregated only when their probability is positive. Their effect
         // is the entered insurance amount plus the market-model amount for the same effect key.
         foreach (var (effect, name, amount, probability) in _scenarioInputs)
@@ -263,5 +263,12 @@ internal sealed partial class SstCalculation
             // 0.01. A missing exposure stays NaN.
             _out.DeltaTerms.Add(new SstDeltaTermResult { Order = ++order, Factor = name, Unit = unit, Exposure = Rep(exposure), ExposurePerUnit = Rep(exposure) * (unit == "bp" ? 1E-4 : 0.01), Positions = _positions.Count(p => p.Delta.ContainsKey(name)) });
         }
+
+        // A result of the run in the reporting currency.
+        double K(string key) => Rep(V(key));
+
+        // One module row: the expected shortfall of a result column, in the order of the calls.
+        void Factor(string module, string component, string key, string note = "") =>
+            _out.Modules.Add(new SstModuleResult { Order = ++order, Module = module, Component = component, Key = key, ExpectedShortfall = K(key), Note = note });
     }
 }

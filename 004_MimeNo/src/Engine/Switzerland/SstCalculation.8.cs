@@ -62,9 +62,9 @@ internal sealed partial class SstCalculation
         }
         var deltaMaps = new Dictionary<string, (string Est, double Scale)[]>(StringComparer.Ordinal);
         double participationTotal = _model.Num("participationValue");
-        // With a zero participation value the whole participation series stays zero, which avoids
-        // scaling the factor by nothing.
-        double[] participation = rows.Select(x => participationTotal == 0 ? 0 : r.Factors.Value("market.participation", x) * participationTotal).ToArray();
+        // The participation module's change in value per row; with a zero participation value the
+        // whole participation series stays zero.
+        double[] participation = rows.Select(x => participationTotal == 0 ? 0 : table["market.participation", x]).ToArray();
 
         // Position tail contributions, on the market-model tail and on the
         // target-capital tail.
@@ -152,10 +152,9 @@ internal sealed partial class SstCalculation
             {
                 // The one-standard-deviation term, ½·gamma·σ², per risk factor.
                 var names = r.Market.Covariance.Names;
-                // The keys carry the "gamma." prefix, six characters long, which is why Key[6..]
-                // gives the factor name. Example: Γ = 2 and σ = 10 give ½·2·100 = 100.
+                // The keys are the factor names. Example: Γ = 2 and σ = 10 give ½·2·100 = 100.
                 var terms = p.Gamma.OrderBy(x => x.Key, StringComparer.Ordinal)
-                    .Select(x => (Factor: x.Key["gamma.".Length..], Term: 0.5 * x.Value * Math.Pow(Factor(names.IndexOf(x.Key[6..]), x.Key[6..]), 2)))
+                    .Select(x => (Factor: x.Key, Term: 0.5 * x.Value * Math.Pow(Factor(names.IndexOf(x.Key), x.Key), 2)))
                     .ToList();
                 row.GammaTerms = string.Join("; ", terms.Select(x => x.Factor + " " + x.Term.ToString("N0", CultureInfo.InvariantCulture)));
                 row.ConvexityOneSigma = terms.Sum(x => x.Term);
@@ -219,7 +218,7 @@ internal sealed partial class SstCalculation
             {
                 // k is the scenario's position in CombinedScenarios, and the scenario id column
                 // holds that position, rounded, per row.
-                int k = r.CombinedScenarios.ToList().FindIndex(x => string.Equals(x.Id, s.ScenarioId, StringComparison.Ordinal));
+                int k = r.CombinedScenarios.ToList().FindIndex(x => string.Equals(x.Label, s.Label, StringComparison.Ordinal));
                 if (k < 0) continue;
                 double effect = r.CombinedScenarios[k].Effect;
                 // The scenario's effect is weighted by how often it is drawn in the tail: 5 of 100
@@ -288,8 +287,52 @@ internal sealed partial class SstCalculation
         double FieldValue(string field) => table.Columns.ContainsKey(field) ? -TailMean(k => table[field][k], tail) : 0;
 
         void Attribute(string group, string item, double amount, string description) =>
-            _out.Attribution.Add(new SstAttributionResult { Group = group, Item = item, Amount = amount, Description = description });
+            _out.Attribution.Add(new SstAttributionResult { Group = group, Source = item, Amount = amount, Note = description });
+
+        // A position's simulated value on the measured rows: its shares of the pooled rows, its
+        // delta terms on the factors they load on, its gamma terms where the market model carries
+        // them, and its part of the participations.
+        double[] PositionValues(Position position, Dictionary<string, double[]> sources, Dictionary<string, (string Est, double Scale)[]> maps)
+        {
+            var values = new double[rows.Length];
+            foreach (var (key, weight) in position.Pieces)
+                if (sources.TryGetValue(key, out var source))
+                    for (int k = 0; k < values.Length; k++) values[k] += weight * source[k];
+            foreach (var (name, exposure) in position.Delta)
+            {
+                if (!maps.TryGetValue(name, out var map)) maps[name] = map = DeltaMap(name);
+                foreach (var (est, scale) in map)
+                    if (factorValues.TryGetValue(est, out var factor))
+                        for (int k = 0; k < values.Length; k++) values[k] += exposure * scale * factor[k];
+            }
+            if (S.GammaTermsIncluded)
+                foreach (var (name, gamma) in position.Gamma)
+                    foreach (var instrument in r.Market.GammaInstruments.Where(x => x.Source.Name == name && x.Exposure != 0))
+                        for (int k = 0; k < values.Length; k++)
+                            values[k] += gamma / instrument.Exposure * SstMarketModel.Value(instrument, f => factorValues.TryGetValue(f, out var v) ? v[k] : 0, true);
+            if (position.Participation != 0 && participationTotal != 0)
+                for (int k = 0; k < values.Length; k++) values[k] += position.Participation / participationTotal * participation[k];
+            return values;
+        }
+
+        // The factor loadings of one delta term per unit of exposure, read from the market model's
+        // instruments of its row (a delta on a currency pair loads on two factors).
+        (string Est, double Scale)[] DeltaMap(string name)
+        {
+            var row = _model.Table("instrumentDelta").FirstOrDefault(x => x.Text("name") == name);
+            double total = row?.Num("exposure", 0) ?? 0;
+            if (row is null || total == 0) return [];
+            return r.Market.Instruments["all"]
+                .Where(x => x.Source.Keyword == "instrumentDelta" && x.Source.Row == row.RowNumber)
+                .SelectMany(x => x.Loadings.Select(l => (l.Factor, l.Scale * x.Exposure / total)))
+                .ToArray();
+        }
     }
+
+    /// <summary>The standard deviation of a market risk factor, from the diagonal of the market
+    /// covariance; 0 for a factor the covariance does not hold.</summary>
+    private double Factor(int index, string name) =>
+        index < 0 ? 0 : Math.Sqrt(_result!.Market.Covariance[name, name]);
 
     /// <summary>
     /// Splits the non-life tail contribution over the lines: the simulated

@@ -57,19 +57,18 @@ internal sealed partial class SstCalculation
         }
         foreach (var group in _liabilityCf.GroupBy(x => x.Key.Currency))
         {
-            var values = Kum(Enumerable.Range(1, 50).Select(t => $"L|{group.Key}|{t}"));
+            var values = Kum(Enumerable.Range(1, 50).Select(t => $"LI|{group.Key}|{t}"));
             var currency = group.Key;
-            // Each cash flow at grid row rows[i] is discounted with the factor for that row in
-            // this currency's column and summed, then converted to the model currency. index must
-            // hold every liability currency, or the lookup throws.
-            double netPv = group.Sum(x => x.Value.Zip(rows, (v, r) => v * _result.Market.DiscountFactors[r, index[currency]]).Sum()) * ModelFx(currency, _sst);
+            // The cash flows of each type are discounted on the currency's curve and summed, then
+            // converted to the model currency.
+            double netPv = group.Sum(x => PresentValue(currency, x.Value)) * ModelFx(currency, _sst);
             _out.MarketRows.Add(new SstMarketRowResult
             {
                 Order = ++order,
                 Kind = "Insurance cash flows",
                 Currency = group.Key,
                 Class = string.Join(", ", group.Select(x => x.Key.Business).Distinct()),
-                Positions = _liabilityMembers.Where(x => x.Key.Business == group.Key).SelectMany(x => x.Value.Select(y => y.Position)).Distinct().Count(),
+                Positions = _liabilityMembers.Where(x => x.Key.Currency == group.Key).SelectMany(x => x.Value.Select(y => y.Position)).Distinct().Count(),
                 Value = -Rep(netPv),
                 TailContributionMarket = Rep(Kul(values, marketTail)),
                 TailContributionTarget = Rep(Kul(values, tail))
@@ -125,12 +124,25 @@ internal sealed partial class SstCalculation
                 TailContributionTarget = Rep(Kul(values, tail))
             });
         }
+
+        // The summed simulated values of the pooled rows under the given keys.
+        double[] Kum(IEnumerable<string> keys)
+        {
+            var sum = new double[rows.Length];
+            foreach (var key in keys)
+                if (sourceValues.TryGetValue(key, out var values))
+                    for (int k = 0; k < sum.Length; k++) sum[k] += values[k];
+            return sum;
+        }
+
+        // The tail contribution: the negated mean of the values over the rows of the tail.
+        double Kul(double[] values, int[] set) => -TailMean(k => values[index[k]], set);
     }
 
     /// <summary>
     /// An empty set gives 0 instead of dividing by zero; for example, values 2 and 4 give 3.
     /// </summary>
-    internal static double Average(Func<int, double> value, int[] set) => set.Length == 0 ? 0 : set.Sum(value) / set.Length;
+    internal static double TailMean(Func<int, double> value, int[] set) => set.Length == 0 ? 0 : set.Sum(value) / set.Length;
 
     private void AddComponent(string id, string group, string text, double amount, string note = "")
     {

@@ -37,8 +37,8 @@ internal sealed partial class SstCalculation
     private readonly Dictionary<string, double> _fxToChf =
         new(StringComparer.Ordinal) { ["CHF"] = 1.0 };
     private readonly List<LiabilityProfile> _liabilities = [];
-    private readonly Dictionary<(string, string), double[]> _liabilityCf = [];
-    private readonly Dictionary<(string Owner, int Index), List<(Position Position, double Weight)>> _liabilityMembers = [];
+    private readonly Dictionary<(string Business, string Currency), double[]> _liabilityCf = [];
+    private readonly Dictionary<(string Currency, int Year), List<(Position Position, double Weight)>> _liabilityMembers = [];
     private readonly Dictionary<string, int> _counterpartyClass = new(StringComparer.Ordinal);
     private readonly Dictionary<string, double> _beTilde = new(StringComparer.Ordinal);
     private MimeNo.Engine.Switzerland.Toolkit.SstRunResult? _result;
@@ -73,13 +73,13 @@ internal sealed partial class SstCalculation
     private double _nhmrFactor;
     private readonly Dictionary<string, SstAssetResult> _assetResults = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, SstTradeResult> _tradeResults = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string Basis, string Type, string Currency, double Value)> _deltaRevaluation = [];
+    private readonly List<(string tag, string name, string Currency, double Value)> _deltaRevaluation = [];
     private double _runOffDifference;
     private int _nextRow = 7;
     private readonly Dictionary<string, double> _efrExposure = new(StringComparer.Ordinal);
     private readonly Dictionary<Position, (string Currency, double[] Cf, double Value)> _cashflows = [];
     private readonly Dictionary<string, double> _otherLiabilityLines = new(StringComparer.Ordinal);
-    private readonly List<(string, string, double, double)> _scenarioInputs = [];
+    private readonly List<(string Effect, string Name, double Amount, double Probability)> _scenarioInputs = [];
     private readonly HashSet<string> _scenarioDefaultProbability = new(StringComparer.Ordinal);
     private readonly Dictionary<string, SstCounterpartyResult> _counterpartyResults = new(StringComparer.Ordinal);
     private readonly Dictionary<string, double> _nonLifeBlockTail = new(StringComparer.OrdinalIgnoreCase);

@@ -344,7 +344,7 @@ public sealed class SstNonLifeModel
     /// Simulated total with the lognormal parameters; large losses (when modelled) are added as
     /// compound-Poisson per-line draws on their own seed stream and also returned per line.
     /// </summary>
-    public (double[] Totals, Dictionary<string, double[]> LargeByLine) Simulate(
+    public (double[] Total, Dictionary<string, double[]> ByLine) Simulate(
         int n, int seed, CancellationToken ct)
     {
         var totals = new double[n];
