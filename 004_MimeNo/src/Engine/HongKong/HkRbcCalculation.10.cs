@@ -113,8 +113,19 @@ internal sealed partial class HkRbcCalculation
         public static Func<string, string>? rkt;
     }
 
+    /// <summary>The rows of the lines table of one calculation, numbered in the order they are added.</summary>
+    private sealed class LineRows
+    {
+        internal HkRbcCalculation sbl = null!;
+        internal int order;
+    }
+
+    /// <summary>The lines table rows of one part.</summary>
     private sealed partial class asn
     {
+        internal LineRows sbp = null!;
+        internal string part = string.Empty;
+
         internal void sbr(string line, double premiumVolume, double reserveVolume, double premiumFactor,
             double reserveFactor, double premiumRisk, double reserveRisk, double correlation, double combined,
             int blocks, string note, double catastrophe = 0, double catastropheCorrelation = 0)

@@ -9,6 +9,8 @@ internal sealed partial class HkRbcCalculation
     private void CalculateCurrency()
     {
         Dictionary<(string Part, string Currency), (double Assets, double AssetsWithoutLac, double Liabilities, double Derivatives)> positions = [];
+        void Add(string part, string currency, double assets, double assetsWithout, double liabilities, double derivatives) =>
+            AddPosition(part, currency, assets, assetsWithout, liabilities, derivatives, positions);
         var assets = CanadaCommon.ById(_shared.Assets, x => x.Id);
         foreach (var row in _out.Assets)
         {
@@ -142,12 +144,10 @@ internal sealed partial class HkRbcCalculation
             var lacShock = liabilities.Sum(x => x.MaSpreadChange);
             // The spread change on liabilities is added before flooring at zero, so liability
             // gains can offset asset spread losses but never make the charge negative.
-            var lacRate = Math.Max(0, ModifiedAdditive(true, assets, derivatives, liabilities, currency) + lacShock); var withoutRate = Math.Max(0, ModifiedAdditive(false, assets, derivatives, liabilities, currency) + lacShock);
+            var lacRate = Math.Max(0, SpreadLoss(true, assets) + lacShock); var withoutRate = Math.Max(0, SpreadLoss(false, assets) + lacShock);
             var equityLiability = liabilities.Sum(x => x.MaEquityChange);
-            // The same order counter is passed to both calls, so the with-LAC pass must run before
-            // the without-LAC pass.
-            var (equityLac, infraLac, otherEquity) = StressPair(true, ref order, p.Name, assets, derivatives, liabilities, currency, equityLiability);
-            var (equityWithout, infraWithout, _) = StressPair(false, ref order, p.Name, assets, derivatives, liabilities, currency, equityLiability);
+            var (equityLac, infraLac, otherEquity) = EquityCharge(true, rhoInfra, assets, derivatives, equityLiability);
+            var (equityWithout, infraWithout, _) = EquityCharge(false, rhoInfra, assets, derivatives, equityLiability);
             equityOther += otherEquity;
             var propertyLac = Math.Max(0, assets.Sum(x => x.PropertyLoss * Keep(x, true)));
             var propertyWithout = Math.Max(0, assets.Sum(x => x.PropertyLoss * Keep(x, false)));
@@ -161,15 +161,23 @@ internal sealed partial class HkRbcCalculation
             p.MarketWithLac = Math.Min(HkRbcFactors.Aggregate([Loss(upShocks), lacRate, equityLac, propertyLac, fx], matrix), p.MarketWithoutLac);
             AddRisk("Interest rate", "Up", mp.UpWith.InterestChange, mp.UpWith.LiabilityChange, Loss(mp.UpWithout), Loss(mp.UpWith), _interestUp, "Relative upward shocks to the specified risk-free curve, at most 200 bp (r.47)");
             AddRisk("Interest rate", "Down", mp.DownWith.InterestChange, mp.DownWith.LiabilityChange, Loss(mp.DownWithout), Loss(mp.DownWith), !_interestUp, "Relative downward shocks, at most 200 bp; no shock on negative rates (r.47)");
-            AddRisk("Credit spread", string.Empty, -ModifiedAdditive(true, assets, derivatives, liabilities, currency), lacShock, withoutRate, lacRate, true, "Band × term to maturity shocks (Table 4); the matching adjustment recalculated (r.46)");
+            AddRisk("Credit spread", string.Empty, -SpreadLoss(true, assets), lacShock, withoutRate, lacRate, true, "Band × term to maturity shocks (Table 4); the matching adjustment recalculated (r.46)");
             if (Amended)
             {
-                AddRisk("Equity — eligible infrastructure", string.Empty, -StressChange(true, true, assets, derivatives, liabilities, currency), 0, infraWithout, infraLac, true, "Eligible infrastructure, Table 5A reduction factors (r.49(2A))");
-                AddRisk("Equity", string.Empty, -(StressChange(true, true, assets, derivatives, liabilities, currency) + StressChange(true, false, assets, derivatives, liabilities, currency)), equityLiability, equityWithout, equityLac, true, $"Other equity {otherEquity:N0} and the infrastructure risk combined at {rhoInfra:P0} (Table 3C); {_ccaSource}");
+                AddRisk("Equity — eligible infrastructure", string.Empty, -EquityLossOf(true, true, assets, derivatives), 0, infraWithout, infraLac, true, "Eligible infrastructure, Table 5A reduction factors (r.49(2A))");
+                AddRisk("Equity", string.Empty, -(EquityLossOf(true, true, assets, derivatives) + EquityLossOf(true, false, assets, derivatives)), equityLiability, equityWithout, equityLac, true, $"Other equity {otherEquity:N0} and the infrastructure risk combined at {rhoInfra:P0} (Table 3C); {_ccaSource}");
             }
-            else AddRisk("Equity", string.Empty, -(StressChange(true, true, assets, derivatives, liabilities, currency) + StressChange(true, false, assets, derivatives, liabilities, currency)), equityLiability, equityWithout, equityLac, true, "Table 5 stress factors; " + _ccaSource);
+            else AddRisk("Equity", string.Empty, -(EquityLossOf(true, true, assets, derivatives) + EquityLossOf(true, false, assets, derivatives)), equityLiability, equityWithout, equityLac, true, "Table 5 stress factors; " + _ccaSource);
             AddRisk("Property", string.Empty, -propertyLac, 0, propertyWithout, propertyLac, true, "25% fall (r.50)");
             AddRisk("Currency", string.Empty, -fx, 0, fxWithout, fx, true, "Factor × the part's net position in the direction of the insurer's net position, not below zero, against " + _home + ", summed over the currencies (r.51(2)(b), GL36 10.3)");
+
+            // One row of the market risks table for this part.
+            void AddRisk(string risk, string direction, double assetChange, double liabilityChange, double lossWithoutLac, double loss, bool used, string note) =>
+                _out.MarketRisks.Add(new HkRbcMarketRiskResult
+                {
+                    Order = ++order, Part = p.Name, Risk = risk, Direction = direction, AssetChange = assetChange, LiabilityChange = liabilityChange,
+                    LossWithoutLac = lossWithoutLac, Loss = loss, UsedInAggregation = used, Note = note
+                });
         }
         S.InterestRateUp = Risk("Interest rate", "Up", false); S.InterestRateDown = Risk("Interest rate", "Down", false); S.InterestRateRisk = _interestUp ? S.InterestRateUp : S.InterestRateDown;
         // After the amendment, other equity is kept separately as the sum over parts. Without the

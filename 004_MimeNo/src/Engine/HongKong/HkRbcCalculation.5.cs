@@ -14,78 +14,78 @@ internal sealed partial class HkRbcCalculation
         // Only stresses flagged for aggregation count, so the row shows the amount that enters the
         // correlation rather than every stressed direction.
         double Used(string risk) => _out.MarketRisks.Where(x => x.Risk == risk && x.UsedInAggregation).Sum(x => x.Loss);
-        Dq("InterestRate", "Market risk", "Interest rate", Used("Interest rate"), $"Direction used: {S.InterestRateDirection} (up {S.InterestRateUp:N0}, down {S.InterestRateDown:N0})");
-        Dq("CreditSpread", "Market risk", "Credit spread", Used("Credit spread"), S.CreditSpreadMethod);
+        AddComponent("InterestRate", "Market risk", "Interest rate", Used("Interest rate"), $"Direction used: {S.InterestRateDirection} (up {S.InterestRateUp:N0}, down {S.InterestRateDown:N0})");
+        AddComponent("CreditSpread", "Market risk", "Credit spread", Used("Credit spread"), S.CreditSpreadMethod);
         // The split into infrastructure and other equity exists only under the amended rules; the
         // combined equity row follows in both regimes.
         if (Amended)
         {
-            Dq("EquityInfrastructure", "Market risk", "Equity — eligible infrastructure",
+            AddComponent("EquityInfrastructure", "Market risk", "Equity — eligible infrastructure",
                 S.EquityInfrastructureRisk, "Table 5A reduction factors");
-            Dq("EquityOther", "Market risk", "Equity — other", S.EquityOtherRisk, "");
+            AddComponent("EquityOther", "Market risk", "Equity — other", S.EquityOtherRisk, "");
         }
-        Dq("Equity", "Market risk", "Equity", S.EquityRisk, Amended ? "Infrastructure and other equity combined at 75% (Table 3C)" : string.Empty);
-        Dq("Property", "Market risk", "Property", Used("Property"), "");
-        Dq("Currency", "Market risk", "Currency", Used("Currency"), $"{_out.CurrencyPositions.Count} position(s) against {_home}");
+        AddComponent("Equity", "Market risk", "Equity", S.EquityRisk, Amended ? "Infrastructure and other equity combined at 75% (Table 3C)" : string.Empty);
+        AddComponent("Property", "Market risk", "Property", Used("Property"), "");
+        AddComponent("Currency", "Market risk", "Currency", Used("Currency"), $"{_out.CurrencyPositions.Count} position(s) against {_home}");
         // The five stand-alone market risk amounts summed before correlation; the diversification
         // row is what the market matrix removes from that sum.
         double undiv = S.InterestRateRisk + S.CreditSpreadRisk + S.EquityRisk + S.PropertyRisk + S.CurrencyRisk;
         // Shown as a negative so the rows above add to the market risk before the transitional
         // reduction, e.g. 100 + 40 + 60 + 20 + 10 = 230 undiversified against 180 correlated gives
         // −50.
-        Dq("MarketDiversification", "Market risk", "Diversification", -(undiv - S.MarketRiskBeforeTransitional), S.MarketMatrix);
-        Dq("MarketBeforeTransitional", "Market risk", "Market risk before the transitional reduction", S.MarketRiskBeforeTransitional, "");
-        Dq("Transitional", "Market risk", "Less: transitional reduction (r.88)", -S.TransitionalReduction,
+        AddComponent("MarketDiversification", "Market risk", "Diversification", -(undiv - S.MarketRiskBeforeTransitional), S.MarketMatrix);
+        AddComponent("MarketBeforeTransitional", "Market risk", "Market risk before the transitional reduction", S.MarketRiskBeforeTransitional, "");
+        AddComponent("Transitional", "Market risk", "Less: transitional reduction (r.88)", -S.TransitionalReduction,
             S.TransitionalReduction > 0 ? S.TransitionalSource + "; pro rata to the parts' market risk" : S.TransitionalSource);
-        Dq("Market", "Market risk", "Market risk capital amount", S.MarketRisk, S.InterestRateCurves);
-        Dq("Mortality", "Life insurance risk", "Mortality", S.Mortality, "Mortality rates +12.5% (r.54)");
-        Dq("Longevity", "Life insurance risk", "Longevity", S.Longevity, "Mortality rates −17.5% (r.55)");
-        Dq("LifeCatastrophe", "Life insurance risk", "Life catastrophe", S.LifeCatastrophe, "+1.5 per thousand in the first 12 months, net over the blocks (r.56)");
-        Dq("Morbidity", "Life insurance risk", "Morbidity", S.Morbidity,
+        AddComponent("Market", "Market risk", "Market risk capital amount", S.MarketRisk, S.InterestRateCurves);
+        AddComponent("Mortality", "Life insurance risk", "Mortality", S.Mortality, "Mortality rates +12.5% (r.54)");
+        AddComponent("Longevity", "Life insurance risk", "Longevity", S.Longevity, "Mortality rates −17.5% (r.55)");
+        AddComponent("LifeCatastrophe", "Life insurance risk", "Life catastrophe", S.LifeCatastrophe, "+1.5 per thousand in the first 12 months, net over the blocks (r.56)");
+        AddComponent("Morbidity", "Life insurance risk", "Morbidity", S.Morbidity,
             S.MorbidityCategory4Stress.Length > 0
                 ? $"Table 7 by benefit category and term; category 4: {S.MorbidityCategory4Stress.ToLowerInvariant()}, the larger for the insurer as a whole (inception {S.MorbidityCategory4Inception:N0}, recovery {S.MorbidityCategory4Recovery:N0}; r.57(4))"
                 : "Table 7 by benefit category and term (r.57)");
-        Dq("Lapse", "Life insurance risk", "Lapse", S.Lapse,
+        AddComponent("Lapse", "Life insurance risk", "Lapse", S.Lapse,
             S.LapseComponent.Length > 0
                 ? $"{S.LapseComponent} bites for the insurer as a whole: level and trend ±40% {S.LapseLevelTrend:N0}, mass lapse 30% / 50% {S.LapseMass:N0} (r.59)"
                 : "No modelled block (r.59)");
-        Dq("Expense", "Life insurance risk", "Expense", S.Expense, "Table 8 by expense region: expenses +6% / +8% and the inflation addition, net over the blocks (r.58)");
+        AddComponent("Expense", "Life insurance risk", "Expense", S.Expense, "Table 8 by expense region: expenses +6% / +8% and the inflation addition, net over the blocks (r.58)");
         // Negative of the gap between the sum of the life stresses and the life risk amount, so
         // the life rows reconcile to the total.
-        Dq("LifeDiversification", "Life insurance risk", "Diversification", -(S.LifeRiskUndiversified - S.LifeRisk),
+        AddComponent("LifeDiversification", "Life insurance risk", "Diversification", -(S.LifeRiskUndiversified - S.LifeRisk),
             S.LifeRiskSource.StartsWith("HKRBC tab", StringComparison.Ordinal) ? "The supplied LifeInsuranceRiskCapital less the modelled stresses above" : "Sch. 7 Table 4; the FDB absorption where it lowers the amount");
-        Dq("Life", "Life insurance risk", "Life insurance risk capital amount", S.LifeRisk, S.LifeRiskSource);
-        Dq("PremiumRisk", "General insurance risk", "Premium risk", S.PremiumRisk, $"{_out.Lines.Count(x => x.PremiumVolume > 0 && !HkRbcItemCatalog.IsMortgageLine(x.Line))} line(s)");
-        Dq("ReserveRisk", "General insurance risk", "Reserve risk", S.ReserveRisk, $"{_out.Lines.Count(x => x.ReserveVolume > 0 && !HkRbcItemCatalog.IsMortgageLine(x.Line))} line(s)");
-        Dq("PremiumReserve", "General insurance risk", "Reserve and premium risk", S.PremiumReserveRisk, "Within each line Sch. 7 Table 7, between the lines Table 8 (r.63)");
-        Dq("NaturalCatastrophe", "General insurance risk", "Natural catastrophe", S.NaturalCatastrophe, S.NaturalCatastropheSource);
-        Dq("ManMadeNonSystemic", "General insurance risk", "Man-made non-systemic catastrophe", S.ManMadeNonSystemic, "");
-        Dq("ManMadeSystemic", "General insurance risk", "Man-made systemic catastrophe", S.ManMadeSystemic, "");
-        Dq("Catastrophe", "General insurance risk", "Catastrophe risk", S.CatastropheRisk, "Independent sub-risks (Sch. 7 Table 9)");
-        Dq("GeneralOtherThanMortgage", "General insurance risk", "General insurance risk other than mortgage insurance", S.GeneralOtherThanMortgage, "Reserve and premium with catastrophe at " + (Amended ? "12.5%" : "25%") + " (Sch. 7 Table 6, r.62)");
-        Dq("Mortgage", "General insurance risk", "Mortgage insurance risk", S.MortgageInsuranceRisk, S.MortgageInsuranceSource);
-        Dq("General", "General insurance risk", "General insurance risk capital amount", S.GeneralInsuranceRisk, S.MortgageInsuranceRisk > 0 ? "Other than mortgage and mortgage at 25% (Sch. 7 Table 5, r.61)" : string.Empty);
-        Dq("Counterparty", "Counterparty default and other risk", "Counterparty default risk", S.CounterpartyDefaultRisk, "Sum of the exposures × the Table 19 factors (r.81)");
+        AddComponent("Life", "Life insurance risk", "Life insurance risk capital amount", S.LifeRisk, S.LifeRiskSource);
+        AddComponent("PremiumRisk", "General insurance risk", "Premium risk", S.PremiumRisk, $"{_out.Lines.Count(x => x.PremiumVolume > 0 && !HkRbcItemCatalog.IsMortgageLine(x.Line))} line(s)");
+        AddComponent("ReserveRisk", "General insurance risk", "Reserve risk", S.ReserveRisk, $"{_out.Lines.Count(x => x.ReserveVolume > 0 && !HkRbcItemCatalog.IsMortgageLine(x.Line))} line(s)");
+        AddComponent("PremiumReserve", "General insurance risk", "Reserve and premium risk", S.PremiumReserveRisk, "Within each line Sch. 7 Table 7, between the lines Table 8 (r.63)");
+        AddComponent("NaturalCatastrophe", "General insurance risk", "Natural catastrophe", S.NaturalCatastrophe, S.NaturalCatastropheSource);
+        AddComponent("ManMadeNonSystemic", "General insurance risk", "Man-made non-systemic catastrophe", S.ManMadeNonSystemic, "");
+        AddComponent("ManMadeSystemic", "General insurance risk", "Man-made systemic catastrophe", S.ManMadeSystemic, "");
+        AddComponent("Catastrophe", "General insurance risk", "Catastrophe risk", S.CatastropheRisk, "Independent sub-risks (Sch. 7 Table 9)");
+        AddComponent("GeneralOtherThanMortgage", "General insurance risk", "General insurance risk other than mortgage insurance", S.GeneralOtherThanMortgage, "Reserve and premium with catastrophe at " + (Amended ? "12.5%" : "25%") + " (Sch. 7 Table 6, r.62)");
+        AddComponent("Mortgage", "General insurance risk", "Mortgage insurance risk", S.MortgageInsuranceRisk, S.MortgageInsuranceSource);
+        AddComponent("General", "General insurance risk", "General insurance risk capital amount", S.GeneralInsuranceRisk, S.MortgageInsuranceRisk > 0 ? "Other than mortgage and mortgage at 25% (Sch. 7 Table 5, r.61)" : string.Empty);
+        AddComponent("Counterparty", "Counterparty default and other risk", "Counterparty default risk", S.CounterpartyDefaultRisk, "Sum of the exposures × the Table 19 factors (r.81)");
         if (Amended)
-            Dq("OtherRisk", "Counterparty default and other risk", "Other risk (crypto assets, r.85A)", S.OtherRisk, "In the counterparty default and other risk module (model assumption)");
-        Dq("PcaMarket", "Prescribed capital amount", "Market risk", S.MarketRisk, "");
-        Dq("PcaLife", "Prescribed capital amount", "Life insurance risk", S.LifeRisk, "");
-        Dq("PcaGeneral", "Prescribed capital amount", "General insurance risk", S.GeneralInsuranceRisk, "");
+            AddComponent("OtherRisk", "Counterparty default and other risk", "Other risk (crypto assets, r.85A)", S.OtherRisk, "In the counterparty default and other risk module (model assumption)");
+        AddComponent("PcaMarket", "Prescribed capital amount", "Market risk", S.MarketRisk, "");
+        AddComponent("PcaLife", "Prescribed capital amount", "Life insurance risk", S.LifeRisk, "");
+        AddComponent("PcaGeneral", "Prescribed capital amount", "General insurance risk", S.GeneralInsuranceRisk, "");
         // Other risk is zero unless the amended rules produce it, so the counterparty module here
         // carries both.
-        Dq("PcaCounterparty", "Prescribed capital amount", "Counterparty default and other risk", S.CounterpartyDefaultRisk + S.OtherRisk, "");
-        Dq("PcaDiversification", "Prescribed capital amount", "Diversification among risk modules", S.Diversification,
+        AddComponent("PcaCounterparty", "Prescribed capital amount", "Counterparty default and other risk", S.CounterpartyDefaultRisk + S.OtherRisk, "");
+        AddComponent("PcaDiversification", "Prescribed capital amount", "Diversification among risk modules", S.Diversification,
             Amended ? "Sch. 7 Table 2 (2026: market–general 12.5%)" : "Sch. 7 Table 2 (market–general 25%)");
-        Dq("PcaOperational", "Prescribed capital amount", "Operational risk", S.OperationalRisk, S.OperationalRiskCapped ? "Capped at 30% of the PCA before operational risk in at least one part (r.86(1)(b))" : "Added to the aggregate (r.37(1)(c))");
-        Dq("PcaLacCap", "Prescribed capital amount", "Adjustment for loss absorbing capacity cap", S.LacCapAdjustment, S.LacCap is { } cap ? $"LAC {S.LossAbsorbingCapacity:N0}, cap {cap:N0}" : S.LacCapSource);
-        Dq("PcaBeforeTax", "Prescribed capital amount", "PCA before the adjustment for tax effect", S.PcaBeforeTax, S.PartCount > 1 ? $"Sum of {S.PartCount} parts (no diversification between them)" : string.Empty);
-        Dq("PcaTax", "Prescribed capital amount", "Less: adjustment for tax effect", -S.TaxAdjustment, S.EffectiveTaxRate is { } t ? $"Effective tax rate {t:P1}" : "No EffectiveTaxRate");
-        Dq("PcaOther", "Prescribed capital amount", "Other items specified by the IA", S.OtherPcaAdjustment, "");
-        Dq("Pca", "Prescribed capital amount", "Prescribed capital amount", S.PrescribedCapitalAmount, "");
+        AddComponent("PcaOperational", "Prescribed capital amount", "Operational risk", S.OperationalRisk, S.OperationalRiskCapped ? "Capped at 30% of the PCA before operational risk in at least one part (r.86(1)(b))" : "Added to the aggregate (r.37(1)(c))");
+        AddComponent("PcaLacCap", "Prescribed capital amount", "Adjustment for loss absorbing capacity cap", S.LacCapAdjustment, S.LacCap is { } cap ? $"LAC {S.LossAbsorbingCapacity:N0}, cap {cap:N0}" : S.LacCapSource);
+        AddComponent("PcaBeforeTax", "Prescribed capital amount", "PCA before the adjustment for tax effect", S.PcaBeforeTax, S.PartCount > 1 ? $"Sum of {S.PartCount} parts (no diversification between them)" : string.Empty);
+        AddComponent("PcaTax", "Prescribed capital amount", "Less: adjustment for tax effect", -S.TaxAdjustment, S.EffectiveTaxRate is { } t ? $"Effective tax rate {t:P1}" : "No EffectiveTaxRate");
+        AddComponent("PcaOther", "Prescribed capital amount", "Other items specified by the IA", S.OtherPcaAdjustment, "");
+        AddComponent("Pca", "Prescribed capital amount", "Prescribed capital amount", S.PrescribedCapitalAmount, "");
         // With a transitional reduction the minimum capital is based on the PCA before that
         // reduction, not on the reduced PCA.
-        Dq("Mca", "Prescribed capital amount", "Minimum capital amount (50% of the PCA)", S.MinimumCapitalAmount, S.TransitionalReduction > 0 ? "On the PCA before the transitional reduction (r.88(3)(a))" : string.Empty);
-        Dq("MinimumCapital", "Prescribed capital amount", "Minimum capital base (HK$20 million)", S.MinimumCapitalFloor, "");
+        AddComponent("Mca", "Prescribed capital amount", "Minimum capital amount (50% of the PCA)", S.MinimumCapitalAmount, S.TransitionalReduction > 0 ? "On the PCA before the transitional reduction (r.88(3)(a))" : string.Empty);
+        AddComponent("MinimumCapital", "Prescribed capital amount", "Minimum capital base (HK$20 million)", S.MinimumCapitalFloor, "");
     }
 
     private void PrepareLiabilities()

@@ -80,14 +80,16 @@ internal sealed partial class HkRbcCalculation
         var offCat = HkRbcFactors.MortgageOffshoreCatastropheCorrelation(_book).Value;
         var offRisk = HkRbcFactors.MortgageOffshorePremiumReserveCorrelation(_book).Value;
         var reverseFactor = HkRbcFactors.MortgageReverseReserveFactor(_book).Value;
+        var lines = new LineRows { sbl = this, order = order };
         foreach (var part in parts)
         {
+            var detail = new asn { sbp = lines, part = part };
             var partRows = rows.Where(x => string.Equals(x.Part, part, StringComparison.OrdinalIgnoreCase)).ToList();
             var standard = partRows.Where(x => x.Line == "Mortgage — onshore standard").ToList();
             var standardRisk = MortgageReserveRisk(standard, out var standardOutstanding, out var standardBasis);
             var standardCat = string.Equals(part, dominant, StringComparison.OrdinalIgnoreCase) ? catastrophe ?? 0d : 0d;
             var pair = HkRbcFactors.Pair(standardRisk, standardCat, catMort);
-            Detail("Mortgage — onshore standard", 0d, standardOutstanding, 0d, standardOutstanding > 0d ? standardRisk / standardOutstanding : 0d, standardCat, standardRisk, catMort, pair, standard.Count,
+            detail.sbr("Mortgage — onshore standard", 0d, standardOutstanding, 0d, standardOutstanding > 0d ? standardRisk / standardOutstanding : 0d, standardCat, standardRisk, catMort, pair, standard.Count,
                 $"r.74 reserve risk ({standardBasis} × net outstanding claims; X of r.74(1)(a) not modelled) with the r.75 catastrophe and premium risk {(catastrophe is null ? "(not entered: MortgageCatastrophePremiumRisk)" : $"{standardCat:N0} from MortgageCatastrophePremiumRisk")}, Sch. 7 Table 13 at {catMort:P0}");
             var reverse = partRows.Where(x => x.Line == "Mortgage — onshore reverse").ToList();
             double reverseValue, reverseFactorValue;
@@ -109,7 +111,7 @@ internal sealed partial class HkRbcCalculation
                 reverseExplanation = $"r.76(c): {reverseFactor:P0} × the expected recoveries from property disposal not yet settled, read as the net outstanding claims (enter MortgageReverseUnsettledRecoveries; Model assumption — a reading of the rules or a choice the rules leave to the insurer; override on the HKRBC tab)";
             }
             reverseFactorValue = reverseFactor * reverseValue;
-            Detail("Mortgage — onshore reverse", 0d, reverseValue, 0d, reverseFactor, 0d, reverseFactorValue, 0d, reverseFactorValue, reverse.Count, reverseExplanation);
+            detail.sbr("Mortgage — onshore reverse", 0d, reverseValue, 0d, reverseFactor, 0d, reverseFactorValue, 0d, reverseFactorValue, reverse.Count, reverseExplanation);
             var onshore = pair + reverseFactorValue;
             var offshoreRows = partRows.Where(x => x.Line == "Mortgage — offshore").ToList();
             // The outstanding claims and explanation returned here are used only in the detail
@@ -132,7 +134,7 @@ internal sealed partial class HkRbcCalculation
             // Reserve and premium risk are paired first, then the result is paired with
             // catastrophe risk, matching the two correlation tables.
             var offshoreValue = HkRbcFactors.Pair(HkRbcFactors.Pair(offshoreReserveBase, reservePremium, offRisk), catastropheOffshore, offCat);
-            Detail("Mortgage — offshore", offshorePremiumBasis, offshoreOutstanding, offshorePremiumBasis > 0d ? reservePremium / offshorePremiumBasis : 0d, offshoreOutstanding > 0d ? offshoreReserveBase / offshoreOutstanding : 0d, reservePremium, offshoreReserveBase, offRisk, offshoreValue, offshoreRows.Count,
+            detail.sbr("Mortgage — offshore", offshorePremiumBasis, offshoreOutstanding, offshorePremiumBasis > 0d ? reservePremium / offshorePremiumBasis : 0d, offshoreOutstanding > 0d ? offshoreReserveBase / offshoreOutstanding : 0d, reservePremium, offshoreReserveBase, offRisk, offshoreValue, offshoreRows.Count,
                 $"r.77–79 reserve and premium risk at {offRisk:P0} (Table 15) with the r.80 catastrophe risk {catastropheOffshore:N0} at {offCat:P0} (Table 14) on {(nextYearOffshorePremium is null ? "the premium base as the next 12 months' net earned premium (enter MortgageOffshoreNextYearPremium; Model assumption — a reading of the rules or a choice the rules leave to the insurer; override on the HKRBC tab)" : "MortgageOffshoreNextYearPremium")}",
                 catastropheOffshore, offCat);
             // Onshore and offshore are combined per part, so diversification applies within a part
@@ -160,5 +162,125 @@ internal sealed partial class HkRbcCalculation
         // is entered.
         S.MortgageInsuranceRisk = values.Values.Sum();
         return values;
+    }
+
+    /// <summary>r.74 and r.78: the reserve risk of mortgage insurance rows, each row's net outstanding claims
+    /// at the Table 14 / Table 16 factor of its cover (direct and proportional, or non-proportional), not below
+    /// zero; <paramref name="outstanding"/> is the rows' net outstanding claims and <paramref name="basis"/> the
+    /// factors applied.</summary>
+    private double MortgageReserveRisk(List<HkRbcLiabilityChargeResult> rows, out double outstanding, out string basis)
+    {
+        outstanding = Math.Max(0d, rows.Sum(x => x.ReserveVolume));
+        var factors = rows.Select(x => HkRbcFactors.MortgageReserveFactor(_book, MortgageNonProportional(x), _basis).Value).ToList();
+        basis = factors.Count == 0
+            ? HkRbcFactors.MortgageReserveFactor(_book, false, _basis).Value.ToString("P0", System.Globalization.CultureInfo.InvariantCulture)
+            : string.Join(" / ", factors.Distinct().Select(f => f.ToString("P0", System.Globalization.CultureInfo.InvariantCulture)));
+        return Math.Max(0d, rows.Select((x, i) => x.ReserveVolume * factors[i]).Sum());
+    }
+
+    /// <summary>General insurance risk, r.60–80: the premium and reserve volumes and the MOCE of the general
+    /// blocks; per part, each Table 8 line's premium risk (Table 10 factor × premium volume) and reserve risk
+    /// (Table 9 factor × net outstanding claims, not below zero) combined within the line (Table 7) and across
+    /// the lines (Table 8); the catastrophe risk with the rest of the business (Table 6) and the mortgage
+    /// insurance risk (Table 5).</summary>
+    private void CalculateGeneralInsurance()
+    {
+        var rows = _out.Liabilities.Where(x => x.LiabilityKind != "Other liability" && x.Business == "General").ToList();
+        var moceRate = _inputs.Item("MoceRate");
+        var unmodelledMoce = 0;
+        foreach (var row in rows)
+        {
+            _liabilityLines.TryGetValue(row.LiabilityId, out var line);
+            var fx = CanadaCommon.Fx(_run, _liabilityInputs[row.LiabilityId].Currency);
+            // r.65(2): the premium exposure base entered on the block, else the net current estimate of a
+            // premium liability row.
+            if (line?.NetPremium is { } premium && double.IsFinite(premium))
+            {
+                row.PremiumVolume = Math.Max(0d, premium) * fx;
+                row.PremiumVolumeSource = "Liabilities tab, HKRBC_NetPremium (the r.65(2) exposure base)";
+            }
+            else if (row.Component == "Premium liability")
+            {
+                row.PremiumVolume = Math.Max(0d, row.NetCurrentEstimate);
+                row.PremiumVolumeSource = "Net current estimate of the premium liability (enter HKRBC_NetPremium for the r.65(2) exposure base)";
+            }
+            else row.PremiumVolumeSource = "Outstanding claims row: no premium volume (or HKRBC_NetPremium)";
+            // r.64(2): the net outstanding claims; the line total is floored at zero below.
+            row.ReserveVolume = row.Component == "Outstanding claims" ? row.NetCurrentEstimate : 0d;
+            // r.32: the MOCE at a 75% probability of adequacy, net of reinsurance.
+            if (line?.Moce is { } moce && double.IsFinite(moce))
+            {
+                row.Moce = Math.Max(0d, moce) * fx;
+                row.MoceSource = "Liabilities tab, HKRBC_Moce";
+            }
+            else if (moceRate is { } rate)
+            {
+                row.Moce = Math.Max(0d, row.NetCurrentEstimate) * Math.Max(0d, rate);
+                row.MoceSource = $"MoceRate {rate:P2} × the net current estimate";
+            }
+            else
+            {
+                row.MoceSource = "No HKRBC_Moce or MoceRate: 0";
+                unmodelledMoce++;
+            }
+        }
+        if (unmodelledMoce > 0)
+            Issue("Information", "MOCE", string.Empty, $"{unmodelledMoce} general block(s) without HKRBC_Moce or MoceRate: their MOCE is 0.");
+        S.MoceGeneral = rows.Sum(x => x.Moce);
+
+        CalculateCatastrophe();
+        var lines = new LineRows { sbl = this };
+        var mortgageRows = rows.Where(x => HkRbcItemCatalog.IsMortgageLine(x.Line)).ToList();
+        double premiumRisk = 0, reserveRisk = 0, premiumReserve = 0, otherThanMortgage = 0;
+        var byPart = new Dictionary<string, (double PremiumReserve, double Other)>(StringComparer.OrdinalIgnoreCase);
+        foreach (var part in OrderedParts())
+        {
+            var detail = new asn { sbp = lines, part = part.Name };
+            var combined = new List<(string Line, double Amount)>();
+            foreach (var group in rows.Where(x => string.Equals(x.Part, part.Name, StringComparison.OrdinalIgnoreCase) && !HkRbcItemCatalog.IsMortgageLine(x.Line))
+                         .GroupBy(x => x.Line).OrderBy(x => HkRbcFactors.Table8Number(x.Key)))
+            {
+                var premiumVolume = group.Sum(x => x.PremiumVolume);
+                var reserveVolume = Math.Max(0d, group.Sum(x => x.ReserveVolume));
+                var premiumFactor = HkRbcFactors.PremiumFactor(_book, group.Key).Value;
+                var reserveFactor = HkRbcFactors.ReserveFactor(_book, group.Key, _basis).Value;
+                var correlation = HkRbcFactors.PremiumReserveCorrelation(_book, _basis).Value;
+                var premium = premiumFactor * premiumVolume;
+                var reserve = reserveFactor * reserveVolume;
+                var amount = HkRbcFactors.Pair(reserve, premium, correlation);
+                premiumRisk += premium;
+                reserveRisk += reserve;
+                combined.Add((group.Key, amount));
+                detail.sbr(group.Key, premiumVolume, reserveVolume, premiumFactor, reserveFactor, premium, reserve, correlation, amount, group.Count(),
+                    $"Sch. 7 Table 8 line {HkRbcFactors.Table8Number(group.Key)}: Table 10 premium and Table 9 reserve factors, combined at {correlation:P0} (Table 7)");
+            }
+            // r.63(4): the lines of the part with the Table 8 correlations.
+            double variance = 0;
+            foreach (var a in combined)
+                foreach (var b in combined)
+                    variance += HkRbcFactors.LineCorrelation(_book, a.Line, b.Line) * Math.Max(0d, a.Amount) * Math.Max(0d, b.Amount);
+            var partPremiumReserve = Math.Sqrt(Math.Max(0d, variance));
+            // r.62: the insurer's catastrophe risk sits with the rest of the business.
+            var other = part.Name == "Rest of business" && S.CatastropheRisk > 0
+                ? HkRbcFactors.Pair(partPremiumReserve, S.CatastropheRisk, HkRbcFactors.CatastropheCorrelation(_book, _basis).Value)
+                : partPremiumReserve;
+            premiumReserve += partPremiumReserve;
+            otherThanMortgage += other;
+            byPart[part.Name] = (partPremiumReserve, other);
+        }
+        var mortgage = CalculateMortgage(mortgageRows, lines.order);
+        foreach (var part in OrderedParts().ToList())
+        {
+            var other = byPart.TryGetValue(part.Name, out var value) ? value.Other : 0d;
+            // r.61: general insurance risk other than mortgage insurance and the mortgage insurance risk.
+            part.General = mortgage.TryGetValue(part.Name, out var m) && m > 0
+                ? HkRbcFactors.Pair(other, m, HkRbcFactors.MortgageCorrelation(_book).Value)
+                : other;
+        }
+        S.PremiumRisk = premiumRisk;
+        S.ReserveRisk = reserveRisk;
+        S.PremiumReserveRisk = premiumReserve;
+        S.GeneralOtherThanMortgage = otherThanMortgage;
+        S.GeneralInsuranceRisk = _parts.Values.Sum(x => Math.Max(0d, x.General));
     }
 }

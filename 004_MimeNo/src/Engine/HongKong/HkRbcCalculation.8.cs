@@ -33,9 +33,10 @@ internal sealed partial class HkRbcCalculation
         RegimeCurveSet curves = new(_run.RegimeCurves);
         DescribeCurves(curves);
         Dictionary<string, (Func<double, double> Up, Func<double, double> Down)> derived = new(StringComparer.OrdinalIgnoreCase);
-        CanadaInterestRevaluation.CurveBuilder stressed = StressedCurveBuilder(curves, derived);
+        var rates = new asp { curves = curves, derived = derived, sbt = this };
+        CanadaInterestRevaluation.CurveBuilder stressed = rates.sbv;
         // Only covered currencies are revalued. The rest come back as uncovered currencies.
-        Func<string, bool> covered = currency => RevaluesCurrency(curves, currency);
+        Func<string, bool> covered = rates.sbw;
         CanadaRevaluation revalued;
         Dictionary<string, CanadaRevaluedValue> perAssetBest = new(StringComparer.OrdinalIgnoreCase);
         List<string> failures = [];
@@ -49,7 +50,7 @@ internal sealed partial class HkRbcCalculation
             // Liabilities with a zero or missing adjustment keep the result of the main
             // revaluation above.
             foreach (IGrouping<double, (LiabilityInput Row, double Ma)> grouping in _run.Liabilities
-                     .Select(x => (Row: x, Ma: x.MatchingAdjustment ?? 0))
+                     .Select(x => (Row: x, Ma: rates.sbx(x).Item2))
                      .Where(x => Math.Abs(x.Ma) > 1e-12)
                      .GroupBy(x => Math.Round(x.Ma, 10)))
             {
@@ -400,7 +401,7 @@ internal sealed partial class HkRbcCalculation
     /// Sums losses for one risk and direction. With usedOnly set, only rows used in aggregation
     /// count.
     /// </summary>
-    private double MarketLoss(string risk, string direction, bool usedOnly = false) =>
+    private double Risk(string risk, string direction, bool usedOnly = false) =>
         _out.MarketRisks.Where(x => x.Risk == risk && x.Direction == direction && (!usedOnly || x.UsedInAggregation)).Sum(x => x.Loss);
 
     private void AddComponent(string id, string group, string text, double amount, string note = "")
@@ -417,7 +418,7 @@ internal sealed partial class HkRbcCalculation
     /// </summary>
     private static double NetOfFdb(Func<LifeBlock, double> f, IEnumerable<LifeBlock> list) => list.Sum(b => f(b) * (1 - b.Row.FdbAbsorption));
 
-    private double PremiumGrowthCharge(List<HkRbcLiabilityChargeResult> rows, string key, Func<double> factorOf, out string note)
+    private double GrowthCharge(List<HkRbcLiabilityChargeResult> rows, string key, Func<double> factorOf, out string note)
     {
         note = string.Empty;
         // A missing prior item or an empty row list gives no charge and an empty note.

@@ -36,7 +36,7 @@ internal sealed partial class HkRbcCalculation
             var kind = HkRbcClassifier.ModelKind(liability, chargeRow.Class);
             // Present-value blocks are not stressed and are not added to the life blocks. Their
             // MOCE comes only from the line, from MoceRate, or is left unset.
-            if (kind == LicatModelKind.PresentValue)
+            if (kind == LicatModelKind.None)
             {
                 if (!moceSupplied)
                 {
@@ -260,15 +260,15 @@ internal sealed partial class HkRbcCalculation
         // in order and the first match wins, so "hospital expense" lands in category 1 before the
         // category 3 hospital phrases are tried.
         var text = $" {l.LiabilityClass} {l.Name} ".ToLowerInvariant();
-        if (ContainsAny(text, "medical expense", "medical reimbursement", "hospital expense", "medical insurance", "vhis"))
+        if (text.IsAny("medical expense", "medical reimbursement", "hospital expense", "medical insurance", "vhis"))
         {
             return ("1 — Medical expenses", "category 1 (medical expenses) from the name");
         }
-        if (ContainsAny(text, "critical illness", "dread disease", "cancer", "lump sum", "accidental death", "dismemberment"))
+        if (text.IsAny("critical illness", "dread disease", "cancer", "lump sum", "accidental death", "dismemberment"))
         {
             return ("2 — Lump sum on a health event", "category 2 (lump sum) from the name");
         }
-        if (ContainsAny(text, "hospital cash", "hospital income", "hospital indemnity", "short-term disability", "short term disability", "personal accident", "group income"))
+        if (text.IsAny("hospital cash", "hospital income", "hospital indemnity", "short-term disability", "short term disability", "personal accident", "group income"))
         {
             return ("3 — Short-term recurring payments", "category 3 (short-term recurring payments) from the name");
         }
@@ -318,7 +318,7 @@ internal sealed partial class HkRbcCalculation
             // A positive incidence rate selects the incidence stress for categories 1–3. Otherwise
             // the recovery rates are decreased instead.
             var incidenceOnly = t is { MorbidityIncidenceRate: > 0 };
-            double Incidence(LicatShock s) => LicatLiabilityModel.RunoffGrowth(CanadaCommon.Fx(_run, l.Currency), ModelScale(l, Project(l, kind, s, rate), rate).Factor, baseline.Incidence, Project(l, kind, s.WithSeed(r => r + 1), rate).Incidence)![Math.Max(1, t?.ProjectionYears ?? 1)];
+            double Incidence(LicatShock s) => Runoff(s);
             if (category == "4 — Long-term recurring payments")
             {
                 // r.57: the company's own choice between the two stresses, applied to the whole loss.
@@ -331,7 +331,7 @@ internal sealed partial class HkRbcCalculation
             }
             else
             {
-                var incidenceRate = incidence * HkRbcFactors.MorbidityRateFactor(_book, row.GroupBusiness);
+                var incidenceRate = incidence;
                 morbidity = incidenceOnly ? Incidence(new LicatShock { Incidence = _ => 1 + incidenceRate }) : Incidence(new LicatShock { Recovery = _ => Math.Max(0, 1 - incidenceRate) });
             }
             row.CoverageNote = $"Morbidity: {category} ({categoryNote}), {incidence:P0} (r.57 Table 7).{(category == "4 — Long-term recurring payments" ? string.Empty : (incidenceOnly ? string.Empty : " The TBU's recovery rates (a 100% decrease) are set; the company has none."))} {row.CoverageNote}".Trim();
@@ -351,9 +351,32 @@ internal sealed partial class HkRbcCalculation
         var longevityDown = Runoff(new LicatShock { Mortality = _ => Math.Max(0, 1 - longevity) });
         var catastrophe = Runoff(new LicatShock { FirstYearMortalityAddition = HkRbcFactors.Catastrophe(_book).Value });
         // r.55(3)(c): the level and trend expense risk revalues the insurer's expenses on the inflation growth curve.
-        var expense = Runoff(new LicatShock { Expense = _ => multiplier[k <= 0 ? 0 : Math.Min((int)k, horizon)] });
+        var expense = Runoff(new LicatShock { Expense = year => multiplier[year <= 0 ? 0 : Math.Min(year, horizon)] });
         return new LifeStresses(mortalityUp, longevityDown, catastrophe, morbidity, lapseUp, lapseDown, mass, expense) { Category4 = category4, Inception4 = category4Inception, Recovery4 = category4Recovery };
+
+        // The fall in net asset value under a stress: the block's stressed reserve less its base
+        // reserve, on the projection's discount rate, in the reporting currency at the block's scale.
+        double Runoff(LicatShock shock) => (LicatLiabilityModel.Project(_run, l, kind, shock, rate, true).PresentValue - baseline.PresentValue) * k;
     }
+
+    /// <summary>The part's six life risk amounts in the order of Sch. 7 Table 4 (mortality, longevity, life
+    /// catastrophe, morbidity, lapse, expense): Σ max(block, 0) over the blocks, the life catastrophe and
+    /// expense net over the blocks and then floored at zero (r.56, r.58); with loss absorbing capacity each
+    /// block net of its FDB absorption.</summary>
+    private static double[] Aggregates(IEnumerable<LifeBlock> part, bool withLac)
+    {
+        double Sum(Func<LifeBlock, double> f) => withLac ? NetOfFdb(f, part) : part.Sum(f);
+        return [Sum(b => Math.Max(0, b.Stresses.Mortality)), Sum(b => Math.Max(0, b.Stresses.Longevity)),
+            Math.Max(0, Sum(b => b.Stresses.Catastrophe)), Sum(b => Math.Max(0, b.Row.Morbidity)),
+            Sum(b => b.Row.Lapse), Math.Max(0, Sum(b => b.Stresses.Expense))];
+    }
+
+    /// <summary>r.25: the MOCE share of each sub-risk's capital requirement over the part's blocks, in the
+    /// order of Sch. 7 Table 1 (mortality, longevity, morbidity, expense, level and trend lapse).</summary>
+    private static double[] MoceCharges(IEnumerable<LifeBlock> part, double share) =>
+        [share * part.Sum(b => Math.Max(0, b.Stresses.Mortality)), share * part.Sum(b => Math.Max(0, b.Stresses.Longevity)),
+         share * part.Sum(b => Math.Max(0, b.Row.Morbidity)), share * Math.Max(0, part.Sum(b => b.Stresses.Expense)),
+         share * part.Sum(b => b.Stresses.LevelTrend)];
 
     /// <summary>The rate the stressed reserve is discounted at: the block's own HKRBC curve at its weighted term.</summary>
     private double LifeRate(LiabilityInput l, double matchingAdjustment, out string source)

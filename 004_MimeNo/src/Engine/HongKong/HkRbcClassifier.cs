@@ -841,7 +841,7 @@ public static class HkRbcClassifier
                    "eib", "eif", "isdb", "iffim", "miga", "aiib");
     }
 
-    private static bool IsAny(this string text, params string[] words)
+    internal static bool IsAny(this string text, params string[] words)
     {
         // A plain ordinal substring test: "port" would match "report", which is why port is
         // checked as a whole word instead.
