@@ -191,7 +191,7 @@ internal sealed class CrossCalculation
                     // unless a duration is entered; for interest rate risk only.
                     line?.Duration is not null
                         ? null
-                        : FixedIncomeDurations.FloatingRateDuration(_run, asset, result)?.Duration,
+                        : FixedIncomeDurations.FloatingRateDuration(_run, asset, result)?.Value,
                 InterestRateSensitive = CanadaInterestRevaluation.AssetIsInterestSensitive(asset)
             };
 

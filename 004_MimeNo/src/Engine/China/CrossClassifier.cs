@@ -403,7 +403,7 @@ public static class CrossClassifier
                     || (FundLookThroughValuation.KindFromLookThrough(result?.LookThroughExposures ?? new List<FundLookThroughExposure>()) is null && declaredPropertyFund);
                 // When no kind is recovered, the evidence text defaults to the declared-fund
                 // wording used in the bases below.
-                var evidence = FundLookThroughValuation.KindFromLookThrough(result?.LookThroughExposures ?? new List<FundLookThroughExposure>())?.Evidence
+                var evidence = FundLookThroughValuation.KindFromLookThrough(result?.LookThroughExposures ?? new List<FundLookThroughExposure>())?.Basis
                               ?? "real estate fund (PropertyType or fund type Property Fund)";
                 if (overseas)
                 {
@@ -468,9 +468,9 @@ public static class CrossClassifier
                     // gets the mixed fund factor here.
                     return surface.Kind switch
                     {
-                        FundLookThroughValuation.WholeFundKind.Equity => ("Fund — equity", fromClass + ": " + surface.Evidence),
-                        FundLookThroughValuation.WholeFundKind.FixedIncome => ("Fund — bond", fromClass + ": " + surface.Evidence.Replace("fixed income fund", "bond fund", StringComparison.Ordinal)),
-                        _ => ("Fund — mixed, commodity or derivative", fromClass + ": " + surface.Evidence),
+                        FundLookThroughValuation.WholeFundKind.Equity => ("Fund — equity", fromClass + ": " + surface.Basis),
+                        FundLookThroughValuation.WholeFundKind.FixedIncome => ("Fund — bond", fromClass + ": " + surface.Basis.Replace("fixed income fund", "bond fund", StringComparison.Ordinal)),
+                        _ => ("Fund — mixed, commodity or derivative", fromClass + ": " + surface.Basis),
                     };
                 }
                 if (Has("equity", "stock", "股票"))
