@@ -26,7 +26,7 @@ internal sealed partial class LagicCalculation
         {
             // Entries whose combined magnitude is below the tolerance are dropped before
             // accumulation, so they never create a position.
-            if ((Math.Abs(assets) + Math.Abs(liabilities) + Math.Abs(derivatives)) < GeneratedModel.LagicTolerance)
+            if ((Math.Abs(assets) + Math.Abs(liabilities) + Math.Abs(derivatives)) < 1e-9)
             {
                 return;
             }
@@ -336,6 +336,9 @@ internal sealed partial class LagicCalculation
             // held under (c), the bank share of them, and A$22m.
             case "Bank deposit":
             {
+                bool Bank(LagicAssetChargeResult item) =>
+                    string.Equals(item.Counterparty, counterparty, StringComparison.OrdinalIgnoreCase)
+                    && item.ConcentrationClass == "APRA-regulated — short term (bank bills, NCDs, guarantees)";
                 double deposit = LagicFactors.LifeDepositShare(_book).Value;
                 double bank = LagicFactors.LifeBankShare(_book).Value;
                 // Bank holdings are summed over all asset rows, not only this fund's.

@@ -23,7 +23,7 @@ internal sealed partial class LagicCalculation
     private readonly List<LifeBlock> _lifeBlocks = new();
     private string _dividendYieldSource = string.Empty;
     private readonly Dictionary<string, double> _equityShares = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (bool Up, bool Down, bool ZeroUniversalLife)> _directions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (bool RealInterestUp, bool InflationUp, bool CurrencyAppreciation)> _directions = new(StringComparer.OrdinalIgnoreCase);
 
     public LagicCalculation(RunModel run, CalculationPackage shared)
     {

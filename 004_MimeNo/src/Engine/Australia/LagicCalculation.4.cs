@@ -298,4 +298,54 @@ internal sealed partial class LagicCalculation
         // each block was prepared with.
         Fund("Company").InsuranceRiskCharge = S.OutstandingClaimsRiskCharge + S.PremiumsLiabilityRiskCharge;
     }
+
+    /// <summary>GPS 116: the insurance concentration risk charge, the largest of the natural perils vertical and
+    /// horizontal requirements, the other accumulations vertical requirement and the LMI concentration risk charge,
+    /// from the LAGIC tab items; an entered charge replaces them. Booked to the company fund.</summary>
+    private void CalculateInsuranceConcentration()
+    {
+        if (_inputs.Item("InsuranceConcentrationRiskCharge") is { } entered)
+        {
+            S.InsuranceConcentrationRiskCharge = Math.Max(0, entered);
+            S.InsuranceConcentrationSource = "LAGIC tab, InsuranceConcentrationRiskCharge";
+        }
+        else
+        {
+            bool Has(params string[] keys) => keys.Any(x => _inputs.Item(x) is not null);
+            // The vertical requirement: the larger of the PML net of its recoveries and the net
+            // whole-of-portfolio loss, less the inwards reinstatement premiums, plus the cost of
+            // reinstating the cover.
+            if (Has("NaturalPerilPml", "NetWholeOfPortfolioLoss"))
+                S.NaturalPerilVertical = Math.Max(0, Math.Max(Item("NaturalPerilPml") - Item("NaturalPerilRecoveries"), Item("NetWholeOfPortfolioLoss"))
+                    - Item("NaturalPerilReinstatementPremiums") + Item("NaturalPerilReinstatementCost"));
+            // The horizontal requirement: the larger of three 1-in-10-year and four 1-in-6-year
+            // events net of recoveries, with reinstatement, less the premiums liability allowance.
+            if (Has("H3EventLoss", "H4EventLoss"))
+            {
+                double h3 = LagicFactors.HorizontalH3Events(_book).Value * Item("H3EventLoss") - Item("H3Recoveries") + Item("H3ReinstatementCost");
+                double h4 = LagicFactors.HorizontalH4Events(_book).Value * Item("H4EventLoss") - Item("H4Recoveries") + Item("H4ReinstatementCost");
+                S.NaturalPerilHorizontal = Math.Max(0, Math.Max(h3, h4) - Item("PremiumsLiabilityOffset"));
+            }
+            if (Has("OtherAccumulationPml", "OtherAccumulationRecoveries", "OtherAccumulationReinstatementCost"))
+                S.OtherAccumulationsVertical = Math.Max(0, Item("OtherAccumulationPml") - Item("OtherAccumulationRecoveries") + Item("OtherAccumulationReinstatementCost"));
+            // The LMI charge: the downturn PML less the allowable reinsurance (at most its cap of the
+            // PML) and the net premiums liability, at least the floor share of the PML.
+            if (Item("LmiPml") is var pml && pml > 0)
+            {
+                double allowable = Math.Min(Math.Max(0, Item("LmiReinsurance")), LagicFactors.LmiReinsuranceCap(_book).Value * pml);
+                S.LmiConcentrationRiskCharge = Math.Max(pml - allowable - Math.Max(0, Item("LmiPremiumsLiabilityDeduction")), LagicFactors.LmiFloor(_book).Value * pml);
+            }
+            var requirements = new[]
+            {
+                ("natural perils vertical requirement", S.NaturalPerilVertical), ("natural perils horizontal requirement", S.NaturalPerilHorizontal),
+                ("other accumulations vertical requirement", S.OtherAccumulationsVertical), ("LMI concentration risk charge", S.LmiConcentrationRiskCharge)
+            };
+            var largest = requirements.MaxBy(x => x.Item2);
+            S.InsuranceConcentrationRiskCharge = Math.Max(0, largest.Item2);
+            S.InsuranceConcentrationSource = S.InsuranceConcentrationRiskCharge > 0
+                ? $"GPS 116: the largest requirement, the {largest.Item1}"
+                : "No GPS 116 items on the LAGIC tab: 0";
+        }
+        Fund("Company").InsuranceConcentrationRiskCharge = S.InsuranceConcentrationRiskCharge;
+    }
 }

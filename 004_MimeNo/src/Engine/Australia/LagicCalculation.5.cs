@@ -149,15 +149,10 @@ internal sealed partial class LagicCalculation
         // For example, years 2 at 5% gives pandemic × (0.9524 + 0.9070).
         var pandemicAdd = pandemic * Enumerable.Range(0, (int)Math.Round(years)).Sum(y => Math.Pow(v, y + 1));
 
-        double stressedValue(LicatShock shock) => LicatLiabilityModel.PresentValue(
-            LicatLiabilityModel.Project(_run, l, kind, shock, rate, true).Cashflows
-                .Select(c => new Cashflow { Amount = c.Outflow * k, TimeYears = c.TimeYears }).ToList());
-
-        // At or past the maximum age the mortality rate is 1. Below it, the stressed rate is
-        // capped at 1, so a large ratio cannot give a probability above certainty.
-        double mortality(double ageYear, double ratio)
-            => ageYear >= LicatLiabilityModel.MaximumMortalityAge ? 1d
-                : Math.Min(1d, baseline.Decrements.Mortality(ageYear) * ratio);
+        // A stress is the rise in the block's liability: the stressed present value less the
+        // unstressed one, in the reporting currency at the block's scale.
+        double stressedValue(LicatShock shock) =>
+            (LicatLiabilityModel.Project(_run, l, kind, shock, rate, true).PresentValue - baseline.PresentValue) * k;
 
         var falseClaims = 0d;
         var morbidity = 0d;
@@ -183,21 +178,23 @@ internal sealed partial class LagicCalculation
             lapseLow = stressedValue(new LicatShock { Lapse = _ => 1d - lapse });
         }
 
-        var mortalityHigh = stressedValue(new LicatShock { Mortality = ageYear => mortality(ageYear, 1d + mr) });
-        var futureHigh = stressedValue(new LicatShock { Mortality = ageYear => mortality(ageYear, 1d + mf) });
+        // The projection caps each stressed mortality rate at 1 and sets it to 1 at the maximum
+        // age. Random mortality applies in the first year, future mortality in every year.
+        var mortalityHigh = stressedValue(new LicatShock { Mortality = year => year == 0 ? 1d + mr : 1d });
+        var futureHigh = stressedValue(new LicatShock { Mortality = _ => 1d + mf });
         var pandemicAal = stressedValue(new LicatShock { FirstYearMortalityAddition = pandemicAdd });
-        var longevityAal = stressedValue(new LicatShock { Mortality = ageYear => mortality(ageYear, 1d + longevity) });
+        var longevityAal = stressedValue(new LicatShock { Mortality = _ => 1d - longevity });
 
         return new LifeStresses(
-            mortalityHigh,
             futureHigh,
+            mortalityHigh,
             morbidity,
             falseClaims,
             pandemicAal,
             longevityAal,
             lapseHigh,
             lapseLow,
-            stressedValue(new LicatShock { Expense = ageYear => ageYear == 0 ? expense : 0d }));
+            stressedValue(new LicatShock { Expense = _ => 1d + expense }));
     }
 
     /// <summary>
@@ -386,8 +383,8 @@ internal sealed partial class LagicCalculation
             var shareOfBook = ratio * assetScale;
             // Without an entry for the fund, picked is the default value, so both the rate and the
             // statutory direction fall back to down.
-            var ratesUp = _directions.TryGetValue(f.Fund, out var picked) && picked.AssetsUp;
-            var statutoryUp = picked.StatutoryUp;
+            var ratesUp = _directions.TryGetValue(f.Fund, out var picked) && picked.RealInterestUp;
+            var statutoryUp = picked.InflationUp;
             var combinedStresses = new List<LifeStresses>();
             foreach (var block in blocks)
             {

@@ -145,25 +145,33 @@ internal sealed partial class LagicCalculation
         var curves = new MimeNo.Models.RegimeCurveSet(_run.RegimeCurves);
         DescribeCurves(curves);
         MimeNo.Engine.Canada.CanadaRevaluation real, inflation;
+        // Each currency's base curve: its LAGIC risk-free curve where supplied, else the run's.
+        Func<double, double> Base(string currency, Func<double, double> market) => curves.Curve("LAGIC", currency, "RiskFree") ?? market;
+        bool Own(string currency) => curves.Has("LAGIC", currency, "RiskFree");
         try
         {
-            // The real-rate shock is max(0.03, factor × 0.25) one way and min(0.02, factor × 0.20)
-            // the other. For example, factor 0.04 gives 0.03 and 0.008.
+            // The real-rate shock is max(3%, r) × 25% up and max(3%, r) × 20% down, each at most
+            // 200 bp. For example, a rate of 4% gives +100 bp and −80 bp.
             real = MimeNo.Engine.Canada.CanadaInterestRevaluation.Revalue(
-                _run, _shared, (currency, factor) => curves.Has("LAGIC", currency, "RiskFree")
-                    ? curves.Resolve("LAGIC", currency, "RiskFree").Shocked(Math.Max(0.03d, factor * 0.25d), Math.Min(0.0200d, factor * 0.20d), _run.AsOfDate)
-                    : new CurveSet(_run.Curves, false).Build("RiskFree", risk => new YieldCurve(risk, currency, _run.AsOfDate)),
-                isInflationLinked: _ => true, failOnMissingCurve: false);
-            var market = new CurveSet(_run.Curves, false);
-            // Only the inflation-linked currency gets an inflation shift. The shift is +125 bp,
-            // and −100 bp when the 2-year rate is below 2%, otherwise −50 bp. Every other currency
-            // returns null.
+                _run, _shared, (currency, term, market) =>
+                {
+                    double rate = Base(currency, market)(term);
+                    return (rate, rate + Math.Min(0.0200d, Math.Max(0.03d, rate) * 0.25d), rate - Math.Min(0.0200d, Math.Max(0.03d, rate) * 0.20d));
+                }, null, Own);
+            // Only the home currency's expected inflation is stressed, with its nominal rates: +125 bp,
+            // and −100 bp when its 2-year rate is below 2%, otherwise −50 bp. Every other currency
+            // keeps its rates; the inflation curves move with the nominal ones.
+            double? homeFall = null;
             inflation = MimeNo.Engine.Canada.CanadaInterestRevaluation.Revalue(
-                _run, _shared, (currency, _) => market.Build("RiskFree", risk => new YieldCurve(risk, currency, _run.AsOfDate)),
-                isInflationLinked: _ => true, failOnMissingCurve: false,
-                inflationShift: (currency, _) => currency == MimeNo.Engine.Canada.CanadaInterestRevaluation.InflationLinkedCurrency
-                    ? (curve => curve.Shocked(0.0125d, -(curve.Y(2) < 0.02 ? 0.0100d : 0.0050d), _run.AsOfDate))
-                    : null);
+                _run, _shared, (currency, term, market) =>
+                {
+                    var curve = Base(currency, market);
+                    double rate = curve(term);
+                    if (!currency.Equals(_home, StringComparison.OrdinalIgnoreCase)) return (rate, rate, rate);
+                    homeFall ??= curve(2) < 0.02 ? 0.0100d : 0.0050d;
+                    return (rate, rate + 0.0125d, rate - homeFall.Value);
+                }, null, Own,
+                inflation: (currency, _) => currency.Equals(_home, StringComparison.OrdinalIgnoreCase) ? (0.0125d, -(homeFall ?? 0.0050d)) : (0d, 0d));
         }
         catch (Exception ex) when (SolvencyCalculationEngine.IsRegimeCalculationFailure(ex))
         {

@@ -37,16 +37,19 @@ internal sealed partial class LagicCalculation
             var sfts = _out.SecuritiesFinancingTransactions.Where(s => s.Fund == f.Fund).ToList();
             var liabilities = _out.Liabilities.Where(l => l.Fund == f.Fund).ToList();
             var currencies = _out.CurrencyPositions.Where(p => p.Fund == f.Fund).ToList();
-            var rateUp = Positions(a => a.InterestRateUp, d => d.InterestRateUp, s => s.InterestRateUp, l => l.InterestRateUp, ref assets, ref derivatives, ref sfts, ref liabilities);
-            var rateDown = Positions(a => a.InterestRateDown, d => d.InterestRateDown, s => s.InterestRateDown, l => l.InterestRateDown, ref assets, ref derivatives, ref sfts, ref liabilities);
-            var inflationUp = Positions(a => a.InflationRateUp, d => d.InflationRateUp, s => s.InflationRateUp, l => l.InflationRateUp, ref assets, ref derivatives, ref sfts, ref liabilities);
-            var inflationDown = Positions(a => a.InflationRateDown, d => d.InflationRateDown, s => s.InflationRateDown, l => l.InflationRateDown, ref assets, ref derivatives, ref sfts, ref liabilities);
-            double foreignAssets = currencies.Sum(p => p.ForeignAssets), foreignLiabilities = currencies.Sum(p => p.ForeignLiabilities);
-            double currencyRiskAssets = Math.Max(0, assets.Sum(a => a.SurplusLoss) + derivatives.Sum(d => d.SurplusLoss));
-            double exposedAssets = Math.Max(0, assets.Sum(a => a.SurplusLoss));
-            double eligibleAssets = assets.Sum(a => a.SurplusLoss);
-            double eligibleLiabilities = liabilities.Sum(l => l.SurplusLoss);
-            double equityRiskBase = assets.Where(a => a.SourceSegment == "100% passed to policyholders").Sum(EquityShareOf);
+            var rateUp = Positions(a => a.RealInterestUpChange, d => d.RealInterestUpChange, s => s.RealInterestUpChange, l => l.RealInterestUpChange, ref assets, ref derivatives, ref sfts, ref liabilities);
+            var rateDown = Positions(a => a.RealInterestDownChange, d => d.RealInterestDownChange, s => s.RealInterestDownChange, l => l.RealInterestDownChange, ref assets, ref derivatives, ref sfts, ref liabilities);
+            var inflationUp = Positions(a => a.InflationUpChange, d => d.InflationUpChange, s => s.InflationUpChange, l => l.InflationUpChange, ref assets, ref derivatives, ref sfts, ref liabilities);
+            var inflationDown = Positions(a => a.InflationDownChange, d => d.InflationDownChange, s => s.InflationDownChange, l => l.InflationDownChange, ref assets, ref derivatives, ref sfts, ref liabilities);
+            // The currency losses are summed currency by currency, with no offset between them.
+            double foreignAssets = currencies.Sum(p => p.AppreciationLoss), foreignLiabilities = currencies.Sum(p => p.DepreciationLoss);
+            double currencyRiskAssets = Math.Max(0, assets.Sum(a => a.EquityLoss) + derivatives.Sum(d => d.EquityLoss));
+            double exposedAssets = Math.Max(0, assets.Sum(a => a.PropertyLoss));
+            double eligibleAssets = assets.Sum(a => a.CreditSpreadLoss);
+            double eligibleLiabilities = liabilities.Sum(l => l.IlliquidityPremiumGain);
+            // The default factors alone on the spread holdings: the floor of the life spread stress.
+            double equityRiskBase = assets.Where(a => a.SpreadDefaultFactor is not null)
+                .Sum(a => a.Exposure * (1 - EquityShareOf(a)) * a.SpreadDefaultFactor!.Value * (1 - a.PolicyholderShare));
             // For life, the spread stress is the larger of net assets after the illiquidity
             // premium offset and the default-factor base. It is floored at zero when passed on.
             // For non-life, it is the eligible assets floored at zero.
@@ -54,10 +57,10 @@ internal sealed partial class LagicCalculation
             // Unlike the other stresses, default adds the signed surplus losses of every row type
             // without a floor. Only the default fund also carries the shared items from the
             // inputs.
-            double defaultStress = assets.Sum(a => a.SurplusLoss)
-                                    + derivatives.Sum(d => d.SurplusLoss)
-                                    + sfts.Sum(s => s.SurplusLoss)
-                                    + liabilities.Sum(l => l.SurplusLoss)
+            double defaultStress = assets.Sum(a => a.DefaultLoss)
+                                    + derivatives.Sum(d => d.DefaultCharge)
+                                    + sfts.Sum(s => s.DefaultCharge)
+                                    + liabilities.Sum(l => l.ReinsuranceDefaultCharge)
                                     + (f.Fund == DefaultFund ? sharedStresses : 0);
             var agg = LagicEngine.AggregateAssetStresses(Optional(rateUp), Optional(rateDown), Optional(inflationUp), Optional(inflationDown),
                 foreignAssets, foreignLiabilities, currencyRiskAssets, exposedAssets, Math.Max(0, hedgeFundStress), defaultStress, correlation);
@@ -78,8 +81,8 @@ internal sealed partial class LagicCalculation
                 "Expected inflation and nominal rates +125 bp; indexed items unchanged");
             AddStressPolicyholderBlock(names[1], "Down", inflationDown, Optional(inflationDown), 1, !agg.InflationUp,
                 "−50 bp to −100 bp with the nominal rate");
-            double totalForeignAssets = currencies.Sum(p => p.ForeignAssets);
-            double totalForeignLiabilities = currencies.Sum(p => p.ForeignLiabilities);
+            double totalForeignAssets = currencies.Sum(p => p.Assets + p.Derivatives);
+            double totalForeignLiabilities = currencies.Sum(p => p.Liabilities);
             double appreciation = LagicFactors.CurrencyAppreciation(_book, IsLife).Value;
             double depreciation = LagicFactors.CurrencyDepreciation(_book, IsLife).Value;
             // Appreciation shrinks foreign items by the appreciation factor, and depreciation
@@ -105,6 +108,15 @@ internal sealed partial class LagicCalculation
                     : "Table 1 spreads and default factors");
             AddStressPolicyholderBlock("Default", "", (-defaultStress, 0), defaultStress, 1, true,
                 f.Fund == DefaultFund && sharedStresses > 0 ? $"Including {sharedStresses:N0} on the LAGIC tab items" : "Added outside the square root");
+
+            // One row of the stresses table for this fund: the asset and liability changes, the
+            // loss that feeds the aggregation and whether the direction is the one aggregated.
+            void AddStressPolicyholderBlock(string stress, string direction, (double Assets, double Liabilities) change, double charge, int sign, bool used, string note) =>
+                _out.Stresses.Add(new LagicStressResult
+                {
+                    Order = ++order, Fund = f.Fund, Stress = stress, Direction = direction, Sign = sign, AssetChange = change.Assets,
+                    LiabilityChange = change.Liabilities, Charge = charge, UsedInAggregation = used, Note = note
+                });
         }
         var fundResults = _funds.Values.ToList();
         double total = fundResults.Sum(f => f.AssetRiskBeforeTax);
@@ -152,6 +164,10 @@ internal sealed partial class LagicCalculation
         S.DefaultStress = DirectionUp("Default", "");
     }
 
+    /// <summary>A stress's charge in one direction, summed over the funds.</summary>
+    private double DirectionUp(string stress, string direction) =>
+        _out.Stresses.Where(x => x.Stress == stress && x.Direction == direction).Sum(x => x.Charge);
+
     private double EquityShareOf(LagicAssetChargeResult a)
         => _equityShares.GetValueOrDefault(a.AssetId);
     private void Pos(string fund, string currency, double assets, double liabilities, double derivatives,
@@ -166,7 +182,7 @@ internal sealed partial class LagicCalculation
         // A missing key starts from zero, so repeated calls for the same fund and currency add up.
         positions[key] = (value.Assets + assets, value.Liabilities + liabilities, value.Derivatives + derivatives);
     }
-    private void Component(string id, string group, string text, double amount, string note = "")
+    private void ComponentRow(string id, string group, string text, double amount, string note = "")
         => _out.Components.Add(new CanadaComponentResult
         {
             Order = _out.Components.Count + 1,

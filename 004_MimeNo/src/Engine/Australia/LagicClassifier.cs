@@ -107,7 +107,7 @@ public static class LagicClassifier
     /// the line, then the counterparty's ICS rating category (1 to 7), then its credit quality step,
     /// and then 5.
     /// </summary>
-    public static (string Grade, string Source) TradeGrade(LagicTradeLineInput? line, int? icsCategory, int? cqs)
+    public static (string Grade, string Source) TradeGrade(LagicTradeLineInput? line, int? icsCategory, int? cqs = null)
     {
         if (!string.IsNullOrWhiteSpace(line?.CounterpartyGrade))
         {
