@@ -16,7 +16,7 @@ internal sealed partial class SgRbcCalculation
     {
         var curves = new RegimeCurveSet(_run.RegimeCurves);
         DescribeCurves(curves);
-        var controlled = new CanadaInterestRevaluation.CurveBuilder(curves);
+        var controlled = new CanadaInterestRevaluation.CurveBuilder(new CurveScope { curves = curves, calculation = this }.RatesAt);
         CanadaRevaluation results;
         var data = new Dictionary<string, CanadaRevaluedValue>(StringComparer.OrdinalIgnoreCase);
         var failures = new List<string>();
@@ -51,7 +51,7 @@ internal sealed partial class SgRbcCalculation
                 if (sample.MatchingAdjustment is double m)
                     matchingAdjustment = (_, tenor) => double.IsFinite(tenor) ? m : tenor;
                 else
-                    matchingAdjustment = (_, tenor) => double.IsFinite(tenor) ? DefaultMatchingAdjustment(sample) : tenor;
+                    matchingAdjustment = (_, tenor) => double.IsFinite(tenor) ? LiabilitySpread(sample, tenor) : tenor;
                 var adjusted = CanadaInterestRevaluation.Revalue(subset, _shared, controlled, matchingAdjustment, _ => true, false);
                 // The value from this pass wins over the first pass when a liability is looked up.
                 foreach (var (key, value) in adjusted.Liabilities) data[key] = value;

@@ -657,7 +657,7 @@ internal sealed partial class SgRbcCalculation
             {
                 return;
             }
-            double exposure = set.Sum(SgRbcCalculation.dhd);
+            double exposure = set.Sum(SgRbcCalculation.AssetCurrencyExposure);
             // An explicit absolute limit replaces the share-based one entirely. Otherwise the
             // limit is the share of the base, but never below the minimum floor. For example,
             // share 0.1 of a base of 30 million gives 3 million, so a 5 million floor applies. An
@@ -681,7 +681,7 @@ internal sealed partial class SgRbcCalculation
                 // limits.
                 a.allocation[r.AssetId] = Math.Max(
                     a.allocation.GetValueOrDefault(r.AssetId),
-                    excess * SgRbcCalculation.dhd(r) / exposure);
+                    excess * SgRbcCalculation.AssetCurrencyExposure(r) / exposure);
             }
 
             // A row is added only when there is a real excess, and its Order continues the shared

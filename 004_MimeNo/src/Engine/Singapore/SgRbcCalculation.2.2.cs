@@ -36,14 +36,9 @@ internal sealed partial class SgRbcCalculation
         var s = new double[9];
         double gross(LicatShock shock)
         {
-            var r = LicatLiabilityModel.Project(_run, l, kind, shock, rate,
-                exitAtDeath: true);
-            // Only the risk movement.
-            return LicatShock.RiskRise(r.OutflowPresentValue, baseline.OutflowPresentValue)
-                ? CanadaMath.Clamp(r.PresentValue - baseline.PresentValue, 0.0,
-                    LicatShock.RiskMeasuredRise(r.OutflowPresentValue,
-                        baseline.OutflowPresentValue, baseline.PresentValue)) * k
-                : 0.0;
+            var r = LicatLiabilityModel.Project(_run, l, kind, shock, rate, true);
+            // Only the risk movement: the rise in the liability over the baseline, never a credit.
+            return Math.Max(0.0, (r.PresentValue - baseline.PresentValue) * k);
         }
 
         // 4.2.19(a) / (b)(ii) / Table 4.
@@ -81,8 +76,8 @@ internal sealed partial class SgRbcCalculation
         // 4.2.19(d) — one-off expense increase, the first model year with its own factor.
         double first = SgRbcFactors.ExpenseFirstYear(_book).Value;
         double later = SgRbcFactors.ExpenseLater(_book).Value;
-        // Model year 1 takes the first-year factor; every later year takes the other.
-        s[6] = gross(new LicatShock { Expense = y => 1.0 + (y == 1 ? first : later) });
+        // The first model year (year 0) takes the first-year factor; every later year takes the other.
+        s[6] = gross(new LicatShock { Expense = y => 1.0 + (y <= 0 ? first : later) });
 
         // 4.2.21 — the lapse shocks up and down and the mass lapse: on the supplied surrender
         // value where given (4.2.21(a)(iii)), otherwise as an immediate surrender of the

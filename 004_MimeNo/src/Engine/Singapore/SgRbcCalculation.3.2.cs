@@ -40,14 +40,14 @@ internal sealed partial class SgRbcCalculation
     /// <summary>
     /// Order is 1-based and follows the order in which components are added.
     /// </summary>
-    private void Component(string id, string group, string text, double amount, string note = "")
+    private void Add(string id, string group, string text, double amount, string note = "")
         => _out.Components.Add(new CanadaComponentResult { Order = _out.Components.Count + 1, ComponentId = id, Group = group,
             Component = text, Amount = amount, Note = note });
 
     /// <summary>
     /// This sums index i of the nine life entries across all portfolios.
     /// </summary>
-    private double Life(int i) => _portfolios.Values.Sum(x => x.Life[i]);
+    private double LifeAmount(int i) => _portfolios.Values.Sum(x => x.Life[i]);
 
     // One portfolio's charges and capital requirements.
     private sealed class PortfolioState

@@ -18,7 +18,7 @@ internal sealed partial class SgRbcCalculation
         double premiumExcess = liabInScope.Where(x => x.Business == "General" && x.Component == "Premium liability").Sum(x => x.PolicyLiability - x.NetBestEstimate - x.Pad);
         double valuationAdjustment = Item("ValuationAdjustment");
 
-        double mainAdjusted = SgRbcItemCatalog.AdjustedFundOf(_mainFund);
+        string mainAdjusted = SgRbcItemCatalog.AdjustedFundOf(_mainFund);
 
         var derivativesById = CanadaCommon.ById(_shared.Derivatives, x => x.Id);
         var sftsById = CanadaCommon.ById(_shared.SecuritiesFinancingTransactions, x => x.Id);
@@ -295,4 +295,7 @@ internal sealed partial class SgRbcCalculation
         step.AddStep("NegativeReserves", "Add: allowance for negative reserves", string.Empty, S.NegativeReserveAllowance, _inputs.Item("NegativeReserveAllowance") is null ? "Negative reserves of the HRGs remaining after the C1 shocks (Appendix 5E C)" : "SGRBC tab, NegativeReserveAllowance");
         step.AddStep("FinancialResources", "Financial resources", string.Empty, S.FinancialResources, "Tier 1 + Tier 2 + regulatory adjustment (5.1(b))");
     }
+
+    /// <summary>An SGRBC tab amount that counts one way only: the item, not below zero.</summary>
+    private double ResidualValue(string key) => Math.Max(0d, Item(key));
 }

@@ -41,6 +41,7 @@ internal sealed partial class SgRbcCalculation
     {
         var min = SgRbcFactors.ConcentrationMinimumSgd(_book).Value * _sgd;
         var inputs = CanadaCommon.ById(_run.Assets, x => x.Id); var order = 0;
+        var issuers = new ConcentrationScope { calculation = this, inputs = inputs };
         var anyExceeded = false;
         // Funds not found in AdjustedFunds get index -1, so they are processed before the listed
         // funds.
@@ -77,10 +78,10 @@ internal sealed partial class SgRbcCalculation
             }
 
             foreach (var g in rows.Where(x => IsCounterpartyConcentration(x.Category))
-                .GroupBy(x => x.IssuerKey(), StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
+                .GroupBy(issuers.IssuerOf, StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
             {
                 var members = g.ToList();
-                var name = members.Select(Name).FirstOrDefault(x => x.Length > 0) ?? "";
+                var name = members.Select(issuers.CounterpartyTypeOf).FirstOrDefault(x => x.Length > 0) ?? "";
                 // If no row carries a name, the counterparty type is inferred from the categories
                 // and the issuer text.
                 if (name.Length == 0) name = InferCounterpartyType(members, inputs);
@@ -100,17 +101,17 @@ internal sealed partial class SgRbcCalculation
             var equity = rows.Where(x => SgRbcItemCatalog.IsEquity(x.Category)).ToList();
             foreach (var g in equity.Where(x => x.Category == "Equity — listed in Singapore"
                     || x.Category == "Equity — listed in other developed markets")
-                .GroupBy(x => x.IssuerKey(), StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
+                .GroupBy(issuers.IssuerOf, StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
                 Exceed("(2)(a) Listed equity security", g.Key, g.ToList(), SgRbcFactors.ConcentrationListedEquity(_book).Value);
             var unlisted = equity.Where(x => x.Category == "Equity — unlisted").ToList();
-            foreach (var g in unlisted.GroupBy(x => x.IssuerKey(), StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
+            foreach (var g in unlisted.GroupBy(issuers.IssuerOf, StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
                 Exceed("(2)(b) Unlisted equity", g.Key, g.ToList(), SgRbcFactors.ConcentrationUnlistedEquity(_book).Value);
             Exceed("(2)(c) Unlisted equities in aggregate", "", unlisted, SgRbcFactors.ConcentrationUnlistedEquityAggregate(_book).Value);
             foreach (var r in rows.Where(x => SgRbcItemCatalog.IsCis(x.Category) || x.Category == "Property — REIT or property fund without look-through"))
                 Exceed("(2)(d) Collective investment scheme", r.AssetName, [r], SgRbcFactors.ConcentrationCis(_book).Value);
 
             var loans = rows.Where(x => x.Category == "Loan — secured against a property").ToList();
-            foreach (var g in loans.GroupBy(x => x.IssuerKey(), StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
+            foreach (var g in loans.GroupBy(issuers.IssuerOf, StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
                 Exceed("(3)(a) Unsecured loans to a single counterparty", g.Key, g.ToList(), SgRbcFactors.ConcentrationUnsecuredLoan(_book).Value);
             Exceed("(3)(b) Unsecured loans in aggregate", "", loans, SgRbcFactors.ConcentrationUnsecuredLoans(_book).Value);
 
@@ -177,6 +178,19 @@ internal sealed partial class SgRbcCalculation
             ? $"Tables 2-I and 2-II applied to the Assets rows of each participating fund and adjusted fund (and outside the insurance funds — model assumption): {_out.Concentrations.Count} limit(s) exceeded; an asset over several limits counts once, at its largest excess"
             : "Tables 2-I and 2-II applied to the Assets rows: no limit exceeded";
     }
+
+    /// <summary>
+    /// A row's value for the limits and their base (paragraphs 16–16A): the positive balance sheet value
+    /// without the unit reserve backing; the reinsurers' share rows count nothing.
+    /// </summary>
+    private static double BalanceSheetValue(SgRbcAssetChargeResult r) =>
+        r.Category == "Reinsurers' share of policy liabilities" ? 0 : Math.Max(0, r.BalanceSheetValue) * (1 - r.UnitReserveShare);
+
+    /// <summary>Table 2-I (1): the exposures to a single counterparty, its debt securities, deposits, loans and
+    /// receivables.</summary>
+    private static bool IsCounterpartyConcentration(string category) =>
+        SgRbcItemCatalog.IsDebtSecurity(category)
+        || category is "Bank deposit" or "Loan" or "Other receivable or intra-group balance";
 
     private static string InferCounterpartyType(List<SgRbcAssetChargeResult> rows, Dictionary<string, AssetInput> inputs)
     {

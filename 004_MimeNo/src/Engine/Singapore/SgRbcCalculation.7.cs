@@ -147,7 +147,7 @@ internal sealed partial class SgRbcCalculation
         BuildComponents();
         // Partial only replaces Complete; any other status and its existing StatusText stay as
         // they are.
-        if (S.Status == CanadaCalculationStatus.Complete && _out.CoverageIssues.Any(i => i.Status == CanadaCalculationStatus.Partial))
+        if (S.Status == CanadaCalculationStatus.Complete && _out.CoverageIssues.Any(i => i.Severity == "Warning"))
             S.Status = CanadaCalculationStatus.Partial;
         // Any type other than General or Composite is labelled a life insurer.
         string entityType = _type switch { "General" => "general insurer", "Composite" => "composite insurer", _ => "life insurer" };

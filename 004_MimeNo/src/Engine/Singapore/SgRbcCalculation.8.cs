@@ -8,7 +8,7 @@ internal sealed partial class SgRbcCalculation
 {
     private void CalculateLifeInsurance()
     {
-        var rows = _out.Liabilities.Where(x => SgRbcClassifier.IsInsurance(x.LiabilityClass)).ToList();
+        var rows = _out.Liabilities.Where(x => x.LiabilityKind != "Other liability" && x.Business == "Life").ToList();
         double? supplied = _inputs.Item("LifeInsuranceRiskRequirement");
         double skippedPad = 0.0;
         foreach (var row in rows)
@@ -56,7 +56,7 @@ internal sealed partial class SgRbcCalculation
             double rate = LifeRate(l, row, out string source);
             row.DiscountRate = rate;
             row.DiscountRateSource = source;
-            var model = LicatLiabilityModel.Project(_run, l, kind, LicatShock.None, rate, exitAtDeath: true);
+            var model = LicatLiabilityModel.Project(_run, l, kind, LicatShock.None, rate, true);
             var scaled = ModelScale(l, model, rate);
             row.ModelScale = scaled.Item1;
             row.ModelScaleNote = scaled.Item2;
@@ -65,8 +65,7 @@ internal sealed partial class SgRbcCalculation
             double scale = fx * (row.ModelScale ?? 1.0);
             var modelled = guarantee ? Guaranteed(l) : l;
             var baseline = guarantee
-                ? LicatLiabilityModel.Project(_run, modelled, kind, LicatShock.None, rate,
-                    exitAtDeath: true)
+                ? LicatLiabilityModel.Project(_run, modelled, kind, LicatShock.None, rate, true)
                 : model;
             row.ModelPresentValue = baseline.PresentValue * scale;
             // The guaranteed share of the projected liability, held within 0..1; e.g. a guaranteed

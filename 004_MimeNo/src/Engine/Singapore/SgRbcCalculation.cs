@@ -212,7 +212,7 @@ internal sealed partial class SgRbcCalculation
                 var offeror = SgRbcItemCatalog.IsSecuritisation(category);
                 if (offeror)
                 {
-                    classCode = SgRbcItemCatalog.NormalizeClass(line?.CounterpartyClass, shortTerm: false);
+                    classCode = SgRbcItemCatalog.NormalizeClass(line?.CounterpartyClass, allowShortTerm: false);
                     // An empty offeror class is stored as "Unrated" on the row, so the default
                     // factor is read for unrated.
                     if (classCode.Length == 0) classCode = "Unrated";

@@ -66,7 +66,7 @@ namespace MimeNo.Engine.Singapore
         {
             if (!string.IsNullOrWhiteSpace(supplied))
             {
-                var normalized = SgRbcItemCatalog.NormalizeClass(supplied, allowUnrated: true);
+                var normalized = SgRbcItemCatalog.NormalizeClass(supplied);
                 if (normalized.Length > 0) return (normalized, "Assets tab, SGRBC_CreditQualityClass (" + supplied.Trim() + ")");
             }
             // A rating that maps to "NR" or to no class is dropped before the count, so it never
@@ -118,7 +118,7 @@ namespace MimeNo.Engine.Singapore
                 || key.Contains("fitch", StringComparison.Ordinal) || key.Contains("ambest", StringComparison.Ordinal);
         }
 
-        public static (string Class, string Source) TradeClass(SgRbcTradeLineInput? line, int? icsCategory, int? cqs)
+        public static (string Class, string Source) TradeClass(SgRbcTradeLineInput? line, int? icsCategory, int? cqs = null)
         {
             if (!string.IsNullOrWhiteSpace(line?.CounterpartyClass))
             {
