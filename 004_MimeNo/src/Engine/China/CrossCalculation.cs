@@ -1850,7 +1850,7 @@ internal sealed class CrossCalculation
 
         try
         {
-            var market = new CurveSet(_run.Curves, autoFlat: false);
+            var market = new CurveSet(_run.Curves, false);
             var rate = market.Rate(_run.Regime, l.Currency, CurveType.RFR, CurveScenario.Base, duration);
             source = $"the run's risk-free curve at the {duration:0.0}-year duration (no C-ROSS curve)";
             return rate;
@@ -1914,7 +1914,7 @@ internal sealed class CrossCalculation
         var up = CrossFactors.LifeAdverseUp(_book).Value;
         var down = CrossFactors.LifeAdverseDown(_book).Value;
         var curves = new RegimeCurveSet(_run.RegimeCurves);
-        var market = new CurveSet(_run.Curves, autoFlat: false);
+        var market = new CurveSet(_run.Curves, false);
 
         // The premium function is supplied only when some C-ROSS discount curve exists.
         var cplUsed = curves.Keys.Any(k => k.Item1 == "CROSS" && k.Item3 == "Discount");
