@@ -66,6 +66,9 @@ internal static class NaicWorkbookLayout
         "NAIC Formula Projection Audit"
     ];
 
+    /// <summary>The input sheets the NAIC pages are laid out into, current and projected.</summary>
+    internal static IEnumerable<string> InputSheets => CurrentInputSheets.Concat(ProjectionInputSheets);
+
     private static readonly HashSet<string> CurrentInputSet = new(
         CurrentInputSheets,
         StringComparer.OrdinalIgnoreCase);

@@ -422,7 +422,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
     /// case, and exactly "1" or "0". Surrounding whitespace is ignored, and null is treated as
     /// empty, which is rejected.
     /// </summary>
-    private static bool TryParseWorkbookBoolean(string text, out bool value)
+    internal static bool TryParseWorkbookBoolean(string text, out bool value)
     {
         var normalized = (text ?? string.Empty).Trim();
         if (bool.TryParse(normalized, out value))
@@ -455,7 +455,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
     /// Only enum member names are matched, case-insensitively. Numeric text such as "1" is
     /// rejected, while Enum.Parse on its own would accept it.
     /// </summary>
-    private static bool TryParseNamedEnum<TEnum>(string text, out TEnum value)
+    internal static bool TryParseNamedEnum<TEnum>(string text, out TEnum value)
         where TEnum : struct, Enum
     {
         var normalized = (text ?? string.Empty).Trim();
