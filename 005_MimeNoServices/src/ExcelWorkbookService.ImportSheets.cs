@@ -231,12 +231,24 @@ public sealed partial class ExcelWorkbookService
             header.StartsWith(IcsAssetColumnsWorkbook.Prefix, StringComparison.OrdinalIgnoreCase)
             || RegimeColumns.Any(x => header.StartsWith(x.Prefix, StringComparison.OrdinalIgnoreCase));
 
-        /// <summary>The Assets list (the tables below it are laid out on their own sheets by then).</summary>
+        /// <summary>
+        /// The Assets list (the tables below it are laid out on their own sheets by then), with each
+        /// agency's rating from its Rating_ column (Rating_SP, Rating_Moodys…).
+        /// </summary>
         private void ReadAssets()
         {
             if (!Sheet(out var sheet, "Assets") || TableOf(sheet, "Id") is not { } table) return;
-            var rows = Items(table, typeof(AssetInput), AssetAliases, RegimeColumn, null, table.Headers.ContainsKey("Id") ? "Id" : "AssetId");
-            foreach (var (item, _) in rows) Run.Assets.Add((AssetInput)item);
+            static bool Rating(string header) => header.StartsWith("Rating_", StringComparison.OrdinalIgnoreCase);
+            var rows = Items(table, typeof(AssetInput), AssetAliases, h => RegimeColumn(h) || Rating(h), null,
+                table.Headers.ContainsKey("Id") ? "Id" : "AssetId");
+            foreach (var (item, row) in rows)
+            {
+                var asset = (AssetInput)item;
+                foreach (var (header, column) in table.Headers.Where(h => Rating(h.Key)))
+                    if (TryConvert(sheet.Cell(row, column), typeof(string), out var rating, out _) && rating is string { Length: > 0 } text)
+                        asset.SetRating(IcsAssetRatingColumnsWorkbook.Source(header["Rating_".Length..]), text);
+                Run.Assets.Add(asset);
+            }
             RegimeLines(table, LineKind.Asset, rows.Select(x => (((AssetInput)x.Item).Id, x.Row)));
         }
 
@@ -305,6 +317,16 @@ public sealed partial class ExcelWorkbookService
                     Assign(target, field, sheet.Cell(row, column), header);
             }
             RegimeLines(table, LineKind.Trade, firstRows);
+            Step(sheet.Name, () =>
+            {
+                // The ICS credit columns of a derivative may sit on either of its leg rows.
+                if (!table.Headers.Keys.Any(h => h.StartsWith(IcsAssetColumnsWorkbook.Prefix, StringComparison.OrdinalIgnoreCase))) return;
+                foreach (var group in rows.GroupBy(x => ((DerivativeInput)x.Item).Id, StringComparer.OrdinalIgnoreCase))
+                {
+                    var legRows = group.Select(x => sheet.Row(x.Row)).ToList();
+                    byId[group.Key].IcsCredit = IcsDerivativeCreditColumnsWorkbook.Read(legRows[0], legRows[^1], table.Headers);
+                }
+            });
 
             if (!Sheet(out var constituents, "CDS Constituents") || TableOf(constituents, "DerivativeId") is not { } parts) return;
             foreach (var (item, row) in Items(parts, typeof(CdsConstituentInput), null, h => h.Equals("DerivativeId", StringComparison.OrdinalIgnoreCase), KeyColumns["CDS Constituents"], "DerivativeId"))
@@ -320,7 +342,13 @@ public sealed partial class ExcelWorkbookService
         {
             if (!Sheet(out var sheet, "Securities Financing") || TableOf(sheet, "TransactionId") is not { } table) return;
             var rows = Items(table, typeof(SecuritiesFinancingTransactionInput), FinancingAliases, RegimeColumn, null, "TransactionId");
-            foreach (var (item, _) in rows) Run.SecuritiesFinancingTransactions.Add((SecuritiesFinancingTransactionInput)item);
+            var icsCredit = table.Headers.Keys.Any(h => h.StartsWith(IcsAssetColumnsWorkbook.Prefix, StringComparison.OrdinalIgnoreCase));
+            foreach (var (item, row) in rows)
+            {
+                var transaction = (SecuritiesFinancingTransactionInput)item;
+                if (icsCredit) Step(sheet.Name, () => transaction.IcsCredit = IcsSftCreditColumnsWorkbook.Read(sheet.Row(row), table.Headers));
+                Run.SecuritiesFinancingTransactions.Add(transaction);
+            }
             RegimeLines(table, LineKind.Trade, rows.Select(x => (((SecuritiesFinancingTransactionInput)x.Item).Id, x.Row)));
         }
 
@@ -707,8 +735,10 @@ public sealed partial class ExcelWorkbookService
                 if (_read.Contains(sheet.Name) || !lists.TryGetValue(Key(sheet.Name), out var target)) continue;
                 _read.Add(sheet.Name);
                 var keys = KeyColumns.GetValueOrDefault(sheet.Name);
-                if (TableOf(sheet, keys?[0]) is { } table)
-                    ReadList(table, target.List, target.Element, required: keys, key: keys?[0]);
+                if (TableOf(sheet, keys?[0]) is not { } table) continue;
+                // The sheet's rows replace the list, defaults included (the standard key-rate buckets).
+                target.List.Clear();
+                ReadList(table, target.List, target.Element, required: keys, key: keys?[0]);
             }
         }
 

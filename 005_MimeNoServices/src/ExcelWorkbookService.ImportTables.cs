@@ -316,8 +316,15 @@ public sealed partial class ExcelWorkbookService
             var items = new List<(object, int)>();
             foreach (var row in table.Rows)
             {
-                if (keyColumn > 0 ? Blank(table.Sheet.Cell(row, keyColumn)) : columns.Keys.All(c => Blank(table.Sheet.Cell(row, c))))
+                if (columns.Keys.All(c => Blank(table.Sheet.Cell(row, c)))) continue;
+                if (keyColumn > 0 && Blank(table.Sheet.Cell(row, keyColumn)))
+                {
+                    // The workbook checks report the keyless rows of the sheets they check.
+                    if (required is not null)
+                        Warning(table.Name, $"row {row}", $"Row {row} of {table.Label} has no {key}; it is not read.",
+                            $"Enter the {key}, or clear the row.");
                     continue;
+                }
                 var value = Activator.CreateInstance(item)!;
                 foreach (var (column, (field, header)) in columns)
                     Assign(value, field, table.Sheet.Cell(row, column), header);

@@ -116,7 +116,7 @@ internal static class IcsAssetRatingColumnsWorkbook {
     /// Turns an inline agency key into the register source name: underscores become spaces, and
     /// Moodys, SP and S P map to Moody's and S&amp;P.
     /// </summary>
-    private static string Source(string key) {
+    internal static string Source(string key) {
         string source = key.Replace('_', ' ').Trim();
         return source.Equals("Moodys", StringComparison.OrdinalIgnoreCase) ? "Moody's" : source.Equals("SP", StringComparison.OrdinalIgnoreCase) || source.Equals("S P", StringComparison.OrdinalIgnoreCase) ? "S&P" : source;
     }
