@@ -49,6 +49,7 @@ public sealed partial class ExcelWorkbookService
     private static readonly Dictionary<string, string> DerivativeAliases = new(StringComparer.OrdinalIgnoreCase)
     {
         ["DerivativeId"] = nameof(DerivativeInput.Id), ["Type"] = nameof(DerivativeInput.DerivativeType),
+        ["BroaderNotional"] = nameof(DerivativeInput.BroaderTerms) + "." + nameof(BroaderDerivativeTermsInput.Notional),
     };
 
     private static readonly Dictionary<string, string> FinancingAliases = new(StringComparer.OrdinalIgnoreCase)

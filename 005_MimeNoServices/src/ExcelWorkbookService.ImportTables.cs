@@ -283,7 +283,13 @@ public sealed partial class ExcelWorkbookService
             {
                 if (takenElsewhere?.Invoke(header) == true) continue;
                 var name = aliases is not null && aliases.TryGetValue(header, out var alias) ? alias : header;
-                if (schema.TryGetValue(Key(name), out var field))
+                if (name.Split('.') is [var owner, var inner])
+                {
+                    // An alias may name a field of a held object whose name other held objects share.
+                    var holder = item.GetProperty(owner)!;
+                    columns[column] = (new Field(holder.PropertyType.GetProperty(inner)!, holder), header);
+                }
+                else if (schema.TryGetValue(Key(name), out var field))
                     columns[column] = (field, header);
                 else if (!WorkbookInputContract.IsOptional(table.Name, header))
                     Warning(table.Name, At(table.Header(header)),
