@@ -5,7 +5,7 @@ namespace MimeNo.Models;
 /// <summary>
 /// NotCalculated is the default value.
 /// </summary>
-public enum IcsCalculationStatus { NotCalculated, Partial, Complete }
+public enum IcsCalculationStatus { NotCalculated, Partial, Complete, NotApplicable, RequiresReview, Overridden, Unverified, NotImplemented }
 
 /// <summary>Issue purpose for the ICS curve generator.</summary>
 public enum IcsIssuePurpose

@@ -62,7 +62,7 @@ public sealed partial class BermudaBscrEngine
         var bermudaDerivatives = bermudaRevalued?.Derivatives.ToDictionary(x => x.Id, StringComparer.OrdinalIgnoreCase) ?? new();
         var sharedSfts = shared.SecuritiesFinancingTransactions.ToDictionary(x => x.Id, StringComparer.OrdinalIgnoreCase);
         var bermudaSfts = bermudaRevalued?.SecuritiesFinancingTransactions.ToDictionary(x => x.Id, StringComparer.OrdinalIgnoreCase) ?? new();
-        var curveSet = new CurveSet(run.Curves ?? new(), alreadyNormalized: true);
+        var curveSet = new CurveSet(run.Curves ?? new());
         var cashDiversificationFactor = CashDiversificationFactor(run, shared, overrides, package);
 
         // Look-through-only assets are skipped here, since they are already counted through their

@@ -198,8 +198,8 @@ namespace MimeNo.Engine.Bermuda
             ArgumentNullException.ThrowIfNull(package);
             // The scheme follows BermudaBasis — the ATTACHED basis, never FieldMap.Discount
             // (v0.2.23). Reads the basis from `package`; FieldMap is legacy/transient.
-            var reg = SolvencyCalculationEngine.OtherRegimesBasis(run, package, throwIfUnresolved: false);
-            PopulateCapitalCoverage(reg.Run, reg.Shared, package.BermudaBscr.Summary, package.BermudaBscr);
+            var reg = SolvencyCalculationEngine.OtherRegimesBasis(run, package);
+            PopulateCapitalCoverage(reg.View, reg.Package, package.BermudaBscr.Summary, package.BermudaBscr);
         }
 
         public static void ApplySbaResult(
@@ -216,10 +216,10 @@ namespace MimeNo.Engine.Bermuda
             // FX-supportability test are built from. Re-derive them against the ATTACHED basis
             // (BermudaBasis — not FieldMap.Discount): a second basis source here could score
             // coverage on a stale dealing while the rest reports the new one (v0.2.23).
-            if (package.BermudaBscr.Summary.Status != BermudaCalculationStatus.Provisional)
+            if (package.BermudaBscr.Summary.Status != BermudaCalculationStatus.NotCalculated)
             {
-                var reg = SolvencyCalculationEngine.OtherRegimesBasis(run, package, throwIfUnresolved: false);
-                PopulateCapitalCoverage(reg.Run, reg.Shared, package.BermudaBscr.Summary, package.BermudaBscr);
+                var reg = SolvencyCalculationEngine.OtherRegimesBasis(run, package);
+                PopulateCapitalCoverage(reg.View, reg.Package, package.BermudaBscr.Summary, package.BermudaBscr);
             }
         }
     }

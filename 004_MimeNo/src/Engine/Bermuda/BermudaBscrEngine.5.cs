@@ -148,7 +148,7 @@ public sealed partial class BermudaBscrEngine
             {
                 // Ids are matched case-sensitively here, unlike the case-insensitive dictionaries
                 // above. Fragments with no matching row are ignored.
-                var asset = output.Assets.FirstOrDefault(x => x.Id == f.OwnerId);
+                var asset = output.Assets.FirstOrDefault(x => x.AssetId == f.OwnerId);
                 if (asset is not null)
                 {
                     asset.ConcentrationGroup = f.Group;
@@ -162,7 +162,7 @@ public sealed partial class BermudaBscrEngine
             }
             else
             {
-                var derivative = output.Derivatives.FirstOrDefault(x => x.Id == f.OwnerId);
+                var derivative = output.Derivatives.FirstOrDefault(x => x.DerivativeId == f.OwnerId);
                 if (derivative is not null)
                 {
                     derivative.ConcentrationGroup = f.Group;
@@ -202,7 +202,7 @@ public sealed partial class BermudaBscrEngine
         foreach (var item in revaluationRun.Assets.Where(x => !x.LookThroughOnly && AssetRequiresInterest(x)))
         {
             if (!curveCoverage.GetValueOrDefault(Norm(item.Currency))) continue;
-            try { output.Assets.Add(SolvencyCalculationEngine.CalculateAsset(revaluationRun, item, curves, spread, useVa: true, includeCredit: true)); }
+            try { output.Assets.Add(SolvencyCalculationEngine.CalculateAsset(revaluationRun, item, curves, spread)); }
             catch { }
         }
         foreach (var item in revaluationRun.Liabilities)

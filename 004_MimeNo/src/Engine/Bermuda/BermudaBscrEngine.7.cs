@@ -407,6 +407,11 @@ public sealed partial class BermudaBscrEngine
         return cqs;
     }
 
+    /// <summary>A money market fund with a rating (its own CQS, else the valuation's, within 0..6): it is
+    /// charged whole as cash rather than looked through.</summary>
+    private static bool RatedMoneyMarketFund(RunModel run, AssetInput a, AssetResult r) =>
+        CashAndDeposits.IsMoneyMarketFund(run, a) && (MoneyMarketFundCqs(run, a) ?? r.Cqs) is >= 0 and <= 6;
+
     internal static int ResolveRating(AssetInput a, AssetResult r)
     {
         var issuerType = MimeNo.Models.IssuerTypes.Resolve(a).Item1;
@@ -433,7 +438,7 @@ public sealed partial class BermudaBscrEngine
 
     internal static double CorporateFactor(int rating) => CorporateFactors[Math.Clamp(rating, 0, 8)];
 
-    internal static (string Source, int Rating, double FairValue, double CollateralReceipt, double Adjustment) FinancingCounterpartyExposure(RunModel run, SecuritiesFinancingTransactionInput transaction, SecuritiesFinancingTransactionResult result)
+    internal static (string Counterparty, int Rating, double Exposure, double Collateral, double NetExposure) FinancingCounterpartyExposure(RunModel run, SecuritiesFinancingTransactionInput transaction, SecuritiesFinancingTransactionResult result)
     {
         var loaded = (run.BermudaBscrSettings?.CounterpartyExposures ?? [])
             .LastOrDefault(x => !string.IsNullOrWhiteSpace(x.DerivativeId) && Norm(x.DerivativeId) == Norm(transaction.Id));
@@ -444,7 +449,7 @@ public sealed partial class BermudaBscrEngine
         // collateral is 0. With no loaded exposure, collateral comes from the transaction result.
         var collateral = loaded?.Collateral is double loadedCollateral && double.IsFinite(loadedCollateral)
             ? Math.Max(0, loadedCollateral)
-            : loaded?.Exposure is null ? SecuritiesFinancingTransactionEngine.RegimeExposure(result).Item1 : 0;
+            : loaded?.Exposure is null ? SecuritiesFinancingTransactionEngine.RegimeExposure(result, null).Collateral : 0;
         // A loaded rating is clamped to 0..8. Otherwise the counterparty CQS is mapped, so CQS 3
         // gives 4 and a CQS outside 0..6 gives 8.
         int rating = loaded?.BscrRating is int loadedRating
@@ -453,5 +458,23 @@ public sealed partial class BermudaBscrEngine
         // Net exposure is floored at 0. For example, exposure 100 with collateral 130 gives 0.
         return (BermudaBscrEngine.FirstNonBlank(loaded?.Counterparty, transaction.Counterparty), rating,
             exposure, collateral, Math.Max(0, exposure - collateral));
+    }
+
+    /// <summary>The counterparty exposure of a derivative: its positive value, less the collateral entered
+    /// (the Bermuda counterparty row of the derivative, else its collateral value), floored at 0. The
+    /// entered row's rating wins; otherwise the counterparty CQS is mapped (CQS 3 gives 4, none gives 8).</summary>
+    internal static (string Counterparty, string Group, int Rating, double PositiveExposure, double Collateral, double Exposure) DerivativeCounterpartyExposure(RunModel run, DerivativeInput derivative, double value)
+    {
+        var loaded = (run.BermudaBscrSettings?.CounterpartyExposures ?? [])
+            .LastOrDefault(x => !string.IsNullOrWhiteSpace(x.DerivativeId) && Norm(x.DerivativeId) == Norm(derivative.Id));
+        var positive = double.IsFinite(value) ? Math.Max(0, value) : 0;
+        var collateral = loaded?.Collateral is double loadedCollateral && double.IsFinite(loadedCollateral)
+            ? Math.Max(0, loadedCollateral)
+            : Math.Max(0, derivative.SolvencyIiCollateralValue ?? 0);
+        int rating = loaded?.BscrRating is int loadedRating
+            ? Math.Clamp(loadedRating, 0, 8)
+            : RatingFromCreditQualityStep(derivative.SolvencyIiCounterpartyCqs) ?? 8;
+        var counterparty = FirstNonBlank(loaded?.Counterparty, derivative.Counterparty);
+        return (counterparty, counterparty, rating, positive, collateral, Math.Max(0, positive - collateral));
     }
 }

@@ -232,13 +232,13 @@ public sealed partial class BermudaBscrEngine
     {
         var localCashflows = OtherLiabilityCashflows(run, liability);
         if (localCashflows.Count == 0) return false;
-        var basePv = localCashflows.Sum(x => curves.DiscountFactor(run, liability.Currency, x.Year) * x.Amount);
+        var basePv = localCashflows.Sum(x => curves.DiscountFactor(liability.Currency, "Base", x.Year) * x.Amount);
         if (!double.IsFinite(basePv) || Math.Abs(basePv) <= 1e-12) return false;
         // Scale maps modelled PV onto the booked amount: amount 900 with base PV 1,000 gives 0.9,
         // applied to every scenario value before FX conversion.
         var scale = liability.Amount / basePv;
         var fx = FxConverter.Rate(run, liability.Currency, run.ReportingCurrency);
-        double ValueUnder(string scenario) => localCashflows.Sum(x => curves.DiscountFactor(run, liability.Currency, x.Year, scenario) * x.Amount) * scale * fx;
+        double ValueUnder(string scenario) => localCashflows.Sum(x => curves.DiscountFactor(liability.Currency, scenario, x.Year) * x.Amount) * scale * fx;
         var downValue = ValueUnder("InterestDown");
         var upValue = ValueUnder("InterestUp");
         if (!double.IsFinite(downValue) || !double.IsFinite(upValue)) return false;

@@ -193,7 +193,7 @@ internal static partial class BermudaCapitalCalculator
             // Zero or near-zero exposures are skipped, so they never appear as charge rows.
             if (exposure.Exposure <= 1e-12) continue;
             Add(result, factors, input.Id, "Derivative", "Derivative counterparty",
-                FirstNonBlank(exposure.Counterparty, input.Name, input.Id), exposure.Rating, exposure.Exposure, exposure.Collateral);
+                FirstNonBlank(exposure.Counterparty, input.Name, input.Id), exposure.Rating, exposure.PositiveExposure, exposure.Collateral);
         }
 
         var financingById = shared.SecuritiesFinancingTransactions
@@ -732,6 +732,61 @@ internal static partial class BermudaCapitalCalculator
         result.EbsAvailableCapital = result.EbsAssets.Value - result.EbsLiabilities.Value;
         result.EbsCalculated = true;
         result.Notes.Add($"EBS: risk margin on the projected {basis}, discounted on the {curveName}.");
+    }
+
+    // ====================================================================== 5 — tiering
+
+    /// <summary>Eligible capital after the tier limits: Tier 3 is capped at its share of the ECR, then Tier 2
+    /// plus eligible Tier 3 at their share; Tier 1 (entered, else the EBS available capital, else the eligible
+    /// capital, less Tier 2 and Tier 3) counts in full, and its minimum share of the ECR is a check only.
+    /// Without an ECR the tiers are added unlimited.</summary>
+    private static void Tiering(BermudaCalculationSummary summary, BermudaCapitalSettingsInput cfg, BermudaCapitalResult result)
+    {
+        static double? Entered(double? value) => value is { } v && double.IsFinite(v) ? Math.Max(0d, v) : null;
+        static double Share(double value, double fallback) => double.IsFinite(value) ? Math.Clamp(value, 0d, 1d) : fallback;
+        var tier2 = Entered(cfg.Tier2Capital) ?? 0d;
+        var tier3 = Entered(cfg.Tier3Capital) ?? 0d;
+        double tier1;
+        if (cfg.Tier1Capital is { } t1 && double.IsFinite(t1))
+        {
+            tier1 = t1;
+            result.Tier1Supplied = true;
+        }
+        else if ((result.EbsAvailableCapital ?? summary.EligibleCapital) is { } available && double.IsFinite(available))
+        {
+            tier1 = available - tier2 - tier3;
+            result.TiersAssumed = cfg.Tier2Capital == null && cfg.Tier3Capital == null;
+        }
+        else
+        {
+            result.Notes.Add("Tiering not applied: no Tier 1 capital entered and no economic balance sheet or eligible capital to derive it from.");
+            return;
+        }
+
+        result.Tier1 = tier1;
+        result.Tier2 = tier2;
+        result.Tier3 = tier3;
+        result.Tier1MinimumShare = Share(cfg.Tier1MinimumShare, 0.60d);
+        result.Tier3MaximumShare = Share(cfg.Tier3MaximumShare, 0.15d);
+        result.Tier2And3MaximumShare = Share(cfg.Tier2And3MaximumShare, 0.40d);
+        result.TieringApplied = true;
+        if (result.EcrForCoverage is { } ecr)
+        {
+            result.Tier3Eligible = Math.Min(tier3, result.Tier3MaximumShare * ecr);
+            result.Tier2And3Eligible = Math.Min(tier2 + result.Tier3Eligible.Value, result.Tier2And3MaximumShare * ecr);
+            result.TieredEligibleCapital = tier1 + result.Tier2And3Eligible.Value;
+            result.Tier1MinimumMet = tier1 >= result.Tier1MinimumShare * ecr - 1e-9;
+            result.Notes.Add("Tiering: Tier 1 + Tier 2 and Tier 3 within their shares of the ECR"
+                + (result.Tier1MinimumMet == true ? "." : "; Tier 1 is below its minimum share of the ECR."));
+        }
+        else
+        {
+            result.TieredEligibleCapital = tier1 + tier2 + tier3;
+            result.Notes.Add("Tiering: no ECR is available, so Tier 1, Tier 2 and Tier 3 are added without the tier limits.");
+        }
+
+        result.ValidationNotes.Add(string.Create(Inv,
+            $"tier limits — Tier 1 at least {result.Tier1MinimumShare:0.##%}, Tier 3 at most {result.Tier3MaximumShare:0.##%} and Tier 2 + Tier 3 at most {result.Tier2And3MaximumShare:0.##%} of the ECR; confirm them against the eligible capital rules for the licence"));
     }
 
     /// <summary>The discount rate by tenor for the risk margin: the BMA base curve of the reporting

@@ -165,7 +165,7 @@ public sealed class BermudaInsuranceEngine
     private static double MorbidityCharge(Context c)
     {
         var cci = Tiered(c, c.Run.BermudaLifeExposures.Where(x => x.Product == BermudaLifeProduct.CriticalIllness).ToArray(), true); double total = cci;
-        foreach (var g in c.Run.BermudaLifeExposures.Where(x => x.Product is BermudaLifeProduct.DisabilityClaimsLtc or BermudaLifeProduct.DisabilityClaimsDefault).GroupBy(x => x.Product))
+        foreach (var g in c.Run.BermudaLifeExposures.Where(x => x.Product is BermudaLifeProduct.DisabilityClaimsLtc or BermudaLifeProduct.DisabilityClaimsOther).GroupBy(x => x.Product))
         {
             // BEL is summed across rows before the floor at zero, so a negative row offsets
             // positive rows within the same product line.
@@ -195,7 +195,7 @@ public sealed class BermudaInsuranceEngine
     private static double LongevityCharge(Context c)
     {
         if (c.Run.BermudaLifeExposures.Any(x => x.Product == BermudaLifeProduct.LongevitySwap)) throw new InvalidOperationException("Longevity swaps require a Section 6D adjustment; no standard-factor proxy applied.");
-        var rows = c.Run.BermudaLifeExposures.Where(x => x.Product is BermudaLifeProduct.LifeContingentPayout or BermudaLifeProduct.DeferredPayoutAnnuity)
+        var rows = c.Run.BermudaLifeExposures.Where(x => x.Product is BermudaLifeProduct.ImmediateAnnuity or BermudaLifeProduct.DeferredPayoutAnnuity)
             .GroupBy(x => (x.Product, LongevityFactor(x.Product == BermudaLifeProduct.DeferredPayoutAnnuity, Required(x.Age, $"{x.Id} Age", true))));
         double total = 0; foreach (var g in rows)
         {

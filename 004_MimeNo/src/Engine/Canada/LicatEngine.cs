@@ -933,7 +933,7 @@ public sealed class LicatEngine
                 }
                 // Expense-only blocks have no projection and no risk. They make the whole run
                 // Partial.
-                if (work.Kind == LicatModelKind.ExpenseOnly)
+                if (work.Kind == LicatModelKind.None)
                 {
                     row.Status = "Partial";
                     row.CoverageNote = "No insurance component terms (ProjectionMode 'Insurance component projection' with a policy count): insurance risk is not measured for this block.";
@@ -980,7 +980,7 @@ public sealed class LicatEngine
                     row.LongevityLevel = GrowthLevel(new LicatShock { Mortality = _ => 1 - level });
                     row.LongevityTrend = GrowthLevel(new LicatShock { Improvement = _ => 1 + trend });
                 }
-                if (work.Kind is LicatModelKind.LifeProtection or LicatModelKind.LifeParticipating or LicatModelKind.SurvivorBenefit)
+                if (work.Kind is LicatModelKind.Protection or LicatModelKind.Participating or LicatModelKind.UniversalLife)
                 {
                     var ds = LicatFactors2025.MortalityDeathSupportedLevel(_book).Value;
                     var dsTrend = LicatFactors2025.MortalityDeathSupportedTrend(_book).Value;
@@ -1055,7 +1055,7 @@ public sealed class LicatEngine
                 work.Row.CoverageNote = (row.CoverageNote + $"Shocks applied to the block's insurance component projection, valued at the {regionRow.DiscountRate:P1} LICAT discount rate (6.1). ").Trim();
             }
             // Aggregate by region.
-            foreach (var g in liabilities.Where(x => x.Base != null && x.LifeSupported && x.Kind is LicatModelKind.LifeProtection or LicatModelKind.LifeParticipating or LicatModelKind.SurvivorBenefit).GroupBy(x => x.Region))
+            foreach (var g in liabilities.Where(x => x.Base != null && x.LifeSupported && x.Kind is LicatModelKind.Protection or LicatModelKind.Participating or LicatModelKind.UniversalLife).GroupBy(x => x.Region))
             {
                 var group = g.ToList();
                 // Life-supported blocks are pooled by region for mortality level and volatility.

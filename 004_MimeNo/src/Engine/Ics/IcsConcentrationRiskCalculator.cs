@@ -93,7 +93,7 @@ public static class IcsConcentrationRiskCalculator
                 else { complete = false; MarkPartial(assetResult, "L2-241(c) requires look-through for funds and structured products. Supply complete, sourced underlying concentration exposures in ICSConcentrationExposures instead of concentrating the wrapper."); Issue(result, assetResult.AssetId, $"{assetResult.AssetName}: wrapper exposure is excluded from the concentration grouping until Fund / structured look-through rows with this AssetId are supplied.", purpose: IcsIssuePurpose.ActionRequired); }
                 continue;
             }
-            var isRealEstate = cls?.RealEstateExposure == true || assetResult.RealEstateCharge > 1e-12 || asset.AssetClass.Contains("property", StringComparison.OrdinalIgnoreCase) || asset.AssetClass.Contains("real estate", StringComparison.OrdinalIgnoreCase);
+            var isRealEstate = cls?.RealEstateExposure > 0 || assetResult.RealEstateCharge > 1e-12 || asset.AssetClass.Contains("property", StringComparison.OrdinalIgnoreCase) || asset.AssetClass.Contains("real estate", StringComparison.OrdinalIgnoreCase);
             // An explicit, finite, non-negative amount is used when supplied. Otherwise the amount
             // is |base value| minus a non-negative finite offset, floored at 0. For example, a
             // base of −1,200 and an offset of 300 give 900.

@@ -262,7 +262,7 @@ internal static class IcsDerivativeInterestValuation
             a.MeanReversionValue = baseValue - a.CurrencyScenarios.Sum(x => x.SignedMeanLoss);
             a.InterestUpValue = baseValue - a.CurrencyScenarios.Sum(x => x.SignedUpLoss);
             a.InterestDownValue = baseValue - a.CurrencyScenarios.Sum(x => x.SignedDownLoss);
-            foreach (double value in new[] { a.MeanReversionValue!.Value, a.InterestUpValue!.Value, a.InterestDownValue!.Value }) Finite(value, "Aggregate display value");
+            foreach (double value in new[] { a.MeanReversionValue, a.InterestUpValue, a.InterestDownValue }) Finite(value, "Aggregate display value");
             a.Available = true;
             // The duration proxy is detected by the note text it adds, so changing that note's
             // wording changes the method label.

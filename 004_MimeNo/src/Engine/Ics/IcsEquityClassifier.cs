@@ -80,8 +80,8 @@ public static class IcsEquityClassifier
         if (category == IcsEquityCategories.None && legacy != IcsEquitySegments.None)
             category = CategoryFromSegment(legacy);
 
-        if (category == IcsEquityCategories.HybridDebt)
-            return ResolveNonMarketSegment(legacy, IcsEquitySegments.Hybrid, category);
+        if (category == IcsEquityCategories.HybridDebtPreference)
+            return ResolveNonMarketSegment(legacy, IcsEquitySegments.HybridDebtPreference, category);
         if (category == IcsEquityCategories.Other)
             return ResolveNonMarketSegment(legacy, IcsEquitySegments.Other, category);
         if (category == IcsEquityCategories.None)
@@ -122,7 +122,7 @@ public static class IcsEquityClassifier
             // With no listing market, Emerging is the default, and IsComplete false marks the
             // result as indicative.
             return new Resolution(infrastructure ? IcsEquitySegments.EmergingInfrastructure : IcsEquitySegments.EmergingListed,
-                category, IcsEquitySegments.Emerging, UsedListingMarket: false,
+                category, IcsEquityMarketClasses.Emerging, UsedListingMarket: false,
                 IsComplete: false,
                 Note: "Listed/infrastructure equity requires EquityListingMarket for automatic developed/emerging classification; Emerging is used indicatively.");
         }
@@ -131,7 +131,7 @@ public static class IcsEquityClassifier
         var derived = developed
             ? infrastructure ? IcsEquitySegments.DevelopedInfrastructure : IcsEquitySegments.DevelopedListed
             : infrastructure ? IcsEquitySegments.EmergingInfrastructure : IcsEquitySegments.EmergingListed;
-        var marketClass = developed ? IcsEquitySegments.Developed : IcsEquitySegments.Emerging;
+        var marketClass = developed ? IcsEquityMarketClasses.Developed : IcsEquityMarketClasses.Emerging;
         // When a listing market is supplied it always wins; a differing explicit segment only
         // produces a conflict note and an incomplete flag.
         if (legacy != IcsEquitySegments.None && !legacy.Equals(derived, StringComparison.OrdinalIgnoreCase))
@@ -150,7 +150,7 @@ public static class IcsEquityClassifier
         {
             IcsEquitySegments.DevelopedListed or IcsEquitySegments.EmergingListed => IcsEquityCategories.Listed,
             IcsEquitySegments.DevelopedInfrastructure or IcsEquitySegments.EmergingInfrastructure => IcsEquityCategories.Infrastructure,
-            IcsEquitySegments.Hybrid => IcsEquityCategories.HybridDebt,
+            IcsEquitySegments.HybridDebtPreference => IcsEquityCategories.HybridDebtPreference,
             IcsEquitySegments.Other => IcsEquityCategories.Other,
             _ => IcsEquityCategories.None
         };
@@ -159,9 +159,9 @@ public static class IcsEquityClassifier
         => NormalizeLegacySegment(segment) switch
         {
             IcsEquitySegments.DevelopedListed or IcsEquitySegments.DevelopedInfrastructure
-                => IcsEquitySegments.Developed,
+                => IcsEquityMarketClasses.Developed,
             IcsEquitySegments.EmergingListed or IcsEquitySegments.EmergingInfrastructure
-                => IcsEquitySegments.Emerging,
+                => IcsEquityMarketClasses.Emerging,
             _ => string.Empty
         };
 

@@ -17,8 +17,8 @@ public sealed record IcsLiabilityAssignmentResolution
     /// <summary>Resolved insured currency; empty on inference failure.</summary>
     public string Currency { get; init; } = "";
 
-    /// <summary>Resolved liability bucket, or <see cref="IcsLiabilityBucket.None"/> when refused.</summary>
-    public IcsLiabilityBucket Bucket { get; init; } = IcsLiabilityBucket.None;
+    /// <summary>Resolved liability bucket; a refusal keeps the bucket of the rows it refused (<see cref="CanValue"/> is false).</summary>
+    public IcsLiabilityBucket Bucket { get; init; }
 
     /// <summary>Opaque logical identifier of the curve aggregate; empty on inference failure.</summary>
     public string CurveSetId { get; init; } = "";

@@ -94,8 +94,8 @@ public static class IcsOperationalRiskCalculator
                 : !structureValid
                   || !run.IcsOperationalRiskInputs.All(x => !string.IsNullOrWhiteSpace(x.Source) && HasValidExposures(x))
                   || !engineComponents.All(x => double.IsFinite(x.Amount))
-                    ? IcsCalculationStatus.IncompleteInputs
-                    : IcsCalculationStatus.EngineCalculated,
+                    ? IcsCalculationStatus.Partial
+                    : IcsCalculationStatus.Complete,
             Method = "Adopted Table 33 premium/current-estimate and excess-growth formula",
             Source = "IAIS Insurance Capital Standard — Level 1 and Level 2 texts (December 2024)",
             Note = engineComponents.Count > 0 && structureValid

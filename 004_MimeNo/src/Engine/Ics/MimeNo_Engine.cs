@@ -22,7 +22,7 @@ public static class IcsRatingCategoryMapper
     public static int? Map(AssetInput asset, double remainingMaturityYears)
     {
         ArgumentNullException.ThrowIfNull(asset);
-        return IcsCdrRatingMapper.Resolve(asset, remainingMaturityYears, allowCrossBorderFallback: false).Category;
+        return IcsCdrRatingMapper.Resolve(asset, remainingMaturityYears).Category;
     }
 
     /// <summary>
