@@ -596,7 +596,7 @@ internal sealed class SandPCalculation
 
             _tradeLines.TryGetValue(input.Id, out var line);
             groups.Add((input, result, SandPClassifier.ClassifyTrade(input.Id, line,
-                int.TryParse(input.SolvencyIiCounterpartyCqs, out var cqs) ? cqs : null)));
+                int.TryParse(input.SolvencyIiCounterpartyCqs, out var cqs) ? cqs : null, input.NaicCounterpartyDesignation)));
         }
 
         if (cleared > 0)
@@ -801,7 +801,7 @@ internal sealed class SandPCalculation
         // A holding company's assets are haircut, and the haircut is limited to the eligible debt-funded capital (the text
         // after Table 2).
         var holdco = D("NohcAssets");
-        var holdcoHaircut = SandPFactors.NohcAssetHaircut(_book, nonInsuranceSubsidiaries: false);
+        var holdcoHaircut = SandPFactors.NohcAssetHaircut(_book, weakGroup: false);
         // The holding-company haircut is capped at the eligible debt-funded capital. Assets of 100
         // at a 50% haircut give 50, but with eligible debt of 30 only 30 is deducted.
         var haircut = Math.Min(holdco * holdcoHaircut, eligibleDebt);
@@ -1896,7 +1896,7 @@ internal sealed class SandPCalculation
                 Name = reserve ? "Mortgage insurance: net loss reserves" : "Mortgage insurance: premium exposure",
                 Exposure = exposure,
                 ExposureSource = "S&P tab, " + item,
-                Factors = SandPAmounts.From(SandPFactors.MortgageInsuranceCharges(_book, reserve, serviced: false)),
+                Factors = SandPAmounts.From(SandPFactors.MortgageInsuranceCharges(_book, reserve, nonProportional: false)),
                 Basis = SandPFactors.Table(20) + ", " + (reserve ? "reserve risk" : "premium risk factor"),
             });
         }

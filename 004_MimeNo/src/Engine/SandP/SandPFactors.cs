@@ -256,6 +256,16 @@ public static class SandPFactors
         return Single(b, $"Market.Interest.Mismatch.{MismatchGroups[index]}", SandPFactorTables.DurationMismatchYears[index], $"{Table(17)}, group {MismatchGroups[index]}");
     }
 
+    /// <summary>The Table 16 yield stress of a category (1 to 5) at each level, up or down, as a rate (the
+    /// table's basis points / 10,000).</summary>
+    public static double[] YieldStress(Canada.CanadaFactorBook b, int category, bool up)
+    {
+        int cat = Math.Clamp(category, 1, SandPFactorTables.YieldStressBp.Length);
+        string direction = up ? "Up" : "Down";
+        double[] rates = SandPFactorTables.YieldStressBp[cat - 1][up ? 0 : 1].Select(bp => bp / 10_000.0).ToArray();
+        return Charges(b, $"Market.Interest.Yield.{direction}.{cat}", rates, $"{Table(16)}, yield stress category {cat}, {direction.ToLowerInvariant()}");
+    }
+
     public static double CompanySpecificMismatchFloor(Canada.CanadaFactorBook b) =>
         Single(b, "Market.Interest.CompanySpecificFloor", 0.5, "S&P RBC criteria, chart 5, step 1 (a floor of 0.5 year)");
 

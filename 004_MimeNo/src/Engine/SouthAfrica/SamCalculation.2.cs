@@ -35,15 +35,15 @@ internal sealed partial class SamCalculation
     {
         // Other liabilities carry no premiums, provisions or best estimates for these charges.
         List<SamLiabilityChargeResult> all = _out.Liabilities.Where(x => x.LiabilityKind != "Other liability").ToList();
-        List<SamLiabilityChargeResult> ann = all.Where(x => x.BusinessType == "Life").ToList();
-        List<SamLiabilityChargeResult> nonLife = all.Where(x => x.BusinessType == "Non-life").ToList();
+        List<SamLiabilityChargeResult> ann = all.Where(x => x.Business == "Life").ToList();
+        List<SamLiabilityChargeResult> nonLife = all.Where(x => x.Business == "Non-life").ToList();
         List<SamLiabilityChargeResult> invested = all.Where(x => x.AssetsUnderManagement > 0 || x.InvestmentExpenses > 0).ToList();
 
-        double annuityEp = ann.Sum(x => x.EarnedPremium);
-        double otherEp = nonLife.Sum(x => x.EarnedPremium);
+        double annuityEp = ann.Sum(x => x.EarnedPremium12m);
+        double otherEp = nonLife.Sum(x => x.EarnedPremium12m);
 
-        double? unearnedAnnuity = Annuities(ann);
-        double? unearnedOther = Annuities(nonLife);
+        double? unearnedAnnuity = PriorEarnedPremiums(ann);
+        double? unearnedOther = PriorEarnedPremiums(nonLife);
 
         double prAnnuity = SamFactors.OpPremiumLife(_book).Value;
         double prOther = SamFactors.OpPremiumNonLife(_book).Value;
@@ -124,6 +124,14 @@ internal sealed partial class SamCalculation
                 "No earned premiums (SAM_EarnedPremium12m): Op_premiums is zero and the technical provisions decide the operational risk.");
         }
     }
+
+    /// <summary>The earned premiums of the twelve months before (pEarn): SAM_EarnedPremiumPrior12m summed, a
+    /// block without it counting its current premium (no growth; model assumption); null when no block has
+    /// either figure.</summary>
+    private static double? PriorEarnedPremiums(List<SamLiabilityChargeResult> rows) =>
+        rows.Any(x => x.EarnedPremium12m != 0 || x.EarnedPremiumPrior12m is not null)
+            ? rows.Sum(x => x.EarnedPremiumPrior12m ?? x.EarnedPremium12m)
+            : null;
 
     /// <summary>The technical provisions (FSI 2.2): best estimates summed, the curve adjustment, the risk
     /// margin; the RiskMargin input overrides.</summary>

@@ -328,6 +328,19 @@ internal sealed partial class SamCalculation
         }
     }
 
+    /// <summary>A block part of which is ceded under the run's reinsurance inputs.</summary>
+    private bool IsReinsuredLine(SamLiabilityChargeResult x) => ReinsuranceAsset.ShareOf(_reinsuranceShare, x.LiabilityId) > 0;
+
+    /// <summary>The subordinated liabilities counted as own funds of one tier: the Other Liabilities rows with
+    /// that SAM_OwnFundsTier, at their value.</summary>
+    private double SubordinatedInTier(string tier) => _out.Liabilities
+        .Where(x => x.LiabilityKind == "Other liability" && x.OwnFundsTier == tier)
+        .Sum(x => Math.Max(0d, x.BestEstimate));
+
+    /// <summary>One line of the own funds table, numbered in order.</summary>
+    private void Step(ref int order, string id, string text, string tier, double amount, string source)
+        => _out.CapitalLines.Add(new CanadaCapitalLineResult { Order = ++order, LineId = id, Line = text, Tier = tier, Amount = amount, Source = source });
+
     /// <summary>Own funds per FSI 2.3: the excess of assets over liabilities on the SAM valuation, the deductions,
     /// the tiers and the eligible amounts for the SCR and the MCR.</summary>
     private void CalculateOwnFunds()
@@ -335,7 +348,7 @@ internal sealed partial class SamCalculation
         var netAssets = CanadaCommon.NetAssets(_shared.Summary);
         var insuranceLiabilities = _out.Liabilities.Where(x => x.LiabilityKind != "Other liability").ToList();
         var fromInputs = insuranceLiabilities.Any(IsReinsuredLine);
-        var grossBest = insuranceLiabilities.Sum(x => ReinsuredBestEstimate(x));
+        var grossBest = insuranceLiabilities.Sum(x => x.ReinsurersShare);
         var sharedBest = _shared.Summary.ReinsuranceRecoverables;
         var reinsuranceAssets = fromInputs ? _out.Assets.Where(x => x.Category == "Reinsurance asset").Sum(x => x.BalanceSheetValue) : 0d;
         // This step replaces the shared valuation's recoverables, and any Reinsurance asset rows,

@@ -241,7 +241,7 @@ internal sealed partial class SamCalculation
                 Product = profile.Product,
                 Line = profile.Line,
                 Component = profile.Component,
-                ClassSource = profile.Source + "; illiquidity premium: " + eligibility.Reason,
+                ClassSource = profile.Source + "; illiquidity premium: " + eligibility.Note,
                 BestEstimate = gross,
                 CededShare = ceded,
                 NetBestEstimate = gross * (1.0 - ceded),

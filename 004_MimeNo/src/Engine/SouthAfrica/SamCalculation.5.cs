@@ -90,7 +90,7 @@ internal sealed partial class SamCalculation
         if (rows.Count == 0) return;
         // step numbers the breakdown rows 1, 2, 3 and so on, in the order of the Add calls below.
         void Add(string name, double value, int blocks, string basis) =>
-            _out.LifeRisks.Add(new SamLifeRiskResult { Order = ++step, Risk = name, Amount = value, Blocks = blocks, Basis = basis });
+            _out.LifeRisks.Add(new SamLifeRiskResult { Order = ++step, Risk = name, Amount = value, Blocks = blocks, Note = basis });
         Add("Mortality", S.Mortality, rows.Count(r => r.Mortality > 0), "+15% to the mortality rates (FSI 4.2 5.3); simplified: 0.15 × CAR × q × n × 1.1^((n − 1) ÷ 2) (Attachment 1)");
         Add("Longevity", S.Longevity, rows.Count(r => r.Longevity > 0), "−10% to the mortality rates and +1 point of improvement (FSI 4.2 6.3); simplified: Attachment 2");
         Add("Disability-morbidity", S.Disability, rows.Count(r => r.DisabilityMedical + r.DisabilityIncome > 0), $"Medical expense {S.DisabilityMedical:N0} (+5% claims, +1 point inflation, 7.8) + income protection and lump sum {S.DisabilityIncome:N0} (+25% incidence, −20% recovery, 7.11)");
@@ -264,6 +264,12 @@ internal sealed partial class SamCalculation
         // The scale note is added only when the block was actually scaled.
         if (row.ModelScale is { } scaled && Math.Abs(scaled - 1) > 1e-9) notes.Add(row.ModelScaleNote);
         Note(row, string.Join("; ", notes) + ".");
+
+        // A stress is the rise of the block's modelled net value over the baseline, at the same rate,
+        // converted and scaled; a stress that lowers the value is charged 0 (FSI 4.2: the loss of basic
+        // own funds).
+        double SamModelStress(LicatModelKind kind, LiabilityInput l, LicatProjection baseline, double k, LicatShock shock)
+            => Math.Max(0, (LicatLiabilityModel.Project(_run, l, kind, shock, rate, true).PresentValue - baseline.PresentValue) * k);
     }
 
     // The mass lapse rate applied to the excess of the surrender value over the net best estimate.

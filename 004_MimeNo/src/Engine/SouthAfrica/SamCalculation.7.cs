@@ -16,7 +16,7 @@ internal sealed partial class SamCalculation
         double reinsurers = _reinsuranceRows ? 0
             : _out.Liabilities.Where(x => x.LiabilityKind != "Other liability")
                 .Sum(x => Math.Max(0, x.ReinsurersShare));
-        double assetBase = _out.Assets.Where(NonDerivativeAsset).Sum(x => x.Exposure) + reinsurers;
+        double assetBase = _out.Assets.Where(AssetComprising).Sum(x => x.Exposure) + reinsurers;
         // A zero or negative base writes an empty concentration row and stops before the share
         // division.
         if (assetBase <= 0)
@@ -28,7 +28,7 @@ internal sealed partial class SamCalculation
         var lgd = new Lazy<double>(() => SamFactors.ConcentrationLgd(_book).Value);
         // Rand government bonds of South Africa — direct positions and those
         // through funds — carry no concentration exposure.
-        foreach (var a in _out.Assets.Where(a => NonDerivativeAsset(a) && a.Exposure > 0))
+        foreach (var a in _out.Assets.Where(a => AssetComprising(a) && a.Exposure > 0))
         {
             _assetLines.TryGetValue(a.AssetId, out var line);
             bool named = !string.IsNullOrWhiteSpace(line?.Counterparty);
@@ -36,7 +36,7 @@ internal sealed partial class SamCalculation
             // its own.
             string key = string.IsNullOrWhiteSpace(a.Counterparty) ? a.AssetId : a.Counterparty.Trim();
             string c = a.Category;
-            if (c == "Government bond — South Africa" && IsRand(a.Currency))
+            if (c == "Government bond — South Africa" && IsZar(a.Currency))
             { government += a.Exposure; continue; }
             // Only a named property joins others under the counterparty. An unnamed one stays a
             // single property by itself.
@@ -58,7 +58,7 @@ internal sealed partial class SamCalculation
             var kind = "Single name";
             // Type 3 rand cash and bank deposits form the cash and short-term
             // deposits group of their bank.
-            if (a.DefaultType == "Type 3" && (c == "Cash at a bank" || c == "Bank deposit") && IsRand(a.Currency))
+            if (a.DefaultType == "Type 3" && (c == "Cash at a bank" || c == "Bank deposit") && IsZar(a.Currency))
             { kind = "Cash and short-term deposits at a South African bank"; key += " — cash and short-term deposits"; }
             // Covered bonds at steps 1 to 3 form their own group with the
             // covered-bond threshold.

@@ -179,7 +179,7 @@ internal sealed partial class SamCalculation
     private static bool IsTerrorism(string line) => line is "Terrorism — Motor" or "Terrorism — Property"
         or "Terrorism — Engineering" or "Terrorism — Other";
 
-    private void Line(string id, string group, string text, double amount, string note = "")
+    private void Add(string id, string group, string text, double amount, string note = "")
         => _out.Components.Add(new CanadaComponentResult { Order = _out.Components.Count + 1, ComponentId = id, Group = group, Component = text, Amount = amount, Note = note });
 
     /// <summary>

@@ -32,14 +32,46 @@ sealed partial class SamCalculation
         var downDiscount = new Dictionary<string, List<double>>(StringComparer.OrdinalIgnoreCase);
         var flooredForwards = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Nominal curves are the run's curves, with SAM RiskFree curves substituted by currency.
-        var nominal = new CanadaInterestRevaluation.CurveBuilder(
-            currency => curves.RiskFree(_run.Curves, currency));
-        // Returns null where no real rates exist for a currency, so that currency has no real
-        // curve to build.
-        var real = new CanadaInterestRevaluation.CurveBuilder(
-            currency => curves.Real(_run.Curves, currency, inflation, out var fallback) is { } rates
-                ? ShiftReal(rates, 0, 0) : null);
         var market = new CurveSet(_run.Curves);
+        double Nominal(string currency, double term, Func<double, double> marketRiskFree)
+            => (curves.Curve("SAM", currency, "RiskFree") ?? marketRiskFree)(term);
+        // A currency with a SAM RiskFree curve is covered even without a risk-free curve of the run.
+        bool HasSamCurve(string currency) => curves.Has("SAM", currency, "RiskFree");
+        // The nominal level shocks (FSI 4.1 5.11, Attachment 3 Part A). Terms come in ascending
+        // order per currency, so the down curve's discount factors are held where a forward rate
+        // would turn negative (footnote 2).
+        var nominal = new CanadaInterestRevaluation.CurveBuilder((currency, term, marketRiskFree) =>
+        {
+            var rate = Nominal(currency, term, marketRiskFree);
+            var down = SamFactors.ShockedNominal(_book, rate, term, false);
+            var factors = downDiscount.TryGetValue(currency, out var held) ? held : downDiscount[currency] = new List<double>();
+            var factor = CanadaMath.DiscountFactor(down, term);
+            if (factors.Count > 0 && factor > factors[^1] && term > 0)
+            {
+                factor = factors[^1];
+                down = Math.Pow(factor, -1 / term) - 1;
+                flooredForwards.Add(currency);
+            }
+            factors.Add(factor);
+            return (rate, SamFactors.ShockedNominal(_book, rate, term, true), down);
+        });
+        // The real scenarios keep the nominal curve, so the inflation curve moves against the real
+        // shock; only the items indexed to inflation move (Attachment 3 Part B).
+        var real = new CanadaInterestRevaluation.CurveBuilder((currency, term, marketRiskFree) =>
+        {
+            var rate = Nominal(currency, term, marketRiskFree);
+            return (rate, rate, rate);
+        });
+        CanadaInterestRevaluation.InflationShift ShiftReal(double inflationAdjustment) => (currency, term) =>
+        {
+            // The real rate is SAM's Real curve, else the nominal rate less expected inflation
+            // (and the adjustment of the swap curve's inflation).
+            var samReal = curves.Curve("SAM", currency, "Real");
+            if (samReal is null) realFallback.Add(currency);
+            var rate = samReal?.Invoke(term)
+                ?? Nominal(currency, term, t => market.Rate(_run.Regime, currency, CurveType.RFR, CurveScenario.Base, t)) - inflation - inflationAdjustment;
+            return (-SamFactors.RealChange(_book, rate, term, true), -SamFactors.RealChange(_book, rate, term, false));
+        };
         // The legacy two-leg model backs inflation only with its CPI leg. Native catalog
         // derivatives (bonds, FRAs, futures) value off their own curves and revalue in the
         // main pass, so the shift only stands for instruments
@@ -57,20 +89,19 @@ sealed partial class SamCalculation
         try
         {
             // One revaluation carries the base, the up result and the down result for each item.
-            // Its inflation curve is passed through ShiftReal with zero shifts.
+            // Its inflation curve is left as it is.
             upScenario = CanadaInterestRevaluation.Revalue(_run, _shared, nominal, null,
-                this.Lifecycle, false, inflation => ShiftReal(inflation, 0, 0));
+                HasSamCurve, false);
             // The real revaluation runs only when some asset or liability is inflation-linked.
             // Otherwise an empty result makes every later lookup miss and adds no failures.
             realScenario = _out.Assets.Any(x => x.InflationLinked) || _out.Liabilities.Any(x => x.InflationLinked)
-                ? CanadaInterestRevaluation.Revalue(_run, _shared, real, null, Lifecycle, false) : new();
+                ? CanadaInterestRevaluation.Revalue(_run, _shared, real, null, HasSamCurve, false, ShiftReal(0)) : new();
             // This runs only when a legacy two-leg derivative has an inflation leg. It uses the
-            // nominal risk-free curves with the inflation curve moved by the swap-rate adjustment.
+            // nominal risk-free curves with the inflation curve moved by the real shock of the swap
+            // curve's real rates.
             swapScenario = swapCurrencies
-                ? CanadaInterestRevaluation.Revalue(_run, _shared,
-                    new CanadaInterestRevaluation.CurveBuilder(currency => curves.RiskFree(_run.Curves, currency)),
-                    null, this.Lifecycle, false,
-                    inflation => ShiftReal(inflation, 0, SamFactors.SwapRateInflationAdjustment(_book)!.Value))
+                ? CanadaInterestRevaluation.Revalue(_run, _shared, real, null, HasSamCurve, false,
+                    ShiftReal(SamFactors.SwapRateInflationAdjustment(_book).Value))
                 : new();
         }
         catch (Exception ex) when (SolvencyCalculationEngine.IsRegimeCalculationFailure(ex))
@@ -334,6 +365,18 @@ sealed partial class SamCalculation
         MarketRow("Volatility", string.Empty, 0, 0, S.InterestVolatility, true,
             "SAM tab, InterestVolatilityRisk (swaption volatilities + 0.1 ÷ √t, FSI 4.1 5.17)");
     }
+
+    /// <summary>The change of one scenario on the asset side: assets, derivatives and securities financing
+    /// transactions; an item not revalued counts 0.</summary>
+    private double AssetSum(Func<SamAssetChargeResult, double?> asset, Func<SamDerivativeChargeResult, double?> derivative,
+        Func<SamSftChargeResult, double?> financing)
+        => _out.Assets.Sum(x => asset(x) ?? 0) + _out.Derivatives.Sum(x => derivative(x) ?? 0)
+           + _out.SecuritiesFinancingTransactions.Sum(x => financing(x) ?? 0);
+
+    /// <summary>The change in own funds of one scenario: the asset side less the change of the liabilities.</summary>
+    private double Sum(Func<SamAssetChargeResult, double?> asset, Func<SamDerivativeChargeResult, double?> derivative,
+        Func<SamSftChargeResult, double?> financing, Func<SamLiabilityChargeResult, double?> liability)
+        => AssetSum(asset, derivative, financing) - _out.Liabilities.Sum(x => liability(x) ?? 0);
 
     /// <summary>
     /// Notes the curve in effect per currency: SAM's RiskFree curve where declared (the PA

@@ -38,15 +38,39 @@ internal sealed partial class SamCalculation
         var cap = SamFactors.SymmetricCap(_book)!.Value;
         var parts = new List<string>();
         _saGlobal = Symmetric("SymmetricAdjustmentGlobal", "MsciWorldCurrent", "MsciWorldAverage",
-            () => SamFactors.SymmetricGlobalMax(_book), "Global");
+            () => SamFactors.SymmetricBGlobal(_book), "Global");
         _saSa = Symmetric("SymmetricAdjustmentSa", "JseAllShareCurrent", "JseAllShareAverage",
-            () => SamFactors.SymmetricSaMax(_book), "SA and Other");
+            () => SamFactors.SymmetricBSa(_book), "SA and Other");
         // Infrastructure takes a fixed proportion of the SA adjustment rather than its own index.
         _saInfrastructure = SamFactors.InfrastructureShare(_book)!.Value * _saSa;
         S.SymmetricAdjustmentGlobal = _saGlobal;
         S.SymmetricAdjustmentSa = _saSa;
         S.SymmetricAdjustmentInfrastructure = _saInfrastructure;
         S.SymmetricAdjustmentSource = $"Symmetric adjustment: {string.Join("; ", parts)}; infrastructure {_saInfrastructure:+0.0%;−0.0%;0.0%} (77% of SA)";
+
+        // One index (FSI 4.1 6.12): the SAM tab figure when it is given, else weight × ((CI − AI) ÷ AI − b)
+        // from the index levels, else zero; always within ± the cap. For example CI 110, AI 100 and b 8%
+        // give 50% × (10% − 8%) = +1%.
+        double Symmetric(string item, string currentItem, string averageItem, Func<CanadaFactor> b, string label)
+        {
+            double value;
+            if (_inputs.Item(item) is { } entered)
+            {
+                value = Math.Clamp(entered, -cap, cap);
+                parts.Add($"{label} {value:+0.0%;−0.0%;0.0%} (SAM tab, {item})");
+            }
+            else if (_inputs.Item(currentItem) is { } current && _inputs.Item(averageItem) is { } average && average > 0)
+            {
+                value = Math.Clamp(SamFactors.SymmetricWeight(_book).Value * ((current - average) / average - b().Value), -cap, cap);
+                parts.Add($"{label} {value:+0.0%;−0.0%;0.0%} from {currentItem} {current:N2} and {averageItem} {average:N2}");
+            }
+            else
+            {
+                value = 0;
+                parts.Add($"{label} 0 (no {currentItem} and {averageItem})");
+            }
+            return value;
+        }
     }
 
     /// <summary>

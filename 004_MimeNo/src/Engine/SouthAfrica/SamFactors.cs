@@ -297,6 +297,10 @@ public static class SamFactors
         F(b, "Market.Interest.ExpectedInflation", 0.045,
             $"Model assumption — the midpoint of the 3%–6% inflation target range the PA Government Bond Curve's ultimate forward rate uses (PA position paper, 2023), to derive the real curve from the nominal one when no SAM Real curve is supplied; {Assumption}");
 
+    public static CanadaFactor SwapRateInflationAdjustment(CanadaFactorBook b) =>
+        F(b, "Market.Interest.SwapRateInflationAdjustment", 0.0,
+            $"Model assumption — the inflation an inflation swap prices above the expected inflation the real curve is derived with, for the real shocks of inflation swaps (FSI 4.1 Attachment 3 Part B); 0 unless entered; {Assumption}");
+
     /// <summary>FSI 4.1 6.11: the equity shock of a category (Global, SA, Infrastructure, else Other).</summary>
     public static CanadaFactor EquityShock(CanadaFactorBook b, string category) => category switch
     {
