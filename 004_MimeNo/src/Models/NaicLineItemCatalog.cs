@@ -57,7 +57,7 @@ public static class NaicLineItemCatalog
     /// First throws InvalidOperationException for a value with no entry here, such as an integer
     /// cast to the enum. Every enum member needs a row.
     /// </summary>
-    public static string Display(NaicAssetType value)
+    public static string Display(this NaicAssetType value)
         => AssetTypes.First(x => x.Value == value).Text;
 
     /// <summary>The accepted NAIC designations, in canonical form.</summary>
@@ -145,7 +145,7 @@ public static class NaicLineItemCatalog
     /// <summary>
     /// Throws like the asset-type overload when the product has no row in Products.
     /// </summary>
-    public static string Display(NaicProduct value)
+    public static string Display(this NaicProduct value)
         => Products.First(x => x.Value == value).Text;
 
     public static string Display(NaicInterestRateRisk value)
@@ -164,21 +164,21 @@ public static class NaicLineItemCatalog
     /// Relies on the numeric order of NaicProduct: every life product, and SeparateAccount, must
     /// come at or before SeparateAccount. Reordering the enum changes the result.
     /// </summary>
-    public static bool IsLife(NaicProduct value)
+    public static bool IsLife(this NaicProduct value)
         => value <= NaicProduct.SeparateAccount;
 
     /// <summary>
     /// Relies on the health members forming one contiguous block from HealthComprehensiveMedical to
     /// HealthOther.
     /// </summary>
-    public static bool IsHealth(NaicProduct value)
+    public static bool IsHealth(this NaicProduct value)
         => value >= NaicProduct.HealthComprehensiveMedical && value <= NaicProduct.HealthOther;
 
     /// <summary>
     /// Treats every member from PcHomeowners upward as P&amp;C, so a member added after it counts
     /// as P&amp;C.
     /// </summary>
-    public static bool IsPropertyCasualty(NaicProduct value)
+    public static bool IsPropertyCasualty(this NaicProduct value)
         => value >= NaicProduct.PcHomeowners;
 
     /// <summary>
@@ -250,7 +250,7 @@ public static class NaicLineItemCatalog
     }
 
     /// <summary>The leading digit of a designation, or 0 when it does not start with a digit.</summary>
-    public static int DesignationClass(string designation)
+    public static int DesignationClass(this string designation)
         => designation.Length > 0 && char.IsDigit(designation[0]) ? designation[0] - '0' : 0;
 
     /// <summary>

@@ -80,7 +80,7 @@ internal static class NaicLineItemDerivation
         double expenseAmount = 0;
         // Only catalogue products with a line code produce PR017/PR018 rows. One row is written
         // per code even when no liability matches, with zero reserve and premium.
-        foreach (var product in NaicLineItemCatalog.Products.Where(x => x.LineCode.Length > 0))
+        foreach (var product in NaicLineItemCatalog.Products.Where(x => x.PcLineCode.Length > 0))
         {
             var rows = snapshot.Liabilities.Where(x => x.Product == product.Product).ToList();
             // Only the claims-reserve share of each statutory reserve counts, clamped to 0 to 1.
@@ -90,8 +90,8 @@ internal static class NaicLineItemDerivation
             experience.TryGetValue(product.Product, out var actual);
             // Company development and loss ratios are used only when positive. Zero, negative or
             // missing values fall back to the industry-average factor for that line code.
-            double development = actual?.CompanyDevelopmentFactor is > 0d and var d ? d : pack.Factor($"P-PR017-{product.LineCode}-INDUSTRY-AVG-DEVELOPMENT");
-            double lossRatio = actual?.CompanyLossAndExpenseRatio is > 0d and var l ? l : pack.Factor($"P-PR018-{product.LineCode}-INDUSTRY-AVG-LOSS-RATIO");
+            double development = actual?.CompanyDevelopmentFactor is > 0d and var d ? d : pack.Factor($"P-PR017-{product.PcLineCode}-INDUSTRY-AVG-DEVELOPMENT");
+            double lossRatio = actual?.CompanyLossAndExpenseRatio is > 0d and var l ? l : pack.Factor($"P-PR018-{product.PcLineCode}-INDUSTRY-AVG-LOSS-RATIO");
             // A company expense ratio is taken if it lies between 0 and 4. Otherwise the entity
             // ratio is used, with 0.30 when non-finite, and that is also clamped to 0 to 4.
             double expense = actual?.CompanyExpenseRatio is >= 0d and <= 4d and var e ? e : System.Math.Clamp(double.IsFinite(entity.PcExpenseRatio) ? entity.PcExpenseRatio : 0.30, 0, 4);
@@ -100,7 +100,7 @@ internal static class NaicLineItemDerivation
             double lossSensitive = actual?.LossSensitivePercent is { } value && double.IsFinite(value) ? System.Math.Clamp(value, 0, 1) : 0;
             run.NaicPcUnderwritingLines.Add(new NaicPcUnderwritingLineInput
             {
-                LineCode = product.LineCode,
+                LineCode = product.PcLineCode,
                 LineName = product.Name,
                 CompanyDevelopmentFactor = development,
                 UnpaidLossAndExpenseReserve = productReserve,
@@ -120,9 +120,9 @@ internal static class NaicLineItemDerivation
             // own experience keep their own ratio in the total.
             schedulePremiumLosses += productPremium * lossRatio;
             expenseAmount += productPremium * expense;
-            derived.Contribute(rows, x => x.StatutoryReserve * System.Math.Clamp(x.ClaimsReserveShare, 0, 1), $"PR017-{product.LineCode}", "PR017", "R4",
+            derived.Contribute(rows, x => x.StatutoryReserve * System.Math.Clamp(x.ClaimsReserveShare, 0, 1), $"PR017-{product.PcLineCode}", "PR017", "R4",
                 $"Reserve risk — {product.Name}", "Unpaid loss and loss-adjustment expense reserve");
-            derived.Contribute(rows, x => x.AnnualPremium, $"PR018-{product.LineCode}", "PR018", "R5",
+            derived.Contribute(rows, x => x.AnnualPremium, $"PR018-{product.PcLineCode}", "PR018", "R5",
                 $"Premium risk — {product.Name}", "Annual premium");
         }
         // Earned premium is taken as equal to annual premium, and LAE and other deductions are
@@ -546,7 +546,7 @@ internal static class NaicLineItemDerivation
         // Reserve families are ordered ordinally so line ids such as "L-Life-insurance" come out
         // in a stable order.
         foreach (var group in snapshot.Liabilities.GroupBy(x => ReserveFamily(x.Product)).OrderBy(x => x.Key, StringComparer.Ordinal))
-            AddLiability("L-" + group.Key.Replace(' ', '-'), NaicStatutoryBalanceSheetLineType.Reserve,
+            AddLiability("L-" + group.Key.Replace(' ', '-'), NaicStatutoryBalanceSheetLineType.ReserveLiability,
                 group.Key + " reserves", group.Sum(x => x.StatutoryReserve), $"{LineItemSource} ({group.Count():N0} row(s))");
         AddLiability("L-OtherShared", NaicStatutoryBalanceSheetLineType.OtherLiability,
             "Other liabilities (shared valuation)", snapshot.OtherLiabilities, LineItemSource);
@@ -625,7 +625,7 @@ internal static class NaicLineItemDerivation
         // Treatment follows non-admitted against statement value. Zero or less is Admitted, at
         // least the full statement value is NonAdmitted, and anything between is
         // PartiallyAdmitted. A fully non-admitted line reports zero admitted.
-        var treatment = nonAdmitted <= 0d ? NaicAdmissionTreatment.Admitted
+        var treatment = nonAdmitted <= 0d ? NaicAdmissionTreatment.FullyAdmitted
             : nonAdmitted >= statement ? NaicAdmissionTreatment.NonAdmitted : NaicAdmissionTreatment.PartiallyAdmitted;
         lines.Add(new NaicStatutoryBalanceSheetLineInput
         {
@@ -663,7 +663,7 @@ internal static class NaicLineItemDerivation
 
     private static string ReserveFamily(NaicProduct product)
         => product == NaicProduct.SeparateAccount ? "Separate account"
-            : product is NaicProduct.AnnuityIndividual or NaicProduct.AnnuityGroup ? "Annuity"
+            : product is NaicProduct.AnnuityPayout or NaicProduct.AnnuityDeferred ? "Annuity"
             : product.IsLife() ? "Life insurance" : product.IsHealth() ? "Accident and health" : "Property and casualty";
 
     private static void BuildLife(NaicDerivedRun derived)
@@ -967,7 +967,7 @@ internal static class NaicLineItemDerivation
             x => x.Product is NaicProduct.LifeIndividualTerm or NaicProduct.LifeIndividualPermanent or NaicProduct.LifeIndividualUniversal
                 or NaicProduct.LifeGroupTerm or NaicProduct.LifeGroupPermanent,
             x => x.AnnualPremium, "Annual premium", "L-LR029-C4A-LIFE-PREMIUM");
-        Business("C4A-ANNUITY", "Annuity considerations", NaicFormulaLineCategory.BusinessPremium, x => x.Product is NaicProduct.AnnuityIndividual or NaicProduct.AnnuityGroup,
+        Business("C4A-ANNUITY", "Annuity considerations", NaicFormulaLineCategory.BusinessPremium, x => x.Product is NaicProduct.AnnuityPayout or NaicProduct.AnnuityDeferred,
             x => x.AnnualPremium, "Annual premium", "L-LR029-C4A-ANNUITY-PREMIUM");
         Business("C4A-AH", "Accident and health premiums", NaicFormulaLineCategory.BusinessPremium, x => x.Product.IsHealth(),
             x => x.AnnualPremium, "Annual premium", "L-LR029-C4A-AH-PREMIUM");

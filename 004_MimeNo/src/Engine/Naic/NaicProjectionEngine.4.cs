@@ -117,7 +117,7 @@ public sealed partial class NaicProjectionEngine
         if (!(acl > 0 && tac >= companyActionLevelRbc && tac < trendApplicabilityRbc))
         {
             message = string.Empty;
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Life, "LR035:TREND-TEST",
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR035:TREND-TEST",
                 NaicProjectionMethod.DirectAmount, null, 0d, NaicCalculationStatus.Complete, input.Source,
                 "LR035 trend test is not applicable at the projected TAC/ACL level.");
             return true;
@@ -135,7 +135,7 @@ public sealed partial class NaicProjectionEngine
             input.FirstPriorYearAuthorizedControlLevelRbc < 0 || input.ThirdPriorYearAuthorizedControlLevelRbc < 0)
         {
             message = "LR035 trend applies; direct first- and third-prior-year TAC/ACL amounts and sourced company records are required.";
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Life, "LR035:TREND-TEST",
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR035:TREND-TEST",
                 NaicProjectionMethod.DirectAmount, null, null, NaicCalculationStatus.Partial, input.Source, message);
             return false;
         }
@@ -157,7 +157,7 @@ public sealed partial class NaicProjectionEngine
             .Any(x => !double.IsFinite(x)))
         {
             message = "LR035 trend arithmetic produced a non-finite margin or adjusted TAC.";
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Life, "LR035:TREND-TEST",
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR035:TREND-TEST",
                 NaicProjectionMethod.DirectAmount, null, null, NaicCalculationStatus.Partial, input.Source, message);
             return false;
         }
@@ -165,7 +165,7 @@ public sealed partial class NaicProjectionEngine
         triggered = tacAfterTrend < trendTriggerRbc;
         if (triggered) actionLevel = "Company Action Level (trend test)";
         message = string.Empty;
-        AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Life, "LR035:TREND-TEST",
+        AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR035:TREND-TEST",
             NaicProjectionMethod.DirectAmount, null, tacAfterTrend, NaicCalculationStatus.Complete, input.Source,
             triggered ? "LR035 projected trend test triggered the company action level."
                       : "LR035 projected trend test did not trigger an action level.");

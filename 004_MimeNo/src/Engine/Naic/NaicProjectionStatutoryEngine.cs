@@ -328,7 +328,7 @@ internal sealed class NaicProjectionStatutoryEngine
         // and both must be finite and non-negative. Every other line type must leave both blank.
         if (opening.LineType is NaicStatutoryBalanceSheetLineType.Asset
             or NaicStatutoryBalanceSheetLineType.DeferredTaxAsset
-            or NaicStatutoryBalanceSheetLineType.NonAdmittedInsuranceAffiliate)
+            or NaicStatutoryBalanceSheetLineType.InsuranceAffiliateAsset)
         {
             if (!FiniteNonNegative(input.NonAdmittedAmountValue) || !FiniteNonNegative(input.ReportedAdmittedAmountValue))
             {
@@ -519,7 +519,7 @@ internal sealed class NaicProjectionStatutoryEngine
 
         if (line.LineType is NaicStatutoryBalanceSheetLineType.Asset
             or NaicStatutoryBalanceSheetLineType.DeferredTaxAsset
-            or NaicStatutoryBalanceSheetLineType.NonAdmittedInsuranceAffiliate)
+            or NaicStatutoryBalanceSheetLineType.InsuranceAffiliateAsset)
         {
             if (!FiniteNonNegative(line.NonAdmittedAmount) || !FiniteNonNegative(line.ReportedAdmittedAmount))
             {

@@ -145,9 +145,9 @@ public sealed partial class NaicRiskBasedCapitalEngine
         result.NonAdmittedAssets = BsRound(completeAssets.Sum(x => x.NonAdmittedAmount.GetValueOrDefault()));
         result.AdmittedAssets = BsRound(completeAssets.Sum(x => x.CalculatedAdmittedAmount.GetValueOrDefault()));
         result.ReserveLiabilities = BsRound(completeRows.Where(x => x.LineType == NaicStatutoryBalanceSheetLineType.ReserveLiability).Sum(x => x.StatementAmount.GetValueOrDefault()));
-        // Only these four types count as other liabilities. AVR and IMR rows are reported
-        // separately and do not enter TotalLiabilities.
-        result.OtherLiabilities = BsRound(completeRows.Where(x => x.LineType is NaicStatutoryBalanceSheetLineType.PayableLiability or NaicStatutoryBalanceSheetLineType.AdditionalLiability or NaicStatutoryBalanceSheetLineType.DeferredTaxLiability or NaicStatutoryBalanceSheetLineType.ReinsuranceLiability).Sum(x => x.StatementAmount.GetValueOrDefault()));
+        // Other liabilities, the deferred tax liability, the AVR and the IMR count as other
+        // liabilities; the AVR and IMR are also reported on their own below.
+        result.OtherLiabilities = BsRound(completeRows.Where(x => x.LineType is NaicStatutoryBalanceSheetLineType.OtherLiability or NaicStatutoryBalanceSheetLineType.DeferredTaxLiability or NaicStatutoryBalanceSheetLineType.AssetValuationReserve or NaicStatutoryBalanceSheetLineType.InterestMaintenanceReserve).Sum(x => x.StatementAmount.GetValueOrDefault()));
         result.TotalLiabilities = BsRound(result.ReserveLiabilities + result.OtherLiabilities);
         result.CalculatedCapitalAndSurplus = BsRound(result.AdmittedAssets - result.TotalLiabilities);
         result.ReportedCapitalAndSurplus = BsRound(completeRows.Where(x => x.LineType == NaicStatutoryBalanceSheetLineType.CapitalAndSurplus).Sum(x => x.StatementAmount.GetValueOrDefault()));

@@ -187,6 +187,166 @@ public sealed partial class NaicRiskBasedCapitalEngine
             health.Status == NaicCalculationStatus.Complete);
     }
 
+    /// <summary>
+    /// The nine LR031 components before and after tax. The asset components (C-0, C-1o, C-1cs)
+    /// are the complete schedule charges with their adjustments, less the LR030 asset tax effects;
+    /// C-2 combines mortality and longevity with the correlation and guardrail, on the pre-tax
+    /// charges and on the tax effects alike; the other components sum their formula lines. Each is
+    /// reconciled to its independent control, which a line-item package may leave out.
+    /// </summary>
+    private static bool CalculateComponents(RunModel run, NaicRbcCalculationPackage package, double guardrail, double correlation)
+    {
+        var complete = package.FormulaLines.Where(x => x.Status == NaicCalculationStatus.Complete).ToList();
+        var controls = (run.NaicComponentControls ?? new()).GroupBy(x => x.RiskComponent).ToDictionary(x => x.Key, x => x.ToList());
+        bool passed = true;
+        foreach (var component in Enum.GetValues<NaicRiskComponent>())
+        {
+            double pre, tax;
+            if (component is NaicRiskComponent.C0 or NaicRiskComponent.C1o or NaicRiskComponent.C1cs)
+            {
+                pre = R(ComponentTotal(package, component));
+                tax = R(package.AssetTaxEffects.Where(x => x.Status == NaicCalculationStatus.Complete && x.RiskComponent == component).Sum(x => x.TaxEffect ?? 0));
+            }
+            else if (component == NaicRiskComponent.C2)
+            {
+                var lines = complete.Where(x => x.RiskComponent == component).ToList();
+                pre = C2Aggregate(lines, x => x.PreTaxCharge ?? 0, guardrail, correlation);
+                tax = C2Aggregate(lines, x => x.TaxEffect ?? 0, guardrail, correlation);
+            }
+            else
+            {
+                var lines = complete.Where(x => x.RiskComponent == component).ToList();
+                pre = R(lines.Sum(x => x.PreTaxCharge ?? 0));
+                tax = R(lines.Sum(x => x.TaxEffect ?? 0));
+            }
+
+            controls.TryGetValue(component, out var rows);
+            var input = rows?.Count == 1 ? rows[0] : null;
+            var result = new NaicComponentResult
+            {
+                RiskComponent = component,
+                PreTaxAmount = pre,
+                TaxEffect = tax,
+                PostTaxAmount = R(pre - tax),
+                ExpectedPreTaxAmount = input?.ExpectedPreTaxAmount,
+                ExpectedTaxEffect = input?.ExpectedTaxEffect,
+                Tolerance = input?.Tolerance ?? 0,
+                Source = input?.Source ?? string.Empty
+            };
+            bool controlReady = input is not null && Finite(input.ExpectedPreTaxAmount) && Finite(input.ExpectedTaxEffect)
+                && double.IsFinite(input.Tolerance) && input.Tolerance >= 0 && !string.IsNullOrWhiteSpace(input.Source);
+            // With no control row for a line-item package the component passes without
+            // reconciliation; a supplied but invalid control still fails.
+            if (rows is not { Count: > 0 } && IsLineItemPackage(package))
+            {
+                result.Passed = true;
+                result.Source = "Derived from Assets/Liabilities NAIC_ columns";
+                result.Message = "Calculated from line items; no independent component control supplied (optional).";
+            }
+            else if (controlReady)
+            {
+                result.PreTaxDifference = R(pre - input!.ExpectedPreTaxAmount!.Value);
+                result.TaxEffectDifference = R(tax - input.ExpectedTaxEffect!.Value);
+                result.Passed = Math.Abs(result.PreTaxDifference) <= input.Tolerance && Math.Abs(result.TaxEffectDifference) <= input.Tolerance;
+                result.Message = result.Passed ? "Calculated component reconciles to the independent LR031 control." : "Calculated component does not reconcile to the independent LR031 control.";
+            }
+            else
+            {
+                result.Message = rows is not { Count: > 0 } ? "Exactly one sourced component control is required." : rows.Count != 1 ? "The component control is duplicated." : "ExpectedPreTaxAmount, ExpectedTaxEffect, non-negative tolerance and source are required.";
+            }
+
+            package.Components.Add(result);
+            if (!result.Passed) { AddIssue(package, component.ToString(), "LR031 component control", result.Message); passed = false; }
+        }
+
+        PopulateComponentSummary(package);
+        return passed;
+    }
+
+    private static bool TryCapitalConstants(
+        NaicRbcCalculationPackage package,
+        IReadOnlyDictionary<string, List<NaicFormulaFactorInput>> factors,
+        out CapitalConstants constants)
+    {
+        constants = new CapitalConstants();
+        string[] keys =
+        {
+            OperationalRiskKey, PrimarySecurityMultiplierKey, AuthorizedControlLevelKey, MandatoryControlLevelKey,
+            RegulatoryActionLevelKey, CompanyActionLevelKey, TrendApplicabilityKey, TrendTriggerKey,
+            DividendCreditKey, CapitalNoteLimitKey
+        };
+        var values = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+        // Every key is tried, so all missing constants are reported together.
+        foreach (var key in keys)
+        {
+            if (TryFormulaConstant(package, factors, key, out double value)) values[key] = value;
+        }
+        if (values.Count != keys.Length) return false;
+        constants = new CapitalConstants(
+            values[OperationalRiskKey], values[PrimarySecurityMultiplierKey], values[AuthorizedControlLevelKey],
+            values[MandatoryControlLevelKey], values[RegulatoryActionLevelKey], values[CompanyActionLevelKey],
+            values[TrendApplicabilityKey], values[TrendTriggerKey], values[DividendCreditKey], values[CapitalNoteLimitKey]);
+        // The shares lie in 0..1; the action levels run MCL ≤ 1 ≤ RAL ≤ CAL ≤ trend applicability,
+        // with the trend trigger at most the applicability (for example 0.7, 1.5, 2.0, 3.0 and 1.9).
+        bool valid = new[] { constants.OperationalRisk, constants.AuthorizedControlLevel, constants.DividendCredit, constants.CapitalNoteLimit, constants.MandatoryControlLevel }.All(x => x is >= 0 and <= 1)
+            && constants.PrimarySecurityMultiplier >= 0
+            && constants.RegulatoryActionLevel >= 1 && constants.CompanyActionLevel >= constants.RegulatoryActionLevel
+            && constants.TrendApplicability >= constants.CompanyActionLevel
+            && constants.TrendTrigger >= 0 && constants.TrendTrigger <= constants.TrendApplicability;
+        if (!valid) AddGlobalIssue(package, "Life constants", "The LR031, LR033 and LR035 constants are outside their permitted ranges.");
+        return valid;
+    }
+
+    private static void AddHealthBridgeLine(
+        NaicRbcCalculationPackage package,
+        IReadOnlyDictionary<NaicHealthCapitalLineType, NaicHealthCapitalLineResult> amounts,
+        NaicHealthCapitalLineType lineType,
+        string label,
+        double primaryFactor,
+        double sensitivityFactor,
+        ref int sequence,
+        ref double running)
+    {
+        var line = amounts[lineType];
+        AddCapitalBridgeLine(package, ref sequence, ref running, line.LineId, label, line.StatementReference,
+            line.Amount!.Value, primaryFactor, sensitivityFactor, line.Source);
+    }
+
+    /// <summary>
+    /// One reported capital line on the TAC bridge: its amount times the primary factor enters the
+    /// running TAC, its amount times the sensitivity factor the sensitivity total, each rounded to
+    /// cents as in <see cref="AddDerivedBridgeLine"/>.
+    /// </summary>
+    private static void AddCapitalBridgeLine(
+        NaicRbcCalculationPackage package,
+        ref int sequence,
+        ref double running,
+        string lineId,
+        string label,
+        string reference,
+        double amount,
+        double primaryFactor,
+        double sensitivityFactor,
+        string source)
+    {
+        double contribution = BsRound(amount * primaryFactor);
+        running = BsRound(running + contribution);
+        package.TacBridgeLines.Add(new NaicTacBridgeLineResult
+        {
+            Sequence = ++sequence,
+            LineId = lineId,
+            Label = label,
+            StatementReference = reference,
+            Amount = amount,
+            PrimaryTacFactor = primaryFactor,
+            PrimaryTacContribution = contribution,
+            SensitivityContribution = BsRound(amount * sensitivityFactor),
+            RunningPrimaryTac = running,
+            Source = source,
+            Message = "Reported capital line."
+        });
+    }
+
     private static void AddDerivedBridgeLine(
         NaicRbcCalculationPackage package,
         ref int sequence,
@@ -331,20 +491,21 @@ public sealed partial class NaicRiskBasedCapitalEngine
     }
 
     /// <summary>
-    /// The AVR and IMR asset variants count as assets. Their liability variants, along with surplus
-    /// and capital notes, count as liabilities in the check below.
+    /// Assets, the deferred tax asset and insurance-affiliate holdings carry an admission treatment.
+    /// Reserves, other liabilities, the AVR, the IMR and the deferred tax liability count as
+    /// liabilities in the check below.
     /// </summary>
     private static bool IsStatutoryAsset(NaicStatutoryBalanceSheetLineType type) =>
         type is NaicStatutoryBalanceSheetLineType.Asset
-            or NaicStatutoryBalanceSheetLineType.InterestMaintenanceReserveAsset
-            or NaicStatutoryBalanceSheetLineType.AssetValuationReserveAsset;
+            or NaicStatutoryBalanceSheetLineType.DeferredTaxAsset
+            or NaicStatutoryBalanceSheetLineType.InsuranceAffiliateAsset;
 
     private static bool IsStatutoryLiability(NaicStatutoryBalanceSheetLineType type) =>
-        type is NaicStatutoryBalanceSheetLineType.Liability
-            or NaicStatutoryBalanceSheetLineType.InterestMaintenanceReserveLiability
-            or NaicStatutoryBalanceSheetLineType.AssetValuationReserveLiability
-            or NaicStatutoryBalanceSheetLineType.Surplus
-            or NaicStatutoryBalanceSheetLineType.CapitalNote;
+        type is NaicStatutoryBalanceSheetLineType.ReserveLiability
+            or NaicStatutoryBalanceSheetLineType.OtherLiability
+            or NaicStatutoryBalanceSheetLineType.AssetValuationReserve
+            or NaicStatutoryBalanceSheetLineType.InterestMaintenanceReserve
+            or NaicStatutoryBalanceSheetLineType.DeferredTaxLiability;
 
     private static bool BsFinite(double? value) =>
         value.HasValue && double.IsFinite(value.Value);

@@ -139,10 +139,10 @@ public sealed partial class NaicRiskBasedCapitalEngine
     private sealed class HealthConstants { public double OperationalRisk { get; init; } public double AclMultiplier { get; init; } public double DividendCredit { get; init; } public double MclMultiplier { get; init; } public double RalMultiplier { get; init; } public double CalMultiplier { get; init; } public double TrendRatioLower { get; init; } public double TrendRatioUpper { get; init; } public double CombinedRatioTrigger { get; init; } }
     private static bool ValidFinite(double? value) => value.HasValue && double.IsFinite(value.Value);
     /// <summary>
-    /// Only C6 capital lines may be negative. Every other line type must be finite and
+    /// Only the capital and surplus line may be negative. Every other line type must be finite and
     /// non-negative.
     /// </summary>
-    private static bool ValidCapitalLineAmount(NaicCapitalLineType type, double? amount) => ValidFinite(amount) && (type == NaicCapitalLineType.C6 || amount!.Value >= 0);
+    private static bool ValidCapitalLineAmount(NaicCapitalLineType type, double? amount) => ValidFinite(amount) && (type == NaicCapitalLineType.CapitalAndSurplus || amount!.Value >= 0);
     /// <summary>
     /// Midpoints round away from zero to whole units, so 2.5 becomes 3 and -2.5 becomes -3, rather
     /// than banker's rounding.

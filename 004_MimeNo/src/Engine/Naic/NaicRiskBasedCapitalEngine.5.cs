@@ -38,7 +38,7 @@ public sealed partial class NaicRiskBasedCapitalEngine
         NaicRbcSummary summary = package.Summary;
         // Property and Health runs take their status from the whole-formula result alone. The
         // asset counters and totals below are left unset for them.
-        if (summary.FormulaType is NaicRbcFormulaType.Property or NaicRbcFormulaType.Health)
+        if (summary.FormulaType is NaicRbcFormulaType.PropertyCasualty or NaicRbcFormulaType.Health)
         { summary.Status = summary.WholeFormulaStatus; return; }
         summary.AssetCount = package.Assets.Count; summary.CompleteAssetCount = package.Assets.Count(x => x.Status == NaicCalculationStatus.Complete);
         summary.AssetRiskRowCount = package.AssetRiskCharges.Count; summary.CompleteAssetRiskRowCount = package.AssetRiskCharges.Count(x => x.Status == NaicCalculationStatus.Complete);
@@ -65,19 +65,19 @@ public sealed partial class NaicRiskBasedCapitalEngine
         // Partial.
         if (new[] { summary.SupportedStatutoryExposure, summary.BaseAssetRiskCharge, summary.BondPortfolioAdjustment, summary.AssetConcentrationCharge, summary.CommonStockConcentrationCharge, summary.HedgeCredit, summary.SupportedAssetCharge, summary.C0AssetRiskCharge, summary.C1oAssetRiskCharge, summary.C1csAssetRiskCharge, summary.BondPortfolioSizeFactor }.Any(value => !double.IsFinite(value)))
             AddGlobalIssue(package, "Asset-risk finite-output control", "Finite asset-risk rows produced a non-finite annual portfolio total or adjustment.");
-        // Having no rows is never treated as complete. It is reported as NotProvided further down.
+        // Having no rows is never treated as complete. It is reported as NotCalculated further down.
         bool allRows = summary.AssetRiskRowCount > 0 && summary.CompleteAssetRiskRowCount == summary.AssetRiskRowCount;
         // With no schedule reconciliations, the schedule control fails and the asset result can be
         // at most Partial.
         bool scheduleControl = summary.ScheduleCount > 0 && summary.ReconciledScheduleCount == summary.ScheduleCount;
         // Any coverage issue that is not informational, including one for an unrelated asset,
         // keeps the asset status Partial.
-        NaicCalculationStatus assetStatus = summary.AssetRiskRowCount == 0 ? NaicCalculationStatus.NotProvided : allRows && scheduleControl && package.CoverageIssues.All(x => x.IsInformational) ? NaicCalculationStatus.Complete : NaicCalculationStatus.Partial;
+        NaicCalculationStatus assetStatus = summary.AssetRiskRowCount == 0 ? NaicCalculationStatus.NotCalculated : allRows && scheduleControl && package.CoverageIssues.All(x => x.IsInformational) ? NaicCalculationStatus.Complete : NaicCalculationStatus.Partial;
         // When the whole formula was not run, the asset status stands alone. Otherwise both parts
         // must be Complete. For example, Complete assets with a Partial whole formula give
         // Partial.
-        summary.Status = summary.WholeFormulaStatus == NaicCalculationStatus.NotProvided ? assetStatus : assetStatus == NaicCalculationStatus.Complete && summary.WholeFormulaStatus == NaicCalculationStatus.Complete ? NaicCalculationStatus.Complete : NaicCalculationStatus.Partial;
-        if (summary.AssetRiskRowCount == 0 && summary.WholeFormulaStatus == NaicCalculationStatus.NotProvided) AddGlobalIssue(package, "Asset risk", "No asset classification rows or detailed NAIC exposure rows were supplied.");
+        summary.Status = summary.WholeFormulaStatus == NaicCalculationStatus.NotCalculated ? assetStatus : assetStatus == NaicCalculationStatus.Complete && summary.WholeFormulaStatus == NaicCalculationStatus.Complete ? NaicCalculationStatus.Complete : NaicCalculationStatus.Partial;
+        if (summary.AssetRiskRowCount == 0 && summary.WholeFormulaStatus == NaicCalculationStatus.NotCalculated) AddGlobalIssue(package, "Asset risk", "No asset classification rows or detailed NAIC exposure rows were supplied.");
     }
     /// <summary>
     /// Row charges count only when the row is Complete. Adjustments for the component are added

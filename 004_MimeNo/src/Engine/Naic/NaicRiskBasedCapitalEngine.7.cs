@@ -33,9 +33,9 @@ public sealed partial class NaicRiskBasedCapitalEngine
                 Source = input.Source
             };
             package.HealthCapitalLines.Add(line);
-            // Net income after tax is the only capital line allowed to be negative. Every other
+            // Capital and surplus is the only capital line allowed to be negative. Every other
             // amount must be finite and zero or more.
-            var amountValid = input.LineType == NaicHealthCapitalLineType.NetIncomeAfterTax
+            var amountValid = input.LineType == NaicHealthCapitalLineType.CapitalAndSurplus
                 ? Finite(input.Amount)
                 : FiniteNonNegative(input.Amount);
             var lineValid = !string.IsNullOrWhiteSpace(input.LineId)
@@ -395,7 +395,7 @@ public sealed partial class NaicRiskBasedCapitalEngine
             $"{summary.FormulaYear} {NaicRbcFormulaTypes.Display(summary.FormulaType)} factors. " +
             $"{snapshot.DefaultedValueCount:N0} value(s) used documented defaults.");
 
-        if (summary.FormulaType == NaicRbcFormulaType.LifeInsurance)
+        if (summary.FormulaType == NaicRbcFormulaType.LifeFraternal)
         {
             // Attach any factor-assumption note the derivation produced.
             foreach (var charge in package.Assets)

@@ -109,6 +109,13 @@ public sealed partial class NaicRiskBasedCapitalEngine
         // completed.
         return FinalizeTacBridge(package,
             package.Capital.Status == NaicCalculationStatus.Complete);
+
+        void AddBridgeLine(NaicCapitalLineType lineType, string label, double primaryFactor, double sensitivityFactor)
+        {
+            var line = amounts[lineType];
+            AddCapitalBridgeLine(package, ref sequence, ref running, line.LineId, label, line.StatementReference,
+                line.Amount!.Value, primaryFactor, sensitivityFactor, line.Source);
+        }
     }
 
     private static bool BuildPcTacBridge(
@@ -198,5 +205,12 @@ public sealed partial class NaicRiskBasedCapitalEngine
         // Completion follows the property-casualty capital status, not the life capital status.
         return FinalizeTacBridge(package,
             p.Status == NaicCalculationStatus.Complete);
+
+        void AddBridgeLine(NaicPcCapitalLineType lineType, string label, double primaryFactor, double sensitivityFactor)
+        {
+            var line = amounts[lineType];
+            AddCapitalBridgeLine(package, ref sequence, ref running, line.LineId, label, line.StatementReference,
+                line.Amount!.Value, primaryFactor, sensitivityFactor, line.Source);
+        }
     }
 }

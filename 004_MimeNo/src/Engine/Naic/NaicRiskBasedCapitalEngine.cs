@@ -319,7 +319,7 @@ public sealed partial class NaicRiskBasedCapitalEngine
                 exposure.NetStatutoryCarryingValue,
                 exposure.Source,
                 exposure.AssetConcentrationEligible,
-                commonStockConcentrationEligible: false,
+                commonConcentration: false,
                 includeInScheduleExposure: true);
             package.AssetRiskCharges.Add(charge);
             // ValidateCommon records its own issue when it fails. The row is already in
@@ -426,7 +426,7 @@ public sealed partial class NaicRiskBasedCapitalEngine
                 exposure.NetStatutoryCarryingValue,
                 exposure.Source,
                 exposure.AssetConcentrationEligible,
-                commonStockConcentrationEligible: false,
+                commonConcentration: false,
                 includeInScheduleExposure: true);
             package.AssetRiskCharges.Add(charge);
             if (!ValidateCommon(charge, package))
