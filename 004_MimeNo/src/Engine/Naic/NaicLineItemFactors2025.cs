@@ -169,8 +169,8 @@ public static class NaicLineItemFactors2025
             FactorKey = x.Key,
             FactorGroup = string.Empty,
             RiskComponent = x.Key.StartsWith("H-UW-ADMIN", StringComparison.Ordinal)
-                ? NaicRiskComponent.AdministrativeExpense
-                : (x.Key == "H-UW-GUARANTY-FUND" ? NaicRiskComponent.GuarantyFund : NaicRiskComponent.Underwriting),
+                ? NaicRiskComponent.C4b
+                : (x.Key == "H-UW-GUARANTY-FUND" ? NaicRiskComponent.C4a : NaicRiskComponent.C2),
             ScheduleCode = "LR019-LR024",
             StatementLine = x.Note,
             Factor = x.Factor,

@@ -69,7 +69,7 @@ public sealed partial class NaicProjectionEngine
                 continue;
             }
             projected[component] = amount;
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Health, component.ToString(), input.Method, input.Value, amount, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.GrowthRate ? "Opening component scaled." : "Direct projected statutory component.");
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Health, component.ToString(), input.Method, input.Value, amount, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.ScaleOpening ? "Opening component scaled." : "Direct projected statutory component.");
         }
         List<NaicHealthProjectionFormulaInput> companyInputs = (run.NaicHealthProjectionFormula ?? []).Where(x => string.Equals(x.ScenarioId, scenario.ScenarioId, StringComparison.OrdinalIgnoreCase) && SameProjectionYear(x.ProjectionYear, row.ProjectionYear)).ToList();
         if (companyInputs.Count != 1) issues.Add(companyInputs.Count == 0 ? "Missing projected Health company-record/control row." : "Duplicate projected Health company-record/control rows.");
@@ -83,7 +83,7 @@ public sealed partial class NaicProjectionEngine
         if (!TryHealthProjectionConstants(run, out var constants, out string ratesMessage)) { issues.Add(ratesMessage); SetPartial(row, issues); return; }
         // The tolerance is dereferenced with ! below, so it must be confirmed finite, and
         // therefore non-null, first.
-        if (!FiniteProjectionValue(row.NaicStatutoryControlTolerance)) { issues.Add("Projected statutory control tolerance is unavailable or non-finite."); SetPartial(row, issues); return; }
+        if (!ValidFinite(row.NaicStatutoryControlTolerance)) { issues.Add("Projected statutory control tolerance is unavailable or non-finite."); SetPartial(row, issues); return; }
         if (!TryResolveHealthCapitalLines(run, scenario, row, opening, constants, row.NaicStatutoryControlTolerance!.Value, auditRows, out var capital, out string capitalIssue)) { issues.Add(capitalIssue); SetPartial(row, issues); return; }
         // The success audit for company records is written only after constants, tolerance and
         // capital lines have all resolved.
@@ -129,7 +129,7 @@ public sealed partial class NaicProjectionEngine
         // bound inclusive and the upper exclusive, and the combined ratio is strictly above its
         // trigger. When it fires, it overrides the computed action level.
         row.NaicTrendTestTriggered = ratio is not null && ratio.Value >= constants.TrendLower && ratio.Value < constants.TrendUpper && company.CombinedRatio > constants.CombinedRatioTrigger;
-        string action = ActionLevel(capital.TotalAdjustedCapital, aclRbc, mcl, ral, cal); row.NaicActionLevel = row.NaicTrendTestTriggered == true ? "Company Action Level - Trend Test" : action;
+        string action = ClassifyActionLevel(capital.TotalAdjustedCapital, aclRbc, mcl, ral, cal); row.NaicActionLevel = row.NaicTrendTestTriggered == true ? "Company Action Level - Trend Test" : action;
         row.NaicProjectionCoverageStatus = "Complete";
         row.NaicProjectionCoverageNote = $"Projected on the {run.NaicRbcSettings.FormulaYear} Health formula (XR025-XR027) from the NAIC projection inputs: H0-H4 components, XR026 capital lines and company records.";
     }
@@ -154,7 +154,7 @@ public sealed partial class NaicProjectionEngine
             message = "A finite non-negative value and source are required.";
             return false;
         }
-        amount = R(method == NaicProjectionMethod.GrowthRate ? opening * value.Value : value.Value);
+        amount = R(method == NaicProjectionMethod.ScaleOpening ? opening * value.Value : value.Value);
         // The result is rechecked because multiplying by the opening value can overflow to
         // infinity or turn out negative when the opening value is negative.
         if (!double.IsFinite(amount) || amount < 0)

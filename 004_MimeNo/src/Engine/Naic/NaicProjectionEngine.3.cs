@@ -44,7 +44,7 @@ public sealed partial class NaicProjectionEngine
                 continue;
             }
             var input = p[0];
-            // The opening amount is passed so that ApplyOpeningAmount lines can be derived from
+            // The opening amount is passed so that ScaleOpening lines can be derived from
             // it. The last flag marks the capital-and-surplus line, which TryResolveCapitalLine
             // may treat differently from the other lines.
             if (!TryResolveCapitalLine(input.Method, input.AmountValue, o[0].Amount.Value, input.Source, type == NaicCapitalLineType.CapitalAndSurplus, out var scaled, out var currentIssue))
@@ -54,7 +54,7 @@ public sealed partial class NaicProjectionEngine
                 continue;
             }
             values[type] = scaled;
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, $"LR033:{type}", input.Method, input.AmountValue, scaled, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.ApplyOpeningAmount ? "Opening LR033 source line scaled." : "Direct projected LR033 source line.");
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, $"LR033:{type}", input.Method, input.AmountValue, scaled, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.ScaleOpening ? "Opening LR033 source line scaled." : "Direct projected LR033 source line.");
         }
         // The row count is checked against the number of line types so that extra rows, including
         // undefined types, are flagged even when every defined type resolved.
@@ -129,7 +129,7 @@ public sealed partial class NaicProjectionEngine
                 continue;
             }
             values[type] = scaled;
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.PropertyCasualty, $"PR029:{type}", input.Method, input.AmountValue, scaled, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.ApplyOpeningAmount ? "Opening PR029 source line scaled." : "Direct projected PR029 source line.");
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.PropertyCasualty, $"PR029:{type}", input.Method, input.AmountValue, scaled, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.ScaleOpening ? "Opening PR029 source line scaled." : "Direct projected PR029 source line.");
         }
         ValidateLineSet(rows.Count, Enum.GetValues<NaicPcCapitalLineType>().Length, "PR029", issues);
         if (values.Count != Enum.GetValues<NaicPcCapitalLineType>().Length) { message = JoinIssues(issues); return false; }
@@ -189,7 +189,7 @@ public sealed partial class NaicProjectionEngine
                 continue;
             }
             values[type] = scaled;
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Health, $"XR026:{type}", input.Method, input.AmountValue, scaled, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.ApplyOpeningAmount ? "Opening XR026 source line scaled." : "Direct projected XR026 source line.");
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Health, $"XR026:{type}", input.Method, input.AmountValue, scaled, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.ScaleOpening ? "Opening XR026 source line scaled." : "Direct projected XR026 source line.");
         }
         ValidateLineSet(rows.Count, Enum.GetValues<NaicHealthCapitalLineType>().Length, "XR026", issues);
         if (values.Count != Enum.GetValues<NaicHealthCapitalLineType>().Length) { message = JoinIssues(issues); return false; }

@@ -179,7 +179,7 @@ public sealed partial class NaicProjectionEngine
         NaicRbcCalculationPackage opening,
         out string message)
     {
-        if (!FiniteProjectionValue(row.NaicTacAclHeadroom))
+        if (!ValidFinite(row.NaicTacAclHeadroom))
         {
             message = "The opening TAC less ACL headroom is non-finite.";
             return false;
@@ -279,13 +279,13 @@ public sealed partial class NaicProjectionEngine
         // Scale factors must be non-negative, and direct amounts may be negative only when the
         // line is signed.
         if (!Enum.IsDefined(method) || !ValidFinite(supplied) || string.IsNullOrWhiteSpace(source) ||
-            (method == NaicProjectionMethod.OpeningScale && supplied < 0) ||
+            (method == NaicProjectionMethod.ScaleOpening && supplied < 0) ||
             (method == NaicProjectionMethod.DirectAmount && !signedDirectAmount && supplied < 0))
         {
             message = "A finite permitted amount/scale and source are required; only capital and surplus may be signed.";
             return false;
         }
-        amount = method == NaicProjectionMethod.OpeningScale ? opening * supplied!.Value : supplied!.Value;
+        amount = method == NaicProjectionMethod.ScaleOpening ? opening * supplied!.Value : supplied!.Value;
         // The check repeats after resolution because a negative opening times a scale can give a
         // negative amount, and the product can overflow.
         if (!double.IsFinite(amount) || !signedDirectAmount && amount < 0)

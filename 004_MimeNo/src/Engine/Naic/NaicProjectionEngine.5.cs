@@ -33,23 +33,23 @@ public sealed partial class NaicProjectionEngine
             ClearFormulaOutputs(row); row.NaicProjectionCoverageStatus = row.Step == 0 ? "T0 — Partial" : "Unavailable";
             // A capital-change row is still added on every early return, so the sequence of
             // capital changes has an entry for each year.
-            row.NaicProjectionCoverageNote = openingError; AddCapitalChange(row, priorRow, formulaType, capitalChanges); return;
+            row.NaicProjectionCoverageNote = openingError; AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return;
         }
         row.NaicFormulaType = NaicRbcFormulaTypes.Display(formulaType);
         // The statutory projection runs before any formula-specific branch. The Life, Health and
         // P&C paths all need its control tolerance and statutory lines.
         if (!_statutoryEngine.Populate(run, scenario, row, opening, statutoryAuditRows))
-        { SetPartial(row, new List<string> { row.NaicStatutoryProjectionNote }); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
+        { SetPartial(row, new List<string> { row.NaicStatutoryProjectionNote }); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
         if (formulaType == NaicRbcFormulaType.PropertyCasualty)
-        { PopulatePropertyCasualty(run, scenario, row, opening, formulaAuditRows); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
+        { PopulatePropertyCasualty(run, scenario, row, opening, formulaAuditRows); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
         if (formulaType == NaicRbcFormulaType.Health)
-        { PopulateHealth(run, scenario, row, opening, formulaAuditRows); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
+        { PopulateHealth(run, scenario, row, opening, formulaAuditRows); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
         var openingGroups = opening.Components.GroupBy(x => x.RiskComponent).ToDictionary(x => x.Key, x => x.ToList());
         // Each of the nine Life components must appear exactly once in the opening. The lookup
         // built next reads one row per component and would throw on a missing key if this check
         // were skipped.
         if (openingGroups.Count != Enum.GetValues<NaicRiskComponent>().Length || openingGroups.Any(x => x.Value.Count != 1))
-        { ClearFormulaOutputs(row); row.NaicProjectionCoverageStatus = row.Step == 0 ? "T0 — Partial" : "Unavailable"; row.NaicProjectionCoverageNote = "The opening NAIC result must contain exactly one row for each of the nine Life RBC components."; AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
+        { ClearFormulaOutputs(row); row.NaicProjectionCoverageStatus = row.Step == 0 ? "T0 — Partial" : "Unavailable"; row.NaicProjectionCoverageNote = "The opening NAIC result must contain exactly one row for each of the nine Life RBC components."; AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
         var openingByComponent = openingGroups.ToDictionary(x => x.Key, x => x.Value[0]);
         // Step 0 or a near-zero projection year both take the opening result unchanged. No
         // projection inputs are read for that row, so T0 never depends on component or capital
@@ -67,10 +67,10 @@ public sealed partial class NaicProjectionEngine
             // The T0 row can still end up Partial if the opening TAC contributions cannot be set,
             // even though its components were already audited as Complete.
             if (!TrySetOpeningTacContributions(run, formulaType, row, opening, out var tacError))
-            { SetPartial(row, new List<string> { tacError }); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
+            { SetPartial(row, new List<string> { tacError }); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
             row.NaicProjectionCoverageStatus = "T0 — Complete";
             row.NaicProjectionCoverageNote = $"Opening {opening.Summary.FormulaYear} Life / Fraternal annual RBC result.";
-            AddCapitalChange(row, priorRow, formulaType, capitalChanges); return;
+            AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return;
         }
         var projectedPostTax = new Dictionary<NaicRiskComponent, (double PreTax, double TaxEffect, double PostTax)>(); var blockingErrors = new List<string>();
         var inputs = (run.NaicProjectionComponents is null
@@ -85,7 +85,7 @@ public sealed partial class NaicProjectionEngine
             var matches = inputs.Where(x => x.RiskComponent == component).ToList();
             // Missing and duplicate rows are both still written to the audit as Partial, so every
             // component shows once per year even when the year fails.
-            if (matches.Count != 1) { var inputError = matches.Count == 0 ? $"Missing {component} projection row." : $"Duplicate {component} projection rows."; blockingErrors.Add(inputError); AddAudit(auditRows, scenario, row, component, NaicProjectionMethod.Factor, null, null, null, null, null, NaicCalculationStatus.Partial, string.Empty, inputError); continue; }
+            if (matches.Count != 1) { var inputError = matches.Count == 0 ? $"Missing {component} projection row." : $"Duplicate {component} projection rows."; blockingErrors.Add(inputError); AddAudit(auditRows, scenario, row, component, NaicProjectionMethod.ScaleOpening, null, null, null, null, null, NaicCalculationStatus.Partial, string.Empty, inputError); continue; }
             var input = matches[0]; var original = openingByComponent[component];
             if (!TryResolveComponent(input, original, out var projectedPreTax, out var projectedTaxEffect, out var error)) { blockingErrors.Add($"{component}: {error}"); AddAudit(auditRows, scenario, row, component, input.Method, input.PreTaxValue, input.TaxEffectValue, null, null, null, NaicCalculationStatus.Partial, input.Source, error); continue; }
             // Post-tax is pre-tax less tax effect. TryResolveComponent guarantees the tax effect
@@ -93,7 +93,7 @@ public sealed partial class NaicProjectionEngine
             // 30 tax effect gives 90.
             var projectedAfterTax = R(projectedPreTax - projectedTaxEffect);
             projectedPostTax[component] = (projectedPreTax, projectedTaxEffect, projectedAfterTax);
-            AddAudit(auditRows, scenario, row, component, input.Method, input.PreTaxValue, input.TaxEffectValue, projectedPreTax, projectedTaxEffect, projectedAfterTax, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.Factor ? "Opening pre-tax amount and tax effect scaled independently." : "Direct projected statutory pre-tax amount and tax effect.");
+            AddAudit(auditRows, scenario, row, component, input.Method, input.PreTaxValue, input.TaxEffectValue, projectedPreTax, projectedTaxEffect, projectedAfterTax, NaicCalculationStatus.Complete, input.Source, input.Method == NaicProjectionMethod.ScaleOpening ? "Opening pre-tax amount and tax effect scaled independently." : "Direct projected statutory pre-tax amount and tax effect.");
         }
         var capitalInputs = (run.NaicProjectionCapital is null
                 ? new List<NaicProjectionCapitalInput>()
@@ -102,16 +102,16 @@ public sealed partial class NaicProjectionEngine
         // The count checks are repeated here so that no path reaches the arithmetic with fewer
         // than nine projected components or without a single capital row.
         if (blockingErrors.Count > 0 || projectedPostTax.Count != Enum.GetValues<NaicRiskComponent>().Length || capitalInputs.Count != 1)
-        { SetPartial(row, blockingErrors); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
+        { SetPartial(row, blockingErrors); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
         var capitalInput = capitalInputs[0];
         if (!TryResolveLifeCompanyRecords(capitalInput, opening, out var lifeCompany, out var lifeCompanyError))
-        { blockingErrors.Add(lifeCompanyError); SetPartial(row, blockingErrors); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
-        if (!TryConstants(run, out var constants, out var constantError)) { blockingErrors.Add(constantError); SetPartial(row, blockingErrors); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
-        if (!FiniteProjectionValue(row.NaicStatutoryControlTolerance))
-        { blockingErrors.Add("Projected statutory control tolerance is unavailable or non-finite."); SetPartial(row, blockingErrors); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
+        { blockingErrors.Add(lifeCompanyError); SetPartial(row, blockingErrors); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
+        if (!TryConstants(run, out var constants, out var constantError)) { blockingErrors.Add(constantError); SetPartial(row, blockingErrors); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
+        if (!ValidFinite(row.NaicStatutoryControlTolerance))
+        { blockingErrors.Add("Projected statutory control tolerance is unavailable or non-finite."); SetPartial(row, blockingErrors); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
         if (!TryResolveLifeCapitalLines(run, scenario, row, opening, constants, row.NaicStatutoryControlTolerance!.Value, formulaAuditRows,
                 out var projectedTac, out var capitalLineError))
-        { blockingErrors.Add(capitalLineError); SetPartial(row, blockingErrors); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return; }
+        { blockingErrors.Add(capitalLineError); SetPartial(row, blockingErrors); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return; }
         // The aggregate TAC inputs must reconcile to the line-by-line TAC bridge before any ratio
         // is computed. The bridge's rejection is audited with no projected value.
         if (!TryReconcileLifeAggregateBridge(lifeCompany, projectedTac, out var aggregateBridgeError))
@@ -128,7 +128,7 @@ public sealed partial class NaicProjectionEngine
                 NaicCalculationStatus.Partial,
                 capitalInput.Source,
                 aggregateBridgeError);
-            blockingErrors.Add(aggregateBridgeError); SetPartial(row, blockingErrors); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return;
+            blockingErrors.Add(aggregateBridgeError); SetPartial(row, blockingErrors); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return;
         }
         AddFormulaAudit(
             formulaAuditRows,
@@ -184,7 +184,7 @@ public sealed partial class NaicProjectionEngine
                 NaicProjectionMethod.DirectAmount, null, null, NaicCalculationStatus.Partial, capitalInput.Source, "Projected LR031/LR033 formula arithmetic produced a non-finite primary or sensitivity output.");
             blockingErrors.Add("Projected LR031/LR033 formula arithmetic produced a non-finite primary or sensitivity output.");
             SetPartial(row, blockingErrors);
-            AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+            AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
             return;
         }
         // The independent controls are checked only after the arithmetic is known to be finite. A
@@ -201,7 +201,7 @@ public sealed partial class NaicProjectionEngine
                 capitalInput.ControlSource, "Projected LR031 ACL RBC or LR033 TAC does not reconcile to the independent controls.");
             blockingErrors.Add("Projected LR031 ACL RBC or LR033 TAC does not reconcile to the independent controls.");
             SetPartial(row, blockingErrors);
-            AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+            AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
             return;
         }
         AddFormulaAudit(formulaAuditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR031/LR033:INDEPENDENT-CONTROL",
@@ -213,7 +213,7 @@ public sealed partial class NaicProjectionEngine
         if (!TryApplyLifeTrend(capitalInput, aclBeforeCovariance, projectedTac.TotalAdjustedCapital, company, trendApplicability, trendTrigger, actionLevel,
                 scenario, row, formulaAuditRows, out var trendTriggered, out var triggeredLevel, out var trendError))
         {
-            blockingErrors.Add(trendError); SetPartial(row, blockingErrors); AddCapitalChange(row, priorRow, formulaType, capitalChanges); return;
+            blockingErrors.Add(trendError); SetPartial(row, blockingErrors); AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges); return;
         }
         // The row fields are written only here, after all checks have passed. Every earlier return
         // goes through SetPartial instead.
@@ -229,7 +229,7 @@ public sealed partial class NaicProjectionEngine
         row.NaicTacCapitalAndSurplusContribution = projectedTac.CapitalAndSurplusContribution;
         row.NaicTacOtherAdjustmentsContribution = projectedTac.OtherAdjustmentsContribution;
         row.NaicTacRoundingContribution = projectedTac.RoundingContribution;
-        AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+        AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
     }
     /// <summary>
     /// Factor inputs multiply the opening amounts, and Direct inputs are taken as given. Pre-tax
@@ -242,8 +242,8 @@ public sealed partial class NaicProjectionEngine
         // rejected here, which is why the later dereferences are reached only with values present.
         if (!Enum.IsDefined(input.Method) || string.IsNullOrWhiteSpace(input.Source) || !ValidNonNegative(input.PreTaxValue) || !ValidNonNegative(input.TaxEffectValue))
         { message = "PreTaxValue, TaxEffectValue and source are required and must be finite and non-negative."; return false; }
-        preTax = input.Method == NaicProjectionMethod.Factor ? R(opening.PreTaxAmount * input.PreTaxValue!.Value) : R(input.PreTaxValue!.Value);
-        taxEffect = input.Method == NaicProjectionMethod.Factor ? R(opening.TaxEffect * input.TaxEffectValue!.Value) : R(input.TaxEffectValue!.Value);
+        preTax = input.Method == NaicProjectionMethod.ScaleOpening ? R(opening.PreTaxAmount * input.PreTaxValue!.Value) : R(input.PreTaxValue!.Value);
+        taxEffect = input.Method == NaicProjectionMethod.ScaleOpening ? R(opening.TaxEffect * input.TaxEffectValue!.Value) : R(input.TaxEffectValue!.Value);
         // This is checked again after scaling, because a large factor times the opening amount can
         // overflow to infinity.
         if (!double.IsFinite(preTax) || !double.IsFinite(taxEffect) || preTax < 0 || taxEffect < 0)

@@ -12,7 +12,7 @@ public sealed partial class NaicProjectionEngine
 {
     /// <summary>
     /// Loads the ten required constants from the factor pack the run selects. Keys are trimmed and
-    /// matched case-insensitively, and the pack id is compared through FactorRows.PackIdsEqual.
+    /// matched case-insensitively, and the pack id is compared through SameFactorPack.
     /// With no selected pack the id is an empty string.
     /// </summary>
     private static bool TryConstants(
@@ -24,7 +24,7 @@ public sealed partial class NaicProjectionEngine
         constants = default;
         var selectedPack = run.NaicRbcSettings?.FactorPackId ?? string.Empty;
         var factors = (run.NaicFormulaFactors ?? [])
-            .Where(x => FactorRows.PackIdsEqual(x.FactorPackId, selectedPack))
+            .Where(x => SameFactorPack(x.FactorPackId, selectedPack.Trim()))
             .GroupBy(x => x.FactorKey.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(x => x.Key, x => x.ToList(), StringComparer.OrdinalIgnoreCase);
 
@@ -272,6 +272,68 @@ public sealed partial class NaicProjectionEngine
     }
 
     /// <summary>
+    /// The capital movement from the previous projection date of the scenario to this row: each
+    /// item as opening, closing and closing − opening, and the TAC change less its three
+    /// contribution changes as the reconciliation difference (zero when the bridge closes). Year 0,
+    /// or a row without a previous one, compares the row with itself. Without a complete result at
+    /// both dates no change is given.
+    /// </summary>
+    private static void AddCapitalChange(
+        ProjectionScenarioInput scenario,
+        ProjectionScenarioYearResult row,
+        ProjectionScenarioYearResult? priorRow,
+        NaicRbcFormulaType formulaType,
+        ICollection<NaicProjectionCapitalChangeResult> capitalChanges)
+    {
+        var opening = row.Step == 0 || Math.Abs(row.ProjectionYear) <= 1e-10 || priorRow is null ? row : priorRow;
+        static bool Complete(ProjectionScenarioYearResult r) => r.NaicProjectionCoverageStatus is "Complete" or "T0 — Complete";
+        var change = new NaicProjectionCapitalChangeResult
+        {
+            ScenarioId = scenario.ScenarioId,
+            ProjectionYear = row.ProjectionYear,
+            ProjectionDate = row.ProjectionDate,
+            FormulaType = formulaType
+        };
+        if (!Complete(row) || !Complete(opening) || !ValidFinite(row.NaicTotalAdjustedCapital) || !ValidFinite(opening.NaicTotalAdjustedCapital))
+        {
+            change.Status = NaicCalculationStatus.Partial;
+            change.CoverageNote = "No capital change: a complete NAIC result is needed at both dates.";
+            capitalChanges.Add(change);
+            return;
+        }
+
+        static double? Change(double? from, double? to) => from.HasValue && to.HasValue ? to.Value - from.Value : null;
+        change.OpeningStatutoryCapitalAndSurplus = opening.NaicStatutoryCapitalAndSurplus;
+        change.ClosingStatutoryCapitalAndSurplus = row.NaicStatutoryCapitalAndSurplus;
+        change.StatutoryCapitalAndSurplusChange = Change(opening.NaicStatutoryCapitalAndSurplus, row.NaicStatutoryCapitalAndSurplus);
+        change.OpeningTacCapitalAndSurplusContribution = opening.NaicTacCapitalAndSurplusContribution;
+        change.ClosingTacCapitalAndSurplusContribution = row.NaicTacCapitalAndSurplusContribution;
+        change.TacCapitalAndSurplusContributionChange = Change(opening.NaicTacCapitalAndSurplusContribution, row.NaicTacCapitalAndSurplusContribution);
+        change.OpeningOtherTacAdjustments = opening.NaicTacOtherAdjustmentsContribution;
+        change.ClosingOtherTacAdjustments = row.NaicTacOtherAdjustmentsContribution;
+        change.OtherTacAdjustmentsChange = Change(opening.NaicTacOtherAdjustmentsContribution, row.NaicTacOtherAdjustmentsContribution);
+        change.OpeningTacRoundingContribution = opening.NaicTacRoundingContribution;
+        change.ClosingTacRoundingContribution = row.NaicTacRoundingContribution;
+        change.TacRoundingContributionChange = Change(opening.NaicTacRoundingContribution, row.NaicTacRoundingContribution);
+        change.OpeningTotalAdjustedCapital = opening.NaicTotalAdjustedCapital;
+        change.ClosingTotalAdjustedCapital = row.NaicTotalAdjustedCapital;
+        change.TotalAdjustedCapitalChange = Change(opening.NaicTotalAdjustedCapital, row.NaicTotalAdjustedCapital);
+        change.OpeningAuthorizedControlLevelRbc = opening.NaicAuthorizedControlLevelRbc;
+        change.ClosingAuthorizedControlLevelRbc = row.NaicAuthorizedControlLevelRbc;
+        change.AuthorizedControlLevelRbcChange = Change(opening.NaicAuthorizedControlLevelRbc, row.NaicAuthorizedControlLevelRbc);
+        change.OpeningCapitalRatio = opening.NaicCapitalRatio;
+        change.ClosingCapitalRatio = row.NaicCapitalRatio;
+        change.CapitalRatioChange = Change(opening.NaicCapitalRatio, row.NaicCapitalRatio);
+        change.ReconciliationDifference = change.TotalAdjustedCapitalChange
+            - (change.TacCapitalAndSurplusContributionChange ?? 0) - (change.OtherTacAdjustmentsChange ?? 0) - (change.TacRoundingContributionChange ?? 0);
+        change.Status = NaicCalculationStatus.Complete;
+        change.CoverageNote = ReferenceEquals(opening, row)
+            ? "Opening date compared with itself: every change is zero."
+            : "Closing less the previous projection date of the scenario.";
+        capitalChanges.Add(change);
+    }
+
+    /// <summary>
     /// Projection years are doubles, so they are compared within 1e-9 rather than with exact
     /// equality.
     /// </summary>
@@ -328,7 +390,7 @@ public sealed partial class NaicProjectionEngine
             row.NaicProjectionCoverageNote = string.IsNullOrWhiteSpace(unavailableMessage)
                 ? "The NAIC line-item result could not be recalculated for this projection date."
                 : unavailableMessage;
-            AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+            AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
             return;
         }
         // The statutory population must succeed before any formula output is copied. On failure
@@ -340,7 +402,7 @@ public sealed partial class NaicProjectionEngine
             statutoryAuditRows))
         {
             SetPartial(row, [row.NaicStatutoryProjectionNote]);
-            AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+            AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
             return;
         }
         if (package.Summary.Status != NaicCalculationStatus.Complete)
@@ -361,7 +423,7 @@ public sealed partial class NaicProjectionEngine
                 issues.Add($"The recalculated {NaicRbcFormulaTypes.Display(formulaType)} result is {package.Summary.Status}.");
             }
             SetPartial(row, issues);
-            AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+            AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
             return;
         }
         var basis = isOpening
@@ -418,7 +480,7 @@ public sealed partial class NaicProjectionEngine
                     byComponent.Any(x => x.Value.Count != 1))
                 {
                     SetPartial(row, ["The recalculated Life result must contain exactly one row for each of the nine RBC components."]);
-                    AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+                    AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
                     return;
                 }
                 foreach (var component in Enum.GetValues<NaicRiskComponent>())
@@ -459,7 +521,7 @@ public sealed partial class NaicProjectionEngine
             out var tacMessage))
         {
             SetPartial(row, [tacMessage]);
-            AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+            AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
             return;
         }
 
@@ -472,6 +534,6 @@ public sealed partial class NaicProjectionEngine
         row.NaicProjectionCoverageNote = isOpening
             ? string.Create(CultureInfo.InvariantCulture, $"Opening {summary.FormulaYear} {NaicRbcFormulaTypes.Display(formulaType)} RBC derived from line items ({summary.DefaultedValueCount:N0} documented default(s)).")
             : string.Create(CultureInfo.InvariantCulture, $"Recalculated on the {summary.FormulaYear} {NaicRbcFormulaTypes.Display(formulaType)} formula from the projected positions and liabilities.");
-        AddCapitalChange(row, priorRow, formulaType, capitalChanges);
+        AddCapitalChange(scenario, row, priorRow, formulaType, capitalChanges);
     }
 }

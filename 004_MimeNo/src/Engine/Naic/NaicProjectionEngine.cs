@@ -81,17 +81,17 @@ public sealed partial class NaicProjectionEngine
             // is accounted for in the audit trail.
             if (candidates.Count != 1)
             {
-                var error = candidates.Count == 0
+                var missing = candidates.Count == 0
                     ? $"Missing {component} projection row."
                     : $"Duplicate {component} projection rows.";
-                issues.Add(error);
+                issues.Add(missing);
                 AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.PropertyCasualty, component.ToString(),
-                    default, null, null, NaicCalculationStatus.Partial, string.Empty, error);
+                    default, null, null, NaicCalculationStatus.Partial, string.Empty, missing);
                 continue;
             }
 
             var input = candidates[0];
-            // Ratio inputs scale the opening component, and other methods take the value directly.
+            // ScaleOpening inputs scale the opening component, and other methods take the value directly.
             // A negative or unresolvable result is recorded, and the loop moves on so all errors
             // collect together.
             if (!TryResolveNonNegative(input.Method, input.Value, openingByComponent[component], input.Source,
@@ -106,7 +106,7 @@ public sealed partial class NaicProjectionEngine
             projectedByComponent[component] = projected;
             AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.PropertyCasualty, component.ToString(),
                 input.Method, input.Value, projected, NaicCalculationStatus.Complete, input.Source,
-                input.Method == NaicProjectionMethod.Ratio ? "Opening component scaled." : "Direct projected statutory component.");
+                input.Method == NaicProjectionMethod.ScaleOpening ? "Opening component scaled." : "Direct projected statutory component.");
         }
 
         var formulaInputs = (run.NaicPcProjectionFormula ?? [])
@@ -146,7 +146,7 @@ public sealed partial class NaicProjectionEngine
 
         // The tolerance must be finite before the capital lines are resolved, because the code
         // reads it with .Value and passes it into that step.
-        if (!FiniteProjectionValue(row.NaicStatutoryControlTolerance))
+        if (!ValidFinite(row.NaicStatutoryControlTolerance))
         {
             issues.Add("Projected statutory control tolerance is unavailable or non-finite.");
             SetPartial(row, issues);
@@ -256,8 +256,8 @@ public sealed partial class NaicProjectionEngine
         // strictly above the trigger. A null ratio never triggers it.
         row.NaicTrendTestTriggered = capitalRatio.HasValue && capitalRatio.Value >= constants.TrendLower &&
             capitalRatio.Value <= constants.TrendUpper && company.CombinedRatio > constants.CombinedRatioTrigger;
-        var coreActionLevel = ActionLevel(inputs.TotalAdjustedCapital, acl, mcl, ral, cal);
-        // When the trend test triggers, its label replaces the level from ActionLevel, whatever
+        var coreActionLevel = ClassifyActionLevel(inputs.TotalAdjustedCapital, acl, mcl, ral, cal);
+        // When the trend test triggers, its label replaces the level from ClassifyActionLevel, whatever
         // that level was.
         row.NaicActionLevel = row.NaicTrendTestTriggered.GetValueOrDefault()
             ? "Company Action Level - Trend Test"
