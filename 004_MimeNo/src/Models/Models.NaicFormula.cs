@@ -22,7 +22,7 @@ public static class NaicRbcFormulaTypes
     };
 }
 
-public sealed class NaicRbcSettingsInput
+public sealed partial class NaicRbcSettingsInput
 {
     public NaicRbcFormulaType FormulaType { get; set; }
     /// <summary>

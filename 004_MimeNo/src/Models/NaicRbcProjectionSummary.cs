@@ -53,3 +53,58 @@ public sealed record NaicRbcProjectionSummary(
     string Log,
     string LogSha256,
     string ResultSha256);
+
+/// <summary>
+/// The projection-summary selections of the NAIC settings: the quantity index, the methodology
+/// candidates with the one selected, its history, and the hash of the factor table the candidates
+/// were calculated on.
+/// </summary>
+public sealed partial class NaicRbcSettingsInput
+{
+    public NaicRbcQuantityIndexInput? QuantityIndex { get; set; }
+    public List<NaicRbcMethodologyCandidateResult> CandidateResults { get; set; } = [];
+    public string FactorHash { get; set; } = string.Empty;
+    public string? SelectedMethodologyCandidate { get; set; }
+    public string? SelectedMethodologyDisplayName { get; set; }
+    public string SelectedPartitionScope { get; set; } = string.Empty;
+    public List<NaicRbcMethodologyHistoryInput> SelectedHistory { get; set; } = [];
+}
+
+/// <summary>The quantity index, as entered: its period amounts, whose sum is the cumulative actual.</summary>
+public sealed class NaicRbcQuantityIndexInput
+{
+    public string Text { get; set; } = string.Empty;
+}
+
+/// <summary>One earlier raw RBC amount of the selected methodology.</summary>
+public sealed class NaicRbcMethodologyHistoryInput
+{
+    public double RawRbcDollars { get; set; }
+}
+
+/// <summary>
+/// One methodology candidate's result: the formula, pack and hashes it was calculated on, how far
+/// it may be reported, its basis and final hash, and its current-period RBC.
+/// </summary>
+public sealed class NaicRbcMethodologyCandidateResult
+{
+    public string CandidateId { get; set; } = string.Empty;
+    public NaicRbcFormulaType FormulaType { get; set; }
+    public int FormulaYear { get; set; }
+    public string FactorPackId { get; set; } = string.Empty;
+    public string InputRunHash { get; set; } = string.Empty;
+    public string AssumptionHash { get; set; } = string.Empty;
+    public string FactorHash { get; set; } = string.Empty;
+    public NaicRbcReportingState ReportingState { get; set; }
+    public string Basis { get; set; } = string.Empty;
+    public string BasisDisplayName { get; set; } = string.Empty;
+    public string FinalHash { get; set; } = string.Empty;
+    public double? SelectedCurrentPeriodRbc { get; set; }
+    public NaicRbcCandidateMetrics Metrics { get; set; } = new();
+}
+
+/// <summary>The candidate's total before the zero floor or the dividend, in US dollars.</summary>
+public sealed class NaicRbcCandidateMetrics
+{
+    public double? TotalBeforeZeroOrDividendUsd { get; set; }
+}

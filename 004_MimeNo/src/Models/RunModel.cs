@@ -298,6 +298,10 @@ public sealed class RunModel
     public ObservableCollection<NaicHealthProjectionCapitalInput> NaicHealthProjectionCapital { get => field; set => field = value; } = new();
     public ObservableCollection<NaicHealthProjectionCapitalLineInput> NaicHealthProjectionCapitalLines { get => field; set => field = value; } = new();
     public ObservableCollection<NaicHealthProjectionFormulaInput> NaicHealthProjectionFormula { get => field; set => field = value; } = new();
+    /// <summary>The hashes of the run's ledger inputs and assumptions that a NAIC methodology candidate
+    /// must have been calculated on (empty when none is recorded).</summary>
+    public string LedgerInputHash { get => field; set => field = value ?? string.Empty; } = string.Empty;
+    public string AssumptionHash { get => field; set => field = value ?? string.Empty; } = string.Empty;
     // Canada LICAT/MCT, China C-ROSS, Australia LAGIC, Hong Kong / Singapore RBC, Switzerland SST,
     // South Africa SAM and S&P scopes.
     public LicatInputs Licat { get => field; set => field = value; } = new();

@@ -13,58 +13,20 @@ public sealed partial class NaicProjectionEngine
         bool includeYears,
         bool includeWarnings)
     {
-        if (!run.NaicRbcSettings.Enabled || run.NaicRbcSettings.QuantityIndex is null)
+        if (!SolvencyCalculationEngine.IsNaicRbcEnabled(run) || run.NaicRbcSettings.QuantityIndex is null)
             return null;
 
         var quantity = GetCumulativeActual(run.NaicRbcSettings.QuantityIndex.Text);
-        var selectedPack = run.NaicRbcSettings.SelectedFactorPackId;
-        var factorInputs = run.NaicRbcSettings.FormulaFactorInputs
-            .Where(x => x.Enabled
-                && string.Equals(x.FactorPackId, selectedPack, StringComparison.OrdinalIgnoreCase)
-                && x.FormulaType == NaicFormulaType.AssetRisk
-                && x.FormulaYear == run.NaicRbcSettings.FormulaYear
-                && !string.IsNullOrWhiteSpace(x.FactorKey))
-            .GroupBy(x => x.FactorKey, StringComparer.Ordinal)
-            .ToDictionary(x => x.Key, x => x.OrderByDescending(y => y.Revision).ToList(), StringComparer.Ordinal);
-
-        bool TryFactor(string key, out double value)
-        {
-            value = 0;
-            // A key qualifies only when exactly one enabled row exists for it. A duplicate
-            // revision in the selected pack and year therefore disables the factor rather than
-            // choosing the latest revision.
-            return factorInputs.TryGetValue(key, out var rows)
-                && rows.Count == 1
-                && double.IsFinite(rows[0].Factor)
-                && rows[0].Factor >= 0
-                && !string.IsNullOrWhiteSpace(rows[0].Source)
-                && (value = rows[0].Factor) is var _;
-        }
-
-        if (!quantity.HasValue || !TryFactor(NaicFormulaFactorCatalog.QuantityBaseRiskKey, out var opRisk))
+        var selectedPack = run.NaicRbcSettings.FactorPackId;
+        // The LR031/LR033/LR035 constants of the selected pack, as the projection reads them; the
+        // operational-risk factor is the quantity's base risk factor.
+        if (!quantity.HasValue || !TryConstants(run, out var constants, out _))
             return null;
-
-        var constants = new ProjectionConstants(
-            opRisk,
-            Required(NaicFormulaFactorCatalog.PrimarySecurityKey),
-            Required(NaicFormulaFactorCatalog.AuthorizedControlLevelLowerKey),
-            Required(NaicFormulaFactorCatalog.MandatoryControlLevelUpperKey),
-            Required(NaicFormulaFactorCatalog.RegulatoryActionLevelLowerKey),
-            Required(NaicFormulaFactorCatalog.CompanyActionLevelLowerKey),
-            Required(NaicFormulaFactorCatalog.TrendTestApplicableKey),
-            Required(NaicFormulaFactorCatalog.TrendTestTriggerKey),
-            Required(NaicFormulaFactorCatalog.DividendAdjustmentCreditKey),
-            Required(NaicFormulaFactorCatalog.CapitalNoteLimitKey));
-
-        // A missing or invalid factor becomes 0 here instead of aborting the build. Zero-based
-        // checks later in the method, such as those on CompanyActionLevel, depend on this.
-        double Required(string key) => TryFactor(key, out var value) ? value : 0;
-        // This is checked separately because Required maps an absent primary security factor to 0,
-        // which cannot be told apart from a factor that is validly zero.
-        var securityFactorOk = TryFactor(NaicFormulaFactorCatalog.PrimarySecurityKey, out _);
+        var opRisk = constants.OperationalRisk;
+        int year(int r) => run.NaicRbcSettings.FormulaYear + r;
 
         var candidates = run.NaicRbcSettings.CandidateResults
-            .Where(x => x.FormulaType == NaicFormulaType.AssetRisk
+            .Where(x => x.FormulaType == run.NaicRbcSettings.FormulaType
                 && x.FormulaYear == run.NaicRbcSettings.FormulaYear
                 && string.Equals(x.FactorPackId, selectedPack, StringComparison.OrdinalIgnoreCase)
                 && x.InputRunHash == run.LedgerInputHash
@@ -94,7 +56,7 @@ public sealed partial class NaicProjectionEngine
         double? rangeLower = null;
         double? rangeUpper = null;
 
-        if (status == NaicProjectionStatus.InRange && securityFactorOk)
+        if (status == NaicProjectionStatus.InRange)
         {
             // Index 0 is never written, so each array holds rows 1 through 10 at their own row
             // number, and later reads such as lower[8] and lower[10] refer to those rows directly.
@@ -159,7 +121,7 @@ public sealed partial class NaicProjectionEngine
             $"naic.projection.log.constants.e3b={constants.OperationalRisk.ToString("R", CultureInfo.InvariantCulture)}",
             $"naic.projection.log.constants.e11={constants.CapitalNoteLimit.ToString("R", CultureInfo.InvariantCulture)}",
             $"naic.projection.log.quantity.value={quantity.Value.ToString("R", CultureInfo.InvariantCulture)}",
-            $"naic.projection.log.quantity.base_formula_key={NaicFormulaFactorCatalog.QuantityBaseRiskKey}",
+            $"naic.projection.log.quantity.base_formula_key={OperationalRiskKey}",
             $"naic.projection.log.status={status}",
             $"naic.projection.log.selected_basis={selected.Basis}",
             $"naic.projection.log.selected_methodology_candidate={selected.CandidateId}",
@@ -242,11 +204,11 @@ public sealed partial class NaicProjectionEngine
             selected.SelectedCurrentPeriodRbc,
             rangeLower,
             rangeUpper,
-            years[^1].AboveTrendTestAct,
-            years[^1].AboveTrendTriggerApl,
+            years.LastOrDefault()?.AboveTrendTestAct ?? 0,
+            years.LastOrDefault()?.AboveTrendTriggerApl ?? 0,
             null,
             selected.SelectedCurrentPeriodRbc,
-            years[9].AboveTrendTestAct,
+            years.ElementAtOrDefault(9)?.AboveTrendTestAct ?? 0,
             rangeUpper,
             constants.CompanyActionLevel,
             false,
@@ -256,6 +218,23 @@ public sealed partial class NaicProjectionEngine
             Sha(log),
             Sha(JsonSerializer.Serialize(new { constants, status, rangeLower, rangeUpper, years = years.Select(x => new { x.Row, x.RangeLowerRbc, x.RangeUpperRbc, x.AboveTrendTestAct, x.AboveTrendTriggerApl, x.TxRiskAmount, x.IncrementalWidth }) }, JsonSerializerOptions.Web)));
     }
+
+    /// <summary>
+    /// The cumulative actual of the quantity index: the sum of the period amounts in its text
+    /// (separated by semicolons, commas, spaces or lines), or null when none reads as a finite number.
+    /// </summary>
+    private static double? GetCumulativeActual(string? text)
+    {
+        var amounts = (text ?? string.Empty).Split([';', ',', ' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+            .Select(x => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && double.IsFinite(v) ? v : (double?)null)
+            .ToList();
+        if (amounts.Count == 0 || amounts.Any(x => x is null)) return null;
+        var total = amounts.Sum(x => x!.Value);
+        return double.IsFinite(total) ? total : null;
+    }
+
+    /// <summary>The SHA-256 of the text (UTF-8), as lower-case hexadecimal.</summary>
+    private static string Sha(string text) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
 
     private static double position(double value, double reduction = 0)
     {
