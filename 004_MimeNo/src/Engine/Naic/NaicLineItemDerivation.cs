@@ -82,12 +82,12 @@ internal static class NaicLineItemDerivation
         // per code even when no liability matches, with zero reserve and premium.
         foreach (var product in NaicLineItemCatalog.Products.Where(x => x.PcLineCode.Length > 0))
         {
-            var rows = snapshot.Liabilities.Where(x => x.Product == product.Product).ToList();
+            var rows = snapshot.Liabilities.Where(x => x.Product == product.Value).ToList();
             // Only the claims-reserve share of each statutory reserve counts, clamped to 0 to 1.
             // Reserve 1,000 with share 1.3 contributes 1,000.
             double productReserve = R(rows.Sum(x => x.StatutoryReserve * System.Math.Clamp(x.ClaimsReserveShare, 0, 1)));
             double productPremium = R(rows.Sum(x => x.AnnualPremium));
-            experience.TryGetValue(product.Product, out var actual);
+            experience.TryGetValue(product.Value, out var actual);
             // Company development and loss ratios are used only when positive. Zero, negative or
             // missing values fall back to the industry-average factor for that line code.
             double development = actual?.CompanyDevelopmentFactor is > 0d and var d ? d : pack.Factor($"P-PR017-{product.PcLineCode}-INDUSTRY-AVG-DEVELOPMENT");
@@ -101,7 +101,7 @@ internal static class NaicLineItemDerivation
             run.NaicPcUnderwritingLines.Add(new NaicPcUnderwritingLineInput
             {
                 LineCode = product.PcLineCode,
-                LineName = product.Name,
+                LineName = product.Text,
                 CompanyDevelopmentFactor = development,
                 UnpaidLossAndExpenseReserve = productReserve,
                 OtherDiscountAmount = 0,
@@ -121,9 +121,9 @@ internal static class NaicLineItemDerivation
             schedulePremiumLosses += productPremium * lossRatio;
             expenseAmount += productPremium * expense;
             derived.Contribute(rows, x => x.StatutoryReserve * System.Math.Clamp(x.ClaimsReserveShare, 0, 1), $"PR017-{product.PcLineCode}", "PR017", "R4",
-                $"Reserve risk — {product.Name}", "Unpaid loss and loss-adjustment expense reserve");
+                $"Reserve risk — {product.Text}", "Unpaid loss and loss-adjustment expense reserve");
             derived.Contribute(rows, x => x.AnnualPremium, $"PR018-{product.PcLineCode}", "PR018", "R5",
-                $"Premium risk — {product.Name}", "Annual premium");
+                $"Premium risk — {product.Text}", "Annual premium");
         }
         // Earned premium is taken as equal to annual premium, and LAE and other deductions are
         // zero.
