@@ -121,6 +121,10 @@ public static class SandPCountries
     public static IReadOnlySet<string> Eurozone { get; } = new HashSet<string>(StringComparer.Ordinal)
         { "AT", "BE", "BG", "CY", "DE", "EE", "ES", "FI", "FR", "GR", "HR", "IE", "IT", "LT", "LU", "LV", "MT", "NL", "PT", "SI", "SK" };
 
+    /// <summary>The member states of the European Union.</summary>
+    public static IReadOnlySet<string> EuropeanUnion { get; } = new HashSet<string>(Eurozone, StringComparer.Ordinal)
+        { "CZ", "DK", "HU", "PL", "RO", "SE" };
+
     /// <summary>The ISO alpha-2 code of a country given by code, alpha-3 code or name; empty when not known.</summary>
     public static string Code(string? country) => Find(country)?.Code ?? string.Empty;
 
