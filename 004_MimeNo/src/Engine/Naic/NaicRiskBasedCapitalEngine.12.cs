@@ -313,9 +313,8 @@ public sealed partial class NaicRiskBasedCapitalEngine
     }
 
     /// <summary>
-    /// One reported capital line on the TAC bridge: its amount times the primary factor enters the
-    /// running TAC, its amount times the sensitivity factor the sensitivity total, each rounded to
-    /// cents as in <see cref="AddDerivedBridgeLine"/>.
+    /// One reported capital line on the TAC bridge: added as <see cref="AddDerivedBridgeLine"/>
+    /// adds a line, with the capital line's own source.
     /// </summary>
     private static void AddCapitalBridgeLine(
         NaicRbcCalculationPackage package,
@@ -329,22 +328,10 @@ public sealed partial class NaicRiskBasedCapitalEngine
         double sensitivityFactor,
         string source)
     {
-        double contribution = BsRound(amount * primaryFactor);
-        running = BsRound(running + contribution);
-        package.TacBridgeLines.Add(new NaicTacBridgeLineResult
-        {
-            Sequence = ++sequence,
-            LineId = lineId,
-            Label = label,
-            StatementReference = reference,
-            Amount = amount,
-            PrimaryTacFactor = primaryFactor,
-            PrimaryTacContribution = contribution,
-            SensitivityContribution = BsRound(amount * sensitivityFactor),
-            RunningPrimaryTac = running,
-            Source = source,
-            Message = "Reported capital line."
-        });
+        AddDerivedBridgeLine(package, ref sequence, ref running, lineId, label, amount, primaryFactor, sensitivityFactor, reference);
+        var line = package.TacBridgeLines[^1];
+        line.Source = source;
+        line.Message = "Reported capital line.";
     }
 
     private static void AddDerivedBridgeLine(
