@@ -199,7 +199,7 @@ namespace MimeNo.Engine.Bermuda
             // The scheme follows BermudaBasis — the ATTACHED basis, never FieldMap.Discount
             // (v0.2.23). Reads the basis from `package`; FieldMap is legacy/transient.
             var reg = SolvencyCalculationEngine.OtherRegimesBasis(run, package);
-            PopulateCapitalCoverage(reg.View, reg.Package, package.BermudaBscr.Summary, package.BermudaBscr);
+            PopulateCapitalCoverage(reg.Run, reg.Shared, package.BermudaBscr.Summary, package.BermudaBscr);
         }
 
         public static void ApplySbaResult(
@@ -219,7 +219,7 @@ namespace MimeNo.Engine.Bermuda
             if (package.BermudaBscr.Summary.Status != BermudaCalculationStatus.NotCalculated)
             {
                 var reg = SolvencyCalculationEngine.OtherRegimesBasis(run, package);
-                PopulateCapitalCoverage(reg.View, reg.Package, package.BermudaBscr.Summary, package.BermudaBscr);
+                PopulateCapitalCoverage(reg.Run, reg.Shared, package.BermudaBscr.Summary, package.BermudaBscr);
             }
         }
     }
