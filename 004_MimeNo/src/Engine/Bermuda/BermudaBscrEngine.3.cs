@@ -198,8 +198,8 @@ namespace MimeNo.Engine.Bermuda
             ArgumentNullException.ThrowIfNull(package);
             // The scheme follows BermudaBasis — the ATTACHED basis, never FieldMap.Discount
             // (v0.2.23). Reads the basis from `package`; FieldMap is legacy/transient.
-            var reg = SolvencyCalculationEngine.OtherRegimesBasis(run, package);
-            PopulateCapitalCoverage(reg.Run, reg.Shared, package.BermudaBscr.Summary, package.BermudaBscr);
+            var (basisRun, basisShared) = SolvencyCalculationEngine.OtherRegimesBasis(run, package);
+            PopulateCapitalCoverage(basisRun, basisShared, package.BermudaBscr.Summary, package.BermudaBscr);
         }
 
         public static void ApplySbaResult(
@@ -218,8 +218,8 @@ namespace MimeNo.Engine.Bermuda
             // coverage on a stale dealing while the rest reports the new one (v0.2.23).
             if (package.BermudaBscr.Summary.Status != BermudaCalculationStatus.NotCalculated)
             {
-                var reg = SolvencyCalculationEngine.OtherRegimesBasis(run, package);
-                PopulateCapitalCoverage(reg.Run, reg.Shared, package.BermudaBscr.Summary, package.BermudaBscr);
+                var (basisRun, basisShared) = SolvencyCalculationEngine.OtherRegimesBasis(run, package);
+                PopulateCapitalCoverage(basisRun, basisShared, package.BermudaBscr.Summary, package.BermudaBscr);
             }
         }
     }

@@ -2,7 +2,7 @@ using MimeNo.Models;
 
 namespace MimeNo.Engine.Ics;
 
-internal static class IcsDerivativeCreditEvidence
+internal static partial class IcsDerivativeCreditEvidence
 {
     /// <summary>
     /// Nulls and non-finite values never match. The tolerance is absolute 1e-6 or relative 1e-9 of

@@ -206,3 +206,73 @@ internal static class IcsItemCalculationEvidence
     static bool Match(double? a, double? b) => a is not null && b is not null
         && double.IsFinite(a.Value) && double.IsFinite(b.Value) && Math.Abs(a.Value - b.Value) <= Math.Max(0.01, Math.Max(Math.Abs(a.Value), Math.Abs(b.Value)) * 1e-9);
 }
+
+// The capture reads the investigation and the package snapshot, so it stands with the other
+// item-evidence captures; the matching rule stays in IcsDerivativeCreditEvidence.cs.
+internal static partial class IcsDerivativeCreditEvidence
+{
+    /// <summary>
+    /// Records the derivative's ICS credit calculation as a workpaper on the investigation's snapshot:
+    /// replacement cost and potential future exposure (or the sold-protection notional), the
+    /// collateral recognised after its haircut, the credit-equivalent exposure, the factor and the
+    /// charge. The steps are recorded only when they reproduce the calculated audit row.
+    /// </summary>
+    internal static void Capture(DerivativeInvestigation detail)
+    {
+        var snapshot = detail.CalculationSnapshot;
+        if (snapshot is null || !SolvencyCalculationEngine.IsInsuranceCapitalStandardEnabled(snapshot.Run)) return;
+        var charge = snapshot.Results.InsuranceCapitalStandard.Derivatives.FirstOrDefault(x =>
+            x.DerivativeId.Equals(detail.Input.Id, StringComparison.OrdinalIgnoreCase));
+        var a = charge?.CreditAudit;
+        if (charge is null || a is null || !a.Available || a.CreditEquivalentAmount is not { } cea || a.Factor is not { } factor)
+        {
+            snapshot.IcsCreditEvidenceNote = "No ICS derivative credit calculation is available for this item.";
+            return;
+        }
+        bool exposureModel = a.ReplacementCost is not null && a.PotentialFutureExposure is not null && a.AddOnFactor is not null && a.EffectiveNotionalBase is not null;
+        bool collateralised = exposureModel && a.RecognisedCollateral is not null && a.CollateralValue is not null && a.CollateralHaircut is not null;
+        // The steps must reproduce the audit row before they are recorded.
+        bool reproduces = Same(a.Charge, cea * factor) && (!exposureModel
+            ? a.EffectiveNotionalBase is null || Same(cea, a.EffectiveNotionalBase)
+            : Same(a.ReplacementCost, Math.Max(0, charge.BaseValue))
+              && Same(a.PotentialFutureExposure, a.EffectiveNotionalBase * a.AddOnFactor)
+              && (collateralised
+                  ? Same(a.RecognisedCollateral, a.CollateralValue * (1 - a.CollateralHaircut)) && Same(cea, Math.Max(0, a.ReplacementCost!.Value + a.PotentialFutureExposure!.Value - a.RecognisedCollateral!.Value))
+                  : Same(cea, a.ReplacementCost + a.PotentialFutureExposure)));
+        if (!reproduces)
+        {
+            snapshot.IcsCreditEvidenceNote = "The credit steps do not reproduce the calculated credit charge, so no calculation record is shown; the charge row holds the calculated figures.";
+            return;
+        }
+        var w = snapshot.IcsCreditWorkpaper;
+        const string unit = "reporting currency";
+        string exposure;
+        if (exposureModel)
+        {
+            var value = w.Input("Base market value", charge.BaseValue, unit, "ICS valuation of the contract");
+            var replacement = w.Step("Replacement cost", a.ReplacementCost, "MAX(0,{0})", [value], unit);
+            var notionalNode = w.Input("Effective notional", a.EffectiveNotionalBase, unit, "Derivative ICS credit settings or the contract notional");
+            var addOnNode = w.Input("Add-on factor", a.AddOnFactor, "fraction", $"Current exposure method add-on ({a.AddOnCategory})");
+            var potential = w.Step("Potential future exposure", a.PotentialFutureExposure, "{0}*{1}", [notionalNode, addOnNode], unit);
+            if (collateralised)
+            {
+                var gross = w.Step("Gross credit-equivalent exposure", a.GrossCreditEquivalentAmount, "{0}+{1}", [replacement, potential], unit);
+                var collateral = w.Input("Collateral value", a.CollateralValue, unit, "Derivative ICS credit settings (eligibility confirmed)");
+                var haircut = w.Input("Collateral haircut", a.CollateralHaircut, "fraction", "Derivative ICS credit settings");
+                var recognised = w.Step("Recognised collateral", a.RecognisedCollateral, "{0}*(1-{1})", [collateral, haircut], unit);
+                exposure = w.Step("Credit-equivalent exposure", cea, "MAX(0,{0}-{1})", [gross, recognised], unit);
+            }
+            else
+                exposure = w.Step("Credit-equivalent exposure", cea, "{0}+{1}", [replacement, potential], unit);
+        }
+        else if (a.EffectiveNotionalBase is not null)
+            exposure = w.Step("Credit-equivalent exposure", cea, "{0}", [w.Input("Reference notional", a.EffectiveNotionalBase, unit, "Sold credit protection: the full reference notional")], unit);
+        else
+            exposure = w.Input("Credit-equivalent exposure", cea, unit, "ICS credit calculation");
+        var factorNode = w.Input("Credit factor", factor, "fraction", a.FactorReference);
+        var chargeNode = w.Step("Credit charge", a.Charge, "{0}*{1}", [exposure, factorNode], unit);
+        w.Outputs["Equivalent"] = exposure;
+        w.Outputs["Charge"] = chargeNode;
+        snapshot.IcsCreditEvidenceNote = $"{a.Method}. Each step reproduces the calculated credit audit of the contract; gross of portfolio diversification.";
+    }
+}
