@@ -17,9 +17,9 @@ namespace MimeNo;
 
 public partial class MainWindow : Window, IUserGuideHost
 {
-    private static readonly RoutedCommand SaveCopyCommand = new("SaveCopyCommand", typeof(MainWindow));
-    private static readonly RoutedCommand RecalculateCommand = new("RecalculateCommand", typeof(MainWindow));
-    private static readonly RoutedCommand ExportResultsCommand = new("ExportResultsCommand", typeof(MainWindow));
+    internal static readonly RoutedCommand SaveCopyCommand = new("SaveCopyCommand", typeof(MainWindow));
+    internal static readonly RoutedCommand RecalculateCommand = new("RecalculateCommand", typeof(MainWindow));
+    internal static readonly RoutedCommand ExportResultsCommand = new("ExportResultsCommand", typeof(MainWindow));
     private static readonly string[] CoreRatingAgencies = ["Moody's", "S&P", "Fitch", "DBRS"];
 
     private bool IsStructureIdFree(string x)
