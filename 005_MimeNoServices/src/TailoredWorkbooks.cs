@@ -1,8 +1,6 @@
 using ClosedXML.Excel;
 using System.Linq;
 using System.Reflection;
-using MimeNo.Core.Models;
-using MimeNo.Core.Serialization;
 using MimeNo.Services.Tailoring;
 
 namespace MimeNo.Services;
@@ -226,9 +224,9 @@ public static class TailoredWorkbooks
             FileName: fileName,
             Title: "Tailored workbook",
             Group: Group,
-            Summary: $"Asset classes: {string.Join(", ", assetTitles)}. Business: {string.Join(", ", businessTitles)}. "
+            Description: $"Asset classes: {string.Join(", ", assetTitles)}. Business: {string.Join(", ", businessTitles)}. "
                      + $"Regimes: {string.Join(", ", reports)}.",
-            Reports: reports);
+            Regimes: reports);
     }
 
     /// <summary>What the saved workbook's tabs hold, in one line — beside where it was written.</summary>

@@ -67,6 +67,60 @@ internal sealed class TailoredWorkbookManifest
         Regimes.FirstOrDefault(x => x.Id == id) ?? throw new ArgumentException($"Unknown regime {id}.", nameof(id));
 }
 
+/// <summary>An asset class or kind of business the reader may tick, with the asset lines beneath it.</summary>
+internal sealed class ManifestChoice
+{
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Summary { get; set; } = "";
+    public List<string> Lines { get; set; } = [];
+}
+
+/// <summary>A regime the reader may tick: the tabs that belong to it and the prefixes of its own columns.</summary>
+internal sealed class ManifestRegime
+{
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Summary { get; set; } = "";
+    public List<string> Tabs { get; set; } = [];
+    public List<string> Prefixes { get; set; } = [];
+}
+
+/// <summary>
+/// An exercise the guide offers for a regime; it is shown only when every item its tokens name is
+/// kept.
+/// </summary>
+internal sealed class ManifestExercise
+{
+    public string Regime { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string Text { get; set; } = "";
+    public List<string> Tokens { get; set; } = [];
+}
+
+/// <summary>
+/// One master workbook: its file and tabs, the figures to scale, the cells that follow the
+/// company's profile, the regime switches, the rows each choice keeps, the regimes' own columns
+/// and the styles of the guide.
+/// </summary>
+internal sealed class ManifestMaster
+{
+    public string File { get; set; } = "";
+    public List<string> Sheets { get; set; } = [];
+    public List<ManifestCellGroup> Cells { get; set; } = [];
+    public List<ManifestProfileCell> ProfileCells { get; set; } = [];
+    public List<ManifestAbsentCell> AbsentCells { get; set; } = [];
+    /// <summary>Regime id to the cell that switches it on.</summary>
+    public Dictionary<string, ManifestSwitch> Switches { get; set; } = [];
+    public ManifestCell RunName { get; set; } = new();
+    /// <summary>Tab to row number to the tokens that keep the row.</summary>
+    public Dictionary<string, Dictionary<string, List<string>>> Rows { get; set; } = [];
+    /// <summary>Column prefix to tab to the columns (letters or spans) it covers there.</summary>
+    public Dictionary<string, Dictionary<string, List<string>>> PrefixColumns { get; set; } = [];
+    /// <summary>Guide row kind to the cell style it takes.</summary>
+    public Dictionary<string, int> GuideStyles { get; set; } = [];
+}
+
 internal class ManifestCell
 {
     public string Sheet { get; set; } = "";
@@ -77,6 +131,16 @@ internal class ManifestCell
 internal sealed class ManifestSwitch : ManifestCell
 {
     public string Type { get; set; } = "bool";
+}
+
+/// <summary>
+/// A cell that follows the company's profile: its value for each base (life, general or
+/// composite).
+/// </summary>
+internal sealed class ManifestProfileCell : ManifestCell
+{
+    public string Type { get; set; } = "text";
+    public Dictionary<string, string?> Values { get; set; } = [];
 }
 
 /// <summary>A cell that holds text only for some regimes and is blank for the others.</summary>
