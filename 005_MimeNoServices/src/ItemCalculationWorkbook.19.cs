@@ -242,16 +242,4 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         string Set);
 
     private sealed record ReportCurveNode(double Time, double Rate, string Source);
-
-    private sealed partial record BmaPayment(
-        double Time,
-        double Base,
-        double Up,
-        double Down,
-        double BaseRate,
-        double UpRate,
-        double DownRate,
-        double BasePv,
-        double UpPv,
-        double DownPv);
 }

@@ -39,7 +39,6 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
 
     private sealed record Schedule(int Number, int Months, int CouponDate,
         int AccrualStart, int PaymentDate, int Time, int AccrualStartYears);
-    private sealed partial record WorkTerm(string Key, string Label, object Value, string Format);
 
     // ── bma-contract ───────────────────────────────────────────────────────
 

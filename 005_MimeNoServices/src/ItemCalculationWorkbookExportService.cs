@@ -5,9 +5,6 @@ namespace MimeNo.Services;
 
 internal sealed partial class ItemCalculationWorkbook : IDisposable
 {
-    private const string ItemOnly =
-        "Item diagnostic, not an allocation of diversified portfolio SCR/PCR. Signed losses retain gains; floored row diagnostics must not be summed to calculate portfolio capital.";
-
     /// <summary>
     /// Writes the Bermuda interest rows as live Excel formulas beside the fixed application values.
     /// Nothing is written when the application has no reference charge.

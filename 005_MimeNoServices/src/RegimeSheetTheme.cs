@@ -40,6 +40,3 @@ internal static class RegimeSheetTheme
 /// <summary>One column of a <see cref="RegulatoryCurveDataSheet"/>.</summary>
 public sealed record RegulatoryCurveDataField(string Header, string Type, bool Required, string Description);
 
-/// <summary>One sheet of a regime-curve-data workbook: its tab name, what it is
-/// for, and the ordered columns it carries.</summary>
-public sealed record RegulatoryCurveDataSheet(string Name, string Purpose, IReadOnlyList<RegulatoryCurveDataField> Fields);

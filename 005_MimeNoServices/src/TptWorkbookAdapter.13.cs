@@ -148,7 +148,6 @@ public static partial class TptWorkbookAdapter
         return decimalSeparator==','?text.Replace('.',','):text;
     }
     private sealed record TemplateSettings(string Currency,DateTime? ValuationDate,IReadOnlyList<(string From,string To,double Rate)> FxRates);
-    private sealed partial record ContractPlan(string Name,string Kind,DerivativeLeg Main,DerivativeLeg? Pair,List<TptLine> Lines,bool ApplyOffset);
     /// <summary>
     /// BG maps to both BGN and EUR, so either counts as domestic there.
     /// </summary>

@@ -67,38 +67,4 @@ public static partial class TptWorkbookAdapter
         string IndexName = "");
 
     private sealed record CurrencyLegCandidate(string Currency, double Notional, string Direction, List<TptLine> Lines);
-
-    private sealed partial record DerivativeModel(
-        string Id,
-        string Name,
-        string Type,
-        string Counterparty,
-        double CurrentMtmBase,
-        double MaturityYears,
-        DateTime MaturityDate,
-        string Notes,
-        DerivativeLeg Leg1,
-        DerivativeLeg Leg2,
-        string ProtectionDirection,
-        string ReferenceEntity,
-        double ContractCouponBps,
-        double MarketSpreadBps,
-        string UnderlyingCqs,
-        string Position,
-        string UnderlyingRiskType,
-        string UnderlyingName,
-        string UnderlyingCurrency,
-        string SettlementCurrency,
-        double BroaderNotional,
-        double Quantity,
-        double ContractMultiplier,
-        double ContractPrice,
-        double UnderlyingSpot,
-        double StrikePrice,
-        double UnderlyingDuration,
-        double UnderlyingSpreadDuration,
-        double InitialMarginBase,
-        bool ExchangeTraded,
-        bool CentrallyCleared,
-        bool DailyMargined);
 }
