@@ -1464,6 +1464,71 @@ public static class RegimeParameterCatalog
                 CultureInfo.InvariantCulture, out value);
     }
 
+    /// <summary>
+    /// Reads typed text as a value of <paramref name="type"/>: numbers as <see cref="TryParseNumber"/>
+    /// reads them, TRUE / FALSE, an enum member's name, a date. Blank text is null where the type
+    /// allows it.
+    /// </summary>
+    /// <exception cref="FormatException">The text is not a value of the type; the message names the input.</exception>
+    public static object? Parse(string? text, Type type, string name)
+    {
+        var underlying = Nullable.GetUnderlyingType(type);
+        var target = underlying ?? type;
+        if (target == typeof(string))
+        {
+            return text ?? string.Empty;
+        }
+
+        var trimmed = (text ?? string.Empty).Trim();
+        if (trimmed.Length == 0)
+        {
+            return underlying is not null || !type.IsValueType
+                ? null
+                : throw new FormatException($"{name}: enter a value ({TypeLabel(type)}).");
+        }
+
+        if (target == typeof(bool) && bool.TryParse(trimmed, out var flag))
+        {
+            return flag;
+        }
+
+        if (target.IsEnum && Enum.TryParse(target, trimmed, ignoreCase: true, out var member)
+            && Enum.IsDefined(target, member!))
+        {
+            return member;
+        }
+
+        if (target == typeof(DateTime)
+            && (DateTime.TryParse(trimmed, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+                || DateTime.TryParse(trimmed, CultureInfo.CurrentCulture, DateTimeStyles.None, out date)))
+        {
+            return date;
+        }
+
+        if (target != typeof(bool) && !target.IsEnum && target != typeof(DateTime)
+            && TryParseNumber(trimmed, out var number))
+        {
+            try
+            {
+                // A whole-number type takes only whole numbers in its range; ChangeType would round.
+                if (target == typeof(int) || target == typeof(long) || target == typeof(short) || target == typeof(byte))
+                {
+                    return number == Math.Floor(number)
+                        ? Convert.ChangeType(number, target, CultureInfo.InvariantCulture)
+                        : throw new FormatException($"{name}: '{trimmed}' is not a whole number.");
+                }
+
+                return Convert.ChangeType(number, target, CultureInfo.InvariantCulture);
+            }
+            catch (OverflowException)
+            {
+                throw new FormatException($"{name}: '{trimmed}' is out of range.");
+            }
+        }
+
+        throw new FormatException($"{name}: '{trimmed}' is not a {TypeLabel(type).ToLowerInvariant()}.");
+    }
+
     private static bool ValidGroups(string number, string groupSeparator, string decimalSeparator)
     {
         // A culture with no group separator imposes no grouping rule, so anything passes here and

@@ -64,7 +64,7 @@ internal sealed class XlsxSheet
 
     public IEnumerable<XElement> FormulaElements() => CellElements().Elements(Ns.Main + "f");
 
-    public static bool HasFormula(XElement cell) => cell.Element(Ns.Main + "f") != null;
+    public static bool HasFormula(XElement? cell) => cell?.Element(Ns.Main + "f") != null;
 
     /// <summary>A number as a cell's v element holds it: invariant and round-trip.</summary>
     public static string FormatNumber(double number) => number.ToString("R", CultureInfo.InvariantCulture);
