@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using MimeNo.Engines;
 using MimeNo.Models;
 using System.Globalization;
 
@@ -100,7 +99,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     /// </summary>
     private static string Normalise(string s) => (s ?? "").Trim().ToUpperInvariant();
 
-    private static double NodeValue(string id, ExplanationGraph graph)
+    private static double NodeValue(string id, CalculationWorkpaper graph)
     {
         // Ids carry one leading character before a 1-based position, so "N3" reads the third node;
         // a missing or unreadable number fails here rather than picking a wrong node.
@@ -115,7 +114,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         double value,
         string unit,
         string source,
-        ExplanationGraph graph,
+        CalculationWorkpaper graph,
         Dictionary<(string, double), string> constants)
     {
         // Reuses one graph input per label and value pair, so the same constant appears as a
@@ -125,7 +124,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         return constants[(label, value)] = graph.Input(label, value, unit, source);
     }
 
-    private static string TenorInput(double t, ExplanationGraph graph, Dictionary<double, string> timeInputs)
+    private static string TenorInput(double t, CalculationWorkpaper graph, Dictionary<double, string> timeInputs)
     {
         if (!double.IsFinite(t))
             throw new InvalidOperationException("Non-finite payment tenor.");
