@@ -252,7 +252,7 @@ public static class CurveBuildOperations
         // Quotes left over from a pasted path are removed before the file name is taken for
         // messages.
         var name = Path.GetFileName(path.Trim().Trim('"'));
-        if (result.Kind == CurveDataWorkbookKind.Ordinary && result.Loaded.Count == 0)
+        if (result.Kind == CurveDataWorkbookKind.Unknown && result.Loaded.Count == 0)
         {
             // Not a curve data workbook at all.
             var diagnosis = notes.Values.SelectMany(n => n).FirstOrDefault()
@@ -286,7 +286,7 @@ public static class CurveBuildOperations
             // Whether a regime loaded into was on its built curves is reported back to the caller.
             built |= into.UsesBuiltCurves;
             CopyLoadedData(scratch.CurveBuild.Get(regime), into);
-            if (result.Kind == CurveDataWorkbookKind.CurveData)
+            if (result.Kind == CurveDataWorkbookKind.Combined)
             {
                 // From a shared curve data workbook the regime keeps no own path, so PathAsGiven
                 // falls back to the run's shared path.
@@ -309,7 +309,7 @@ public static class CurveBuildOperations
             taken.Add(label);
         }
 
-        if (result.Kind == CurveDataWorkbookKind.CurveData && taken.Count > 0)
+        if (result.Kind == CurveDataWorkbookKind.Combined && taken.Count > 0)
         {
             // Compared without regard to case, in the same way as the loop below.
             var resolved = ResolveOrKeep(path.Trim().Trim('"'), mainWorkbookPath);
@@ -334,7 +334,7 @@ public static class CurveBuildOperations
                       + (taken.Count > 0 ? "loaded into " + string.Join(", ", taken) + "." : "loaded into no regime.");
         // Only a curve data workbook lists the regimes it lacks, in the fixed order of
         // CurveBuildInputs.Regimes.
-        if (result.Kind == CurveDataWorkbookKind.CurveData && result.Absent.Count > 0)
+        if (result.Kind == CurveDataWorkbookKind.Combined && result.Absent.Count > 0)
         {
             message += " No sheets for "
                        + string.Join(", ", CurveBuildInputs.Regimes.Where(result.Absent.Contains).Select(CurveSources.RegimeLabel))

@@ -82,20 +82,20 @@ public static class CurveDataWorkbooks
                 string value = row.Cell(2).GetString().Trim();
                 if (key.Equals("SchemaVersion", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (value.StartsWith("SCR-CURVEDATA", StringComparison.OrdinalIgnoreCase)) return CurveDataWorkbookKind.SolvencyIi;
+                    if (value.StartsWith("SCR-CURVEDATA", StringComparison.OrdinalIgnoreCase)) return CurveDataWorkbookKind.Combined;
                     if (value.StartsWith("SCR-REGCURVES", StringComparison.OrdinalIgnoreCase)) return CurveDataWorkbookKind.Regulatory;
                     if (value.Equals("ICS-APP-1.0", StringComparison.OrdinalIgnoreCase)) return CurveDataWorkbookKind.Ics;
                 }
                 // A TemplateVersion key counts as the legacy edition only when a Runs sheet is
                 // present too; otherwise the scan moves on to later rows.
                 if (key.Equals("TemplateVersion", StringComparison.OrdinalIgnoreCase) && Sheet(workbook, "Runs") is not null)
-                    return CurveDataWorkbookKind.LegacySolvencyIi;
+                    return CurveDataWorkbookKind.SolvencyII;
             }
         }
         // ALVIRIO_Runs or ICS_Run marks the combined ALVIRIO/ICS edition, so this test has to run before
         // the looser Runs and MarketQuotes tests below.
-        if (Sheet(workbook, "ALVIRIO_Runs") is not null || Sheet(workbook, "ICS_Run") is not null) return CurveDataWorkbookKind.SolvencyIi;
-        if (Sheet(workbook, "Runs") is not null && Sheet(workbook, "MarketCurves") is not null) return CurveDataWorkbookKind.LegacySolvencyIi;
+        if (Sheet(workbook, "ALVIRIO_Runs") is not null || Sheet(workbook, "ICS_Run") is not null) return CurveDataWorkbookKind.Combined;
+        if (Sheet(workbook, "Runs") is not null && Sheet(workbook, "MarketCurves") is not null) return CurveDataWorkbookKind.SolvencyII;
         if (Sheet(workbook, "MarketQuotes") is not null && Sheet(workbook, "Currencies") is not null) return CurveDataWorkbookKind.Ics;
         // MarketCurves alone is not enough here, because the legacy edition has it too; at least
         // one regime sheet must also be present.
@@ -118,9 +118,9 @@ public static class CurveDataWorkbooks
     internal static string WrongWorkbookMessage(CurveDataWorkbookKind kind, string fileName, CurveBuildRegime regime)
     {
         CurveDataWorkbookKind needed = CurveBuildWorkflow.WorkbookKind(regime);
-        // The SolvencyIi kind never produces a message, whatever regime is asked for, and neither
+        // The Combined kind never produces a message, whatever regime is asked for, and neither
         // does Unknown.
-        if (kind == CurveDataWorkbookKind.Unknown || kind == CurveDataWorkbookKind.SolvencyIi || kind == needed) return string.Empty;
+        if (kind == CurveDataWorkbookKind.Unknown || kind == CurveDataWorkbookKind.Combined || kind == needed) return string.Empty;
         string regimeLabel = CurveSources.RegimeLabel(regime);
         // The workbook serves other regimes but not this one: say which.
         string served = string.Join(", ", CurveBuildWorkflow.RegimesServed(kind).Select(CurveSources.RegimeLabel));

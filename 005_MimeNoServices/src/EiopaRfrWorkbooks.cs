@@ -237,12 +237,12 @@ public static class EiopaRfrWorkbooks
         ArgumentException.ThrowIfNullOrWhiteSpace(outputPath);
         if (eiopaFiles.Count == 0) throw new ArgumentException("Choose at least one EIOPA workbook.", nameof(eiopaFiles));
         var kind = CurveDataWorkbooks.DetectKind(curveDataPath);
-        if (kind is not (CurveDataWorkbookKind.SingleCompany or CurveDataWorkbookKind.Book))
+        if (kind is not (CurveDataWorkbookKind.SolvencyII or CurveDataWorkbookKind.Combined))
             throw new InvalidDataException(Path.GetFileName(curveDataPath) + " is not a curve data workbook " +
                                            "with Solvency II sheets.");
         CurveDataBook? book = null;
         AlvirioCurveData data;
-        if (kind == CurveDataWorkbookKind.Book)
+        if (kind == CurveDataWorkbookKind.Combined)
         {
             book = CurveDataBookWorkbook.Read(curveDataPath);
             data = book.SolvencyIi ?? throw new InvalidDataException(

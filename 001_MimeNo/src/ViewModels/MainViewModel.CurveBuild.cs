@@ -104,7 +104,7 @@ public sealed partial class MainViewModel
                 // have set a path from the load. A regime that had none and was served by a
                 // data-only workbook is left without one, so a later reload does not treat that
                 // workbook as its own.
-                if (previous.Length == 0 && load.Kind == CurveDataWorkbookKind.DataOnly)
+                if (previous.Length == 0 && load.Kind == CurveDataWorkbookKind.Combined)
                     // A regime that had no workbook path of its own keeps none after a data-only load.
                     inputs.DataWorkbookPath = string.Empty;
 
