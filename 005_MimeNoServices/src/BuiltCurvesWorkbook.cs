@@ -293,7 +293,7 @@ public static class BuiltCurvesWorkbook
     /// </summary>
     private static string BeforeUse(CurveBuildRegime regime, IReadOnlyList<BuiltCurveRow> rows) => regime switch
     {
-        CurveBuildRegime.AlvirioInterest => "The curves are on the "
+        CurveBuildRegime.SolvencyII => "The curves are on the "
             + string.Join(", ", rows.Where(x => x.Regime == regime).Select(x => x.Basis).Distinct())
             + " basis: set the input workbook's Solvency II Regime setting to it (the example workbooks use UK). With "
             + "GenerateAlvirioInterestShocks = TRUE, Up and Down are generated from the pasted Base. The workbook's VA inputs "
@@ -301,15 +301,15 @@ public static class BuiltCurvesWorkbook
         CurveBuildRegime.Ics =>
             "AsOfDate must be the workbook's valuation date. A CurveSet curve is used by the liabilities of that ICS "
             + "portfolio; a curve without CurveSet by every portfolio of its bucket.",
-        CurveBuildRegime.BmaInterest =>
+        CurveBuildRegime.Bermuda =>
             "With LiabilityDiscountCurve = StandardApproach (BMA settings) the liabilities use the StandardApproach curve.",
-        CurveBuildRegime.LicatInterest => "The regions follow the LICAT Regions section's currencies.",
-        CurveBuildRegime.LicatSpread => "An entered IlliquidityPremium item wins over the Discount curve.",
-        CurveBuildRegime.AcsInterest => "Beyond the last liquid point the curves are Smith–Wilson extrapolations to the "
+        CurveBuildRegime.Licat => "The regions follow the LICAT Regions section's currencies.",
+        CurveBuildRegime.Lagic => "An entered IlliquidityPremium item wins over the Discount curve.",
+        CurveBuildRegime.HkRbc => "Beyond the last liquid point the curves are Smith–Wilson extrapolations to the "
             + "G.N. 4006 UFR at the Sch. 4 Table 1 convergence point; the convergence criterion is a model assumption, so "
             + "compare the curves with those the IA publishes. Without AdverseUp and AdverseDown the engine derives the "
             + "r.47 stressed curves from RiskFree.",
-        CurveBuildRegime.Msr =>
+        CurveBuildRegime.SgRbc =>
             "Only RiskFree is exported (MAS Notice 133 Appendix 3C: government bond spot rates to the last liquid point, "
             + "Smith–Wilson over the convergence period, the UFR beyond); the engine applies the Table 4E adjustments and "
             + "adds the IP or MA itself. Switch Singapore RBC 2 on to use the curves.",
@@ -317,7 +317,7 @@ public static class BuiltCurvesWorkbook
             "Only RiskFree is exported (FINMA SST: the zero rates at FINMA's input maturities less the credit risk "
             + "adjustment, Smith–Wilson with α 0.1 to the UFR). FINMA publishes the curves itself: compare them with the "
             + "published curves. Switch the Swiss SST on to use them.",
-        CurveBuildRegime.Fxsr2 => "RiskFree (the nominal PA Government Bond Curve) and Real (the real curve) are exported "
+        CurveBuildRegime.Sam => "RiskFree (the nominal PA Government Bond Curve) and Real (the real curve) are exported "
             + "as annual-effective spot rates; the PA publishes the nominal curve NACA and the real curve NACC, so "
             + "convert published curves before comparing. The nominal UFR uses the EIOPA real rate on the SAM row "
             + "(blank: 1.25%, published in 2023): check it is the rate published in the year before the valuation year. "
@@ -625,16 +625,16 @@ public static class BuiltCurvesWorkbook
             // For Solvency II only Base rows on the run's basis count as covering a currency,
             // since other scenarios or bases do not stand in for it; LICAT keys are normalised the
             // way the run's regions are keyed.
-            HashSet<string> covered = regimeRows.Where(r => regime != CurveBuildRegime.AlvirioInterest
+            HashSet<string> covered = regimeRows.Where(r => regime != CurveBuildRegime.SolvencyII
                 || (Basis(r) == run.Regime && r.Scenario.Trim().Equals("Base", StringComparison.OrdinalIgnoreCase)))
-                .Select(r => regime == CurveBuildRegime.LicatInterest
+                .Select(r => regime == CurveBuildRegime.Licat
                     ? RegimeCurveSet.NormalizeKey("LICAT", r.Key)
                     : r.Key.Trim().ToUpperInvariant())
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             // A Solvency II sheet with no Base row on the run's basis covers nothing, and the
             // missing-currency notice is skipped for it.
-            if (regime == CurveBuildRegime.AlvirioInterest && covered.Count == 0)
+            if (regime == CurveBuildRegime.SolvencyII && covered.Count == 0)
             {
                 continue;
             }
@@ -646,7 +646,7 @@ public static class BuiltCurvesWorkbook
                     BuiltCurvesTab.RegimeLabel(regime),
                     $"{BuiltCurvesTab.RegimeLabel(regime)}: no pasted curve for {string.Join(", ", missing)}, which this workbook holds "
                     + $"positions in; the workbook's own curves ({BuiltCurvesTab.SuppliedTable(regime)}) are used for {(missing.Count == 1 ? "it" : "them")}.",
-                    regime == CurveBuildRegime.LicatInterest
+                    regime == CurveBuildRegime.Licat
                         ? "To build them too, add the region's currency to the curve data workbook, build, export and paste again."
                         : "To build them too, add the currency to the curve data workbook, build, export and paste again.");
             }

@@ -136,7 +136,7 @@ public static class CurveDataBookWorkbook
 
             // the Solvency II sheets when that regime is in the workbook (the ALVIRIO_ prefix is the regime's sheets')
             var solvencyIi = book.SolvencyIi;
-            if (solvencyIi is not null && regimes.Contains(CurveBuildRegime.SolvencyIi))
+            if (solvencyIi is not null && regimes.Contains(CurveBuildRegime.SolvencyII))
             {
                 // A Solvency II copy with its market curves stripped: the regime's builder writes
                 // none of its own market curve sheets, so its zeros come only from MarketCurves

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MimeNo.Engine.Calibration.Canada;
 using MimeNo.Services;
 using Inputs = MimeNo.Models.CanadaFactorOverrideInput;
 

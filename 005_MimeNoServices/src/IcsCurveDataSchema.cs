@@ -1,13 +1,5 @@
 using System;
 
-using MimeNo.Core.HelperClasses;
-using MimeNo.Core.EnumTypes;
-using MimeNo.Entities;
-using MimeNo.Core.Interfaces.IHelper;
-using MimeNo.Core.Constants;
-using MimeNo.Core.Utilities;
-using MimeNo.Core.Results;
-
 namespace MimeNo.Services;
 
 /// <summary>

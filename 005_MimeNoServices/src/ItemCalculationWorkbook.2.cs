@@ -5,8 +5,6 @@ using System.Linq;
 using System.Reflection;
 using MimeNo.Engine;
 using MimeNo.Models;
-using static MimeNo.Services.ExplanationEngine;
-using static MimeNo.Services.ExplanationFormatting;
 
 namespace MimeNo.Services;
 

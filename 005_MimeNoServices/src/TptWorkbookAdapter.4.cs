@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using ClosedXML.Excel;
-using MimeNo.Core.Models;
 
 namespace MimeNo.Services;
 

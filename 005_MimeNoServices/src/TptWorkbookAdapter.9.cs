@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using MimeNo.Models;
-using MimeNo.Optimiser.Models;
 
 namespace MimeNo.Services;
 

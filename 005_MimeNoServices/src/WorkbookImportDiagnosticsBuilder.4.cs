@@ -1,9 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using ClosedXML.Excel;
 using MimeNo.Engine;
-using MimeNo.Engine.CurrencyConverter;
 using MimeNo.Engine.Naic;
-using MimeNo.IO;
 using MimeNo.Models;
 
 namespace MimeNo.Services;

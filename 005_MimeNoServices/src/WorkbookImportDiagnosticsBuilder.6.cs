@@ -4,12 +4,8 @@ using System.Text;
 using ClosedXML.Excel;
 using MimeNo.Core;
 using MimeNo.Engine;
-using MimeNo.Infrastructure.Excel;
-using MimeNo.Infrastructure.Repositories;
 using MimeNo.Models;
 using MimeNo.Optimiser;
-using MimeNo.Reporting;
-using MimeNo.Scenarios;
 
 namespace MimeNo.Services;
 
