@@ -433,7 +433,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
             // Null configured regimes compare as default settings.
             var mine = _regimeDefaults.Regimes ?? new Models.RegulatoryCalculationSettings();
             return RegimeDefaultPolicy.Switches.Any(x =>
-                RegimeDefaultPolicy.Get(current, x.Regime) != RegimeDefaultPolicy.Get(mine, x.Regime));
+                RegimeDefaultPolicy.Get(current, x.Overlay) != RegimeDefaultPolicy.Get(mine, x.Overlay));
         }
     }
 
