@@ -284,21 +284,21 @@ internal sealed partial class ItemCalculationWorkbook
             if (values.HasLiveResult(label)) refs.Add(values.ResultCell(label));
             else
             {
-                // Component amounts are used only when their status is Computed. A null stays
+                // Component amounts are used only when their status is Complete. A null stays
                 // blank and is never treated as zero.
                 double? value = label switch
                 {
                     "Interest item diagnostic" => Asset is not null ? IcsAsset?.DisplayInterestCharge : IcsDerivative?.DisplayInterestCharge,
                     "NDSR item diagnostic" => Asset is not null ? IcsAsset?.DisplayNdsrCharge : IcsDerivative?.DisplayNdsrCharge,
-                    "Equity level" => IcsAsset is { EquityCalculationStatus: IcsCalculationStatus.Computed } ? IcsAsset?.EquityLevelCharge : null,
-                    "Equity volatility" => IcsAsset is { EquityCalculationStatus: IcsCalculationStatus.Computed } ? IcsAsset?.EquityVolatilityCharge : null,
-                    "Real estate" => IcsAsset is { RealEstateCalculationStatus: IcsCalculationStatus.Computed } ? IcsAsset?.RealEstateCharge : null,
+                    "Equity level" => IcsAsset is { EquityCalculationStatus: IcsCalculationStatus.Complete } ? IcsAsset?.EquityLevelCharge : null,
+                    "Equity volatility" => IcsAsset is { EquityCalculationStatus: IcsCalculationStatus.Complete } ? IcsAsset?.EquityVolatilityCharge : null,
+                    "Real estate" => IcsAsset is { RealEstateCalculationStatus: IcsCalculationStatus.Complete } ? IcsAsset?.RealEstateCharge : null,
                     "Currency — gross item diagnostic" => Asset is not null
-                        ? IcsAsset is { CurrencyCalculationStatus: IcsCalculationStatus.Computed } ? IcsAsset?.CurrencyCharge : null
+                        ? IcsAsset is { CurrencyCalculationStatus: IcsCalculationStatus.Complete } ? IcsAsset?.CurrencyCharge : null
                         : IcsDerivative?.CurrencyCharge,
                     "Credit" => IcsAsset?.DisplayCreditCharge,
                     "Credit charge" => IcsDerivative?.DisplayCreditCharge,
-                    "Concentration — allocated amount" => IcsAsset is { ConcentrationCalculationStatus: IcsCalculationStatus.Computed } ? IcsAsset?.ConcentrationCharge : null,
+                    "Concentration — allocated amount" => IcsAsset is { ConcentrationCalculationStatus: IcsCalculationStatus.Complete } ? IcsAsset?.ConcentrationCharge : null,
                     _ => null
                 };
                 refs.Add(p.Input("Fixed subtotal component — " + label,

@@ -72,7 +72,7 @@ internal sealed class ExplanationReport
     /// own is in the reporting currency.
     /// </summary>
     private bool Same(ExplanationStep v, ExplanationStep s) =>
-        v.Format != ExplanationFormat.Currency || string.Equals(Unit(v), Unit(s), StringComparison.OrdinalIgnoreCase);
+        v.Format != ExplanationFormat.Amount || string.Equals(Unit(v), Unit(s), StringComparison.OrdinalIgnoreCase);
 
     private string Unit(ExplanationStep x) => string.IsNullOrWhiteSpace(x.Unit) ? _scope.ReportingCurrency : x.Unit.Trim();
 
@@ -198,7 +198,7 @@ internal sealed class ExplanationReport
         DerivativeInvestigation d => (LineItemKind.Derivative, d.Input.Id, d.Input.Name,
             d.Input.Leg1.Currency == d.Input.Leg2.Currency ? d.Input.Leg1.Currency : $"{d.Input.Leg1.Currency}/{d.Input.Leg2.Currency}",
             d.CalculationSnapshot),
-        SecuritiesFinancingTransactionInvestigation s => (LineItemKind.SecuritiesFinancingTransaction, s.Input.Id, s.Input.Name, s.Input.Currency, s.CalculationSnapshot),
+        SecuritiesFinancingTransactionInvestigation s => (LineItemKind.Sft, s.Input.Id, s.Input.Name, s.Input.Currency, s.CalculationSnapshot),
         OtherLiabilityInvestigation o => (LineItemKind.OtherLiability, o.Input.Id, o.Input.Name, o.Input.Currency, o.CalculationSnapshot),
         _ => null
     };
@@ -235,9 +235,9 @@ internal sealed class ExplanationReport
                 var value = headline?.Format == ExplanationFormat.Text ? headline.Text ?? headline.DisplayValue : null;
                 var unit = headline == null || headline.Format == ExplanationFormat.Text
                     ? string.Empty
-                    : headline.Format is ExplanationFormat.Percent or ExplanationFormat.Basis or ExplanationFormat.Rate
+                    : headline.Format is ExplanationFormat.Percent or ExplanationFormat.Rate
                         ? "%"
-                        : headline.Format == ExplanationFormat.Currency ? (string.IsNullOrWhiteSpace(headline.Unit) ? _scope.ReportingCurrency : headline.Unit.Trim()) : headline.Unit;
+                        : headline.Format == ExplanationFormat.Amount ? (string.IsNullOrWhiteSpace(headline.Unit) ? _scope.ReportingCurrency : headline.Unit.Trim()) : headline.Unit;
 
                 var row = overview.Row(section.Title, headline?.Label ?? "—", value ?? "n/a", unit, section.StatusText, "—");
                 if (headline != null && headline.Format != ExplanationFormat.Text)
@@ -289,7 +289,7 @@ internal sealed class ExplanationReport
         }
         LinkToValuation(section, plan);
 
-        var written = ExplanationSheetWriter.Write(_book, section, _scope, previous: null, plan, _registry);
+        var written = ExplanationSheetWriter.Write(_book, section, _scope, sheetName: null, plan, _registry);
         _sheets.Add(written);
         return written;
     }

@@ -127,19 +127,19 @@ internal static class ExplanationSheetWriter
     }
 
     /// <summary>
-    /// Basis points are shown as a percentage with three decimals. Score is shown as a percentage
-    /// with one decimal.
+    /// Rates are shown as a percentage with three decimals, ratios as a percentage with one
+    /// decimal.
     /// </summary>
     internal static string NumberFormat(ExplanationFormat format) => format switch
     {
-        // Currency has a thousands separator and no symbol; negatives show red.
-        ExplanationFormat.Currency => "#,##0.00;[Red]-#,##0.00",
-        ExplanationFormat.Percentage => "0.00##%",
-        ExplanationFormat.Multiplier => "0.00####",
-        ExplanationFormat.BasisPoints => "0.000%",
+        // Amounts have a thousands separator and no symbol; negatives show red.
+        ExplanationFormat.Amount => "#,##0.00;[Red]-#,##0.00",
+        ExplanationFormat.Percent => "0.00##%",
+        ExplanationFormat.Factor => "0.00####",
+        ExplanationFormat.Rate => "0.000%",
         ExplanationFormat.Years => "0.00",
-        ExplanationFormat.Integer => "#,##0",
-        ExplanationFormat.Score => "0.0%",
+        ExplanationFormat.Count => "#,##0",
+        ExplanationFormat.Ratio => "0.0%",
         _ => "General",
     };
 
@@ -334,7 +334,7 @@ internal static class ExplanationSheetWriter
     /// </summary>
     internal static bool IsShareOfValue(ExplanationStep step) =>
         step.Label.Contains("% of |", StringComparison.Ordinal) && (step.IsInput ||
-            step.Format == ExplanationFormat.Percentage && step.Operands.Count == 2 &&
+            step.Format == ExplanationFormat.Percent && step.Operands.Count == 2 &&
             string.Equals(step.Expression?.Replace(" ", string.Empty, StringComparison.Ordinal), "{0}/ABS({1})", StringComparison.Ordinal));
 
     /// <summary>
@@ -468,7 +468,7 @@ internal static class ExplanationSheetWriter
         }
 
         private static bool IsRatio(ExplanationStep step) =>
-            !step.IsInput && step.Format == ExplanationFormat.Percentage && step.Operands.Count == 2 &&
+            !step.IsInput && step.Format == ExplanationFormat.Percent && step.Operands.Count == 2 &&
             string.Equals(step.Expression?.Replace(" ", string.Empty, StringComparison.Ordinal), "{0}/ABS({1})", StringComparison.Ordinal);
 
         private void FindShares()
@@ -639,7 +639,7 @@ internal static class ExplanationSheetWriter
             else
                 NotAvailable(value);
             _sheet.Cell(row, 3).Value = Unit(result);
-            var reason = result.Label + (result.Status == ExplanationStatus.Normal ? string.Empty : " (" + result.StatusText.ToLowerInvariant() + ")");
+            var reason = result.Label + (result.Status == ExplanationStatus.Complete ? string.Empty : " (" + result.StatusText.ToLowerInvariant() + ")");
             _sheet.Range(row, 4, row, 8).Merge();
             _sheet.Cell(row, 4).Value = reason;
             _sheet.Cell(row, 4).Style.Alignment.WrapText = true;
@@ -695,7 +695,7 @@ internal static class ExplanationSheetWriter
             cell.Style.Font.Bold = true;
             cell.Style.Font.FontSize = 12;
             cell.Style.Alignment.WrapText = true;
-            if (group.Status != ExplanationStatus.Normal)
+            if (group.Status != ExplanationStatus.Complete)
             {
                 _sheet.Cell(available, 4).Value = group.StatusText;
                 _sheet.Cell(available, 4).Style.Font.FontColor = XLColor.FromHtml(NoteFont);
@@ -799,8 +799,8 @@ internal static class ExplanationSheetWriter
             {
                 var cell = _sheet.Cell(header, column + 1);
                 var definition = table.Columns[column];
-                cell.Value = definition.Format == ExplanationFormat.Currency && !string.IsNullOrWhiteSpace(definition.Unit)
-                    ? $"{definition.Header} ({definition.Unit})" : definition.Format is ExplanationFormat.Percentage or ExplanationFormat.BasisPoints ? $"{definition.Header} (%)" : definition.Header;
+                cell.Value = definition.Format == ExplanationFormat.Amount && !string.IsNullOrWhiteSpace(definition.Unit)
+                    ? $"{definition.Header} ({definition.Unit})" : definition.Format is ExplanationFormat.Percent or ExplanationFormat.Rate ? $"{definition.Header} (%)" : definition.Header;
                 cell.Style.Font.Bold = true;
                 cell.Style.Fill.BackgroundColor = XLColor.FromHtml(HeaderFill);
                 cell.Style.Alignment.WrapText = true;
@@ -1025,7 +1025,7 @@ internal static class ExplanationSheetWriter
             var parts = new List<string>();
             Add(step.Source?.Trim().TrimStart(';', ' '));
             Add(step.Note);
-            if (step.Status != ExplanationStatus.Normal) Add(step.StatusText + ".");
+            if (step.Status != ExplanationStatus.Complete) Add(step.StatusText + ".");
             Add(problem);
             return string.Join(" ", parts);
 
@@ -1138,7 +1138,7 @@ internal static class ExplanationSheetWriter
             {
                 var cell = _sheet.Cell(headerRow, index + 1);
                 var column = columns[index];
-                cell.Value = column.Format == ExplanationFormat.Currency && !string.IsNullOrWhiteSpace(column.Unit)
+                cell.Value = column.Format == ExplanationFormat.Amount && !string.IsNullOrWhiteSpace(column.Unit)
                     ? $"{column.Header} ({column.Unit})" : column.Header;
                 cell.Style.Font.Bold = true;
                 cell.Style.Fill.BackgroundColor = XLColor.FromHtml(HeaderFill);
@@ -1233,10 +1233,10 @@ internal static class ExplanationSheetWriter
         private string Unit(ExplanationStep step) => step.Format switch
         {
             ExplanationFormat.Text => string.Empty,
-            ExplanationFormat.Percentage or ExplanationFormat.BasisPoints or ExplanationFormat.Score => "%",
-            ExplanationFormat.Multiplier => "×",
+            ExplanationFormat.Percent or ExplanationFormat.Rate or ExplanationFormat.Ratio => "%",
+            ExplanationFormat.Factor => "×",
             ExplanationFormat.Years => "years",
-            ExplanationFormat.Currency => string.IsNullOrWhiteSpace(step.Unit) ? _scope.ReportingCurrency : step.Unit.Trim(),
+            ExplanationFormat.Amount => string.IsNullOrWhiteSpace(step.Unit) ? _scope.ReportingCurrency : step.Unit.Trim(),
             _ => step.Unit?.Trim() ?? string.Empty,
         };
 

@@ -49,7 +49,7 @@ internal static class IcsAssetRatingColumnsWorkbook {
 
     internal static void PlaceExportAttributes(XLWorkbook workbook) {
         if (!workbook.TryGetWorksheet("ICSAssetRatings", out IXLWorksheet? source)) return;
-        List<IcsAssetRatingsWorkbook.InputRow> rows = IcsAssetRatingsWorkbook.ReadRows(workbook, required: false);
+        List<IcsAssetRatingsWorkbook.InputRow> rows = IcsAssetRatingsWorkbook.ReadRows(workbook, includeInline: false);
         if (rows.Count == 0) { source.Delete(); return; }
         IcsInlineInputCells.AssetMaster? master = IcsInlineInputCells.FindAssetMaster(workbook);
         // With no asset master the register is kept, renamed, for audit.

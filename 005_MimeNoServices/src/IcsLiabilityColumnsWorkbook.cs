@@ -101,7 +101,7 @@ internal static class IcsLiabilityColumnsWorkbook
                 // The group sheet copy is added only when it has ICS_Bucket. When it has no plain
                 // Bucket column, ICS_Bucket is renamed Bucket in the copy and blanks become
                 // Excluded.
-                if (master.Target == IcsLiabilityAssignmentTarget.LifeGroup && master.Columns.ContainsKey("ICS_Bucket"))
+                if (master.Target == IcsLiabilityAssignmentTarget.HRG && master.Columns.ContainsKey("ICS_Bucket"))
                 {
                     // Keep the compatibility sheet coherent: its visible Bucket
                     // column reflects the shared assignment.
@@ -261,7 +261,7 @@ internal static class IcsLiabilityColumnsWorkbook
                 .Count(r => IcsInlineInputCells.HasValue(IcsInlineInputCells.Read(master.Sheet.Cell(r, master.Columns[master.Key]))));
             // Bucket is written into the existing visible Bucket column only when every keyed
             // group row has an assignment, so no group loses its plain Bucket value.
-            var synthesiseBucket = master.Target == IcsLiabilityAssignmentTarget.LifeGroup
+            var synthesiseBucket = master.Target == IcsLiabilityAssignmentTarget.HRG
                 && master.Columns.ContainsKey("Bucket")
                 && existing == group.Count();
             foreach (var field in Fields)
@@ -302,7 +302,7 @@ internal static class IcsLiabilityColumnsWorkbook
         {
             yield return liabilities;
         }
-        var groups = Find(workbook, [GroupsSheet], "GroupId", IcsLiabilityAssignmentTarget.LifeGroup);
+        var groups = Find(workbook, [GroupsSheet], "GroupId", IcsLiabilityAssignmentTarget.HRG);
         if (groups is not null)
         {
             yield return groups;

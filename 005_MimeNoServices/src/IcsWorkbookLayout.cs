@@ -89,6 +89,33 @@ public static partial class IcsWorkbookLayout
         sheet.Name = newName;
     }
 
+    /// <summary>
+    /// Appends each detail sheet below the master's own table as a section ("SECTION — name",
+    /// then the sheet's header and rows), the form the compact import reads back onto a sheet of
+    /// that name, and removes the detail sheet. Missing sheets, or a missing master, are skipped.
+    /// </summary>
+    private static void AppendDetails(XLWorkbook workbook, string masterName, IEnumerable<string> names)
+    {
+        if (!workbook.TryGetWorksheet(masterName, out var master)) return;
+        foreach (var name in names)
+        {
+            if (!workbook.TryGetWorksheet(name, out var sheet)) continue;
+            int rows = sheet.LastRowUsed(XLCellsUsedOptions.Contents)?.RowNumber() ?? 1;
+            int columns = sheet.LastColumnUsed(XLCellsUsedOptions.Contents)?.ColumnNumber() ?? 1;
+            // Two blank rows separate the section from whatever is above it.
+            int start = (master.LastRowUsed(XLCellsUsedOptions.Contents)?.RowNumber() ?? 0) + 3;
+            if (start + (long)rows > 1048576)
+                throw new InvalidOperationException($"{masterName} exceeds the Excel worksheet row limit. Export a smaller portfolio scope.");
+            master.Cell(start, 1).Value = "SECTION — " + name;
+            var header = master.Range(start, 1, start, Math.Max(8, columns));
+            header.Style.Fill.BackgroundColor = XLColor.FromHtml(RegimePalette.Ics.Tint);
+            header.Style.Font.Bold = true;
+            sheet.Range(1, 1, rows, columns).CopyTo(master.Cell(start + 1, 1));
+            master.Row(start + 1).Style.Font.Bold = true;
+            sheet.Delete();
+        }
+    }
+
     private static void Consolidate(XLWorkbook workbook, string destinationName, IEnumerable<string> names, bool isInput = true)
     {
         // Missing source sheets are skipped; with none present no destination page is created.

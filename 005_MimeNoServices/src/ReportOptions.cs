@@ -35,7 +35,7 @@ internal static class ReportOptions
     {
         ArgumentNullException.ThrowIfNull(step);
 
-        if (step.Format != ExplanationFormat.Choice || !step.IsInput)
+        if (step.Format != ExplanationFormat.Text || !step.IsInput)
         {
             return null;
         }

@@ -305,9 +305,9 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         }
         try
         {
-            // Strict mode makes layout problems throw instead of being tolerated. The rows that
-            // are read are discarded; only the exception matters here.
-            IcsAssetRatingsWorkbook.ReadRows(workbook, strict: true);
+            // Layout problems throw. The rows that are read are discarded; only the exception
+            // matters here.
+            IcsAssetRatingsWorkbook.ReadRows(workbook);
         }
         catch (InvalidDataException ex)
         {

@@ -92,11 +92,11 @@ public static class OptimiserCapitalCoefficients
             a => a.CreditCharge + a.ConcentrationCharge + a.EquityCharge + a.RealEstateCharge,
             ref measures);
 
-        // Bermuda is the only regime gated on its status not being NotConfigured rather than a
+        // Bermuda is the only regime gated on its status not being NotCalculated rather than a
         // Calculated flag. Its charges are nullable, so a missing component counts as zero instead
         // of dropping the whole row.
         AddMeasure(
-            SolvencyCalculationEngine.IsBermudaBscrEnabled(run) && package.BermudaBscr.Summary.Status != BermudaBscrStatus.NotConfigured,
+            SolvencyCalculationEngine.IsBermudaBscrEnabled(run) && package.BermudaBscr.Summary.Status != BermudaCalculationStatus.NotCalculated,
             "CAP_BSCR",
             "Bermuda BSCR",
             "Bermuda BSCR fixed income, equity and concentration charges of the holding, before the BSCR covariance. Interest-rate and currency charges are excluded.",
