@@ -67,11 +67,11 @@ public static class AlvirioCurveDataWorkbook
                 ValuationDate = CurveDataWorkbooks.Date(row, h, "ValuationDate", DateTime.Today),
                 Currency = CurveDataWorkbooks.Text(row, h, "Currency", "EUR").ToUpperInvariant(),
                 Country = CurveDataWorkbooks.Text(row, h, "Country", "IT"),
-                RcsMode = CurveDataWorkbooks.EnumValue(row, h, "RcsMode", RcsMode.Post2027),
-                CssrMode = CurveDataWorkbooks.EnumValue(row, h, "CssrMode", CssrMode.Post2027),
+                RcsMode = CurveDataWorkbooks.EnumValue(row, h, "RcsMode", RcsMode.ModelBond),
+                CssrMode = CurveDataWorkbooks.EnumValue(row, h, "CssrMode", CssrMode.Calculated),
                 UseUSA = CurveDataWorkbooks.Bool(row, h, "UseUSA"),
                 UseMacroVA = CurveDataWorkbooks.Bool(row, h, "UseMacroVA"),
-                RoundingMode = CurveDataWorkbooks.EnumValue(row, h, "RoundingMode", VaRoundingMode.FiveDecimalPoints),
+                RoundingMode = CurveDataWorkbooks.EnumValue(row, h, "RoundingMode", VaRoundingMode.IntegerBasisPoints),
                 ApplyVA = CurveDataWorkbooks.Bool(row, h, "ApplyVA", true),
                 RecalculateVAUnderKRD = CurveDataWorkbooks.Bool(row, h, "RecalculateVAUnderKRD"),
                 RecalculateRcsUnderKRD = CurveDataWorkbooks.Bool(row, h, "RecalculateRcsUnderKRD"),
@@ -97,7 +97,7 @@ public static class AlvirioCurveDataWorkbook
                 PublishedCountryRcs = CurveDataWorkbooks.Number(row, h, "PublishedCountryRcs"),
                 OwnPortfolioRcs = CurveDataWorkbooks.Number(row, h, "OwnPortfolioRcs"),
                 Dtar = CurveDataWorkbooks.Number(row, h, "Dtar"),
-                FiMarketValueMode = CurveDataWorkbooks.EnumValue(row, h, "FiMarketValueMode", FiMarketValueMode.Calculated),
+                FiMarketValueMode = CurveDataWorkbooks.EnumValue(row, h, "FiMarketValueMode", FiMarketValueMode.DerivedProxy),
                 ObservedFiMarketValue = CurveDataWorkbooks.NullableNumber(row, h, "ObservedFiMarketValue"),
                 AssetMarketSpreadBps = CurveDataWorkbooks.Number(row, h, "AssetMarketSpreadBps"),
                 KeyRateShockBps = CurveDataWorkbooks.Number(row, h, "KeyRateShockBps", 1),
@@ -113,7 +113,7 @@ public static class AlvirioCurveDataWorkbook
     private static void ReadMarket(XLWorkbook workbook, AlvirioCurveData data)
     {
         var ws = CurveDataWorkbooks.Sheet(workbook, "MarketCurves")!;
-        var headerRow = CurveDataWorkbooks.HeaderRow(ws, "DataSetId", "RunId").HeaderRow;
+        var headerRow = CurveDataWorkbooks.HeaderRow(ws, "DataSetId", "RunId").Row;
         var h = CurveDataWorkbooks.Headers(ws, headerRow);
         if (!h.ContainsKey("MaturityYears"))
         {
@@ -401,7 +401,7 @@ public static class AlvirioCurveDataWorkbook
             if (runId.Length == 0) continue;
             data.PortfolioMixes.Add(new PortfolioMixInput(
                 runId,
-                CurveDataWorkbooks.EnumValue(row, h, "Scope", ScopeType.GlobalUndertaking),
+                CurveDataWorkbooks.EnumValue(row, h, "Scope", ScopeType.Currency),
                 CurveDataWorkbooks.Number(row, h, "GovernmentExposure"),
                 CurveDataWorkbooks.Number(row, h, "CorporateExposure")));
         }
@@ -425,7 +425,7 @@ public static class AlvirioCurveDataWorkbook
             data.ModelBonds.Add(new ModelBondInput
             {
                 RunId = runId,
-                Scope = CurveDataWorkbooks.EnumValue(row, h, "Scope", ScopeType.GlobalUndertaking),
+                Scope = CurveDataWorkbooks.EnumValue(row, h, "Scope", ScopeType.Currency),
                 BondType = CurveDataWorkbooks.EnumValue(row, h, "BondType", BondType.Government),
                 Name = CurveDataWorkbooks.Text(row, h, "Name"),
                 Composition = CurveDataWorkbooks.NullableNumberEither(row, h, "Composition", "Weight") ?? 0,
@@ -655,7 +655,7 @@ public static class AlvirioCurveDataWorkbook
             }
 
             var series = Series(points, x => new object[] { x.DataSetId, x.Key }, x => (x.MaturityYears, x.Yield));
-            var tenorCount = CurveGrid.Tenors(points.Select(x => x.MaturityYears), strict: false).Count;
+            var tenorCount = CurveGrid.Tenors(points.Select(x => x.MaturityYears), false).Count;
             // One row per key, the maturities across; a data set with too few common tenors takes the one-point-per-row sheet.
             if (points.Count > 0 && tenorCount <= 60 && points.Count >= 0.5 * tenorCount * series.Count)
                 WriteGrid(workbook, name, title, note + " One key per row, the maturities across.", ["DataSetId", "Key"], series, rate: true,
@@ -742,7 +742,7 @@ public static class AlvirioCurveDataWorkbook
             writeLong();
             return;
         }
-        var tenors = CurveGrid.Tenors(series.SelectMany(x => x.Points.Select(p => p.M)), strict: false);
+        var tenors = CurveGrid.Tenors(series.SelectMany(x => x.Points.Select(p => p.M)), false);
         var rows = series.Select(x => x.Keys.Concat(CurveGrid.Values(tenors, x.Points)).ToArray()).ToList();
         WriteTable(workbook, name, title, note, [.. keyHeaders, .. tenors.Select(CurveGrid.Header)], rows, keyHeaders.Length);
         var sheet = workbook.Worksheet(name);

@@ -92,7 +92,7 @@ internal static class AustraliaImportChecks
             // A life block with no component terms cannot project its insurance risk.
             var premiumLife = liabClasses
                 .Where(x => LagicItemCatalog.IsLifeClass(x.Class)
-                    && LagicClassifier.ModelKind(x.Block, x.Class) == MimeNo.Engine.Canada.LicatModelKind.PremiumLiability)
+                    && LagicClassifier.ModelKind(x.Block, x.Class) == MimeNo.Engine.Canada.LicatModelKind.None)
                 .Select(x => x.Block.Id).ToList();
             if (premiumLife.Count > 0)
                 diagnostics.Add(WorkbookIssueSeverity.Warning, "LAGIC", "Insurance risk",
@@ -172,7 +172,7 @@ internal static class AustraliaImportChecks
                     $"LAGIC_Fund is filled on {lifeColumns.ToString("N0", Inv)} row(s), but a general insurer has one fund (Company): the values are not used.",
                     "Leave LAGIC_Fund blank, or set CompanyType to Life.");
 
-            var lifeOnly = lagic.Liabilities.Count(x => x.OrcBusiness.Length > 0 || x.PriorLiability.Length > 0 || x.Payments12m != null);
+            var lifeOnly = lagic.Liabilities.Count(x => x.OrcBusiness.Length > 0 || x.PriorLiability != null || x.Payments12m != null);
             if (lifeOnly > 0)
                 diagnostics.Add(WorkbookIssueSeverity.Information, "Liabilities", "LAGIC_ columns",
                     $"LAGIC_OrcBusiness, LAGIC_PriorLiability and LAGIC_Payments12m apply to life companies: they are not used on {lifeOnly.ToString("N0", Inv)} row(s) of this general insurer.",

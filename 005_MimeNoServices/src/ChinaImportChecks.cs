@@ -105,7 +105,7 @@ internal static class ChinaImportChecks
         // Only life lines are tested. Non-life blocks can be Unstructured without raising this
         // warning.
         var unstructured = liabilityLines
-            .Where(x => CrossItemCatalog.IsLifeLine(x.Line) && CrossClassifier.ModelKind(x.Input, x.Line) == LicatModelKind.Unstructured)
+            .Where(x => CrossItemCatalog.IsLifeLine(x.Line) && CrossClassifier.ModelKind(x.Input, x.Line) == LicatModelKind.None)
             .Select(x => x.Input.Id).ToList();
         if (unstructured.Count > 0)
         {

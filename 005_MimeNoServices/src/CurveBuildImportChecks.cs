@@ -84,7 +84,7 @@ internal static class CurveBuildImportChecks
 
             // Raised only when no built Solvency II curve matches the run's Regime; one match is
             // enough to avoid the warning.
-            if (regime.Regime == CurveBuildRegime.Solvency2
+            if (regime.Regime == CurveBuildRegime.SolvencyII
                 && regime.Source != CurveSource.Supplied
                 && result.SolvencyIiCurves.Count > 0
                 && result.SolvencyIiCurves.All(p => p.Regime != run.Regime))
@@ -96,12 +96,12 @@ internal static class CurveBuildImportChecks
                     "Curve Build",
                     label,
                     $"The built Solvency II curves are on the {curveBasis} curve basis, but the run's Solvency II curve basis (its Regime setting) is {run.Regime}; they are not used.",
-                    $"Set Regime to {Regime.RfrPlusCra} to use the built curves, or set {settingKey} to Supplied.");
+                    $"Set Regime to {curveBasis} to use the built curves, or set {settingKey} to Supplied.");
             }
 
             // At most eight informational build notes per regime are copied, which keeps the
             // diagnostics list short.
-            foreach (var issue in result.Issues.Where(i => i.Severity == CurveBuildSeverity.Info).Take(8))
+            foreach (var issue in result.Issues.Where(i => i.Severity == CurveBuildSeverity.Information).Take(8))
             {
                 diagnostics.Add(
                     WorkbookIssueSeverity.Information,

@@ -407,6 +407,70 @@ internal static partial class HongKongImportChecks
         FactorOverrideWorkbookRules.CheckReasons(diagnostics, Tab, hk.FactorOverrides);
     }
 
+    /// <summary>
+    /// Resolves each liability's business, class and line as the calculation does (r.78–r.81) and
+    /// reports what rests on a default: the company type taken from the liabilities, business
+    /// taken from the company type, long-term blocks the life stresses cannot project, general
+    /// blocks without a line, and a company type the rows contradict.
+    /// </summary>
+    private static void CheckBusiness(WorkbookImportDiagnostics diagnostics, RunModel run, HkRbcInputs hk, HkRbcSettingsInput settings)
+    {
+        var lines = CanadaCommon.ById(hk.Liabilities, x => x.LiabilityId);
+        var company = HkRbcItemCatalog.NormalizeCompanyType(settings.CompanyType);
+        // Blank rows are resolved as long-term first and again as general only if the liabilities
+        // make the company a general insurer, as the calculation does.
+        var profiled = run.Liabilities.Select(l => (Liability: l, Row: lines.GetValueOrDefault(l.Id),
+            Profile: HkRbcClassifier.ResolveLiability(l, lines.GetValueOrDefault(l.Id), company.Length > 0 ? company : HkRbcItemCatalog.LongTerm))).ToList();
+        var type = company;
+        if (type.Length == 0)
+        {
+            var classified = profiled.Where(x => !x.Profile.BusinessFromCompanyType).ToList();
+            bool longTerm = classified.Any(x => x.Profile.Business == HkRbcItemCatalog.LongTerm);
+            bool general = classified.Any(x => x.Profile.Business == HkRbcItemCatalog.General);
+            type = longTerm && general ? HkRbcItemCatalog.Composite : general ? HkRbcItemCatalog.General : HkRbcItemCatalog.LongTerm;
+            if (type == HkRbcItemCatalog.General)
+                profiled = profiled.Select(x => (x.Liability, x.Row,
+                    x.Profile.BusinessFromCompanyType ? HkRbcClassifier.ResolveLiability(x.Liability, x.Row, type) : x.Profile)).ToList();
+            diagnostics.Add(WorkbookIssueSeverity.Information, Tab, "Company type",
+                "CompanyType is blank: HK RBC uses " + type + " from the liabilities.",
+                "Set CompanyType to " + string.Join(", ", HkRbcItemCatalog.CompanyTypes) + " on the HKRBC tab.");
+        }
+
+        var fromCompany = profiled.Where(x => x.Profile.BusinessFromCompanyType).Select(x => x.Liability.Id).ToList();
+        if (fromCompany.Count > 0)
+            diagnostics.Add(WorkbookIssueSeverity.Information, "Liabilities", ColumnsLocation,
+                $"Nothing on {Count(fromCompany.Count)} liability row(s) says whether the block is long-term or general business, so the company type decides: {Ids(fromCompany)}.",
+                "Set HKRBC_Business (or HKRBC_Class or HKRBC_Line) on the Liabilities tab.");
+
+        var longTermBlocks = profiled.Where(x => x.Profile.Business == HkRbcItemCatalog.LongTerm).ToList();
+        var generalBlocks = profiled.Where(x => x.Profile.Business == HkRbcItemCatalog.General).ToList();
+        // An entered LifeInsuranceRiskCapital replaces the measurement per block.
+        if (hk.Item("LifeInsuranceRiskCapital") is null)
+        {
+            var unmodelled = longTermBlocks.Where(x => HkRbcClassifier.ModelKind(x.Liability, x.Profile.Class) == LicatModelKind.None)
+                .Select(x => x.Liability.Id).ToList();
+            if (unmodelled.Count > 0)
+                diagnostics.Add(WorkbookIssueSeverity.Warning, Tab, "Life insurance risk",
+                    $"{Count(unmodelled.Count)} long-term block(s) have no insurance component terms, so their life insurance risk (r.25–r.59) is not measured: {Ids(unmodelled)}.",
+                    "Give the blocks ProjectionMode 'Insurance component projection' with a policy count and decrements, or enter LifeInsuranceRiskCapital on the HKRBC tab.");
+        }
+
+        var noLine = generalBlocks.Where(x => x.Profile.LineFromDefault).Select(x => x.Liability.Id).ToList();
+        if (noLine.Count > 0)
+            diagnostics.Add(WorkbookIssueSeverity.Warning, "Liabilities", "HKRBC_Line",
+                $"{Count(noLine.Count)} general business block(s) have no identified line of business (r.80), so a default line is charged: {Ids(noLine)}.",
+                "Set HKRBC_Line on the Liabilities tab (a line of Table 8: " + string.Join("; ", HkRbcItemCatalog.GeneralLines) + ").");
+
+        if (company == HkRbcItemCatalog.LongTerm && generalBlocks.Count > 0)
+            diagnostics.Add(WorkbookIssueSeverity.Information, Tab, "Company type",
+                $"CompanyType is Long-term but {Count(generalBlocks.Count)} block(s) are general business: they are charged in the general insurance risk all the same ({Ids(generalBlocks.Select(x => x.Liability.Id))}).",
+                "Set CompanyType to Composite, or HKRBC_Business on the rows.");
+        if (company == HkRbcItemCatalog.General && longTermBlocks.Count > 0)
+            diagnostics.Add(WorkbookIssueSeverity.Information, Tab, "Company type",
+                $"CompanyType is General but {Count(longTermBlocks.Count)} block(s) are long-term business: they are charged in the life insurance risk all the same ({Ids(longTermBlocks.Select(x => x.Liability.Id))}).",
+                "Set CompanyType to Composite, or HKRBC_Business on the rows.");
+    }
+
     private static void CheckRulesBasis(WorkbookImportDiagnostics diagnostics, RunModel run, HkRbcInputs hk, HkRbcSettingsInput settings)
     {
         // The basis comes from RulesBasis when it is set, else from the valuation date. Both the

@@ -895,6 +895,64 @@ internal static partial class ProductValuationImportChecks
     }
 
     /// <summary>
+    /// A participating or unit-linked block on its component terms is valued as such only with an
+    /// account or a fund, and is projected only when its terms are in the ranges the projection
+    /// accepts; outside them the projection refuses the block. Both are reported where the row can
+    /// still be corrected.
+    /// </summary>
+    private static void CheckProductTerms(WorkbookImportDiagnostics diagnostics, RunModel run, LiabilityInput liability)
+    {
+        if (!LiabilityCashflowBasis.UsesComponentTerms(liability) || liability.InsuranceTerms is not { } t) return;
+        var archetype = (t.ProductArchetype ?? string.Empty).Trim();
+        var participating = archetype.Equals("Participating savings", StringComparison.OrdinalIgnoreCase);
+        var unitLinked = archetype.Equals("Unit-linked business", StringComparison.OrdinalIgnoreCase);
+        if (!participating && !unitLinked) return;
+        if (participating && !(t.AccountValuePerPolicy > 0))
+        {
+            diagnostics.Add(WorkbookIssueSeverity.Warning, "Liabilities", liability.Id,
+                "A participating block without AccountValuePerPolicy has no account, so it is not valued as participating business.",
+                "Enter the account value per policy.");
+            return;
+        }
+        if (unitLinked && !(t.UnitLinkedFundValuePerPolicy > 0) && !t.FundFromHoldings)
+        {
+            diagnostics.Add(WorkbookIssueSeverity.Warning, "Liabilities", liability.Id,
+                "A unit-linked block without UnitLinkedFundValuePerPolicy or FundFromHoldings has no fund, so it is not valued on its units.",
+                "Enter the fund value per policy, or set FundFromHoldings to TRUE to take the fund from the holdings linked to the block.");
+            return;
+        }
+
+        var problems = new List<string>();
+        if (t.ProjectionYears is < 1 or > 200) problems.Add("ProjectionYears (the term to maturity) must be 1 to 200");
+        if (!double.IsFinite(t.PolicyCount) || t.PolicyCount <= 0) problems.Add("PolicyCount must be positive");
+        if (new[] { t.MortalityRate, t.LapseRate, t.SurrenderValuePercent, t.AnnualMortalityImprovement, t.LongevityImprovement, t.FundEquityShare }
+                .Any(x => !double.IsFinite(x) || x < 0 || x > 1)
+            || t.AnnualMortalityImprovement + t.LongevityImprovement >= 1)
+            problems.Add("rates and shares must be between 0 and 1");
+        if (!double.IsFinite(t.InitialAverageAge) || t.InitialAverageAge < 0 || t.InitialAverageAge > 130)
+            problems.Add("InitialAverageAge must be an age from 0 to 130");
+        if (new[] { t.ExpensePerPolicy, t.PremiumPerPolicy, t.GuaranteedBenefitPerPolicy }.Any(x => !double.IsFinite(x) || x < 0))
+            problems.Add("expenses, premiums and benefits must not be negative");
+        if (t.AssetSharePerPolicy is { } share && (!double.IsFinite(share) || share < 0))
+            problems.Add("AssetSharePerPolicy must not be negative");
+        if (participating)
+        {
+            if (!double.IsFinite(t.GuaranteedRate) || t.GuaranteedRate <= -1) problems.Add("GuaranteedRate must be above −100%");
+            if (t.ParticipationRate is { } p && (!double.IsFinite(p) || p < 0)) problems.Add("ParticipationRate must not be negative");
+            if (t.FundVolatility is { } v && (!double.IsFinite(v) || v < 0)) problems.Add("FundVolatility must not be negative");
+        }
+        else if (!double.IsFinite(t.UnitLinkedAnnualChargeRate) || t.UnitLinkedAnnualChargeRate is < 0 or >= 1)
+        {
+            problems.Add("UnitLinkedAnnualChargeRate must be from 0 to below 100%");
+        }
+
+        if (problems.Count > 0)
+            diagnostics.Add(WorkbookIssueSeverity.Warning, "Liabilities", liability.Id,
+                $"The {(participating ? "participating" : "unit-linked")} block's terms cannot be projected: {string.Join("; ", problems)}.",
+                "Correct the insurance component terms of the block.");
+    }
+
+    /// <summary>
     /// Linked asset holdings name the liability whose unit fund or participation account they
     /// back. An id that matches none of the workbook's liabilities backs nothing.
     /// </summary>

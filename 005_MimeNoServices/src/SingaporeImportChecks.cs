@@ -457,9 +457,9 @@ internal static class SingaporeImportChecks
         // Without insurance component terms the C1 life requirement of a block (Table 4A) is not measured.
         if (sg.Item("LifeInsuranceRiskRequirement") is null)
         {
-            // Only blocks of the cash-flow model kind are listed; other model kinds are not
-            // reported here.
-            var defaulted = life.Where(x => SgRbcClassifier.ModelKind(x.Liability) == LicatModelKind.CashFlow).Select(x => x.Liability.Id).ToList();
+            // Only blocks without a model kind are listed; a block with one is measured by its
+            // model.
+            var defaulted = life.Where(x => SgRbcClassifier.ModelKind(x.Liability) == LicatModelKind.None).Select(x => x.Liability.Id).ToList();
 
             if (defaulted.Count > 0)
                 diagnostics.Add(
@@ -516,13 +516,11 @@ internal static class SingaporeImportChecks
                     + Count(generalOnlyIn.Count) + " life row(s): " + Ids(generalOnlyIn) + ".",
                 "Leave them blank, or set SGRBC_Business to General.");
 
-        // This mixes resolved profile values, which may come from the liability itself, with
-        // entered row columns.
+        // Only the columns entered on the row are tested.
         var lifeOnlyIn = general
-            .Where(x => x.Profile!.MortalityRiskCapital is not null || x.Profile.MorbidityRiskCapital is not null
-                || x.Profile.SurrenderValue is not null || x.Profile.MinimumConditionLiability is not null
-                || x.Profile.ConversionOfOptionsRiskCharge is not null || x.Profile.FixedOrGuaranteedPremiumRateCharge is not null
-                || x.Row?.GroupBusiness is not null || x.Row?.ProjectionMode is not null || x.Row?.PolicyCount is not null)
+            .Where(x => x.Row is { } row && (row.MaPortfolio.Length > 0 || row.MatchingAdjustment is not null || row.IpEligible is not null
+                || row.GroupBusiness is not null || row.SurrenderValue is not null || row.MorbidityRisk.Length > 0
+                || row.PremiumRatesGuaranteed is not null || row.ConversionOptionRisk is not null || row.MinimumConditionLiability is not null))
             .Select(x => x.Liability.Id).ToList();
         if (lifeOnlyIn.Count > 0)
             diagnostics.Add(

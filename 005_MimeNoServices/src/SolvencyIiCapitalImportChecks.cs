@@ -154,7 +154,7 @@ internal static class SolvencyIiCapitalImportChecks
         // The UK minimum capital requirement applies an absolute floor; with no floor supplied it is not applied.
         if ((MimeNo.Engine.SolvencyIiCapitalRules.McrLifeScalars.Any(name => MimeNo.Engine.SolvencyIiCapitalRules.OptionalScalar(run, name) is not null)
             || run.OtherScrInputs.Any(x => x.Regime == run.Regime && x.Module.Equals("MCR", StringComparison.OrdinalIgnoreCase)))
-            && run.Regime == MimeNo.Models.RegimeType.UKPRA_ALVIRIO)
+            && run.Regime == MimeNo.Models.Regime.UK)
         {
             // Checked only for the UK regime, and only when some MCR input is present. A run with
             // no MCR inputs at all gets no floor warning.

@@ -61,7 +61,7 @@ internal static class SolvencyIiMarketImportChecks
         }
         // This note is added for every EU run that sets the parameter, whether or not the value is
         // inside the corridor, so the corridor in force is always reported.
-        if (run.Regime == Regime.EU)
+        if (run.Regime == Regime.EUPostReform)
         {
             diagnostics.Add(
                 WorkbookIssueSeverity.Information,
@@ -162,7 +162,7 @@ internal static class SolvencyIiMarketImportChecks
         // Both conditions must hold: any non-EU run, or an EU valuation before 30 January 2027, is
         // skipped. Only the date part of the valuation date is compared, so a time of day on the
         // boundary date still counts.
-        if (run.Regime != Regime.EU || run.ValuationDate.Date < EuAmendedRegulationDate)
+        if (run.Regime != Regime.EUPostReform || run.ValuationDate.Date < EuAmendedRegulationDate)
         {
             return;
         }
@@ -246,7 +246,7 @@ internal static class SolvencyIiMarketImportChecks
         // At most 12 series are listed, and an ellipsis is added when more were generated; for
         // example, 15 curves list 12 followed by " …".
         var summary = string.Join(", ", generated.Select(
-            x => $"{x.Currency} {(x.CurveType == CurveType.WithVolatilityAdjustment ? "with volatility adjustment" : "risk-free")} {x.Scenario.ToString().ToLowerInvariant()}").Take(12));
+            x => $"{x.Currency} {(x.CurveType == CurveType.RFRVA ? "with volatility adjustment" : "risk-free")} {x.Scenario.ToString().ToLowerInvariant()}").Take(12));
         var replaced = generated.Count(x => x.ReplacedSupplied);
         diagnostics.Add(
             WorkbookIssueSeverity.Information,
@@ -269,7 +269,7 @@ internal static class SolvencyIiMarketImportChecks
 
         // This method string must equal the default method name used in the unrecognised-method
         // message; a series produced under any other name does not trigger this warning.
-        if (generated.Any(x => x.Method == "Delegated Regulation 2015/35 Art 166-167") && run.Regime == Regime.EU
+        if (generated.Any(x => x.Method == "Delegated Regulation 2015/35 Art 166-167") && run.Regime == Regime.EUPostReform
             && run.ValuationDate.Date >= EuAmendedRegulationDate)
         {
             diagnostics.Add(

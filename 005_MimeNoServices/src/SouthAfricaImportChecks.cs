@@ -474,7 +474,7 @@ internal static class SouthAfricaImportChecks
             // supported model kind, or if it has a finite decrement rate together with positive
             // capital at risk. Annuities need only the rate.
             var notMeasured = lifeBlocks.Where(x => SamItemCatalog.InvestmentCategory(x.Profile.Product) == 0 &&
-                SamClassifier.ModelKind(x.Liability, x.Profile.Product) == LicatModelKind.Unsupported &&
+                SamClassifier.ModelKind(x.Liability, x.Profile.Product) == LicatModelKind.None &&
                 (x.Line?.AnnualDecrementRate is not { } rate || !double.IsFinite(rate) ||
                  (x.Line?.CapitalAtRisk is not > 0 && x.Profile.Product != "Annuity"))).ToList();
             if (notMeasured.Count > 0)
@@ -491,7 +491,7 @@ internal static class SouthAfricaImportChecks
             // measures it anyway.
             var noRateWithCapital = lifeBlocks
                 .Where(x => x.Line?.CapitalAtRisk is > 0 && x.Line.AnnualDecrementRate is not { })
-                .Where(x => SamClassifier.ModelKind(x.Liability, x.Profile.Product) == LicatModelKind.Unsupported).ToList();
+                .Where(x => SamClassifier.ModelKind(x.Liability, x.Profile.Product) == LicatModelKind.None).ToList();
             if (noRateWithCapital.Count > 0)
             {
                 diagnostics.Add(WorkbookIssueSeverity.Information, "Liabilities", "SAM_AnnualDecrementRate",

@@ -129,9 +129,9 @@ public sealed class WorkbookImportDiagnostics
             var rbcNotSelected = run.RegulatoryCalculations?.NaicRiskBasedCapital != true
                 && (issue.Sheet.Equals("NAIC", StringComparison.OrdinalIgnoreCase)
                     || issue.Sheet == "US NAIC RBC");
-            // The Capital Model sheet only matters when capital comes from summary rows; in any
-            // other mode its warnings become information.
-            var summaryFrameworkSelected = run.CapitalModelMode == CapitalModelMode.FromSummaryRows;
+            // The Capital Model sheet only matters when capital comes from its rows (any mode but
+            // the standard formula); in the standard formula its warnings become information.
+            var summaryFrameworkSelected = run.CapitalModelMode != CapitalModelMode.StandardFormula;
             var capitalSummaryNotSelected = !summaryFrameworkSelected && issue.Sheet == "Capital Model";
             var licatNotSelected = run.RegulatoryCalculations?.CanadaLicat != true
                 && issue.Sheet.Equals("LICAT", StringComparison.OrdinalIgnoreCase);
