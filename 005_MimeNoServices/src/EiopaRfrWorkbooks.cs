@@ -325,7 +325,7 @@ public static class EiopaRfrWorkbooks
     /// holding the file open.
     /// </summary>
     private static XLWorkbook Open(string path) =>
-        new(new MemoryStream(CurveDataWorkbooks.ReadBytes(path).Content, writable: false));
+        new(new MemoryStream(CurveDataWorkbooks.ReadBytes(path).Bytes, writable: false));
 
     private static string Overview(XLWorkbook workbook) =>
         workbook.TryGetWorksheet("Overview", out var overview)

@@ -25,7 +25,7 @@ internal static class IcsInlineInputCells
     /// </summary>
     internal static bool HasValue(XLCellValue value) => !value.IsBlank && (!value.IsText || !string.IsNullOrWhiteSpace(value.GetText()));
     /// <summary>Reads a header-row map, rejecting two case-insensitive spellings of one column.</summary>
-    internal static Dictionary<string,int> ReadHeaders(IXLWorksheet sheet,int row)
+    internal static Dictionary<string,int> ReadHeaders(IXLWorksheet sheet,int row = 1)
     {
         var headers=new Dictionary<string,int>(StringComparer.OrdinalIgnoreCase);
         foreach(var cell in sheet.Row(row).CellsUsed())

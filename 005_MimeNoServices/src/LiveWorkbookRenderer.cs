@@ -114,7 +114,7 @@ internal sealed class LiveTable
         string name = curve.Name;
         List<LiveColumn> columns = curve.Columns.Concat(curve.Columns.Skip(1).Select(c => new LiveColumn(
             curves == 1 ? "Slope per year" : "Slope per year: " + char.ToLowerInvariant(c.Header[0]) + c.Header[1..],
-            ExplanationFormat.RateSix))).ToList();
+            ExplanationFormat.Rate))).ToList();
         double? KeyValue(int row, int column)
         {
             LiveCell cell = curve.Cell(row, column);

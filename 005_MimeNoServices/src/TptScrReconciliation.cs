@@ -665,7 +665,7 @@ public static class TptScrReconciliation
 
     private static string Basis(RunModel run, double nav)
     {
-        var regime = run.Regime == SolvencyRegime.SolvencyUkPra ? "Solvency UK (PRA) basis" : "Solvency II EU basis";
+        var regime = run.Regime == Regime.UK ? "Solvency UK (PRA) basis" : "Solvency II EU basis";
         var symmetric = AlvirioEquityRisk.SymmetricAdjustment(run);
         var fxShock = SolvencyCalculationEngine.Scalar(run, "FxStress", 0.25);
         return $"standard formula, {regime}, valuation date {run.ValuationDate:yyyy-MM-dd}, symmetric adjustment {symmetric.ToString("0.##%", CultureInfo.InvariantCulture)}, " +

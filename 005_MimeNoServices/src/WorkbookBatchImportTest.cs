@@ -227,10 +227,10 @@ public static class WorkbookBatchImportTest
         foreach (var item in run.CurveBuild?.All()
             ?? [])
         {
-            // A curve entry is listed when its source is set to anything other than Inherit, or
-            // when a build result exists even though the source is Inherit. Entries that are
-            // Inherit and have no result are left out.
-            if (item.Source != CurveSource.Inherit || item.Result is not null)
+            // A curve entry is listed when its source is set to anything other than Supplied, or
+            // when a build result exists even though the source is Supplied. Entries that are
+            // Supplied and have no result are left out.
+            if (item.Source != CurveSource.Supplied || item.Result is not null)
             {
                 values.Add("Curve builder (" + item.Label + "): " +
                     CurveSources.Display(item.Source) +

@@ -31,7 +31,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
 
     internal static readonly DateTime EuReformEffectiveDate = new(2027, 1, 30);
 
-    private static readonly (string Block, string Line, string Parameter, string RateType, double Value, string LegalReference)[]
+    private static readonly (string Module, string Group, string Item, string Field, double Value, string Source)[]
         RegulatoryParameterValues =
         {
             ("Counterparty", "PD Mapping", "CQS 5", "PD", 0.042, "Art 199(2) as amended by Regulation 2019/981"),
@@ -51,17 +51,17 @@ internal static partial class WorkbookImportDiagnosticsBuilder
     };
 
     /// <summary>
-    /// nameof keeps these names in step with renames of the CalculationControlSettings properties.
+    /// The Settings keys that switch on a regime of the ICS family, as the Settings checks read them.
     /// </summary>
     private static readonly string[] IcsFamilySwitches =
     {
-        nameof(CalculationControlSettings.CalculateInsuranceCapitalStandard),
-        nameof(CalculationControlSettings.CalculateJapanESR),
-        nameof(CalculationControlSettings.CalculateESR),
-        nameof(CalculationControlSettings.CalculateKICS),
-        nameof(CalculationControlSettings.CalculateKoreaKICS),
-        nameof(CalculationControlSettings.CalculateTWICS),
-        nameof(CalculationControlSettings.CalculateTaiwanICS)
+        "CalculateInsuranceCapitalStandard",
+        "CalculateJapanESR",
+        "CalculateESR",
+        "CalculateKICS",
+        "CalculateKoreaKICS",
+        "CalculateTWICS",
+        "CalculateTaiwanICS"
     };
 
     private static readonly string[] IcsCurveHeaders =

@@ -66,7 +66,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         // Conflicting mapping keys are computed once across all assets and passed into each
         // resolution, so a conflict involving any asset can affect every asset sharing that key.
         var ambiguous = IcsCdrRatingMapper.ConflictingMappingKeys(run.Assets);
-        foreach (var asset in run.Assets.Where(IcsCdrRatingMapper.IsCreditRiskAsset))
+        foreach (var asset in run.Assets.Where(static x => x.Ratings.Count > 0))
         {
             // The last matching classification row wins when an asset ID appears more than once;
             // the match ignores case.
@@ -76,14 +76,14 @@ internal static partial class WorkbookImportDiagnosticsBuilder
             var resolution = IcsCdrRatingMapper.Resolve(asset, IcsCdrRatingMapper.RemainingMaturity(run, asset), string.Equals(fallback?.CreditExposureClass?.Trim(), "Reinsurance", StringComparison.OrdinalIgnoreCase), ambiguous);
             // Only rejected assessments contribute reasons, joined with spaces into one warning
             // per asset.
-            if (resolution.HasIssues) diagnostics.Add(WorkbookIssueSeverity.Warning, "ICSAssetRatings", asset.Id, string.Join(" ", resolution.Assessments.Where(x => !x.Accepted).Select(x => x.Reason)), "Review the ICS rating inputs in the asset editor. Rejected ratings are not treated as eligible; see the ICS Rating Audit sheet.");
+            if (resolution.HasIssues) diagnostics.Add(WorkbookIssueSeverity.Warning, "ICSAssetRatings", asset.Id, string.Join(" ", resolution.Assessments.Where(x => x.Status == "Review required").Select(x => x.Note)), "Review the ICS rating inputs in the asset editor. Rejected ratings are not treated as eligible; see the ICS Rating Audit sheet.");
             // A supplied category overrides only in the range 1 to 7; values outside it, or null,
             // produce no message and leave the automatic result in force.
             if (fallback?.RatingCategory is >= 1 and <= 7) diagnostics.Add(WorkbookIssueSeverity.Information, "ICSAssetRatings", asset.Id, $"Supplied ICS RC{fallback.RatingCategory} takes precedence over the automatic {(resolution.Category is null ? "Unrated" : $"RC{resolution.Category}")} result.", "To use the automatic CDR selection, clear ICS_RatingCategory on Assets (or RatingCategory in an older ICSAssetClassifications table) or use the asset editor's automatic-rating option.");
         }
         // Only Equity and Fund assets count as asset-side positions here; other asset kinds do
         // not.
-        var hasAssetSide = run.Assets.Any(static x => x.Kind is "Equity" or "Fund");
+        var hasAssetSide = run.Assets.Any(static x => x.AssetClass.Equals("Equity", StringComparison.OrdinalIgnoreCase) || x.IsFund);
         // Any derivative or securities financing transaction also counts as an asset-side
         // position.
         if (run.Derivatives.Count > 0 || run.SecuritiesFinancingTransactions.Count > 0) hasAssetSide = true;
@@ -101,8 +101,8 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         AddCurrencies(fxBuyCurrencies, run.OtherLiabilities.Select(static x => x.Currency));
         AddCurrencies(fxBuyCurrencies, run.SecuritiesFinancingTransactions.Select(static x => x.Currency));
         AddCurrencies(fxBuyCurrencies, run.Funds.Select(static x => x.Currency));
-        // Each derivative contributes up to three currencies, projection, option and swaption.
-        AddCurrencies(fxBuyCurrencies, run.Derivatives.SelectMany(static x => new[] { x.ProjectionCurrency, x.OptionCurrency, x.SwaptionCurrency }));
+        // Each derivative contributes the currencies of its two legs.
+        AddCurrencies(fxBuyCurrencies, run.Derivatives.SelectMany(static x => new[] { x.Leg1.Currency, x.Leg2.Currency }));
         // Sorting makes the FX warning order stable from run to run.
         foreach (var currency in fxBuyCurrencies.OrderBy(static x => x, StringComparer.OrdinalIgnoreCase))
         {

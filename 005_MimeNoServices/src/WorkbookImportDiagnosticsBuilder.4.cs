@@ -62,7 +62,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
 
         // In annual-statement-line mode the factor-pack, statutory balance-sheet and formula
         // checks below do not apply. The orphan-classification check is skipped as well.
-        if (NaicInputModes.Resolve(run) == NaicInputMode.AnnualStatementLine)
+        if (NaicInputModes.Resolve(run) == NaicInputMode.LineItems)
         {
             CheckNaicLineItemInputs(diagnostics, run, enabled);
             return;
@@ -195,10 +195,10 @@ internal static partial class WorkbookImportDiagnosticsBuilder
                 // explicit treatment, all three amounts and an authority, and a row missing
                 // several fields still counts once.
                 var incompleteAssets = run.NaicStatutoryBalanceSheetLines.Count(x =>
-                    x.LineType is NaicStatutoryBalanceSheetLineType.BondOrFund
-                        or NaicStatutoryBalanceSheetLineType.HaircutAsset
-                        or NaicStatutoryBalanceSheetLineType.ResidualAsset
-                    && (x.AdmissionTreatment == NaicAdmissionTreatment.NotEntered
+                    x.LineType is NaicStatutoryBalanceSheetLineType.Asset
+                        or NaicStatutoryBalanceSheetLineType.DeferredTaxAsset
+                        or NaicStatutoryBalanceSheetLineType.InsuranceAffiliateAsset
+                    && (x.AdmissionTreatment == NaicAdmissionTreatment.NotApplicable
                         || !x.StatementAmount.HasValue
                         || !x.NonAdmittedAmount.HasValue
                         || !x.ReportedAdmittedAmount.HasValue
@@ -370,7 +370,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
 
         // The asset-mapping check below applies only to an enabled Life formula; P/C and Health
         // stop here.
-        if (!enabled || run.NaicRbcSettings.FormulaType != NaicRbcFormulaType.Life)
+        if (!enabled || run.NaicRbcSettings.FormulaType != NaicRbcFormulaType.LifeFraternal)
         {
             return;
         }

@@ -20,7 +20,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         }
 
         var inputs = run.NaicLineItems ?? new NaicLineItemInputs();
-        var formula = run.NaicRbcSettings?.FormulaType ?? NaicRbcFormulaType.Life;
+        var formula = run.NaicRbcSettings?.FormulaType ?? NaicRbcFormulaType.LifeFraternal;
         // Look-through-only fund constituents are left out, so their NAIC_ values count as
         // unusable rather than as coverage.
         var assetIds = run.Assets
@@ -168,7 +168,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         }.Count(x => x.HasValue);
         // The partial-history warning applies only to the Life formula, since the trend test is a
         // Life test; one, two or three amounts warn, zero or four do not.
-        if (formula == NaicRbcFormulaType.Life && priorYearCount > 0 && priorYearCount < 4)
+        if (formula == NaicRbcFormulaType.LifeFraternal && priorYearCount > 0 && priorYearCount < 4)
         {
             diagnostics.Add(
                 WorkbookIssueSeverity.Warning,

@@ -144,7 +144,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
                 && !spreadTreatment.Equals("Securitisation tranche", StringComparison.OrdinalIgnoreCase)
                 && run.SecuritisationPools.Any(x => x.StructureId.Equals(asset.SecuritisationStructureId, StringComparison.OrdinalIgnoreCase)))
             {
-                var expected = SecuritisationValuation.RegulatoryClassification(run, asset).Treatment;
+                var expected = SecuritisationValuation.RegulatoryClassification(run, asset).Classification;
                 if (!expected.Equals(spreadTreatment, StringComparison.OrdinalIgnoreCase))
                 {
                     diagnostics.Add(WorkbookIssueSeverity.Information, "Assets", asset.Id,

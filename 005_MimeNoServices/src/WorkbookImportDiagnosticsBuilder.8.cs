@@ -217,34 +217,41 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         {
             var expectedSeries = new[]
             {
-                IcsCurveType.Interest, IcsCurveType.InterestLiquidityUp,
-                IcsCurveType.ModConUpShare, IcsCurveType.ModConDownShare,
-                IcsCurveType.ModConUp, IcsCurveType.ModConDown,
-                IcsCurveType.ModConEquityUp, IcsCurveType.ModConEquityDown,
-                IcsCurveType.EquityUp
+                IcsCurveType.Valuation,
+                IcsCurveType.InterestMeanReversion, IcsCurveType.InterestUp, IcsCurveType.InterestDown,
+                IcsCurveType.NdsrUp, IcsCurveType.NdsrDown
             };
             // presentTypes holds only types from rows where both CurveType and Bucket parsed.
             var missingSeries = expectedSeries.Where(type => !presentTypes.Contains(type)).ToList();
             if (missingSeries.Count > 0)
             {
                 diagnostics.Add(WorkbookIssueSeverity.Warning, "ICSCurves", "Curve series",
-                    $"ICS is enabled but {missingSeries.Count} of the nine adopted curve series are absent: {string.Join(", ", missingSeries)}.",
+                    $"ICS is enabled but {missingSeries.Count} of the {expectedSeries.Length} adopted curve series are absent: {string.Join(", ", missingSeries)}.",
                     "Supply every applicable adopted ICS curve series or expect a Partial coverage status.");
             }
 
             // The pure-RFR interest companions. Their absence does not fail the
             // run at import -- but it does make the product path resolve
             // Interest* and carry a Partial coverage note per-instrument.
-            var pureRfr = new[] { IcsCurveType.PureRfrMarketRisk, IcsCurveType.PureRfrLiquidityUp, IcsCurveType.PureRfrLiquidityDown };
+            var pureRfr = new[] { IcsCurveType.RfrInterestMeanReversion, IcsCurveType.RfrInterestUp, IcsCurveType.RfrInterestDown };
             var missingPure = pureRfr.Where(type => !presentTypes.Contains(type)).ToList();
             // This warning is given only when the Interest series is present. If Interest is
             // missing, the first warning already names it, and the pure-RFR companions are not
             // reported.
-            if (presentTypes.Contains(IcsCurveType.Interest) && missingPure.Count > 0)
+            if (presentTypes.Contains(IcsCurveType.InterestMeanReversion) && missingPure.Count > 0)
             {
                 diagnostics.Add(WorkbookIssueSeverity.Warning, "ICSCurves", "Pure-RFR interest stresses",
                     $"{missingPure.Count} pure-RFR companion series are absent: {string.Join(", ", missingPure)}.",
                     "Re-export from ICS Curve Tool 2.2 or later so assets, SFTs and interest-rate swaps use the pure risk-free MR/LU/LD stresses. Without them the Interest* curves are used and these positions show Partial coverage.");
+            }
+        }
+
+        // A Basis cell names an ICS-family basis or is blank (ICS); any other text is collected.
+        void CheckIcsBasis(IXLRow row, List<int> bad)
+        {
+            if (h.TryGetValue("Basis", out var column) && IcsBasis.NormalizeKey(row.Cell(column).GetString().Trim()) is null)
+            {
+                bad.Add(row.RowNumber());
             }
         }
     }

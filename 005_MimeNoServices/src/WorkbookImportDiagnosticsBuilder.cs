@@ -50,13 +50,13 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         AddDerivativeDiagnostics(workbook, diagnostics);
         AddSimpleKeySheetDiagnostics(workbook, diagnostics, "Securities Financing", new[] { "TransactionId" },
             new[] { "Name", "TransactionType", "Currency" }, count => diagnostics.SecuritiesFinancingCount = count,
-            requireFreshCalculatedValues: true, sheetDisplayName: "SFTs");
+            optional: true, alias: "SFTs");
         AddSimpleKeySheetDiagnostics(workbook, diagnostics, "Other Liabilities", new[] { "Id" },
             new[] { "Name", "Category", "Currency" }, count => diagnostics.OtherLiabilityCount = count,
-            requireFreshCalculatedValues: true, sheetDisplayName: "OtherLiabilities");
+            optional: true, alias: "OtherLiabilities");
         AddSimpleKeySheetDiagnostics(workbook, diagnostics, "Funds", new[] { "FundId" },
             new[] { "Name", "Currency" }, count => diagnostics.FundCount = count,
-            requireFreshCalculatedValues: true);
+            optional: true);
         AddSimpleKeySheetDiagnostics(workbook, diagnostics, "FXRates", new[] { "FromCurrency", "ToCurrency" },
             new[] { "FromCurrency", "ToCurrency", "Rate" }, _ => { });
         AddSimpleKeySheetDiagnostics(workbook, diagnostics, "Curves", new[] { "Regime", "Currency", "CurveType", "Scenario" },
@@ -71,10 +71,10 @@ internal static partial class WorkbookImportDiagnosticsBuilder
                 : new[] { "OwnerType", "OwnerId", "Scenario" };
         AddSimpleKeySheetDiagnostics(workbook, diagnostics, "Cashflows", cashflowKeys,
             Array.Empty<string>(), count => diagnostics.CashflowSeriesCount = count,
-            requireFreshCalculatedValues: true);
+            optional: true);
         AddSimpleKeySheetDiagnostics(workbook, diagnostics, "ProjectionScenarios", new[] { "ScenarioId" },
             new[] { "Name" }, _ => { },
-            requireFreshCalculatedValues: true);
+            optional: true);
         CheckFxRates(workbook, diagnostics);
         // The ICS import view is declared outside the try so the finally block can dispose it even
         // when CreateImportView or the sheet check throws.

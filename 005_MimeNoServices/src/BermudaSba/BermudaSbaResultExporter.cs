@@ -199,7 +199,7 @@ public static class BermudaSbaResultExporter
                 var defaultDowngradeMapping = new StringBuilder();
                 Csv(defaultDowngradeMapping,"AssetId","AssetClass","CreditCostTable","FloorTable","Rating","AdditionalDefaultCostPct","AdditionalDowngradeCostPct","DowngradePhaseInPct","ExemptFlag","ExemptReason","ExemptionApplied","ExemptionCheck","ApprovalReference");
                 foreach (var a in snapshot.Input.Assets)
-                    Csv(defaultDowngradeMapping,a.Id,a.AssetClass,a.CreditCostTable,a.CreditCostFloorTable,a.CreditRating,a.AdditionalDefaultCostPct,a.AdditionalDowngradeCostPct,a.DowngradePhaseInPct,a.CreditCostExempt,a.CreditCostExemptReason,SbaCreditCostExemption.Applies(a),a.CreditCostExempt?SbaCreditCostExemption.Check(a).Evidence:"",a.CreditApprovalReference);
+                    Csv(defaultDowngradeMapping,a.Id,a.AssetClass,a.CreditCostTable,a.CreditCostFloorTable,a.CreditRating,a.AdditionalDefaultCostPct,a.AdditionalDowngradeCostPct,a.DowngradePhaseInPct,a.CreditCostExempt,a.CreditCostExemptReason,SbaCreditCostExemption.Applies(a),a.CreditCostExempt?SbaCreditCostExemption.Check(a).Detail:"",a.CreditApprovalReference);
 
                 var calibration = new StringBuilder();
                 Csv(calibration,"AssetId","ContinuousSpread","PriceResidual");

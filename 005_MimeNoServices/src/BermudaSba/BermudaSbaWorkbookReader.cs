@@ -470,6 +470,15 @@ public sealed class BermudaSbaWorkbookReader
         public bool Flag(string key) => FlagValue(Get(key), Location + " / " + key);
     }
     private sealed class Sheet(string name) { public string Name { get; } = name; public SortedDictionary<int, Dictionary<int, Cell>> Rows { get; } = []; }
+    /// <summary>A credit cost key (table, component, tenor year); the table and component are compared without regard to case.</summary>
+    private sealed class CreditKeyComparer : IEqualityComparer<(string Table, string Component, int Tenor)>
+    {
+        public static readonly CreditKeyComparer Instance = new();
+        public bool Equals((string Table, string Component, int Tenor) x, (string Table, string Component, int Tenor) y) =>
+            x.Tenor == y.Tenor && StringComparer.OrdinalIgnoreCase.Equals(x.Table, y.Table) && StringComparer.OrdinalIgnoreCase.Equals(x.Component, y.Component);
+        public int GetHashCode((string Table, string Component, int Tenor) key) =>
+            HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(key.Table), StringComparer.OrdinalIgnoreCase.GetHashCode(key.Component), key.Tenor);
+    }
 
     private static List<SbaCashflow> AssetSchedule(Row row, string asof, bool date1904)
     {

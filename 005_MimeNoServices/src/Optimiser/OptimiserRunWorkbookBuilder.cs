@@ -600,10 +600,10 @@ public static class OptimiserRunWorkbookBuilder
         // options' margins, written switched off, with their caps as shares of each year's liability payments.
         input.FutureRules.Add(new MimeNo.Optimiser.FutureRule(
             "REINVEST", "REINVESTMENT", false, currency, discountCurve, "ADJACENT", "", 1, 0, true,
-            "LEND", options.ReinvestmentMarginBp, 0, reinvestBasis, reinvestBasis * 3));
+            "LEND", options.ReinvestmentMarginBp, 0, reinvestBasis, reinvestBasis * 3, 0, 0));
         input.FutureRules.Add(new MimeNo.Optimiser.FutureRule(
             "DISINVEST", "TRANSFER", false, currency, discountCurve, "ADJACENT", "", 1, 0, true,
-            "BORROW", options.DisinvestmentMarginBp, 0, reinvestBasis, reinvestBasis * 3));
+            "BORROW", options.DisinvestmentMarginBp, 0, reinvestBasis, reinvestBasis * 3, 0, 0));
         input.Constraints.Add(new MimeNo.Optimiser.ConstraintRule
         {
             Id = NextId(), Enabled = false, Type = "FUTURE_NOTIONAL", Basis = "LIABILITY_SHARE",
@@ -630,7 +630,7 @@ public static class OptimiserRunWorkbookBuilder
     /// </summary>
     private static void AddCurves(MimeNo.Models.RunModel run, MimeNo.Optimiser.PortfolioInput input, System.DateTime asOf, System.Collections.Generic.List<string> notes)
     {
-        var points = run.Curves.Where(c => c.Scenario == MimeNo.Models.CurveScenario.Base && c.CurveType == MimeNo.Models.CurveType.TechnicalInterestRate).ToList();
+        var points = run.Curves.Where(c => c.Scenario == MimeNo.Models.CurveScenario.Base && c.CurveType == MimeNo.Models.CurveType.RFR).ToList();
         (double TenorYears, double Rate)[] Collect(string currency)
         {
             var ofCurrency = points.Where(c => c.Currency.Equals(currency, System.StringComparison.OrdinalIgnoreCase)).ToList();

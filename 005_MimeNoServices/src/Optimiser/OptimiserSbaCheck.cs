@@ -176,9 +176,9 @@ public static class OptimiserSbaCheck
             BermudaSbaEngine engine = new();
             progress?.Invoke("Running the SBA module on today's assets");
             // The original input, not the copy, is the baseline.
-            BermudaSbaResultPackage before = engine.Calculate(sba, token: token);
+            BermudaSbaResultPackage before = engine.Calculate(sba, cancellationToken: token);
             progress?.Invoke("Running the SBA module on the proposal");
-            BermudaSbaResultPackage after = engine.Calculate(After, token: token);
+            BermudaSbaResultPackage after = engine.Calculate(After, cancellationToken: token);
             List<SbaCheckRow> Rows =
             [
                   new("SBA required assets (all scenarios)", "All pools", before.ReportingCurrency, before.SbaRequiredAssets, after.SbaRequiredAssets, "Each pool's worst scenario, in the reporting currency."),

@@ -99,7 +99,7 @@ public static class OptimiserWhatIf
         bool fxAvailable(string currency) => currency.Equals(baseCurrency, StringComparison.OrdinalIgnoreCase) ||
             (run.FxRates.Any(f => f.FromCurrency.Equals(currency, StringComparison.OrdinalIgnoreCase) && f.ToCurrency.Equals(baseCurrency, StringComparison.OrdinalIgnoreCase)) ||
                 run.FxRates.Any(f => f.ToCurrency.Equals(currency, StringComparison.OrdinalIgnoreCase) && f.FromCurrency.Equals(baseCurrency, StringComparison.OrdinalIgnoreCase))) &&
-            run.Curves.Any(c => c.Currency.Equals(currency, StringComparison.OrdinalIgnoreCase) && c.CurveType == CurveType.RiskFree);
+            run.Curves.Any(c => c.Currency.Equals(currency, StringComparison.OrdinalIgnoreCase) && c.CurveType == CurveType.RFR);
 
         double cash = 0.0;
         var assetTotals = new Dictionary<string, (double Initial, double Final, double DirtyBase, double SpreadWindfall)>(StringComparer.OrdinalIgnoreCase);
