@@ -27,8 +27,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var regulatoryDuration = group.Steps.FirstOrDefault(s => s.Label == "Regulatory duration" && !s.IsInput);
         var itemCqs = section.Find("alvirio.item.cqs");
         var showCqsStep = section.Find("alvirio.sp.cqs");
-        if (itemCqs is not null && itemCqs.Format == ExplanationFormat.Code
-            && showCqsStep is not null && showCqsStep.Format == ExplanationFormat.Code
+        if (itemCqs is not null && itemCqs.Format == ExplanationFormat.Text
+            && showCqsStep is not null && showCqsStep.Format == ExplanationFormat.Text
             && showCqsStep.Text == itemCqs.Text)
         {
             plan.Formulas[showCqsStep.Key] = x => x.Step(itemCqs.Key);
@@ -55,7 +55,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             && string.Equals(section.Find("alvirio.sp.treatment")?.Text?.Trim(), selected.Treatment?.Trim(), StringComparison.OrdinalIgnoreCase)
             && top >= 1
             && steps.SequenceEqual(Enumerable.Range(0, top + 1))
-            && showCqsStep is { Format: ExplanationFormat.Code, Text: { } shownText }
+            && showCqsStep is { Format: ExplanationFormat.Text, Text: { } shownText }
             && shownText.StartsWith("CQS", StringComparison.Ordinal)
             && int.TryParse(shownText.AsSpan(3), NumberStyles.None, CultureInfo.InvariantCulture, out var shownStep)
             && Math.Min(shownStep, top) == cqs;
@@ -69,15 +69,15 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // This checks whether every step's last band reaches at least 100 years.
         var open = table.GroupBy(p => p.Cqs).All(g => g.Max(p => p.DurationTo) >= 100);
         var columns = new List<LiveColumn>();
-        if (drives) columns.Add(new LiveColumn("Credit quality step", ExplanationFormat.Integer));
+        if (drives) columns.Add(new LiveColumn("Credit quality step", ExplanationFormat.Count));
         columns.AddRange(new[]
         {
-            new LiveColumn("Duration from (years)", ExplanationFormat.Decimal4),
-            new LiveColumn("Duration to (years)", ExplanationFormat.Decimal4),
-            new LiveColumn("A", ExplanationFormat.Decimal),
-            new LiveColumn("B per year", ExplanationFormat.Decimal),
-            new LiveColumn("Anchor (years)", ExplanationFormat.Decimal4),
-            new LiveColumn("Cap", ExplanationFormat.Decimal)
+            new LiveColumn("Duration from (years)", ExplanationFormat.Factor),
+            new LiveColumn("Duration to (years)", ExplanationFormat.Factor),
+            new LiveColumn("A", ExplanationFormat.Number),
+            new LiveColumn("B per year", ExplanationFormat.Number),
+            new LiveColumn("Anchor (years)", ExplanationFormat.Factor),
+            new LiveColumn("Cap", ExplanationFormat.Number)
         });
         var live = new LiveTable(AlvirioSpreadTable, durFrom.Key,
             drives
@@ -110,16 +110,16 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         {
             var shownKey = showCqsStep!.Key;
             live.Footers.Add(new LiveFooter("cqs", "Credit quality step of the table for the selection",
-                ExplanationFormat.Integer, x => x.Step(shownKey) is { } s
+                ExplanationFormat.Count, x => x.Step(shownKey) is { } s
                     ? $"MIN(VALUE(SUBSTITUTE({s},\"CQS\",\"\")),{top.ToString(CultureInfo.InvariantCulture)})" : null, (double)cqs));
             live.Footers.Add(new LiveFooter("row", "Row of the table for the step and the spread duration",
-                ExplanationFormat.Integer, x => Join(x.Column(AlvirioSpreadTable, 0), x.Column(AlvirioSpreadTable, 2),
+                ExplanationFormat.Count, x => Join(x.Column(AlvirioSpreadTable, 0), x.Column(AlvirioSpreadTable, 2),
                     x.Footer(AlvirioSpreadTable, "cqs"), x.Step(duration),
                     (stepColumn, toColumn, step, d) => $"IFERROR(MATCH(1,INDEX(({stepColumn}={step})*({toColumn}>={d}),0),0),\"\")")!,
                 table.FindIndex(selected.Matches) + 1d));
             // When the shown step is already linked to block 1's step by a formula, the choice is
             // placed on block 1's step so that the selection flows through that link.
-            plan.Choices[itemCqs is not null && itemCqs.Format == ExplanationFormat.Code && plan.Formulas.ContainsKey(shownKey) ? itemCqs.Key : shownKey] = new ReportChoice("CQS (rated)",
+            plan.Choices[itemCqs is not null && itemCqs.Format == ExplanationFormat.Text && plan.Formulas.ContainsKey(shownKey) ? itemCqs.Key : shownKey] = new ReportChoice("CQS (rated)",
                 Enumerable.Range(0, 7).Select(x => "CQS" + x).ToList(),
                 $"Credit quality steps 0 to 6 of a rated exposure. The spread factor lookup of S2Calculation follows the selection (a step above {top.ToString(CultureInfo.InvariantCulture)} uses the table's rows for {top.ToString(CultureInfo.InvariantCulture)}).",
                 offeringsDriveRun: true);
@@ -127,7 +127,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         else
         {
             live.Footers.Add(new LiveFooter("row", "Row of the table for the spread duration",
-                ExplanationFormat.Integer, x => Join(x.Column(AlvirioSpreadTable, 1), x.Step(duration),
+                ExplanationFormat.Count, x => Join(x.Column(AlvirioSpreadTable, 1), x.Step(duration),
                     (toColumn, d) => $"IFERROR(MATCH(1,INDEX(--({toColumn}>={d}),0),0),\"\")")!,
                 table.FindIndex(p => p.Cqs == cqs && p.DurationTo >= to - LiveTolerance) + 1d));
         }
@@ -157,7 +157,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         }
         // The step value of the table row is omitted unless some integer input exceeds top, since
         // only then can the table's step differ from the selected one.
-        if (!section.Steps.Any(st => st.Format == ExplanationFormat.Integer && st.IsInput && st.Value is { } cr && cr > top))
+        if (!section.Steps.Any(st => st.Format == ExplanationFormat.Count && st.IsInput && st.Value is { } cr && cr > top))
         {
             plan.Omit.Add(cqsStep.Key);
             return;
@@ -214,15 +214,15 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     private static void IcsCreditFactorPlan(ExplanationSection section, SectionPlan plan)
     {
         if (section.Find("ics.cr.class") is not
-                { Format: ExplanationFormat.Code } classStep
+                { Format: ExplanationFormat.Text } classStep
             || classStep.Text is not { } creditClass
             || section.Find("ics.cr.rating") is not
-                { Format: ExplanationFormat.Code } ratingStep
+                { Format: ExplanationFormat.Text } ratingStep
             || ratingStep.Text is not { } rating
             || section.Find("ics.cr.maturity") is not
                 { IsInput: true, Value: { } maturity } maturityStep
             || section.Find("ics.cr.band") is not
-                { Format: ExplanationFormat.Code } bandStep
+                { Format: ExplanationFormat.Text } bandStep
             || bandStep.Text is not { } bandLabel
             || section.Find("ics.cr.factor") is not
                 { IsInput: true, Value: { } factor } factorStep
@@ -264,9 +264,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         }
         var columns = new List<LiveColumn>
         {
-            new("Maturity band", ExplanationFormat.Code, "", false, false, false)
+            new("Maturity band", ExplanationFormat.Text, "", false, false, false)
         };
-        columns.AddRange(IcsRatingColumns.Select(x => new LiveColumn(x, ExplanationFormat.Decimal)));
+        columns.AddRange(IcsRatingColumns.Select(x => new LiveColumn(x, ExplanationFormat.Number)));
         var live = new LiveTable(IcsCreditTable, factorStep.Key,
             $"ICS credit factors — {creditClass} ({resolved.Reference})", columns, 15,
             (i, c) => LiveCell.Of(c == 0 ? IcsBandLabel(i) : table[i, c - 1]))
@@ -276,12 +276,12 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var maturityKey = section.Find("ics.cr.maturity")!.Key;
         var ratingKey = ratingStep.Key;
         live.Footers.Add(new LiveFooter("band", "Row of the maturity band (1 = up to one year)",
-            ExplanationFormat.Integer, x =>
+            ExplanationFormat.Count, x =>
                 x.Step(maturityKey) is { } m
                     ? $"IF({m}<=1,0,IF({m}>=14,14,ROUNDUP({m},0)-1))+1" : null,
             MimeNo.Engine.Ics.IcsCalibration2024.MaturityBand(maturity) + 1.0));
         live.Footers.Add(new LiveFooter("rating", "Column of the ICS rating category",
-            ExplanationFormat.Integer, x =>
+            ExplanationFormat.Count, x =>
                 x.Step(ratingKey) is { } r ? $"IF({r}=\"Unrated\",8,VALUE(SUBSTITUTE({r},\"RC\",\"\")))" : null, column ?? 8d));
         plan.Tables.Add(live);
         plan.Formulas[bandStep.Key] = x => Join(x.Column(IcsCreditTable), x.Footer(IcsCreditTable, "band"),
@@ -293,7 +293,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         plan.Notes[factorStep.Key] = "Factor table above, at the maturity band and the ICS rating category";
         // When the rating is already linked by a formula, the asset's rating is offered as the
         // choice so the selection reaches the linked cell.
-        var driver = plan.Formulas.ContainsKey(ratingKey) && section.Find("ics.asset.rating") is { Format: ExplanationFormat.Code } assetRating
+        var driver = plan.Formulas.ContainsKey(ratingKey) && section.Find("ics.asset.rating") is { Format: ExplanationFormat.Text } assetRating
             ? assetRating.Key : ratingKey;
         plan.Choices[driver] = DrivingChoice("IcsRatingCategory (credit factor)", IcsRatingColumns,
             "ICS rating categories RC1 … RC7 and Unrated: the credit factor of ICSCalculation follows the selection.");
@@ -308,9 +308,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     /// </summary>
     private static void BermudaFactorPlan(ExplanationSection section, SectionPlan plan)
     {
-        if (section.Find("bscr.class.category") is not { Format: ExplanationFormat.Code } categoryStep
+        if (section.Find("bscr.class.category") is not { Format: ExplanationFormat.Text } categoryStep
             || categoryStep.Text is not { } category
-            || section.Find("bscr.class.rating") is not { Format: ExplanationFormat.Code } ratingStep
+            || section.Find("bscr.class.rating") is not { Format: ExplanationFormat.Text } ratingStep
             || ratingStep.Text is not { } rating
             || !int.TryParse(rating, NumberStyles.None, CultureInfo.InvariantCulture, out var ratingNumber)
             || ratingNumber is < 0 or > 8)
@@ -325,9 +325,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             return;
         }
         var categories = MimeNo.Engine.Bermuda.BermudaBscrEngine.AssetCategories;
-        var columns = new List<LiveColumn> { new("BMA category", ExplanationFormat.Code, "", false, false, false) };
+        var columns = new List<LiveColumn> { new("BMA category", ExplanationFormat.Text, "", false, false, false) };
         columns.AddRange(Enumerable.Range(0, 9).Select(r => new LiveColumn(
-            "Rating " + r.ToString(CultureInfo.InvariantCulture), ExplanationFormat.Decimal)));
+            "Rating " + r.ToString(CultureInfo.InvariantCulture), ExplanationFormat.Number)));
         var live = new LiveTable(BmaFactorTable, factorStep.Key,
             "BSCR fixed income factors — BMA category and BSCR rating", columns, categories.Count,
             (i, c) => LiveCell.Of(c == 0 ? categories[i]

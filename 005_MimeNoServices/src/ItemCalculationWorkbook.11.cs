@@ -88,8 +88,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         {
             plan.Tables.Add(new LiveTable(IcsRfrCurve, "ics.ndsr.up.value", "ICS risk-free curve — " + currency + " (ICS curves)", new List<LiveColumn>
             {
-                new("Tenor (years)", ExplanationFormat.Decimal, input: true), new("ICS risk-free rate", ExplanationFormat.Percent, input: true)
-            }, nodes.Length, (r, c) => new LiveCell(value: c == 0 ? nodes[r].Tenor : nodes[r].Rate))
+                new("Tenor (years)", ExplanationFormat.Number, Input: true), new("ICS risk-free rate", ExplanationFormat.Percent, Input: true)
+            }, nodes.Length, (r, c) => new LiveCell(Value: c == 0 ? nodes[r].Tenor : nodes[r].Rate))
             {
                 Note = "Input: the ICS risk-free curve the current spread of each payment is measured over; a payment between two tenors takes the straight-line rate between them."
             });
@@ -97,7 +97,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
 
         var columns = new List<LiveColumn>
         {
-            new("Payment", ExplanationFormat.Integer), new("Time (years)", ExplanationFormat.Decimal), new("Payment", ExplanationFormat.Money, currency),
+            new("Payment", ExplanationFormat.Count), new("Time (years)", ExplanationFormat.Number), new("Payment", ExplanationFormat.Amount, currency),
             new("Discount rate at base", ExplanationFormat.Percent)
         };
         // The risk-free column exists only without a flat spread; −1 never matches a column index,
@@ -114,8 +114,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         columns.Add(new("Spread increase", ExplanationFormat.Percent));
         columns.Add(new("Spread decrease", ExplanationFormat.Percent));
         var upPv = columns.Count;
-        columns.Add(new("Present value after the increase", ExplanationFormat.Money, currency, bold: true));
-        columns.Add(new("Present value after the decrease", ExplanationFormat.Money, currency, bold: true));
+        columns.Add(new("Present value after the increase", ExplanationFormat.Amount, currency, Sum: true));
+        columns.Add(new("Present value after the decrease", ExplanationFormat.Amount, currency, Sum: true));
 
         plan.Tables.Add(new LiveTable(IcsNdsrPayments, "ics.ndsr.up.value", "Each payment repriced with its spread increased and decreased", columns, rows.Count, (r, c) =>
         {
@@ -136,7 +136,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 _ when c == upPv + 1 => downs[r].LocalPv,
                 _ => null
             };
-            return value is null ? null : new LiveCell(value: value.Value);
+            return value is null ? null : new LiveCell(Value: value.Value);
         })
         {
             Note = "Times, payments and base discount rates (market swap rate + pricing spread) come from the cashflow table of the Valuation sheet. " +
@@ -271,24 +271,24 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         plan.Tables.Add(new LiveTable(IcsInterestCurves, "ics.ir.up.value",
             "ICS interest rate curves — " + currency + " (ICS curves)", new List<LiveColumn>
             {
-                new("Tenor (years)", ExplanationFormat.Decimal, input: true),
-                new(order[0] == IcsCurveType.Valuation ? "Base (valuation curve)" : "Base (risk-free)", ExplanationFormat.Percent, input: true),
-                new("Mean reversion", ExplanationFormat.Percent, input: true),
-                new("Level up", ExplanationFormat.Percent, input: true),
-                new("Level down", ExplanationFormat.Percent, input: true)
+                new("Tenor (years)", ExplanationFormat.Number, Input: true),
+                new(order[0] == IcsCurveType.Valuation ? "Base (valuation curve)" : "Base (risk-free)", ExplanationFormat.Percent, Input: true),
+                new("Mean reversion", ExplanationFormat.Percent, Input: true),
+                new("Level up", ExplanationFormat.Percent, Input: true),
+                new("Level down", ExplanationFormat.Percent, Input: true)
             }, dates.Length, (r, c) => c == 0
-                ? new LiveCell(value: dates[r].Tenor)
-                : r < nodes[c - 1].Length ? new LiveCell(value: nodes[c - 1][r].Rate) : null)
+                ? new LiveCell(Value: dates[r].Tenor)
+                : r < nodes[c - 1].Length ? new LiveCell(Value: nodes[c - 1][r].Rate) : null)
         {
             Note = "Input: the ICS base curve and the curves of the three interest rate scenarios; a payment between two tenors takes the straight-line rate between them."
         });
         plan.Tables.Add(new LiveTable(IcsInterestPayments, "ics.ir.up.value",
             "Each payment repriced in the three interest rate scenarios", new List<LiveColumn>
             {
-                new("Payment", ExplanationFormat.Integer), new("Time (years)", ExplanationFormat.Decimal), new("Payment", ExplanationFormat.Money, currency),
+                new("Payment", ExplanationFormat.Count), new("Time (years)", ExplanationFormat.Number), new("Payment", ExplanationFormat.Amount, currency),
                 new("Discount rate at base", ExplanationFormat.Percent), new("ICS base rate", ExplanationFormat.Percent),
                 new("Mean-reversion rate", ExplanationFormat.Percent), new("Level-up rate", ExplanationFormat.Percent), new("Level-down rate", ExplanationFormat.Percent),
-                new("Present value, mean reversion", ExplanationFormat.Money, currency, bold: true), new("Present value, level up", ExplanationFormat.Money, currency, bold: true), new("Present value, level down", ExplanationFormat.Money, currency, bold: true)
+                new("Present value, mean reversion", ExplanationFormat.Amount, currency, Sum: true), new("Present value, level up", ExplanationFormat.Amount, currency, Sum: true), new("Present value, level down", ExplanationFormat.Amount, currency, Sum: true)
             }, rows.Count, (r, c) =>
             {
                 var time = rows[r].TimeYears;
@@ -302,7 +302,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                     >= 8 and <= 10 => flows[c - 7][r].LocalPv,
                     _ => null
                 };
-                return value is null ? null : new LiveCell(value: value.Value);
+                return value is null ? null : new LiveCell(Value: value.Value);
             })
         {
             Note = "Times, payments and base discount rates (market swap rate + pricing spread) come from the cashflow table of the Valuation sheet. Each ICS rate is read from the curves above at the payment's time. Scenario discount rate = base discount rate + (scenario rate − ICS base rate); present value = payment ÷ (1 + scenario discount rate)^time."
@@ -386,23 +386,23 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         plan.Tables.Add(new LiveTable(IcsDerivativePayments, "ics.ir.model",
             "Each payment of the contract at base and with each currency's ICS curves stressed", new List<LiveColumn>
             {
-                new("Scenario", ExplanationFormat.Label), new("Leg", ExplanationFormat.Label), new("Currency", ExplanationFormat.Label),
-                new("Time (years)", ExplanationFormat.Decimal, input: true), new("Payment (local)", ExplanationFormat.Money, input: true), new("Discount rate", ExplanationFormat.Percent, input: true),
-                new("Discount factor", ExplanationFormat.Factor), new("Present value (local)", ExplanationFormat.Money),
-                new("Exchange rate", ExplanationFormat.Factor, input: true), new("Present value", ExplanationFormat.Money, MoneyUnit)
+                new("Scenario", ExplanationFormat.Text), new("Leg", ExplanationFormat.Text), new("Currency", ExplanationFormat.Text),
+                new("Time (years)", ExplanationFormat.Number, Input: true), new("Payment (local)", ExplanationFormat.Amount, Input: true), new("Discount rate", ExplanationFormat.Percent, Input: true),
+                new("Discount factor", ExplanationFormat.Factor), new("Present value (local)", ExplanationFormat.Amount),
+                new("Exchange rate", ExplanationFormat.Factor, Input: true), new("Present value", ExplanationFormat.Amount, MoneyUnit)
             }, rows.Count, (r, c) =>
             {
                 var p = rows[r];
                 return c switch
                 {
-                    0 => new LiveCell(value: p.Scenario), 1 => new LiveCell(value: p.LocalId), 2 => new LiveCell(value: p.Currency),
+                    0 => new LiveCell(Value: p.Scenario), 1 => new LiveCell(Value: p.LocalId), 2 => new LiveCell(Value: p.Currency),
                     3 => new LiveCell(Math.Round(p.TimeYears, 6).ToString("0.######", CultureInfo.InvariantCulture)),
-                    4 => new LiveCell(value: p.Amount),
-                    5 => new LiveCell(value: p.DiscountRate),
+                    4 => new LiveCell(Value: p.Amount),
+                    5 => new LiveCell(Value: p.DiscountRate),
                     6 => new LiveCell(Math.Round(p.DiscountFactor, 12).ToString("0.############", CultureInfo.InvariantCulture)),
-                    7 => new LiveCell(value: p.LocalPv),
-                    8 => new LiveCell(value: p.ExchangeRate),
-                    9 => new LiveCell(value: p.LocalPv * p.ExchangeRate), _ => null
+                    7 => new LiveCell(Value: p.LocalPv),
+                    8 => new LiveCell(Value: p.ExchangeRate),
+                    9 => new LiveCell(Value: p.LocalPv * p.ExchangeRate), _ => null
                 };
             })
         {

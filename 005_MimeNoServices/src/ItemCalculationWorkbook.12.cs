@@ -38,8 +38,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
 
         plan.Tables.Add(new LiveTable(LiabilityCurve, "val.cf.total",
             $"Solvency II {titleCurve} — {unit}, base (Interest curves tab)",
-            new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, locked: true),
-                    new LiveColumn("Discount rate", ExplanationFormat.Percent, locked: true) },
+            new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, Input: true),
+                    new LiveColumn("Discount rate", ExplanationFormat.Percent, Input: true) },
             nodes.Length, (r, c) => c == 0
                 ? LiveCell.Value(nodes[r].time, "0.##########")
                 : LiveCell.Value(nodes[r].rate, "0.0000%")) {
@@ -48,13 +48,13 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         });
         plan.Tables.Add(new LiveTable(ValuationCashflows, "val.cf.total",
             "Projected liability cashflows, each discounted on the curve",
-            new[] { new LiveColumn("Payment", ExplanationFormat.General),
-                    new LiveColumn("Time (years)", ExplanationFormat.Number, locked: workings == null),
-                    new LiveColumn("Payment", ExplanationFormat.Money, unit, locked: workings == null),
+            new[] { new LiveColumn("Payment", ExplanationFormat.Number),
+                    new LiveColumn("Time (years)", ExplanationFormat.Number, Input: workings == null),
+                    new LiveColumn("Payment", ExplanationFormat.Amount, unit, Input: workings == null),
                     new LiveColumn("Discount rate", ExplanationFormat.Percent),
-                    new LiveColumn("Discount factor", ExplanationFormat.Decimal4),
-                    new LiveColumn("Present value", ExplanationFormat.Money, unit, true),
-                    new LiveColumn("Time × present value", ExplanationFormat.Money, unit, true) },
+                    new LiveColumn("Discount factor", ExplanationFormat.Factor),
+                    new LiveColumn("Present value", ExplanationFormat.Amount, unit, true),
+                    new LiveColumn("Time × present value", ExplanationFormat.Amount, unit, true) },
             rows.Count, (r, c) => c switch {
                 0 => LiveCell.Value(r + 1.0, "0"),
                 1 => Input(rows[r].TimeYears, "0.##########", workings?.RowOf[r]),
@@ -137,10 +137,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var titleCurve = liability.UseVa ? "risk-free curves with the volatility adjustment" : "risk-free curves";
         plan.Tables.Add(new LiveTable(AlvirioLiabilityCurves, "alvirio.l.ir.up.local",
             "Solvency II " + titleCurve + " — " + unit,
-            new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, locked: true),
-                    new LiveColumn("Base", ExplanationFormat.Percent, locked: true),
-                    new LiveColumn("After the upward shock", ExplanationFormat.Percent, locked: true),
-                    new LiveColumn("After the downward shock", ExplanationFormat.Percent, locked: true) },
+            new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, Input: true),
+                    new LiveColumn("Base", ExplanationFormat.Percent, Input: true),
+                    new LiveColumn("After the upward shock", ExplanationFormat.Percent, Input: true),
+                    new LiveColumn("After the downward shock", ExplanationFormat.Percent, Input: true) },
             nodes[0].Length, (r, c) => c == 0
                 ? LiveCell.Value(nodes[0][r].time, "0.##########")
                 : LiveCell.Value(nodes[c - 1][r].rate, "0.0000%")) {
@@ -149,14 +149,14 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         });
         plan.Tables.Add(new LiveTable(AlvirioLiabilityPayments, "alvirio.l.ir.up.local",
             "Each payment discounted on the shocked curves",
-            new[] { new LiveColumn("Payment", ExplanationFormat.General),
+            new[] { new LiveColumn("Payment", ExplanationFormat.Number),
                     new LiveColumn("Time (years)", ExplanationFormat.Number),
-                    new LiveColumn("Payment after the upward shock", ExplanationFormat.Money, unit),
-                    new LiveColumn("Payment after the downward shock", ExplanationFormat.Money, unit),
+                    new LiveColumn("Payment after the upward shock", ExplanationFormat.Amount, unit),
+                    new LiveColumn("Payment after the downward shock", ExplanationFormat.Amount, unit),
                     new LiveColumn("Rate, upward shock", ExplanationFormat.Percent),
                     new LiveColumn("Rate, downward shock", ExplanationFormat.Percent),
-                    new LiveColumn("Present value, upward shock", ExplanationFormat.Money, unit, true),
-                    new LiveColumn("Present value, downward shock", ExplanationFormat.Money, unit, true) },
+                    new LiveColumn("Present value, upward shock", ExplanationFormat.Amount, unit, true),
+                    new LiveColumn("Present value, downward shock", ExplanationFormat.Amount, unit, true) },
             rows.Count, (r, c) => c switch {
                 0 => LiveCell.Value(r + 1.0, "0"),
                 1 => Input(rows[r].TimeYears, "0.##########"),
@@ -274,7 +274,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         double maturityTime = terms.Value("maturity"), valuationTime = terms.Value("valuation");
         int payment = cols.Add(new WorkColumn
         {
-            Header = "Payment", Format = ExplanationFormat.General,
+            Header = "Payment", Format = ExplanationFormat.Number,
             Plain = _ => true,
             Value = (row, _) => row + 1.0,
         });
@@ -283,7 +283,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // this column's own index once it is known.
         months = cols.Add(new WorkColumn
         {
-            Header = "Months before maturity", Format = ExplanationFormat.General, Backward = true,
+            Header = "Months before maturity", Format = ExplanationFormat.Number, Backward = true,
             Plain = row => row == r - 1,
             Formula = (x, row) => { var p = W(x, row + 1, months); return p == null ? null : p + "+" + m; },
             Value = (row, v) => row == r - 1 ? 0 : v(row + 1, months) + m,
@@ -291,7 +291,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         });
         int coupon = cols.Add(new WorkColumn
         {
-            Header = "Coupon date", Format = ExplanationFormat.Date, Date = true,
+            Header = "Coupon date", Format = ExplanationFormat.Text, Date = true,
             Formula = (x, row) => { var matCell = terms.Cell(x, "maturity"); var mo = matCell == null ? null : W(x, row, months); return matCell == null || mo == null ? null : MonthsFormula(matCell, mo, endOfMonth); },
             Value = (row, v) => MonthsFrom(maturityTime, -(int)Math.Round(v(row, months)), endOfMonth),
             Application = row => Serial(couponDates[row]),
@@ -300,14 +300,14 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         if (accrualStart)
             start = cols.Add(new WorkColumn
             {
-                Header = "Accrual start", Format = ExplanationFormat.Date, Date = true,
+                Header = "Accrual start", Format = ExplanationFormat.Text, Date = true,
                 Formula = (x, row) => { var matCell = terms.Cell(x, "maturity"); var endMonth = matCell == null ? null : W(x, row, months); return matCell == null || endMonth == null ? null : MonthsFormula(matCell, $"({endMonth}+{m})", endOfMonth); },
                 Value = (row, v) => MonthsFrom(maturityTime, -((int)Math.Round(v(row, months)) + m), endOfMonth),
                 Application = row => row <= 0 ? null : Serial(couponDates[row - 1]),
             });
         int paymentDate = cols.Add(new WorkColumn
         {
-            Header = "Payment date", Format = ExplanationFormat.Date, Date = true,
+            Header = "Payment date", Format = ExplanationFormat.Text, Date = true,
             Formula = (x, row) => W(x, row, coupon),
             Value = (row, v) => v(row, coupon),
             Application = row => details[row].PaymentDate is { } d ? Serial(d) : null,

@@ -58,7 +58,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // convention has no formula, the column falls back to the application's accrual years.
         var fraction = columns.Add(new WorkColumn
         {
-            Header = "Day count fraction", Format = ExplanationFormat.General,
+            Header = "Day count fraction", Format = ExplanationFormat.Number,
             Formula = fractionFormula is null ? null : (x, r) =>
                 W(x, r, dates.AccrualStart) is { } s && W(x, r, dates.CouponDate) is { } e &&
                     terms.Cell(x, "frequency") is { } f

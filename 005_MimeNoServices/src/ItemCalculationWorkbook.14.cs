@@ -190,7 +190,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         for (int k = 1; k <= n; k++) { payment[k] = table[k] + expenseOut[k] - premium[k] + bought[k] - (unitLinked ? released[k] : 0d); }
         // ---- the columns: a value per year, with a formula wherever the row is laid out (−1: off) ----
         var columns = new WorkColumns();
-        var yearCol = columns.Add(new WorkColumn { Header = "Year", Format = ExplanationFormat.Year, Plain = k => k > 0, Value = (k, _) => k });
+        var yearCol = columns.Add(new WorkColumn { Header = "Year", Format = ExplanationFormat.Number, Plain = k => k > 0, Value = (k, _) => k });
         var cq = columns.Add(Num("Mortality rate", ExplanationFormat.Percent, mortality,
             (c, k) => k == 0 ? null : $"=IF({c.Term("age")}+{k - 1}>=119,1,MIN(1,{c.Term("mortality")}*(1{(terms.Has("improvement") ? "-" + c.Term("improvement") : "")}{(terms.Has("longevity") ? "-" + c.Term("longevity") : "")})^{k - 1}*1.06^MAX(0,{c.Term("age")}+{k}-61)))",
             null, ""));
@@ -198,17 +198,17 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // The deaths formula refers to cclosing before the closing column is added. This works
         // only because the lambdas run after every Add has assigned the real index.
         int cdeaths = -1, clapses = -1, cclosing = -1;
-        cdeaths = columns.Add(Num("Deaths", ExplanationFormat.Decimal, deaths, (c, k) => k == 0 ? null : $"={c.Ref(cclosing, k - 1)}*{c.Ref(cq, k)}", k => deaths[k], ""));
-        clapses = columns.Add(Num("Lapses", ExplanationFormat.Decimal, lapses, (c, k) => k == 0 ? null : $"=({c.Ref(cclosing, k - 1)}-{c.Ref(cdeaths, k)})*{c.Term("lapse")}", k => lapses[k], ""));
+        cdeaths = columns.Add(Num("Deaths", ExplanationFormat.Number, deaths, (c, k) => k == 0 ? null : $"={c.Ref(cclosing, k - 1)}*{c.Ref(cq, k)}", k => deaths[k], ""));
+        clapses = columns.Add(Num("Lapses", ExplanationFormat.Number, lapses, (c, k) => k == 0 ? null : $"=({c.Ref(cclosing, k - 1)}-{c.Ref(cdeaths, k)})*{c.Term("lapse")}", k => lapses[k], ""));
         // Policies at the end refers to its own column one row up, which is why it captures
         // cclosing and does not use a local fixed at construction time.
-        cclosing = columns.Add(new WorkColumn { Header = "Policies at the end", Format = ExplanationFormat.Decimal,
+        cclosing = columns.Add(new WorkColumn { Header = "Policies at the end", Format = ExplanationFormat.Number,
                 Formula = (c, k) => k == 0 ? $"={c.Term("policies")}" : $"=MAX(0,{c.Ref(cclosing, k - 1)}-{c.Ref(cdeaths, k)}-{c.Ref(clapses, k)})",
                 Value = (k, at) => k == 0 ? Term("policies") : Math.Max(0d, at(cclosing, k - 1) - at(cdeaths, k) - at(clapses, k)), Application = k => closing[k] });
-        var cexits = columns.Add(Num(unitLinked ? "Policies paid their units" : "Policies paid their account", ExplanationFormat.Decimal, exits,
+        var cexits = columns.Add(Num(unitLinked ? "Policies paid their units" : "Policies paid their account", ExplanationFormat.Number, exits,
             (c, k) => k == 0 ? null : $"={c.Ref(cdeaths, k)}+{c.Ref(clapses, k)}*{c.Term("surrender")}{(k == n ? $"+{c.Ref(cclosing, k)}" : "")}", null, ""));
         var cspot = columns.Add(new WorkColumn { Header = "Risk-free rate", Format = ExplanationFormat.Percent, Plain = FutureYear, Application = k => spot[k] });
-        var cdf = columns.Add(new WorkColumn { Header = "Risk-free discount factor", Format = ExplanationFormat.Decimal, Formula = (c, k) => $"=(1+{c.Ref(cspot, k)})^(-{k})",
+        var cdf = columns.Add(new WorkColumn { Header = "Risk-free discount factor", Format = ExplanationFormat.Number, Formula = (c, k) => $"=(1+{c.Ref(cspot, k)})^(-{k})",
                 Value = (k, at) => Math.Pow(1d + at(cspot, k), -k) });
         var cforward = columns.Add(Num("Forward rate: the fund's expected return", ExplanationFormat.Percent, forward,
             (c, k) => k == 0 ? null : $"={c.Ref(cdf, k - 1)}/{c.Ref(cdf, k)}-1", k => k == 0 ? null : df[k - 1] / df[k] - 1d, ""));
@@ -220,28 +220,28 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                         : $"=({c.Ref(caccount, k - 1)}{PremiumIn(c, k)})*(1+{c.Ref(cforward, k)})*(1-{c.Term("charge")})",
                     Value = (k, _) => account[k], Application = k => account[k] });
             int cd1 = -1, coption = -1;
-            if (optionD1) { cd1 = columns.Add(Num("d₁ of the guarantee", ExplanationFormat.Decimal, d1,
+            if (optionD1) { cd1 = columns.Add(Num("d₁ of the guarantee", ExplanationFormat.Number, d1,
                 (c, k) => k == 0 ? null : $"=(LN({c.Ref(caccount, k)}/{c.Term("guarantee")})+0.5*{c.Term("volatility")}^2*{k})/({c.Term("volatility")}*{k}^0.5)", null, "")); }
-            if (put) { coption = columns.Add(Num("Guarantee above the units, per death", ExplanationFormat.Money, option,
+            if (put) { coption = columns.Add(Num("Guarantee above the units, per death", ExplanationFormat.Amount, option,
                 (c, k) => k == 0 ? null : optionD1
                     ? $"=MAX(0,{c.Term("guarantee")}*NORM.S.DIST({c.Term("volatility")}*{k}^0.5-{c.Ref(cd1, k)},TRUE)-{c.Ref(caccount, k)}*NORM.S.DIST(-{c.Ref(cd1, k)},TRUE))"
                     : $"=MAX(0,{c.Term("guarantee")}-{c.Ref(caccount, k)})", null, l.Currency)); }
-            var cweight = columns.Add(Num("Policies paid × (1 − charge)^year", ExplanationFormat.Decimal, weight,
+            var cweight = columns.Add(Num("Policies paid × (1 − charge)^year", ExplanationFormat.Number, weight,
                 (c, k) => k == 0 ? null : $"={c.Ref(cexits, k)}*(1-{c.Term("charge")})^{k}", null, ""));
             // The last row has no formula and shows 0, since nothing is paid after the term.
-            cahead = columns.Add(new WorkColumn { Header = "Units paid out per unit held at the end of the year", Format = ExplanationFormat.Decimal, Plain = k => k == n,
+            cahead = columns.Add(new WorkColumn { Header = "Units paid out per unit held at the end of the year", Format = ExplanationFormat.Number, Plain = k => k == n,
                 Formula = (c, k) => k == n ? null : $"=SUM({c.Ref(cweight, k + 1)}:{c.Ref(cweight, n)})/(1-{c.Term("charge")})^{k}",
                 Value = (k, _) => ahead[k] });
-            cbenefits = columns.Add(Num("Benefits paid", ExplanationFormat.Money, table,
+            cbenefits = columns.Add(Num("Benefits paid", ExplanationFormat.Amount, table,
                 (c, k) => k == 0 ? null : $"={c.Ref(cexits, k)}*{c.Ref(caccount, k)}{(put ? $"+{c.Ref(cdeaths, k)}*{c.Ref(coption, k)}" : "")}",
                 k => table[k], l.Currency));
-            creleased = columns.Add(Num("Units paid out (carried at time 0)", ExplanationFormat.Money, released,
+            creleased = columns.Add(Num("Units paid out (carried at time 0)", ExplanationFormat.Amount, released,
                 (c, k) => k == 0 ? null : $"={c.Ref(cexits, k)}*{c.Ref(caccount, k)}", null, l.Currency));
         }
         else
         {
             int cd1 = -1;
-            if (optionD1) { cd1 = columns.Add(Num("d₁ of the participation", ExplanationFormat.Decimal, d1,
+            if (optionD1) { cd1 = columns.Add(Num("d₁ of the participation", ExplanationFormat.Number, d1,
                 (c, k) => k == 0 ? null : $"=(LN((1+{c.Ref(cforward, k)})/(1+{c.Term("guaranteed")}/{c.Term("participation")}))+0.5*{c.Term("volatility")}^2)/{c.Term("volatility")}", null, "")); }
             var ccredited = columns.Add(Num("Expected credit: max(guarantee, participation × return)", ExplanationFormat.Percent, credited,
                 (c, k) => k == 0 ? null : beta <= 1e-12 ? $"={c.Term("guaranteed")}"
@@ -262,10 +262,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             // For participating business this column is built only with premiums, and only the
             // bought column reads it. For unit-linked business it is always built, because time 0
             // uses ahead[0].
-            if (premiums) { cahead = columns.Add(new WorkColumn { Header = "Policies paid after the year", Format = ExplanationFormat.Decimal, Plain = k => k == n,
+            if (premiums) { cahead = columns.Add(new WorkColumn { Header = "Policies paid after the year", Format = ExplanationFormat.Number, Plain = k => k == n,
                     Formula = (c, k) => k == n ? null : $"=SUM({c.Ref(cexits, k + 1)}:{c.Ref(cexits, n)})",
                     Value = (k, _) => ahead[k] }); }
-            cbenefits = columns.Add(Num("Guarantee and participation", ExplanationFormat.Money, table,
+            cbenefits = columns.Add(Num("Guarantee and participation", ExplanationFormat.Amount, table,
                 (c, k) => k == 0 ? null : $"={c.Ref(cexits, k)}*({c.Ref(caccount, k)}-{c.Ref(cforwardAccount, k)})",
                 k => exits[k] * (account[k] - atForward[k]), l.Currency));
             if (fund.AssetSharePerPolicy is not null) { cbonus = columns.Add(new WorkColumn { Header = "Terminal bonus from the asset share", Unit = l.Currency, Plain = k => k > 0,
@@ -275,7 +275,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         int cexpenses = -1, cpremium = -1, cbought = -1;
         if (expenses)
         {
-            cexpenses = columns.Add(Num("Expenses", ExplanationFormat.Money, expenseOut,
+            cexpenses = columns.Add(Num("Expenses", ExplanationFormat.Amount, expenseOut,
                 (c, k) => k == 0 ? null : $"=({c.Ref(cclosing, k - 1)}+{c.Ref(cclosing, k)})/2*{c.Term("expense")}*(1+{c.Term("expenseinflation")})^{k - 1}",
                 k => expenseOut[k], l.Currency));
         }

@@ -109,9 +109,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             new[]
             {
                 new LiveColumn("Tenor (years)", ExplanationFormat.Years, "", false, true),
-                new LiveColumn("Inflation rate", ExplanationFormat.Percentage, "", false, true)
-            }, curve.Length, (node, c) => c == 0 ? LiveCell.Literal(Years(curve[node].Tenor))
-                 : LiveCell.Literal(curve[node].Rate))
+                new LiveColumn("Inflation rate", ExplanationFormat.Percent, "", false, true)
+            }, curve.Length, (node, c) => c == 0 ? LiveCell.Of(Years(curve[node].Tenor))
+                 : LiveCell.Of(curve[node].Rate))
         {
             Note = "Input: the annual inflation rate expected from the last published month to each tenor; "
                 + "a time between two tenors takes the straight-line rate between them, and the end rates beyond the ends."
@@ -123,25 +123,25 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var cpi = new LiveTable(WorkCpi, "val.cf.total", $"{indexType} by month — published, then projected",
             new[]
             {
-                new LiveColumn("Month", ExplanationFormat.Date, "", false, false, true),
-                new LiveColumn("Months after the last published", ExplanationFormat.Months),
-                new LiveColumn("Inflation rate", ExplanationFormat.Percentage),
-                new LiveColumn("Seasonal factor", ExplanationFormat.RawDecimal),
-                new LiveColumn("Index", ExplanationFormat.RawDecimal)
+                new LiveColumn("Month", ExplanationFormat.Text, "", false, false, true),
+                new LiveColumn("Months after the last published", ExplanationFormat.Count),
+                new LiveColumn("Inflation rate", ExplanationFormat.Percent),
+                new LiveColumn("Seasonal factor", ExplanationFormat.Number),
+                new LiveColumn("Index", ExplanationFormat.Number)
             }, months.Count, (r, c) =>
             {
                 var month = months[r];
                 return c switch
                 {
-                    0 => LiveCell.Literal(month, ExplanationFormat.Date),
-                    1 => LiveCell.Literal(month < latest ? 0.0 : Years(Months(month))),
-                    2 => LiveCell.Literal(month < latest ? 0.0
+                    0 => LiveCell.Of(month),
+                    1 => LiveCell.Of(month < latest ? 0.0 : Years(Months(month))),
+                    2 => LiveCell.Of(month < latest ? 0.0
                         : CurveNodes.Rate(Years(Months(month)), curve.Select(p => p.Tenor).ToArray(), curve.Select(p => p.Rate).ToArray(), null, null).Value),
-                    3 => LiveCell.Literal(month < latest ? 0.0
+                    3 => LiveCell.Of(month < latest ? 0.0
                         : seasonality.Enabled ? seasonality.Multiplier(month, latest).Value
                             : InflationIndexSeries.Compute(series, month).SeasonalFactor ?? 1),
-                    4 => LiveCell.Literal(month < latest ? series[month] : monthIndex[month], ExplanationFormat.Index),
-                    _ => LiveCell.Literal(0.0)
+                    4 => LiveCell.Of(month < latest ? series[month] : monthIndex[month]),
+                    _ => LiveCell.Of(0.0)
                 };
             })
         {
@@ -163,7 +163,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         int first = columns.Add(new WorkColumn
         {
             Header = lag == 8 ? "Index 8 months before" : "Index 3 months before",
-            Format = ExplanationFormat.RawDecimal,
+            Format = ExplanationFormat.Number,
             Formula = (cells, r) => Ref(cells, s.Time, r) + " + " + ItemCalculationWorkbook.Ref(cells, s.Days, r)
                 + " / " + ItemCalculationWorkbook.Ref(cells, s.DaysInMonth, r) + " * (" + ItemCalculationWorkbook.Ref(cells, s.Time, r)
                 + " - $" + ItemCalculationWorkbook.Ref(terms, terms.Index["base"]) + ")",
@@ -176,7 +176,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             second = columns.Add(new WorkColumn
             {
                 Header = "Index 2 months before",
-                Format = ExplanationFormat.RawDecimal,
+                Format = ExplanationFormat.Number,
                 Formula = (cells, r) => Ref(cells, first, r) + " - 1 / " + ItemCalculationWorkbook.Ref(cells, s.DaysInMonth, r)
                     + " * (" + ItemCalculationWorkbook.Ref(cells, first, r) + " - " + ItemCalculationWorkbook.Ref(cells, first, r) + " - 1)",
                 Value = (r, cf) => cf(r, first) - 1.0 / cf(r, s.DaysInMonth) * (cf(r, first) - cf(r, first - 1))
@@ -188,7 +188,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         int reference = columns.Add(new WorkColumn
         {
             Header = "Reference index",
-            Format = ExplanationFormat.RawDecimal,
+            Format = ExplanationFormat.Number,
             Formula = (cells, r) => lag == 3
                 ? "ROUND(" + Ref(cells, first, r) + ", 5)"
                 : Ref(cells, first, r),
@@ -202,7 +202,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         int ratio = columns.Add(new WorkColumn
         {
             Header = "Index ratio",
-            Format = ExplanationFormat.RawDecimal,
+            Format = ExplanationFormat.Number,
             Formula = (cells, r) => lag == 3
                 ? "ROUND(" + ItemCalculationWorkbook.Ref(cells, reference, r) + " / $" + ItemCalculationWorkbook.Ref(terms, terms.Index["base"]) + ", "
                     + ItemCalculationWorkbook.Ref(terms, terms.Index["ratiodecimals"]) + ")"
@@ -217,7 +217,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         int coupon = columns.Add(new WorkColumn
         {
             Header = "Coupon per 100",
-            Format = ExplanationFormat.RawDecimal,
+            Format = ExplanationFormat.Number,
             Formula = (cells, r) => roundFormula("100 * $" + ItemCalculationWorkbook.Ref(terms, terms.Index["coupon"]) + " / " + a.CouponFrequency + " * "
                 + ItemCalculationWorkbook.Ref(cells, ratio, r), ItemCalculationWorkbook.Ref(terms, terms.Index["cashdecimals"])),
             Value = (r, cf) => cash(100.0 * a.CouponRate / a.CouponFrequency * cf(r, ratio)),
@@ -230,7 +230,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         int redemption = columns.Add(new WorkColumn
         {
             Header = tips ? "Redemption per 100 (at least 100)" : "Redemption per 100",
-            Format = ExplanationFormat.RawDecimal,
+            Format = ExplanationFormat.Number,
             Formula = (cells, r) => roundFormula(tips
                 ? "MAX(100 * " + ItemCalculationWorkbook.Ref(cells, ratio, r) + ", 100)"
                 : "100 * " + ItemCalculationWorkbook.Ref(cells, ratio, r), ItemCalculationWorkbook.Ref(terms, terms.Index["cashdecimals"])),

@@ -105,7 +105,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
         var date = columns.Add(new()
         {
             Header = "Payment date",
-            Format = ExplanationFormat.Date,
+            Format = ExplanationFormat.Text,
             Date = true,
             Formula = (_, r) => RangeFormula(r, "IF(ROUND({0}, 0) = {1}, {2}, EDATE({0}, ROUND(({1} + {3}) / {5}, 0) * {4}))", months: "{0}", term: "{1}", maturity: "{2}", mod: "{3}", stride: "{4}", f: "{5}"),
             Value = (i, _) => PaymentDate(i).ToOADate(),
@@ -114,7 +114,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
         var start = columns.Add(new()
         {
             Header = "Accrual start",
-            Format = ExplanationFormat.Date,
+            Format = ExplanationFormat.Text,
             Date = true,
             Plain = _ => true,
             Formula = (_, r) => RangeFormula(r, $"MIN(EDATE({{0}}, ROUND(({{1}} + {{2}}) / {{3}}, 0) * {{4}} - {{3}} - {{2}} - {{14}}), MAX({{0}}, EDATE({{0}}, ROUND(ROUND(({{1}} + {{2}}) / {{3}}, 0) * {{4}} - {{3}} + {{2}}, 0){{15}})))", valuation: "{0}", months: "{1}", mod: "{2}", f: "{3}", stride: "{4}", date: "{11}", term: "{5}", maturity: "{6}", then: " - 1", index: "{12}", forward: ""),
@@ -124,7 +124,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
         var time = columns.Add(new()
         {
             Header = "Time (years)",
-            Format = ExplanationFormat.Formula,
+            Format = ExplanationFormat.Text,
             Formula = (_, r) => RangeFormula(r, "ROUND((YEAR({1}) - YEAR({0})) * 365 + (DAYS({1}, {0}) - {2} * (DAY({1}) - DAY({0}))) / 365 / 100, 4)", valuation: "{0}", date: "{1}", sign: "{2}"),
             Value = (i, _) => Time(i),
             Application = _ => val ? 0 : null
@@ -132,7 +132,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
         var startTime = columns.Add(new()
         {
             Header = "Accrual start (years)",
-            Format = ExplanationFormat.Formula,
+            Format = ExplanationFormat.Text,
             Plain = _ => true,
             Formula = (_, r) => RangeFormula(r, "ROUND((YEAR({0}) - YEAR({1})) * 365 + (DAYS({0}, {1}) - {2} * (DAY({0}) - DAY({1}))) / 365 / 100{3}, 4)", date: "{0}", valuation: "{1}", sign: "{2}", then: ""),
             Value = (i, _) => Years(Start(i), valuationDate),
@@ -149,7 +149,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
             // The annual default rate is converted to a per-period probability. For example, 4% a
             // year paid quarterly gives 1 − 0.96^(1/4) ≈ 1.015% a period. The probability is the
             // same for every row.
-            probability = columns.Add(new() { Header = "Default probability in the period", Format = ExplanationFormat.Probability, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "1 - POWER(1 - {0}, 1 / {1})", pd: "{0}", f: "{1}"), Value = (_, _) => DefaultProbability(1) });
+            probability = columns.Add(new() { Header = "Default probability in the period", Format = ExplanationFormat.Percent, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "1 - POWER(1 - {0}, 1 / {1})", pd: "{0}", f: "{1}"), Value = (_, _) => DefaultProbability(1) });
             defaulted = columns.Add(new() { Header = "Expected defaults", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "{0} * {1}", balance: "{0}", probability: "{1}"), Value = (i, r) => r(i, opening) * r(i, probability), Application = _ => 0 });
             // Interest, fees and PIK accrue on this performing balance when defaults are modelled,
             // and on the opening balance when they are not.
@@ -165,7 +165,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
         var rate = columns.Add(new()
         {
             Header = "Coupon rate",
-            Format = ExplanationFormat.Probability,
+            Format = ExplanationFormat.Percent,
             Plain = _ => true,
             Formula = (_, r) => RangeFormula(r, $"{{0}} + {{1}}{(a.CouponRampUp != 0 ? $" + {{2}} * MAX(0, {{3}})" : "")}", index: "{0}", margin: "{1}", step: "{2}", time: "{3}"),
             Value = (i, r) => CouponRate(i, r),
@@ -185,7 +185,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
         {
             // Survival compounds from 1 at the first payment. With a 1% period probability it is
             // 0.99, then 0.9801, and so on. The commitment fee is weighted by it.
-            if (defaults) survival = columns.Add(new() { Header = "Borrower survival to the payment", Format = ExplanationFormat.Percentage, Plain = _ => true, Formula = (i, r) => RangeFormula(r, "{0} * (1 - {1})", prior: "{0}", probability: "{1}"), Value = (i, r) => (i == 1 ? 1 : r(i - 1, survival)) * (1 - r(i, probability)) });
+            if (defaults) survival = columns.Add(new() { Header = "Borrower survival to the payment", Format = ExplanationFormat.Percent, Plain = _ => true, Formula = (i, r) => RangeFormula(r, "{0} * (1 - {1})", prior: "{0}", probability: "{1}"), Value = (i, r) => (i == 1 ? 1 : r(i - 1, survival)) * (1 - r(i, probability)) });
             var available = terms.Has("availability");
             // When an availability end date is given, the fee is kept only for periods whose
             // months fall inside the availability window.
@@ -203,7 +203,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
             // The PSA ramp grows the rate in a straight line with loan age, which is seasoning
             // plus months elapsed, and caps it at the input rate from 30 months on. The result is
             // rounded to four decimals.
-            cpr = columns.Add(new() { Header = "Annual prepayment rate", Format = ExplanationFormat.Probability, Plain = _ => true, Formula = (i, r) => psa ? RangeFormula(r, $"ROUND(MIN({{0}}, {{1}} / 30 * ({{2}} + ROUND({{3}} - {{4}} / {{5}} * IF(ROUND({{6}}, 0) = 1, 0, MOD({{7}}, {{5}})), 0))), 4)", cap: "{0}", ramp: "{1}", seasoning: "{2}", months: "{3}", start: "{4}", stride: "{5}", index: "{6}", modulo: "{7}") : RangeFormula(r, "{0}", rate: "{0}"), Value = (i, r) => AnnualPrepayment(i, r) });
+            cpr = columns.Add(new() { Header = "Annual prepayment rate", Format = ExplanationFormat.Percent, Plain = _ => true, Formula = (i, r) => psa ? RangeFormula(r, $"ROUND(MIN({{0}}, {{1}} / 30 * ({{2}} + ROUND({{3}} - {{4}} / {{5}} * IF(ROUND({{6}}, 0) = 1, 0, MOD({{7}}, {{5}})), 0))), 4)", cap: "{0}", ramp: "{1}", seasoning: "{2}", months: "{3}", start: "{4}", stride: "{5}", index: "{6}", modulo: "{7}") : RangeFormula(r, "{0}", rate: "{0}"), Value = (i, r) => AnnualPrepayment(i, r) });
             var protectedUntil = terms.Has("protection");
             // Prepayment applies to the balance left after scheduled principal. When call
             // protection is set, there is none at maturity and none before the protection ends.
@@ -212,7 +212,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
             {
                 // A penalty schedule with several bands gets a rate column per row. A single band
                 // that never ends uses the flat rate from the terms.
-                if (!flatPenalty) penaltyRate = columns.Add(new() { Header = "Prepayment penalty rate", Format = ExplanationFormat.Probability, Plain = _ => true, Application = _ => Penalty(0) });
+                if (!flatPenalty) penaltyRate = columns.Add(new() { Header = "Prepayment penalty rate", Format = ExplanationFormat.Percent, Plain = _ => true, Application = _ => Penalty(0) });
                 penaltyAmount = columns.Add(new() { Header = "Prepayment penalty", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => flatPenalty ? RangeFormula(r, $"{{0}} * {{1}}{(protectedUntil ? $" * (ROUND({{2}}, 0) <> {{3}}) * ({{4}} <= {{5}})" : "")}", prepayment: "{0}", rate: "{1}", index: "{2}", term: "{3}", protection: "{4}", valuation: "{5}") : RangeFormula(r, $"{{0}} * POWER({{1}}, 1 / {{2}}) * {{3}}{(protectedUntil ? $" * (ROUND({{4}}, 0) <> {{5}}) * ({{6}} <= {{7}})" : "")}", prepayment: "{0}", rate: "{1}", f: "{2}", index: "{3}", term: "{4}", protection: "{5}", valuation: "{6}"), Value = (i, r) => PenaltyAmount(i, r), Application = _ => 0 });
             }
         }

@@ -71,10 +71,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             new[]
             {
                 new LiveColumn("Contract term", ExplanationFormat.Text),
-                new LiveColumn("Value", ExplanationFormat.Text, numeric: true)
+                new LiveColumn("Value", ExplanationFormat.Text)
             },
             _terms.Count,
-            (i, c) => c == 0 ? LiveCell.Of(_terms[i].Label) : new LiveCell(_terms[i].Value, Format: _terms[i].Format))
+            (i, c) => c == 0 ? LiveCell.Of(_terms[i].Label) : new LiveCell(_terms[i].Value, NumberFormat: _terms[i].Format))
         {
             Note = note
         };

@@ -186,32 +186,32 @@ namespace MimeNo.Services
             var single = rows.Select((r, i) => map[i] >= 0
                 && Close(valuationRows[map[i]].Base, valuationRows[map[i]].Up, LiveTolerance)
                 && Close(valuationRows[map[i]].Base, valuationRows[map[i]].Down, LiveTolerance)).All(x => x);
-            var columns = new List<LiveColumn> { new(keys.LabelHeader), new("Time (years)", ExplanationFormat.Time), new("Currency") };
+            var columns = new List<LiveColumn> { new(keys.LabelHeader), new("Time (years)", ExplanationFormat.Years), new("Currency") };
             int[] paidColumns;
             if (single)
             {
                 // All three scenarios read the same column index, so the cell switch still
                 // resolves base, up and down to that one column.
                 paidColumns = [3, 3, 3];
-                columns.Add(new("Payment (local)", ExplanationFormat.Value));
+                columns.Add(new("Payment (local)", ExplanationFormat.Number));
             }
             else
             {
                 paidColumns = [3, 4, 5];
-                columns.Add(new("Payment, base (local)", ExplanationFormat.Value));
-                columns.Add(new("Payment, upward shock (local)", ExplanationFormat.Value));
-                columns.Add(new("Payment, downward shock (local)", ExplanationFormat.Value));
+                columns.Add(new("Payment, base (local)", ExplanationFormat.Number));
+                columns.Add(new("Payment, upward shock (local)", ExplanationFormat.Number));
+                columns.Add(new("Payment, downward shock (local)", ExplanationFormat.Number));
             }
             var fxColumn = columns.Count;
-            columns.Add(new("Exchange rate", ExplanationFormat.Fx));
+            columns.Add(new("Exchange rate", ExplanationFormat.Factor));
             var rate = columns.Count;
-            columns.Add(new("BMA base rate", ExplanationFormat.BigRate, Editable: !live));
-            columns.Add(new("BMA rate, upward shock", ExplanationFormat.BigRate, Editable: !live));
-            columns.Add(new("BMA rate, downward shock", ExplanationFormat.BigRate, Editable: !live));
+            columns.Add(new("BMA base rate", ExplanationFormat.Rate, Input: !live));
+            columns.Add(new("BMA rate, upward shock", ExplanationFormat.Rate, Input: !live));
+            columns.Add(new("BMA rate, downward shock", ExplanationFormat.Rate, Input: !live));
             var pv = columns.Count;
-            columns.Add(new("Present value, base", ExplanationFormat.Value, MoneyUnit, Total: true));
-            columns.Add(new("Present value, upward shock", ExplanationFormat.Value, MoneyUnit, Total: true));
-            columns.Add(new("Present value, downward shock", ExplanationFormat.Value, MoneyUnit, Total: true));
+            columns.Add(new("Present value, base", ExplanationFormat.Number, MoneyUnit, Sum: true));
+            columns.Add(new("Present value, upward shock", ExplanationFormat.Number, MoneyUnit, Sum: true));
+            columns.Add(new("Present value, downward shock", ExplanationFormat.Number, MoneyUnit, Sum: true));
             var plan = new SectionPlan();
             // The tables recalculate into the base value when the section has one. Otherwise they
             // recalculate into the downward value.
@@ -224,10 +224,10 @@ namespace MimeNo.Services
                     plan.Tables.Add(new LiveTable(CurveTable(BmaCurves, c), intermediate,
                         "BMA interest rate curves — " + currencies[c] + " (BMA curves)", new[]
                         {
-                            new LiveColumn("Tenor (years)", ExplanationFormat.Time, Editable: true),
-                            new LiveColumn("Base", ExplanationFormat.BigRate, Editable: true),
-                            new LiveColumn("After the upward shock", ExplanationFormat.BigRate, Editable: true),
-                            new LiveColumn("After the downward shock", ExplanationFormat.BigRate, Editable: true)
+                            new LiveColumn("Tenor (years)", ExplanationFormat.Years, Input: true),
+                            new LiveColumn("Base", ExplanationFormat.Rate, Input: true),
+                            new LiveColumn("After the upward shock", ExplanationFormat.Rate, Input: true),
+                            new LiveColumn("After the downward shock", ExplanationFormat.Rate, Input: true)
                         }, curveSet[0].Length, (i, col) => LiveCell.Of(col == 0 ? curveSet[0][i].T : curveSet[col - 1][i].R))
                     { Note = "Input: the BMA base curve and the curves after the prescribed upward and downward shocks." });
                 }
@@ -262,7 +262,7 @@ namespace MimeNo.Services
             if (recalibrated)
             {
                 table.Footers.Add(new LiveFooter("adjustment", "Calibration adjustment on the BMA curves",
-                    ExplanationFormat.Value, cells => keys.TableTotalPrefix + " (calibration) + calibration adjustment",
+                    ExplanationFormat.Number, cells => keys.TableTotalPrefix + " (calibration) + calibration adjustment",
                     bmaAdjustment, "Market value (Valuation sheet) − present value on the BMA base curve, so the base value is the market value; held fixed on the shocked curves."));
             }
             // The tail names whichever adjustment was actually added: the BMA one when

@@ -82,11 +82,11 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 new LiveColumn(keys.LabelHeader, ExplanationFormat.Text, "", false, false, false),
                 new LiveColumn("Time (years)", ExplanationFormat.Number, "", false, true, false),
                 new LiveColumn("Currency", ExplanationFormat.Text, "", false, false, false),
-                new LiveColumn("Payment (local)", ExplanationFormat.Money, "", false, true, false),
+                new LiveColumn("Payment (local)", ExplanationFormat.Amount, "", false, true, false),
                 new LiveColumn("Exchange rate", ExplanationFormat.Ratio, "", false, true, false),
                 new LiveColumn("Discount rate", ExplanationFormat.Percent, "", false, curves == null, false),
                 new LiveColumn("Discount factor", ExplanationFormat.Ratio, "", false, false, false),
-                new LiveColumn("Present value", ExplanationFormat.Money, MoneyUnit, true, false, false)
+                new LiveColumn("Present value", ExplanationFormat.Amount, MoneyUnit, true, false, false)
             ],
             rows.Count,
             RowFormula)
@@ -215,13 +215,13 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 new LiveColumn(keys.LabelHeader, ExplanationFormat.Text, "", false, false, false),
                 new LiveColumn("Time (years)", ExplanationFormat.Number, "", false, false, false),
                 new LiveColumn("Currency", ExplanationFormat.Text, "", false, false, false),
-                new LiveColumn("Payment after the upward shock (local)", ExplanationFormat.Money, "", false, false, false),
-                new LiveColumn("Payment after the downward shock (local)", ExplanationFormat.Money, "", false, false, false),
+                new LiveColumn("Payment after the upward shock (local)", ExplanationFormat.Amount, "", false, false, false),
+                new LiveColumn("Payment after the downward shock (local)", ExplanationFormat.Amount, "", false, false, false),
                 new LiveColumn("Exchange rate", ExplanationFormat.Ratio, "", false, false, false),
                 new LiveColumn("Rate, upward shock", ExplanationFormat.Percent, "", false, !live, false),
                 new LiveColumn("Rate, downward shock", ExplanationFormat.Percent, "", false, !live, false),
-                new LiveColumn("Present value, upward shock", ExplanationFormat.Money, MoneyUnit, true, false, false),
-                new LiveColumn("Present value, downward shock", ExplanationFormat.Money, MoneyUnit, true, false, false)
+                new LiveColumn("Present value, upward shock", ExplanationFormat.Amount, MoneyUnit, true, false, false),
+                new LiveColumn("Present value, downward shock", ExplanationFormat.Amount, MoneyUnit, true, false, false)
             ],
             rows.Count,
             RowFormula)

@@ -54,8 +54,8 @@ namespace MimeNo.Services
                     $"Market swap curve — {currency}, base (Interest curves tab)",
                     new[]
                     {
-                        new LiveColumn("Tenor (years)", Formatting.Number, "", locked: true),
-                        new LiveColumn("Market swap rate", Formatting.Rate, "", locked: true)
+                        new LiveColumn("Tenor (years)", Formatting.Number, "", Input: true),
+                        new LiveColumn("Market swap rate", Formatting.Rate, "", Input: true)
                     },
                     swap.Length,
                     (i, c) => LiveCell.Of(c == 0 ? swap[i].Tenor : swap[i].Rate))
@@ -93,25 +93,25 @@ namespace MimeNo.Services
             var upColumn = shockUp == null ? -1 : (downColumn >= 0 ? downColumn : 9) + 1;
             var columns = new List<LiveColumn>
             {
-                new LiveColumn("Payment", Formatting.Integer, ""),
+                new LiveColumn("Payment", Formatting.Count, ""),
                 new LiveColumn("Time (years)", Formatting.Number, "", false, workings == null),
-                new LiveColumn("Payment", Formatting.Money, currency, false, workings == null),
+                new LiveColumn("Payment", Formatting.Amount, currency, false, workings == null),
                 new LiveColumn("Market swap rate", Formatting.Rate, "", false, !swapLive),
                 new LiveColumn("Discount rate", Formatting.Rate, ""),
                 new LiveColumn("Discount factor", Formatting.Factor, ""),
-                new LiveColumn("Present value", Formatting.Money, currency, total: true),
-                new LiveColumn("Present value at the yield", Formatting.Money, currency, total: true),
-                new LiveColumn("Time × present value at the yield", Formatting.Money, currency, total: true),
-                new LiveColumn("Time × present value", Formatting.Money, currency, total: true)
+                new LiveColumn("Present value", Formatting.Amount, currency, Sum: true),
+                new LiveColumn("Present value at the yield", Formatting.Amount, currency, Sum: true),
+                new LiveColumn("Time × present value at the yield", Formatting.Amount, currency, Sum: true),
+                new LiveColumn("Time × present value", Formatting.Amount, currency, Sum: true)
             };
             if (downColumn >= 0)
             {
-                columns.Add(new LiveColumn("Payment after the shift down", Formatting.Money, currency, locked: true));
+                columns.Add(new LiveColumn("Payment after the shift down", Formatting.Amount, currency, Input: true));
             }
 
             if (upColumn >= 0)
             {
-                columns.Add(new LiveColumn("Payment after the shift up", Formatting.Money, currency, locked: true));
+                columns.Add(new LiveColumn("Payment after the shift up", Formatting.Amount, currency, Input: true));
             }
 
             var table = new LiveTable(ValuationCashflows, "val.cf.total",
@@ -169,7 +169,7 @@ namespace MimeNo.Services
             // both.
             if (yield is { } y2 && double.IsFinite(y2) && section.Find("val.a.target") != null)
             {
-                table.Footers.Add(new LiveFooter("yieldcheck", "Value at the yield − market value", Formatting.Money,
+                table.Footers.Add(new LiveFooter("yieldcheck", "Value at the yield − market value", Formatting.Amount,
                     r => Join(r.Total(ValuationCashflows, 7), r.Step("val.a.target"), (a, b) => a + "-" + b),
                     note: "Close to zero: the yield is the single rate at which the payments are worth the market value."));
             }
@@ -297,10 +297,10 @@ namespace MimeNo.Services
                     $"Solvency II risk-free curves — {local} ({(generated ? "shocks generated from the base curve" : "S2Curves tab")})",
                     new[]
                     {
-                        new LiveColumn("Tenor (years)", Formatting.Number, "", locked: true),
-                        new LiveColumn("Risk-free rate, base", Formatting.Rate, "", locked: true),
-                        new LiveColumn("After the upward shock", Formatting.Rate, "", locked: true),
-                        new LiveColumn("After the downward shock", Formatting.Rate, "", locked: true)
+                        new LiveColumn("Tenor (years)", Formatting.Number, "", Input: true),
+                        new LiveColumn("Risk-free rate, base", Formatting.Rate, "", Input: true),
+                        new LiveColumn("After the upward shock", Formatting.Rate, "", Input: true),
+                        new LiveColumn("After the downward shock", Formatting.Rate, "", Input: true)
                     },
                     basechurve.Length,
                     (i, c) =>
@@ -323,18 +323,18 @@ namespace MimeNo.Services
                     "Each payment revalued on the shocked curves",
                     new[]
                     {
-                        new LiveColumn("Payment", Formatting.Integer, ""),
+                        new LiveColumn("Payment", Formatting.Count, ""),
                         new LiveColumn("Time (years)", Formatting.Number, ""),
-                        new LiveColumn("Payment after the upward shock", Formatting.Money, local),
-                        new LiveColumn("Payment after the downward shock", Formatting.Money, local),
+                        new LiveColumn("Payment after the upward shock", Formatting.Amount, local),
+                        new LiveColumn("Payment after the downward shock", Formatting.Amount, local),
                         new LiveColumn("Market swap rate", Formatting.Rate, ""),
                         new LiveColumn("Risk-free rate, base", Formatting.Rate, ""),
                         new LiveColumn("Risk-free rate, upward shock", Formatting.Rate, ""),
                         new LiveColumn("Risk-free rate, downward shock", Formatting.Rate, ""),
                         new LiveColumn("Discount rate, upward shock", Formatting.Rate, ""),
                         new LiveColumn("Discount rate, downward shock", Formatting.Rate, ""),
-                        new LiveColumn("Present value, upward shock", Formatting.Money, local, total: true),
-                        new LiveColumn("Present value, downward shock", Formatting.Money, local, total: true)
+                        new LiveColumn("Present value, upward shock", Formatting.Amount, local, Sum: true),
+                        new LiveColumn("Present value, downward shock", Formatting.Amount, local, Sum: true)
                     },
                     rows.Count,
                     (i, c) =>

@@ -45,7 +45,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         AddTvog(terms, l);
 
         var columns = new WorkColumns();
-        var number = columns.Add(new() { Header = "Payment", Format = ExplanationFormat.Integer, Plain = _ => true, Value = (r, _) => r + 1.0 });
+        var number = columns.Add(new() { Header = "Payment", Format = ExplanationFormat.Count, Plain = _ => true, Value = (r, _) => r + 1.0 });
         var time = columns.Add(new() { Header = "Time (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"={c(number, r)}/$c$1", Value = (r, a) => CashflowGenerator.RunoffTime(r + 1, f), Application = r => TimeAtRow(r, rows) });
         // The first payment carries no escalation or run-off. Elapsed years count from it and
         // never go below zero.
@@ -140,7 +140,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         AddTvog(terms, l);
 
         var columns = new WorkColumns();
-        var number = columns.Add(new() { Header = "Period", Format = ExplanationFormat.Integer, Plain = _ => true, Value = (r, _) => r + 1.0 });
+        var number = columns.Add(new() { Header = "Period", Format = ExplanationFormat.Count, Plain = _ => true, Value = (r, _) => r + 1.0 });
         var start = columns.Add(new() { Header = "Start (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"=({c(number, r)}-1)/frequency", Value = (r, a) => points[r].StartYears });
         var end = columns.Add(new() { Header = "End (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"={c(start, r)}+1/frequency", Value = (r, a) => points[r].EndYears, Application = r => TimeAtRow(r, n) });
         var closing = -1;
@@ -220,7 +220,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // rho = (1 - run-off rate)^(1 ÷ payments a year): the share of the outstanding budget still unpaid a period after a payment. Claims paid in a period = budget × (1 - rho) × rho^(period - 1) ÷ (1 - rho^periods) — a geometric series, the whole budget spent by the horizon.
         var rho = Math.Pow(1.0 - p.ClaimsRunoffRate, dt);
         var columns = new WorkColumns();
-        var number = columns.Add(new() { Header = "Period", Format = ExplanationFormat.Integer, Plain = _ => true, Value = (r, _) => r + 1.0 });
+        var number = columns.Add(new() { Header = "Period", Format = ExplanationFormat.Count, Plain = _ => true, Value = (r, _) => r + 1.0 });
         var start = columns.Add(new() { Header = "Start (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"=({c(number, r)}-1)/frequency", Value = (r, a) => points[r].StartYears });
         var end = columns.Add(new() { Header = "End (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"={c(start, r)}+1/frequency", Value = (r, a) => points[r].EndYears, Application = r => TimeAtRow(r, rows) });
         var closing = -1;

@@ -176,7 +176,7 @@ public static partial class TptWorkbookAdapter
     /// 1 x" match but "10" does not.
     /// </summary>
     private static bool IsBusinessSpecific(TptLine l) => Regex.IsMatch(Text(l.Get("type1_pe_eligibility")), @"^\s*1(?![0-9])");
-    private static FieldDefinition F(string codes,params string[] aliases)=>new(codes.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries),aliases);
+    private static FieldDefinition Field(string codes,params string[] aliases)=>new(codes.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries),aliases);
     /// <summary>
     /// The opposite leg takes the reverse direction, a notional of 1e-8 with zero rate, margin and
     /// index, and swaps fixed for floating while principal legs stay principal.
