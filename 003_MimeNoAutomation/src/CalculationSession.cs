@@ -1425,7 +1425,7 @@ public sealed class CalculationSession
     }
 
     /// <summary>Export the matrix of asset cash flows over time.</summary>
-    public void ExportAssetCashflowMatrix(string path, AssetCashflowExportFrequency frequency = AssetCashflowExportFrequency.Annual, AssetCashflowAmountBasis amountBasis = AssetCashflowAmountBasis.Nominal)
+    public void ExportAssetCashflowMatrix(string path, AssetCashflowExportFrequency frequency = AssetCashflowExportFrequency.Yearly, AssetCashflowAmountBasis amountBasis = AssetCashflowAmountBasis.LocalCurrency)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
 
