@@ -239,9 +239,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         page.Gap();
         page.Section("Portfolio context — not item charges", "Measure", "Value", "Unit");
         // Market and Credit are always listed. Life, NonLife and Catastrophe appear only for
-        // liability items. A module amount is shown only when its status is Available.
+        // liability items. A module amount is shown only when its status is Complete.
         foreach (var m in Ics.Modules.Where(x => Same(x.Key, "Market") || Same(x.Key, "Credit") || (Liability is not null && (Same(x.Key, "Life") || Same(x.Key, "NonLife") || Same(x.Key, "Catastrophe")))))
-            page.Metric("Portfolio " + m.Label, m.Status == IcsCalculationStatus.Available ? m.Amount : null, MoneyUnit,
+            page.Metric("Portfolio " + m.Label, m.Status == IcsCalculationStatus.Complete ? m.Amount : null, MoneyUnit,
                 Coverage(m.Status, m.Method, m.Source, (m.UsesSuppliedTotal ? "Supplied total replaces the calculated module result; item changes do not update it. " : "Calculated module result. ") + m.Note));
         // The label says "indicative" only when there is no effective ratio but an indicative one
         // exists.

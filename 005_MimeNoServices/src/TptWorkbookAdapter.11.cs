@@ -15,15 +15,16 @@ namespace MimeNo.Services
         internal static List<(LegPlan First, LegPlan Second)> MergeAndPairLegs(
             IEnumerable<LegPlan> legs, bool sameCurrencyFirst, Func<DerivativeLeg, double>? size = null)
         {
-            var measure = size ?? (g => Math.Abs(g.FaceValue));
-            // Legs that agree on counterparty group, currency, type, term and share are one
+            var measure = size ?? (g => Math.Abs(g.Notional));
+            // Legs that agree on direction, currency, rate type, frequency, index and rate are one
             // exposure. They are merged before pairing so a duplicate is not paired as a separate
             // swap.
-            var merged = legs.GroupBy(g => (g.CounterpartyGroup, g.Currency, g.Type, g.Term, g.Share)).Select(g => g.MergeDuplicates()).ToList();
-            // Breakeven separates the two pairing sides. Each side is sorted largest first by the
-            // measure, so the loop below pairs the largest remaining on each side.
-            var financings = merged.Where(g => !Breakeven(g)).OrderByDescending(g => measure(g)).ToList();
-            var unpaired = merged.Where(Breakeven).OrderByDescending(g => measure(g)).ToList();
+            var merged = legs.GroupBy(g => (g.Leg.Direction, g.Leg.Currency, g.Leg.RateType, g.Leg.PaymentFrequency, g.Leg.IndexName, g.Leg.InflationIndexType, g.Leg.FixedRate, g.Leg.FloatingMargin)).Select(g => g.MergeDuplicates()).ToList();
+            // The direction separates the two pairing sides, receive legs first. Each side is
+            // sorted largest first by the measure, so the loop below pairs the largest remaining
+            // on each side.
+            var financings = merged.Where(g => g.Leg.Direction != "Pay").OrderByDescending(g => measure(g.Leg)).ToList();
+            var unpaired = merged.Where(g => g.Leg.Direction == "Pay").OrderByDescending(g => measure(g.Leg)).ToList();
             var pairs = new List<(LegPlan First, LegPlan Second)>();
 
             // Same-currency partners pair first when asked; the remaining legs pair by magnitude.
@@ -35,7 +36,7 @@ namespace MimeNo.Services
                 {
                     // The first match is the largest eligible partner, because the unpaired list
                     // is already sorted descending.
-                    var partner = unpaired.FirstOrDefault(r => PartnerOf(financing, r));
+                    var partner = unpaired.FirstOrDefault(r => r.Leg.Currency.Equals(financing.Leg.Currency, StringComparison.OrdinalIgnoreCase));
                     if (partner == null)
                     {
                         continue;
@@ -54,20 +55,38 @@ namespace MimeNo.Services
                 unpaired.RemoveAt(0);
             }
 
-            // A single residual leg keeps its partner unknown rather than inventing a floating leg to pair it with.
+            // A residual leg is paired with a zero-notional counter leg, which adds no cash flow of its own.
             foreach (var leg in financings)
             {
                 // Residual legs go first or second according to their side, so every pair keeps
                 // the financing leg first.
-                pairs.Add((leg, Absent(leg)));
+                pairs.Add((leg, CurveShiftLeg(leg)));
             }
 
             foreach (var leg in unpaired)
             {
-                pairs.Add((Absent(leg), leg));
+                pairs.Add((CurveShiftLeg(leg), leg));
             }
 
             return pairs;
+        }
+
+        /// <summary>
+        /// One leg for legs that repeat each other: their disclosed notionals summed (a leg with no
+        /// notional of its own carries the contract's, so those are not added up) over all their rows.
+        /// </summary>
+        internal static LegPlan MergeDuplicates(this IEnumerable<LegPlan> legs)
+        {
+            var list = legs.ToList();
+            if (list.Count == 1)
+            {
+                return list[0];
+            }
+
+            var disclosed = list.Where(x => x.NotionalDisclosed).ToList();
+            var notional = disclosed.Count > 0 ? disclosed.Sum(x => x.Leg.Notional) : list.Max(x => x.Leg.Notional);
+            return new LegPlan(list[0].Leg with { Notional = notional },
+                list.SelectMany(x => x.SourceRows).Distinct().ToList(), disclosed.Count > 0);
         }
 
         internal static string PairType(string groupType, DerivativeLeg first, DerivativeLeg second)
@@ -117,7 +136,7 @@ namespace MimeNo.Services
             var calibrationWarnings = new List<string>();
             // A malformed converted workbook must not abort the calibration: the caller already holds the converted model,
             // so the instruments keep their proxy volatilities and the warning says why they were not calibrated.
-            AnalysisRun run;
+            RunModel run;
             try
             {
                 // Calibration prices the workbook as read back. Terms written during conversion
@@ -194,7 +213,7 @@ namespace MimeNo.Services
                     {
                         // An undisclosed strike is calibrated along with the volatility: the forward swap rate is taken as
                         // the at-the-money strike. A non-positive forward is calibrated with the normal volatility.
-                        var forward = BroaderDerivativeValuation.ForwardSwapRate(run, derivative, baseCurves);
+                        var forward = BroaderDerivativeValuation.ForwardSwapRate(run, derivative, baseCurves, CurveScenario.Base);
                         // A forward at or below 1e-6 forces the normal volatility. A lognormal
                         // price needs a positive strike and forward, and for a lognormal
                         // volatility type the strike is floored at 1e-6 below.
@@ -244,10 +263,8 @@ namespace MimeNo.Services
 
                 double Price()
                 {
-                    var result = BroaderDerivativeValuation.PriceAtScenario(run, derivative, baseCurves, 0);
-                    // The first populated result among swaption, cap and annuity is the price; a
-                    // result with none of them prices as 0. This price includes the FRA.
-                    return result.EuropeanSwaption ?? result.Cap ?? result.Annuity ?? 0;
+                    // The model value on the base curves; this price includes the FRA.
+                    return BroaderDerivativeValuation.RevalueBase(run, derivative, baseCurves);
                 }
 
                 // Each candidate volatility is written onto the shared terms before pricing. After

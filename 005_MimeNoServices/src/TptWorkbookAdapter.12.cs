@@ -425,16 +425,16 @@ public static partial class TptWorkbookAdapter
                 var portfolioRates = FxMedians(portfolio.Lines.Where(l => !l.IsLookThrough), portfolioCcy);
                 if (portfolioRates.TryGetValue(fundCcy, out var viaPortfolio))
                 {
-                    source = $"; {fundCcy}/{portfolioCcy} {viaPortfolio.Median:N6} from the portfolio report";
-                    return viaPortfolio.Median;
+                    source = $"; {fundCcy}/{portfolioCcy} {viaPortfolio.Rate:N6} from the portfolio report";
+                    return viaPortfolio.Rate;
                 }
                 var fundRates = FxMedians(fund.Lines, fundCcy);
                 // The fund report quotes the portfolio currency per fund unit the other way round,
                 // so its median is inverted. A zero median is skipped to avoid dividing by zero.
-                if (fundRates.TryGetValue(portfolioCcy, out var viaFund) && viaFund.Median > 0)
+                if (fundRates.TryGetValue(portfolioCcy, out var viaFund) && viaFund.Rate > 0)
                 {
-                    source = $"; {fundCcy}/{portfolioCcy} {1 / viaFund.Median:N6} from the fund report";
-                    return 1 / viaFund.Median;
+                    source = $"; {fundCcy}/{portfolioCcy} {1 / viaFund.Rate:N6} from the fund report";
+                    return 1 / viaFund.Rate;
                 }
                 ciu.Warnings.Add($"No {fundCcy}/{portfolioCcy} rate could be inferred for the fund report {Path.GetFileName(fund.SourcePath)}; 1.0 was used for the holdings' local amounts. The look-through weights do not depend on it.");
                 return 1;

@@ -114,8 +114,10 @@ public static partial class TptWorkbookAdapter
         // workbook path can find or add the SCR columns; empty header cells are skipped.
         for(var columnIndex=0;columnIndex<header.Count;columnIndex++)if(header[columnIndex].Length>0)sheet.Cell(1,columnIndex+1).Value=header[columnIndex];
         var resolver=new HeaderResolver(sheet,1,Fields);
-        var columns=ScrFieldHeaders.Select(item=>resolver.Require(false,new[]{item.Code},new[]{item.Header})).ToArray();
-        var completeColumn=resolver.Require(false,new[]{"complete_scr_delivery"},new[]{CompleteScrHeader});
+        var columns=ScrFieldHeaders.Select(item=>resolver.Require(false,new[]{item.Code},new[]{item.Header})-1).ToArray();
+        var completeColumn=resolver.Require(false,new[]{"complete_scr_delivery"},new[]{CompleteScrHeader})-1;
+        // The resolver's sheet columns are 1-based; a column it added joins the header record.
+        for(var c=0;c<sheet.Row(1).LastCellUsed()!.Address.ColumnNumber;c++){if(c==header.Count)header.Add(string.Empty);if(header[c].Length==0)header[c]=sheet.Cell(1,c+1).GetString();}
         foreach(var (row,weights) in weightsByRow)
         {
             // Rows at or above the header, or beyond the records read, are ignored instead of
@@ -182,5 +184,5 @@ public static partial class TptWorkbookAdapter
     /// index, and swaps fixed for floating while principal legs stay principal.
     /// </summary>
     internal static LegPlan CurveShiftLeg(LegPlan leg)=>new(leg.Leg with {Direction=leg.Leg.Direction=="Receive"?"Pay":"Receive",Notional=1e-8,RateType=leg.Leg.RateType=="Fixed"?"Floating":leg.Leg.RateType=="Principal"?"Principal":"Fixed",FixedRate=0,FloatingMargin=0,IndexName=""},Array.Empty<int>(),true);
-    private static string ContractText(TptReport r)=>Text(r.Portfolio.GetValueOrDefault("portfolio_id")).Trim();
+    private static string ReportId(TptReport r)=>Text(r.Portfolio.GetValueOrDefault("portfolio_id")).Trim();
 }

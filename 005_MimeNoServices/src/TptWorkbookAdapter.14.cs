@@ -52,6 +52,27 @@ public static partial class TptWorkbookAdapter
         public int? ColumnOf(string field) => Column(field);
 
         /// <summary>
+        /// The column of the first of <paramref name="fields"/> the header holds. A missing one
+        /// throws when <paramref name="mustExist"/>; otherwise it is added after the last header
+        /// cell under the first of <paramref name="headers"/>.
+        /// </summary>
+        public int Require(bool mustExist, IReadOnlyList<string> fields, IReadOnlyList<string> headers)
+        {
+            foreach (string field in fields)
+                if (Column(field) is int found)
+                    return found;
+            if (mustExist)
+                throw new InvalidDataException($"The TPT report has no column {headers[0]}.");
+
+            int column = (_sheet.Row(_headerRow).LastCellUsed()?.Address.ColumnNumber ?? 0) + 1;
+            _sheet.Cell(_headerRow, column).Value = headers[0];
+            _columns.Add(new HeaderColumn(column, headers[0], HeaderCode(headers[0]), Normalise(headers[0])));
+            foreach (string field in fields)
+                _cache[field] = column;
+            return column;
+        }
+
+        /// <summary>
         /// Returns null both for an unresolved field and for an empty cell; otherwise the cell's
         /// typed value, with anything else returned as text.
         /// </summary>

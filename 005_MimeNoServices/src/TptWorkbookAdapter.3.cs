@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Xml;
 using ClosedXML.Excel;
+using MimeNo.Models;
 
 namespace MimeNo.Services;
 

@@ -28,6 +28,20 @@ public static partial class TptWorkbookAdapter
         var a = first.Direction; var b = second.Direction; if (a == b) b = a == "Receive" ? "Pay" : "Receive"; return (CurrencyLeg(first, a, principalOnly), CurrencyLeg(second, b, principalOnly));
     }
     /// <summary>
+    /// The notional of a currency contract's undisclosed second leg: what the contract's reported
+    /// value leaves of the first leg (receiving it, value = first − second; paying it, value =
+    /// second − first), in the second currency at the report's rates to the reporting currency (1
+    /// where a rate is missing). A reported value that leaves nothing takes the legs as equal in
+    /// value.
+    /// </summary>
+    static double LotResidual(TptDerivativeGroup group, CurrencyLegCandidate first, string currency, IReadOnlyDictionary<string, double>? fxRates)
+    {
+        double Rate(string c) => fxRates != null && fxRates.TryGetValue(c, out var rate) && rate > 0 ? rate : 1d;
+        var value = first.Notional * Rate(first.Currency);
+        var residual = first.Direction == "Receive" ? value - group.ReportingMtm : value + group.ReportingMtm;
+        return Math.Max((residual > 0 ? residual : value) / Rate(currency), 1e-8);
+    }
+    /// <summary>
     /// Lines are grouped by position currency, ignoring case, and a blank currency falls into the
     /// reporting currency. Groups are ordered by notional, largest first, so candidate 0 is the
     /// dominant leg.

@@ -300,15 +300,23 @@ public static partial class TptWorkbookAdapter
     {
         var keyColumn = header.Find("Setting");
         var valueColumn = header.Find("Value");
-        // A sheet without Setting or Value columns, or without a Regime row, is read as Solvency
-        // II.
-        if (keyColumn is null || valueColumn is null) return Regime.Solvency2;
+        // A sheet without Setting or Value columns, or without a Regime row, is read on the UK
+        // basis, as an empty Regime setting is.
+        if (keyColumn is null || valueColumn is null) return Regime.UK;
         var lastRow = sheet.LastRowUsed()?.RowNumber() ?? header.Row;
         for (var row = header.Row + 1; row <= lastRow; row++)
             if (Text(sheet.Cell(row, keyColumn.Value).Value).Equals("Regime", StringComparison.OrdinalIgnoreCase))
                 return RegimeSetting(sheet.Cell(row, valueColumn.Value).Value);
-        return Regime.Solvency2;
+        return Regime.UK;
     }
+
+    /// <summary>
+    /// The currencies a line's contract is in: its position currency and, for a derivative or a
+    /// fund, its underlying's (blank when not reported).
+    /// </summary>
+    private static IEnumerable<string> ContractCurrencies(TptLine line) => line.Action == "Excluded"
+        ? []
+        : [Currency(Text(line.Get("position_currency")), string.Empty), Currency(Text(line.Get("underlying_currency")), string.Empty)];
 
     private static Dictionary<string, double> InferFxRates(TptReport report)
     {
@@ -324,8 +332,8 @@ public static partial class TptWorkbookAdapter
         {
             result[item.Key] = item.Value.Rate;
             // Dispersion above 5 % only warns; the median is still used.
-            if (item.Value.Dispersion > 0.05) report.Warnings.Add(
-                $"{item.Key}/{report.ReportingCurrency} inferred FX observations vary by {item.Value.Dispersion:P1}; the exposure-weighted median {item.Value.Rate:N8} was used.");
+            if (item.Value.Spread > 0.05) report.Warnings.Add(
+                $"{item.Key}/{report.ReportingCurrency} inferred FX observations vary by {item.Value.Spread:P1}; the exposure-weighted median {item.Value.Rate:N8} was used.");
         }
         // A currency without an observed rate falls back to the template's own FX table,
         // and failing that to 1.0 with a warning.

@@ -152,7 +152,7 @@ public static partial class TptWorkbookAdapter
                 string.Join("; ", group.Lines.Select(x => Currency(Text(x.Get("position_currency")), report.ReportingCurrency)).Distinct(StringComparer.OrdinalIgnoreCase)),
                 string.Join("; ", group.Lines.Select(x => NormaliseRateType(Text(x.Get("interest_rate_type")))).Distinct(StringComparer.OrdinalIgnoreCase)),
                 string.Join("; ", group.Lines.Select(x => Text(x.Get("interest_index_name"))).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase)),
-                string.Join("; ", group.Lines.Select(x => Frequency(x.Get("coupon_frequency"))).Distinct()),
+                string.Join("; ", group.Lines.Select(x => Frequency(x.Get("coupon_frequency"), 2)).Distinct()),
                 string.Join("; ", group.Lines.Select(x => Text(x.Get("underlying_name"))).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase)),
                 string.Join(" | ", group.Warnings), string.Join(" | ", group.Notes)
             ];

@@ -415,7 +415,7 @@ public static partial class TptWorkbookAdapter
             null => string.Empty,
             DateTime d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             DateTimeOffset d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            _ => Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty
+            _ => System.Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty
         };
 
     private static string Currency(string value, string fallback)

@@ -213,13 +213,13 @@ public static partial class TptWorkbookAdapter
     private static void AssessType1PrivateEquity(TptReport report)
     {
         foreach (var portfolio in report.Lines
-                     .Where(l => l.Action == "Asset" && l.Family == '3' && biz(l))
+                     .Where(l => l.Action == "Asset" && l.Family == '3' && IsBusinessSpecific(l))
                      .GroupBy(l => l.FundId, StringComparer.OrdinalIgnoreCase))
         {
             var eligible = portfolio.ToList();
             // Art 168a is tested per portfolio: lines are grouped by FundId, case-insensitively,
             // so an empty FundId forms a group of its own. Only asset lines of CIC family 3 that
-            // pass biz are counted.
+            // field 134 marks eligible are counted.
             var rates = eligible.Where(l => !TryNumber(l.Get("type1_pe_beta"), out _)).ToList();
             // If any eligible line lacks a numeric beta, the whole portfolio keeps its listing
             // class. Each line of the group gets the same warning, and no weighted average is
