@@ -15,19 +15,25 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var rows = Payments(liability.Rows);
         if (rows.Count == 0 || section.Find("val.cf.total") == null)
             return null;
-        var type = liability.UseVa ? CurveType.RiskFreeRateWithVa : CurveType.RiskFreeRate;
+        var type = liability.UseVa ? CurveType.RFRVA : CurveType.RFR;
         var nodes = NodesFor(CurveNodes(type, CurveScenario.Base), rows.Max(r => r.TimeYears));
-        // The sheet is built only when this is true. The curve must have nodes, every row must be
-        // a payment to a person, and the row present values must add up to the model's base best
+        // A payment at time 0 or earlier adds the sentence saying that payment is not discounted.
+        var atZero = rows.Any(r => r.TimeYears <= 0);
+        // The sheet is built only when this is true. The curve must have nodes, every row's rate,
+        // discount factor and present value must follow from the curve (a payment at time 0 or
+        // earlier undiscounted), and the row present values must add up to the model's base best
         // estimate to within 1e-9. Otherwise the formulas would show a figure other than the
         // model's own, so the section keeps its plain steps.
-        if (nodes.Length == 0 || !rows.All(r => IsPaymentPerson(r.IncomeCategory))
+        bool Holds(LiabilityValuationRow r) => r.TimeYears <= 0
+            ? r.BaseDiscountRate == 0 && r.BaseDiscountFactor == 1 && Close(r.CalibratedCashflow, r.BasePv, ContractFloor)
+            : Close(Interpolate(nodes, r.TimeYears), r.BaseDiscountRate, LiveTolerance)
+                && Close(LiabilityFactor(r.BaseDiscountRate, r.TimeYears), r.BaseDiscountFactor, LiveTolerance)
+                && Close(r.CalibratedCashflow * r.BaseDiscountFactor, r.BasePv, ContractFloor);
+        if (nodes.Length == 0 || !rows.All(Holds)
             || !Close(rows.Sum(r => r.BasePv), liability.ModelBaseBel, 1e-9))
             return null;
 
         var plan = new SectionPlan();
-        // A payment at time 0 or earlier adds the sentence saying that payment is not discounted.
-        var atZero = rows.Any(r => r.TimeYears <= 0);
         // A blank currency falls back to MoneyUnit. Any other currency is trimmed and upper-cased
         // for the headings.
         var unit = string.IsNullOrWhiteSpace(_currency) ? MoneyUnit : _currency.Trim().ToUpperInvariant();
@@ -40,9 +46,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             $"Solvency II {titleCurve} — {unit}, base (Interest curves tab)",
             new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, Input: true),
                     new LiveColumn("Discount rate", ExplanationFormat.Percent, Input: true) },
-            nodes.Length, (r, c) => c == 0
-                ? LiveCell.Value(nodes[r].time, "0.##########")
-                : LiveCell.Value(nodes[r].rate, "0.0000%")) {
+            nodes.Length, (r, c) => LiveCell.Of(c == 0 ? nodes[r].Tenor : nodes[r].Rate)) {
             Note = "Input: the curve the payments are discounted at; a payment between two tenors "
                    + "takes the straight-line rate between them, and the end rates beyond the ends.",
         });
@@ -55,13 +59,27 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                     new LiveColumn("Discount factor", ExplanationFormat.Factor),
                     new LiveColumn("Present value", ExplanationFormat.Amount, unit, true),
                     new LiveColumn("Time × present value", ExplanationFormat.Amount, unit, true) },
-            rows.Count, (r, c) => c switch {
-                0 => LiveCell.Value(r + 1.0, "0"),
-                1 => Input(rows[r].TimeYears, "0.##########", workings?.RowOf[r]),
-                2 => Input(rows[r].BasePayment, "#,##0.##;(#,##0.##);0", workings?.RowOf[r]),
-                5 => LiveCell.Value(rows[r].BasePv, "#,##0.##;(#,##0.##);0"),
-                6 => LiveCell.Value(rows[r].BasePv * rows[r].TimeYears, "#,##0.##;(#,##0.##);0"),
-                _ => null,
+            rows.Count, (i, c) =>
+            {
+                var row = rows[i];
+                string? Cell(LiveCells x, int column) => x.Cell(ValuationCashflows, i, column);
+                // Times and payments link to the workings where a row of them holds the payment;
+                // the time-value-of-options line, added at time 0, to its term.
+                return c switch
+                {
+                    0 => LiveCell.Of(i + 1d),
+                    1 => workings is null || workings.RowOf[i] < 0 ? LiveCell.Of(row.TimeYears)
+                        : LiveCell.Calc(x => W(x, workings.RowOf[i], workings.TimeColumn), row.TimeYears),
+                    2 => workings is null ? LiveCell.Of(row.CalibratedCashflow)
+                        : workings.RowOf[i] < 0
+                            ? LiveCell.Calc(x => workings.Terms?.Cell(x, "tvog"), row.CalibratedCashflow)
+                            : LiveCell.Calc(x => W(x, workings.RowOf[i], workings.PaymentColumn), row.CalibratedCashflow),
+                    3 => LiveCell.Calc(x => LiabilityRateFormula(x, LiabilityCurve, 1, nodes.Length, Cell(x, 1), atZero), row.BaseDiscountRate),
+                    4 => LiveCell.Calc(x => Join(Cell(x, 3), Cell(x, 1), (a, b) => $"1/(1+{a})^{b}"), row.BaseDiscountFactor),
+                    5 => LiveCell.Calc(x => Join(Cell(x, 2), Cell(x, 4), (a, b) => $"{a}*{b}"), row.BasePv),
+                    6 => LiveCell.Calc(x => Join(Cell(x, 1), Cell(x, 5), (a, b) => $"{a}*{b}")),
+                    _ => LiveCell.Of(null),
+                };
             }) {
             // When workings exist, the note names their basis instead of calling the payments
             // inputs.
@@ -115,18 +133,28 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         if (section.Find("alvirio.l.ir.up.local") is not { IsInput: true }
             || section.Find("alvirio.l.ir.down.local") is not { IsInput: true })
             return null;
-        var liabilityType = liability.UseVa ? CurveType.RiskFreeRateWithVa : CurveType.RiskFreeRate;
+        var liabilityType = liability.UseVa ? CurveType.RFRVA : CurveType.RFR;
         var last = rows.Max(r => r.TimeYears);
-        var nodes = new[] { CurveScenario.Base, CurveScenario.UpwardShock, CurveScenario.DownwardShock }
+        var nodes = new[] { CurveScenario.Base, CurveScenario.Up, CurveScenario.Down }
             .Select(s => NodesFor(CurveNodes(liabilityType, s), last)).ToArray();
         // The tenor column is taken from the base curve alone. Row r of each shocked curve is
         // shown against the base tenor in row r, so all three node lists must have the same
-        // length.
-        if (nodes[0].Length == 0 || nodes.Any(n => n.Length != nodes[0].Length))
+        // length and tenors.
+        if (nodes[0].Length == 0 || nodes.Any(n => n.Length != nodes[0].Length
+                || n.Select((p, i) => Close(p.Tenor, nodes[0][i].Tenor, LiveTolerance)).Any(same => !same)))
             return null;
-        // The shocked sums must match the model's local up and down results to within
-        // WorkTolerance. This is a looser test than the 1e-9 used for the base value.
-        if (!rows.All(r => IsPaymentPerson(r.IncomeCategory))
+        // Each shocked rate and present value must follow from the shocked curves (a payment at
+        // time 0 or earlier undiscounted), and the shocked sums must match the model's local up
+        // and down results to within WorkTolerance. This is a looser test than the 1e-9 used for
+        // the base value.
+        bool Holds(LiabilityValuationRow r) => r.TimeYears <= 0
+            ? r.UpDiscountRate == 0 && r.DownDiscountRate == 0
+                && Close(r.UpCashflow, r.UpPv, ContractFloor) && Close(r.DownCashflow, r.DownPv, ContractFloor)
+            : Close(Interpolate(nodes[1], r.TimeYears), r.UpDiscountRate, LiveTolerance)
+                && Close(Interpolate(nodes[2], r.TimeYears), r.DownDiscountRate, LiveTolerance)
+                && Close(r.UpCashflow * LiabilityFactor(r.UpDiscountRate, r.TimeYears), r.UpPv, ContractFloor)
+                && Close(r.DownCashflow * LiabilityFactor(r.DownDiscountRate, r.TimeYears), r.DownPv, ContractFloor);
+        if (!rows.All(Holds)
             || !Close(rows.Sum(r => r.UpPv), liability.Result.LocalInterestUpBel, WorkTolerance)
             || !Close(rows.Sum(r => r.DownPv), liability.Result.LocalInterestDownBel, WorkTolerance))
             return null;
@@ -141,9 +169,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                     new LiveColumn("Base", ExplanationFormat.Percent, Input: true),
                     new LiveColumn("After the upward shock", ExplanationFormat.Percent, Input: true),
                     new LiveColumn("After the downward shock", ExplanationFormat.Percent, Input: true) },
-            nodes[0].Length, (r, c) => c == 0
-                ? LiveCell.Value(nodes[0][r].time, "0.##########")
-                : LiveCell.Value(nodes[c - 1][r].rate, "0.0000%")) {
+            nodes[0].Length, (r, c) => LiveCell.Of(c == 0 ? nodes[0][r].Tenor : nodes[c - 1][r].Rate)) {
             // The shocked curves are inputs, so only discounting and summing happen in the sheet.
             Note = "Input: the base curve and the curves after the Art 166 upward and Art 167 downward shocks.",
         });
@@ -157,14 +183,27 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                     new LiveColumn("Rate, downward shock", ExplanationFormat.Percent),
                     new LiveColumn("Present value, upward shock", ExplanationFormat.Amount, unit, true),
                     new LiveColumn("Present value, downward shock", ExplanationFormat.Amount, unit, true) },
-            rows.Count, (r, c) => c switch {
-                0 => LiveCell.Value(r + 1.0, "0"),
-                1 => Input(rows[r].TimeYears, "0.##########"),
-                2 => Input(rows[r].UpPayment, "#,##0.##;(#,##0.##);0"),
-                3 => Input(rows[r].DownPayment, "#,##0.##;(#,##0.##);0"),
-                6 => LiveCell.Value(rows[r].UpPv, "#,##0.##;(#,##0.##);0"),
-                7 => LiveCell.Value(rows[r].DownPv, "#,##0.##;(#,##0.##);0"),
-                _ => null,
+            rows.Count, (i, c) =>
+            {
+                var row = rows[i];
+                string? Cell(LiveCells x, int column) => x.Cell(AlvirioLiabilityPayments, i, column);
+                // A shocked amount equal to the calibrated cashflow links back to the Valuation
+                // sheet; only a changed one is written as a value.
+                LiveCell Amount(double amount) => !Close(amount, row.CalibratedCashflow, LiveTolerance)
+                    ? LiveCell.Of(amount)
+                    : LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, i, 2), amount);
+                return c switch
+                {
+                    0 => LiveCell.Of(i + 1d),
+                    1 => LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, i, 1), row.TimeYears),
+                    2 => Amount(row.UpCashflow),
+                    3 => Amount(row.DownCashflow),
+                    4 => LiveCell.Calc(x => LiabilityRateFormula(x, AlvirioLiabilityCurves, 2, nodes[0].Length, Cell(x, 1), atZero), row.UpDiscountRate),
+                    5 => LiveCell.Calc(x => LiabilityRateFormula(x, AlvirioLiabilityCurves, 3, nodes[0].Length, Cell(x, 1), atZero), row.DownDiscountRate),
+                    6 => LiveCell.Calc(x => Join(Cell(x, 2), Cell(x, 4), Cell(x, 1), (p, rt, t) => $"{p}/(1+{rt})^{t}"), row.UpPv),
+                    7 => LiveCell.Calc(x => Join(Cell(x, 3), Cell(x, 5), Cell(x, 1), (p, rt, t) => $"{p}/(1+{rt})^{t}"), row.DownPv),
+                    _ => LiveCell.Of(null),
+                };
             }) {
             Note = "Times and payments come from the cashflow table of the Valuation sheet (a payment "
                    + "the model projects differently under a shock, for example through dynamic lapses, "

@@ -48,12 +48,12 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         overview.Section("How this workbook is organised", new[] { "Sheets", "What they hold" });
         foreach (var entry in Organisation)
         {
-            int row = overview.Row(entry.Sheet, entry.Contents);
+            int row = overview.Row(entry.Section, entry.Content);
             overview.Sheet.Range(row, 1, row, 2).Style.Alignment.WrapText = true;
             overview.Sheet.Range(row, 2, row, 7).Merge();
             // Row height is at least 24, raised to fit the wrapped text at widths of 40 and 120
             // for the two columns.
-            overview.Sheet.Row(row).Height = Math.Max(24, ExplanationSheetWriter.Height((entry.Sheet, 40), (entry.Contents, 120)));
+            overview.Sheet.Row(row).Height = Math.Max(24, ExplanationSheetWriter.Height((entry.Section, 40), (entry.Content, 120)));
         }
         overview.Note(EditingNote);
 

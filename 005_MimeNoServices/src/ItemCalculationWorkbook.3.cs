@@ -14,7 +14,7 @@ internal sealed partial class ItemCalculationWorkbook
         page.Note("The 2025 NAIC formula uses the statutory carrying value and a factor selected from an approved, effective and verified factor pack. A shared asset may link to a detailed calculation so the exposure is charged only once. Application values are fixed copies of the calculated results; NAICWorkings recalculates the asset charge in Excel where an exposure and factor are available.");
         page.Section("NAIC asset result", "Measure", "Value", "Unit");
         page.Metric("Statutory carrying value", result.StatutoryCarryingValue, MoneyUnit, "Explicit statutory exposure; shared market value is not substituted.");
-        page.Metric("Asset charge factor", result.Factor, "decimal", result.FactorSource, NumberFormats.Percentage);
+        page.Metric("Asset charge factor", result.Factor, "decimal", result.FactorSource, ItemReportSheet.Percent);
         page.Metric("Supported asset charge", result.DisplayCharge, MoneyUnit, result.CoverageNote);
     }
 
@@ -27,14 +27,14 @@ internal sealed partial class ItemCalculationWorkbook
         var exposure = page.Input("Statutory carrying value", result.StatutoryCarryingValue, MoneyUnit,
             "Explicit US statutory carrying value from the NAIC mapping row.");
         var factor = page.Input("Selected asset factor", result.Factor, "decimal",
-            result.UsesFactorOverride ? "Sourced factor override." : "Exact formula type / formula year / factor-key match.", NumberFormats.Percentage);
+            result.UsesFactorOverride ? "Sourced factor override." : "Exact formula type / formula year / factor-key match.", ItemReportSheet.Percent);
         var output = page.Row("Supported asset charge", null, MoneyUnit, result.DisplayCharge);
         // The charge is a live product of the two input cells, while column 4 keeps the
         // application's fixed DisplayCharge. Editing either blue cell therefore shows the
         // recalculated value beside the original.
         page.Sheet.Cell(output, 2).FormulaA1 = Numeric(exposure + "*" + factor, exposure, factor);
-        page.Sheet.Cell(output, 2).Style.NumberFormat.Format = NumberFormats.Money;
-        page.Sheet.Cell(output, 4).Style.NumberFormat.Format = NumberFormats.Money;
+        page.Sheet.Cell(output, 2).Style.NumberFormat.Format = ItemReportSheet.Money;
+        page.Sheet.Cell(output, 4).Style.NumberFormat.Format = ItemReportSheet.Money;
         page.MarkCalculation(output, 2);
         // The live cell reference is registered under the row label so later formulas can find it
         // by that exact text.
@@ -290,7 +290,7 @@ internal sealed partial class ItemCalculationWorkbook
         }
 
         var exposureRef = page.Input(label + " — exposure", exposure, MoneyUnit, note);
-        var factorRef = page.Input(label + " — factor", factor.Value, "decimal", note, NumberFormats.Percentage);
+        var factorRef = page.Input(label + " — factor", factor.Value, "decimal", note, ItemReportSheet.Percent);
         // ABS means a negative exposure still produces a positive charge, and MAX(0, …) keeps a
         // negative factor from producing one below zero. For example, an exposure of -2,000,000
         // with a 25% shock gives 500,000.
@@ -305,7 +305,7 @@ internal sealed partial class ItemCalculationWorkbook
         }
 
         var exposureRef = page.Input(label + " — exposure", exposure, MoneyUnit, note);
-        var factorRef = page.Input(label + " — factor", factor, "decimal", note, NumberFormats.Percentage);
+        var factorRef = page.Input(label + " — factor", factor, "decimal", note, ItemReportSheet.Percent);
         // When signed (risk-mitigating) is true, the product may be negative and reduce the
         // subtotal. Otherwise the result is floored at zero. For example, -1,000,000 × 39% gives
         // -390,000 signed or 0 floored.
@@ -336,7 +336,7 @@ internal sealed partial class ItemCalculationWorkbook
         foreach (var component in derivative.CurrencyComponents)
         {
             var exposure = page.Input($"Currency {index} {component.Currency} — exposure", component.Exposure, MoneyUnit, "Captured derivative currency exposure.");
-            var shock = page.Input($"Currency {index} {component.Currency} — shock", component.Shock, "decimal", "Applicable Bermuda currency shock.", NumberFormats.Percentage);
+            var shock = page.Input($"Currency {index} {component.Currency} — shock", component.Shock, "decimal", "Applicable Bermuda currency shock.", ItemReportSheet.Percent);
             // Each term is the absolute exposure times its shock, added together with no netting
             // across currencies. For example, USD -100 at 10% plus EUR 200 at 20% gives 10 + 40 =
             // 50.

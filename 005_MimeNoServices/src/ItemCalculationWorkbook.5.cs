@@ -130,7 +130,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         p.Gap(); p.Section("Exact scenario totals", "Scenario", "Application value", "Excel value", "Difference");
         foreach (var (scenario, app) in new (string, double?)[] { ("NdsrBase", a.BaseValue), ("NdsrUp", a.UpValue), ("NdsrDown", a.DownValue) })
         {
-            var sum = PaymentSum(p, scenario, scenarioTotal: true);
+            var sum = PaymentSum(p, scenario, true);
             // A scenario with no payment rows gets no check row. The fixed adjustment is added
             // once to the scenario total, not per payment.
             if (sum is not null) _icsLive[scenario] = p.Check(scenario, app, null, MoneyUnit, "Model schedule; live tenor shocks and discounting; fixed adjustment.", Numeric("(" + sum + ")+" + adjustmentInput, sum, adjustmentInput));
@@ -153,7 +153,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         p.Gap(); PaymentHeader(p, "Payment-level revaluation — base and each currency stress");
         foreach (var payment in d.Payments) Payment(p, payment.Scenario + " / " + payment.Component, payment.TimeYears, payment.Amount, payment.DiscountRate, payment.DiscountFactor, payment.LocalPv, payment.Currency, payment.ReportingFx);
         p.Gap(); p.Section("Whole-trade reconciliation", "Scenario", "Application value", "Excel value", "Difference");
-        foreach (var s in d.Scenarios) if (PaymentSum(p, s.Scenario, scenarioTotal: true) is { } sum)
+        foreach (var s in d.Scenarios) if (PaymentSum(p, s.Scenario, true) is { } sum)
             {
                 var result = p.Check(s.Scenario, s.ApplicationValue, null, MoneyUnit, "Scenario-specific projection from the model; live source-curve discounting plus one fixed residual.", Numeric("(" + sum + ")+" + adjustmentInput, sum, adjustmentInput));
                 // The Base result is stored under both "DerivativeBase" and "Base".

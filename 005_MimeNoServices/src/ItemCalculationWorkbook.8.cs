@@ -31,7 +31,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             return null;
 
         // the proof first: the file's own discount factors are this curve's and every present value is its product.
-        if (!rows.All(r => Close(ContractFactor(r.BaseRate, r.Time), r.BaseDf, LiveTolerance)
+        if (!rows.All(r => Close(LiabilityFactor(r.BaseRate, r.Time), r.BaseDf, LiveTolerance)
                              && Close(r.Base * r.BaseDf * r.Fx, r.BasePv, ContractFloor))
             || !Close(rows.Sum(r => r.BasePv), reported, WorkTolerance))
         {
@@ -89,7 +89,28 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 new LiveColumn("Present value", ExplanationFormat.Amount, MoneyUnit, true, false, false)
             ],
             rows.Count,
-            RowFormula)
+            (i, c) =>
+            {
+                var r = rows[i];
+                var curve = curveOrder.IndexOf(r.Currency);
+                string? At(LiveCells x, int column) => x.Cell(ValuationCashflows, i, column);
+                // A payment after time 0 whose currency has a curve reads its rate off it; the
+                // factor and present value are formulas on the row.
+                return c switch
+                {
+                    0 => LiveCell.Of(r.Label),
+                    1 => LiveCell.Of(r.Time),
+                    2 => LiveCell.Of(r.Currency),
+                    3 => LiveCell.Of(r.Base),
+                    4 => LiveCell.Of(r.Fx),
+                    5 => curves != null && curve >= 0 && r.Time > 0
+                        ? LiveCell.Calc(x => InterpolationFormula(x, CurveTable("val.ccurve", curve), 1, curves[r.Currency].Length, At(x, 1)), r.BaseRate)
+                        : LiveCell.Of(r.BaseRate),
+                    6 => LiveCell.Calc(x => Join(At(x, 5), At(x, 1), (a, b) => $"1/(1+{a})^MAX(0,{b})"), r.BaseDf),
+                    7 => LiveCell.Calc(x => Join(At(x, 3), At(x, 6), At(x, 4), (a, b, f) => $"{a}*{b}*{f}"), r.BasePv),
+                    _ => LiveCell.Of(null)
+                };
+            })
         {
             Note =
                 "Payments: the cashflows the pricing model projects from the contract terms, in each payment's "
@@ -107,7 +128,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // the cashflow table.
         foreach (var formula in new[] { "val.cf.amount", "val.cf.df", "val.cf.fx", "val.cf.pv" })
             plan.Omit.Add(formula);
-        foreach (var table in section.Steps.Where(REFERENCE))
+        foreach (var table in section.Steps.Where(s => s.Key.StartsWith(keys.Model + ".item", StringComparison.Ordinal)))
             plan.Omit.Add(table.Key);
 
         // The number 7 is the present value column of ValuationCashflows. Adding or reordering a
@@ -122,9 +143,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     {
         return type switch
         {
-            CurveType.RiskFree => "risk-free curve",
-            CurveType.Vol => "risk-free curve with the volatility adjustment",
-            CurveType.Swap => "market swap curve",
+            CurveType.RFR => "risk-free curve",
+            CurveType.RFRVA => "risk-free curve with the volatility adjustment",
+            CurveType.MarketSwap => "market swap curve",
             _ => type.ToString()
         };
     }
@@ -147,8 +168,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         if (section.Find(keys.Up) is not { IsInput: true } || section.Find(keys.Down) is not { IsInput: true })
             return null;
 
-        if (!rows.All(r => Close(ContractFactor(r.UpRate, r.Time), r.UpDf, LiveTolerance)
-                             && Close(ContractFactor(r.DownRate, r.Time), r.DownDf, LiveTolerance)
+        if (!rows.All(r => Close(LiabilityFactor(r.UpRate, r.Time), r.UpDf, LiveTolerance)
+                             && Close(LiabilityFactor(r.DownRate, r.Time), r.DownDf, LiveTolerance)
                              && Close(r.Up * r.UpDf * r.Fx, r.UpPv, ContractFloor)
                              && Close(r.Down * r.DownDf * r.Fx, r.DownPv, ContractFloor))
             || !Close(rows.Sum(r => r.UpPv) + adjustment, upValue, WorkTolerance)
@@ -173,9 +194,11 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             ? upCurves!.Keys.OrderBy(x => x, StringComparer.Ordinal).ToList()
             : [];
 
-        // A currency with an upward curve but no downward one falls back to input rates for every
-        // currency, not just that one. A row never mixes a live rate with an input rate.
-        if (live && currencies.Any(c => !upCurves!.ContainsKey(c) || !downCurves!.ContainsKey(c)))
+        // A currency whose upward and downward curves differ in node count or tenors cannot share
+        // one tenor column, and falls back to input rates for every currency, not just that one.
+        // A row never mixes a live rate with an input rate.
+        if (live && currencies.Any(c => upCurves![c].Length != downCurves![c].Length
+                || upCurves[c].Select((p, i) => Close(p.Tenor, downCurves[c][i].Tenor, LiveTolerance)).Any(same => !same)))
         {
             live = false;
             currencies = [];
@@ -224,7 +247,33 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 new LiveColumn("Present value, downward shock", ExplanationFormat.Amount, MoneyUnit, true, false, false)
             ],
             rows.Count,
-            RowFormula)
+            (i, c) =>
+            {
+                var r = rows[i];
+                var curve = currencies.IndexOf(r.Currency);
+                string? At(LiveCells x, int column) => x.Cell(AlvirioContractPayments, i, column);
+                // An unshocked amount equal to the base cash flow is linked to it; only a changed
+                // amount is written as a value.
+                LiveCell Shocked(double amount) => !Close(amount, r.Base, LiveTolerance) ? LiveCell.Of(amount) : LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, i, 3), amount);
+                // Both shock columns use the upward curve's node count, which the check above
+                // holds to the downward grid.
+                LiveCell Rate(int column, double rate) => !live || curve < 0 || !(r.Time > 0) ? LiveCell.Of(rate) : LiveCell.Calc(x => InterpolationFormula(x, CurveTable("alvirio.ccurve", curve), column, upCurves![r.Currency].Length, At(x, 1)), rate);
+                LiveCell Discounted(int payment, int rate, double fallback) => LiveCell.Calc(x => Join(At(x, payment), At(x, rate), At(x, 1), At(x, 5), (p, rt, t, f) => $"{p}/(1+{rt})^MAX(0,{t})*{f}"), fallback);
+                return c switch
+                {
+                    0 => LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, i, 0), r.Label),
+                    1 => LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, i, 1), r.Time),
+                    2 => LiveCell.Of(r.Currency),
+                    3 => Shocked(r.Up),
+                    4 => Shocked(r.Down),
+                    5 => LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, i, 4), r.Fx),
+                    6 => Rate(1, r.UpRate),
+                    7 => Rate(2, r.DownRate),
+                    8 => Discounted(3, 6, r.UpPv),
+                    9 => Discounted(4, 7, r.DownPv),
+                    _ => LiveCell.Of(null)
+                };
+            })
         {
             Note =
                 "Times, exchange rates and base payments come from the cashflow table of the Valuation sheet; "
@@ -242,9 +291,19 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var tail = adjustment == 0d ? " (table above)" : " (table above) + calibration adjustment (Valuation sheet)";
         // Columns 8 and 9 are the upward and downward present values of AlvirioContractPayments. Both
         // numbers move if a column is added before them.
-        plan.Formulas[keys.Up] = x => x.Total(AlvirioContractPayments, 8) + (adjustment == 0d ? "" : "+" + x.Step("alvirio.adj"));
+        // A missing total or adjustment cell leaves the step without a formula rather than with a
+        // partial sum.
+        string? Adjusted(LiveCells x, int column)
+        {
+            var t = x.Total(AlvirioContractPayments, column);
+            if (t == null) return null;
+            if (adjustment == 0d) return t;
+            var value = x.Other("VAL", keys.Adjustment);
+            return value == null ? null : t + "+" + value;
+        }
+        plan.Formulas[keys.Up] = x => Adjusted(x, 8)!;
         plan.Notes[keys.Up] = "Sum of the present values after the upward shock" + tail;
-        plan.Formulas[keys.Down] = x => x.Total(AlvirioContractPayments, 9) + (adjustment == 0d ? "" : "+" + x.Step("alvirio.adj"));
+        plan.Formulas[keys.Down] = x => Adjusted(x, 9)!;
         plan.Notes[keys.Down] = "Sum of the present values after the downward shock" + tail;
 
         return plan;
@@ -434,16 +493,16 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     }
 
     /// <summary>The run's curve of the item's currency for one curve type and scenario, at its nodes, by tenor.</summary>
-    private ValueTuple<double, double>[] CurveNodes(CurveType type, CurveScenario scenario)
+    private (double Tenor, double Rate)[] CurveNodes(CurveType type, CurveScenario scenario)
         => Run.Curves
             .Where(p => p.Regime == Run.Regime && p.CurveType == type && p.Scenario == scenario
                         && string.Equals(p.Currency?.Trim(), _currency?.Trim(), StringComparison.OrdinalIgnoreCase))
             .OrderBy(p => p.TenorYears)
-            .Select(p => new ValueTuple<double, double>(p.TenorYears, p.Rate))
+            .Select(p => (p.TenorYears, p.Rate))
             .ToArray();
 
     /// <summary>The curve's nodes up to one past the first node at or beyond the last payment time; all of them when none reaches it.</summary>
-    private static ValueTuple<double, double>[] NodesFor(ValueTuple<double, double>[] nodes, double lastTime)
+    private static (double Tenor, double Rate)[] NodesFor((double Tenor, double Rate)[] nodes, double lastTime)
     {
         // The floor keeps this consistent with Interpolate. Take(start + 2) keeps one node beyond
         // the first node that reaches the last time. For example, with tenors 1, 2, 5, 10 and a
@@ -456,7 +515,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     }
 
     /// <summary>The curve's rate at a time, the way the engine reads it: between nodes a straight line, held flat outside them.</summary>
-    private static double Interpolate(ValueTuple<double, double>[] nodes, double time)
+    private static double Interpolate((double Tenor, double Rate)[] nodes, double time)
     {
         // A time at or below zero is read at 0.0001, the same floor the worksheet formula uses.
         // The nodes must be sorted by tenor and there must be at least one.

@@ -24,8 +24,8 @@ internal sealed class ItemReportSheet
     /// Column B holds the Excel-side value and column C holds the application reference. The result
     /// is null when the label was never written in results mode.
     /// </summary>
-    internal string? ResultCell(string label, bool reference = false)
-        => _resultRows.TryGetValue(label, out int r) ? $"'{_sheet.Name}'!{(reference ? "C" : "B")}{r}" : null;
+    internal string? ResultCell(string label, bool rawValue = false)
+        => _resultRows.TryGetValue(label, out int r) ? $"'{_sheet.Name}'!{(rawValue ? "C" : "B")}{r}" : null;
 
     internal bool HasLiveResult(string label) => _resultRows.TryGetValue(label, out int r) && _sheet.Cell(r, 2).HasFormula;
 
@@ -145,7 +145,7 @@ internal sealed class ItemReportSheet
         _sheet.Row(r).Height = 23; return r;
     }
 
-    internal string Metric(string label, object? value, string unit, string explanation, string format = "#,##0.00;[Red](#,##0.00);0.00")
+    internal string Metric(string label, object? value, string unit = "", string explanation = "", string format = "#,##0.00;[Red](#,##0.00);0.00")
     {
         if (ResultsMode)
         {
