@@ -35,7 +35,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             return false;
         }
         var flat = Run.IcsAssetClassifications
-            .Where(x => x.InstrumentId == asset.Input.InstrumentId)
+            .Where(x => Same(x.AssetId, asset.Input.Id))
             .Select(x => x.NonDefaultSpread)
             .LastOrDefault();
         // A supplied flat spread must agree with the keyed reference spread.
@@ -44,7 +44,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             return false;
         }
         (double Tenor, double Rate)[] nodes = flat is null
-            ? NodesFor(IcsNodes(curves, asset.Input.Currency, IcsCurveType.RiskFree), rows.Max(r => r.TimeYears))
+            ? NodesFor(IcsNodes(curves, asset.Input.Currency, IcsCurveType.RFR), rows.Max(r => r.TimeYears))
             : Array.Empty<(double Tenor, double Rate)>();
         if (flat is null && nodes.Length == 0)
         {
@@ -53,36 +53,34 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // The fixed base adjustment is added to both shocked sums; zero leaves it out of the
         // formulas and notes.
         var residual = audit.CalibrationResidual ?? 0;
-        // Each scenario payment must fall at its base payment's time, and the shocked sums with
-        // the adjustment must rebuild the keyed values, before the table can stand for them.
-        if (!rows.Select((r, i) => (Row: r, Base: bases[i], Up: ups[i], Down: downs[i]))
-                .All(t => Close(t.Base.CashflowYears, t.Row.TimeYears, LiveTolerance) && Close(t.Up.CashflowYears, t.Row.TimeYears, LiveTolerance) && Close(t.Down.CashflowYears, t.Row.TimeYears, LiveTolerance))
+        // Each scenario payment must fall at its base payment's time with its amount, each shocked
+        // rate and present value must follow from the spread, and the shocked sums with the
+        // adjustment must rebuild the keyed values, before the table can stand for them.
+        bool Holds((AssetValuationRow Row, ItemDiscountedCashflow Base, ItemDiscountedCashflow Up, ItemDiscountedCashflow Down) t)
+        {
+            var (r, b, u, d) = t;
+            // Rows at or before time zero never pass this check.
+            if (r.TimeYears <= 0 || new[] { b, u, d }.Any(p => !Close(p.TimeYears, r.TimeYears, 1e-12) || !Close(p.Amount, r.TotalCashflow, LiveTolerance)))
+                return false;
+            var rate = r.BaseDiscountRate;
+            // With a flat reference spread every row uses it; otherwise the spread is the row's
+            // rate minus the interpolated risk-free rate at its time.
+            var spread = flat ?? rate - Interpolate(nodes, r.TimeYears);
+            var upRate = rate + UpShift(spread);
+            var downRate = rate + DownShift(spread);
+            return Close(rate, b.DiscountRate, LiveTolerance)
+                && Close(upRate, u.DiscountRate, LiveTolerance)
+                && Close(downRate, d.DiscountRate, LiveTolerance)
+                && Close(r.TotalCashflow / Math.Pow(1 + upRate, r.TimeYears), u.LocalPv, ContractFloor)
+                && Close(r.TotalCashflow / Math.Pow(1 + downRate, r.TimeYears), d.LocalPv, ContractFloor);
+        }
+        if (!rows.Select((r, i) => (Row: r, Base: bases[i], Up: ups[i], Down: downs[i])).All(Holds)
             || !Close(ups.Sum(x => x.LocalPv) * fx + residual, up, WorkTolerance)
             || !Close(downs.Sum(x => x.LocalPv) * fx + residual, down, WorkTolerance))
         {
             return false;
         }
         var currency = asset.Input.Currency.Trim().ToUpperInvariant();
-
-        // Annual rate from a discount factor: a factor of 0.9070 at 2 years gives 0.9070^(−1/2) −
-        // 1 ≈ 5.0%. Payments at time zero or earlier take a rate of zero.
-        static double ImpliedRate(double factor, double time) => time > 0 ? Math.Pow(factor, -1 / time) - 1 : 0;
-
-        static double RateAt((double Tenor, double Rate)[] curve, double time)
-        {
-            // Tenors are expected in ascending order; a time before the first tenor takes the
-            // first rate and one past the last takes the last rate.
-            var i = Array.FindIndex(curve, n => n.Tenor >= time);
-            if (i <= 0)
-            {
-                return i == 0 ? curve[0].Rate : curve[^1].Rate;
-            }
-            var (t0, r0) = curve[i - 1];
-            var (t1, r1) = curve[i];
-            // Straight-line between neighbouring tenors: 2% at 1 year and 3% at 3 years give 2.5%
-            // at 2 years.
-            return r0 + (r1 - r0) * (time - t0) / (t1 - t0);
-        }
 
         if (flat is null)
         {
@@ -117,35 +115,52 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         columns.Add(new("Present value after the increase", ExplanationFormat.Amount, currency, Sum: true));
         columns.Add(new("Present value after the decrease", ExplanationFormat.Amount, currency, Sum: true));
 
-        plan.Tables.Add(new LiveTable(IcsNdsrPayments, "ics.ndsr.up.value", "Each payment repriced with its spread increased and decreased", columns, rows.Count, (r, c) =>
+        plan.Tables.Add(new LiveTable(IcsNdsrPayments, "ics.ndsr.up.value", "Each payment repriced with its spread increased and decreased", columns, rows.Count, (i, c) =>
         {
-            var time = rows[r].TimeYears;
-            var rate = ImpliedRate(bases[r].DiscountFactor, time);
-            var riskFree = flat is null ? RateAt(nodes, time) : 0;
-            double? value = c switch
-            {
-                0 => r + 1,
-                1 => time,
-                2 => bases[r].Amount,
-                3 => rate,
-                _ when c == rfr => riskFree,
-                _ when c == current => flat ?? rate - riskFree,
-                _ when c == increase => ImpliedRate(ups[r].DiscountFactor, time) - rate,
-                _ when c == increase + 1 => ImpliedRate(downs[r].DiscountFactor, time) - rate,
-                _ when c == upPv => ups[r].LocalPv,
-                _ when c == upPv + 1 => downs[r].LocalPv,
-                _ => null
-            };
-            return value is null ? null : new LiveCell(Value: value.Value);
+            var row = rows[i];
+            string? Cell(LiveCells x, int column) => x.Cell(IcsNdsrPayments, i, column);
+            if (c == 0) return LiveCell.Of(i + 1d);
+            // map gives this row's index on the Valuation sheet, so time, amount and base rate are
+            // references rather than copies.
+            if (c == 1) return LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], 1), row.TimeYears);
+            if (c == 2) return LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], 2), row.TotalCashflow);
+            if (c == 3) return LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], 4), row.BaseDiscountRate);
+            if (c == rfr) return LiveCell.Calc(x => InterpolationFormula(x, IcsRfrCurve, 1, nodes.Length, Cell(x, 1)));
+            if (c == current)
+                return flat.HasValue
+                    ? LiveCell.Calc(x => x.Step("ics.ndsr.refspread"), flat)
+                    : LiveCell.Calc(x => Join(Cell(x, 3), Cell(x, rfr), (a, b) => a + "-" + b));
+            if (c == increase)
+                return LiveCell.Calc(x => Cell(x, current) is { } a ? "MAX(0.004,MIN(0.015,0.75*ABS(" + a + ")))" : null);
+            if (c == increase + 1)
+                return LiveCell.Calc(x => Cell(x, current) is { } a ? "-0.75*ABS(" + a + ")" : null);
+            // Only upPv prices with the increase; upPv + 1 prices with the decrease.
+            var shock = c == upPv ? increase : increase + 1;
+            return LiveCell.Calc(x => Join(Cell(x, 2), Cell(x, 3), Cell(x, shock), Cell(x, 1),
+                (p, rt, sh, t) => $"{p}/(1+{rt}+{sh})^{t}"), c == upPv ? ups[i].LocalPv : downs[i].LocalPv);
         })
         {
             Note = "Times, payments and base discount rates (market swap rate + pricing spread) come from the cashflow table of the Valuation sheet. " +
                    (flat is null ? "Current spread = discount rate at base − ICS risk-free rate at the payment's time. " : "Current spread = the non-default spread supplied for the holding in the ICS asset classifications (above), the same at every tenor. ") +
                    "Increase = 75% of the spread, at least 0.4% and at most 1.5%; decrease = −75% of the spread (L2-218). Present value = payment ÷ (1 + base rate + shock)^time; each payment uses the shock for its own tenor."
         });
-        plan.Formulas["ics.ndsr.up.value"] = x => $"SUM({x.ColumnKey(IcsNdsrPayments, upPv)})*{FxExpression(asset.Input.Currency, x.Resolve(FormulaKeys.IcsFx), 4)}" + (residual == 0 ? "" : $"+{x.Resolve("ics.ndsr.residual")}");
+        // A sum times the Valuation sheet's exchange rate, plus the fixed base adjustment where
+        // there is one; a missing cell leaves the step without a formula.
+        string? Total(LiveCells x, int column)
+        {
+            var a = x.Total(IcsNdsrPayments, column);
+            var b = x.Other("VAL", "val.a.fx");
+            if (a is null || b is null) return null;
+            if (residual != 0)
+            {
+                var c = x.Step("ics.ndsr.residual");
+                return c is null ? null : $"{a}*{b}+{c}";
+            }
+            return a + "*" + b;
+        }
+        plan.Formulas["ics.ndsr.up.value"] = x => Total(x, upPv)!;
         plan.Notes["ics.ndsr.up.value"] = "Sum of the present values after the increase (table above) × exchange rate (Valuation sheet)" + (residual == 0 ? "" : " + fixed base adjustment");
-        plan.Formulas["ics.ndsr.down.value"] = x => $"SUM({x.ColumnKey(IcsNdsrPayments, upPv + 1)})*{FxExpression(asset.Input.Currency, x.Resolve(FormulaKeys.IcsFx), 4)}" + (residual == 0 ? "" : $"+{x.Resolve("ics.ndsr.residual")}");
+        plan.Formulas["ics.ndsr.down.value"] = x => Total(x, upPv + 1)!;
         plan.Notes["ics.ndsr.down.value"] = "Sum of the present values after the decrease (table above) × exchange rate (Valuation sheet)" + (residual == 0 ? "" : " + fixed base adjustment");
         // The omitted tables and keyed steps are shown by this table and its note, so the sheet
         // does not repeat them.
@@ -228,16 +243,40 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         }
         var last = rows.Max(r => r.TimeYears);
         (double Tenor, double Rate)[][] nodes = order.Select(s => NodesFor(IcsNodes(curves, asset.Input.Currency, s), last)).ToArray();
-        // The base curve must have nodes, and no tenor may be negative nor any rate at or below
-        // −100%, where the discount formula breaks.
-        if (nodes[0].Length == 0 || nodes.Any(n => n.Any(no => no.Tenor < 0 || no.Rate <= -1)))
+        // The base curve must have nodes, every scenario curve the base curve's tenors (they share
+        // one tenor column), and no tenor may be negative nor any rate at or below −100%, where the
+        // discount formula breaks.
+        if (nodes[0].Length == 0 || nodes.Any(n => n.Any(no => no.Tenor < 0 || no.Rate <= -1))
+            || nodes.Any(n => n.Length != nodes[0].Length || n.Select((p, i) => Close(p.Tenor, nodes[0][i].Tenor, LiveTolerance)).Any(same => !same)))
         {
             return false;
         }
         // The repricing difference is the model base less the reported base; it is taken off every
         // scenario sum so the sums line up with the reported values.
         var difference = audit.ModelBaseValue is { } m1 ? m1 - audit.BaseValue : 0;
-        if (!rows.Select((r, i) => i).All(i => Close(flows[0][i].CashflowYears, rows[i].TimeYears, WorkTolerance)))
+        // Each payment must fall at its row's time with its amount and base rate, and each scenario
+        // rate keep the item's own spread over the ICS base curve, moving only by the curve
+        // difference, with the present value following from it.
+        bool Holds(int i)
+        {
+            var r = rows[i];
+            if (r.TimeYears <= 0 || flows.Any(f => !Close(f[i].TimeYears, r.TimeYears, 1e-12) || !Close(f[i].Amount, r.TotalCashflow, LiveTolerance)))
+                return false;
+            var rate = r.BaseDiscountRate;
+            if (!Close(rate, flows[0][i].DiscountRate, LiveTolerance))
+                return false;
+            var riskFree = Interpolate(nodes[0], r.TimeYears);
+            for (var d = 1; d < 4; d++)
+            {
+                // For example, rate 0.05, base node 0.03 and shocked node 0.035 give 0.055.
+                var shocked = rate + Interpolate(nodes[d], r.TimeYears) - riskFree;
+                if (!Close(shocked, flows[d][i].DiscountRate, LiveTolerance)
+                    || !Close(r.TotalCashflow / Math.Pow(1 + shocked, r.TimeYears), flows[d][i].LocalPv, ContractFloor))
+                    return false;
+            }
+            return true;
+        }
+        if (!Enumerable.Range(0, rows.Count).All(Holds))
         {
             return false;
         }
@@ -254,20 +293,6 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var currency = asset.Input.Currency.Trim().ToUpperInvariant();
         var dates = nodes[0];
 
-        static double ImpliedRate(double factor, double time) => time > 0 ? Math.Pow(factor, -1 / time) - 1 : 0;
-
-        static double RateAt((double Tenor, double Rate)[] curve, double time)
-        {
-            var i = Array.FindIndex(curve, n => n.Tenor >= time);
-            if (i <= 0)
-            {
-                return i == 0 ? curve[0].Rate : curve[^1].Rate;
-            }
-            var (t0, r0) = curve[i - 1];
-            var (t1, r1) = curve[i];
-            return r0 + (r1 - r0) * (time - t0) / (t1 - t0);
-        }
-
         plan.Tables.Add(new LiveTable(IcsInterestCurves, "ics.ir.up.value",
             "ICS interest rate curves — " + currency + " (ICS curves)", new List<LiveColumn>
             {
@@ -276,9 +301,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 new("Mean reversion", ExplanationFormat.Percent, Input: true),
                 new("Level up", ExplanationFormat.Percent, Input: true),
                 new("Level down", ExplanationFormat.Percent, Input: true)
-            }, dates.Length, (r, c) => c == 0
-                ? new LiveCell(Value: dates[r].Tenor)
-                : r < nodes[c - 1].Length ? new LiveCell(Value: nodes[c - 1][r].Rate) : null)
+            }, dates.Length, (r, c) => LiveCell.Of(c == 0 ? dates[r].Tenor : nodes[c - 1][r].Rate))
         {
             Note = "Input: the ICS base curve and the curves of the three interest rate scenarios; a payment between two tenors takes the straight-line rate between them."
         });
@@ -289,30 +312,51 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 new("Discount rate at base", ExplanationFormat.Percent), new("ICS base rate", ExplanationFormat.Percent),
                 new("Mean-reversion rate", ExplanationFormat.Percent), new("Level-up rate", ExplanationFormat.Percent), new("Level-down rate", ExplanationFormat.Percent),
                 new("Present value, mean reversion", ExplanationFormat.Amount, currency, Sum: true), new("Present value, level up", ExplanationFormat.Amount, currency, Sum: true), new("Present value, level down", ExplanationFormat.Amount, currency, Sum: true)
-            }, rows.Count, (r, c) =>
+            }, rows.Count, (i, c) =>
             {
-                var time = rows[r].TimeYears;
-                double? value = c switch
+                var row = rows[i];
+                string? Cell(LiveCells x, int column) => x.Cell(IcsInterestPayments, i, column);
+                // The scenario present value keeps the item's spread over the ICS base rate of
+                // column 4 and moves by the scenario curve's difference from it.
+                LiveCell Pv(int scenario, int column) => LiveCell.Calc(x => Join(Cell(x, 2), Cell(x, 3), Cell(x, column), Cell(x, 4),
+                    (p, r, s, b) => $"{p}/(1+{r}+{s}-{b})^{Cell(x, 1)}"), flows[scenario][i].LocalPv);
+                return c switch
                 {
-                    0 => r + 1,
-                    1 => time,
-                    2 => flows[0][r].Amount,
-                    3 => ImpliedRate(flows[0][r].DiscountFactor, time),
-                    >= 4 and <= 7 => RateAt(nodes[c - 4], time),
-                    >= 8 and <= 10 => flows[c - 7][r].LocalPv,
-                    _ => null
+                    0 => LiveCell.Of(i + 1d),
+                    1 => LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], 1), row.TimeYears),
+                    2 => LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], 2), row.TotalCashflow),
+                    3 => LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], 4), row.BaseDiscountRate),
+                    // Columns 4 to 7 read interest curves 1 to 4 in order, so column 4 is the base.
+                    4 or 5 or 6 or 7 => LiveCell.Calc(x => InterpolationFormula(x, IcsInterestCurves, c - 4 + 1, dates.Length, Cell(x, 1))),
+                    8 => Pv(1, 5),
+                    9 => Pv(2, 6),
+                    10 => Pv(3, 7),
+                    _ => LiveCell.Of(null)
                 };
-                return value is null ? null : new LiveCell(Value: value.Value);
             })
         {
             Note = "Times, payments and base discount rates (market swap rate + pricing spread) come from the cashflow table of the Valuation sheet. Each ICS rate is read from the curves above at the payment's time. Scenario discount rate = base discount rate + (scenario rate − ICS base rate); present value = payment ÷ (1 + scenario discount rate)^time."
         });
         var difference_ = " (table above) × exchange rate (Valuation sheet)" + (difference == 0 ? "" : " − repricing difference");
-        plan.Formulas["ics.ir.mr.value"] = x => $"SUM({x.ColumnKey(IcsInterestPayments, 8)})*{FxExpression(asset.Input.Currency, x.Resolve(FormulaKeys.IcsFx), 10)}" + (difference == 0 ? "" : $"-{x.Resolve("ics.ir.recon")}");
+        // A sum times the Valuation sheet's exchange rate, less the repricing difference where
+        // there is one; a missing cell leaves the step without a formula.
+        string? Total(LiveCells x, int column)
+        {
+            var a = x.Total(IcsInterestPayments, column);
+            var b = x.Other("VAL", "val.a.fx");
+            if (a is null || b is null) return null;
+            if (difference != 0)
+            {
+                var c = x.Step("ics.ir.recon");
+                return c is null ? null : $"{a}*{b}-{c}";
+            }
+            return a + "*" + b;
+        }
+        plan.Formulas["ics.ir.mr.value"] = x => Total(x, 8)!;
         plan.Notes["ics.ir.mr.value"] = "Sum of the present values in the mean-reversion scenario" + difference_;
-        plan.Formulas["ics.ir.up.value"] = x => $"SUM({x.ColumnKey(IcsInterestPayments, 9)})*{FxExpression(asset.Input.Currency, x.Resolve(FormulaKeys.IcsFx), 10)}" + (difference == 0 ? "" : $"-{x.Resolve("ics.ir.recon")}");
+        plan.Formulas["ics.ir.up.value"] = x => Total(x, 9)!;
         plan.Notes["ics.ir.up.value"] = "Sum of the present values in the level-up scenario" + difference_;
-        plan.Formulas["ics.ir.down.value"] = x => $"SUM({x.ColumnKey(IcsInterestPayments, 10)})*{FxExpression(asset.Input.Currency, x.Resolve(FormulaKeys.IcsFx), 10)}" + (difference == 0 ? "" : $"-{x.Resolve("ics.ir.recon")}");
+        plan.Formulas["ics.ir.down.value"] = x => Total(x, 10)!;
         plan.Notes["ics.ir.down.value"] = "Sum of the present values in the level-down scenario" + difference_;
         plan.OmitTables.Add("Interest rate payments by scenario");
         return true;
@@ -358,15 +402,35 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // colon, such as "Base", name no currency.
         var currencies = rows.Where(p => p.Scenario.Contains(':', StringComparison.Ordinal)).Select(p => p.Scenario.Split(':')[0]).Distinct(StringComparer.Ordinal).ToList();
 
-        double OwnSum(string scenario) => rows.Where(p => p.Scenario == scenario).Sum(p => p.LocalPv * p.ExchangeRate);
+        double OwnSum(string scenario) => rows.Where(p => p.Scenario == scenario).Sum(p => p.LocalPv * p.ReportingFx);
+
+        // A stressed scenario's label on the sheet: "EUR:Up" reads "EUR level up".
+        static string Shock(string scenario)
+        {
+            var parts = scenario.Split(':');
+            var kind = parts.Length > 1 ? parts[1] switch { "MR" => "mean reversion", "Up" => "level up", "Down" => "level down", var k => k } : scenario;
+            return parts.Length > 1 ? parts[0] + " " + kind : scenario;
+        }
+
+        // The sum of the reporting-currency present values of the table's rows under one label.
+        static string? ScenarioSumExpression(LiveCells x, string label)
+            => Join(x.Column(IcsDerivativePayments, 0), x.Column(IcsDerivativePayments, 9), (labels, values) => $"SUMIF({labels},\"{label.Replace("\"", "\"\"")}\",{values})");
 
         // Each currency's stress is the base value less that currency's loss, so with two
         // currencies the value is base − (base − (A + residual)) − (base − (B + residual)); with
         // one currency it reduces to A + residual.
         double Stressed(string kind) => baseValue - currencies.Sum(c => baseValue - (OwnSum(c + ":" + kind) + residual));
 
-        string StressedExpression(LiveCells x, string kind)
-            => $"{x.Resolve(baseKey)}-({string.Join("+", currencies.Select(c => $"{x.Resolve(baseKey)}-({ScenarioSumExpression(x, c + ":" + kind)}+{x.Resolve("ics.ir.residual")})"))})";
+        string? StressedExpression(LiveCells x, string kind)
+        {
+            var b = x.Step(baseKey);
+            var res = x.Step("ics.ir.residual");
+            if (b is null || res is null) return null;
+            // One bracketed term per currency, the same shape as Stressed; a missing sum leaves
+            // the whole value without a formula rather than a partial one.
+            var terms = currencies.Select(c => ScenarioSumExpression(x, Shock(c + ":" + kind)) is { } r ? $"({b}-({r}+{res}))" : null).ToList();
+            return terms.Any(p => p is null) ? null : b + "-(" + string.Join("+", terms) + ")";
+        }
 
         // With no stressed currency there is nothing to rebuild, and the base rows must sum to the
         // keyed model value for the model formula to hold.
@@ -390,31 +454,35 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 new("Time (years)", ExplanationFormat.Number, Input: true), new("Payment (local)", ExplanationFormat.Amount, Input: true), new("Discount rate", ExplanationFormat.Percent, Input: true),
                 new("Discount factor", ExplanationFormat.Factor), new("Present value (local)", ExplanationFormat.Amount),
                 new("Exchange rate", ExplanationFormat.Factor, Input: true), new("Present value", ExplanationFormat.Amount, MoneyUnit)
-            }, rows.Count, (r, c) =>
+            }, rows.Count, (i, c) =>
             {
-                var p = rows[r];
+                var p = rows[i];
+                string? Cell(LiveCells x, int column) => x.Cell(IcsDerivativePayments, i, column);
                 return c switch
                 {
-                    0 => new LiveCell(Value: p.Scenario), 1 => new LiveCell(Value: p.LocalId), 2 => new LiveCell(Value: p.Currency),
-                    3 => new LiveCell(Math.Round(p.TimeYears, 6).ToString("0.######", CultureInfo.InvariantCulture)),
-                    4 => new LiveCell(Value: p.Amount),
-                    5 => new LiveCell(Value: p.DiscountRate),
-                    6 => new LiveCell(Math.Round(p.DiscountFactor, 12).ToString("0.############", CultureInfo.InvariantCulture)),
-                    7 => new LiveCell(Value: p.LocalPv),
-                    8 => new LiveCell(Value: p.ExchangeRate),
-                    9 => new LiveCell(Value: p.LocalPv * p.ExchangeRate), _ => null
+                    0 => LiveCell.Of(p.Scenario == "Base" ? "Base" : Shock(p.Scenario)),
+                    1 => LiveCell.Of(ItemReportSheet.Plain(p.Component)),
+                    2 => LiveCell.Of(p.Currency),
+                    3 => LiveCell.Of(p.TimeYears),
+                    4 => LiveCell.Of(p.Amount),
+                    5 => LiveCell.Of(p.DiscountRate),
+                    6 => LiveCell.Calc(x => Join(Cell(x, 5), Cell(x, 3), (r, t) => $"1/(1+{r})^{t}"), p.DiscountFactor),
+                    7 => LiveCell.Calc(x => Join(Cell(x, 4), Cell(x, 6), (a, f) => $"{a}*{f}"), p.LocalPv),
+                    8 => LiveCell.Of(p.ReportingFx),
+                    9 => LiveCell.Calc(x => Join(Cell(x, 7), Cell(x, 8), (a, f) => $"{a}*{f}"), p.LocalPv * p.ReportingFx),
+                    _ => LiveCell.Of(null)
                 };
             })
         {
             Note = "Inputs: the payments the pricing model projects for each leg (floating coupons are projected again when a currency's curves are stressed) and the rate of each payment on the ICS curves of the scenario. Discount factor = 1 ÷ (1 + rate)^time; present value = payment × discount factor × exchange rate. Each currency is stressed on its own, with the other currency's curves and the exchange rates at base."
         });
-        plan.Formulas["ics.ir.model"] = x => ScenarioSumExpression(x, "Base");
+        plan.Formulas["ics.ir.model"] = x => ScenarioSumExpression(x, "Base")!;
         plan.Notes["ics.ir.model"] = "Sum of the present values at base (table above)";
-        plan.Formulas["ics.ir.residual"] = x => $"{x.Resolve(baseKey)}-{x.Resolve("ics.ir.model")}";
+        plan.Formulas["ics.ir.residual"] = x => Join(x.Step(baseKey), x.Step("ics.ir.model"), (b, m) => b + "-" + m)!;
         plan.Notes["ics.ir.residual"] = "Base value − model value; held unchanged in every scenario";
         foreach (var (key, kind, name) in new[] { ("ics.ir.mr.value", "MR", "mean reversion"), ("ics.ir.up.value", "Up", "level up"), ("ics.ir.down.value", "Down", "level down") })
         {
-            plan.Formulas[key] = x => StressedExpression(x, kind);
+            plan.Formulas[key] = x => StressedExpression(x, kind)!;
             plan.Notes[key] = "Base value less, for each currency, base value − (sum of the present values with that currency's " + name + " curves + fixed adjustment)";
         }
         plan.OmitTables.Add("Contract payments by scenario");
