@@ -16,6 +16,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     {
         var group = section.Groups.FirstOrDefault(g => g.Title == "Spread risk");
         if (group is null) return;
+        // An input step of the spread group by the end of its label.
+        ExplanationStep? Step(string suffix) => group.Steps.FirstOrDefault(s => s.Label.EndsWith(suffix, StringComparison.Ordinal) && s.IsInput);
         var cqsStep = Step(": table row credit quality step");
         var durFrom = Step(": duration band from");
         var durTo = Step(": duration band to");
@@ -42,7 +44,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // The applied row is recovered by matching every parameter of the step values exactly, so
         // the table is only placed when the run's row can be identified without ambiguity.
         var selected = Run.SpreadParameters.FirstOrDefault(p => p.Cqs == cqs && p.DurationFrom == from && p.DurationTo == to
-            && p.Factor == a && p.FactorPerDuration == b && p.DurationAnchor == an && p.MaxFactor == cp);
+            && p.A == a && p.B == b && p.Anchor == an && p.Cap == cp);
         if (selected is null) return;
         var entries = Run.SpreadParameters.Where(p => p.Treatment == selected.Treatment && p.Regime == selected.Regime).ToList();
         var steps = entries.Select(p => p.Cqs).Distinct().OrderBy(x => x).ToList();
@@ -88,10 +90,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 -1 => LiveCell.Of(table[i].Cqs),
                 0 => LiveCell.Of(table[i].DurationFrom),
                 1 => LiveCell.Of(table[i].DurationTo),
-                2 => LiveCell.Of(table[i].Factor),
-                3 => LiveCell.Of(table[i].FactorPerDuration),
-                4 => LiveCell.Of(table[i].DurationAnchor),
-                _ => LiveCell.Of(table[i].MaxFactor)
+                2 => LiveCell.Of(table[i].A),
+                3 => LiveCell.Of(table[i].B),
+                4 => LiveCell.Of(table[i].Anchor),
+                _ => LiveCell.Of(table[i].Cap)
             })
         {
             Note = drives
@@ -116,13 +118,13 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 ExplanationFormat.Count, x => Join(x.Column(AlvirioSpreadTable, 0), x.Column(AlvirioSpreadTable, 2),
                     x.Footer(AlvirioSpreadTable, "cqs"), x.Step(duration),
                     (stepColumn, toColumn, step, d) => $"IFERROR(MATCH(1,INDEX(({stepColumn}={step})*({toColumn}>={d}),0),0),\"\")")!,
-                table.FindIndex(selected.Matches) + 1d));
+                table.FindIndex(p => ReferenceEquals(p, selected)) + 1d));
             // When the shown step is already linked to block 1's step by a formula, the choice is
             // placed on block 1's step so that the selection flows through that link.
             plan.Choices[itemCqs is not null && itemCqs.Format == ExplanationFormat.Text && plan.Formulas.ContainsKey(shownKey) ? itemCqs.Key : shownKey] = new ReportChoice("CQS (rated)",
                 Enumerable.Range(0, 7).Select(x => "CQS" + x).ToList(),
                 $"Credit quality steps 0 to 6 of a rated exposure. The spread factor lookup of S2Calculation follows the selection (a step above {top.ToString(CultureInfo.InvariantCulture)} uses the table's rows for {top.ToString(CultureInfo.InvariantCulture)}).",
-                offeringsDriveRun: true);
+                Drives: true);
         }
         else
         {
@@ -132,13 +134,19 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 table.FindIndex(p => p.Cqs == cqs && p.DurationTo >= to - LiveTolerance) + 1d));
         }
         plan.Tables.Add(live);
-        // Each step value is tied to its column of the table, counted without the step column.
-        Step_(durFrom, 0);
-        Step_(durTo, 1);
-        Step_(factorA, 2);
-        Step_(factorB, 3);
-        Step_(anchor, 4);
-        Step_(cap, 5);
+        // Each step value is tied to its column of the table, counted without the step column, at
+        // the row worked out in the footer.
+        void FromTable(ExplanationStep step, int column)
+        {
+            plan.Formulas[step.Key] = x => Join(x.Column(AlvirioSpreadTable, column + offset), x.Footer(AlvirioSpreadTable, "row"), (range, row) => $"INDEX({range},{row})")!;
+            plan.Notes[step.Key] = "Factor table above, on the row that applies";
+        }
+        FromTable(durFrom, 0);
+        FromTable(durTo, 1);
+        FromTable(factorA, 2);
+        FromTable(factorB, 3);
+        FromTable(anchor, 4);
+        FromTable(cap, 5);
         // The two duration steps become aliases of the shown duration only when it was chosen as
         // the lookup's duration above.
         if (duration == "alvirio.sp.duration")
@@ -202,7 +210,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     /// A choice whose offerings drive the run, so a selection recomputes the charge.
     /// </summary>
     private static ReportChoice DrivingChoice(string group, IReadOnlyList<string> values, string note) =>
-        new(group, values, note, offeringsDriveRun: true);
+        new(group, values, note, Drives: true);
 
     /// <summary>
     /// <c>ics.cr.table</c>: a credit exposure's ICS credit factor by maturity band (rows) and
@@ -284,10 +292,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             ExplanationFormat.Count, x =>
                 x.Step(ratingKey) is { } r ? $"IF({r}=\"Unrated\",8,VALUE(SUBSTITUTE({r},\"RC\",\"\")))" : null, column ?? 8d));
         plan.Tables.Add(live);
-        plan.Formulas[bandStep.Key] = x => Join(x.Column(IcsCreditTable), x.Footer(IcsCreditTable, "band"),
+        plan.Formulas[bandStep.Key] = x => Join(x.Column(IcsCreditTable, 0), x.Footer(IcsCreditTable, "band"),
             (range, row) => $"INDEX({range},{row})")!;
         plan.Notes[bandStep.Key] = "The band of the effective maturity (factor table below)";
-        plan.Formulas[factorStep.Key] = x => Join(x.Block(IcsCreditTable, factors: IcsRatingColumns.Length),
+        plan.Formulas[factorStep.Key] = x => Join(x.Block(IcsCreditTable, 1, IcsRatingColumns.Length),
             x.Footer(IcsCreditTable, "band"), x.Footer(IcsCreditTable, "rating"),
             (block, row, column) => $"INDEX({block},{row},{column})")!;
         plan.Notes[factorStep.Key] = "Factor table above, at the maturity band and the ICS rating category";
@@ -343,8 +351,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             string? t;
             string? c;
             string? row;
-            return (t = x.Block(BmaFactorTable, factors: 9)) is null
-                || (c = x.Column(BmaFactorTable)) is null
+            return (t = x.Block(BmaFactorTable, 1, 9)) is null
+                || (c = x.Column(BmaFactorTable, 0)) is null
                 || (row = x.Step(categoryKey)) is null
                 || x.Step(ratingKey) is not { } column
                     ? null : $"INDEX({t},MATCH({row},{c},0),VALUE({column})+1)";

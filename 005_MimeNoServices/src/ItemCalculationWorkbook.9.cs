@@ -171,7 +171,7 @@ namespace MimeNo.Services
             {
                 table.Footers.Add(new LiveFooter("yieldcheck", "Value at the yield − market value", Formatting.Amount,
                     r => Join(r.Total(ValuationCashflows, 7), r.Step("val.a.target"), (a, b) => a + "-" + b),
-                    note: "Close to zero: the yield is the single rate at which the payments are worth the market value."));
+                    Note: "Close to zero: the yield is the single rate at which the payments are worth the market value."));
             }
 
             // The per-row steps and default tables are hidden because the cashflow table replaces
@@ -238,6 +238,53 @@ namespace MimeNo.Services
         }
 
         /// <summary>
+        /// The payments the model discounts after a parallel shift of the discount rates, the ±0.25 %
+        /// the effective duration and convexity rest on: the base payments, which the model does not
+        /// project again. <paramref name="exact"/> tells whether their value at the shifted rates is
+        /// the value the reported effective duration and convexity imply, value × (1 ∓ duration ×
+        /// 0.25 % + convexity × 0.25 %² ÷ 2).
+        /// </summary>
+        private static double[] ShockedPayments(AssetInvestigation asset, List<AssetValuationRow> rows, double spread, double shift, out bool exact)
+        {
+            var payments = rows.Select(r => r.TotalCashflow).ToArray();
+            var value = rows.Sum(r => r.BasePv);
+            var shifted = rows.Sum(r => r.TotalCashflow / Math.Pow(Math.Max(1e-9, 1 + r.BaseDiscountRate + shift), r.TimeYears));
+            var duration = asset.Input.EffectiveDuration ?? 0;
+            var convexity = asset.Input.Convexity ?? 0;
+            var step = Math.Abs(shift);
+            var implied = value * (1 - Math.Sign(shift) * duration * step + convexity * step * step / 2);
+            exact = Math.Abs(value) > 1e-12 && Close(shifted, implied, ContractFloor);
+            return payments;
+        }
+
+        /// <summary>
+        /// The effective duration and convexity as formulas over the payments after the shifts
+        /// down and up: (value down − value up) ÷ (2 × value × 0.25 %) and (value down + value up −
+        /// 2 × value) ÷ (value × 0.25 %²), each value the payments discounted at the row's rate
+        /// moved by 0.25 %. Only where both shifts reproduce the reported figures and the figures
+        /// are calculated rather than entered.
+        /// </summary>
+        private static void AddAnalyticsFormulas(SectionPlan plan, AssetInvestigation asset, ExplanationSection section,
+            List<AssetValuationRow> rows, bool exact, double[]? down, double[]? up, int downColumn, int upColumn)
+        {
+            if (!exact || down is null || up is null || downColumn < 0 || upColumn < 0 || rows.Count == 0) return;
+            string? Shifted(LiveCells x, int payments, string shift) => Join(x.Column(ValuationCashflows, payments), x.Column(ValuationCashflows, 4),
+                x.Column(ValuationCashflows, 1), (p, r, t) => $"SUMPRODUCT({p},(1+{r}{shift})^(-{t}))");
+            if (section.Find("val.an.effective") is { IsInput: true })
+            {
+                plan.Formulas["val.an.effective"] = x => Join(Shifted(x, downColumn, "-0.0025"), Shifted(x, upColumn, "+0.0025"), x.Total(ValuationCashflows, 6),
+                    (d, u, v) => $"IF({v}<>0,({d}-{u})/(2*{v}*0.0025),0)")!;
+                plan.Notes["val.an.effective"] = "(value after the shift down − value after the shift up) ÷ (2 × value × 0.25%) (cashflow table)";
+            }
+            if (section.Find("val.an.convexity") is { IsInput: true })
+            {
+                plan.Formulas["val.an.convexity"] = x => Join(Shifted(x, downColumn, "-0.0025"), Shifted(x, upColumn, "+0.0025"), x.Total(ValuationCashflows, 6),
+                    (d, u, v) => $"IF({v}<>0,({d}+{u}-2*{v})/({v}*0.0025^2),0)")!;
+                plan.Notes["val.an.convexity"] = "(value after the shift down + value after the shift up − 2 × value) ÷ (value × 0.25%²) (cashflow table)";
+            }
+        }
+
+        /// <summary>
         /// Funds and assets without payments or interest shock steps get no plan. The spread is
         /// read from the VAL section because the shocked discount rates reuse it.
         /// </summary>
@@ -252,9 +299,9 @@ namespace MimeNo.Services
             }
 
             var plan = new SectionPlan();
-            var basechurve = CurveNodes(CurveType.InterestRates, CurveScenario.Base);
-            var upchurve = CurveNodes(CurveType.InterestRates, CurveScenario.Up);
-            var downchurve = CurveNodes(CurveType.InterestRates, CurveScenario.Down);
+            var basechurve = CurveNodes(CurveType.RFR, CurveScenario.Base);
+            var upchurve = CurveNodes(CurveType.RFR, CurveScenario.Up);
+            var downchurve = CurveNodes(CurveType.RFR, CurveScenario.Down);
             if (_explanation?.Section("VAL")?.Find("val.a.spread")?.Value is not double spread)
             {
                 return null;
@@ -291,7 +338,7 @@ namespace MimeNo.Services
                 // This tells whether the shocked curves were generated for this regime and
                 // currency or supplied, which changes only the title and note text.
                 var generated = Run.AlvirioInterestShocks.GeneratedSeries.Any(g =>
-                    g.Regime == Run.Regime && g.CurveType == CurveType.InterestRates
+                    g.Regime == Run.Regime && g.CurveType == CurveType.RFR
                     && string.Equals(g.Currency, local, StringComparison.OrdinalIgnoreCase));
                 plan.Tables.Add(new LiveTable(AlvirioCurves, "alvirio.ir.up.local",
                     $"Solvency II risk-free curves — {local} ({(generated ? "shocks generated from the base curve" : "S2Curves tab")})",
