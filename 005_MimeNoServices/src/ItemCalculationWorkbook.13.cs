@@ -49,7 +49,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
 
         var columns = new WorkColumns();
         var dates = DatedSchedule(columns, terms, details, maturity.Date,
-            schedule, iterations, endOfMonth, backward: true, plain: false);
+            schedule, iterations, endOfMonth, accrualStart: true, timeFromCouponDate: false);
 
         // The day count fraction of the convention the application applied, read from the two
         // coupon dates.
@@ -159,33 +159,45 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         if (rows == 0) return null;
         var count = columns.Count;
         var values = new double[rows, count];
+        // True where a cell holds the application's figure instead of its formula.
         var entered = new bool[rows, count];
 
-        void Value(int row, int column)
+        // Reads outside the grid give NaN instead of throwing, so a value that depends on them is
+        // not finite and loses its formula.
+        double ValueAt(int r, int c) => r < 0 || r >= rows || c < 0 || c >= count ? double.NaN : values[r, c];
+
+        void Fill(int r, int c)
         {
-            // Each cell is worked out at most once: a later column reads earlier cells through the
-            // lookup, so this flag keeps a backward column's rows, filled first, from being
-            // recomputed in the row-by-row pass.
-            if (entered[row, column]) return;
-            // A column marked Plain for a row is rebuilt from its own formula value; any other
-            // cell takes the application's figure, so Application must give a value wherever Plain
-            // is absent or false.
-            values[row, column] = columns[column].Plain is { } plain && plain(row)
-                ? columns[column].Value(row, (r, c) => values[r, c])
-                : columns[column].Application!(row)!.Value;
-            entered[row, column] = true;
+            var column = columns[c];
+            var application = column.Application?.Invoke(r);
+            var value = column.Value?.Invoke(r, ValueAt) ?? double.NaN;
+            var plain = column.Plain?.Invoke(r) ?? false;
+            // A formula is kept only if the column has one, the row is not plain, and the
+            // recomputed value is finite and agrees with the application's figure within the
+            // tolerance; a mismatch is traced and the cell shows the application's figure.
+            var useFormula = column.Formula != null && !plain && double.IsFinite(value);
+            if (useFormula && application is { } expected && !Close(value, expected, WorkTolerance))
+            {
+                useFormula = false;
+                WorkingsTrace?.Invoke($"{title} | {column.Header} row {r + 1}: formula {value:R} application {expected:R}");
+            }
+            // Without a formula the cell holds the application's figure; a plain row with none
+            // keeps the computed value, anything else is NaN and shows as an empty cell.
+            if (!useFormula) value = application ?? (plain ? value : double.NaN);
+            entered[r, c] = !useFormula && !plain;
+            values[r, c] = value;
         }
 
         // The columns that count back are filled from the last row up, then every other column
         // row by row.
         for (var column = 0; column < count; column++)
             if (columns[column].Backward)
-                for (var row = rows - 1; row >= 0; row--) Value(row, column);
+                for (var row = rows - 1; row >= 0; row--) Fill(row, column);
         // Backward columns are already complete here, so a forward column in any row can read a
         // backward column's value in any row.
         for (var row = 0; row < rows; row++)
             for (var column = 0; column < count; column++)
-                if (!columns[column].Backward) Value(row, column);
+                if (!columns[column].Backward) Fill(row, column);
 
         // The table is shown only if every row's rebuilt payment and time agree with the
         // application within WorkTolerance; a single mismatch drops the whole table rather than
@@ -198,25 +210,27 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 return null;
             }
 
-        // A column whose formula gives null for every row has nothing to reference, so it is
-        // marked as an input column.
+        // A column counts as input only if every row is entered or plain and at least one row is
+        // entered; an all-plain column does not.
         var inputColumn = Enumerable.Range(0, count)
-            .Select(c => columns[c].Formula is not null &&
-                Enumerable.Range(0, rows).All(r => columns[c].Formula!(new LiveCells(), r) is null))
+            .Select(c => Enumerable.Range(0, rows).All(r => entered[r, c] || (columns[c].Plain?.Invoke(r) ?? false))
+                && Enumerable.Range(0, rows).Any(r => entered[r, c]))
             .ToArray();
+        // NaN and infinities are empty cells; a date column holds OLE Automation serials and
+        // shows them as dates.
+        object? CellValue(int r, int c) => !double.IsFinite(values[r, c]) ? null
+            : columns[c].Date ? DateTime.FromOADate(values[r, c]) : values[r, c];
         var live = Enumerable.Range(0, count).Select(c => new LiveColumn(
-            $"{WorkTable}_{c}", columns[c].Header, columns[c].Format, columns[c].Unit,
-            inputColumn[c], columns[c].Formula is not null)).ToList();
+            columns[c].Header, columns[c].Format, columns[c].Unit, false, inputColumn[c], columns[c].Date)).ToList();
         return new LiveTable(WorkTable, anchor, title, live, rows, (row, column) =>
         {
-            void Cell(int r, int c) => Value(r, c);
-            var value = values[row, column];
-            // A cell with a formula shows its working and the formula with references in words; a
-            // cell without one shows its number alone.
-            return columns[column].Formula?.Invoke(new LiveCells(), row) is { } formula
-                ? new LiveCell(WorkingsArithmetic.Display(formula, (r, c) => values[r, c], Cell),
-                    value, formula = WorkingsArithmetic.ReferenceWords(formula, WorkTable))
-                : new LiveCell(LiveCells.Number(value), value);
+            var definition = columns[column];
+            if (definition.Plain?.Invoke(row) ?? false) return LiveCell.Of(CellValue(row, column));
+            // An entered figure inside an input column is an ordinary value; elsewhere it is
+            // flagged as entered in place of the column's formula.
+            if (entered[row, column])
+                return inputColumn[column] ? LiveCell.Of(CellValue(row, column)) : LiveCell.Entered(CellValue(row, column));
+            return LiveCell.Calc(x => definition.Formula(x, row), CellValue(row, column));
         })
         { Note = note };
     }
@@ -270,13 +284,13 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         {
             if (LiabilityCashflowBasis.UsesComponentTerms(l))
             {
-                var valuation = LiabilityCashflowBasis.Resolve(Run, l, CurveScenario.BestEstimate);
+                var valuation = LiabilityCashflowBasis.Resolve(Run, l, CurveScenario.Base);
                 // Only the insurance component projection is worked out here; any other basis
                 // falls through to the simple run-off.
                 if (valuation.Basis == "Insurance component projection")
                 {
                     var insurance = IcsLiabilityCashflowProjection.Prepare(
-                        Run, l, CurveScenario.BestEstimate);
+                        Run, l, CurveScenario.Base);
                     // A linked product is checked before the archetype name, so a linked contract
                     // never reaches the non-life or life workings.
                     if (LiabilityProductModel.IsLinked(l.InsuranceTerms))
