@@ -5,6 +5,7 @@ using MimeNo.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 
@@ -155,10 +156,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
 	{
 		p.Note("Only the selected Solvency II variant and the selected item's pricing currencies are included. Shared contract terms are on Overview. These parameters do not define the ICS calibration.");
 		var ccys = RelevantCurrencies();
-		// Assets, derivatives and SFTs show both risk-free and credit curves; a liability shows
-		// exactly one family, the insurance curve when the volatility adjustment is used,
-		// otherwise risk-free.
-		var curveTypes = Liability is null ? new HashSet<CurveType> { CurveType.Risk_Free, CurveType.Credit } : new HashSet<CurveType> { Liability.UseVa ? CurveType.Insurance : CurveType.Risk_Free };
+		// Assets, derivatives and SFTs show both the risk-free and the market swap curves; a
+		// liability shows exactly one family, the curve with the volatility adjustment when it is
+		// used, otherwise risk-free.
+		var curveTypes = Liability is null ? new HashSet<CurveType> { CurveType.RFR, CurveType.MarketSwap } : new HashSet<CurveType> { Liability.UseVa ? CurveType.RFRVA : CurveType.RFR };
 		// Curves are skipped for assets that are neither rate-sensitive nor funds, because no
 		// discounting of their cashflows takes place.
 		if (Asset is null || Asset.Input.InterestRateSensitive || Asset.Input.IsFund)
@@ -182,6 +183,18 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
 		if (Derivative is not null && Derivative.Input is not null && Derivative.Input.IsCreditDerivative) { p.Parameters("ALVIRIO-only credit-derivative eligibility inputs", Derivative.Input, ["UnderlyingCreditQualityStep", "Article180ExemptUnderlying", "IsRiskMitigationPolicy", "BasisRiskImmaterial", "HedgedExposureIds"], MoneyUnit); }
 
 		p.Section("Resolved scalar parameters relevant to item risks", ["Parameter", "Value", "Unit"]);
+		// A scalar parameter of the run's regime, or the fallback the engine uses when none is
+		// supplied (named as such in the source column).
+		void Scalar(string name, double fallback)
+		{
+			var parameter = Run.ScalarParameters.FirstOrDefault(x => x.Regime == Run.Regime && Same(x.Name, name));
+			// Names ending in "Correlation" get a correlation number format; every other scalar
+			// is shown as a percentage.
+			bool correlation = name.EndsWith("Correlation", StringComparison.Ordinal);
+			p.Metric(name, SolvencyCalculationEngine.Scalar(Run, name, fallback), correlation ? "correlation" : "fraction", parameter == null
+					? $"Default value {fallback.ToString("R", CultureInfo.InvariantCulture)}; no row supplied for {Run.Regime}." : parameter.Source,
+				correlation ? "0.00##;[Red]-0.00##;0.00" : "0.0000%;[Red](0.0000%);0.0000%");
+		}
 		// These fixed stress levels are written only for risk components the item actually has, so
 		// the page shows no parameters that play no part in its result.
 		if (Components.Any(x => x.Key == "FX")) Scalar("FxStress", 0.25);

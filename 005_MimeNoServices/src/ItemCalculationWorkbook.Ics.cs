@@ -15,20 +15,20 @@ internal sealed partial class ItemCalculationWorkbook
         {
             p.Parameters("Resolved liability assignment", l, ["Currency", "Bucket", "CurveSetId", "AssignmentKey", "AssignmentEvidence", "AssignmentSource", "AssignmentConfirmed"], MoneyUnit);
             p.Parameters("Selected projection and fixed calibration", l, ["ValuationMethod", "UsesBelCalibration", "CashflowScale", "UnscaledCurrentEstimate", "ClosingPolicies", "ProjectionAssumptions"], MoneyUnit);
-            var types = new[] { IcsCurveType.Par, IcsCurveType.HqlaDiscount, IcsCurveType.LiquidityDiscount, IcsCurveType.RawBestEstimate, IcsCurveType.LiquidityPremium, IcsCurveType.CounterpartyAdjustment };
+            var types = new[] { IcsCurveType.RFR, IcsCurveType.Relevant, IcsCurveType.RelevantPlus1Bp };
             // Curves must match the liability's currency, bucket and set id exactly, so a
             // liability with no matching set gets an empty table rather than borrowed curves.
-            p.Objects("Exact assigned liability curves", Run.IcsCurves.Where(x => IcsBasis.IsIcsCurve(x.Basis) && Same(x.Currency, l.Currency) && x.Bucket == l.Bucket && Same(x.CurveSetId, l.CurveSetId) && types.Contains(x.CurveType)).OrderBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "Bucket", "CurveSetId", "CurveType", "TenorYears", "Rate", "Source", "AsOfDate"], note: "Note");
+            p.Objects("Exact assigned liability curves", Run.IcsCurves.Where(x => IcsBasis.IsIcsCurve(x.Basis) && Same(x.Currency, l.Currency) && x.Bucket == l.Bucket && Same(x.CurveSetId, l.CurveSetId) && types.Contains(x.CurveType)).OrderBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "Bucket", "CurveSetId", "CurveType", "TenorYears", "Rate", "Source", "AsOfDate"], noteProperty: "Note");
         }
         else if (Asset is not { Input.InterestRateSensitive: false, Input.IsFund: false } || IcsAsset?.NdsrAudit.ReferenceSpread is not null)
         {
-            var types = new[] { IcsCurveType.RiskFreeSpot, IcsCurveType.Par, IcsCurveType.SswGovernmentZeroCoupon, IcsCurveType.SswGovernmentYield, IcsCurveType.ExternalAnchorSpot, IcsCurveType.ExternalAnchorPar, IcsCurveType.FxForward, IcsCurveType.HqlaDiscount, IcsCurveType.LiquidityDiscount, IcsCurveType.RawBestEstimate };
+            var types = new[] { IcsCurveType.RFR, IcsCurveType.Valuation, IcsCurveType.NdsrUp, IcsCurveType.NdsrDown };
             // Asset curves come only from the unnamed family: bucket None and a blank CurveSetId.
             // Rows for a liability bucket or a named set are left out even in the same currency.
-            p.Objects("Asset / derivative curve sources — unnamed General family", Run.IcsCurves.Where(x => IcsBasis.IsIcsCurve(x.Basis) && ccys.Contains(x.Currency) && x.Bucket == IcsLiabilityBucket.None && string.IsNullOrWhiteSpace(x.CurveSetId) && types.Contains(x.CurveType)).OrderBy(x => x.Currency).ThenBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "CurveType", "TenorYears", "Rate", "Source", "AsOfDate"], note: "Note");
+            p.Objects("Asset / derivative curve sources — unnamed General family", Run.IcsCurves.Where(x => IcsBasis.IsIcsCurve(x.Basis) && ccys.Contains(x.Currency) && x.Bucket == IcsLiabilityBucket.None && string.IsNullOrWhiteSpace(x.CurveSetId) && types.Contains(x.CurveType)).OrderBy(x => x.Currency).ThenBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "CurveType", "TenorYears", "Rate", "Source", "AsOfDate"], noteProperty: "Note");
             // Only Base-scenario curves of the run's own regime are listed. Stressed scenarios are
             // left out because the projection basis stays fixed.
-            p.Objects("Base market projection curves — basis held fixed", Run.Curves.Where(x => x.Regime == Run.Regime && ccys.Contains(x.Currency) && x.Scenario == CurveScenario.Base && x.CurveType is CurveType.PureGovernmentSpot or CurveType.InflationAdjustedSpotRate).OrderBy(x => x.Currency).ThenBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "CurveType", "TenorYears", "Rate"], note: "Note");
+            p.Objects("Base market projection curves — basis held fixed", Run.Curves.Where(x => x.Regime == Run.Regime && ccys.Contains(x.Currency) && x.Scenario == CurveScenario.Base && x.CurveType is CurveType.MarketSwap).OrderBy(x => x.Currency).ThenBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "CurveType", "TenorYears", "Rate"], noteProperty: "Note");
         }
         if (Asset is not null && IcsAsset is { } a)
         {
@@ -66,7 +66,7 @@ internal sealed partial class ItemCalculationWorkbook
             p.Parameters("NDSR applied calibration / scope", nd, ["Scope", "ScopeBasis", "PricingMethod", "UnderlyingAssetId", "PricingSpread", "ReferenceTenor", "ReferenceSpread", "ReferenceUpIncrement", "ReferenceDownIncrement", "AppliedBenefitFactor", "Source"], MoneyUnit);
         // The stresses are filtered to pairs quoted against the report's money unit, so a pair
         // stated the other way round is not shown.
-        p.Objects("Supplied currency-pair stress inputs for this item", Run.IcsCurrencyStresses.Where(x => Same(x.ReportingCurrency, MoneyUnit) && ccys.Contains(x.ForeignCurrency)), ["ReportingCurrency", "ForeignCurrency", "Stress", "Source"], note: "Note");
+        p.Objects("Supplied currency-pair stress inputs for this item", Run.IcsCurrencyStresses.Where(x => Same(x.ReportingCurrency, MoneyUnit) && ccys.Contains(x.ForeignCurrency)), ["ReportingCurrency", "ForeignCurrency", "Stress", "Source"], noteProperty: "Note");
         p.Section("Cross-item aggregation context — not item factors", ["Parameter", "Value", "Unit"]);
         // These are fixed values shown for context only. They work at currency-portfolio level and
         // are not added to this item's charge.
@@ -108,9 +108,9 @@ internal sealed partial class ItemCalculationWorkbook
         if (used.Count == 0) return;
         // Distinct drops repeated history rows when both legs, or the bond and a leg, point to the
         // same index.
-        p.Objects("Inflation indices — selected references", used.SelectMany(x => x.History).Distinct(), ["IndexType", "Currency", "Month", "Value", "Source"], note: "Note");
+        p.Objects("Inflation indices — selected references", used.SelectMany(x => x.History).Distinct(), ["IndexType", "Currency", "Month", "Value", "Source"], noteProperty: "Note");
         // When ics is true, only Base inflation curves are listed, which matches the interest
         // basis held at Base. Otherwise every scenario is listed.
-        p.Objects(ics ? "Inflation assumptions held at Base for ICS interest" : "Inflation projection sources", Run.InflationCurves.Where(x => used.Any(u => InflationIndexSources.IsCurveOf(x, Run.Regime, u.CurveCurrency, u.IndexType)) && (!ics || Same(x.Scenario, "Base"))), ["Currency", "IndexType", "Scenario", "TenorYears", "Rate", "Source"], note: "Note");
+        p.Objects(ics ? "Inflation assumptions held at Base for ICS interest" : "Inflation projection sources", Run.InflationCurves.Where(x => used.Any(u => InflationIndexSources.IsCurveOf(x, Run.Regime, u.CurveCurrency, u.IndexType)) && (!ics || Same(x.Scenario, "Base"))), ["Currency", "IndexType", "Scenario", "TenorYears", "Rate", "Source"], noteProperty: "Note");
     }
 }
