@@ -8,7 +8,20 @@ namespace MimeNo.Services;
 
 internal sealed partial class ItemCalculationWorkbook : IDisposable
 {
-    private CashflowWorkings LinkedWorkings(
+    /// <summary>A column of per-year values computed above, with its formula; the application's
+    /// figure, where given, checks every row after the valuation date.</summary>
+    private static WorkColumn Num(string header, ExplanationFormat format, double[] values,
+        Func<LiveCells, int, string?> formula, Func<int, double?>? application, string unit) => new()
+    {
+        Header = header, Format = format, Unit = unit, Formula = formula!,
+        Value = (r, _) => values[r],
+        Application = application is null ? null! : r => r == 0 ? null : application(r),
+    };
+
+    /// <summary>Rows after the valuation date's.</summary>
+    private static bool FutureYear(int k) => k > 0;
+
+    private CashflowWorkings? LinkedWorkings(
         LiabilityInput l, IcsLiabilityCashflowProjection.Result projection, IReadOnlyList<LiabilityValuationRow> payments)
     {
         var points = projection.Points;
@@ -76,7 +89,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         double Term(string key) => terms.Value(key);
         // The premium for year k is paid at its start, time k − 1, so the test uses k − 1 against
         // the boundary. This is the same condition as line 87.
-        string PremiumIn(LiveCells c, int k) => premiums ? $"+IF({k - 1}<{c.Term("boundary")},{c.Term("premium")},0)" : "";
+        string PremiumIn(LiveCells c, int k) => premiums ? $"+IF({k - 1}<{terms.Cell(c, "boundary")},{terms.Cell(c, "premium")},0)" : "";
         var mortality = Column(); var deaths = Column(); var lapses = Column(); var closing = Column(); var exits = Column(); var spot = Column(); var df = Column(); var forward = Column();
         var d1 = Column(); var credited = Column(); var account = Column(); var atForward = Column(); var guaranteedAccount = Column();
         var option = Column(); var weight = Column(); var ahead = Column(); var table = Column(); var expenseOut = Column();
@@ -97,7 +110,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             closing[k] = Math.Max(0d, closing[k - 1] - deaths[k] - lapses[k]);
             // In the last year the survivors are paid in full, as maturity.
             exits[k] = deaths[k] + lapses[k] * Term("surrender") + (k == n ? closing[k] : 0d);
-            spot[k] = curveSet.Rate(Run.Regime, l.Currency, CurveType.RiskFree, CurveScenario.Central, k);
+            spot[k] = curveSet.Rate(Run.Regime, l.Currency, CurveType.RFR, CurveScenario.Base, k);
             df[k] = Math.Pow(1d + spot[k], -k);
             // The forward rate comes from consecutive discount factors. For example, with spot
             // rates of 2% and 2.5%: df1 = 0.98039, df2 = 0.95181, forward2 = 0.98039 ÷ 0.95181 − 1
@@ -192,109 +205,109 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var columns = new WorkColumns();
         var yearCol = columns.Add(new WorkColumn { Header = "Year", Format = ExplanationFormat.Number, Plain = k => k > 0, Value = (k, _) => k });
         var cq = columns.Add(Num("Mortality rate", ExplanationFormat.Percent, mortality,
-            (c, k) => k == 0 ? null : $"=IF({c.Term("age")}+{k - 1}>=119,1,MIN(1,{c.Term("mortality")}*(1{(terms.Has("improvement") ? "-" + c.Term("improvement") : "")}{(terms.Has("longevity") ? "-" + c.Term("longevity") : "")})^{k - 1}*1.06^MAX(0,{c.Term("age")}+{k}-61)))",
+            (c, k) => k == 0 ? null : $"IF({terms.Cell(c, "age")}+{k - 1}>=119,1,MIN(1,{terms.Cell(c, "mortality")}*(1{(terms.Has("improvement") ? "-" + terms.Cell(c, "improvement") : "")}{(terms.Has("longevity") ? "-" + terms.Cell(c, "longevity") : "")})^{k - 1}*1.06^MAX(0,{terms.Cell(c, "age")}+{k}-61)))",
             null, ""));
         // These start at −1 because the formula lambdas capture the variables, not their values.
         // The deaths formula refers to cclosing before the closing column is added. This works
         // only because the lambdas run after every Add has assigned the real index.
         int cdeaths = -1, clapses = -1, cclosing = -1;
-        cdeaths = columns.Add(Num("Deaths", ExplanationFormat.Number, deaths, (c, k) => k == 0 ? null : $"={c.Ref(cclosing, k - 1)}*{c.Ref(cq, k)}", k => deaths[k], ""));
-        clapses = columns.Add(Num("Lapses", ExplanationFormat.Number, lapses, (c, k) => k == 0 ? null : $"=({c.Ref(cclosing, k - 1)}-{c.Ref(cdeaths, k)})*{c.Term("lapse")}", k => lapses[k], ""));
+        cdeaths = columns.Add(Num("Deaths", ExplanationFormat.Number, deaths, (c, k) => k == 0 ? null : $"{W(c, k - 1, cclosing)}*{W(c, k, cq)}", k => deaths[k], ""));
+        clapses = columns.Add(Num("Lapses", ExplanationFormat.Number, lapses, (c, k) => k == 0 ? null : $"({W(c, k - 1, cclosing)}-{W(c, k, cdeaths)})*{terms.Cell(c, "lapse")}", k => lapses[k], ""));
         // Policies at the end refers to its own column one row up, which is why it captures
         // cclosing and does not use a local fixed at construction time.
         cclosing = columns.Add(new WorkColumn { Header = "Policies at the end", Format = ExplanationFormat.Number,
-                Formula = (c, k) => k == 0 ? $"={c.Term("policies")}" : $"=MAX(0,{c.Ref(cclosing, k - 1)}-{c.Ref(cdeaths, k)}-{c.Ref(clapses, k)})",
+                Formula = (c, k) => k == 0 ? $"{terms.Cell(c, "policies")}" : $"MAX(0,{W(c, k - 1, cclosing)}-{W(c, k, cdeaths)}-{W(c, k, clapses)})",
                 Value = (k, at) => k == 0 ? Term("policies") : Math.Max(0d, at(cclosing, k - 1) - at(cdeaths, k) - at(clapses, k)), Application = k => closing[k] });
         var cexits = columns.Add(Num(unitLinked ? "Policies paid their units" : "Policies paid their account", ExplanationFormat.Number, exits,
-            (c, k) => k == 0 ? null : $"={c.Ref(cdeaths, k)}+{c.Ref(clapses, k)}*{c.Term("surrender")}{(k == n ? $"+{c.Ref(cclosing, k)}" : "")}", null, ""));
+            (c, k) => k == 0 ? null : $"{W(c, k, cdeaths)}+{W(c, k, clapses)}*{terms.Cell(c, "surrender")}{(k == n ? $"+{W(c, k, cclosing)}" : "")}", null, ""));
         var cspot = columns.Add(new WorkColumn { Header = "Risk-free rate", Format = ExplanationFormat.Percent, Plain = FutureYear, Application = k => spot[k] });
-        var cdf = columns.Add(new WorkColumn { Header = "Risk-free discount factor", Format = ExplanationFormat.Number, Formula = (c, k) => $"=(1+{c.Ref(cspot, k)})^(-{k})",
+        var cdf = columns.Add(new WorkColumn { Header = "Risk-free discount factor", Format = ExplanationFormat.Number, Formula = (c, k) => $"(1+{W(c, k, cspot)})^(-{k})",
                 Value = (k, at) => Math.Pow(1d + at(cspot, k), -k) });
         var cforward = columns.Add(Num("Forward rate: the fund's expected return", ExplanationFormat.Percent, forward,
-            (c, k) => k == 0 ? null : $"={c.Ref(cdf, k - 1)}/{c.Ref(cdf, k)}-1", k => k == 0 ? null : df[k - 1] / df[k] - 1d, ""));
+            (c, k) => k == 0 ? null : $"{W(c, k - 1, cdf)}/{W(c, k, cdf)}-1", k => k == 0 ? null : df[k - 1] / df[k] - 1d, ""));
         int caccount = -1, cbenefits = -1, cahead = -1, cforwardAccount = -1, cguaranteed = -1, creleased = -1, cbonus = -1;
         if (unitLinked)
         {
             caccount = columns.Add(new WorkColumn { Header = "Units per policy", Unit = l.Currency,
-                    Formula = (c, k) => k == 0 ? $"={c.Term(fromHoldings ? "holdings" : "fund")}{(fromHoldings ? "/" + c.Term("policies") : "")}"
-                        : $"=({c.Ref(caccount, k - 1)}{PremiumIn(c, k)})*(1+{c.Ref(cforward, k)})*(1-{c.Term("charge")})",
+                    Formula = (c, k) => k == 0 ? $"{terms.Cell(c, fromHoldings ? "holdings" : "fund")}{(fromHoldings ? "/" + terms.Cell(c, "policies") : "")}"
+                        : $"({W(c, k - 1, caccount)}{PremiumIn(c, k)})*(1+{W(c, k, cforward)})*(1-{terms.Cell(c, "charge")})",
                     Value = (k, _) => account[k], Application = k => account[k] });
             int cd1 = -1, coption = -1;
             if (optionD1) { cd1 = columns.Add(Num("d₁ of the guarantee", ExplanationFormat.Number, d1,
-                (c, k) => k == 0 ? null : $"=(LN({c.Ref(caccount, k)}/{c.Term("guarantee")})+0.5*{c.Term("volatility")}^2*{k})/({c.Term("volatility")}*{k}^0.5)", null, "")); }
+                (c, k) => k == 0 ? null : $"(LN({W(c, k, caccount)}/{terms.Cell(c, "guarantee")})+0.5*{terms.Cell(c, "volatility")}^2*{k})/({terms.Cell(c, "volatility")}*{k}^0.5)", null, "")); }
             if (put) { coption = columns.Add(Num("Guarantee above the units, per death", ExplanationFormat.Amount, option,
                 (c, k) => k == 0 ? null : optionD1
-                    ? $"=MAX(0,{c.Term("guarantee")}*NORM.S.DIST({c.Term("volatility")}*{k}^0.5-{c.Ref(cd1, k)},TRUE)-{c.Ref(caccount, k)}*NORM.S.DIST(-{c.Ref(cd1, k)},TRUE))"
-                    : $"=MAX(0,{c.Term("guarantee")}-{c.Ref(caccount, k)})", null, l.Currency)); }
+                    ? $"MAX(0,{terms.Cell(c, "guarantee")}*NORM.S.DIST({terms.Cell(c, "volatility")}*{k}^0.5-{W(c, k, cd1)},TRUE)-{W(c, k, caccount)}*NORM.S.DIST(-{W(c, k, cd1)},TRUE))"
+                    : $"MAX(0,{terms.Cell(c, "guarantee")}-{W(c, k, caccount)})", null, l.Currency)); }
             var cweight = columns.Add(Num("Policies paid × (1 − charge)^year", ExplanationFormat.Number, weight,
-                (c, k) => k == 0 ? null : $"={c.Ref(cexits, k)}*(1-{c.Term("charge")})^{k}", null, ""));
+                (c, k) => k == 0 ? null : $"{W(c, k, cexits)}*(1-{terms.Cell(c, "charge")})^{k}", null, ""));
             // The last row has no formula and shows 0, since nothing is paid after the term.
             cahead = columns.Add(new WorkColumn { Header = "Units paid out per unit held at the end of the year", Format = ExplanationFormat.Number, Plain = k => k == n,
-                Formula = (c, k) => k == n ? null : $"=SUM({c.Ref(cweight, k + 1)}:{c.Ref(cweight, n)})/(1-{c.Term("charge")})^{k}",
+                Formula = (c, k) => k == n ? null : $"SUM({W(c, k + 1, cweight)}:{W(c, n, cweight)})/(1-{terms.Cell(c, "charge")})^{k}",
                 Value = (k, _) => ahead[k] });
             cbenefits = columns.Add(Num("Benefits paid", ExplanationFormat.Amount, table,
-                (c, k) => k == 0 ? null : $"={c.Ref(cexits, k)}*{c.Ref(caccount, k)}{(put ? $"+{c.Ref(cdeaths, k)}*{c.Ref(coption, k)}" : "")}",
+                (c, k) => k == 0 ? null : $"{W(c, k, cexits)}*{W(c, k, caccount)}{(put ? $"+{W(c, k, cdeaths)}*{W(c, k, coption)}" : "")}",
                 k => table[k], l.Currency));
             creleased = columns.Add(Num("Units paid out (carried at time 0)", ExplanationFormat.Amount, released,
-                (c, k) => k == 0 ? null : $"={c.Ref(cexits, k)}*{c.Ref(caccount, k)}", null, l.Currency));
+                (c, k) => k == 0 ? null : $"{W(c, k, cexits)}*{W(c, k, caccount)}", null, l.Currency));
         }
         else
         {
             int cd1 = -1;
             if (optionD1) { cd1 = columns.Add(Num("d₁ of the participation", ExplanationFormat.Number, d1,
-                (c, k) => k == 0 ? null : $"=(LN((1+{c.Ref(cforward, k)})/(1+{c.Term("guaranteed")}/{c.Term("participation")}))+0.5*{c.Term("volatility")}^2)/{c.Term("volatility")}", null, "")); }
+                (c, k) => k == 0 ? null : $"(LN((1+{W(c, k, cforward)})/(1+{terms.Cell(c, "guaranteed")}/{terms.Cell(c, "participation")}))+0.5*{terms.Cell(c, "volatility")}^2)/{terms.Cell(c, "volatility")}", null, "")); }
             var ccredited = columns.Add(Num("Expected credit: max(guarantee, participation × return)", ExplanationFormat.Percent, credited,
-                (c, k) => k == 0 ? null : beta <= 1e-12 ? $"={c.Term("guaranteed")}"
-                    : optionD1 ? $"={c.Term("guaranteed")}+{c.Term("participation")}*MAX(0,(1+{c.Ref(cforward, k)})*NORM.S.DIST({c.Ref(cd1, k)},TRUE)-(1+{c.Term("guaranteed")}/{c.Term("participation")})*NORM.S.DIST({c.Ref(cd1, k)}-{c.Term("volatility")},TRUE))"
-                    : $"={c.Term("guaranteed")}+{c.Term("participation")}*MAX(0,{c.Ref(cforward, k)}-{c.Term("guaranteed")}/{c.Term("participation")})",
+                (c, k) => k == 0 ? null : beta <= 1e-12 ? $"{terms.Cell(c, "guaranteed")}"
+                    : optionD1 ? $"{terms.Cell(c, "guaranteed")}+{terms.Cell(c, "participation")}*MAX(0,(1+{W(c, k, cforward)})*NORM.S.DIST({W(c, k, cd1)},TRUE)-(1+{terms.Cell(c, "guaranteed")}/{terms.Cell(c, "participation")})*NORM.S.DIST({W(c, k, cd1)}-{terms.Cell(c, "volatility")},TRUE))"
+                    : $"{terms.Cell(c, "guaranteed")}+{terms.Cell(c, "participation")}*MAX(0,{W(c, k, cforward)}-{terms.Cell(c, "guaranteed")}/{terms.Cell(c, "participation")})",
                 k => credited[k], ""));
             caccount = columns.Add(new WorkColumn { Header = "Account per policy", Unit = l.Currency,
-                    Formula = (c, k) => k == 0 ? $"={c.Term("account")}" : $"=({c.Ref(caccount, k - 1)}{PremiumIn(c, k)})*(1+{c.Ref(ccredited, k)})",
+                    Formula = (c, k) => k == 0 ? $"{terms.Cell(c, "account")}" : $"({W(c, k - 1, caccount)}{PremiumIn(c, k)})*(1+{W(c, k, ccredited)})",
                     Value = (k, _) => account[k], Application = k => account[k] });
             cforwardAccount = columns.Add(new WorkColumn { Header = "Account at the forward rates (carried at time 0)", Unit = l.Currency,
-                    Formula = (c, k) => k == 0 ? $"={c.Term("account")}" : $"=({c.Ref(cforwardAccount, k - 1)}{PremiumIn(c, k)})*(1+{c.Ref(cforward, k)})",
+                    Formula = (c, k) => k == 0 ? $"{terms.Cell(c, "account")}" : $"({W(c, k - 1, cforwardAccount)}{PremiumIn(c, k)})*(1+{W(c, k, cforward)})",
                     Value = (k, _) => atForward[k] });
             // This column exists only when an asset share is present, the same test as share at
             // line 137. The bonus formula at 213 refers to it.
             if (fund.AssetSharePerPolicy is not null) { cguaranteed = columns.Add(new WorkColumn { Header = "Account at the guaranteed rate", Unit = l.Currency,
-                    Formula = (c, k) => k == 0 ? $"={c.Term("account")}" : $"=({c.Ref(cguaranteed, k - 1)}{PremiumIn(c, k)})*(1+{c.Term("guaranteed")})",
+                    Formula = (c, k) => k == 0 ? $"{terms.Cell(c, "account")}" : $"({W(c, k - 1, cguaranteed)}{PremiumIn(c, k)})*(1+{terms.Cell(c, "guaranteed")})",
                     Value = (k, _) => guaranteedAccount[k] }); }
             // For participating business this column is built only with premiums, and only the
             // bought column reads it. For unit-linked business it is always built, because time 0
             // uses ahead[0].
             if (premiums) { cahead = columns.Add(new WorkColumn { Header = "Policies paid after the year", Format = ExplanationFormat.Number, Plain = k => k == n,
-                    Formula = (c, k) => k == n ? null : $"=SUM({c.Ref(cexits, k + 1)}:{c.Ref(cexits, n)})",
+                    Formula = (c, k) => k == n ? null : $"SUM({W(c, k + 1, cexits)}:{W(c, n, cexits)})",
                     Value = (k, _) => ahead[k] }); }
             cbenefits = columns.Add(Num("Guarantee and participation", ExplanationFormat.Amount, table,
-                (c, k) => k == 0 ? null : $"={c.Ref(cexits, k)}*({c.Ref(caccount, k)}-{c.Ref(cforwardAccount, k)})",
+                (c, k) => k == 0 ? null : $"{W(c, k, cexits)}*({W(c, k, caccount)}-{W(c, k, cforwardAccount)})",
                 k => exits[k] * (account[k] - atForward[k]), l.Currency));
             if (fund.AssetSharePerPolicy is not null) { cbonus = columns.Add(new WorkColumn { Header = "Terminal bonus from the asset share", Unit = l.Currency, Plain = k => k > 0,
-                Formula = (c, k) => k > 0 ? null : $"=MAX({c.Term("participation")}*({(fromHoldings ? c.Term("holdings") + "/" + c.Term("policies") : c.Term("fund"))}-{c.Ref(caccount, 0)})*SUM({c.Ref(cexits, 1)}:{c.Ref(cexits, n)}),-SUMPRODUCT({c.Ref(cexits, 1)}:{c.Ref(cexits, n)},{c.Ref(caccount, 1)}:{c.Ref(caccount, n)}-{c.Ref(cguaranteed, 1)}:{c.Ref(cguaranteed, n)},{c.Ref(cdf, 1)}:{c.Ref(cdf, n)}))",
+                Formula = (c, k) => k > 0 ? null : $"MAX({terms.Cell(c, "participation")}*({(fromHoldings ? terms.Cell(c, "holdings") + "/" + terms.Cell(c, "policies") : terms.Cell(c, "fund"))}-{W(c, 0, caccount)})*SUM({W(c, 1, cexits)}:{W(c, n, cexits)}),-SUMPRODUCT({W(c, 1, cexits)}:{W(c, n, cexits)},{W(c, 1, caccount)}:{W(c, n, caccount)}-{W(c, 1, cguaranteed)}:{W(c, n, cguaranteed)},{W(c, 1, cdf)}:{W(c, n, cdf)}))",
                 Value = (k, _) => bonus[k], Application = k => bonus[k] }); }
         }
         int cexpenses = -1, cpremium = -1, cbought = -1;
         if (expenses)
         {
             cexpenses = columns.Add(Num("Expenses", ExplanationFormat.Amount, expenseOut,
-                (c, k) => k == 0 ? null : $"=({c.Ref(cclosing, k - 1)}+{c.Ref(cclosing, k)})/2*{c.Term("expense")}*(1+{c.Term("expenseinflation")})^{k - 1}",
+                (c, k) => k == 0 ? null : $"({W(c, k - 1, cclosing)}+{W(c, k, cclosing)})/2*{terms.Cell(c, "expense")}*(1+{terms.Cell(c, "expenseinflation")})^{k - 1}",
                 k => expenseOut[k], l.Currency));
         }
         if (premiums)
         {
             cpremium = columns.Add(new WorkColumn { Header = "Premiums for the next year", Unit = l.Currency,
-                    Formula = (c, k) => $"=IF(AND({k}<{c.Term("boundary")},{k}<{n}),{c.Term("premium")}*{c.Ref(cclosing, k)},0)",
+                    Formula = (c, k) => $"IF(AND({k}<{terms.Cell(c, "boundary")},{k}<{n}),{terms.Cell(c, "premium")}*{W(c, k, cclosing)},0)",
                     Value = (k, _) => premium[k], Application = k => premium[k] });
             cbought = columns.Add(new WorkColumn { Header = unitLinked ? "Units the premiums buy that are paid out" : "Account the premiums buy that is paid out", Unit = l.Currency,
-                    Formula = (c, k) => $"=IF(AND({k}<{c.Term("boundary")},{k}<{n}),{c.Term("premium")}*{c.Ref(cahead, k)},0)",
+                    Formula = (c, k) => $"IF(AND({k}<{terms.Cell(c, "boundary")},{k}<{n}),{terms.Cell(c, "premium")}*{W(c, k, cahead)},0)",
                     Value = (k, _) => bought[k] });
         }
         // Row 0 and the later rows mirror lines 142 and 143 term for term. A term added to one
         // place has to be added to the other.
         int cpayments = columns.Add(new WorkColumn { Header = "Net outflow", Unit = l.Currency, Formula = (c, k) => k == 0
-                ? $"={c.Ref(caccount, 0)}*{(unitLinked ? c.Ref(cahead, 0) : $"SUM({c.Ref(cexits, 1)}:{c.Ref(cexits, n)})")}{(cbonus >= 0 ? "+" + c.Ref(cbonus, 0) : "")}{(premiums ? "-" + c.Ref(cpremium, 0) + "+" + c.Ref(cbought, 0) : "")}"
-                : $"={c.Ref(cbenefits, k)}{(expenses ? "+" + c.Ref(cexpenses, k) : "")}{(premiums ? "-" + c.Ref(cpremium, k) + "+" + c.Ref(cbought, k) : "")}{(unitLinked ? "-" + c.Ref(creleased, k) : "")}",
+                ? $"{W(c, 0, caccount)}*{(unitLinked ? W(c, 0, cahead) : $"SUM({W(c, 1, cexits)}:{W(c, n, cexits)})")}{(cbonus >= 0 ? "+" + W(c, 0, cbonus) : "")}{(premiums ? "-" + W(c, 0, cpremium) + "+" + W(c, 0, cbought) : "")}"
+                : $"{W(c, k, cbenefits)}{(expenses ? "+" + W(c, k, cexpenses) : "")}{(premiums ? "-" + W(c, k, cpremium) + "+" + W(c, k, cbought) : "")}{(unitLinked ? "-" + W(c, k, creleased) : "")}",
                 Value = (k, _) => payment[k],
-                Application = k => payment[k] });
+                Application = k => points[k].GrossOutflow });
         string caption = "One row a year; the first row is the valuation date. Deaths = policies × the mortality rate "
             + "(the annual rate" + (t.AnnualMortalityImprovement != 0d || t.LongevityImprovement != 0d
                 ? " × (1 − improvement)^years elapsed" : "") + " × 1.06^(age − 60) above age 60, "
@@ -318,7 +331,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
               + (premiums ? ", less the first premium and plus the account it buys" : "") + ". Each later year: the guarantee and participation (policies paid × (account − account at the forward rates))"
               + (expenses ? " + expenses" : "")
               + (premiums ? " − the next premium + the account it buys that is paid out" : "") + ".";
-        return FinishLiability(l, terms, columns, rows, yearCol, cpayments, k => deaths[k], k => lapses[k], payments,
+        return FinishLiability(l, terms, columns, rows, yearCol, cpayments, k => points[k].TimeYears, k => points[k].GrossOutflow, payments,
             unitLinked ? "Cash flows from the liability terms — the units follow the fund"
                        : "Cash flows from the liability terms — the account follows the fund's return",
             narrative,
