@@ -412,9 +412,6 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             return parts.Length > 1 ? parts[0] + " " + kind : scenario;
         }
 
-        // The sum of the reporting-currency present values of the table's rows under one label.
-        static string? ScenarioSumExpression(LiveCells x, string label)
-            => Join(x.Column(IcsDerivativePayments, 0), x.Column(IcsDerivativePayments, 9), (labels, values) => $"SUMIF({labels},\"{label.Replace("\"", "\"\"")}\",{values})");
 
         // Each currency's stress is the base value less that currency's loss, so with two
         // currencies the value is base − (base − (A + residual)) − (base − (B + residual)); with
@@ -428,7 +425,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             if (b is null || res is null) return null;
             // One bracketed term per currency, the same shape as Stressed; a missing sum leaves
             // the whole value without a formula rather than a partial one.
-            var terms = currencies.Select(c => ScenarioSumExpression(x, Shock(c + ":" + kind)) is { } r ? $"({b}-({r}+{res}))" : null).ToList();
+            var terms = currencies.Select(c => IcsDerivativeSum(x, Shock(c + ":" + kind)) is { } r ? $"({b}-({r}+{res}))" : null).ToList();
             return terms.Any(p => p is null) ? null : b + "-(" + string.Join("+", terms) + ")";
         }
 
@@ -476,7 +473,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         {
             Note = "Inputs: the payments the pricing model projects for each leg (floating coupons are projected again when a currency's curves are stressed) and the rate of each payment on the ICS curves of the scenario. Discount factor = 1 ÷ (1 + rate)^time; present value = payment × discount factor × exchange rate. Each currency is stressed on its own, with the other currency's curves and the exchange rates at base."
         });
-        plan.Formulas["ics.ir.model"] = x => ScenarioSumExpression(x, "Base")!;
+        plan.Formulas["ics.ir.model"] = x => IcsDerivativeSum(x, "Base")!;
         plan.Notes["ics.ir.model"] = "Sum of the present values at base (table above)";
         plan.Formulas["ics.ir.residual"] = x => Join(x.Step(baseKey), x.Step("ics.ir.model"), (b, m) => b + "-" + m)!;
         plan.Notes["ics.ir.residual"] = "Base value − model value; held unchanged in every scenario";

@@ -8,16 +8,6 @@ namespace MimeNo.Services;
 
 internal sealed partial class ItemCalculationWorkbook : IDisposable
 {
-    /// <summary>A column of per-year values computed above, with its formula; the application's
-    /// figure, where given, checks every row after the valuation date.</summary>
-    private static WorkColumn Num(string header, ExplanationFormat format, double[] values,
-        Func<LiveCells, int, string?> formula, Func<int, double?>? application, string unit) => new()
-    {
-        Header = header, Format = format, Unit = unit, Formula = formula!,
-        Value = (r, _) => values[r],
-        Application = application is null ? null! : r => r == 0 ? null : application(r),
-    };
-
     /// <summary>Rows after the valuation date's.</summary>
     private static bool FutureYear(int k) => k > 0;
 
@@ -204,26 +194,26 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // ---- the columns: a value per year, with a formula wherever the row is laid out (−1: off) ----
         var columns = new WorkColumns();
         var yearCol = columns.Add(new WorkColumn { Header = "Year", Format = ExplanationFormat.Number, Plain = k => k > 0, Value = (k, _) => k });
-        var cq = columns.Add(Num("Mortality rate", ExplanationFormat.Percent, mortality,
+        var cq = columns.Add(ValuesColumn("Mortality rate", ExplanationFormat.Percent, mortality,
             (c, k) => k == 0 ? null : $"IF({terms.Cell(c, "age")}+{k - 1}>=119,1,MIN(1,{terms.Cell(c, "mortality")}*(1{(terms.Has("improvement") ? "-" + terms.Cell(c, "improvement") : "")}{(terms.Has("longevity") ? "-" + terms.Cell(c, "longevity") : "")})^{k - 1}*1.06^MAX(0,{terms.Cell(c, "age")}+{k}-61)))",
             null, ""));
         // These start at −1 because the formula lambdas capture the variables, not their values.
         // The deaths formula refers to cclosing before the closing column is added. This works
         // only because the lambdas run after every Add has assigned the real index.
         int cdeaths = -1, clapses = -1, cclosing = -1;
-        cdeaths = columns.Add(Num("Deaths", ExplanationFormat.Number, deaths, (c, k) => k == 0 ? null : $"{W(c, k - 1, cclosing)}*{W(c, k, cq)}", k => deaths[k], ""));
-        clapses = columns.Add(Num("Lapses", ExplanationFormat.Number, lapses, (c, k) => k == 0 ? null : $"({W(c, k - 1, cclosing)}-{W(c, k, cdeaths)})*{terms.Cell(c, "lapse")}", k => lapses[k], ""));
+        cdeaths = columns.Add(ValuesColumn("Deaths", ExplanationFormat.Number, deaths, (c, k) => k == 0 ? null : $"{W(c, k - 1, cclosing)}*{W(c, k, cq)}", k => deaths[k], ""));
+        clapses = columns.Add(ValuesColumn("Lapses", ExplanationFormat.Number, lapses, (c, k) => k == 0 ? null : $"({W(c, k - 1, cclosing)}-{W(c, k, cdeaths)})*{terms.Cell(c, "lapse")}", k => lapses[k], ""));
         // Policies at the end refers to its own column one row up, which is why it captures
         // cclosing and does not use a local fixed at construction time.
         cclosing = columns.Add(new WorkColumn { Header = "Policies at the end", Format = ExplanationFormat.Number,
                 Formula = (c, k) => k == 0 ? $"{terms.Cell(c, "policies")}" : $"MAX(0,{W(c, k - 1, cclosing)}-{W(c, k, cdeaths)}-{W(c, k, clapses)})",
                 Value = (k, at) => k == 0 ? Term("policies") : Math.Max(0d, at(cclosing, k - 1) - at(cdeaths, k) - at(clapses, k)), Application = k => closing[k] });
-        var cexits = columns.Add(Num(unitLinked ? "Policies paid their units" : "Policies paid their account", ExplanationFormat.Number, exits,
+        var cexits = columns.Add(ValuesColumn(unitLinked ? "Policies paid their units" : "Policies paid their account", ExplanationFormat.Number, exits,
             (c, k) => k == 0 ? null : $"{W(c, k, cdeaths)}+{W(c, k, clapses)}*{terms.Cell(c, "surrender")}{(k == n ? $"+{W(c, k, cclosing)}" : "")}", null, ""));
         var cspot = columns.Add(new WorkColumn { Header = "Risk-free rate", Format = ExplanationFormat.Percent, Plain = FutureYear, Application = k => spot[k] });
         var cdf = columns.Add(new WorkColumn { Header = "Risk-free discount factor", Format = ExplanationFormat.Number, Formula = (c, k) => $"(1+{W(c, k, cspot)})^(-{k})",
                 Value = (k, at) => Math.Pow(1d + at(cspot, k), -k) });
-        var cforward = columns.Add(Num("Forward rate: the fund's expected return", ExplanationFormat.Percent, forward,
+        var cforward = columns.Add(ValuesColumn("Forward rate: the fund's expected return", ExplanationFormat.Percent, forward,
             (c, k) => k == 0 ? null : $"{W(c, k - 1, cdf)}/{W(c, k, cdf)}-1", k => k == 0 ? null : df[k - 1] / df[k] - 1d, ""));
         int caccount = -1, cbenefits = -1, cahead = -1, cforwardAccount = -1, cguaranteed = -1, creleased = -1, cbonus = -1;
         if (unitLinked)
@@ -233,30 +223,30 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                         : $"({W(c, k - 1, caccount)}{PremiumIn(c, k)})*(1+{W(c, k, cforward)})*(1-{terms.Cell(c, "charge")})",
                     Value = (k, _) => account[k], Application = k => account[k] });
             int cd1 = -1, coption = -1;
-            if (optionD1) { cd1 = columns.Add(Num("d₁ of the guarantee", ExplanationFormat.Number, d1,
+            if (optionD1) { cd1 = columns.Add(ValuesColumn("d₁ of the guarantee", ExplanationFormat.Number, d1,
                 (c, k) => k == 0 ? null : $"(LN({W(c, k, caccount)}/{terms.Cell(c, "guarantee")})+0.5*{terms.Cell(c, "volatility")}^2*{k})/({terms.Cell(c, "volatility")}*{k}^0.5)", null, "")); }
-            if (put) { coption = columns.Add(Num("Guarantee above the units, per death", ExplanationFormat.Amount, option,
+            if (put) { coption = columns.Add(ValuesColumn("Guarantee above the units, per death", ExplanationFormat.Amount, option,
                 (c, k) => k == 0 ? null : optionD1
                     ? $"MAX(0,{terms.Cell(c, "guarantee")}*NORM.S.DIST({terms.Cell(c, "volatility")}*{k}^0.5-{W(c, k, cd1)},TRUE)-{W(c, k, caccount)}*NORM.S.DIST(-{W(c, k, cd1)},TRUE))"
                     : $"MAX(0,{terms.Cell(c, "guarantee")}-{W(c, k, caccount)})", null, l.Currency)); }
-            var cweight = columns.Add(Num("Policies paid × (1 − charge)^year", ExplanationFormat.Number, weight,
+            var cweight = columns.Add(ValuesColumn("Policies paid × (1 − charge)^year", ExplanationFormat.Number, weight,
                 (c, k) => k == 0 ? null : $"{W(c, k, cexits)}*(1-{terms.Cell(c, "charge")})^{k}", null, ""));
             // The last row has no formula and shows 0, since nothing is paid after the term.
             cahead = columns.Add(new WorkColumn { Header = "Units paid out per unit held at the end of the year", Format = ExplanationFormat.Number, Plain = k => k == n,
                 Formula = (c, k) => k == n ? null : $"SUM({W(c, k + 1, cweight)}:{W(c, n, cweight)})/(1-{terms.Cell(c, "charge")})^{k}",
                 Value = (k, _) => ahead[k] });
-            cbenefits = columns.Add(Num("Benefits paid", ExplanationFormat.Amount, table,
+            cbenefits = columns.Add(ValuesColumn("Benefits paid", ExplanationFormat.Amount, table,
                 (c, k) => k == 0 ? null : $"{W(c, k, cexits)}*{W(c, k, caccount)}{(put ? $"+{W(c, k, cdeaths)}*{W(c, k, coption)}" : "")}",
                 k => table[k], l.Currency));
-            creleased = columns.Add(Num("Units paid out (carried at time 0)", ExplanationFormat.Amount, released,
+            creleased = columns.Add(ValuesColumn("Units paid out (carried at time 0)", ExplanationFormat.Amount, released,
                 (c, k) => k == 0 ? null : $"{W(c, k, cexits)}*{W(c, k, caccount)}", null, l.Currency));
         }
         else
         {
             int cd1 = -1;
-            if (optionD1) { cd1 = columns.Add(Num("d₁ of the participation", ExplanationFormat.Number, d1,
+            if (optionD1) { cd1 = columns.Add(ValuesColumn("d₁ of the participation", ExplanationFormat.Number, d1,
                 (c, k) => k == 0 ? null : $"(LN((1+{W(c, k, cforward)})/(1+{terms.Cell(c, "guaranteed")}/{terms.Cell(c, "participation")}))+0.5*{terms.Cell(c, "volatility")}^2)/{terms.Cell(c, "volatility")}", null, "")); }
-            var ccredited = columns.Add(Num("Expected credit: max(guarantee, participation × return)", ExplanationFormat.Percent, credited,
+            var ccredited = columns.Add(ValuesColumn("Expected credit: max(guarantee, participation × return)", ExplanationFormat.Percent, credited,
                 (c, k) => k == 0 ? null : beta <= 1e-12 ? $"{terms.Cell(c, "guaranteed")}"
                     : optionD1 ? $"{terms.Cell(c, "guaranteed")}+{terms.Cell(c, "participation")}*MAX(0,(1+{W(c, k, cforward)})*NORM.S.DIST({W(c, k, cd1)},TRUE)-(1+{terms.Cell(c, "guaranteed")}/{terms.Cell(c, "participation")})*NORM.S.DIST({W(c, k, cd1)}-{terms.Cell(c, "volatility")},TRUE))"
                     : $"{terms.Cell(c, "guaranteed")}+{terms.Cell(c, "participation")}*MAX(0,{W(c, k, cforward)}-{terms.Cell(c, "guaranteed")}/{terms.Cell(c, "participation")})",
@@ -278,7 +268,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             if (premiums) { cahead = columns.Add(new WorkColumn { Header = "Policies paid after the year", Format = ExplanationFormat.Number, Plain = k => k == n,
                     Formula = (c, k) => k == n ? null : $"SUM({W(c, k + 1, cexits)}:{W(c, n, cexits)})",
                     Value = (k, _) => ahead[k] }); }
-            cbenefits = columns.Add(Num("Guarantee and participation", ExplanationFormat.Amount, table,
+            cbenefits = columns.Add(ValuesColumn("Guarantee and participation", ExplanationFormat.Amount, table,
                 (c, k) => k == 0 ? null : $"{W(c, k, cexits)}*({W(c, k, caccount)}-{W(c, k, cforwardAccount)})",
                 k => exits[k] * (account[k] - atForward[k]), l.Currency));
             if (fund.AssetSharePerPolicy is not null) { cbonus = columns.Add(new WorkColumn { Header = "Terminal bonus from the asset share", Unit = l.Currency, Plain = k => k > 0,
@@ -288,7 +278,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         int cexpenses = -1, cpremium = -1, cbought = -1;
         if (expenses)
         {
-            cexpenses = columns.Add(Num("Expenses", ExplanationFormat.Amount, expenseOut,
+            cexpenses = columns.Add(ValuesColumn("Expenses", ExplanationFormat.Amount, expenseOut,
                 (c, k) => k == 0 ? null : $"({W(c, k - 1, cclosing)}+{W(c, k, cclosing)})/2*{terms.Cell(c, "expense")}*(1+{terms.Cell(c, "expenseinflation")})^{k - 1}",
                 k => expenseOut[k], l.Currency));
         }

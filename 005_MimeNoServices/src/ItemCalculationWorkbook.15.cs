@@ -52,44 +52,49 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // September 2025 gives 18; months before latest come out negative.
         int Months(DateTime month) => (month.Year - latest.Year) * 12 + month.Month - latest.Month;
         string curveCurrency = sources.CurveCurrency;
-        var curve = Run.InflationCurves.Where(p => string.Equals(p.Currency, curveCurrency, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(p.IndexType, indexType, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(p.Source, "OfflineCurve", StringComparison.OrdinalIgnoreCase))
+        // The base scenario of the breakeven inflation curve the index is projected on.
+        var curve = Run.InflationCurves.Where(p => InflationIndexSources.IsCurveOf(p, Run.Regime, curveCurrency, sources.IndexType)
+                && string.Equals(string.IsNullOrWhiteSpace(p.Scenario) ? "Base" : p.Scenario.Trim(), "Base", StringComparison.OrdinalIgnoreCase))
             .OrderBy(p => p.TenorYears).Select(p => (Tenor: p.TenorYears, p.Rate)).ToArray();
         var engine = new InflationLinkedGiltEngine(Run);
         var seasonality = InflationSeasonality.From(sources.Seasonality);
+        double Seasonal(DateTime month) => seasonality?.Multiplier(month, latest) ?? 1d;
+        double Rate(DateTime month) => engine.InflationRate(Run.Regime, currency, indexType, "Base", Months(month) / 12d);
 
         // Every row's ratio divides by the base reference index of the first detail.
         double baseIndex = details[0].BaseReferenceIndex;
         int ratioDecimals = Math.Clamp(a.IndexRatioRoundingDecimals, 0, 10);
         int cashDecimals = Math.Clamp(a.CashflowRoundingDecimals, 0, 10);
         bool down = string.Equals(a.CashflowRoundingMode, "Down", StringComparison.OrdinalIgnoreCase);
-        // Floors toward negative infinity in Down mode; otherwise rounds half away from zero. At 0
-        // decimals, 2.5 gives 3 rounded and 2 rounded down.
+        // ROUNDDOWN truncates toward zero, so the value side truncates too; otherwise halves round
+        // away from zero as Excel's ROUND does. At 0 decimals, 2.5 gives 3 rounded and 2 rounded
+        // down.
         double cash(double value) => down
-            ? Math.Floor(value * Math.Pow(10, cashDecimals)) / Math.Pow(10, cashDecimals)
+            ? Math.Truncate(value * Math.Pow(10, cashDecimals)) / Math.Pow(10, cashDecimals)
             : Math.Round(value, cashDecimals, MidpointRounding.AwayFromZero);
-        // Builds the worksheet counterpart of cash, so ROUNDDOWN goes with Down and ROUND goes
-        // with the other mode.
-        string roundFormula(string expression, string decimals) => (down ? "ROUNDDOWN(" : "ROUND(") + expression + ", " + decimals + ")";
+        // The worksheet counterpart of cash: ROUNDDOWN with Down, ROUND otherwise.
+        string roundFormula(string expression, string? decimals) => decimals is null ? expression : (down ? "ROUNDDOWN(" : "ROUND(") + expression + "," + decimals + ")";
 
-        // The months whose indexed index the workbook shows: coupon months and the months
-        // the index-ratio lookups reach.
-        var months = coupons.SelectMany(d => new[]
-        {
-            new DateTime(d.Year, d.Month, 1).AddMonths(-lag),
-            new DateTime(d.Year, d.Month, 1).AddMonths(-CouponSchedule.LinkerLagMonths),
-        }).Distinct().OrderBy(x => x).ToList();
-        // A month before the last published one has to be published itself, because nothing is
+        // The months whose index the workbook shows: the months the reference index of each
+        // coupon date reads, eight months before under the 8-month lag, three and two months
+        // before otherwise.
+        IEnumerable<DateTime> ReferenceMonths(DateTime date) => lag == 8
+            ? new[] { MonthStart(date.AddMonths(-8)) }
+            : new[] { MonthStart(date.AddMonths(-3)), MonthStart(date.AddMonths(-2)) };
+        var months = coupons.SelectMany(ReferenceMonths).Distinct().OrderBy(x => x).ToList();
+        // A month up to the last published one has to be published itself, because nothing is
         // projected backwards.
-        if (months.Any(x => x < latest && !series.ContainsKey(x))) return null;
+        if (months.Any(x => x <= latest && !series.ContainsKey(x))) return null;
 
-        var projected = months.Where(x => x >= latest).ToList();
+        var projected = months.Where(x => x > latest).ToList();
         // Projected months need a curve to read rates from; without one the workings are declined.
         if (projected.Count > 0 && curve.Length == 0) return null;
         // The curve is cut to the nodes that reach the last projected month's tenor. For example,
         // 30 months ahead needs tenors up to 2.5 years.
         if (projected.Count > 0) curve = NodesFor(curve, Months(projected[^1]) / 12.0);
+        // The curve on the sheet must give the rate the engine projects with in every projected
+        // month; otherwise the workings are declined.
+        if (projected.Any(m => !Close(Interpolate(curve, Months(m) / 12d), Rate(m), LiveTolerance))) return null;
 
         // The content group (contract terms, index data and inflation curve), then the
         // cash-flow and valuation groups.
@@ -110,16 +115,18 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             {
                 new LiveColumn("Tenor (years)", ExplanationFormat.Years, "", false, true),
                 new LiveColumn("Inflation rate", ExplanationFormat.Percent, "", false, true)
-            }, curve.Length, (node, c) => c == 0 ? LiveCell.Of(Years(curve[node].Tenor))
-                 : LiveCell.Of(curve[node].Rate))
+            }, curve.Length, (node, c) => LiveCell.Of(c == 0 ? curve[node].Tenor : curve[node].Rate))
         {
             Note = "Input: the annual inflation rate expected from the last published month to each tenor; "
                 + "a time between two tenors takes the straight-line rate between them, and the end rates beyond the ends."
         };
 
-        // The observed monthly index and the month the seasonal factor is applied against,
-        // read by the monthly series' own rows below.
-        var monthIndex = months.ToDictionary(m => m, m => seasonality.MonthlyIndex(series, m, latest));
+        // The index of each month: published up to the last published month, projected after it
+        // at the curve's rate with the seasonal factor.
+        double IndexOf(DateTime month) => series.TryGetValue(month, out var value) && month <= latest
+            ? value
+            : series[latest] * Math.Pow(Math.Max(WorkTolerance, 1d + Rate(month)), Months(month) / 12d) * Seasonal(month);
+        var monthIndex = months.ToDictionary(m => m, IndexOf);
         var cpi = new LiveTable(WorkCpi, "val.cf.total", $"{indexType} by month — published, then projected",
             new[]
             {
@@ -131,17 +138,18 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             }, months.Count, (r, c) =>
             {
                 var month = months[r];
+                if (c == 0) return LiveCell.Of(month);
+                // A published month carries only its index; nothing is projected for it.
+                if (series.TryGetValue(month, out var observed) && month <= latest) return c == 4 ? LiveCell.Entered(observed) : LiveCell.Of(null);
                 return c switch
                 {
-                    0 => LiveCell.Of(month),
-                    1 => LiveCell.Of(month < latest ? 0.0 : Years(Months(month))),
-                    2 => LiveCell.Of(month < latest ? 0.0
-                        : CurveNodes.Rate(Years(Months(month)), curve.Select(p => p.Tenor).ToArray(), curve.Select(p => p.Rate).ToArray(), null, null).Value),
-                    3 => LiveCell.Of(month < latest ? 0.0
-                        : seasonality.Enabled ? seasonality.Multiplier(month, latest).Value
-                            : InflationIndexSeries.Compute(series, month).SeasonalFactor ?? 1),
-                    4 => LiveCell.Of(month < latest ? series[month] : monthIndex[month]),
-                    _ => LiveCell.Of(0.0)
+                    1 => LiveCell.Calc(x => x.Cell(WorkCpi, r, 0) is { } date && terms.Cell(x, "latest") is { } latestDate
+                        ? $"(YEAR({date})-YEAR({latestDate}))*12+MONTH({date})-MONTH({latestDate})" : null, (double)Months(month)),
+                    2 => LiveCell.Calc(x => x.Cell(WorkCpi, r, 1) is { } elapsed ? x.Rate(WorkInflationCurve, 1, elapsed + "/12") : null, Rate(month)),
+                    3 => LiveCell.Entered(Seasonal(month)),
+                    _ => LiveCell.Calc(x => terms.Cell(x, "latestvalue") is { } value && x.Cell(WorkCpi, r, 2) is { } rate
+                            && x.Cell(WorkCpi, r, 1) is { } elapsed && x.Cell(WorkCpi, r, 3) is { } seasonal
+                        ? $"{value}*(1+{rate})^({elapsed}/12)*{seasonal}" : null, monthIndex[month]),
                 };
             })
         {
@@ -152,22 +160,22 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         };
         // A projected index of zero or below would make the ratio meaningless, so the workings are
         // declined.
-        if (months.Any(x => x >= latest && monthIndex[x] <= 0)) return null;
+        if (months.Any(x => x > latest && monthIndex[x] <= 0)) return null;
 
-        // The dated list of scheduled payments, then the cash-flow table: the indexed index
-        // and the ratio against the base, the indexed coupon and redemption cash flows, and
-        // the payment the per-year lines below discount.
-        DateTime ReferenceMonth(int r) => new DateTime(coupons[r].Year, coupons[r].Month, 1).AddMonths(-lag);
+        // The dated list of scheduled payments, then the cash-flow table: the indexes of the
+        // reference months and the reference index, the ratio against the base, the indexed coupon
+        // and redemption per 100, and the payment.
         var columns = new WorkColumns();
-        var s = DatedSchedule(columns, terms, details, maturity0, coupons, 6, endRule);
+        var s = DatedSchedule(columns, terms, details, maturity0, coupons, 6, endRule, false);
+        double MonthIndex(double serial) => monthIndex.TryGetValue(FromSerial(serial), out var value) ? value : double.NaN;
+        // EOMONTH back nine (or four) months plus a day is the first of the month eight (or three)
+        // months before the coupon date; the index is looked up in the monthly table.
         int first = columns.Add(new WorkColumn
         {
             Header = lag == 8 ? "Index 8 months before" : "Index 3 months before",
             Format = ExplanationFormat.Number,
-            Formula = (cells, r) => Ref(cells, s.Time, r) + " + " + ItemCalculationWorkbook.Ref(cells, s.Days, r)
-                + " / " + ItemCalculationWorkbook.Ref(cells, s.DaysInMonth, r) + " * (" + ItemCalculationWorkbook.Ref(cells, s.Time, r)
-                + " - $" + ItemCalculationWorkbook.Ref(terms, terms.Index["base"]) + ")",
-            Value = (r, cf) => cf(r, s.Time) + cf(r, s.Days) / cf(r, s.DaysInMonth) * (cf(r, s.Time) - baseIndex)
+            Formula = (x, r) => W(x, r, s.CouponDate) is { } date ? CpiLookup(x, $"EOMONTH({date},{(lag == 8 ? -9 : -4)})+1") : null,
+            Value = (r, v) => MonthIndex(MonthsFrom(v(r, s.CouponDate), lag == 8 ? -9 : -4, true) + 1d),
         });
         // Stays -1 under the 8-month lag, where the reference index is a single month's index.
         int second = -1;
@@ -177,40 +185,47 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             {
                 Header = "Index 2 months before",
                 Format = ExplanationFormat.Number,
-                Formula = (cells, r) => Ref(cells, first, r) + " - 1 / " + ItemCalculationWorkbook.Ref(cells, s.DaysInMonth, r)
-                    + " * (" + ItemCalculationWorkbook.Ref(cells, first, r) + " - " + ItemCalculationWorkbook.Ref(cells, first, r) + " - 1)",
-                Value = (r, cf) => cf(r, first) - 1.0 / cf(r, s.DaysInMonth) * (cf(r, first) - cf(r, first - 1))
+                Formula = (x, r) => W(x, r, s.CouponDate) is { } date ? CpiLookup(x, "EOMONTH(" + date + ",-3)+1") : null,
+                Value = (r, v) => MonthIndex(MonthsFrom(v(r, s.CouponDate), -3, true) + 1d),
             });
         }
-        // Under the 3-month lag the reference index is rounded to 5 decimals; under the 8-month
-        // lag it is left unrounded. Rows in projected months also carry the engine's own index as
-        // a cross-check; published rows carry none.
+        // Under the 3-month lag the reference index interpolates between the two months by the day
+        // of the coupon month and is rounded to 5 decimals, as Excel's ROUND rounds; under the
+        // 8-month lag it is the one month's index.
         int reference = columns.Add(new WorkColumn
         {
             Header = "Reference index",
             Format = ExplanationFormat.Number,
-            Formula = (cells, r) => lag == 3
-                ? "ROUND(" + Ref(cells, first, r) + ", 5)"
-                : Ref(cells, first, r),
-            Value = (r, cf) => lag == 3 ? Math.Round(cf(r, first), 5) : cf(r, first),
-            Application = r => ReferenceMonth(r) >= latest
-                ? engine.Path(coupons.Count, ReferenceMonth(r)).Value[r]
-                : null
+            Formula = (x, r) =>
+            {
+                if (lag == 8) return W(x, r, first);
+                if (W(x, r, first) is not { } firstIndex || W(x, r, second) is not { } secondIndex || W(x, r, s.CouponDate) is not { } date) return null;
+                return $"ROUND({firstIndex}+(DAY({date})-1)/DAY(EOMONTH({date},0))*({secondIndex}-{firstIndex}),5)";
+            },
+            Value = (r, v) =>
+            {
+                if (lag == 8) return v(r, first);
+                var date = FromSerial(v(r, s.CouponDate));
+                var fraction = (date.Day - 1d) / DateTime.DaysInMonth(date.Year, date.Month);
+                return Math.Round(v(r, first) + fraction * (v(r, second) - v(r, first)), 5, MidpointRounding.AwayFromZero);
+            },
+            Application = r => details[r].ReferenceIndex,
         });
-        // The ratio is rounded only under the 3-month lag, to the decimals held in the terms. The
-        // 8-month ratio stays unrounded in both the formula and the value.
+        // The ratio is rounded only under the 3-month lag, to the decimals held in the terms.
         int ratio = columns.Add(new WorkColumn
         {
             Header = "Index ratio",
             Format = ExplanationFormat.Number,
-            Formula = (cells, r) => lag == 3
-                ? "ROUND(" + ItemCalculationWorkbook.Ref(cells, reference, r) + " / $" + ItemCalculationWorkbook.Ref(terms, terms.Index["base"]) + ", "
-                    + ItemCalculationWorkbook.Ref(terms, terms.Index["ratiodecimals"]) + ")"
-                : ItemCalculationWorkbook.Ref(cells, reference, r) + " / $" + ItemCalculationWorkbook.Ref(terms, terms.Index["base"]),
-            Value = (r, cf) => lag == 3
-                ? Math.Round(cf(r, reference) / baseIndex, ratioDecimals, MidpointRounding.AwayFromZero)
-                : cf(r, reference) / baseIndex,
-            Application = r => ReferenceMonth(r) >= latest ? engine.Path(coupons.Count, ReferenceMonth(r)).Ratio[r] : null
+            Formula = (x, r) =>
+            {
+                if (W(x, r, reference) is not { } index || terms.Cell(x, "base") is not { } baseCell) return null;
+                if (lag != 3) return index + "/" + baseCell;
+                return terms.Cell(x, "ratiodecimals") is { } decimals ? $"ROUND({index}/{baseCell},{decimals})" : null;
+            },
+            Value = (r, v) => lag == 3
+                ? Math.Round(v(r, reference) / baseIndex, ratioDecimals, MidpointRounding.AwayFromZero)
+                : v(r, reference) / baseIndex,
+            Application = r => details[r].IndexRatio,
         });
         // Coupon per 100 is the real coupon halved, times the ratio, then rounded with the cash
         // rule. For example, 2% with a ratio of 1.25 gives 1.25.
@@ -218,12 +233,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         {
             Header = "Coupon per 100",
             Format = ExplanationFormat.Number,
-            Formula = (cells, r) => roundFormula("100 * $" + ItemCalculationWorkbook.Ref(terms, terms.Index["coupon"]) + " / " + a.CouponFrequency + " * "
-                + ItemCalculationWorkbook.Ref(cells, ratio, r), ItemCalculationWorkbook.Ref(terms, terms.Index["cashdecimals"])),
-            Value = (r, cf) => cash(100.0 * a.CouponRate / a.CouponFrequency * cf(r, ratio)),
-            Application = r => ReferenceMonth(r) >= latest
-                ? cash(100.0 * a.CouponRate / a.CouponFrequency * engine.Path(coupons.Count, ReferenceMonth(r)).Ratio[r] ?? 0.0)
-                : null
+            Formula = (x, r) => terms.Cell(x, "coupon") is { } rate && W(x, r, ratio) is { } indexRatio
+                ? roundFormula("100*" + rate + "/2*" + indexRatio, terms.Cell(x, "cashdecimals")) : null,
+            Value = (r, v) => cash(100d * a.CouponRate / 2d * v(r, ratio)),
+            Application = r => details[r].CouponCashflow / (a.Notional / 100d),
         });
         // Only TIPS floor redemption at 100. For example, a ratio of 0.98 redeems at 100 rather
         // than 98.
@@ -231,28 +244,20 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         {
             Header = tips ? "Redemption per 100 (at least 100)" : "Redemption per 100",
             Format = ExplanationFormat.Number,
-            Formula = (cells, r) => roundFormula(tips
-                ? "MAX(100 * " + ItemCalculationWorkbook.Ref(cells, ratio, r) + ", 100)"
-                : "100 * " + ItemCalculationWorkbook.Ref(cells, ratio, r), ItemCalculationWorkbook.Ref(terms, terms.Index["cashdecimals"])),
-            Value = (r, cf) => cash(tips ? Math.Max(100.0 * cf(r, ratio), 100.0) : 100.0 * cf(r, ratio)),
-            Application = r => ReferenceMonth(r) >= latest
-                ? cash(tips ? Math.Max(100.0 * engine.Path(coupons.Count, ReferenceMonth(r)).Ratio[r] ?? 0.0, 100.0)
-                    : 100.0 * engine.Path(coupons.Count, ReferenceMonth(r)).Ratio[r] ?? 0.0)
-                : null
+            Formula = (x, r) => W(x, r, s.CouponDate) is { } date && terms.Cell(x, "maturity") is { } maturity && W(x, r, ratio) is { } indexRatio
+                ? $"IF({date}={maturity},{roundFormula(tips ? "MAX(100*" + indexRatio + ",100)" : "100*" + indexRatio, terms.Cell(x, "cashdecimals"))},0)" : null,
+            Value = (r, v) => v(r, s.CouponDate) == terms.Value("maturity") ? cash(tips ? Math.Max(100 * v(r, ratio), 100) : 100 * v(r, ratio)) : 0,
+            Application = r => details[r].PrincipalCashflow / (a.Notional / 100d),
         });
         // Payment is coupon plus redemption per 100, scaled by notional over 100. For example,
         // 1.25 + 0 on a notional of 1,000,000 gives 12,500.
         int paymentColumn = columns.Add(new WorkColumn
         {
             Header = "Payment", Unit = a.Currency,
-            Formula = (cells, r) => "(" + ItemCalculationWorkbook.Ref(cells, coupon, r) + " + " + ItemCalculationWorkbook.Ref(cells, redemption, r) + ") * $"
-                + ItemCalculationWorkbook.Ref(terms, terms.Index["notional"]) + " / 100",
-            Value = (r, cf) => cash(cf(r, coupon) + cf(r, redemption)) * a.Notional / 100.0,
-            Application = r => ReferenceMonth(r) >= latest
-                ? cash(cash(100.0 * a.CouponRate / a.CouponFrequency * engine.Path(coupons.Count, ReferenceMonth(r)).Ratio[r] ?? 0.0)
-                    + cash(tips ? Math.Max(100.0 * engine.Path(coupons.Count, ReferenceMonth(r)).Ratio[r] ?? 0.0, 100.0)
-                        : 100.0 * engine.Path(coupons.Count, ReferenceMonth(r)).Ratio[r] ?? 0.0)) * a.Notional / 100.0
-                : null
+            Formula = (x, r) => W(x, r, coupon) is { } couponCell && W(x, r, redemption) is { } redemptionCell && terms.Cell(x, "notional") is { } notional
+                ? $"({couponCell}+{redemptionCell})*{notional}/100" : null,
+            Value = (r, v) => (v(r, coupon) + v(r, redemption)) * a.Notional / 100d,
+            Application = r => details[r].TotalCashflow,
         });
 
         // Wording for the narrative, so that the text follows the rounding mode and decimals
