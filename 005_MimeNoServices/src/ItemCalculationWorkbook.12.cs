@@ -288,6 +288,238 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     }
 
 
+    /// <summary>
+    /// The workings of a fixed or floating rate asset on the model's regular schedule: payments
+    /// counted back from maturity at the coupon frequency, each period's notional less the
+    /// scheduled amortisation and prepayment, the coupon at the fixed rate (or the index plus the
+    /// margin) on the notional at the start, and the payment.
+    /// </summary>
+    private CashflowWorkings? GenericWorkings(AssetInput a, List<AssetCashflowDetail> details, int[] map,
+        (double Tenor, double Rate)[] swap, bool swapOnSheet)
+    {
+        var n = details.Count;
+        // A frequency of zero or below counts as one coupon a year, as the model has it.
+        var f = Math.Max(1, a.CouponFrequency);
+        var psa = PrepaymentModel.IsPsaRamp(a.PrepaymentRamp);
+        var prepaying = a.AnnualPrepayment > 0;
+        // The term is the time of the last payment, so the payments count back from it.
+        var terms = new WorkTermList()
+            .Number("term", "Time of the last payment (years)", details[^1].TimeYears)
+            .Amount("notional", "Notional", a.Notional)
+            .Number("frequency", "Coupons a year", f);
+        if (a.AnnualAmortisation != 0) terms.Rate("amortisation", "Amortisation a year (share of the notional)", a.AnnualAmortisation);
+        if (prepaying)
+        {
+            terms.Rate("cpr", psa ? "Annual prepayment rate after 30 months (PSA ramp)" : "Annual prepayment rate (CPR)", a.AnnualPrepayment);
+            if (psa) terms.Number("seasoning", "Age at the valuation date (months)", Math.Max(0, a.PrepaymentSeasoningMonths));
+        }
+        if (a.IsFloating)
+        {
+            terms.Rate("margin", "Margin over the index", a.FloatingMargin);
+            if (FloatingRateProjection.KnownFixing(a) is { } fixing) terms.Rate("fixing", "Index fixed for the period in progress", fixing);
+        }
+        else terms.Rate("coupon", "Coupon rate (a year)", a.CouponRate);
+        if (a.CouponRampUp != 0) terms.Rate("rampup", "Coupon step-up a year after the first", a.CouponRampUp);
+        double Term(string key) => terms.Value(key);
+
+        var cols = new WorkColumns();
+        int periods = -1, time = -1, closing = -1;
+        // Works back from maturity: each row's count is the next row's plus one, the last row's 0.
+        periods = cols.Add(new WorkColumn
+        {
+            Header = "Payments after this one", Format = ExplanationFormat.Count, Backward = true,
+            Plain = r => r == n - 1,
+            Formula = (x, r) => W(x, r + 1, periods) is { } next ? next + "+1" : null,
+            Value = (r, v) => r == n - 1 ? 0d : v(r + 1, periods) + 1d,
+            Application = r => n - 1d - r,
+        });
+        // Time = term − payments after ÷ frequency: term 5, frequency 4, 3 after gives 4.25.
+        time = cols.Add(new WorkColumn
+        {
+            Header = "Time (years)", Format = ExplanationFormat.Number,
+            Formula = (x, r) => terms.Cell(x, "term") is { } term && W(x, r, periods) is { } p && terms.Cell(x, "frequency") is { } fr ? $"{term}-{p}/{fr}" : null,
+            Value = (r, v) => Term("term") - v(r, periods) / f,
+            Application = r => details[r].TimeYears,
+        });
+        // Accrual starts one period before the payment time.
+        var start = cols.Add(new WorkColumn
+        {
+            Header = "Accrual start (years)", Format = ExplanationFormat.Number,
+            Formula = (x, r) => W(x, r, time) is { } t && terms.Cell(x, "frequency") is { } fr ? t + "-1/" + fr : null,
+            Value = (r, v) => v(r, time) - 1d / f,
+            Application = r => details[r].AccrualStartYears,
+        });
+        // The first row opens on the notional, each later row on the row before's closing.
+        var opening = cols.Add(new WorkColumn
+        {
+            Header = "Notional at the start", Unit = a.Currency,
+            Formula = (x, r) => r == 0 ? terms.Cell(x, "notional") : W(x, r - 1, closing),
+            Value = (r, v) => r == 0 ? Term("notional") : v(r - 1, closing),
+            Application = r => details[r].OpeningPrincipal,
+        });
+        // The last row repays whatever is open; before it, a bullet repays nothing and an
+        // amortising asset the smaller of the balance and notional × amortisation ÷ frequency.
+        var scheduled = cols.Add(new WorkColumn
+        {
+            Header = "Scheduled principal", Unit = a.Currency,
+            Plain = r => r < n - 1 && a.AnnualAmortisation == 0d,
+            Formula = (x, r) => r == n - 1 ? W(x, r, opening)
+                : W(x, r, opening) is { } o && terms.Cell(x, "notional") is { } no && terms.Cell(x, "amortisation") is { } am && terms.Cell(x, "frequency") is { } fr
+                    ? $"MIN({o},{no}*{am}/{fr})" : null,
+            Value = (r, v) => r == n - 1 ? v(r, opening) : a.AnnualAmortisation == 0d ? 0d : Math.Min(v(r, opening), Term("notional") * Term("amortisation") / f),
+            Application = r => details[r].ScheduledAmortisation,
+        });
+        int cpr = -1, prepayment = -1;
+        if (prepaying)
+        {
+            // The rate is held below 1; under the PSA ramp it rises with the age in months over
+            // 30 (seasoning 6 at time 1 gives (6 + 12) ÷ 30 = 0.6 of the rate).
+            cpr = cols.Add(new WorkColumn
+            {
+                Header = "Annual prepayment rate", Format = ExplanationFormat.Percent,
+                Formula = (x, r) => terms.Cell(x, "cpr") is not { } c ? null
+                    : !psa ? "MIN(0.999999,MAX(0," + c + "))"
+                    : terms.Cell(x, "seasoning") is { } s && W(x, r, time) is { } t
+                        ? $"MIN(0.999999,MAX(0,{c}*MIN(1,MAX(0,({s}+MAX(0,{t})*12)/30))))" : null,
+                Value = (r, v) => Math.Min(0.999999, Math.Max(0d, Term("cpr") * (psa ? Math.Clamp((Term("seasoning") + Math.Max(0d, v(r, time)) * 12d) / 30d, 0d, 1d) : 1d))),
+            });
+            // None on the last row, where the scheduled principal clears the balance; before it
+            // the notional × rate ÷ frequency, at most what is left after the scheduled principal.
+            prepayment = cols.Add(new WorkColumn
+            {
+                Header = "Prepayment", Unit = a.Currency, Plain = r => r == n - 1,
+                Formula = (x, r) => W(x, r, opening) is { } o && W(x, r, scheduled) is { } s && W(x, r, cpr) is { } c && terms.Cell(x, "frequency") is { } fr
+                    ? $"MIN({o}-{s},{o}*{c}/{fr})" : null,
+                Value = (r, v) => r == n - 1 ? 0d : Math.Min(Math.Max(0d, v(r, opening) - v(r, scheduled)), v(r, opening) * v(r, cpr) / f),
+                Application = r => details[r].Prepayment,
+            });
+        }
+        var index = -1;
+        if (a.IsFloating)
+            index = FloatingIndexColumns(cols, terms, a, details, time, start, swap,
+                swapOnSheet && FloatingRateProjection.NormalizeProjectionCurve(a.FloatingProjectionCurve) == "Market swap", null);
+        // The fixed coupon, or the index plus the margin; the step-up applies after the first year.
+        var rate = cols.Add(new WorkColumn
+        {
+            Header = "Coupon rate", Format = ExplanationFormat.Percent,
+            Formula = (x, r) =>
+            {
+                var baseRate = !a.IsFloating ? terms.Cell(x, "coupon")
+                    : W(x, r, index) is { } i && terms.Cell(x, "margin") is { } m ? i + "+" + m : null;
+                if (baseRate == null || a.CouponRampUp == 0d) return baseRate;
+                return terms.Cell(x, "rampup") is { } up && W(x, r, time) is { } t ? $"{baseRate}+{up}*MAX(0,{t}-1)" : null;
+            },
+            Value = (r, v) => (a.IsFloating ? v(r, index) + Term("margin") : Term("coupon"))
+                + (a.CouponRampUp == 0d ? 0d : Term("rampup") * Math.Max(0d, v(r, time) - 1d)),
+            Application = r => details[r].CouponRate,
+        });
+        var coupon = cols.Add(new WorkColumn
+        {
+            Header = "Coupon", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, opening) is { } o && W(x, r, rate) is { } c && terms.Cell(x, "frequency") is { } fr ? $"{o}*{c}/{fr}" : null,
+            Value = (r, v) => v(r, opening) * v(r, rate) / f,
+            Application = r => details[r].CouponCashflow,
+        });
+        var principal = cols.Add(new WorkColumn
+        {
+            Header = "Principal repaid", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, scheduled) is not { } s ? null : !prepaying ? s : W(x, r, prepayment) is { } p ? s + "+" + p : null,
+            Value = (r, v) => v(r, scheduled) + (prepaying ? v(r, prepayment) : 0d),
+            Application = r => details[r].PrincipalCashflow,
+        });
+        // The closing notional never goes below zero.
+        closing = cols.Add(new WorkColumn
+        {
+            Header = "Notional at the end", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, opening) is { } o && W(x, r, principal) is { } p ? $"MAX(0,{o}-{p})" : null,
+            Value = (r, v) => Math.Max(0d, v(r, opening) - v(r, principal)),
+            Application = r => details[r].ClosingPrincipal,
+        });
+        var total = cols.Add(new WorkColumn
+        {
+            Header = "Payment", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, coupon) is { } c && W(x, r, principal) is { } p ? c + "+" + p : null,
+            Value = (r, v) => v(r, coupon) + v(r, principal),
+            Application = r => details[r].TotalCashflow,
+        });
+        return Finish(terms, cols, details, map, time, total, "Contract terms", TermsNote,
+            "Cash flows from the contract terms — coupons and principal on the model's schedule",
+            "Payments count back from the last one at the coupon frequency; each accrues over the period before it. "
+            + "Each period starts with the notional left at the end of the one before. "
+            + (a.AnnualAmortisation != 0 ? "Scheduled principal = MIN(notional left, notional × amortisation ÷ coupons a year), and all that is left at maturity. " : "The notional is repaid at maturity. ")
+            + (prepaying ? (psa ? "The prepayment rate rises in a straight line with the age to the plateau at 30 months (PSA). " : "") + "Prepayment = MIN(notional left after the scheduled principal, notional × annual rate ÷ coupons a year), none at maturity. " : "")
+            + (a.IsFloating ? "Coupon rate = index + margin (the forward rate of the market swap curve over the period, or the fixing already known)" : "Coupon rate = the fixed coupon")
+            + (a.CouponRampUp != 0 ? " plus the step-up × (time − 1 year)" : "") + ". "
+            + "Coupon = notional at the start × coupon rate ÷ coupons a year; payment = coupon + principal repaid. A coupon the seller keeps in its ex-coupon period (0) is an input.",
+            "the payments of the cash-flow workings above (contract terms)");
+    }
+
+    /// <summary>
+    /// The floating index of each period: the fixing already known for a period under way, else
+    /// the forward rate of the market swap curve on the sheet from the period's accrual start (at
+    /// least now) to its payment, (discount factor at the start ÷ discount factor at the end − 1) ÷
+    /// years. Without the curve on the sheet the index is the model's (an input). Returns the index
+    /// column; rows <paramref name="applies"/> rejects are left as they stand.
+    /// </summary>
+    private static int FloatingIndexColumns(WorkColumns columns, WorkTermList terms, AssetInput a,
+        List<AssetCashflowDetail> details, int time, int startYears, (double Tenor, double Rate)[] swap,
+        bool swapLive, Func<int, bool>? applies)
+    {
+        double? known = terms.Has("fixing") ? terms.Value("fixing") : null;
+        bool Applies(int r) => applies?.Invoke(r) ?? true;
+        // A fixing applies only to a period whose accrual has already started.
+        bool Fixed(int r) => details[r].AccrualStartYears <= WorkTolerance && known.HasValue;
+        // Rows outside the applied set give NaN, so no formula is written there.
+        Func<int, Func<int, int, double>, double> Restrict(Func<int, Func<int, int, double>, double> value)
+            => (r, v) => Applies(r) ? value(r, v) : double.NaN;
+        // Times at or before zero discount by 1; the base is kept above zero.
+        double Discount(double t) => t <= LiveTolerance ? 1d : Math.Pow(Math.Max(WorkTolerance, 1d + Interpolate(swap, t)), -t);
+        int from = -1, to = -1, dfFrom = -1, dfTo = -1;
+        if (swapLive && swap.Length > 0)
+        {
+            // A period already under way is projected from now.
+            from = columns.Add(new WorkColumn
+            {
+                Header = "Forward period from (years)", Format = ExplanationFormat.Number, Plain = r => !Applies(r),
+                Formula = (x, r) => W(x, r, startYears) is { } s ? "MAX(0," + s + ")" : null,
+                Value = Restrict((r, v) => Math.Max(0d, v(r, startYears))),
+            });
+            // The end is at least a day after the start, so the forward rate's years are above zero.
+            to = columns.Add(new WorkColumn
+            {
+                Header = "Forward period to (years)", Format = ExplanationFormat.Number, Plain = r => !Applies(r),
+                Formula = (x, r) => W(x, r, from) is { } s && W(x, r, time) is { } t ? $"MAX({s}+1/365.25,{t})" : null,
+                Value = Restrict((r, v) => Math.Max(v(r, from) + 1d / 365.25, v(r, time))),
+            });
+            dfFrom = columns.Add(new WorkColumn
+            {
+                Header = "Discount factor at the start", Format = ExplanationFormat.Factor, Plain = r => !Applies(r),
+                Formula = (x, r) => W(x, r, from) is { } s && InterpolationFormula(x, ValuationCurve, 1, swap.Length, s) is { } rate
+                    ? $"IF({s}<=0.0000000001,1,(1+{rate})^(-{s}))" : null,
+                Value = Restrict((r, v) => Discount(v(r, from))),
+            });
+            dfTo = columns.Add(new WorkColumn
+            {
+                Header = "Discount factor at the end", Format = ExplanationFormat.Factor, Plain = r => !Applies(r),
+                Formula = (x, r) => W(x, r, to) is { } e && InterpolationFormula(x, ValuationCurve, 1, swap.Length, e) is { } rate
+                    ? $"(1+{rate})^(-{e})" : null,
+                Value = Restrict((r, v) => Discount(v(r, to))),
+            });
+        }
+        return columns.Add(new WorkColumn
+        {
+            Header = "Index rate", Format = ExplanationFormat.Percent, Plain = r => !Applies(r),
+            Formula = (x, r) => Fixed(r) ? terms.Cell(x, "fixing")
+                : dfTo < 0 ? null
+                : W(x, r, dfFrom) is { } d0 && W(x, r, dfTo) is { } d1 && W(x, r, from) is { } s && W(x, r, to) is { } e
+                    ? $"({d0}/{d1}-1)/({e}-{s})" : null,
+            Value = Restrict((r, v) => Fixed(r) ? known!.Value
+                : dfTo < 0 ? double.NaN
+                : (v(r, dfFrom) / Math.Max(1e-12, v(r, dfTo)) - 1d) / (v(r, to) - v(r, from))),
+            Application = r => Applies(r) ? details[r].IndexRate : null,
+        });
+    }
+
     private static string PaymentsSource(AssetInput a)
     {
         if (CashflowSpecificationTypes.IsExplicit(a.ValuationCashflowSource)) return "the cash flows entered for the asset";
