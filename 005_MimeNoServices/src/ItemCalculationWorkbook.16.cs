@@ -7,7 +7,7 @@ using ClosedXML.Excel;
 namespace MimeNo.Services;
 
 internal sealed partial class ItemCalculationWorkbook : IDisposable {
-    CashflowWorkings LoanWorkings(AssetInput a, List<AssetCashflowDetail> details, int[] map, (double, double)[] swap, bool swapOnSheet)
+    CashflowWorkings? LoanWorkings(AssetInput a, List<AssetCashflowDetail> details, int[] map, (double Tenor, double Rate)[] swap, bool swapOnSheet)
     {
         var valuationDate = Run.ValuationDate.Date;
         // The frequency is held to 1..12 and must divide 12, so that each period is a whole number
@@ -38,9 +38,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
         var prepay = a.AnnualPrepayment > 0;
         var psa = PrepaymentModel.IsPsaRamp(a.PrepaymentRamp);
         LoanPrepaymentPenalties.TryParse(a.LoanPrepaymentPenalty, out var penalties);
-        var penaltyApplies = prepay && penalties.Any(p => p.Share > 0);
+        var penaltyApplies = prepay && penalties.Any(p => p.Penalty > 0);
         // A penalty is flat only when there is a single band that runs to infinity.
-        var flatPenalty = penaltyApplies && penalties.Count == 1 && double.IsPositiveInfinity(penalties[0].Until);
+        var flatPenalty = penaltyApplies && penalties.Count == 1 && double.IsPositiveInfinity(penalties[0].YearsMax);
         string mode = (a.LoanRepaymentType ?? "Bullet").Trim();
         bool Mode(string m) => string.Equals(mode, m, StringComparison.OrdinalIgnoreCase);
         // An empty or missing repayment type is treated as Bullet. Any mode not named here falls
@@ -81,154 +81,409 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable {
             terms.Rate("cpr", psa ? "Annual prepayment rate after 30 months (PSA ramp)" : "Annual prepayment rate (CPR)", a.AnnualPrepayment);
             if (psa) terms.Number("seasoning", "Loan age at the valuation date (months)", Math.Max(0, a.PrepaymentSeasoningMonths));
             if (a.LoanCallProtectionEndDate is { } protection) terms.Date("protection", "End of the call protection", protection.Date);
-            if (flatPenalty) terms.Rate("penalty", "Prepayment penalty (share of the amount prepaid)", penalties[0].Share);
+            if (flatPenalty) terms.Rate("penalty", "Prepayment penalty (share of the amount prepaid)", penalties[0].Penalty);
         }
-        // These flags record whether the terms list holds the dates that the formulas reference.
-        // When a date is absent, the Application values become null.
-        var mat = terms.Has("maturity");
-        var val = terms.Has("valuation");
+        // Rows up to the last scheduled payment carry the loan's interest, fees and principal; the
+        // rows after maturity, and rows after the balance has run off, carry only recoveries.
+        bool Scheduled(int r) => r < term && details[r].OpeningPrincipal > 1e-12;
+        // The last scheduled payment repays whatever balance is left.
+        bool Final(int r) => r == term - 1;
+        double Term(string key) => terms.Value(key);
+        string? TermCell(LiveCells x, string key) => terms.Cell(x, key);
         var columns = new WorkColumns();
-        var number = columns.Add(new() { Header = "Payment", Format = ExplanationFormat.Number, Plain = _ => true, Value = (i, _) => i });
+        var number = columns.Add(new() { Header = "Payment", Format = ExplanationFormat.Count, Plain = _ => true, Value = (i, _) => i + 1d });
         var months = -1;
-        // Months is declared first and assigned apart from its declaration, so that lambdas added
-        // later can refer to it.
+        // Months counts back from maturity, stride months a payment; the rows after maturity count
+        // on below zero. Months is declared first and assigned apart from its declaration, so that
+        // its own formula can refer to it.
         months = columns.Add(new()
         {
-            Header = "Months before maturity",
-            Format = ExplanationFormat.Number,
-            Backward = true,
-            Plain = _ => true,
-            Formula = (_, r) => RangeFormula(r, "ROUND((DATE(YEAR({1}), MONTH({1}), DAY({1})) - DATE(YEAR({0}), MONTH({0}), DAY({0}))) / 30.4375, 0)", valuation: "{0}", maturity: "{1}", months: ""),
-            Value = (i, _) => Math.Floor((term - i) * 12d / frequency + .5),
-            Application = _ => mat && val ? YearFraction(maturityDate, valuationDate) * 12 : null
+            Header = "Months before maturity", Format = ExplanationFormat.Number, Backward = true,
+            Plain = r => r == count - 1,
+            Formula = (x, r) => W(x, r + 1, months) is { } next ? next + "+" + stride : null,
+            Value = (r, v) => r == count - 1 ? (term - 1d - r) * stride : v(r + 1, months) + stride,
+            Application = r => (term - 1d - r) * stride,
         });
+        var maturitySerial = Serial(maturityDate);
+        var valuationSerial = Serial(valuationDate);
         var date = columns.Add(new()
         {
-            Header = "Payment date",
-            Format = ExplanationFormat.Text,
-            Date = true,
-            Formula = (_, r) => RangeFormula(r, "IF(ROUND({0}, 0) = {1}, {2}, EDATE({0}, ROUND(({1} + {3}) / {5}, 0) * {4}))", months: "{0}", term: "{1}", maturity: "{2}", mod: "{3}", stride: "{4}", f: "{5}"),
-            Value = (i, _) => PaymentDate(i).ToOADate(),
-            Application = _ => mat ? maturityDate.ToOADate() : null
+            Header = "Payment date", Format = ExplanationFormat.Text, Date = true,
+            Formula = (x, r) => TermCell(x, "maturity") is { } m && W(x, r, months) is { } mo ? MonthsFormula(m, mo, eom) : null,
+            Value = (r, v) => MonthsFrom(maturitySerial, -(int)Math.Round(v(r, months)), eom),
+            Application = r => details[r].PaymentDate is { } d ? Serial(d) : null,
         });
+        // A period accrues from the payment date before it.
         var start = columns.Add(new()
         {
-            Header = "Accrual start",
-            Format = ExplanationFormat.Text,
-            Date = true,
-            Plain = _ => true,
-            Formula = (_, r) => RangeFormula(r, $"MIN(EDATE({{0}}, ROUND(({{1}} + {{2}}) / {{3}}, 0) * {{4}} - {{3}} - {{2}} - {{14}}), MAX({{0}}, EDATE({{0}}, ROUND(ROUND(({{1}} + {{2}}) / {{3}}, 0) * {{4}} - {{3}} + {{2}}, 0){{15}})))", valuation: "{0}", months: "{1}", mod: "{2}", f: "{3}", stride: "{4}", date: "{11}", term: "{5}", maturity: "{6}", then: " - 1", index: "{12}", forward: ""),
-            Value = (i, _) => Start(i).ToOADate(),
-            Application = _ => val ? valuationDate.ToOADate() : null
+            Header = "Accrual start", Format = ExplanationFormat.Text, Date = true, Plain = r => !Scheduled(r),
+            Formula = (x, r) => TermCell(x, "maturity") is { } m && W(x, r, months) is { } mo ? MonthsFormula(m, $"({mo}+{stride})", eom) : null,
+            Value = (r, v) => MonthsFrom(maturitySerial, -((int)Math.Round(v(r, months)) + stride), eom),
+            Application = r => r < term && schedule[r].StartDate is { } s ? Serial(s) : null,
         });
         var time = columns.Add(new()
         {
-            Header = "Time (years)",
-            Format = ExplanationFormat.Text,
-            Formula = (_, r) => RangeFormula(r, "ROUND((YEAR({1}) - YEAR({0})) * 365 + (DAYS({1}, {0}) - {2} * (DAY({1}) - DAY({0}))) / 365 / 100, 4)", valuation: "{0}", date: "{1}", sign: "{2}"),
-            Value = (i, _) => Time(i),
-            Application = _ => val ? 0 : null
+            Header = "Time (years)", Format = ExplanationFormat.Number,
+            Formula = (x, r) => W(x, r, date) is { } d && TermCell(x, "valuation") is { } v0 ? $"MAX(0,({d}-{v0})/365.25)" : null,
+            Value = (r, v) => Math.Max(0, (v(r, date) - valuationSerial) / 365.25),
+            Application = r => details[r].TimeYears,
         });
         var startTime = columns.Add(new()
         {
-            Header = "Accrual start (years)",
-            Format = ExplanationFormat.Text,
-            Plain = _ => true,
-            Formula = (_, r) => RangeFormula(r, "ROUND((YEAR({0}) - YEAR({1})) * 365 + (DAYS({0}, {1}) - {2} * (DAY({0}) - DAY({1}))) / 365 / 100{3}, 4)", date: "{0}", valuation: "{1}", sign: "{2}", then: ""),
-            Value = (i, _) => Years(Start(i), valuationDate),
-            Application = _ => val ? YearFraction(valuationDate, valuationDate) : null
+            Header = "Accrual start (years)", Format = ExplanationFormat.Number, Plain = r => !Scheduled(r),
+            Formula = (x, r) => W(x, r, start) is { } s && TermCell(x, "valuation") is { } v0 ? $"({s}-{v0})/365.25" : null,
+            Value = (r, v) => (v(r, start) - valuationSerial) / 365.25,
+            Application = r => r < term ? details[r].AccrualStartYears : null,
         });
         int closing = -1;
-        // The first payment opens on Run.CurrentNotional and every later row opens on the row
-        // before's closing balance. Closing is assigned further down, so the lambda reads it at
-        // evaluation time, after it has been set.
-        var opening = columns.Add(new() { Header = "Balance at the start", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "IF(ROUND({0}, 0) = ROUND({1} - {2} / {3}, 0), {4}, {5})", months: "{0}", term: "{1}", stride: "{2}", f: "{3}", maturity: "{4}", then: "{5}"), Value = (i, r) => i == 1 ? Run.CurrentNotional : r(i - 1, closing), Application = _ => Run.CurrentNotional });
+        // The first payment opens on the notional and every later row on the row before's closing
+        // balance. Closing is assigned further down, so the lambdas read it at evaluation time.
+        var opening = columns.Add(new()
+        {
+            Header = "Balance at the start", Unit = a.Currency,
+            Formula = (x, r) => r == 0 ? TermCell(x, "notional") : W(x, r - 1, closing),
+            Value = (r, v) => r == 0 ? Term("notional") : v(r - 1, closing),
+            Application = r => details[r].OpeningPrincipal,
+        });
         int probability = -1, defaulted = -1, performing = opening;
         if (defaults)
         {
             // The annual default rate is converted to a per-period probability. For example, 4% a
-            // year paid quarterly gives 1 − 0.96^(1/4) ≈ 1.015% a period. The probability is the
-            // same for every row.
-            probability = columns.Add(new() { Header = "Default probability in the period", Format = ExplanationFormat.Percent, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "1 - POWER(1 - {0}, 1 / {1})", pd: "{0}", f: "{1}"), Value = (_, _) => DefaultProbability(1) });
-            defaulted = columns.Add(new() { Header = "Expected defaults", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "{0} * {1}", balance: "{0}", probability: "{1}"), Value = (i, r) => r(i, opening) * r(i, probability), Application = _ => 0 });
+            // year paid quarterly gives 1 − 0.96^(1/4) ≈ 1.015% a period.
+            probability = columns.Add(new()
+            {
+                Header = "Default probability in the period", Format = ExplanationFormat.Percent, Plain = r => !Scheduled(r),
+                Formula = (x, r) => TermCell(x, "pd") is { } pd && TermCell(x, "frequency") is { } fr ? $"1-(1-{pd})^(1/{fr})" : null,
+                Value = (r, _) => Scheduled(r) ? PrepaymentModel.AnnualProbabilityToPeriod(Math.Clamp(a.LoanAnnualDefaultRate, 0, 0.999999), frequency) : double.NaN,
+            });
+            defaulted = columns.Add(new()
+            {
+                Header = "Expected defaults", Unit = a.Currency, Plain = r => !Scheduled(r),
+                Formula = (x, r) => W(x, r, opening) is { } o && W(x, r, probability) is { } p ? $"{o}*{p}" : null,
+                Value = (r, v) => Scheduled(r) ? Math.Min(v(r, opening), v(r, opening) * v(r, probability)) : double.NaN,
+                Application = r => Scheduled(r) ? details[r].DefaultPrincipal : null,
+            });
             // Interest, fees and PIK accrue on this performing balance when defaults are modelled,
             // and on the opening balance when they are not.
-            performing = columns.Add(new() { Header = "Performing balance", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "{0} - {1}", start: "{0}", defaults: "{1}"), Value = (i, r) => r(i, opening) - r(i, defaulted) });
+            performing = columns.Add(new()
+            {
+                Header = "Performing balance", Unit = a.Currency, Plain = r => !Scheduled(r),
+                Formula = (x, r) => W(x, r, opening) is { } o && W(x, r, defaulted) is { } d ? $"{o}-{d}" : null,
+                Value = (r, v) => Scheduled(r) ? Math.Max(0, v(r, opening) - v(r, defaulted)) : double.NaN,
+            });
         }
         int index = -1;
         if (a.IsFloating)
         {
             // The market swap curve feeds the index columns only when the swaps are placed on the
             // sheet and the asset projects on that curve.
-            index = FloatingIndexColumns(columns, terms, a, details, time, startTime, swap, swapOnSheet && FloatingRateProjection.NormalizeProjectionCurve(a.FloatingProjectionCurve) == "Market swap", i => true);
+            index = FloatingIndexColumns(columns, terms, a, details, time, startTime, swap, swapOnSheet && FloatingRateProjection.NormalizeProjectionCurve(a.FloatingProjectionCurve) == "Market swap", Scheduled);
         }
+        // The fixed coupon, or the index plus the margin, with the step-up after the first year,
+        // within the floor and cap.
         var rate = columns.Add(new()
         {
-            Header = "Coupon rate",
-            Format = ExplanationFormat.Percent,
-            Plain = _ => true,
-            Formula = (_, r) => RangeFormula(r, $"{{0}} + {{1}}{(a.CouponRampUp != 0 ? $" + {{2}} * MAX(0, {{3}})" : "")}", index: "{0}", margin: "{1}", step: "{2}", time: "{3}"),
-            Value = (i, r) => CouponRate(i, r),
-            Application = _ => { if (a.IsFloating) return FloatingRateProjection.KnownFixing(a); if (a.LoanRateFloor is not { } floor) return a.LoanRateCap is not { } cap ? a.CouponRate : Math.Min(a.CouponRate, cap); return a.LoanRateCap is not { } cap2 ? Math.Max(a.CouponRate, floor) : Math.Clamp(a.CouponRate, floor, cap2); }
+            Header = "Coupon rate", Format = ExplanationFormat.Percent, Plain = r => !Scheduled(r),
+            Formula = (x, r) =>
+            {
+                var rateCell = !a.IsFloating ? TermCell(x, "coupon")
+                    : W(x, r, index) is { } i && TermCell(x, "margin") is { } m ? i + "+" + m : null;
+                if (rateCell != null && a.CouponRampUp != 0)
+                    rateCell = TermCell(x, "rampup") is { } up && W(x, r, time) is { } t ? $"{rateCell}+{up}*MAX(0,{t}-1)" : null;
+                if (rateCell != null && a.LoanRateFloor is not null) rateCell = TermCell(x, "floor") is { } fl ? $"MAX({fl},{rateCell})" : null;
+                if (rateCell != null && a.LoanRateCap is not null) rateCell = TermCell(x, "cap") is { } cp ? $"MIN({cp},{rateCell})" : null;
+                return rateCell;
+            },
+            Value = (r, v) =>
+            {
+                if (!Scheduled(r)) return double.NaN;
+                var value = (a.IsFloating ? v(r, index) + Term("margin") : Term("coupon")) + (a.CouponRampUp == 0 ? 0 : Term("rampup") * Math.Max(0, v(r, time) - 1));
+                if (a.LoanRateFloor is { } fl) value = Math.Max(fl, value);
+                if (a.LoanRateCap is { } cp) value = Math.Min(cp, value);
+                return value;
+            },
+            Application = r => Scheduled(r) ? details[r].CouponRate : null,
         });
         // Under a PIK toggle, only the cash share of the coupon is paid here. For example, 8% on
         // 1,000,000 quarterly with a 25% toggle gives 20,000 × 0.75 = 15,000 in cash.
-        var interest = columns.Add(new() { Header = toggle ? "Interest paid in cash" : "Interest", Unit = a.Currency, Plain = _ => true, Formula = (i, r) => Interest(i, r, cash: toggle), Value = (i, r) => PerformingBalance(i, r) * CouponRate(i, r) / frequency * (toggle ? 1 - a.LoanPikToggleShare : 1) });
+        var interest = columns.Add(new()
+        {
+            Header = toggle ? "Interest paid in cash" : "Interest", Unit = a.Currency, Plain = r => !Scheduled(r),
+            Formula = (x, r) => W(x, r, performing) is { } p && W(x, r, rate) is { } c && TermCell(x, "frequency") is { } fr
+                ? (toggle ? (TermCell(x, "toggle") is { } t ? $"{p}*{c}/{fr}*(1-{t})" : null) : $"{p}*{c}/{fr}") : null,
+            Value = (r, v) => Scheduled(r) ? v(r, performing) * v(r, rate) / frequency * (toggle ? 1 - Term("toggle") : 1) : double.NaN,
+        });
         int fee = -1;
-        if (servicing) fee = columns.Add(new() { Header = "Servicing fee", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "{0} * {1}", balance: "{0}", rate: "{1}"), Value = (i, r) => PerformingBalance(i, r) * a.LoanServicingFeeRate / frequency, Application = _ => 0 });
+        if (servicing) fee = columns.Add(new()
+        {
+            Header = "Servicing fee", Unit = a.Currency, Plain = r => !Scheduled(r),
+            Formula = (x, r) => W(x, r, performing) is { } p && TermCell(x, "servicing") is { } s && TermCell(x, "frequency") is { } fr ? $"{p}*{s}/{fr}" : null,
+            // A skipped row gives NaN rather than 0, so it is not mistaken for a computed zero fee.
+            Value = (r, v) => Scheduled(r) ? v(r, performing) * Term("servicing") / frequency : double.NaN,
+            Application = r => Scheduled(r) ? details[r].ServicingFee : null,
+        });
         int kind = -1;
         // PIK combines the fixed PIK rate with the toggled share of the coupon, and the amount is
         // added to the balance before principal is taken.
-        if (pik) kind = columns.Add(new() { Header = "Interest paid in kind (added to the balance)", Unit = a.Currency, Plain = _ => true, Formula = (i, r) => Interest(i, r, cash: false, start: true), Value = (i, r) => PerformingBalance(i, r) * ((a.LoanPikRate > 0 ? a.LoanPikRate : 0) + (toggle ? CouponRate(i, r) * a.LoanPikToggleShare : 0)) / frequency, Application = _ => 0 });
+        if (pik) kind = columns.Add(new()
+        {
+            Header = "Interest paid in kind (added to the balance)", Unit = a.Currency, Plain = r => !Scheduled(r),
+            Formula = (x, r) =>
+            {
+                if (W(x, r, performing) is not { } p || TermCell(x, "frequency") is not { } fr) return null;
+                var parts = new List<string>();
+                if (a.LoanPikRate > 0)
+                {
+                    if (TermCell(x, "pik") is not { } k) return null;
+                    parts.Add($"{p}*{k}/{fr}");
+                }
+                if (toggle)
+                {
+                    if (TermCell(x, "toggle") is not { } t || W(x, r, rate) is not { } c) return null;
+                    parts.Add($"{p}*{c}/{fr}*{t}");
+                }
+                return string.Join("+", parts);
+            },
+            Value = (r, v) => !Scheduled(r) ? double.NaN
+                : (a.LoanPikRate > 0 ? v(r, performing) * Term("pik") / frequency : 0) + (toggle ? v(r, performing) * v(r, rate) / frequency * Term("toggle") : 0),
+            Application = r => Scheduled(r) ? details[r].PikAccrual : null,
+        });
         int survival = -1, commitmentFee = -1;
         if (commitment)
         {
-            // Survival compounds from 1 at the first payment. With a 1% period probability it is
-            // 0.99, then 0.9801, and so on. The commitment fee is weighted by it.
-            if (defaults) survival = columns.Add(new() { Header = "Borrower survival to the payment", Format = ExplanationFormat.Percent, Plain = _ => true, Formula = (i, r) => RangeFormula(r, "{0} * (1 - {1})", prior: "{0}", probability: "{1}"), Value = (i, r) => (i == 1 ? 1 : r(i - 1, survival)) * (1 - r(i, probability)) });
+            // Survival compounds from full survival before the first period: with a 1% period
+            // probability it is 0.99, then 0.9801, and so on. The commitment fee is weighted by it.
+            if (defaults) survival = columns.Add(new()
+            {
+                Header = "Borrower survival to the payment", Format = ExplanationFormat.Percent, Plain = r => !Scheduled(r),
+                Formula = (x, r) => W(x, r, probability) is not { } p ? null : r == 0 ? $"1-{p}" : W(x, r - 1, survival) is { } prior ? $"{prior}*(1-{p})" : null,
+                Value = (r, v) => Scheduled(r) ? (r == 0 ? 1 : v(r - 1, survival)) * (1 - v(r, probability)) : double.NaN,
+            });
             var available = terms.Has("availability");
-            // When an availability end date is given, the fee is kept only for periods whose
-            // months fall inside the availability window.
-            commitmentFee = columns.Add(new() { Header = "Commitment fee", Unit = a.Currency, Plain = _ => true, Formula = (i, r) => RangeFormula(r, $"{{0}} * {{1}} * {{2}}{(available ? $" * (DATE(YEAR(ROUND(({{3}} + {{4}} - {{5}}) / {{6}}, 0) * {{7}} + {{5}} - {{7}} - {{4}}), MONTH(ROUND(({{3}} + {{4}} - {{5}}) / {{6}}, 0) * {{7}} + {{5}} - {{7}} - {{4}}) + 1, 1) >= {{8}} - {{9}} + 1) - (MAX({{10}}, DATE(YEAR(ROUND(({{3}} + {{4}} - 1 - {{5}}) / {{6}}, 0) * {{7}} + {{5}} - {{7}} - {{4}}), MONTH(ROUND(({{3}} + {{4}} - 1 - {{5}}) / {{6}}, 0) * {{7}} + {{5}} - {{7}} - {{4}}), 1), {{4}}) >= {{8}} - {{9}} + 1)" : "")}{(defaults ? " * {11}" : "")}", undrawn: "{0}", rate: "{1}", stride: "{2}", months: "{3}", mod: "{4}", f: "{5}", date: "{6}", end: "{7}", index: "{8}", term: "{9}", start: "{10}", survival: "{11}"), Value = (i, r) => Commitment(i, r), Application = _ => 0 });
+            // With an availability end date the fee accrues only up to it, and the span is floored
+            // at zero.
+            commitmentFee = columns.Add(new()
+            {
+                Header = "Commitment fee", Unit = a.Currency, Plain = r => !Scheduled(r),
+                Formula = (x, r) =>
+                {
+                    if (TermCell(x, "undrawn") is not { } undrawn || TermCell(x, "commitmentfee") is not { } feeRate
+                        || W(x, r, date) is not { } d || W(x, r, start) is not { } s) return null;
+                    string? end = available ? (TermCell(x, "availability") is { } av ? $"MIN({d},{av})" : null) : d;
+                    if (end == null) return null;
+                    var years = available ? $"MAX(0,{end}-{s})/365.25" : $"({end}-{s})/365.25";
+                    if (survival < 0) return $"{undrawn}*{feeRate}*{years}";
+                    return W(x, r, survival) is { } sv ? $"{undrawn}*{feeRate}*{years}*{sv}" : null;
+                },
+                Value = (r, v) =>
+                {
+                    if (!Scheduled(r)) return double.NaN;
+                    var end = available ? Math.Min(v(r, date), Term("availability")) : v(r, date);
+                    var years = Math.Max(0, end - v(r, start)) / 365.25;
+                    return Term("undrawn") * Term("commitmentfee") * years * (survival < 0 ? 1 : v(r, survival));
+                },
+                Application = r => Scheduled(r) ? details[r].CommitmentFee : null,
+            });
         }
         // The coupon received is interest, less the servicing fee, plus the commitment fee. Each
         // term appears only if its column was created.
-        var net = columns.Add(new() { Header = "Coupon received", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "{0}{1}{2}{3}", earned: "{0}", service: " - {1}", fee: " + {2}", period: "{3}"), Value = (i, r) => r(i, interest) - (fee >= 0 ? r(i, fee) : 0) + (commitmentFee >= 0 ? r(i, commitmentFee) : 0), Application = _ => 0 });
+        var net = columns.Add(new()
+        {
+            Header = "Coupon received", Unit = a.Currency, Plain = r => !Scheduled(r),
+            Formula = (x, r) =>
+            {
+                if (W(x, r, interest) is not { } cashflow) return null;
+                if (fee >= 0) { if (W(x, r, fee) is not { } feeCell) return null; cashflow += "-" + feeCell; }
+                if (commitmentFee >= 0) { if (W(x, r, commitmentFee) is not { } commitmentCell) return null; cashflow += "+" + commitmentCell; }
+                return cashflow;
+            },
+            Value = (r, v) => Scheduled(r) ? v(r, interest) - (fee >= 0 ? v(r, fee) : 0) + (commitmentFee >= 0 ? v(r, commitmentFee) : 0) : double.NaN,
+            Application = r => Scheduled(r) ? details[r].CouponCashflow : null,
+        });
         var balance = performing;
-        if (kind >= 0) balance = columns.Add(new() { Header = "Balance before principal", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "{0} + {1}", end: "{0}", kind: "{1}"), Value = (i, r) => r(i, performing) + r(i, kind) });
-        var scheduled = columns.Add(new() { Header = "Scheduled principal", Unit = a.Currency, Plain = _ => true, Formula = (i, r) => Scheduled(i, r), Value = (i, r) => ScheduledPrincipal(i, r(i, balance)), Application = _ => 0 });
+        if (kind >= 0) balance = columns.Add(new()
+        {
+            Header = "Balance before principal", Unit = a.Currency, Plain = r => !Scheduled(r),
+            Formula = (x, r) => W(x, r, performing) is { } p && W(x, r, kind) is { } k ? p + "+" + k : null,
+            Value = (r, v) => Scheduled(r) ? v(r, performing) + v(r, kind) : double.NaN,
+        });
+        // The annuity's principal part: the level payment over the payments left less the
+        // period's interest, kept between 0 and the balance; a zero rate splits the balance evenly.
+        string? AnnuityFormula(LiveCells x, int r, string b)
+        {
+            if (W(x, r, rate) is not { } nominal || TermCell(x, "frequency") is not { } fr || W(x, r, months) is not { } remaining) return null;
+            var period = nominal + "/" + fr;
+            var n = $"({remaining}/{stride}+1)";
+            return $"IF({nominal}=0,{b}/{n},MIN({b},MAX(0,{b}*{period}/(1-(1+{period})^(-{n}))-{b}*{period})))";
+        }
+        double AnnuityValue(double b, double c, double k)
+        {
+            // The term counts the period in progress: with 24 months remaining and a stride of 3,
+            // 24/3 + 1 = 9 periods.
+            double ratePerPeriod = c / frequency, periods = k / stride + 1;
+            if (Math.Abs(ratePerPeriod) <= 1e-12) return b / periods;
+            double denominator = 1 - Math.Pow(Math.Max(WorkTolerance, 1 + ratePerPeriod), -periods);
+            return Math.Abs(denominator) <= 1e-12 ? b / periods : Math.Clamp(b * ratePerPeriod / denominator - b * ratePerPeriod, 0, b);
+        }
+        var scheduled = columns.Add(new()
+        {
+            // A bullet loan schedules principal only at maturity.
+            Header = "Scheduled principal", Unit = a.Currency, Plain = r => !Scheduled(r) || (bullet && !Final(r)),
+            Formula = (x, r) =>
+            {
+                if (W(x, r, balance) is not { } b) return null;
+                // At maturity the whole balance is repaid, whatever the schedule type.
+                if (Final(r)) return b;
+                if (straight) return W(x, r, months) is { } left ? $"{b}/({left}/{stride}+1)" : null;
+                if (contractual)
+                    return TermCell(x, "notional") is { } no && TermCell(x, "amortisation") is { } am && TermCell(x, "frequency") is { } fr
+                        ? $"MIN({b},{no}*MAX(0,{am})/{fr})" : null;
+                var annuity = AnnuityFormula(x, r, b);
+                if (annuity == null || !interestOnly) return annuity;
+                // The interest-only test is in months: the payment number times the stride
+                // against the interest-only period.
+                return W(x, r, number) is { } paymentNumber && TermCell(x, "io") is { } io ? $"IF({paymentNumber}*{stride}<={io},0,{annuity})" : null;
+            },
+            Value = (r, v) =>
+            {
+                if (!Scheduled(r)) return double.NaN;
+                var b = v(r, balance);
+                if (Final(r)) return b;
+                if (bullet) return 0;
+                if (straight) return b / (v(r, months) / stride + 1);
+                if (contractual) return Math.Min(b, Term("notional") * Math.Max(0, Term("amortisation")) / frequency);
+                if (interestOnly && (r + 1) * stride <= Term("io")) return 0;
+                return AnnuityValue(b, v(r, rate), v(r, months));
+            },
+            Application = r => Scheduled(r) ? details[r].ScheduledAmortisation : null,
+        });
         int cpr = -1, prepayment = -1, penaltyRate = -1, penaltyAmount = -1;
         if (prepay)
         {
-            // The PSA ramp grows the rate in a straight line with loan age, which is seasoning
-            // plus months elapsed, and caps it at the input rate from 30 months on. The result is
-            // rounded to four decimals.
-            cpr = columns.Add(new() { Header = "Annual prepayment rate", Format = ExplanationFormat.Percent, Plain = _ => true, Formula = (i, r) => psa ? RangeFormula(r, $"ROUND(MIN({{0}}, {{1}} / 30 * ({{2}} + ROUND({{3}} - {{4}} / {{5}} * IF(ROUND({{6}}, 0) = 1, 0, MOD({{7}}, {{5}})), 0))), 4)", cap: "{0}", ramp: "{1}", seasoning: "{2}", months: "{3}", start: "{4}", stride: "{5}", index: "{6}", modulo: "{7}") : RangeFormula(r, "{0}", rate: "{0}"), Value = (i, r) => AnnualPrepayment(i, r) });
+            // The PSA ramp grows the rate in a straight line with the loan's age, seasoning plus
+            // the months elapsed, and caps it at the input rate from 30 months on; the rate is held
+            // just below 1 so that prepayment never takes the whole balance in one step.
+            cpr = columns.Add(new()
+            {
+                Header = "Annual prepayment rate", Format = ExplanationFormat.Percent, Plain = r => !Scheduled(r),
+                Formula = (x, r) => TermCell(x, "cpr") is not { } c ? null
+                    : !psa ? $"MIN(0.999999,MAX(0,{c}))"
+                    : TermCell(x, "seasoning") is { } s && W(x, r, time) is { } t ? $"MIN(0.999999,MAX(0,{c}*MIN(1,MAX(0,({s}+MAX(0,{t})*12)/30))))" : null,
+                Value = (r, v) => Scheduled(r) ? Math.Min(0.999999, Math.Max(0, Term("cpr") * (psa ? Math.Clamp((Term("seasoning") + Math.Max(0, v(r, time)) * 12) / 30, 0, 1) : 1))) : double.NaN,
+            });
             var protectedUntil = terms.Has("protection");
-            // Prepayment applies to the balance left after scheduled principal. When call
-            // protection is set, there is none at maturity and none before the protection ends.
-            prepayment = columns.Add(new() { Header = "Prepayment", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, $"(({{0}} - {{1}}) * (1 - POWER(1 - {{2}}, 1 / {{3}}))){(protectedUntil ? $" * (ROUND({{4}}, 0) <> {{5}}) * ({{6}} <= {{7}})" : "")}", close: "{0}", scheduled: "{1}", cpr: "{2}", f: "{3}", index: "{4}", term: "{5}", protection: "{6}", valuation: "{7}"), Value = (i, r) => Prepayment(i, r), Application = _ => 0 });
+            // Prepayment applies to the balance left after scheduled principal. There is none at
+            // maturity, nor before the end of the call protection.
+            prepayment = columns.Add(new()
+            {
+                Header = "Prepayment", Unit = a.Currency, Plain = r => !Scheduled(r) || Final(r),
+                Formula = (x, r) =>
+                {
+                    if (W(x, r, balance) is not { } b || W(x, r, scheduled) is not { } s || W(x, r, cpr) is not { } c || TermCell(x, "frequency") is not { } fr) return null;
+                    var amount = $"({b}-{s})*(1-(1-{c})^(1/{fr}))";
+                    if (!protectedUntil) return amount;
+                    return W(x, r, date) is { } d && TermCell(x, "protection") is { } protection ? $"IF({d}<{protection},0,{amount})" : null;
+                },
+                Value = (r, v) =>
+                {
+                    if (!Scheduled(r) || Final(r)) return Scheduled(r) ? 0 : double.NaN;
+                    if (protectedUntil && v(r, date) < Term("protection")) return 0;
+                    var left = Math.Max(0, v(r, balance) - v(r, scheduled));
+                    return Math.Min(left, left * PrepaymentModel.AnnualProbabilityToPeriod(v(r, cpr), frequency));
+                },
+                Application = r => Scheduled(r) ? details[r].Prepayment : null,
+            });
             if (penaltyApplies)
             {
-                // A penalty schedule with several bands gets a rate column per row. A single band
-                // that never ends uses the flat rate from the terms.
-                if (!flatPenalty) penaltyRate = columns.Add(new() { Header = "Prepayment penalty rate", Format = ExplanationFormat.Percent, Plain = _ => true, Application = _ => Penalty(0) });
-                penaltyAmount = columns.Add(new() { Header = "Prepayment penalty", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => flatPenalty ? RangeFormula(r, $"{{0}} * {{1}}{(protectedUntil ? $" * (ROUND({{2}}, 0) <> {{3}}) * ({{4}} <= {{5}})" : "")}", prepayment: "{0}", rate: "{1}", index: "{2}", term: "{3}", protection: "{4}", valuation: "{5}") : RangeFormula(r, $"{{0}} * POWER({{1}}, 1 / {{2}}) * {{3}}{(protectedUntil ? $" * (ROUND({{4}}, 0) <> {{5}}) * ({{6}} <= {{7}})" : "")}", prepayment: "{0}", rate: "{1}", f: "{2}", index: "{3}", term: "{4}", protection: "{5}", valuation: "{6}"), Value = (i, r) => PenaltyAmount(i, r), Application = _ => 0 });
+                // A penalty schedule with several bands gets a rate column per row (inputs). A
+                // single band that never ends uses the flat rate from the terms.
+                if (!flatPenalty) penaltyRate = columns.Add(new()
+                {
+                    Header = "Prepayment penalty rate", Format = ExplanationFormat.Percent, Plain = r => !Scheduled(r),
+                    Application = r => Scheduled(r) ? LoanPrepaymentPenalties.RateAt(a.LoanPrepaymentPenalty, details[r].TimeYears) : null,
+                });
+                penaltyAmount = columns.Add(new()
+                {
+                    Header = "Prepayment penalty", Unit = a.Currency, Plain = r => !Scheduled(r),
+                    Formula = (x, r) => W(x, r, prepayment) is { } p && (flatPenalty ? TermCell(x, "penalty") : W(x, r, penaltyRate)) is { } penalty ? $"{p}*{penalty}" : null,
+                    Value = (r, v) => Scheduled(r) ? v(r, prepayment) * (flatPenalty ? Term("penalty") : v(r, penaltyRate)) : double.NaN,
+                    Application = r => Scheduled(r) ? details[r].PrepaymentPenalty : null,
+                });
             }
         }
-        // The closing balance is floored at zero, so rounding or a large prepayment can never
-        // leave a negative balance for the next row to open with.
-        closing = columns.Add(new() { Header = "Balance at the end", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, $"MAX(0, {{0}}{(kind >= 0 ? " - {17}" : "")}{(defaults ? " + {13}" : "")} - {{1}}{(prepay ? " - {12}" : "")}) * (1 + {{2}} * ({{3}} <= {{4}}))", maturity: "{0}", scheduled: "{1}", ex: "{2}", frequency: "{3}", valuation: "{4}", index: "{5}", stride: "{6}", mod: "{7}", f: "{8}", term: "{9}", closing: "{10}", opening: "{11}", prepayment: "{12}", recovery: "{13}", then: "{14}", payment: "{15}", coupon: "{16}", pik: "{17}"), Value = (i, r) => Closing(i, r), Application = _ => Run.LoanOutstanding });
+        // The closing balance is floored at zero, so a large prepayment can never leave a
+        // negative balance for the next row to open with.
+        closing = columns.Add(new()
+        {
+            Header = "Balance at the end", Unit = a.Currency,
+            Formula = (x, r) =>
+            {
+                if (!Scheduled(r)) return "0";
+                if (W(x, r, balance) is not { } b || W(x, r, scheduled) is not { } s) return null;
+                if (prepayment < 0) return $"MAX(0,{b}-{s})";
+                return W(x, r, prepayment) is { } p ? $"MAX(0,{b}-{s}-{p})" : null;
+            },
+            Value = (r, v) => !Scheduled(r) ? 0 : Math.Max(0, v(r, balance) - v(r, scheduled) - (prepayment >= 0 ? v(r, prepayment) : 0)),
+            Application = r => details[r].ClosingPrincipal,
+        });
         int expected = -1, received = -1;
         if (recovery)
         {
-            expected = columns.Add(new() { Header = "Expected recovery on the defaults", Unit = a.Currency, Plain = _ => true, Formula = (_, r) => RangeFormula(r, "{0} * {1}", defaults: "{0}", rate: "{1}"), Value = (i, r) => r(i, defaulted) * a.LoanRecoveryRate, Application = _ => 0 });
-            // Recovery is paid only once the period's end month is at least the recovery lag past
-            // the period in which the default happened; otherwise the row gets 0.
-            received = columns.Add(new() { Header = "Recovery received", Unit = a.Currency, Formula = (i, r) => RangeFormula(r, $"IF(ROUND({{0}} - {{1}} / {{2}} * INT(({{3}} + {{4}} - 1) / {{2}}), 0) <= ROUND(ROUND(({{3}} + {{4}} - 1 - {{5}}) / {{2}}, 0) * {{6}} + {{5}} - {{6}} - {{4}}, 0) - {{1}}, {{7}}, 0)", lag: "{0}", frequency: "{1}", stride: "{2}", months: "{3}", mod: "{4}", date: "{5}", recovery: "{6}", then: "{7}"), Value = (i, r) => Recovery(i, r), Application = _ => 0 });
+            expected = columns.Add(new()
+            {
+                Header = "Expected recovery on the defaults", Unit = a.Currency, Plain = r => !Scheduled(r),
+                Formula = (x, r) => W(x, r, defaulted) is { } d && TermCell(x, "rr") is { } rr ? $"{d}*{rr}" : null,
+                Value = (r, v) => Scheduled(r) ? v(r, defaulted) * Term("rr") : double.NaN,
+                Application = r => Scheduled(r) ? details[r].DefaultPrincipal - details[r].UnrecoveredLoss : null,
+            });
+            // A recovery is received ROUNDUP(lag × payments a year ÷ 12) payments after the default.
+            received = columns.Add(new()
+            {
+                Header = "Recovery received", Unit = a.Currency,
+                Formula = (x, r) => W(x, r, number) is { } paymentNumber && TermCell(x, "lag") is { } lag && TermCell(x, "frequency") is { } fr && x.Column(WorkTable, expected) is { } expectedColumn
+                    ? $"IF({paymentNumber}>ROUNDUP({lag}*{fr}/12,0),INDEX({expectedColumn},{paymentNumber}-ROUNDUP({lag}*{fr}/12,0)),0)" : null,
+                Value = (r, v) =>
+                {
+                    // The small subtraction keeps floating-point noise from pushing a whole number
+                    // of periods up to the next one.
+                    var lagPeriods = (int)Math.Ceiling(Term("lag") * frequency / 12 - 1e-12);
+                    var source = r - lagPeriods;
+                    return source < 0 || source >= term ? 0 : v(source, expected);
+                },
+                Application = r => details[r].RecoveryCashflow,
+            });
         }
-        var principal = columns.Add(new() { Header = "Principal received", Unit = a.Currency, Formula = (i, r) => RangeFormula(r, $"{{0}}{(prepay ? " + {1}" : "")}{(penaltyApplies ? " + {2}" : "")}{(recovery ? " + {3}" : "")}", scheduled: "{0}", prepayment: "{1}", penalty: "{2}", recovery: "{3}"), Value = (i, r) => Principal(i, r), Application = _ => 0 });
-        var payment = columns.Add(new() { Header = "Payment", Unit = a.Currency, Formula = (_, r) => RangeFormula(r, "{0} + {1}", coupon: "{0}", principal: "{1}"), Value = (i, r) => r(i, net) + r(i, principal), Application = _ => 0 });
+        var principal = columns.Add(new()
+        {
+            Header = "Principal received", Unit = a.Currency,
+            Formula = (x, r) =>
+            {
+                // Scheduled, prepaid and penalty amounts count only on scheduled rows; received
+                // recoveries on every row.
+                var shown = new List<int>();
+                if (Scheduled(r))
+                {
+                    shown.Add(scheduled);
+                    if (prepayment >= 0) shown.Add(prepayment);
+                    if (penaltyAmount >= 0) shown.Add(penaltyAmount);
+                }
+                if (received >= 0) shown.Add(received);
+                // With no columns to add, a literal zero keeps the cell a valid formula.
+                if (shown.Count == 0) return "0";
+                var parts = shown.Select(c => W(x, r, c)).ToList();
+                return parts.Any(c => c == null) ? null : string.Join("+", parts);
+            },
+            Value = (r, v) => (Scheduled(r) ? v(r, scheduled) + (prepayment >= 0 ? v(r, prepayment) : 0) + (penaltyAmount >= 0 ? v(r, penaltyAmount) : 0) : 0)
+                + (received >= 0 ? v(r, received) : 0),
+            Application = r => details[r].PrincipalCashflow,
+        });
+        var payment = columns.Add(new()
+        {
+            Header = "Payment", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, principal) is not { } p ? null : !Scheduled(r) ? p : W(x, r, net) is { } n ? n + "+" + p : null,
+            Value = (r, v) => (Scheduled(r) ? v(r, net) : 0) + v(r, principal),
+            Application = r => details[r].TotalCashflow,
+        });
         // The explanation text is built to match the columns that were actually created, so it
         // changes with the same flags.
         var payments = new List<string> { $"Payment dates run back from the maturity date {stride} months at a time{(count > term ? "; the rows after maturity receive the recovery on defaults of the last periods" : "")}." };
