@@ -45,33 +45,35 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         AddTvog(terms, l);
 
         var columns = new WorkColumns();
+        double Term(string key) => terms.Value(key);
         var number = columns.Add(new() { Header = "Payment", Format = ExplanationFormat.Count, Plain = _ => true, Value = (r, _) => r + 1.0 });
-        var time = columns.Add(new() { Header = "Time (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"={c(number, r)}/$c$1", Value = (r, a) => CashflowGenerator.RunoffTime(r + 1, f), Application = r => TimeAtRow(r, rows) });
-        // The first payment carries no escalation or run-off. Elapsed years count from it and
-        // never go below zero.
-        var years = columns.Add(new() { Header = "Years after the first payment", Format = ExplanationFormat.Number, Formula = (c, r) => $"=MAX({c(time, r)}-1,0)", Value = (r, a) => Math.Max(CashflowGenerator.RunoffTime(r + 1, f) - 1, 0) });
-        var escalation = columns.Add(new() { Header = "Escalation factor", Format = ExplanationFormat.Factor, Formula = (c, r) => $"=(1+Escalation)^{c(years, r)}", Value = (r, a) => Math.Pow(1 + l.AnnualEscalation, Math.Max(CashflowGenerator.RunoffTime(r + 1, f) - 1, 0)), Application = r => TimeAtRow(r, rows).HasValue ? Math.Pow(1 + l.AnnualEscalation, Math.Max(TimeAtRow(r, rows)!.Value - (1.0 / (double)f), 0)) : (double?)null });
-        var runoff = columns.Add(new() { Header = "Run-off factor", Format = ExplanationFormat.Factor, Formula = (c, r) => $"=(1-Runoff)^{c(years, r)}", Value = (r, a) => Math.Pow(1 - l.AnnualRunoff, Math.Max(CashflowGenerator.RunoffTime(r + 1, f) - 1, 0)), Application = r => TimeAtRow(r, rows).HasValue ? Math.Pow(1 - l.AnnualRunoff, Math.Max(TimeAtRow(r, rows)!.Value - (1.0 / (double)f), 0)) : (double?)null });
+        // Payment time is the payment number over the frequency: payment 3 at 4 a year is 0.75.
+        var time = columns.Add(new() { Header = "Time (years)", Format = ExplanationFormat.Number, Formula = (c, r) => W(c, r, number) is { } n && terms.Cell(c, "frequency") is { } fr ? n + "/" + fr : null, Value = (r, a) => a(r, number) / f, Application = r => details[r].TimeYears });
+        // The first payment carries no escalation or run-off: years count from the start of each
+        // payment's period and never go below zero.
+        var years = columns.Add(new() { Header = "Years after the first payment", Format = ExplanationFormat.Number, Formula = (c, r) => W(c, r, time) is { } t && terms.Cell(c, "frequency") is { } fr ? $"MAX(0,{t}-1/{fr})" : null, Value = (r, a) => Math.Max(0, a(r, time) - 1.0 / f) });
+        var escalation = columns.Add(new() { Header = "Escalation factor", Format = ExplanationFormat.Factor, Formula = (c, r) => terms.Cell(c, "escalation") is { } e && W(c, r, years) is { } y ? $"(1+{e})^{y}" : null, Value = (r, a) => Math.Pow(1 + Term("escalation"), a(r, years)), Application = r => details[r].EscalationFactor });
+        // A run-off above 100% gives a zero factor after the first payment.
+        var runoff = columns.Add(new() { Header = "Run-off factor", Format = ExplanationFormat.Factor, Formula = (c, r) => terms.Cell(c, "runoff") is { } ro && W(c, r, years) is { } y ? $"MAX(0,1-{ro})^{y}" : null, Value = (r, a) => Math.Pow(Math.Max(0, 1 - Term("runoff")), a(r, years)), Application = r => details[r].RunoffFactor });
         // −1 marks the absent ramp column. The payment formula and value test ramp ≥ 0 before
         // referring to it, so both must keep that check.
-        var ramp = -1; if (l.AdditionalCashflowRamp != 0) ramp = columns.Add(new WorkColumn { Header = "Ramp factor", Format = ExplanationFormat.Factor, Formula = (c, r) => $"=1+Ramp*MAX({c(time, r)}-1,0)", Value = (r, a) => CashflowGenerator.UncappedRampFactor(r, l.AdditionalCashflowRamp, 1.0 / f), Application = r => TimeAtRow(r, rows).HasValue && TimeAtRow(r, rows)!.Value > 1.0 / f ? 1 + l.AdditionalCashflowRamp * (TimeAtRow(r, rows)!.Value - 1.0 / f) : 1.0 });
+        var ramp = -1; if (l.AdditionalCashflowRamp != 0) ramp = columns.Add(new WorkColumn { Header = "Ramp factor", Format = ExplanationFormat.Factor, Formula = (c, r) => terms.Cell(c, "ramp") is { } rp && W(c, r, time) is { } t ? $"1+{rp}*MAX(0,{t}-1)" : null, Value = (r, a) => 1 + Term("ramp") * Math.Max(0, a(r, time) - 1), Application = r => details[r].RampFactor });
         var payment = columns.Add(new()
         {
             Header = "Payment",
             Unit = l.Currency,
-            Formula = (c, r) => $"=Annual/Frequency*{c(escalation, r)}*{c(runoff, r)}" + (ramp >= 0 ? $"*{c(ramp, r)}" : ""),
-            Value = (r, a) =>
+            Formula = (c, r) =>
             {
-                // This repeats the escalation and run-off columns in code, so the value agrees
-                // with the sheet formula.
-                var elapsed = Math.Max(CashflowGenerator.RunoffTime(r + 1, f) - 1, 0);
-                var factor = Math.Pow(1 + l.AnnualEscalation, elapsed) * Math.Pow(1 - l.AnnualRunoff, elapsed);
-                return l.InitialAnnualCashflow / f * factor * (ramp >= 0 ? CashflowGenerator.UncappedRampFactor(r, l.AdditionalCashflowRamp, 1.0 / f) : 1.0);
+                if (terms.Cell(c, "annual") is not { } annual || terms.Cell(c, "frequency") is not { } fr
+                    || W(c, r, escalation) is not { } e || W(c, r, runoff) is not { } ro) return null;
+                if (ramp < 0) return $"{annual}/{fr}*{e}*{ro}";
+                return W(c, r, ramp) is { } rp ? $"{annual}/{fr}*{e}*{ro}*{rp}" : null;
             },
-            Application = r => details[r].Cashflow,
+            Value = (r, a) => Term("annual") / f * a(r, escalation) * a(r, runoff) * (ramp < 0 ? 1.0 : a(r, ramp)),
+            Application = r => details[r].UnscaledCashflow,
         });
 
-        return FinishLiability(l, terms, columns, rows, time, payment, r => details[r].Time, r => details[r].Cashflow, payments, "Cash flows from the liability terms — run-off",
+        return FinishLiability(l, terms, columns, rows, time, payment, r => details[r].TimeYears, r => details[r].UnscaledCashflow, payments, "Cash flows from the liability terms — run-off",
             $"One payment each 1 ÷ payments a year up to the projection term. Payment = annual cash flow ÷ payments a year × escalation factor × run-off factor" + (ramp >= 0 ? " × ramp factor" : "") + $"; escalation factor = (1 + escalation)^years after the first payment; run-off factor = (1 − run-off)^years after the first payment" + (ramp >= 0 ? "; ramp factor = 1 + ramp × (time − 1) after the first year" : "") + ".",
             "the payments of the cash-flow workings above (liability terms)");
     }
@@ -140,50 +142,109 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         AddTvog(terms, l);
 
         var columns = new WorkColumns();
+        double Term(string key) => terms.Value(key);
+        string? TermCell(LiveCells x, string key) => terms.Cell(x, key);
         var number = columns.Add(new() { Header = "Period", Format = ExplanationFormat.Count, Plain = _ => true, Value = (r, _) => r + 1.0 });
-        var start = columns.Add(new() { Header = "Start (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"=({c(number, r)}-1)/frequency", Value = (r, a) => points[r].StartYears });
-        var end = columns.Add(new() { Header = "End (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"={c(start, r)}+1/frequency", Value = (r, a) => points[r].EndYears, Application = r => TimeAtRow(r, n) });
+        // Period k starts at (k − 1) ÷ payments a year; its end is capped at the horizon, so the
+        // last period may be shorter.
+        var start = columns.Add(new() { Header = "Start (years)", Format = ExplanationFormat.Number, Formula = (c, r) => W(c, r, number) is { } k && TermCell(c, "frequency") is { } fr ? $"({k}-1)/{fr}" : null, Value = (r, a) => (a(r, number) - 1.0) / f });
+        var end = columns.Add(new() { Header = "End (years)", Format = ExplanationFormat.Number, Formula = (c, r) => W(c, r, number) is { } k && TermCell(c, "frequency") is { } fr && TermCell(c, "horizon") is { } h ? $"MIN({h},{k}/{fr})" : null, Value = (r, a) => Math.Min(Term("horizon"), a(r, number) / f), Application = r => points[r].TimeYears });
         var closing = -1;
-        // Same forward reference as in the non-life case. `closing` stays at −1 until it is
-        // assigned below, and the first row never uses it because row 0 starts from the policies
-        // term.
-        var opening = columns.Add(new() { Header = "Policies at the start", Format = ExplanationFormat.Factor, Formula = (c, r) => r > 0 ? $"={c(closing, r - 1)}" : "=policies", Value = (r, a) => r == 0 ? p.PolicyCount : points[r - 1].Policies, Application = r => r == 0 ? TimeAtRow(0, n) : TimeAtRow(r - 1, n) });
-        // The age loading is 1.06 per year of age above 60, and the rate is capped at 1. For
-        // example, a rate of 0.01 at age 70 in the first year gives 0.01 × 1.06^10 ≈ 0.0179.
-        var q = columns.Add(new() { Header = "Mortality rate (a year)", Format = ExplanationFormat.Rate, Formula = (c, r) => $"=MIN(mortality{(p.AnnualMortalityImprovement != 0 ? $"*(1-improvement)^INT({c(start, r)})" : "")}*1.06^MAX(age+{c(start, r)}-60,0),1)", Value = (r, a) => Math.Min(p.MortalityRate * Math.Pow(1 - p.AnnualMortalityImprovement, Math.Floor(points[r].StartYears)) * Math.Pow(1.06, Math.Max(p.InitialAverageAge + points[r].StartYears - 60, 0)), 1.0) });
+        // `closing` stays at −1 until it is assigned below; the first row never uses it because
+        // row 0 starts from the policies term.
+        var opening = columns.Add(new() { Header = "Policies at the start", Format = ExplanationFormat.Factor, Formula = (c, r) => r == 0 ? TermCell(c, "policies") : W(c, r - 1, closing), Value = (r, a) => r == 0 ? Term("policies") : a(r - 1, closing), Application = r => points[r].OpeningPolicies });
+        // The age loading is 1.06 per year of age above 60, over whole years elapsed (the small
+        // nudge keeps a start such as 0.9999999999 from flooring to 0), and the rate is capped at
+        // 1. For example, a rate of 0.01 at age 62 after one year gives 0.01 × 1.06^3 ≈ 0.0119.
+        var q = columns.Add(new()
+        {
+            Header = "Mortality rate (a year)", Format = ExplanationFormat.Rate,
+            Formula = (c, r) =>
+            {
+                if (TermCell(c, "mortality") is not { } mortality || TermCell(c, "age") is not { } age || W(c, r, start) is not { } s) return null;
+                var elapsed = "INT(" + s + "+0.0000000001)";
+                var reduction = (terms.Has("improvement") ? "-" + TermCell(c, "improvement") : "") + (terms.Has("longevity") ? "-" + TermCell(c, "longevity") : "");
+                return reduction.Length != 0
+                    ? $"MIN(1,{mortality}*(1{reduction})^{elapsed}*1.06^MAX(0,{age}+{elapsed}-60))"
+                    : $"MIN(1,{mortality}*1.06^MAX(0,{age}+{elapsed}-60))";
+            },
+            Value = (r, a) =>
+            {
+                var elapsed = Math.Floor(a(r, start) + LiveTolerance);
+                var factor = 1.0 - (terms.Has("improvement") ? Term("improvement") : 0) - (terms.Has("longevity") ? Term("longevity") : 0);
+                return Math.Min(1.0, Term("mortality") * Math.Pow(factor, elapsed) * Math.Pow(1.06, Math.Max(0, Term("age") + elapsed - 60)));
+            },
+        });
         // Deaths come first on the policies at the start, converting the annual rate to the period
-        // length. Lapses then apply only to those still alive.
-        var deaths = columns.Add(new() { Header = "Deaths", Format = ExplanationFormat.Factor, Formula = (c, r) => $"={c(opening, r)}*(1-(1-{c(q, r)})^({c(end, r)}-{c(start, r)}))", Value = (r, a) => points[r].DeathsBeforeLapse, Application = r => TimeAtRow(r, n) });
-        // Lapses are taken from the survivors after deaths, so one policy is never counted twice.
-        var lapses = columns.Add(new() { Header = "Lapses", Format = ExplanationFormat.Factor, Formula = (c, r) => $"=({c(opening, r)}-{c(deaths, r)})*(1-(1-lapse)^({c(end, r)}-{c(start, r)}))", Value = (r, a) => points[r].LapsesAfterDeaths, Application = r => TimeAtRow(r, n) });
-        // Policies at the end are the opening count less deaths and lapses, and they become the
-        // next row's opening count.
-        closing = columns.Add(new() { Header = "Policies at the end", Format = ExplanationFormat.Factor, Formula = (c, r) => $"={c(opening, r)}-{c(deaths, r)}-{c(lapses, r)}", Value = (r, a) => points[r].Policies, Application = r => TimeAtRow(r, n) });
+        // length. Lapses then apply only to those still alive, so one policy is never counted twice.
+        var deaths = columns.Add(new() { Header = "Deaths", Format = ExplanationFormat.Factor, Formula = (c, r) => W(c, r, opening) is { } o && W(c, r, q) is { } qq && W(c, r, start) is { } s && W(c, r, end) is { } e ? $"{o}*(1-(1-{qq})^({e}-{s}))" : null, Value = (r, a) => a(r, opening) * (1 - Math.Pow(1 - a(r, q), a(r, end) - a(r, start))), Application = r => points[r].Deaths });
+        var lapses = columns.Add(new() { Header = "Lapses", Format = ExplanationFormat.Factor, Formula = (c, r) => W(c, r, opening) is { } o && W(c, r, deaths) is { } d && TermCell(c, "lapse") is { } lp && W(c, r, start) is { } s && W(c, r, end) is { } e ? $"({o}-{d})*(1-(1-{lp})^({e}-{s}))" : null, Value = (r, a) => (a(r, opening) - a(r, deaths)) * (1 - Math.Pow(1 - Term("lapse"), a(r, end) - a(r, start))), Application = r => points[r].Lapses });
+        // Policies at the end are the opening count less deaths and lapses, never below zero, and
+        // they become the next row's opening count.
+        closing = columns.Add(new() { Header = "Policies at the end", Format = ExplanationFormat.Factor, Formula = (c, r) => W(c, r, opening) is { } o && W(c, r, deaths) is { } d && W(c, r, lapses) is { } lp ? $"MAX(0,{o}-{d}-{lp})" : null, Value = (r, a) => Math.Max(0, a(r, opening) - a(r, deaths) - a(r, lapses)), Application = r => points[r].ClosingPolicies });
         var exposure = -1;
         // Average policies are needed only by the premium, expense and option columns, so the
         // column exists only if one of them does. Those columns reference `exposure` and are added
         // only under the same flags.
-        if (premiums || hasExpense || hasOption) exposure = columns.Add(new() { Header = "Average policies in force", Format = ExplanationFormat.Factor, Formula = (c, r) => $"=({c(opening, r)}+{c(closing, r)})/2", Value = (r, a) => (points[r].PoliciesAtStart + points[r].Policies) / 2.0 });
-        var benefit = columns.Add(new() { Header = annuity ? "Annuity per policy (a year)" : "Benefit per policy", Unit = l.Currency, Formula = (c, r) => $"=benefit*(1+escalation)^{c(start, r)}", Value = (r, a) => p.GuaranteedBenefitPerPolicy * Math.Pow(1 + l.AnnualEscalation, points[r].StartYears) });
+        if (premiums || hasExpense || hasOption) exposure = columns.Add(new() { Header = "Average policies in force", Format = ExplanationFormat.Factor, Formula = (c, r) => W(c, r, opening) is { } o && W(c, r, closing) is { } cl ? $"({o}+{cl})/2" : null, Value = (r, a) => (a(r, opening) + a(r, closing)) * 0.5 });
+        // The benefit escalates from the start of the period.
+        var benefit = columns.Add(new() { Header = annuity ? "Annuity per policy (a year)" : "Benefit per policy", Unit = l.Currency, Formula = (c, r) => TermCell(c, "benefit") is { } bb && TermCell(c, "escalation") is { } e && W(c, r, start) is { } s ? $"{bb}*(1+{e})^{s}" : null, Value = (r, a) => Term("benefit") * Math.Pow(1 + Term("escalation"), a(r, start)) });
         var parts = new List<int>();
-        // Annuities are paid to the policies in force at the end of the period.
-        if (annuity) parts.Add(columns.Add(new() { Header = "Annuity payments", Unit = l.Currency, Formula = (c, r) => $"={c(closing, r)}*{c(benefit, r)}*{(deferred ? $"MAX({c(end, r)}-MAX({c(start, r)},deferral),0)" : $"({c(end, r)}-{c(start, r)})")}", Value = (r, a) => a(closing, r) * a(benefit, r) * (deferred ? Math.Max(points[r].EndYears - Math.Max(points[r].StartYears, p.DeferralYears), 0) : points[r].EndYears - points[r].StartYears), Application = r => TimeAtRow(r, n) })); else parts.Add(columns.Add(new() { Header = "Death benefits", Unit = l.Currency, Formula = (c, r) => $"={c(deaths, r)}*{c(benefit, r)}", Value = (r, a) => a(deaths, r) * a(benefit, r), Application = r => TimeAtRow(r, n) }));
-        if (hasExpense) parts.Add(columns.Add(new() { Header = "Expenses", Unit = l.Currency, Formula = (c, r) => $"=expense*(1+expenseinflation)^{c(start, r)}*{c(exposure, r)}*({c(end, r)}-{c(start, r)})", Value = (r, a) => p.ExpensePerPolicy * Math.Pow(1 + p.ExpenseInflationRate, points[r].StartYears) * a(exposure, r) * (points[r].EndYears - points[r].StartYears), Application = r => TimeAtRow(r, n) }));
-        if (hasSurrender) parts.Add(columns.Add(new() { Header = "Surrender values", Unit = l.Currency, Formula = (c, r) => $"={c(lapses, r)}*{c(benefit, r)}*surrender", Value = (r, a) => a(lapses, r) * a(benefit, r) * p.SurrenderValuePercent, Application = r => TimeAtRow(r, n) }));
+        // Annuities are paid to the policies in force at the end of the period, a deferred one
+        // only for the part of the period after the deferral.
+        if (annuity) parts.Add(columns.Add(new()
+        {
+            Header = "Annuity payments", Unit = l.Currency,
+            Formula = (c, r) =>
+            {
+                if (W(c, r, closing) is not { } cl || W(c, r, benefit) is not { } bb || W(c, r, start) is not { } s || W(c, r, end) is not { } e) return null;
+                if (!deferred) return $"{cl}*{bb}*MAX(0,{e}-{s})";
+                return TermCell(c, "deferral") is { } d ? $"{cl}*{bb}*MAX(0,{e}-MAX({s},{d}))" : null;
+            },
+            Value = (r, a) => a(r, closing) * a(r, benefit) * Math.Max(0, a(r, end) - Math.Max(a(r, start), deferred ? Term("deferral") : 0)),
+            Application = r => points[r].SurvivalBenefits,
+        }));
+        else parts.Add(columns.Add(new() { Header = "Death benefits", Unit = l.Currency, Formula = (c, r) => W(c, r, deaths) is { } d && W(c, r, benefit) is { } bb ? $"{d}*{bb}" : null, Value = (r, a) => a(r, deaths) * a(r, benefit), Application = r => points[r].DeathBenefits }));
+        if (hasExpense) parts.Add(columns.Add(new() { Header = "Expenses", Unit = l.Currency, Formula = (c, r) => W(c, r, exposure) is { } x && TermCell(c, "expense") is { } ex && TermCell(c, "expenseinflation") is { } i && W(c, r, start) is { } s && W(c, r, end) is { } e ? $"{x}*{ex}*(1+{i})^{s}*({e}-{s})" : null, Value = (r, a) => a(r, exposure) * Term("expense") * Math.Pow(1 + Term("expenseinflation"), a(r, start)) * (a(r, end) - a(r, start)), Application = r => points[r].Expenses }));
+        if (hasSurrender) parts.Add(columns.Add(new() { Header = "Surrender values", Unit = l.Currency, Formula = (c, r) => W(c, r, lapses) is { } lp && W(c, r, benefit) is { } bb && TermCell(c, "surrender") is { } sv ? $"{lp}*{bb}*{sv}" : null, Value = (r, a) => a(r, lapses) * a(r, benefit) * Term("surrender"), Application = r => points[r].Surrenders }));
         // The option and guarantee cost runs a year at its rate on the average policies and the benefit.
-        if (hasOption) parts.Add(columns.Add(new() { Header = "Option and guarantee cost", Unit = l.Currency, Formula = (c, r) => $"=option*{c(exposure, r)}*{c(benefit, r)}*({c(end, r)}-{c(start, r)})", Value = (r, a) => p.OptionGuaranteeCostRate * a(exposure, r) * a(benefit, r) * (points[r].EndYears - points[r].StartYears), Application = r => TimeAtRow(r, n) }));
-        // Premiums on the average policies in force for the part of the period before the contract boundary, and for a deferred annuity before the end of the deferral period.
+        if (hasOption) parts.Add(columns.Add(new() { Header = "Option and guarantee cost", Unit = l.Currency, Formula = (c, r) => TermCell(c, "option") is { } op && W(c, r, exposure) is { } x && W(c, r, benefit) is { } bb && W(c, r, start) is { } s && W(c, r, end) is { } e ? $"{op}*{x}*{bb}*({e}-{s})" : null, Value = (r, a) => Term("option") * a(r, exposure) * a(r, benefit) * (a(r, end) - a(r, start)), Application = r => points[r].OptionProxy }));
+        // Premiums on the average policies in force for the part of the period before the contract
+        // boundary, and for a deferred annuity before the end of the deferral period; a period
+        // wholly beyond that point pays nothing rather than a negative premium.
         var premium = -1;
-        // For a deferred annuity, premiums stop at the earlier of the boundary and the end of
-        // deferral. The MAX(…, 0) makes periods wholly beyond that point pay nothing rather than a
-        // negative premium.
-        if (premiums) premium = columns.Add(new() { Header = "Premiums", Unit = l.Currency, Formula = (c, r) => $"=premium*{c(exposure, r)}*MAX(MIN({c(end, r)},boundary{(deferred ? ",deferral" : "")})-{c(start, r)},0)", Value = (r, a) => p.PremiumPerPolicy * a(exposure, r) * Math.Max(Math.Min(points[r].EndYears, deferred ? Math.Min(boundary, p.DeferralYears) : boundary) - points[r].StartYears, 0), Application = r => TimeAtRow(r, n) });
+        if (premiums) premium = columns.Add(new()
+        {
+            Header = "Premiums", Unit = l.Currency,
+            Formula = (c, r) =>
+            {
+                if (W(c, r, exposure) is not { } x || TermCell(c, "premium") is not { } pr || TermCell(c, "boundary") is not { } bd || W(c, r, start) is not { } s || W(c, r, end) is not { } e) return null;
+                var d = deferred ? TermCell(c, "deferral") : null;
+                if (deferred && d == null) return null;
+                var until = deferred ? $"MIN({e},{bd},{d})" : $"MIN({e},{bd})";
+                return $"{x}*{pr}*MAX(0,{until}-{s})";
+            },
+            Value = (r, a) => a(r, exposure) * Term("premium") * Math.Max(0, Math.Min(Math.Min(a(r, end), Term("boundary")), deferred ? Term("deferral") : double.PositiveInfinity) - a(r, start)),
+            Application = r => points[r].Premiums,
+        });
         // `parts` always holds at least the annuity or death benefit column, so the joined formula
-        // is never empty. Premiums are subtracted only where the premium column exists (premium ≥
-        // 0).
-        var net = columns.Add(new() { Header = "Net outflow", Unit = l.Currency, Formula = (c, r) => $"={string.Join("+", parts.Select(part => c(part, r)))}{(premium >= 0 ? $"-{c(premium, r)}" : "")}", Value = (r, a) => parts.Sum(part => a(part, r)) - (premium >= 0 ? a(premium, r) : 0), Application = r => points[r].OutflowPerPolicy * points[r].PoliciesAtStart });
+        // is never empty. Premiums are subtracted only where the premium column exists.
+        var net = columns.Add(new()
+        {
+            Header = "Net outflow", Unit = l.Currency,
+            Formula = (c, r) =>
+            {
+                var values = parts.Select(part => W(c, r, part)).ToList();
+                if (values.Any(v => v == null)) return null;
+                var sum = string.Join("+", values);
+                if (premium < 0) return sum;
+                return W(c, r, premium) is { } pr ? $"{sum}-{pr}" : null;
+            },
+            Value = (r, a) => parts.Sum(part => a(r, part)) - (premium >= 0 ? a(r, premium) : 0),
+            Application = r => points[r].GrossOutflow,
+        });
         var calc = "A closed cohort: each period, deaths = policies × (1 − (1 − mortality rate)^years in the period), the mortality rate being the annual rate" + (terms.Has("improvement") || terms.Has("longevity") ? " × (1 − improvement)^whole years elapsed" : "") + " × 1.06^(age − 60) above age 60, at most 1; lapses = (policies − deaths) × (1 − (1 − lapse rate)^years in the period); the policies left start the next period. " + (annuity ? (deferred ? "Annuity payments = policies at the end × annuity × the years of the period after the deferral period" : "Annuity payments = policies at the end × annuity × years in the period") : "Death benefits = deaths × benefit") + ", the benefit escalating from the start" + (hasExpense ? "; expenses = average policies × expense × (1 + expense inflation)^start × years in the period" : "") + (hasSurrender ? "; surrender values = lapses × benefit × surrender value" : "") + (hasOption ? "; option and guarantee cost = cost × average policies × benefit × years in the period" : "") + (premiums ? "; premiums = average policies × premium × the years of the period before the contract boundary" + (deferred ? " and the end of the deferral period" : "") : "") + ". Net outflow = benefits + expenses" + (hasSurrender ? " + surrenders" : "") + (hasOption ? " + option cost" : "") + (premiums ? " − premiums" : "") + ", paid at the end of the period.";
-        return FinishLiability(l, terms, columns, n, end, net, r => points[r].StartYears, r => points[r].OutflowPerPolicy * points[r].PoliciesAtStart, payments, "Cash flows from the liability terms — the policies in force, decrements and benefits", calc, "the net outflows of the cash-flow workings above (liability terms)");
+        return FinishLiability(l, terms, columns, n, end, net, r => points[r].TimeYears, r => points[r].GrossOutflow, payments, "Cash flows from the liability terms — the policies in force, decrements and benefits", calc, "the net outflows of the cash-flow workings above (liability terms)");
     }
 
     // Non-life: no lives to decrement, a budget of claims for the projection, paid over it on a geometric run-off pattern.
@@ -220,31 +281,66 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // rho = (1 - run-off rate)^(1 ÷ payments a year): the share of the outstanding budget still unpaid a period after a payment. Claims paid in a period = budget × (1 - rho) × rho^(period - 1) ÷ (1 - rho^periods) — a geometric series, the whole budget spent by the horizon.
         var rho = Math.Pow(1.0 - p.ClaimsRunoffRate, dt);
         var columns = new WorkColumns();
+        double Term(string key) => terms.Value(key);
+        string? TermCell(LiveCells x, string key) => terms.Cell(x, key);
         var number = columns.Add(new() { Header = "Period", Format = ExplanationFormat.Count, Plain = _ => true, Value = (r, _) => r + 1.0 });
-        var start = columns.Add(new() { Header = "Start (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"=({c(number, r)}-1)/frequency", Value = (r, a) => points[r].StartYears });
-        var end = columns.Add(new() { Header = "End (years)", Format = ExplanationFormat.Number, Formula = (c, r) => $"={c(start, r)}+1/frequency", Value = (r, a) => points[r].EndYears, Application = r => TimeAtRow(r, rows) });
+        // Period k starts at (k − 1) ÷ payments a year and ends at k ÷ payments a year.
+        var start = columns.Add(new() { Header = "Start (years)", Format = ExplanationFormat.Number, Formula = (c, r) => W(c, r, number) is { } k && TermCell(c, "frequency") is { } fr ? $"({k}-1)/{fr}" : null, Value = (r, a) => (a(r, number) - 1) * dt });
+        var end = columns.Add(new() { Header = "End (years)", Format = ExplanationFormat.Number, Formula = (c, r) => W(c, r, number) is { } k && TermCell(c, "frequency") is { } fr ? $"{k}/{fr}" : null, Value = (r, a) => a(r, number) * dt, Application = r => points[r].TimeYears });
         var closing = -1;
         // This reads the closing column before that column is added. It works because the lambda
         // captures the variable `closing`, which is only read when the cells are written.
-        // `closing` must therefore be assigned before the workbook is filled.
-        var opening = columns.Add(new() { Header = "Claims budget at the start", Unit = l.Currency, Formula = (c, r) => r > 0 ? $"={c(closing, r - 1)}" : "=budget", Value = (r, a) => r == 0 ? budgetAmount : a(closing, r - 1), Application = r => r == 0 ? TimeAtRow(0, rows) : TimeAtRow(r - 1, rows) });
+        var opening = columns.Add(new() { Header = "Claims budget at the start", Unit = l.Currency, Formula = (c, r) => r == 0 ? TermCell(c, "budget") : W(c, r - 1, closing), Value = (r, a) => r == 0 ? Term("budget") : a(r - 1, closing), Application = r => points[r].OpeningClaimsBudget });
         // The last row pays whatever is still open, so the budget always closes at zero even where
         // the rows do not number exactly the periods of the series. With a run-off rate of 0.5,
         // one payment a year and two periods, rho = 0.5: the first period pays budget × 0.5 ÷ 0.75
         // = 2/3 of the budget and the last pays the remaining 1/3.
-        var paid = columns.Add(new() { Header = "Claims paid (current money)", Unit = l.Currency, Formula = (c, r) => r == rows - 1 ? $"={c(opening, r)}" : $"=budget*(1-(1-pattern)^(1/frequency))*((1-pattern)^(1/frequency))^({c(number, r)}-1)/(1-((1-pattern)^(1/frequency))^{periods})", Value = (r, a) => r == rows - 1 ? a(opening, r) : budgetAmount * (1 - rho) * Math.Pow(rho, r) / (1 - Math.Pow(rho, periods)) });
-        closing = columns.Add(new() { Header = "Claims budget at the end", Unit = l.Currency, Formula = (c, r) => $"={c(opening, r)}-{c(paid, r)}", Value = (r, a) => a(opening, r) - a(paid, r), Application = r => TimeAtRow(r, rows) });
+        var paid = columns.Add(new()
+        {
+            Header = "Claims paid (current money)", Unit = l.Currency,
+            Formula = (c, r) =>
+            {
+                if (r == rows - 1) return W(c, r, opening);
+                if (TermCell(c, "budget") is not { } bb || TermCell(c, "pattern") is not { } pt || TermCell(c, "frequency") is not { } fr
+                    || TermCell(c, "years") is not { } y || W(c, r, number) is not { } k) return null;
+                var k0 = $"((1-{pt})^(1/{fr}))";
+                return $"{bb}*(1-{k0})*{k0}^({k}-1)/(1-{k0}^({y}*{fr}))";
+            },
+            Value = (r, a) => r == rows - 1 ? a(r, opening) : Term("budget") * (1 - rho) * Math.Pow(rho, a(r, number) - 1) / (1 - Math.Pow(rho, periods)),
+        });
+        // A closing budget is floored at zero, so a payment larger than the opening balance never
+        // carries a negative balance forward.
+        closing = columns.Add(new() { Header = "Claims budget at the end", Unit = l.Currency, Formula = (c, r) => W(c, r, opening) is { } o && W(c, r, paid) is { } pd ? $"MAX(0,{o}-{pd})" : null, Value = (r, a) => Math.Max(0, a(r, opening) - a(r, paid)), Application = r => points[r].ClosingClaimsBudget });
         // Claims are inflated from the start of their period, not its end.
-        var claims = columns.Add(new() { Header = "Claims paid (inflated)", Unit = l.Currency, Formula = (c, r) => $"={c(paid, r)}*(1+escalation)^{c(start, r)}", Value = (r, a) => a(paid, r) * Math.Pow(1 + l.AnnualEscalation, points[r].StartYears), Application = r => TimeAtRow(r, rows) });
+        var claims = columns.Add(new() { Header = "Claims paid (inflated)", Unit = l.Currency, Formula = (c, r) => W(c, r, paid) is { } pd && TermCell(c, "escalation") is { } e && W(c, r, start) is { } s ? $"{pd}*(1+{e})^{s}" : null, Value = (r, a) => a(r, paid) * Math.Pow(1 + Term("escalation"), a(r, start)), Application = r => points[r].Claims });
         // Expenses follow the share of the budget still unpaid at the start of the period, so they
         // fall as claims are settled. For example, with half the budget open, 100 policies and an
         // expense of 20 at quarterly payments: 100 × 20 × 0.5 ÷ 4 = 250 before inflation.
-        var expense = -1; if (hasExpense) expense = columns.Add(new() { Header = "Expenses", Unit = l.Currency, Formula = (c, r) => $"=policies*expense*{c(opening, r)}/budget*(1+expenseinflation)^{c(start, r)}/frequency", Value = (r, a) => p.PolicyCount * p.ExpensePerPolicy * a(opening, r) / budgetAmount * Math.Pow(1 + p.ExpenseInflationRate, points[r].StartYears) * dt, Application = r => TimeAtRow(r, rows) });
-        var premium = -1; if (premiums) premium = columns.Add(new() { Header = "Premiums", Unit = l.Currency, Formula = (c, r) => $"=policies*premium*MAX(MIN({c(end, r)},boundary)-{c(start, r)},0)", Value = (r, a) => p.PolicyCount * p.PremiumPerPolicy * Math.Max(Math.Min(points[r].EndYears, boundary) - points[r].StartYears, 0), Application = r => TimeAtRow(r, rows) });
-        // The application figure here is outflow per policy × policies at the end. The life
-        // workings use the policies at the start.
-        var net = columns.Add(new() { Header = "Net outflow", Unit = l.Currency, Formula = (c, r) => $"={c(claims, r)}{(expense >= 0 ? $"+{c(expense, r)}" : "")}{(premium >= 0 ? $"-{c(premium, r)}" : "")}", Value = (r, a) => a(claims, r) + (expense >= 0 ? a(expense, r) : 0) - (premium >= 0 ? a(premium, r) : 0), Application = r => points[r].OutflowPerPolicy * points[r].Policies });
+        var expense = -1; if (hasExpense) expense = columns.Add(new()
+        {
+            Header = "Expenses", Unit = l.Currency,
+            Formula = (c, r) => TermCell(c, "policies") is { } pl && TermCell(c, "expense") is { } ex && W(c, r, opening) is { } o && TermCell(c, "budget") is { } bb
+                && TermCell(c, "expenseinflation") is { } i && W(c, r, start) is { } s && TermCell(c, "frequency") is { } fr
+                ? $"{pl}*{ex}*{o}/{bb}*(1+{i})^{s}/{fr}" : null,
+            Value = (r, a) => Term("policies") * Term("expense") * a(r, opening) / Term("budget") * Math.Pow(1 + Term("expenseinflation"), a(r, start)) * dt,
+            Application = r => points[r].Expenses,
+        });
+        var premium = -1; if (premiums) premium = columns.Add(new() { Header = "Premiums", Unit = l.Currency, Formula = (c, r) => TermCell(c, "policies") is { } pl && TermCell(c, "premium") is { } pr && TermCell(c, "boundary") is { } bd && W(c, r, start) is { } s && W(c, r, end) is { } e ? $"{pl}*{pr}*MAX(0,MIN({e},{bd})-{s})" : null, Value = (r, a) => Term("policies") * Term("premium") * Math.Max(0, Math.Min(a(r, end), Term("boundary")) - a(r, start)), Application = r => points[r].Premiums });
+        var net = columns.Add(new()
+        {
+            Header = "Net outflow", Unit = l.Currency,
+            Formula = (c, r) =>
+            {
+                if (W(c, r, claims) is not { } cl) return null;
+                var formula = cl;
+                if (expense >= 0) { if (W(c, r, expense) is not { } ex) return null; formula += "+" + ex; }
+                if (premium >= 0) { if (W(c, r, premium) is not { } pr) return null; formula += "-" + pr; }
+                return formula;
+            },
+            Value = (r, a) => a(r, claims) + (expense >= 0 ? a(r, expense) : 0) - (premium >= 0 ? a(r, premium) : 0),
+            Application = r => points[r].GrossOutflow,
+        });
         var calc = "The claims budget is paid over the settlement horizon on a geometric pattern: with k = (1 − run-off rate)^(1 ÷ payments a year), claims paid in period p = budget × (1 − k) × k^(p − 1) ÷ (1 − k^periods), and all that is left in the last period; claims inflate from the start of the projection" + (hasExpense ? "; expenses = policies × expense × the share of the budget still to pay × (1 + expense inflation)^start ÷ payments a year" : "") + (premiums ? "; premiums = policies × premium × the years of the period before the contract boundary" : "") + ". Net outflow = claims" + (hasExpense ? " + expenses" : "") + (premiums ? " − premiums" : "") + ", paid at the end of the period.";
-        return FinishLiability(l, terms, columns, rows, end, net, r => points[r].StartYears, r => points[r].OutflowPerPolicy * points[r].Policies, payments, "Cash flows from the liability terms — the claims budget paid out", calc, "the net outflows of the cash-flow workings above (liability terms)");
+        return FinishLiability(l, terms, columns, rows, end, net, r => points[r].TimeYears, r => points[r].GrossOutflow, payments, "Cash flows from the liability terms — the claims budget paid out", calc, "the net outflows of the cash-flow workings above (liability terms)");
     }
 }
