@@ -27,21 +27,21 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     private void WriteCurveWorkpapers()
     {
         var series = new Dictionary<ReportCurveKey, ReportCurveNode[]>();
-        void AddCurves(CurveData? curves, string regime)
+        // The run's curves of its own regime, one series per currency, curve type and scenario; a
+        // later group with the same key replaces the earlier one.
+        void AddCurves(IEnumerable<CurvePoint> points, string source)
         {
-            if (curves is null) return;
-            Add(curves.ZeroRates, nameof(CurveType.ZeroRate), regime, curves.Currency);
-            Add(curves.ParRates, nameof(CurveType.ParRate), regime, curves.Currency);
-            Add(curves.DiscountRates, nameof(CurveType.DiscountRate), regime, curves.Currency);
-            if (curves.ForwardRates is not null)
-                foreach (var kv in curves.ForwardRates) Add(kv.Value, nameof(CurveType.ForwardRate), regime, curves.Currency, kv.Key);
+            foreach (var group in points.Where(x => x.Regime == Run.Regime).GroupBy(x =>
+                         new ReportCurveKey(source, Normalise(x.Currency), x.CurveType.ToString(), x.Scenario.ToString(), "", "")))
+                series[group.Key] = group.OrderBy(x => x.TenorYears).Select(x => new ReportCurveNode(x.TenorYears, x.Rate,
+                    source == "BMA" ? "Bermuda direct curve; source table BMAParameters" : $"Prepared shared curve: {Run.Regime}")).ToArray();
         }
         AddCurves(Run.Curves, "S2");
         AddCurves(_snapshot.BermudaValuation.PricingCurves, "BMA");
         // ICS curves are split by currency, curve type, bucket and curve set. The fourth key part
         // is empty here, while forward curves from the other regimes carry their forward key in
         // that slot.
-        foreach (var g in Run.IcsCurves.Where(x => IcsBasis.IsIcsCurve(x.Basis)).GroupBy(x => new ReportCurveKey("ICS", Clean(x.Currency), x.CurveType.ToString(), "", x.Bucket.ToString(), Clean(x.CurveSetId))))
+        foreach (var g in Run.IcsCurves.Where(x => IcsBasis.IsIcsCurve(x.Basis)).GroupBy(x => new ReportCurveKey("ICS", Normalise(x.Currency), x.CurveType.ToString(), "", x.Bucket.ToString(), Normalise(x.CurveSetId))))
             series[g.Key] = g.OrderBy(x => x.TenorYears).Select(x => new ReportCurveNode(x.TenorYears, x.Rate, x.Source + "; as-of " + (x.AsOfDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "missing") + "; bucket=" + x.Bucket + "; set=" + (string.IsNullOrWhiteSpace(x.CurveSetId) ? "[unnamed]" : x.CurveSetId))).ToArray();
         // A series is flagged when any node has a non-finite time or rate, or when tenors are not
         // strictly increasing. Equal consecutive tenors also count as invalid.
@@ -54,20 +54,210 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             var constants = new Dictionary<(string Unit, double Value), string>();
             var sourceNodes = new Dictionary<(ReportCurveKey Key, int Index), (string Rate, string Time)>();
             var interpolationCache = new Dictionary<(ReportCurveKey Key, double Time), string>();
-            // Constants are cached by unit and value, so repeated flat values become one labelled
-            // input row.
-            string FlatRef(string unit, double value) =>
-                constants.TryGetValue((unit, value), out var existing) ? existing : constants[(unit, value)] = InputRef(graph, unit, value, unit + " constant");
             // Several payments use the same curve and tenor. One labelled source
             // lookup per distinct tenor keeps the Excel graph smaller while every
             // derived rate and its payment link remain traceable.
-            string TimeRef(double time)
+            string TimeRef(double time) => TenorInput(time, graph, timeInputs);
+            string Output(string label, double value, string unit, string source) => ConstantInput(label, value, unit, source, graph, constants);
+            double Value(string id) => NodeValue(id, graph);
+
+            // The annual rate of one series at one payment time, as the model reads it: flat
+            // beyond the end nodes, straight-line between the two nodes that bracket the time,
+            // each source node written once and each interpolation cached by series and time.
+            string Interp(ReportCurveKey k, string rawTime)
             {
-                // Times are cached by exact double equality. Tenors that differ only by rounding
-                // get separate input rows.
-                if (timeInputs.TryGetValue(time, out var existing)) return existing;
-                var id = InputRef(graph, "years", time, $"Shared payment time T = {time.ToString("R", CultureInfo.InvariantCulture)} years; used by every payment with this curve tenor and calculated in years from the relevant start date elsewhere in the model.");
-                return timeInputs[time] = id;
+                var t = Value(rawTime);
+                if (interpolationCache.TryGetValue((k, t), out var cached)) return cached;
+                // An empty series is treated like a missing one; no rate is defaulted.
+                if (!series.TryGetValue(k, out var n) || n.Length == 0)
+                    throw new InvalidOperationException($"No exact source series: {k.Source}/{k.Currency}/{k.Type}/{k.Scenario}/{k.Bucket}/{k.Set}.");
+                if (invalidSeries.Contains(k))
+                    throw new InvalidOperationException("Invalid or duplicate source curve nodes.");
+                // ICS curves are looked up at the raw time; other sources floor the tenor at
+                // 0.0001 years, so t = 0 reads the curve at 0.0001.
+                var lookup = k.Source == "ICS" ? t : Math.Max(.0001, t);
+                var floored = k.Source == "ICS" ? rawTime
+                    : graph.Step("Curve tenor floor", lookup, "MAX(0.0001,{0})", [rawTime], "years", "Curve lookup convention, not a discount-rate floor.");
+                int low = 0, high = n.Length - 1;
+                var prefix = $"{k.Source} {k.Currency} {k.Type} {k.Scenario} @ {t:G17}";
+                string expression;
+                if (n.Length == 1)
+                    expression = graph.Step($"{prefix} single-node constant", n[0].Rate, "{0}", [Source(0).Rate], "rate", "Single-node curve; no interpolation.");
+                else if (lookup <= n[0].Time)
+                {
+                    var v = Source(0);
+                    expression = graph.Step($"{prefix} lower endpoint", n[0].Rate, "IF({0}<={1},{2},\"n/a\")", [floored, v.Time, v.Rate], "rate", "Flat lower endpoint; no extrapolated slope.");
+                }
+                else if (lookup >= n[^1].Time)
+                {
+                    var v = Source(high);
+                    expression = graph.Step($"{prefix} upper endpoint", n[^1].Rate, "IF({0}>={1},{2},\"n/a\")", [floored, v.Time, v.Rate], "rate", "Flat upper endpoint; no extrapolated slope.");
+                }
+                else
+                {
+                    // The loop keeps n[low].Time < lookup <= n[high].Time, ending on adjacent nodes.
+                    while (high - low > 1)
+                    {
+                        var m = (low + high) >> 1;
+                        if (n[m].Time < lookup) low = m; else high = m;
+                    }
+                    var lower = Source(low);
+                    var upper = Source(high);
+                    var span = n[high].Time - n[low].Time;
+                    // Nodes closer than 1e-12 years would divide by almost zero, so the upper
+                    // node's rate is taken as it stands.
+                    if (Math.Abs(span) < 1e-12)
+                        expression = graph.Step($"{prefix} near-zero-width bracket", n[high].Rate,
+                            "IF(AND({0}>={1},{0}<={2},ABS({2}-{1})<0.000000000001),{3},\"n/a\")", [floored, lower.Time, upper.Time, upper.Rate], "rate", "Calculation step");
+                    else
+                    {
+                        // Example: nodes 5y at 3% and 10y at 4%, lookup 7y gives weight 0.4 and
+                        // rate 3% + 0.4 × 1% = 3.4%.
+                        var weightValue = (lookup - n[low].Time) / span;
+                        var w = graph.Step($"{prefix} interpolation weight", weightValue,
+                            "IF(AND({2}>{1},{0}>={1},{0}<={2}),({0}-{1})/({2}-{1}),\"n/a\")", [floored, lower.Time, upper.Time], "multiplier",
+                            "(tenor - lower tenor) / (upper tenor - lower tenor); the brackets are those the model selected.");
+                        // ICS computes the same line in a different order, so the value can differ
+                        // from the weighted form only by rounding.
+                        var interpolated = k.Source == "ICS"
+                            ? n[low].Rate + (n[high].Rate - n[low].Rate) * (lookup - n[low].Time) / span
+                            : n[low].Rate + weightValue * (n[high].Rate - n[low].Rate);
+                        expression = graph.Step($"{prefix} interpolated annual rate", interpolated, "{0}+{2}*({1}-{0})", [lower.Rate, upper.Rate, w], "rate",
+                            "Linear interpolation of annual rates, NOT interpolation of discount factors.");
+                    }
+                }
+                // The interpolation is stored only after every step is written, so a throw above
+                // leaves no entry in the cache.
+                return interpolationCache[(k, t)] = expression;
+
+                (string Rate, string Time) Source(int i)
+                {
+                    // Each source node is written once and reused by later brackets that touch it.
+                    if (sourceNodes.TryGetValue((k, i), out var existing)) return existing;
+                    var node = n[i];
+                    var label = $"{k.Source} {k.Currency} {k.Type} {k.Scenario} {k.Bucket} {k.Set} | node {i + 1}";
+                    var time = graph.Input(label + " tenor", node.Time, "years", node.Source);
+                    var rate = graph.Input(label + " annual rate", node.Rate, "rate", node.Source + "; source node, NOT an effective stress factor");
+                    return sourceNodes[(k, i)] = (rate, time);
+                }
+            }
+
+            // The annual discount rate of one payment on the curves its regime discounts it at,
+            // with the steps that derive it from the source nodes.
+            string CurveFormula(CurveRequest q, string time, ref CalculationWorkpaper workpaper)
+            {
+                // Only the text before the first " /" names the scenario.
+                var scenario = q.Scenario.Split(" /")[0];
+                var ccy = Normalise(q.Currency);
+                string Curve(CurveType type, CurveScenario s) => Interp(new(g.Key == "BMA" ? "BMA" : "S2", ccy, type.ToString(), s.ToString(), "", ""), time);
+                string Ics(IcsCurveType type, IcsLiabilityBucket bucket = IcsLiabilityBucket.None, string set = "")
+                    => Interp(new("ICS", ccy, type.ToString(), "", bucket.ToString(), Normalise(set)), time);
+                bool HasIcs(IcsCurveType t) => series.ContainsKey(new("ICS", ccy, t.ToString(), "", IcsLiabilityBucket.None.ToString(), ""));
+
+                // For ICS a payment at time zero gets rate 0 with no curve read, as its discount
+                // factor is 1.
+                if (g.Key == "ICS" && q.Time == 0)
+                    return Output("Time-zero point rate", 0, "rate", "A time-zero cashflow has discount factor 1; no source curve is used.");
+                if (g.Key == "ICS" && Liability is not null && IcsLiability is { } liability)
+                    return !Enum.TryParse(scenario, out IcsCurveType liabilityType)
+                        ? throw new InvalidOperationException("Unknown exact liability scenario.")
+                        : Ics(liabilityType, liability.Bucket, liability.CurveSetId);
+                if (g.Key == "ICS" && Derivative is not null)
+                {
+                    var parts = scenario.Split(':');
+                    // A scenario not of the form "CCY:X", or naming another currency, takes row 0,
+                    // the unstressed curve. A matching currency with an unknown suffix throws.
+                    var row = parts.Length != 2 || ccy != Normalise(parts[0]) ? 0 : parts[1] switch
+                    {
+                        "MR" => 1,
+                        "Up" => 2,
+                        "Down" => 3,
+                        _ => throw new InvalidOperationException("Unknown currency-specific derivative scenario."),
+                    };
+                    IcsCurveType[] valuation = [IcsCurveType.RFR, IcsCurveType.InterestMeanReversion, IcsCurveType.InterestUp, IcsCurveType.InterestDown];
+                    // Any currency-specific Interest curve selects that family; without one the
+                    // scenario curves on the risk-free basis apply.
+                    var c = valuation.Skip(1).Any(HasIcs) ? valuation
+                        : [IcsCurveType.RFR, IcsCurveType.RfrInterestMeanReversion, IcsCurveType.RfrInterestUp, IcsCurveType.RfrInterestDown];
+                    return Ics(c[row]);
+                }
+                if (Asset is not null)
+                {
+                    var marketSwap = Curve(CurveType.MarketSwap, CurveScenario.Base);
+                    // The spread comes from calibration and is never re-solved here. Bermuda uses
+                    // its fixed spread; the NDSR sheet prefers the NDSR audit spread.
+                    var pricingSpread = g.Key == "BMA" ? _snapshot.BermudaValuation.FixedPricingSpread
+                        : q.Page.Sheet.Name == "ICSNdsrWorkings" ? IcsAsset?.NdsrAudit.PricingSpread ?? Asset.Result.SolvedValuationSpread
+                        : Asset.Result.SolvedValuationSpread;
+                    var spread = Output("Solved pricing spread (fixed)", pricingSpread, "rate", "Base pricing calibration, held fixed under every stress. The report does not solve a spread.");
+                    var baseYield = workpaper.Step("Base asset discount yield", Value(marketSwap) + pricingSpread, "{0}+{1}", [marketSwap, spread], "rate",
+                        "MarketSwap Base(t) plus the fixed pricing spread.");
+                    if (g.Key == "ICS")
+                    {
+                        // A non-default asset is defined as market swap yield + solved spread; NDSR
+                        // adds 75% of that payment-level absolute spread, capped at +150bp and
+                        // floored at +40bp, to the spread only.
+                        if (q.Page.Sheet.Name == "ICSNdsrWorkings")
+                        {
+                            if (scenario is "NdsrBase") return baseYield;
+                            string nonDefault;
+                            if (Run.IcsAssetClassifications.FirstOrDefault(x => Same(x.AssetId, _id)) is { NonDefaultSpread: { } flat } classification)
+                                nonDefault = Output("Flat NDSR shock basis (override)", flat, "rate", classification.Source + "; explicit shock-basis override; not the solved pricing spread.");
+                            else
+                            {
+                                var riskFree = Ics(IcsCurveType.RFR);
+                                nonDefault = workpaper.Step("Current non-default spread at payment tenor", Value(baseYield) - Value(riskFree), "{0}-{1}", [baseYield, riskFree], "rate",
+                                    "Base MarketSwap(t) + fixed solved spread - separate ICS RFR(t).");
+                            }
+                            var part = Output("NDSR relative spread shock", .75, "fraction", "ICS 2024 calibration: the NDSR increment is 75% of the absolute spread.");
+                            // Example: a 1.2% spread gives 0.75 × 1.2% = 0.9%, between the 0.4%
+                            // floor and the 1.5% cap.
+                            var raw = workpaper.Step("Absolute spread × relative shock", .75 * Math.Abs(Value(nonDefault)), "{0}*ABS({1})", [part, nonDefault], "rate", "Calculation step");
+                            var increment = scenario switch
+                            {
+                                "NdsrUp" => workpaper.Step("Tenor-specific NDSR up increment", Math.Max(.004, Math.Min(.015, Value(raw))), "MAX({0},MIN({1},{2}))",
+                                    [Output("NDSR up minimum increment", .004, "rate", "ICS 40 basis-point floor."), Output("NDSR up maximum increment", .015, "rate", "ICS 150 basis-point cap."), raw], "rate", "Calculation step"),
+                                "NdsrDown" => workpaper.Step("Tenor-specific NDSR down increment", -Value(raw), "-{0}", [raw], "rate", "Calculation step"),
+                                _ => throw new InvalidOperationException("Unknown exact asset NDSR scenario."),
+                            };
+                            return workpaper.Step("NDSR stressed asset discount yield", Value(baseYield) + Value(increment), "{0}+{1}", [baseYield, increment], "rate",
+                                "Pricing spread is not recalibrated; projection rates remain unchanged under NDSR.");
+                        }
+                        if (!Enum.TryParse(scenario, out IcsCurveType icsScenario))
+                            throw new InvalidOperationException("Unknown exact asset Interest scenario.");
+                        // The yield moves by the ICS curve's change from the risk-free curve only;
+                        // the spread stays fixed.
+                        var t0 = Ics(IcsCurveType.RFR);
+                        var stressed = Ics(icsScenario);
+                        var displacement = workpaper.Step("ICS risk-free scenario displacement", Value(stressed) - Value(t0), "{0}-{1}", [stressed, t0], "rate",
+                            "Pure risk-free or Interest* family, as used by the model. The exact scenario is kept; no prefix matching.");
+                        return workpaper.Step("ICS Interest asset discount yield", Value(baseYield) + Value(displacement), "{0}+{1}", [baseYield, displacement], "rate",
+                            "Fixed Base market yield plus tenor-specific ICS risk-free displacement.");
+                    }
+                    if (!Enum.TryParse(scenario, out CurveScenario s))
+                        throw new InvalidOperationException("Unknown shared/Bermuda scenario.");
+                    // Base takes the yield as it is, with no displacement steps written.
+                    if (s == CurveScenario.Base) return baseYield;
+                    // The shift is measured on the risk-free curve but added to the market swap
+                    // yield. Example: risk-free 3% base, 3.5% up, yield 4.2% gives 4.7%.
+                    var baseRfr = Curve(CurveType.RFR, CurveScenario.Base);
+                    var scenarioRfr = Curve(CurveType.RFR, s);
+                    var shift = workpaper.Step("Risk-free Up/Down displacement", Value(scenarioRfr) - Value(baseRfr), "{0}-{1}", [scenarioRfr, baseRfr], "rate", "Calculation step");
+                    return workpaper.Step("Scenario asset discount yield", Value(baseYield) + Value(shift), "{0}+{1}", [baseYield, shift], "rate",
+                        "Base MarketSwap + fixed pricing spread + scenario RFR - Base RFR.");
+                }
+                // Every ICS instrument kind with a capture has returned by now.
+                if (g.Key == "ICS")
+                    throw new InvalidOperationException("No payment-level calculation was captured for this ICS instrument.");
+                if (!Enum.TryParse(scenario, out CurveScenario shared))
+                    throw new InvalidOperationException("Unknown exact scenario.");
+                // Other instruments use the risk-free curve; Bermuda liabilities the curve type of
+                // the valuation evidence, others the one with the volatility adjustment when it
+                // is used.
+                var type = Liability is null ? CurveType.RFR
+                    : g.Key == "BMA" ? _snapshot.BermudaValuation.LiabilityCurveType
+                    : Liability.UseVa ? CurveType.RFRVA : CurveType.RFR;
+                return Curve(type, shared);
             }
             var evidenceRows = new Dictionary<(string Currency, string Scenario, double Time, double NativeRate), (string? Result, string? Time, string Evidence)>();
             foreach (var r in g)
@@ -76,7 +266,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 // currency, scenario prefix, time and captured rate reuse a single evidence entry
                 // and a single curve derivation. The second loop must build this key the same way,
                 // or the lookup there fails.
-                var key = (Clean(r.Currency), r.Scenario.Split(" /", StringSplitOptions.None)[0], r.Time, r.NativeRate);
+                var key = (Normalise(r.Currency), r.Scenario.Split(" /", StringSplitOptions.None)[0], r.Time, r.NativeRate);
                 if (evidenceRows.ContainsKey(key)) continue;
                 try
                 {
@@ -85,7 +275,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                     // replace it. Time and result ids are kept as node ids and turned into cell
                     // addresses only after the workpaper is written.
                     var result = CurveFormula(r, timeRef, ref graph);
-                    var liveRate = Number(result);
+                    var liveRate = Value(result);
                     // A payment is linked only when the live curve arithmetic is within a relative
                     // tolerance of the captured rate, with an absolute floor of 1e-12. For a
                     // captured rate of 0 the tolerance is exactly 1e-12. A NaN or infinite
@@ -111,7 +301,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             for (int i = 0; i < g.Count(); i++)
             {
                 var r = g.ElementAt(i);
-                var key = (Clean(r.Currency), r.Scenario.Split(" /", StringSplitOptions.None)[0], r.Time, r.NativeRate);
+                var key = (Normalise(r.Currency), r.Scenario.Split(" /", StringSplitOptions.None)[0], r.Time, r.NativeRate);
                 var evidence = evidenceRows[key];
                 if (evidence.Result is not null)
                 {
