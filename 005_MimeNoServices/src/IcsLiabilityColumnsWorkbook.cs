@@ -114,7 +114,7 @@ internal static class IcsLiabilityColumnsWorkbook
                         {
                             if (!IcsInlineInputCells.HasValue(IcsInlineInputCells.Read(copy.Cell(row, source))))
                             {
-                                copy.Cell(row, source).Value = nameof(IcsLiabilityBucket.None);
+                                copy.Cell(row, source).Value = "Excluded";
                             }
                         }
                     }

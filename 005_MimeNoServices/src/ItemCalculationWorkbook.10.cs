@@ -372,7 +372,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     /// </summary>
     private static (double Tenor, double Rate)[] IcsNodes(MimeNo.Engine.Ics.IcsCurveSet curves,
         string currency, IcsCurveType type) =>
-        curves.Points(currency, type, IcsLiabilityBucket.None, "")
+        curves.Points(currency, type, IcsLiabilityBucket.General, "")
             .OrderBy(p => p.TenorYears).Select(p => (p.TenorYears, p.Rate)).ToArray();
 
     /// <summary>

@@ -150,9 +150,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 var scenario = q.Scenario.Split(" /")[0];
                 var ccy = Normalise(q.Currency);
                 string Curve(CurveType type, CurveScenario s) => Interp(new(g.Key == "BMA" ? "BMA" : "S2", ccy, type.ToString(), s.ToString(), "", ""), time);
-                string Ics(IcsCurveType type, IcsLiabilityBucket bucket = IcsLiabilityBucket.None, string set = "")
+                string Ics(IcsCurveType type, IcsLiabilityBucket bucket = IcsLiabilityBucket.General, string set = "")
                     => Interp(new("ICS", ccy, type.ToString(), "", bucket.ToString(), Normalise(set)), time);
-                bool HasIcs(IcsCurveType t) => series.ContainsKey(new("ICS", ccy, t.ToString(), "", IcsLiabilityBucket.None.ToString(), ""));
+                bool HasIcs(IcsCurveType t) => series.ContainsKey(new("ICS", ccy, t.ToString(), "", IcsLiabilityBucket.General.ToString(), ""));
 
                 // For ICS a payment at time zero gets rate 0 with no curve read, as its discount
                 // factor is 1.

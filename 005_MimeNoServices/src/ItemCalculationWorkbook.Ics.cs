@@ -23,9 +23,9 @@ internal sealed partial class ItemCalculationWorkbook
         else if (Asset is not { Input.InterestRateSensitive: false, Input.IsFund: false } || IcsAsset?.NdsrAudit.ReferenceSpread is not null)
         {
             var types = new[] { IcsCurveType.RFR, IcsCurveType.Valuation, IcsCurveType.NdsrUp, IcsCurveType.NdsrDown };
-            // Asset curves come only from the unnamed family: bucket None and a blank CurveSetId.
+            // Asset curves come only from the unnamed family: bucket General and a blank CurveSetId.
             // Rows for a liability bucket or a named set are left out even in the same currency.
-            p.Objects("Asset / derivative curve sources — unnamed General family", Run.IcsCurves.Where(x => IcsBasis.IsIcsCurve(x.Basis) && ccys.Contains(x.Currency) && x.Bucket == IcsLiabilityBucket.None && string.IsNullOrWhiteSpace(x.CurveSetId) && types.Contains(x.CurveType)).OrderBy(x => x.Currency).ThenBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "CurveType", "TenorYears", "Rate", "Source", "AsOfDate"], noteProperty: "Note");
+            p.Objects("Asset / derivative curve sources — unnamed General family", Run.IcsCurves.Where(x => IcsBasis.IsIcsCurve(x.Basis) && ccys.Contains(x.Currency) && x.Bucket == IcsLiabilityBucket.General && string.IsNullOrWhiteSpace(x.CurveSetId) && types.Contains(x.CurveType)).OrderBy(x => x.Currency).ThenBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "CurveType", "TenorYears", "Rate", "Source", "AsOfDate"], noteProperty: "Note");
             // Only Base-scenario curves of the run's own regime are listed. Stressed scenarios are
             // left out because the projection basis stays fixed.
             p.Objects("Base market projection curves — basis held fixed", Run.Curves.Where(x => x.Regime == Run.Regime && ccys.Contains(x.Currency) && x.Scenario == CurveScenario.Base && x.CurveType is CurveType.MarketSwap).OrderBy(x => x.Currency).ThenBy(x => x.CurveType).ThenBy(x => x.TenorYears), ["Currency", "CurveType", "TenorYears", "Rate"], noteProperty: "Note");
