@@ -37,12 +37,14 @@ internal static class XlsxRowDeleter
 
         // Structures that point at the rows or at a cell: a drawing carries its
         // anchors, a table a range and a control a linked cell. A refusal is
-        // cheaper than a transform that would be wrong.
+        // cheaper than a transform that would be wrong. An empty list of them
+        // (a tableParts with a count of 0) points at nothing.
         string[] anchored =
             ["drawing", "tableParts", "picture", "oleObjects", "controls"];
         foreach (var part in anchored)
         {
-            if (sheet.Root.Element(XlsxNs.Main + part) != null)
+            if (sheet.Root.Element(XlsxNs.Main + part) is { } element
+                && (element.HasElements || element.Attribute(XlsxNs.Rel + "id") != null))
             {
                 throw new InvalidDataException(
                     $"{sheet.Name}: rows cannot be deleted in a sheet with {part}.");

@@ -1,0 +1,94 @@
+using System.Text;
+using ClosedXML.Excel;
+using MimeNo.Services;
+using MimeNo.Services.Tailoring;
+using Xunit;
+
+namespace MimeNo.Tests.Services;
+
+/// <summary>
+/// A tailored workbook built by TailoredWorkbookBuilder from a small master and manifest made
+/// here, read back with ClosedXML.
+/// </summary>
+public sealed class TailoredWorkbookTests
+{
+    const string Manifest = """
+        {
+          "version": 1,
+          "assetGroups": [ { "id": "Bonds" }, { "id": "Equity" } ],
+          "liabilityKinds": [ { "id": "Annuity" } ],
+          "lifeKinds": [ "Annuity" ],
+          "regimes": [ { "id": "S2", "tabs": [] }, { "id": "ICS", "tabs": [ "ICS" ] } ],
+          "tokens": { "A:Bond": [ "Bonds" ], "A:Equity": [ "Equity" ], "L:Annuity": [ "Annuity" ] },
+          "assetValues": { "Bond": 100, "Equity": 300 },
+          "liabilityValues": { "Annuity": 50 },
+          "masters": {
+            "plain": {
+              "file": "master.xlsx",
+              "sheets": [ "Assets", "Settings", "ICS" ],
+              "cells": [ { "sheet": "Assets", "cells": [ "B2" ], "basis": "company" } ],
+              "switches": { "ICS": { "sheet": "Settings", "cell": "B2" } },
+              "runName": { "sheet": "Settings", "cell": "B1" },
+              "rows": { "Assets": { "3": [ "A:Equity" ] } }
+            }
+          }
+        }
+        """;
+
+    static byte[] Master()
+    {
+        using var book = new XLWorkbook();
+        var assets = book.AddWorksheet("Assets");
+        assets.Cell(1, 1).Value = "Asset";
+        assets.Cell(1, 2).Value = "Value";
+        assets.Cell(2, 1).Value = "Bond";
+        assets.Cell(2, 2).Value = 100;
+        assets.Cell(3, 1).Value = "Equity";
+        assets.Cell(3, 2).Value = 300;
+        assets.Cell(4, 1).Value = "Total";
+        assets.Cell(4, 2).FormulaA1 = "SUM(B2:B3)";
+        var settings = book.AddWorksheet("Settings");
+        settings.Cell(1, 1).Value = "Run";
+        settings.Cell(2, 1).Value = "ICS";
+        settings.Cell(2, 2).Value = true;
+        book.AddWorksheet("ICS").Cell(1, 1).Value = "ICS inputs";
+        using var stream = new MemoryStream();
+        book.SaveAs(stream);
+        return stream.ToArray();
+    }
+
+    static (byte[] Content, TailoredBuildFacts Facts) Build(TailoredWorkbookChoice choice)
+    {
+        var manifest = TailoredWorkbookManifest.Read(new MemoryStream(Encoding.UTF8.GetBytes(Manifest)));
+        var master = Master();
+        return TailoredWorkbookBuilder.Build(manifest, _ => new MemoryStream(master), choice, "test", new DateTime(2026, 6, 30));
+    }
+
+    [Fact]
+    public void BuildKeepsTheTickedBusinessScaledAndDropsTheRest()
+    {
+        var (content, facts) = Build(new TailoredWorkbookChoice(["Bonds"], ["Annuity"], ["S2"]));
+
+        using var book = new XLWorkbook(new MemoryStream(content));
+        // The tab of the unticked regime is gone, and its switch is off.
+        Assert.Equal(["Assets", "Settings"], book.Worksheets.Select(x => x.Name));
+        Assert.False(book.Worksheet("Settings").Cell(2, 2).Value.GetBoolean());
+        var assets = book.Worksheet("Assets");
+        // The kept bond is scaled to the company's share of the master's assets: 100 of 400.
+        Assert.Equal(0.25, facts.AssetFactor, 12);
+        Assert.Equal(25d, assets.Cell(2, 2).Value.GetNumber());
+        // The unticked equity row is removed and the total below it moves up, still summing the
+        // rows that are left.
+        Assert.Equal("Total", assets.Cell(3, 1).GetString());
+        Assert.Equal("SUM(B2:B2)", assets.Cell(3, 2).FormulaA1);
+        Assert.Equal(25d, assets.Cell(3, 2).CachedValue.GetNumber());
+        Assert.Equal(1, facts.DeletedRows["Assets"]);
+    }
+
+    [Fact]
+    public void BuildRefusesAChoiceTheManifestDoesNotOffer()
+    {
+        var error = Assert.Throws<ArgumentException>(() => Build(new TailoredWorkbookChoice(["Bonds"], ["Annuity"], ["SST"])));
+        Assert.Contains("Unknown choice: SST.", error.Message);
+    }
+}
