@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using MimeNo.Models;
-using MimeNo.Optimiser.Models;
 
 namespace MimeNo.Services;
 
@@ -416,7 +415,7 @@ public static partial class TptWorkbookAdapter
             null => string.Empty,
             DateTime d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             DateTimeOffset d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            _ => Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty
+            _ => System.Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty
         };
 
     private static string Currency(string value, string fallback)
