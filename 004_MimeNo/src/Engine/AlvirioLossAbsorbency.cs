@@ -168,7 +168,7 @@ internal sealed partial class AlvirioLossAbsorbency
     /// The change in guarantee cost and the implied change in technical provisions, including the terminal bonus
     /// of participating blocks, under an asset stress.
     /// </summary>
-    public (double Change, double Implied) AssetStress(IReadOnlyList<AssetResult> assets, Func<AssetResult, double> loss, bool equity)
+    public (double NetLinkedTechnicalProvisionLoss, double NetDeferredTaxGuaranteeCashflowLoss) AssetStress(IReadOnlyList<AssetResult> assets, Func<AssetResult, double> loss, bool equity)
     {
         double change = 0d, implied = 0d;
         foreach (var b in _participating.Where(b => b.HasAssetShare))
@@ -189,7 +189,7 @@ internal sealed partial class AlvirioLossAbsorbency
     /// The change in technical provisions and the implied change under an interest rate stress: the future
     /// discretionary benefits of each participating block, the unit-linked offsets and the guarantee cost.
     /// </summary>
-    public (double Change, double Implied) InterestStress(CurveScenario direction, IReadOnlyList<AssetResult> assets)
+    public (double NetLinkedTechnicalProvisionLoss, double NetDeferredTaxGuaranteeCashflowLoss) InterestStress(CurveScenario direction, IReadOnlyList<AssetResult> assets)
     {
         double change = 0d, implied = 0d;
         foreach (var b in _participating)
@@ -331,6 +331,9 @@ internal sealed partial class AlvirioLossAbsorbency
         public required LiabilityProductModel.LinkedDetail Down { get; init; }
         /// <summary>Null for the whole portfolio.</summary>
         public HashSet<string>? Holdings { get; init; }
+        /// <summary>Whether the block's bonuses follow an asset share, so that its backing carries
+        /// asset stresses to its terminal bonus.</summary>
+        public bool HasAssetShare => Base.AssetSharePerPolicy is not null;
     }
 
     public List<AlvirioLossAbsorbencyBlock> Blocks() =>

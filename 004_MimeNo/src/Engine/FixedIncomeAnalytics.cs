@@ -44,7 +44,7 @@ public static class FixedIncomeAnalytics
 
         // Wider bracket, tried only when the narrow one fails; a zero result means neither bracket
         // held a root.
-        bool FailureOnlyAtBound() => RootSolver.TrySolveBisection(
+        double FailureOnlyAtBound() => RootSolver.TrySolveBisection(
             y => { var onePlus = Math.Max(1e-9, 1 + y); return cashflows.Sum(cf => cf.Amount / Math.Pow(onePlus, Math.Max(0, cf.TimeYears))) - price; },
             -0.9999, 100, out var fallback, 1e-10, 200)
             ? fallback

@@ -21,12 +21,18 @@ public static class PresentValue
         return pv;
     }
 
+    /// <summary>The discount factor AssetPv applies to a cashflow at timeYears: the asset discount
+    /// rate (market swap plus the valuation spread) under the scenario, compounded annually.</summary>
+    public static double Discount(Regime regime, CurveSet curves, string currency, double timeYears,
+        double valuationSpread, CurveScenario interestScenario)
+        => 1d / Math.Pow(1d + curves.AssetDiscountRate(regime, currency, interestScenario, timeYears, valuationSpread), timeYears);
+
     public static double LiabilityPv(IEnumerable<Cashflow> cashflows, CurveSet curves, Regime regime, string currency,
         bool useVa, CurveScenario scenario, double additionalRate = 0d)
     {
         // The volatility-adjusted curve replaces the risk-free spot curve entirely; additionalRate
         // is then added on top of whichever curve is chosen.
-        var curveType = useVa ? CurveType.VaSpot : CurveType.RiskFreeSpot;
+        var curveType = useVa ? CurveType.RFRVA : CurveType.RFR;
         var pv = 0d;
         foreach (var cashflow in cashflows)
         {

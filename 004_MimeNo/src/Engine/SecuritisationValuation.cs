@@ -890,8 +890,8 @@ public static class SecuritisationValuation
     /// <summary>Cashflows to the held share of the invested tranche.</summary>
     public static List<Cashflow> Cashflows(RunModel run, AssetInput asset, CurveSet curves, CurveScenario scenario)
         => Project(run, asset, curves, scenario).InvestedCashflows
-            .Where(x => Math.Abs(x.Amount) > 1e-12)
-            .Select(x => new Cashflow(x.TimeYears, x.Amount))
+            .Where(x => Math.Abs(x.TotalCashflow) > 1e-12)
+            .Select(x => new Cashflow(x.TimeYears, x.TotalCashflow))
             .ToList();
 
     /// <summary>

@@ -10,7 +10,7 @@ public sealed partial class SolvencyCalculationEngine
     private static void ApplyFundCurrencyStress(RunModel source, RunModel prepared)
     {
         if (!source.Assets.Any(x => x.IsFund)) return;
-        var curves = new CurveSet(source.Curves, allowNegativeRates: false);
+        var curves = new CurveSet(source.Curves, false);
         var spread = new SpreadRiskCalculator(source.SpreadParameters);
         foreach (var fundAsset in prepared.Assets.Where(x => x.IsFund))
         {
@@ -171,7 +171,7 @@ public sealed partial class SolvencyCalculationEngine
         // Both fund stresses rebuild each fund's value from the source run, not the prepared one,
         // so running them again does not compound the factor.
         if (!source.Assets.Any(x => x.IsFund)) return;
-        var curves = new CurveSet(source.Curves, allowNegativeRates: false);
+        var curves = new CurveSet(source.Curves, false);
         var spread = new SpreadRiskCalculator(source.SpreadParameters);
         foreach (var fundAsset in prepared.Assets.Where(x => x.IsFund))
         {
@@ -245,7 +245,7 @@ public sealed partial class SolvencyCalculationEngine
     {
         // Rates are read from the unshocked source curves, so every point is shifted from base and
         // shifts never compound across points.
-        var baseCurves = new CurveSet(source.Curves, allowNegativeRates: false);
+        var baseCurves = new CurveSet(source.Curves, false);
         var result = new List<CurvePoint>(source.Curves.Count);
         foreach (var point in source.Curves)
         {

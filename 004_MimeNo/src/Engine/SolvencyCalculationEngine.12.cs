@@ -9,7 +9,7 @@ public sealed partial class SolvencyCalculationEngine
     {
         // This reads the supplied curves as they stand, without preferring scenario points. Every
         // rate below is measured against these unshocked inputs.
-        var baseCurve = new CurveSet(source.Curves, preferScenario: false);
+        var baseCurve = new CurveSet(source.Curves, false);
         var bucket = source.KeyRateBuckets.FirstOrDefault(x => x.Name.Equals(bucketName, StringComparison.OrdinalIgnoreCase));
         // The key-rate shock is used only when the bucket name resolves. An unknown bucket falls
         // back to the parallel shock of the scenario.
@@ -159,7 +159,7 @@ public sealed partial class SolvencyCalculationEngine
     {
         // Preview-only generated suite: base, interest-up and interest-down rows for the chosen owner.
         var working = DeepClone(run);
-        var baseCurves = new CurveSet(working.Curves, preferScenario: false);
+        var baseCurves = new CurveSet(working.Curves, false);
 
         if (ownerType.Equals("Asset", StringComparison.OrdinalIgnoreCase))
         {
@@ -170,7 +170,7 @@ public sealed partial class SolvencyCalculationEngine
                 return [];
             // The valuation spread is solved first, because the generated asset cashflows below
             // depend on it.
-            var assetDetail = CalculateAsset(working, asset, baseCurves, new SpreadRiskCalculator(working.SpreadParameters), includeScenarios: false, bubbleTransfer: false);
+            var assetDetail = CalculateAsset(working, asset, baseCurves, new SpreadRiskCalculator(working.SpreadParameters));
             asset.ValuationSpread = assetDetail.SolvedValuationSpread;
             var baseCashflows = ResolveGeneratedAssetCashflows(working, asset, "Base", string.Empty, baseCurves);
             // When Solvency II is not enabled, the Up and Down previews repeat the Base cashflows.
@@ -229,7 +229,7 @@ public sealed partial class SolvencyCalculationEngine
 
     private static List<DatedAssetCashflow> ResolveDatedBaseAssetCashflows(RunModel run, AssetInput asset, CurveSet curves, double solvedSpread)
     {
-        static DatedAssetCashflow ToDated(AssetCashflowDetail x) => new() { PaymentDate = x.PaymentDate, Amount = x.NetAmount };
+        DatedAssetCashflow ToDated(AssetCashflowDetail x) => new() { PaymentDate = x.PaymentDate ?? run.ValuationDate.Date.AddDays(Math.Round(x.TimeYears * 365.25)), Amount = x.TotalCashflow };
         // Explicit cashflows take precedence over every engine and use only Base rows. A row
         // without a payment date gets one from TimeYears on the 365.25-day basis.
         if (UsesExplicitCashflows(asset.ValuationCashflowSource))
@@ -240,7 +240,7 @@ public sealed partial class SolvencyCalculationEngine
         if (asset.IsFund || (!asset.InterestRateSensitive && !IsFixedIncomeModelAsset(asset)))
             return [];
         if (SecuritisationValuation.IsSecuritisation(asset))
-            return AggregateDatedAssetCashflows(SecuritisationValuation.Project(run, asset, curves, CurveScenario.Base, null).InvestedCashflows.Select(x => new DatedAssetCashflow { PaymentDate = x.PaymentDate, Amount = x.Total }), run.ValuationDate);
+            return AggregateDatedAssetCashflows(SecuritisationValuation.Project(run, asset, curves, CurveScenario.Base, null).InvestedCashflows.Select(x => new DatedAssetCashflow { PaymentDate = x.PaymentDate, Amount = x.TotalCashflow }), run.ValuationDate);
         // The first matching engine wins, so an asset that qualifies for several is handled by the
         // earliest test here.
         IReadOnlyCollection<AssetCashflowDetail> details = AlternativeInvestmentEngine.IsCatastropheLinkedFixedIncome(asset)

@@ -11,7 +11,7 @@ public sealed partial class SolvencyCalculationEngine
         RunModel run,
         string scenario,
         string keyRateBucket,
-        IReadOnlyDictionary<string, double>? solvedSpreads,
+        IReadOnlyDictionary<string, double>? solvedSpreads = null,
         double? keyRateShockBpOverride = null,
         CalculationPackage? basePackage = null)
     {
@@ -34,7 +34,7 @@ public sealed partial class SolvencyCalculationEngine
             var baseRun = DeepClone(run);
             baseRun.ActiveScenario = "Base";
             baseRun.ActiveKeyRateBucket = string.Empty;
-            var baseline = CalculateCore(baseRun, collectDiagnostics: false);
+            var baseline = CalculateCore(baseRun);
             basePackage ??= baseline;
             spreads = baseline.Assets.ToDictionary(x => x.Id, x => x.SolvedValuationSpread, StringComparer.OrdinalIgnoreCase);
             var scenarioCurves = new CurveSet(baseRun.Curves);
@@ -103,7 +103,7 @@ public sealed partial class SolvencyCalculationEngine
                 var baseRun = DeepClone(run);
                 baseRun.ActiveScenario = "Base";
                 baseRun.ActiveKeyRateBucket = string.Empty;
-                basePackage = CalculateCore(baseRun, collectDiagnostics: false);
+                basePackage = CalculateCore(baseRun);
             }
             var anchor = ScenarioLinkedLiabilities.Anchor(run, basePackage);
             // A rate-moving scenario also records units under the non-rate part alone, so the rate
@@ -191,10 +191,10 @@ public sealed partial class SolvencyCalculationEngine
     private static RunModel WithRegulatoryInterestCurves(RunModel run, string scenario)
     {
         bool up = scenario.Equals("InterestUp", StringComparison.OrdinalIgnoreCase);
-        var target = up ? CurveScenario.InterestUp : CurveScenario.InterestDown;
+        var target = up ? CurveScenario.Up : CurveScenario.Down;
         var bases = run.Curves
             .Where(p => p.Scenario == CurveScenario.Base
-                && (p.CurveType is CurveType.RFR or CurveType.Swap)
+                && (p.CurveType is CurveType.RFR or CurveType.MarketSwap)
                 && double.IsFinite(p.Rate))
             .Select(p => (p.Regime, NormalizeCurrency(p.Currency), p.CurveType))
             .ToHashSet();
@@ -223,6 +223,25 @@ public sealed partial class SolvencyCalculationEngine
                 + ".");
         return shocked;
     }
+
+    /// <summary>The base (regime, currency, curve type) series that have no curve of their own in
+    /// the target scenario.</summary>
+    private static HashSet<(Regime, string, CurveType)> MissingRegulatoryInterestCurves(
+        RunModel run, CurveScenario target, HashSet<(Regime, string, CurveType)> bases)
+    {
+        var present = run.Curves
+            .Where(p => p.Scenario == target && double.IsFinite(p.Rate))
+            .Select(p => (p.Regime, NormalizeCurrency(p.Currency), p.CurveType))
+            .ToHashSet();
+        return bases.Where(k => !present.Contains(k)).ToHashSet();
+    }
+
+    /// <summary>The generator filter: only the missing series of the target scenario are generated.</summary>
+    private static bool GeneratesRegulatoryInterestCurve(Regime regime, string currency, CurveType curveType,
+        CurveScenario curveScenario, CurveScenario target, HashSet<(Regime, string, CurveType)> missing)
+        => curveScenario == target && missing.Contains((regime, NormalizeCurrency(currency), curveType));
+
+    private static string NormalizeCurrency(string? currency) => (currency ?? string.Empty).Trim().ToUpperInvariant();
 
     private static bool IsRateComponent(TailoredMarketStressComponentInput x)
         => TailoredMarketStressTypes.EqualsType(x.StressType, "Regulatory interest up")

@@ -24,6 +24,12 @@ public sealed partial class SolvencyCalculationEngine
 
         var rows = new List<AssetValuationRow>();
 
+        // The base curve's asset discount rate (market swap plus the solved spread), as in the
+        // asset's valuation.
+        double discountFactorForAsset(RunModel baseRun, double timeYears) => DiscountFactor(
+            curves.AssetDiscountRate(baseRun.Regime, asset.Currency, CurveScenario.Base, timeYears,
+                precomputedResult.SolvedValuationSpread), timeYears);
+
         // Period is taken from the current row count, so periods number from zero in insertion
         // order whatever period the source cashflow carried. Each row is discounted on the base
         // run rather than on a stressed one.
@@ -39,16 +45,16 @@ public sealed partial class SolvencyCalculationEngine
         {
             rows.Add(new AssetValuationRow
             {
-                AssetId = asset.Id,
                 Period = rows.Count,
                 PaymentDate = paymentDate,
+                TimeYears = timeYears,
                 OpeningPrincipal = openingPrincipal,
                 CouponRate = couponRate,
                 CouponCashflow = couponCashflow,
                 PrincipalCashflow = principalCashflow,
                 TotalCashflow = totalCashflow,
-                DiscountFactor = discountFactorForAsset(run, timeYears, paymentDate),
-                ReferenceRate = referenceRate
+                BaseDiscountFactor = discountFactorForAsset(run, timeYears),
+                MarketSwapRate = referenceRate ?? 0d
             });
         }
 
@@ -76,9 +82,9 @@ public sealed partial class SolvencyCalculationEngine
                     cashflow.TimeYears,
                     (waterfall?.OpeningBalance ?? 0d) * holdingShare,
                     waterfall?.CouponRate ?? 0d,
-                    cashflow.InterestCashflow,
+                    cashflow.CouponCashflow,
                     cashflow.PrincipalCashflow,
-                    cashflow.TotalAssetCashflow,
+                    cashflow.TotalCashflow,
                     invested.RateType.Equals("Floating", StringComparison.OrdinalIgnoreCase)
                         ? waterfall?.ReferenceRate
                         : null);
@@ -277,7 +283,7 @@ public sealed partial class SolvencyCalculationEngine
         var preparedDerivative = scenarioRun.Derivatives.FirstOrDefault(x => x.Id.Equals(derivative.Id, StringComparison.OrdinalIgnoreCase))
             ?? throw new ArgumentException($"Derivative '{derivative.Id}' is not in the run.");
         var curves = new CurveSet(scenarioRun.Curves);
-        var package = CalculateCore(scenarioRun, full: false, ignoreTransitional: false);
+        var package = CalculateCore(scenarioRun);
         // The package result is preferred so the investigation agrees with the full calculation. A
         // standalone valuation is used only when the package has no entry for this Id.
         var result = package.Derivatives.FirstOrDefault(x => x.Id.Equals(preparedDerivative.Id, StringComparison.OrdinalIgnoreCase))
@@ -324,7 +330,7 @@ public sealed partial class SolvencyCalculationEngine
             .FirstOrDefault(x => x.Id.Equals(transaction.Id, StringComparison.OrdinalIgnoreCase))
             ?? throw new ArgumentException($"Securities-financing transaction '{transaction.Id}' is not in the run.");
 
-        var package = CalculateCore(scenarioRun, full: false, ignoreTransitional: false);
+        var package = CalculateCore(scenarioRun);
         var investigation = SecuritiesFinancingTransactionEngine.Investigate(
             scenarioRun,
             preparedTransaction,

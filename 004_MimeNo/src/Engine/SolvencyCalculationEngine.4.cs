@@ -308,7 +308,7 @@ public sealed partial class SolvencyCalculationEngine
         // matching-adjusted liability is therefore never discounted on the volatility-adjusted
         // curve.
         bool useVa = matchingAdjustment == 0 && solvencyEnabled && (liability.UseVa ?? run.UseVa);
-        CurveType curveType = useVa ? CurveType.FinalVolatilityAdjusted : CurveType.RiskFree;
+        CurveType curveType = useVa ? CurveType.RFRVA : CurveType.RFR;
         List<LiabilityValuationRow> valuationRows = [];
         double rawPv;
         if (UsesExplicitCashflows(liability.ValuationCashflowSource) || LiabilityCashflowBasis.NeedsListRows(liability))

@@ -219,7 +219,7 @@ namespace MimeNo.Engine
             {
                 try
                 {
-                    if (RootSolver.TrySolveBisection(x => usesStructuredOptionalFixedIncome ? PresentValue.AssetPvWithOptionalComponentsAtSpread(baseCashflows, curves, run.Regime, x) - targetLocal : PresentValue.AssetPv(baseCashflows, curves, run.Regime, asset.Currency, x, CurveScenario.Base) - targetLocal, -0.95, 5d, out solvedSpread, 1e-10, 200))
+                    if (RootSolver.TrySolveBisection(x => usesStructuredOptionalFixedIncome ? PresentValue.AssetPv(StructuredOptionalFixedIncomeEngine.Cashflows(run, asset, curves, CurveScenario.Base, x), curves, run.Regime, asset.Currency, x, CurveScenario.Base) - targetLocal : PresentValue.AssetPv(baseCashflows, curves, run.Regime, asset.Currency, x, CurveScenario.Base) - targetLocal, -0.95, 5d, out solvedSpread, 1e-10, 200))
                         calibrationStatus = "Solved";
                     else { solvedSpread = asset.ValuationSpread; calibrationStatus = "Not solved"; }
                 }
@@ -305,7 +305,7 @@ namespace MimeNo.Engine
             }
 
             // Present-value-weighted time of the base cashflows over the base value.
-            double pvWeightedTime = baseCashflows.Sum(flow => flow.TimeYears * flow.Amount * PresentValue.Discount(run.Regime, curves, asset.Currency, flow.TimeYears, solvedSpread + flow.SpreadOverride, CurveScenario.Base, null, flow.Index, flow.CurveIdOverride));
+            double pvWeightedTime = baseCashflows.Sum(flow => flow.TimeYears * flow.Amount * PresentValue.Discount(run.Regime, curves, asset.Currency, flow.TimeYears, solvedSpread, CurveScenario.Base));
             // The duration is PV-weighted time over the base value. It is 0 when the base value is
             // exactly zero.
             double pvWeightedDuration = baseValueLocal == 0d ? 0d : pvWeightedTime / baseValueLocal;
@@ -325,7 +325,7 @@ namespace MimeNo.Engine
                     // The spread is bumped by 25 basis points down and up for the effective
                     // duration and convexity.
                     double bumpSize = 0.0025;
-                    Func<double, Func<Cashflow, double>> bumpedDiscount = bump => flow => PresentValue.Discount(run.Regime, curves, asset.Currency, flow.TimeYears, solvedSpread + bump + flow.SpreadOverride, CurveScenario.Base, null, flow.Index, flow.CurveIdOverride);
+                    Func<double, double> bumpedDiscount = bump => baseCashflows.Sum(flow => flow.Amount * PresentValue.Discount(run.Regime, curves, asset.Currency, flow.TimeYears, solvedSpread + bump, CurveScenario.Base));
                     FixedIncomeAnalyticsResult fixedAnalytics = FixedIncomeAnalytics.Calculate(baseCashflows, targetLocal, baseValueLocal, bumpedDiscount(-bumpSize), bumpedDiscount(bumpSize));
                     // The analytical modified duration replaces the PV-weighted duration only when
                     // it is finite and positive.
@@ -457,6 +457,7 @@ namespace MimeNo.Engine
                 EquityScr = equityCharges.AggregateScr,
                 EquityRiskRule = equityCharges.Rule,
                 PropertyScr = property,
+                FxScr = StructuredUnderlyingExposureBase(run, asset, curves, "FX") * Scalar(run, "FxStress", 0.25),
                 ScrCoverageStatus = AssetRegulatoryCatalog.ScrCoverageStatus(asset),
                 ScrCoverageNote = SpreadCalibrationStatuses.WithValuationNote(AssetRegulatoryCatalog.ScrCoverageNote(asset), valuationNote),
                 CatastropheStressLoss = catastropheStressLoss,
@@ -518,11 +519,23 @@ namespace MimeNo.Engine
                 {
                     Input = liability,
                     Currency = currency,
-                    CurveType = useVa ? CurveType.RiskFreeVa : CurveType.RiskFree,
+                    CurveType = useVa ? CurveType.RFRVA : CurveType.RFR,
                     FxRate = fxRate
                 };
             }
             var discountFactors = new Dictionary<LiabilityDiscountKey, double>();
+            // The factor LiabilityPv applies, 1 / (1 + rate)^t on the liability's curve, computed
+            // once per currency, curve, scenario and time.
+            double DiscountFactor(ProjectedLiabilityAccumulator accumulator, CurveScenario scenario, double timeYears)
+            {
+                var key = new LiabilityDiscountKey(accumulator.Currency, accumulator.CurveType, scenario, timeYears);
+                if (!discountFactors.TryGetValue(key, out var factor))
+                {
+                    factor = 1d / Math.Pow(1d + curves.Rate(run.Regime, accumulator.Currency, accumulator.CurveType, scenario, timeYears), timeYears);
+                    discountFactors[key] = factor;
+                }
+                return factor;
+            }
 
             int totalCashflows = run.Cashflows.Count;
             int completedCashflows = 0;

@@ -67,7 +67,7 @@ public sealed partial class SolvencyCalculationEngine
 
         bool solvencyIiEnabled = IsSolvencyIiEnabled(run);
         bool useVa = solvencyIiEnabled && (liability.UseVa ?? run.UseVa);
-        var curveType = useVa ? CurveType.Va : CurveType.RiskFree;
+        var curveType = useVa ? CurveType.RFRVA : CurveType.RFR;
         string currency = (liability.Currency ?? string.Empty).Trim().ToUpperInvariant();
         double BasePv = 0.0;
         double UpPv = 0.0;
@@ -183,7 +183,7 @@ public sealed partial class SolvencyCalculationEngine
         double downBelBase = downPv * fx;
         double upLoss = Math.Max(0.0, upBelBase - baseBelBase);
         double downLoss = Math.Max(0.0, downBelBase - baseBelBase);
-        var curveType = useVa ? CurveType.Va : CurveType.RiskFree;
+        var curveType = useVa ? CurveType.RFRVA : CurveType.RFR;
         // Duration is weighted on raw discounted base flows, without the add-ons. It is still
         // divided by baseBel, which includes them, so it differs from a pure flow duration
         // whenever either add-on is non-zero.

@@ -20,8 +20,8 @@ public sealed partial class SolvencyCalculationEngine
             // the schedule.
             return SecuritisationValuation.Project(run, asset, curves, CurveScenario.Base, _ => shift)
                 .InvestedCashflows
-                .Where(x => Math.Abs(x.NetCashflow) > 1e-12)
-                .Select(x => new Cashflow(x.TimeYears, x.NetCashflow))
+                .Where(x => Math.Abs(x.TotalCashflow) > 1e-12)
+                .Select(x => new Cashflow(x.TimeYears, x.TotalCashflow))
                 .ToList();
         }
 
@@ -126,8 +126,8 @@ public sealed partial class SolvencyCalculationEngine
         {
             return SecuritisationValuation.Project(run, asset, curves, CurveScenario.Base, interestRateAdjustment)
                 .InvestedCashflows
-                .Where(x => Math.Abs(x.NetCashflow) > 1e-12)
-                .Select(x => new Cashflow(x.TimeYears, x.NetCashflow))
+                .Where(x => Math.Abs(x.TotalCashflow) > 1e-12)
+                .Select(x => new Cashflow(x.TimeYears, x.TotalCashflow))
                 .ToList();
         }
 
@@ -262,7 +262,7 @@ public sealed partial class SolvencyCalculationEngine
         return ResolveLiabilityCashflows(run, liability, "Base", string.Empty);
     }
 
-    private static List<Cashflow> ResolveLiabilityCashflows(RunModel run, LiabilityInput liability, string scenario, string keyRateBucket)
+    private static List<Cashflow> ResolveLiabilityCashflows(RunModel run, LiabilityInput liability, string scenario, string keyRateBucket = "")
     {
         return UsesExplicitCashflows(liability.ValuationCashflowSource)
             ? ResolveExplicitCashflows(run, "Liability", liability.Id, scenario, keyRateBucket)
@@ -323,7 +323,7 @@ public sealed partial class SolvencyCalculationEngine
         var suppliedProjectionYears = SolvencyIiCapitalRules.OptionalScalar(run, "RiskMarginProjectionYears");
         var result = new RiskMarginInvestigation
         {
-            CostOfCapitalRate = Scalar(run, "RiskMarginCostOfCapitalRate", run.Regime == RegimeType.SolvencyII ? 0.04 : 0.0475),
+            CostOfCapitalRate = Scalar(run, "RiskMarginCostOfCapitalRate", run.Regime == Regime.UK ? 0.04 : 0.0475),
             LifeScr0 = Scalar(run, "RiskMarginLifeScr0", 0),
             NonLifeScr0 = Scalar(run, "RiskMarginNonLifeScr0", 0),
             LifeRunoffRate = Scalar(run, "RiskMarginLifeScrRunoffRate", 0.10),
@@ -355,10 +355,10 @@ public sealed partial class SolvencyCalculationEngine
             result.NonLifeScr0 = reference.Scr * (1 - reference.LifeShare);
         }
 
-        var lifeTaperRate = Scalar(run, "RiskMarginLifeTaperRate", run.Regime == RegimeType.SolvencyII ? 0.90 : 0.96);
-        var lifeTaperFloor = Scalar(run, "RiskMarginLifeTaperFloor", run.Regime == RegimeType.SolvencyII ? 0.25 : 0.50);
-        var nonLifeTaperRate = Scalar(run, "RiskMarginNonLifeTaperRate", run.Regime == RegimeType.SolvencyII ? 1.00 : 0.96);
-        var nonLifeTaperFloor = Scalar(run, "RiskMarginNonLifeTaperFloor", run.Regime == RegimeType.SolvencyII ? 1.00 : 0.50);
+        var lifeTaperRate = Scalar(run, "RiskMarginLifeTaperRate", run.Regime == Regime.UK ? 0.90 : 0.96);
+        var lifeTaperFloor = Scalar(run, "RiskMarginLifeTaperFloor", run.Regime == Regime.UK ? 0.25 : 0.50);
+        var nonLifeTaperRate = Scalar(run, "RiskMarginNonLifeTaperRate", run.Regime == Regime.UK ? 1.00 : 0.96);
+        var nonLifeTaperFloor = Scalar(run, "RiskMarginNonLifeTaperFloor", run.Regime == Regime.UK ? 1.00 : 0.50);
         result.LifeTaperRate = lifeTaperRate;
         result.LifeTaperFloor = lifeTaperFloor;
         result.NonLifeTaperRate = nonLifeTaperRate;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using MimeNo.Models;
 using MimeNo.Engine.MatchingAdjustment;
+using MimeNo.Engine.Ics;
 using System.Linq;
 
 namespace MimeNo.Engine;
@@ -42,7 +43,7 @@ public sealed partial class SolvencyCalculationEngine
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                string securitisationContext = asset.IsSecuritisation() ? "; securitisation "
+                string securitisationContext = asset.IsSecuritisation ? "; securitisation "
                     + asset.SecuritisationStructureId + "/" + asset.InvestedTrancheId : string.Empty;
                 throw new InvalidDataException(
                     $"Asset calculation failed for '{asset.Id}' ({asset.Name}){securitisationContext}: {exception.Message}",
@@ -141,7 +142,7 @@ public sealed partial class SolvencyCalculationEngine
         package.MatchingAdjustmentStress =
             MatchingAdjustmentStress.ApplySpreadStress(run, package, curves);
         summary.BestEstimateLiabilities = package.Liabilities.Sum(l => l.BaseBel);
-        summary.OtherLiabilities = run.OtherLiabilities.Sum(OtherLiabilityValue);
+        summary.OtherLiabilities = run.OtherLiabilities.Sum(x => x.Amount * FxConverter.Rate(run, x.Currency, run.ReportingCurrency));
         // The ratio balance sheet counts as present only when both sides have something. A
         // derivative is placed on one side by its sign, and values within 1e-12 of zero count on
         // neither side.
@@ -163,77 +164,77 @@ public sealed partial class SolvencyCalculationEngine
                 // CalculateRegime takes the containRegimeFailures flag, which decides whether one
                 // regime's failure stops the run.
                 CalculateRegime(package, "ICS", containRegimeFailures,
-                    () => IaisInsuranceCapitalStandardCalculator.Calculate(run, package));
+                    () => package.InsuranceCapitalStandard = _ics.Calculate(run, package));
             }
             if (IsJapanEsrEnabled(run))
             {
                 CalculateRegime(package, "Japan ESR", containRegimeFailures,
-                    () => EconomicSolvencyRatioCalculator.Calculate(run, package));
+                    () => package.JapanEsr = _ics.Calculate(run, package, IcsBasis.JapanEsr));
             }
             if (IsKoreaKicsEnabled(run))
             {
                 CalculateRegime(package, "Korea K-ICS", containRegimeFailures,
-                    () => KoreaKicsCalculator.Calculate(run, package));
+                    () => package.KoreaKics = _ics.Calculate(run, package, IcsBasis.KoreaKics));
             }
             if (IsTaiwanIcsEnabled(run))
             {
                 CalculateRegime(package, "Taiwan TW-ICS", containRegimeFailures,
-                    () => TaiwanIcsCalculator.Calculate(run, package));
+                    () => package.TaiwanIcs = _ics.Calculate(run, package, IcsBasis.TaiwanIcs));
             }
             if (IsBermudaBscrEnabled(run))
             {
                 CalculateRegime(package, "Bermuda", containRegimeFailures,
-                    () => BsaBermudaRegimeCalculator.Calculate(run, package));
+                    () => package.BermudaBscr = _bermuda.Calculate(run, package));
             }
             if (IsNaicRbcEnabled(run))
             {
                 CalculateRegime(package, "NAIC", containRegimeFailures,
-                    () => NaicRbcCalculator.Calculate(run, package));
+                    () => package.NaicRiskBasedCapital = _naic.Calculate(run, package));
             }
             if (IsLicatEnabled(run))
             {
                 CalculateRegime(package, "LICAT", containRegimeFailures,
-                    () => LicatCalculator.Calculate(run, package));
+                    () => package.Licat = _licat.Calculate(run, package));
             }
             if (IsMctEnabled(run))
             {
                 CalculateRegime(package, "MCT", containRegimeFailures,
-                    () => MctCalculator.Calculate(run, package));
+                    () => package.Mct = _mct.Calculate(run, package));
             }
             if (IsCrossEnabled(run))
             {
                 CalculateRegime(package, "CROSS", containRegimeFailures,
-                    () => BsaBermudaRegimeCalculator.CalculateCross(run, package));
+                    () => package.Cross = _cross.Calculate(run, package));
             }
             if (IsLagicEnabled(run))
             {
                 CalculateRegime(package, "LAGIC", containRegimeFailures,
-                    () => LagicCalculator.Calculate(run, package));
+                    () => package.Lagic = _lagic.Calculate(run, package));
             }
             if (IsHkRbcEnabled(run))
             {
                 CalculateRegime(package, "HKRBC", containRegimeFailures,
-                    () => HkRbcCalculator.Calculate(run, package));
+                    () => package.HkRbc = _hkRbc.Calculate(run, package));
             }
             if (IsSgRbcEnabled(run))
             {
                 CalculateRegime(package, "SGRBC", containRegimeFailures,
-                    () => SingaporeRbcCalculator.Calculate(run, package));
+                    () => package.SgRbc = _sgRbc.Calculate(run, package));
             }
             if (IsSstEnabled(run))
             {
                 CalculateRegime(package, "SST", containRegimeFailures,
-                    () => SwissSolvencyTestCalculator.Calculate(run, package));
+                    () => package.Sst = CalculateSstCached(run, package, SstSimulations(run, projectionOptimized), projectionOptimized));
             }
             if (IsSamEnabled(run))
             {
                 CalculateRegime(package, "SAM", containRegimeFailures,
-                    () => SingaporeAcceptableMarketCalculator.Calculate(run, package));
+                    () => package.Sam = _sam.Calculate(run, package));
             }
             if (IsSandPEnabled(run))
             {
                 CalculateRegime(package, "S&P", containRegimeFailures,
-                    () => StandardAndPoorsGccCalculator.Calculate(run, package));
+                    () => package.SandP = _sandP.Calculate(run, package, domicile => DomicileRegulatoryRatio(run, package, domicile)));
             }
             return package;
         }
@@ -415,9 +416,39 @@ public sealed partial class SolvencyCalculationEngine
         }, MarketCorrelationMatrix(run,
             upParticipatingOffset >= downParticipatingOffset ? "Up" : "Down"));
         phaseProgress?.Invoke("calculating underwriting / counterparty SCR");
+        // Art 192 RM_fin needs the gross market SCR as if the given derivatives were not held:
+        // each derivative term above is rebuilt without them and aggregated the same way.
+        double MarketScrWithout(IReadOnlySet<string> derivativeIds)
+        {
+            var removed = package.Derivatives.Where(d => derivativeIds.Contains(d.Id)).ToList();
+            var held = package.Derivatives.Where(d => !derivativeIds.Contains(d.Id)).ToList();
+            double baseWithout = ownFundsBase - removed.Sum(d => d.BaseValue);
+            double upLoss = Math.Max(0, baseWithout - (ownFundsUp - removed.Sum(d => d.InterestUpValue)));
+            double downLoss = Math.Max(0, baseWithout - (ownFundsDown - removed.Sum(d => d.InterestDownValue)));
+            double spread = Math.Max(0, assetSpreadLoss - linkedSpreadOffset
+                - summary.MatchingAdjustmentSpreadOffset + held.Sum(d => d.CreditDerivativeSpreadScr)
+                + held.Where(d => !DerivativeCatalog.IsCreditDerivative(d.DerivativeType)).Sum(d => d.UnderlyingSpreadWideningLoss)
+                + spreadChange.NetLinkedTechnicalProvisionLoss);
+            double equity = AlternativeInvestmentEngine.AggregateEquity(
+                Math.Max(0, physicalType1EquityLoss - linkedType1Offset
+                    + held.Where(d => !d.EquityStressIsType2).Sum(d => d.EquityStressLoss) + type1Change.NetLinkedTechnicalProvisionLoss),
+                Math.Max(0, physicalType2EquityLoss - linkedType2Offset
+                    + held.Where(d => d.EquityStressIsType2).Sum(d => d.EquityStressLoss) + type2Change.NetLinkedTechnicalProvisionLoss),
+                AlternativeInvestmentEngine.Type1Type2Correlation(run));
+            double property = Math.Max(0, physicalPropertyLoss - linkedPropertyOffset
+                + held.Sum(d => d.PropertyStressLoss) + propertyChange.NetLinkedTechnicalProvisionLoss);
+            var fxWithout = new Dictionary<string, double>(fxNet, StringComparer.OrdinalIgnoreCase);
+            foreach (var exposure in removed.SelectMany(d => d.CurrencyExposures))
+                fxWithout[exposure.Currency] = fxWithout.GetValueOrDefault(exposure.Currency) - exposure.BaseCurrencyExposure;
+            double fx = FxScrOf(run, fxWithout, fxStress) + structuredFxLoss;
+            return Aggregate(new[]
+            {
+                Math.Max(upLoss, downLoss), equity, property, spread, fx, summary.ConcentrationScr
+            }, MarketCorrelationMatrix(run, upLoss >= downLoss ? "Up" : "Down"));
+        }
         package.AlvirioDerivativeCounterparty = AlvirioDerivativeCounterpartyRisk.Applies(run)
             ? AlvirioDerivativeCounterpartyRisk.Exposures(run, package.Derivatives,
-                summary.MarketScr, lossAbsorbency.TerSupported, lossAbsorbency.Tp)
+                summary.MarketScr, MarketScrWithout, cqs => OtherScrModuleEngine.ProbabilityOfDefault(run, cqs))
             : null;
         summary.CounterpartyScr = _otherScr.Counterparty(run, package.Assets,
             package.AlvirioDerivativeCounterparty).Amount;
@@ -661,92 +692,93 @@ public sealed partial class SolvencyCalculationEngine
         // The Solvency II capital rules are applied only after the risk margin is set. The regime
         // calculators below then see the final Solvency II package.
         SolvencyIiCapitalRules.ApplyToPackage(run, package);
-        var shared = new Lazy<(RunModel, CalculationPackage)>(() => (
-            SolvencyIiCapitalRules.CloneWithSolvencyBase(run),
-            package));
-        // The ICS, Japan ESR, K-ICS, TW-ICS, SST and SAM calculators get a copy of the run built
-        // with CloneWithSolvencyBase. The others get the run itself, so a change in one group does
-        // not carry to the other.
+        // Every regime engine values on the other-regimes basis of this package (the view of the
+        // run without Solvency II, its best estimates rebuilt without the Solvency II matching and
+        // volatility adjustments), the basis the public Calculate<Regime> methods use. It is built
+        // once, on the first regime that needs it.
+        var shared = new Lazy<(RunModel Run, CalculationPackage Package)>(() =>
+            OtherRegimesBasis(run, package, projectionOptimized));
         if (IsInsuranceCapitalStandardEnabled(run))
         {
             CalculateRegime(package, "ICS", containRegimeFailures,
-                () => IaisInsuranceCapitalStandardCalculator.Calculate(
-                    SolvencyIiCapitalRules.CloneWithSolvencyBase(run), package));
+                () => package.InsuranceCapitalStandard = _ics.Calculate(
+                    shared.Value.Run, shared.Value.Package));
         }
         if (IsJapanEsrEnabled(run))
         {
             CalculateRegime(package, "Japan ESR", containRegimeFailures,
-                () => EconomicSolvencyRatioCalculator.Calculate(
-                    SolvencyIiCapitalRules.CloneWithSolvencyBase(run), package));
+                () => package.JapanEsr = _ics.Calculate(
+                    shared.Value.Run, shared.Value.Package, IcsBasis.JapanEsr));
         }
         if (IsKoreaKicsEnabled(run))
         {
             CalculateRegime(package, "Korea K-ICS", containRegimeFailures,
-                () => KoreaKicsCalculator.Calculate(
-                    SolvencyIiCapitalRules.CloneWithSolvencyBase(run), package));
+                () => package.KoreaKics = _ics.Calculate(
+                    shared.Value.Run, shared.Value.Package, IcsBasis.KoreaKics));
         }
         if (IsTaiwanIcsEnabled(run))
         {
             CalculateRegime(package, "Taiwan TW-ICS", containRegimeFailures,
-                () => TaiwanIcsCalculator.Calculate(
-                    SolvencyIiCapitalRules.CloneWithSolvencyBase(run), package));
+                () => package.TaiwanIcs = _ics.Calculate(
+                    shared.Value.Run, shared.Value.Package, IcsBasis.TaiwanIcs));
         }
         if (IsBermudaBscrEnabled(run))
         {
             CalculateRegime(package, "Bermuda", containRegimeFailures,
-                () => BsaBermudaRegimeCalculator.Calculate(run, package));
+                () => package.BermudaBscr = _bermuda.Calculate(shared.Value.Run, shared.Value.Package));
         }
         if (IsNaicRbcEnabled(run))
         {
             CalculateRegime(package, "NAIC", containRegimeFailures,
-                () => NaicRbcCalculator.Calculate(run, package));
+                () => package.NaicRiskBasedCapital = _naic.Calculate(shared.Value.Run, shared.Value.Package));
         }
         if (IsLicatEnabled(run))
         {
             CalculateRegime(package, "LICAT", containRegimeFailures,
-                () => LicatCalculator.Calculate(run, package));
+                () => package.Licat = _licat.Calculate(shared.Value.Run, shared.Value.Package));
         }
         if (IsMctEnabled(run))
         {
             CalculateRegime(package, "MCT", containRegimeFailures,
-                () => MctCalculator.Calculate(run, package));
+                () => package.Mct = _mct.Calculate(shared.Value.Run, shared.Value.Package));
         }
         if (IsCrossEnabled(run))
         {
             CalculateRegime(package, "CROSS", containRegimeFailures,
-                () => BsaBermudaRegimeCalculator.CalculateCross(run, package));
+                () => package.Cross = _cross.Calculate(shared.Value.Run, shared.Value.Package));
         }
         if (IsLagicEnabled(run))
         {
             CalculateRegime(package, "LAGIC", containRegimeFailures,
-                () => LagicCalculator.Calculate(run, package));
+                () => package.Lagic = _lagic.Calculate(shared.Value.Run, shared.Value.Package));
         }
         if (IsHkRbcEnabled(run))
         {
             CalculateRegime(package, "HKRBC", containRegimeFailures,
-                () => HkRbcCalculator.Calculate(run, package));
+                () => package.HkRbc = _hkRbc.Calculate(shared.Value.Run, shared.Value.Package));
         }
         if (IsSgRbcEnabled(run))
         {
             CalculateRegime(package, "SGRBC", containRegimeFailures,
-                () => SingaporeRbcCalculator.Calculate(run, package));
+                () => package.SgRbc = _sgRbc.Calculate(shared.Value.Run, shared.Value.Package));
         }
         if (IsSstEnabled(run))
         {
             CalculateRegime(package, "SST", containRegimeFailures,
-                () => SwissSolvencyTestCalculator.Calculate(
-                    SolvencyIiCapitalRules.CloneWithSolvencyBase(run), package));
+                () => package.Sst = CalculateSstCached(
+                    shared.Value.Run, shared.Value.Package, SstSimulations(run, projectionOptimized), projectionOptimized));
         }
         if (IsSamEnabled(run))
         {
             CalculateRegime(package, "SAM", containRegimeFailures,
-                () => SingaporeAcceptableMarketCalculator.Calculate(
-                    SolvencyIiCapitalRules.CloneWithSolvencyBase(run), package));
+                () => package.Sam = _sam.Calculate(
+                    shared.Value.Run, shared.Value.Package));
         }
         if (IsSandPEnabled(run))
         {
             CalculateRegime(package, "S&P", containRegimeFailures,
-                () => StandardAndPoorsGccCalculator.Calculate(run, package));
+                () => package.SandP = _sandP.Calculate(shared.Value.Run, shared.Value.Package,
+                    domicile => DomicileRegulatoryRatio(run, package, domicile)));
         }
         return package;
     }

@@ -23,7 +23,7 @@ public sealed partial class SolvencyCalculationEngine
         // scenario-driven dynamic lapse in play, the best estimates match the Solvency basis, so
         // the original package is returned unchanged.
         if (package.Liabilities.Count == 0 || !SolvencyIiChangesTheBestEstimates(run)) return (view, package);
-        var curves = new CurveSet(view.Curves, demoteOpen: false);
+        var curves = new CurveSet(view.Curves, false);
         var liabilities = projectionOptimized
             ? CalculateProjectedLiabilitiesStreaming(view, curves)
             : view.Liabilities.Select(liability =>
@@ -134,7 +134,7 @@ public sealed partial class SolvencyCalculationEngine
                         snapshot.AlvirioSpreadWorkpaper);
                     // Evidence is linked only when the recalculated factor matches the stored
                     // stress to within 1e-12.
-                    if (double.IsFinite(spreadFactor.Factor) && Math.Abs(spreadFactor.Factor - investigation.Result.SpreadStress) <= 1e-12)
+                    if (double.IsFinite(spreadFactor.Stress) && Math.Abs(spreadFactor.Stress - investigation.Result.SpreadStress) <= 1e-12)
                     {
                         snapshot.AlvirioSpreadEvidenceNote = "Table lookup, duration floor, cap and any collateral/solvency-ratio interpolation reconcile to the stored spread factor. These steps do not refit an effective capital/exposure factor.";
                     }

@@ -13,8 +13,8 @@ public sealed partial class SolvencyCalculationEngine
         // When Solvency II is disabled, both stressed scenarios collapse to Base. Every Up and
         // Down column then equals its Base column, and the interest-rate shift adds zero to the
         // discount rate.
-        var upScenario = solvencyIi ? CurveScenario.InterestUp : CurveScenario.Base;
-        var downScenario = solvencyIi ? CurveScenario.InterestDown : CurveScenario.Base;
+        var upScenario = solvencyIi ? CurveScenario.Up : CurveScenario.Base;
+        var downScenario = solvencyIi ? CurveScenario.Down : CurveScenario.Base;
         // These scenario names go to the name-keyed generators (explicit cashflows and
         // inflation-linked bonds), so they must stay in step with upScenario and downScenario
         // above.
@@ -30,12 +30,12 @@ public sealed partial class SolvencyCalculationEngine
             // With no precomputed result, the whole run is recalculated without rendering so the
             // asset gets the same solved spread and binding direction as in a full run. This is
             // costly, so callers that already hold the result should pass it.
-            currentRunPackage = CalculateCore(run, rateStressScr: null, targetSolvencyRatio: null, render: false, rateStressOverride: null, spreadComparisonOverride: null);
+            currentRunPackage = CalculateCore(run);
             // The asset id is matched case-insensitively. If the run package has no such asset, it
             // is valued on its own with fresh spread parameters, without detailed cashflows or
             // look-through.
             result = currentRunPackage.Assets.FirstOrDefault(x => x.Id.Equals(asset.Id, StringComparison.OrdinalIgnoreCase)) ??
-                     CalculateAsset(run, asset, curves, new SpreadRiskCalculator(run.SpreadParameters), detailedCashflows: false, lookThroughRequired: false);
+                     CalculateAsset(run, asset, curves, new SpreadRiskCalculator(run.SpreadParameters));
         }
         // This is the market value the solved spread reproduces. It is reported as the target
         // alongside the rows.

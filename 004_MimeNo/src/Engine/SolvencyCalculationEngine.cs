@@ -146,7 +146,7 @@ public sealed partial class SolvencyCalculationEngine
             "JP" => Ratio("Japan ESR", IsJapanEsrEnabled(run), package.JapanEsr.Summary.Calculated, package.JapanEsr.Summary.DisplayCapitalRatio),
             "KR" => Ratio("Korea K-ICS", IsKoreaKicsEnabled(run), package.KoreaKics.Summary.Calculated, package.KoreaKics.Summary.DisplayCapitalRatio),
             "TW" => Ratio("Taiwan TW-ICS", IsTaiwanIcsEnabled(run), package.TaiwanIcs.Summary.Calculated, package.TaiwanIcs.Summary.DisplayCapitalRatio),
-            "BM" => Ratio("Bermuda BSCR", IsBermudaBscrEnabled(run), package.BermudaBscr.Summary.Status != BscrComplianceStatus.NotCalculated, package.BermudaBscr.Summary.SolvencyRatio),
+            "BM" => Ratio("Bermuda BSCR", IsBermudaBscrEnabled(run), package.BermudaBscr.Summary.Status != BermudaCalculationStatus.NotCalculated, package.BermudaBscr.Summary.SolvencyRatio),
             "US" => Ratio("US NAIC RBC", IsNaicRbcEnabled(run), package.NaicRiskBasedCapital.Summary.Calculated, package.NaicRiskBasedCapital.Summary.TotalAdjustedCapitalRatio),
             // Canada: LICAT takes precedence; MCT is the fallback.
             "CA" => Ratio("Canada LICAT", IsLicatEnabled(run), package.Licat.Summary.Calculated, package.Licat.Summary.TotalRatio)
@@ -161,6 +161,13 @@ public sealed partial class SolvencyCalculationEngine
             _ => null,
         };
     }
+
+    /// <summary>
+    /// A regime's ratio for the S&P supplement: null unless the regime is switched on, its result
+    /// was calculated and the ratio is a finite number.
+    /// </summary>
+    private static SandPRegulatoryRatio? Ratio(string regime, bool enabled, bool calculated, double? ratio)
+        => enabled && calculated && ratio is { } value && double.IsFinite(value) ? new SandPRegulatoryRatio(regime, value) : null;
 
     public SstCalculationPackage CalculateSst(RunModel run, CalculationPackage shared, int? simulations = null)
     {
@@ -252,7 +259,7 @@ public sealed partial class SolvencyCalculationEngine
         {
             // The supplied base summary serves as the capital reference, and projection mode is
             // on.
-            var package = CalculateCore(baseRun, baseCapitalReference, assetProgress, projectionMode: true);
+            var package = CalculateCore(baseRun, baseCapitalReference, assetProgress, projectionOptimized: true);
             FxOverlayRuntimeBridge.AttachResult(baseRun, package);
             package.Summary.ActiveScenario = "Base";
             package.Summary.ActiveKeyRateBucket = string.Empty;
@@ -280,7 +287,7 @@ public sealed partial class SolvencyCalculationEngine
         FxOverlayRuntimeBridge.PrepareCalculationInput(projectedRun);
         try
         {
-            var package = CalculateCore(projectedRun, baseCapitalReference, assetProgress, projectionMode: true, phaseProgress, liabilityProgress, phaseReportUnused: true);
+            var package = CalculateCore(projectedRun, baseCapitalReference, assetProgress, projectionOptimized: true, phaseProgress, liabilityProgress, containRegimeFailures: true);
             FxOverlayRuntimeBridge.AttachResult(projectedRun, package);
             package.Summary.ActiveScenario = "Base";
             package.Summary.ActiveKeyRateBucket = string.Empty;
@@ -394,7 +401,7 @@ public sealed partial class SolvencyCalculationEngine
                     if (precomputedResults is not null && precomputedResults.TryGetValue(asset.Id, out var precomputed))
                         solvedSpread = precomputed.SolvedValuationSpread;
                     else
-                        solvedSpread = CalculateAsset(prepared, asset, curves, spreadRiskCalculator, includeDetails: false, computeStressDurations: false).SolvedValuationSpread;
+                        solvedSpread = CalculateAsset(prepared, asset, curves, spreadRiskCalculator, skipNonEssentialAnalytics: true).SolvedValuationSpread;
                     // Writing the solved spread back and turning off auto-calibration fixes the
                     // spread on the asset for later use of this prepared run.
                     asset.ValuationSpread = solvedSpread;
@@ -441,7 +448,7 @@ public sealed partial class SolvencyCalculationEngine
         {
             // An id already present from the package results is never recalculated.
             if (!solvedSpreads.ContainsKey(asset.Id))
-                solvedSpreads[asset.Id] = CalculateAsset(baseRun, asset, curves, spreadRiskCalculator, includeDetails: false, computeStressDurations: false).SolvedValuationSpread;
+                solvedSpreads[asset.Id] = CalculateAsset(baseRun, asset, curves, spreadRiskCalculator, skipNonEssentialAnalytics: true).SolvedValuationSpread;
         }
 
         return solvedSpreads;

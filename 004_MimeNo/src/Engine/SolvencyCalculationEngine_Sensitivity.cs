@@ -111,7 +111,7 @@ public sealed partial class SolvencyCalculationEngine
         var bermBase = basePackage.BermudaBscr.Summary;
         // This regime has no Calculated flag; any status other than NotCalculated, including
         // failure statuses, counts as calculated and fills the row.
-        row.BermudaCalculated = IsBermudaBscrEnabled(run) && berm.Status != BermudaComputationStatus.NotCalculated;
+        row.BermudaCalculated = IsBermudaBscrEnabled(run) && berm.Status != BermudaCalculationStatus.NotCalculated;
         if (row.BermudaCalculated)
         {
             row.BermudaStatus = berm.Status.ToString();
@@ -121,7 +121,7 @@ public sealed partial class SolvencyCalculationEngine
             row.BermudaEligibleCapital = berm.EligibleCapital;
             row.BermudaSolvencyRatio = berm.SolvencyRatio;
             // The base side uses the same status test as the scenario side.
-            if (bermBase.Status != BermudaComputationStatus.NotCalculated)
+            if (bermBase.Status != BermudaCalculationStatus.NotCalculated)
             {
                 row.BermudaBaseMarketRisk = bermBase.DisplayDashboardMarketRisk;
                 row.BermudaBaseCapitalRequirement = bermBase.EffectiveCapitalRequirement;

@@ -68,6 +68,9 @@ public sealed class AssetResult
     public double EquityScr { get; set; }
     public double PropertyScr { get; set; }
     public double FxScrGross { get; set; }
+    /// <summary>The currency charge of a structured note's FX underlying, added to the FX SCR
+    /// outside the currency aggregation.</summary>
+    public double FxScr { get; set; }
     public double ConcentrationScr { get; set; }
     public double CatastropheStressLoss { get; set; }
     public double StandaloneMarketScr { get; set; }

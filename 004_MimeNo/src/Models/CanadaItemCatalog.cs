@@ -298,7 +298,7 @@ public static class CanadaItemCatalog
 				"RiskAdjustmentPercentOfBel",
 				"Risk adjustment as a share of the net best estimate, used when RiskAdjustment is blank.",
 				"5%.",
-				isNoteValue:true),
+				IsRate: true),
 			new CanadaItemDefinition(
 				"ContractualServiceMargin",
 				"Net contractual service margin reported as a liability. Added back to Tier 1 through adjusted retained earnings (2.1.1).",
@@ -395,7 +395,7 @@ public static class CanadaItemCatalog
 				"ExpectedTotalRatio",
 				"Optional: Total Ratio from the filed LICAT return, to reconcile the calculated result.",
 				"No reconciliation.",
-				isNoteValue:true),
+				IsRate: true),
 			new CanadaItemDefinition(
 				"ExpectedBaseSolvencyBuffer",
 				"Optional: Base Solvency Buffer from the filed LICAT return, to reconcile the calculated result.",
@@ -417,7 +417,7 @@ public static class CanadaItemCatalog
 				"RiskAdjustmentPercentOfBel",
 				"Risk adjustment as a share of the net best estimate, used when RiskAdjustment is blank.",
 				"5%.",
-				isNoteValue:true),
+				IsRate: true),
 			new CanadaItemDefinition(
 				"ContractualServiceMargin",
 				"Net contractual service margin reported as a liability (not capital, except title insurance).",
@@ -526,7 +526,7 @@ public static class CanadaItemCatalog
 				"ExpectedMctRatio",
 				"Optional: MCT ratio from the filed return, to reconcile the calculated result.",
 				"No reconciliation.",
-				isNoteValue:true),
+				IsRate: true),
 			new CanadaItemDefinition(
 				"ExpectedMinimumCapitalRequired",
 				"Optional: minimum capital required from the filed return, to reconcile the calculated result.",

@@ -102,7 +102,7 @@ public sealed class CurveBuildInputs
     /// </summary>
     [JsonIgnore]
     public bool IsActive => All().Any(x =>
-        x.Source != CurveSource.Base ||
+        x.Source != CurveSource.Supplied ||
         x.Result is not null ||
         x.HasData);
 
@@ -153,7 +153,7 @@ public abstract class CurveBuildRegimeInputs
     /// a build has produced points.
     /// </summary>
     [JsonIgnore]
-    public bool UsesBuiltCurves => Source != CurveSource.Base && HasCurves;
+    public bool UsesBuiltCurves => Source != CurveSource.Supplied && HasCurves;
 
     [JsonIgnore]
     public string Label => CurveSources.RegimeLabel(Regime);

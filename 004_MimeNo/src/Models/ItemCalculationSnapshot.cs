@@ -48,6 +48,17 @@ public sealed class ItemCalculationSnapshot
         CapturedAtUtc = capturedAtUtc;
     }
 
+    /// <summary>
+    /// A snapshot of a calculated package before any evidence is captured: empty workpapers and
+    /// evidence objects that the regime captures fill in, a cash-flow scale and FX rate of one,
+    /// captured now.
+    /// </summary>
+    public ItemCalculationSnapshot(RunModel run, CalculationPackage results)
+        : this(run, results, new CalculationWorkpaper(), new CalculationWorkpaper(), string.Empty, string.Empty,
+            new ItemValuationEvidence(), new ItemValuationEvidence(), null, null, null, null, 1d, 1d, DateTime.UtcNow)
+    {
+    }
+
     public RunModel Run { get; }
 
     public CalculationPackage Results { get; }

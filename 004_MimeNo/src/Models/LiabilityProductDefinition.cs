@@ -529,9 +529,8 @@ public sealed class LiabilityProductDefinition : ObservableObject
                 curves,
                 run.Regime,
                 preview.Currency,
-                includeVolatilityAdjustment: false,
-                CurveScenario.Base,
-                year0PartialFraction: 0);
+                useVa: false,
+                CurveScenario.Base);
 
             LiabilityProductModel.Kind kind = LiabilityProductModel.KindOf(Terms);
             // Points at time zero are dropped, and the small tolerance keeps a point at exactly

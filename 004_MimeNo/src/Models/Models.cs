@@ -362,6 +362,9 @@ public static partial class InvestmentKinds
     public static bool HasWord(string? text, string word) => HasWord(Words(text), word);
     private static bool HasWord(IReadOnlyList<string> words, string word) => words.Contains(word);
 
+    /// <summary>True when any one of the given words occurs on its own.</summary>
+    private static bool HasAny(IReadOnlyList<string> words, params string[] candidates) => candidates.Any(words.Contains);
+
     /// <summary>
     /// Matches two words only when adjacent and in this order, so "credit private" does not count
     /// as "private credit".

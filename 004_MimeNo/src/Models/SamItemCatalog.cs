@@ -746,12 +746,12 @@ public static class SamItemCatalog
             "SymmetricAdjustmentGlobal",
             "Symmetric adjustment of the Global equity shock (FSI 4.1 6.12), decimal between −10% and +10%.",
             "From MsciWorldCurrent and MsciWorldAverage, else 0.",
-            valueEntry: true),
+            IsRate: true),
         new CanadaItemDefinition(
             "SymmetricAdjustmentSa",
             "Symmetric adjustment of the SA and Other equity shocks (FSI 4.1 6.12), decimal between −10% and +10%; Infrastructure takes 77% of it.",
             "From JseAllShareCurrent and JseAllShareAverage, else 0.",
-            valueEntry: true),
+            IsRate: true),
         new CanadaItemDefinition(
             "MsciWorldCurrent",
             "MSCI World price index at the valuation date (CI of the Global category).",
@@ -772,12 +772,12 @@ public static class SamItemCatalog
             "IlliquidityPremium",
             "Illiquidity premium in the discount rate of the eligible annuities (FSI 2.2 13.7–13.8: 50% of the spread on the matching assets, at most 50 bp), decimal.",
             "0: no illiquidity premium.",
-            valueEntry: true),
+            IsRate: true),
         new CanadaItemDefinition(
             "ExpectedInflation",
             "Expected inflation to derive the real curve from the nominal curve when no SAM Real curve is supplied, decimal.",
             "4.5% (the midpoint of the 3%–6% target range the PA curve's ultimate forward rate uses).",
-            valueEntry: true),
+            IsRate: true),
         new CanadaItemDefinition(
             "InterestVolatilityRisk",
             "Interest rate volatility risk (FSI 4.1 5.17–5.18: swaption implied volatilities + 0.1 / √t), calculated outside the tool.",
@@ -854,7 +854,7 @@ public static class SamItemCatalog
             "TaxRate",
             "Tax rate for the loss-absorbing capacity of deferred taxes, decimal.",
             "27% (the South African corporate income tax rate).",
-            valueEntry: true),
+            IsRate: true),
         new CanadaItemDefinition(
             "NetDeferredTaxLiabilities",
             "Net deferred tax liabilities that a loss would release (part of the capacity of Adj_DT).",
@@ -907,7 +907,7 @@ public static class SamItemCatalog
             "WithProfitsFloorFactor",
             "Factor of the with-profit floor of the life linear MCR (WPfloor × C.1.1, FSI 3 section 7), decimal.",
             "2% (FSI 3 section 7; the Mcr.Life.WpFloor factor).",
-            valueEntry: true),
+            IsRate: true),
         new CanadaItemDefinition(
             "ExpectedScr",
             "SCR from the filed return, to reconcile.",
@@ -920,6 +920,6 @@ public static class SamItemCatalog
             "ExpectedScrCover",
             "SCR cover ratio from the filed return, decimal.",
             "No reconciliation.",
-            valueEntry: true)
+            IsRate: true)
     };
 }

@@ -13,18 +13,18 @@ public sealed class SecuritisationProjection
     public List<SecuritisationWaterfallRow> WaterfallRows { get; set; } = new();
 
     /// <summary>
-    /// Per hypothesis and payment date: principal invested, accrued coupon invested, NAV at
-    /// investment, and the invested instrument's modified duration in years.
+    /// Per payment period of the invested tranche, the held share of its cashflows: the coupon
+    /// (interest plus prepayment premiums), the principal net of draws, and their total.
     /// </summary>
-    public List<(int Hypothesis, DateTime PaymentDate, double InvestedPrincipal, double InvestedAccruedCoupon, double NavAtInvestment, double ModifiedDurationYears)>
+    public List<(int Period, DateTime PaymentDate, double TimeYears, double CouponCashflow, double PrincipalCashflow, double TotalCashflow)>
         InvestedCashflows { get; set; } = new();
 
     /// <summary>
-    /// Invested principal weighted by non-negative modified duration, divided by the total duration
-    /// weight; zero when there is no duration weight.
+    /// Weighted average life: payment times weighted by the positive principal repaid, divided by
+    /// that principal; zero when no principal is repaid.
     /// </summary>
     public double EffectiveMaturity =>
-        InvestedCashflows.Sum(x => Math.Max(0d, x.ModifiedDurationYears)) is var weight && !(weight <= 1e-12)
-            ? InvestedCashflows.Sum(x => x.InvestedPrincipal * Math.Max(0d, x.ModifiedDurationYears)) / weight
+        InvestedCashflows.Sum(x => Math.Max(0d, x.PrincipalCashflow)) is var weight && !(weight <= 1e-12)
+            ? InvestedCashflows.Sum(x => x.TimeYears * Math.Max(0d, x.PrincipalCashflow)) / weight
             : 0d;
 }

@@ -929,27 +929,27 @@ namespace MimeNo.Models
                 "StiYoyReturn",
                 "Rolling simple monthly average year-on-year return of the Straits Times Index (Appendix 4Q): sets the counter-cyclical adjustment of equities listed in Singapore (Table 4D-IV).",
                 "No adjustment (CCA 0%).",
-                isPercentage: true),
+                IsRate: true),
             new CanadaItemDefinition(
                 "MxwoYoyReturn",
                 "Rolling simple monthly average year-on-year return of the MSCI World Index (MXWO): sets the counter-cyclical adjustment of equities listed in other developed markets (Table 4D-IV).",
                 "No adjustment (CCA 0%).",
-                isPercentage: true),
+                IsRate: true),
             new CanadaItemDefinition(
                 "MxefYoyReturn",
                 "Rolling simple monthly average year-on-year return of the MSCI Emerging Markets Index (MXEF): sets the counter-cyclical adjustment of other equities (Table 4D-IV).",
                 "No adjustment (CCA 0%).",
-                isPercentage: true),
+                IsRate: true),
             new CanadaItemDefinition(
                 "IlliquidityPremium",
                 "Illiquidity premium for corporate debt securities (Appendix 3G paragraph 3), decimal.",
                 "By the valuation date: 35 bp from 30 June 2024 (50, 65, 75 or 55 bp before).",
-                isPercentage: true),
+                IsRate: true),
             new CanadaItemDefinition(
                 "IpCorporateDebtWeight",
                 "Weight of corporate debt securities in the strategic asset allocation of the funds with eligible products (Appendix 3G paragraph 1; the fund-level IP is this weight × the IP).",
                 "The share of corporate debt in each fund's assets (a model assumption: the actual allocation for the board-approved central allocation).",
-                isPercentage: true),
+                IsRate: true),
             new CanadaItemDefinition(
                 "LifeInsuranceRiskRequirement",
                 "C1 requirement of the life business when calculated outside the tool (replaces the modelled policy liability risk requirement; 4.2.3–4.2.28).",
@@ -962,7 +962,7 @@ namespace MimeNo.Models
                 "PadRate",
                 "Provision for adverse deviation as a share of the net best estimate, for the blocks without SGRBC_Pad (regulation 20(1); general business at 75% sufficiency).",
                 "0 and a note (enter SGRBC_Pad).",
-                isPercentage: true),
+                IsRate: true),
             new CanadaItemDefinition(
                 "ReinsurerClass",
                 "Counterparty risk class of the reinsurers holding the ceded share of the Liabilities rows without SGRBC_ReinsurerClass: 1 (Class A) … 7 (Class G).",
@@ -1043,7 +1043,7 @@ namespace MimeNo.Models
                 "ExpectedCar",
                 "Optional: the capital adequacy ratio from the filed return or disclosure.",
                 "No reconciliation.",
-                isPercentage: true),
+                IsRate: true),
         };
     }
 }

@@ -203,7 +203,7 @@ public static class BuiltCurvesTab
                     // where the last rate wins. Rows are sorted by currency (ordinal), then by
                     // curve type and scenario in enum order.
                     rows.AddRange(result.SolvencyIiCurves
-                        .Where(p => (p.CurveType is CurveType.RiskFree or CurveType.Rfrva)
+                        .Where(p => (p.CurveType is CurveType.RFR or CurveType.RFRVA)
                             && (!baseOnly || p.Scenario == CurveScenario.Base))
                         .GroupBy(p => (p.Regime, Normalize(p.Currency), p.CurveType, p.Scenario))
                         .OrderBy(g => g.Key.Item2, StringComparer.Ordinal)
@@ -785,7 +785,7 @@ public static class BuiltCurvesTab
     /// Solvency II.
     /// </summary>
     private static bool TryCurveType(string? text, out CurveType type) =>
-        TryName(text, out type) && type is CurveType.RiskFree or CurveType.Rfrva;
+        TryName(text, out type) && type is CurveType.RFR or CurveType.RFRVA;
 
     private static bool TryScenario(string? text, out CurveScenario scenario) => TryName(text, out scenario);
 

@@ -77,7 +77,7 @@ public static class CurveBuildScenarios
         var inputs = run.CurveBuild?.SolvencyII;
         // Only a non-prescribed source with data and an error-free base result can be rebuilt;
         // anything else yields an empty list.
-        if (inputs is not { Source: not CurveSource.Prescribed, Data: not null } || inputs.Result is not { HasErrors: false })
+        if (inputs is not { Source: not CurveSource.Supplied, Data: not null } || inputs.Result is not { HasErrors: false })
             return Array.Empty<Rebuilt>();
 
         var built = CurveBuildSelection.BuiltSolvencyIiCurrencies(run);

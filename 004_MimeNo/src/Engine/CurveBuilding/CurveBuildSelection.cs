@@ -387,7 +387,7 @@ namespace MimeNo.Engine.CurveBuilding
         {
             AlvirioCurveBuildInputs alvirio = run.CurveBuild.SolvencyII;
             CurveBuildOutcome outcome = alvirio.Result;
-            // Only the Discount and Spread types are taken further down. Other curve types in the
+            // Only the RFR and RFRVA types are taken further down. Other curve types in the
             // outcome are ignored.
             if (alvirio.Source == CurveSource.Supplied || outcome == null || outcome.SolvencyIiCurves.Count == 0) return;
 
@@ -397,7 +397,7 @@ namespace MimeNo.Engine.CurveBuilding
             // Each key maps to one point per tenor, sorted by tenor. For example, built tenors 5,
             // 1 and 5 become 1 then 5, with the second 5 kept.
             Dictionary<AlvirioKey, List<CurvePoint>> grouped = outcome.SolvencyIiCurves
-                .Where(p => p.CurveType is CurveType.Discount or CurveType.Spread
+                .Where(p => p.CurveType is CurveType.RFR or CurveType.RFRVA
                     && double.IsFinite(p.Rate) && double.IsFinite(p.TenorYears))
                 .GroupBy(Key)
                 .ToDictionary(g => g.Key, g => g
