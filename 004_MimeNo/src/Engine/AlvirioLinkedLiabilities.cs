@@ -339,7 +339,7 @@ public static class AlvirioLinkedLiabilities
                 // This rebuilds coveredE + coveredO only while units and eq are derived exactly as
                 // in AllocateByHoldings. If either derivation changes alone, the voided cash
                 // drifts from the backed amount.
-                double backed = weight.Equity * eq + weight.Other * (units - eq);
+                double backed = weight.OwnEquity * eq + weight.OtherEquity * (units - eq);
                 if (backed <= 0) continue;
                 // The voided amount over the fund's own exposure currencies, in
                 // proportion; a holding without reported exposures voids in its own

@@ -72,6 +72,17 @@ public static partial class LoanCommitments
     }
 
     /// <summary>
+    /// The original maturity in 365.25-day years: from FirstIssueDate to the maturity date when
+    /// the start of the loan is on the asset row, else from the valuation date; never negative.
+    /// </summary>
+    private static (double Years, bool FromIssue) OriginalMaturity(RunModel run, AssetInput asset)
+    {
+        var start = asset.FirstIssueDate?.Date;
+        var days = (MaturityDate(run, asset) - (start ?? run.ValuationDate.Date)).TotalDays;
+        return (Math.Max(0d, days / 365.25), start.HasValue);
+    }
+
+    /// <summary>
     /// Licat weight key and worksheet row text for one commitment, per AMSG Annex 1: 10% when
     /// cancellable without notice, 20% when the ORIGINAL maturity is one year or less, 50% over
     /// one year. Original maturity runs from the start of the loan when the issue date is on

@@ -293,9 +293,9 @@ public sealed class OtherScrModuleEngine
         // scenarios are combined as √(Σ scenario²).
         var cats = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
         {
-            ["Mass accident"] = Value(run, "Health", "Catastrophe", "Mass accident", "Loss", run.Regime == AlvirioRegime.Uk ? 9 : 8),
+            ["Mass accident"] = Value(run, "Health", "Catastrophe", "Mass accident", "Loss", run.Regime == Regime.UK ? 9 : 8),
             ["Accident concentration"] = Value(run,"Health","Catastrophe","Accident concentration","Loss",5),
-            ["Pandemic"] = Value(run,"Health","Catastrophe","Pandemic","Loss",run.Regime==AlvirioRegime.Uk?13:12)
+            ["Pandemic"] = Value(run,"Health","Catastrophe","Pandemic","Loss",run.Regime==Regime.UK?13:12)
         };
         // Look-through catastrophe losses of insurance-linked assets join the matching scenario.
         foreach (var x in CatastropheExposures(run).Where(x => x.Module.Equals("Health catastrophe", StringComparison.OrdinalIgnoreCase)))
@@ -366,7 +366,7 @@ public sealed class OtherScrModuleEngine
         var scenarioDefaults = new[] { ("Natural cat — windstorm", 25.0), ("Natural cat — flood", 18.0), ("Natural cat — earthquake", 10.0), ("Natural cat — hail / subsidence", 7.0), ("Man-made — motor liability", 8.0), ("Man-made — fire / aviation / marine", 12.0), ("Other catastrophe", 4.0) };
         // The UK regime uses its own default scenario losses; other regimes use the first set.
         // Every scenario row must still be supplied, because Value throws otherwise.
-        var catastrophes = (run.Regime == AlvirioRegime.Uk ? scenarioDefaults : cats).ToDictionary(x => x.Item1, x => Value(run, "NonLife", "Catastrophe", x.Item1, "Loss", x.Item2), StringComparer.OrdinalIgnoreCase);
+        var catastrophes = (run.Regime == Regime.UK ? scenarioDefaults : cats).ToDictionary(x => x.Item1, x => Value(run, "NonLife", "Catastrophe", x.Item1, "Loss", x.Item2), StringComparer.OrdinalIgnoreCase);
         foreach (var x in CatastropheExposures(run).Where(x => x.Module.Equals("Non-life catastrophe", StringComparison.OrdinalIgnoreCase)))
         {
             string scenario = AlternativeInvestmentEngine.NonLifeScenarioLabel(x.Peril);

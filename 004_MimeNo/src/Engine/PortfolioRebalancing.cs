@@ -366,9 +366,9 @@ public static class PortfolioRebalancing
             Ics(p => p.TaiwanIcs));
         // Bermuda counts as calculated whenever its status is anything other than NotCalculated.
         Add("Bermuda BSCR", SolvencyCalculationEngine.IsBermudaBscrEnabled(run)
-                && before.BermudaBscr.Summary.Status != BermudaBscrStatuses.NotCalculated,
+                && before.BermudaBscr.Summary.Status != BermudaCalculationStatus.NotCalculated,
             SolvencyCalculationEngine.IsBermudaBscrEnabled(run)
-                && after.BermudaBscr.Summary.Status != BermudaBscrStatuses.NotCalculated,
+                && after.BermudaBscr.Summary.Status != BermudaCalculationStatus.NotCalculated,
             ("Enhanced capital requirement", p => p.BermudaBscr.Summary.EffectiveCapitalRequirement, false),
             ("Eligible capital", p => p.BermudaBscr.Summary.EligibleCapital, false),
             ("Solvency ratio", p => p.BermudaBscr.Summary.SolvencyRatio, true));

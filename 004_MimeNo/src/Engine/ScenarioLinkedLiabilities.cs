@@ -87,7 +87,7 @@ internal static class ScenarioLinkedLiabilities
         // Where any block has members, the book is measured and allocated holding by holding against each
         // holding's own base value. Otherwise the pooled allocation is used, anchored by the reported unit
         // shares, or by every holding in full when none is reported.
-        if (blocks.Any(b => b.Members is not null)) return ByBlock(run, basePackage, blocks, reported);
+        if (blocks.Any(b => b.Holdings is not null)) return ByBlock(run, basePackage, blocks, reported);
         var shares = reported.Count > 0 ? reported : basePackage.Assets
             .GroupBy(a => a.Id, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, _ => 1d, StringComparer.OrdinalIgnoreCase);
         var baseSegregated = AlvirioLinkedLiabilities.Allocate(run, basePackage.Liabilities, Units(basePackage.Assets, shares), identification.LinkedShare);

@@ -13,12 +13,13 @@ internal sealed class ScenarioLinkedUnitsAnchor
 {
     public double BaseUnits { get; init; }
     public Dictionary<string, double> UnitShares { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-    public Dictionary<string, (double NavPerUnit, double PremiumPerUnit)> Liabilities { get; init; } =
+    public Dictionary<string, (double Amount, double Rate)> Liabilities { get; init; } =
         new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
-    /// Holds, for each asset, the set of linked ids, its unit share and a fixed value part.
+    /// Holds, for each liability with an asset share, the holdings behind it (null for every
+    /// holding), their base backing and the exchange rate at the base point.
     /// </summary>
-    public Dictionary<string, (HashSet<string> Links, double Share, double FixedValue)> AssetShares { get; init; } =
+    public Dictionary<string, (HashSet<string>? Holdings, double Backing, double Rate)> AssetShares { get; init; } =
         new(StringComparer.OrdinalIgnoreCase);
     public HashSet<string> ValuedOnUnits { get; init; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>

@@ -363,7 +363,7 @@ public static class SecuritiesFinancingTransactionEngine
         if (input.CounterpartyTreatment.Equals("Type 1", StringComparison.OrdinalIgnoreCase)) return "Type 1";
         if (input.CounterpartyTreatment.Equals("Type 2", StringComparison.OrdinalIgnoreCase)) return "Type 2";
         if (input.CounterpartyTreatment.StartsWith("Excluded", StringComparison.OrdinalIgnoreCase)) return "Excluded / manual";
-        if (run.Regime == RegulatoryRegime.SolvencyUk) return "Type 1";
+        if (run.Regime == Regime.UK) return "Type 1";
         // For the EU regime, the date comparison is inclusive of EuType1EffectiveDate.
         return run.ValuationDate.Date >= EuType1EffectiveDate ? "Type 1" : "Type 2";
     }
@@ -372,7 +372,7 @@ public static class SecuritiesFinancingTransactionEngine
     {
         if (!input.CounterpartyTreatment.Equals("Auto by regime/date", StringComparison.OrdinalIgnoreCase))
             return $"Explicit counterparty override: {treatment}. Market risk remains on each recognised linked asset and is not moved into the derivative module.";
-        if (run.Regime == RegulatoryRegime.SolvencyUk)
+        if (run.Regime == Regime.UK)
             return "Solvency UK auto treatment: Type 1 counterparty exposure. Eligible received collateral and enforceable netting can reduce LGD; market risk remains on recognised underlying/reinvestment assets.";
         return run.ValuationDate.Date >= EuType1EffectiveDate
             ? $"EU auto treatment from {EuType1EffectiveDate:dd MMM yyyy}: Type 1 counterparty exposure, with eligible received collateral and enforceable netting recognised in the LGD proxy."

@@ -56,7 +56,7 @@ public static class StructuredOptionalFixedIncomeEngine
             {
                 var projected = FloatingRateProjection.IndexRate(curves, run.Regime, asset, scenario, period.StartYears, period.EndYears, marketRateAdjustment);
                 indexRate = projected.Rate;
-                usedNewSwapIndex = projected.UsedDeliverableSwap;
+                usedNewSwapIndex = projected.KnownFixing;
             }
             var coupon = asset.IsFloating
                 ? (indexRate + asset.FloatingMargin + rampBps)

@@ -242,7 +242,7 @@ namespace MimeNo.Models
         /// means no category basis was recorded.
         /// </summary>
         [JsonIgnore]
-        internal (double Ratio, double BufferAmount, bool IsBinding)? SandPCategoryBasis { get; set; }
+        internal (double Fair, double Marginal, bool RegulatoryBreachRisk)? SandPCategoryBasis { get; set; }
         public string SandPProjectedCategory { get; set; } = string.Empty;
         public string SandPProjectionStatus { get; set; } = "Disabled";
         public string SandPProjectionNote { get; set; } =

@@ -800,7 +800,7 @@ public static class FxOverlayRuntimeBridge
                         MimeNo.Engine.SandP.SandPFactors.CapitalAndEarnings(total,
                             [row.SandPProjectedExtremeRequirement.Value, row.SandPProjectedSevereRequirement.Value,
                              row.SandPProjectedSubstantialRequirement.Value, row.SandPProjectedRequirement.Value],
-                            basis.IsIntermediateLiability, basis.NetPremiums, basis.VerticalDataPoint));
+                            basis.RegulatoryBreachRisk, basis.Fair, basis.Marginal));
             }
             if (row.SstProjectedRtk.HasValue)
             {

@@ -138,7 +138,7 @@ public static class CurveBuildScenarios
         try
         {
             // The shock is passed in basis points, converted from the decimal shock.
-            scenario = CurveBuildService.SolvencyIiScenario(run, scenarioName, bucket, shockDecimal * KeyRateBucketCurveShifter.BasisPointsPerDecimal, currency);
+            scenario = CurveBuildService.SolvencyIiScenario(run, scenarioName, bucket, shockDecimal * 10000.0, currency);
         }
         catch (Exception failure) when (CurveBuildService.IsBuildFailure(failure))
         {

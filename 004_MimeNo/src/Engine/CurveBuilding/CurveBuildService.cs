@@ -164,7 +164,7 @@ namespace MimeNo.Engine.CurveBuilding
                     data.Runs.Count == 0
                         ? "The curve data workbook has no run on its Runs sheet."
                         : $"The curve data workbook has no run '{selectedRun}'. Runs: {string.Join(", ", data.Runs.Select(r => r.RunId))}.",
-                    location: "Runs"));
+                    Location: "Runs"));
                 return outcome;
             }
 
@@ -207,8 +207,8 @@ namespace MimeNo.Engine.CurveBuilding
                             "NO_VA",
                             $"{currency}: ApplyVA is No, so the RFRVA curves equal the basic risk-free curves. "
                             + "To add a VA, enter the published currency RCS (PublishedCurrencyRcs, RcsMode Published) or a reference portfolio and set ApplyVA to Yes.",
-                            location: "Runs",
-                            runId: settings.RunId));
+                            Location: "Runs",
+                            RunId: settings.RunId));
                     }
 
                     builds.Add((settings, build, package, market!));
@@ -217,7 +217,7 @@ namespace MimeNo.Engine.CurveBuilding
                 {
                     outcome.Issues.Add(new CurveBuildIssue(
                         CurveBuildSeverity.Error, "CALCULATION", $"{currency}: {ex.Message}",
-                        location: ex is Ics.ModelException me ? me.Location : string.Empty, runId: settings.RunId));
+                        Location: ex is Ics.ModelException me ? me.Location : string.Empty, RunId: settings.RunId));
                 }
             }
 
@@ -495,7 +495,7 @@ namespace MimeNo.Engine.CurveBuilding
                     "NO_MARKET_DATA",
                     $"{currency} is not built: the curve data has no market zeros for {currency} (MarketCurves, data set {settings.CurveDataSetId}) "
                     + $"and the run has no {currency} market swap curve (Market tab).",
-                    location: "MarketCurves", runId: settings.RunId));
+                    Location: "MarketCurves", RunId: settings.RunId));
                 return null;
             }
 
@@ -509,7 +509,7 @@ namespace MimeNo.Engine.CurveBuilding
                         CurveBuildSeverity.Information,
                         "RUN_MARKET_CURVE",
                         $"The run has no market swap curve for {currency} (Market tab, MarketSwap Base); the curve data's market zeros are used.",
-                        location: "Market", runId: settings.RunId));
+                        Location: "Market", RunId: settings.RunId));
                 }
 
                 market = $"Curve data workbook (data set {settings.CurveDataSetId})";
@@ -524,7 +524,7 @@ namespace MimeNo.Engine.CurveBuilding
                     CurveBuildSeverity.Information,
                     "RUN_MARKET_CURVE",
                     $"The curve data has no market zeros for {currency}; the run's {currency} market swap curve less {inputs.MarketCurveCraBps.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)} bp is used.",
-                    location: "MarketCurves", runId: settings.RunId));
+                    Location: "MarketCurves", RunId: settings.RunId));
             }
 
             return PackageFromRunMarketCurve(run, data, settings, inputs, issues, out market);
@@ -607,7 +607,7 @@ namespace MimeNo.Engine.CurveBuilding
                 issues.Add(new CurveBuildIssue(
                     CurveBuildSeverity.Error, "RUN_MARKET_CURVE",
                     $"The run has no market swap curve for {settings.Currency} (Market tab, MarketSwap Base, at least two tenors) to build from; set AlvirioMarketCurvesFrom to CurveData or add the curve.",
-                    location: "Market", runId: settings.RunId));
+                    Location: "Market", RunId: settings.RunId));
                 return null;
             }
 
@@ -630,7 +630,7 @@ namespace MimeNo.Engine.CurveBuilding
                 issues.Add(new CurveBuildIssue(
                     CurveBuildSeverity.Error, "CURRENCY_PARAMETERS",
                     $"The curve data has no CurrencyParameters row for {settings.Currency} in data set '{settings.CurveDataSetId}' or GLOBAL; the FSP is needed to place the run's market curve.",
-                    location: "CurrencyParameters", runId: settings.RunId));
+                    Location: "CurrencyParameters", RunId: settings.RunId));
                 return null;
             }
 
@@ -646,19 +646,19 @@ namespace MimeNo.Engine.CurveBuilding
             }
             catch (System.Exception ex) when (ex is Ics.ModelException or System.FormatException or System.ArgumentException)
             {
-                issues.Add(new CurveBuildIssue(CurveBuildSeverity.Error, "RUN_MARKET_CURVE", $"{settings.Currency}: {ex.Message}", location: "Market", runId: settings.RunId));
+                issues.Add(new CurveBuildIssue(CurveBuildSeverity.Error, "RUN_MARKET_CURVE", $"{settings.Currency}: {ex.Message}", Location: "Market", RunId: settings.RunId));
                 return null;
             }
 
             // A curve ending before the FSP still builds, but with a warning.
             if (zeros.EndsBeforeFsp is { } shortCurve)
             {
-                issues.Add(new CurveBuildIssue(CurveBuildSeverity.Warning, "RUN_MARKET_CURVE_SHORT", $"{settings.Currency}: {shortCurve}", location: "Market", runId: settings.RunId));
+                issues.Add(new CurveBuildIssue(CurveBuildSeverity.Warning, "RUN_MARKET_CURVE_SHORT", $"{settings.Currency}: {shortCurve}", Location: "Market", RunId: settings.RunId));
             }
 
             foreach (string note in zeros.Notes)
             {
-                issues.Add(new CurveBuildIssue(CurveBuildSeverity.Information, "RUN_MARKET_CURVE_DLT", $"{settings.Currency}: {note}", location: "Market", runId: settings.RunId));
+                issues.Add(new CurveBuildIssue(CurveBuildSeverity.Information, "RUN_MARKET_CURVE_DLT", $"{settings.Currency}: {note}", Location: "Market", RunId: settings.RunId));
             }
 
             description = string.Create(
@@ -1073,7 +1073,7 @@ namespace MimeNo.Engine.CurveBuilding
             catch (System.Exception ex) when (IsBuildFailure(ex))
             {
                 outcome.Issues.Add(new CurveBuildIssue(CurveBuildSeverity.Error, ex is ModelException me ? me.Code : "CALCULATION", ex.Message,
-                    location: ex is ModelException me2 ? me2.Location : string.Empty));
+                    Location: ex is ModelException me2 ? me2.Location : string.Empty));
                 outcome.Status = "Not built — see the checks";
                 outcome.IcsCurves = [];
                 notes?.Add($"ICS curves not built from {System.IO.Path.GetFileName(data.SourcePath)}: {ex.Message}");
@@ -1221,7 +1221,7 @@ namespace MimeNo.Engine.CurveBuilding
                 outcome.Issues.Add(new CurveBuildIssue(
                     CurveBuildSeverity.Warning, "SCHEMA",
                     $"The curve data declares schema '{data.SchemaVersion}'; this build reads SCR-REGCURVES-1.0.",
-                    location: "Manifest"));
+                    Location: "Manifest"));
             }
 
             // Bermuda states where its market curves come from.
@@ -1256,7 +1256,7 @@ namespace MimeNo.Engine.CurveBuilding
             catch (System.Exception ex) when (IsBuildFailure(ex))
             {
                 outcome.Issues.Add(new CurveBuildIssue(CurveBuildSeverity.Error, ex is ModelException me ? me.Code : "CALCULATION", ex.Message,
-                    location: ex is ModelException me2 ? me2.Location : string.Empty));
+                    Location: ex is ModelException me2 ? me2.Location : string.Empty));
                 outcome.Status = "Not built — see the checks";
                 notes?.Add($"{CurveSources.RegimeLabel(regime)} curves not built from {System.IO.Path.GetFileName(data.SourcePath)}: {ex.Message}");
                 return outcome;

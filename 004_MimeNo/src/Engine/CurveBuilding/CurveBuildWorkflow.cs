@@ -317,15 +317,15 @@ public static class CurveBuildWorkflow
         // own currency (unless a data row names "Other locations" explicitly), so
         // such a currency is covered without an own curve.
         var otherLocations = regime == CurveBuildRegime.Licat && usable
-            && wanted.Contains(CanadaItemCatalog.OtherLocations, StringComparer.OrdinalIgnoreCase)
-            && !built.Contains(CanadaItemCatalog.OtherLocations, StringComparer.OrdinalIgnoreCase);
+            && wanted.Contains(CanadaItemCatalog.OtherRegion, StringComparer.OrdinalIgnoreCase)
+            && !built.Contains(CanadaItemCatalog.OtherRegion, StringComparer.OrdinalIgnoreCase);
         // The missing list is only worked out for a usable build; otherwise it stays empty and the
         // overview's Missing column shows None, so keys are never reported missing against a
         // failed or empty build.
         var missing = usable
             ? wanted.Where(k => !built.Contains(k, StringComparer.OrdinalIgnoreCase)
                 && !(otherLocations
-                    && !string.Equals(k, CanadaItemCatalog.OtherLocations, StringComparison.OrdinalIgnoreCase))).ToList()
+                    && !string.Equals(k, CanadaItemCatalog.OtherRegion, StringComparison.OrdinalIgnoreCase))).ToList()
             : [];
         var curvesUsed = CurvesUsed(run, inputs, usable);
         var note = otherLocations

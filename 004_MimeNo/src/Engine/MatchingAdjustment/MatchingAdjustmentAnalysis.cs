@@ -348,7 +348,7 @@ public static class MatchingAdjustmentAnalysis
 
         // The risk-free curve in the bond's currency: the basis's own, else the run's regime's. A
         // bond in a currency with neither earns no spread.
-        Regime regime = basis == "UK" ? Regime.UkMatchingAdjustment : Regime.EuMatchingAdjustment;
+        Regime regime = basis == "UK" ? Regime.UK : Regime.EUPostReform;
         Regime? curveRegime = CurveRegime(curves, regime, run.Regime, asset.Currency);
         string curveName = curveRegime is Regime used
             ? used != regime
@@ -712,7 +712,7 @@ public static class MatchingAdjustmentAnalysis
         // liability's currency stands for all of them.
         string? singleCurrency = liabilityCurrencies.Count == 1 ? liabilities[0].Currency : null;
         double report = 1;   // the liabilities' exchange rate to the reporting currency when they share one currency
-        Regime regime = basis == "UK" ? Regime.UkMatchingAdjustment : Regime.EuMatchingAdjustment;
+        Regime regime = basis == "UK" ? Regime.UK : Regime.EUPostReform;
 
         foreach (LiabilityInput liability in liabilities)
         {

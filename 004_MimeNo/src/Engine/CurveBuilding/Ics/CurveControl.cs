@@ -8,7 +8,8 @@ public sealed record CurveControl(string Currency, string ReferenceType, int Lot
     /// </summary>
     public int Cp => Math.Max(Lot + 30, 60);
     public bool AllQuotesToLot { get; init; }
-    public (double Average, double Maximum)? IcsEquivalent { get; init; }
+    /// <summary>The ICS rate and target when the curve is built on another basis; the fingerprint uses them.</summary>
+    public (double Ltfr, double Target)? IcsEquivalent { get; init; }
     /// <summary>
     /// Long-term spread is in basis points, so 15 bps adds 0.0015 to Ltfr.
     /// </summary>

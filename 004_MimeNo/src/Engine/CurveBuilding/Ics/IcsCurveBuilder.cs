@@ -619,7 +619,7 @@ public sealed partial class IcsCurveBuilder
             {
                 // These reads check each weight's range and group. The values are discarded.
                 _ = row.N("weight", 0, 1);
-                _ = row.Choice("group", "GOV", "RC1", "RC2", "RC3", "RC4");
+                row.Choice("group", "GOV", "RC1", "RC2", "RC3", "RC4");
             }
             // The weights must sum to 1 within 1e-9.
             Guard.Require(Math.Abs((double)general.Sum(w => w.N("weight")) - 1) < 1e-9, "GENERAL_WEIGHT_SUM", currency + ": representative weights must sum to one.");
@@ -855,6 +855,69 @@ public sealed partial class IcsCurveBuilder
                 Guard.Require(curve.Spot(t) + 1e-10 >= general.Spot(t), "MIDDLE_GENERAL_FLOOR", $"Imported Middle curve is below General at {t} years.");
             }
             return (curve, Horizon, "Imported tail; General floor checked on quarterly grid and supplied nodes");
+        }
+
+        /// <summary>
+        /// The Top bucket's own spread (decimal): each spread-eligible backing asset's spread less
+        /// its approved risk correction and hedge cost, weighted by market value in the portfolio
+        /// currency. Under NDSR a non-government spread is stressed and a government one keeps its
+        /// valuation, taking the scenario's correction where one is given; unrated or defaulted
+        /// debt is capped at its currency's gross RC4 Middle benchmark.
+        /// </summary>
+        private double TopSpread(ModelRow p, ModelRow[] identified, double eligibleMv, string scenario)
+        {
+            var currency = p.S("currency");
+            var lib = libraries[scenario.StartsWith("NDSR", StringComparison.Ordinal) ? scenario : "Base"];
+            double total = 0;
+            foreach (var a in identified.Where(a => eligibility[a.S("id")].SpreadEligible))
+            {
+                var price = pricing[a.S("id")];
+                Guard.Require(price.Spread is not null, "TOP_SPREAD", a.S("id") + ": a Top backing asset needs its spread: FixedCashflows pricing or an approved ActualSpreadBps.", "Assets");
+                var government = BucketRules.IsGovernment(a);
+                var spreadBps = government ? price.Spread!.Value / 0.0001 : IcsStress.NdsrSpreadBps(price.Spread!.Value / 0.0001, scenario);
+                var correction = (scenario == "NDSRUp" ? a.OptionalNumber("topRiskCorrectionUpBps") : scenario == "NDSRDown" ? a.OptionalNumber("topRiskCorrectionDownBps") : null)
+                    ?? a.NumberOr("topRiskCorrectionBps", 0);
+                var net = spreadBps - correction - a.NumberOr("hedgeCostBps", 0);
+                double? cap = BucketRules.BelowRc4(a) ? Rc4Cap(lib, a, price.Flows) : null;
+                if (cap is { } c) net = Math.Min(net, c);
+                var weight = a.N("marketValue") * fx[a.S("currency")] / fx[currency] / eligibleMv;
+                total += weight * net;
+                result.Add("TopSpread", ModelRow.Of(("portfolioId", p.S("id")), ("scenario", scenario), ("assetId", a.S("id")), ("weight", weight),
+                    ("spreadBps", spreadBps), ("riskCorrectionBps", correction), ("hedgeCostBps", a.NumberOr("hedgeCostBps", 0)), ("rc4CapBps", cap), ("netSpreadBps", net)));
+            }
+            return total * 0.0001;
+        }
+
+        /// <summary>The gross RC4 Middle benchmark (bp) of the asset's currency at its cash-flow
+        /// weighted maturity; the TopCaps row where the currency has no RC4 spread series.</summary>
+        private double Rc4Cap(SpreadLibrary lib, ModelRow asset, CashFlow[] flows)
+        {
+            var positive = flows.Where(f => f.Amount > 0 && f.Time > 0).ToArray();
+            var maturity = positive.Length == 0 ? 1 : positive.Sum(f => f.Time * f.Amount) / positive.Sum(f => f.Amount);
+            try
+            {
+                return lib.Get(asset.S("currency"), "Middle", "RC4").RawAt(maturity);
+            }
+            catch (ModelException)
+            {
+                var fallback = input.Rows("topCaps").FirstOrDefault(c => c.S("currency") == asset.S("currency"));
+                Guard.Require(fallback is not null, "TOP_RC4_CAP", asset.S("id") + ": unrated or defaulted Top backing needs an RC4 Middle spread series or a TopCaps row for " + asset.S("currency") + ".", "TopCaps");
+                return fallback!.N("spreadBps");
+            }
+        }
+
+        /// <summary>
+        /// An asset's value on the scenario's risk-free curve of its currency shifted by its spread
+        /// (stressed under NDSR unless it is a government asset) plus a parallel bump; a Constant
+        /// valuation keeps its market value.
+        /// </summary>
+        private double AssetValue(ModelRow asset, string scenario, double bump)
+        {
+            if (asset.S("valuationModel") == "Constant") return asset.N("marketValue");
+            var price = pricing[asset.S("id")];
+            var spread = price.Spread ?? 0;
+            if (!BucketRules.IsGovernment(asset)) spread = IcsStress.NdsrSpreadBps(spread / 0.0001, scenario) * 0.0001;
+            return IcsSmithWilsonBuilder.Pv(price.Flows, IcsSmithWilsonBuilder.Shift(rf[K(asset.S("currency"), scenario)], _ => spread + bump));
         }
 
         private sealed record AssetPrice(double? Spread, double? Residual, CashFlow[] Flows);

@@ -230,7 +230,7 @@ public static class CrossRegulatoryCurveBuilder
         string method = FormattableString.Invariant($"to {t1:0.#}Y, Annex 1 transition to {ultimate:0.00%} after {t2:0.#}Y");
 
         // The node grid: yearly out to MaxMaturityYears, plus t₁ and t₂ as nodes of their own.
-        var grid = RegulatoryCurveMath.Grid(maxMaturity, 1, includeLongEnd: false);
+        var grid = RegulatoryCurveMath.Grid(maxMaturity, 1, false);
         foreach (double node in new[] { t1, t2 })
         {
             // t₁ and t₂ become nodes only when they fall within MaxMaturityYears and are not

@@ -38,9 +38,9 @@ public sealed class RegulatoryCurveBuild
     public List<ModelRow> Table(string name)
         => Tables.TryGetValue(name, out List<ModelRow>? rows) ? rows : (Tables[name] = []);
 
-    public void Warning(string code, string message, string location, string key) => Issues.Add(new CurveBuildIssue(CurveBuildSeverity.Warning, code, message, location, key));
-    public void Error(string code, string message, string location, string key) => Issues.Add(new CurveBuildIssue(CurveBuildSeverity.Error, code, message, location, key));
-    public void Information(string code, string message, string location, string key) => Issues.Add(new CurveBuildIssue(CurveBuildSeverity.Information, code, message, location, key));
+    public void Warning(string code, string message, string location, string key = "") => Issues.Add(new CurveBuildIssue(CurveBuildSeverity.Warning, code, message, location, key));
+    public void Error(string code, string message, string location, string key = "") => Issues.Add(new CurveBuildIssue(CurveBuildSeverity.Error, code, message, location, key));
+    public void Information(string code, string message, string location, string key = "") => Issues.Add(new CurveBuildIssue(CurveBuildSeverity.Information, code, message, location, key));
 
     /// <summary>
     /// Run one per-key step: a model error skips the key with its own message, and an unexpected

@@ -10,6 +10,9 @@ public static class RegulatoryQuoteTypes
     public const string ZeroSemiAnnual = "ZeroSemiAnnual";
     public const string ZeroContinuous = "ZeroContinuous";
     public const string Spread = "Spread";
+    /// <summary>The audit label of a simple money-market rate below a par curve's first coupon;
+    /// not a quote type of its own.</summary>
+    public const string MoneyMarket = "MoneyMarket";
 
     public static IReadOnlyList<string> All { get; } = [ParSemiAnnual, ParAnnual, ParQuarterly, ZeroAnnual, ZeroSemiAnnual, ZeroContinuous, Spread];
 

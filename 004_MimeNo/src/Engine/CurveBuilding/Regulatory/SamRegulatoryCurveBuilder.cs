@@ -575,29 +575,29 @@ public static class SamRegulatoryCurveBuilder
         CheckCurve(build, currency, nominalId, nominalQuotes, "R-series government bond");
         // Bonds of 1 year or less are left out so they cannot clash with the 12-month node, since
         // the bootstrap requires strictly increasing tenors.
-        var shortBonds = nominalChecked.Where(n => n.Tenor <= 1.0 + 1e-9).ToList();
+        var shortBonds = nominalChecked.Where(n => n.Maturity <= 1.0 + 1e-9).ToList();
         if (shortBonds.Count > 0)
-            build.Information("SHORT_BONDS", string.Create(CultureInfo.InvariantCulture, $"{currency}: {shortBonds.Count} quote(s) of '{nominalId}' of 1 year or less ({string.Join(", ", shortBonds.Select(n => n.Tenor.ToString("0.##", CultureInfo.InvariantCulture) + "Y"))}) are not used: the money market rates cover the curve to 1 year."), Sheet, currency);
+            build.Information("SHORT_BONDS", string.Create(CultureInfo.InvariantCulture, $"{currency}: {shortBonds.Count} quote(s) of '{nominalId}' of 1 year or less ({string.Join(", ", shortBonds.Select(n => n.Maturity.ToString("0.##", CultureInfo.InvariantCulture) + "Y"))}) are not used: the money market rates cover the curve to 1 year."), Sheet, currency);
 
         // 2) Last liquid point: a row's LastLiquidYears, else the longest bond above 1 year.
-        var liquid = nominalChecked.Where(n => n.Tenor > 1.0 + 1e-9).ToList();
+        var liquid = nominalChecked.Where(n => n.Maturity > 1.0 + 1e-9).ToList();
         Guard.Require(liquid.Count > 0, "NO_BONDS", $"{currency}: government bond curve '{nominalId}' has no bond longer than 1 year.", "MarketCurves");
         // The default LLP is the last tenor returned by Checked, so it relies on that list being
         // in ascending order.
-        var llp = spec.LastLiquidYears ?? liquid[^1].Tenor;
+        var llp = spec.LastLiquidYears ?? liquid[^1].Maturity;
         Guard.Require(double.IsFinite(llp) && llp is > 1.0 and <= 100.0, "LAST_LIQUID", $"{currency}: LastLiquidYears must be more than 1 and at most 100 years.", Sheet);
-        var beyond = liquid.Where(n => n.Tenor > llp + 1e-9).ToList();
+        var beyond = liquid.Where(n => n.Maturity > llp + 1e-9).ToList();
         if (beyond.Count > 0)
-            build.Information("BEYOND_LAST_LIQUID", string.Create(CultureInfo.InvariantCulture, $"{currency}: the bonds of '{nominalId}' beyond the last liquid point ({llp:0.##}Y: {string.Join(", ", beyond.Select(n => n.Tenor.ToString("0.##", CultureInfo.InvariantCulture) + "Y"))}) are not used: the forward rates are extrapolated from the last liquid point."), Sheet, currency);
+            build.Information("BEYOND_LAST_LIQUID", string.Create(CultureInfo.InvariantCulture, $"{currency}: the bonds of '{nominalId}' beyond the last liquid point ({llp:0.##}Y: {string.Join(", ", beyond.Select(n => n.Maturity.ToString("0.##", CultureInfo.InvariantCulture) + "Y"))}) are not used: the forward rates are extrapolated from the last liquid point."), Sheet, currency);
         // Bonds beyond the LLP are removed before the bootstrap, so the extrapolation alone sets
         // the curve after the LLP.
-        liquid = liquid.Where(n => n.Tenor <= llp + 1e-9).ToList();
+        liquid = liquid.Where(n => n.Maturity <= llp + 1e-9).ToList();
         Guard.Require(liquid.Count > 0, "NO_BONDS", $"{currency}: no bond of '{nominalId}' is between 1 year and the last liquid point.", Sheet);
-        if (liquid[^1].Tenor < llp - 1e-9)
-            build.Warning("BONDS_SHORT", string.Create(CultureInfo.InvariantCulture, $"{currency}: the longest bond of '{nominalId}' ends at {liquid[^1].Tenor:0.##}Y, before the last liquid point ({llp:0.##}Y); its zero rate is held flat up to it."), Sheet, currency);
+        if (liquid[^1].Maturity < llp - 1e-9)
+            build.Warning("BONDS_SHORT", string.Create(CultureInfo.InvariantCulture, $"{currency}: the longest bond of '{nominalId}' ends at {liquid[^1].Maturity:0.##}Y, before the last liquid point ({llp:0.##}Y); its zero rate is held flat up to it."), Sheet, currency);
 
         // 3) Bootstrap the nominal curve: the overnight rate and the money market rates, then the liquid bonds (par bonds at their term).
-        instruments.AddRange(liquid.Select(n => Bond(n.Tenor, n.Rate, nominalType)));
+        instruments.AddRange(liquid.Select(n => Bond(n.Maturity, n.Value, nominalType)));
         // The money market instruments and the bonds are bootstrapped together in order of
         // maturity onto a single NACA curve.
         var worst = Bootstrap(curve, instruments, currency, "RiskFree", nominalId, build);
@@ -622,20 +622,20 @@ public static class SamRegulatoryCurveBuilder
             var realChecked1 = realChecked0.ToList();
             Guard.Require(realType != "Spread", "SPREAD_NOT_RATES", $"Market curve '{realId}' holds spreads; the CPI-linked government bond real yields are needed here.", "MarketCurves");
             CheckCurve(build, currency, realId, realQuotes, "CPI-linked government bond");
-            realLlp = spec.RealLastLiquidYears ?? realChecked1[^1].Tenor;
+            realLlp = spec.RealLastLiquidYears ?? realChecked1[^1].Maturity;
             Guard.Require(double.IsFinite(realLlp) && realLlp is > 0.0 and <= 100.0, "LAST_LIQUID", $"{currency}: RealLastLiquidYears must be above 0 and at most 100 years.", Sheet);
-            var realBeyond = realChecked1.Where(n => n.Tenor > realLlp + 1e-9).ToList();
+            var realBeyond = realChecked1.Where(n => n.Maturity > realLlp + 1e-9).ToList();
             if (realBeyond.Count > 0)
-                build.Information("BEYOND_LAST_LIQUID", string.Create(CultureInfo.InvariantCulture, $"{currency}: the bonds of '{realId}' beyond the real last liquid point ({realLlp:0.##}Y: {string.Join(", ", realBeyond.Select(n => n.Tenor.ToString("0.##", CultureInfo.InvariantCulture) + "Y"))}) are not used."), Sheet, currency);
-            realChecked1 = realChecked1.Where(n => n.Tenor <= realLlp + 1e-9).ToList();
+                build.Information("BEYOND_LAST_LIQUID", string.Create(CultureInfo.InvariantCulture, $"{currency}: the bonds of '{realId}' beyond the real last liquid point ({realLlp:0.##}Y: {string.Join(", ", realBeyond.Select(n => n.Maturity.ToString("0.##", CultureInfo.InvariantCulture) + "Y"))}) are not used."), Sheet, currency);
+            realChecked1 = realChecked1.Where(n => n.Maturity <= realLlp + 1e-9).ToList();
             Guard.Require(realChecked1.Count > 0, "NO_BONDS", $"{currency}: no bond of '{realId}' is within the real last liquid point.", Sheet);
-            if (realChecked1[^1].Tenor < realLlp - 1e-9)
-                build.Warning("BONDS_SHORT", string.Create(CultureInfo.InvariantCulture, $"{currency}: the longest bond of '{realId}' ends at {realChecked1[^1].Tenor:0.##}Y, before the real last liquid point ({realLlp:0.##}Y); its zero rate is held flat up to it."), Sheet, currency);
+            if (realChecked1[^1].Maturity < realLlp - 1e-9)
+                build.Warning("BONDS_SHORT", string.Create(CultureInfo.InvariantCulture, $"{currency}: the longest bond of '{realId}' ends at {realChecked1[^1].Maturity:0.##}Y, before the real last liquid point ({realLlp:0.##}Y); its zero rate is held flat up to it."), Sheet, currency);
 
             // the real curve: the CPI-linked bonds alone, continuously compounded (NACC)
             realCurve = new ZeroCurve(true);
             realCount = realChecked1.Count;
-            var realInstruments = realChecked1.Select(n => Bond(n.Tenor, n.Rate, realType)).ToList();
+            var realInstruments = realChecked1.Select(n => Bond(n.Maturity, n.Value, realType)).ToList();
             realError = Bootstrap(realCurve, realInstruments, currency, "Real", realId, build);
         }
 
@@ -742,7 +742,7 @@ public static class SamRegulatoryCurveBuilder
         RegulatoryCurveBuild build, string currency, string curveType, ZeroCurve curve, Func<double, double> lnDiscount,
         double llp, double convergence, double max, string text)
     {
-        foreach (var t in RegulatoryCurveMath.Grid(max, 1.0, includeExtended: true))
+        foreach (var t in RegulatoryCurveMath.Grid(max, 1.0, true))
         {
             // Inside the LLP the curve's native rate is read directly, and the other convention is
             // derived from it. Beyond the LLP every rate comes from the extrapolated ln discount.

@@ -42,18 +42,18 @@ public static partial class SgRbcRegulatoryCurveBuilder
     public const string RiskFreeOnly = "Only RiskFree is built: the SG RBC 2 engine applies the Table 4E interest rate adjustments to it at run time (each at most 200 bp), so the factor overrides of the SGRBC tab apply, and adds the illiquidity premium or matching adjustment of each liability itself (they are not part of the curve). A built currency's supplied AdverseUp and AdverseDown curves are set aside with its supplied RiskFree curve.";
 
     /// <summary>
-    /// The ultimate rate, convergence point and α headroom of a listed currency, from the
-    /// shared Appendix 3C catalogue (<see cref="SgRbcFactors.CurveParameters"/>).
+    /// The last liquid point, convergence period (years) and ultimate forward rate of a listed
+    /// currency, from the shared Appendix 3C catalogue (<see cref="SgRbcFactors.CurveParameters"/>).
     /// <c>null</c> for a currency MAS does not list.
     /// </summary>
-    public static (double ultimate, double convergencePointYears, double alphaHeadroom)? Parameters(
+    public static (double LastLiquidYears, double ConvergenceYears, double Ufr)? Parameters(
         string currency)
     {
-        (double ultimate, double convergencePointYears, double alphaHeadroom)? p = SgRbcFactors.CurveParameters(
+        (double, double, double)? p = SgRbcFactors.CurveParameters(
             HkRbcItemCatalog.NormalizeCurrency(currency));
         // Re-packs the catalogue tuple into this method's named shape; a currency the catalogue
         // does not list stays null.
-        return p is { } v ? (v.ultimate, v.convergencePointYears, v.alphaHeadroom) : null;
+        return p is { } v ? (v.Item1, v.Item2, v.Item3) : null;
     }
 
     /// <summary>The currencies MAS tables.</summary>

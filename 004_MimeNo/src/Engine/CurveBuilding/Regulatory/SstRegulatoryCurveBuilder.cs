@@ -193,7 +193,7 @@ public static class SstRegulatoryCurveBuilder
         // Order of precedence for every parameter here is the SST row, then FINMA's table, then a
         // fallback. The fallback for the last liquid point is the whole year of the last data
         // point, with 1e-9 absorbing rounding, so 29.9999999999 counts as 30.
-        var llp = spec.LastLiquidYears ?? parameters?.LastLiquidYears ?? Math.Floor(zeros[^1].Years + 1e-9);
+        var llp = spec.LastLiquidYears ?? parameters?.LastLiquidYears ?? Math.Floor(zeros[^1].Time + 1e-9);
         var adjustment = spec.CreditRiskAdjustmentBps ?? parameters?.CreditAdjustmentBps ?? 0.0;
         Guard.Require(double.IsFinite(adjustment) && Math.Abs(adjustment) <= 500.0,
             "CREDIT_ADJUSTMENT", $"{currency}: CreditRiskAdjustmentBps must be between −500 and 500.", Sheet);
@@ -217,9 +217,9 @@ public static class SstRegulatoryCurveBuilder
             $"{currency}: no input maturity up to the last liquid point ({llp:0}Y).", Sheet);
         // Maturities are sorted, so comparing the last one with the last data point is enough to
         // find any input beyond the data.
-        if (zeros[^1].Years < maturities[^1] - 1e-9)
+        if (zeros[^1].Time < maturities[^1] - 1e-9)
         {
-            build.Warning("DATA_SHORT", string.Create(CultureInfo.InvariantCulture, $"{currency}: market curve '{curve}' ends at {zeros[^1].Years:0.##}Y, before the input maturity {maturities[^1]:0}Y; its last zero rate is used flat up to it."),
+            build.Warning("DATA_SHORT", string.Create(CultureInfo.InvariantCulture, $"{currency}: market curve '{curve}' ends at {zeros[^1].Time:0.##}Y, before the input maturity {maturities[^1]:0}Y; its last zero rate is used flat up to it."),
                 "MarketCurves", currency);
         }
 
@@ -315,7 +315,7 @@ public static class SstRegulatoryCurveBuilder
             }));
         }
         build.Provenance.Add((currency, string.Create(CultureInfo.InvariantCulture,
-            $"market curve '{curve}' ({quotes.Count} quotes to {zeros[^1].Years:0.##}Y, {quoteType}){(parameters is null ? string.Empty : $", FINMA data: {parameters.Data}")}; " +
+            $"market curve '{curve}' ({quotes.Count} quotes to {zeros[^1].Time:0.##}Y, {quoteType}){(parameters is null ? string.Empty : $", FINMA data: {parameters.Data}")}; " +
             $"input maturities {string.Join(", ", zero.Select(t => t.ToString("0.##", CultureInfo.InvariantCulture)))}; credit risk adjustment {adjustment:0.##} bp; last liquid point {llp:0}Y; " +
             $"UFR {ufr:0.00%} continuous ({ufrSource}); α {alpha:0.##}; spot 10Y {fit.Spot(10):0.0000%}, {llp:0}Y {fit.Spot(llp):0.0000%}, 50Y {fit.Spot(50):0.0000%}")));
     }

@@ -88,8 +88,7 @@ public sealed class AlvirioCurveDataValidator
         try
         {
             CurrencyCurveResult curve = _curveFactory.Build(package, settings,
-                settings.CurveDataSetId, settings.Currency,
-                customStartForward: null, customLongTermForward: null);
+                settings.CurveDataSetId, settings.Currency);
 
             // Curve.Count is compared with MaxMaturityYears, so the built curve is expected to
             // hold one point per year of the horizon; any shorter or longer result is reported
@@ -105,10 +104,10 @@ public sealed class AlvirioCurveDataValidator
                     x => x.Currency.Equals(settings.Currency, StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault();
 
-            // The FSP and LLFR-against-DLT check applies only in Eiopa parameter mode, and only
+            // The FSP and LLFR-against-DLT check applies only in Override parameter mode, and only
             // when a parameter row exists for this currency and data set.
             if (parameters != null &&
-                settings.CurveParameterMode == CurveParameterMode.Eiopa)
+                settings.CurveParameterMode == CurveParameterMode.Override)
             {
                 SortedSet<double>? dlt = DltTenors.Parse(parameters.DltTenors);
 
@@ -220,8 +219,7 @@ public sealed class AlvirioCurveDataValidator
             {
                 try
                 {
-                    _curveFactory.Build(package, settings, settings.RcsCurveDataSetId, currency,
-                        customStartForward: null, customLongTermForward: null);
+                    _curveFactory.Build(package, settings, settings.RcsCurveDataSetId, currency);
                 }
                 catch (Exception ex)
                 {
@@ -252,7 +250,7 @@ public sealed class AlvirioCurveDataValidator
                     "Cashflows");
             }
 
-            if (settings.FiMarketValueMode == FiMarketValueMode.ObservedFiMv &&
+            if (settings.FiMarketValueMode == FiMarketValueMode.Observed &&
                 settings.ObservedFiMarketValue is null)
             {
                 Error("FI_MARKET_VALUE",

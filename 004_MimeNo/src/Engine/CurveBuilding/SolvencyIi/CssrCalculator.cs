@@ -15,14 +15,14 @@ public sealed class CssrCalculator
         // precision; e.g. ratio 0.65 × RCS 0.0123 × 10000 = 79.95 bp, which becomes 80 bp under
         // Microsoft rounding.
         var requestedCssr = settings.GeneralApplicationRatio * currencyRcs * 10000.0;
-        var cssrBps = settings.RoundingMode == AlvirioRoundingMode.Microsoft
+        var cssrBps = settings.RoundingMode == VaRoundingMode.IntegerBasisPoints
             ? Math.Round(requestedCssr, 0, MidpointRounding.AwayFromZero)
             : requestedCssr;
         var cssr = cssrBps / 10000.0;
 
         // Direct mode returns the configured ratio clamped to [0, 1] without touching cash flows,
         // and reports zero market values.
-        if (settings.CssrMode == AlvirioCssrMode.Direct)
+        if (settings.CssrMode == CssrMode.Direct)
             return new CssrResult(Math.Clamp(settings.DirectCssr, 0.0, 1.0), 0.0, 0.0, 0.0, 0.0, cssr, cssrBps);
 
         var shockedCurve = _curveFactory.BuildVaCurve(parameters, baseCurve, cssr, settings.MaxMaturityYears, "Notional CSSR curve");
@@ -43,7 +43,7 @@ public sealed class CssrCalculator
                 + CurveMath.ToContinuous(settings.AssetMarketSpreadBps / 10000.0);
             return x.Amount * Math.Exp(-year * rate);
         });
-        var assetMarketValue = settings.FiMarketValueMode == FiMarketValueMode.CashflowDiscounted
+        var assetMarketValue = settings.FiMarketValueMode == FiMarketValueMode.DerivedProxy
             ? market
             : settings.ObservedFiMarketValue
               ?? throw new InvalidOperationException("Observed FI market-value mode requires ObservedFiMarketValue.");

@@ -282,7 +282,7 @@ public static class EiopaRfrParameters
 /// <summary>Shared data-set-aware selection for approach-specific input rows.</summary>
 internal static class DataSelection
 {
-    public static T[] ByDataSet<T>(IEnumerable<T> rows, string dataSetId, Func<T, string> dataSet, Func<T, bool> predicate)
+    public static T[] ByDataSet<T>(this IEnumerable<T> rows, string dataSetId, Func<T, string> dataSet, Func<T, bool> predicate)
     {
         // The predicate is applied before the data set filter, so the fallback also considers only
         // matching rows.

@@ -147,6 +147,6 @@ public sealed class RfrCurveFactory
     internal static MarketCurvePoint[] SelectMarket(AlvirioCurveData package, string dataSetId, string currency, IEnumerable<MarketCurvePoint>? overrideRows)
         => DataSelection.ByDataSet(overrideRows ?? package.MarketCurves, dataSetId, x => x.DataSetId, x => x.Currency.Equals(currency, StringComparison.OrdinalIgnoreCase));
 
-    internal static LlfrMarketPoint[] SelectLlfrMarket(AlvirioCurveData package, string dataSetId, string currency, IEnumerable<LlfrMarketPoint>? overrideRows)
+    internal static LlfrMarketPoint[] SelectLlfrMarket(AlvirioCurveData package, string dataSetId, string currency, IEnumerable<LlfrMarketPoint>? overrideRows = null)
         => DataSelection.ByDataSet(overrideRows ?? package.LlfrMarketInputs, dataSetId, x => x.DataSetId, x => x.Currency.Equals(currency, StringComparison.OrdinalIgnoreCase));
 }

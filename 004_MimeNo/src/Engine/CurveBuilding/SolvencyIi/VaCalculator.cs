@@ -46,7 +46,7 @@ public sealed class VaCalculator
         }
 
         var requested = currencyAdjustment + macroAdjustment;
-        var bps = settings.RoundingMode == AlvirioRoundingMode.Microsoft
+        var bps = settings.RoundingMode == VaRoundingMode.IntegerBasisPoints
             ? Math.Round(requested * 10000.0, 0, MidpointRounding.AwayFromZero)
             : requested * 10000.0;
         // The computed adjustment is still reported when VA is switched off; only the applied
