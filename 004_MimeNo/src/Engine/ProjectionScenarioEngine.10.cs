@@ -347,22 +347,15 @@ public sealed partial class ProjectionScenarioEngine
     {
         // This is the same clamp as for ICS. A NaN scale becomes 1, and 7 becomes 5.
         double scale = double.IsFinite(belScale) ? Math.Clamp(belScale, 0, 5) : 1;
-        void FollowBestEstimate(IEnumerable<InsuranceRiskInputRow>? rows, string[] explicitComponents)
+        void FollowBestEstimate(Dictionary<string, double?>? items, string[] keys)
         {
-            if (rows == null) return;
-            foreach (var row in rows)
-            {
-                double original = RiskInputColumns.GetValue(row, RiskInputColumn.Original);
-                // An existing finite original is kept. A missing one is filled from the value,
-                // then the post-shock value, and otherwise NaN.
-                if (!double.IsFinite(original))
-                    RiskInputColumns.SetValue(row, RiskInputColumn.Original,
-                        double.IsFinite(row.Value)
-                            ? row.Value
-                            : RiskInputColumns.HasValue(row, RiskInputColumn.PostShock)
-                                ? RiskInputColumns.GetValue(row, RiskInputColumn.PostShock)
-                                : double.NaN);
-            }
+            if (items == null) return;
+            // Only keys present with a finite value are scaled; missing keys are not added.
+            foreach (var key in keys)
+                if (items.TryGetValue(key, out var value) && value is double v && double.IsFinite(v))
+                    items[key] = v * scale;
+            // The expected year-0 results describe the opening date only.
+            foreach (var key in CanadaItemsOpeningOnly) items.Remove(key);
         }
 
         if (projected.Licat != null) FollowBestEstimate(projected.Licat.Items, LicatItemsFollowingBestEstimate);
@@ -389,14 +382,19 @@ public sealed partial class ProjectionScenarioEngine
         // portfolio BEL scale as the fallback when there is no opening value to ratio against.
         double RowScale(IGrouping<string, ProjectedLiabilityCashflow> g)
         {
-            var first = g.First();
-            double year = ComputeValuationYear(source.ValuationDate, asOf);
-            // The opening value is our share after reinsurance, discounted from the source
-            // valuation date on the source curves.
-            double before = g.Sum(x => x.LocalCashflow * x.Fx * (1 - x.ReinsuranceShare)
-                * DiscountFactor(source.Regime, x.Currency, year, Math.Max(1d / 365.25, (x.PaymentDate - source.ValuationDate).TotalDays / 365.25), source.Curves));
-            double after = ProjectionBel.Value(first.ProjectionPool, first.CurrencyCode,
-                BuildBinding(first.LiabilityId as string, 1, 1, year), ActivePhases(source.Timing.BelMode), asOf);
+            var curves = new CurveSet(source.Curves);
+            // Our share after reinsurance of the flows paid after a date, discounted to it on the
+            // source curves.
+            double Value(DateTime from) => g.Where(x => x.PaymentDate > from).Sum(x =>
+            {
+                var years = Math.Max(1d / 365.25, (x.PaymentDate - from).TotalDays / 365.25);
+                return x.LocalCashflow * x.Fx * (1 - x.ReinsuranceShare)
+                    * DiscountFactor(curves.Rate(source.Regime, x.Currency, CurveType.RFR, CurveScenario.Base, years), years);
+            });
+            // The opening value is discounted from the source valuation date; the value at this
+            // date from this date.
+            double before = Value(source.ValuationDate);
+            double after = Value(asOf);
             // A zero or negative opening value falls back to the portfolio scale, which avoids
             // dividing by zero or flipping the sign.
             return before > 1e-9 ? after / before : scale;

@@ -378,6 +378,7 @@ public sealed partial class ProjectionScenarioEngine
         private readonly List<ProjectionCurveShockInput> _shocks;
         private readonly List<ProjectionYieldCurveInput> _directCurves;
         public DateTime ValuationDate => _run.ValuationDate.Date;
+        public Regime Regime => _run.Regime;
         /// <summary>
         /// Curve sets are cached per projection year, and concurrent access is expected.
         /// </summary>

@@ -77,7 +77,7 @@ public sealed partial class ProjectionScenarioEngine
         public void RecordAllowance(ProjectedAssetPosition position, double fraction, double marketValueLost, DateTime date)
         {
             // Linked assets have no book/market distinction.
-            if (position.ProjectionPool.IsPolicyholderLinked() || fraction <= 0) return;
+            if (ProjectionAssetPools.IsPolicyholderLinked(position.ProjectionPool) || fraction <= 0) return;
             var book = BookValue(position, date);
             _creditLosses += book is { } carrying
                 ? Math.Clamp(fraction, 0, 1) * carrying
@@ -92,7 +92,7 @@ public sealed partial class ProjectionScenarioEngine
         public void RecordDefault(ProjectionMarketScenarioEngine.DefaultEvent defaulted)
         {
             if (defaulted.Position is not ProjectedAssetPosition position) return;
-            if (position.ProjectionPool.IsPolicyholderLinked()) return;
+            if (ProjectionAssetPools.IsPolicyholderLinked(position.ProjectionPool)) return;
             var fraction = Math.Clamp(defaulted.DefaultedFraction, 0, 1);
             // The defaulted event carries the position after the default, so the remaining book
             // value is grossed up: with 20% defaulted and 800 remaining, the loss is 800 * 0.2 /
@@ -124,7 +124,7 @@ public sealed partial class ProjectionScenarioEngine
         }
 
         private static bool HasBookBasis(ProjectedAssetPosition position)
-            => position.IsFixedIncome && position.Cashflows.Count > 0 && !position.ProjectionPool.IsPolicyholderLinked();
+            => position.IsFixedIncome && position.Cashflows.Count > 0 && !ProjectionAssetPools.IsPolicyholderLinked(position.ProjectionPool);
 
         /// <summary>The contractual yield that reproduces the observed Schedule D value.</summary>
         private void EnsureBookYield(ProjectedAssetPosition position)

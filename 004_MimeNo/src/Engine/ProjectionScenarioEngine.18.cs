@@ -66,6 +66,94 @@ public sealed class ProjectionOpeningState
 
 public sealed partial class ProjectionScenarioEngine
 {
+    /// <summary>The run's projection scenario with this id (case and surrounding spaces ignored).</summary>
+    private static ProjectionScenarioInput FindScenario(RunModel run, string scenarioId)
+        => run.ProjectionScenarios.FirstOrDefault(x => x.ScenarioId.Equals((scenarioId ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase))
+           ?? throw new ArgumentException($"Projection scenario '{scenarioId}' is not in the run.", nameof(scenarioId));
+
+    /// <summary>
+    /// The opening state a scenario starts from: the base valuation of the run (its active scenario
+    /// set aside) with every switched-on regime, the other regimes' basis of that valuation, the
+    /// template asset positions with their contractual cash flows, the liability cash flows and
+    /// their Solvency II basis. Derivative and financing positions are built here when the
+    /// scenario includes them, otherwise on first use.
+    /// </summary>
+    private ProjectionOpeningState PrepareOpeningCore(RunModel run, ProjectionScenarioInput scenario, bool includeDerivatives, bool includeSft,
+        Action<ProjectionScenarioProgress>? progress, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var totalSteps = Math.Max(1, (int)Math.Ceiling(scenario.ProjectionYears * 12d / Math.Max(1, scenario.TimeStepMonths)));
+        ReportProgress(progress, scenario, 0, 0, totalSteps, "Valuing the opening balance sheet", 0, 0, "");
+        var baseRun = _valuationEngine.PrepareBaseValuationRun(run);
+        var package = _valuationEngine.Calculate(baseRun, (completed, total) =>
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (ShouldReportWorkProgress(completed, total))
+                ReportProgress(progress, scenario, 0, 0, totalSteps, "Valuing the opening balance sheet", completed, total, "assets");
+        });
+        var solvencyIi = SolvencyCalculationEngine.IsSolvencyIiEnabled(baseRun);
+        // The projection values its liabilities on the risk-free curve, so its opening package is
+        // the other regimes' basis; that basis carries the ICS and NAIC results the projection
+        // reads from it.
+        var basePackage = SolvencyCalculationEngine.OtherRegimesBasis(baseRun, package).Package;
+        if (!ReferenceEquals(basePackage, package))
+        {
+            basePackage = basePackage.ShallowCopy();
+            basePackage.InsuranceCapitalStandard = package.InsuranceCapitalStandard;
+            basePackage.NaicRiskBasedCapital = package.NaicRiskBasedCapital;
+        }
+        ReportProgress(progress, scenario, 0, 0, totalSteps, "Building projection positions", 0, 0, "");
+        var opening = new ProjectionOpeningState
+        {
+            SourceRun = run,
+            BaseRun = baseRun,
+            BasePackage = basePackage,
+            SolvencyIiBasePackage = solvencyIi ? package : null!,
+            TemplatePositions = BuildAssetPositions(baseRun, basePackage, scenario, totalSteps, progress!, cancellationToken),
+            LiabilityCashflows = BuildLiabilityCashflows(baseRun, scenario, totalSteps, progress, cancellationToken),
+            LiabilityBasis = BuildProjectedLiabilityBasis(baseRun, solvencyIi ? baseRun : null!, solvencyIi ? package : null!, cancellationToken),
+        };
+        if (includeDerivatives) EnsureDerivativePositions(opening, scenario, totalSteps, progress, cancellationToken);
+        if (includeSft) EnsureSftPositions(opening, scenario, totalSteps, progress, cancellationToken);
+        return opening;
+    }
+
+    /// <summary>The opening derivative positions, built once and shared by the scenarios (they are only read).</summary>
+    private List<ProjectedDerivativePosition> EnsureDerivativePositions(ProjectionOpeningState opening, ProjectionScenarioInput scenario, int totalSteps,
+        Action<ProjectionScenarioProgress>? progress, CancellationToken cancellationToken)
+        => opening.DerivativePositions ??= BuildDerivativePositions(opening.BaseRun, scenario, totalSteps, progress, cancellationToken);
+
+    /// <summary>The opening securities financing positions, built once and shared by the scenarios.</summary>
+    private List<ProjectedSftPosition> EnsureSftPositions(ProjectionOpeningState opening, ProjectionScenarioInput scenario, int totalSteps,
+        Action<ProjectionScenarioProgress>? progress, CancellationToken cancellationToken)
+        => opening.SftPositions ??= BuildSftPositions(opening.BaseRun, scenario, totalSteps, progress, cancellationToken);
+
+    /// <summary>The template the projected regulatory runs are copied from, made once from the base run.</summary>
+    private static ProjectedRunTemplate EnsureRegulatoryTemplate(ProjectionOpeningState opening)
+        => opening.RegulatoryTemplate ??= new ProjectedRunTemplate(opening.BaseRun);
+
+    /// <summary>
+    /// The statutory value of a liability: its remaining cash flows discounted on the opening
+    /// curve, so it runs off with the cash flows and does not move with market rates.
+    /// </summary>
+    private static double StatutoryLiabilityPv(ProjectionCurveSurface surface, IEnumerable<ProjectedLiabilityCashflow> cashflows, DateTime asOf)
+        => LiabilityPv(surface, cashflows, asOf, curveProjectionYear: 0);
+
+    /// <summary>
+    /// Notes the Solvency II inputs supplied as amounts that the projection holds at their opening
+    /// values at later dates: the operational-risk volumes and the loss-absorbing capacity inputs.
+    /// </summary>
+    private static void AddFrozenComponentNotes(ProjectionScenarioPackage package, RunModel run, RegulatoryOverlays overlays)
+    {
+        if (!overlays.SolvencyIi) return;
+        var volumes = OperationalRiskScalars.Where(name => SolvencyIiCapitalRules.OptionalScalar(run, name) is not null).ToList();
+        if (volumes.Count > 0)
+            package.Notes.Add("The supplied operational-risk volumes (" + string.Join(", ", volumes) + ") are held at their opening amounts at later dates.");
+        var absorbing = LossAbsorbingScalars.Where(name => SolvencyIiCapitalRules.OptionalScalar(run, name) is not null).ToList();
+        if (absorbing.Count > 0)
+            package.Notes.Add("The supplied loss-absorbing capacity inputs (" + string.Join(", ", absorbing) + ") are held at their opening amounts at later dates.");
+    }
+
     /// <summary>Builds the interest-rate stress response of every explicit-cashflow liability from its Base, InterestUp and InterestDown cashflows. Liabilities whose stressed flows have no base flow at the same time are added to <paramref name="unmatched"/>.</summary>
     private static IEnumerable<(string Id, LiabilityStressResponse Response)> ExplicitLiabilityStressResponses(RunModel run, List<string> unmatched)
     {

@@ -23,7 +23,7 @@ public sealed partial class ProjectionScenarioEngine
 
         var derivedGroups = positions
             .GroupBy(x => (x.ProjectionPool, x.AssetClass, x.Currency), ProjectionPoolAssetClassCurrencyComparer.Instance)
-            .Select(g => new { g.Key.ProjectionPool, g.Key.AssetClass, g.Key.Currency, Value = g.Sum(x => Math.Max(0.0, x.InitialValueHint)), Positions = g.ToList() })
+            .Select(g => new { ProjectionPool = g.Key.Item1, g.Key.AssetClass, g.Key.Currency, Value = g.Sum(x => Math.Max(0.0, x.InitialValueHint)), Positions = g.ToList() })
             .ToList();
         // Only pools in the shareholder BRATEDOR feed the denominator. For example, BRATEDOR groups worth 60
         // and 40 get derived weights 0.6 and 0.4, and groups outside the BRATEDOR get 0.

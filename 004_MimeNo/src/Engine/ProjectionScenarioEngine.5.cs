@@ -141,7 +141,7 @@ public sealed partial class ProjectionScenarioEngine
     {
         // The currency set unions base risk-free curve currencies for the run regime with every
         // asset and liability currency. It is sorted so rows come out in a stable order.
-        var currencies = run.Curves.Where(x => x.Regime == run.Regime && x.CurveType == CurveType.Risk_Free && x.Scenario == CurveScenario.Base).Select(x => x.Currency).Concat(run.Assets.Select(x => x.Currency)).Concat(run.Liabilities.Select(x => x.Currency)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x).ToList();
+        var currencies = run.Curves.Where(x => x.Regime == run.Regime && x.CurveType == CurveType.RFR && x.Scenario == CurveScenario.Base).Select(x => x.Currency).Concat(run.Assets.Select(x => x.Currency)).Concat(run.Liabilities.Select(x => x.Currency)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x).ToList();
         foreach (var asOf in dates)
         {
             var t = ProjectionYear(run.ValuationDate, asOf);

@@ -533,6 +533,14 @@ public sealed partial class ProjectionScenarioEngine
     }
 
     /// <summary>
+    /// The scenario's move of the risk-free rate at a projection year and tenor: the projected
+    /// rate less the base curve rolled forward to that year (the curve shock, or the direct
+    /// curve's difference from the base path).
+    /// </summary>
+    private static double CurveDeviation(ProjectionCurveSurface surface, string currency, double projectionYear, double tenorYears)
+        => surface.ProjectedRfr(currency, projectionYear, tenorYears, out _) - surface.RolledBaseRfr(currency, projectionYear, tenorYears);
+
+    /// <summary>
     /// Constituent-weighted repricing factor for a rate move from
     /// <paramref name="fromYear"/> to <paramref name="toYear"/> on the
     /// projection curve surface: a rate rise lowers the factor below one.

@@ -119,17 +119,8 @@ public sealed partial class ProjectionScenarioEngine
     {
         var projectionYear = ProjectionYear(surface.ValuationDate, asOf);
         var curve = asset.FloatingProjectionCurve;
-        // Missing reset time and time fraction default to zero. An explicit margin takes priority
-        // over the interest spread.
         var rows = position.Cashflows
             .Where(item => item.PaymentDate > asOf)
-            .Select(item => (
-                item.PaymentDate,
-                item.ResetTime ?? 0.0,
-                item.TimeFraction ?? 0.0,
-                item.LocalInterestFixing,
-                item.LocalMargin ?? item.LocalInterestSpread,
-                item.Notional))
             .ToList();
         // With no future cashflows there is nothing to re-fix, and the asset keeps the durations
         // set by the caller.
@@ -167,8 +158,11 @@ public sealed partial class ProjectionScenarioEngine
 
         const double bumpBp = 25.0;
         const double bump = bumpBp / 10000.0;
+        // Each re-fixed cash flow is discounted on the same bumped projection curve.
         double ValueAt(double bp) => rows.Sum(row =>
-            ProjectedFloatingMarketValue(
+        {
+            var years = Math.Max(1.0 / 365.25, ProjectionYear(surface.ValuationDate, row.PaymentDate) - projectionYear);
+            return ProjectedFloatingMarketValue(
                 row,
                 CurveScenario.Base,
                 bp / 10000.0,
@@ -177,7 +171,9 @@ public sealed partial class ProjectionScenarioEngine
                 curves,
                 curve,
                 projectionYear,
-                share));
+                share) * FloatingRateProjection.DiscountFactor(
+                    FloatingRateProjection.ProjectionZeroRate(curves, surface.Regime, position.Currency, CurveScenario.Base, years, curve, _ => bp / 10000.0), years);
+        });
         var baseValue = ValueAt(0.0);
         // A near-zero base value would make the duration ratio blow up, so the overrides set by
         // the caller are left untouched in that case.
@@ -194,6 +190,36 @@ public sealed partial class ProjectionScenarioEngine
         asset.SpreadDurationOverride = asset.ModifiedDurationOverride;
         asset.EffectiveDurationOverride = spreadDuration;
         asset.IsFloating = true;
+    }
+
+    /// <summary>
+    /// A remaining cash flow of a floating position, for the slice share: a floating coupon is
+    /// re-fixed on the projection curve of the date under the interest scenario and a parallel
+    /// shift (the opening principal × accrual × (forward over the accrual period + margin)); the
+    /// fixed part, such as a principal repayment, is kept.
+    /// </summary>
+    private static double ProjectedFloatingMarketValue(
+        ProjectedAssetCashflow row,
+        CurveScenario scenario,
+        double shift,
+        ProjectedAssetPosition position,
+        ProjectionCurveSurface surface,
+        CurveSet curves,
+        string curve,
+        double projectionYear,
+        double share)
+    {
+        var amount = row.FixedLocalCashflow;
+        if (row.IsFloatingCoupon && Math.Abs(row.OpeningPrincipal) > 1e-12)
+        {
+            var paymentYears = Math.Max(1.0 / 365.25, ProjectionYear(surface.ValuationDate, row.PaymentDate) - projectionYear);
+            var resetYears = Math.Max(0.0, paymentYears - Math.Max(1.0 / 365.25, row.AccrualYears));
+            var forward = FloatingRateProjection.ForwardRate(
+                t => FloatingRateProjection.ProjectionZeroRate(curves, surface.Regime, position.Currency, scenario, t, curve, _ => shift),
+                resetYears, paymentYears);
+            amount += row.OpeningPrincipal * row.AccrualYears * (forward + row.FloatingMargin);
+        }
+        return position.Scale * share * amount;
     }
 
     private static RunModel BuildProjectedSolvencyIiRun(
@@ -247,7 +273,7 @@ public sealed partial class ProjectionScenarioEngine
         AlvirioInterestShockGenerator.Apply(projected);
         // The curve set is built lazily and is only evaluated when a floating fixed-income slice
         // needs shocked re-fixing.
-        var projectedCurves = new Lazy<CurveSet>(() => ProjectCurveSet(surface, ProjectionYear(sourceRun.ValuationDate, asOf)));
+        var projectedCurves = new Lazy<CurveSet>(() => new CurveSet(projected.Curves));
         if (overlays.SolvencyIi &&
             double.IsFinite(dynamicVaSpreadShockBp) &&
             Math.Abs(dynamicVaSpreadShockBp) > 1e-12)
@@ -318,7 +344,7 @@ public sealed partial class ProjectionScenarioEngine
             if (1.0 - downgradeShare > 1e-10)
                 AddProjectedSolvencyIiAssetSlice(
                     projected,
-                    ProjectionScenarioInputs.Copy(sourceAsset),
+                    template.Copy(sourceAsset),
                     position,
                     surface,
                     asOf,
@@ -331,7 +357,7 @@ public sealed partial class ProjectionScenarioEngine
             if (downgradeShare > 1e-10)
                 AddProjectedSolvencyIiAssetSlice(
                     projected,
-                    ProjectionScenarioInputs.Copy(sourceAsset),
+                    template.Copy(sourceAsset),
                     position,
                     surface,
                     asOf,
@@ -495,8 +521,7 @@ public sealed partial class ProjectionScenarioEngine
             ? new List<SecuritiesFinancingTransactionInput>()
             : sourceRun.SecuritiesFinancingTransactions
                 .Where(item =>
-                    ProjectionYear(sourceRun.ValuationDate, item.MaturityDate != default ?
-                        item.MaturityDate : sourceRun.ValuationDate.AddYears(1)) > 0.0)
+                    ProjectionYear(sourceRun.ValuationDate, item.MaturityDate ?? sourceRun.ValuationDate.AddYears(1)) > 0.0)
                 .Select(item => template.Copy(item))
                 .ToList();
 

@@ -37,7 +37,7 @@ public sealed partial class ProjectionScenarioEngine
         // responses and uncaptured are empty.
         if (alvirioBaseRun == null || alvirioPackage == null) return new(responses, openingProjections, uncaptured);
 
-        foreach (var (liabilityId, response) in ExplicitScheduleStressResponses(alvirioBaseRun, uncaptured))
+        foreach (var (liabilityId, response) in ExplicitLiabilityStressResponses(alvirioBaseRun, uncaptured))
             responses[liabilityId] = response;
 
         var sourcesById = alvirioPackage.Liabilities
@@ -167,7 +167,7 @@ public sealed partial class ProjectionScenarioEngine
                     LiabilityProductModel.Kind.IndexedAnnuity => current.GuaranteedBenefitPerPolicy *
                         LiabilityProductModel.IndexationOf(sourceRun, source, CurveScenario.Base, year + 1)
                             .Factor(year),
-                    LiabilityProductModel.Kind.FixedAnnuity or LiabilityProductModel.Kind.Participating =>
+                    LiabilityProductModel.Kind.Participating =>
                         current.GuaranteedBenefitPerPolicy,
                     _ => current.GuaranteedBenefitPerPolicy * Math.Pow(1 + source.AnnualEscalation, year),
                 };

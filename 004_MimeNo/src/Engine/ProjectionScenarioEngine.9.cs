@@ -122,7 +122,7 @@ namespace MimeNo.Engine
                         // An existing fixing on an already-started period is never overwritten; a
                         // missing one is the opening-curve forward from the opening date to the
                         // period end.
-                        leg.CurrentFixing = FloatingRateProjection.MarketSwapForward(template.OpeningCurves, sourceRun.Regime, leg.Currency, CurveScenario.Base, 0.0, CouponSchedule.YearsBetween(start, periodEnd));
+                        leg.CurrentFixing = FloatingRateProjection.MarketSwapForward(template.OpeningCurves, sourceRun.Regime, leg.Currency, CurveScenario.Base, 0.0, CouponSchedule.YearsBetween(start, periodEnd), null);
                     }
                     continue;
                 }

@@ -45,6 +45,34 @@ public sealed partial class ProjectionScenarioEngine
         return new NewBusinessStep(nominal, grossWritten, payment, id);
     }
 
+    /// <summary>
+    /// The projection time in years between two dates: whole months over 12 when the end lies a
+    /// whole number of months after the start (2024-01-31 to 2024-04-30 gives 0.25), otherwise
+    /// actual days over 365.25; negative when the end is earlier.
+    /// </summary>
+    internal static double ProjectionYear(DateTime start, DateTime end)
+    {
+        start = start.Date; end = end.Date;
+        if (end == start) return 0;
+        if (end < start) return -ProjectionYear(end, start);
+        int months = (end.Year - start.Year) * 12 + end.Month - start.Month;
+        if (start.AddMonths(months).Date == end) return months / 12d;
+        return (end - start).TotalDays / 365.25;
+    }
+
+    /// <summary>The date a number of 365.25-day years after a date, to the nearest day.</summary>
+    internal static DateTime DateFromYearFraction(DateTime start, double years)
+        => start.Date.AddDays(Math.Round(years * 365.25));
+
+    /// <summary>Annual compounding: 1 / (1 + rate)^years.</summary>
+    internal static double DiscountFactor(double rate, double years) => Math.Pow(1d + rate, -years);
+
+    /// <summary>A date as the inputs write it, yyyy-MM-dd.</summary>
+    private static string DateText(DateTime date) => date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+    /// <summary>The ICS Life insurance risk module, whose stresses run on the Life scenario and component inputs.</summary>
+    private static bool IsStochasticLifeModule(IcsModuleResult module) => Ics.IcsModuleKeys.Is(module.Key, Ics.IcsModuleKeys.Life);
+
     private static void ReportProgress(Action<ProjectionScenarioProgress>? progress, ProjectionScenarioInput scenario, double projectionYear, int step, int totalSteps, string stage, int workCompleted = 0, int workTotal = 0, string workUnit = "")
     {
         progress?.Invoke(new ProjectionScenarioProgress

@@ -271,23 +271,22 @@ public sealed partial class ProjectionScenarioEngine
 
     private static int RepresentativeCqs(List<ProjectedAssetPosition> positions)
     {
-        var totalAbsAmount = positions.Sum(x => Math.Abs(x.AmountSurface));
-        var classified = positions.Where(x => x.AmountSurface > 0.0).ToList();
-        var classifiedAmount = classified.Sum(x => x.AmountSurface);
+        var totalAbsAmount = positions.Sum(x => Math.Abs(x.InitialValueHint));
+        var classified = positions.Where(x => x.InitialValueHint > 0.0 && x.Cqs is >= 0 and <= 6).ToList();
+        var classifiedAmount = classified.Sum(x => x.InitialValueHint);
         if (totalAbsAmount > 1e-12)
         {
             // Fall back to step 9 when less than half of the pool is classified.
             if (classifiedAmount < 0.5 * totalAbsAmount || classifiedAmount <= 1e-12) return 9;
-            // Average credit quality step weighted by positive surface amounts, rounded half away
-            // from zero. Example: 60 at step 2 and 40 at step 3 gives 2.4, reported as 2. A
-            // missing step counts as zero.
-            return (int)Math.Round(classified.Sum(x => x.AmountSurface * (x.CreditQualityStep ?? 0)) / classifiedAmount, MidpointRounding.AwayFromZero);
+            // Average credit quality step weighted by positive opening values, rounded half away
+            // from zero. Example: 60 at step 2 and 40 at step 3 gives 2.4, reported as 2.
+            return (int)Math.Round(classified.Sum(x => x.InitialValueHint * x.Cqs) / classifiedAmount, MidpointRounding.AwayFromZero);
         }
-        // With no surface amounts at all, the rule falls back to counting positions: at least half
+        // With no opening values at all, the rule falls back to counting positions: at least half
         // must have a positive amount, otherwise step 9.
         if (positions.Count == 0) return 9;
         if (classified.Count * 2 < positions.Count || classified.Count == 0) return 9;
-        return (int)Math.Round(classified.Average(x => x.CreditQualityStep ?? 0), MidpointRounding.AwayFromZero);
+        return (int)Math.Round(classified.Average(x => x.Cqs), MidpointRounding.AwayFromZero);
     }
 
     private static int WeightedInt(List<ProjectedAssetPosition> positions, Func<ProjectedAssetPosition, int> selector)
