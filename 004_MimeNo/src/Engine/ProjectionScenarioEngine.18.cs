@@ -95,7 +95,7 @@ public sealed partial class ProjectionScenarioEngine
         // The projection values its liabilities on the risk-free curve, so its opening package is
         // the other regimes' basis; that basis carries the ICS and NAIC results the projection
         // reads from it.
-        var basePackage = SolvencyCalculationEngine.OtherRegimesBasis(baseRun, package).Package;
+        var basePackage = SolvencyCalculationEngine.OtherRegimesBasis(baseRun, package).Shared;
         if (!ReferenceEquals(basePackage, package))
         {
             basePackage = basePackage.ShallowCopy();

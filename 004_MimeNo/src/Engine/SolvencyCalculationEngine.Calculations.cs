@@ -696,88 +696,88 @@ public sealed partial class SolvencyCalculationEngine
         // run without Solvency II, its best estimates rebuilt without the Solvency II matching and
         // volatility adjustments), the basis the public Calculate<Regime> methods use. It is built
         // once, on the first regime that needs it.
-        var shared = new Lazy<(RunModel Run, CalculationPackage Package)>(() =>
+        var shared = new Lazy<(RunModel Run, CalculationPackage Shared)>(() =>
             OtherRegimesBasis(run, package, projectionOptimized));
         if (IsInsuranceCapitalStandardEnabled(run))
         {
             CalculateRegime(package, "ICS", containRegimeFailures,
                 () => package.InsuranceCapitalStandard = _ics.Calculate(
-                    shared.Value.Run, shared.Value.Package));
+                    shared.Value.Run, shared.Value.Shared));
         }
         if (IsJapanEsrEnabled(run))
         {
             CalculateRegime(package, "Japan ESR", containRegimeFailures,
                 () => package.JapanEsr = _ics.Calculate(
-                    shared.Value.Run, shared.Value.Package, IcsBasis.JapanEsr));
+                    shared.Value.Run, shared.Value.Shared, IcsBasis.JapanEsr));
         }
         if (IsKoreaKicsEnabled(run))
         {
             CalculateRegime(package, "Korea K-ICS", containRegimeFailures,
                 () => package.KoreaKics = _ics.Calculate(
-                    shared.Value.Run, shared.Value.Package, IcsBasis.KoreaKics));
+                    shared.Value.Run, shared.Value.Shared, IcsBasis.KoreaKics));
         }
         if (IsTaiwanIcsEnabled(run))
         {
             CalculateRegime(package, "Taiwan TW-ICS", containRegimeFailures,
                 () => package.TaiwanIcs = _ics.Calculate(
-                    shared.Value.Run, shared.Value.Package, IcsBasis.TaiwanIcs));
+                    shared.Value.Run, shared.Value.Shared, IcsBasis.TaiwanIcs));
         }
         if (IsBermudaBscrEnabled(run))
         {
             CalculateRegime(package, "Bermuda", containRegimeFailures,
-                () => package.BermudaBscr = _bermuda.Calculate(shared.Value.Run, shared.Value.Package));
+                () => package.BermudaBscr = _bermuda.Calculate(shared.Value.Run, shared.Value.Shared));
         }
         if (IsNaicRbcEnabled(run))
         {
             CalculateRegime(package, "NAIC", containRegimeFailures,
-                () => package.NaicRiskBasedCapital = _naic.Calculate(shared.Value.Run, shared.Value.Package));
+                () => package.NaicRiskBasedCapital = _naic.Calculate(shared.Value.Run, shared.Value.Shared));
         }
         if (IsLicatEnabled(run))
         {
             CalculateRegime(package, "LICAT", containRegimeFailures,
-                () => package.Licat = _licat.Calculate(shared.Value.Run, shared.Value.Package));
+                () => package.Licat = _licat.Calculate(shared.Value.Run, shared.Value.Shared));
         }
         if (IsMctEnabled(run))
         {
             CalculateRegime(package, "MCT", containRegimeFailures,
-                () => package.Mct = _mct.Calculate(shared.Value.Run, shared.Value.Package));
+                () => package.Mct = _mct.Calculate(shared.Value.Run, shared.Value.Shared));
         }
         if (IsCrossEnabled(run))
         {
             CalculateRegime(package, "CROSS", containRegimeFailures,
-                () => package.Cross = _cross.Calculate(shared.Value.Run, shared.Value.Package));
+                () => package.Cross = _cross.Calculate(shared.Value.Run, shared.Value.Shared));
         }
         if (IsLagicEnabled(run))
         {
             CalculateRegime(package, "LAGIC", containRegimeFailures,
-                () => package.Lagic = _lagic.Calculate(shared.Value.Run, shared.Value.Package));
+                () => package.Lagic = _lagic.Calculate(shared.Value.Run, shared.Value.Shared));
         }
         if (IsHkRbcEnabled(run))
         {
             CalculateRegime(package, "HKRBC", containRegimeFailures,
-                () => package.HkRbc = _hkRbc.Calculate(shared.Value.Run, shared.Value.Package));
+                () => package.HkRbc = _hkRbc.Calculate(shared.Value.Run, shared.Value.Shared));
         }
         if (IsSgRbcEnabled(run))
         {
             CalculateRegime(package, "SGRBC", containRegimeFailures,
-                () => package.SgRbc = _sgRbc.Calculate(shared.Value.Run, shared.Value.Package));
+                () => package.SgRbc = _sgRbc.Calculate(shared.Value.Run, shared.Value.Shared));
         }
         if (IsSstEnabled(run))
         {
             CalculateRegime(package, "SST", containRegimeFailures,
                 () => package.Sst = CalculateSstCached(
-                    shared.Value.Run, shared.Value.Package, SstSimulations(run, projectionOptimized), projectionOptimized));
+                    shared.Value.Run, shared.Value.Shared, SstSimulations(run, projectionOptimized), projectionOptimized));
         }
         if (IsSamEnabled(run))
         {
             CalculateRegime(package, "SAM", containRegimeFailures,
                 () => package.Sam = _sam.Calculate(
-                    shared.Value.Run, shared.Value.Package));
+                    shared.Value.Run, shared.Value.Shared));
         }
         if (IsSandPEnabled(run))
         {
             CalculateRegime(package, "S&P", containRegimeFailures,
-                () => package.SandP = _sandP.Calculate(shared.Value.Run, shared.Value.Package,
+                () => package.SandP = _sandP.Calculate(shared.Value.Run, shared.Value.Shared,
                     domicile => DomicileRegulatoryRatio(run, package, domicile)));
         }
         return package;

@@ -6,7 +6,7 @@ public sealed partial class SolvencyCalculationEngine
 {
     // Additive Other Regimes basis: rebuild only the liability results and the summary totals that
     // depend on them. Existing Solvency outputs remain the package truth.
-    internal static (RunModel View, CalculationPackage Package) OtherRegimesBasis(
+    internal static (RunModel Run, CalculationPackage Shared) OtherRegimesBasis(
         RunModel run,
         CalculationPackage package,
         bool projectionOptimized = false)
