@@ -107,7 +107,7 @@ internal sealed partial class SstCalculation
             }
         }
 
-        double basel = TailMean(k => table["credit.Basel.Rest"][k], tail);
+        double basel = TailMean(k => table["credit.Basel.Rest", k], tail);
         double other = _basel.Where(x => !x.Mortgage).Sum(x => x.Exposure * x.RiskWeight);
         double riskFactor = _model.Num("param_creditRiskFactor");
         foreach (var position in _basel)
@@ -167,11 +167,11 @@ internal sealed partial class SstCalculation
         var lifeFactorTail = LifeFactorNames.ToDictionary(
             f => f,
             f => table.Columns.ContainsKey("life." + f)
-                ? -TailMean(k => table["life." + f][k], tail)
+                ? -TailMean(k => table["life." + f, k], tail)
                 : 0d, StringComparer.Ordinal);
         foreach (var f in _out.LifeFactors) f.TailContribution = Rep(lifeFactorTail[f.Factor]);
 
-        double nonlife = -TailMean(k => table["nonlife.all"][k], tail);
+        double nonlife = -TailMean(k => table["nonlife.all", k], tail);
         AllocateNonLife(tail);
         foreach (var l in _out.Liabilities)
         {
@@ -229,16 +229,16 @@ internal sealed partial class SstCalculation
 
         var components = new Dictionary<string, double>(StringComparer.Ordinal)
         {
-            ["market.all"] = -TailMean(k => table["market.all"][k], tail),
-            ["credit.all"] = -TailMean(k => table["credit.all"][k], tail),
-            ["life.all"] = -TailMean(k => table["life.all"][k], tail),
+            ["market.all"] = -TailMean(k => table["market.all", k], tail),
+            ["credit.all"] = -TailMean(k => table["credit.all", k], tail),
+            ["life.all"] = -TailMean(k => table["life.all", k], tail),
             ["nonlife.all"] = nonlife,
-            ["health.all"] = -TailMean(k => table["health.all"][k], tail),
-            ["deltaRBC"] = -TailMean(k => table["deltaRBC"][k], tail),
-            ["insurance.all"] = -TailMean(k => table["insurance.all"][k], tail),
-            ["credit.Basel.Hypothek"] = -TailMean(k => table["credit.Basel.Hypothek"][k], tail),
-            ["credit.Basel.Rest"] = -TailMean(k => table["credit.Basel.Rest"][k], tail),
-            ["credit.Merton.all"] = -TailMean(k => table["credit.Merton.all"][k], tail),
+            ["health.all"] = -TailMean(k => table["health.all", k], tail),
+            ["deltaRBC"] = -TailMean(k => table["deltaRBC", k], tail),
+            ["insurance.all"] = -TailMean(k => table["insurance.all", k], tail),
+            ["credit.Basel.Hypothek"] = -TailMean(k => table["credit.Basel.Hypothek", k], tail),
+            ["credit.Basel.Rest"] = -TailMean(k => table["credit.Basel.Rest", k], tail),
+            ["credit.Merton.all"] = -TailMean(k => table["credit.Merton.all", k], tail),
             ["market.participation"] = -TailMean(k => participation[index[k]], tail)
         };
         foreach (string f in LifeFactorNames) components["life." + f] = lifeFactorTail[f];
@@ -254,7 +254,7 @@ internal sealed partial class SstCalculation
         if (Math.Abs(markedResidual) > 1e-6 * Math.Max(1, Math.Abs(components["market.all"])))
             Issue("Information", "Contributions", string.Empty, $"{Rep(markedResidual):N0} of the market tail contribution is not attributed to a position (rounding of the shares).");
 
-        double scenarioTail = table.Columns.ContainsKey("scenario.all") ? -TailMean(k => table["scenario.all"][k], tail) : 0;
+        double scenarioTail = table.Columns.ContainsKey("scenario.all") ? -TailMean(k => table["scenario.all", k], tail) : 0;
         Attribute("Items", "Holdings", Mio(_out.Assets.Sum(x => x.TailContributionTarget)), "Market and credit risk of the Assets rows (their SST_ treatment).");
         Attribute("Items", "Derivatives and financing trades", Mio(_out.Trades.Sum(x => x.TailContributionTarget)), "Market and counterparty risk of the trades.");
         Attribute("Items", "Liabilities", Mio(_out.Liabilities.Sum(x => x.TailContributionTarget)), "Market risk of the insurance cash flows and other liabilities, the life and non-life risk of the blocks and the reinsurance credit risk.");
@@ -284,7 +284,7 @@ internal sealed partial class SstCalculation
             .OrderByDescending(x => x.TailContributionDefault + x.TailContributionMigration)
             .Select((x, i) => { x.Order = i + 1; return x; }));
 
-        double FieldValue(string field) => table.Columns.ContainsKey(field) ? -TailMean(k => table[field][k], tail) : 0;
+        double FieldValue(string field) => table.Columns.ContainsKey(field) ? -TailMean(k => table[field, k], tail) : 0;
 
         void Attribute(string group, string item, double amount, string description) =>
             _out.Attribution.Add(new SstAttributionResult { Group = group, Source = item, Amount = amount, Note = description });
@@ -347,7 +347,7 @@ internal sealed partial class SstCalculation
         if (_nonLife is null || _result is null) return;
         var table = _result.Table;
         int n = table.Count;
-        double nonLife = -LineTailMean(k => table["nonlife.all"][k]);
+        double nonLife = -LineTailMean(k => table["nonlife.all", k]);
         var lineTails = new Dictionary<string, double>(StringComparer.Ordinal);
         double remaining = nonLife;
         if (_nonLifeSimulation is { } nonLifeSimulation && _result.RowMaps.TryGetValue("nonlife", out var map))
