@@ -16,6 +16,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     {
         var group = section.Groups.FirstOrDefault(g => g.Title == "Spread risk");
         if (group is null) return;
+        // An input step of the spread group by the end of its label.
+        ExplanationStep? Step(string suffix) => group.Steps.FirstOrDefault(s => s.Label.EndsWith(suffix, StringComparison.Ordinal) && s.IsInput);
         var cqsStep = Step(": table row credit quality step");
         var durFrom = Step(": duration band from");
         var durTo = Step(": duration band to");
@@ -27,8 +29,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var regulatoryDuration = group.Steps.FirstOrDefault(s => s.Label == "Regulatory duration" && !s.IsInput);
         var itemCqs = section.Find("alvirio.item.cqs");
         var showCqsStep = section.Find("alvirio.sp.cqs");
-        if (itemCqs is not null && itemCqs.Format == ExplanationFormat.Code
-            && showCqsStep is not null && showCqsStep.Format == ExplanationFormat.Code
+        if (itemCqs is not null && itemCqs.Format == ExplanationFormat.Text
+            && showCqsStep is not null && showCqsStep.Format == ExplanationFormat.Text
             && showCqsStep.Text == itemCqs.Text)
         {
             plan.Formulas[showCqsStep.Key] = x => x.Step(itemCqs.Key);
@@ -42,7 +44,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // The applied row is recovered by matching every parameter of the step values exactly, so
         // the table is only placed when the run's row can be identified without ambiguity.
         var selected = Run.SpreadParameters.FirstOrDefault(p => p.Cqs == cqs && p.DurationFrom == from && p.DurationTo == to
-            && p.Factor == a && p.FactorPerDuration == b && p.DurationAnchor == an && p.MaxFactor == cp);
+            && p.A == a && p.B == b && p.Anchor == an && p.Cap == cp);
         if (selected is null) return;
         var entries = Run.SpreadParameters.Where(p => p.Treatment == selected.Treatment && p.Regime == selected.Regime).ToList();
         var steps = entries.Select(p => p.Cqs).Distinct().OrderBy(x => x).ToList();
@@ -55,7 +57,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             && string.Equals(section.Find("alvirio.sp.treatment")?.Text?.Trim(), selected.Treatment?.Trim(), StringComparison.OrdinalIgnoreCase)
             && top >= 1
             && steps.SequenceEqual(Enumerable.Range(0, top + 1))
-            && showCqsStep is { Format: ExplanationFormat.Code, Text: { } shownText }
+            && showCqsStep is { Format: ExplanationFormat.Text, Text: { } shownText }
             && shownText.StartsWith("CQS", StringComparison.Ordinal)
             && int.TryParse(shownText.AsSpan(3), NumberStyles.None, CultureInfo.InvariantCulture, out var shownStep)
             && Math.Min(shownStep, top) == cqs;
@@ -69,15 +71,15 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // This checks whether every step's last band reaches at least 100 years.
         var open = table.GroupBy(p => p.Cqs).All(g => g.Max(p => p.DurationTo) >= 100);
         var columns = new List<LiveColumn>();
-        if (drives) columns.Add(new LiveColumn("Credit quality step", ExplanationFormat.Integer));
+        if (drives) columns.Add(new LiveColumn("Credit quality step", ExplanationFormat.Count));
         columns.AddRange(new[]
         {
-            new LiveColumn("Duration from (years)", ExplanationFormat.Decimal4),
-            new LiveColumn("Duration to (years)", ExplanationFormat.Decimal4),
-            new LiveColumn("A", ExplanationFormat.Decimal),
-            new LiveColumn("B per year", ExplanationFormat.Decimal),
-            new LiveColumn("Anchor (years)", ExplanationFormat.Decimal4),
-            new LiveColumn("Cap", ExplanationFormat.Decimal)
+            new LiveColumn("Duration from (years)", ExplanationFormat.Factor),
+            new LiveColumn("Duration to (years)", ExplanationFormat.Factor),
+            new LiveColumn("A", ExplanationFormat.Number),
+            new LiveColumn("B per year", ExplanationFormat.Number),
+            new LiveColumn("Anchor (years)", ExplanationFormat.Factor),
+            new LiveColumn("Cap", ExplanationFormat.Number)
         });
         var live = new LiveTable(AlvirioSpreadTable, durFrom.Key,
             drives
@@ -88,10 +90,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                 -1 => LiveCell.Of(table[i].Cqs),
                 0 => LiveCell.Of(table[i].DurationFrom),
                 1 => LiveCell.Of(table[i].DurationTo),
-                2 => LiveCell.Of(table[i].Factor),
-                3 => LiveCell.Of(table[i].FactorPerDuration),
-                4 => LiveCell.Of(table[i].DurationAnchor),
-                _ => LiveCell.Of(table[i].MaxFactor)
+                2 => LiveCell.Of(table[i].A),
+                3 => LiveCell.Of(table[i].B),
+                4 => LiveCell.Of(table[i].Anchor),
+                _ => LiveCell.Of(table[i].Cap)
             })
         {
             Note = drives
@@ -110,35 +112,41 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         {
             var shownKey = showCqsStep!.Key;
             live.Footers.Add(new LiveFooter("cqs", "Credit quality step of the table for the selection",
-                ExplanationFormat.Integer, x => x.Step(shownKey) is { } s
+                ExplanationFormat.Count, x => x.Step(shownKey) is { } s
                     ? $"MIN(VALUE(SUBSTITUTE({s},\"CQS\",\"\")),{top.ToString(CultureInfo.InvariantCulture)})" : null, (double)cqs));
             live.Footers.Add(new LiveFooter("row", "Row of the table for the step and the spread duration",
-                ExplanationFormat.Integer, x => Join(x.Column(AlvirioSpreadTable, 0), x.Column(AlvirioSpreadTable, 2),
+                ExplanationFormat.Count, x => Join(x.Column(AlvirioSpreadTable, 0), x.Column(AlvirioSpreadTable, 2),
                     x.Footer(AlvirioSpreadTable, "cqs"), x.Step(duration),
                     (stepColumn, toColumn, step, d) => $"IFERROR(MATCH(1,INDEX(({stepColumn}={step})*({toColumn}>={d}),0),0),\"\")")!,
-                table.FindIndex(selected.Matches) + 1d));
+                table.FindIndex(p => ReferenceEquals(p, selected)) + 1d));
             // When the shown step is already linked to block 1's step by a formula, the choice is
             // placed on block 1's step so that the selection flows through that link.
-            plan.Choices[itemCqs is not null && itemCqs.Format == ExplanationFormat.Code && plan.Formulas.ContainsKey(shownKey) ? itemCqs.Key : shownKey] = new ReportChoice("CQS (rated)",
+            plan.Choices[itemCqs is not null && itemCqs.Format == ExplanationFormat.Text && plan.Formulas.ContainsKey(shownKey) ? itemCqs.Key : shownKey] = new ReportChoice("CQS (rated)",
                 Enumerable.Range(0, 7).Select(x => "CQS" + x).ToList(),
                 $"Credit quality steps 0 to 6 of a rated exposure. The spread factor lookup of S2Calculation follows the selection (a step above {top.ToString(CultureInfo.InvariantCulture)} uses the table's rows for {top.ToString(CultureInfo.InvariantCulture)}).",
-                offeringsDriveRun: true);
+                Drives: true);
         }
         else
         {
             live.Footers.Add(new LiveFooter("row", "Row of the table for the spread duration",
-                ExplanationFormat.Integer, x => Join(x.Column(AlvirioSpreadTable, 1), x.Step(duration),
+                ExplanationFormat.Count, x => Join(x.Column(AlvirioSpreadTable, 1), x.Step(duration),
                     (toColumn, d) => $"IFERROR(MATCH(1,INDEX(--({toColumn}>={d}),0),0),\"\")")!,
                 table.FindIndex(p => p.Cqs == cqs && p.DurationTo >= to - LiveTolerance) + 1d));
         }
         plan.Tables.Add(live);
-        // Each step value is tied to its column of the table, counted without the step column.
-        Step_(durFrom, 0);
-        Step_(durTo, 1);
-        Step_(factorA, 2);
-        Step_(factorB, 3);
-        Step_(anchor, 4);
-        Step_(cap, 5);
+        // Each step value is tied to its column of the table, counted without the step column, at
+        // the row worked out in the footer.
+        void FromTable(ExplanationStep step, int column)
+        {
+            plan.Formulas[step.Key] = x => Join(x.Column(AlvirioSpreadTable, column + offset), x.Footer(AlvirioSpreadTable, "row"), (range, row) => $"INDEX({range},{row})")!;
+            plan.Notes[step.Key] = "Factor table above, on the row that applies";
+        }
+        FromTable(durFrom, 0);
+        FromTable(durTo, 1);
+        FromTable(factorA, 2);
+        FromTable(factorB, 3);
+        FromTable(anchor, 4);
+        FromTable(cap, 5);
         // The two duration steps become aliases of the shown duration only when it was chosen as
         // the lookup's duration above.
         if (duration == "alvirio.sp.duration")
@@ -157,7 +165,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         }
         // The step value of the table row is omitted unless some integer input exceeds top, since
         // only then can the table's step differ from the selected one.
-        if (!section.Steps.Any(st => st.Format == ExplanationFormat.Integer && st.IsInput && st.Value is { } cr && cr > top))
+        if (!section.Steps.Any(st => st.Format == ExplanationFormat.Count && st.IsInput && st.Value is { } cr && cr > top))
         {
             plan.Omit.Add(cqsStep.Key);
             return;
@@ -202,7 +210,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     /// A choice whose offerings drive the run, so a selection recomputes the charge.
     /// </summary>
     private static ReportChoice DrivingChoice(string group, IReadOnlyList<string> values, string note) =>
-        new(group, values, note, offeringsDriveRun: true);
+        new(group, values, note, Drives: true);
 
     /// <summary>
     /// <c>ics.cr.table</c>: a credit exposure's ICS credit factor by maturity band (rows) and
@@ -214,15 +222,15 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     private static void IcsCreditFactorPlan(ExplanationSection section, SectionPlan plan)
     {
         if (section.Find("ics.cr.class") is not
-                { Format: ExplanationFormat.Code } classStep
+                { Format: ExplanationFormat.Text } classStep
             || classStep.Text is not { } creditClass
             || section.Find("ics.cr.rating") is not
-                { Format: ExplanationFormat.Code } ratingStep
+                { Format: ExplanationFormat.Text } ratingStep
             || ratingStep.Text is not { } rating
             || section.Find("ics.cr.maturity") is not
                 { IsInput: true, Value: { } maturity } maturityStep
             || section.Find("ics.cr.band") is not
-                { Format: ExplanationFormat.Code } bandStep
+                { Format: ExplanationFormat.Text } bandStep
             || bandStep.Text is not { } bandLabel
             || section.Find("ics.cr.factor") is not
                 { IsInput: true, Value: { } factor } factorStep
@@ -264,9 +272,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         }
         var columns = new List<LiveColumn>
         {
-            new("Maturity band", ExplanationFormat.Code, "", false, false, false)
+            new("Maturity band", ExplanationFormat.Text, "", false, false, false)
         };
-        columns.AddRange(IcsRatingColumns.Select(x => new LiveColumn(x, ExplanationFormat.Decimal)));
+        columns.AddRange(IcsRatingColumns.Select(x => new LiveColumn(x, ExplanationFormat.Number)));
         var live = new LiveTable(IcsCreditTable, factorStep.Key,
             $"ICS credit factors — {creditClass} ({resolved.Reference})", columns, 15,
             (i, c) => LiveCell.Of(c == 0 ? IcsBandLabel(i) : table[i, c - 1]))
@@ -276,24 +284,24 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var maturityKey = section.Find("ics.cr.maturity")!.Key;
         var ratingKey = ratingStep.Key;
         live.Footers.Add(new LiveFooter("band", "Row of the maturity band (1 = up to one year)",
-            ExplanationFormat.Integer, x =>
+            ExplanationFormat.Count, x =>
                 x.Step(maturityKey) is { } m
                     ? $"IF({m}<=1,0,IF({m}>=14,14,ROUNDUP({m},0)-1))+1" : null,
             MimeNo.Engine.Ics.IcsCalibration2024.MaturityBand(maturity) + 1.0));
         live.Footers.Add(new LiveFooter("rating", "Column of the ICS rating category",
-            ExplanationFormat.Integer, x =>
+            ExplanationFormat.Count, x =>
                 x.Step(ratingKey) is { } r ? $"IF({r}=\"Unrated\",8,VALUE(SUBSTITUTE({r},\"RC\",\"\")))" : null, column ?? 8d));
         plan.Tables.Add(live);
-        plan.Formulas[bandStep.Key] = x => Join(x.Column(IcsCreditTable), x.Footer(IcsCreditTable, "band"),
+        plan.Formulas[bandStep.Key] = x => Join(x.Column(IcsCreditTable, 0), x.Footer(IcsCreditTable, "band"),
             (range, row) => $"INDEX({range},{row})")!;
         plan.Notes[bandStep.Key] = "The band of the effective maturity (factor table below)";
-        plan.Formulas[factorStep.Key] = x => Join(x.Block(IcsCreditTable, factors: IcsRatingColumns.Length),
+        plan.Formulas[factorStep.Key] = x => Join(x.Block(IcsCreditTable, 1, IcsRatingColumns.Length),
             x.Footer(IcsCreditTable, "band"), x.Footer(IcsCreditTable, "rating"),
             (block, row, column) => $"INDEX({block},{row},{column})")!;
         plan.Notes[factorStep.Key] = "Factor table above, at the maturity band and the ICS rating category";
         // When the rating is already linked by a formula, the asset's rating is offered as the
         // choice so the selection reaches the linked cell.
-        var driver = plan.Formulas.ContainsKey(ratingKey) && section.Find("ics.asset.rating") is { Format: ExplanationFormat.Code } assetRating
+        var driver = plan.Formulas.ContainsKey(ratingKey) && section.Find("ics.asset.rating") is { Format: ExplanationFormat.Text } assetRating
             ? assetRating.Key : ratingKey;
         plan.Choices[driver] = DrivingChoice("IcsRatingCategory (credit factor)", IcsRatingColumns,
             "ICS rating categories RC1 … RC7 and Unrated: the credit factor of ICSCalculation follows the selection.");
@@ -308,9 +316,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     /// </summary>
     private static void BermudaFactorPlan(ExplanationSection section, SectionPlan plan)
     {
-        if (section.Find("bscr.class.category") is not { Format: ExplanationFormat.Code } categoryStep
+        if (section.Find("bscr.class.category") is not { Format: ExplanationFormat.Text } categoryStep
             || categoryStep.Text is not { } category
-            || section.Find("bscr.class.rating") is not { Format: ExplanationFormat.Code } ratingStep
+            || section.Find("bscr.class.rating") is not { Format: ExplanationFormat.Text } ratingStep
             || ratingStep.Text is not { } rating
             || !int.TryParse(rating, NumberStyles.None, CultureInfo.InvariantCulture, out var ratingNumber)
             || ratingNumber is < 0 or > 8)
@@ -325,9 +333,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             return;
         }
         var categories = MimeNo.Engine.Bermuda.BermudaBscrEngine.AssetCategories;
-        var columns = new List<LiveColumn> { new("BMA category", ExplanationFormat.Code, "", false, false, false) };
+        var columns = new List<LiveColumn> { new("BMA category", ExplanationFormat.Text, "", false, false, false) };
         columns.AddRange(Enumerable.Range(0, 9).Select(r => new LiveColumn(
-            "Rating " + r.ToString(CultureInfo.InvariantCulture), ExplanationFormat.Decimal)));
+            "Rating " + r.ToString(CultureInfo.InvariantCulture), ExplanationFormat.Number)));
         var live = new LiveTable(BmaFactorTable, factorStep.Key,
             "BSCR fixed income factors — BMA category and BSCR rating", columns, categories.Count,
             (i, c) => LiveCell.Of(c == 0 ? categories[i]
@@ -343,8 +351,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             string? t;
             string? c;
             string? row;
-            return (t = x.Block(BmaFactorTable, factors: 9)) is null
-                || (c = x.Column(BmaFactorTable)) is null
+            return (t = x.Block(BmaFactorTable, 1, 9)) is null
+                || (c = x.Column(BmaFactorTable, 0)) is null
                 || (row = x.Step(categoryKey)) is null
                 || x.Step(ratingKey) is not { } column
                     ? null : $"INDEX({t},MATCH({row},{c},0),VALUE({column})+1)";
@@ -364,7 +372,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     /// </summary>
     private static (double Tenor, double Rate)[] IcsNodes(MimeNo.Engine.Ics.IcsCurveSet curves,
         string currency, IcsCurveType type) =>
-        curves.Points(currency, type, IcsLiabilityBucket.None, "")
+        curves.Points(currency, type, IcsLiabilityBucket.General, "")
             .OrderBy(p => p.TenorYears).Select(p => (p.TenorYears, p.Rate)).ToArray();
 
     /// <summary>
