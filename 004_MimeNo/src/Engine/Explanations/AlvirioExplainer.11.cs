@@ -98,8 +98,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         string assetSpread = b.Input("alvirio.p.sp.assets", "Spread charges of assets", results.Assets.Sum(a => a.SpreadScr), ExplanationFormat.Amount,
                 "Sum of the asset spread charges (Assets grid, ALVIRIO spread SCR)", Regulation.Alvirio.SpreadBonds);
         string derivativesSpread = b.Input("alvirio.p.sp.cds", "Credit derivative spread charges", summary.CreditDerivativeSpreadScr, ExplanationFormat.Amount,
-                "Sum of the Article 179 charges of credit derivatives", Regulation.Alvirio.SpreadCreditDerivatives,
-                configuration: "", cells: new[] { "Summary.CreditDerivativeSpreadScr" });
+                "Sum of the Article 179 charges of credit derivatives", Regulation.Alvirio.SpreadCreditDerivatives, cells: new[] { "Summary.CreditDerivativeSpreadScr" });
         // Credit derivatives are left out here because their Article 179 charge is already counted
         // in the credit derivative input above; including them here would count them twice.
         string otherDerivativesSpread = b.Input("alvirio.p.sp.other", "Signed spread losses of other derivatives", results.Derivatives.Where(d => !DerivativeCatalog.IsCreditDerivative(d.DerivativeType)).Sum(d => d.UnderlyingSpreadWideningLoss),
@@ -111,7 +110,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         {
             matchingAdjustmentOffset = b.Input("alvirio.p.sp.ma", "Matching adjustment offset", summary.MatchingAdjustmentSpreadOffset, ExplanationFormat.Amount,
                 $"Fall of the best estimates of the {results.MatchingAdjustmentStress.Count} matching adjustment portfolio(s) in the spread risk scenario, " +
-                "net of the reinsurers' share (Liability Results)", Regulation.Alvirio.SpreadMatchingAdjustment, configuration: "", cells: new[] { "Summary.MatchingAdjustmentSpreadOffset" });
+                "net of the reinsurers' share (Liability Results)", Regulation.Alvirio.SpreadMatchingAdjustment, cells: new[] { "Summary.MatchingAdjustmentSpreadOffset" });
         }
         // The asset-side charges net of the linked share first, then the liability-side offset.
         string SP = LinkedShareCell is null

@@ -36,12 +36,12 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 "MAX(0,MIN({0}-{1},{2}))", new[] { basicScrFixed, basicScrVaried, fdb }, ExplanationFormat.Amount,
                 "max(min(basic SCR − basic SCR with the benefits varying, future discretionary benefits), 0)",
                 Regulation.Alvirio.LossAbsorbencyOfProvisions,
-                resultKeys: new[] { "OperationalRisk.LacTp" });
+                cells: new[] { "OperationalRisk.LacTp" });
         }
         else
         {
             tpAvailable = b.Input("alvirio.adj.tp.available", "Loss-absorbing capacity of provisions", op.LacTp, ExplanationFormat.Amount,
-                "Scalar parameters: \"LacTp\"", Regulation.Alvirio.LossAbsorbency, resultKeys: new[] { "OperationalRisk.LacTp" });
+                "Scalar parameters: \"LacTp\"", Regulation.Alvirio.LossAbsorbency, cells: new[] { "OperationalRisk.LacTp" });
         }
 
         // A missing basic SCR or operational risk value counts as 0. The sum is floored at zero so
@@ -65,7 +65,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         var grossTaxEffect = Derive(b, "alvirio.adj.tax", "Notional tax effect of the SCR loss", op.GrossTaxEffect,
             "{0}*MAX(0,{1}+{2}-{3})", new[] { taxRate, bscr, operational, tpAvailable }, ExplanationFormat.Amount,
             "Tax rate × (basic SCR + operational risk − provisions capacity)", "Notional deferred-tax effect",
-            Regulation.Alvirio.LossAbsorbency, resultKeys: new[] { "OperationalRisk.GrossTaxEffect" });
+            Regulation.Alvirio.LossAbsorbency, cells: new[] { "OperationalRisk.GrossTaxEffect" });
         var dtCapacity = b.Input("alvirio.adj.dt.capacity", "Deferred-tax capacity supported", op.LacDtCapacity,
             ExplanationFormat.Amount, "Scalar parameters: \"LacDtCapacity\" (recoverability evidence)", Regulation.Alvirio.LossAbsorbency);
         string dtAvailable;
@@ -79,14 +79,14 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             dtAvailable = Derive(b, "alvirio.adj.dt.available", "Loss-absorbing capacity of deferred taxes", op.LacDt,
                 "MIN({0},{1},{2})", new[] { grossTaxEffect, dtCapacity, cap }, ExplanationFormat.Amount,
                 "Tax effect, not above the supported capacity or the recoverability cap", "Deferred-tax capacity used",
-                Regulation.Alvirio.DeferredTaxRecoverability, resultKeys: new[] { "OperationalRisk.LacDt" });
+                Regulation.Alvirio.DeferredTaxRecoverability, cells: new[] { "OperationalRisk.LacDt" });
         }
         else
         {
             dtAvailable = Derive(b, "alvirio.adj.dt.available", "Loss-absorbing capacity of deferred taxes", op.LacDt,
                 "MIN({0},{1})", new[] { grossTaxEffect, dtCapacity }, ExplanationFormat.Amount,
                 "Tax effect, not above the supported capacity", "Deferred-tax capacity used", Regulation.Alvirio.LossAbsorbency,
-                resultKeys: new[] { "OperationalRisk.LacDt" }, note: "No recoverability cap is supplied (\"LacDtRecoverabilityCap\"); the supported capacity is the only limit.");
+                cells: new[] { "OperationalRisk.LacDt" }, note: "No recoverability cap is supplied (\"LacDtRecoverabilityCap\"); the supported capacity is the only limit.");
         }
 
         // The deferred-tax adjustment may use only what the provisions adjustment left of the
@@ -107,13 +107,13 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             // Keep the standard-formula calculation alongside whatever the capital model supplied.
             b.Input("alvirio.adj.sf.tp", "Adjustment for provisions (standard formula)", op.AppliedLacTp, ExplanationFormat.Amount,
                 "Standard formula calculation kept alongside the capital model result", Regulation.Alvirio.LossAbsorbency,
-                resultKeys: new[] { "OperationalRisk.AppliedLacTp" });
+                cells: new[] { "OperationalRisk.AppliedLacTp" });
             b.Input("alvirio.adj.sf.dt", "Adjustment for deferred taxes (standard formula)", op.AppliedLacDt, ExplanationFormat.Amount,
                 "Standard formula calculation kept alongside the capital model result", Regulation.Alvirio.LossAbsorbency,
-                resultKeys: new[] { "OperationalRisk.AppliedLacDt" });
+                cells: new[] { "OperationalRisk.AppliedLacDt" });
             b.Input("alvirio.adj.sf.total", "Total adjustment (standard formula)", op.TotalAdjustment, ExplanationFormat.Amount,
                 "Standard formula calculation kept alongside the capital model result", Regulation.Alvirio.LossAbsorbency,
-                resultKeys: new[] { "OperationalRisk.TotalAdjustment" });
+                cells: new[] { "OperationalRisk.TotalAdjustment" });
         }
 
         b.GroupResult(total);
@@ -176,11 +176,11 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         var score = Derive(b, "alvirio.am.score", "Weighted rating score", metrics.WeightedAverageRatingScore, "{0}/{1}",
             new[] { numeratorKey, valueKey }, ExplanationFormat.Number, "Σ value × score ÷ Σ value",
             totalValue == 0 ? "No fixed-income holdings: shown as not rated (9.5)" : "Solvency II results: rating score",
-            resultKeys: new[] { "AssetMetrics.WeightedAverageRatingScore" },
+            cells: new[] { "AssetMetrics.WeightedAverageRatingScore" },
             note: "Rating scale: AAA = 0 … BBB− = 9, not rated = 9.5, D = 21.");
         b.Text("alvirio.am.rating", "Weighted rating", metrics.WeightedAverageRating,
             $"Rating nearest to the weighted score {ExplanationValueFormatter.Format(ValueOf(b, score), ExplanationFormat.Number)} (band {metrics.WeightedAverageRatingBand})",
-            resultKeys: new[] { "AssetMetrics.WeightedAverageRating" });
+            cells: new[] { "AssetMetrics.WeightedAverageRating" });
         b.GroupResult(score);
 
         // Value-weighted spread over the holdings that carry a spread charge.
@@ -195,9 +195,9 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         if (spreadValue <= 1e-12)
         {
             b.NotApplicable("alvirio.am.spread", "Weighted spread (basis points)", "Not shown: no fixed-income holding carries a spread charge.",
-                ExplanationFormat.Number, resultKeys: new[] { "AssetMetrics.WeightedAverageSpreadDisplay" });
+                ExplanationFormat.Number, cells: new[] { "AssetMetrics.WeightedAverageSpreadDisplay" });
             b.NotApplicable("alvirio.am.spreadrate", "Weighted spread", "Not shown: no fixed-income holding carries a spread charge.",
-                ExplanationFormat.Rate, resultKeys: new[] { "AssetMetrics.WeightedAverageSpread" });
+                ExplanationFormat.Rate, cells: new[] { "AssetMetrics.WeightedAverageSpread" });
         }
         else
         {
@@ -207,7 +207,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 "Σ |value| × solved valuation spread (table)");
             Derive(b, "alvirio.am.spreadrate", "Weighted spread", metrics.WeightedAverageSpread, "{0}/{1}",
                 new[] { spreadNumeratorKey, spreadValueKey }, ExplanationFormat.Rate, "Σ |value| × spread ÷ Σ |value|",
-                "Solvency II results: weighted spread", resultKeys: new[] { "AssetMetrics.WeightedAverageSpread" });
+                "Solvency II results: weighted spread", cells: new[] { "AssetMetrics.WeightedAverageSpread" });
             // The basis-point row is written out by hand so it can carry the "bp" unit. For
             // example, a rate of 0.0125 shows as 125 bp.
             b.Add(new ExplanationStep

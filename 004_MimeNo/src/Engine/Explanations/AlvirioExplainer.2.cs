@@ -14,17 +14,17 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
 
         var run = context.Run;
         var sa = b.Input("alvirio.eq.sa", "Symmetric adjustment", AlvirioEquityRisk.SymmetricAdjustment(run), ExplanationFormat.Percent,
-            source: SymmetricAdjustmentSource, regulation: Regulation.Alvirio.SymmetricAdjustment);
+            source: SymmetricAdjustmentSource, reference: Regulation.Alvirio.SymmetricAdjustment);
         var leg1 = b.Input("alvirio.eq.e1", "Type 1 leg equity exposure", result.EquityType1Exposure, ExplanationFormat.Amount,
             fund
                 ? "Sum of the look-through type 1 leg exposures"
                 : "Absolute value of the equity exposure when its class is in the type 1 leg (reporting currency)",
-            regulation: Regulation.Alvirio.EquityStandard);
+            reference: Regulation.Alvirio.EquityStandard);
         var leg2 = b.Input("alvirio.eq.e2", "Type 2 leg equity exposure", result.EquityType2Exposure, ExplanationFormat.Amount,
             fund
                 ? "Sum of the look-through type 2 leg exposures"
                 : "Absolute value of the equity exposure when its class is in the type 2 leg (reporting currency)",
-            regulation: Regulation.Alvirio.EquityStandard);
+            reference: Regulation.Alvirio.EquityStandard);
 
         string s1, s2;
         // A non-fund asset takes the class path when it has any equity exposure or an explicit
@@ -39,23 +39,23 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         else
         {
             s1 = b.Input("alvirio.eq.s1", "Type 1 equity stress", AlvirioEquityRisk.Type1Stress(run), ExplanationFormat.Percent,
-                source: EquityStressSource, regulation: Regulation.Alvirio.SymmetricAdjustment);
+                source: EquityStressSource, reference: Regulation.Alvirio.SymmetricAdjustment);
             // For a non-fund asset this comes from AlternativeInvestmentEngine, so an asset-level
             // type 2 override is honoured. Funds use the plain run-level type 2 stress, because
             // their charges are summed from look-through rows.
             s2 = b.Input("alvirio.eq.s2", "Type 2 equity stress", fund
                 ? AlvirioEquityRisk.Type2Stress(run)
                 : AlternativeInvestmentEngine.Type2Stress(run, input), ExplanationFormat.Percent, source: Type2StressSource,
-                regulation: Regulation.Alvirio.EquityStandard);
+                reference: Regulation.Alvirio.EquityStandard);
         }
 
         var slte = b.Input("alvirio.eq.slte", "Long-term equity stress", AlvirioEquityRisk.LongTermStress(run), ExplanationFormat.Percent,
-            source: LteStressSource, regulation: Regulation.Alvirio.LongTermEquity);
+            source: LteStressSource, reference: Regulation.Alvirio.LongTermEquity);
         var lteExposure = b.Input("alvirio.eq.lte.exposure", "Long-term equity exposure", result.LongTermEquityEligibleExposure, ExplanationFormat.Amount,
             result.LongTermEquityEligibleExposure > 0
                 ? "Equity exposure × eligible share asserted on the Assets tab (long-term equity treatment)"
                 : "No long-term equity treatment asserted for this asset",
-            regulation: Regulation.Alvirio.LongTermEquity);
+            reference: Regulation.Alvirio.LongTermEquity);
 
         string t1, t2;
         // Fund charges are not re-derived from the leg exposures. They are shown as the
@@ -64,9 +64,9 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         if (fund)
         {
             t1 = b.Input("alvirio.eq.t1", "Type 1 equity charge", result.EquityType1Scr, ExplanationFormat.Amount, "Sum of the look-through type 1 charges",
-                regulation: Regulation.Alvirio.EquityStandard);
+                reference: Regulation.Alvirio.EquityStandard);
             t2 = b.Input("alvirio.eq.t2", "Type 2 equity charge", result.EquityType2Scr, ExplanationFormat.Amount, "Sum of the look-through type 2 charges",
-                regulation: Regulation.Alvirio.EquityStandard);
+                reference: Regulation.Alvirio.EquityStandard);
         }
         else
         {
@@ -76,7 +76,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 share > 0
                     ? "Assets tab: long-term equity eligible share"
                     : "No long-term equity treatment applies to this class",
-                regulation: Regulation.Alvirio.LongTermEquity);
+                reference: Regulation.Alvirio.LongTermEquity);
             // The exposure splits into the long-term share at the long-term stress and the rest at
             // the class shock. Example: exposure 100, share 40%, shock 39%, long-term stress 22%
             // gives 60×0.39 + 40×0.22 = 32.2.
@@ -89,21 +89,21 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         }
 
         var rho = b.Input("alvirio.eq.rho", "Correlation between type 1 and type 2", AlternativeInvestmentEngine.Type1Type2Correlation(context.Run),
-            ExplanationFormat.Factor, source: CorrelationSource, regulation: Regulation.Alvirio.Equity);
+            ExplanationFormat.Factor, source: CorrelationSource, reference: Regulation.Alvirio.Equity);
         // The displayed value is the "Equity" capital row, not a value recomputed here. The steps
         // above explain that figure, and EquityExpression is expected to reproduce it from t1, t2
         // and rho.
         var eq = Derive(b, "alvirio.eq", "Equity charge", Capital(rows, "Equity"), EquityExpression, new[] { t1, t2, rho }, ExplanationFormat.Amount,
-            formula: EquityFormula, description: "Equity charge of this asset", regulation: Regulation.Alvirio.Equity, cells: AssetEquityCells);
-        PercentStep(b, "alvirio.eq.pct", "Equity charge as % of |value|", eq, ValueKey, sourceName: "value",
-            percentCapitalRowKeys: new[] { "ScrEquityPercent", "EquityPercent" });
+            formula: EquityFormula, fallbackSource: "Equity charge of this asset", reference: Regulation.Alvirio.Equity, cells: AssetEquityCells);
+        PercentStep(b, "alvirio.eq.pct", "Equity charge as % of |value|", eq, ValueKey, denominatorWords: "value",
+            cells: new[] { "ScrEquityPercent", "EquityPercent" });
         // This amount is a breakdown of the long-term part already inside t1/t2. It is
         // deliberately not fed into the equity charge, to avoid counting it twice.
         var lte = Derive(b, "alvirio.eq.lte", "Long-term equity charge (included)", result.LongTermEquityScr, "{0}*{1}", new[] { lteExposure, slte },
             ExplanationFormat.Amount, "Long-term equity exposure × 22%", "Long-term equity charge of this asset", Regulation.Alvirio.LongTermEquity,
             AssetLteCells, note: "Already included in the equity charge; not added again.");
-        PercentStep(b, "alvirio.eq.lte.pct", "Long-term equity charge as % of |value|", lte, ValueKey, sourceName: "value",
-            percentCapitalRowKeys: new[] { "ScrLongTermEquityPercent", "LongTermEquityPercent" });
+        PercentStep(b, "alvirio.eq.lte.pct", "Long-term equity charge as % of |value|", lte, ValueKey, denominatorWords: "value",
+            cells: new[] { "ScrLongTermEquityPercent", "LongTermEquityPercent" });
         b.GroupResult(eq);
         return eq;
     }
@@ -129,7 +129,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             case "Type 1":
             {
                 var baseStress = b.Input("alvirio.eq.base", "Type 1 shock before the adjustment", AlvirioEquityRisk.Type1BaseStress(run), ExplanationFormat.Percent,
-                    source: EquityStressSource, regulation: Regulation.Alvirio.EquityStandard);
+                    source: EquityStressSource, reference: Regulation.Alvirio.EquityStandard);
                 // Only the lower bound 0 is applied to type 1. A strongly negative symmetric
                 // adjustment can therefore bring the shock to 0 but not below it.
                 return Derive(b, "alvirio.eq.s1", "Shock for the equity class", classification.Stress, "MAX(0,{0}+{1})", new[] { baseStress, sa },
@@ -142,11 +142,11 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             case "Type 2" when input.AlternativeType2EquityStressOverride is not null:
                 return b.Input("alvirio.eq.s1", "Shock for the equity class", classification.Stress, ExplanationFormat.Percent,
                     "Assets tab: type 2 stress override of the alternative investment (replaces 49% + symmetric adjustment)",
-                    regulation: Regulation.Alvirio.EquityStandard);
+                    reference: Regulation.Alvirio.EquityStandard);
             case "Type 2":
             {
                 var baseStress = b.Input("alvirio.eq.base", "Type 2 shock before the adjustment", AlvirioEquityRisk.Type2BaseStress(run), ExplanationFormat.Percent,
-                    source: Type2StressSource, regulation: Regulation.Alvirio.EquityStandard);
+                    source: Type2StressSource, reference: Regulation.Alvirio.EquityStandard);
                 // The type 2 shock is held in [0, 1.5]. The upper bound means a large positive
                 // adjustment cannot push the loss above 150% of the exposure.
                 return Derive(b, "alvirio.eq.s1", "Shock for the equity class", classification.Stress, "MIN(1.5,MAX(0,{0}+{1}))", new[] { baseStress, sa },
@@ -156,7 +156,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             case "Strategic participation":
                 return b.Input("alvirio.eq.s1", "Shock for the equity class", classification.Stress, ExplanationFormat.Percent,
                     "Scalar parameters: \"StrategicParticipationEquityStress\" (default 22%, no symmetric adjustment)",
-                    regulation: Regulation.Alvirio.StrategicEquity);
+                    reference: Regulation.Alvirio.StrategicEquity);
             case "Qualifying infrastructure":
             case "Infrastructure corporate":
             {
@@ -167,13 +167,13 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                     ExplanationFormat.Percent,
                     source: corporate
                         ? "Scalar parameters: \"InfrastructureCorporateEquityStress\" (default 36%)"
-                        : "Scalar parameters: \"QualifyingInfrastructureEquityStress\" (default 30%)", regulation: Regulation.Alvirio.EquityStandard);
+                        : "Scalar parameters: \"QualifyingInfrastructureEquityStress\" (default 30%)", reference: Regulation.Alvirio.EquityStandard);
                 var weight = b.Input("alvirio.eq.saweight", "Share of the symmetric adjustment",
                     corporate ? AlvirioEquityRisk.InfrastructureCorporateWeight(run) : AlvirioEquityRisk.InfrastructureWeight(run), ExplanationFormat.Percent,
                     source: corporate
                         ? "Scalar parameters: \"InfrastructureCorporateSymmetricAdjustmentWeight\" (default 92%)"
                         : "Scalar parameters: \"QualifyingInfrastructureSymmetricAdjustmentWeight\" (default 77%)",
-                    regulation: Regulation.Alvirio.EquityStandard);
+                    reference: Regulation.Alvirio.EquityStandard);
                 // Only a weighted share of the adjustment applies. Example: base 30%, weight 77%,
                 // adjustment −10% gives 30% − 7.7% = 22.3%.
                 return Derive(b, "alvirio.eq.s1", "Shock for the equity class", classification.Stress, "MAX(0,{0}+{1}*{2})", new[] { baseStress, weight, sa },
@@ -185,7 +185,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             // its basis text as the source.
             default:
                 return b.Input("alvirio.eq.s1", "Shock for the equity class", classification.Stress, ExplanationFormat.Percent, Plain(classification.Basis),
-                    regulation: Regulation.Alvirio.EquityStandard);
+                    reference: Regulation.Alvirio.EquityStandard);
         }
     }
 
@@ -232,7 +232,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         else
         {
             var stress = b.Input("alvirio.pr.stress", "Property stress", Scalar(context, "PropertyStress", 0.25), ExplanationFormat.Percent,
-                source: PropertyStressSource, regulation: Regulation.Alvirio.Property);
+                source: PropertyStressSource, reference: Regulation.Alvirio.Property);
             // A property class is matched case-insensitively anywhere in the asset class name.
             // Such assets are charged on the absolute value, so a negative value still yields a
             // positive charge.
@@ -254,8 +254,8 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             }
         }
 
-        PercentStep(b, "alvirio.pr.pct", "Property charge as % of |value|", charge, ValueKey, sourceName: "value",
-            percentCapitalRowKeys: new[] { "ScrPropertyPercent", "PropertyPercent" });
+        PercentStep(b, "alvirio.pr.pct", "Property charge as % of |value|", charge, ValueKey, denominatorWords: "value",
+            cells: new[] { "ScrPropertyPercent", "PropertyPercent" });
         b.GroupResult(charge);
         return charge;
     }
@@ -269,7 +269,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // With no "FX" row the charge shows as 0 rather than failing.
         var value = row?.Capital ?? 0;
         var stress = b.Input("alvirio.fx.stress", "Currency stress", Scalar(context, "FxStress", 0.25), ExplanationFormat.Percent, FxStressSource,
-            regulation: Regulation.Alvirio.Currency);
+            reference: Regulation.Alvirio.Currency);
         string exposure;
         if (fund)
         {
@@ -298,10 +298,10 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // nets positions by currency.
         var charge = Derive(b, "alvirio.fx", "Currency charge (gross)", value, "{0}*{1}", new[] { exposure, stress }, ExplanationFormat.Amount,
             formula: "Exposure × currency stress",
-            description: "Gross currency charge of this asset", regulation: Regulation.Alvirio.Currency, cells: AssetFxCells,
+            fallbackSource: "Gross currency charge of this asset", reference: Regulation.Alvirio.Currency, cells: AssetFxCells,
             note: "Gross item amount: the portfolio charge nets assets, liabilities, derivatives and financing by currency.");
-        PercentStep(b, "alvirio.fx.pct", "Currency charge as % of |value|", charge, ValueKey, sourceName: "value",
-            percentCapitalRowKeys: new[] { "ScrFxPercent", "FXPercent" });
+        PercentStep(b, "alvirio.fx.pct", "Currency charge as % of |value|", charge, ValueKey, denominatorWords: "value",
+            cells: new[] { "ScrFxPercent", "FXPercent" });
         b.GroupResult(charge);
         return charge;
     }

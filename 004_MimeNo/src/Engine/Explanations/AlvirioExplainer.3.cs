@@ -36,7 +36,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             // plain input rather than derived. The caller's value then stands unchecked against
             // any formula.
             total = b.Input("alvirio.conc", "Concentration charge (allocated)", capital, ExplanationFormat.Amount,
-                "No issuer group of this item exceeds its concentration threshold", Regulation.Alvirio.Concentration, references: cells);
+                "No issuer group of this item exceeds its concentration threshold", Regulation.Alvirio.Concentration, cells: cells);
         }
         else
         {
@@ -90,7 +90,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 "Sum of the allocated group charges", "Concentration charge allocated to this item", Regulation.Alvirio.Concentration,
                 cells,
-                detailNote: "Allocation for investigation: the portfolio charge is √(sum of squared group charges), not the sum of allocations.");
+                note: "Allocation for investigation: the portfolio charge is √(sum of squared group charges), not the sum of allocations.");
             b.Table(new ExplanationTable
             {
                 Title = "Issuer groups of this item",
@@ -138,7 +138,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         var result = Derive(b, key, "Standalone market charge", value, Aggregation(matrix, indexes), labels,
             ExplanationFormat.Amount, "√(Σ correlation × charge i × charge j)", "Standalone market charge of this item",
             Regulation.Alvirio.MarketModule, cells,
-            detailNote: "Not additive across holdings: the portfolio market charge aggregates the module totals.");
+            note: "Not additive across holdings: the portfolio market charge aggregates the module totals.");
         b.Table(MatrixTable("Market correlation matrix (" + DirectionWords(direction) + " interest shock binds)", MarketModules, matrix, indexes,
             "Scalar parameters may override individual correlations (\"Corr.*\" rows)."));
         b.GroupResult(result);
@@ -174,7 +174,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // LGD formula rather than being applied in advance.
         var property = b.Input("alvirio.qm.property", "Residential property value", exposure.PropertyValueLocal, ExplanationFormat.Amount,
             Plain(exposure.PropertySource) + " (risk-adjusted value of the mortgage)", Regulation.Alvirio.CounterpartyLgd,
-            currencyCode: currencyCode);
+            unit: currencyCode);
         var fx = b.Input("alvirio.qm.fx", "Exchange rate to reporting currency", exposure.FxRate, ExplanationFormat.Factor,
             FxSource(currencyCode, b.Currency));
         // The 80% is hard-coded here for display. The LGD value itself comes from the engine, so
@@ -191,7 +191,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         var charge = Derive(b, "alvirio.qm", "Indicative counterparty charge", exposure.Charge, "{0}*{1}", [lgd, factor],
             ExplanationFormat.Amount, "Loss given default × type 2 factor",
             "Type 2 counterparty charge of the loan", Regulation.Alvirio.CounterpartyType2,
-            detailNote: "Before aggregation with the type 1 exposures in the counterparty default module (75% correlation).");
+            note: "Before aggregation with the type 1 exposures in the counterparty default module (75% correlation).");
         b.GroupResult(charge);
     }
 
@@ -251,8 +251,8 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // The total is the sum over the listed uses. Because of the cap of 20 it can understate an
         // asset held through more fund lines than that.
         var total = SumItems(b, "alvirio.lto.total", "Total owned exposure", uses.Sum(x => x.Exposure.BaseValue), owned,
-            "Fund value × holding weight", "Sum of the owned exposures", Regulation.Alvirio.LookThrough, references: null,
-            label: "Items included");
+            "Fund value × holding weight", "Sum of the owned exposures", Regulation.Alvirio.LookThrough, cells: null,
+            tableTitle: "Items included");
         b.Table(new ExplanationTable
         {
             Title = "Charges inside each owning fund",

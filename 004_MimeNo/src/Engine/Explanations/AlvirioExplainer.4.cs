@@ -44,7 +44,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             "Share on reinsurance and receivables",
             rm.ReferenceCounterpartyShare, ExplanationFormat.Percent,
             "Scalar parameters: \"RiskMarginCounterpartyShare\" (default 100%)", reference,
-            parameterDetail: "Only counterparty risk on reinsurance, intermediaries, policyholders " +
+            note: "Only counterparty risk on reinsurance, intermediaries, policyholders " +
                 "and other exposures closely related to the insurance obligations belongs to the " +
                 "reference undertaking.");
         var referenceCp = Derive(b, "alvirio.rm.ref.cp", "Counterparty default risk kept",
@@ -107,7 +107,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             [referenceLife, referenceHealth, referenceNonLife], ExplanationFormat.Percent,
             "(life + health) ÷ (life + health + non-life); 100% when there is no underwriting SCR",
             "Share of the SCR that runs off at the life run-off rate", reference,
-            parameterDetail: "Simplification: the SCR is split between the life and non-life run-off " +
+            note: "Simplification: the SCR is split between the life and non-life run-off " +
                 "patterns in proportion to the underwriting modules.");
         var lifeScr0 = Derive(b, "alvirio.rm.life0", "Life SCR at the start",
             rm.LifeScr0, "{0}*{1}", [referenceScr, lifeShare], ExplanationFormat.Amount,
@@ -139,7 +139,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 ? "Scalar parameters: \"RiskMarginProjectionYears\" (caps the run-off)"
                 : "Full run-off: until the projected SCR is exhausted, at most 100 years",
             Regulation.Alvirio.RiskMargin,
-            parameterDetail: horizonNote);
+            note: horizonNote);
         b.Input("alvirio.rm.lifetaperrate", "Life taper rate (lambda)", rm.LifeTaperRate,
             ExplanationFormat.Factor,
             "Scalar parameters: \"RiskMarginLifeTaperRate\" (default 0.90 UK, 0.96 EU; 1 means no taper)",
@@ -249,7 +249,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             ExplanationFormat.Amount, "3.7% guaranteed − 5.2% discretionary + 0.7% index- and unit-linked " +
                 "+ 2.1% other + 0.07% capital at risk", "Life linear component (Art 251)",
             Regulation.Alvirio.McrLinear,
-            parameterDetail: "Provisions without risk margin, net of reinsurance, each not below zero.");
+            note: "Provisions without risk margin, net of reinsurance, each not below zero.");
 
         // Linear MCR = the two components.
         var linear = Derive(b, "alvirio.mcr.linear", "Linear MCR", mcr.LinearMcr,
@@ -271,7 +271,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         {
             var floorCell = b.Input("alvirio.mcr.floor", "Absolute floor", floorAmount,
                 ExplanationFormat.Amount, mcr.AbsoluteFloorSource, Regulation.Alvirio.Mcr,
-                parameterDetail: "The amount is revised periodically.");
+                note: "The amount is revised periodically.");
             group = Derive(b, "alvirio.mcr", "Minimum capital requirement (MCR)", mcr.Mcr,
                 "MAX({0},{1})", [combined, floorCell], ExplanationFormat.Amount,
                 "Larger of the combined MCR and the absolute floor", "Minimum capital requirement",
@@ -348,12 +348,12 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                     "{0}-{1}-{2}-{3}", [ownFunds, restrictedTier1, tier2, tier3], ExplanationFormat.Amount,
                     "Own funds − the other tiers", "Tier 1 unrestricted (reconciling item)",
                     Regulation.Alvirio.Tiering,
-                    parameterDetail: "Not supplied: taken as own funds less the other tiers, so the tiers " +
+                    note: "Not supplied: taken as own funds less the other tiers, so the tiers " +
                         "add up to the calculated own funds.")
                 : b.Input("alvirio.of.t1u", "Tier 1 unrestricted", tiering.Tier1Unrestricted,
                     ExplanationFormat.Amount,
                     "Scalar parameters: \"OwnFundsTier1Unrestricted\"", Regulation.Alvirio.Tiering,
-                    parameterDetail: Math.Abs(tiering.ReconciliationDifference) > 0.005
+                    note: Math.Abs(tiering.ReconciliationDifference) > 0.005
                         ? "The supplied tiers add up to " + Money(tiering.TierTotal) + ", " +
                           Money(tiering.ReconciliationDifference) +
                           " away from own funds before tier limits; the tiers are used."
@@ -374,7 +374,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 tiering.RestrictedTier1AsTier2, "{0}-{1}",
                 [restrictedTier1, excessRestricted], ExplanationFormat.Amount,
                 "Restricted tier 1 above the limit", "Excess restricted tier 1",
-                Regulation.Alvirio.Tiering, parameterDetail: "Counted with tier 2.");
+                Regulation.Alvirio.Tiering, note: "Counted with tier 2.");
             var tier1 = Derive(b, "alvirio.of.tier1", "Tier 1", tiering.Tier1, "{0}+{1}",
                 [unrestrictedTier1, excessRestricted], ExplanationFormat.Amount,
                 "Unrestricted + restricted within the limit", "Tier 1", Regulation.Alvirio.Tiering);

@@ -39,8 +39,8 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             : looked.Sum(p => Math.Max(0, p.Result.BaseValue) * p.Result.AlvirioRatingScore) / cover;
         if (cover <= 1e-12)
         {
-            b.Input("alvirio.f.score", "Rating score", score, ExplanationFormat.Decimal,
-                "No look-through value: shown as not rated (9.5)", sourceReferences: ["CalculatedRatingScore"]);
+            b.Input("alvirio.f.score", "Rating score", score, ExplanationFormat.Number,
+                "No look-through value: shown as not rated (9.5)", cells: ["CalculatedRatingScore"]);
         }
         else
         {
@@ -60,7 +60,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             string num = string.Join("+", Enumerable.Range(0, looked.Count).Select(i => "MAX(0," + Placeholder(2 * i) + ")*" + Placeholder(2 * i + 1)));
             string den = string.Join("+", Enumerable.Range(0, looked.Count).Select(i => "MAX(0," + Placeholder(2 * i) + ")"));
             Derive(b, "alvirio.f.score", "Rating score", score, $"({num})/({den})", scoreParts, ExplanationFormat.Number,
-                "Value-weighted rating score of the holdings", "Rating score of the fund", sourceReferences: ["CalculatedRatingScore"]);
+                "Value-weighted rating score of the holdings", "Rating score of the fund", cells: ["CalculatedRatingScore"]);
         }
 
         // The up and down losses are first summed across holdings and only then compared, so the

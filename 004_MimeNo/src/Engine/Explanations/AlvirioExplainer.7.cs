@@ -53,7 +53,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // combination find the spread charge whichever branch is taken.
         var spreadScr = spreadFactor == null
             ? b.Input("alvirio.c.sp", "Spread charge", row.SpreadScr, ExplanationFormat.Amount, "Spread charge of the look-through holding",
-                Regulation.Alvirio.SpreadBonds, keys: ["SpreadScr", "Spread"])
+                Regulation.Alvirio.SpreadBonds, cells: ["SpreadScr", "Spread"])
             : Derive(b, "alvirio.c.sp", "Spread charge", row.SpreadScr, "{0}*{1}",
                 ["alvirio.c.exposure", b.Input("alvirio.c.sp.factor", "Spread factor of the holding", spreadFactor, ExplanationFormat.Percent,
                     row.IsActualAsset ? "The holding's own spread charge ÷ its value (factor for its rating and duration)" : "Spread factor table for the allocation's rating, CQS and modified duration", Regulation.Alvirio.SpreadBonds)],
@@ -93,7 +93,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 ["alvirio.c.exposure", prStress], ExplanationFormat.Amount, "Owned exposure × property stress",
                 "Property charge of the holding", Regulation.Alvirio.Property, ["PropertyScr", "Property"])
             : b.Input("alvirio.c.pr", "Property charge", row.PropertyScr, ExplanationFormat.Amount,
-                "No property exposure in this holding", Regulation.Alvirio.Property, keys: ["PropertyScr", "Property"]);
+                "No property exposure in this holding", Regulation.Alvirio.Property, cells: ["PropertyScr", "Property"]);
         PercentStep(b, "alvirio.c.pr.pct", "Property charge as % of |exposure|", prScr, "alvirio.c.exposure", "owned exposure",
             ["PropertyScrPercent", "PropertyPercent"]);
 
@@ -105,7 +105,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // |−200| × 25% = 50.
         var fxScr = Same(row.Currency, context.Run.ReportingCurrency)
             ? b.Input("alvirio.c.fx", "Currency charge (gross)", row.FxScrGross, ExplanationFormat.Amount,
-                "Held in the reporting currency " + b.Currency + ": no currency risk", Regulation.Alvirio.Currency, keys: ["FxScrGross", "FX"])
+                "Held in the reporting currency " + b.Currency + ": no currency risk", Regulation.Alvirio.Currency, cells: ["FxScrGross", "FX"])
             : Derive(b, "alvirio.c.fx", "Currency charge (gross)", row.FxScrGross, "ABS({0})*{1}",
                 ["alvirio.c.exposure", fxStress], ExplanationFormat.Amount, "|Owned exposure| × currency stress",
                 "Gross currency charge of the holding", Regulation.Alvirio.Currency, ["FxScrGross", "FX"]);
@@ -198,7 +198,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // A missing "FX" breakdown entry is shown as a zero charge rather than left empty.
         var fxCharge = Same(input.Currency, context.Run.ReportingCurrency)
             ? b.Input("alvirio.l.fx.charge", "Currency charge (gross)", fxBreakdown?.Capital ?? 0, ExplanationFormat.Amount,
-                "Held in the reporting currency " + b.Currency + ": no currency risk", Regulation.Alvirio.Currency, keys: ["ScrFx", "FX"])
+                "Held in the reporting currency " + b.Currency + ": no currency risk", Regulation.Alvirio.Currency, cells: ["ScrFx", "FX"])
             : Derive(b, "alvirio.l.fx.charge", "Currency charge (gross)", fxBreakdown?.Capital ?? 0, "ABS({0})*{1}",
                 ["alvirio.l.bel", stressBps], ExplanationFormat.Amount, "|Best estimate| × currency stress",
                 "Gross currency charge of this liability", Regulation.Alvirio.Currency, ["ScrFx", "FX"],
@@ -244,7 +244,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 return;
             b.Group("Matching adjustment", "The matching adjustment of a liability outside a matching adjustment portfolio does not move in the spread risk scenario.");
             b.Input("alvirio.l.ma", "Matching adjustment", result.MatchingAdjustmentBp, ExplanationFormat.Number, "Liabilities tab: \"ALVIRIO_MatchingAdjustmentBp\"", Regulation.Valuation.MatchingAdjustment, "bp",
-                keys: ["MatchingAdjustmentBp"]);
+                cells: ["MatchingAdjustmentBp"]);
             // With a matching adjustment but no portfolio, the three dependent cells are still
             // emitted as not applicable, so their keys always exist.
             b.NotApplicable(
@@ -268,7 +268,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 + (Math.Abs(result.MatchingAdjustmentScenarioChangeBp) > 0
                     ? $", with {result.MatchingAdjustmentScenarioChangeBp:0.##} bp from the scenario's move of the portfolio's asset spreads"
                     : string.Empty),
-            Regulation.Valuation.MatchingAdjustment, "bp", keys: ["MatchingAdjustmentBp"]);
+            Regulation.Valuation.MatchingAdjustment, "bp", cells: ["MatchingAdjustmentBp"]);
         // Only assets flagged as included count. With none, the text states that there is no
         // change.
         var includedAssets = portfolio.Assets.Where(a => a.Included).ToList();
@@ -279,11 +279,11 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 : $"Σ weight × (1 − reduction factor) × spread increase ÷ Σ weight over {includedAssets.Count} asset(s) of the portfolio; the spread increase is the " +
                   "asset's spread stress factor ÷ its spread duration, the weight its market value × spread duration, the reduction factor 45%, 50%, 60% and 75% for credit quality steps 0 to 3 and 100% otherwise" +
                   (portfolio.HighlyPredictableCapApplied ? "; the part of the highly predictable assets capped" : string.Empty),
-            Regulation.Alvirio.SpreadMatchingAdjustment, "bp", keys: ["MatchingAdjustmentSpreadStressChangeBp"]);
+            Regulation.Alvirio.SpreadMatchingAdjustment, "bp", cells: ["MatchingAdjustmentSpreadStressChangeBp"]);
         var stressKey = b.Input("alvirio.l.ma.bel", "Best estimate in the spread risk scenario", result.SpreadStressBel,
             ExplanationFormat.Amount,
             "Valuation cash flows discounted at the risk-free rate plus the matching adjustment plus its change",
-            Regulation.Alvirio.SpreadMatchingAdjustment, keys: ["SpreadStressBel"]);
+            Regulation.Alvirio.SpreadMatchingAdjustment, cells: ["SpreadStressBel"]);
         var shareKey = b.Input("alvirio.l.ma.share", "Reinsurers' share", result.ReinsuranceShare, ExplanationFormat.Percent,
             "Ceded share of the quota share, surplus or facultative treaty (the reinsurance asset falls with the best estimate)",
             Regulation.Valuation.BestEstimate);

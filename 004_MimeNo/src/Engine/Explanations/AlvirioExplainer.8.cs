@@ -43,7 +43,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         var lgd = Derive(b, "alvirio.s.cp.lgd", "Loss given default", result.CounterpartyLgd, "MAX(0,{0}-{1}-{2})",
             new[] { gross, collateralRisk, netting }, ExplanationFormat.Amount,
             "Exposure − collateral − netting, not below zero", "Loss given default of this transaction",
-            Regulation.Alvirio.CounterpartyLgd, stat: new[] { "CounterpartyLgd" });
+            Regulation.Alvirio.CounterpartyLgd, cells: new[] { "CounterpartyLgd" });
 
         var fx = b.Input("alvirio.s.cp.fx", "Exchange rate to reporting currency", result.FxRateToBase,
             ExplanationFormat.Factor, FxSource(Code(input.Currency), b.Currency));
@@ -51,19 +51,19 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         {
             var collateralMv = b.Input("alvirio.s.cp.mv", "Collateral market value (local)", input.CollateralMarketValue,
                 ExplanationFormat.Amount, "Securities financing tab: collateral market value (held by the insurer)",
-                currencyCode: Code(input.Currency));
+                unit: Code(input.Currency));
             // The guard avoids dividing by a zero or tiny exposure; the ratio is then shown as 0.
             // Negative collateral values count as zero. Example: local collateral 90 at rate 1.1
             // against a gross exposure of 110 gives 90%.
             Derive(b, "alvirio.s.cp.ratio", "Collateral ratio", result.CollateralisationRatio,
                 "IF({2}<=0.000000000001,0,MAX(0,{0})*{1}/{2})", new[] { collateralMv, fx, gross },
                 ExplanationFormat.Percent, "Collateral value in reporting currency ÷ gross exposure",
-                "Collateral ratio of this transaction", Regulation.Alvirio.CounterpartyLgd, stat: new[] { "CollateralisationRatio" });
+                "Collateral ratio of this transaction", Regulation.Alvirio.CounterpartyLgd, cells: new[] { "CollateralisationRatio" });
         }
         else
         {
             b.Input("alvirio.s.cp.ratio", "Collateral ratio", result.CollateralisationRatio, ExplanationFormat.Percent,
-                "No collateral held by the insurer", Regulation.Alvirio.CounterpartyLgd, stat: new[] { "CollateralisationRatio" });
+                "No collateral held by the insurer", Regulation.Alvirio.CounterpartyLgd, cells: new[] { "CollateralisationRatio" });
         }
 
         string? value;
@@ -101,7 +101,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
             // with no formula. This covers excluded, manual and not charged.
             value = b.Input("alvirio.s.cp", "Indicative counterparty charge", result.IndicativeCounterpartyCapital,
                 ExplanationFormat.Amount, "Excluded or manual treatment: no indicative charge", Regulation.Alvirio.Counterparty,
-                stat: new[] { "CounterpartyIndicativeCharge", "Counterparty" });
+                cells: new[] { "CounterpartyIndicativeCharge", "Counterparty" });
         }
 
         PercentStep(b, "alvirio.s.cp.pct", "Indicative counterparty charge as % of |value|", value, valueKey, "value",
@@ -134,7 +134,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         }
 
         var local = b.Input("alvirio.o.local", "Amount (local)", item.Amount, ExplanationFormat.Amount,
-            "Other liabilities tab: amount", currencyCode: Code(item.Currency), status: ExplanationStatus.AggregatedOnly);
+            "Other liabilities tab: amount", unit: Code(item.Currency), status: ExplanationStatus.AggregatedOnly);
         // Without a rate to the reporting currency, the converted amount is shown as not
         // applicable instead of being computed. The section still returns AggregatedOnly.
         if (FxConverter.TryRate(context.Run, item.Currency, context.Run.ReportingCurrency, out var rate))

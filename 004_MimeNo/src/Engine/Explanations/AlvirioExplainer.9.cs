@@ -72,7 +72,7 @@ namespace MimeNo.Engine.Explanations
                         "{0}*(1+{1})+{2}",
                         new[] { rate10, factorRef, absoluteRef }, ExplanationFormat.Rate,
                         "Rate × (1 + relative shock) + absolute shock",
-                        methodology: "Generated upward shocked rate", regulation: Regulation.Alvirio.InterestShockReform);
+                        fallbackSource: "Generated upward shocked rate", reference: Regulation.Alvirio.InterestShockReform);
                 }
             }
             if (downPoint != null && down != null)
@@ -100,7 +100,7 @@ namespace MimeNo.Engine.Explanations
                         "MAX({0}*(1-{1})-{2},{3})",
                         new[] { rate10, factorRef, absoluteRef, floorRef }, ExplanationFormat.Rate,
                         "max(rate × (1 − relative shock) − absolute shock, floor)",
-                        methodology: "Generated downward shocked rate", regulation: Regulation.Alvirio.InterestShockReform);
+                        fallbackSource: "Generated downward shocked rate", reference: Regulation.Alvirio.InterestShockReform);
                 }
             }
             b.Input("alvirio.p.ir.gen.fsp", "First smoothing point", (double?)anyCurve.FspYears, ExplanationFormat.Years,
@@ -289,7 +289,7 @@ namespace MimeNo.Engine.Explanations
                 ExplanationFormat.Amount, "Valuation of the liability", Regulation.Valuation.BestEstimate);
             Derive(b, "alvirio.l.link.amount", "Linked best estimate", (double?)item.LinkedAmount, "{0}*{1}",
                 new[] { bel, sensitivity }, ExplanationFormat.Amount, "Best estimate × market sensitivity",
-                methodology: "Linked best estimate", regulation: Regulation.Alvirio.MarketModule);
+                fallbackSource: "Linked best estimate", reference: Regulation.Alvirio.MarketModule);
             string pass = b.Input("alvirio.l.link.pass", "Share of asset losses passed to linked liabilities",
                 (double?)profile.PassThrough, ExplanationFormat.Percent,
                 "Portfolio: linked liabilities ÷ assets, at most 100% (see the market risk group)", Regulation.Alvirio.MarketModule);
@@ -314,7 +314,7 @@ namespace MimeNo.Engine.Explanations
                 (double?)(allCharges * profile.PassThrough * AlvirioLinkedLiabilities.Share(profile, input.Id)),
                 "({0}+{1}+{2})*{3}*{4}", new[] { equityAssets, spreadAssets, propertyAssets, pass, share },
                 ExplanationFormat.Amount, "(equity + spread + property charges of the assets) × pass-through share × this liability's part",
-                regulation: Regulation.Alvirio.MarketModule, note: "Before diversification; the currency sub-module "
+                reference: Regulation.Alvirio.MarketModule, note: "Before diversification; the currency sub-module "
                     + "moves the linked share into the currencies of the assets.");
             b.GroupResult(absorbed);
         }
@@ -372,7 +372,7 @@ namespace MimeNo.Engine.Explanations
                     + profile.OtherOffsetOf(input.Id, assets, a => a.SpreadScr)
                     + profile.OtherOffsetOf(input.Id, assets, a => a.PropertyScr)),
                 "{0}+{1}+{2}", new[] { equity, spread, property }, ExplanationFormat.Amount,
-                "equity + spread + property charges borne by the liability", regulation: Regulation.Alvirio.MarketModule,
+                "equity + spread + property charges borne by the liability", reference: Regulation.Alvirio.MarketModule,
                 note: "Before diversification; the currency sub-module moves the linked amount into the currencies of the backing holdings.");
             b.GroupResult(absorbed);
         }

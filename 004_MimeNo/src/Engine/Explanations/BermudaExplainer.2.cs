@@ -50,7 +50,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 // 2023) ÷ 10 = 0.5, so each basis carries half. When the settings are null the
                 // text shows year 0, but the weight itself still comes from the insurance result.
                 var weightRef = b.Input($"{prefix}.weight", "Weight of the 2024 basis", weight,
-                    ExplanationFormat.Decimal2,
+                    ExplanationFormat.Factor,
                     $"(Financial year {settings?.FinancialYear ?? 0} − 2023) ÷ 10, from the insurance settings on the BMA sheet", transition);
                 // The placeholders index the array as weight, 2019 basis, then 2024 basis.
                 // basisInputs lists 2024 first, so it is passed in reverse order here.

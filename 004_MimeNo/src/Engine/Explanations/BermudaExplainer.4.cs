@@ -93,7 +93,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             // Charge recorded without classification detail: show the total as an input
             // whose source states that no table is available.
             chargeKey = b.Input(prefix + ".charge", module, charge, ExplanationFormat.Amount,
-                "Calculated charge; no classification detail was recorded", reference, cellRef: [cell]);
+                "Calculated charge; no classification detail was recorded", reference, cells: [cell]);
         }
         else if (rows.Count == 1)
         {
@@ -116,7 +116,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     rows[i], reference, " — " + rows[i].ReferenceId, null,
                     "Value of this holding in the fund's look-through valuation", null, rows[i].Charge, null));
             chargeKey = b.Sum(prefix + ".charge", module, charge, parts,
-                ExplanationFormat.Amount, "Sum of the charges on each holding", reference, cellRef: [cell]);
+                ExplanationFormat.Amount, "Sum of the charges on each holding", reference, cells: [cell]);
         }
         else
         {
@@ -204,7 +204,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         return b.Calc(key, label ?? "Charge" + suffix, value, expression, inputs,
             ExplanationFormat.Amount,
             hasDiversification ? "Exposure × factor × cash multiplier" : "Exposure × factor", reference,
-            cellRefs: cells);
+            cells: cells);
     }
 
     /// <summary>Equity by BMA type for the cat equity (NAC). The BSCR equity capital is one
@@ -248,7 +248,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             if (charge is { } applicableCharge)
             {
                 b.Input("bscr.int.charge", "Interest rate and liquidity charge", applicableCharge, ExplanationFormat.Amount,
-                    notApplicable, reference, cellRef: ["InterestRateCharge"]);
+                    notApplicable, reference, cells: ["InterestRateCharge"]);
             }
             else
             {
@@ -284,16 +284,16 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             liability ? new[] { downRef, baseKey! } : new[] { baseKey!, downRef },
             ExplanationFormat.Amount,
             liability ? "Value on the downward curve − base value" : "Base value − value on the downward curve",
-            reference, cellRefs: ["InterestDownLoss"]);
+            reference, cells: ["InterestDownLoss"]);
         var upLossRef = b.Calc("bscr.int.up.loss", "Loss under the upward shock", upLoss, "{0}-{1}",
             liability ? new[] { upRef, baseKey! } : new[] { baseKey!, upRef },
             ExplanationFormat.Amount,
             liability ? "Value on the upward curve − base value" : "Base value − value on the upward curve",
-            reference, cellRefs: ["InterestUpLoss"]);
+            reference, cells: ["InterestUpLoss"]);
         // For example, losses of −5 and 12 give a charge of 12, and two negative losses give 0.
         b.Calc("bscr.int.charge", "Interest rate and liquidity charge", charge, "MAX(0,{0},{1})",
             new[] { downLossRef, upLossRef }, ExplanationFormat.Amount,
-            "Larger of the two losses, not below zero", reference, note: note, cellRefs: ["InterestRateCharge"]);
+            "Larger of the two losses, not below zero", reference, note: note, cells: ["InterestRateCharge"]);
     }
 
     /// <summary>Shared currency records. The line sensitivity itself is the audited per-item
@@ -323,7 +323,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             new[] { baseKey!, shockRef }, ExplanationFormat.Amount,
             "|Base value| × currency shock", reference,
             note: string.IsNullOrWhiteSpace(note) ? "Line sensitivity only; the Bermuda BSCR results page nets assets, liabilities and hedges per currency." : note,
-            cellRefs: ["CurrencyCharge"]);
+            cells: ["CurrencyCharge"]);
     }
 
     /// <summary>

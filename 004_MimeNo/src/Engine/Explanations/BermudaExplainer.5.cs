@@ -36,7 +36,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     ExplanationFormat.Amount,
                     "Not eligible for the concentration charge under the BMA classification, so the charge is zero",
                     concentration,
-                    resultKeys: "ConcentrationCharge");
+                    cells: ["ConcentrationCharge"]);
             }
             else
             {
@@ -70,7 +70,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 why,
                 concentration,
-                resultKeys: "ConcentrationCharge");
+                cells: ["ConcentrationCharge"]);
             return;
         }
 
@@ -159,7 +159,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             ExplanationFormat.Amount,
             "Sum of the charges on each selected exposure",
             concentration,
-            resultKeys: "ConcentrationCharge");
+            cells: ["ConcentrationCharge"]);
         if (effectiveFactor.HasValue)
         {
             var exposureBasis = b.Get(totalExposure)?.Value ?? 0.0;
@@ -219,7 +219,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         // understate the item's charges.
         if (status != BermudaCalculationStatus.Complete || subtotal == null)
         {
-            b.NotApplicable("bscr.subtotal", "Item subtotal", "Blank because at least one of this item's charges could not be calculated.", ExplanationFormat.Amount, resultKeys: "DisplaySubtotal");
+            b.NotApplicable("bscr.subtotal", "Item subtotal", "Blank because at least one of this item's charges could not be calculated.", ExplanationFormat.Amount, cells: ["DisplaySubtotal"]);
             return null;
         }
 

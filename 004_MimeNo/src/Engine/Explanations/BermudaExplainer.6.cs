@@ -41,7 +41,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             return b.Input("bscr.conc", "Concentration risk", s.ConcentrationRisk, ExplanationFormat.Amount,
                 "Calculated concentration risk", reference, note: note,
-                affects: nameof(BermudaCalculationSummary.DisplayConcentrationRisk));
+                cells: [nameof(BermudaCalculationSummary.DisplayConcentrationRisk)]);
         }
 
         // Items with a null concentration charge count as zero. An empty table contributes 0, not
@@ -58,7 +58,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         string result = b.Calc("bscr.conc", "Concentration risk", s.ConcentrationRisk, "{0}+{1}",
             [assets, derivatives], ExplanationFormat.Amount,
             "Asset + derivative concentration charges", reference, note: note,
-            affects: nameof(BermudaCalculationSummary.DisplayConcentrationRisk));
+            cells: [nameof(BermudaCalculationSummary.DisplayConcentrationRisk)]);
 
         // Counterparty group ranking.
         AddGroupRanking(b, bma, []);
@@ -96,7 +96,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             return b.Calc("bscr.mkt", "Market risk", s.MarketRisk, MarketExpression,
                 [fi, eq, ir, fx, conc, correlation], ExplanationFormat.Amount,
                 "Components combined with the market correlation matrix", reference,
-                affects: new[]
+                cells: new[]
                 {
                     nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk),
                     nameof(BermudaCalculationSummary.DisplayMarketRisk)
@@ -128,7 +128,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             [fiValue, eqValue, irValue, fxValue, concValue, correlation], ExplanationFormat.Amount,
             "Calculated components combined with the market correlation matrix", reference,
             note: "Supported line items only: this is not the complete market risk.",
-            affects: nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk));
+            cells: [nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk)]);
         // Null even after the subtotal node is built, so later coverage steps do not treat the
         // subtotal as market risk.
         return null;
@@ -159,7 +159,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             b.Input("bscr.gross", label, s.GrossCurrencySensitivity, ExplanationFormat.Amount,
                 "Sum of the item FX sensitivities", reference,
                 note: "Not capital: currency capital nets assets, liabilities and hedges per currency.",
-                affects: nameof(BermudaCalculationSummary.GrossCurrencySensitivity));
+                cells: [nameof(BermudaCalculationSummary.GrossCurrencySensitivity)]);
         }
         else
         {
@@ -210,7 +210,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     ? "Eligible capital after the tier limits"
                     : "Economic balance sheet available capital",
                 reference, note: "Used because eligible capital is not entered.",
-                affects: nameof(BermudaCalculationSummary.EligibleCapital));
+                cells: [nameof(BermudaCalculationSummary.EligibleCapital)]);
         }
         else if (s.EligibleCapital is not null)
         {
@@ -222,7 +222,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 s.EligibleCapitalIsUserSupplied
                     ? "Entered eligible capital (capital-ratio inputs on the dashboard)"
                     : "Valuation net assets (total assets − valuation liabilities), used because eligible capital is blank",
-                reference, affects: nameof(BermudaCalculationSummary.EligibleCapital));
+                reference, cells: [nameof(BermudaCalculationSummary.EligibleCapital)]);
         }
         else
         {
@@ -262,7 +262,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     [market], ExplanationFormat.Amount,
                     "Market risk alone, because Bermuda insurance inputs are switched off", reference,
                     note: "Not a BSCR or ECR.",
-                    affects: nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement));
+                    cells: [nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement)]);
             }
             else
             {
@@ -295,7 +295,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 {
                     requirement = b.Input("bscr.cov.supported", "Calculated capital requirement", denominator, ExplanationFormat.Amount,
                         "Calculated BSCR requirement", reference,
-                        affects: nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement));
+                        cells: [nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement)]);
                 }
             }
         }
@@ -336,7 +336,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     s.FullEcrIsConstructed
                         ? "First-submission ECR excluding currency + calculated currency capital"
                         : "Entered complete ECR (capital-ratio inputs on the dashboard, or FullEcr on the BMA sheet)",
-                    reference, affects: requirementAffects);
+                    reference, cells: requirementAffects);
             }
         }
         else if (s.UsesCalculatedEcr && modules.Ecr is not null)
@@ -346,7 +346,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             effective = b.Calc("bscr.cov.requirement", "Calculated ECR", s.EffectiveCapitalRequirement, "{0}",
                 [modules.Ecr], ExplanationFormat.Amount,
                 "No complete ECR is entered, so the calculated ECR is used", Regulation.Bscr.Ecr,
-                affects: requirementAffects);
+                cells: requirementAffects);
         }
         else if (s.EffectiveCapitalRequirement is not null && requirement is not null)
         {
@@ -355,7 +355,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             effective = b.Calc("bscr.cov.requirement", RequirementLabel(s), s.EffectiveCapitalRequirement, "{0}",
                 [requirement], ExplanationFormat.Amount,
                 "No complete ECR is entered, so the calculated requirement is used", reference,
-                affects: requirementAffects);
+                cells: requirementAffects);
         }
         else
         {
@@ -375,7 +375,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 ratioValue, "{0}/{1}", [capital, effective], ExplanationFormat.Ratio,
                 "Eligible capital ÷ capital requirement", reference,
                 note: s.UsesExploratoryCapitalAssumptions ? IndicativeNote(s) : string.Empty,
-                affects: nameof(BermudaCalculationSummary.SolvencyRatio));
+                cells: [nameof(BermudaCalculationSummary.SolvencyRatio)]);
         }
         else
         {
@@ -392,7 +392,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 scopeCoverage, "{0}/{1}", [capital, requirement], ExplanationFormat.Ratio,
                 "Eligible capital ÷ calculated capital requirement", reference,
                 note: "Not comparable with Solvency II or ICS ratios.",
-                affects: nameof(BermudaCalculationSummary.SupportedScopeCoverage));
+                cells: [nameof(BermudaCalculationSummary.SupportedScopeCoverage)]);
         }
         else
         {

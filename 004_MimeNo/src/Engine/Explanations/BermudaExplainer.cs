@@ -70,7 +70,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         // With no rows the total is shown as a single input rather than an empty sum.
         if (rows.Count == 0)
         {
-            pre = b.Input("bscr.credit", "Credit risk", c.CreditRisk, ExplanationFormat.Amount, "No counterparty exposure", source, link: ["CreditRisk"]);
+            pre = b.Input("bscr.credit", "Credit risk", c.CreditRisk, ExplanationFormat.Amount, "No counterparty exposure", source, cells: ["CreditRisk"]);
         }
         else if (rows.Count <= MaxComponentSteps)
         {
@@ -95,7 +95,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
 
             // The validation remark is attached only when some factor fell back to the default
             // corporate bond factor.
-            pre = b.Sum("bscr.credit", "Credit risk", c.CreditRisk, charges, ExplanationFormat.Amount, "Sum over the exposures", source, c.CreditFactorsUseDefaults ? ToValidate : string.Empty, link: ["CreditRisk"]);
+            pre = b.Sum("bscr.credit", "Credit risk", c.CreditRisk, charges, ExplanationFormat.Amount, "Sum over the exposures", source, c.CreditFactorsUseDefaults ? ToValidate : string.Empty, cells: ["CreditRisk"]);
         }
         else
         {
@@ -199,10 +199,10 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         string op;
         if (c.OperationalRiskCalculated && c.OperationalRisk != null)
         {
-            var percent = b.Input("bscr.op.pct", "Operational risk percentage", c.OperationalRiskPercentage, ExplanationFormat.Percent, "Capital modules section on the BMA sheet (the handbook range is 1% to 10%)", Regulation.Bscr.Operational, remarks: ToValidate);
+            var percent = b.Input("bscr.op.pct", "Operational risk percentage", c.OperationalRiskPercentage, ExplanationFormat.Percent, "Capital modules section on the BMA sheet (the handbook range is 1% to 10%)", Regulation.Bscr.Operational, note: ToValidate);
             // Operational risk is a share of the basic BSCR, e.g. 5% of 200 gives 10, added on top
             // rather than correlated.
-            totalParts.Add(b.Calc("bscr.op", "Operational risk", c.OperationalRisk, "{0}*{1}", [percent, basic], ExplanationFormat.Amount, "Percentage × BSCR before operational risk", Regulation.Bscr.Operational, link: ["OperationalRisk"]));
+            totalParts.Add(b.Calc("bscr.op", "Operational risk", c.OperationalRisk, "{0}*{1}", [percent, basic], ExplanationFormat.Amount, "Percentage × BSCR before operational risk", Regulation.Bscr.Operational, cells: ["OperationalRisk"]));
         }
         else
         {
@@ -239,13 +239,13 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         else
         {
             var inputs = ctx.Run.BermudaBscrSettings?.Capital ?? new();
-            var floor = b.Input("bscr.msm.floor", "MSM floor", c.MsmFloor, ExplanationFormat.Amount, "Capital modules section on the BMA sheet (Class E value)", Regulation.Bscr.MinimumMargin, remarks: ToValidate);
+            var floor = b.Input("bscr.msm.floor", "MSM floor", c.MsmFloor, ExplanationFormat.Amount, "Capital modules section on the BMA sheet (Class E value)", Regulation.Bscr.MinimumMargin, note: ToValidate);
             // Total assets come from the sheet when entered, otherwise from the shared Solvency II
             // valuation, so the source text follows which one was used.
             var assets = b.Input("bscr.msm.assets", "Total assets for the MSM", c.MsmTotalAssets, ExplanationFormat.Amount, inputs.MsmTotalAssets.HasValue ? "Capital modules section on the BMA sheet" : "Solvency II results: total assets (shared valuation)");
-            var rate = b.Input("bscr.msm.rate", "Asset rate up to the threshold", inputs.MsmAssetRate, ExplanationFormat.Percent, "Capital modules section on the BMA sheet", remarks: ToValidate);
-            var threshold = b.Input("bscr.msm.threshold", "Asset threshold", inputs.MsmAssetThreshold, ExplanationFormat.Amount, "Capital modules section on the BMA sheet", remarks: ToValidate);
-            var rateAbove = b.Input("bscr.msm.rate.above", "Asset rate above the threshold", inputs.MsmAssetRateAboveThreshold, ExplanationFormat.Percent, "Capital modules section on the BMA sheet", remarks: ToValidate);
+            var rate = b.Input("bscr.msm.rate", "Asset rate up to the threshold", inputs.MsmAssetRate, ExplanationFormat.Percent, "Capital modules section on the BMA sheet", note: ToValidate);
+            var threshold = b.Input("bscr.msm.threshold", "Asset threshold", inputs.MsmAssetThreshold, ExplanationFormat.Amount, "Capital modules section on the BMA sheet", note: ToValidate);
+            var rateAbove = b.Input("bscr.msm.rate.above", "Asset rate above the threshold", inputs.MsmAssetRateAboveThreshold, ExplanationFormat.Percent, "Capital modules section on the BMA sheet", note: ToValidate);
             // Tiered rates: e.g. rate 1%, assets 150, threshold 100, rate above 0.5% gives 1 +
             // 0.25 = 1.25.
             var assetTerm = BermudaExplanationSupport.CalcOrInput(b, "bscr.msm.assetterm", "Asset-based amount", c.MsmAssetTerm,
@@ -256,18 +256,18 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             msmBefore = b.Calc("bscr.msm.before", "MSM before the ECR share", c.MsmBeforeEcrShare, "MAX({0},{1})", [floor, assetTerm], ExplanationFormat.Amount, "Larger of the floor and the asset-based amount", Regulation.Bscr.MinimumMargin);
         }
 
-        var ecr = b.Calc("bscr.ecr", "Calculated ECR", c.CalculatedEcr, "MAX({0},{1})", [bscr, msmBefore], ExplanationFormat.Amount, "Larger of the BSCR and the minimum solvency margin", source, link: ["CalculatedEcr"]);
+        var ecr = b.Calc("bscr.ecr", "Calculated ECR", c.CalculatedEcr, "MAX({0},{1})", [bscr, msmBefore], ExplanationFormat.Amount, "Larger of the BSCR and the minimum solvency margin", source, cells: ["CalculatedEcr"]);
         if (c.MsmSupplied)
         {
             // An entered margin is taken as it stands, without the ECR share.
-            b.Calc("bscr.msm", "Minimum solvency margin", c.MinimumSolvencyMargin, "{0}", [msmBefore], ExplanationFormat.Amount, "Entered amount", Regulation.Bscr.MinimumMargin, link: ["MinimumSolvencyMargin"]);
+            b.Calc("bscr.msm", "Minimum solvency margin", c.MinimumSolvencyMargin, "{0}", [msmBefore], ExplanationFormat.Amount, "Entered amount", Regulation.Bscr.MinimumMargin, cells: ["MinimumSolvencyMargin"]);
         }
         else
         {
-            var share = b.Input("bscr.msm.share", "MSM share of the ECR", c.MsmEcrShare, ExplanationFormat.Percent, "Capital modules section on the BMA sheet (Class E value)", remarks: ToValidate);
+            var share = b.Input("bscr.msm.share", "MSM share of the ECR", c.MsmEcrShare, ExplanationFormat.Percent, "Capital modules section on the BMA sheet (Class E value)", note: ToValidate);
             // The MSM is computed after the ECR, which uses the margin before the share; taking
             // the share here cannot feed back into the ECR.
-            b.Calc("bscr.msm", "Minimum solvency margin", c.MinimumSolvencyMargin, "MAX({0},{1}*{2})", [msmBefore, share, ecr], ExplanationFormat.Amount, "Larger of the amount above and the share of the ECR (the share cannot raise the ECR)", Regulation.Bscr.MinimumMargin, link: ["MinimumSolvencyMargin"]);
+            b.Calc("bscr.msm", "Minimum solvency margin", c.MinimumSolvencyMargin, "MAX({0},{1}*{2})", [msmBefore, share, ecr], ExplanationFormat.Amount, "Larger of the amount above and the share of the ECR (the share cannot raise the ECR)", Regulation.Bscr.MinimumMargin, cells: ["MinimumSolvencyMargin"]);
         }
 
         return ecr;

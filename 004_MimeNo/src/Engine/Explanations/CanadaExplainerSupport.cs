@@ -30,7 +30,7 @@ internal static class CanadaExplainerSupport
         // calculation. Anything else falls back to an input with the fallback source, so no shown
         // formula disagrees with its figure.
         return Reproduces(b, expression, operands, number)
-            ? b.Calc(key, label, number, expression, operands, format, formula, reference, unit, note, cells: cells, traceId: "")
+            ? b.Calc(key, label, number, expression, operands, format, formula, reference, unit, note, cells: cells)
             : b.Input(key, label, number, format, fallbackSource, reference, unit: unit, note: note, cells: cells);
     }
 

@@ -64,7 +64,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             {
                 b.NotApplicable($"naic.na.{key.ToLowerInvariant()}", Clip(Words(key), 60),
                     $"Not used by the {FormulaName(formula)} formula, or not produced for this run.",
-                    ExplanationFormat.Amount, codes: [key]);
+                    ExplanationFormat.Amount, cells: [key]);
             }
         }
 
@@ -120,9 +120,9 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             "The RBC forms are completed in whole currency units");
 
         string reserves = b.Input("naic.bs.reserves", "Reserve liabilities", ss.ReserveLiabilities,
-            evidence: "Sum of the reserve lines (statutory balance-sheet table)");
+            source: "Sum of the reserve lines (statutory balance-sheet table)");
         string other = b.Input("naic.bs.other", "Other liabilities, AVR, IMR and DTL", ss.OtherLiabilities,
-            evidence: "Sum of the other liability, asset valuation reserve, interest maintenance reserve and deferred tax liability lines");
+            source: "Sum of the other liability, asset valuation reserve, interest maintenance reserve and deferred tax liability lines");
 
         string liabilities = CalcR(b, "naic.bs.liabilities", "Statutory liabilities", r.StatutoryTotalLiabilities,
             "{0}+{1}", [reserves, other], ExplanationFormat.Amount,
@@ -185,7 +185,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         if (r.BondIssuerCount > 0)
         {
             string issuers = b.Input("naic.assets.issuers", "Eligible bond issuers", r.BondIssuerCount,
-                format: ExplanationFormat.Count, evidence: "Distinct issuers of bonds eligible for the size factor",
+                format: ExplanationFormat.Count, source: "Distinct issuers of bonds eligible for the size factor",
                 reference: Regulation.Naic.LifeBondSize(year));
             // The issuer bands are 50, 50, 400 and the remainder. For example, 60 issuers give (50
             // × 2.40 + 10 × 1.53) ÷ 60 = 135.3 ÷ 60 ≈ 2.255. The tolerance of 0.0005 is half of
@@ -256,8 +256,8 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // expected to add up to the pre-adjustment base charge.
             b.Input($"naic.assets.{component.ToString().ToLowerInvariant()}",
                 $"{ComponentCode(component)} asset charges", amount,
-                evidence: $"Charges of {rows:N0} completed rows in {ComponentCode(component)} plus their adjustments",
-                codes: [codeKey]);
+                source: $"Charges of {rows:N0} completed rows in {ComponentCode(component)} plus their adjustments",
+                cells: [codeKey]);
         }
     }
 

@@ -115,6 +115,15 @@ public sealed class ExplanationBuilder
         });
     }
 
+    /// <summary>
+    /// A calculated figure shown as a calculation only when the expression reproduces it from the
+    /// recorded operands; otherwise as an input with the fallback source.
+    /// </summary>
+    public string Derive(string key, string label, double? value, string expression, IReadOnlyList<string> operands,
+        string formula, string fallbackSource, ExplanationFormat format = ExplanationFormat.Amount,
+        RegulationReference? reference = null, IReadOnlyList<string>? cells = null, string note = "", string? unit = null)
+        => CanadaExplainerSupport.Derive(this, key, label, value, expression, operands, formula, fallbackSource, format, reference, cells, note, unit);
+
     public string Sum(string key, string label, double? value, IReadOnlyList<string> operands,
         ExplanationFormat format = ExplanationFormat.Amount, string? formula = null,
         RegulationReference? reference = null, string note = "", IReadOnlyList<string>? cells = null)

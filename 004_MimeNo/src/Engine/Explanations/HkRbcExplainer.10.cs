@@ -20,18 +20,18 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             b.Group($"{row.Currency} position", "Charge = the currency's factor × the part's net position in the direction of the insurer's stress (a fall for a net long insurer, a rise for a net short one), not below zero; no offset between currencies (r.51, GL36 10.3).");
             string assets = b.Input("hk.fx.assets", "Assets", row.Assets, ExplanationFormat.Amount,
                 "Assets in the currency × the share kept (funds by their look-through currencies) and financing assets",
-                Regulation.HkRbc.Currency, paths: new[] { "Assets" });
+                Regulation.HkRbc.Currency, cells: new[] { "Assets" });
             string liabilities = b.Input("hk.fx.liabilities", "Liabilities", row.Liabilities, ExplanationFormat.Amount,
                 "Insurance liabilities net of the ceded share, other liabilities and financing liabilities in the currency",
-                Regulation.HkRbc.Currency, paths: new[] { "Liabilities" });
+                Regulation.HkRbc.Currency, cells: new[] { "Liabilities" });
             string derivatives = b.Input("hk.fx.derivatives", "Derivatives", row.Derivatives, ExplanationFormat.Amount,
-                "Currency exposure of the derivatives", Regulation.HkRbc.Currency, paths: new[] { "Derivatives" });
+                "Currency exposure of the derivatives", Regulation.HkRbc.Currency, cells: new[] { "Derivatives" });
             // The formula text refers to the input keys in the order given, so {0} is assets, {1}
             // liabilities and {2} derivatives; reordering the array changes the meaning of the
             // displayed derivation. E.g. 1,000 − 800 + 50 = 250.
             string net = CanadaExplainerSupport.Derive(b, "hk.fx.net", "Net position", row.NetPosition,
                 "{0}-{1}+{2}", new[] { assets, liabilities, derivatives }, "Assets − liabilities + derivatives",
-                "Net position", ExplanationFormat.Amount, Regulation.HkRbc.Currency, paths: new[] { "NetPosition" });
+                "Net position", ExplanationFormat.Amount, Regulation.HkRbc.Currency, cells: new[] { "NetPosition" });
             // The factor shown is the row's value, with the book's factor for this currency passed
             // alongside it as the reference the explanation is checked against.
             string factor = FactorRow(b, "hk.fx.factor", "Currency factor", row.Factor, package,
@@ -39,31 +39,31 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 $"{row.Currency} against {home}: ", ExplanationFormat.Percent);
             b.Input("hk.fx.insurer", "Net position of the insurer as a whole", row.InsurerNetPosition, ExplanationFormat.Amount,
                 $"Σ of the {row.Currency} net positions of every part: it sets the direction of the stress (r.51(2)(b), GL36 10.3)",
-                Regulation.HkRbc.Currency, paths: new[] { "InsurerNetPosition" });
+                Regulation.HkRbc.Currency, cells: new[] { "InsurerNetPosition" });
             // The sign comes from the insurer-wide net position, not from this part's own net, so
             // every part of one currency is stressed the same way even when their own positions
             // have opposite signs.
             string sign = b.Input("hk.fx.sign", "Direction of the stress", row.StressSign, ExplanationFormat.Factor,
                 $"{row.Stress}: +1 when the insurer is net long (the currency falls), −1 when net short (it rises)",
-                Regulation.HkRbc.Currency, paths: new[] { "StressSign" });
+                Regulation.HkRbc.Currency, cells: new[] { "StressSign" });
             // The charge formula clamps factor × sign × net at zero, so a part whose net position
             // points against the insurer-wide stress direction adds nothing; e.g. factor 5%, sign
             // +1, net −200 gives 0, while net 200 gives 10. Charges are kept per currency and per
             // part and are never netted against each other.
             string charge = CanadaExplainerSupport.Derive(b, "hk.fx.charge", "Charge", row.Charge,
                 "{0}*MAX(0,{1}*{2})", new[] { factor, sign, net }, "Factor × the net position in the direction of the stress, not below zero",
-                "Currency charge", ExplanationFormat.Amount, Regulation.HkRbc.Currency, paths: new[] { "Charge" });
+                "Currency charge", ExplanationFormat.Amount, Regulation.HkRbc.Currency, cells: new[] { "Charge" });
             // The without-LAC figures reuse the same factor but their own net position and sign,
             // so the two charges can differ in direction as well as in size when the FDB
             // absorption moves the insurer's total across zero.
             string netWithout = b.Input("hk.fx.net.without", "Net position without the loss absorbing capacity",
                 row.NetPositionWithoutLac, ExplanationFormat.Amount,
                 "The same with the assets at their share after the policy holder share only (no FDB absorption)",
-                Regulation.HkRbc.LossAbsorbingCapacity, paths: new[] { "NetPositionWithoutLac" });
+                Regulation.HkRbc.LossAbsorbingCapacity, cells: new[] { "NetPositionWithoutLac" });
             b.Input("hk.fx.insurer.without", "Net position of the insurer without the loss absorbing capacity",
                 row.InsurerNetPositionWithoutLac, ExplanationFormat.Amount,
                 "Σ of the parts' net positions without the FDB absorption", Regulation.HkRbc.LossAbsorbingCapacity,
-                paths: new[] { "InsurerNetPositionWithoutLac" });
+                cells: new[] { "InsurerNetPositionWithoutLac" });
             // Zero counts as net long (+1) here, the same tie rule used for the stress direction
             // without the loss absorbing capacity; only a strictly negative insurer position flips
             // it to −1. This sign is computed on the spot rather than read from the row, so it
@@ -75,7 +75,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 row.ChargeWithoutLac, "{0}*MAX(0,{1}*{2})", new[] { factor, signWithout, netWithout },
                 "Factor × the net position without the LAC in the direction of the stress, not below zero",
                 "Currency charge without the loss absorbing capacity", ExplanationFormat.Amount,
-                Regulation.HkRbc.LossAbsorbingCapacity, paths: new[] { "ChargeWithoutLac" });
+                Regulation.HkRbc.LossAbsorbingCapacity, cells: new[] { "ChargeWithoutLac" });
             // Every result field of the currency row is expected to be explained by a path above;
             // Cover checks the row type against those paths, so a new field on the result needs a
             // matching input or derivation.

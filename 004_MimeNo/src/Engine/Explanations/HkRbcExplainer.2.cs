@@ -258,7 +258,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         if (all.Count == 0 || all.Count > 8 || all.Select(x => x.Part).Distinct().Count() > 1)
         {
             return b.Input(p + "pr", label, value, ExplanationFormat.Amount, fallback, Regulation.HkRbc.PremiumReserve,
-                cellReferences: cells);
+                cells: cells);
         }
 
         var legs = new List<string>();

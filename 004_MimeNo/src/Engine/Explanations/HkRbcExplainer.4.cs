@@ -30,14 +30,14 @@ public sealed partial class HkRbcExplainer
         b.Text("hk.a.category", "HK RBC category", row.Category, row.CategorySource);
         b.Text("hk.a.band", "Credit rating band", BandText(row.RatingBand), row.RatingSource, RuleReg.HkRbc.CreditSpread);
         b.Text("hk.a.part", "Part", row.Part, "HKRBC_Fund (blank = the rest of the business)", RuleReg.HkRbc.Parts);
-        b.Text("hk.a.irs", "Interest-rate sensitive", YesNo(row.InterestRateSensitive), "Assets tab: revalued in the interest rate scenarios when it has contractual cash flows", RuleReg.HkRbc.InterestRate, binding: [nameof(HkRbcAssetChargeResult.InterestRateSensitive)]);
-        b.Text("hk.a.green", "Green bond", YesNo(row.GreenBond), "HKRBC_GreenBond: a green bond meeting r.48(3)(c) takes 90% of the spread shock", RuleReg.HkRbc.CreditSpread, binding: [nameof(HkRbcAssetChargeResult.GreenBond)]);
+        b.Text("hk.a.irs", "Interest-rate sensitive", YesNo(row.InterestRateSensitive), "Assets tab: revalued in the interest rate scenarios when it has contractual cash flows", RuleReg.HkRbc.InterestRate, cells: [nameof(HkRbcAssetChargeResult.InterestRateSensitive)]);
+        b.Text("hk.a.green", "Green bond", YesNo(row.GreenBond), "HKRBC_GreenBond: a green bond meeting r.48(3)(c) takes 90% of the spread shock", RuleReg.HkRbc.CreditSpread, cells: [nameof(HkRbcAssetChargeResult.GreenBond)]);
         b.Text("hk.a.infra", "Eligible infrastructure", row.Infrastructure.Length == 0 ? "No" : row.Infrastructure, current ? "HKRBC_Infrastructure (Category A or B; r.44A)" : "HKRBC_Infrastructure: the reduction factors apply from 31 December 2026 (rules basis 2026)", RuleReg.HkRbc.EquityInfrastructure);
 
         if (row.Duration is { } duration)
         {
             b.Input("hk.a.duration", "Spread duration", duration, ExplanationFormat.Years,
-                row.DurationSource, RuleReg.HkRbc.CreditSpread, binding: [nameof(HkRbcAssetChargeResult.Duration)]);
+                row.DurationSource, RuleReg.HkRbc.CreditSpread, cells: [nameof(HkRbcAssetChargeResult.Duration)]);
         }
         else
         {
@@ -52,7 +52,7 @@ public sealed partial class HkRbcExplainer
                 row.TermBucket.Length > 0
                     ? "Remaining term (the maturity on the Assets tab, else the spread duration); Table 4 bucket " + row.TermBucket
                     : "Remaining term (the maturity on the Assets tab, else the spread duration)",
-                RuleReg.HkRbc.CreditSpread, binding: [nameof(HkRbcAssetChargeResult.RemainingTermYears)]);
+                RuleReg.HkRbc.CreditSpread, cells: [nameof(HkRbcAssetChargeResult.RemainingTermYears)]);
         }
         else
         {
@@ -61,16 +61,16 @@ public sealed partial class HkRbcExplainer
         }
 
         var value = b.Input("hk.a.value", "Balance sheet value", row.BalanceSheetValue, ExplanationFormat.Amount,
-            "Shared valuation of the asset", binding: [nameof(HkRbcAssetChargeResult.BalanceSheetValue)]);
+            "Shared valuation of the asset", cells: [nameof(HkRbcAssetChargeResult.BalanceSheetValue)]);
         var exposure = CanadaExplainerSupport.Derive(b, "hk.a.exposure", "Exposure", row.Exposure,
             "MAX(0,{0})", [value], "Balance sheet value, not below zero", "Exposure", ExplanationFormat.Amount, null, [nameof(HkRbcAssetChargeResult.Exposure)]);
 
         var policyholder = b.Input("hk.a.ps", "Policy holder share", row.PolicyholderShare, ExplanationFormat.Percent,
             "HKRBC_PolicyholderShare (0 when blank): the part of the gains and losses passed to policy holders by contract",
-            RuleReg.HkRbc.MarketRisk, binding: [nameof(HkRbcAssetChargeResult.PolicyholderShare)]);
+            RuleReg.HkRbc.MarketRisk, cells: [nameof(HkRbcAssetChargeResult.PolicyholderShare)]);
         var loss = b.Input("hk.a.fdb", "FDB absorption", row.FdbAbsorption, ExplanationFormat.Percent,
             "HKRBC_FdbAbsorption (0 when blank): the share of the rest absorbed by future discretionary benefits (the loss absorbing capacity)",
-            RuleReg.HkRbc.LossAbsorbingCapacity, binding: [nameof(HkRbcAssetChargeResult.FdbAbsorption)]);
+            RuleReg.HkRbc.LossAbsorbingCapacity, cells: [nameof(HkRbcAssetChargeResult.FdbAbsorption)]);
         // The two shares compound rather than add: the FDB absorption applies to what is left
         // after the policy holder share. For example, 40% to policy holders and 25% FDB absorption
         // keep 0.6 × 0.75 = 45%, not 35%.
@@ -117,7 +117,7 @@ public sealed partial class HkRbcExplainer
                     [nameof(HkRbcAssetChargeResult.SpreadReductionFactor)])
                 : b.Input("hk.a.cs.reduction", "Reduction factor", row.SpreadReductionFactor, ExplanationFormat.Factor,
                     "Neither a green bond nor an eligible infrastructure investment (rules basis 2026): 1",
-                    RuleReg.HkRbc.CreditSpread, binding: [nameof(HkRbcAssetChargeResult.SpreadReductionFactor)]);
+                    RuleReg.HkRbc.CreditSpread, cells: [nameof(HkRbcAssetChargeResult.SpreadReductionFactor)]);
 
             var applied = CanadaExplainerSupport.Derive(b, "hk.a.cs.applied", "Spread shock applied", shock * row.SpreadReductionFactor,
                 "{0}*{1}", [shockKey, reductionKey], "Spread shock × reduction factor", "Spread shock applied", ExplanationFormat.Percent, RuleReg.HkRbc.CreditSpread);
@@ -126,10 +126,10 @@ public sealed partial class HkRbcExplainer
             {
                 var baseKey = b.Input("hk.a.cs.base", "Model value at the opening spread", baseValue, ExplanationFormat.Amount,
                     "The pricer, at the spread the opening valuation solved (CreditSpreadMethod Revaluation)",
-                    RuleReg.HkRbc.CreditSpread, binding: [nameof(HkRbcAssetChargeResult.SpreadBaseValue)]);
+                    RuleReg.HkRbc.CreditSpread, cells: [nameof(HkRbcAssetChargeResult.SpreadBaseValue)]);
                 var stressedKey = b.Input("hk.a.cs.stressed", "Model value with the shock added", stressedValue, ExplanationFormat.Amount,
                     "The pricer, repriced with the shock applied added to the holding's spread on the same curves and cash flows",
-                    RuleReg.HkRbc.CreditSpread, binding: [nameof(HkRbcAssetChargeResult.SpreadStressedValue)]);
+                    RuleReg.HkRbc.CreditSpread, cells: [nameof(HkRbcAssetChargeResult.SpreadStressedValue)]);
                 // The ratio is clamped to [0,1], so a repriced value above the opening value gives
                 // no loss. A non-positive or missing repricing gives at most the whole exposure.
                 spreadInputs.Add(CanadaExplainerSupport.Derive(b, "hk.a.cs.loss", "Credit spread loss", row.CreditSpreadLoss,
@@ -149,7 +149,7 @@ public sealed partial class HkRbcExplainer
                 // A convexity that is non-finite, zero or negative, or an asset not found among
                 // the results, is treated as 0, which removes the ½C·s² relief.
                 var convexity = asset is not null && double.IsFinite(asset.Convexity) && asset.Convexity > 0 ? asset.Convexity : 0d;
-                var durationKey = b.Input("hk.a.cs.d", "Duration D used", usedDuration, ExplanationFormat.Duration,
+                var durationKey = b.Input("hk.a.cs.d", "Duration D used", usedDuration, ExplanationFormat.Years,
                     row.Duration is not null ? "The spread duration above" : "No duration: no loss (enter HKRBC_Duration)", RuleReg.HkRbc.CreditSpread);
                 var convexityKey = b.Input("hk.a.cs.c", "Convexity C used", convexity, ExplanationFormat.Number,
                     convexity > 0 ? "Convexity of the shared valuation" : "No convexity: 0", RuleReg.HkRbc.CreditSpread);
@@ -185,7 +185,7 @@ public sealed partial class HkRbcExplainer
             b.NotApplicable("hk.a.cs.base", "Model value at the opening spread", note, ExplanationFormat.Amount, RuleReg.HkRbc.CreditSpread, [nameof(HkRbcAssetChargeResult.SpreadBaseValue)]);
             b.NotApplicable("hk.a.cs.stressed", "Model value with the shock added", note, ExplanationFormat.Amount, RuleReg.HkRbc.CreditSpread, [nameof(HkRbcAssetChargeResult.SpreadStressedValue)]);
             spreadInputs.Add(b.Input("hk.a.cs.loss", "Credit spread loss", row.CreditSpreadLoss, ExplanationFormat.Amount, note,
-                RuleReg.HkRbc.CreditSpread, binding: [nameof(HkRbcAssetChargeResult.CreditSpreadLoss)]));
+                RuleReg.HkRbc.CreditSpread, cells: [nameof(HkRbcAssetChargeResult.CreditSpreadLoss)]));
         }
 
         // Equity risk.
@@ -197,7 +197,7 @@ public sealed partial class HkRbcExplainer
             b.Text("hk.a.eq.type", "Equity type", row.EquityType, "The category (listed infrastructure as developed listed equity, unlisted infrastructure as other equity), or the fund's look-through", RuleReg.HkRbc.Equity);
             var shareKey = b.Input("hk.a.eq.share", "Equity share", row.EquityShare, ExplanationFormat.Percent,
                 HkRbcItemCatalog.IsFund(row.Category) ? "Look-through equity exposure ÷ look-through value (without look-through data: 100% equity fund, 50% mixed fund; a fund without look-through wholly)" : "Direct holding: 100%",
-                RuleReg.HkRbc.Equity, binding: [nameof(HkRbcAssetChargeResult.EquityShare)]);
+                RuleReg.HkRbc.Equity, cells: [nameof(HkRbcAssetChargeResult.EquityShare)]);
 
             string stressKey;
             if (HkRbcItemCatalog.AssetCategories.Contains(row.EquityType))
@@ -225,7 +225,7 @@ public sealed partial class HkRbcExplainer
                     var parameter = inputs.Item("InfrastructureParameterEquity").GetValueOrDefault();
                     parts.Add(b.Input("hk.a.eq.reduction", "Eligible infrastructure factor (" + row.Infrastructure + ")", reductionFactor, ExplanationFormat.Factor,
                         row.Infrastructure == "Category B" ? "Table 5A, Category B" : $"Table 5A, Category A: {(listed ? "0.8" : "0.7")} − 0.1 × Parameter ({parameter.ToString("0.###", CanadaExplainerSupport.Inv)}, InfrastructureParameterEquity)",
-                        RuleReg.HkRbc.EquityInfrastructure, binding: [nameof(HkRbcAssetChargeResult.EquityReductionFactor)]));
+                        RuleReg.HkRbc.EquityInfrastructure, cells: [nameof(HkRbcAssetChargeResult.EquityReductionFactor)]));
                     // The infrastructure factor is the last part added, so its placeholder index
                     // is parts.Count − 1. That is 1 without the countercyclical adjustment and 2
                     // with it.
@@ -251,7 +251,7 @@ public sealed partial class HkRbcExplainer
             {
                 stressKey = b.Input("hk.a.eq.factor", "Equity stress", equityStress, ExplanationFormat.Percent,
                     "Look-through: type 1 equity at the developed and type 2 at the emerging market listed stress (with the countercyclical adjustment), weighted; without look-through data, the other equity stress with the countercyclical adjustment",
-                    RuleReg.HkRbc.Equity, binding: [nameof(HkRbcAssetChargeResult.EquityFactor)], note: FactorsNote(package, ["Market.Equity."], "the equity stresses"));
+                    RuleReg.HkRbc.Equity, cells: [nameof(HkRbcAssetChargeResult.EquityFactor)], note: FactorsNote(package, ["Market.Equity."], "the equity stresses"));
             }
 
             equityKeys.Add(CanadaExplainerSupport.Derive(b, "hk.a.eq.loss", "Equity loss", row.EquityLoss,
@@ -260,9 +260,9 @@ public sealed partial class HkRbcExplainer
         }
         else
         {
-            b.Input("hk.a.eq.share", "Equity share", row.EquityShare, ExplanationFormat.Percent, "Not in the equity risk.", RuleReg.HkRbc.Equity, binding: [nameof(HkRbcAssetChargeResult.EquityShare)]);
+            b.Input("hk.a.eq.share", "Equity share", row.EquityShare, ExplanationFormat.Percent, "Not in the equity risk.", RuleReg.HkRbc.Equity, cells: [nameof(HkRbcAssetChargeResult.EquityShare)]);
             b.NotApplicable("hk.a.eq.factor", "Equity stress", "Not in the equity risk.", ExplanationFormat.Percent, RuleReg.HkRbc.Equity, [nameof(HkRbcAssetChargeResult.EquityFactor)]);
-            equityKeys.Add(b.Input("hk.a.eq.loss", "Equity loss", row.EquityLoss, ExplanationFormat.Amount, "Not in the equity risk.", RuleReg.HkRbc.Equity, binding: [nameof(HkRbcAssetChargeResult.EquityLoss)]));
+            equityKeys.Add(b.Input("hk.a.eq.loss", "Equity loss", row.EquityLoss, ExplanationFormat.Amount, "Not in the equity risk.", RuleReg.HkRbc.Equity, cells: [nameof(HkRbcAssetChargeResult.EquityLoss)]));
         }
 
         // This is outside the equity branch so the reduction row is always emitted. This covers
@@ -276,7 +276,7 @@ public sealed partial class HkRbcExplainer
 
         b.Text("hk.a.eq.infra", "In the eligible infrastructure equity risk", YesNo(row.EligibleInfrastructureEquity),
             current ? "HKRBC_Infrastructure on an infrastructure equity holding: combined with the other equity at 75% (Table 3C)" : "Rules basis 2024: no separate infrastructure equity risk",
-            RuleReg.HkRbc.EquityInfrastructure, binding: [nameof(HkRbcAssetChargeResult.EligibleInfrastructureEquity)]);
+            RuleReg.HkRbc.EquityInfrastructure, cells: [nameof(HkRbcAssetChargeResult.EligibleInfrastructureEquity)]);
 
         // Property risk.
         b.Group("Property risk (r.50)", "Exposure × the property stress.");
@@ -291,7 +291,7 @@ public sealed partial class HkRbcExplainer
         else
         {
             b.NotApplicable("hk.a.pr.factor", "Property stress", "Not property.", ExplanationFormat.Percent, RuleReg.HkRbc.Property, [nameof(HkRbcAssetChargeResult.PropertyFactor)]);
-            propertyKey = b.Input("hk.a.pr.loss", "Property loss", row.PropertyLoss, ExplanationFormat.Amount, "Not property.", RuleReg.HkRbc.Property, binding: [nameof(HkRbcAssetChargeResult.PropertyLoss)]);
+            propertyKey = b.Input("hk.a.pr.loss", "Property loss", row.PropertyLoss, ExplanationFormat.Amount, "Not property.", RuleReg.HkRbc.Property, cells: [nameof(HkRbcAssetChargeResult.PropertyLoss)]);
         }
 
         // Counterparty default risk.
@@ -318,7 +318,7 @@ public sealed partial class HkRbcExplainer
         {
             var note = row.Category == "Cash in hand (notes and coins)" ? "Cash in notes and coins: no counterparty default charge." : "Not a deposit, reinsurance recoverable or receivable.";
             b.NotApplicable("hk.a.df.factor", "Counterparty default factor", note, ExplanationFormat.Percent, RuleReg.HkRbc.Counterparty, [nameof(HkRbcAssetChargeResult.DefaultFactor)]);
-            defaultKey = b.Input("hk.a.df.loss", "Counterparty default charge", row.DefaultLoss, ExplanationFormat.Amount, note, RuleReg.HkRbc.Counterparty, binding: [nameof(HkRbcAssetChargeResult.DefaultLoss)]);
+            defaultKey = b.Input("hk.a.df.loss", "Counterparty default charge", row.DefaultLoss, ExplanationFormat.Amount, note, RuleReg.HkRbc.Counterparty, cells: [nameof(HkRbcAssetChargeResult.DefaultLoss)]);
         }
 
         // Other risk / deduction.
@@ -333,12 +333,12 @@ public sealed partial class HkRbcExplainer
             CanadaExplainerSupport.Derive(b, "hk.a.or.kept", "In the part's other risk", row.OtherRiskLoss * (1 - row.PolicyholderShare),
                 "{0}*(1-{1})", [otherRiskKey, policyholder], "Loss × (1 − policy holder share)", "In the part's other risk", ExplanationFormat.Amount, RuleReg.HkRbc.OtherRisk);
             b.Input("hk.a.deduction", "Capital deduction", row.CapitalDeduction, ExplanationFormat.Amount, "Rules basis 2026: crypto assets are in other risk, not deducted",
-                RuleReg.HkRbc.OtherRisk, binding: [nameof(HkRbcAssetChargeResult.CapitalDeduction)]);
+                RuleReg.HkRbc.OtherRisk, cells: [nameof(HkRbcAssetChargeResult.CapitalDeduction)]);
         }
         else if (row.Category == "Crypto asset")
         {
             otherRiskKey = b.Input("hk.a.or.loss", "Other risk loss", row.OtherRiskLoss, ExplanationFormat.Amount, "Rules basis 2024: no other risk",
-                RuleReg.HkRbc.CryptoDeduction, binding: [nameof(HkRbcAssetChargeResult.OtherRiskLoss)]);
+                RuleReg.HkRbc.CryptoDeduction, cells: [nameof(HkRbcAssetChargeResult.OtherRiskLoss)]);
             // On the 2024 basis a crypto asset is deducted at exposure × (1 − policy holder share)
             // with no stress and no FDB absorption.
             CanadaExplainerSupport.Derive(b, "hk.a.deduction", "Capital deduction", row.CapitalDeduction,
@@ -349,9 +349,9 @@ public sealed partial class HkRbcExplainer
         else
         {
             otherRiskKey = b.Input("hk.a.or.loss", "Other risk loss", row.OtherRiskLoss, ExplanationFormat.Amount, "Not a crypto asset.",
-                current ? RuleReg.HkRbc.OtherRisk : RuleReg.HkRbc.CryptoDeduction, binding: [nameof(HkRbcAssetChargeResult.OtherRiskLoss)]);
+                current ? RuleReg.HkRbc.OtherRisk : RuleReg.HkRbc.CryptoDeduction, cells: [nameof(HkRbcAssetChargeResult.OtherRiskLoss)]);
             b.Input("hk.a.deduction", "Capital deduction", row.CapitalDeduction, ExplanationFormat.Amount, "Not a crypto asset.",
-                RuleReg.HkRbc.CryptoDeduction, binding: [nameof(HkRbcAssetChargeResult.CapitalDeduction)]);
+                RuleReg.HkRbc.CryptoDeduction, cells: [nameof(HkRbcAssetChargeResult.CapitalDeduction)]);
         }
 
         // Totals.

@@ -21,9 +21,9 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 + " risk-free curve for its currency.";
             b.Group("Interest rate risk (r.47)", n);
             b.NotApplicable(p + "ir.up", "Change with the rates up", n,
-                unit: Regulation.HkRbc.InterestRate, inputs: ["InterestUpChange"]);
+                reference: Regulation.HkRbc.InterestRate, cells: ["InterestUpChange"]);
             b.NotApplicable(p + "ir.down", "Change with the rates down", n,
-                unit: Regulation.HkRbc.InterestRate, inputs: ["InterestDownChange"]);
+                reference: Regulation.HkRbc.InterestRate, cells: ["InterestDownChange"]);
             return;
         }
         // The item's change is only an input: the loss is set on the part's net change, so items
@@ -39,14 +39,14 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                     + " the relative upward shocks to the specified risk-free"
                     + " curve (each change at most 200 bp) to the last liquid"
                     + " point and the extrapolation to the UFR × 1.1 beyond it",
-                unit: Regulation.HkRbc.InterestRate, inputs: ["InterestUpChange"]);
+                unit: Regulation.HkRbc.InterestRate, cells: ["InterestUpChange"]);
         }
         else
         {
             // Only this direction is missing, so the generic reason above does not apply.
             b.NotApplicable(p + "ir.up", "Change with the rates up",
-                "Not revalued.", unit: Regulation.HkRbc.InterestRate,
-                inputs: ["InterestUpChange"]);
+                "Not revalued.", reference: Regulation.HkRbc.InterestRate,
+                cells: ["InterestUpChange"]);
         }
         if (down is double d)
         {
@@ -55,12 +55,12 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                     + " the relative downward shocks (none on rates at or below"
                     + " zero, each change at most 200 bp) to the last liquid"
                     + " point and the extrapolation to the UFR × 0.9 beyond it",
-                unit: Regulation.HkRbc.InterestRate, inputs: ["InterestDownChange"]);
+                unit: Regulation.HkRbc.InterestRate, cells: ["InterestDownChange"]);
         }
         else
         {
             b.NotApplicable(p + "ir.down", "Change with the rates down", "Not revalued.",
-                unit: Regulation.HkRbc.InterestRate, inputs: ["InterestDownChange"]);
+                reference: Regulation.HkRbc.InterestRate, cells: ["InterestDownChange"]);
         }
     }
 }

@@ -48,17 +48,17 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         // references in later Derive formulas, so a step must be added before any formula that
         // cites it.
         string bel = b.Input("hk.l.bel", "Best estimate", row.BestEstimate, ExplanationFormat.Amount,
-            "Shared valuation of the liability (gross of the ceded share)", fields: ["BestEstimate"]);
+            "Shared valuation of the liability (gross of the ceded share)", cells: ["BestEstimate"]);
         // A blank ceded share is shown as 0, so the net current estimate then equals the current
         // estimate.
         string ceded = b.Input("hk.l.ceded", "Ceded share", row.CededShare ?? 0, ExplanationFormat.Percent,
-            "Proportional treaty share on the Liabilities tab", fields: ["CededShare"]);
+            "Proportional treaty share on the Liabilities tab", cells: ["CededShare"]);
         // The current estimate may be re-derived on the specified risk-free curve plus the product's MA spread
         // (CurrentEstimateBasis "Specified curve"): the input is then that revalued PV, not the shared best estimate.
         string ce = package.Summary.CurrentEstimateBasis.StartsWith("Specified curve", StringComparison.Ordinal)
             ? b.Input("hk.l.ce", "Current estimate", row.CurrentEstimate, ExplanationFormat.Amount,
                 "Revalued on the HKRBC risk-free curve plus the block's matching adjustment (CurrentEstimateBasis Specified curve); the shared best estimate when it could not be revalued",
-                Regulation.HkRbc.CurrentEstimate, fields: ["CurrentEstimate"])
+                Regulation.HkRbc.CurrentEstimate, cells: ["CurrentEstimate"])
             : CanadaExplainerSupport.Derive(b, "hk.l.ce", "Current estimate", row.CurrentEstimate, "{0}", [bel],
                 "The shared best estimate (CurrentEstimateBasis Shared valuation)",
                 "Current estimate", ExplanationFormat.Amount, Regulation.HkRbc.CurrentEstimate, [nameof(HkRbcLiabilityChargeResult.CurrentEstimate)]);
@@ -74,12 +74,12 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         {
             b.Input("hk.l.ma", "Matching adjustment", row.MatchingAdjustment.Value, ExplanationFormat.Rate,
                 "HKRBC_MatchingAdjustment: a parallel shift of the specified risk-free curve",
-                Regulation.HkRbc.MatchingAdjustment, fields: ["MatchingAdjustment"]);
+                Regulation.HkRbc.MatchingAdjustment, cells: ["MatchingAdjustment"]);
         }
         else
         {
             b.NotApplicable("hk.l.ma", "Matching adjustment", "No HKRBC_MatchingAdjustment: no matching adjustment.",
-                ExplanationFormat.Rate, Regulation.HkRbc.MatchingAdjustment, fields: ["MatchingAdjustment"]);
+                ExplanationFormat.Rate, Regulation.HkRbc.MatchingAdjustment, cells: ["MatchingAdjustment"]);
         }
 
         string? durationStep = null;
@@ -88,12 +88,12 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         if (row.LiabilityDuration is not null)
         {
             durationStep = b.Input("hk.l.duration", "Liability duration", row.LiabilityDuration.Value, ExplanationFormat.Years,
-                "PV-weighted duration of the shared valuation", Regulation.HkRbc.MatchingAdjustment, fields: ["LiabilityDuration"]);
+                "PV-weighted duration of the shared valuation", Regulation.HkRbc.MatchingAdjustment, cells: ["LiabilityDuration"]);
         }
         else
         {
             b.NotApplicable("hk.l.duration", "Liability duration", "No duration in the shared valuation.",
-                ExplanationFormat.Years, Regulation.HkRbc.MatchingAdjustment, fields: ["LiabilityDuration"]);
+                ExplanationFormat.Years, Regulation.HkRbc.MatchingAdjustment, cells: ["LiabilityDuration"]);
         }
 
         // MOCE (r.25).
@@ -101,7 +101,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             string.IsNullOrWhiteSpace(row.MoceSource) ? "None" : row.MoceSource,
             Regulation.HkRbc.Moce,
             note: row.MoceSource.StartsWith("r.25", StringComparison.Ordinal) ? FactorsNote(package, ["Moce."], "the MOCE parameters") : string.Empty,
-            fields: ["Moce"]);
+            cells: ["Moce"]);
 
         // result must be assigned on every branch, because the headline at the end of the method
         // is taken from it.
@@ -113,54 +113,54 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             if (row.DiscountRate is not null)
             {
                 b.Group("Projection (r.52–53)", "The block's insurance component projection, valued at a flat rate and scaled to the balance sheet.");
-                b.Input("hk.l.rate", "Discount rate", row.DiscountRate.Value, ExplanationFormat.Rate, row.DiscountRateSource, Regulation.HkRbc.CurrentEstimate, fields: ["DiscountRate"]);
+                b.Input("hk.l.rate", "Discount rate", row.DiscountRate.Value, ExplanationFormat.Rate, row.DiscountRateSource, Regulation.HkRbc.CurrentEstimate, cells: ["DiscountRate"]);
                 if (row.ModelScale is not null)
                 {
-                    b.Input("hk.l.scale", "Model scale", row.ModelScale.Value, ExplanationFormat.Factor, row.ModelScaleNote, Regulation.HkRbc.LifeRisk, fields: ["ModelScale"]);
+                    b.Input("hk.l.scale", "Model scale", row.ModelScale.Value, ExplanationFormat.Factor, row.ModelScaleNote, Regulation.HkRbc.LifeRisk, cells: ["ModelScale"]);
                 }
                 else
                 {
-                    b.NotApplicable("hk.l.scale", "Model scale", "Not scaled.", ExplanationFormat.Factor, Regulation.HkRbc.LifeRisk, fields: ["ModelScale"]);
+                    b.NotApplicable("hk.l.scale", "Model scale", "Not scaled.", ExplanationFormat.Factor, Regulation.HkRbc.LifeRisk, cells: ["ModelScale"]);
                 }
                 if (row.ModelPresentValue is not null)
                 {
                     b.Input("hk.l.pv", "Modelled present value", row.ModelPresentValue.Value, ExplanationFormat.Amount,
-                        "PV of the net cash flows on the base assumptions × scale × FX", Regulation.HkRbc.LifeRisk, fields: ["ModelPresentValue"]);
+                        "PV of the net cash flows on the base assumptions × scale × FX", Regulation.HkRbc.LifeRisk, cells: ["ModelPresentValue"]);
                 }
                 else
                 {
-                    b.NotApplicable("hk.l.pv", "Modelled present value", "Not modelled.", ExplanationFormat.Amount, Regulation.HkRbc.LifeRisk, fields: ["ModelPresentValue"]);
+                    b.NotApplicable("hk.l.pv", "Modelled present value", "Not modelled.", ExplanationFormat.Amount, Regulation.HkRbc.LifeRisk, cells: ["ModelPresentValue"]);
                 }
-                b.Text("hk.l.group", "Group business", YesNo(row.GroupBusiness), "HKRBC_GroupBusiness: the mass lapse of non-individual business", Regulation.HkRbc.Lapse, fields: ["GroupBusiness"]);
+                b.Text("hk.l.group", "Group business", YesNo(row.GroupBusiness), "HKRBC_GroupBusiness: the mass lapse of non-individual business", Regulation.HkRbc.Lapse, cells: ["GroupBusiness"]);
 
                 b.Group("Life insurance stresses (r.54–59)",
                     "Each stress: PV of the net cash flows on the stressed assumptions − PV on the base assumptions, × scale × FX; not below zero, except life catastrophe and expense, which are netted over the blocks (r.56, r.58).");
                 var mortality = HkRbcFactors.Mortality(book);
                 string m = b.Input("hk.l.m", "Mortality (+" + Pc(FactorValue(package, mortality)) + ")", row.Mortality, ExplanationFormat.Amount,
-                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Mortality, note: FlagNote(package, mortality), fields: ["Mortality"]);
+                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Mortality, note: FlagNote(package, mortality), cells: ["Mortality"]);
                 var longevity = HkRbcFactors.Longevity(book);
                 string lo = b.Input("hk.l.lo", "Longevity (−" + Pc(FactorValue(package, longevity)) + ")", row.Longevity, ExplanationFormat.Amount,
-                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Longevity, note: FlagNote(package, longevity), fields: ["Longevity"]);
+                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Longevity, note: FlagNote(package, longevity), cells: ["Longevity"]);
                 var catLife = HkRbcFactors.Catastrophe(book);
                 string cat = b.Input("hk.l.cat", "Life catastrophe", row.LifeCatastrophe, ExplanationFormat.Amount,
                     "PV stressed − PV base, × scale × FX (netted over the blocks, then floored at zero for the insurer); +"
                     + (FactorValue(package, catLife) * 1000).ToString("0.###", CanadaExplainerSupport.Inv) + " per thousand for 12 months",
-                    Regulation.HkRbc.LifeCatastrophe, note: FlagNote(package, catLife), fields: ["LifeCatastrophe"]);
+                    Regulation.HkRbc.LifeCatastrophe, note: FlagNote(package, catLife), cells: ["LifeCatastrophe"]);
                 // The category text is added only when MorbidityCategory is non-empty. The
                 // category 4 stress wording comes from the package summary and is lower-cased for
                 // display.
                 string mb = b.Input("hk.l.mb", "Morbidity", row.Morbidity, ExplanationFormat.Amount,
                     "PV stressed − PV base, × scale × FX, not below zero; morbidity blocks only (r.57 Table 7 by benefit category and original term)"
                     + (row.MorbidityCategory.Length > 0 ? $"; benefit category {row.MorbidityCategory}: the r.57 Table 7 rise in the inception rates (category 4: or recovery −{Pc(FactorValue(package, HkRbcFactors.MorbidityRecovery(book)))}, whichever has the larger sum over the insurer's category 4 blocks, r.57(4)(e){(package.Summary.MorbidityCategory4Stress.Length > 0 ? ": " + package.Summary.MorbidityCategory4Stress.ToLowerInvariant() : string.Empty)})" : string.Empty),
-                    Regulation.HkRbc.Morbidity, note: FactorsNote(package, ["Life.Morbidity."], "the morbidity stresses"), fields: ["Morbidity"]);
+                    Regulation.HkRbc.Morbidity, note: FactorsNote(package, ["Life.Morbidity."], "the morbidity stresses"), cells: ["Morbidity"]);
                 var lapse = HkRbcFactors.Lapse(book);
                 var mass = HkRbcFactors.MassLapse(book, row.GroupBusiness);
                 string lu = b.Input("hk.l.lapseup", "Lapse up (+" + Pc(FactorValue(package, lapse)) + ")", row.LapseUp, ExplanationFormat.Amount,
-                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Lapse, note: FlagNote(package, lapse), fields: ["LapseUp"]);
+                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Lapse, note: FlagNote(package, lapse), cells: ["LapseUp"]);
                 string ld = b.Input("hk.l.lapsedown", "Lapse down (−" + Pc(FactorValue(package, lapse)) + ")", row.LapseDown, ExplanationFormat.Amount,
-                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Lapse, fields: ["LapseDown"]);
+                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Lapse, cells: ["LapseDown"]);
                 string mas = b.Input("hk.l.mass", "Mass lapse (" + Pc(FactorValue(package, mass)) + " in the first year)", row.MassLapse, ExplanationFormat.Amount,
-                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Lapse, note: FlagNote(package, mass), fields: ["MassLapse"]);
+                    "PV stressed − PV base, × scale × FX, not below zero", Regulation.HkRbc.Lapse, note: FlagNote(package, mass), cells: ["MassLapse"]);
                 // The summary's LapseComponent decides which formula is shown. "Mass lapse" cites
                 // only the mass lapse step; any other value cites up and down and floors the
                 // result at zero.
@@ -177,9 +177,9 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 string region = row.ExpenseRegion.Length > 0 ? row.ExpenseRegion : HkRbcItemCatalog.ExpenseRegionOfCurrency(row.Currency);
                 string ex = b.Input("hk.l.ex", "Expense", row.Expense, ExplanationFormat.Amount,
                     $"PV stressed − PV base, × scale × FX (netted over the blocks, then floored at zero for the insurer); expense region {region}: expenses +{Pc(FactorValue(package, expenseFactor))} and the r.58 Table 8 addition to the expense inflation (+{Pc(HkRbcFactors.ExpenseInflation(book, region, 1))} in the first year)",
-                    Regulation.HkRbc.Expense, note: FactorsNote(package, ["Life.Expense"], "the expense stresses"), fields: ["Expense"]);
+                    Regulation.HkRbc.Expense, note: FactorsNote(package, ["Life.Expense"], "the expense stresses"), cells: ["Expense"]);
                 string fdb = b.Input("hk.l.fdb", "FDB absorption", row.FdbAbsorption, ExplanationFormat.Percent,
-                    "HKRBC_FdbAbsorption (0 when blank): the share of each life stress absorbed by future discretionary benefits (the loss absorbing capacity)", Regulation.HkRbc.LossAbsorbingCapacity, fields: ["FdbAbsorption"]);
+                    "HKRBC_FdbAbsorption (0 when blank): the share of each life stress absorbed by future discretionary benefits (the loss absorbing capacity)", Regulation.HkRbc.LossAbsorbingCapacity, cells: ["FdbAbsorption"]);
                 // Example: mortality 40, longevity 0, catastrophe 10, morbidity 0, lapse 30 and
                 // expense 20 sum to 100. With an FDB absorption of 0.2 this gives 100 × 0.8 = 80.
                 result = CanadaExplainerSupport.Derive(b, "hk.l.life", "Life stresses after the FDB absorption", row.LifeRiskUndiversified, "({0}+{1}+{2}+{3}+{4}+{5})*(1-{6})",
@@ -192,7 +192,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 // participating block" text.
                 b.Input("hk.l.fdbvalue", "Future discretionary benefits", row.FutureDiscretionaryBenefits, ExplanationFormat.Amount,
                     row.FutureDiscretionaryBenefits > 0d ? "Participating block: PV of the modelled dividends × scale × FX; the cap of the loss absorbing capacity unless FutureDiscretionaryBenefits is entered" : "Not a participating block: no modelled dividends",
-                    Regulation.HkRbc.LossAbsorbingCapacity, fields: ["FutureDiscretionaryBenefits"]);
+                    Regulation.HkRbc.LossAbsorbingCapacity, cells: ["FutureDiscretionaryBenefits"]);
                 // The general business cells are filled as not applicable so that every member of
                 // the result row is still covered when Cover runs.
                 NotApplicable(b, "hk.l.na.", "Long-term business: no premium or reserve risk.", GeneralLiabilityCells);
@@ -202,13 +202,13 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 string reason = !string.IsNullOrWhiteSpace(row.CoverageNote) ? row.CoverageNote : "Not modelled: no life insurance risk for this block.";
                 b.Group("Life insurance risk (r.52–59)", reason);
                 b.Input("hk.l.fdb", "FDB absorption", row.FdbAbsorption, ExplanationFormat.Percent,
-                    "HKRBC_FdbAbsorption (0 when blank)", Regulation.HkRbc.LossAbsorbingCapacity, fields: ["FdbAbsorption"]);
-                b.Text("hk.l.group", "Group business", YesNo(row.GroupBusiness), "HKRBC_GroupBusiness", Regulation.HkRbc.Lapse, fields: ["GroupBusiness"]);
+                    "HKRBC_FdbAbsorption (0 when blank)", Regulation.HkRbc.LossAbsorbingCapacity, cells: ["FdbAbsorption"]);
+                b.Text("hk.l.group", "Group business", YesNo(row.GroupBusiness), "HKRBC_GroupBusiness", Regulation.HkRbc.Lapse, cells: ["GroupBusiness"]);
                 // The source text depends on whether the LifeInsuranceRiskCapital item exists. The
                 // value shown is still the row's own LifeRiskUndiversified.
                 result = b.Input("hk.l.life", "Life stresses after the FDB absorption", row.LifeRiskUndiversified, ExplanationFormat.Amount,
                     inputs.Item("LifeInsuranceRiskCapital") is not null ? "Not modelled; the LifeInsuranceRiskCapital item gives the life insurance risk" : reason,
-                    Regulation.HkRbc.LifeRisk, fields: ["LifeRiskUndiversified"]);
+                    Regulation.HkRbc.LifeRisk, cells: ["LifeRiskUndiversified"]);
                 // LifeRiskUndiversified is left out here because it was just added as an input
                 // with the same id.
                 NotApplicable(b, "hk.l.nb.", reason, LifeLiabilityCells.Where(x => x.Member != "LifeRiskUndiversified").ToArray());
@@ -223,28 +223,28 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             {
                 b.Group("Mortgage insurance risk (r.71–80)",
                     "The block's volumes enter the mortgage insurance rows of the Lines table (onshore standard, onshore reverse or offshore).");
-                b.Input("hk.l.pvol", "Premium volume", row.PremiumVolume, ExplanationFormat.Amount, row.PremiumVolumeSource, Regulation.HkRbc.Mortgage, fields: ["PremiumVolume"]);
+                b.Input("hk.l.pvol", "Premium volume", row.PremiumVolume, ExplanationFormat.Amount, row.PremiumVolumeSource, Regulation.HkRbc.Mortgage, cells: ["PremiumVolume"]);
                 // Only "Outstanding claims" rows have their reserve volume derived from the net
                 // current estimate. Premium liability rows show the row's own value.
                 result = row.Component == "Outstanding claims"
                     ? CanadaExplainerSupport.Derive(b, "hk.l.rvol", "Reserve volume", row.ReserveVolume, "{0}", [net],
                         "Net current estimate of the outstanding claims (floored at zero for the line, r.64(2))", "Reserve volume", ExplanationFormat.Amount, Regulation.HkRbc.Mortgage, [nameof(HkRbcLiabilityChargeResult.ReserveVolume)])
-                    : b.Input("hk.l.rvol", "Reserve volume", row.ReserveVolume, ExplanationFormat.Amount, "Premium liability row: no reserve volume", Regulation.HkRbc.Mortgage, fields: ["ReserveVolume"]);
+                    : b.Input("hk.l.rvol", "Reserve volume", row.ReserveVolume, ExplanationFormat.Amount, "Premium liability row: no reserve volume", Regulation.HkRbc.Mortgage, cells: ["ReserveVolume"]);
                 b.Text("hk.l.mortgage", "Mortgage insurance kind", row.Line, "HKRBC_Line, else the name (reverse, offshore; onshore standard otherwise)", Regulation.HkRbc.Mortgage);
                 b.GroupResult(result);
                 NotApplicable(b, "hk.l.nb.", "General business: no life insurance risk.", LifeLiabilityCells);
-                b.NotApplicable("hk.l.fdb", "FDB absorption", "General business: no life insurance risk.", ExplanationFormat.Percent, Regulation.HkRbc.LossAbsorbingCapacity, fields: ["FdbAbsorption"]);
-                b.NotApplicable("hk.l.group", "Group business", "General business: no life insurance risk.", ExplanationFormat.Text, Regulation.HkRbc.Lapse, fields: ["GroupBusiness"]);
+                b.NotApplicable("hk.l.fdb", "FDB absorption", "General business: no life insurance risk.", ExplanationFormat.Percent, Regulation.HkRbc.LossAbsorbingCapacity, cells: ["FdbAbsorption"]);
+                b.NotApplicable("hk.l.group", "Group business", "General business: no life insurance risk.", ExplanationFormat.Text, Regulation.HkRbc.Lapse, cells: ["GroupBusiness"]);
             }
             else
             {
                 b.Group("Reserve and premium risk (r.63–65)",
                     $"Sch. 7 Table 8 line {HkRbcFactors.Table8Number(row.Line)}: premium volume × the Table 10 factor and reserve volume × the Table 9 factor; combined by line in the Lines table.");
-                string pvol = b.Input("hk.l.pvol", "Premium volume", row.PremiumVolume, ExplanationFormat.Amount, row.PremiumVolumeSource, Regulation.HkRbc.PremiumReserve, fields: ["PremiumVolume"]);
+                string pvol = b.Input("hk.l.pvol", "Premium volume", row.PremiumVolume, ExplanationFormat.Amount, row.PremiumVolumeSource, Regulation.HkRbc.PremiumReserve, cells: ["PremiumVolume"]);
                 string rvol = row.Component == "Outstanding claims"
                     ? CanadaExplainerSupport.Derive(b, "hk.l.rvol", "Reserve volume", row.ReserveVolume, "{0}", [net],
                         "Net current estimate of the outstanding claims (floored at zero for the line, r.64(2))", "Reserve volume", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, [nameof(HkRbcLiabilityChargeResult.ReserveVolume)])
-                    : b.Input("hk.l.rvol", "Reserve volume", row.ReserveVolume, ExplanationFormat.Amount, "Premium liability row: no reserve volume", Regulation.HkRbc.PremiumReserve, fields: ["ReserveVolume"]);
+                    : b.Input("hk.l.rvol", "Reserve volume", row.ReserveVolume, ExplanationFormat.Amount, "Premium liability row: no reserve volume", Regulation.HkRbc.PremiumReserve, cells: ["ReserveVolume"]);
                 // The reserve factor also depends on basis, while the premium factor depends only
                 // on the book and the line.
                 var premFactor = HkRbcFactors.PremiumFactor(book, row.Line);
@@ -268,8 +268,8 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                     "Premium and reserve risk of the block", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve);
                 b.GroupResult(result);
                 NotApplicable(b, "hk.l.nb.", "General business: no life insurance risk.", LifeLiabilityCells);
-                b.NotApplicable("hk.l.fdb", "FDB absorption", "General business: no life insurance risk.", ExplanationFormat.Percent, Regulation.HkRbc.LossAbsorbingCapacity, fields: ["FdbAbsorption"]);
-                b.NotApplicable("hk.l.group", "Group business", "General business: no life insurance risk.", ExplanationFormat.Text, Regulation.HkRbc.Lapse, fields: ["GroupBusiness"]);
+                b.NotApplicable("hk.l.fdb", "FDB absorption", "General business: no life insurance risk.", ExplanationFormat.Percent, Regulation.HkRbc.LossAbsorbingCapacity, cells: ["FdbAbsorption"]);
+                b.NotApplicable("hk.l.group", "Group business", "General business: no life insurance risk.", ExplanationFormat.Text, Regulation.HkRbc.Lapse, cells: ["GroupBusiness"]);
             }
         }
 
@@ -286,8 +286,8 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            b.Input("hk.l.ma.cs", "Liability change, credit spread scenario", row.MaSpreadChange, ExplanationFormat.Amount, "No matching adjustment portfolio", Regulation.HkRbc.MarketScenarioMa, fields: ["MaSpreadChange"]);
-            b.Input("hk.l.ma.eq", "Liability change, equity scenario", row.MaEquityChange, ExplanationFormat.Amount, "No matching adjustment portfolio", Regulation.HkRbc.MarketScenarioMa, fields: ["MaEquityChange"]);
+            b.Input("hk.l.ma.cs", "Liability change, credit spread scenario", row.MaSpreadChange, ExplanationFormat.Amount, "No matching adjustment portfolio", Regulation.HkRbc.MarketScenarioMa, cells: ["MaSpreadChange"]);
+            b.Input("hk.l.ma.eq", "Liability change, equity scenario", row.MaEquityChange, ExplanationFormat.Amount, "No matching adjustment portfolio", Regulation.HkRbc.MarketScenarioMa, cells: ["MaEquityChange"]);
         }
 
         RateChanges(b, "hk.l.", row.InterestUpChange, row.InterestDownChange,
@@ -295,7 +295,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
 
         // Operational risk volumes (r.86) and the reinsurance recoverable (r.81).
         b.Group("Operational risk volumes (r.86)", "The block's premium and average current estimate enter its part's operational risk, which is set on the totals.");
-        b.Input("hk.l.gp", "Gross premium, 12 months", row.GrossPremium12m, ExplanationFormat.Amount, row.PremiumSource, Regulation.HkRbc.Operational, fields: ["GrossPremium12m"]);
+        b.Input("hk.l.gp", "Gross premium, 12 months", row.GrossPremium12m, ExplanationFormat.Amount, row.PremiumSource, Regulation.HkRbc.Operational, cells: ["GrossPremium12m"]);
         // When the input line is missing or has no average, the average is the current estimate
         // floored at zero. For example, a current estimate of −200 gives 0.
         if (line?.AverageLiability is null)
@@ -306,7 +306,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         else
         {
             b.Input("hk.l.al", "Average current estimate", row.AverageLiability, ExplanationFormat.Amount,
-                "HKRBC_AverageLiability (the three reference dates) × FX", Regulation.HkRbc.Operational, fields: ["AverageLiability"]);
+                "HKRBC_AverageLiability (the three reference dates) × FX", Regulation.HkRbc.Operational, cells: ["AverageLiability"]);
         }
 
         b.Group("Reinsurance recoverable of the ceded share (r.81)",
@@ -318,7 +318,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 "Best estimate × ceded share", "Reinsurance recoverable", ExplanationFormat.Amount, Regulation.HkRbc.Counterparty,
                 [nameof(HkRbcLiabilityChargeResult.ReinsuranceAsset)])
             : b.Input("hk.l.re.asset", "Reinsurance recoverable", row.ReinsuranceAsset, ExplanationFormat.Amount,
-                "No ceded share, a best estimate not above zero, or reinsurance assets entered as Assets rows", Regulation.HkRbc.Counterparty, fields: ["ReinsuranceAsset"]);
+                "No ceded share, a best estimate not above zero, or reinsurance assets entered as Assets rows", Regulation.HkRbc.Counterparty, cells: ["ReinsuranceAsset"]);
         if (row.ReinsuranceDefaultFactor is { } reFactor)
         {
             // Only bands from 1 to 7 count as rated, and they are rounded to a whole number, so
@@ -340,9 +340,9 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             // Both cells are still emitted when there is no factor, so the counterparty cell ids
             // stay the same for every row.
             b.NotApplicable("hk.l.re.factor", "Reinsurer default factor", "No ceded share, or the reinsurance assets are entered as Assets rows.",
-                ExplanationFormat.Percent, Regulation.HkRbc.Counterparty, fields: ["ReinsuranceDefaultFactor"]);
+                ExplanationFormat.Percent, Regulation.HkRbc.Counterparty, cells: ["ReinsuranceDefaultFactor"]);
             b.Input("hk.l.re.charge", "Reinsurance default charge", row.ReinsuranceDefaultCharge, ExplanationFormat.Amount,
-                "No ceded share, or the reinsurance assets are entered as Assets rows.", Regulation.HkRbc.Counterparty, fields: ["ReinsuranceDefaultCharge"]);
+                "No ceded share, or the reinsurance assets are entered as Assets rows.", Regulation.HkRbc.Counterparty, cells: ["ReinsuranceDefaultCharge"]);
         }
 
         if (!string.IsNullOrWhiteSpace(row.CoverageNote))

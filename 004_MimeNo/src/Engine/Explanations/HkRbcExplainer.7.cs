@@ -19,7 +19,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         b.Summary($"Other liability {row.LiabilityId} ({row.Name}): no insurance risk; in the interest rate and currency risks of the rest of the business.");
         b.Group("Other liability", "");
         var headline = b.Input("hk.o.value", "Balance sheet value", row.BestEstimate, ExplanationFormat.Amount,
-            basis: "Other Liabilities tab amount × FX", output: [nameof(row.BestEstimate), "CurrentEstimate", "NetCurrentEstimate"]);
+            source: "Other Liabilities tab amount × FX", cells: [nameof(row.BestEstimate), "CurrentEstimate", "NetCurrentEstimate"]);
         // The three groups of not-applicable cells cover the life, general and shared liability
         // outputs, so every cell a reader might ask about on this row gets an explanation.
         NotApplicable(b, "hk.o.na.", "Other liability: no insurance risk.", LifeLiabilityCells);
@@ -71,13 +71,13 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         b.Text("hk.d.counterparty", "Counterparty", row.Counterparty, "Derivatives tab");
         b.Text("hk.d.band", "Counterparty rating band", BandText(row.RatingBand), row.RatingSource, Regulation.HkRbc.Counterparty);
         b.Text("hk.d.part", "Part", row.Part, "HKRBC_Fund (blank = the rest of the business)", Regulation.HkRbc.Parts);
-        var mv = b.Input("hk.d.mv", "Fair value", row.MarketValue, basis: "Shared valuation of the derivative", output: [nameof(row.MarketValue)]);
+        var mv = b.Input("hk.d.mv", "Fair value", row.MarketValue, source: "Shared valuation of the derivative", cells: [nameof(row.MarketValue)]);
         // Replacement cost is the fair value floored at zero, so a derivative worth −5 to the
         // insurer adds nothing here and only the add-on and collateral terms remain.
         var replacement = CanadaExplainerSupport.Derive(b, "hk.d.rc", "Replacement cost", Math.Max(0, row.MarketValue),
             "MAX(0,{0})", new[] { mv }, "Positive fair value", "Replacement cost", ExplanationFormat.Amount, Regulation.HkRbc.Counterparty);
-        var notional = b.Input("hk.d.notional", "Notional", row.Notional, basis: "Derivatives tab notional in the reporting currency",
-            regulation: Regulation.HkRbc.Counterparty, output: [nameof(row.Notional)]);
+        var notional = b.Input("hk.d.notional", "Notional", row.Notional, source: "Derivatives tab notional in the reporting currency",
+            reference: Regulation.HkRbc.Counterparty, cells: [nameof(row.Notional)]);
 
         string addOn;
         // The factor is traced to the add-on table only when the row carries a factor, the
@@ -96,11 +96,11 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         {
             addOn = b.Input("hk.d.addon", "Add-on factor", row.AddOnFactor ?? 0, ExplanationFormat.Percent,
                 cleared ? "Exchange-traded or centrally cleared: no add-on" : "No add-on",
-                Regulation.HkRbc.Counterparty, output: [nameof(row.AddOnFactor)]);
+                Regulation.HkRbc.Counterparty, cells: [nameof(row.AddOnFactor)]);
         }
 
-        var collateral = b.Input("hk.d.collateral", "Collateral", row.Collateral, basis: "HKRBC_Collateral (eligible, after haircuts; r.83), else the eligible ICS collateral after haircut",
-            regulation: Regulation.HkRbc.Counterparty, output: [nameof(row.Collateral)]);
+        var collateral = b.Input("hk.d.collateral", "Collateral", row.Collateral, source: "HKRBC_Collateral (eligible, after haircuts; r.83), else the eligible ICS collateral after haircut",
+            reference: Regulation.HkRbc.Counterparty, cells: [nameof(row.Collateral)]);
         // The row's stored exposure is shown against the formula; the floor at zero means
         // collateral above replacement cost plus add-on, say 10 + 100 × 1% − 15 = −4, gives an
         // exposure of 0, not a negative one.
@@ -117,8 +117,8 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             // traced to the rating band table, because cleared contracts bear no counterparty
             // default charge.
             var factor = cleared
-                ? b.Input("hk.d.factor", "Counterparty default factor", factorValue, ExplanationFormat.Percent, basis: "Exchange-traded or centrally cleared: no counterparty default charge",
-                    regulation: Regulation.HkRbc.Counterparty, output: [nameof(row.DefaultFactor)])
+                ? b.Input("hk.d.factor", "Counterparty default factor", factorValue, ExplanationFormat.Percent, source: "Exchange-traded or centrally cleared: no counterparty default charge",
+                    reference: Regulation.HkRbc.Counterparty, cells: [nameof(row.DefaultFactor)])
                 : FactorRow(b, "hk.d.factor", "Counterparty default factor", factorValue, package,
                     HkRbcFactors.DefaultFactor(book, row.RatingBand), Regulation.HkRbc.Counterparty, [nameof(row.DefaultFactor)], BandText(row.RatingBand) + ": ");
             charge = CanadaExplainerSupport.Derive(b, "hk.d.charge", "Counterparty default charge", row.DefaultCharge,
@@ -129,8 +129,8 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("hk.d.factor", "Counterparty default factor", "No default factor.", ExplanationFormat.Percent,
                 Regulation.HkRbc.Counterparty, [nameof(row.DefaultFactor)]);
-            charge = b.Input("hk.d.charge", "Counterparty default charge", row.DefaultCharge, basis: "No default factor",
-                regulation: Regulation.HkRbc.Counterparty, output: [nameof(row.DefaultCharge)]);
+            charge = b.Input("hk.d.charge", "Counterparty default charge", row.DefaultCharge, source: "No default factor",
+                reference: Regulation.HkRbc.Counterparty, cells: [nameof(row.DefaultCharge)]);
         }
 
         // The group result must be set before the equity group opens, so the counterparty charge
@@ -144,7 +144,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         if (Math.Abs(row.EquityDelta) > 1e-9 || Math.Abs(row.EquityLoss) > 1e-9)
         {
             var delta = b.Input("hk.d.eq.delta", "Delta-equivalent equity position", row.EquityDelta,
-                basis: "Underlying delta exposure of the shared valuation", regulation: Regulation.HkRbc.Equity, output: [nameof(row.EquityDelta)]);
+                source: "Underlying delta exposure of the shared valuation", reference: Regulation.HkRbc.Equity, cells: [nameof(row.EquityDelta)]);
             var baseFactor = Factor(b, "hk.d.eq.base", "Stress of listed developed market equity", package, HkRbcFactors.EquityFactor(book, "Listed equity — developed market"),
                 Regulation.HkRbc.Equity, ExplanationFormat.Percent);
             var cca = items.Item("CountercyclicalAdjustment");
@@ -168,9 +168,9 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         else
         {
             b.Input("hk.d.eq.delta", "Delta-equivalent equity position", row.EquityDelta, ExplanationFormat.Amount,
-                "No equity delta position (not an equity derivative, or a zero delta).", Regulation.HkRbc.Equity, output: [nameof(row.EquityDelta)]);
+                "No equity delta position (not an equity derivative, or a zero delta).", Regulation.HkRbc.Equity, cells: [nameof(row.EquityDelta)]);
             b.Input("hk.d.eq.loss", "Equity loss", row.EquityLoss, ExplanationFormat.Amount,
-                "No equity delta position (not an equity derivative, or a zero delta).", Regulation.HkRbc.Equity, output: [nameof(row.EquityLoss)]);
+                "No equity delta position (not an equity derivative, or a zero delta).", Regulation.HkRbc.Equity, cells: [nameof(row.EquityLoss)]);
         }
 
         RateChanges(b, "hk.d.", row.InterestUpChange, row.InterestDownChange, "Change in the derivative's value");
@@ -197,14 +197,14 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         b.Text("hk.s.counterparty", "Counterparty", row.Counterparty, "Securities Financing tab");
         b.Text("hk.s.band", "Counterparty rating band", BandText(row.RatingBand), row.RatingSource, Regulation.HkRbc.Counterparty);
         b.Text("hk.s.part", "Part", row.Part, "HKRBC_Fund (blank = the rest of the business)", Regulation.HkRbc.Parts);
-        b.Input("hk.s.asset", "Asset value", row.AssetValue, basis: "Shared valuation", output: [nameof(row.AssetValue)]);
-        b.Input("hk.s.liability", "Liability value", row.LiabilityValue, basis: "Shared valuation", output: [nameof(row.LiabilityValue)]);
+        b.Input("hk.s.asset", "Asset value", row.AssetValue, source: "Shared valuation", cells: [nameof(row.AssetValue)]);
+        b.Input("hk.s.liability", "Liability value", row.LiabilityValue, source: "Shared valuation", cells: [nameof(row.LiabilityValue)]);
         var gross = b.Input("hk.s.gross", "Gross counterparty exposure", row.GrossExposure,
-            basis: "Shared valuation: cash or securities due from the counterparty, not below zero", regulation: Regulation.HkRbc.Counterparty,
-            output: [nameof(row.GrossExposure)]);
+            source: "Shared valuation: cash or securities due from the counterparty, not below zero", reference: Regulation.HkRbc.Counterparty,
+            cells: [nameof(row.GrossExposure)]);
         var collateral = b.Input("hk.s.collateral", "Collateral", row.Collateral,
-            basis: "HKRBC_Collateral (eligible, after haircuts; r.83), else the collateral held after haircut plus what the insurer owes the counterparty under the transaction (the cash to repay under a repo)",
-            regulation: Regulation.HkRbc.Counterparty, output: [nameof(row.Collateral)]);
+            source: "HKRBC_Collateral (eligible, after haircuts; r.83), else the collateral held after haircut plus what the insurer owes the counterparty under the transaction (the cash to repay under a repo)",
+            reference: Regulation.HkRbc.Counterparty, cells: [nameof(row.Collateral)]);
         // Unlike the derivative, a financing trade has no add-on term, so the net exposure is
         // simply gross minus collateral floored at zero: for example, 100 − 120 gives 0.
         var net = CanadaExplainerSupport.Derive(b, "hk.s.net", "Net exposure", row.NetExposure,

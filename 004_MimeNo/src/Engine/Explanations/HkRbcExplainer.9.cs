@@ -44,7 +44,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         v.Summary($"{scenario} scenario of {PartText(row.Part)}: loss {CanadaExplainerSupport.Amount(row.Loss)}.");
         v.Group(CanadaExplainerSupport.Clip($"{scenario} — {row.Part}", 80), row.Note);
         v.Input("hk.mr.order", "Row", row.Order, ExplanationFormat.Count,
-            "Order of the market risk rows: part by part, risk by risk", Regulation.HkRbc.MarketRisk, validated: ["Order"]);
+            "Order of the market risk rows: part by part, risk by risk", Regulation.HkRbc.MarketRisk, cells: ["Order"]);
         var (assetWhat, liabilityWhat) = row.Risk switch
         {
             "Interest rate" =>
@@ -67,9 +67,9 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                  "No liability change in this scenario (the liabilities are in the net positions)")
         };
         string assetChangeRef = v.Input("hk.mr.asset", "Change in the assets", row.AssetChange, ExplanationFormat.Amount,
-            assetWhat, regulation, validated: ["AssetChange"]);
+            assetWhat, regulation, cells: ["AssetChange"]);
         string liabilityChangeRef = v.Input("hk.mr.liability", "Change in the liabilities", row.LiabilityChange, ExplanationFormat.Amount,
-            liabilityWhat, regulation, validated: ["LiabilityChange"]);
+            liabilityWhat, regulation, cells: ["LiabilityChange"]);
         string loss;
         // The lookups match on part and risk only, ignoring direction. When the list holds several
         // matching rows, the first one is used.
@@ -120,7 +120,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             loss = CanadaExplainerSupport.Derive(v, "hk.mr.loss", "Loss", row.Loss,
                 "SQRT({0}^2+{1}^2+2*{2}*{0}*{1})", new[] { riskInfra, riskOther, rho },
                 "√(I² + O² + 2ρ·I·O) (Table 3C)", "Equity risk of the part", ExplanationFormat.Amount,
-                Regulation.HkRbc.EquityInfrastructure, validated: ["Loss"]);
+                Regulation.HkRbc.EquityInfrastructure, cells: ["Loss"]);
         }
         else if (row.Risk == "Equity — eligible infrastructure" && equityRow is not null && System.Math.Abs(equityRow.LiabilityChange) > 1e-12)
         {
@@ -141,7 +141,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             loss = CanadaExplainerSupport.Derive(v, "hk.mr.loss", "Loss", row.Loss,
                 "MAX(0,-{0}+{1}*{2})", new[] { assetChangeRef, eqLiab, load },
                 "max(0, infrastructure loss + its share of the liability change)", "Eligible infrastructure equity risk",
-                ExplanationFormat.Amount, Regulation.HkRbc.EquityInfrastructure, validated: ["Loss"]);
+                ExplanationFormat.Amount, Regulation.HkRbc.EquityInfrastructure, cells: ["Loss"]);
         }
         else
         {
@@ -150,7 +150,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             // assets gives 0.
             loss = CanadaExplainerSupport.Derive(v, "hk.mr.loss", "Loss", row.Loss, "MAX(0,{1}-{0})", new[] { assetChangeRef, liabilityChangeRef },
                 "Fall in net assets: liability change − asset change, not below zero", "Loss of the scenario", ExplanationFormat.Amount,
-                regulation, validated: ["Loss"]);
+                regulation, cells: ["Loss"]);
         }
         // The currency table is added only when the part has positions. With no positions the
         // section shows the loss alone.
@@ -179,14 +179,14 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         // derivation above.
         v.Input("hk.mr.without", "Loss without the loss absorbing capacity", row.LossWithoutLac, ExplanationFormat.Amount,
             "The same scenario with no FDB absorption on the assets (the contractual policy holder share still applies)",
-            Regulation.HkRbc.LossAbsorbingCapacity, validated: ["LossWithoutLac"]);
+            Regulation.HkRbc.LossAbsorbingCapacity, cells: ["LossWithoutLac"]);
         // Only interest rate rows depend on the insurer-wide chosen direction. A blank direction
         // shows as a dash.
         v.Text("hk.mr.used", "Used in the aggregation", YesNo(row.UsedInAggregation),
             row.Risk == "Interest rate" ? "The direction with the larger net loss for the insurer as a whole: " + (string.IsNullOrWhiteSpace(summary.InterestRateDirection) ? "—" : summary.InterestRateDirection)
             : row.Risk == "Equity — eligible infrastructure" ? "Combined with the other equity in the Equity row (Table 3C)"
             : "Every scenario other than the interest rate direction not used", Regulation.HkRbc.MarketRisk,
-            validated: ["UsedInAggregation"]);
+            cells: ["UsedInAggregation"]);
         Cover(v, typeof(HkRbcMarketRiskResult));
         v.Headline(loss);
         return v.Build();
@@ -239,7 +239,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 : CanadaExplainerSupport.Derive(v, "hk.lf.gross", "Gross risk", row.Gross,
                     "MAX({0}-{1}*{2},0)", new[] { lifeStressRef, adequacyRef, recoverablesRef },
                     "max(0, life insurance risk − adequacy × reinsurance recoverables)", "Gross life insurance risk", ExplanationFormat.Amount,
-                    Regulation.HkRbc.PremiumReserveLife, validated: ["Gross"]);
+                    Regulation.HkRbc.PremiumReserveLife, cells: ["Gross"]);
             Cover(v, typeof(HkRbcLifeRiskResult));
             v.Headline(gross);
             return v.Build();
@@ -262,30 +262,30 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             v.Group(CanadaExplainerSupport.Clip($"{row.Line} — {row.Part}", 80),
                 $"Sch. 7 Table 8 line {HkRbcFactors.Table8Number(row.Line)}: premium risk = the Table 10 factor × the premium exposure base; reserve risk = the Table 9 factor × net outstanding claims; combined within the line (Table 7).");
             v.Input("hk.ln.order", "Row", row.Order, ExplanationFormat.Count,
-                "Order of the line rows: part by part, line by line", Regulation.HkRbc.PremiumReserve, validated: ["Order"]);
+                "Order of the line rows: part by part, line by line", Regulation.HkRbc.PremiumReserve, cells: ["Order"]);
             v.Input("hk.ln.blocks", "Blocks", row.Blocks, ExplanationFormat.Count,
-                "General business Liabilities rows of the line in the part", Regulation.HkRbc.PremiumReserve, validated: ["Blocks"]);
+                "General business Liabilities rows of the line in the part", Regulation.HkRbc.PremiumReserve, cells: ["Blocks"]);
             string volume = v.Input("hk.ln.pv", "Premium volume", row.PremiumVolume, ExplanationFormat.Amount,
                 "Σ of the blocks: HKRBC_NetPremium (the r.65(2) exposure base), else the net current estimate of premium liability rows",
-                Regulation.HkRbc.PremiumReserve, validated: ["PremiumVolume"]);
+                Regulation.HkRbc.PremiumReserve, cells: ["PremiumVolume"]);
             string rows = v.Input("hk.ln.rv", "Reserve volume", row.ReserveVolume, ExplanationFormat.Amount,
                 "Σ of the outstanding claims rows' net current estimate, not below zero", Regulation.HkRbc.PremiumReserve,
-                validated: ["ReserveVolume"]);
-            string pf = FactorRow(v, "hk.ln.pf", "Premium factor", row.PremiumFactor, package, HkRbcFactors.PremiumFactor(book, row.Line), Regulation.HkRbc.PremiumReserve, validated: ["PremiumFactor"]);
-            string rf = FactorRow(v, "hk.ln.rf", "Reserve factor", row.ReserveFactor, package, HkRbcFactors.ReserveFactor(book, row.Line, basis), Regulation.HkRbc.PremiumReserve, validated: ["ReserveFactor"]);
+                cells: ["ReserveVolume"]);
+            string pf = FactorRow(v, "hk.ln.pf", "Premium factor", row.PremiumFactor, package, HkRbcFactors.PremiumFactor(book, row.Line), Regulation.HkRbc.PremiumReserve, cells: ["PremiumFactor"]);
+            string rf = FactorRow(v, "hk.ln.rf", "Reserve factor", row.ReserveFactor, package, HkRbcFactors.ReserveFactor(book, row.Line, basis), Regulation.HkRbc.PremiumReserve, cells: ["ReserveFactor"]);
             // Premium and reserve risk each show the engine's stored value, with the factor times
             // the volume as the formula.
             string p = CanadaExplainerSupport.Derive(v, "hk.ln.p", "Premium risk", row.PremiumRisk, "{0}*{1}", new[] { pf, volume },
-                "Premium factor × premium volume", "Premium risk", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, validated: ["PremiumRisk"]);
+                "Premium factor × premium volume", "Premium risk", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, cells: ["PremiumRisk"]);
             string r = CanadaExplainerSupport.Derive(v, "hk.ln.r", "Reserve risk", row.ReserveRisk, "{0}*{1}", new[] { rf, rows },
-                "Reserve factor × reserve volume", "Reserve risk", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, validated: ["ReserveRisk"]);
-            string rho = FactorRow(v, "hk.ln.rho", "Correlation reserve – premium risk (Table 7)", row.Correlation, package, HkRbcFactors.PremiumReserveCorrelation(book, basis), Regulation.HkRbc.PremiumReserve, validated: ["Correlation"], format: ExplanationFormat.Factor);
+                "Reserve factor × reserve volume", "Reserve risk", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, cells: ["ReserveRisk"]);
+            string rho = FactorRow(v, "hk.ln.rho", "Correlation reserve – premium risk (Table 7)", row.Correlation, package, HkRbcFactors.PremiumReserveCorrelation(book, basis), Regulation.HkRbc.PremiumReserve, cells: ["Correlation"], format: ExplanationFormat.Factor);
             // The line combines both risks with the Table 7 correlation. With P = 30, R = 40 and ρ
             // = 0.5, the result is √(900 + 1600 + 1200) ≈ 60.8.
             string combined = CanadaExplainerSupport.Derive(v, "hk.ln.combined", "Premium and reserve risk of the line", row.Combined,
                 "SQRT({0}^2+{1}^2+2*{2}*{0}*{1})", new[] { p, r, rho },
                 "√(P² + R² + 2ρ·P·R)", "Premium and reserve risk of the line", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve,
-                validated: ["Combined"]);
+                cells: ["Combined"]);
             Cover(v, typeof(HkRbcLineResult));
             v.Headline(combined);
             return v.Build();
@@ -302,7 +302,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             v.Group(CanadaExplainerSupport.Clip($"{row.Region} — {row.Peril} — {row.Basis}", 80),
                 "Gross loss = the Table 11 factor of the region, peril and basis × the exposure; net of the recoveries.");
             v.Input("hk.ct.order", "Row", row.Order, ExplanationFormat.Count,
-                "Row of the Catastrophe Exposures section", Regulation.HkRbc.NaturalCatastrophe, validated: ["Order"]);
+                "Row of the Catastrophe Exposures section", Regulation.HkRbc.NaturalCatastrophe, cells: ["Order"]);
             v.Text("hk.ct.region", "Region", row.Region, "Catastrophe Exposures, Region (r.68 Table 11)", Regulation.HkRbc.NaturalCatastrophe);
             v.Text("hk.ct.peril", "Peril", row.Peril, "Catastrophe Exposures, Peril", Regulation.HkRbc.NaturalCatastrophe);
             v.Text("hk.ct.basis", "Basis", row.Basis, "Catastrophe Exposures, Basis", Regulation.HkRbc.NaturalCatastrophe);
@@ -317,7 +317,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 _ => "exposure measure"
             };
             string exposure = v.Input("hk.ct.exposure", "Exposure", row.Exposure, ExplanationFormat.Amount,
-                "Catastrophe Exposures, Exposure: the " + what, Regulation.HkRbc.NaturalCatastrophe, validated: ["Exposure"]);
+                "Catastrophe Exposures, Exposure: the " + what, Regulation.HkRbc.NaturalCatastrophe, cells: ["Exposure"]);
             string net;
             // A factor is derived only when region, peril and basis are all catalogued and the
             // region/peril pair has a Table 11 factor. Otherwise the stored values are shown as
@@ -326,29 +326,29 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 && HkRbcItemCatalog.CatastropheBases.Contains(row.Basis) && HkRbcItemCatalog.HasCatastropheFactor(row.Region, row.Peril))
             {
                 string factor = FactorRow(v, "hk.ct.factor", "Table 11 factor", row.Factor, package,
-                    HkRbcFactors.CatastropheFactor(book, row.Region, row.Peril, row.Basis, basis), Regulation.HkRbc.NaturalCatastrophe, validated: ["Factor"]);
+                    HkRbcFactors.CatastropheFactor(book, row.Region, row.Peril, row.Basis, basis), Regulation.HkRbc.NaturalCatastrophe, cells: ["Factor"]);
                 string gross = CanadaExplainerSupport.Derive(v, "hk.ct.gross", "Gross loss", row.GrossLoss, "{0}*{1}", new[] { exposure, factor },
-                    "Exposure × factor", "Gross loss", ExplanationFormat.Amount, Regulation.HkRbc.NaturalCatastrophe, validated: ["GrossLoss"]);
+                    "Exposure × factor", "Gross loss", ExplanationFormat.Amount, Regulation.HkRbc.NaturalCatastrophe, cells: ["GrossLoss"]);
                 string recoveries = v.Input("hk.ct.recoveries", "Recoveries", row.Recoveries, ExplanationFormat.Amount,
                     row.Peril == "Windstorm" ? "Catastrophe Exposures, Recoveries (entered: the net-down recoveries of the two events of r.68 Table 12 — scenario 1 in Hong Kong, the scenario with the greater net loss elsewhere)"
                         : "Catastrophe Exposures, Recoveries (entered: the reinsurance recoverable through the net-down procedures, r.68(8)(b))",
-                    Regulation.HkRbc.NaturalCatastrophe, validated: ["Recoveries"]);
+                    Regulation.HkRbc.NaturalCatastrophe, cells: ["Recoveries"]);
                 // Recoveries above the gross loss give a net loss of zero, not a negative one.
                 net = CanadaExplainerSupport.Derive(v, "hk.ct.net", "Net loss", row.NetLoss, "MAX(0,{0}-{1})", new[] { gross, recoveries },
                     "Gross loss − recoveries, not below zero", "Net loss", ExplanationFormat.Amount, Regulation.HkRbc.NaturalCatastrophe,
-                    validated: ["NetLoss"]);
+                    cells: ["NetLoss"]);
             }
             else
             {
                 // A note on the row replaces the default explanation of why no factor applies.
                 string note = string.IsNullOrWhiteSpace(row.Note) ? "No Table 11 factor for this region, peril and basis: no loss." : row.Note;
-                v.NotApplicable("hk.ct.factor", "Table 11 factor", note, ExplanationFormat.Percent, Regulation.HkRbc.NaturalCatastrophe, validated: ["Factor"]);
+                v.NotApplicable("hk.ct.factor", "Table 11 factor", note, ExplanationFormat.Percent, Regulation.HkRbc.NaturalCatastrophe, cells: ["Factor"]);
                 v.Input("hk.ct.gross", "Gross loss", row.GrossLoss, ExplanationFormat.Amount,
-                    note, Regulation.HkRbc.NaturalCatastrophe, validated: ["GrossLoss"]);
+                    note, Regulation.HkRbc.NaturalCatastrophe, cells: ["GrossLoss"]);
                 v.Input("hk.ct.recoveries", "Recoveries", row.Recoveries, ExplanationFormat.Amount,
-                    note, Regulation.HkRbc.NaturalCatastrophe, validated: ["Recoveries"]);
+                    note, Regulation.HkRbc.NaturalCatastrophe, cells: ["Recoveries"]);
                 net = v.Input("hk.ct.net", "Net loss", row.NetLoss, ExplanationFormat.Amount,
-                    note, Regulation.HkRbc.NaturalCatastrophe, validated: ["NetLoss"]);
+                    note, Regulation.HkRbc.NaturalCatastrophe, cells: ["NetLoss"]);
             }
             // A non-blank note is raised as an issue in both branches, as well as being used as
             // the explanation text.

@@ -119,8 +119,8 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 "{0}*{1}", new[] { baseKey, factorKey },
                 "Recoveries × the Table 19 factor of the reinsurers' band (r.68(9))",
                 "Counterparty default on the catastrophe recoveries",
-                format: ExplanationFormat.Amount, regulation: Regulation.HkRbc.NaturalCatastrophe,
-                inputReferences: new[] { "CatastropheRecoveriesDefault" });
+                format: ExplanationFormat.Amount, reference: Regulation.HkRbc.NaturalCatastrophe,
+                cells: new[] { "CatastropheRecoveriesDefault" });
         }
         else
         {

@@ -38,10 +38,10 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                 // note added when the note is not blank.
                 var blanked = Reason("Not shown: this component is " + StatusWords(component.Status) + ".",
                     component.Note);
-                Blank(b, "ics.cmp.exposure", "Exposure", blanked, new[] { "Exposure" }, moduleRef: moduleRef);
+                Blank(b, "ics.cmp.exposure", "Exposure", blanked, new[] { "Exposure" }, reference: moduleRef);
                 Blank(b, "ics.cmp.stress", "Stress or factor", blanked, new[] { "Stress" }, ExplanationFormat.Percent,
                     moduleRef);
-                Blank(b, "ics.cmp.amount", label, blanked, new[] { "Amount" }, moduleRef: moduleRef);
+                Blank(b, "ics.cmp.amount", label, blanked, new[] { "Amount" }, reference: moduleRef);
             }
             else if (moduleKey == "Credit" && !component.Key.Equals("Insurance-related credit", StringComparison.OrdinalIgnoreCase))
             {
@@ -52,9 +52,9 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                     exposure, ExplanationFormat.Amount,
                     derivative ? "Credit-equivalent exposure of the contract (ICS derivative table)" : "Credit exposure of the holding (ICS credit audit)",
                     derivative ? Regulation.Ics.DerivativeCredit : Regulation.Ics.Credit,
-                    inputKeys: new[] { "Exposure" });
+                    cells: new[] { "Exposure" });
                 b.Input("ics.cmp.stress", "Credit factor", stress, ExplanationFormat.Percent, factorReference.Citation,
-                    factorReference, inputKeys: new[] { "Stress" });
+                    factorReference, cells: new[] { "Stress" });
                 Derive(b, "ics.cmp.amount", "Credit charge", amount, "MAX(0,{0}*{1})",
                     new[] { "ics.cmp.exposure", "ics.cmp.stress" }, ExplanationFormat.Amount,
                     "Exposure × factor", "Credit charge from the ICS calculation", factorReference, new[] { "Amount" });
@@ -74,16 +74,16 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                         : source.Length == 0
                             ? "ICS calculation"
                             : source,
-                    moduleRef, inputKeys: new[] { "Exposure" });
+                    moduleRef, cells: new[] { "Exposure" });
                 b.Input("ics.cmp.stress", "Stress or factor", stress, ExplanationFormat.Percent,
                     stress == 0.0
                         ? "Not used for this component"
                         : source.Length == 0
                             ? "ICS calculation"
-                            : source, moduleRef, inputKeys: new[] { "Stress" });
+                            : source, moduleRef, cells: new[] { "Stress" });
                 b.Input("ics.cmp.amount", label, amount, ExplanationFormat.Amount,
                     source.Length == 0 ? "Component amount of the ICS calculation" : source,
-                    moduleRef, inputKeys: new[] { "Amount" }, note: Brief(component.Note));
+                    moduleRef, cells: new[] { "Amount" }, note: Brief(component.Note));
             }
 
             b.GroupResult("ics.cmp.amount");
@@ -115,10 +115,10 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
             {
                     b.Input("ics.cmp.exposure", "Exposure", exposure, ExplanationFormat.Amount,
                         "Sum of the net exposures of all concentration groups and property groups",
-                        Regulation.Ics.Concentration, inputKeys: new[] { "Exposure" });
+                        Regulation.Ics.Concentration, cells: new[] { "Exposure" });
                     b.Input("ics.cmp.stress", "Stress or factor", stress, ExplanationFormat.Percent,
                         "Not used for this component: the amount is a portfolio scenario loss",
-                        Regulation.Ics.Concentration, inputKeys: new[] { "Stress" });
+                        Regulation.Ics.Concentration, cells: new[] { "Stress" });
                     b.Input("ics.cmp.other", "Other assets (connected counterparty groups)",
                         summary.ConcentrationNonRealEstateRisk, ExplanationFormat.Amount,
                         "L2-238: f × (Σ excess × (d × group equity + group credit) ÷ (d × equity + credit) + T)",
@@ -161,10 +161,10 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
             {
                     b.Input("ics.cmp.exposure", "Exposure", exposure, ExplanationFormat.Amount,
                         "Not used for this component: the amount is a portfolio scenario loss",
-                        Regulation.Ics.Market, inputKeys: new[] { "Exposure" });
+                        Regulation.Ics.Market, cells: new[] { "Exposure" });
                     b.Input("ics.cmp.stress", "Stress or factor", stress, ExplanationFormat.Percent,
                         "Not used for this component: the amount is a portfolio scenario loss",
-                        Regulation.Ics.Market, inputKeys: new[] { "Stress" });
+                        Regulation.Ics.Market, cells: new[] { "Stress" });
                     // The pattern reads as key is ("NdsrUp" or "NdsrDown"), so the kics test
                     // applies to both keys. On a Kics basis, NDSR is shown only as an input with
                     // no derivation. The switch handles every other case.
@@ -173,7 +173,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                             ExplanationFormat.Amount,
                             "Not part of " + kics.Name +
                             ": non-default spread risk is not charged (the NDSR audit is for reference only)",
-                            Regulation.Ics.Ndsr, inputKeys: new[] { "Amount" });
+                            Regulation.Ics.Ndsr, cells: new[] { "Amount" });
                     else
                         switch (key)
                         {
@@ -202,28 +202,28 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                             case "InterestRate":
                                 b.Input("ics.cmp.amount", "Interest rate risk", amount, ExplanationFormat.Amount,
                                     "Sum of the mean-reversion losses plus the 99.5% level-and-twist loss across currencies (losses by currency in the table)",
-                                    Regulation.Ics.InterestAggregation, inputKeys: new[] { "Amount" });
+                                    Regulation.Ics.InterestAggregation, cells: new[] { "Amount" });
                                 b.Table(InterestByCurrencyTable(ics, context.Run));
                                 break;
                             case "Equity":
                                 b.Input("ics.cmp.amount", "Equity risk", amount, ExplanationFormat.Amount,
                                     "Level losses by equity category combined with the Table 19 correlations, plus the volatility losses (table)",
-                                    Regulation.Ics.EquityAggregation, inputKeys: new[] { "Amount" });
+                                    Regulation.Ics.EquityAggregation, cells: new[] { "Amount" });
                                 b.Table(EquityBySegmentTable(ics));
                                 break;
                             case "RealEstate":
                                 b.Input("ics.cmp.amount", "Real estate risk", amount, ExplanationFormat.Amount,
                                     "Sum of the holdings' 25% real estate losses (plus any mortgage insurance transfer)",
-                                    Regulation.Ics.RealEstate, inputKeys: new[] { "Amount" });
+                                    Regulation.Ics.RealEstate, cells: new[] { "Amount" });
                                 break;
                             case "Currency":
                                 b.Input("ics.cmp.amount", "Currency risk", amount, ExplanationFormat.Amount,
                                     "Net long and net short positions per foreign currency × currency stress, each side combined with 50% correlation; the larger side",
-                                    Regulation.Ics.Currency, inputKeys: new[] { "Amount" });
+                                    Regulation.Ics.Currency, cells: new[] { "Amount" });
                                 break;
                             default:
                                 b.Input("ics.cmp.amount", Plain(component.Label), amount, ExplanationFormat.Amount,
-                                    "ICS charge components table", Regulation.Ics.Market, inputKeys: new[] { "Amount" });
+                                    "ICS charge components table", Regulation.Ics.Market, cells: new[] { "Amount" });
                                 break;
                         }
             }

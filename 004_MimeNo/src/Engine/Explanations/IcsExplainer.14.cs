@@ -52,7 +52,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
         Derive(b, "ics.ir.charge", "Interest rate charge", losses.Charge, "MAX({0},{1},{2})",
                new[] { "ics.ir.mr", "ics.ir.up", "ics.ir.down" }, ExplanationFormat.Amount,
                "Largest of the three scenario losses", "Item interest rate charge", reference, cells: InterestChargeCells,
-               emptyReason: "Item amount before the portfolio aggregation across currencies (L2-206 to L2-208).");
+               note: "Item amount before the portfolio aggregation across currencies (L2-206 to L2-208).");
         // The group result is the charge key in both the filled and the blank path, so the
         // interest group always ends on the same key.
         b.GroupResult("ics.ir.charge");
@@ -143,7 +143,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                 Derive(b, "ics.ndsr.residual", "Fixed base adjustment", Audit("CalibrationResidual"),
                        "{0}-{1}", new[] { "ics.ndsr.base", "ics.ndsr.model" }, ExplanationFormat.Amount,
                        "Base value − model value; held unchanged in both spread scenarios", "Fixed base adjustment from the NDSR calculation",
-                       cells: Cells("CalibrationResidual"), emptyReason: Audit("CalibrationResidual") is null ? "Not used for this item." : string.Empty);
+                       cells: Cells("CalibrationResidual"), note: Audit("CalibrationResidual") is null ? "Not used for this item." : string.Empty);
                 OptionalInput(b, "ics.ndsr.spread", "Pricing spread held fixed", Audit("PricingSpread"),
                               ExplanationFormat.Rate, "Spread solved at base so the model reproduces the market value",
                               cells: Cells("PricingSpread"));
@@ -162,13 +162,13 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                        "MAX(0.004,MIN(0.015,0.75*ABS({0})))", new[] { "ics.ndsr.refspread" },
                        ExplanationFormat.Rate, "75% of the spread, at least 0.4% and at most 1.5%",
                        "Spread increase from the NDSR calculation", Regulation.Ics.NdsrShock,
-                       cells: Cells("ReferenceUpIncrement"), emptyReason: Audit("ReferenceUpIncrement") is null ? "Not used for this item." : "Each payment uses the shock for its own tenor; this value is for the reference tenor only.");
+                       cells: Cells("ReferenceUpIncrement"), note: Audit("ReferenceUpIncrement") is null ? "Not used for this item." : "Each payment uses the shock for its own tenor; this value is for the reference tenor only.");
                 // The down shock has no floor or cap. For example, a spread of 3% gives −2.25%.
                 Derive(b, "ics.ndsr.downinc", "Spread decrease at the reference tenor",
                        Audit("ReferenceDownIncrement"), "-0.75*ABS({0})",
                        new[] { "ics.ndsr.refspread" }, ExplanationFormat.Rate, "Minus 75% of the spread",
                        "Spread decrease from the NDSR calculation", Regulation.Ics.NdsrShock,
-                       cells: Cells("ReferenceDownIncrement"), emptyReason: Audit("ReferenceDownIncrement") is null ? "Not used for this item." : "Each payment uses the shock for its own tenor; this value is for the reference tenor only.");
+                       cells: Cells("ReferenceDownIncrement"), note: Audit("ReferenceDownIncrement") is null ? "Not used for this item." : "Each payment uses the shock for its own tenor; this value is for the reference tenor only.");
                 b.Input("ics.ndsr.count.base", "Payments priced at base", Audit("BaseCashflowCount"),
                         ExplanationFormat.Count, "Number of payments valued", cells: Cells("BaseCashflowCount"));
                 b.Input("ics.ndsr.count.up", "Payments priced after the spread increase",
@@ -242,10 +242,10 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
 
                 Derive(b, "ics.ndsr.up", "NDSR up loss", up, "MAX(0,{0})", new[] { "ics.ndsr.up.rec" },
                        ExplanationFormat.Amount, "Recognised loss, not below zero",
-                       "NDSR up loss from the NDSR calculation", Regulation.Ics.Ndsr, cells: NdsrUpCells, emptyReason: up is not null ? string.Empty : incomplete);
+                       "NDSR up loss from the NDSR calculation", Regulation.Ics.Ndsr, cells: NdsrUpCells, note: up is not null ? string.Empty : incomplete);
                 Derive(b, "ics.ndsr.down", "NDSR down loss", down, "MAX(0,{0})",
                        new[] { "ics.ndsr.down.rec" }, ExplanationFormat.Amount, "Recognised loss, not below zero",
-                       "NDSR down loss from the NDSR calculation", Regulation.Ics.Ndsr, cells: NdsrDownCells, emptyReason: down is not null ? string.Empty : incomplete);
+                       "NDSR down loss from the NDSR calculation", Regulation.Ics.Ndsr, cells: NdsrDownCells, note: down is not null ? string.Empty : incomplete);
                 // For a liability the charge is built from the already floored up and down losses.
                 // For other items it is built from the unfloored recognised losses with an
                 // explicit zero. Both come to the same maximum, but they use different references.
@@ -254,7 +254,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                     Derive(b, "ics.ndsr.charge", "NDSR charge", charge, "MAX({0},{1})",
                            new[] { "ics.ndsr.up", "ics.ndsr.down" }, ExplanationFormat.Amount,
                            "Larger of the up and down losses", "Item NDSR charge", Regulation.Ics.Ndsr, cells: NdsrChargeCells,
-                           emptyReason: charge is not null
+                           note: charge is not null
                                ? "Item amount; the portfolio adds signed losses of all items before the zero floor."
                                : incomplete);
                 }
@@ -266,7 +266,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                     Derive(b, "ics.ndsr.charge", "NDSR charge", charge, "MAX(0,{0},{1})",
                            new[] { "ics.ndsr.up.rec", "ics.ndsr.down.rec" }, ExplanationFormat.Amount,
                            "Largest of zero and the two recognised losses", "Item NDSR charge", Regulation.Ics.Ndsr, cells: NdsrChargeCells,
-                           emptyReason: charge is not null
+                           note: charge is not null
                                ? "Item amount; the portfolio adds signed losses of all items before the zero floor."
                                : incomplete);
                 }

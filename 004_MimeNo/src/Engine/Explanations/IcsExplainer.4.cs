@@ -184,7 +184,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                 b.Input("ics.rating.cdr", "Average three-year cumulative default rate", row.AverageThreeYearCdr,
                     ExplanationFormat.Percent,
                     "Supplied agency statistic (Assets tab: ICS rating / CDR inputs); an average of published rates, not calculated here",
-                    Regulation.Ics.Rating, inputKeys: new[] { "AverageThreeYearCdr" });
+                    Regulation.Ics.Rating, cells: new[] { "AverageThreeYearCdr" });
             }
             else
             {
@@ -197,7 +197,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                 b.Input("ics.rating.years", "Years of published default history", row.PublishedHistoryYears,
                     ExplanationFormat.Years,
                     "Supplied agency statistic; at least seven years are required for the Table 32 mapping",
-                    Regulation.Ics.Rating, inputKeys: new[] { "PublishedHistoryYears" });
+                    Regulation.Ics.Rating, cells: new[] { "PublishedHistoryYears" });
             }
             else
             {
@@ -312,7 +312,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
             else
             {
                 b.Input(key, InsuranceLabel(row, property, label), value, format,
-                    InsuranceSource(row, property), reference, inputKeys: new[] { property });
+                    InsuranceSource(row, property), reference, cells: new[] { property });
             }
         }
         // Results. Premium + reserve rows combine the two charge lines;
@@ -354,7 +354,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                     mortgageCredit
                         ? "Premium exposure × premium factor + reserve × reserve factor (no diversification for mortgage and credit insurance)"
                         : "Premium and reserve charges combined at 25% correlation: √(P² + R² + 2 × 25% × P × R)",
-                    source, reference, inputKeys: new[] { property });
+                    source, reference, cells: new[] { property });
             }
             else if (area2 == "Life scenarios" && property == "WithoutActions")
             {
@@ -363,7 +363,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                 Derive(b, key, title, value, "{0}-{1}",
                     new[] { "ics.insaudit.basevalue", "ics.insaudit.stressedvalue" },
                     ExplanationFormat.Amount, "Base net asset value − stressed net asset value (a negative amount is a gain)",
-                    source, reference, inputKeys: new[] { property });
+                    source, reference, cells: new[] { property });
             }
             else if (area2 == "Contingent Credit" && property == "WithAllActions")
             {
@@ -371,12 +371,12 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                 Derive(b, key, title, value, "{0}*{1}",
                     new[] { "ics.insaudit.exposure", "ics.insaudit.factor" },
                     ExplanationFormat.Amount, "Allocated recoverable × Table 23 factor",
-                    source, reference, inputKeys: new[] { property });
+                    source, reference, cells: new[] { property });
             }
             else
             {
                 b.Input(key, title, value, ExplanationFormat.Amount, source, reference,
-                    inputKeys: new[] { property });
+                    cells: new[] { property });
             }
         }
         if (!string.IsNullOrWhiteSpace(row.Note)) b.Issue("Note: " + Brief(row.Note));

@@ -60,7 +60,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
         var underlyingName = string.IsNullOrWhiteSpace(row.UnderlyingName) ? row.UnderlyingAssetId : row.UnderlyingName;
         var method = Regulation.Ics.LookThrough;
         builder.Group("Owned exposure", "The fund's owned share of the underlying holding and the scale applied to its risk results.");
-        builder.Input("ics.lt.weight", "Holding weight", row.Weight, ExplanationFormat.Percent, "Fund holdings: weight in the full-holdings fund definition (nested funds multiplied through)", method, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.Weight) });
+        builder.Input("ics.lt.weight", "Holding weight", row.Weight, ExplanationFormat.Percent, "Fund holdings: weight in the full-holdings fund definition (nested funds multiplied through)", method, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.Weight) });
         if (asset is not null)
         {
             builder.Input("ics.lt.fund", "Fund base value", asset.BaseValue, ExplanationFormat.Amount, "Base value of the fund holding " + row.WrapperAssetId.Trim(), method, null, "");
@@ -72,10 +72,10 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            builder.Input("ics.lt.exposure", "Owned exposure", row.Exposure, ExplanationFormat.Amount, "Fund base value × holding weight", method, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.Exposure) });
+            builder.Input("ics.lt.exposure", "Owned exposure", row.Exposure, ExplanationFormat.Amount, "Fund base value × holding weight", method, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.Exposure) });
         }
         builder.Input("ics.lt.refbase", "Base value of the underlying holding", row.ReferenceBaseValue, ExplanationFormat.Amount,
-            "Valuation of the underlying holding as a reference unit", method, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.ReferenceBaseValue) });
+            "Valuation of the underlying holding as a reference unit", method, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.ReferenceBaseValue) });
         // Scale turns per-unit results of the underlying holding into the owned share; for example
         // an exposure of 50 against an underlying base value of 200 gives a scale of 0.25.
         Derive(builder, "ics.lt.scale", "Scale", row.Scale, "{0}/{1}",
@@ -105,16 +105,16 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
             basisReason is not null
                 ? "Not applied on the " + basisReason + " basis: its equity level stress has no dampener"
                 : "Dampener of the underlying holding's equity category",
-            Regulation.Ics.EquityNad, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.EquityNad) });
+            Regulation.Ics.EquityNad, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.EquityNad) });
         builder.Input("ics.lt.eqlevel", "Equity level loss", row.EquityLevelCharge, ExplanationFormat.Amount,
-            "Underlying holding's result × scale (equity level loss)", Regulation.Ics.EquityLevel, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.EquityLevelCharge) });
+            "Underlying holding's result × scale (equity level loss)", Regulation.Ics.EquityLevel, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.EquityLevelCharge) });
         builder.Input("ics.lt.eqvol", "Equity volatility loss", row.EquityVolatilityCharge, ExplanationFormat.Amount,
-            "Underlying holding's result × scale (volatility loss)", Regulation.Ics.EquityVolatility, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.EquityVolatilityCharge) });
+            "Underlying holding's result × scale (volatility loss)", Regulation.Ics.EquityVolatility, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.EquityVolatilityCharge) });
         Derive(builder, "ics.lt.equity", "Equity charge", row.EquityCharge, "{0}+{1}",
             new[] { "ics.lt.eqlevel", "ics.lt.eqvol" }, ExplanationFormat.Amount, "Level loss + volatility loss",
             "Equity charge of the owned holding", Regulation.Ics.EquityAggregation, new[] { nameof(IcsLookThroughChargeRow.EquityCharge) });
         builder.Input("ics.lt.re", "Real estate loss", row.RealEstateCharge, ExplanationFormat.Amount,
-            "Underlying holding's result × scale (25% property stress)", Regulation.Ics.RealEstate, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.RealEstateCharge) });
+            "Underlying holding's result × scale (25% property stress)", Regulation.Ics.RealEstate, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.RealEstateCharge) });
         LookThroughInput(builder, "ics.lt.crexposure", "Credit exposure", row.CreditExposure, ExplanationFormat.Amount, "Underlying holding's result × scale (credit exposure)", nameof(IcsLookThroughChargeRow.CreditExposure));
         // The factor table is resolved even when the row has no factor, so the blank entry still
         // cites a method.
@@ -122,7 +122,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
         if (row.CreditFactor.HasValue)
         {
             builder.Input("ics.lt.crfactor", "Credit factor", row.CreditFactor, ExplanationFormat.Percent,
-                string.IsNullOrWhiteSpace(row.CreditFactorReference) ? "Underlying holding's credit factor" : creditMethod.Citation, creditMethod, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.CreditFactor) });
+                string.IsNullOrWhiteSpace(row.CreditFactorReference) ? "Underlying holding's credit factor" : creditMethod.Citation, creditMethod, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.CreditFactor) });
         }
         else
         {
@@ -137,7 +137,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
             string.IsNullOrWhiteSpace(row.ConnectedGroup) && string.IsNullOrWhiteSpace(row.PropertyGroup)
                 ? "Share of the group concentration charge"
                 : "Share of the concentration charge of group " + (string.IsNullOrWhiteSpace(row.PropertyGroup) ? row.ConnectedGroup.Trim() : row.PropertyGroup.Trim()),
-            row.IsRealEstate ? Regulation.Ics.ConcentrationRealEstate : Regulation.Ics.Concentration, null, "", null, cellLabels: new[] { nameof(IcsLookThroughChargeRow.ConcentrationAllocation) });
+            row.IsRealEstate ? Regulation.Ics.ConcentrationRealEstate : Regulation.Ics.Concentration, null, "", null, cells: new[] { nameof(IcsLookThroughChargeRow.ConcentrationAllocation) });
 
         builder.Headline("ics.lt.exposure");
         builder.Summary($"Owned share of {underlyingName} held through fund holding {row.WrapperAssetId.Trim()}: each risk result of the underlying holding is multiplied by the scale.");
@@ -154,7 +154,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
     {
         if (value.HasValue)
         {
-            builder.Input(key, label, value, format, source, Regulation.Ics.LookThrough, null, "", null, cellLabels: new[] { cell });
+            builder.Input(key, label, value, format, source, Regulation.Ics.LookThrough, null, "", null, cells: new[] { cell });
             return;
         }
 
@@ -165,7 +165,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
     {
         if (!available)
         {
-            builder.Input(key, label, value, ExplanationFormat.Amount, "The underlying holding has no interest rate repricing: no loss is included", Regulation.Ics.LookThrough, null, "", null, cellLabels: new[] { cell });
+            builder.Input(key, label, value, ExplanationFormat.Amount, "The underlying holding has no interest rate repricing: no loss is included", Regulation.Ics.LookThrough, null, "", null, cells: new[] { cell });
             return;
         }
 
@@ -226,7 +226,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
             // Only reached when the cap is not applied and the add-back is zero or negative, so
             // the stored value is shown as an input with nothing to derive.
             builder.Input("ics.sum.addback", "Management-action benefit above the FDB cap (added back)", summary.ManagementActionFdbCapAddBack, ExplanationFormat.Amount,
-                "No management action changes the life or market bases, so nothing is added back", Regulation.Ics.ManagementActions, null, basis, null, cellLabels: managementRefs);
+                "No management action changes the life or market bases, so nothing is added back", Regulation.Ics.ManagementActions, null, basis, null, cells: managementRefs);
         }
     }
 

@@ -14,7 +14,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
         var valued = context.Results.Derivatives.FirstOrDefault(x => Same(x.Id, row.DerivativeId));
         b.Group("Contract", "The derivative's base value is its market value in the reporting currency.");
         b.Input("ics.base", "Base value", IcsDisplayMask.Value(row, nameof(IcsDerivativeChargeResult.BaseValue)), ExplanationFormat.Amount,
-            "Valuation of the contract in " + b.Currency + " (Derivatives tab terms)", Regulation.Ics.Mav, references: new[] { nameof(IcsDerivativeChargeResult.BaseValue) });
+            "Valuation of the contract in " + b.Currency + " (Derivatives tab terms)", Regulation.Ics.Mav, cells: new[] { nameof(IcsDerivativeChargeResult.BaseValue) });
         if (item is not null)
             b.Text("ics.der.type", "Contract type", item.DerivativeType,
                 string.IsNullOrWhiteSpace(item.Counterparty) ? "Derivatives tab" : "Derivatives tab; counterparty " + item.Counterparty.Trim());
@@ -161,9 +161,9 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
         // Level and volatility come from the mask and may still be null while the total is
         // present. The derivation then refers to blank inputs.
         b.Input("ics.eq.level", "Equity level loss", level, ExplanationFormat.Amount,
-            "No item-level equity repricing for derivatives; equity-sensitive contracts need a supplied market equity total", Regulation.Ics.EquityLevel, references: EquityLevelCells);
+            "No item-level equity repricing for derivatives; equity-sensitive contracts need a supplied market equity total", Regulation.Ics.EquityLevel, cells: EquityLevelCells);
         b.Input("ics.eq.vol", "Equity volatility loss", volatility, ExplanationFormat.Amount,
-            "No item-level equity repricing for derivatives; equity-sensitive contracts need a supplied market equity total", Regulation.Ics.EquityVolatility, references: EquityVolatilityCells);
+            "No item-level equity repricing for derivatives; equity-sensitive contracts need a supplied market equity total", Regulation.Ics.EquityVolatility, cells: EquityVolatilityCells);
         Derive(b, "ics.eq.charge", "Equity charge", total, "{0}+{1}", new[] { "ics.eq.level", "ics.eq.vol" },
             ExplanationFormat.Amount, "Level loss + volatility loss", "Equity charge from the ICS calculation", Regulation.Ics.EquityAggregation, EquityChargeCells,
             "", null);
@@ -191,7 +191,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
             b.Input("ics.fx.charge", "Currency charge", charge, ExplanationFormat.Amount,
                 exposures.Count == 0 ? "No foreign-currency position against " + b.Currency
                     : "Sum over the contract's foreign-currency positions: absolute position × currency stress", Regulation.Ics.Currency,
-                references: CurrencyCells);
+                cells: CurrencyCells);
             b.GroupResult("ics.fx.charge");
             return;
         }

@@ -82,16 +82,16 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
                 b.Input("ics.cr.haircut", "Collateral haircut", collateralHaircut, ExplanationFormat.Percent, "Derivative ICS credit settings: haircut", Regulation.Ics.CreditMitigation);
                 Derive(b, "ics.cr.recognised", "Recognised collateral", recognisedCollateral, "{0}*(1-{1})", new[] { "ics.cr.coll", "ics.cr.haircut" }, ExplanationFormat.Amount, "Collateral value × (1 − haircut)", "Recognised collateral from the ICS credit calculation", Regulation.Ics.CreditMitigation);
                 Derive(b, "ics.cr.cea", "Credit-equivalent exposure", cea, "MAX(0,{0}-{1})", new[] { "ics.cr.gross", "ics.cr.recognised" }, ExplanationFormat.Amount, "Gross exposure − recognised collateral, not below zero", "Credit-equivalent exposure from the ICS credit calculation", Regulation.Ics.CreditMitigation,
-                    reconcile: new[] { "CreditAudit.CreditEquivalentAmount" },
-                    workings: "No netting or clearing relief is applied.");
+                    cells: new[] { "CreditAudit.CreditEquivalentAmount" },
+                    note: "No netting or clearing relief is applied.");
             }
             else
             {
                 // An uncollateralised derivative: gross exposure = replacement
                 // cost + PFE, and there is no recognised collateral to deduct.
                 Derive(b, "ics.cr.cea", "Credit-equivalent exposure", cea, "{0}+{1}", new[] { "ics.cr.rc", "ics.cr.pfe" }, ExplanationFormat.Amount, "Replacement cost + potential future exposure", "Credit-equivalent exposure from the ICS credit calculation", Regulation.Ics.DerivativeCredit,
-                    reconcile: new[] { "CreditAudit.CreditEquivalentAmount" },
-                    workings: "Gross exposure: no netting, collateral or clearing relief is applied.");
+                    cells: new[] { "CreditAudit.CreditEquivalentAmount" },
+                    note: "Gross exposure: no netting, collateral or clearing relief is applied.");
             }
         }
         else if (a.EffectiveNotionalBase is { } notionalBase)
@@ -100,11 +100,11 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
             // add-on figures: the credit-equivalent exposure is the notional itself.
             b.Input("ics.cr.notional", soldProtection ? "Reference notional" : "Effective notional", notionalBase, ExplanationFormat.Amount, baseWording, soldProtection ? Regulation.Ics.SoldProtection : Regulation.Ics.DerivativeCredit);
             Derive(b, "ics.cr.cea", "Credit-equivalent exposure", cea, "{0}", new[] { "ics.cr.notional" }, ExplanationFormat.Amount, soldProtection ? "Full reference notional (sold protection is a direct credit substitute)" : "Effective notional", "Credit-equivalent exposure from the ICS credit calculation", soldProtection ? Regulation.Ics.SoldProtection : Regulation.Ics.DerivativeCredit,
-                reconcile: new[] { "CreditAudit.CreditEquivalentAmount" });
+                cells: new[] { "CreditAudit.CreditEquivalentAmount" });
         }
         else
         {
-            b.Input("ics.cr.cea", "Credit-equivalent exposure", cea, ExplanationFormat.Amount, "Credit-equivalent exposure from the ICS credit calculation", Regulation.Ics.DerivativeCredit, reconcile: new[] { "CreditAudit.CreditEquivalentAmount" });
+            b.Input("ics.cr.cea", "Credit-equivalent exposure", cea, ExplanationFormat.Amount, "Credit-equivalent exposure from the ICS credit calculation", Regulation.Ics.DerivativeCredit, cells: new[] { "CreditAudit.CreditEquivalentAmount" });
         }
 
         if (a.EffectiveMaturityYears is {} maturityYears)
@@ -212,7 +212,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
         // unknown group never produces a formula with missing operands.
         if (exposures.Count == 0 || exposures.Count > 5 || groups.Any(x => x == null))
         {
-            b.Input("ics.conc.charge", "Concentration allocation", conc, ExplanationFormat.Amount, exposures.Count == 0 ? "No concentration exposure row for this contract: nothing is allocated" : "Share of the connected-group concentration charges for the contract's concentration exposure rows", Regulation.Ics.Concentration, reconcile: ConcentrationCells);
+            b.Input("ics.conc.charge", "Concentration allocation", conc, ExplanationFormat.Amount, exposures.Count == 0 ? "No concentration exposure row for this contract: nothing is allocated" : "Share of the connected-group concentration charges for the contract's concentration exposure rows", Regulation.Ics.Concentration, cells: ConcentrationCells);
             b.GroupResult("ics.conc.charge");
             return;
         }
@@ -253,7 +253,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
         var transaction = context.Run.SecuritiesFinancingTransactions.FirstOrDefault(x => Same(x.Id, row.TransactionId));
 
         b.Group("Transaction", "The transaction's base value is its carrying value in the reporting currency.");
-        b.Input("ics.base", "Base value", IcsDisplayMask.Value(row, nameof(IcsSftChargeResult.BaseValue)), ExplanationFormat.Amount, $"Valuation of the transaction in {b.Currency} (Securities financing tab)", Regulation.Ics.Mav, reconcile: new[] { nameof(IcsSftChargeResult.BaseValue) });
+        b.Input("ics.base", "Base value", IcsDisplayMask.Value(row, nameof(IcsSftChargeResult.BaseValue)), ExplanationFormat.Amount, $"Valuation of the transaction in {b.Currency} (Securities financing tab)", Regulation.Ics.Mav, cells: new[] { nameof(IcsSftChargeResult.BaseValue) });
 
         b.Group("Interest rate risk", "Approximation: base value × remaining term × change in the ICS risk-free rate at that term.");
         if (row.InterestDurationYears is {} duration)

@@ -24,8 +24,8 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
 
         b.Group("Item and classification", "How the ICS classifies this holding; every risk below starts from its base value.");
         b.Input("ics.base", "Base value", IcsDisplayMask.Value(row, nameof(row.BaseValue)),
-            help: $"Valuation of the holding in {b.Currency} (Assets tab market value, converted at the FX rate)",
-            reference: Regulation.Ics.Mav, formula: "", cells: [nameof(row.BaseValue)]);
+            source: $"Valuation of the holding in {b.Currency} (Assets tab market value, converted at the FX rate)",
+            reference: Regulation.Ics.Mav, cells: [nameof(row.BaseValue)]);
         b.Text("ics.asset.class", "Credit exposure class", Plain(row.CreditExposureClass),
             string.IsNullOrWhiteSpace(classification?.CreditExposureClass) ? "Derived from the asset class" : "ICS asset classifications: CreditExposureClass");
         b.Text("ics.asset.rating", "ICS rating category", row.RatingCategoryDisplay, Brief(row.RatingSelectionBasis), Regulation.Ics.Rating);

@@ -70,7 +70,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         // Funds.
         builder.Input("lagic.funds", "Funds", s.FundCount, ExplanationFormat.Number,
             life ? "Statutory funds and the shareholders' fund with LAGIC rows (LAGIC_Fund; blank = Statutory fund 1)"
-                : "One fund, Company (Level 1)", r.Pca, null, "", references: ["FundCount"]);
+                : "One fund, Company (Level 1)", r.Pca, null, "", cells: ["FundCount"]);
         // With no funds the table is left out entirely rather than shown empty.
         if (package.Funds.Count > 0)
         {
@@ -114,10 +114,10 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             var claims = package.Classes.Count(x => x.Component == "Outstanding claims");
             var ocl = builder.Input("lagic.irc.ocl", "Outstanding claims risk charge", s.OutstandingClaimsRiskCharge,
                 ExplanationFormat.Amount, $"{claims} class row(s): (net central estimate + risk margin) × the capital factor (Classes table)",
-                r.InsuranceRisk, null, "", references: ["OutstandingClaimsRiskCharge", "Component:OutstandingClaims"]);
+                r.InsuranceRisk, null, "", cells: ["OutstandingClaimsRiskCharge", "Component:OutstandingClaims"]);
             var pl = builder.Input("lagic.irc.pl", "Premiums liability risk charge", s.PremiumsLiabilityRiskCharge,
                 ExplanationFormat.Amount, $"{package.Classes.Count - claims} class row(s): (net central estimate + risk margin + MNWP) × the capital factor (1.5 × the outstanding claims factor)",
-                r.InsuranceRisk, null, "", references: ["PremiumsLiabilityRiskCharge", "Component:PremiumsLiability"]);
+                r.InsuranceRisk, null, "", cells: ["PremiumsLiabilityRiskCharge", "Component:PremiumsLiability"]);
             if (package.Classes.Count > 0)
             {
                 builder.Table(new ExplanationTable
@@ -179,23 +179,23 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             var ex = FactorValue(package, LagicFactors.Expense(book));
             var mfNode = builder.Input("lagic.irc.mf", "Mortality — future", s.LifeMortalityFuture, ExplanationFormat.Amount,
                 $"Sum of the blocks: PV of the net cash flows stressed − PV base, × scale × FX, not below zero; mortality +{Pc(mf)} for the remaining term",
-                r.InsuranceRisk, null, "", references: ["LifeMortalityFuture", "Component:MortalityFuture"]);
+                r.InsuranceRisk, null, "", cells: ["LifeMortalityFuture", "Component:MortalityFuture"]);
             var mrNode = builder.Input("lagic.irc.mr", "Mortality — random", s.LifeMortalityRandom, ExplanationFormat.Amount,
                 $"Sum of the blocks: PV of the net cash flows stressed − PV base, × scale × FX, not below zero; mortality +{Pc(mr)} in the first year",
-                r.InsuranceRisk, null, "", references: ["LifeMortalityRandom", "Component:MortalityRandom"]);
+                r.InsuranceRisk, null, "", cells: ["LifeMortalityRandom", "Component:MortalityRandom"]);
             var nfNode = builder.Input("lagic.irc.nf", "Morbidity — future", s.LifeMorbidityFuture, ExplanationFormat.Amount,
                 $"{"Sum of the blocks: PV of the net cash flows stressed − PV base, × scale × FX, not below zero"}; claim incidence +{Pc(nf)} and disability terminations −{Pc(nt)} for the remaining term",
-                r.InsuranceRisk, null, "", references: ["LifeMorbidityFuture", "Component:MorbidityFuture"]);
+                r.InsuranceRisk, null, "", cells: ["LifeMorbidityFuture", "Component:MorbidityFuture"]);
             var nrNode = builder.Input("lagic.irc.nr", "Morbidity — random", s.LifeMorbidityRandom, ExplanationFormat.Amount,
                 $"Sum of the blocks: PV of the net cash flows stressed − PV base, × scale × FX, not below zero; claim incidence +{Pc(nr)} in the first year",
-                r.InsuranceRisk, null, "", references: ["LifeMorbidityRandom", "Component:MorbidityRandom"]);
+                r.InsuranceRisk, null, "", cells: ["LifeMorbidityRandom", "Component:MorbidityRandom"]);
             var evNode = builder.Input("lagic.irc.ev", "Event (pandemic)", s.LifeEvent, ExplanationFormat.Amount,
                 $"{"Sum of the blocks: PV of the net cash flows stressed − PV base, × scale × FX, not below zero"}; +" +
                 $"{(ev * 1000.0).ToString("0.###", C.Inv)} per thousand at each age for {evy.ToString("0", C.Inv)} years",
-                r.InsuranceRisk, null, "", references: ["LifeEvent", "Component:Event"]);
+                r.InsuranceRisk, null, "", cells: ["LifeEvent", "Component:Event"]);
             var loNode = builder.Input("lagic.irc.lo", "Longevity", s.LifeLongevity, ExplanationFormat.Amount,
                 $"{"Sum of the blocks: PV of the net cash flows stressed − PV base, × scale × FX, not below zero"}; mortality −{Pc(lo)} at each age",
-                r.InsuranceRisk, null, "", references: ["LifeLongevity", "Component:Longevity"]);
+                r.InsuranceRisk, null, "", cells: ["LifeLongevity", "Component:Longevity"]);
             // The call's result is discarded. Only its side effects, if any, apply before the
             // correlation keys are read by FactorByKey.
             _ = LagicFactors.LifeCorrelation(book);
@@ -215,20 +215,20 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 [mfNode, mrNode, nfNode, nrNode, evNode, loNode, mmCorr, mlCorr],
                 "√(Σ ρ × stress × stress) with the LPS 115 correlation matrix",
                 "Sum over the funds of √(Σ ρ × stress × stress) of each fund's own stresses (Funds table)",
-                ExplanationFormat.Amount, r.InsuranceRisk, references: ["LifeCombinedStresses"]);
+                ExplanationFormat.Amount, r.InsuranceRisk, cells: ["LifeCombinedStresses"]);
             // Diversification is the combined value less the plain sum, so it is zero or negative.
             // For example, stresses of 30 and 40 with zero correlation combine to 50, a
             // diversification of −20.
             builder.Calc("lagic.irc.div", "Diversification of the six stresses", s.LifeCombinedStresses - undiv,
                 "{0}-{1}", [combined, sum], ExplanationFormat.Amount,
                 "Six stresses combined − their sum", r.InsuranceRisk,
-                references: ["Component:LifeDiversification"]);
+                cells: ["Component:LifeDiversification"]);
             var lapse = builder.Input("lagic.irc.lapse", "Lapse", s.LifeLapse, ExplanationFormat.Amount,
                 "Sum of the blocks: lapse rates ±" + Pc(la) + ", the direction that raises the liability",
-                r.InsuranceRisk, null, "", references: ["LifeLapse", "Component:Lapse"]);
+                r.InsuranceRisk, null, "", cells: ["LifeLapse", "Component:Lapse"]);
             var expense = builder.Input("lagic.irc.expense", "Servicing expense", s.LifeExpense, ExplanationFormat.Amount,
                 "Sum of the blocks: servicing unit costs +" + Pc(ex),
-                r.InsuranceRisk, null, "", references: ["LifeExpense", "Component:Expense"]);
+                r.InsuranceRisk, null, "", cells: ["LifeExpense", "Component:Expense"]);
             // Lapse and expense are added outside the square root, so they get no diversification
             // with the six stresses.
             irc = C.Derive(builder, "lagic.irc", "Insurance risk charge", s.InsuranceRiskCharge,
@@ -281,7 +281,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                     ExplanationFormat.Amount, Regulation.Lagic.LmiConcentration, ["LmiConcentrationRiskCharge", "Component:LmiConcentration"]);
                 icrc = builder.Input("lagic.icrc", "Insurance concentration risk charge", s.InsuranceConcentrationRiskCharge,
                     ExplanationFormat.Amount, s.InsuranceConcentrationSource + " (not below zero)", Regulation.Lagic.InsuranceConcentration, null, "",
-                    references: ["InsuranceConcentrationRiskCharge", "Component:InsuranceConcentration", "Component:PcaConcentration"]);
+                    cells: ["InsuranceConcentrationRiskCharge", "Component:InsuranceConcentration", "Component:PcaConcentration"]);
             }
             else
             {
@@ -310,7 +310,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 {
                     npv = builder.Input("lagic.icrc.npv", "Natural perils vertical requirement", s.NaturalPerilVertical, ExplanationFormat.Amount,
                         "No NaturalPerilPml or NetWholeOfPortfolioLoss on the LAGIC tab: 0", Regulation.Lagic.NaturalPerilVertical, null, "",
-                        references: ["NaturalPerilVertical", "Component:NaturalPerilVertical"]);
+                        cells: ["NaturalPerilVertical", "Component:NaturalPerilVertical"]);
                 }
 
                 string nph;
@@ -352,7 +352,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 {
                     nph = builder.Input("lagic.icrc.nph", "Natural perils horizontal requirement", s.NaturalPerilHorizontal, ExplanationFormat.Amount,
                         "No H3EventLoss or H4EventLoss on the LAGIC tab: 0", Regulation.Lagic.NaturalPerilHorizontal, null, "",
-                        references: ["NaturalPerilHorizontal", "Component:NaturalPerilHorizontal"]);
+                        cells: ["NaturalPerilHorizontal", "Component:NaturalPerilHorizontal"]);
                 }
 
                 string oa;
@@ -373,7 +373,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 {
                     oa = builder.Input("lagic.icrc.oa", "Other accumulations vertical requirement", s.OtherAccumulationsVertical, ExplanationFormat.Amount,
                         "No other accumulations items on the LAGIC tab: 0", Regulation.Lagic.OtherAccumulations, null, "",
-                        references: ["OtherAccumulationsVertical", "Component:OtherAccumulations"]);
+                        cells: ["OtherAccumulationsVertical", "Component:OtherAccumulations"]);
                 }
 
                 string lmi;
@@ -408,7 +408,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 {
                     lmi = builder.Input("lagic.icrc.lmi", "LMI concentration risk charge", s.LmiConcentrationRiskCharge, ExplanationFormat.Amount,
                         "No LmiPml on the LAGIC tab: 0", Regulation.Lagic.LmiConcentration, null, "",
-                        references: ["LmiConcentrationRiskCharge", "Component:LmiConcentration"]);
+                        cells: ["LmiConcentrationRiskCharge", "Component:LmiConcentration"]);
                 }
 
                 // The final argument passes the source text again, so the node's description
@@ -447,24 +447,24 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             "LAGIC RiskFree curve of each currency, else the run's risk-free curve", r.RealInterest, "", ["InterestRateCurves"]);
         builder.Input("lagic.arc.ru", "Real interest rates up", s.RealInterestUp, ExplanationFormat.Amount,
             "Fall in the capital base when the nominal and real risk-free rates rise by max(3%, r) × 25%, at most 200 bp (Stresses table)",
-            r.RealInterest, null, "", references: ["RealInterestUp"]);
+            r.RealInterest, null, "", cells: ["RealInterestUp"]);
         builder.Input("lagic.arc.rd", "Real interest rates down", s.RealInterestDown, ExplanationFormat.Amount,
             "Fall in the capital base when they fall by max(3%, r) × 20%, at most 200 bp (Stresses table)",
-            r.RealInterest, null, "", references: ["RealInterestDown"]);
+            r.RealInterest, null, "", cells: ["RealInterestDown"]);
         builder.Input("lagic.arc.iu", "Expected inflation up", s.InflationUp, ExplanationFormat.Amount,
             "Fall in the capital base when expected inflation and the nominal rates rise by 125 bp; inflation-indexed items unchanged (Stresses table)",
-            r.Inflation, null, "", references: ["InflationUp"]);
+            r.Inflation, null, "", cells: ["InflationUp"]);
         builder.Input("lagic.arc.id", "Expected inflation down", s.InflationDown, ExplanationFormat.Amount,
             "Fall in the capital base when they fall by 50 to 100 bp with the nominal rate (Stresses table)",
-            r.Inflation, null, "", references: ["InflationDown"]);
+            r.Inflation, null, "", cells: ["InflationDown"]);
         // Currencies do not net. A long position in one currency does not offset a short position
         // in another, so each direction adds only the positions that lose in it.
         builder.Input("lagic.arc.ca", "Currency — AUD appreciation", s.CurrencyAppreciation, ExplanationFormat.Amount,
             "Σ over the currencies of max(0, net position) × 20% (AUD +25%); no offset between currencies (Currency positions table)",
-            r.Currency, null, "", references: ["CurrencyAppreciation"]);
+            r.Currency, null, "", cells: ["CurrencyAppreciation"]);
         builder.Input("lagic.arc.cd", "Currency — AUD depreciation", s.CurrencyDepreciation, ExplanationFormat.Amount,
             "Σ over the currencies of max(0, −net position) × 33.3% (AUD −25%) (Currency positions table)",
-            r.Currency, null, "", references: ["CurrencyDepreciation"]);
+            r.Currency, null, "", cells: ["CurrencyDepreciation"]);
 
         var stresses = package.Stresses;
         // For the two-directional stresses, UsedStress picks the direction that the aggregation
@@ -474,18 +474,18 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         var cu = UsedStress(builder, "lagic.arc.cu.used", "Currency stress used", stresses, stressNames[2], r.Currency, new[] { StressComponent(stressNames[2]) });
         var eq = builder.Input("lagic.arc.eq", "Equity stress", s.EquityStress, ExplanationFormat.Amount,
             "Σ of the holdings' equity losses (exposure × equity share × fall × (1 − policyholder share)) and the equity derivatives' delta × the listed fall",
-            r.Equity, null, "", references: ["EquityStress", StressComponent(stressNames[3])]);
+            r.Equity, null, "", cells: ["EquityStress", StressComponent(stressNames[3])]);
         var pr = builder.Input("lagic.arc.pr", "Property stress", s.PropertyStress, ExplanationFormat.Amount,
             "Σ of the property and infrastructure holdings' exposure × fall × (1 − policyholder share)",
-            r.Property, null, "", references: ["PropertyStress", StressComponent(stressNames[4])]);
+            r.Property, null, "", cells: ["PropertyStress", StressComponent(stressNames[4])]);
         var cs = builder.Input("lagic.arc.cs", "Credit spread stress", s.CreditSpreadStress, ExplanationFormat.Amount,
             life
                 ? "Σ of the holdings' credit spread losses less the illiquidity premium offset of the annuities, at least the default factors, fund by fund"
                 : "Σ of the holdings' credit spread losses: value × (1 − (1 − D·s + ½C·s²) × (1 − df))",
-            r.CreditSpread, null, "", references: ["CreditSpreadStress", StressComponent(stressNames[5])]);
+            r.CreditSpread, null, "", cells: ["CreditSpreadStress", StressComponent(stressNames[5])]);
         var df = builder.Input("lagic.arc.df", "Default stress", s.DefaultStress, ExplanationFormat.Amount,
             "Holdings, OTC derivatives, financing trades, reinsurance assets of the ceded share and the LAGIC tab items (unpaid premiums, unclosed business, related-party loans, overdue recoverables)",
-            r.Default, null, "", references: ["DefaultStress", StressComponent("Default")]);
+            r.Default, null, "", cells: ["DefaultStress", StressComponent("Default")]);
         // An empty stress list leaves the table out. The stress nodes above are still created.
         if (stresses.Count > 0)
         {
@@ -550,20 +550,20 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             taxRef = C.Derive(builder, "lagic.arc.tax", "Tax benefit", s.AssetRiskTaxBenefit,
                 "MIN(MAX(0,{0})*{1},MAX(0,{2}))", [rateNode, aggregated, dtlNode],
                 "min(tax rate × aggregated risk charge component, deferred tax liabilities)", "Sum of the funds' tax benefits",
-                ExplanationFormat.Amount, r.TaxBenefit, references: ["AssetRiskTaxBenefit"]);
+                ExplanationFormat.Amount, r.TaxBenefit, cells: ["AssetRiskTaxBenefit"]);
         }
         else
         {
             builder.NotApplicable("lagic.arc.dtl", "Deferred tax liabilities", "No DeferredTaxLiabilities on the LAGIC tab: no tax benefit.",
                 ExplanationFormat.Amount, r.TaxBenefit);
             taxRef = builder.Input("lagic.arc.tax", "Tax benefit", s.AssetRiskTaxBenefit, ExplanationFormat.Amount,
-                "No DeferredTaxLiabilities on the LAGIC tab: no tax benefit", r.TaxBenefit, null, "", references: ["AssetRiskTaxBenefit"]);
+                "No DeferredTaxLiabilities on the LAGIC tab: no tax benefit", r.TaxBenefit, null, "", cells: ["AssetRiskTaxBenefit"]);
         }
 
         builder.Calc("lagic.arc.tax.less", "Less: tax benefit", -s.AssetRiskTaxBenefit,
             "-{0}", [taxRef], ExplanationFormat.Amount,
             "The tax benefit as a deduction", r.TaxBenefit,
-            references: ["Component:AssetTaxBenefit"]);
+            cells: ["Component:AssetTaxBenefit"]);
         // The asset risk charge is the sum of the funds' charges. The company formula with a
         // single tax cap only matches when there is one fund.
         var arc = C.Derive(builder, "lagic.arc", "Asset risk charge", s.AssetRiskCharge,
@@ -620,7 +620,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         var acrc = builder.Input("lagic.acrc", "Asset concentration risk charge", s.AssetConcentrationRiskCharge,
             ExplanationFormat.Amount,
             conc.Count == 0 ? "No exposure above its limit (Concentrations table)" : $"Sum of the excess of {conc.Count} exposure(s) above their limit (Concentrations table)",
-            r.AssetConcentration, null, "", references: ["AssetConcentrationRiskCharge", "Component:PcaAssetConcentration"]);
+            r.AssetConcentration, null, "", cells: ["AssetConcentrationRiskCharge", "Component:PcaAssetConcentration"]);
         if (conc.Count > 0)
         {
             builder.Table(new ExplanationTable
@@ -671,7 +671,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             life
                 ? "Σ over the statutory funds: α × (max(GP1, NL) + max(0, |GP1 − GP0| − 20% × GP0)) for risk business; β × (NL + max(0, GP1 − 20% GL0) + max(0, C1 − 20% GL0)) for the other business"
                 : "Rate × (max(GP1, NL) + max(0, |GP1 − GP0| − 20% × GP0)), direct and inwards reinsurance separately",
-            r.Operational, null, funds, references: ["OperationalRiskCharge", "Component:PcaOperational"]);
+            r.Operational, null, funds, cells: ["OperationalRiskCharge", "Component:PcaOperational"]);
         builder.GroupResult(orc);
 
         // The prescribed capital amount.
@@ -695,7 +695,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             ExplanationFormat.Amount, r.Aggregation, ["AggregationBenefit"]);
         builder.Calc("lagic.pca.ab.less", "Less: aggregation benefit", -s.AggregationBenefit, "-{0}", [ab],
             ExplanationFormat.Amount, "The aggregation benefit as a deduction", r.Aggregation,
-            references: ["Component:PcaAggregation"]);
+            cells: ["Component:PcaAggregation"]);
         // Only a life company contributes a CSSA term. For a general insurer it stays null and the
         // term list has no sixth placeholder.
         string? stressAdjustment = null;
@@ -704,10 +704,10 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             var cssa = inputs.Item("CombinedStressAdjustment") is not null
                 ? builder.Input("lagic.pca.cssa", "Combined stress scenario adjustment", s.CombinedStressAdjustment,
                     ExplanationFormat.Amount, "LAGIC tab, Items, CombinedStressAdjustment, spread over the funds by IRC + ARC − aggregation benefit",
-                    Regulation.Lagic.CombinedStress, null, "", references: ["CombinedStressAdjustment", "Component:PcaCombinedStress"])
+                    Regulation.Lagic.CombinedStress, null, "", cells: ["CombinedStressAdjustment", "Component:PcaCombinedStress"])
                 : builder.Input("lagic.pca.cssa", "Combined stress scenario adjustment", s.CombinedStressAdjustment,
                     ExplanationFormat.Amount, "Sum over the statutory funds of ADF × max(0, IRC at the interest rates of the combined scenario − IRC) (Funds table)",
-                    Regulation.Lagic.CombinedStress, null, "", references: ["CombinedStressAdjustment", "Component:PcaCombinedStress"]);
+                    Regulation.Lagic.CombinedStress, null, "", cells: ["CombinedStressAdjustment", "Component:PcaCombinedStress"]);
             stressAdjustment = cssa;
         }
         else
@@ -746,10 +746,10 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         // top-up to the minimum.
         builder.Calc("lagic.pca.floor", "Minimum adjustment", s.PrescribedCapitalAmount - s.PcaBeforeFloor,
             "{0}-{1}", [model, before], ExplanationFormat.Amount, "PCA − PCA before the minimum", r.Pca,
-            references: ["Component:PcaFloor"]);
+            cells: ["Component:PcaFloor"]);
         var sup = builder.Input("lagic.pcr.sup", "Supervisory adjustment", s.SupervisoryAdjustment, ExplanationFormat.Amount,
             inputs.Item("SupervisoryAdjustment") is null ? "None on the LAGIC tab: 0" : "LAGIC tab, Items, SupervisoryAdjustment (determined by APRA)",
-            r.Pcr, null, "", references: ["SupervisoryAdjustment", "Component:SupervisoryAdjustment"]);
+            r.Pcr, null, "", cells: ["SupervisoryAdjustment", "Component:SupervisoryAdjustment"]);
         var pcr = C.Derive(builder, "lagic.pcr", "Prescribed capital requirement (PCR)", s.PrescribedCapitalRequirement,
             "{0}+{1}", [model, sup], "PCA + supervisory adjustment", "Prescribed capital requirement", ExplanationFormat.Amount, r.Pcr,
             ["PrescribedCapitalRequirement", "Component:Pcr"]);
@@ -772,7 +772,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             cet1Terms.Add(Tc("RiskMargins", "Less: GPS 340 risk margins of the insurance liabilities",
                 "Sum of LAGIC_RiskMargin (or RiskMarginRate × central estimate)"));
             builder.Input("lagic.cap.rm", "Risk margins of the insurance liabilities", s.RiskMargins, ExplanationFormat.Amount,
-                "Sum of the blocks' risk margins (LAGIC_RiskMargin, else RiskMarginRate × net central estimate)", Regulation.Lagic.RiskMargin, null, "", references: ["RiskMargins"]);
+                "Sum of the blocks' risk margins (LAGIC_RiskMargin, else RiskMarginRate × net central estimate)", Regulation.Lagic.RiskMargin, null, "", cells: ["RiskMargins"]);
         }
         else
         {
@@ -784,7 +784,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             "LAGIC tab, Items, LiabilityAdjustment (net of tax)"));
         builder.Input("lagic.cap.la", "Liability adjustment", s.LiabilityAdjustment, ExplanationFormat.Amount,
             inputs.Item("LiabilityAdjustment") is null ? "None on the LAGIC tab: the shared best estimate is the prudential central estimate" : "LAGIC tab, Items, LiabilityAdjustment (net of tax)",
-            r.CapitalBase, null, "", references: ["LiabilityAdjustment"]);
+            r.CapitalBase, null, "", cells: ["LiabilityAdjustment"]);
         var deductions = new List<string>
         {
             Tc("GoodwillIntangibles", "Less: goodwill and intangibles", "LAGIC tab, Items, GoodwillIntangibles"),
@@ -823,7 +823,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         if (s.AccountingNetAssets is { } ana)
         {
             builder.Input("lagic.cap.ana", "Net assets under AASB 17", ana, ExplanationFormat.Amount, "LAGIC tab, Items, AccountingNetAssets",
-                r.CapitalTests, null, "", references: ["AccountingNetAssets"]);
+                r.CapitalTests, null, "", cells: ["AccountingNetAssets"]);
         }
         else
         {
@@ -841,7 +841,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         if (s.PcaCoverage is { } pcaCoverage)
         {
             pcaCoverageNode = builder.Calc("lagic.ratio.pca", "PCA coverage", pcaCoverage, "{0}/{1}", [capitalBase, model],
-                ExplanationFormat.Ratio, "Capital base ÷ PCA", r.CapitalTests, references: ["PcaCoverage", "PcaCoverageDisplay"]);
+                ExplanationFormat.Ratio, "Capital base ÷ PCA", r.CapitalTests, cells: ["PcaCoverage", "PcaCoverageDisplay"]);
         }
         else
         {
@@ -852,7 +852,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         if (s.PcrCoverage is { } pcrCoverage)
         {
             builder.Calc("lagic.ratio.pcr", "PCR coverage", pcrCoverage, "{0}/{1}", [capitalBase, pcr],
-                ExplanationFormat.Ratio, "Capital base ÷ PCR", r.CapitalTests, references: ["PcrCoverage"]);
+                ExplanationFormat.Ratio, "Capital base ÷ PCR", r.CapitalTests, cells: ["PcrCoverage"]);
         }
         else
         {
@@ -862,7 +862,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         if (s.Cet1Coverage is { } cet1Coverage)
         {
             builder.Calc("lagic.ratio.cet1", "CET1 coverage", cet1Coverage, "{0}/{1}", [cet1, model],
-                ExplanationFormat.Ratio, "Common Equity Tier 1 ÷ PCA", r.CapitalTests, references: ["Cet1Coverage", "Cet1CoverageDisplay"]);
+                ExplanationFormat.Ratio, "Common Equity Tier 1 ÷ PCA", r.CapitalTests, cells: ["Cet1Coverage", "Cet1CoverageDisplay"]);
         }
         else
         {
@@ -873,7 +873,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         if (s.Tier1Coverage is { } tier1Coverage)
         {
             builder.Calc("lagic.ratio.t1", "Tier 1 coverage", tier1Coverage, "{0}/{1}", [tier1, model],
-                ExplanationFormat.Ratio, "Tier 1 ÷ PCA", r.CapitalTests, references: ["Tier1Coverage"]);
+                ExplanationFormat.Ratio, "Tier 1 ÷ PCA", r.CapitalTests, cells: ["Tier1Coverage"]);
         }
         else
         {
@@ -881,7 +881,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         }
 
         builder.Calc("lagic.surplus", "Surplus over the PCR", s.Surplus, "{0}-{1}", [capitalBase, pcr],
-            ExplanationFormat.Amount, "Capital base − PCR", r.CapitalTests, references: ["Surplus"]);
+            ExplanationFormat.Amount, "Capital base − PCR", r.CapitalTests, cells: ["Surplus"]);
         Factor(builder, "lagic.test.cet1.min", "CET1 minimum (share of the PCA)", package, LagicFactors.Cet1Minimum(book, life), r.CapitalTests, ExplanationFormat.Percent, ["Cet1Minimum"]);
         Factor(builder, "lagic.test.t1.min", "Tier 1 minimum (share of the PCA)", package, LagicFactors.Tier1Minimum(book, life), r.CapitalTests, ExplanationFormat.Percent, ["Tier1Minimum"]);
         // The amounts in the description come from the summary and are shown whether or not the
@@ -921,7 +921,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         builder.Text("lagic.rec.status", "Reconciliation", s.ReconciliationStatus, "The filed figures on the LAGIC tab against the calculation", null, "", ["ReconciliationStatus"]);
         if (s.ExpectedPca is { } expectedPca)
         {
-            builder.Input("lagic.rec.pca", "Filed PCA", expectedPca, ExplanationFormat.Amount, "LAGIC tab, Items, ExpectedPca", null, null, "", references: ["ExpectedPca"]);
+            builder.Input("lagic.rec.pca", "Filed PCA", expectedPca, ExplanationFormat.Amount, "LAGIC tab, Items, ExpectedPca", null, null, "", cells: ["ExpectedPca"]);
         }
         else
         {
@@ -930,7 +930,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
 
         if (s.ExpectedCapitalBase is { } expectedBase)
         {
-            builder.Input("lagic.rec.cb", "Filed capital base", expectedBase, ExplanationFormat.Amount, "LAGIC tab, Items, ExpectedCapitalBase", null, null, "", references: ["ExpectedCapitalBase"]);
+            builder.Input("lagic.rec.cb", "Filed capital base", expectedBase, ExplanationFormat.Amount, "LAGIC tab, Items, ExpectedCapitalBase", null, null, "", cells: ["ExpectedCapitalBase"]);
         }
         else
         {
@@ -939,7 +939,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
 
         if (s.ExpectedCoverage is { } expectedCoverage)
         {
-            builder.Input("lagic.rec.coverage", "Filed PCA coverage", expectedCoverage, ExplanationFormat.Ratio, "LAGIC tab, Items, ExpectedCoverage", null, null, "", references: ["ExpectedCoverage"]);
+            builder.Input("lagic.rec.coverage", "Filed PCA coverage", expectedCoverage, ExplanationFormat.Ratio, "LAGIC tab, Items, ExpectedCoverage", null, null, "", cells: ["ExpectedCoverage"]);
         }
         else
         {

@@ -27,17 +27,17 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         b.Text("lagic.a.counterparty", "Counterparty", row.Counterparty, "LAGIC_Counterparty, else the issuer group, else the issuer", cite.AssetConcentration);
         b.Text("lagic.a.cclass", "Concentration limit class", row.ConcentrationClass, "LAGIC_ConcentrationClass, else from the category", cite.AssetConcentration);
         if (row.Duration is { } dd)
-            b.Input("lagic.a.duration", "Modified duration", dd, ExplanationFormat.Years, row.DurationSource, noteProperty: ["Duration"]);
+            b.Input("lagic.a.duration", "Modified duration", dd, ExplanationFormat.Years, row.DurationSource, cells: ["Duration"]);
         else
             b.NotApplicable("lagic.a.duration", "Modified duration", string.IsNullOrWhiteSpace(row.DurationSource) ? "No duration." : row.DurationSource,
                 ExplanationFormat.Years, null, ["Duration"]);
-        var value = b.Input("lagic.a.value", "Balance sheet value", row.BalanceSheetValue, note: "Shared valuation of the asset", noteProperty: ["BalanceSheetValue"]);
+        var value = b.Input("lagic.a.value", "Balance sheet value", row.BalanceSheetValue, note: "Shared valuation of the asset", cells: ["BalanceSheetValue"]);
         // Exposure is floored at zero, so a negative balance sheet value gives zero loss in every
         // stress below.
-        var exposure = b.Calc("lagic.a.exposure", "Exposure", row.Exposure, "MAX(0,{0})", [value], note: "Balance sheet value, not below zero", noteProperty: ["Exposure"]);
+        var exposure = b.Calc("lagic.a.exposure", "Exposure", row.Exposure, "MAX(0,{0})", [value], note: "Balance sheet value, not below zero", cells: ["Exposure"]);
         var share = b.Input("lagic.a.share", "Policyholder share", row.PolicyholderShare, ExplanationFormat.Percent,
             "LAGIC_PolicyholderShare (0 when blank): the part of the gains and losses passed to policy owners",
-            cite.AssetRisk, noteProperty: ["PolicyholderShare"]);
+            cite.AssetRisk, cells: ["PolicyholderShare"]);
         // Every loss below is multiplied by this retained share; a policyholder share of 100%
         // zeroes all stress losses, though the rate changes are shown before this share.
         var keep = b.Calc("lagic.a.keep", "Share borne by the company", 1 - row.PolicyholderShare, "1-{0}", [share], ExplanationFormat.Percent,
@@ -64,7 +64,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("lagic.a.eq.fall", "Equity fall", "Not in the equity stress.", ExplanationFormat.Percent, cite.Equity, ["EquityFall"]);
             // With no stress the row's loss is still shown, so it can still feed the total below.
-            eqLoss = b.Input("lagic.a.eq.loss", "Equity loss", row.EquityLoss, note: "Not in the equity stress.", reference: cite.Equity, noteProperty: ["EquityLoss"]);
+            eqLoss = b.Input("lagic.a.eq.loss", "Equity loss", row.EquityLoss, note: "Not in the equity stress.", reference: cite.Equity, cells: ["EquityLoss"]);
         }
         // ── property ──
         string propLoss;
@@ -82,7 +82,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                     : $"{FactorText(profile, infrastructureYield ? LagicFactors.DefaultInfrastructureYield(book, isLife) : LagicFactors.DefaultPropertyYield(book, isLife), ExplanationFormat.Percent)}; enter LAGIC_Yield or {pKey}"
                 : "LAGIC_Yield on the Assets tab";
             var y = b.Input("lagic.a.pr.yield", infrastructureYield ? "Earnings yield" : "Rental yield", propYield, ExplanationFormat.Percent,
-                yieldWhere, cite.Property, noteProperty: ["PropertyYield"]);
+                yieldWhere, cite.Property, cells: ["PropertyYield"]);
             var delta = FactorByKey(b, "lagic.a.pr.delta", "Yield increase", profile, book, "Asset.Property.YieldIncrease",
                 cite.Property, ExplanationFormat.Percent);
             // MAX(0, r) guards against a negative yield, which would make the fall exceed 100%.
@@ -94,7 +94,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("lagic.a.pr.yield", "Rental or earnings yield", "Not property or infrastructure.", ExplanationFormat.Percent, cite.Property, ["PropertyYield"]);
             b.NotApplicable("lagic.a.pr.fall", "Property fall", "Not property or infrastructure.", ExplanationFormat.Percent, cite.Property, ["PropertyFall"]);
-            propLoss = b.Input("lagic.a.pr.loss", "Property loss", row.PropertyLoss, note: "Not property or infrastructure.", reference: cite.Property, noteProperty: ["PropertyLoss"]);
+            propLoss = b.Input("lagic.a.pr.loss", "Property loss", row.PropertyLoss, note: "Not property or infrastructure.", reference: cite.Property, cells: ["PropertyLoss"]);
         }
         // ── credit spread ──
         string spreadLoss;
@@ -109,20 +109,20 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         {
             var s = b.Input("lagic.a.cs.spread", "Spread added", spread, ExplanationFormat.Percent,
                 $"{GradeText(row.Grade)}, {row.SpreadType}: {FactorText(profile, LagicFactors.CreditSpread(book, isLife, row.Grade, row.SpreadType), ExplanationFormat.Percent)}",
-                cite.CreditSpread, noteProperty: ["SpreadAdded"]);
+                cite.CreditSpread, cells: ["SpreadAdded"]);
             var dflt = b.Input("lagic.a.cs.df", "Default factor", spreadDefault, ExplanationFormat.Percent,
                 $"{GradeText(row.Grade)}: {FactorText(profile, LagicFactors.CreditSpreadDefault(book, isLife, row.Grade), ExplanationFormat.Percent)}", cite.CreditSpread,
-                noteProperty: ["SpreadDefaultFactor"]);
+                cells: ["SpreadDefaultFactor"]);
             string price;
             if (revalued)
             {
                 // Both values are known non-null here: revalued was set only when SpreadBaseValue
                 // and SpreadStressedValue were both present, so the ! operators hold.
                 var baseV = b.Input("lagic.a.cs.base", "Model value at the opening spread", row.SpreadBaseValue!.Value,
-                    note: "The pricer, at the spread the opening valuation solved (CreditSpreadMethod Revaluation)", reference: cite.CreditSpread, noteProperty: ["SpreadBaseValue"]);
+                    note: "The pricer, at the spread the opening valuation solved (CreditSpreadMethod Revaluation)", reference: cite.CreditSpread, cells: ["SpreadBaseValue"]);
                 var stressedV = b.Input("lagic.a.cs.stressed", "Model value with the spread added", row.SpreadStressedValue!.Value,
                     note: "The pricer, repriced with s added to the holding's spread on the same curves and cash flows (an option's exercise follows the stressed spread)",
-                    reference: cite.CreditSpread, noteProperty: ["SpreadStressedValue"]);
+                    reference: cite.CreditSpread, cells: ["SpreadStressedValue"]);
                 // The clamp keeps the unit value in [0, 1], so a repricing that gains (stressed
                 // above base) never turns the loss negative and a negative stressed value caps the
                 // fall at 100%. Example: base 100, stressed 94 gives 0.94; with df 1% the loss
@@ -171,7 +171,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             b.NotApplicable("lagic.a.cs.stressed", "Model value with the spread added", "Not interest-bearing, or wholly in the equity stress.", ExplanationFormat.Amount, cite.CreditSpread, ["SpreadStressedValue"]);
             b.NotApplicable("lagic.a.cs.df", "Default factor", "Not interest-bearing, or wholly in the equity stress.", ExplanationFormat.Percent, cite.CreditSpread, ["SpreadDefaultFactor"]);
             spreadLoss = b.Input("lagic.a.cs.loss", "Credit spread loss", row.CreditSpreadLoss, note: "Not interest-bearing, or wholly in the equity stress.",
-                reference: cite.CreditSpread, noteProperty: ["CreditSpreadLoss"]);
+                reference: cite.CreditSpread, cells: ["CreditSpreadLoss"]);
         }
         // ── default ──
         string defLoss;
@@ -192,7 +192,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                     "Loan to directors, employees or related parties: " + FactorText(profile, LagicFactors.FullDefault(book, isLife), ExplanationFormat.Percent),
                 _ => GradeText(row.Grade) + ": " + FactorText(profile, LagicFactors.Default(book, isLife, row.Grade, false), ExplanationFormat.Percent),
             };
-            var df = b.Input("lagic.a.df.factor", "Default factor", defFactor, ExplanationFormat.Percent, where, cite.Default, noteProperty: ["DefaultFactor"]);
+            var df = b.Input("lagic.a.df.factor", "Default factor", defFactor, ExplanationFormat.Percent, where, cite.Default, cells: ["DefaultFactor"]);
             defLoss = CanadaExplainerSupport.Derive(b, "lagic.a.df.loss", "Default loss", row.DefaultLoss, "{0}*{1}*{2}", [exposure, df, keep],
                 "Exposure × default factor × (1 − policyholder share)", "Default loss", ExplanationFormat.Amount, cite.Default, ["DefaultLoss"]);
         }
@@ -201,14 +201,14 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             b.NotApplicable("lagic.a.df.factor", "Default factor", "Not a reinsurance asset, receivable or related-party loan: no default stress on the holding.",
                 ExplanationFormat.Percent, cite.Default, ["DefaultFactor"]);
             defLoss = b.Input("lagic.a.df.loss", "Default loss", row.DefaultLoss, note: "Not a reinsurance asset, receivable or related-party loan: no default stress on the holding.",
-                reference: cite.Default, noteProperty: ["DefaultLoss"]);
+                reference: cite.Default, cells: ["DefaultLoss"]);
         }
         // ── total ──
         b.Group("One-way stresses in total");
         // The four losses add with no diversification; the rate changes and the concentration
         // excess are shown separately and are not in this total.
         var total = b.Calc("lagic.a.total", "Total stress loss", row.TotalStressLoss, "{0}+{1}+{2}+{3}",
-            [eqLoss, propLoss, spreadLoss, defLoss], note: "Equity + property + credit spread + default losses", reference: cite.AssetRisk, noteProperty: ["TotalStressLoss"]);
+            [eqLoss, propLoss, spreadLoss, defLoss], note: "Equity + property + credit spread + default losses", reference: cite.AssetRisk, cells: ["TotalStressLoss"]);
         b.GroupResult(total);
         // Inflation-linked is checked first, so an inflation-indexed equity or property asset
         // shows the indexed note.
@@ -225,7 +225,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         b.Input("lagic.a.conc", "Share of the concentration excess", row.ConcentrationExcess,
             note: row.ConcentrationExcess > 0 ? $"Counterparty {row.Counterparty}: its excess over the limit × this holding's share of the exposure (Concentrations table)"
                 : row.Counterparty.Length > 0 ? $"Counterparty {row.Counterparty} is within its limit, or its class has no limit" : "No counterparty",
-            reference: cite.AssetConcentration, noteProperty: ["ConcentrationExcess"]);
+            reference: cite.AssetConcentration, cells: ["ConcentrationExcess"]);
         // The coverage note is raised as an issue whenever it is not blank, including the
         // yield-source text read above.
         if (!string.IsNullOrWhiteSpace(row.CoverageNote)) { b.Issue(row.CoverageNote); }

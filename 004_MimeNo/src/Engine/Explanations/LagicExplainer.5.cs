@@ -18,7 +18,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             // Only a non-null change becomes an input; a real change of 0.0 is still reported as a
             // value.
             if (change is { } x)
-                b.Input(p + key, label, x, citation: reference, source: source, cells: [cell]);
+                b.Input(p + key, label, x, reference: reference, source: source, cells: [cell]);
             else
                 b.NotApplicable(p + key, label, "Not revalued.", reference: reference, cells: [cell]);
         }

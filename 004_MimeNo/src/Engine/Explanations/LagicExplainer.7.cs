@@ -24,7 +24,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         b.Summary($"Other liability {row.LiabilityId} ({row.Name}): no insurance risk; in the real interest rate, inflation and currency stresses of {row.Fund}.");
         b.Group("Other liability", "");
         string charge = b.Input("lagic.o.value", "Balance sheet value", row.BestEstimate, ExplanationFormat.Amount,
-            "Other Liabilities tab amount × FX", input: ["BestEstimate", "NetCentralEstimate"]);
+            "Other Liabilities tab amount × FX", cells: ["BestEstimate", "NetCentralEstimate"]);
         // The three prefixes are distinct so that rows marked not applicable from different cell
         // lists never share a key.
         NotApplicable(b, "lagic.o.na.", "Other liability: no insurance risk.", GeneralLiabilityCells);
@@ -78,10 +78,10 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         // The returned ids are what later formulas refer to, so each input must be added before
         // the Derive that lists it.
         string mv = b.Input("lagic.d.mv", "Fair value", row.MarketValue, ExplanationFormat.Amount,
-            "Shared valuation of the derivative", input: ["MarketValue"]);
+            "Shared valuation of the derivative", cells: ["MarketValue"]);
         string collateral = b.Input("lagic.d.collateral", "Collateral", row.Collateral, ExplanationFormat.Amount,
             "LAGIC_Collateral, else the eligible ICS collateral after haircut",
-            reference: c.Default, input: ["Collateral"]);
+            reference: c.Default, cells: ["Collateral"]);
         // Both MAX calls matter: a negative fair value gives no exposure before collateral is
         // taken off, and surplus collateral cannot push exposure below zero. For example fair
         // value 100 and collateral 30 give 70; fair value −50 and collateral 30 give 0.
@@ -111,7 +111,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             b.NotApplicable("lagic.d.factor", "Default factor", "No default factor.", ExplanationFormat.Percent,
                 c.Default, ["DefaultFactor"]);
             charge = b.Input("lagic.d.default", "Default charge", row.DefaultCharge, ExplanationFormat.Amount,
-                "No default factor", c.Default, input: ["DefaultCharge"]);
+                "No default factor", c.Default, cells: ["DefaultCharge"]);
         }
         // The group result is set before the equity group opens so it closes the default stress,
         // not the equity one.
@@ -126,7 +126,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         {
             string position = b.Input("lagic.d.eq.position", "Delta-equivalent equity position",
                 row.EquityDelta, ExplanationFormat.Amount,
-                "Underlying delta exposure of the shared valuation", c.Equity, input: ["EquityDelta"]);
+                "Underlying delta exposure of the shared valuation", c.Equity, cells: ["EquityDelta"]);
             // The equity fall is shown as its own step so the loss formula can refer to it by id.
             string fall = EquityFallStep(b, "lagic.d.eq.", EquityFallValue(pkg, book, inputs, lagic, true), true, pkg, book, inputs, lagic, c.Equity);
             CanadaExplainerSupport.Derive(b, "lagic.d.eq.loss", "Equity loss", row.EquityLoss,
@@ -137,10 +137,10 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         {
             b.Input("lagic.d.eq.position", "Delta-equivalent equity position", row.EquityDelta,
                 ExplanationFormat.Amount, "No equity delta position (not an equity derivative, or a zero delta).",
-                c.Equity, input: ["EquityDelta"]);
+                c.Equity, cells: ["EquityDelta"]);
             b.Input("lagic.d.eq.loss", "Equity loss", row.EquityLoss, ExplanationFormat.Amount,
                 "No equity delta position (not an equity derivative, or a zero delta).",
-                c.Equity, input: ["EquityLoss"]);
+                c.Equity, cells: ["EquityLoss"]);
         }
 
         RateChanges(b, "lagic.d.", row.RealInterestUpChange, row.RealInterestDownChange,
@@ -177,15 +177,15 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         }
 
         b.Input("lagic.s.asset", "Asset value", row.AssetValue, ExplanationFormat.Amount,
-            "Shared valuation", input: ["AssetValue"]);
+            "Shared valuation", cells: ["AssetValue"]);
         b.Input("lagic.s.liability", "Liability value", row.LiabilityValue, ExplanationFormat.Amount,
-            "Shared valuation", input: ["LiabilityValue"]);
+            "Shared valuation", cells: ["LiabilityValue"]);
         string gross = b.Input("lagic.s.gross", "Gross counterparty exposure", row.GrossExposure,
             ExplanationFormat.Amount, "Shared valuation: cash or securities due from the counterparty",
-            c.Default, input: ["GrossExposure"]);
+            c.Default, cells: ["GrossExposure"]);
         string collateral = b.Input("lagic.s.collateral", "Collateral", row.Collateral, ExplanationFormat.Amount,
             "LAGIC_Collateral, else the collateral held after haircut plus what the insurer owes the counterparty under the transaction (the cash to repay under a repo)",
-            c.Default, input: ["Collateral"]);
+            c.Default, cells: ["Collateral"]);
         // Unlike derivatives, gross exposure is already due from the counterparty, so only one
         // floor is shown. For example gross 500 and collateral 620 give 0, not −120.
         string net = CanadaExplainerSupport.Derive(b, "lagic.s.net", "Net exposure", row.NetExposure,

@@ -86,7 +86,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             b.Group("Insurance risk charge (LPS 115)", "LPS 115 sets no insurance risk charge for the shareholders' fund.");
             irc = b.Input("lagic.f.irc", "Insurance risk charge", row.InsuranceRiskCharge,
                 ExplanationFormat.Amount, "Shareholders' fund: no insurance risk charge (LPS 115)",
-                r.InsuranceRisk, fields: "InsuranceRiskCharge");
+                r.InsuranceRisk, cells: ["InsuranceRiskCharge"]);
             icrc = null;
         }
         else
@@ -104,7 +104,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             icrc = b.Input(
                 "lagic.f.icrc", "Insurance concentration risk charge", row.InsuranceConcentrationRiskCharge,
                 ExplanationFormat.Amount, s.InsuranceConcentrationSource,
-                Regulation.Lagic.InsuranceConcentration, fields: "InsuranceConcentrationRiskCharge");
+                Regulation.Lagic.InsuranceConcentration, cells: ["InsuranceConcentrationRiskCharge"]);
         }
 
         // For a life company the ICRC key is still written as not applicable, so the same cell key
@@ -113,7 +113,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("lagic.f.icrc", "Insurance concentration risk charge",
                 "Life company: no insurance concentration risk charge (LPS 110).",
-                ExplanationFormat.Amount, r.Pca, fields: "InsuranceConcentrationRiskCharge");
+                ExplanationFormat.Amount, r.Pca, cells: ["InsuranceConcentrationRiskCharge"]);
         }
 
         // ------------------------------------------------ asset risk
@@ -175,7 +175,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             stressRefs, Signs(stresses), rho, "Default + √(ΣΣ max(0, ρ·A·A·s·s))",
             r.AssetRisk, ["AssetRiskBeforeTax"], row.AssetRiskDirections);
         b.Text("lagic.f.dirs", "Direction combination used", row.AssetRiskDirections,
-            "The real interest rate, inflation and currency directions with the largest aggregate", r.AssetRisk, fields: "AssetRiskDirections");
+            "The real interest rate, inflation and currency directions with the largest aggregate", r.AssetRisk, cells: ["AssetRiskDirections"]);
 
         // The company totals feed the tax allocation below. A zero company aggregate would make
         // the division {2} zero.
@@ -215,7 +215,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             concentrations.Count == 0
                 ? "No exposure of the fund above its limit"
                 : $"Sum of the excess of {concentrations.Count} exposure(s) above their limit (Concentrations table)",
-            r.AssetConcentration, fields: "AssetConcentrationRiskCharge");
+            r.AssetConcentration, cells: ["AssetConcentrationRiskCharge"]);
         string or = b.Input(
             "lagic.f.orc", "Operational risk charge", row.OperationalRiskCharge, ExplanationFormat.Amount,
             life && row.IsShareholdersFund
@@ -223,7 +223,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 : life
                     ? "α × (max(GP1, NL) + growth) for risk business; β × (NL + max(0, GP1 − 20% GL0) + max(0, C1 − 20% GL0)) for the other business"
                     : "Rate × (max(GP1, NL) + max(0, |GP1 − GP0| − 20% × GP0)), direct and inwards reinsurance separately",
-            r.Operational, notes: row.Note, fields: "OperationalRiskCharge");
+            r.Operational, note: row.Note, cells: ["OperationalRiskCharge"]);
 
         // ------------------------------------------------ aggregation
 
@@ -264,21 +264,21 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 "({0}+{1}-{2})/({0}+{1})", new[] { irc, arc, ab },
                 "(IRC + ARC − aggregation benefit) ÷ (IRC + ARC)",
                 "Aggregation diversification factor", format: ExplanationFormat.Factor,
-                reference: Regulation.Lagic.CombinedStress, fields: ["AggregationDiversificationFactor"],
-                warning: row.AggregationDiversificationFactor is null ? "IRC + ARC is zero." : "");
+                reference: Regulation.Lagic.CombinedStress, cells: ["AggregationDiversificationFactor"],
+                note: row.AggregationDiversificationFactor is null ? "IRC + ARC is zero." : "");
             adjustment = b.Input("lagic.f.cssa", "Combined stress scenario adjustment", row.CombinedStressAdjustment,
                 ExplanationFormat.Amount,
                 string.IsNullOrWhiteSpace(row.CombinedStressSource) ? "None" : row.CombinedStressSource,
-                Regulation.Lagic.CombinedStress, fields: "CombinedStressAdjustment");
+                Regulation.Lagic.CombinedStress, cells: ["CombinedStressAdjustment"]);
         }
         else
         {
             b.NotApplicable("lagic.f.adf", "Aggregation diversification factor (ADF)",
                 "General insurer: no combined stress scenario (LPS 110 only).",
-                ExplanationFormat.Factor, r.Pca, fields: "AggregationDiversificationFactor");
+                ExplanationFormat.Factor, r.Pca, cells: ["AggregationDiversificationFactor"]);
             b.NotApplicable("lagic.f.cssa", "Combined stress scenario adjustment",
                 "General insurer: no combined stress scenario (LPS 110 only).",
-                ExplanationFormat.Amount, r.Pca, fields: "CombinedStressAdjustment");
+                ExplanationFormat.Amount, r.Pca, cells: ["CombinedStressAdjustment"]);
         }
 
         // The order here must match the placeholders in the formula below: {4} is the aggregation
@@ -305,21 +305,21 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             life ? "The fund's own rows; the fund that holds the company's capital adjustments and instruments adds them to its capital base." : "The company as a whole.");
         b.Input("lagic.f.assets", "Value of the assets", row.Assets, ExplanationFormat.Amount,
             "Assets (not deducted), positive derivative values and financing assets",
-            r.AssetConcentration, fields: "Assets");
+            r.AssetConcentration, cells: ["Assets"]);
         b.Input("lagic.f.liabilities", "Liabilities", row.Liabilities, ExplanationFormat.Amount,
             "Best estimates of the liabilities, negative derivative values and financing liabilities",
-            fields: "Liabilities");
+            cells: ["Liabilities"]);
         string capital = b.Input(
             "lagic.f.cb", "Capital base", row.CapitalBase, ExplanationFormat.Amount,
             life
                 ? "Net assets of the fund's rows (with the company's capital adjustments and instruments in the fund that holds them)"
-                : "The company's capital base", r.CapitalBase, fields: "CapitalBase");
+                : "The company's capital base", r.CapitalBase, cells: ["CapitalBase"]);
         // Coverage is null when the PCA is zero, so no division by zero is shown. Instead the key
         // is marked not applicable with that reason.
         if (row.Coverage is { } value)
         {
             b.Calc("lagic.f.coverage", "Coverage", value, "{0}/{1}", new[] { capital, pca },
-                ExplanationFormat.Ratio, "Capital base ÷ PCA", r.CapitalTests, fields: ["Coverage"]);
+                ExplanationFormat.Ratio, "Capital base ÷ PCA", r.CapitalTests, cells: ["Coverage"]);
         }
         else
         {

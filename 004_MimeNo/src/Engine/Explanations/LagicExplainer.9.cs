@@ -51,10 +51,10 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             "Credit spreads" => ("−(credit spread losses of the holdings)", life ? "−(illiquidity premium offset of the annuity liabilities)" : "No liability change in this stress"),
             _ => ("−(default losses of the holdings, OTC derivatives, financing trades, reinsurance assets of the ceded share and the LAGIC tab items)", "No liability change in this stress")
         };
-        var asset = b.Input("lagic.st.asset", "Change in the assets", row.AssetChange, instructions: assetText, reference: reference,
-                dependencies: new[] { nameof(row.AssetChange) });
-        var liability = b.Input("lagic.st.liability", "Change in the liabilities", row.LiabilityChange, instructions: liabilityText, reference: reference,
-                dependencies: new[] { nameof(row.LiabilityChange) });
+        var asset = b.Input("lagic.st.asset", "Change in the assets", row.AssetChange, source: assetText, reference: reference,
+                cells: new[] { nameof(row.AssetChange) });
+        var liability = b.Input("lagic.st.liability", "Change in the liabilities", row.LiabilityChange, source: liabilityText, reference: reference,
+                cells: new[] { nameof(row.LiabilityChange) });
         string charge;
 
         if (row.Stress == "Currency")
@@ -120,13 +120,13 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         }
 
         // The sign is shown for aggregation only and does not enter this section's charge.
-        b.Input("lagic.st.sign", "Aggregation sign", row.Sign, ExplanationFormat.Integer, "−1 for rate rises and AUD appreciation, +1 for rate falls, AUD depreciation and the one-way stresses", c.AssetRisk, dependencies: new[] { nameof(row.Sign) });
+        b.Input("lagic.st.sign", "Aggregation sign", row.Sign, ExplanationFormat.Count, "−1 for rate rises and AUD appreciation, +1 for rate falls, AUD depreciation and the one-way stresses", c.AssetRisk, cells: new[] { nameof(row.Sign) });
 
         // The fund may be absent, e.g. for a company-level row. Then the chosen direction
         // combination shows as "—".
         var fund = package.Funds.FirstOrDefault(line => line.Fund == row.Fund);
         b.Text("lagic.st.used", "Used in the aggregation", row.UsedInAggregation ? "Yes" : "No",
-                row.Direction.Length == 0 ? "One-way stresses are always used" : "The direction combination with the largest aggregate: " + (fund == null || fund.AssetRiskDirections.Length == 0 ? "—" : fund.AssetRiskDirections), c.AssetRisk, dependencies: new[] { nameof(row.UsedInAggregation) });
+                row.Direction.Length == 0 ? "One-way stresses are always used" : "The direction combination with the largest aggregate: " + (fund == null || fund.AssetRiskDirections.Length == 0 ? "—" : fund.AssetRiskDirections), c.AssetRisk, cells: new[] { nameof(row.UsedInAggregation) });
         // Records that this section covers the result type's fields.
         Cover(b, typeof(LagicStressResult));
         b.Headline(charge);
@@ -148,12 +148,12 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 LagicItemCatalog.ClassCategory(row.Class) == row.Category ? "The category of the class (GPS 115 Attachment A)" : "LAGIC_Category", c.InsuranceRisk, "", null);
             b.Text("lagic.c.business", "Business", row.Business, "", c.InsuranceRisk, "", null);
             b.Text("lagic.c.component", "Component", row.Component, "", c.InsuranceRisk, "", null);
-            b.Input("lagic.c.blocks", "Blocks", row.Blocks, ExplanationFormat.Number, "Liabilities rows of this class, category, business and component", null, dependencies: new[] { nameof(row.Blocks) });
-            var net = b.Input("lagic.c.net", "Net liability", row.NetLiability, ExplanationFormat.Amount, "Σ of the blocks' net central estimate (not below zero) + risk margin", c.InsuranceRisk, dependencies: new[] { nameof(row.NetLiability) });
+            b.Input("lagic.c.blocks", "Blocks", row.Blocks, ExplanationFormat.Number, "Liabilities rows of this class, category, business and component", null, cells: new[] { nameof(row.Blocks) });
+            var net = b.Input("lagic.c.net", "Net liability", row.NetLiability, ExplanationFormat.Amount, "Σ of the blocks' net central estimate (not below zero) + risk margin", c.InsuranceRisk, cells: new[] { nameof(row.NetLiability) });
             var mnwp = b.Input("lagic.c.mnwp", "MNWP", row.Mnwp, ExplanationFormat.Amount,
-                row.Component == "Premiums liability" ? "Σ of the blocks' LAGIC_Mnwp" : "Outstanding claims: no MNWP", c.InsuranceRisk, dependencies: new[] { nameof(row.Mnwp) });
+                row.Component == "Premiums liability" ? "Σ of the blocks' LAGIC_Mnwp" : "Outstanding claims: no MNWP", c.InsuranceRisk, cells: new[] { nameof(row.Mnwp) });
             var factor = b.Input("lagic.c.factor", "Capital factor", row.Factor, ExplanationFormat.Percent,
-                FactorText(package, LagicFactors.GeneralCapitalFactor(book, row.Category, row.Business, row.Component), ExplanationFormat.Percent), c.InsuranceRisk, dependencies: new[] { nameof(row.Factor) });
+                FactorText(package, LagicFactors.GeneralCapitalFactor(book, row.Category, row.Business, row.Component), ExplanationFormat.Percent), c.InsuranceRisk, cells: new[] { nameof(row.Factor) });
             // Example: net liability 800, MNWP 200, factor 10% gives (800 + 200) × 0.10 = 100. The
             // outer MAX keeps a negative sum from producing a negative charge.
             var charge = CanadaExplainerSupport.Derive(b, "lagic.c.charge", "Insurance risk charge", row.Charge, "MAX(0,({0}+{1})*{2})",
@@ -177,9 +177,9 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
 
             b.Summary($"Currency stress position in {row.Currency}{(life ? $" of {row.Fund}" : string.Empty)}.");
             b.Group($"{row.Currency} position", "No offset between currencies: each currency's loss is max(0, net) × 20% when the AUD rises 25% and max(0, −net) × 33.3% when it falls 25%.");
-            var assets = b.Input("lagic.fx.assets", "Assets", row.Assets, ExplanationFormat.Amount, "Assets in the currency after the policyholder share (funds by their look-through currencies) and financing assets", c.Currency, dependencies: new[] { nameof(row.Assets) });
-            var liabilities = b.Input("lagic.fx.liabilities", "Liabilities", row.Liabilities, ExplanationFormat.Amount, "Insurance liabilities net of the ceded share, other liabilities and financing liabilities in the currency", c.Currency, dependencies: new[] { nameof(row.Liabilities) });
-            var derivatives = b.Input("lagic.fx.derivatives", "Derivatives", row.Derivatives, ExplanationFormat.Amount, "Currency exposure of the derivatives", c.Currency, dependencies: new[] { nameof(row.Derivatives) });
+            var assets = b.Input("lagic.fx.assets", "Assets", row.Assets, ExplanationFormat.Amount, "Assets in the currency after the policyholder share (funds by their look-through currencies) and financing assets", c.Currency, cells: new[] { nameof(row.Assets) });
+            var liabilities = b.Input("lagic.fx.liabilities", "Liabilities", row.Liabilities, ExplanationFormat.Amount, "Insurance liabilities net of the ceded share, other liabilities and financing liabilities in the currency", c.Currency, cells: new[] { nameof(row.Liabilities) });
+            var derivatives = b.Input("lagic.fx.derivatives", "Derivatives", row.Derivatives, ExplanationFormat.Amount, "Currency exposure of the derivatives", c.Currency, cells: new[] { nameof(row.Derivatives) });
             // Derivatives are added, not subtracted, because their currency exposure is signed.
             // Example: assets 500, liabilities 300, derivatives −50 give a net of 150.
             var net = CanadaExplainerSupport.Derive(b, "lagic.fx.net", "Net position", row.NetPosition, "{0}-{1}+{2}", new[] { assets, liabilities, derivatives }, "Assets − liabilities + derivatives", "Net position", ExplanationFormat.Amount, c.Currency,
@@ -213,13 +213,13 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             b.Group(CanadaExplainerSupport.Clip(row.Counterparty, 80), "The exposure to one counterparty above the limit of its class is the asset concentration risk charge.");
             b.Text("lagic.cc.class", "Limit class", row.ConcentrationClass, "LAGIC_ConcentrationClass, else from the category", c.AssetConcentration, "", null);
             b.Text("lagic.cc.grade", "Grade", GradeText(row.Grade), "The worst grade of the holdings", c.AssetConcentration, "", null);
-            b.Input("lagic.cc.holdings", "Holdings", row.Holdings, ExplanationFormat.Number, "Holdings of the counterparty in the limit class", c.AssetConcentration, dependencies: new[] { nameof(row.Holdings) });
-            var exposure = b.Input("lagic.cc.exposure", "Exposure", row.Exposure, ExplanationFormat.Amount, "Σ of the holdings' exposures (and the reinsurance asset of the ceded share)", c.AssetConcentration, dependencies: new[] { nameof(row.Exposure) });
+            b.Input("lagic.cc.holdings", "Holdings", row.Holdings, ExplanationFormat.Number, "Holdings of the counterparty in the limit class", c.AssetConcentration, cells: new[] { nameof(row.Holdings) });
+            var exposure = b.Input("lagic.cc.exposure", "Exposure", row.Exposure, ExplanationFormat.Amount, "Σ of the holdings' exposures (and the reinsurance asset of the ceded share)", c.AssetConcentration, cells: new[] { nameof(row.Exposure) });
             // The excess is derived only when a limit exists. Example: exposure 12m over a 10m
             // limit gives 2m; an exposure under the limit gives 0.
             if (row.Limit.HasValue)
             {
-                var limit = b.Input("lagic.cc.limit", "Limit", row.Limit.GetValueOrDefault(), ExplanationFormat.Amount, row.LimitBasis, c.AssetConcentration, dependencies: new[] { nameof(row.Limit) });
+                var limit = b.Input("lagic.cc.limit", "Limit", row.Limit.GetValueOrDefault(), ExplanationFormat.Amount, row.LimitBasis, c.AssetConcentration, cells: new[] { nameof(row.Limit) });
                 var excess = CanadaExplainerSupport.Derive(b, "lagic.cc.excess", "Excess", row.Excess, "MAX(0,{0}-{1})", new[] { exposure, limit }, "Exposure − limit, not below zero", "Excess", ExplanationFormat.Amount, c.AssetConcentration,
                         new[] { nameof(row.Excess) });
                 b.Headline(excess);
@@ -228,8 +228,8 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             {
                 // With no limit, the stated basis is shown when present, else a default note. The
                 // excess is shown as given rather than derived.
-                b.NotApplicable("lagic.cc.limit", "Limit", string.IsNullOrWhiteSpace(row.LimitBasis) ? "No limit for this class." : row.LimitBasis, ExplanationFormat.Amount, c.AssetConcentration, dependencies: new[] { nameof(row.Limit) });
-                b.Headline(b.Input("lagic.cc.excess", "Excess", row.Excess, ExplanationFormat.Amount, "No limit: no excess", c.AssetConcentration, dependencies: new[] { nameof(row.Excess) }));
+                b.NotApplicable("lagic.cc.limit", "Limit", string.IsNullOrWhiteSpace(row.LimitBasis) ? "No limit for this class." : row.LimitBasis, ExplanationFormat.Amount, c.AssetConcentration, cells: new[] { nameof(row.Limit) });
+                b.Headline(b.Input("lagic.cc.excess", "Excess", row.Excess, ExplanationFormat.Amount, "No limit: no excess", c.AssetConcentration, cells: new[] { nameof(row.Excess) }));
             }
 
             Cover(b, typeof(LagicConcentrationResult));

@@ -166,13 +166,13 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
             var epr = builder.Input("mct.eq.epr", "Earthquake premium reserve", Math.Max(0d, Num("EarthquakePremiumReserve", inputs)), ExplanationFormat.Amount, "MCT Capital Items, EarthquakePremiumReserve", Regulation.Mct.Earthquake);
             // The reserve component is read from the "EarthquakeDetail" component and shows as
             // zero when that component is absent.
-            var componentRef = builder.Input("mct.eq.erc", "Earthquake reserve component", p.Components.FirstOrDefault(x => x.ComponentId == "EarthquakeDetail")?.Amount ?? 0, note: "PML − (10% of equity + EPR used + earthquake reinsurance + other resources), not below zero", reference: Regulation.Mct.Earthquake, references: new[] { "Component:EarthquakeDetail" });
+            var componentRef = builder.Input("mct.eq.erc", "Earthquake reserve component", p.Components.FirstOrDefault(x => x.ComponentId == "EarthquakeDetail")?.Amount ?? 0, note: "PML − (10% of equity + EPR used + earthquake reinsurance + other resources), not below zero", reference: Regulation.Mct.Earthquake, cells: new[] { "Component:EarthquakeDetail" });
             var multiplier = CanadaExplainerSupport.FactorInput(builder, "mct.eq.multiplier", "Earthquake multiplier", MctFactors.EarthquakeMultiplier(book), Regulation.Mct.Earthquake, null, ExplanationFormat.Factor);
             eqReserve = CanadaExplainerSupport.Derive(builder, "mct.ins.eq", "Earthquake reserves", t.EarthquakeReserve, "{0}*(MIN({1},{2})+{3})", new[] { multiplier, epr, pmlU, componentRef }, "Multiplier × (EPR up to the PML + reserve component)", "Earthquake reserves", ExplanationFormat.Amount, Regulation.Mct.Earthquake, new[] { nameof(t.EarthquakeReserve), "Component:EarthquakeReserve" });
         }
         else
         {
-            eqReserve = builder.Input("mct.ins.eq", "Earthquake reserves", t.EarthquakeReserve, note: "No earthquake PML on the MCT tab", reference: Regulation.Mct.Earthquake, references: new[] { nameof(t.EarthquakeReserve), "Component:EarthquakeReserve" });
+            eqReserve = builder.Input("mct.ins.eq", "Earthquake reserves", t.EarthquakeReserve, note: "No earthquake PML on the MCT tab", reference: Regulation.Mct.Earthquake, cells: new[] { nameof(t.EarthquakeReserve), "Component:EarthquakeReserve" });
         }
         var nuc = builder.Input("mct.ins.nuclear", "Nuclear reserve", t.NuclearReserve, ExplanationFormat.Amount, "MCT Capital Items, NuclearReserve", Regulation.Mct.Nuclear, null, "", null, new[] { nameof(t.NuclearReserve), "Component:NuclearReserve" });
         var unregExposure = builder.Input("mct.ins.unreg.exposure", "Unregistered reinsurance exposure", Num("UnregisteredReinsuranceExposure", inputs), ExplanationFormat.Amount, "MCT Capital Items, UnregisteredReinsuranceExposure", Regulation.Mct.UnregisteredReinsurance);
@@ -181,7 +181,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         // Collateral reduces the margin only by the amount above the exposure: exposure 100,
         // collateral 130 and factor 20% give 20 − 30, floored at 0.
         var unreg = CanadaExplainerSupport.Derive(builder, "mct.ins.unreg", "Unregistered reinsurance margin", t.UnregisteredReinsuranceMargin, "MAX(0,{2}*{0}-MAX(0,{1}-{0}))", new[] { unregExposure, unregCollateral, unregFactor }, "20% × exposure, less collateral above the exposure", "Unregistered reinsurance margin", ExplanationFormat.Amount, Regulation.Mct.UnregisteredReinsurance, new[] { nameof(t.UnregisteredReinsuranceMargin), "Component:UnregisteredReinsuranceMargin" });
-        var insuranceRisk = builder.Sum("mct.ins", "Insurance risk", t.InsuranceRisk, new[] { licIns, ucIns, eqReserve, nuc, unreg }, reference: Regulation.Mct.IncurredClaims, references: new[] { nameof(t.InsuranceRisk) });
+        var insuranceRisk = builder.Sum("mct.ins", "Insurance risk", t.InsuranceRisk, new[] { licIns, ucIns, eqReserve, nuc, unreg }, reference: Regulation.Mct.IncurredClaims, cells: new[] { nameof(t.InsuranceRisk) });
         builder.GroupResult(insuranceRisk);
 
         // --- market risk (chapter 5) --------------------------------------------
@@ -195,7 +195,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         var equityRisk = builder.Input("mct.mkt.equity", "Equity risk", t.EquityRisk, ExplanationFormat.Amount, "Equity charges, look-through equities and the equity derivatives' delta positions", Regulation.Mct.Equity, null, "", null, new[] { nameof(t.EquityRisk), "Component:EquityRisk" });
         var reRisk = builder.Input("mct.mkt.re", "Real estate risk", t.RealEstateRisk, ExplanationFormat.Amount, "Owner-occupied and investment property charges", Regulation.Mct.RealEstate, null, "", null, new[] { nameof(t.RealEstateRisk), "Component:RealEstateRisk" });
         var otherRisk = builder.Input("mct.mkt.other", "Other market risk", t.OtherMarketRisk, ExplanationFormat.Amount, "Assets classified as other market risk exposures", Regulation.Mct.OtherMarket, null, "", null, new[] { nameof(t.OtherMarketRisk), "Component:OtherMarketRisk" });
-        var marketRisk = builder.Sum("mct.mkt", "Market risk", t.MarketRisk, new[] { irRisk, fxRisk, equityRisk, reRisk, otherRisk }, reference: Regulation.Mct.InterestRate, references: new[] { nameof(t.MarketRisk) });
+        var marketRisk = builder.Sum("mct.mkt", "Market risk", t.MarketRisk, new[] { irRisk, fxRisk, equityRisk, reRisk, otherRisk }, reference: Regulation.Mct.InterestRate, cells: new[] { nameof(t.MarketRisk) });
         builder.GroupResult(marketRisk);
 
         // --- credit risk (chapter 6) --------------------------------------------
@@ -207,7 +207,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         var dtaAmount = builder.Input("mct.credit.dta.amount", "DTA recoverable by carryback", Math.Max(0d, Num("DeferredTaxAssetsCarryback", inputs)), ExplanationFormat.Amount, "MCT Capital Items, DeferredTaxAssetsCarryback", Regulation.Mct.DeferredTax);
         var dtaFactor = CanadaExplainerSupport.FactorInput(builder, "mct.credit.dta.factor", "Carryback DTA factor", MctFactors.DeferredTaxCarryback(book), Regulation.Mct.DeferredTax);
         var dta = CanadaExplainerSupport.Derive(builder, "mct.credit.dta", "Deferred tax assets", t.DeferredTaxCreditRisk, "{0}*{1}", new[] { dtaAmount, dtaFactor }, "DTA × factor", "DTA credit charge", ExplanationFormat.Amount, Regulation.Mct.DeferredTax, new[] { nameof(t.DeferredTaxCreditRisk) });
-        var creditRisk = builder.Sum("mct.credit", "Credit risk", t.CreditRisk, new[] { bsCredit, obsCredit, reCredit, dta }, reference: Regulation.Mct.CreditRisk, references: new[] { nameof(t.CreditRisk), "Component:CreditRisk" });
+        var creditRisk = builder.Sum("mct.credit", "Credit risk", t.CreditRisk, new[] { bsCredit, obsCredit, reCredit, dta }, reference: Regulation.Mct.CreditRisk, cells: new[] { nameof(t.CreditRisk), "Component:CreditRisk" });
         builder.GroupResult(creditRisk);
 
         // --- capital required at target -----------------------------------------
@@ -292,19 +292,19 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         builder.Group("Reconciliation to the filed return", t.ReconciliationStatus);
         if (t.ExpectedMctRatio is { } exp)
         {
-            builder.Input("mct.rec.ratio", "Filed MCT ratio", exp, ExplanationFormat.Ratio, "MCT Capital Items, ExpectedMctRatio", references: new[] { nameof(t.ExpectedMctRatio) });
+            builder.Input("mct.rec.ratio", "Filed MCT ratio", exp, ExplanationFormat.Ratio, "MCT Capital Items, ExpectedMctRatio", cells: new[] { nameof(t.ExpectedMctRatio) });
         }
         else
         {
-            builder.NotApplicable("mct.rec.ratio", "Filed MCT ratio", "No ExpectedMctRatio on the MCT tab.", ExplanationFormat.Ratio, references: new[] { nameof(t.ExpectedMctRatio) });
+            builder.NotApplicable("mct.rec.ratio", "Filed MCT ratio", "No ExpectedMctRatio on the MCT tab.", ExplanationFormat.Ratio, cells: new[] { nameof(t.ExpectedMctRatio) });
         }
         if (t.ExpectedMinimumCapitalRequired is { } expMcr)
         {
-            builder.Input("mct.rec.mcr", "Filed minimum capital required", expMcr, ExplanationFormat.Amount, "MCT Capital Items, ExpectedMinimumCapitalRequired", references: new[] { nameof(t.ExpectedMinimumCapitalRequired) });
+            builder.Input("mct.rec.mcr", "Filed minimum capital required", expMcr, ExplanationFormat.Amount, "MCT Capital Items, ExpectedMinimumCapitalRequired", cells: new[] { nameof(t.ExpectedMinimumCapitalRequired) });
         }
         else
         {
-            builder.NotApplicable("mct.rec.mcr", "Filed minimum capital required", "No ExpectedMinimumCapitalRequired on the MCT tab.", ExplanationFormat.Amount, references: new[] { nameof(t.ExpectedMinimumCapitalRequired) });
+            builder.NotApplicable("mct.rec.mcr", "Filed minimum capital required", "No ExpectedMinimumCapitalRequired on the MCT tab.", ExplanationFormat.Amount, cells: new[] { nameof(t.ExpectedMinimumCapitalRequired) });
         }
         // Information-level issues are skipped, and at most 20 issues are listed so the section
         // stays short.
@@ -345,14 +345,14 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         builder.Text("mct.a.rating", "Rating row", row.Rating, row.RatingSource);
         if (row.MaturityYears is { } m)
         {
-            builder.Input("mct.a.maturity", "Residual term", m, ExplanationFormat.Years, "MCT_Maturity, or the maturity date of the asset", references: new[] { nameof(row.MaturityYears) });
+            builder.Input("mct.a.maturity", "Residual term", m, ExplanationFormat.Years, "MCT_Maturity, or the maturity date of the asset", cells: new[] { nameof(row.MaturityYears) });
         }
         else
         {
-            builder.NotApplicable("mct.a.maturity", "Residual term", "No maturity: the over-5-years bucket is used.", ExplanationFormat.Years, references: new[] { nameof(row.MaturityYears) });
+            builder.NotApplicable("mct.a.maturity", "Residual term", "No maturity: the over-5-years bucket is used.", ExplanationFormat.Years, cells: new[] { nameof(row.MaturityYears) });
         }
         builder.Text("mct.a.bucket", "Term bucket", row.TermBucket, "1 year or less, over 1 to 5 years, over 5 years");
-        var value = builder.Input("mct.a.value", "Balance sheet value", row.BalanceSheetValue, ExplanationFormat.Amount, "Shared valuation of the asset", references: new[] { nameof(row.BalanceSheetValue) });
+        var value = builder.Input("mct.a.value", "Balance sheet value", row.BalanceSheetValue, ExplanationFormat.Amount, "Shared valuation of the asset", cells: new[] { nameof(row.BalanceSheetValue) });
         string credit, market;
         // A look-through fund shows its holdings' charges as a table, and the average factors are
         // derived back from charge ÷ exposure.
@@ -360,7 +360,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         {
             builder.Group("Look-through", "Each holding of the fund is charged at its own MCT factor.");
             CanadaExplainerSupport.LookThroughTable(builder, row.LookThroughLines, builder.Currency);
-            var creditExposure = builder.Input("mct.a.cexp", "Credit exposure", row.CreditExposure, ExplanationFormat.Amount, "Value of the holdings with a credit factor", references: new[] { nameof(row.CreditExposure) });
+            var creditExposure = builder.Input("mct.a.cexp", "Credit exposure", row.CreditExposure, ExplanationFormat.Amount, "Value of the holdings with a credit factor", cells: new[] { nameof(row.CreditExposure) });
             credit = builder.Input("mct.a.credit", "Credit charge", row.CreditCharge, ExplanationFormat.Amount, "Sum of the holdings' credit charges (table)", Regulation.Mct.CreditRisk, null, "", null, new[] { nameof(row.CreditCharge) });
             if (row.CreditFactor is { } cf)
             {
@@ -370,9 +370,9 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
             }
             else
             {
-                builder.NotApplicable("mct.a.cfactor", "Average credit factor", "No holding with a credit factor.", ExplanationFormat.Percent, references: new[] { nameof(row.CreditFactor) });
+                builder.NotApplicable("mct.a.cfactor", "Average credit factor", "No holding with a credit factor.", ExplanationFormat.Percent, cells: new[] { nameof(row.CreditFactor) });
             }
-            var marketExposure = builder.Input("mct.a.mexp", "Market exposure", row.MarketExposure, ExplanationFormat.Amount, "Value of the equity and property holdings", references: new[] { nameof(row.MarketExposure) });
+            var marketExposure = builder.Input("mct.a.mexp", "Market exposure", row.MarketExposure, ExplanationFormat.Amount, "Value of the equity and property holdings", cells: new[] { nameof(row.MarketExposure) });
             market = builder.Input("mct.a.market", "Market charge", row.MarketCharge, ExplanationFormat.Amount, "Sum of the holdings' market charges (table)", Regulation.Mct.Equity, null, "", null, new[] { nameof(row.MarketCharge) });
             if (row.MarketFactor is { } mf)
             {
@@ -380,7 +380,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
             }
             else
             {
-                builder.NotApplicable("mct.a.mfactor", "Average market factor", "No equity or property holding.", ExplanationFormat.Percent, references: new[] { nameof(row.MarketFactor) });
+                builder.NotApplicable("mct.a.mfactor", "Average market factor", "No equity or property holding.", ExplanationFormat.Percent, cells: new[] { nameof(row.MarketFactor) });
             }
         }
         else if (row.MarketRiskType.Length > 0)
@@ -389,12 +389,12 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
             var typeRef = row.MarketRiskType switch { _ when row.MarketRiskType == "Real estate" => Regulation.Mct.RealEstate, _ when row.MarketRiskType == "Other market" => Regulation.Mct.OtherMarket, _ => Regulation.Mct.Equity };
             builder.Group(row.MarketRiskType + " risk (chapter 5)", "Market charge = value × factor; no credit charge.");
             // Exposure is floored at zero, so a negative value gives no market charge.
-            var exposureRef = builder.Calc("mct.a.mexp", "Market exposure", row.MarketExposure, "MAX(0,{0})", new[] { value }, ExplanationFormat.Amount, "Balance sheet value, not below zero", references: new[] { nameof(row.MarketExposure) });
+            var exposureRef = builder.Calc("mct.a.mexp", "Market exposure", row.MarketExposure, "MAX(0,{0})", new[] { value }, ExplanationFormat.Amount, "Balance sheet value, not below zero", cells: new[] { nameof(row.MarketExposure) });
             var factorRef = builder.Input("mct.a.mfactor", "Market factor", row.MarketFactor, ExplanationFormat.Percent, "MCT " + row.MarketRiskType.ToLowerInvariant() + " factor", typeRef, null, "", null, new[] { nameof(row.MarketFactor) });
             market = builder.Calc("mct.a.market", "Market charge", row.MarketCharge, "{0}*{1}", new[] { exposureRef, factorRef }, ExplanationFormat.Amount, "Exposure × factor", typeRef, null, "", null, new[] { nameof(row.MarketCharge) });
-            credit = builder.Input("mct.a.credit", "Credit charge", row.CreditCharge, ExplanationFormat.Amount, "Market risk only", references: new[] { nameof(row.CreditCharge) });
-            builder.NotApplicable("mct.a.cexp", "Credit exposure", "Market risk only.", ExplanationFormat.Amount, references: new[] { nameof(row.CreditExposure) });
-            builder.NotApplicable("mct.a.cfactor", "Credit factor", "Market risk only.", ExplanationFormat.Percent, references: new[] { nameof(row.CreditFactor) });
+            credit = builder.Input("mct.a.credit", "Credit charge", row.CreditCharge, ExplanationFormat.Amount, "Market risk only", cells: new[] { nameof(row.CreditCharge) });
+            builder.NotApplicable("mct.a.cexp", "Credit exposure", "Market risk only.", ExplanationFormat.Amount, cells: new[] { nameof(row.CreditExposure) });
+            builder.NotApplicable("mct.a.cfactor", "Credit factor", "Market risk only.", ExplanationFormat.Percent, cells: new[] { nameof(row.CreditFactor) });
         }
         else
         {
@@ -402,8 +402,8 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
             // Excluded assets keep their exposure as a bare input because their amount is deducted
             // from capital rather than charged.
             var exposureRef = row.Category == "Excluded — deducted from capital"
-                ? builder.Input("mct.a.cexp", "Credit exposure", row.CreditExposure, ExplanationFormat.Amount, "Excluded: the amount is deducted from capital instead", references: new[] { nameof(row.CreditExposure) })
-                : builder.Calc("mct.a.cexp", "Credit exposure", row.CreditExposure, "MAX(0,{0})", new[] { value }, ExplanationFormat.Amount, "Balance sheet value, not below zero", references: new[] { nameof(row.CreditExposure) });
+                ? builder.Input("mct.a.cexp", "Credit exposure", row.CreditExposure, ExplanationFormat.Amount, "Excluded: the amount is deducted from capital instead", cells: new[] { nameof(row.CreditExposure) })
+                : builder.Calc("mct.a.cexp", "Credit exposure", row.CreditExposure, "MAX(0,{0})", new[] { value }, ExplanationFormat.Amount, "Balance sheet value, not below zero", cells: new[] { nameof(row.CreditExposure) });
             // A null credit factor means the asset carries no credit charge formula; the charge is
             // then shown as given.
             if (row.CreditFactor is { } factor)
@@ -415,17 +415,17 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
             }
             else
             {
-                credit = builder.Input("mct.a.credit", "Credit charge", row.CreditCharge, ExplanationFormat.Amount, "Excluded: no credit factor", references: new[] { nameof(row.CreditCharge) });
-                builder.NotApplicable("mct.a.cfactor", "Credit factor", "Excluded: no credit factor.", ExplanationFormat.Percent, references: new[] { nameof(row.CreditFactor) });
+                credit = builder.Input("mct.a.credit", "Credit charge", row.CreditCharge, ExplanationFormat.Amount, "Excluded: no credit factor", cells: new[] { nameof(row.CreditCharge) });
+                builder.NotApplicable("mct.a.cfactor", "Credit factor", "Excluded: no credit factor.", ExplanationFormat.Percent, cells: new[] { nameof(row.CreditFactor) });
             }
-            market = builder.Input("mct.a.market", "Market charge", row.MarketCharge, ExplanationFormat.Amount, "Fixed income: interest rate risk is measured by the shock", references: new[] { nameof(row.MarketCharge) });
-            builder.NotApplicable("mct.a.mexp", "Market exposure", "No equity, property or other market exposure.", ExplanationFormat.Amount, references: new[] { nameof(row.MarketExposure) });
-            builder.NotApplicable("mct.a.mfactor", "Market factor", "No equity, property or other market exposure.", ExplanationFormat.Percent, references: new[] { nameof(row.MarketFactor) });
+            market = builder.Input("mct.a.market", "Market charge", row.MarketCharge, ExplanationFormat.Amount, "Fixed income: interest rate risk is measured by the shock", cells: new[] { nameof(row.MarketCharge) });
+            builder.NotApplicable("mct.a.mexp", "Market exposure", "No equity, property or other market exposure.", ExplanationFormat.Amount, cells: new[] { nameof(row.MarketExposure) });
+            builder.NotApplicable("mct.a.mfactor", "Market factor", "No equity, property or other market exposure.", ExplanationFormat.Percent, cells: new[] { nameof(row.MarketFactor) });
         }
         builder.Group("Total", "");
         // The total is always credit plus market, whichever branch filled them; the branches not
         // taken show not-applicable steps so every column key still resolves.
-        var total = builder.Calc("mct.a.total", "Total charge", row.TotalCharge, "{0}+{1}", new[] { credit, market }, ExplanationFormat.Amount, "Credit charge + market charge", references: new[] { nameof(row.TotalCharge) });
+        var total = builder.Calc("mct.a.total", "Total charge", row.TotalCharge, "{0}+{1}", new[] { credit, market }, ExplanationFormat.Amount, "Credit charge + market charge", cells: new[] { nameof(row.TotalCharge) });
         builder.GroupResult(total);
         CanadaExplainerSupport.InterestChanges(builder, "mct.a.", row.InterestDownChange, null, row.InterestUpChange, null, false, "Change in the asset's value");
         if (row.EffectiveDuration is { } d)
@@ -434,7 +434,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            builder.NotApplicable("mct.a.duration", "Effective duration", "Not revalued by the interest rate shock.", ExplanationFormat.Years, references: new[] { nameof(row.EffectiveDuration) });
+            builder.NotApplicable("mct.a.duration", "Effective duration", "Not revalued by the interest rate shock.", ExplanationFormat.Years, cells: new[] { nameof(row.EffectiveDuration) });
         }
         if (!string.IsNullOrWhiteSpace(row.CoverageNote)) builder.Issue(row.CoverageNote!);
         builder.Headline(total);
@@ -450,7 +450,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         builder.Summary($"MCT insurance risk of {row.LiabilityId} ({row.Name}): class '{row.ClassOfInsurance}'.");
         builder.Group("Class of insurance", "");
         builder.Text("mct.l.class", "Class of insurance", row.ClassOfInsurance, row.ClassSource);
-        var bel = builder.Input("mct.l.bel", "Best estimate", row.BestEstimate, ExplanationFormat.Amount, "Shared valuation of the liability", references: new[] { nameof(row.BestEstimate) });
+        var bel = builder.Input("mct.l.bel", "Best estimate", row.BestEstimate, ExplanationFormat.Amount, "Shared valuation of the liability", cells: new[] { nameof(row.BestEstimate) });
         string margin;
         // Classes outside the MCT insurance classes get no margins, and every per-class field is
         // marked not applicable so cell lookups still find a step.
@@ -507,7 +507,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            builder.NotApplicable("mct.l.duration", "Effective duration", "Not revalued by the interest rate shock.", ExplanationFormat.Years, references: new[] { nameof(row.EffectiveDuration) });
+            builder.NotApplicable("mct.l.duration", "Effective duration", "Not revalued by the interest rate shock.", ExplanationFormat.Years, cells: new[] { nameof(row.EffectiveDuration) });
         }
         if (!string.IsNullOrWhiteSpace(row.CoverageNote)) builder.Issue(row.CoverageNote!);
         builder.Headline(margin);
@@ -523,7 +523,7 @@ public sealed class MctExplainer : IItemExplainer, ICellExplainer
         builder.Group("Other liability", "");
         // Other liabilities carry their amount in the BestEstimate field, which is why it is shown
         // as the balance sheet value.
-        var value = builder.Input("mct.o.value", "Balance sheet value", row.BestEstimate, ExplanationFormat.Amount, "Other Liabilities tab amount × FX", references: new[] { nameof(row.BestEstimate) });
+        var value = builder.Input("mct.o.value", "Balance sheet value", row.BestEstimate, ExplanationFormat.Amount, "Other Liabilities tab amount × FX", cells: new[] { nameof(row.BestEstimate) });
         CanadaExplainerSupport.InterestChanges(builder, "mct.o.", row.InterestDownChange, null, row.InterestUpChange, null, false, "Change in the liability's value");
         // No not-applicable step is added when the duration is missing, unlike the asset and
         // liability sections.

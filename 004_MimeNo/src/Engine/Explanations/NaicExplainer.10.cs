@@ -21,7 +21,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             ("naic.acl", nameof(NaicRbcSummary.AuthorizedControlLevelRbc), "Authorized Control Level RBC"),
             ("naic.taxsens.acl", nameof(NaicRbcSummary.TaxSensitivityAuthorizedControlLevelRbc), "Tax-sensitivity ACL RBC")
         })
-            b.NotApplicable(key, label, UnpublishedReason, ExplanationFormat.Amount, null, fields: [field]);
+            b.NotApplicable(key, label, UnpublishedReason, ExplanationFormat.Amount, null, cells: [field]);
         // Acl and TaxAcl are null here, so AddTacAndRatioSteps takes its withheld path.
         return new CapitalKeys(null, null, false, actionLevels, tac, mcl, ral, cal);
     }
@@ -65,7 +65,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         var taxAcl = b.Calc("naic.taxsens.acl", "Tax-sensitivity ACL RBC", s.TaxSensitivityAuthorizedControlLevelRbc,
             "{0}", [acl], ExplanationFormat.Amount,
             "Same as ACL RBC (this formula has no pre-tax variant)", aclRef,
-            fields: [nameof(NaicRbcSummary.TaxSensitivityAuthorizedControlLevelRbc)]);
+            cells: [nameof(NaicRbcSummary.TaxSensitivityAuthorizedControlLevelRbc)]);
         // Published is true, so the TAC and ratio steps are built from these keys.
         return new CapitalKeys(acl, taxAcl, true, actionLevels, tacRef, mcl, ral, cal);
     }
@@ -93,7 +93,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 ("naic.tac.exdta", nameof(NaicRbcSummary.TotalAdjustedCapitalExcludingDeferredTaxAssets),
                     "TAC excluding deferred tax assets")
             })
-                b.NotApplicable(key, label, UnpublishedReason, ExplanationFormat.Amount, null, fields: [field]);
+                b.NotApplicable(key, label, UnpublishedReason, ExplanationFormat.Amount, null, cells: [field]);
         }
         else
         {
@@ -154,7 +154,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 ("naic.taxsens.actionlevel", nameof(NaicRbcSummary.TaxSensitivityActionLevel), "Tax-sensitivity action level", ExplanationFormat.Ratio),
                 ("naic.exdta.ratio", nameof(NaicRbcSummary.ExDtaAuthorizedControlLevelRatio), "TAC excluding DTA ÷ ACL RBC", ExplanationFormat.Ratio)
             })
-                b.NotApplicable(key, label, UnpublishedReason, format, null, fields: [field]);
+                b.NotApplicable(key, label, UnpublishedReason, format, null, cells: [field]);
             return;
         }
 
@@ -162,7 +162,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         b.Calc("naic.ratio", "TAC ÷ ACL RBC", s.TotalAdjustedCapitalRatio, "{0}/{1}", [tac, acl],
             ExplanationFormat.Ratio, "Total Adjusted Capital ÷ Authorized Control Level RBC",
             capital.ActionLevels,
-            fields: [nameof(NaicRbcSummary.TotalAdjustedCapitalRatio), nameof(NaicRbcSummary.CapitalRatioDisplay)]);
+            cells: [nameof(NaicRbcSummary.TotalAdjustedCapitalRatio), nameof(NaicRbcSummary.CapitalRatioDisplay)]);
         // Level amounts are built from the published ACL RBC summary value, not from the rounded
         // ACL step, so an unrounded or differently rounded ACL flows straight into MCL, RAL and
         // CAL.
@@ -205,13 +205,13 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             note: "The same capital as TAC ÷ ACL RBC on the scale where 100% is the first action level " +
                   "(the Company Action Level); this is the NAIC figure the dashboard compares with the " +
                   "SCR, ECR, PCR and LICAT coverage ratios.",
-            fields: [nameof(NaicRbcSummary.CompanyActionLevelRatio), nameof(NaicRbcSummary.CompanyActionLevelRatioDisplay)]);
+            cells: [nameof(NaicRbcSummary.CompanyActionLevelRatio), nameof(NaicRbcSummary.CompanyActionLevelRatioDisplay)]);
 
         // The rule text lists the thresholds; values that could not be formed are passed through
         // as null.
         b.Text("naic.actionlevel", "Action level", ActionLevelText(s.ActionLevel),
             ActionRule(s.TotalAdjustedCapital, b.Get(cal)?.Value, b.Get(ral)?.Value, aclValue, b.Get(mcl)?.Value, TrendText(pkg)),
-            capital.ActionLevels, fields: [nameof(NaicRbcSummary.ActionLevel)]);
+            capital.ActionLevels, cells: [nameof(NaicRbcSummary.ActionLevel)]);
         // The tax-sensitivity ratio is only shown when both a tax-sensitivity ACL exists and the
         // tax-sensitivity TAC step was added.
         if (capital.TaxAcl != null && b.Has("naic.tac.sensitivity"))
@@ -219,17 +219,17 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             b.Calc("naic.taxsens.ratio", "Tax-sensitivity TAC ÷ ACL", s.TaxSensitivityTotalAdjustedCapitalRatio,
                 "{0}/{1}", ["naic.tac.sensitivity", capital.TaxAcl], ExplanationFormat.Ratio,
                 "Tax-sensitivity TAC ÷ tax-sensitivity ACL RBC", capital.ActionLevels,
-                fields: [nameof(NaicRbcSummary.TaxSensitivityTotalAdjustedCapitalRatio), nameof(NaicRbcSummary.TaxSensitivityCapitalRatioDisplay)]);
+                cells: [nameof(NaicRbcSummary.TaxSensitivityTotalAdjustedCapitalRatio), nameof(NaicRbcSummary.TaxSensitivityCapitalRatioDisplay)]);
             b.Text("naic.taxsens.actionlevel", "Tax-sensitivity action level", ActionLevelText(s.TaxSensitivityActionLevel),
                 "Same action-level test applied to the tax-sensitivity TAC and ACL RBC", capital.ActionLevels,
-                fields: [nameof(NaicRbcSummary.TaxSensitivityActionLevel)]);
+                cells: [nameof(NaicRbcSummary.TaxSensitivityActionLevel)]);
         }
         // The ex-DTA ratio depends on the ex-DTA TAC step having been added.
         if (b.Has("naic.tac.exdta"))
             b.Calc("naic.exdta.ratio", "TAC excluding DTA ÷ ACL RBC", s.ExDtaAuthorizedControlLevelRatio,
                 "{0}/{1}", ["naic.tac.exdta", acl], ExplanationFormat.Ratio,
                 "TAC excluding deferred tax assets ÷ ACL RBC", capital.ActionLevels,
-                fields: [nameof(NaicRbcSummary.ExDtaAuthorizedControlLevelRatio), nameof(NaicRbcSummary.ExDtaCapitalRatioDisplay)]);
+                cells: [nameof(NaicRbcSummary.ExDtaAuthorizedControlLevelRatio), nameof(NaicRbcSummary.ExDtaCapitalRatioDisplay)]);
     }
 
     /// <summary>

@@ -25,18 +25,18 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
     /// </summary>
     private static void ReserveRollForwardSteps(ExplanationBuilder b, ProjectionScenarioYearResult row)
     {
-        var taxRate = b.Input("naic.p.rf.tax", "Tax rate on realised gains and losses", row.NaicReserveTaxRate, ExplanationFormat.Percent, detail: "NAIC tab federal tax rate", fields: ["NaicReserveTaxRate"]);
-        var openingIMR = b.Input("naic.p.rf.imr.opening", "IMR at the previous date", row.NaicImrOpeningBalance, detail: "Interest maintenance reserve of the previous projection date", fields: ["NaicImrOpeningBalance"]);
-        var realisedGains = b.Input("naic.p.rf.gains", "Realised interest-related gains before tax", row.NaicRealisedInterestGains, detail: "Sale value less amortised cost (book value) of the bonds sold since the previous date", fields: ["NaicRealisedInterestGains"]);
+        var taxRate = b.Input("naic.p.rf.tax", "Tax rate on realised gains and losses", row.NaicReserveTaxRate, ExplanationFormat.Percent, source: "NAIC tab federal tax rate", cells: ["NaicReserveTaxRate"]);
+        var openingIMR = b.Input("naic.p.rf.imr.opening", "IMR at the previous date", row.NaicImrOpeningBalance, source: "Interest maintenance reserve of the previous projection date", cells: ["NaicImrOpeningBalance"]);
+        var realisedGains = b.Input("naic.p.rf.gains", "Realised interest-related gains before tax", row.NaicRealisedInterestGains, source: "Sale value less amortised cost (book value) of the bonds sold since the previous date", cells: ["NaicRealisedInterestGains"]);
         // Deferred gains are net of tax; e.g. gains of 100 at a 21% rate defer 79 to the IMR.
         var deferred = CalcR(b, "naic.p.rf.imr.deferred", "Gains deferred to the IMR", row.NaicImrDeferredGains, "{0}*(1-{1})", [realisedGains, taxRate],
             ExplanationFormat.Amount, "Realised interest-related gains × (1 − tax rate)", null, ["NaicImrDeferredGains"]);
         b.Input("naic.p.rf.imr.years", "IMR amortisation period of the new gains", row.NaicImrAmortisationYears, ExplanationFormat.Years,
-            detail: "Value-weighted remaining life of the bonds sold (the opening IMR: of the opening bonds), unless set in the NAIC tab factor overrides (keys starting 'L-AVR-' and 'L-IMR-'), otherwise the built-in approximations",
-            fields: ["NaicImrAmortisationYears"]);
+            source: "Value-weighted remaining life of the bonds sold (the opening IMR: of the opening bonds), unless set in the NAIC tab factor overrides (keys starting 'L-AVR-' and 'L-IMR-'), otherwise the built-in approximations",
+            cells: ["NaicImrAmortisationYears"]);
         var release = b.Input("naic.p.rf.imr.release", "IMR released since the previous date", row.NaicImrAmortisation,
-            detail: "Each deferred amount released in a straight line over its amortisation period, for the time since the previous date",
-            fields: ["NaicImrAmortisation"]);
+            source: "Each deferred amount released in a straight line over its amortisation period, for the time since the previous date",
+            cells: ["NaicImrAmortisation"]);
 
         // Expected IMR from the row's own fields, with each missing value taken as zero; e.g.
         // opening 500, release 40 and deferred 75 give 535.
@@ -53,23 +53,23 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         else
         {
             b.Input("naic.p.imr", "Interest maintenance reserve", row.NaicStatutoryInterestMaintenanceReserve,
-                detail: "Previous IMR − release + gains deferred, as reported on the projected statutory balance sheet",
-                fields: ["NaicStatutoryInterestMaintenanceReserve"]);
+                source: "Previous IMR − release + gains deferred, as reported on the projected statutory balance sheet",
+                cells: ["NaicStatutoryInterestMaintenanceReserve"]);
         }
 
-        var openingAVR = b.Input("naic.p.rf.avr.opening", "AVR at the previous date", row.NaicAvrOpeningBalance, detail: "Asset valuation reserve of the previous projection date", fields: ["NaicAvrOpeningBalance"]);
-        b.Input("naic.p.rf.losses", "Credit losses before tax", row.NaicRealisedCreditLosses, detail: "Book value written off by defaults and the credit-loss allowance since the previous date, less the recoveries received", fields: ["NaicRealisedCreditLosses"]);
+        var openingAVR = b.Input("naic.p.rf.avr.opening", "AVR at the previous date", row.NaicAvrOpeningBalance, source: "Asset valuation reserve of the previous projection date", cells: ["NaicAvrOpeningBalance"]);
+        b.Input("naic.p.rf.losses", "Credit losses before tax", row.NaicRealisedCreditLosses, source: "Book value written off by defaults and the credit-loss allowance since the previous date, less the recoveries received", cells: ["NaicRealisedCreditLosses"]);
         // Only the absorbed, after-tax amount feeds the AVR formula below; the pre-tax credit
         // losses are shown for reference only.
         var creditLossesAfterTax = b.Input("naic.p.rf.avr.losses", "Credit losses absorbed by the AVR", row.NaicAvrCreditLosses,
-            detail: "Credit losses × (1 − tax rate), up to the default component of the AVR",
-            fields: ["NaicAvrCreditLosses"]);
+            source: "Credit losses × (1 − tax rate), up to the default component of the AVR",
+            cells: ["NaicAvrCreditLosses"]);
         var avrContribution = b.Input("naic.p.rf.avr.contribution", "AVR contributions", row.NaicAvrContribution,
-            detail: "Basic contribution factor × statutory value × years since the previous date (plus any credit gains), stopping at the maximum reserve; NAIC tab factor overrides (keys starting 'L-AVR-' and 'L-IMR-'), otherwise the built-in approximations",
-            fields: ["NaicAvrContribution"]);
+            source: "Basic contribution factor × statutory value × years since the previous date (plus any credit gains), stopping at the maximum reserve; NAIC tab factor overrides (keys starting 'L-AVR-' and 'L-IMR-'), otherwise the built-in approximations",
+            cells: ["NaicAvrContribution"]);
         b.Input("naic.p.rf.avr.maximum", "AVR maximum reserve", row.NaicAvrMaximumReserve,
-            detail: "Maximum-reserve factor × statutory value of the holdings at this date; NAIC tab factor overrides (keys starting 'L-AVR-' and 'L-IMR-'), otherwise the built-in approximations",
-            fields: ["NaicAvrMaximumReserve"]);
+            source: "Maximum-reserve factor × statutory value of the holdings at this date; NAIC tab factor overrides (keys starting 'L-AVR-' and 'L-IMR-'), otherwise the built-in approximations",
+            cells: ["NaicAvrMaximumReserve"]);
 
         // Expected AVR from the row's own fields, missing values as zero; e.g. opening 1,000,
         // losses absorbed 120 and contributions 60 give 940.
@@ -86,9 +86,9 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         else
         {
             b.Input("naic.p.avr", "Asset valuation reserve", row.NaicStatutoryAssetValuationReserve,
-                detail: "Previous AVR − credit losses absorbed + contributions, as reported on the projected statutory balance sheet",
-                reason: "A balance above the maximum reserve is held, not released; voluntary contributions are not modelled.",
-                fields: ["NaicStatutoryAssetValuationReserve"]);
+                source: "Previous AVR − credit losses absorbed + contributions, as reported on the projected statutory balance sheet",
+                note: "A balance above the maximum reserve is held, not released; voluntary contributions are not modelled.",
+                cells: ["NaicStatutoryAssetValuationReserve"]);
         }
     }
 
@@ -171,9 +171,9 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 format: row.Method == NaicProjectionComponentMethod.ScaleFactor
                     ? ExplanationFormat.Number
                     : ExplanationFormat.Amount, detail: "NAIC projection component input", fields: ["InputTaxEffectValue"]);
-            b.NotApplicable("naic.pcomp.pre", "Projected pre-tax amount", IncompleteReason, fields: ["ProjectedPreTaxAmount"]);
-            b.NotApplicable("naic.pcomp.tax", "Projected tax effect", IncompleteReason, fields: ["ProjectedTaxEffect"]);
-            b.NotApplicable("naic.pcomp.post", "Projected after-tax amount", IncompleteReason, fields: ["ProjectedPostTaxAmount"]);
+            b.NotApplicable("naic.pcomp.pre", "Projected pre-tax amount", IncompleteReason, cells: ["ProjectedPreTaxAmount"]);
+            b.NotApplicable("naic.pcomp.tax", "Projected tax effect", IncompleteReason, cells: ["ProjectedTaxEffect"]);
+            b.NotApplicable("naic.pcomp.post", "Projected after-tax amount", IncompleteReason, cells: ["ProjectedPostTaxAmount"]);
             b.Headline("naic.pcomp.post");
             return b.Build();
         }
@@ -186,31 +186,31 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         if (!opening && row.Method == NaicProjectionComponentMethod.ScaleFactor
             && row.InputPreTaxValue.HasValue && row.InputTaxEffectValue.HasValue && openingComponent is not null)
         {
-            string openingPre = b.Input("naic.pcomp.openpre", "Opening pre-tax amount", openingComponent.PreTaxAmount, detail: "Opening annual result (NAIC component table)");
-            string inputPre = b.Input("naic.pcomp.inpre", "Pre-tax scale factor", row.InputPreTaxValue, format: ExplanationFormat.Number, detail: "NAIC projection component input", fields: ["InputPreTaxValue"]);
+            string openingPre = b.Input("naic.pcomp.openpre", "Opening pre-tax amount", openingComponent.PreTaxAmount, source: "Opening annual result (NAIC component table)");
+            string inputPre = b.Input("naic.pcomp.inpre", "Pre-tax scale factor", row.InputPreTaxValue, format: ExplanationFormat.Number, source: "NAIC projection component input", cells: ["InputPreTaxValue"]);
             pre = CalcR(b, "naic.pcomp.pre", "Projected pre-tax amount", row.ProjectedPreTaxAmount, "{0}*{1}", [openingPre, inputPre],
                 ExplanationFormat.Amount, "Opening pre-tax × scale factor", null, ["ProjectedPreTaxAmount"]);
-            string openingTax = b.Input("naic.pcomp.opentax", "Opening tax effect", openingComponent.TaxEffect, detail: "Opening annual result (NAIC component table)");
-            string inputTax = b.Input("naic.pcomp.intax", "Tax-effect scale factor", row.InputTaxEffectValue, format: ExplanationFormat.Number, detail: "NAIC projection component input", fields: ["InputTaxEffectValue"]);
+            string openingTax = b.Input("naic.pcomp.opentax", "Opening tax effect", openingComponent.TaxEffect, source: "Opening annual result (NAIC component table)");
+            string inputTax = b.Input("naic.pcomp.intax", "Tax-effect scale factor", row.InputTaxEffectValue, format: ExplanationFormat.Number, source: "NAIC projection component input", cells: ["InputTaxEffectValue"]);
             tax = CalcR(b, "naic.pcomp.tax", "Projected tax effect", row.ProjectedTaxEffect, "{0}*{1}", [openingTax, inputTax],
                 ExplanationFormat.Amount, "Opening tax effect × scale factor", Regulation.Naic.LifeTaxEffect(formulaYear), ["ProjectedTaxEffect"]);
         }
         else if (row.InputPreTaxValue.HasValue && row.InputTaxEffectValue.HasValue)
         {
             string origin = opening ? "Opening annual result (NAIC component table)" : "NAIC projection component input: direct amount";
-            string inputPre = b.Input("naic.pcomp.inpre", opening ? "Opening pre-tax amount" : "Direct pre-tax amount", row.InputPreTaxValue, detail: origin, fields: ["InputPreTaxValue"]);
+            string inputPre = b.Input("naic.pcomp.inpre", opening ? "Opening pre-tax amount" : "Direct pre-tax amount", row.InputPreTaxValue, source: origin, cells: ["InputPreTaxValue"]);
             pre = CalcR(b, "naic.pcomp.pre", "Projected pre-tax amount", row.ProjectedPreTaxAmount, "{0}", [inputPre],
                 ExplanationFormat.Amount, opening ? "Opening amount" : "Direct amount in whole units", null, ["ProjectedPreTaxAmount"]);
-            string inputTax = b.Input("naic.pcomp.intax", opening ? "Opening tax effect" : "Direct tax effect", row.InputTaxEffectValue, detail: origin, fields: ["InputTaxEffectValue"]);
+            string inputTax = b.Input("naic.pcomp.intax", opening ? "Opening tax effect" : "Direct tax effect", row.InputTaxEffectValue, source: origin, cells: ["InputTaxEffectValue"]);
             tax = CalcR(b, "naic.pcomp.tax", "Projected tax effect", row.ProjectedTaxEffect, "{0}", [inputTax],
                 ExplanationFormat.Amount, opening ? "Opening amount" : "Direct amount in whole units", Regulation.Naic.LifeTaxEffect(formulaYear), ["ProjectedTaxEffect"]);
         }
         else
         {
-            b.NotApplicable("naic.pcomp.inpre", "Projection input (pre-tax)", "No projection input: the amount is recalculated from the projected line items.", fields: ["InputPreTaxValue"]);
-            b.NotApplicable("naic.pcomp.intax", "Projection input (tax effect)", "No projection input: the amount is recalculated from the projected line items.", fields: ["InputTaxEffectValue"]);
-            pre = b.Input("naic.pcomp.pre", "Projected pre-tax amount", row.ProjectedPreTaxAmount, detail: ProjectionOrigin(opening, fromLineItems), fields: ["ProjectedPreTaxAmount"]);
-            tax = b.Input("naic.pcomp.tax", "Projected tax effect", row.ProjectedTaxEffect, ExplanationFormat.Amount, ProjectionOrigin(opening, fromLineItems), Regulation.Naic.LifeTaxEffect(formulaYear), fields: ["ProjectedTaxEffect"]);
+            b.NotApplicable("naic.pcomp.inpre", "Projection input (pre-tax)", "No projection input: the amount is recalculated from the projected line items.", cells: ["InputPreTaxValue"]);
+            b.NotApplicable("naic.pcomp.intax", "Projection input (tax effect)", "No projection input: the amount is recalculated from the projected line items.", cells: ["InputTaxEffectValue"]);
+            pre = b.Input("naic.pcomp.pre", "Projected pre-tax amount", row.ProjectedPreTaxAmount, source: ProjectionOrigin(opening, fromLineItems), cells: ["ProjectedPreTaxAmount"]);
+            tax = b.Input("naic.pcomp.tax", "Projected tax effect", row.ProjectedTaxEffect, ExplanationFormat.Amount, ProjectionOrigin(opening, fromLineItems), Regulation.Naic.LifeTaxEffect(formulaYear), cells: ["ProjectedTaxEffect"]);
         }
 
         // After-tax is pre-tax less the tax effect in every complete branch; e.g. 220 − 46 gives

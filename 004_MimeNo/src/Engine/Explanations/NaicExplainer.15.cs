@@ -76,7 +76,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // The NAIC sheet does not complete a year when an opening or reconciliation input is
             // incomplete; the KRS must not present the row as evaluable.
             builder.Input("naic.pformula.input", "Projection input", row.InputValue, format,
-                "NAIC projection input", fieldNames: ["InputValue"]);
+                "NAIC projection input", cells: ["InputValue"]);
             projectedKey = builder.NotApplicable("naic.pformula.amount", "Projected amount",
                 IncompleteReason, ExplanationFormat.Amount, null, ["ProjectedAmount"]);
         }
@@ -90,7 +90,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             string openingRef = builder.Input("naic.pformula.opening", "Opening amount", finalAmount,
                 ExplanationFormat.Amount, "Opening annual result");
             string factorRef = builder.Input("naic.pformula.input", "Scale factor", row.InputValue,
-                ExplanationFormat.Factor, "NAIC projection input for this scenario and year", fieldNames: ["InputValue"]);
+                ExplanationFormat.Factor, "NAIC projection input for this scenario and year", cells: ["InputValue"]);
             // The regulation reference is attached only to risk components. Capital-line amounts
             // get no reference.
             projectedKey = CalcR(builder, "naic.pformula.amount", "Projected amount", row.ProjectedAmount,
@@ -98,23 +98,23 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 isRiskComponent
                     ? row.FormulaType == NaicRbcFormulaType.Health ? Regulation.Naic.HealthComponents(year) : Regulation.Naic.PcComponents(year)
                     : null,
-                fieldNames: ["ProjectedAmount"]);
+                cells: ["ProjectedAmount"]);
         }
         else if (row.InputValue != null && (isRiskComponent || finalAmount.HasValue))
         {
             string inputRef = builder.Input("naic.pformula.input",
                 opening ? "Opening amount" : "Direct amount", row.InputValue,
-                ExplanationFormat.Amount, opening ? "Opening annual result" : "NAIC projection input for this scenario and year", fieldNames: ["InputValue"]);
+                ExplanationFormat.Amount, opening ? "Opening annual result" : "NAIC projection input for this scenario and year", cells: ["InputValue"]);
             projectedKey = CalcR(builder, "naic.pformula.amount", "Projected amount", row.ProjectedAmount,
                 "{0}", [inputRef], ExplanationFormat.Amount, opening ? "Opening amount" : "Direct amount",
-                fieldNames: ["ProjectedAmount"]);
+                cells: ["ProjectedAmount"]);
         }
         else if (row.InputValue != null)
         {
             builder.Input("naic.pformula.input", "Projection input", row.InputValue,
-                format, "NAIC projection input or company record", fieldNames: ["InputValue"]);
+                format, "NAIC projection input or company record", cells: ["InputValue"]);
             projectedKey = builder.Input("naic.pformula.amount", "Projected amount", row.ProjectedAmount,
-                ExplanationFormat.Amount, FormulaAuditSource(component, opening, fromLineItems), fieldNames: ["ProjectedAmount"]);
+                ExplanationFormat.Amount, FormulaAuditSource(component, opening, fromLineItems), cells: ["ProjectedAmount"]);
         }
         else
         {
@@ -124,7 +124,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 "No projection input: the amount is recalculated from the projected line items or checked from other rows.",
                 ExplanationFormat.Amount, null, ["InputValue"]);
             projectedKey = builder.Input("naic.pformula.amount", "Projected amount", row.ProjectedAmount,
-                ExplanationFormat.Amount, FormulaAuditSource(component, opening, fromLineItems), fieldNames: ["ProjectedAmount"]);
+                ExplanationFormat.Amount, FormulaAuditSource(component, opening, fromLineItems), cells: ["ProjectedAmount"]);
         }
 
         // The projected amount is always the headline, whichever branch set projectedKey.
@@ -170,7 +170,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 row.AdmittedDifference,
                 row.Status,
                 ctx,
-                projectedYear: true));
+                projected: true));
 
     /// <summary>Builds one capital-change row of the TAC to TAC change schedule KRS.</summary>
     private static ExplanationSection CapitalChangeSection(NaicProjectionCapitalChangeResult row, ExplanationContext ctx)
@@ -223,7 +223,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // of 30, 15 and 5 leaves 0, and any other value shows that the bridge does not close.
         CalcR(builder, "naic.chg.reconciliation", "Reconciliation difference", row.ReconciliationDifference,
             "{0}-{1}-{2}-{3}", [tac, taCs, taOther, taRounding], ExplanationFormat.Amount,
-            "TAC change − the three contribution changes (should be zero)", fieldNames: ["ReconciliationDifference"]);
+            "TAC change − the three contribution changes (should be zero)", cells: ["ReconciliationDifference"]);
 
         builder.Group("Authorized Control Level and ratio", "");
         ChangePair("acl", "ACL RBC", row.OpeningAuthorizedControlLevelRbc, row.ClosingAuthorizedControlLevelRbc, row.AuthorizedControlLevelRbcChange,
@@ -358,11 +358,11 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
     {
         // The opening cell's source text is supplied by the caller. At year 0 it says the opening
         // date is compared with itself.
-        string opening = builder.Input("naic.chg." + key + ".opening", Clip("Opening " + label, 60), openingValue, format, previous, fieldNames: [openingCell]);
-        string closing = builder.Input("naic.chg." + key + ".closing", Clip("Closing " + label, 60), closingValue, format, "This projection date", fieldNames: [closingCell]);
+        string opening = builder.Input("naic.chg." + key + ".opening", Clip("Opening " + label, 60), openingValue, format, previous, cells: [openingCell]);
+        string closing = builder.Input("naic.chg." + key + ".closing", Clip("Closing " + label, 60), closingValue, format, "This projection date", cells: [closingCell]);
         // The template "{1}-{0}" is applied to [opening, closing], which gives closing − opening.
         // For example, an opening of 400 and a closing of 460 give a change of 60.
         return CalcR(builder, "naic.chg." + key, Clip(label + " change", 60), change, "{1}-{0}", [opening, closing], format,
-            "Closing − opening", fieldNames: [changeCell], maxAdjustment: maxAdjustment);
+            "Closing − opening", cells: [changeCell], maxAdjustment: maxAdjustment);
     }
 }

@@ -196,8 +196,8 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // risk charge is read from the rounded value.
             statutory = CalcR(b, "naic.asset.value", "Statutory value charged", charge.StatutoryCarryingValue,
                 "{0}", [admitted], ExplanationFormat.Amount, "Admitted value in whole currency units",
-                cells: AssetValueCells, step: 1, stepLabel: "Rounding to whole currency units",
-                terminalNote: "The RBC forms are completed in whole currency units");
+                cells: AssetValueCells, maxAdjustment: 1, adjustmentLabel: "Rounding to whole currency units",
+                adjustmentSource: "The RBC forms are completed in whole currency units");
         }
 
         b.Group("Factor", "The factor for the asset's schedule, line and designation.");
@@ -240,8 +240,8 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // any issuer concentration charge.
             var baseStep = CalcR(b, "naic.asset.base", "Base charge", derivation?.BaseCharge ?? charge.Charge,
                 "{0}*{1}", [statutory, factor], ExplanationFormat.Amount, "Statutory value × factor, in whole "
-                + "currency units", citation, step: 1, stepLabel: "Rounding to whole currency units",
-                terminalNote: "The RBC forms are completed in whole currency units");
+                + "currency units", citation, maxAdjustment: 1, adjustmentLabel: "Rounding to whole currency units",
+                adjustmentSource: "The RBC forms are completed in whole currency units");
             // When there is no derivation, the concentration charge is shown as 0, and the base
             // charge falls back to the full charge.
             var concentration = b.Input("naic.asset.concentration", "Issuer concentration charge",
@@ -321,7 +321,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             afterAdjustments = inputs.Count == 1
                 ? basis
                 : b.Sum("naic.asset.total", "Charge after adjustments", afterAdjustmentsTotal, inputs,
-                    source: "Charge + adjustments");
+                    formula: "Charge + adjustments");
 
             // The tax effect row is matched on schedule and risk component, and only a complete
             // row counts. The asset's share applies the schedule's tax factor to this asset's

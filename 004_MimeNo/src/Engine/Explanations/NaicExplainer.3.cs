@@ -240,7 +240,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             "naic.liab.bel",
             "Best estimate liability",
             catalogue?.BaseBel,
-            notes:
+            note:
             "Shared valuation, best estimate liability on the risk-free curve in the reporting currency");
          builder.Headline(headline);
          return builder.Build(ExplanationStatus.AggregatedOnly);
@@ -264,7 +264,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
          "naic.liab.bel",
          "Best estimate liability",
          lineage.BestEstimateLiability,
-         notes:
+         note:
          "Shared valuation, best estimate liability in the reporting currency");
 
       string reserve;
@@ -277,7 +277,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                "naic.liab.curvevalue",
                "Value on the NAIC valuation curve",
                bel.GetValueOrDefault(),
-               notes: 
+               note: 
                "The liability's best-estimate cash flows discounted on the NAIC Valuation curve of its currency (Regime curves, supplied or built by the Curve builder), reporting currency");
             var margin = builder.Input(
                "naic.liab.margin",
@@ -332,7 +332,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
          "naic.liab.nar",
          "Net amount at risk",
          lineage.NetAmountAtRisk,
-         notes:
+         note:
          BasisText(
             lineage.NetAmountAtRiskBasis,
             "Liabilities tab, NAIC_NetAmountAtRisk",
@@ -342,7 +342,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
          "naic.liab.premium",
          "Annual premium",
          lineage.AnnualPremium,
-         notes:
+         note:
          BasisText(
             lineage.PremiumBasis,
             "Liabilities tab, NAIC_AnnualPremium",
@@ -356,7 +356,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             "naic.liab.expense",
             "Annual administrative expense",
             lineage.AnnualExpense,
-            notes:
+            note:
             "Policy count × expense per policy (insurance terms), or the product average");
       }
 
@@ -398,7 +398,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             key + ".exposure",
             Clip(line.Measure + " of this liability", 60),
             line.ExposureContribution,
-            notes: MeasureSource(line.Measure));
+            note: MeasureSource(line.Measure));
 
          // A per-row share is exact only when the line is charged by a single factor. Tiered or
          // discounted lines take the pro-rata branch below instead.
@@ -413,7 +413,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                averageFactor ? "Average line factor across size bands" : "Line factor",
                line.AppliedFactor,
                ExplanationFormat.Percent,
-               notes: averageFactor
+               note: averageFactor
                   ? "Line charge before rounding ÷ line exposure " + Amount(line.LineExposure)
                   : "Factor of this formula line (factor table)",
                reference: reference);
@@ -421,7 +421,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                key + ".linecharge",
                "Line pre-tax charge, all rows",
                line.LineCharge,
-               notes:
+               note:
                "Formula line total: exposure " + Amount(line.LineExposure) +
                " of all rows × factor (formula lines table)");
             builder.Calc(
@@ -430,11 +430,11 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                line.ChargeShare,
                "{0}*{1}",
                [contribution, factor],
-               notes:
+               formula:
                "Exposure contribution × line factor",
                reference: reference,
                status: averageFactor ? ExplanationStatus.AggregatedOnly : null,
-               followUp: averageFactor
+               note: averageFactor
                   ? "Size bands apply to the line (or pooled) total; each row takes the line's average factor."
                   : "");
          }
@@ -445,23 +445,23 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                key + ".total",
                "Line exposure, all rows",
                line.LineExposureTotal,
-               notes:
+               note:
                "Sum of this measure over every liability row feeding the line");
             var lineCharge = builder.Input(
                key + ".linecharge",
                "Line charge, all rows",
                line.LineCharge,
-               notes: LineChargeSource(line));
+               note: LineChargeSource(line));
             builder.Calc(
                key + ".share",
                "This liability's pro-rata share",
                line.ChargeShare,
                "{0}/{1}*{2}",
                [contribution, lineTotal, lineCharge],
-               notes: "Exposure contribution ÷ line exposure × line charge",
+               formula: "Exposure contribution ÷ line exposure × line charge",
                reference: reference,
                status: ExplanationStatus.AggregatedOnly,
-               followUp: "The line charge uses tiered factors or discounts on the line total, so only a pro-rata share is meaningful.");
+               note: "The line charge uses tiered factors or discounts on the line total, so only a pro-rata share is meaningful.");
          }
       }
 

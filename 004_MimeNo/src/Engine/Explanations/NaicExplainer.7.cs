@@ -65,7 +65,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         var statementRef = !fromLineItems || projected
             ? b.Input("naic.bsl.statement", "Statement amount", statement, Models.ExplanationFormat.Amount,
                 projected ? ProjectedLineSource(fromLineItems) : "Statutory balance-sheet input, statement amount",
-                locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.StatementAmount) }, reference: reference)
+                cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.StatementAmount) }, reference: reference)
             : StatementStep(b, package, lineId, lineType, statement, reference, ctx);
         string? nonAdmittedRef = null, calculatedRef = null, reportedRef = null, diffRef = null;
         if (isAsset)
@@ -73,7 +73,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             nonAdmittedRef = b.Input("naic.bsl.nonadmitted", "Non-admitted amount", nonAdmitted, Models.ExplanationFormat.Amount,
                 fromLineItems ? "Sum of NAIC_NonAdmittedValue of the asset rows (non-admitted asset types in full)"
                               : "Statutory balance-sheet input, non-admitted amount",
-                locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.NonAdmittedAmount) }, reference: reference);
+                cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.NonAdmittedAmount) }, reference: reference);
             // Worked example: a statement amount of 1,000.00 with 150.00 non-admitted gives 850.00
             // admitted, rounded to cents.
             calculatedRef = CalcR(b, "naic.bsl.admitted", "Calculated admitted amount", calculatedAdmitted,
@@ -82,7 +82,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 "", null, 0.01, "Rounding to cents", "Balance-sheet amounts are rounded to cents");
             reportedRef = b.Input("naic.bsl.reported", "Reported admitted amount", reportedAdmitted, Models.ExplanationFormat.Amount,
                 fromLineItems ? "Statement amount less non-admitted amount of the derived balance sheet" : "Statutory balance-sheet input, reported admitted amount",
-                locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.ReportedAdmittedAmount) }, reference: reference);
+                cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.ReportedAdmittedAmount) }, reference: reference);
             // This difference is a check figure; a non-zero value means the reported admitted
             // amount disagrees with the calculation.
             diffRef = CalcR(b, "naic.bsl.difference", "Calculated less reported", admittedDifference,
@@ -94,10 +94,10 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         {
             // Not-applicable steps keep the same step identifiers as the asset branch, so every
             // line exposes the same set of steps.
-            b.NotApplicable("naic.bsl.nonadmitted", "Non-admitted amount", "Not an asset line, so no admission applies.", Models.ExplanationFormat.Amount, locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.NonAdmittedAmount) });
-            b.NotApplicable("naic.bsl.admitted", "Calculated admitted amount", "Not an asset line, so no admission applies.", Models.ExplanationFormat.Amount, locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.CalculatedAdmittedAmount) });
-            b.NotApplicable("naic.bsl.reported", "Reported admitted amount", "Not an asset line, so no admission applies.", Models.ExplanationFormat.Amount, locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.ReportedAdmittedAmount) });
-            b.NotApplicable("naic.bsl.difference", "Calculated less reported", "Not an asset line, so no admission applies.", Models.ExplanationFormat.Amount, locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.AdmittedDifference) });
+            b.NotApplicable("naic.bsl.nonadmitted", "Non-admitted amount", "Not an asset line, so no admission applies.", Models.ExplanationFormat.Amount, cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.NonAdmittedAmount) });
+            b.NotApplicable("naic.bsl.admitted", "Calculated admitted amount", "Not an asset line, so no admission applies.", Models.ExplanationFormat.Amount, cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.CalculatedAdmittedAmount) });
+            b.NotApplicable("naic.bsl.reported", "Reported admitted amount", "Not an asset line, so no admission applies.", Models.ExplanationFormat.Amount, cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.ReportedAdmittedAmount) });
+            b.NotApplicable("naic.bsl.difference", "Calculated less reported", "Not an asset line, so no admission applies.", Models.ExplanationFormat.Amount, cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.AdmittedDifference) });
         }
         if (lineType == Models.NaicStatutoryBalanceSheetLineType.AssetValuationReserve)
         {
@@ -120,12 +120,12 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             {
                 b.Input("naic.bsl.taceligible", "TAC-eligible AVR", tacEligible, Models.ExplanationFormat.Amount,
                     projected ? ProjectedLineSource(fromLineItems) : "Statutory balance-sheet input, TAC-eligible part of the AVR",
-                    Regulation.Naic.LifeTotalAdjustedCapital(Year(package.Summary)), locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.TacEligibleAmount) });
+                    Regulation.Naic.LifeTotalAdjustedCapital(Year(package.Summary)), cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.TacEligibleAmount) });
             }
         }
         else
         {
-            b.NotApplicable("naic.bsl.taceligible", "TAC-eligible AVR", "Applies to the asset valuation reserve line only.", Models.ExplanationFormat.Amount, locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.TacEligibleAmount) });
+            b.NotApplicable("naic.bsl.taceligible", "TAC-eligible AVR", "Applies to the asset valuation reserve line only.", Models.ExplanationFormat.Amount, cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.TacEligibleAmount) });
         }
         if (!Complete(status))
             b.Issue("This line is incomplete; see NAIC coverage checks.");
@@ -150,7 +150,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             var rows = pkg.AssetDerivations.Where(x => x.AssetType == type).ToList();
             return b.Input("naic.bsl.statement", "Statement amount", statement, Models.ExplanationFormat.Amount,
                 $"Sum of the statutory values of {rows.Count:N0} asset rows of type {Models.NaicLineItemCatalog.Display(type)} (NAIC_StatutoryValue, or market value where blank), in whole units",
-                reference, locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.StatementAmount) });
+                reference, cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.StatementAmount) });
         }
 
         // Capital and surplus is not read from input; it is the balancing figure of the derived
@@ -179,7 +179,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 : "NAIC tab entity amount",
         };
         return b.Input("naic.bsl.statement", "Statement amount", statement, Models.ExplanationFormat.Amount, source,
-            reference, locators: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.StatementAmount) });
+            reference, cells: new[] { nameof(Models.NaicStatutoryBalanceSheetLineResult.StatementAmount) });
     }
     #endregion
 
@@ -209,9 +209,9 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         b.Summary($"TAC bridge line {row.Sequence}: {Clip(row.Label, 80)}. Amount × factor gives its TAC contribution; the running total builds up TAC line by line.");
         b.Group(Clip(row.Label, 90), "");
         var amount = b.Input("naic.tacl.amount", Clip(row.Label, 60), row.Amount, Models.ExplanationFormat.Amount, string.IsNullOrWhiteSpace(row.StatementReference) ? "TAC capital line" : "Capital line " + row.StatementReference,
-            reference, locators: new[] { "Amount" });
+            reference, cells: new[] { "Amount" });
         var factor = b.Input("naic.tacl.factor", "TAC factor", row.PrimaryTacFactor, Models.ExplanationFormat.Factor, TacFactorReason(row.PrimaryTacFactor, row.Label),
-            reference, locators: new[] { nameof(Models.NaicTacBridgeLineResult.PrimaryTacFactor) });
+            reference, cells: new[] { nameof(Models.NaicTacBridgeLineResult.PrimaryTacFactor) });
         // Worked example: an amount of 200.00 with a factor of −1 contributes −200.00; with a
         // factor of 0.5 it contributes 100.00.
         var contribution = CalcR(b, "naic.tacl.contribution", "TAC contribution", row.PrimaryTacContribution, "{0}*{1}", [amount, factor],

@@ -86,7 +86,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         if (expected.HasValue)
         {
             var expectedKey = b.Input(key, label, expected, ExplanationFormat.Amount,
-                "Independent schedule control input", cell: [cell]);
+                "Independent schedule control input", cells: [cell]);
             // The tolerance is relative to the calculated amount, with a floor of 1e-6. For
             // example, a calculated 2,500,000 allows a gap of 2.5, while any amount below 1 in
             // magnitude allows only 1e-6.
@@ -99,13 +99,13 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 // The engine's difference (negative when the schedule is under-charged) is the calculated amount
                 // less the expected amount.
                 b.Calc(differenceKey, differenceLabel, difference, "{0}-{1}", new[] { calculatedKey, expectedKey },
-                    ExplanationFormat.Amount, "Calculated − expected", cell: [differenceCell]);
+                    ExplanationFormat.Amount, "Calculated − expected", cells: [differenceCell]);
             }
             else
             {
                 b.Input(differenceKey, differenceLabel, difference, ExplanationFormat.Amount,
                     "Not compared: the control row is incomplete (it needs non-negative amounts, a tolerance and a source)",
-                    cell: [differenceCell]);
+                    cells: [differenceCell]);
             }
         }
         else
@@ -113,9 +113,9 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // Both the control and its difference are marked not applicable, so each still has its
             // own cell in the output.
             b.NotApplicable(key, label, "No independent schedule control was supplied (optional for line-item input).",
-                ExplanationFormat.Amount, cell: [cell]);
+                ExplanationFormat.Amount, cells: [cell]);
             b.NotApplicable(differenceKey, differenceLabel, "No control, so no difference is calculated.",
-                ExplanationFormat.Amount, cell: [differenceCell]);
+                ExplanationFormat.Amount, cells: [differenceCell]);
         }
     }
 
@@ -144,7 +144,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         {
             // An incomplete line returns early and still sets the headline, so the section always
             // has a headline key.
-            b.NotApplicable("naic.hline.amount", Clip(label, 60), IncompleteReason, ExplanationFormat.Amount, cell: ["Amount"]);
+            b.NotApplicable("naic.hline.amount", Clip(label, 60), IncompleteReason, ExplanationFormat.Amount, cells: ["Amount"]);
             b.Headline("naic.hline.amount");
             return b.Build();
         }
@@ -154,7 +154,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         {
             // In direct mode the line is shown as an input, even when derivation rows exist.
             b.Input("naic.hline.amount", Clip(label, 60), row.Amount, ExplanationFormat.Amount,
-                "Health component line input (XR024/XR025)", regulation, cell: ["Amount"]);
+                "Health component line input (XR024/XR025)", regulation, cells: ["Amount"]);
             b.Headline("naic.hline.amount");
             return b.Build();
         }

@@ -35,17 +35,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // NotApplicable node when there is no PCA, so the coverage formula always has two
         // operands.
         var pca = row.LagicProjectedPca is not { } p
-            ? b.NotApplicable("proj.lagic.pca", "LAGIC prescribed capital amount (PCA)", blank, properties: ["LagicProjectedPca"])
+            ? b.NotApplicable("proj.lagic.pca", "LAGIC prescribed capital amount (PCA)", blank, cells: ["LagicProjectedPca"])
             : b.Input("proj.lagic.pca", "LAGIC prescribed capital amount (PCA)", p, ExplanationFormat.Amount,
                 row.Step == 0 ? "Opening PCA" : "PCA recalculated at this date",
-                Regulation.Lagic.Pca, properties: ["LagicProjectedPca"]);
+                Regulation.Lagic.Pca, cells: ["LagicProjectedPca"]);
         var capital = row.LagicProjectedCapitalBase is not { } cb
-            ? b.NotApplicable("proj.lagic.capital", "LAGIC capital base", blank, properties: ["LagicProjectedCapitalBase"])
+            ? b.NotApplicable("proj.lagic.capital", "LAGIC capital base", blank, cells: ["LagicProjectedCapitalBase"])
             : b.Input("proj.lagic.capital", "LAGIC capital base", cb, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening capital base (CET1 + AT1 + Tier 2)"
                     : "Capital base at this date from the projected net assets, plus any unhedged FX translation",
-                Regulation.Lagic.CapitalBase, properties: ["LagicProjectedCapitalBase"]);
+                Regulation.Lagic.CapitalBase, cells: ["LagicProjectedCapitalBase"]);
         // CET1 is shown for information only and feeds no derivation here, so its node is not
         // kept.
         if (row.LagicProjectedCet1 is { } cet1)
@@ -53,20 +53,20 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 row.Step == 0
                     ? "Opening Common Equity Tier 1"
                     : "Common Equity Tier 1 at this date from the projected net assets, plus any unhedged FX translation",
-                Regulation.Lagic.CapitalBase, properties: ["LagicProjectedCet1"]);
+                Regulation.Lagic.CapitalBase, cells: ["LagicProjectedCet1"]);
         else
-            b.NotApplicable("proj.lagic.cet1", "Common Equity Tier 1", blank, properties: ["LagicProjectedCet1"]);
+            b.NotApplicable("proj.lagic.cet1", "Common Equity Tier 1", blank, cells: ["LagicProjectedCet1"]);
         // The coverage is taken as computed by the row, not recomputed here. The formula only
         // names its operands. For example, a capital base of 150 and a PCA of 100 show as 1.5.
         if (row.LagicProjectedCoverage is { } coverage)
             Derive(b, "proj.lagic.coverage", "PCA coverage", coverage, "{0}/{1}", [capital, pca],
                 "Capital base ÷ PCA", "PCA coverage at this date",
-                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, properties: ["LagicProjectedCoverage"]);
+                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, cells: ["LagicProjectedCoverage"]);
         else
             b.NotApplicable("proj.lagic.coverage", "PCA coverage",
                 available ? "No ratio: the PCA is not positive." : blank,
                 ExplanationFormat.Ratio,
-                properties: ["LagicProjectedCoverage"]);
+                cells: ["LagicProjectedCoverage"]);
     }
 
     /// <summary>
@@ -95,12 +95,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // The PCA node is shared by the MCA and the solvency ratio derivations, so it must be
         // created before both.
         var pca = row.HkRbcProjectedPca is not { } p
-            ? b.NotApplicable("proj.hkrbc.pca", "HK RBC prescribed capital amount (PCA)", blank, properties: ["HkRbcProjectedPca"])
+            ? b.NotApplicable("proj.hkrbc.pca", "HK RBC prescribed capital amount (PCA)", blank, cells: ["HkRbcProjectedPca"])
             : b.Input("proj.hkrbc.pca", "HK RBC prescribed capital amount (PCA)", p, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening PCA"
                     : "PCA recalculated at this date (the r.47 shocks on the projected base curve)",
-                Regulation.HkRbc.Pca, properties: ["HkRbcProjectedPca"]);
+                Regulation.HkRbc.Pca, cells: ["HkRbcProjectedPca"]);
         // The MCA formula "0.5*{0}" refers to the PCA node. For example, a PCA of 200 gives an MCA
         // of 100. The value shown is the row's own MCA, not the product computed here.
         if (row.HkRbcProjectedMca is { } mca)
@@ -109,27 +109,27 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 row.Step == 0
                     ? "Opening MCA: 50% of the PCA before any transitional reduction"
                     : "MCA at this date: 50% of the PCA before any transitional reduction (r.88)",
-                ExplanationFormat.Amount, Regulation.HkRbc.Mca, properties: ["HkRbcProjectedMca"]);
+                ExplanationFormat.Amount, Regulation.HkRbc.Mca, cells: ["HkRbcProjectedMca"]);
         else
-            b.NotApplicable("proj.hkrbc.mca", "HK RBC minimum capital amount (MCA)", blank, properties: ["HkRbcProjectedMca"]);
+            b.NotApplicable("proj.hkrbc.mca", "HK RBC minimum capital amount (MCA)", blank, cells: ["HkRbcProjectedMca"]);
         // The capital base node is kept as the numerator of the solvency ratio.
         var capital = row.HkRbcProjectedCapitalBase is not { } cb
-            ? b.NotApplicable("proj.hkrbc.capital", "HK RBC capital base", blank, properties: ["HkRbcProjectedCapitalBase"])
+            ? b.NotApplicable("proj.hkrbc.capital", "HK RBC capital base", blank, cells: ["HkRbcProjectedCapitalBase"])
             : b.Input("proj.hkrbc.capital", "HK RBC capital base", cb, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening capital base (Unlimited Tier 1 + Limited Tier 1 + Tier 2)"
                     : "Capital base at this date from the projected net assets, plus any unhedged FX translation",
-                Regulation.HkRbc.CapitalBase, properties: ["HkRbcProjectedCapitalBase"]);
+                Regulation.HkRbc.CapitalBase, cells: ["HkRbcProjectedCapitalBase"]);
         // Solvency ratio = capital base ÷ PCA. For example, 300 ÷ 200 shows as 1.5.
         if (row.HkRbcProjectedSolvencyRatio is { } ratio)
             Derive(b, "proj.hkrbc.ratio", "HK RBC solvency ratio", ratio, "{0}/{1}", [capital, pca],
                 "Capital base ÷ PCA", "Solvency ratio at this date",
-                ExplanationFormat.Ratio, Regulation.HkRbc.Ratio, properties: ["HkRbcProjectedSolvencyRatio"]);
+                ExplanationFormat.Ratio, Regulation.HkRbc.Ratio, cells: ["HkRbcProjectedSolvencyRatio"]);
         else
             b.NotApplicable("proj.hkrbc.ratio", "HK RBC solvency ratio",
                 available ? "No ratio: the PCA is not positive." : blank,
                 ExplanationFormat.Ratio,
-                properties: ["HkRbcProjectedSolvencyRatio"]);
+                cells: ["HkRbcProjectedSolvencyRatio"]);
     }
 
     /// <summary>
@@ -155,38 +155,38 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         };
         // The TRR node is reused by both the MCR and the CAR derivations.
         var trr = row.SgRbcProjectedTrr is not { } t
-            ? b.NotApplicable("proj.sgrbc.trr", "SG RBC 2 total risk requirement (TRR)", blank, properties: ["SgRbcProjectedTrr"])
+            ? b.NotApplicable("proj.sgrbc.trr", "SG RBC 2 total risk requirement (TRR)", blank, cells: ["SgRbcProjectedTrr"])
             : b.Input("proj.sgrbc.trr", "SG RBC 2 total risk requirement (TRR)", t, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening TRR"
                     : "TRR recalculated at this date (the Table 4E adjustments on the projected risk-free curve)",
-                Regulation.SgRbc.Trr, properties: ["SgRbcProjectedTrr"]);
+                Regulation.SgRbc.Trr, cells: ["SgRbcProjectedTrr"]);
         // The MCR formula is half the TRR node. For example, a TRR of 80 gives an MCR of 40.
         if (row.SgRbcProjectedMcr is { } mcr)
             Derive(b, "proj.sgrbc.mcr", "SG RBC 2 minimum capital requirement (MCR)", mcr, "0.5*{0}", [trr],
                 "50% of the TRR (2.2.1(b))",
                 row.Step == 0 ? "Opening MCR: 50% of the PCR" : "MCR at this date: 50% of the PCR",
-                ExplanationFormat.Amount, Regulation.SgRbc.Mcr, properties: ["SgRbcProjectedMcr"]);
+                ExplanationFormat.Amount, Regulation.SgRbc.Mcr, cells: ["SgRbcProjectedMcr"]);
         else
-            b.NotApplicable("proj.sgrbc.mcr", "SG RBC 2 minimum capital requirement (MCR)", blank, properties: ["SgRbcProjectedMcr"]);
+            b.NotApplicable("proj.sgrbc.mcr", "SG RBC 2 minimum capital requirement (MCR)", blank, cells: ["SgRbcProjectedMcr"]);
         // The financial resources node is kept as the CAR numerator.
         var resources = row.SgRbcProjectedFinancialResources is not { } fr
-            ? b.NotApplicable("proj.sgrbc.fr", "SG RBC 2 financial resources", blank, properties: ["SgRbcProjectedFinancialResources"])
+            ? b.NotApplicable("proj.sgrbc.fr", "SG RBC 2 financial resources", blank, cells: ["SgRbcProjectedFinancialResources"])
             : b.Input("proj.sgrbc.fr", "SG RBC 2 financial resources", fr, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening financial resources (Tier 1 + Tier 2 + regulatory adjustment)"
                     : "Financial resources at this date from the projected net assets, plus any unhedged FX translation",
-                Regulation.SgRbc.FinancialResources, properties: ["SgRbcProjectedFinancialResources"]);
+                Regulation.SgRbc.FinancialResources, cells: ["SgRbcProjectedFinancialResources"]);
         // CAR = financial resources ÷ TRR. For example, 120 ÷ 80 shows as 1.5.
         if (row.SgRbcProjectedCar is { } car)
             Derive(b, "proj.sgrbc.car", "SG RBC 2 capital adequacy ratio (CAR)", car, "{0}/{1}", [resources, trr],
                 "Financial resources ÷ TRR", "Capital adequacy ratio at this date",
-                ExplanationFormat.Ratio, Regulation.SgRbc.Car, properties: ["SgRbcProjectedCar"]);
+                ExplanationFormat.Ratio, Regulation.SgRbc.Car, cells: ["SgRbcProjectedCar"]);
         else
             b.NotApplicable("proj.sgrbc.car", "SG RBC 2 capital adequacy ratio (CAR)",
                 available ? "No ratio: the TRR is not positive." : blank,
                 ExplanationFormat.Ratio,
-                properties: ["SgRbcProjectedCar"]);
+                cells: ["SgRbcProjectedCar"]);
     }
 
     /// <summary>
@@ -213,36 +213,36 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // The step-specific prefix is joined to a common suffix, so the same ES description
         // appears at every date.
         var tc = row.SstProjectedTargetCapital is not { } t
-            ? b.NotApplicable("proj.sst.tc", "SST target capital", blank, properties: ["SstProjectedTargetCapital"])
+            ? b.NotApplicable("proj.sst.tc", "SST target capital", blank, cells: ["SstProjectedTargetCapital"])
             : b.Input("proj.sst.tc", "SST target capital", t, ExplanationFormat.Amount,
                 (row.Step == 0 ? "Opening target capital" : "Target capital recalculated at this date") + ": the simulated ES at 1% of ΔRTK",
-                Regulation.Sst.TargetCapital, properties: ["SstProjectedTargetCapital"]);
+                Regulation.Sst.TargetCapital, cells: ["SstProjectedTargetCapital"]);
         // The MVM is shown for information only and feeds no derivation here.
         if (row.SstProjectedMvm is { } mvm)
             b.Input("proj.sst.mvm", "SST market value margin", mvm, ExplanationFormat.Amount,
                 "The MVM in the SST balance sheet at this date",
-                Regulation.Sst.Mvm, properties: ["SstProjectedMvm"]);
+                Regulation.Sst.Mvm, cells: ["SstProjectedMvm"]);
         else
-            b.NotApplicable("proj.sst.mvm", "SST market value margin", blank, properties: ["SstProjectedMvm"]);
+            b.NotApplicable("proj.sst.mvm", "SST market value margin", blank, cells: ["SstProjectedMvm"]);
         // The RTK node is kept as the SST ratio numerator.
         var rtk = row.SstProjectedRtk is not { } k
-            ? b.NotApplicable("proj.sst.rtk", "SST risk-bearing capital (RTK)", blank, properties: ["SstProjectedRtk"])
+            ? b.NotApplicable("proj.sst.rtk", "SST risk-bearing capital (RTK)", blank, cells: ["SstProjectedRtk"])
             : b.Input("proj.sst.rtk", "SST risk-bearing capital (RTK)", k, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening RTK"
                     : "RTK at this date from the projected SST balance sheet, plus any unhedged FX translation",
-                Regulation.Sst.Rtk, properties: ["SstProjectedRtk"]);
+                Regulation.Sst.Rtk, cells: ["SstProjectedRtk"]);
         // SST ratio = RTK ÷ target capital. For example, an RTK of 180 with a target capital of
         // 120 shows as 1.5.
         if (row.SstProjectedRatio is { } ratio)
             Derive(b, "proj.sst.ratio", "SST ratio", ratio, "{0}/{1}", [rtk, tc],
                 "RTK ÷ target capital", "SST ratio at this date",
-                ExplanationFormat.Ratio, Regulation.Sst.Ratio, properties: ["SstProjectedRatio"]);
+                ExplanationFormat.Ratio, Regulation.Sst.Ratio, cells: ["SstProjectedRatio"]);
         else
             b.NotApplicable("proj.sst.ratio", "SST ratio",
                 available ? "No ratio: the target capital is not positive." : blank,
                 ExplanationFormat.Ratio,
-                properties: ["SstProjectedRatio"]);
+                cells: ["SstProjectedRatio"]);
     }
 
     /// <summary>
@@ -268,38 +268,38 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         };
         // The SCR node is kept for the cover ratio derivation.
         var scr = row.SamProjectedScr is not { } s
-            ? b.NotApplicable("proj.sam.scr", "SAM solvency capital requirement (SCR)", blank, properties: ["SamProjectedScr"])
+            ? b.NotApplicable("proj.sam.scr", "SAM solvency capital requirement (SCR)", blank, cells: ["SamProjectedScr"])
             : b.Input("proj.sam.scr", "SAM solvency capital requirement (SCR)", s, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening SCR"
                     : "SCR recalculated at this date (the FSI 4.1 shocks on the projected curves)",
-                Regulation.Sam.Scr, properties: ["SamProjectedScr"]);
+                Regulation.Sam.Scr, cells: ["SamProjectedScr"]);
         // The MCR is shown as an input with its formula described in text, not as a derivation, so
         // it does not link to the SCR node.
         if (row.SamProjectedMcr is { } mcr)
             b.Input("proj.sam.mcr", "SAM minimum capital requirement (MCR)", mcr, ExplanationFormat.Amount,
                 (row.Step == 0 ? "Opening MCR" : "MCR at this date") + ": max(min(max(linear MCR, 25% × SCR), 45% × SCR), the absolute minimum)",
-                Regulation.Sam.Mcr, properties: ["SamProjectedMcr"]);
+                Regulation.Sam.Mcr, cells: ["SamProjectedMcr"]);
         else
-            b.NotApplicable("proj.sam.mcr", "SAM minimum capital requirement (MCR)", blank, properties: ["SamProjectedMcr"]);
+            b.NotApplicable("proj.sam.mcr", "SAM minimum capital requirement (MCR)", blank, cells: ["SamProjectedMcr"]);
         // The eligible own funds node is kept as the cover ratio numerator.
         var eligible = row.SamProjectedEligibleOwnFunds is not { } e
-            ? b.NotApplicable("proj.sam.of", "SAM eligible own funds", blank, properties: ["SamProjectedEligibleOwnFunds"])
+            ? b.NotApplicable("proj.sam.of", "SAM eligible own funds", blank, cells: ["SamProjectedEligibleOwnFunds"])
             : b.Input("proj.sam.of", "SAM eligible own funds", e, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening eligible own funds for the SCR"
                     : "Eligible own funds at this date from the projected net assets, plus any unhedged FX translation",
-                Regulation.Sam.EligibilityScr, properties: ["SamProjectedEligibleOwnFunds"]);
+                Regulation.Sam.EligibilityScr, cells: ["SamProjectedEligibleOwnFunds"]);
         // Cover ratio = eligible own funds ÷ SCR. For example, 250 ÷ 100 shows as 2.5.
         if (row.SamProjectedScrCover is { } cover)
             Derive(b, "proj.sam.cover", "SAM SCR cover ratio", cover, "{0}/{1}", [eligible, scr],
                 "Eligible own funds ÷ SCR", "SCR cover ratio at this date",
-                ExplanationFormat.Ratio, Regulation.Sam.CoverRatio, properties: ["SamProjectedScrCover"]);
+                ExplanationFormat.Ratio, Regulation.Sam.CoverRatio, cells: ["SamProjectedScrCover"]);
         else
             b.NotApplicable("proj.sam.cover", "SAM SCR cover ratio",
                 available ? "No ratio: the SCR is not positive." : blank,
                 ExplanationFormat.Ratio,
-                properties: ["SamProjectedScrCover"]);
+                cells: ["SamProjectedScrCover"]);
     }
 
     /// <summary>
@@ -332,43 +332,43 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         var extreme = TotalNode("proj.sandp.req9999", "S&P total requirement at 99.99%", row.SandPProjectedExtremeRequirement, "99.99%", "SandPProjectedExtremeRequirement");
         // The TAC node is the shared numerator of both S&P ratios.
         var tac = row.SandPProjectedTotalAdjustedCapital is not { } tc
-            ? b.NotApplicable("proj.sandp.tac", "S&P total adjusted capital", blank, properties: ["SandPProjectedTotalAdjustedCapital"])
+            ? b.NotApplicable("proj.sandp.tac", "S&P total adjusted capital", blank, cells: ["SandPProjectedTotalAdjustedCapital"])
             : b.Input("proj.sandp.tac", "S&P total adjusted capital", tc, ExplanationFormat.Amount,
                 row.Step == 0
                     ? "Opening total adjusted capital"
                     : "Total adjusted capital at this date from the projected net assets, with the TAC adjustments at their opening value, plus any unhedged FX translation",
-                Regulation.SandP.TotalAdjustedCapital, properties: ["SandPProjectedTotalAdjustedCapital"]);
+                Regulation.SandP.TotalAdjustedCapital, cells: ["SandPProjectedTotalAdjustedCapital"]);
         // Ratio at 99.5% = TAC ÷ requirement at 99.5%. For example, 130 ÷ 100 shows as 1.3.
         if (row.SandPProjectedRatio is { } ratio)
             Derive(b, "proj.sandp.ratio", "S&P capital ratio at 99.5%", ratio, "{0}/{1}", [tac, requirement],
                 "TAC ÷ requirement at 99.5%", "Capital ratio at 99.5% at this date",
-                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, properties: ["SandPProjectedRatio"]);
+                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, cells: ["SandPProjectedRatio"]);
         else
             b.NotApplicable("proj.sandp.ratio", "S&P capital ratio at 99.5%",
                 available ? "No ratio: the requirement is not positive." : blank,
                 ExplanationFormat.Ratio,
-                properties: ["SandPProjectedRatio"]);
+                cells: ["SandPProjectedRatio"]);
         // The 99.99% ratio uses the same TAC over the extreme requirement. Its blank text reuses
         // the 99.5% availability flag, even though it is the 99.99% requirement that is missing or
         // not positive.
         if (row.SandPProjectedExtremeRatio is { } extremeRatio)
             Derive(b, "proj.sandp.ratio9999", "S&P capital ratio at 99.99%", extremeRatio, "{0}/{1}", [tac, extreme],
                 "TAC ÷ requirement at 99.99%", "Capital ratio at 99.99% at this date",
-                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, properties: ["SandPProjectedExtremeRatio"]);
+                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, cells: ["SandPProjectedExtremeRatio"]);
         else
             b.NotApplicable("proj.sandp.ratio9999", "S&P capital ratio at 99.99%",
                 available ? "No ratio: the requirement is not positive." : blank,
                 ExplanationFormat.Ratio,
-                properties: ["SandPProjectedExtremeRatio"]);
+                cells: ["SandPProjectedExtremeRatio"]);
         // A null or empty category is treated as missing, so it falls back to the status-based
         // reason in text format.
         if (row.SandPProjectedCategory is { Length: > 0 } category)
             b.Text("proj.sandp.category", "S&P capital and earnings", category,
                 "Table 8 of the Insurers Rating Methodology on the figures at this date: the highest level whose requirement TAC covers, else Fair, Marginal or Weak by the shortfall at 99.5%; Vulnerable with the regulatory breach flag (an indication, not S&P's assessment)",
-                Regulation.SandP.CapitalAndEarnings, properties: ["SandPProjectedCategory"]);
+                Regulation.SandP.CapitalAndEarnings, cells: ["SandPProjectedCategory"]);
         else
             b.NotApplicable("proj.sandp.category", "S&P capital and earnings", blank,
                 ExplanationFormat.Text,
-                properties: ["SandPProjectedCategory"]);
+                cells: ["SandPProjectedCategory"]);
     }
 }

@@ -43,7 +43,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // FX rate.
         b.Group("FX rate and exposure", "The shared projection keeps FX at the opening spot rate; the FX overlay retranslates the earmarked exposure with the projected FX path.");
         var fxM = b.Input("fx.multiplier", "FX multiplier", row.FxMultiplier, ExplanationFormat.Factor,
-            "Projection FX paths of this scenario and currency pair, interpolated to this year (1.0000 when no path is entered)", inputCells: new[] { "FxMultiplier" });
+            "Projection FX paths of this scenario and currency pair, interpolated to this year (1.0000 when no path is entered)", cells: new[] { "FxMultiplier" });
         // The unhedged exposure is backed out of the stored residual by removing both hedges, so
         // the residual derivation below adds them back and always reconciles to the stored value.
         var unhedged = b.Input("fx.physical", "Unhedged FX exposure at the projected rate", row.ResidualExposureBase - row.AllocatedActualHedgeBase - row.SyntheticHedgeBase, ExplanationFormat.Amount,
@@ -51,9 +51,9 @@ public sealed partial class ProjectionExplainer : ICellExplainer
 
         // Hedge position at the date.
         var target = b.Input("fx.target", "Target hedge", row.TargetHedgeBase, ExplanationFormat.Amount,
-            "Earmarked exposure at this date × target hedge ratio × FX multiplier, as a hedge position (negative = foreign currency sold)", inputCells: new[] { "TargetHedgeBase" });
+            "Earmarked exposure at this date × target hedge ratio × FX multiplier, as a hedge position (negative = foreign currency sold)", cells: new[] { "TargetHedgeBase" });
         var actual = b.Input("fx.actual", "Actual hedge", row.AllocatedActualHedgeBase, ExplanationFormat.Amount,
-            "Entered FX derivatives linked to this overlay and still live at this date: signed notional × opening FX rate × FX multiplier", inputCells: new[] { "AllocatedActualHedgeBase" });
+            "Entered FX derivatives linked to this overlay and still live at this date: signed notional × opening FX rate × FX multiplier", cells: new[] { "AllocatedActualHedgeBase" });
 
         b.Group("Hedge position", "Synthetic hedges top up the actual hedges towards the target and are rebalanced on the policy's schedule.");
         var desired = onlyActualTrades
@@ -62,7 +62,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             : b.Calc("fx.desired", "Synthetic hedge needed",
                 row.TargetHedgeBase - row.AllocatedActualHedgeBase,
                 "{0}-{1}", new[] { target, actual }, ExplanationFormat.Amount,
-                notes: "Target hedge − actual hedge");
+                note: "Target hedge − actual hedge");
 
         var synBefore = previous is not null
             ? b.Input("fx.synthetic.before", "Synthetic hedge before this date", previous.SyntheticHedgeBase, ExplanationFormat.Amount,
@@ -77,8 +77,8 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             rebalance = Derive(b, "fx.rebalance", "Rebalance", row.RebalanceAmountBase, "{0}-{1}", new[] { desired, synBefore },
                 "Synthetic hedge needed − synthetic hedge before this date",
-                explanation: "Change in the synthetic hedge at this date",
-                inputCells: new[] { "RebalanceAmountBase" });
+                fallbackSource: "Change in the synthetic hedge at this date",
+                cells: new[] { "RebalanceAmountBase" });
         }
         else
         {
@@ -86,17 +86,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 policy is null
                     ? "No change to the synthetic hedge at this date"
                     : $"No change to the synthetic hedge at this date: no gap, a gap below the policy threshold ({Pct(policy.RebalanceThreshold)} of the exposure) or not a rebalance month (every {policy.RebalanceFrequencyMonths} months)",
-                inputCells: new[] { "RebalanceAmountBase" });
+                cells: new[] { "RebalanceAmountBase" });
         }
         var synthetic = Derive(b, "fx.synthetic", "Synthetic hedge", row.SyntheticHedgeBase, "{0}+{1}", new[] { synBefore, rebalance },
             "Synthetic hedge before this date + rebalance",
-            explanation: "Synthetic hedge held after this date's rebalance",
-            inputCells: new[] { "SyntheticHedgeBase" });
+            fallbackSource: "Synthetic hedge held after this date's rebalance",
+            cells: new[] { "SyntheticHedgeBase" });
 
         Derive(b, "fx.residual", "Residual FX exposure", row.ResidualExposureBase, "{0}+{1}+{2}", new[] { unhedged, actual, synthetic },
             "Unhedged exposure + actual hedge + synthetic hedge",
-            explanation: "Residual FX exposure after the hedges",
-            inputCells: new[] { "ResidualExposureBase" });
+            fallbackSource: "Residual FX exposure after the hedges",
+            cells: new[] { "ResidualExposureBase" });
 
         // Result and cost of the period.
         b.Group("Result for the period", isFirstProjectionDate
@@ -131,14 +131,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         if (multiplierBefore is null || actualBefore is null)
         {
             pnl = b.Input("fx.pnl", "Hedge P&L", row.HedgePnlBase, ExplanationFormat.Amount,
-                "Hedges held over the period × FX return since the previous date", inputCells: new[] { "HedgePnlBase" });
+                "Hedges held over the period × FX return since the previous date", cells: new[] { "HedgePnlBase" });
         }
         else
         {
             pnl = Derive(b, "fx.pnl", "Hedge P&L", row.HedgePnlBase, "({0}+{1})*({2}/{3}-1)", new[] { actualBefore, synBefore, fxM, multiplierBefore },
                 "(Actual + synthetic hedge held over the period) × (FX multiplier ÷ previous multiplier − 1)",
-                explanation: "Hedge P&L over the period",
-                inputCells: new[] { "HedgePnlBase" });
+                fallbackSource: "Hedge P&L over the period",
+                cells: new[] { "HedgePnlBase" });
         }
         string? tradeCost = null;
         string? basisCost = null;
@@ -152,18 +152,18 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             // Rolls are fractional: 0.5 years with a 3-month tenor gives 0.5 × 12 ÷ 3 = 2 rolls. A
             // zero or negative tenor gives no rolls instead of dividing by zero.
             var rolls = b.Calc("fx.rolls", "Hedge rolls in the period",
-                policy.HedgeTenorMonths <= 0 ? 0d : previousYears * 12d / policy.HedgeTenorMonths, "IF({1}<=0,0,{0}*12/{1})", new[] { years, tenor }, ExplanationFormat.Number, notes: "Years × 12 ÷ tenor months");
+                policy.HedgeTenorMonths <= 0 ? 0d : previousYears * 12d / policy.HedgeTenorMonths, "IF({1}<=0,0,{0}*12/{1})", new[] { years, tenor }, ExplanationFormat.Number, note: "Years × 12 ÷ tenor months");
             // The trade cost is floored at zero in the formula, so a negative policy value cannot
             // turn the cost into a gain.
             tradeCost = Derive(b, "fx.cost.trade", "Transaction and roll cost", row.TransactionAndRollCostBase, "(ABS({0})+ABS({1})*{2})*MAX(0,{3})/10000", new[] { rebalance, synthetic, rolls, trade },
                 "(|rebalance| + |synthetic hedge| × rolls) × trade cost",
-                explanation: "Trading and roll cost of the synthetic hedges in the period",
-                inputCells: new[] { "TransactionAndRollCostBase" });
+                fallbackSource: "Trading and roll cost of the synthetic hedges in the period",
+                cells: new[] { "TransactionAndRollCostBase" });
             var basis = b.Input("fx.policy.basis", "Cross-currency basis", policy.CrossCurrencyBasisBp, ExplanationFormat.Number, "FX overlay policy 'XCCY basis bp'", unit: "bp");
             basisCost = Derive(b, "fx.cost.basis", "Basis cost", row.BasisCarryCostBase, "ABS({0})*{1}/10000*{2}", new[] { synthetic, basis, years },
                 "|Synthetic hedge| × cross-currency basis × years",
-                explanation: "Cross-currency basis cost of the synthetic hedges in the period",
-                inputCells: new[] { "BasisCarryCostBase" });
+                fallbackSource: "Cross-currency basis cost of the synthetic hedges in the period",
+                cells: new[] { "BasisCarryCostBase" });
             var haircut = b.Input("fx.policy.haircut", "Collateral haircut", policy.CollateralHaircut, ExplanationFormat.Percent, "FX overlay policy 'Collateral haircut'");
             var funding = b.Input("fx.policy.funding", "Collateral funding spread", policy.CollateralFundingSpreadBp, ExplanationFormat.Number, "FX overlay policy 'Funding spread bp'", unit: "bp");
             // The haircut is clamped to the range 0–1 and the funding spread is floored at zero.
@@ -171,22 +171,22 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             // opposite sign offset each other.
             collateralCost = Derive(b, "fx.cost.collateral", "Collateral funding cost", row.CollateralFundingCostBase, "ABS({0}+{1})*MIN(MAX({2},0),1)*MAX(0,{3})/10000*{4}", new[] { actual, synthetic, haircut, funding, years },
                 "|Actual + synthetic hedge| × haircut × funding spread × years",
-                explanation: "Collateral funding cost of the hedges in the period",
-                inputCells: new[] { "CollateralFundingCostBase" });
+                fallbackSource: "Collateral funding cost of the hedges in the period",
+                cells: new[] { "CollateralFundingCostBase" });
         }
         else
         {
-            tradeCost = b.Input("fx.cost.trade", "Transaction and roll cost", row.TransactionAndRollCostBase, ExplanationFormat.Amount, "(|rebalance| + |synthetic hedge| × rolls in the period) × policy trade cost", inputCells: new[] { "TransactionAndRollCostBase" });
-            basisCost = b.Input("fx.cost.basis", "Basis cost", row.BasisCarryCostBase, ExplanationFormat.Amount, "|Synthetic hedge| × policy cross-currency basis × years in the period", inputCells: new[] { "BasisCarryCostBase" });
-            collateralCost = b.Input("fx.cost.collateral", "Collateral funding cost", row.CollateralFundingCostBase, ExplanationFormat.Amount, "|Actual + synthetic hedge| × policy haircut × funding spread × years in the period", inputCells: new[] { "CollateralFundingCostBase" });
+            tradeCost = b.Input("fx.cost.trade", "Transaction and roll cost", row.TransactionAndRollCostBase, ExplanationFormat.Amount, "(|rebalance| + |synthetic hedge| × rolls in the period) × policy trade cost", cells: new[] { "TransactionAndRollCostBase" });
+            basisCost = b.Input("fx.cost.basis", "Basis cost", row.BasisCarryCostBase, ExplanationFormat.Amount, "|Synthetic hedge| × policy cross-currency basis × years in the period", cells: new[] { "BasisCarryCostBase" });
+            collateralCost = b.Input("fx.cost.collateral", "Collateral funding cost", row.CollateralFundingCostBase, ExplanationFormat.Amount, "|Actual + synthetic hedge| × policy haircut × funding spread × years in the period", cells: new[] { "CollateralFundingCostBase" });
         }
 
         // The costs are stored as positive amounts and subtracted, so a positive net means the
         // hedge P&L exceeded the costs.
         var net = Derive(b, "fx.net", "Net overlay result for the period", row.NetOverlayResultBase, "{0}-{1}-{2}-{3}", new[] { pnl, tradeCost, basisCost, collateralCost },
             "Hedge P&L − transaction and roll cost − basis cost − collateral funding cost",
-            explanation: "Net overlay result for the period",
-            inputCells: new[] { "NetOverlayResultBase" });
+            fallbackSource: "Net overlay result for the period",
+            cells: new[] { "NetOverlayResultBase" });
 
         string cumulativeBefore;
         string cumulative;
@@ -195,24 +195,24 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             cumulativeBefore = b.Input("fx.cumulative.before", "Cumulative result at the previous date", previous.CumulativeOverlayResultBase, ExplanationFormat.Amount, $"'Cumulative overlay' of this overlay at year {Years(previous.ProjectionYear)}");
             cumulative = Derive(b, "fx.cumulative", "Cumulative overlay result", row.CumulativeOverlayResultBase, "{0}+{1}", new[] { cumulativeBefore, net },
                 "Previous cumulative result + result of the period",
-                explanation: "Cumulative hedge result less costs to date",
-                inputCells: new[] { "CumulativeOverlayResultBase" });
+                fallbackSource: "Cumulative hedge result less costs to date",
+                cells: new[] { "CumulativeOverlayResultBase" });
         }
         else if (isFirstProjectionDate && policy is not null && trade is not null)
         {
             // At the first projection date the period result is zero and only the set-up cost of the opening synthetic hedge applies.
             var setupCost = b.Calc("fx.setup", "Set-up cost of the opening synthetic hedge", Math.Abs(row.SyntheticHedgeBase - row.RebalanceAmountBase) * Math.Max(0, policy.TransactionCostBp) / 10000,
-                "ABS({0})*MAX(0,{1})/10000", new[] { synBefore, trade }, ExplanationFormat.Amount, notes: "|Opening synthetic hedge| × trade cost");
+                "ABS({0})*MAX(0,{1})/10000", new[] { synBefore, trade }, ExplanationFormat.Amount, note: "|Opening synthetic hedge| × trade cost");
             cumulative = Derive(b, "fx.cumulative", "Cumulative overlay result", row.CumulativeOverlayResultBase, "{0}-{1}", new[] { net, setupCost },
                 "Result of the first period − set-up cost of the opening synthetic hedge",
-                explanation: "Cumulative hedge result less costs to date",
-                inputCells: new[] { "CumulativeOverlayResultBase" });
+                fallbackSource: "Cumulative hedge result less costs to date",
+                cells: new[] { "CumulativeOverlayResultBase" });
         }
         else
         {
             // Without a previous row and without a first date with a policy, the running total
             // cannot be rebuilt, so the stored value is shown.
-            cumulative = b.Input("fx.cumulative", "Cumulative overlay result", row.CumulativeOverlayResultBase, ExplanationFormat.Amount, "Net overlay results of all periods to date less the set-up cost of the opening synthetic hedge", inputCells: new[] { "CumulativeOverlayResultBase" });
+            cumulative = b.Input("fx.cumulative", "Cumulative overlay result", row.CumulativeOverlayResultBase, ExplanationFormat.Amount, "Net overlay results of all periods to date less the set-up cost of the opening synthetic hedge", cells: new[] { "CumulativeOverlayResultBase" });
         }
 
         // The translation is recovered from the unhedged exposure at the projected rate: dividing
@@ -221,17 +221,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // 100. A multiplier of zero would divide by zero here.
         var translation = Derive(b, "fx.translation", "Physical FX translation", row.PhysicalFxTranslationBase, "{0}/{1}*({1}-1)", new[] { unhedged, fxM },
             "Exposure at the opening rate × (FX multiplier − 1)",
-            explanation: "Retranslation of the earmarked foreign-currency assets and liabilities",
-            inputCells: new[] { "PhysicalFxTranslationBase" });
+            fallbackSource: "Retranslation of the earmarked foreign-currency assets and liabilities",
+            cells: new[] { "PhysicalFxTranslationBase" });
 
         // The total is the retranslation plus the cumulative overlay result. The cumulative
         // result, not the period result, is used because the hedge result is held as a cash-like
         // asset that builds up over time.
         var total = Derive(b, "fx.total", "Total balance-sheet adjustment", row.TotalProjectionAdjustmentBase, "{0}+{1}", new[] { translation, cumulative },
             "Physical FX translation + cumulative overlay result",
-            explanation: "Adjustment made to the projected balance sheet at this date",
-            inputCells: new[] { "TotalProjectionAdjustmentBase" },
-            notes: "Foreign assets and BEL are retranslated and the hedge result is held as a cash-like asset in the projected balance sheet.");
+            fallbackSource: "Adjustment made to the projected balance sheet at this date",
+            cells: new[] { "TotalProjectionAdjustmentBase" },
+            note: "Foreign assets and BEL are retranslated and the hedge result is held as a cash-like asset in the projected balance sheet.");
         b.Headline(total);
 
         return b.Build();

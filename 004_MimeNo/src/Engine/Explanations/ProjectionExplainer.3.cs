@@ -36,7 +36,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         builder.Group("Target and tolerance band");
         var target = builder.Input("bratedor.target", "Target weight", row.TargetWeight, ExplanationFormat.Percent,
             "Projection BRATEDOR table 'Target' for this bucket; with 'Auto BRATEDOR' and no target entered, the bucket's " +
-            "share of the opening shareholder investments (zero for unit-linked and operating pools)", ReferencedCells: new[] { "TargetWeight" });
+            "share of the opening shareholder investments (zero for unit-linked and operating pools)", cells: new[] { "TargetWeight" });
         var (lower, lowerNote) = Tolerance(ctx, scenario, row, lower: true);
         if (lower.HasValue)
         {
@@ -46,12 +46,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(builder, "bratedor.band.lower", "Band low", row.LowerBand, "MAX(0,{0}-{1})", new[] { target, tol },
                 "Target − lower tolerance, not below 0%",
                 "Target − lower tolerance, not below 0% (Projection BRATEDOR 'Lower tol.' or the scenario default)",
-                ExplanationFormat.Percent, ReferencedCells: new[] { "LowerBand" });
+                ExplanationFormat.Percent, cells: new[] { "LowerBand" });
         }
         else
         {
             builder.Input("bratedor.band.lower", "Band low", row.LowerBand, ExplanationFormat.Percent,
-                "Target − lower tolerance, not below 0% (Projection BRATEDOR 'Lower tol.' or the scenario default)", ReferencedCells: new[] { "LowerBand" });
+                "Target − lower tolerance, not below 0% (Projection BRATEDOR 'Lower tol.' or the scenario default)", cells: new[] { "LowerBand" });
         }
         var (upper, upperNote) = Tolerance(ctx, scenario, row, lower: false);
         if (upper.HasValue)
@@ -60,12 +60,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(builder, "bratedor.band.upper", "Band high", row.UpperBand, "MIN(1,{0}+{1})", new[] { target, tol },
                 "Target + upper tolerance, not above 100%",
                 "Target + upper tolerance, not above 100% (Projection BRATEDOR 'Upper tol.' or the scenario default)",
-                ExplanationFormat.Percent, ReferencedCells: new[] { "UpperBand" });
+                ExplanationFormat.Percent, cells: new[] { "UpperBand" });
         }
         else
         {
             builder.Input("bratedor.band.upper", "Band high", row.UpperBand, ExplanationFormat.Percent,
-                "Target + upper tolerance, not above 100% (Projection BRATEDOR 'Upper tol.' or the scenario default)", ReferencedCells: new[] { "UpperBand" });
+                "Target + upper tolerance, not above 100% (Projection BRATEDOR 'Upper tol.' or the scenario default)", cells: new[] { "UpperBand" });
         }
 
         builder.Group("Weights before and after trading",
@@ -73,7 +73,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ? "Before trading this bucket was outside its tolerance band."
                 : "Before trading this bucket was inside its tolerance band (or does not take part in the allocation).");
         var pre = builder.Input("bratedor.pre.value", "Value before trading", row.PreTradeValue, ExplanationFormat.Amount,
-            "Value of the bucket's positions at this date before purchases and sales", ReferencedCells: new[] { "PreTradeValue" });
+            "Value of the bucket's positions at this date before purchases and sales", cells: new[] { "PreTradeValue" });
         if (bookRows is not null && bookRows.Count > 0)
         {
             var total = builder.Input("bratedor.pre.total", "Value of all buckets before trading",
@@ -83,23 +83,23 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             // instead of dividing by zero.
             Derive(builder, "bratedor.pre.weight", "Weight before trading", row.PreTradeWeight, "IF({1}<=0,0,{0}/{1})",
                 new[] { pre, total }, "Bucket value ÷ value of all buckets", "Bucket share of all buckets before trading",
-                ExplanationFormat.Percent, ReferencedCells: new[] { "PreTradeWeight" });
+                ExplanationFormat.Percent, cells: new[] { "PreTradeWeight" });
         }
         else
         {
             builder.Input("bratedor.pre.weight", "Weight before trading", row.PreTradeWeight, ExplanationFormat.Percent,
-                "Bucket value before trading ÷ value of all buckets before trading", ReferencedCells: new[] { "PreTradeWeight" });
+                "Bucket value before trading ÷ value of all buckets before trading", cells: new[] { "PreTradeWeight" });
         }
         builder.Input("bratedor.purchases", "Purchases", row.Purchases, ExplanationFormat.Amount,
             reinvestmentOff ? "Reinvestment is off: no purchases"
                 : "Surplus cash invested towards the target weights (split by each bucket's shortfall), plus trades that " +
-                  "bring buckets outside their band back to target", ReferencedCells: new[] { "Purchases" });
+                  "bring buckets outside their band back to target", cells: new[] { "Purchases" });
         builder.Input("bratedor.sales", "Sales", row.Sales, ExplanationFormat.Amount,
             reinvestmentOff ? "Reinvestment is off: no sales"
                 : "Sales from buckets above target to fund a cash deficit, plus trades that bring buckets outside their " +
-                  "band back to target", ReferencedCells: new[] { "Sales" });
+                  "band back to target", cells: new[] { "Sales" });
         var end = builder.Input("bratedor.end.value", "Value after trading", row.EndValue, ExplanationFormat.Amount,
-            "Value of the bucket's positions at this date after purchases and sales", ReferencedCells: new[] { "EndValue" });
+            "Value of the bucket's positions at this date after purchases and sales", cells: new[] { "EndValue" });
         if (bookRows is not null && bookRows.Count > 0)
         {
             var total = builder.Input("bratedor.end.total", "Value of all buckets after trading",
@@ -107,21 +107,21 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "Sum of 'value after trading' of every bucket at this date (allocation table)");
             Derive(builder, "bratedor.end.weight", "Weight after trading", row.EndWeight, "IF({1}<=0,0,{0}/{1})",
                 new[] { end, total }, "Bucket value after trading ÷ value of all buckets after trading",
-                "Bucket share of all buckets after trading", ExplanationFormat.Percent, ReferencedCells: new[] { "EndWeight" });
+                "Bucket share of all buckets after trading", ExplanationFormat.Percent, cells: new[] { "EndWeight" });
         }
         else
         {
             builder.Input("bratedor.end.weight", "Weight after trading", row.EndWeight, ExplanationFormat.Percent,
-                "Bucket value after trading ÷ value of all buckets after trading", ReferencedCells: new[] { "EndWeight" });
+                "Bucket value after trading ÷ value of all buckets after trading", cells: new[] { "EndWeight" });
         }
 
         builder.Group("Reinvestment template", "New fixed-income purchases in this bucket are par bonds with this rating, duration and spread.");
-        builder.Input("bratedor.cqs", "Target credit quality step", row.TargetCqs, ExplanationFormat.Percentage0,
-            "Projection BRATEDOR 'Target CQS', otherwise the value-weighted credit quality step of the opening holdings in the bucket", ReferencedCells: new[] { "TargetCqs" });
+        builder.Input("bratedor.cqs", "Target credit quality step", row.TargetCqs, ExplanationFormat.Count,
+            "Projection BRATEDOR 'Target CQS', otherwise the value-weighted credit quality step of the opening holdings in the bucket", cells: new[] { "TargetCqs" });
         builder.Input("bratedor.duration", "Target duration", row.TargetDurationYears, ExplanationFormat.Years,
-            "Projection BRATEDOR 'Duration (y)', otherwise the value-weighted duration of the opening holdings in the bucket (5 years when none)", ReferencedCells: new[] { "TargetDurationYears" });
-        builder.Input("bratedor.spread", "Target spread", row.TargetSpreadBp, ExplanationFormat.Basispoints,
-            "Projection BRATEDOR 'Spread (bp)', otherwise the value-weighted spread of the opening holdings in the bucket", unit: "bp", ReferencedCells: new[] { "TargetSpreadBp" });
+            "Projection BRATEDOR 'Duration (y)', otherwise the value-weighted duration of the opening holdings in the bucket (5 years when none)", cells: new[] { "TargetDurationYears" });
+        builder.Input("bratedor.spread", "Target spread", row.TargetSpreadBp, ExplanationFormat.Number,
+            "Projection BRATEDOR 'Spread (bp)', otherwise the value-weighted spread of the opening holdings in the bucket", unit: "bp", cells: new[] { "TargetSpreadBp" });
 
         // Requires that the EndWeight cell was registered above. Both branches register it, so the
         // null-forgiving lookup holds.
@@ -196,7 +196,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "Opening risk-free curve (curve table, base scenario)", ctx.ValuationReferences.RiskFreeRates);
             rolled = Derive(builder, "curve.rolled", "Rolled-forward opening rate", row.RolledBaseRfr, "{0}",
                 new[] { baseSpot }, "At year 0 the opening curve itself", "Opening risk-free curve at this tenor",
-                ExplanationFormat.Rate, Ref: ctx.ValuationReferences.RiskFreeRates, ReferencedCells: new[] { nameof(ProjectionCurveResult.RolledBaseRfr) });
+                ExplanationFormat.Rate, reference: ctx.ValuationReferences.RiskFreeRates, cells: new[] { nameof(ProjectionCurveResult.RolledBaseRfr) });
         }
         else
         {
@@ -214,13 +214,13 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "Forward rate from the opening curve: ((1 + rate at year + tenor)^(year + tenor) ÷ " +
                 "(1 + rate at year)^year)^(1 ÷ tenor) − 1",
                 "Opening risk-free curve rolled forward to this projection year", ExplanationFormat.Rate,
-                Ref: ctx.ValuationReferences.RiskFreeRates, ReferencedCells: new[] { nameof(ProjectionCurveResult.RolledBaseRfr) });
+                reference: ctx.ValuationReferences.RiskFreeRates, cells: new[] { nameof(ProjectionCurveResult.RolledBaseRfr) });
         }
 
         builder.Group("Scenario shock and projected curves");
-        var shock = builder.Input("curve.shock", "Scenario shock", row.ShockBp, ExplanationFormat.Basispoints,
+        var shock = builder.Input("curve.shock", "Scenario shock", row.ShockBp, ExplanationFormat.Number,
             "Projection curve shocks table of this scenario, interpolated by projection year and tenor (rising " +
-            "from zero at year 0 to the first entered year)", unit: "bp", ReferencedCells: new[] { nameof(ProjectionCurveResult.ShockBp) });
+            "from zero at year 0 to the first entered year)", unit: "bp", cells: new[] { nameof(ProjectionCurveResult.ShockBp) });
         string projected;
         // When a direct projected curve is entered for this row, the projected rate is taken as
         // given, and the shock and rolled-forward rate are shown for reference only.
@@ -228,7 +228,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             projected = builder.Input("curve.projected", "Projected risk-free rate", row.ProjectedRfr, ExplanationFormat.Rate,
                 "Projection yield curves table of this scenario (direct projected curve), interpolated by projection year and tenor",
-                ctx.ValuationReferences.RiskFreeRates, ReferencedCells: new[] { nameof(ProjectionCurveResult.ProjectedRfr) });
+                ctx.ValuationReferences.RiskFreeRates, cells: new[] { nameof(ProjectionCurveResult.ProjectedRfr) });
         }
         else
         {
@@ -239,7 +239,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 scenario is not null && Same(scenario.CurveConstructionMode, "Direct projected curve")
                     ? "Projection yield curves table of this scenario, or the rolled-forward curve plus the shock where no direct curve is entered"
                     : "Rolled-forward opening rate plus the scenario shock",
-                ExplanationFormat.Rate, Ref: ctx.ValuationReferences.RiskFreeRates, ReferencedCells: new[] { nameof(ProjectionCurveResult.ProjectedRfr) });
+                ExplanationFormat.Rate, reference: ctx.ValuationReferences.RiskFreeRates, cells: new[] { nameof(ProjectionCurveResult.ProjectedRfr) });
         }
         var swapBase = builder.Input("curve.swap.base", "Opening market swap rate at this tenor",
             BaseRate(ctx, row.Currency, CurveType.MarketSwap, tenor), ExplanationFormat.Rate,
@@ -252,7 +252,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         Derive(builder, "curve.swap", "Projected market swap rate", row.ProjectedMarketSwap, "{0}+{1}-{2}",
             new[] { swapBase, projected, rfrBase }, "Opening swap rate + (projected risk-free rate − opening risk-free rate) at this tenor",
             "Opening market swap curve moved by the change in the risk-free rate", ExplanationFormat.Rate,
-            ReferencedCells: new[] { nameof(ProjectionCurveResult.ProjectedMarketSwap) }, Note: "Used to re-fix floating coupons and to price reinvestment bonds.");
+            cells: new[] { nameof(ProjectionCurveResult.ProjectedMarketSwap) }, note: "Used to re-fix floating coupons and to price reinvestment bonds.");
 
         builder.Headline(projected);
         return builder.Build();

@@ -44,31 +44,31 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             "{0}+{1}+{2}+{3}", [sPhysical, sDerivAssets, sFsAssets, sReinsurance],
             "Physical + derivative + securities financing assets + reinsurers' share",
             "Total assets under the scenario",
-            requiredInputs: ["TotalAssets"]);
+            cells: ["TotalAssets"]);
 
         var sBel = b.Input("sens.bel", "Liability cash-flow PV (BEL)", row.BestEstimateLiabilities,
             reference: ctx.ValuationReferences.BestEstimate,
             source: "Liability cash flows discounted under the scenario's curve (with the volatility adjustment where it applies)",
-            requiredInputs: ["BestEstimateLiabilities"]);
+            cells: ["BestEstimateLiabilities"]);
         var sOther = b.Input("sens.other", "Other liabilities", row.OtherLiabilities,
             source: "Other liabilities under the scenario",
-            requiredInputs: ["OtherLiabilities"]);
+            cells: ["OtherLiabilities"]);
         var sDerivLiab = b.Input("sens.derivative.liabilities", "Derivative liabilities", row.DerivativeLiabilities,
             source: "Negative derivative values under the scenario",
-            requiredInputs: ["DerivativeLiabilities"]);
+            cells: ["DerivativeLiabilities"]);
         var sFsLiab = b.Input("sens.sft.liabilities", "Securities financing liabilities", row.FinancingLiabilities,
             source: "Negative securities financing values under the scenario",
-            requiredInputs: ["FinancingLiabilities"]);
+            cells: ["FinancingLiabilities"]);
 
         var sValLiabilities = Derive(b, "sens.valuation.liabilities", "Valuation liabilities", row.ValuationLiabilities,
             "{0}+{1}+{2}+{3}", [sBel, sOther, sDerivLiab, sFsLiab],
             "BEL + other + derivative + securities financing liabilities",
             "Valuation liabilities under the scenario",
-            requiredInputs: ["ValuationLiabilities"]);
+            cells: ["ValuationLiabilities"]);
         var sValNet = Derive(b, "sens.valuation.net", "Valuation net assets", row.ValuationNetAssets,
             "{0}-{1}", [sTotalAssets, sValLiabilities],
             "Total assets − valuation liabilities", "Valuation net assets under the scenario",
-            requiredInputs: ["ValuationNetAssets"]);
+            cells: ["ValuationNetAssets"]);
         // The Base figure is not held on the row, so it is rebuilt as scenario minus change. For
         // example, scenario net assets of 900 with a change of −100 give a Base of 1,000. The
         // change derived below therefore always matches the row by construction.
@@ -79,7 +79,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             "{0}-{1}", [sValNet, sValNetBase],
             "Scenario valuation net assets − Base valuation net assets",
             "Change in valuation net assets against the Base scenario",
-            requiredInputs: ["ValuationNetAssetsChange"]);
+            cells: ["ValuationNetAssetsChange"]);
 
         // --- Solvency II own funds under the scenario ----------------------------------------------
         b.Group("Solvency II own funds under the scenario",
@@ -93,7 +93,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             var sRiskMargin = b.Input("sens.rm", "Risk margin", row.RiskMargin,
                 reference: Regulation.Alvirio.RiskMargin,
                 source: "Risk margin recalculated under the scenario (same method as the Solvency II results)",
-                requiredInputs: ["RiskMargin"]);
+                cells: ["RiskMargin"]);
             // Subtracted in the liabilities formula below, so a larger deduction raises own funds.
             // The row's figure is shown as given; the cap at best estimate plus risk margin is
             // applied when the row is calculated.
@@ -105,7 +105,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "{0}+{1}-{2}", [sValLiabilities, sRiskMargin, sTtd],
                 "Valuation liabilities + risk margin − transitional deduction",
                 "Solvency II liabilities under the scenario",
-                requiredInputs: ["TotalLiabilities"]);
+                cells: ["TotalLiabilities"]);
             var sAdjust = b.Input("sens.of.adjustment", "Own-funds adjustments", row.OtherOwnFundsAdjustment,
                 reference: Regulation.Alvirio.OwnFunds,
                 source: "Own-funds bridge of the Solvency II results (subordinated debt, deductions and other items)");
@@ -117,7 +117,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "{0}-{1}+{2}", [sTotalAssets, sLiabilities, sAdjust],
                 "Total assets − Solvency II total liabilities + own-funds adjustments",
                 "Own funds under the scenario",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, requiredInputs: ["OwnFunds"]);
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, cells: ["OwnFunds"]);
             // Rebuilt as scenario minus change, in the same way as the Base valuation net assets
             // above.
             var sOwnFundsBase = b.Input("sens.of.base", "Base-scenario own funds", row.OwnFunds - row.OwnFundsChange,
@@ -127,7 +127,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "{0}-{1}", [sOwnFunds, sOwnFundsBase],
                 "Scenario own funds − Base own funds",
                 "Change in own funds against the Base scenario",
-                requiredInputs: ["OwnFundsChange"]);
+                cells: ["OwnFundsChange"]);
         }
         else
         {
@@ -139,11 +139,11 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "{0}", [sValLiabilities],
                 "Valuation liabilities (no risk margin: Solvency II is off)",
                 "Total liabilities under the scenario",
-                requiredInputs: ["TotalLiabilities"]);
+                cells: ["TotalLiabilities"]);
             sOwnFunds = Derive(b, "sens.of", "Net assets (Solvency II off)", row.OwnFunds,
                 "{0}-{1}", [sTotalAssets, sLiabilities],
                 "Total assets − total liabilities", "Net assets under the scenario",
-                requiredInputs: ["OwnFunds"],
+                cells: ["OwnFunds"],
                 note: "With Solvency II off this equals the valuation net assets.");
             // The risk margin and own-funds change are marked not applicable, but the own-funds
             // cell itself still gets a derivation, because it holds the net assets.
@@ -162,23 +162,23 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             var sMarket = b.Input("sens.market", "Market risk SCR", row.ScenarioMarketScr,
                 reference: Regulation.Alvirio.MarketModule,
                 source: "Market risk module recalculated under the scenario",
-                requiredInputs: ["ScenarioMarketScr"]);
+                cells: ["ScenarioMarketScr"]);
             var sBscr = b.Input("sens.bscr", "Basic SCR", row.ScenarioBasicScr,
                 reference: Regulation.Alvirio.Bscr,
                 source: "Basic SCR recalculated under the scenario (all modules combined with the correlation matrix)",
-                requiredInputs: ["ScenarioBasicScr"]);
+                cells: ["ScenarioBasicScr"]);
             var sOpRisk = b.Input("sens.op", "Operational risk", row.ScenarioOperationalRisk,
                 reference: Regulation.Alvirio.OperationalRisk,
                 source: "Operational risk recalculated under the scenario",
-                requiredInputs: ["ScenarioOperationalRisk"]);
+                cells: ["ScenarioOperationalRisk"]);
             var sLacTp = b.Input("sens.lactp", "Loss absorbency of technical provisions", row.ScenarioLacTp,
                 reference: Regulation.Alvirio.LossAbsorbency,
                 source: "Adjustment for the loss-absorbing capacity of technical provisions under the scenario",
-                requiredInputs: ["ScenarioLacTp"]);
+                cells: ["ScenarioLacTp"]);
             var sLacDt = b.Input("sens.lacdt", "Loss absorbency of deferred taxes", row.ScenarioLacDt,
                 reference: Regulation.Alvirio.LossAbsorbency,
                 source: "Adjustment for the loss-absorbing capacity of deferred taxes under the scenario",
-                requiredInputs: ["ScenarioLacDt"]);
+                cells: ["ScenarioLacDt"]);
             // The floor at zero keeps loss absorbency larger than BSCR plus operational risk from
             // giving a negative SCR. For example, 100 + 10 − 20 − 95 gives 0, not −5. When a
             // partial internal model or external amounts apply, the row's SCR can differ from this
@@ -187,28 +187,28 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "MAX(0,{0}+{1}-{2}-{3})", [sBscr, sOpRisk, sLacTp, sLacDt],
                 "Basic SCR + operational risk − loss absorbency adjustments, not below zero",
                 "SCR of the capital model for this scenario (partial internal model or external capital amounts where they apply)",
-                ExplanationFormat.Amount, Regulation.Alvirio.Scr, requiredInputs: ["ScenarioTotalScr"]);
+                ExplanationFormat.Amount, Regulation.Alvirio.Scr, cells: ["ScenarioTotalScr"]);
             // A blank method on the row is shown as Standard Formula.
             b.Text("sens.scr.method", "SCR method",
                 string.IsNullOrWhiteSpace(row.ScenarioScrMethod) ? "Standard Formula" : row.ScenarioScrMethod,
                 source: "Capital model setting of the run (Regulatory parameters → Solvency II)",
-                requiredInputs: ["ScenarioScrMethod"]);
+                cells: ["ScenarioScrMethod"]);
             var sScrBase = b.Input("sens.scr.base", "Base SCR", row.BaseScr,
                 reference: Regulation.Alvirio.Scr,
                 source: "SCR of the Base scenario, calculated at the start of the same sensitivity run",
-                requiredInputs: ["BaseScr"]);
+                cells: ["BaseScr"]);
             // Unlike the own-funds and VA Base values, the Base SCR comes straight from the row
             // instead of being rebuilt from the change.
             Derive(b, "sens.scr.change", "SCR change", row.ScenarioScrChange,
                 "{0}-{1}", [sScr, sScrBase],
                 "Scenario SCR − Base SCR", "Change in SCR against the Base scenario",
-                requiredInputs: ["ScenarioScrChange"]);
+                cells: ["ScenarioScrChange"]);
             // This uses the scenario SCR, not the Base SCR. A scenario that raises the SCR
             // therefore lowers the surplus even when own funds stay the same.
             Derive(b, "sens.surplus", "Free surplus", row.FreeSurplus,
                 "{0}-{1}", [sOwnFunds, sScr],
                 "Own funds − scenario SCR", "Own funds in excess of the scenario SCR",
-                requiredInputs: ["FreeSurplus"]);
+                cells: ["FreeSurplus"]);
 
             // The ratio is given only when the row supplies a value. A null ratio covers a
             // non-positive SCR or a balance sheet missing one side. The requiredInputs list names
@@ -217,12 +217,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 Derive(b, "sens.ratio", "Solvency ratio", ratio,
                     "{0}/{1}", [sOwnFunds, sScr],
                     "Own funds ÷ scenario SCR", "Solvency ratio under the scenario",
-                    ExplanationFormat.Ratio, requiredInputs: ["DashboardSolvencyRatioDisplay", "DashboardSolvencyRatio"],
+                    ExplanationFormat.Ratio, cells: ["DashboardSolvencyRatioDisplay", "DashboardSolvencyRatio"],
                     note: "Directly comparable with the Solvency II results page when this scenario is chosen at the top of the window.");
             else
                 b.NotApplicable("sens.ratio", "Solvency ratio",
                     "No ratio: the scenario SCR is not positive or the balance sheet lacks an asset or a liability side.",
-                    ExplanationFormat.Ratio, requiredInputs: ["DashboardSolvencyRatioDisplay", "DashboardSolvencyRatio"]);
+                    ExplanationFormat.Ratio, cells: ["DashboardSolvencyRatioDisplay", "DashboardSolvencyRatio"]);
 
             // Dividing by the Base SCR instead of the scenario SCR keeps the capital requirement
             // fixed. For example, own funds of 1,200 over a Base SCR of 800 give 150%, whatever
@@ -231,12 +231,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 Derive(b, "sens.ratio.base", "Valuation-only ratio (Base SCR)", ratioBase,
                     "{0}/{1}", [sOwnFunds, sScrBase],
                     "Own funds ÷ Base SCR", "Scenario own funds over the Base SCR",
-                    ExplanationFormat.Ratio, requiredInputs: ["SolvencyRatioAtBaseScrDisplay", "SolvencyRatioAtBaseScr"],
+                    ExplanationFormat.Ratio, cells: ["SolvencyRatioAtBaseScrDisplay", "SolvencyRatioAtBaseScr"],
                     note: "Holds capital at the Base SCR so that only the valuation effect of the scenario shows.");
             else
                 b.NotApplicable("sens.ratio.base", "Valuation-only ratio (Base SCR)",
                     "No ratio: the Base SCR is not positive or the balance sheet lacks an asset or a liability side.",
-                    ExplanationFormat.Ratio, requiredInputs: ["SolvencyRatioAtBaseScrDisplay", "SolvencyRatioAtBaseScr"]);
+                    ExplanationFormat.Ratio, cells: ["SolvencyRatioAtBaseScrDisplay", "SolvencyRatioAtBaseScr"]);
         }
         else
         {
@@ -276,7 +276,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ExplanationFormat.Number,
                 "VA of the reporting currency under this scenario: the scenario's spread shock moves the VA (zero when no VA is set up)",
                 Regulation.Valuation.VolatilityAdjustment, unit: "bp",
-                requiredInputs: ["VolatilityAdjustmentBp"]);
+                cells: ["VolatilityAdjustmentBp"]);
             // The Base VA has no requiredInputs, so no grid cell maps to it. It exists only as an
             // operand for the change formula.
             var sVaBase = b.Input("sens.va.base", "Base-scenario volatility adjustment",
@@ -287,7 +287,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.va.change", "VA change", row.VolatilityAdjustmentChangeBp,
                 "{0}-{1}", [sVa, sVaBase],
                 "Scenario VA − Base VA", "Change in the VA against the Base scenario",
-                ExplanationFormat.Number, requiredInputs: ["VolatilityAdjustmentChangeBp"], unit: "bp");
+                ExplanationFormat.Number, cells: ["VolatilityAdjustmentChangeBp"], unit: "bp");
         }
         else
         {
@@ -305,16 +305,16 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // synthetic top-up and residual formulas below and are not taken as absolute values.
         var sFxTarget = b.Input("sens.fx.target", "FX overlay target hedge", row.FxOverlayTargetHedgeBase,
             source: "Earmarked foreign-currency exposure × target hedge ratio, summed over the FX overlay policies (negative = foreign currency sold)",
-            requiredInputs: ["FxOverlayTargetHedgeBase"]);
+            cells: ["FxOverlayTargetHedgeBase"]);
         var sFxActual = b.Input("sens.fx.actual", "FX actual hedge", row.FxOverlayActualHedgeBase,
             source: "Entered FX derivatives linked to the FX overlay policies",
-            requiredInputs: ["FxOverlayActualHedgeBase"]);
+            cells: ["FxOverlayActualHedgeBase"]);
         // For example, a target of −80 and an actual hedge of −50 give a top-up of −30.
         var sFxSynthetic = Derive(b, "sens.fx.synthetic", "FX synthetic top-up", row.FxOverlaySyntheticTopUpBase,
             "{0}-{1}", [sFxTarget, sFxActual],
             "Target hedge − actual hedge",
             "Sum of the policies' synthetic top-ups (zero for policies set to actual trades only)",
-            requiredInputs: ["FxOverlaySyntheticTopUpBase"]);
+            cells: ["FxOverlaySyntheticTopUpBase"]);
         // The unhedged exposure is backed out of the residual, so the residual sum below always
         // adds up to the row value. Continuing the example, a residual of 20 gives 20 − (−50) −
         // (−30) = 100 unhedged.
@@ -325,7 +325,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             "{0}+{1}+{2}", [sFxPhysical, sFxActual, sFxSynthetic],
             "Unhedged exposure + actual hedge + synthetic top-up",
             "Residual FX exposure after the hedges",
-            requiredInputs: ["FxOverlayResidualExposureBase"]);
+            cells: ["FxOverlayResidualExposureBase"]);
 
         // --- Collateral calls and liquid assets, under the scenario --------------------------------
         b.Group("Collateral calls and liquid assets",
@@ -334,29 +334,29 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // but never create a negative call.
         var sCallDerivatives = b.Input("sens.liq.derivatives", "Derivative margin calls", row.CollateralCallDerivatives,
             source: "Fall in value of each counterparty's derivatives under the scenario, netted within the counterparty (a gain is not a call)",
-            requiredInputs: ["CollateralCallDerivatives"]);
+            cells: ["CollateralCallDerivatives"]);
         var sCallFinancing = b.Input("sens.liq.financing", "Repo and securities-loan calls", row.CollateralCallFinancing,
             source: "Fall in value of the securities transferred under repos and sell-buy backs, revalued with their linked underlying asset, and the cash to return under securities loans against cash (× the target collateralisation)",
-            requiredInputs: ["CollateralCallFinancing"]);
+            cells: ["CollateralCallFinancing"]);
         var sCallFunds = b.Input("sens.liq.funds", "Levered fund calls", row.CollateralCallFunds,
             source: "Fall in value of each fund that borrows (with negative look-through rows), paid in to restore its leverage",
-            requiredInputs: ["CollateralCallFunds"]);
+            cells: ["CollateralCallFunds"]);
         var sCalls = Derive(b, "sens.liq.calls", "Collateral calls", row.CollateralCalls,
             "{0}+{1}+{2}", [sCallDerivatives, sCallFinancing, sCallFunds],
             "Derivative + repo and securities-loan + levered fund calls",
             "Collateral to post in the scenario",
-            requiredInputs: ["CollateralCalls"]);
+            cells: ["CollateralCalls"]);
         // The haircut applies to the bonds only; cash counts at full value. With the default 3%, a
         // bond worth 100 counts as 97.
         var sLiquid = b.Input("sens.liq.assets", "Liquid assets after haircuts", row.LiquidAssets,
             source: "Cash and government bonds of credit quality step 0 or 1 at their scenario values, less the part transferred under repos and loans, the bonds after the haircut on government collateral (a Solvency II scalar parameter, 3% by default)",
-            requiredInputs: ["LiquidAssets"]);
+            cells: ["LiquidAssets"]);
         // Headroom can be negative when the calls exceed the liquid assets after haircuts.
         Derive(b, "sens.liq.headroom", "Liquidity headroom", row.LiquidityHeadroom,
             "{0}-{1}", [sLiquid, sCalls],
             "Liquid assets after haircuts − collateral calls",
             "Liquid assets left after the calls",
-            requiredInputs: ["LiquidityHeadroom"]);
+            cells: ["LiquidityHeadroom"]);
         // This is filled in only for a parallel rate rise. For any other scenario the row leaves
         // it null and the item is shown as not applicable. In the worked case, a 100 bp rise with
         // Base liquid assets of 500 and calls plus liquid-asset fall of 250 gives 200 bp.
@@ -364,10 +364,10 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             b.Input("sens.liq.covered", "Parallel rate rise covered", rateRiseCovered,
                 ExplanationFormat.Number,
                 "Rise of this scenario × Base liquid assets ÷ (calls + fall of the liquid assets): the parallel rise whose calls the Base liquid assets would just meet, scaling this scenario linearly",
-                unit: "bp", requiredInputs: ["RateRiseCoveredBp"]);
+                unit: "bp", cells: ["RateRiseCoveredBp"]);
         else
             b.NotApplicable("sens.liq.covered", "Parallel rate rise covered", "Given for a parallel rate rise only",
-                ExplanationFormat.Amount, requiredInputs: ["RateRiseCoveredBp"]);
+                ExplanationFormat.Amount, cells: ["RateRiseCoveredBp"]);
 
         // --- Regime comparison
         AddRegimeSensitivity(b, row, ctx);

@@ -40,18 +40,18 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.ics.status", "ICS status", row.IcsStatus,
                 "Calculation status of the ICS under the scenario",
-                null, "", sources: ["IcsStatus"]);
+                null, "", cells: ["IcsStatus"]);
 
             // The returned reference is the placeholder the PCR change and the ratio formulas
             // point at; it is null when the builder does not return one, and the Derive calls
             // receive it as it is.
             string? pcr = b.Input("sens.ics.pcr", "Prescribed capital requirement",
                 row.IcsPrescribedCapitalRequirement, ExplanationFormat.Amount,
-                "ICS prescribed capital requirement recalculated under the scenario", Regulation.Ics.Pcr, sources: ["IcsPrescribedCapitalRequirement"]);
+                "ICS prescribed capital requirement recalculated under the scenario", Regulation.Ics.Pcr, cells: ["IcsPrescribedCapitalRequirement"]);
 
             string? pcrBase = b.Input("sens.ics.pcr.base", "Base-scenario prescribed capital requirement",
                 row.IcsBasePrescribedCapitalRequirement, ExplanationFormat.Amount,
-                "ICS prescribed capital requirement of the Base scenario of the same sensitivity run", Regulation.Ics.Pcr, sources: ["IcsBasePrescribedCapitalRequirement"]);
+                "ICS prescribed capital requirement of the Base scenario of the same sensitivity run", Regulation.Ics.Pcr, cells: ["IcsBasePrescribedCapitalRequirement"]);
 
             // The change is taken from the row, not recomputed here; the formula "{0}-{1}" only
             // documents it. For example a scenario PCR of 120 and a Base PCR of 100 give a change
@@ -60,21 +60,21 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 [pcr, pcrBase],
                 "Scenario PCR − Base PCR", "Change in the prescribed capital requirement against the Base scenario",
                 ExplanationFormat.Amount,
-                sources: ["IcsPcrChange"]);
+                cells: ["IcsPcrChange"]);
 
             string? cr = b.Input("sens.ics.cr", "Capital resources",
                 row.IcsCapitalResources, ExplanationFormat.Amount,
-                "ICS capital resources after tier limits under the scenario", Regulation.Ics.CapitalResources, sources: ["IcsCapitalResources"]);
+                "ICS capital resources after tier limits under the scenario", Regulation.Ics.CapitalResources, cells: ["IcsCapitalResources"]);
 
             string? crBase = b.Input("sens.ics.cr.base", "Base-scenario capital resources",
                 row.IcsBaseCapitalResources, ExplanationFormat.Amount,
-                "ICS capital resources of the Base scenario of the same sensitivity run", Regulation.Ics.CapitalResources, sources: ["IcsBaseCapitalResources"]);
+                "ICS capital resources of the Base scenario of the same sensitivity run", Regulation.Ics.CapitalResources, cells: ["IcsBaseCapitalResources"]);
 
             Derive(b, "sens.ics.cr.change", "Capital resources change", row.IcsCapitalResourcesChange, "{0}-{1}",
                 [cr, crBase],
                 "Scenario capital resources − Base capital resources", "Change in capital resources against the Base scenario",
                 ExplanationFormat.Amount,
-                sources: ["IcsCapitalResourcesChange"]);
+                cells: ["IcsCapitalResourcesChange"]);
 
             // A null ratio means the requirement was not positive or the result incomplete; the
             // ratio then becomes a not-applicable cell rather than a Derive with no value.
@@ -87,7 +87,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     [cr, pcr],
                     "Capital resources ÷ prescribed capital requirement", "ICS ratio under the scenario",
                     ExplanationFormat.Ratio, Regulation.Ics.Ratio,
-                    sources: ["IcsCapitalRatio"],
+                    cells: ["IcsCapitalRatio"],
                     note: row.IcsRatioBasis.Contains("ndicative", StringComparison.Ordinal)
                         ? $"Basis: {row.IcsRatioBasis}. An indicative ratio uses every calculated module where some positions are not covered; it is not the effective ICS ratio."
                         : "");
@@ -95,7 +95,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             else
             {
                 b.NotApplicable("sens.ics.ratio", "ICS ratio", "No ratio: the requirement is not positive or the ICS result is incomplete.",
-                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, sources: ["IcsCapitalRatio"]);
+                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, cells: ["IcsCapitalRatio"]);
             }
 
             // The Base ratio is checked on its own because the Base scenario can lack a ratio even
@@ -106,19 +106,19 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     [crBase, pcrBase],
                     "Base capital resources ÷ Base prescribed capital requirement", "ICS ratio of the Base scenario",
                     ExplanationFormat.Ratio, Regulation.Ics.Ratio,
-                    sources: ["IcsBaseCapitalRatio"]);
+                    cells: ["IcsBaseCapitalRatio"]);
             }
             else
             {
                 b.NotApplicable("sens.ics.ratio.base", "Base-scenario ICS ratio", "No ratio in the Base scenario.",
-                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, sources: ["IcsBaseCapitalRatio"]);
+                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, cells: ["IcsBaseCapitalRatio"]);
             }
         }
         else
         {
             // In the not-calculated branch every position carries the group head as its reason, so
             // the reader sees one consistent explanation for the whole regime.
-            b.NotApplicable("sens.ics.status", "ICS status", odpGroupHead, ExplanationFormat.Text, sources: ["IcsStatus"]);
+            b.NotApplicable("sens.ics.status", "ICS status", odpGroupHead, ExplanationFormat.Text, cells: ["IcsStatus"]);
             // The tuple list must keep the same ids and sources as the calculated branch; the
             // ratios are kept out of it only because they use the Ratio format rather than Amount.
             var notApplicablePositions = new (string Id, string Label, string Source)[]
@@ -133,11 +133,11 @@ public sealed partial class ProjectionExplainer : ICellExplainer
 
             foreach (var (id, label, source) in notApplicablePositions)
             {
-                b.NotApplicable(id, label, odpGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, odpGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
-            b.NotApplicable("sens.ics.ratio", "ICS ratio", odpGroupHead, ExplanationFormat.Ratio, sources: ["IcsCapitalRatio"]);
-            b.NotApplicable("sens.ics.ratio.base", "Base-scenario ICS ratio", odpGroupHead, ExplanationFormat.Ratio, sources: ["IcsBaseCapitalRatio"]);
+            b.NotApplicable("sens.ics.ratio", "ICS ratio", odpGroupHead, ExplanationFormat.Ratio, cells: ["IcsCapitalRatio"]);
+            b.NotApplicable("sens.ics.ratio.base", "Base-scenario ICS ratio", odpGroupHead, ExplanationFormat.Ratio, cells: ["IcsBaseCapitalRatio"]);
         }
 
         // ----- Japan ESR, at the scenario ---------------------------------------------------------
@@ -160,35 +160,35 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.esr.status", "ESR status", row.EsrStatus,
                 "Calculation status of Japan ESR under the scenario",
-                null, "", sources: ["EsrStatus"]);
+                null, "", cells: ["EsrStatus"]);
 
             string? esrPcr = b.Input("sens.esr.pcr", "Required capital",
                 row.EsrPrescribedCapitalRequirement, ExplanationFormat.Amount,
-                "Japan ESR required capital recalculated under the scenario", Regulation.Ics.Pcr, sources: ["EsrPrescribedCapitalRequirement"]);
+                "Japan ESR required capital recalculated under the scenario", Regulation.Ics.Pcr, cells: ["EsrPrescribedCapitalRequirement"]);
 
             string? esrPcrBase = b.Input("sens.esr.pcr.base", "Base-scenario required capital",
                 row.EsrBasePrescribedCapitalRequirement, ExplanationFormat.Amount,
-                "Japan ESR required capital of the Base scenario of the same sensitivity run", Regulation.Ics.Pcr, sources: ["EsrBasePrescribedCapitalRequirement"]);
+                "Japan ESR required capital of the Base scenario of the same sensitivity run", Regulation.Ics.Pcr, cells: ["EsrBasePrescribedCapitalRequirement"]);
 
             Derive(b, "sens.esr.pcr.change", "Required capital change", row.EsrPcrChange, "{0}-{1}",
                 [esrPcr, esrPcrBase],
                 "Scenario required capital − Base required capital", "Change in the ESR required capital against the Base scenario",
                 ExplanationFormat.Amount,
-                sources: ["EsrPcrChange"]);
+                cells: ["EsrPcrChange"]);
 
             string? esrCr = b.Input("sens.esr.cr", "Qualifying capital",
                 row.EsrCapitalResources, ExplanationFormat.Amount,
-                "Japan ESR eligible capital after tier limits under the scenario", Regulation.Ics.CapitalResources, sources: ["EsrCapitalResources"]);
+                "Japan ESR eligible capital after tier limits under the scenario", Regulation.Ics.CapitalResources, cells: ["EsrCapitalResources"]);
 
             string? esrCrBase = b.Input("sens.esr.cr.base", "Base-scenario qualifying capital",
                 row.EsrBaseCapitalResources, ExplanationFormat.Amount,
-                "Japan ESR eligible capital of the Base scenario of the same sensitivity run", Regulation.Ics.CapitalResources, sources: ["EsrBaseCapitalResources"]);
+                "Japan ESR eligible capital of the Base scenario of the same sensitivity run", Regulation.Ics.CapitalResources, cells: ["EsrBaseCapitalResources"]);
 
             Derive(b, "sens.esr.cr.change", "Qualifying capital change", row.EsrCapitalResourcesChange, "{0}-{1}",
                 [esrCr, esrCrBase],
                 "Scenario qualifying capital − Base qualifying capital", "Change in the ESR eligible capital against the Base scenario",
                 ExplanationFormat.Amount,
-                sources: ["EsrCapitalResourcesChange"]);
+                cells: ["EsrCapitalResourcesChange"]);
 
             // A null ESR ratio means the required capital was not positive or the result
             // incomplete.
@@ -198,7 +198,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     [esrCr, esrPcr],
                     "Qualifying capital ÷ required capital", "ESR under the scenario",
                     ExplanationFormat.Ratio, Regulation.Ics.Ratio,
-                    sources: ["EsrCapitalRatio"],
+                    cells: ["EsrCapitalRatio"],
                     note: row.EsrRatioBasis.Contains("ndicative", StringComparison.Ordinal)
                         ? $"Basis: {row.EsrRatioBasis}. An indicative ratio uses every calculated module where some positions are not covered."
                         : "");
@@ -206,7 +206,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             else
             {
                 b.NotApplicable("sens.esr.ratio", "ESR", "No ratio: the required capital is not positive or the ESR result is incomplete.",
-                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, sources: ["EsrCapitalRatio"]);
+                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, cells: ["EsrCapitalRatio"]);
             }
 
             if (row.EsrBaseCapitalRatio is double esrBaseRatio)
@@ -215,17 +215,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     [esrCrBase, esrPcrBase],
                     "Base qualifying capital ÷ Base required capital", "ESR of the Base scenario",
                     ExplanationFormat.Ratio, Regulation.Ics.Ratio,
-                    sources: ["EsrBaseCapitalRatio"]);
+                    cells: ["EsrBaseCapitalRatio"]);
             }
             else
             {
                 b.NotApplicable("sens.esr.ratio.base", "Base-scenario ESR", "No ratio in the Base scenario.",
-                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, sources: ["EsrBaseCapitalRatio"]);
+                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, cells: ["EsrBaseCapitalRatio"]);
             }
         }
         else
         {
-            b.NotApplicable("sens.esr.status", "ESR status", esrGroupHead, ExplanationFormat.Text, sources: ["EsrStatus"]);
+            b.NotApplicable("sens.esr.status", "ESR status", esrGroupHead, ExplanationFormat.Text, cells: ["EsrStatus"]);
             var notApplicablePositions = new (string Id, string Label, string Source)[]
             {
                 ("sens.esr.pcr", "Required capital", "EsrPrescribedCapitalRequirement"),
@@ -238,11 +238,11 @@ public sealed partial class ProjectionExplainer : ICellExplainer
 
             foreach (var (id, label, source) in notApplicablePositions)
             {
-                b.NotApplicable(id, label, esrGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, esrGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
-            b.NotApplicable("sens.esr.ratio", "ESR", esrGroupHead, ExplanationFormat.Ratio, sources: ["EsrCapitalRatio"]);
-            b.NotApplicable("sens.esr.ratio.base", "Base-scenario ESR", esrGroupHead, ExplanationFormat.Ratio, sources: ["EsrBaseCapitalRatio"]);
+            b.NotApplicable("sens.esr.ratio", "ESR", esrGroupHead, ExplanationFormat.Ratio, cells: ["EsrCapitalRatio"]);
+            b.NotApplicable("sens.esr.ratio.base", "Base-scenario ESR", esrGroupHead, ExplanationFormat.Ratio, cells: ["EsrBaseCapitalRatio"]);
         }
 
         // ----- Korea K-ICS, at the scenario -------------------------------------------------------
@@ -264,35 +264,35 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.kics.status", "K-ICS status", row.KicsStatus,
                 "Calculation status of Korea K-ICS under the scenario",
-                null, "", sources: ["KicsStatus"]);
+                null, "", cells: ["KicsStatus"]);
 
             string? kicsPcr = b.Input("sens.kics.pcr", "Required capital",
                 row.KicsPrescribedCapitalRequirement, ExplanationFormat.Amount,
-                "Korea K-ICS required capital recalculated under the scenario", Regulation.Ics.Pcr, sources: ["KicsPrescribedCapitalRequirement"]);
+                "Korea K-ICS required capital recalculated under the scenario", Regulation.Ics.Pcr, cells: ["KicsPrescribedCapitalRequirement"]);
 
             string? kicsPcrBase = b.Input("sens.kics.pcr.base", "Base-scenario required capital",
                 row.KicsBasePrescribedCapitalRequirement, ExplanationFormat.Amount,
-                "Korea K-ICS required capital of the Base scenario of the same sensitivity run", Regulation.Ics.Pcr, sources: ["KicsBasePrescribedCapitalRequirement"]);
+                "Korea K-ICS required capital of the Base scenario of the same sensitivity run", Regulation.Ics.Pcr, cells: ["KicsBasePrescribedCapitalRequirement"]);
 
             Derive(b, "sens.kics.pcr.change", "Required capital change", row.KicsPcrChange, "{0}-{1}",
                 [kicsPcr, kicsPcrBase],
                 "Scenario required capital − Base required capital", "Change in the K-ICS required capital against the Base scenario",
                 ExplanationFormat.Amount,
-                sources: ["KicsPcrChange"]);
+                cells: ["KicsPcrChange"]);
 
             string? kicsCr = b.Input("sens.kics.cr", "Available capital",
                 row.KicsCapitalResources, ExplanationFormat.Amount,
-                "Korea K-ICS available capital after the tier limits under the scenario", Regulation.Ics.CapitalResources, sources: ["KicsCapitalResources"]);
+                "Korea K-ICS available capital after the tier limits under the scenario", Regulation.Ics.CapitalResources, cells: ["KicsCapitalResources"]);
 
             string? kicsCrBase = b.Input("sens.kics.cr.base", "Base-scenario available capital",
                 row.KicsBaseCapitalResources, ExplanationFormat.Amount,
-                "Korea K-ICS available capital of the Base scenario of the same sensitivity run", Regulation.Ics.CapitalResources, sources: ["KicsBaseCapitalResources"]);
+                "Korea K-ICS available capital of the Base scenario of the same sensitivity run", Regulation.Ics.CapitalResources, cells: ["KicsBaseCapitalResources"]);
 
             Derive(b, "sens.kics.cr.change", "Available capital change", row.KicsCapitalResourcesChange, "{0}-{1}",
                 [kicsCr, kicsCrBase],
                 "Scenario available capital − Base available capital", "Change in the K-ICS available capital against the Base scenario",
                 ExplanationFormat.Amount,
-                sources: ["KicsCapitalResourcesChange"]);
+                cells: ["KicsCapitalResourcesChange"]);
 
             if (row.KicsCapitalRatio is double kicsRatio)
             {
@@ -300,7 +300,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     [kicsCr, kicsPcr],
                     "Available capital ÷ required capital", "K-ICS ratio under the scenario",
                     ExplanationFormat.Ratio, Regulation.Ics.Ratio,
-                    sources: ["KicsCapitalRatio"],
+                    cells: ["KicsCapitalRatio"],
                     note: row.KicsRatioBasis.Contains("ndicative", StringComparison.Ordinal)
                         ? $"Basis: {row.KicsRatioBasis}. An indicative ratio uses every calculated module where some positions are not covered."
                         : "");
@@ -308,7 +308,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             else
             {
                 b.NotApplicable("sens.kics.ratio", "K-ICS ratio", "No ratio: the required capital is not positive or the K-ICS result is incomplete.",
-                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, sources: ["KicsCapitalRatio"]);
+                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, cells: ["KicsCapitalRatio"]);
             }
 
             if (row.KicsBaseCapitalRatio is double kicsBaseRatio)
@@ -317,17 +317,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     [kicsCrBase, kicsPcrBase],
                     "Base available capital ÷ Base required capital", "K-ICS ratio of the Base scenario",
                     ExplanationFormat.Ratio, Regulation.Ics.Ratio,
-                    sources: ["KicsBaseCapitalRatio"]);
+                    cells: ["KicsBaseCapitalRatio"]);
             }
             else
             {
                 b.NotApplicable("sens.kics.ratio.base", "Base-scenario K-ICS ratio", "No ratio in the Base scenario.",
-                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, sources: ["KicsBaseCapitalRatio"]);
+                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, cells: ["KicsBaseCapitalRatio"]);
             }
         }
         else
         {
-            b.NotApplicable("sens.kics.status", "K-ICS status", kicsGroupHead, ExplanationFormat.Text, sources: ["KicsStatus"]);
+            b.NotApplicable("sens.kics.status", "K-ICS status", kicsGroupHead, ExplanationFormat.Text, cells: ["KicsStatus"]);
             var notApplicablePositions = new (string Id, string Label, string Source)[]
             {
                 ("sens.kics.pcr", "Required capital", "KicsPrescribedCapitalRequirement"),
@@ -340,11 +340,11 @@ public sealed partial class ProjectionExplainer : ICellExplainer
 
             foreach (var (id, label, source) in notApplicablePositions)
             {
-                b.NotApplicable(id, label, kicsGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, kicsGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
-            b.NotApplicable("sens.kics.ratio", "K-ICS ratio", kicsGroupHead, ExplanationFormat.Ratio, sources: ["KicsCapitalRatio"]);
-            b.NotApplicable("sens.kics.ratio.base", "Base-scenario K-ICS ratio", kicsGroupHead, ExplanationFormat.Ratio, sources: ["KicsBaseCapitalRatio"]);
+            b.NotApplicable("sens.kics.ratio", "K-ICS ratio", kicsGroupHead, ExplanationFormat.Ratio, cells: ["KicsCapitalRatio"]);
+            b.NotApplicable("sens.kics.ratio.base", "Base-scenario K-ICS ratio", kicsGroupHead, ExplanationFormat.Ratio, cells: ["KicsBaseCapitalRatio"]);
         }
 
         // ----- Taiwan TW-ICS, at the scenario -----------------------------------------------------
@@ -367,35 +367,35 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.twics.status", "TW-ICS status", row.TwIcsStatus,
                 "Calculation status of Taiwan TW-ICS under the scenario",
-                null, "", sources: ["TwIcsStatus"]);
+                null, "", cells: ["TwIcsStatus"]);
 
             string? twIcsPcr = b.Input("sens.twics.pcr", "Risk capital",
                 row.TwIcsPrescribedCapitalRequirement, ExplanationFormat.Amount,
-                "Taiwan TW-ICS risk capital recalculated under the scenario", Regulation.Ics.Pcr, sources: ["TwIcsPrescribedCapitalRequirement"]);
+                "Taiwan TW-ICS risk capital recalculated under the scenario", Regulation.Ics.Pcr, cells: ["TwIcsPrescribedCapitalRequirement"]);
 
             string? twIcsPcrBase = b.Input("sens.twics.pcr.base", "Base-scenario risk capital",
                 row.TwIcsBasePrescribedCapitalRequirement, ExplanationFormat.Amount,
-                "Taiwan TW-ICS risk capital of the Base scenario of the same sensitivity run", Regulation.Ics.Pcr, sources: ["TwIcsBasePrescribedCapitalRequirement"]);
+                "Taiwan TW-ICS risk capital of the Base scenario of the same sensitivity run", Regulation.Ics.Pcr, cells: ["TwIcsBasePrescribedCapitalRequirement"]);
 
             Derive(b, "sens.twics.pcr.change", "Risk capital change", row.TwIcsPcrChange, "{0}-{1}",
                 [twIcsPcr, twIcsPcrBase],
                 "Scenario risk capital − Base risk capital", "Change in the TW-ICS risk capital against the Base scenario",
                 ExplanationFormat.Amount,
-                sources: ["TwIcsPcrChange"]);
+                cells: ["TwIcsPcrChange"]);
 
             string? twIcsCr = b.Input("sens.twics.cr", "Own capital",
                 row.TwIcsCapitalResources, ExplanationFormat.Amount,
-                "Taiwan TW-ICS own capital after the tier limits under the scenario", Regulation.Ics.CapitalResources, sources: ["TwIcsCapitalResources"]);
+                "Taiwan TW-ICS own capital after the tier limits under the scenario", Regulation.Ics.CapitalResources, cells: ["TwIcsCapitalResources"]);
 
             string? twIcsCrBase = b.Input("sens.twics.cr.base", "Base-scenario own capital",
                 row.TwIcsBaseCapitalResources, ExplanationFormat.Amount,
-                "Taiwan TW-ICS own capital of the Base scenario of the same sensitivity run", Regulation.Ics.CapitalResources, sources: ["TwIcsBaseCapitalResources"]);
+                "Taiwan TW-ICS own capital of the Base scenario of the same sensitivity run", Regulation.Ics.CapitalResources, cells: ["TwIcsBaseCapitalResources"]);
 
             Derive(b, "sens.twics.cr.change", "Own capital change", row.TwIcsCapitalResourcesChange, "{0}-{1}",
                 [twIcsCr, twIcsCrBase],
                 "Scenario own capital − Base own capital", "Change in the TW-ICS own capital against the Base scenario",
                 ExplanationFormat.Amount,
-                sources: ["TwIcsCapitalResourcesChange"]);
+                cells: ["TwIcsCapitalResourcesChange"]);
 
             if (row.TwIcsCapitalRatio is double twIcsRatio)
             {
@@ -403,7 +403,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     [twIcsCr, twIcsPcr],
                     "Own capital ÷ risk capital", "TW-ICS capital adequacy ratio under the scenario",
                     ExplanationFormat.Ratio, Regulation.Ics.Ratio,
-                    sources: ["TwIcsCapitalRatio"],
+                    cells: ["TwIcsCapitalRatio"],
                     note: row.TwIcsRatioBasis.Contains("ndicative", StringComparison.Ordinal)
                         ? $"Basis: {row.TwIcsRatioBasis}. An indicative ratio uses every calculated module where some positions are not covered."
                         : "");
@@ -411,7 +411,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             else
             {
                 b.NotApplicable("sens.twics.ratio", "TW-ICS capital adequacy ratio", "No ratio: the required capital is not positive or the TW-ICS result is incomplete.",
-                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, sources: ["TwIcsCapitalRatio"]);
+                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, cells: ["TwIcsCapitalRatio"]);
             }
 
             if (row.TwIcsBaseCapitalRatio is double twIcsBaseRatio)
@@ -420,17 +420,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     [twIcsCrBase, twIcsPcrBase],
                     "Base own capital ÷ Base risk capital", "TW-ICS capital adequacy ratio of the Base scenario",
                     ExplanationFormat.Ratio, Regulation.Ics.Ratio,
-                    sources: ["TwIcsBaseCapitalRatio"]);
+                    cells: ["TwIcsBaseCapitalRatio"]);
             }
             else
             {
                 b.NotApplicable("sens.twics.ratio.base", "Base-scenario TW-ICS capital adequacy ratio", "No ratio in the Base scenario.",
-                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, sources: ["TwIcsBaseCapitalRatio"]);
+                    ExplanationFormat.Ratio, Regulation.Ics.Ratio, cells: ["TwIcsBaseCapitalRatio"]);
             }
         }
         else
         {
-            b.NotApplicable("sens.twics.status", "TW-ICS status", twIcsGroupHead, ExplanationFormat.Text, sources: ["TwIcsStatus"]);
+            b.NotApplicable("sens.twics.status", "TW-ICS status", twIcsGroupHead, ExplanationFormat.Text, cells: ["TwIcsStatus"]);
             var notApplicablePositions = new (string Id, string Label, string Source)[]
             {
                 ("sens.twics.pcr", "Risk capital", "TwIcsPrescribedCapitalRequirement"),
@@ -443,11 +443,11 @@ public sealed partial class ProjectionExplainer : ICellExplainer
 
             foreach (var (id, label, source) in notApplicablePositions)
             {
-                b.NotApplicable(id, label, twIcsGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, twIcsGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
-            b.NotApplicable("sens.twics.ratio", "TW-ICS capital adequacy ratio", twIcsGroupHead, ExplanationFormat.Ratio, sources: ["TwIcsCapitalRatio"]);
-            b.NotApplicable("sens.twics.ratio.base", "Base-scenario TW-ICS capital adequacy ratio", twIcsGroupHead, ExplanationFormat.Ratio, sources: ["TwIcsBaseCapitalRatio"]);
+            b.NotApplicable("sens.twics.ratio", "TW-ICS capital adequacy ratio", twIcsGroupHead, ExplanationFormat.Ratio, cells: ["TwIcsCapitalRatio"]);
+            b.NotApplicable("sens.twics.ratio.base", "Base-scenario TW-ICS capital adequacy ratio", twIcsGroupHead, ExplanationFormat.Ratio, cells: ["TwIcsBaseCapitalRatio"]);
         }
 
         // ----- Bermuda BSCR, at the scenario ------------------------------------------------------
@@ -471,63 +471,63 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.bma.status", "BSCR status", row.BermudaStatus,
                 "Calculation status of the BSCR under the scenario",
-                null, "", sources: ["BermudaStatus"]);
+                null, "", cells: ["BermudaStatus"]);
 
             // The Bermuda figures start with market risk because that is the BSCR part the
             // scenario curves move directly.
             string? bmaMarket = b.Input("sens.bma.market", "BSCR market risk", row.BermudaMarketRisk,
                 ExplanationFormat.Amount,
                 "Market risk of the BSCR (fixed income, equity, interest rate and liquidity, currency, concentration) under the scenario",
-                Regulation.Bscr.MarketRisk, sources: ["BermudaMarketRisk"]);
+                Regulation.Bscr.MarketRisk, cells: ["BermudaMarketRisk"]);
 
             string? bmaMarketBase = b.Input("sens.bma.market.base", "Base-scenario BSCR market risk", row.BermudaBaseMarketRisk,
                 ExplanationFormat.Amount,
                 "BSCR market risk of the Base scenario of the same sensitivity run",
-                Regulation.Bscr.MarketRisk, sources: ["BermudaBaseMarketRisk"]);
+                Regulation.Bscr.MarketRisk, cells: ["BermudaBaseMarketRisk"]);
 
             Derive(b, "sens.bma.market.change", "Market risk change", row.BermudaMarketRiskChange, "{0}-{1}",
                 [bmaMarket, bmaMarketBase],
                 "Scenario market risk − Base market risk", "Change in the BSCR market risk against the Base scenario",
-                ExplanationFormat.Amount, sources: ["BermudaMarketRiskChange"]);
+                ExplanationFormat.Amount, cells: ["BermudaMarketRiskChange"]);
 
             string? bmaEcr = b.Input("sens.bma.ecr", "Capital requirement (ECR)", row.BermudaCapitalRequirement,
                 ExplanationFormat.Amount, "Enhanced capital requirement under the scenario (a supplied ECR stays at its Base value)",
-                Regulation.Bscr.Ecr, sources: ["BermudaCapitalRequirement"]);
+                Regulation.Bscr.Ecr, cells: ["BermudaCapitalRequirement"]);
 
             // The return value is discarded because no Bermuda Base ratio is derived from these
             // Base figures; the Base ratio comes straight from the row.
             b.Input("sens.bma.ecr.base", "Base-scenario capital requirement", row.BermudaBaseCapitalRequirement,
                 ExplanationFormat.Amount, "Enhanced capital requirement of the Base scenario of the same sensitivity run",
-                Regulation.Bscr.Ecr, sources: ["BermudaBaseCapitalRequirement"]);
+                Regulation.Bscr.Ecr, cells: ["BermudaBaseCapitalRequirement"]);
 
             string? bmaCapital = b.Input("sens.bma.capital", "Eligible capital", row.BermudaEligibleCapital,
                 ExplanationFormat.Amount,
                 "Eligible capital under the scenario: the economic balance sheet's capital, or the supplied amount",
-                Regulation.Bscr.Tiering, sources: ["BermudaEligibleCapital"]);
+                Regulation.Bscr.Tiering, cells: ["BermudaEligibleCapital"]);
 
             b.Input("sens.bma.capital.base", "Base-scenario eligible capital", row.BermudaBaseEligibleCapital,
                 ExplanationFormat.Amount, "Eligible capital of the Base scenario of the same sensitivity run",
-                Regulation.Bscr.Tiering, sources: ["BermudaBaseEligibleCapital"]);
+                Regulation.Bscr.Tiering, cells: ["BermudaBaseEligibleCapital"]);
 
             // A blank ratio label from the row falls back to "BMA ratio". In the not-calculated
             // branch the fixed label is always used.
             Derive(b, "sens.bma.ratio", string.IsNullOrWhiteSpace(row.BermudaRatioLabel) ? "BMA ratio" : row.BermudaRatioLabel,
                 row.BermudaSolvencyRatio, "{0}/{1}", [bmaCapital, bmaEcr],
                 "Eligible capital ÷ capital requirement", "BMA ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.Bscr.Coverage, sources: ["BermudaSolvencyRatio"],
+                ExplanationFormat.Ratio, Regulation.Bscr.Coverage, cells: ["BermudaSolvencyRatio"],
                 note: row.BermudaSolvencyRatio is null
                     ? "No ratio: the eligible capital or the requirement is not available."
                     : "");
 
             b.Input("sens.bma.ratio.base", "Base-scenario BMA ratio", row.BermudaBaseSolvencyRatio,
                 ExplanationFormat.Ratio, "BMA ratio of the Base scenario of the same sensitivity run",
-                Regulation.Bscr.Coverage, sources: ["BermudaBaseSolvencyRatio"]);
+                Regulation.Bscr.Coverage, cells: ["BermudaBaseSolvencyRatio"]);
         }
         else
         {
             // The not-calculated list holds seven amounts and no change cells for ECR or capital,
             // matching the calculated branch.
-            b.NotApplicable("sens.bma.status", "BSCR status", bmaGroupHead, ExplanationFormat.Text, sources: ["BermudaStatus"]);
+            b.NotApplicable("sens.bma.status", "BSCR status", bmaGroupHead, ExplanationFormat.Text, cells: ["BermudaStatus"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.bma.market", "BSCR market risk", "BermudaMarketRisk"),
@@ -539,11 +539,11 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.bma.capital.base", "Base-scenario eligible capital", "BermudaBaseEligibleCapital")
             })
             {
-                b.NotApplicable(id, label, bmaGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, bmaGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
-            b.NotApplicable("sens.bma.ratio", "BMA ratio", bmaGroupHead, ExplanationFormat.Ratio, sources: ["BermudaSolvencyRatio"]);
-            b.NotApplicable("sens.bma.ratio.base", "Base-scenario BMA ratio", bmaGroupHead, ExplanationFormat.Ratio, sources: ["BermudaBaseSolvencyRatio"]);
+            b.NotApplicable("sens.bma.ratio", "BMA ratio", bmaGroupHead, ExplanationFormat.Ratio, cells: ["BermudaSolvencyRatio"]);
+            b.NotApplicable("sens.bma.ratio.base", "Base-scenario BMA ratio", bmaGroupHead, ExplanationFormat.Ratio, cells: ["BermudaBaseSolvencyRatio"]);
         }
 
         // ----- US NAIC RBC, at the scenario -------------------------------------------------------
@@ -567,36 +567,36 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             string? naicAcl = b.Input("sens.naic.acl", "Authorized control level RBC", row.NaicAuthorizedControlLevelRbc,
                 ExplanationFormat.Amount, "Authorized control level RBC under the scenario",
-                sources: ["NaicAuthorizedControlLevelRbc"]);
+                cells: ["NaicAuthorizedControlLevelRbc"]);
 
             string? naicAclBase = b.Input("sens.naic.acl.base", "Base-scenario authorized control level RBC", row.NaicBaseAuthorizedControlLevelRbc,
                 ExplanationFormat.Amount, "Authorized control level RBC of the Base scenario of the same sensitivity run",
-                sources: ["NaicBaseAuthorizedControlLevelRbc"]);
+                cells: ["NaicBaseAuthorizedControlLevelRbc"]);
 
             Derive(b, "sens.naic.acl.change", "ACL RBC change", row.NaicAuthorizedControlLevelRbcChange, "{0}-{1}",
                 [naicAcl, naicAclBase],
                 "Scenario ACL RBC − Base ACL RBC", "Change in the authorized control level RBC against the Base scenario",
-                ExplanationFormat.Amount, sources: ["NaicAuthorizedControlLevelRbcChange"]);
+                ExplanationFormat.Amount, cells: ["NaicAuthorizedControlLevelRbcChange"]);
 
             string? naicTac = b.Input("sens.naic.tac", "Total adjusted capital", row.NaicTotalAdjustedCapital,
                 ExplanationFormat.Amount, "Total adjusted capital under the scenario",
-                sources: ["NaicTotalAdjustedCapital"]);
+                cells: ["NaicTotalAdjustedCapital"]);
 
             string? naicTacBase = b.Input("sens.naic.tac.base", "Base-scenario total adjusted capital", row.NaicBaseTotalAdjustedCapital,
                 ExplanationFormat.Amount, "Total adjusted capital of the Base scenario of the same sensitivity run",
-                sources: ["NaicBaseTotalAdjustedCapital"]);
+                cells: ["NaicBaseTotalAdjustedCapital"]);
 
             Derive(b, "sens.naic.tac.change", "TAC change", row.NaicTotalAdjustedCapitalChange, "{0}-{1}",
                 [naicTac, naicTacBase],
                 "Scenario TAC − Base TAC", "Change in total adjusted capital against the Base scenario",
-                ExplanationFormat.Amount, sources: ["NaicTotalAdjustedCapitalChange"]);
+                ExplanationFormat.Amount, cells: ["NaicTotalAdjustedCapitalChange"]);
 
             // A null RBC ratio means the authorized control level RBC was not positive; for
             // example a TAC of 400 and an ACL of 100 give 4.0.
             Derive(b, "sens.naic.ratio", "RBC ratio", row.NaicRbcRatio, "{0}/{1}",
                 [naicTac, naicAcl],
                 "Total adjusted capital ÷ authorized control level RBC", "RBC ratio under the scenario",
-                ExplanationFormat.Ratio, sources: ["NaicRbcRatio"],
+                ExplanationFormat.Ratio, cells: ["NaicRbcRatio"],
                 note: row.NaicRbcRatio is null
                     ? "No ratio: the authorized control level RBC is not positive."
                     : "");
@@ -604,14 +604,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.naic.ratio.base", "Base-scenario RBC ratio", row.NaicBaseRbcRatio, "{0}/{1}",
                 [naicTacBase, naicAclBase],
                 "Base TAC ÷ Base ACL RBC", "RBC ratio of the Base scenario",
-                ExplanationFormat.Ratio, sources: ["NaicBaseRbcRatio"],
+                ExplanationFormat.Ratio, cells: ["NaicBaseRbcRatio"],
                 note: row.NaicBaseRbcRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
 
             // The action level is text and has no Base counterpart.
             b.Text("sens.naic.action", "Action level", row.NaicActionLevel, "RBC action level under the scenario",
-                sources: ["NaicActionLevel"]);
+                cells: ["NaicActionLevel"]);
         }
         else
         {
@@ -625,14 +625,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.naic.tac.change", "TAC change", "NaicTotalAdjustedCapitalChange")
             })
             {
-                b.NotApplicable(id, label, naicGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, naicGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
-            b.NotApplicable("sens.naic.ratio", "RBC ratio", naicGroupHead, ExplanationFormat.Ratio, sources: ["NaicRbcRatio"]);
-            b.NotApplicable("sens.naic.ratio.base", "Base-scenario RBC ratio", naicGroupHead, ExplanationFormat.Ratio, sources: ["NaicBaseRbcRatio"]);
+            b.NotApplicable("sens.naic.ratio", "RBC ratio", naicGroupHead, ExplanationFormat.Ratio, cells: ["NaicRbcRatio"]);
+            b.NotApplicable("sens.naic.ratio.base", "Base-scenario RBC ratio", naicGroupHead, ExplanationFormat.Ratio, cells: ["NaicBaseRbcRatio"]);
             // The action level is marked not applicable with the Text format, matching the Text
             // cell of the calculated branch.
-            b.NotApplicable("sens.naic.action", "Action level", naicGroupHead, ExplanationFormat.Text, sources: ["NaicActionLevel"]);
+            b.NotApplicable("sens.naic.action", "Action level", naicGroupHead, ExplanationFormat.Text, cells: ["NaicActionLevel"]);
         }
 
         // ----- Canada LICAT, at the scenario ------------------------------------------------------
@@ -656,38 +656,38 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.licat.status", "LICAT status", row.LicatStatus,
                 "Calculation status of LICAT under the scenario",
-                null, "", sources: ["LicatStatus"]);
+                null, "", cells: ["LicatStatus"]);
 
             string? licatBsb = b.Input("sens.licat.bsb", "Base Solvency Buffer", row.LicatBaseSolvencyBuffer,
                 ExplanationFormat.Amount, "Base Solvency Buffer under the scenario",
-                Regulation.Licat.BaseSolvencyBuffer, sources: ["LicatBaseSolvencyBuffer"]);
+                Regulation.Licat.BaseSolvencyBuffer, cells: ["LicatBaseSolvencyBuffer"]);
 
             string? licatBsbBase = b.Input("sens.licat.bsb.base", "Base-scenario Base Solvency Buffer", row.LicatBaseBaseSolvencyBuffer,
                 ExplanationFormat.Amount, "Base Solvency Buffer of the Base scenario of the same sensitivity run",
-                Regulation.Licat.BaseSolvencyBuffer, sources: ["LicatBaseBaseSolvencyBuffer"]);
+                Regulation.Licat.BaseSolvencyBuffer, cells: ["LicatBaseBaseSolvencyBuffer"]);
 
             Derive(b, "sens.licat.bsb.change", "Base Solvency Buffer change", row.LicatBaseSolvencyBufferChange, "{0}-{1}",
                 [licatBsb, licatBsbBase],
                 "Scenario buffer − Base buffer", "Change in the Base Solvency Buffer against the Base scenario",
-                ExplanationFormat.Amount, sources: ["LicatBaseSolvencyBufferChange"]);
+                ExplanationFormat.Amount, cells: ["LicatBaseSolvencyBufferChange"]);
 
             string? licatCapital = b.Input("sens.licat.capital", "Capital resources (AC + SA + ED)", row.LicatCapitalResources,
                 ExplanationFormat.Amount, "Available Capital + Surplus Allowance + Eligible Deposits under the scenario",
-                Regulation.Licat.TotalRatio, sources: ["LicatCapitalResources"]);
+                Regulation.Licat.TotalRatio, cells: ["LicatCapitalResources"]);
 
             string? licatCapitalBase = b.Input("sens.licat.capital.base", "Base-scenario capital resources", row.LicatBaseCapitalResources,
                 ExplanationFormat.Amount, "Capital resources of the Base scenario of the same sensitivity run",
-                Regulation.Licat.TotalRatio, sources: ["LicatBaseCapitalResources"]);
+                Regulation.Licat.TotalRatio, cells: ["LicatBaseCapitalResources"]);
 
             Derive(b, "sens.licat.capital.change", "Capital resources change", row.LicatCapitalResourcesChange, "{0}-{1}",
                 [licatCapital, licatCapitalBase],
                 "Scenario capital resources − Base capital resources", "Change in capital resources against the Base scenario",
-                ExplanationFormat.Amount, sources: ["LicatCapitalResourcesChange"]);
+                ExplanationFormat.Amount, cells: ["LicatCapitalResourcesChange"]);
 
             Derive(b, "sens.licat.total", "Total Ratio", row.LicatTotalRatio, "{0}/{1}",
                 [licatCapital, licatBsb],
                 "Capital resources ÷ Base Solvency Buffer", "Total Ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.Licat.TotalRatio, sources: ["LicatTotalRatio"],
+                ExplanationFormat.Ratio, Regulation.Licat.TotalRatio, cells: ["LicatTotalRatio"],
                 note: row.LicatTotalRatio is null
                     ? "No ratio: the Base Solvency Buffer is not positive."
                     : "");
@@ -695,7 +695,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.licat.total.base", "Base-scenario Total Ratio", row.LicatBaseTotalRatio, "{0}/{1}",
                 [licatCapitalBase, licatBsbBase],
                 "Base capital resources ÷ Base buffer", "Total Ratio of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.Licat.TotalRatio, sources: ["LicatBaseTotalRatio"],
+                ExplanationFormat.Ratio, Regulation.Licat.TotalRatio, cells: ["LicatBaseTotalRatio"],
                 note: row.LicatBaseTotalRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
@@ -707,31 +707,31 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             {
                 b.Input("sens.licat.core", "Core Ratio", licatCore, ExplanationFormat.Ratio,
                     "(Tier 1 + 70% of the Surplus Allowance and Eligible Deposits) ÷ Base Solvency Buffer under the scenario",
-                    Regulation.Licat.CoreRatio, sources: ["LicatCoreRatio"]);
+                    Regulation.Licat.CoreRatio, cells: ["LicatCoreRatio"]);
             }
             else
             {
                 // This not-applicable cell carries no regulation reference, unlike the LICAT
                 // ratios that are shown.
                 b.NotApplicable("sens.licat.core", "Core Ratio", "No ratio: the Base Solvency Buffer is not positive.",
-                    ExplanationFormat.Ratio, sources: ["LicatCoreRatio"]);
+                    ExplanationFormat.Ratio, cells: ["LicatCoreRatio"]);
             }
 
             if (row.LicatBaseCoreRatio is double licatBaseCore)
             {
                 b.Input("sens.licat.core.base", "Base-scenario Core Ratio", licatBaseCore, ExplanationFormat.Ratio,
                     "Core Ratio of the Base scenario of the same sensitivity run", Regulation.Licat.CoreRatio,
-                    sources: ["LicatBaseCoreRatio"]);
+                    cells: ["LicatBaseCoreRatio"]);
             }
             else
             {
                 b.NotApplicable("sens.licat.core.base", "Base-scenario Core Ratio", "No ratio in the Base scenario.",
-                    ExplanationFormat.Ratio, sources: ["LicatBaseCoreRatio"]);
+                    ExplanationFormat.Ratio, cells: ["LicatBaseCoreRatio"]);
             }
         }
         else
         {
-            b.NotApplicable("sens.licat.status", "LICAT status", licatGroupHead, ExplanationFormat.Text, sources: ["LicatStatus"]);
+            b.NotApplicable("sens.licat.status", "LICAT status", licatGroupHead, ExplanationFormat.Text, cells: ["LicatStatus"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.licat.bsb", "Base Solvency Buffer", "LicatBaseSolvencyBuffer"),
@@ -742,7 +742,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.licat.capital.change", "Capital resources change", "LicatCapitalResourcesChange")
             })
             {
-                b.NotApplicable(id, label, licatGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, licatGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
             // The ratios are listed apart from the amounts only to give them the Ratio format.
@@ -754,7 +754,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.licat.core.base", "Base-scenario Core Ratio", "LicatBaseCoreRatio")
             })
             {
-                b.NotApplicable(id, label, licatGroupHead, ExplanationFormat.Ratio, sources: [source]);
+                b.NotApplicable(id, label, licatGroupHead, ExplanationFormat.Ratio, cells: [source]);
             }
         }
 
@@ -778,38 +778,38 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.mct.status", "MCT status", row.MctStatus,
                 "Calculation status of the MCT under the scenario",
-                null, "", sources: ["MctStatus"]);
+                null, "", cells: ["MctStatus"]);
 
             string? mctMcr = b.Input("sens.mct.mcr", "Minimum capital required", row.MctMinimumCapitalRequired,
                 ExplanationFormat.Amount, "Minimum capital required under the scenario",
-                Regulation.Mct.MinimumCapitalRequired, sources: ["MctMinimumCapitalRequired"]);
+                Regulation.Mct.MinimumCapitalRequired, cells: ["MctMinimumCapitalRequired"]);
 
             string? mctMcrBase = b.Input("sens.mct.mcr.base", "Base-scenario minimum capital required", row.MctBaseMinimumCapitalRequired,
                 ExplanationFormat.Amount, "Minimum capital required of the Base scenario of the same sensitivity run",
-                Regulation.Mct.MinimumCapitalRequired, sources: ["MctBaseMinimumCapitalRequired"]);
+                Regulation.Mct.MinimumCapitalRequired, cells: ["MctBaseMinimumCapitalRequired"]);
 
             Derive(b, "sens.mct.mcr.change", "Minimum capital required change", row.MctMinimumCapitalRequiredChange, "{0}-{1}",
                 [mctMcr, mctMcrBase],
                 "Scenario MCR − Base MCR", "Change in the minimum capital required against the Base scenario",
-                ExplanationFormat.Amount, sources: ["MctMinimumCapitalRequiredChange"]);
+                ExplanationFormat.Amount, cells: ["MctMinimumCapitalRequiredChange"]);
 
             string? mctCapital = b.Input("sens.mct.capital", "Capital available", row.MctCapitalAvailable,
                 ExplanationFormat.Amount, "Capital available under the scenario",
-                Regulation.Mct.CapitalAvailable, sources: ["MctCapitalAvailable"]);
+                Regulation.Mct.CapitalAvailable, cells: ["MctCapitalAvailable"]);
 
             string? mctCapitalBase = b.Input("sens.mct.capital.base", "Base-scenario capital available", row.MctBaseCapitalAvailable,
                 ExplanationFormat.Amount, "Capital available of the Base scenario of the same sensitivity run",
-                Regulation.Mct.CapitalAvailable, sources: ["MctBaseCapitalAvailable"]);
+                Regulation.Mct.CapitalAvailable, cells: ["MctBaseCapitalAvailable"]);
 
             Derive(b, "sens.mct.capital.change", "Capital available change", row.MctCapitalAvailableChange, "{0}-{1}",
                 [mctCapital, mctCapitalBase],
                 "Scenario capital available − Base capital available", "Change in capital available against the Base scenario",
-                ExplanationFormat.Amount, sources: ["MctCapitalAvailableChange"]);
+                ExplanationFormat.Amount, cells: ["MctCapitalAvailableChange"]);
 
             Derive(b, "sens.mct.ratio", "MCT ratio", row.MctRatio, "{0}/{1}",
                 [mctCapital, mctMcr],
                 "Capital available ÷ minimum capital required", "MCT ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.Mct.Ratio, sources: ["MctRatio"],
+                ExplanationFormat.Ratio, Regulation.Mct.Ratio, cells: ["MctRatio"],
                 note: row.MctRatio is null
                     ? "No ratio: the minimum capital required is not positive."
                     : "");
@@ -817,14 +817,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.mct.ratio.base", "Base-scenario MCT ratio", row.MctBaseRatio, "{0}/{1}",
                 [mctCapitalBase, mctMcrBase],
                 "Base capital available ÷ Base MCR", "MCT ratio of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.Mct.Ratio, sources: ["MctBaseRatio"],
+                ExplanationFormat.Ratio, Regulation.Mct.Ratio, cells: ["MctBaseRatio"],
                 note: row.MctBaseRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
         }
         else
         {
-            b.NotApplicable("sens.mct.status", "MCT status", mctGroupHead, ExplanationFormat.Text, sources: ["MctStatus"]);
+            b.NotApplicable("sens.mct.status", "MCT status", mctGroupHead, ExplanationFormat.Text, cells: ["MctStatus"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.mct.mcr", "Minimum capital required", "MctMinimumCapitalRequired"),
@@ -835,11 +835,11 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.mct.capital.change", "Capital available change", "MctCapitalAvailableChange")
             })
             {
-                b.NotApplicable(id, label, mctGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, mctGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
-            b.NotApplicable("sens.mct.ratio", "MCT ratio", mctGroupHead, ExplanationFormat.Ratio, sources: ["MctRatio"]);
-            b.NotApplicable("sens.mct.ratio.base", "Base-scenario MCT ratio", mctGroupHead, ExplanationFormat.Ratio, sources: ["MctBaseRatio"]);
+            b.NotApplicable("sens.mct.ratio", "MCT ratio", mctGroupHead, ExplanationFormat.Ratio, cells: ["MctRatio"]);
+            b.NotApplicable("sens.mct.ratio.base", "Base-scenario MCT ratio", mctGroupHead, ExplanationFormat.Ratio, cells: ["MctBaseRatio"]);
         }
 
         // ----- China C-ROSS, at the scenario ------------------------------------------------------
@@ -862,49 +862,49 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.cross.status", "C-ROSS status", row.CrossStatus,
                 "Calculation status of C-ROSS under the scenario",
-                null, "", sources: ["CrossStatus"]);
+                null, "", cells: ["CrossStatus"]);
 
             string? crossMc = b.Input("sens.cross.mc", "Minimum capital", row.CrossMinimumCapital,
                 ExplanationFormat.Amount, "Minimum capital under the scenario",
-                Regulation.Cross.MinimumCapital, sources: ["CrossMinimumCapital"]);
+                Regulation.Cross.MinimumCapital, cells: ["CrossMinimumCapital"]);
 
             string? crossMcBase = b.Input("sens.cross.mc.base", "Base-scenario minimum capital", row.CrossBaseMinimumCapital,
                 ExplanationFormat.Amount, "Minimum capital of the Base scenario of the same sensitivity run",
-                Regulation.Cross.MinimumCapital, sources: ["CrossBaseMinimumCapital"]);
+                Regulation.Cross.MinimumCapital, cells: ["CrossBaseMinimumCapital"]);
 
             Derive(b, "sens.cross.mc.change", "Minimum capital change", row.CrossMinimumCapitalChange, "{0}-{1}",
                 [crossMc, crossMcBase],
                 "Scenario minimum capital − Base minimum capital", "Change in the minimum capital against the Base scenario",
-                ExplanationFormat.Amount, sources: ["CrossMinimumCapitalChange"]);
+                ExplanationFormat.Amount, cells: ["CrossMinimumCapitalChange"]);
 
             string? crossCapital = b.Input("sens.cross.capital", "Actual capital", row.CrossActualCapital,
                 ExplanationFormat.Amount, "Actual capital under the scenario",
-                Regulation.Cross.ActualCapital, sources: ["CrossActualCapital"]);
+                Regulation.Cross.ActualCapital, cells: ["CrossActualCapital"]);
 
             string? crossCapitalBase = b.Input("sens.cross.capital.base", "Base-scenario actual capital", row.CrossBaseActualCapital,
                 ExplanationFormat.Amount, "Actual capital of the Base scenario of the same sensitivity run",
-                Regulation.Cross.ActualCapital, sources: ["CrossBaseActualCapital"]);
+                Regulation.Cross.ActualCapital, cells: ["CrossBaseActualCapital"]);
 
             Derive(b, "sens.cross.capital.change", "Actual capital change", row.CrossActualCapitalChange, "{0}-{1}",
                 [crossCapital, crossCapitalBase],
                 "Scenario actual capital − Base actual capital", "Change in actual capital against the Base scenario",
-                ExplanationFormat.Amount, sources: ["CrossActualCapitalChange"]);
+                ExplanationFormat.Amount, cells: ["CrossActualCapitalChange"]);
 
             // Core capital has no change cell, and it uses the ActualCapital regulation reference.
             string? crossCore = b.Input("sens.cross.core.capital", "Core capital", row.CrossCoreCapital,
                 ExplanationFormat.Amount, "Core capital under the scenario",
-                Regulation.Cross.ActualCapital, sources: ["CrossCoreCapital"]);
+                Regulation.Cross.ActualCapital, cells: ["CrossCoreCapital"]);
 
             string? crossCoreBase = b.Input("sens.cross.core.capital.base", "Base-scenario core capital", row.CrossBaseCoreCapital,
                 ExplanationFormat.Amount, "Core capital of the Base scenario of the same sensitivity run",
-                Regulation.Cross.ActualCapital, sources: ["CrossBaseCoreCapital"]);
+                Regulation.Cross.ActualCapital, cells: ["CrossBaseCoreCapital"]);
 
             // The core ratio divides core capital by minimum capital; for example 80 / 50 gives
             // 1.6.
             Derive(b, "sens.cross.core", "Core solvency ratio", row.CrossCoreRatio, "{0}/{1}",
                 [crossCore, crossMc],
                 "Core capital ÷ minimum capital", "Core solvency ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.Cross.Ratios, sources: ["CrossCoreRatio"],
+                ExplanationFormat.Ratio, Regulation.Cross.Ratios, cells: ["CrossCoreRatio"],
                 note: row.CrossCoreRatio is null
                     ? "No ratio: the minimum capital is not positive."
                     : "");
@@ -912,7 +912,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.cross.core.base", "Base-scenario core solvency ratio", row.CrossBaseCoreRatio, "{0}/{1}",
                 [crossCoreBase, crossMcBase],
                 "Base core capital ÷ Base minimum capital", "Core solvency ratio of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.Cross.Ratios, sources: ["CrossBaseCoreRatio"],
+                ExplanationFormat.Ratio, Regulation.Cross.Ratios, cells: ["CrossBaseCoreRatio"],
                 note: row.CrossBaseCoreRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
@@ -920,7 +920,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.cross.comp", "Comprehensive solvency ratio", row.CrossComprehensiveRatio, "{0}/{1}",
                 [crossCapital, crossMc],
                 "Actual capital ÷ minimum capital", "Comprehensive solvency ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.Cross.Ratios, sources: ["CrossComprehensiveRatio"],
+                ExplanationFormat.Ratio, Regulation.Cross.Ratios, cells: ["CrossComprehensiveRatio"],
                 note: row.CrossComprehensiveRatio is null
                     ? "No ratio: the minimum capital is not positive."
                     : "");
@@ -928,14 +928,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.cross.comp.base", "Base-scenario comprehensive solvency ratio", row.CrossBaseComprehensiveRatio,
                 "{0}/{1}", [crossCapitalBase, crossMcBase],
                 "Base actual capital ÷ Base minimum capital", "Comprehensive solvency ratio of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.Cross.Ratios, sources: ["CrossBaseComprehensiveRatio"],
+                ExplanationFormat.Ratio, Regulation.Cross.Ratios, cells: ["CrossBaseComprehensiveRatio"],
                 note: row.CrossBaseComprehensiveRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
         }
         else
         {
-            b.NotApplicable("sens.cross.status", "C-ROSS status", crossGroupHead, ExplanationFormat.Text, sources: ["CrossStatus"]);
+            b.NotApplicable("sens.cross.status", "C-ROSS status", crossGroupHead, ExplanationFormat.Text, cells: ["CrossStatus"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.cross.mc", "Minimum capital", "CrossMinimumCapital"),
@@ -948,7 +948,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.cross.core.capital.base", "Base-scenario core capital", "CrossBaseCoreCapital")
             })
             {
-                b.NotApplicable(id, label, crossGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, crossGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
             foreach (var (id, label, source) in new[]
@@ -959,7 +959,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.cross.comp.base", "Base-scenario comprehensive solvency ratio", "CrossBaseComprehensiveRatio")
             })
             {
-                b.NotApplicable(id, label, crossGroupHead, ExplanationFormat.Ratio, sources: [source]);
+                b.NotApplicable(id, label, crossGroupHead, ExplanationFormat.Ratio, cells: [source]);
             }
         }
 
@@ -983,47 +983,47 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.lagic.status", "LAGIC status", row.LagicStatus,
                 "Calculation status of LAGIC under the scenario",
-                null, "", sources: ["LagicStatus"]);
+                null, "", cells: ["LagicStatus"]);
 
             string? lagicPca = b.Input("sens.lagic.pca", "Prescribed capital amount (PCA)", row.LagicPca,
                 ExplanationFormat.Amount, "PCA under the scenario",
-                Regulation.Lagic.Pca, sources: ["LagicPca"]);
+                Regulation.Lagic.Pca, cells: ["LagicPca"]);
 
             string? lagicPcaBase = b.Input("sens.lagic.pca.base", "Base-scenario PCA", row.LagicBasePca,
                 ExplanationFormat.Amount, "PCA of the Base scenario of the same sensitivity run",
-                Regulation.Lagic.Pca, sources: ["LagicBasePca"]);
+                Regulation.Lagic.Pca, cells: ["LagicBasePca"]);
 
             Derive(b, "sens.lagic.pca.change", "PCA change", row.LagicPcaChange, "{0}-{1}",
                 [lagicPca, lagicPcaBase],
                 "Scenario PCA − Base PCA", "Change in the PCA against the Base scenario",
-                ExplanationFormat.Amount, sources: ["LagicPcaChange"]);
+                ExplanationFormat.Amount, cells: ["LagicPcaChange"]);
 
             string? lagicCapital = b.Input("sens.lagic.capital", "Capital base", row.LagicCapitalBase,
                 ExplanationFormat.Amount, "Capital base (CET1 + AT1 + Tier 2) under the scenario",
-                Regulation.Lagic.CapitalBase, sources: ["LagicCapitalBase"]);
+                Regulation.Lagic.CapitalBase, cells: ["LagicCapitalBase"]);
 
             string? lagicCapitalBase = b.Input("sens.lagic.capital.base", "Base-scenario capital base", row.LagicBaseCapitalBase,
                 ExplanationFormat.Amount, "Capital base of the Base scenario of the same sensitivity run",
-                Regulation.Lagic.CapitalBase, sources: ["LagicBaseCapitalBase"]);
+                Regulation.Lagic.CapitalBase, cells: ["LagicBaseCapitalBase"]);
 
             Derive(b, "sens.lagic.capital.change", "Capital base change", row.LagicCapitalBaseChange, "{0}-{1}",
                 [lagicCapital, lagicCapitalBase],
                 "Scenario capital base − Base capital base", "Change in the capital base against the Base scenario",
-                ExplanationFormat.Amount, sources: ["LagicCapitalBaseChange"]);
+                ExplanationFormat.Amount, cells: ["LagicCapitalBaseChange"]);
 
             // CET1 has no change cell; it feeds only the CET1 coverage.
             string? lagicCet1 = b.Input("sens.lagic.cet1", "Common Equity Tier 1", row.LagicCet1,
                 ExplanationFormat.Amount, "Common Equity Tier 1 under the scenario",
-                Regulation.Lagic.CapitalBase, sources: ["LagicCet1"]);
+                Regulation.Lagic.CapitalBase, cells: ["LagicCet1"]);
 
             string? lagicCet1Base = b.Input("sens.lagic.cet1.base", "Base-scenario Common Equity Tier 1", row.LagicBaseCet1,
                 ExplanationFormat.Amount, "Common Equity Tier 1 of the Base scenario of the same sensitivity run",
-                Regulation.Lagic.CapitalBase, sources: ["LagicBaseCet1"]);
+                Regulation.Lagic.CapitalBase, cells: ["LagicBaseCet1"]);
 
             Derive(b, "sens.lagic.coverage", "PCA coverage", row.LagicCoverage, "{0}/{1}",
                 [lagicCapital, lagicPca],
                 "Capital base ÷ PCA", "PCA coverage under the scenario",
-                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, sources: ["LagicCoverage"],
+                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, cells: ["LagicCoverage"],
                 note: row.LagicCoverage is null
                     ? "No ratio: the PCA is not positive."
                     : "");
@@ -1031,7 +1031,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.lagic.coverage.base", "Base-scenario PCA coverage", row.LagicBaseCoverage, "{0}/{1}",
                 [lagicCapitalBase, lagicPcaBase],
                 "Base capital base ÷ Base PCA", "PCA coverage of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, sources: ["LagicBaseCoverage"],
+                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, cells: ["LagicBaseCoverage"],
                 note: row.LagicBaseCoverage is null
                     ? "No ratio in the Base scenario."
                     : "");
@@ -1039,7 +1039,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.lagic.cet1.coverage", "CET1 coverage", row.LagicCet1Coverage, "{0}/{1}",
                 [lagicCet1, lagicPca],
                 "Common Equity Tier 1 ÷ PCA", "CET1 coverage under the scenario",
-                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, sources: ["LagicCet1Coverage"],
+                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, cells: ["LagicCet1Coverage"],
                 note: row.LagicCet1Coverage is null
                     ? "No ratio: the PCA is not positive."
                     : "");
@@ -1047,14 +1047,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.lagic.cet1.coverage.base", "Base-scenario CET1 coverage", row.LagicBaseCet1Coverage, "{0}/{1}",
                 [lagicCet1Base, lagicPcaBase],
                 "Base CET1 ÷ Base PCA", "CET1 coverage of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, sources: ["LagicBaseCet1Coverage"],
+                ExplanationFormat.Ratio, Regulation.Lagic.Coverage, cells: ["LagicBaseCet1Coverage"],
                 note: row.LagicBaseCet1Coverage is null
                     ? "No ratio in the Base scenario."
                     : "");
         }
         else
         {
-            b.NotApplicable("sens.lagic.status", "LAGIC status", lagicGroupHead, ExplanationFormat.Text, sources: ["LagicStatus"]);
+            b.NotApplicable("sens.lagic.status", "LAGIC status", lagicGroupHead, ExplanationFormat.Text, cells: ["LagicStatus"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.lagic.pca", "Prescribed capital amount (PCA)", "LagicPca"),
@@ -1067,7 +1067,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.lagic.cet1.base", "Base-scenario Common Equity Tier 1", "LagicBaseCet1")
             })
             {
-                b.NotApplicable(id, label, lagicGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, lagicGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
             foreach (var (id, label, source) in new[]
@@ -1078,7 +1078,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.lagic.cet1.coverage.base", "Base-scenario CET1 coverage", "LagicBaseCet1Coverage")
             })
             {
-                b.NotApplicable(id, label, lagicGroupHead, ExplanationFormat.Ratio, sources: [source]);
+                b.NotApplicable(id, label, lagicGroupHead, ExplanationFormat.Ratio, cells: [source]);
             }
         }
 
@@ -1101,52 +1101,52 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.hkrbc.status", "HK RBC status", row.HkRbcStatus,
                 "Calculation status of HK RBC under the scenario",
-                null, "", sources: ["HkRbcStatus"]);
+                null, "", cells: ["HkRbcStatus"]);
 
             string? hkPca = b.Input("sens.hkrbc.pca", "Prescribed capital amount (PCA)", row.HkRbcPca,
                 ExplanationFormat.Amount, "PCA under the scenario",
-                Regulation.HkRbc.Pca, sources: ["HkRbcPca"]);
+                Regulation.HkRbc.Pca, cells: ["HkRbcPca"]);
 
             string? hkPcaBase = b.Input("sens.hkrbc.pca.base", "Base-scenario PCA", row.HkRbcBasePca,
                 ExplanationFormat.Amount, "PCA of the Base scenario of the same sensitivity run",
-                Regulation.HkRbc.Pca, sources: ["HkRbcBasePca"]);
+                Regulation.HkRbc.Pca, cells: ["HkRbcBasePca"]);
 
             Derive(b, "sens.hkrbc.pca.change", "PCA change", row.HkRbcPcaChange, "{0}-{1}",
                 [hkPca, hkPcaBase],
                 "Scenario PCA − Base PCA", "Change in the PCA against the Base scenario",
-                ExplanationFormat.Amount, sources: ["HkRbcPcaChange"]);
+                ExplanationFormat.Amount, cells: ["HkRbcPcaChange"]);
 
             string? hkCapital = b.Input("sens.hkrbc.capital", "Capital base", row.HkRbcCapitalBase,
                 ExplanationFormat.Amount, "Capital base (Unlimited Tier 1 + Limited Tier 1 + Tier 2) under the scenario",
-                Regulation.HkRbc.CapitalBase, sources: ["HkRbcCapitalBase"]);
+                Regulation.HkRbc.CapitalBase, cells: ["HkRbcCapitalBase"]);
 
             string? hkCapitalBase = b.Input("sens.hkrbc.capital.base", "Base-scenario capital base", row.HkRbcBaseCapitalBase,
                 ExplanationFormat.Amount, "Capital base of the Base scenario of the same sensitivity run",
-                Regulation.HkRbc.CapitalBase, sources: ["HkRbcBaseCapitalBase"]);
+                Regulation.HkRbc.CapitalBase, cells: ["HkRbcBaseCapitalBase"]);
 
             Derive(b, "sens.hkrbc.capital.change", "Capital base change", row.HkRbcCapitalBaseChange, "{0}-{1}",
                 [hkCapital, hkCapitalBase],
                 "Scenario capital base − Base capital base", "Change in the capital base against the Base scenario",
-                ExplanationFormat.Amount, sources: ["HkRbcCapitalBaseChange"]);
+                ExplanationFormat.Amount, cells: ["HkRbcCapitalBaseChange"]);
 
             // The "0.5*{0}" formula documents the MCA as half the PCA; the value itself comes from
             // the row. For example a PCA of 200 gives an MCA of 100.
             Derive(b, "sens.hkrbc.mca", "Minimum capital amount (MCA)", row.HkRbcMca, "0.5*{0}",
                 [hkPca],
                 "50% of the PCA (r.5(3))", "MCA under the scenario: 50% of the PCA before any transitional reduction (r.88)",
-                ExplanationFormat.Amount, Regulation.HkRbc.Mca, sources: ["HkRbcMca"]);
+                ExplanationFormat.Amount, Regulation.HkRbc.Mca, cells: ["HkRbcMca"]);
 
             // Only the Base MCA carries a note when it is null; the scenario MCA carries none.
             Derive(b, "sens.hkrbc.mca.base", "Base-scenario MCA", row.HkRbcBaseMca, "0.5*{0}",
                 [hkPcaBase],
                 "50% of the Base PCA (r.5(3))", "MCA of the Base scenario: 50% of the PCA before any transitional reduction (r.88)",
-                ExplanationFormat.Amount, Regulation.HkRbc.Mca, sources: ["HkRbcBaseMca"],
+                ExplanationFormat.Amount, Regulation.HkRbc.Mca, cells: ["HkRbcBaseMca"],
                 note: row.HkRbcBaseMca is null ? "No Base-scenario result." : "");
 
             Derive(b, "sens.hkrbc.ratio", "Solvency ratio", row.HkRbcSolvencyRatio, "{0}/{1}",
                 [hkCapital, hkPca],
                 "Capital base ÷ PCA", "Solvency ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.HkRbc.Ratio, sources: ["HkRbcSolvencyRatio"],
+                ExplanationFormat.Ratio, Regulation.HkRbc.Ratio, cells: ["HkRbcSolvencyRatio"],
                 note: row.HkRbcSolvencyRatio is null
                     ? "No ratio: the PCA is not positive."
                     : "");
@@ -1154,14 +1154,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.hkrbc.ratio.base", "Base-scenario solvency ratio", row.HkRbcBaseSolvencyRatio, "{0}/{1}",
                 [hkCapitalBase, hkPcaBase],
                 "Base capital base ÷ Base PCA", "Solvency ratio of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.HkRbc.Ratio, sources: ["HkRbcBaseSolvencyRatio"],
+                ExplanationFormat.Ratio, Regulation.HkRbc.Ratio, cells: ["HkRbcBaseSolvencyRatio"],
                 note: row.HkRbcBaseSolvencyRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
         }
         else
         {
-            b.NotApplicable("sens.hkrbc.status", "HK RBC status", hkRbcGroupHead, ExplanationFormat.Text, sources: ["HkRbcStatus"]);
+            b.NotApplicable("sens.hkrbc.status", "HK RBC status", hkRbcGroupHead, ExplanationFormat.Text, cells: ["HkRbcStatus"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.hkrbc.pca", "Prescribed capital amount (PCA)", "HkRbcPca"),
@@ -1174,7 +1174,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.hkrbc.mca.base", "Base-scenario MCA", "HkRbcBaseMca")
             })
             {
-                b.NotApplicable(id, label, hkRbcGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, hkRbcGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
             foreach (var (id, label, source) in new[]
@@ -1183,7 +1183,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.hkrbc.ratio.base", "Base-scenario solvency ratio", "HkRbcBaseSolvencyRatio")
             })
             {
-                b.NotApplicable(id, label, hkRbcGroupHead, ExplanationFormat.Ratio, sources: [source]);
+                b.NotApplicable(id, label, hkRbcGroupHead, ExplanationFormat.Ratio, cells: [source]);
             }
         }
 
@@ -1206,33 +1206,33 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.sgrbc.status", "SG RBC 2 status", row.SgRbcStatus,
                 "Calculation status of SG RBC 2 under the scenario",
-                null, "", sources: ["SgRbcStatus"]);
+                null, "", cells: ["SgRbcStatus"]);
 
             string? sgTrr = b.Input("sens.sgrbc.trr", "Total risk requirement (TRR)", row.SgRbcTrr,
                 ExplanationFormat.Amount, "TRR (the prescribed capital requirement) under the scenario",
-                Regulation.SgRbc.Trr, sources: ["SgRbcTrr"]);
+                Regulation.SgRbc.Trr, cells: ["SgRbcTrr"]);
 
             string? sgTrrBase = b.Input("sens.sgrbc.trr.base", "Base-scenario TRR", row.SgRbcBaseTrr,
                 ExplanationFormat.Amount, "TRR of the Base scenario of the same sensitivity run",
-                Regulation.SgRbc.Trr, sources: ["SgRbcBaseTrr"]);
+                Regulation.SgRbc.Trr, cells: ["SgRbcBaseTrr"]);
 
             Derive(b, "sens.sgrbc.trr.change", "TRR change", row.SgRbcTrrChange, "{0}-{1}",
                 [sgTrr, sgTrrBase],
                 "Scenario TRR − Base TRR", "Change in the TRR against the Base scenario",
-                ExplanationFormat.Amount, sources: ["SgRbcTrrChange"]);
+                ExplanationFormat.Amount, cells: ["SgRbcTrrChange"]);
 
             string? sgFr = b.Input("sens.sgrbc.fr", "Financial resources", row.SgRbcFinancialResources,
                 ExplanationFormat.Amount, "Financial resources (Tier 1 + Tier 2 + regulatory adjustment) under the scenario",
-                Regulation.SgRbc.FinancialResources, sources: ["SgRbcFinancialResources"]);
+                Regulation.SgRbc.FinancialResources, cells: ["SgRbcFinancialResources"]);
 
             string? sgFrBase = b.Input("sens.sgrbc.fr.base", "Base-scenario financial resources", row.SgRbcBaseFinancialResources,
                 ExplanationFormat.Amount, "Financial resources of the Base scenario of the same sensitivity run",
-                Regulation.SgRbc.FinancialResources, sources: ["SgRbcBaseFinancialResources"]);
+                Regulation.SgRbc.FinancialResources, cells: ["SgRbcBaseFinancialResources"]);
 
             Derive(b, "sens.sgrbc.fr.change", "Financial resources change", row.SgRbcFinancialResourcesChange, "{0}-{1}",
                 [sgFr, sgFrBase],
                 "Scenario financial resources − Base financial resources", "Change in the financial resources against the Base scenario",
-                ExplanationFormat.Amount, sources: ["SgRbcFinancialResourcesChange"]);
+                ExplanationFormat.Amount, cells: ["SgRbcFinancialResourcesChange"]);
 
             // The formula and the short text show a fixed 50% of the TRR, while the description
             // allows a share set on the SGRBC tab; the row value is the one displayed either way.
@@ -1240,18 +1240,18 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.sgrbc.mcr", "Minimum capital requirement (MCR)", row.SgRbcMcr, "0.5*{0}",
                 [sgTrr],
                 "50% of the TRR (2.2.1(b))", "MCR under the scenario: 50% of the PCR (or the share set on the SGRBC tab)",
-                ExplanationFormat.Amount, Regulation.SgRbc.Mcr, sources: ["SgRbcMcr"]);
+                ExplanationFormat.Amount, Regulation.SgRbc.Mcr, cells: ["SgRbcMcr"]);
 
             Derive(b, "sens.sgrbc.mcr.base", "Base-scenario MCR", row.SgRbcBaseMcr, "0.5*{0}",
                 [sgTrrBase],
                 "50% of the Base TRR (2.2.1(b))", "MCR of the Base scenario: 50% of the PCR (or the share set on the SGRBC tab)",
-                ExplanationFormat.Amount, Regulation.SgRbc.Mcr, sources: ["SgRbcBaseMcr"],
+                ExplanationFormat.Amount, Regulation.SgRbc.Mcr, cells: ["SgRbcBaseMcr"],
                 note: row.SgRbcBaseMcr is null ? "No Base-scenario result." : "");
 
             Derive(b, "sens.sgrbc.car", "Capital adequacy ratio (CAR)", row.SgRbcCar, "{0}/{1}",
                 [sgFr, sgTrr],
                 "Financial resources ÷ TRR", "Capital adequacy ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.SgRbc.Car, sources: ["SgRbcCar"],
+                ExplanationFormat.Ratio, Regulation.SgRbc.Car, cells: ["SgRbcCar"],
                 note: row.SgRbcCar is null
                     ? "No ratio: the TRR is not positive."
                     : "");
@@ -1259,14 +1259,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.sgrbc.car.base", "Base-scenario CAR", row.SgRbcBaseCar, "{0}/{1}",
                 [sgFrBase, sgTrrBase],
                 "Base financial resources ÷ Base TRR", "Capital adequacy ratio of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.SgRbc.Car, sources: ["SgRbcBaseCar"],
+                ExplanationFormat.Ratio, Regulation.SgRbc.Car, cells: ["SgRbcBaseCar"],
                 note: row.SgRbcBaseCar is null
                     ? "No ratio in the Base scenario."
                     : "");
         }
         else
         {
-            b.NotApplicable("sens.sgrbc.status", "SG RBC 2 status", sgRbcGroupHead, ExplanationFormat.Text, sources: ["SgRbcStatus"]);
+            b.NotApplicable("sens.sgrbc.status", "SG RBC 2 status", sgRbcGroupHead, ExplanationFormat.Text, cells: ["SgRbcStatus"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.sgrbc.trr", "Total risk requirement (TRR)", "SgRbcTrr"),
@@ -1279,7 +1279,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sgrbc.mcr.base", "Base-scenario MCR", "SgRbcBaseMcr")
             })
             {
-                b.NotApplicable(id, label, sgRbcGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, sgRbcGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
             foreach (var (id, label, source) in new[]
@@ -1288,7 +1288,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sgrbc.car.base", "Base-scenario CAR", "SgRbcBaseCar")
             })
             {
-                b.NotApplicable(id, label, sgRbcGroupHead, ExplanationFormat.Ratio, sources: [source]);
+                b.NotApplicable(id, label, sgRbcGroupHead, ExplanationFormat.Ratio, cells: [source]);
             }
         }
 
@@ -1313,43 +1313,43 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.sst.status", "SST status", row.SstStatus,
                 "Calculation status of the SST under the scenario",
-                null, "", sources: ["SstStatus"]);
+                null, "", cells: ["SstStatus"]);
 
             // SstSimulations is an int? and must be widened to double? for Input; the pattern maps
             // a missing count to null.
             b.Input("sens.sst.sims", "Simulations", row.SstSimulations is int sims ? sims : (double?)null,
-                ExplanationFormat.Count, "SST tab, ScenarioSimulations", sources: ["SstSimulations"]);
+                ExplanationFormat.Count, "SST tab, ScenarioSimulations", cells: ["SstSimulations"]);
 
             string? sstTc = b.Input("sens.sst.tc", "Target capital", row.SstTargetCapital,
                 ExplanationFormat.Amount, "Simulated ES at 1% of ΔRTK under the scenario",
-                Regulation.Sst.TargetCapital, sources: ["SstTargetCapital"]);
+                Regulation.Sst.TargetCapital, cells: ["SstTargetCapital"]);
 
             string? sstTcBase = b.Input("sens.sst.tc.base", "Base-scenario target capital", row.SstBaseTargetCapital,
                 ExplanationFormat.Amount, "Target capital of the Base scenario of the same sensitivity run",
-                Regulation.Sst.TargetCapital, sources: ["SstBaseTargetCapital"]);
+                Regulation.Sst.TargetCapital, cells: ["SstBaseTargetCapital"]);
 
             Derive(b, "sens.sst.tc.change", "Target capital change", row.SstTargetCapitalChange, "{0}-{1}",
                 [sstTc, sstTcBase],
                 "Scenario − Base target capital", "Change in the target capital against the Base scenario",
-                ExplanationFormat.Amount, sources: ["SstTargetCapitalChange"]);
+                ExplanationFormat.Amount, cells: ["SstTargetCapitalChange"]);
 
             string? sstRtk = b.Input("sens.sst.rtk", "Risk-bearing capital", row.SstRtk,
                 ExplanationFormat.Amount, "RTK under the scenario",
-                Regulation.Sst.Rtk, sources: ["SstRtk"]);
+                Regulation.Sst.Rtk, cells: ["SstRtk"]);
 
             string? sstRtkBase = b.Input("sens.sst.rtk.base", "Base-scenario risk-bearing capital", row.SstBaseRtk,
                 ExplanationFormat.Amount, "RTK of the Base scenario of the same sensitivity run",
-                Regulation.Sst.Rtk, sources: ["SstBaseRtk"]);
+                Regulation.Sst.Rtk, cells: ["SstBaseRtk"]);
 
             Derive(b, "sens.sst.rtk.change", "RTK change", row.SstRtkChange, "{0}-{1}",
                 [sstRtk, sstRtkBase],
                 "Scenario − Base RTK", "Change in the RTK against the Base scenario",
-                ExplanationFormat.Amount, sources: ["SstRtkChange"]);
+                ExplanationFormat.Amount, cells: ["SstRtkChange"]);
 
             Derive(b, "sens.sst.ratio", "SST ratio", row.SstRatio, "{0}/{1}",
                 [sstRtk, sstTc],
                 "RTK ÷ target capital", "SST ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.Sst.Ratio, sources: ["SstRatio"],
+                ExplanationFormat.Ratio, Regulation.Sst.Ratio, cells: ["SstRatio"],
                 note: row.SstRatio is null
                     ? "No ratio: the target capital is not positive."
                     : "");
@@ -1357,17 +1357,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.sst.ratio.base", "Base-scenario SST ratio", row.SstBaseRatio, "{0}/{1}",
                 [sstRtkBase, sstTcBase],
                 "Base RTK ÷ Base target capital", "SST ratio of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.Sst.Ratio, sources: ["SstBaseRatio"],
+                ExplanationFormat.Ratio, Regulation.Sst.Ratio, cells: ["SstBaseRatio"],
                 note: row.SstBaseRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
         }
         else
         {
-            b.NotApplicable("sens.sst.status", "SST status", sstGroupHead, ExplanationFormat.Text, sources: ["SstStatus"]);
+            b.NotApplicable("sens.sst.status", "SST status", sstGroupHead, ExplanationFormat.Text, cells: ["SstStatus"]);
             // The simulation count is marked not applicable with the Count format, matching the
             // calculated branch.
-            b.NotApplicable("sens.sst.sims", "Simulations", sstGroupHead, ExplanationFormat.Count, sources: ["SstSimulations"]);
+            b.NotApplicable("sens.sst.sims", "Simulations", sstGroupHead, ExplanationFormat.Count, cells: ["SstSimulations"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.sst.tc", "Target capital", "SstTargetCapital"),
@@ -1378,7 +1378,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sst.rtk.change", "RTK change", "SstRtkChange")
             })
             {
-                b.NotApplicable(id, label, sstGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, sstGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
             foreach (var (id, label, source) in new[]
@@ -1387,7 +1387,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sst.ratio.base", "Base-scenario SST ratio", "SstBaseRatio")
             })
             {
-                b.NotApplicable(id, label, sstGroupHead, ExplanationFormat.Ratio, sources: [source]);
+                b.NotApplicable(id, label, sstGroupHead, ExplanationFormat.Ratio, cells: [source]);
             }
         }
 
@@ -1411,56 +1411,56 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.sam.status", "SAM status", row.SamStatus,
                 "Calculation status of SAM under the scenario",
-                null, "", sources: ["SamStatus"]);
+                null, "", cells: ["SamStatus"]);
 
             string? samScr = b.Input("sens.sam.scr", "Solvency capital requirement (SCR)", row.SamScr,
                 ExplanationFormat.Amount, "SCR = BSCR + SCR_Op + SCR_Part + Adj_DT under the scenario",
-                Regulation.Sam.Scr, sources: ["SamScr"]);
+                Regulation.Sam.Scr, cells: ["SamScr"]);
 
             string? samScrBase = b.Input("sens.sam.scr.base", "Base-scenario SCR", row.SamBaseScr,
                 ExplanationFormat.Amount, "SCR of the Base scenario of the same sensitivity run",
-                Regulation.Sam.Scr, sources: ["SamBaseScr"]);
+                Regulation.Sam.Scr, cells: ["SamBaseScr"]);
 
             Derive(b, "sens.sam.scr.change", "SCR change", row.SamScrChange, "{0}-{1}",
                 [samScr, samScrBase],
                 "Scenario SCR − Base SCR", "Change in the SCR against the Base scenario",
-                ExplanationFormat.Amount, sources: ["SamScrChange"]);
+                ExplanationFormat.Amount, cells: ["SamScrChange"]);
 
             string? samOf = b.Input("sens.sam.of", "Eligible own funds", row.SamEligibleOwnFunds,
                 ExplanationFormat.Amount, "Eligible own funds for the SCR (Tier 1 with the tier limits of FSI 2.3 9.2) under the scenario",
-                Regulation.Sam.EligibilityScr, sources: ["SamEligibleOwnFunds"]);
+                Regulation.Sam.EligibilityScr, cells: ["SamEligibleOwnFunds"]);
 
             string? samOfBase = b.Input("sens.sam.of.base", "Base-scenario eligible own funds", row.SamBaseEligibleOwnFunds,
                 ExplanationFormat.Amount, "Eligible own funds of the Base scenario of the same sensitivity run",
-                Regulation.Sam.EligibilityScr, sources: ["SamBaseEligibleOwnFunds"]);
+                Regulation.Sam.EligibilityScr, cells: ["SamBaseEligibleOwnFunds"]);
 
             Derive(b, "sens.sam.of.change", "Eligible own funds change", row.SamEligibleOwnFundsChange, "{0}-{1}",
                 [samOf, samOfBase],
                 "Scenario eligible own funds − Base eligible own funds", "Change in the eligible own funds against the Base scenario",
-                ExplanationFormat.Amount, sources: ["SamEligibleOwnFundsChange"]);
+                ExplanationFormat.Amount, cells: ["SamEligibleOwnFundsChange"]);
 
             // The MCR is shown as an input; the description gives the collar: the linear MCR is
             // held between 25% and 45% of the SCR, then floored at the absolute minimum. For
             // example a linear MCR of 10 with an SCR of 100 is raised to 25.
             b.Input("sens.sam.mcr", "Minimum capital requirement (MCR)", row.SamMcr,
                 ExplanationFormat.Amount, "max(min(max(linear MCR, 25% × SCR), 45% × SCR), the absolute minimum) under the scenario (FSI 3)",
-                Regulation.Sam.Mcr, sources: ["SamMcr"]);
+                Regulation.Sam.Mcr, cells: ["SamMcr"]);
 
             if (row.SamBaseMcr is double samBaseMcr)
             {
                 b.Input("sens.sam.mcr.base", "Base-scenario MCR", samBaseMcr, ExplanationFormat.Amount,
-                    "MCR of the Base scenario of the same sensitivity run", Regulation.Sam.Mcr, sources: ["SamBaseMcr"]);
+                    "MCR of the Base scenario of the same sensitivity run", Regulation.Sam.Mcr, cells: ["SamBaseMcr"]);
             }
             else
             {
                 b.NotApplicable("sens.sam.mcr.base", "Base-scenario MCR", "No Base-scenario result.",
-                    ExplanationFormat.Amount, Regulation.Sam.Mcr, sources: ["SamBaseMcr"]);
+                    ExplanationFormat.Amount, Regulation.Sam.Mcr, cells: ["SamBaseMcr"]);
             }
 
             Derive(b, "sens.sam.cover", "SCR cover ratio", row.SamScrCover, "{0}/{1}",
                 [samOf, samScr],
                 "Eligible own funds ÷ SCR", "SCR cover ratio under the scenario",
-                ExplanationFormat.Ratio, Regulation.Sam.CoverRatio, sources: ["SamScrCover"],
+                ExplanationFormat.Ratio, Regulation.Sam.CoverRatio, cells: ["SamScrCover"],
                 note: row.SamScrCover is null
                     ? "No ratio: the SCR is not positive."
                     : "");
@@ -1468,14 +1468,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.sam.cover.base", "Base-scenario SCR cover ratio", row.SamBaseScrCover, "{0}/{1}",
                 [samOfBase, samScrBase],
                 "Base eligible own funds ÷ Base SCR", "SCR cover ratio of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.Sam.CoverRatio, sources: ["SamBaseScrCover"],
+                ExplanationFormat.Ratio, Regulation.Sam.CoverRatio, cells: ["SamBaseScrCover"],
                 note: row.SamBaseScrCover is null
                     ? "No ratio in the Base scenario."
                     : "");
         }
         else
         {
-            b.NotApplicable("sens.sam.status", "SAM status", samGroupHead, ExplanationFormat.Text, sources: ["SamStatus"]);
+            b.NotApplicable("sens.sam.status", "SAM status", samGroupHead, ExplanationFormat.Text, cells: ["SamStatus"]);
             foreach (var (id, label, source) in new[]
             {
                 ("sens.sam.scr", "Solvency capital requirement (SCR)", "SamScr"),
@@ -1488,7 +1488,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sam.mcr.base", "Base-scenario MCR", "SamBaseMcr")
             })
             {
-                b.NotApplicable(id, label, samGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, samGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
             foreach (var (id, label, source) in new[]
@@ -1497,7 +1497,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sam.cover.base", "Base-scenario SCR cover ratio", "SamBaseScrCover")
             })
             {
-                b.NotApplicable(id, label, samGroupHead, ExplanationFormat.Ratio, sources: [source]);
+                b.NotApplicable(id, label, samGroupHead, ExplanationFormat.Ratio, cells: [source]);
             }
         }
 
@@ -1521,51 +1521,51 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.Text("sens.sandp.status", "S&P status", row.SandPStatus,
                 "Calculation status of the S&P capital model under the scenario",
-                null, "", sources: ["SandPStatus"]);
+                null, "", cells: ["SandPStatus"]);
 
             string? sandpReq = b.Input("sens.sandp.req", "Total requirement at 99.5%", row.SandPRequirement,
                 ExplanationFormat.Amount, "The diversified requirement at 99.5% (moderate stress) under the scenario",
-                Regulation.SandP.Requirement, sources: ["SandPRequirement"]);
+                Regulation.SandP.Requirement, cells: ["SandPRequirement"]);
 
             string? sandpReqBase = b.Input("sens.sandp.req.base", "Base-scenario requirement at 99.5%", row.SandPBaseRequirement,
                 ExplanationFormat.Amount, "The requirement at 99.5% of the Base scenario of the same sensitivity run",
-                Regulation.SandP.Requirement, sources: ["SandPBaseRequirement"]);
+                Regulation.SandP.Requirement, cells: ["SandPBaseRequirement"]);
 
             Derive(b, "sens.sandp.req.change", "Requirement change", row.SandPRequirementChange, "{0}-{1}",
                 [sandpReq, sandpReqBase],
                 "Scenario requirement − Base requirement", "Change in the requirement at 99.5% against the Base scenario",
-                ExplanationFormat.Amount, sources: ["SandPRequirementChange"]);
+                ExplanationFormat.Amount, cells: ["SandPRequirementChange"]);
 
             string? sandpTac = b.Input("sens.sandp.tac", "Total adjusted capital", row.SandPTotalAdjustedCapital,
                 ExplanationFormat.Amount, "TAC under the scenario: the scenario net assets with the adjustments of Table 1 and the hybrids within the limits of Table 2",
-                Regulation.SandP.TotalAdjustedCapital, sources: ["SandPTotalAdjustedCapital"]);
+                Regulation.SandP.TotalAdjustedCapital, cells: ["SandPTotalAdjustedCapital"]);
 
             string? sandpTacBase = b.Input("sens.sandp.tac.base", "Base-scenario total adjusted capital", row.SandPBaseTotalAdjustedCapital,
                 ExplanationFormat.Amount, "TAC of the Base scenario of the same sensitivity run",
-                Regulation.SandP.TotalAdjustedCapital, sources: ["SandPBaseTotalAdjustedCapital"]);
+                Regulation.SandP.TotalAdjustedCapital, cells: ["SandPBaseTotalAdjustedCapital"]);
 
             Derive(b, "sens.sandp.tac.change", "TAC change", row.SandPTotalAdjustedCapitalChange, "{0}-{1}",
                 [sandpTac, sandpTacBase],
                 "Scenario TAC − Base TAC", "Change in total adjusted capital against the Base scenario",
-                ExplanationFormat.Amount, sources: ["SandPTotalAdjustedCapitalChange"]);
+                ExplanationFormat.Amount, cells: ["SandPTotalAdjustedCapitalChange"]);
 
             string? sandpExtreme = b.Input("sens.sandp.req99", "Total requirement at 99.99%", row.SandPExtremeRequirement,
                 ExplanationFormat.Amount, "The diversified requirement at 99.99% (extreme stress, with the 30% haircut on the diversification credit) under the scenario",
-                Regulation.SandP.Requirement, sources: ["SandPExtremeRequirement"]);
+                Regulation.SandP.Requirement, cells: ["SandPExtremeRequirement"]);
 
             // The Base 99.99% requirement may be missing; either way a reference is returned, so
             // the Base 99.99% ratio always has a placeholder to point at.
             string? sandpExtremeBase = row.SandPBaseExtremeRequirement is double sandpBaseExtreme
                 ? b.Input("sens.sandp.req99.base", "Base-scenario requirement at 99.99%", sandpBaseExtreme,
                     ExplanationFormat.Amount, "The requirement at 99.99% of the Base scenario of the same sensitivity run",
-                    Regulation.SandP.Requirement, sources: ["SandPBaseExtremeRequirement"])
+                    Regulation.SandP.Requirement, cells: ["SandPBaseExtremeRequirement"])
                 : b.NotApplicable("sens.sandp.req99.base", "Base-scenario requirement at 99.99%", "No Base-scenario result.",
-                    ExplanationFormat.Amount, Regulation.SandP.Requirement, sources: ["SandPBaseExtremeRequirement"]);
+                    ExplanationFormat.Amount, Regulation.SandP.Requirement, cells: ["SandPBaseExtremeRequirement"]);
 
             Derive(b, "sens.sandp.ratio", "Capital ratio at 99.5%", row.SandPRatio, "{0}/{1}",
                 [sandpTac, sandpReq],
                 "TAC ÷ requirement at 99.5%", "Capital ratio at 99.5% under the scenario",
-                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, sources: ["SandPRatio"],
+                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, cells: ["SandPRatio"],
                 note: row.SandPRatio is null
                     ? "No ratio: the requirement is not positive."
                     : "");
@@ -1573,7 +1573,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.sandp.ratio.base", "Base-scenario capital ratio at 99.5%", row.SandPBaseRatio, "{0}/{1}",
                 [sandpTacBase, sandpReqBase],
                 "Base TAC ÷ Base requirement at 99.5%", "Capital ratio at 99.5% of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, sources: ["SandPBaseRatio"],
+                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, cells: ["SandPBaseRatio"],
                 note: row.SandPBaseRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
@@ -1581,7 +1581,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.sandp.ratio99", "Capital ratio at 99.99%", row.SandPExtremeRatio, "{0}/{1}",
                 [sandpTac, sandpExtreme],
                 "TAC ÷ requirement at 99.99%", "Capital ratio at 99.99% under the scenario",
-                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, sources: ["SandPExtremeRatio"],
+                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, cells: ["SandPExtremeRatio"],
                 note: row.SandPExtremeRatio is null
                     ? "No ratio: the requirement is not positive."
                     : "");
@@ -1589,7 +1589,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "sens.sandp.ratio99.base", "Base-scenario capital ratio at 99.99%", row.SandPBaseExtremeRatio, "{0}/{1}",
                 [sandpTacBase, sandpExtremeBase],
                 "Base TAC ÷ Base requirement at 99.99%", "Capital ratio at 99.99% of the Base scenario",
-                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, sources: ["SandPBaseExtremeRatio"],
+                ExplanationFormat.Ratio, Regulation.SandP.CapitalRatio, cells: ["SandPBaseExtremeRatio"],
                 note: row.SandPBaseExtremeRatio is null
                     ? "No ratio in the Base scenario."
                     : "");
@@ -1597,11 +1597,11 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             // The category is text taken from the row; this method only displays it.
             b.Text("sens.sandp.category", "Capital and earnings", row.SandPCategory,
                 "Table 8 of the Insurers Rating Methodology on the scenario figures: the highest level whose requirement TAC covers, else Fair, Marginal or Weak by the shortfall at 99.5%; an indication, not S&P's assessment",
-                Regulation.SandP.CapitalAndEarnings, sources: ["SandPCategory"]);
+                Regulation.SandP.CapitalAndEarnings, cells: ["SandPCategory"]);
 
             b.Text("sens.sandp.category.base", "Base-scenario capital and earnings", row.SandPBaseCategory,
                 "The capital and earnings category of the Base scenario of the same sensitivity run",
-                Regulation.SandP.CapitalAndEarnings, sources: ["SandPBaseCategory"]);
+                Regulation.SandP.CapitalAndEarnings, cells: ["SandPBaseCategory"]);
         }
         else
         {
@@ -1613,7 +1613,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sandp.category.base", "Base-scenario capital and earnings", "SandPBaseCategory")
             })
             {
-                b.NotApplicable(id, label, sandpGroupHead, ExplanationFormat.Text, sources: [source]);
+                b.NotApplicable(id, label, sandpGroupHead, ExplanationFormat.Text, cells: [source]);
             }
 
             foreach (var (id, label, source) in new[]
@@ -1628,7 +1628,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sandp.req99.base", "Base-scenario requirement at 99.99%", "SandPBaseExtremeRequirement")
             })
             {
-                b.NotApplicable(id, label, sandpGroupHead, ExplanationFormat.Amount, sources: [source]);
+                b.NotApplicable(id, label, sandpGroupHead, ExplanationFormat.Amount, cells: [source]);
             }
 
             foreach (var (id, label, source) in new[]
@@ -1639,7 +1639,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ("sens.sandp.ratio99.base", "Base-scenario capital ratio at 99.99%", "SandPBaseExtremeRatio")
             })
             {
-                b.NotApplicable(id, label, sandpGroupHead, ExplanationFormat.Ratio, sources: [source]);
+                b.NotApplicable(id, label, sandpGroupHead, ExplanationFormat.Ratio, cells: [source]);
             }
         }
     }

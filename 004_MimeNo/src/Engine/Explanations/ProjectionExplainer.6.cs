@@ -63,17 +63,17 @@ namespace MimeNo.Engine.Explanations
             // the Calc that uses them.
             string base_ = b.Input("sens.line.base", "Base value", row.BaseValue, ExplanationFormat.Number,
                 $"The item's {valueText} in the Base scenario of the same sensitivity run",
-                inputRefs: new[] { "BaseValue" });
+                cells: new[] { "BaseValue" });
 
             string scenario_ = b.Input("sens.line.scenario", "Scenario value", row.ScenarioValue, ExplanationFormat.Number,
                 $"The item's {valueText} recalculated under the scenario",
-                inputRefs: new[] { "ScenarioValue" });
+                cells: new[] { "ScenarioValue" });
 
             // The template indexes the children array, so {1}-{0} is scenario minus base; swapping
             // the array order or the template flips the sign of Change.
             var line = b.Calc("sens.line.change", "Change", row.Change, "{1}-{0}",
                 new[] { base_, scenario_ }, ExplanationFormat.Number, "Scenario value − Base value",
-                inputRefs: new[] { "Change" });
+                cells: new[] { "Change" });
             b.Headline(line);
 
             return b.Build();

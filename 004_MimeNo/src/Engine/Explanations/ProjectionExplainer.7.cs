@@ -89,10 +89,10 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             "proj.recovery",
             "Default recovery cash received at this date",
             row.ProjectedCreditRecoveryCash,
-            hint: HasSpreadPath(ctx, row.ScenarioId)
+            source: HasSpreadPath(ctx, row.ScenarioId)
                 ? "Newly defaulted nominal × recovery rate, from the Projection spread shocks table of this scenario"
                 : "No default path is entered for this scenario (Projection spread shocks table)",
-            refs: new[] { nameof(ProjectionScenarioYearResult.ProjectedCreditRecoveryCash) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.ProjectedCreditRecoveryCash) });
         string bankBalance;
         // The opening bank balance is explained in three ways. At year 0 it is derived from the
         // recovery cash alone. Later it comes from the previous row's ending cash. With no
@@ -103,27 +103,27 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 row.OpeningBankBalance, "{0}", new[] { recoveryInput },
                 "The bank account starts at zero; recovery cash received at the valuation date is added",
                 "Bank balance at the valuation date",
-                refs: new[] { nameof(ProjectionScenarioYearResult.OpeningBankBalance) });
+                cells: new[] { nameof(ProjectionScenarioYearResult.OpeningBankBalance) });
         }
         else if (previous is not null)
         {
             var previousBank = builder.Input("proj.bank.previous",
                 "Ending bank/cash of the previous date",
                 previous.EndingCash,
-                hint: $"'Ending bank/cash' of the {Day(previous.ProjectionDate)} row");
+                source: $"'Ending bank/cash' of the {Day(previous.ProjectionDate)} row");
             // The tax term appears in the formula only when tax is non-zero (beyond 1e-12), so
             // untaxed steps show the shorter two-term formula.
             if (Math.Abs(row.TaxOnProjectedProfit) > 1e-12)
             {
                 var taxPaid = builder.Input("proj.bank.tax", "Tax paid at this date",
                     row.TaxOnProjectedProfit,
-                    hint: "Tax on the profit since the previous date (see 'Tax on projected profit' below), paid from the bank account");
+                    source: "Tax on the profit since the previous date (see 'Tax on projected profit' below), paid from the bank account");
                 bankBalance = Derive(builder, "proj.bank", "Opening bank balance",
                     row.OpeningBankBalance, "{0}+{1}-{2}",
                     new[] { previousBank, recoveryInput, taxPaid },
                     "Previous ending bank/cash + default recovery cash received at this date − tax paid at this date",
                     "Bank balance carried from the previous date plus default recovery cash, less the tax paid at this date",
-                    refs: new[] { nameof(ProjectionScenarioYearResult.OpeningBankBalance) });
+                    cells: new[] { nameof(ProjectionScenarioYearResult.OpeningBankBalance) });
             }
             else
             {
@@ -132,15 +132,15 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     new[] { previousBank, recoveryInput },
                     "Previous ending bank/cash + default recovery cash received at this date",
                     "Bank balance carried from the previous date plus default recovery cash received at this date",
-                    refs: new[] { nameof(ProjectionScenarioYearResult.OpeningBankBalance) });
+                    cells: new[] { nameof(ProjectionScenarioYearResult.OpeningBankBalance) });
             }
         }
         else
         {
             bankBalance = builder.Input("proj.bank", "Opening bank balance",
                 row.OpeningBankBalance,
-                hint: "Ending bank/cash of the previous date plus default recovery cash received at this date",
-                refs: new[] { nameof(ProjectionScenarioYearResult.OpeningBankBalance) });
+                source: "Ending bank/cash of the previous date plus default recovery cash received at this date",
+                cells: new[] { nameof(ProjectionScenarioYearResult.OpeningBankBalance) });
         }
         builder.Group("Assets at this date",
             "Existing holdings and reinvestments valued on the projected curve at this date, with opening spreads held constant plus any scenario spread shock. FX rates stay at the opening spot unless an FX overlay path applies.");
@@ -168,28 +168,28 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             var investments = builder.Input("proj.investments",
                 "Investments valued at this date",
                 row.PhysicalAssets - Math.Max(0, row.OpeningBankBalance),
-                hint: "Projected positions (existing holdings and reinvestments) valued on the projected curve at this date" + assetFxNote);
+                source: "Projected positions (existing holdings and reinvestments) valued on the projected curve at this date" + assetFxNote);
             physicalTotal = Derive(builder, "proj.physical", "Physical assets",
                 row.PhysicalAssets, "{0}+{1}", new[] { investments, unlinked },
                 "Investments + positive bank balance", "Projected positions plus the positive bank balance",
-                refs: new[] { nameof(ProjectionScenarioYearResult.PhysicalAssets) });
+                cells: new[] { nameof(ProjectionScenarioYearResult.PhysicalAssets) });
         }
         else
         {
             physicalTotal = builder.Input("proj.physical", "Physical assets",
                 row.PhysicalAssets,
-                hint: "Projected positions (existing holdings and reinvestments) valued on the projected curve at this date" + assetFxNote,
-                refs: new[] { nameof(ProjectionScenarioYearResult.PhysicalAssets) });
+                source: "Projected positions (existing holdings and reinvestments) valued on the projected curve at this date" + assetFxNote,
+                cells: new[] { nameof(ProjectionScenarioYearResult.PhysicalAssets) });
         }
         var derivatives = builder.Input("proj.derivative.assets",
             "Derivative assets",
             row.DerivativeAssets,
-            hint: DerivativeSource(scenario, asset: true),
+            source: DerivativeSource(scenario, assets: true),
             refs: new[] { nameof(ProjectionScenarioYearResult.DerivativeAssets) });
         var financing = builder.Input("proj.sft.assets",
             "Securities financing assets",
             row.FinancingAssets,
-            hint: FinancingSource(scenario, asset: true),
+            source: FinancingSource(scenario, assets: true),
             refs: new[] { nameof(ProjectionScenarioYearResult.FinancingAssets) });
         // The asset formula grows with optional components, and Plus(components.Count) must match
         // the list length so that each placeholder has a key.
@@ -202,8 +202,8 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             components.Add(builder.Input("proj.reinsurance",
                 "Reinsurers' share of the best estimate",
                 row.ReinsuranceRecoverables,
-                hint: "Remaining liability cash flows × the ceded share of each quota share, surplus or facultative treaty, discounted on the projected risk-free curve",
-                refs: new[] { nameof(ProjectionScenarioYearResult.ReinsuranceRecoverables) }));
+                source: "Remaining liability cash flows × the ceded share of each quota share, surplus or facultative treaty, discounted on the projected risk-free curve",
+                cells: new[] { nameof(ProjectionScenarioYearResult.ReinsuranceRecoverables) }));
             label += " + reinsurers' share";
         }
         if (hasFxOverlay)
@@ -211,20 +211,20 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             components.Add(builder.Input("proj.fx.cumulative",
                 "FX overlay hedge result to date",
                 fxCumulative,
-                hint: "Cumulative hedge P&L less hedging costs of the FX overlay policies at this date (FX overlay results table), held as a cash-like asset"));
+                source: "Cumulative hedge P&L less hedging costs of the FX overlay policies at this date (FX overlay results table), held as a cash-like asset"));
             label += " + FX overlay hedge result";
         }
         var totalAssets = Derive(builder, "proj.assets", "Total assets",
             row.TotalAssets, Plus(components.Count), components, label,
             "Total projected assets at this date",
-            refs: new[] { nameof(ProjectionScenarioYearResult.TotalAssets) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.TotalAssets) });
         // Linked assets are shown for reference only and are not added to total assets again,
         // because they already sit inside physical assets.
         var linkedAssets = builder.Input("proj.linked.assets",
             "Unit-linked assets",
             row.PolicyholderLinkedAssets,
-            hint: "Unit-linked / separate-account positions at this date (already included in physical assets)",
-            refs: new[] { nameof(ProjectionScenarioYearResult.PolicyholderLinkedAssets) });
+            source: "Unit-linked / separate-account positions at this date (already included in physical assets)",
+            cells: new[] { nameof(ProjectionScenarioYearResult.PolicyholderLinkedAssets) });
         builder.Group("Liabilities at this date",
             "BEL is the opening best-estimate liability cash flows still to be paid, discounted on the projected risk-free curve without a volatility adjustment. Liability assumptions are not re-projected: only time and the curve change.");
         string linkedBel;
@@ -249,33 +249,33 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 new[] { linkedAssets, ratio },
                 "Unit-linked assets × fixed BEL-to-assets ratio",
                 "Unit-linked BEL, moving with the unit-linked assets",
-                notes: "Linked returns and withdrawals pass through to the linked BEL, not to own funds.",
-                refs: new[] { nameof(ProjectionScenarioYearResult.PolicyholderLinkedBel) });
+                note: "Linked returns and withdrawals pass through to the linked BEL, not to own funds.",
+                cells: new[] { nameof(ProjectionScenarioYearResult.PolicyholderLinkedBel) });
         }
         else
         {
             linkedBel = builder.Input("proj.linked.bel", "Unit-linked BEL",
                 row.PolicyholderLinkedBel,
-                hint: row.PolicyholderLinkedBel > 1e-09
+                source: row.PolicyholderLinkedBel > 1e-09
                     ? "Remaining unit-linked liability cash flows discounted on the projected curve at this date"
                     : "No unit-linked liabilities at this date",
-                refs: new[] { nameof(ProjectionScenarioYearResult.PolicyholderLinkedBel) });
+                cells: new[] { nameof(ProjectionScenarioYearResult.PolicyholderLinkedBel) });
         }
         // Non-linked BEL is backed out as total BEL minus linked BEL, so the two parts always add
         // back to the reported total.
         var otherBel = builder.Input("proj.bel.other",
             "BEL outside the unit-linked pool",
             row.BestEstimateLiabilities - row.PolicyholderLinkedBel,
-            hint: "Remaining opening best-estimate cash flows outside the unit-linked pool, discounted on the projected curve at this date" +
+            source: "Remaining opening best-estimate cash flows outside the unit-linked pool, discounted on the projected curve at this date" +
                   (hasFxOverlay ? " (including the FX overlay translation of foreign liabilities)" : string.Empty) +
                   (hasUnhedgedFxTranslation ? " (including the unhedged FX translation of foreign liabilities)" : string.Empty),
-            dependency: ctx.ValuationReferences.BestEstimate);
+            reference: ctx.ValuationReferences.BestEstimate);
         var totalBel = Derive(builder, "proj.bel", "Best estimate liabilities",
             row.BestEstimateLiabilities, "{0}+{1}", new[] { otherBel, linkedBel },
             "BEL outside the unit-linked pool + unit-linked BEL",
             "Projected best estimate liabilities at this date",
-            dependency: ctx.ValuationReferences.BestEstimate,
-            refs: new[] { nameof(ProjectionScenarioYearResult.BestEstimateLiabilities) });
+            reference: ctx.ValuationReferences.BestEstimate,
+            cells: new[] { nameof(ProjectionScenarioYearResult.BestEstimateLiabilities) });
         var otherLiabilitiesHint = scenario is not null && !scenario.UseOtherLiabilitySchedules
             ? "Other liabilities held at their opening amounts (schedules are off for this scenario)"
             : "Other liabilities on their projection schedules (run-off, maturity and refinancing)";
@@ -295,29 +295,29 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             var otherScheduled = builder.Input("proj.other.scheduled",
                 "Other liabilities before the overdraft",
                 row.OtherLiabilities - Math.Max(0, -row.OpeningBankBalance),
-                hint: otherLiabilitiesHint);
+                source: otherLiabilitiesHint);
             totalOther = Derive(builder, "proj.other", "Other liabilities",
                 row.OtherLiabilities, "{0}+{1}", new[] { otherScheduled, overdraft },
                 "Scheduled other liabilities + bank overdraft",
                 otherLiabilitiesHint + ", plus the bank overdraft",
-                refs: new[] { nameof(ProjectionScenarioYearResult.OtherLiabilities) });
+                cells: new[] { nameof(ProjectionScenarioYearResult.OtherLiabilities) });
         }
         else
         {
             totalOther = builder.Input("proj.other", "Other liabilities",
                 row.OtherLiabilities,
-                hint: otherLiabilitiesHint,
-                refs: new[] { nameof(ProjectionScenarioYearResult.OtherLiabilities) });
+                source: otherLiabilitiesHint,
+                cells: new[] { nameof(ProjectionScenarioYearResult.OtherLiabilities) });
         }
         var derivativeLiabilities = builder.Input("proj.derivative.liabilities",
             "Derivative liabilities",
             row.DerivativeLiabilities,
-            hint: DerivativeSource(scenario, asset: false),
+            source: DerivativeSource(scenario, assets: false),
             refs: new[] { nameof(ProjectionScenarioYearResult.DerivativeLiabilities) });
         var financingLiabilities = builder.Input("proj.sft.liabilities",
             "Securities financing liabilities",
             row.FinancingLiabilities,
-            hint: FinancingSource(scenario, asset: false),
+            source: FinancingSource(scenario, assets: false),
             refs: new[] { nameof(ProjectionScenarioYearResult.FinancingLiabilities) });
         // Liabilities cover only BEL, other, derivative and financing items, so net assets here
         // exclude any risk margin.
@@ -326,13 +326,13 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             new[] { totalBel, totalOther, derivativeLiabilities, financingLiabilities },
             "BEL + other + derivative + securities financing liabilities",
             "Total projected liabilities at this date",
-            notes: "Shared balance sheet: no risk margin (the Solvency II risk margin is shown separately).",
-            refs: new[] { nameof(ProjectionScenarioYearResult.TotalLiabilities) });
+            note: "Shared balance sheet: no risk margin (the Solvency II risk margin is shown separately).",
+            cells: new[] { nameof(ProjectionScenarioYearResult.TotalLiabilities) });
         var net = Derive(builder, "proj.netassets", "Net assets",
             row.NetAssets, "{0}-{1}", new[] { totalAssets, totalLiabilities },
             "Total assets − total liabilities",
             "Projected net assets at this date",
-            refs: new[] { nameof(ProjectionScenarioYearResult.NetAssets) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.NetAssets) });
         UnhedgedFxGroup(builder, row, hasUnhedgedFxTranslation);
         // Runs after net assets because the tax group uses the net-assets key and the previous
         // row.
@@ -344,25 +344,25 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 ? "Spread, default, downgrade and equity or property paths of this scenario, interpolated to this date and averaged over the assets they apply to (weighted by value)."
                 : "No spread or equity path is entered for this scenario, so no market shock applies.");
         builder.Input("proj.mkt.spread", "Spread shock applied",
-            row.AppliedSpreadShockBp, ExplanationFormat.Basis,
+            row.AppliedSpreadShockBp, ExplanationFormat.Number,
             "Projection spread shocks table of this scenario, interpolated to this date; value-weighted over the credit assets it applies to",
-            unit: "bp", refs: new[] { nameof(ProjectionScenarioYearResult.AppliedSpreadShockBp) });
+            unit: "bp", cells: new[] { nameof(ProjectionScenarioYearResult.AppliedSpreadShockBp) });
         builder.Input("proj.mkt.equity", "Equity / property level shock",
             row.AppliedEquityLevelShock, ExplanationFormat.Percent,
             "Projection equity shocks table of this scenario, interpolated to this date; value-weighted over the equity and property assets it applies to",
-            refs: new[] { nameof(ProjectionScenarioYearResult.AppliedEquityLevelShock) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.AppliedEquityLevelShock) });
         builder.Input("proj.mkt.default", "Credit default loss net of recovery",
             row.AppliedCreditDefaultLossFraction, ExplanationFormat.Percent,
             "Cumulative default rate × (1 − recovery rate) from the Projection spread shocks table of this scenario, interpolated to this date; value-weighted over the credit assets it applies to",
-            refs: new[] { nameof(ProjectionScenarioYearResult.AppliedCreditDefaultLossFraction) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.AppliedCreditDefaultLossFraction) });
         builder.Input("proj.mkt.downgrade", "Share of credit downgraded",
             row.AppliedCreditDowngradeShare, ExplanationFormat.Percent,
             "Downgraded share of the surviving credit exposure from the Projection spread shocks table of this scenario, interpolated to this date; value-weighted over the credit assets it applies to",
-            refs: new[] { nameof(ProjectionScenarioYearResult.AppliedCreditDowngradeShare) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.AppliedCreditDowngradeShare) });
         builder.Input("proj.mkt.rebalanced", "Share of credit rebalanced",
             row.AppliedCreditRebalancedShare, ExplanationFormat.Percent,
             "Share notionally rebalanced back to the original rating from the Projection spread shocks table of this scenario, interpolated to this date; value-weighted over the credit assets it applies to",
-            refs: new[] { nameof(ProjectionScenarioYearResult.AppliedCreditRebalancedShare) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.AppliedCreditRebalancedShare) });
         // The ICS and Bermuda keys from the Solvency II group are threaded into the next-step
         // groups below, so that group must run before those groups are built.
         var (ics, bermuda) = SolvencyIiGroup(builder, row, scenario, opening,
@@ -394,7 +394,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                     key == nameof(ProjectionScenarioYearResult.MoneyMarketRate)
                         ? ExplanationFormat.Rate
                         : ExplanationFormat.Amount,
-                    refs: new[] { key });
+                    cells: new[] { key });
             }
         }
         else
@@ -404,13 +404,13 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         }
         builder.Group("Fixed-income portfolio at this date", string.Empty);
         builder.Input("proj.fi.spread", "Weighted fixed-income spread",
-            row.FixedIncomeWeightedSpreadBp, ExplanationFormat.Basis,
+            row.FixedIncomeWeightedSpreadBp, ExplanationFormat.Number,
             "Value-weighted spread of the fixed-income positions at this date: opening spreads held constant plus any scenario spread shock; reinvestments at their bucket's target spread",
-            unit: "bp", refs: new[] { nameof(ProjectionScenarioYearResult.FixedIncomeWeightedSpreadBp) });
+            unit: "bp", cells: new[] { nameof(ProjectionScenarioYearResult.FixedIncomeWeightedSpreadBp) });
         builder.Input("proj.fi.maturity", "Weighted remaining maturity",
             row.FixedIncomeWeightedRemainingMaturity, ExplanationFormat.Years,
             "Value-weighted remaining maturity of the fixed-income positions at this date",
-            refs: new[] { nameof(ProjectionScenarioYearResult.FixedIncomeWeightedRemainingMaturity) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.FixedIncomeWeightedRemainingMaturity) });
         // The Solvency II ratio is the headline when it has a value. Otherwise total assets is
         // used, so a headline is always present.
         var head = builder.Section.FindByCell(nameof(ProjectionScenarioYearResult.SolvencyIiSolvencyRatio));

@@ -54,7 +54,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             ? b.NotApplicable("proj.alvirio.rm", "Risk margin", "Not calculated at this date.",
                 ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, "SolvencyIiRiskMargin")
             : b.Input("proj.alvirio.rm", "Risk margin", row.SolvencyIiRiskMargin,
-                bound: "SolvencyIiRiskMargin",
+                cells: ["SolvencyIiRiskMargin"],
                 note: opening
                     ? "Opening Solvency II risk margin (Dashboard, Base scenario)"
                     : "Recalculated at this date with the Dashboard method on the projected liabilities and curve",
@@ -71,7 +71,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         else if (opening)
         {
             bridgeId = b.Input("proj.alvirio.bridge", "Own-funds bridge", row.SolvencyIiOwnFundsBridge,
-                bound: "SolvencyIiOwnFundsBridge",
+                cells: ["SolvencyIiOwnFundsBridge"],
                 note: "Opening own-funds adjustments from the Dashboard own-funds bridge (subordinated debt, deductions and other items)",
                 reference: Regulation.Alvirio.OwnFunds);
         }
@@ -83,12 +83,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             bridgeId = Derive(b, "proj.alvirio.bridge", "Own-funds bridge", row.SolvencyIiOwnFundsBridge,
                 "{0}", [oId],
                 "Held at the opening amount (scenario setting 'Scale reg. OF bridge' is off)",
-                BridgeSource(scenario), bound: ["SolvencyIiOwnFundsBridge"], reference: Regulation.Alvirio.OwnFunds);
+                BridgeSource(scenario), cells: ["SolvencyIiOwnFundsBridge"], reference: Regulation.Alvirio.OwnFunds);
         }
         else
         {
             bridgeId = b.Input("proj.alvirio.bridge", "Own-funds bridge", row.SolvencyIiOwnFundsBridge,
-                bound: "SolvencyIiOwnFundsBridge",
+                cells: ["SolvencyIiOwnFundsBridge"],
                 note: BridgeSource(scenario),
                 reference: Regulation.Alvirio.OwnFunds);
         }
@@ -110,14 +110,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         else if (Math.Abs(row.SolvencyIiTransitionalDeduction.Value) <= 1e-9)
         {
             b.Input("proj.alvirio.transitional", "Transitional deduction from technical provisions", row.SolvencyIiTransitionalDeduction,
-                bound: "SolvencyIiTransitionalDeduction",
+                cells: ["SolvencyIiTransitionalDeduction"],
                 note: "No transitional deduction from technical provisions applies at this date");
             transitionalId = null;
         }
         else
         {
             transitionalId = b.Input("proj.alvirio.transitional", "Transitional deduction from technical provisions", row.SolvencyIiTransitionalDeduction,
-                bound: "SolvencyIiTransitionalDeduction",
+                cells: ["SolvencyIiTransitionalDeduction"],
                 note: "Opening transitional deduction (Solvency II inputs) reduced in a straight line to nil on 1 January 2032",
                 reference: Regulation.Alvirio.OwnFunds);
         }
@@ -139,14 +139,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         else if (Math.Abs(row.SolvencyIiDiscountBasisAdjustment.Value) <= 1e-9)
         {
             b.Input("proj.alvirio.discount", "Solvency II valuation basis adjustment", row.SolvencyIiDiscountBasisAdjustment,
-                bound: "SolvencyIiDiscountBasisAdjustment",
+                cells: ["SolvencyIiDiscountBasisAdjustment"],
                 note: "No liability is discounted with a volatility or matching adjustment or carries a supplied time value of options and guarantees, so the best estimate is the same on both bases");
             discountId = null;
         }
         else
         {
             discountId = b.Input("proj.alvirio.discount", "Solvency II valuation basis adjustment", row.SolvencyIiDiscountBasisAdjustment,
-                bound: "SolvencyIiDiscountBasisAdjustment",
+                cells: ["SolvencyIiDiscountBasisAdjustment"],
                 note: "Remaining liability cash flows discounted on the projected risk-free curve less the same cash flows discounted with the volatility or matching adjustment of the opening date (moved with the scenario spread path when the volatility adjustment is in dynamic mode), less any supplied time value of options and guarantees run off with the liability's best estimate; unit-linked liabilities follow their assets",
                 reference: Regulation.Valuation.BestEstimate,
                 source: "Keeps the Solvency II best estimate on the same basis at every date.");
@@ -174,12 +174,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "{0}+{1}", [oId, fxId],
                 "Opening own funds + FX overlay adjustment",
                 "Opening Solvency II own funds with the FX overlay adjustment",
-                bound: ["SolvencyIiEligibleOwnFunds"], reference: Regulation.Alvirio.OwnFunds);
+                cells: ["SolvencyIiEligibleOwnFunds"], reference: Regulation.Alvirio.OwnFunds);
         }
         else if (opening)
         {
             ofId = b.Input("proj.alvirio.of", "Own funds before tiering", row.SolvencyIiEligibleOwnFunds,
-                bound: "SolvencyIiEligibleOwnFunds",
+                cells: ["SolvencyIiEligibleOwnFunds"],
                 note: "Opening Solvency II own funds before tiering (Dashboard, Base scenario)",
                 reference: Regulation.Alvirio.OwnFunds);
         }
@@ -200,14 +200,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             ofId = Derive(b, "proj.alvirio.of", "Own funds before tiering", row.SolvencyIiEligibleOwnFunds,
                 formula, terms, source,
                 "Projected Solvency II own funds before tier limits",
-                bound: ["SolvencyIiEligibleOwnFunds"], reference: Regulation.Alvirio.OwnFunds);
+                cells: ["SolvencyIiEligibleOwnFunds"], reference: Regulation.Alvirio.OwnFunds);
         }
 
         string? scrId = row.SolvencyIiScr is null
             ? b.NotApplicable("proj.alvirio.scr", "Solvency capital requirement", "Not calculated at this date.",
                 ExplanationFormat.Amount, Regulation.Alvirio.Scr, "SolvencyIiScr")
             : b.Input("proj.alvirio.scr", "Solvency capital requirement", row.SolvencyIiScr,
-                bound: "SolvencyIiScr",
+                cells: ["SolvencyIiScr"],
                 note: opening
                     ? "Opening Solvency II SCR (Dashboard, Base scenario)"
                     : "SCR recalculated with the Dashboard calculation on the projected positions, liabilities and curve of this date",
@@ -228,7 +228,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             // using the row's stored value.
             Derive(b, "proj.alvirio.ratio", "Solvency ratio", row.SolvencyIiSolvencyRatio,
                 "{0}/{1}", [ofId, scrId], "Own funds before tiering ÷ SCR",
-                "Projected Solvency II ratio", ExplanationFormat.Ratio, bound: ["SolvencyIiSolvencyRatio"]);
+                "Projected Solvency II ratio", ExplanationFormat.Ratio, cells: ["SolvencyIiSolvencyRatio"]);
         }
 
         return (ofId, scrId);
@@ -288,17 +288,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         string? mavId = row.IcsMavAssets is null
             ? b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavAssets")
             : b.Input("proj.ics.mavassets", "ICS MAV assets", row.IcsMavAssets,
-                bound: "IcsMavAssets", note: "Opening ICS balance sheet: market-adjusted value of assets (ICS balance-sheet input)",
+                cells: ["IcsMavAssets"], note: "Opening ICS balance sheet: market-adjusted value of assets (ICS balance-sheet input)",
                 reference: Regulation.Ics.Mav);
         string? ceId = row.IcsCurrentEstimate is null
             ? b.NotApplicable("proj.ics.ce", "ICS current estimate", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsCurrentEstimate")
             : b.Input("proj.ics.ce", "ICS current estimate", row.IcsCurrentEstimate,
-                bound: "IcsCurrentEstimate", note: "Opening ICS current estimate of insurance liabilities (ICS balance-sheet input)",
+                cells: ["IcsCurrentEstimate"], note: "Opening ICS current estimate of insurance liabilities (ICS balance-sheet input)",
                 reference: Regulation.Ics.Mav);
         string? moceId = row.IcsMoce is null
             ? b.NotApplicable("proj.ics.moce", "ICS MOCE", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Moce, "IcsMoce")
             : b.Input("proj.ics.moce", "ICS MOCE", row.IcsMoce,
-                bound: "IcsMoce", note: "Opening ICS margin over current estimate (ICS results)",
+                cells: ["IcsMoce"], note: "Opening ICS margin over current estimate (ICS results)",
                 reference: Regulation.Ics.Moce);
 
         double? mavLiab = row.IcsMavLiabilities;
@@ -313,7 +313,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "proj.ics.mavliabilities", "ICS MAV liabilities", mav,
                 "{0}+{1}+{2}", [ceId, moceId, otherId],
                 "Current estimate + MOCE + other liabilities",
-                "Opening ICS MAV liabilities", bound: ["IcsMavLiabilities"], reference: Regulation.Ics.Mav);
+                "Opening ICS MAV liabilities", cells: ["IcsMavLiabilities"], reference: Regulation.Ics.Mav);
         }
         else if (row.IcsMavLiabilities is null)
         {
@@ -322,19 +322,19 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         else
         {
             b.Input("proj.ics.mavliabilities", "ICS MAV liabilities", row.IcsMavLiabilities,
-                bound: "IcsMavLiabilities", note: "Opening ICS MAV liabilities (ICS results)",
+                cells: ["IcsMavLiabilities"], note: "Opening ICS MAV liabilities (ICS results)",
                 reference: Regulation.Ics.Mav);
         }
 
         string? capId = row.IcsEligibleCapitalResources is null
             ? b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", "No complete eligible capital resources are entered on the ICS capital resources input.", ExplanationFormat.Amount, Regulation.Ics.CapitalResources, "IcsEligibleCapitalResources")
             : b.Input("proj.ics.capital", "ICS eligible capital resources", row.IcsEligibleCapitalResources,
-                bound: "IcsEligibleCapitalResources", note: "Opening eligible capital resources (ICS capital resources input, after deductions)",
+                cells: ["IcsEligibleCapitalResources"], note: "Opening eligible capital resources (ICS capital resources input, after deductions)",
                 reference: Regulation.Ics.CapitalResources);
         string? pcrId = row.IcsPrescribedCapitalRequirement is null
             ? b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Pcr, "IcsPrescribedCapitalRequirement")
             : b.Input("proj.ics.pcr", "ICS prescribed capital requirement", row.IcsPrescribedCapitalRequirement,
-                bound: "IcsPrescribedCapitalRequirement", note: "Opening ICS prescribed capital requirement (ICS results)",
+                cells: ["IcsPrescribedCapitalRequirement"], note: "Opening ICS prescribed capital requirement (ICS results)",
                 reference: Regulation.Ics.Pcr);
 
         // The reason given for a missing ratio depends on whether the capital resources were
@@ -354,7 +354,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         Derive(b, "proj.ics.ratio", IcsRatioLabel(row), row.IcsCapitalRatio,
             "{0}/{1}", [capId, pcrId], "Eligible capital resources ÷ prescribed capital requirement",
             "Opening ICS capital ratio", ExplanationFormat.Ratio,
-            bound: ["IcsCapitalRatioDisplay", "IcsCapitalRatio"], reference: Regulation.Ics.Ratio,
-            source: IcsRatioNote(row));
+            cells: ["IcsCapitalRatioDisplay", "IcsCapitalRatio"], reference: Regulation.Ics.Ratio,
+            note: IcsRatioNote(row));
     }
 }

@@ -43,14 +43,14 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "The insurer and the calculation (Insurance Act 18 of 2017; FSI 4)",
             "The insurer type decides the business in scope and the MCR's absolute minimum; the factors are the built-in values of the Prudential Standards unless replaced on the SAM tab (Factor Overrides).");
 
-        builder.Text("sam.entity", "Entity", s.EntityName, "SAM tab, Settings, EntityName", null, navigation: new[] { nameof(SamSummary.EntityName) });
-        builder.Text("sam.type", "Insurer type", s.InsurerType, s.InsurerTypeSource, Regulation.Sam.Scr, navigation: new[] { nameof(SamSummary.InsurerType) });
-        builder.Text("sam.type.source", "Basis of the insurer type", s.InsurerTypeSource, "SAM tab, Settings, InsurerType (blank = inferred from the liabilities)", null, navigation: new[] { nameof(SamSummary.InsurerTypeSource) });
-        builder.Text("sam.home", "Home currency", s.HomeCurrency, "SAM tab, Settings, HomeCurrency (ZAR): the currency risk shocks every other currency against it", Regulation.Sam.Currency, navigation: new[] { nameof(SamSummary.HomeCurrency) });
-        builder.Text("sam.basis", "Valuation basis of the best estimate", s.ValuationBasis, "SAM tab, Settings, ValuationBasis (blank = Shared valuation)", Regulation.Sam.RiskFreeCurve, navigation: new[] { nameof(SamSummary.ValuationBasis) });
-        builder.Text("sam.curves", "Interest rate curves", s.InterestRateCurves, "The SAM RiskFree curve (the PA Government Bond Curve) and Real curve of each currency, else the run's risk-free curve and the nominal curve less expected inflation", Regulation.Sam.PaCurve, navigation: new[] { nameof(SamSummary.InterestRateCurves) });
+        builder.Text("sam.entity", "Entity", s.EntityName, "SAM tab, Settings, EntityName", null, cells: new[] { nameof(SamSummary.EntityName) });
+        builder.Text("sam.type", "Insurer type", s.InsurerType, s.InsurerTypeSource, Regulation.Sam.Scr, cells: new[] { nameof(SamSummary.InsurerType) });
+        builder.Text("sam.type.source", "Basis of the insurer type", s.InsurerTypeSource, "SAM tab, Settings, InsurerType (blank = inferred from the liabilities)", null, cells: new[] { nameof(SamSummary.InsurerTypeSource) });
+        builder.Text("sam.home", "Home currency", s.HomeCurrency, "SAM tab, Settings, HomeCurrency (ZAR): the currency risk shocks every other currency against it", Regulation.Sam.Currency, cells: new[] { nameof(SamSummary.HomeCurrency) });
+        builder.Text("sam.basis", "Valuation basis of the best estimate", s.ValuationBasis, "SAM tab, Settings, ValuationBasis (blank = Shared valuation)", Regulation.Sam.RiskFreeCurve, cells: new[] { nameof(SamSummary.ValuationBasis) });
+        builder.Text("sam.curves", "Interest rate curves", s.InterestRateCurves, "The SAM RiskFree curve (the PA Government Bond Curve) and Real curve of each currency, else the run's risk-free curve and the nominal curve less expected inflation", Regulation.Sam.PaCurve, cells: new[] { nameof(SamSummary.InterestRateCurves) });
         // The advice text appears only when at least one model assumption is in use.
-        builder.Input("sam.assumptions", "Model assumptions used", s.ModelAssumptionsUsed, ExplanationFormat.Count, "Built-in factors whose citation says Model assumption (Factors used): a reading of a standard or a choice it leaves to the insurer", Regulation.Sam.ModelAssumptions, null, s.ModelAssumptionsUsed > 0 ? "Replace them on the SAM tab (Factor Overrides) where the insurer reads the standards otherwise." : string.Empty, navigation: new[] { nameof(SamSummary.ModelAssumptionsUsed) });
+        builder.Input("sam.assumptions", "Model assumptions used", s.ModelAssumptionsUsed, ExplanationFormat.Count, "Built-in factors whose citation says Model assumption (Factors used): a reading of a standard or a choice it leaves to the insurer", Regulation.Sam.ModelAssumptions, null, s.ModelAssumptionsUsed > 0 ? "Replace them on the SAM tab (Factor Overrides) where the insurer reads the standards otherwise." : string.Empty, cells: new[] { nameof(SamSummary.ModelAssumptionsUsed) });
 
         // Interest rate risk.
         builder.Group(
@@ -74,7 +74,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var interestNominal = CanadaExplainerSupport.Derive(builder, "sam.ir.n", "Nominal level risk", s.InterestNominal,
             "MAX({0},{1})", new[] { nominalUp, nominalDown }, "The larger of the up and down losses", "Nominal level risk",
             ExplanationFormat.Amount, Regulation.Sam.InterestRate, new[] { nameof(SamSummary.InterestNominal) });
-        builder.Text("sam.ir.n.dir", "Nominal direction", s.NominalDirection, "The direction with the larger loss: Down sets A = 0.5 in the market correlation, Up sets A = 0", Regulation.Sam.MarketRisk, navigation: new[] { nameof(SamSummary.NominalDirection) });
+        builder.Text("sam.ir.n.dir", "Nominal direction", s.NominalDirection, "The direction with the larger loss: Down sets A = 0.5 in the market correlation, Up sets A = 0", Regulation.Sam.MarketRisk, cells: new[] { nameof(SamSummary.NominalDirection) });
 
         var realUp = ScenarioSteps(builder, "sam.ir.ru", "Real level up", s.InterestRealUp,
             MarketRow(package, "Interest rate", "Real level", "Up"),
@@ -91,7 +91,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var interestReal = CanadaExplainerSupport.Derive(builder, "sam.ir.r", "Real level risk", s.InterestReal,
             "MAX({0},{1})", new[] { realUp, realDown }, "The larger of the up and down losses", "Real level risk",
             ExplanationFormat.Amount, Regulation.Sam.InterestRate, new[] { nameof(SamSummary.InterestReal) });
-        builder.Text("sam.ir.r.dir", "Real direction", s.RealDirection, "The direction with the larger loss", Regulation.Sam.InterestRate, navigation: new[] { nameof(SamSummary.RealDirection) });
+        builder.Text("sam.ir.r.dir", "Real direction", s.RealDirection, "The direction with the larger loss", Regulation.Sam.InterestRate, cells: new[] { nameof(SamSummary.RealDirection) });
 
         var rhoNR = Factor(builder, "sam.ir.rho.nr", "Correlation nominal – real (CorrIntCurve)", package,
             SamFactors.NominalRealCorrelation(book), Regulation.Sam.InterestRate);
@@ -109,7 +109,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("InterestVolatilityRisk") is double ns
                 ? $"SAM tab, Items, InterestVolatilityRisk ({CanadaExplainerSupport.Amount(ns)}, not below zero)" : "No InterestVolatilityRisk on the SAM tab: 0",
             Regulation.Sam.InterestVolatility,
-            navigation: new[] { nameof(SamSummary.InterestVolatility) });
+            cells: new[] { nameof(SamSummary.InterestVolatility) });
 
         // The same note on overridden shocks goes both on the interest rate risk step and under
         // the shock table.
@@ -194,7 +194,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "{0}*{1}", new[] { infrastructureShare, symSa }, "77% of the SA adjustment (FSI 4.1 6.12)", "Symmetric adjustment — Infrastructure",
             ExplanationFormat.Percent, Regulation.Sam.SymmetricAdjustment, new[] { nameof(SamSummary.SymmetricAdjustmentInfrastructure) });
 
-        builder.Text("sam.eq.sa.source", "Symmetric adjustment basis", s.SymmetricAdjustmentSource, "SAM tab items or the index values", Regulation.Sam.SymmetricAdjustment, navigation: new[] { nameof(SamSummary.SymmetricAdjustmentSource) });
+        builder.Text("sam.eq.sa.source", "Symmetric adjustment basis", s.SymmetricAdjustmentSource, "SAM tab items or the index values", Regulation.Sam.SymmetricAdjustment, cells: new[] { nameof(SamSummary.SymmetricAdjustmentSource) });
 
         // Only look-through collective investment schemes with a non-negligible equity loss (above
         // 1e-12 in absolute size) are passed to the category lines.
@@ -220,7 +220,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("EquityVolatilityRisk") is double es
                 ? $"SAM tab, Items, EquityVolatilityRisk ({CanadaExplainerSupport.Amount(es)}, not below zero)" : "No EquityVolatilityRisk on the SAM tab: 0",
             Regulation.Sam.EquityVolatility,
-            navigation: new[] { nameof(SamSummary.EquityVolatility) });
+            cells: new[] { nameof(SamSummary.EquityVolatility) });
 
         // The same rule applies here: the price–volatility correlation row appears only when the
         // volatility risk is positive.
@@ -270,7 +270,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             Regulation.Sam.Spread,
             null,
             FactorsNote(package, new[] { "Market.Spread." }, "the spread factors"),
-            navigation: new[] { nameof(SamSummary.SpreadRisk) });
+            cells: new[] { nameof(SamSummary.SpreadRisk) });
 
         var creditSpread = builder.Input(
             "sam.sd.cds",
@@ -280,7 +280,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("CreditDerivativeSpreadRisk") is double cs
                 ? $"SAM tab, Items, CreditDerivativeSpreadRisk ({CanadaExplainerSupport.Amount(cs)}, not below zero)" : "No CreditDerivativeSpreadRisk on the SAM tab: 0",
             Regulation.Sam.CreditDerivatives,
-            navigation: new[] { nameof(SamSummary.CreditDerivativeSpread) });
+            cells: new[] { nameof(SamSummary.CreditDerivativeSpread) });
 
         var type1 = Type1Steps(builder, "sam.sd.t1.", s, package, book, true, new[] { nameof(SamSummary.DefaultType1) });
 
@@ -291,7 +291,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             ExplanationFormat.Amount,
             $"Σ of the receivables × {Pc(FactorValue(package, SamFactors.Type2Factor(book)))} ({Pc(FactorValue(package, SamFactors.Type2PastDueFactor(book)))} if due for more than three months) (Assets results)",
             Regulation.Sam.DefaultType2,
-            navigation: new[] { nameof(SamSummary.DefaultType2) });
+            cells: new[] { nameof(SamSummary.DefaultType2) });
 
         var type3 = builder.Input(
             "sam.sd.t3",
@@ -302,7 +302,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             Regulation.Sam.DefaultType3,
             null,
             FactorsNote(package, new[] { "Market.Default.Type3." }, "the type 3 factors of the intermediate steps"),
-            navigation: new[] { nameof(SamSummary.DefaultType3) });
+            cells: new[] { nameof(SamSummary.DefaultType3) });
 
         // The type 1–type 2 correlation only enters when both are positive; the factor row is
         // added to the explanation only in that case. Type 3 is added outside the root,
@@ -380,7 +380,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "MAX({0},{1})", new[] { currencyUp, currencyDown }, "The larger of the two scenarios", "Currency risk",
             ExplanationFormat.Amount, Regulation.Sam.Currency, new[] { nameof(SamSummary.CurrencyRisk), "Component:Currency" });
 
-        builder.Text("sam.fx.dir", "Currency scenario", s.CurrencyDirection, "Depreciation sets B = 0.5 in the market correlation, Appreciation sets B = 0", Regulation.Sam.MarketRisk, navigation: new[] { nameof(SamSummary.CurrencyDirection) });
+        builder.Text("sam.fx.dir", "Currency scenario", s.CurrencyDirection, "Depreciation sets B = 0.5 in the market correlation, Appreciation sets B = 0", Regulation.Sam.MarketRisk, cells: new[] { nameof(SamSummary.CurrencyDirection) });
         builder.GroupResult(currencyRisk);
 
         // Concentration risk.
@@ -433,7 +433,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         else
         {
             builder.Input("sam.ip", "Illiquidity premium", s.IlliquidityPremium, ExplanationFormat.Rate, "No IlliquidityPremium on the SAM tab: 0", Regulation.Sam.IlliquidityPremium,
-                navigation: new[] { nameof(SamSummary.IlliquidityPremium) });
+                cells: new[] { nameof(SamSummary.IlliquidityPremium) });
         }
 
         // Liabilities treated as "other" are left out, as are blocks with no illiquidity
@@ -519,7 +519,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "MAX(0,{0})", new[] { builder.Input("sam.mkt.adjses.item", "AdjustmentSes (SAM tab)", ses, ExplanationFormat.Amount, "SAM tab, Items, AdjustmentSes: Σ max(0, −(BEL_base − BEL_min − SES_delta_BEL)) over the funds with discretionary participation, calculated outside the tool", Regulation.Sam.AdjustmentTechnicalProvisions) },
                 "The item, not below zero (FSI 4.1 Attachment 2)", "Adj_SES", ExplanationFormat.Amount, Regulation.Sam.AdjustmentTechnicalProvisions, new[] { nameof(SamSummary.AdjustmentTechnicalProvisions), "Component:AdjustmentSes" })
             : builder.Input("sam.mkt.adjses", "Adj_SES: double-counting of the loss-absorbing capacity of technical provisions", s.AdjustmentTechnicalProvisions,
-                ExplanationFormat.Amount, "No AdjustmentSes on the SAM tab: 0", Regulation.Sam.AdjustmentTechnicalProvisions, navigation: new[] { nameof(SamSummary.AdjustmentTechnicalProvisions), "Component:AdjustmentSes" });
+                ExplanationFormat.Amount, "No AdjustmentSes on the SAM tab: 0", Regulation.Sam.AdjustmentTechnicalProvisions, cells: new[] { nameof(SamSummary.AdjustmentTechnicalProvisions), "Component:AdjustmentSes" });
 
         // Adj_SES is added to the diversified market risk, and the sum is floored at zero.
         var market = CanadaExplainerSupport.Derive(builder, "sam.mkt", "Market risk", s.MarketRisk,
@@ -602,7 +602,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 $"SAM tab, Items, LifeUnderwritingRisk ({CanadaExplainerSupport.Amount(life7Given)}, not below zero) replaces the modelled amount",
                 Regulation.Sam.LifeRisk,
-                navigation: life7);
+                cells: life7);
         }
         else if (life.Count > 0)
         {
@@ -630,7 +630,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            lifeCovered = builder.Input("sam.life", "Life underwriting risk", s.LifeRisk, ExplanationFormat.Amount, "No life business: 0", Regulation.Sam.LifeRisk, navigation: life7);
+            lifeCovered = builder.Input("sam.life", "Life underwriting risk", s.LifeRisk, ExplanationFormat.Amount, "No life business: 0", Regulation.Sam.LifeRisk, cells: life7);
         }
 
         // The diversification line uses s.LifeRisk. When the override is supplied, this becomes
@@ -639,7 +639,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "{0}-{1}", new[] { lifeCovered, lifeUndiversified }, "Life underwriting risk − undiversified", "Diversification within the life underwriting risk", ExplanationFormat.Amount,
             Regulation.Sam.LifeRisk, new[] { "Component:LifeDiversification" });
 
-        builder.Text("sam.life.source", "Life underwriting risk basis", s.LifeRiskSource, "The projections and simplified calculations, or the LifeUnderwritingRisk item", Regulation.Sam.SimplifiedLife, navigation: new[] { nameof(SamSummary.LifeRiskSource) });
+        builder.Text("sam.life.source", "Life underwriting risk basis", s.LifeRiskSource, "The projections and simplified calculations, or the LifeUnderwritingRisk item", Regulation.Sam.SimplifiedLife, cells: new[] { nameof(SamSummary.LifeRiskSource) });
 
         if (package.LifeRisks.Count > 0)
         {
@@ -699,7 +699,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             ? CanadaExplainerSupport.Derive(builder, "sam.nl.v", "Volume V", s.NonLifeVolume,
                 CanadaExplainerSupport.Plus(lineTerms.Count), lineTerms, "Σ of the lines' volume", "Volume V",
                 ExplanationFormat.Amount, Regulation.Sam.PremiumReserve, new[] { nameof(SamSummary.NonLifeVolume) })
-            : builder.Input("sam.nl.v", "Volume V", s.NonLifeVolume, ExplanationFormat.Amount, "No non-life line: 0", Regulation.Sam.PremiumReserve, navigation: new[] { nameof(SamSummary.NonLifeVolume) });
+            : builder.Input("sam.nl.v", "Volume V", s.NonLifeVolume, ExplanationFormat.Amount, "No non-life line: 0", Regulation.Sam.PremiumReserve, cells: new[] { nameof(SamSummary.NonLifeVolume) });
 
         var volume = nlVolume;
         string sigma;
@@ -762,7 +762,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         {
             sigma = builder.Input("sam.nl.sigma", "Standard deviation σ", s.NonLifeSigma, ExplanationFormat.Percent,
                 nonLifeLines.Count == 0 ? "No non-life line: 0" : "√(Σ CorrSlb × σ × V × σ × V) ÷ V over the (sub-)lines (Non-life lines table)",
-                Regulation.Sam.NonLifeCorrelation, navigation: new[] { nameof(SamSummary.NonLifeSigma) });
+                Regulation.Sam.NonLifeCorrelation, cells: new[] { nameof(SamSummary.NonLifeSigma) });
         }
 
         string premiumReserve;
@@ -781,7 +781,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         else
         {
             premiumReserve = builder.Input("sam.nl.pr", "Premium and reserve risk", s.PremiumReserveRisk, ExplanationFormat.Amount,
-                "No non-life volume: 0", Regulation.Sam.PremiumReserve, navigation: new[] { nameof(SamSummary.PremiumReserveRisk), "Component:PremiumReserve" });
+                "No non-life volume: 0", Regulation.Sam.PremiumReserve, cells: new[] { nameof(SamSummary.PremiumReserveRisk), "Component:PremiumReserve" });
         }
 
         var nonLifeLapse = builder.Input(
@@ -792,7 +792,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("NonLifeLapseRisk") is double nl
                 ? $"SAM tab, Items, NonLifeLapseRisk ({CanadaExplainerSupport.Amount(nl)}, not below zero)" : "No NonLifeLapseRisk on the SAM tab: 0",
             Regulation.Sam.NonLifeLapse,
-            navigation: new[] { nameof(SamSummary.NonLifeLapse), "Component:NonLifeLapse" });
+            cells: new[] { nameof(SamSummary.NonLifeLapse), "Component:NonLifeLapse" });
 
         var cat1 = builder.Input(
             "sam.nl.cat1",
@@ -802,7 +802,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("CatastropheMethod1") is double c1
                 ? $"SAM tab, Items, CatastropheMethod1 ({CanadaExplainerSupport.Amount(c1)}, not below zero)" : "No CatastropheMethod1 on the SAM tab: 0",
             Regulation.Sam.CatastropheMethod1,
-            navigation: new[] { nameof(SamSummary.CatastropheMethod1) });
+            cells: new[] { nameof(SamSummary.CatastropheMethod1) });
 
         // Method 2 is built by a separate step; the two methods are combined by a root of the sum
         // of squares with no correlation.
@@ -871,7 +871,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 $"SAM tab, Items, NonLifeUnderwritingRisk ({CanadaExplainerSupport.Amount(nl3Given)}, not below zero) replaces the modelled amount",
                 Regulation.Sam.NonLifeRisk,
-                navigation: nl3);
+                cells: nl3);
         }
         else
         {
@@ -883,7 +883,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "Non-life underwriting risk", ExplanationFormat.Amount, Regulation.Sam.NonLifeRisk, nl3);
         }
 
-        builder.Text("sam.nl.source", "Non-life underwriting risk basis", s.NonLifeRiskSource, "The non-life blocks and lines, or the NonLifeUnderwritingRisk item", Regulation.Sam.NonLifeRisk, navigation: new[] { nameof(SamSummary.NonLifeRiskSource) });
+        builder.Text("sam.nl.source", "Non-life underwriting risk basis", s.NonLifeRiskSource, "The non-life blocks and lines, or the NonLifeUnderwritingRisk item", Regulation.Sam.NonLifeRisk, cells: new[] { nameof(SamSummary.NonLifeRiskSource) });
         builder.GroupResult(nonLifeCovered);
 
         // The basic SCR: the three modules combined with CorrBSCR.
@@ -935,7 +935,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 new[] { nameof(SamSummary.ParticipationRisk), "Component:Participations" },
                 participations.Count > 1 ? FlagNote("Model assumption — a reading of the standard or a choice it leaves to the insurer; override on the SAM tab") : string.Empty);
 
-        builder.Text("sam.part.source", "Participations basis", s.ParticipationSource, "The Insurance participation rows, or the ParticipationRisk item", Regulation.Sam.Participations, navigation: new[] { nameof(SamSummary.ParticipationSource) });
+        builder.Text("sam.part.source", "Participations basis", s.ParticipationSource, "The Insurance participation rows, or the ParticipationRisk item", Regulation.Sam.Participations, cells: new[] { nameof(SamSummary.ParticipationSource) });
 
         // SCR_shock is the loss on which the deferred tax adjustment is based, so it excludes
         // Adj_DT itself.
@@ -973,7 +973,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "-MIN({0}*{1},{2})", new[] { taxRate, shock, capacity }, "−min(tax rate × SCR_shock, the capacity) (FSI 4 Attachment 5)", "Adj_DT",
                 ExplanationFormat.Amount, Regulation.Sam.DeferredTaxes, dtTerms);
 
-        builder.Text("sam.dt.source", "Deferred tax basis", s.DeferredTaxSource, "The calculation of Adj_DT, or the AdjustmentDeferredTaxes item", Regulation.Sam.DeferredTaxes, navigation: new[] { nameof(SamSummary.DeferredTaxSource) });
+        builder.Text("sam.dt.source", "Deferred tax basis", s.DeferredTaxSource, "The calculation of Adj_DT, or the AdjustmentDeferredTaxes item", Regulation.Sam.DeferredTaxes, cells: new[] { nameof(SamSummary.DeferredTaxSource) });
 
         // The SCR is floored at zero, so a deferred tax adjustment larger than the shock cannot
         // produce a negative requirement.
@@ -989,15 +989,15 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var liabilities = package.Liabilities.Where(x => !IsOther(x)).ToList();
 
         builder.Input("sam.tp.be", "Best estimate (gross of reinsurance)", s.BestEstimate, ExplanationFormat.Amount, $"Σ of the {liabilities.Count} insurance blocks' best estimate (Liabilities results)", Regulation.Sam.TechnicalProvisions,
-            navigation: new[] { nameof(SamSummary.BestEstimate) });
+            cells: new[] { nameof(SamSummary.BestEstimate) });
         var netBestEstimate = builder.Input("sam.tp.nbe", "Best estimate net of reinsurance", s.NetBestEstimate, ExplanationFormat.Amount, "Σ of the blocks' best estimate × (1 − ceded share) (Liabilities results)", Regulation.Sam.TechnicalProvisions,
-            navigation: new[] { nameof(SamSummary.NetBestEstimate) });
+            cells: new[] { nameof(SamSummary.NetBestEstimate) });
         // The ordinal prefix test matches the exact casing of the valuation basis text. Any other
         // basis is treated as the shared valuation, with a change of zero.
         builder.Input("sam.tp.curve", "Change from the prescribed curve", s.CurveValuationAdjustment, ExplanationFormat.Amount,
             s.ValuationBasis.StartsWith("Prescribed curve", StringComparison.Ordinal)
                 ? "Σ of the gross best estimates on the SAM RiskFree curve less the shared values (the reinsurers' share is revalued with them)" : "Shared valuation: 0", Regulation.Sam.RiskFreeCurve,
-            navigation: new[] { nameof(SamSummary.CurveValuationAdjustment) });
+            cells: new[] { nameof(SamSummary.CurveValuationAdjustment) });
 
         var costOfCapital = Factor(builder, "sam.rm.coc", "Cost-of-capital rate", package, SamFactors.CostOfCapital(book), Regulation.Sam.RiskMargin, ExplanationFormat.Percent, new[] { "CostOfCapitalRate" });
 
@@ -1008,9 +1008,9 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             ExplanationFormat.Amount,
             "√(CorrBSCR) over the type 1 default risk of the ceded reinsurance, the life and the non-life underwriting risk, plus min(30% of it, Op), plus the participation risk; no avoidable market risk (FSI 2.2 14.9–14.11)",
             Regulation.Sam.RiskMargin,
-            navigation: new[] { nameof(SamSummary.RiskMarginReferenceScr) });
+            cells: new[] { nameof(SamSummary.RiskMarginReferenceScr) });
         var duration = builder.Input("sam.rm.dur", "Modified duration of the best estimate", s.RiskMarginDuration, ExplanationFormat.Number, "Net best estimate-weighted duration of the blocks with a positive best estimate (Liabilities results)", Regulation.Sam.RiskMargin,
-            navigation: new[] { nameof(SamSummary.RiskMarginDuration) });
+            cells: new[] { nameof(SamSummary.RiskMarginDuration) });
 
         // Returns the one-year rate for the home currency together with the note that explains
         // where it came from.
@@ -1020,13 +1020,13 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // supplied RiskMargin item replaces this entirely, and the rate and duration rows are then
         // not used in it.
         var riskMargin = inputs.Item("RiskMargin") is double risk
-            ? builder.Input("sam.rm", "Risk margin", s.RiskMargin, ExplanationFormat.Amount, $"SAM tab, Items, RiskMargin ({CanadaExplainerSupport.Amount(risk)}, not below zero)", Regulation.Sam.RiskMargin, navigation: new[] { nameof(SamSummary.RiskMargin) })
+            ? builder.Input("sam.rm", "Risk margin", s.RiskMargin, ExplanationFormat.Amount, $"SAM tab, Items, RiskMargin ({CanadaExplainerSupport.Amount(risk)}, not below zero)", Regulation.Sam.RiskMargin, cells: new[] { nameof(SamSummary.RiskMargin) })
             : CanadaExplainerSupport.Derive(builder, "sam.rm", "Risk margin", s.RiskMargin, "{0}*{1}*{2}/(1+{3})",
                 new[] { costOfCapital, referenceScr, duration, builder.Input("sam.rm.r1", "One-year risk-free rate", bestEstimate, ExplanationFormat.Rate, sourceNote, Regulation.Sam.RiskFreeCurve) },
                 "6% × the reference SCR × the modified duration ÷ (1 + r1) (FSI 2.2 section 14; a duration simplification of the projected SCRs, which 14.18–14.20 allow — model assumption)", "Risk margin", ExplanationFormat.Amount, Regulation.Sam.RiskMargin, new[] { nameof(SamSummary.RiskMargin) },
                 FlagNote("Model assumption — a reading of the standard or a choice it leaves to the insurer; override on the SAM tab"));
 
-        builder.Text("sam.rm.source", "Risk margin basis", s.RiskMarginSource, "The cost-of-capital estimate, or the RiskMargin item", Regulation.Sam.RiskMargin, navigation: new[] { nameof(SamSummary.RiskMarginSource) });
+        builder.Text("sam.rm.source", "Risk margin basis", s.RiskMarginSource, "The cost-of-capital estimate, or the RiskMargin item", Regulation.Sam.RiskMargin, cells: new[] { nameof(SamSummary.RiskMarginSource) });
 
         // Without the item, the valuation adjustment is shown as zero. It is always one of the
         // four terms of the technical provisions.
@@ -1092,24 +1092,24 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         _ = Factor(builder, "sam.test.t1", "Tier 1 share of the SCR", package, SamFactors.Tier1MinimumScr(book), Regulation.Sam.EligibilityScr, ExplanationFormat.Percent);
 
         builder.Text("sam.test.scr", "SCR covered", MetText(s.MeetsScr), $"Eligible own funds {CanadaExplainerSupport.Amount(s.EligibleOwnFundsScr)} against the SCR {CanadaExplainerSupport.Amount(s.Scr)}", Regulation.Sam.CoverRatio,
-            navigation: new[] { nameof(SamSummary.MeetsScr) });
+            cells: new[] { nameof(SamSummary.MeetsScr) });
         builder.Text("sam.test.mcr", "MCR covered", MetText(s.MeetsMcr), $"Eligible own funds for the MCR {CanadaExplainerSupport.Amount(s.EligibleOwnFundsMcr)} against the MCR {CanadaExplainerSupport.Amount(s.MinimumCapitalRequirement)}", Regulation.Sam.Mcr,
-            navigation: new[] { nameof(SamSummary.MeetsMcr) });
-        builder.Text("sam.ladder", "Supervisory intervention level", s.InterventionLevel, "Below the MCR, below the SCR, or at or above the SCR", Regulation.Sam.Intervention, navigation: new[] { nameof(SamSummary.InterventionLevel) });
-        builder.Text("sam.assessment", "Assessment", s.ComplianceAssessment, "The SCR, the MCR and Tier 1 at least 50% of the SCR", Regulation.Sam.CoverRatio, navigation: new[] { nameof(SamSummary.ComplianceAssessment) });
+            cells: new[] { nameof(SamSummary.MeetsMcr) });
+        builder.Text("sam.ladder", "Supervisory intervention level", s.InterventionLevel, "Below the MCR, below the SCR, or at or above the SCR", Regulation.Sam.Intervention, cells: new[] { nameof(SamSummary.InterventionLevel) });
+        builder.Text("sam.assessment", "Assessment", s.ComplianceAssessment, "The SCR, the MCR and Tier 1 at least 50% of the SCR", Regulation.Sam.CoverRatio, cells: new[] { nameof(SamSummary.ComplianceAssessment) });
 
         builder.GroupResult(mcrCover);
 
         // Reconciliation to the filed return, the flagged built-in values and the coverage.
         builder.Group("Reconciliation to the filed return", s.ReconciliationStatus);
 
-        builder.Text("sam.rec.status", "Reconciliation", s.ReconciliationStatus, "The filed figures on the SAM tab against the calculation", null, navigation: new[] { nameof(SamSummary.ReconciliationStatus) });
+        builder.Text("sam.rec.status", "Reconciliation", s.ReconciliationStatus, "The filed figures on the SAM tab against the calculation", null, cells: new[] { nameof(SamSummary.ReconciliationStatus) });
 
         // Each filed figure is optional. A missing one is shown as not applicable instead of zero,
         // so no difference is implied.
         if (s.ExpectedScr is { } expectedScr)
         {
-            builder.Input("sam.rec.scr", "Filed SCR", expectedScr, ExplanationFormat.Amount, $"SAM tab, Items, {nameof(SamSummary.ExpectedScr)}", null, navigation: new[] { nameof(SamSummary.ExpectedScr) });
+            builder.Input("sam.rec.scr", "Filed SCR", expectedScr, ExplanationFormat.Amount, $"SAM tab, Items, {nameof(SamSummary.ExpectedScr)}", null, cells: new[] { nameof(SamSummary.ExpectedScr) });
         }
         else
         {
@@ -1118,7 +1118,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
         if (s.ExpectedEligibleOwnFunds is { } expectedOwnFunds)
         {
-            builder.Input("sam.rec.of", "Filed eligible own funds", expectedOwnFunds, ExplanationFormat.Amount, $"SAM tab, Items, {nameof(SamSummary.ExpectedEligibleOwnFunds)}", null, navigation: new[] { nameof(SamSummary.ExpectedEligibleOwnFunds) });
+            builder.Input("sam.rec.of", "Filed eligible own funds", expectedOwnFunds, ExplanationFormat.Amount, $"SAM tab, Items, {nameof(SamSummary.ExpectedEligibleOwnFunds)}", null, cells: new[] { nameof(SamSummary.ExpectedEligibleOwnFunds) });
         }
         else
         {
@@ -1127,7 +1127,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
         if (s.ExpectedScrCover is { } expectedCover)
         {
-            builder.Input("sam.rec.cover", "Filed SCR cover", expectedCover, ExplanationFormat.Ratio, $"SAM tab, Items, {nameof(SamSummary.ExpectedScrCover)}", null, navigation: new[] { nameof(SamSummary.ExpectedScrCover) });
+            builder.Input("sam.rec.cover", "Filed SCR cover", expectedCover, ExplanationFormat.Ratio, $"SAM tab, Items, {nameof(SamSummary.ExpectedScrCover)}", null, cells: new[] { nameof(SamSummary.ExpectedScrCover) });
         }
         else
         {

@@ -67,7 +67,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // was derived; it must still match the terms the calculator applies.
         var premium = CanadaExplainerSupport.Derive(b, p + "prem", "Op_premiums", s.OperationalPremiums,
             premiumFormula, premiumKids, premiumText + " (FSI 4.4 5.2)", "Op_premiums", ExplanationFormat.Amount, Regulation.Sam.Operational,
-            references: new[] { "OperationalPremiums" });
+            cells: new[] { "OperationalPremiums" });
         var lifeProvisions = b.Input(p + "tp.life", "Technical provisions — life (TP_life)", life.Sum(static l => l.BestEstimate), ExplanationFormat.Amount,
             "Σ of the life blocks' best estimate other than investment business", Regulation.Sam.Operational);
         var nonLifeProvisions = b.Input(p + "tp.nl", "Technical provisions — non-life (TP_NL)", nonLife.Sum(static l => l.BestEstimate), ExplanationFormat.Amount,
@@ -77,18 +77,18 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var provisions = CanadaExplainerSupport.Derive(b, p + "prov", "Op_provisions", s.OperationalProvisions,
             "{0}*MAX(0,{1})+{2}*MAX(0,{3})", new[] { factorTpLife, lifeProvisions, factorTpNl, nonLifeProvisions },
             "0.45% × TP_life + 3% × TP_NL (FSI 4.4 5.5)", "Op_provisions", ExplanationFormat.Amount, Regulation.Sam.Operational,
-            references: new[] { "OperationalProvisions" });
+            cells: new[] { "OperationalProvisions" });
 
         var formula = CanadaExplainerSupport.Derive(b, p + "formula", "Op", s.OperationalFormula,
             "MAX({0},{1})", new[] { premium, provisions }, "max(Op_premiums, Op_provisions)", "Op", ExplanationFormat.Amount, Regulation.Sam.Operational,
-            references: new[] { "OperationalFormula" });
+            cells: new[] { "OperationalFormula" });
         var factorCap = Factor(b, p + "f.cap", "Cap: share of the BSCR", package, SamFactors.OpCap(book), Regulation.Sam.Operational, ExplanationFormat.Percent);
         // The cap node is shown on its own, but the final formula recomputes the cap from
         // factorCap and bscr rather than referencing this node, which is why its result is not
         // kept.
         CanadaExplainerSupport.Derive(b, p + "cap", "Cap of the operational risk", s.OperationalCap,
             "{0}*{1}", new[] { factorCap, bscr }, "30% × BSCR (FSI 4.4 4.5)", "Cap of the operational risk", ExplanationFormat.Amount, Regulation.Sam.Operational,
-            references: new[] { "OperationalCap" });
+            cells: new[] { "OperationalCap" });
 
         string investmentRef;
         if (investment.Count > 0)
@@ -109,14 +109,14 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             }
             investmentRef = CanadaExplainerSupport.Derive(b, p + "inv", "OpInvestment", s.OperationalInvestment,
                 CanadaExplainerSupport.Plus(categories.Count), categories, "Σ over the investment business categories (FSI 4.4 6.1)", "OpInvestment", ExplanationFormat.Amount, Regulation.Sam.OperationalInvestment,
-                references: new[] { "OperationalInvestment" });
+                cells: new[] { "OperationalInvestment" });
         }
         else
         {
             // With no investment business this is still emitted as an input node, so the final
             // formula always has a {3} to reference.
             investmentRef = b.Input(p + "inv", "OpInvestment", s.OperationalInvestment, ExplanationFormat.Amount,
-                "No investment business (linked, market-related or other investment products): 0", Regulation.Sam.OperationalInvestment, references: new[] { "OperationalInvestment" });
+                "No investment business (linked, market-related or other investment products): 0", Regulation.Sam.OperationalInvestment, cells: new[] { "OperationalInvestment" });
         }
 
         var references = new[] { "OperationalRisk", "Component:Operational" };
@@ -124,10 +124,10 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // cap nodes above are still built for display but are not children of the result.
         var result = inputs.Item("OperationalRisk") is { } replacement
             ? b.Input(p + "op", "Operational risk (SCR_Op)", s.OperationalRisk, ExplanationFormat.Amount,
-                $"SAM tab, Items, OperationalRisk ({CanadaExplainerSupport.Amount(replacement)}, not below zero) replaces the formula", Regulation.Sam.Operational, references: references)
+                $"SAM tab, Items, OperationalRisk ({CanadaExplainerSupport.Amount(replacement)}, not below zero) replaces the formula", Regulation.Sam.Operational, cells: references)
             : CanadaExplainerSupport.Derive(b, p + "op", "Operational risk (SCR_Op)", s.OperationalRisk,
                 "MIN(MAX(0,{0}),MAX(0,{1})*MAX(0,{2}))+MAX(0,{3})", new[] { formula, factorCap, bscr, investmentRef },
-                "min(Op, 30% × BSCR) + OpInvestment (FSI 4.4 4.5)", "Operational risk", ExplanationFormat.Amount, Regulation.Sam.Operational, references: references);
+                "min(Op, 30% × BSCR) + OpInvestment (FSI 4.4 4.5)", "Operational risk", ExplanationFormat.Amount, Regulation.Sam.Operational, cells: references);
 
         b.Text(p + "capped", "Operational risk capped", YesNo(s.OperationalCapped),
             s.OperationalCapped ? "Op is above 30% of the BSCR: the cap applies" : "Op is within 30% of the BSCR", Regulation.Sam.Operational, "", new[] { "OperationalCapped" });

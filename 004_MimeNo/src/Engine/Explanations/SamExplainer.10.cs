@@ -31,23 +31,23 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         builder.Group("Classification and the best estimate (FSI 2.2)",
             "The business, product, line and component decide the stresses; the best estimate is net of the ceded share.");
 
-        builder.Text("sam.l.business", "Business", row.Business, row.ClassSource, Regulation.Sam.TechnicalProvisions, expose: nameof(SamLiabilityChargeResult.Business));
+        builder.Text("sam.l.business", "Business", row.Business, row.ClassSource, Regulation.Sam.TechnicalProvisions, cells: [nameof(SamLiabilityChargeResult.Business)]);
         // For product, line and component, the source depends on whether the input row gave a
         // non-empty value. Otherwise the classification was inferred.
-        builder.Text("sam.l.product", "Product", row.Product, given?.Product is { Length: > 0 } ? "Liabilities tab, SAM_Product" : "From the archetype and name", Regulation.Sam.LifeRisk, expose: nameof(SamLiabilityChargeResult.Product));
-        builder.Text("sam.l.line", "Line of business", row.Line, given?.Line is { Length: > 0 } ? "Liabilities tab, SAM_Line" : "From the name", Regulation.Sam.PremiumReserve, expose: nameof(SamLiabilityChargeResult.Line));
-        builder.Text("sam.l.component", "Component", row.Component, given?.Component is { Length: > 0 } ? "Liabilities tab, SAM_Component" : "From the name", Regulation.Sam.PremiumReserve, expose: nameof(SamLiabilityChargeResult.Component));
+        builder.Text("sam.l.product", "Product", row.Product, given?.Product is { Length: > 0 } ? "Liabilities tab, SAM_Product" : "From the archetype and name", Regulation.Sam.LifeRisk, cells: [nameof(SamLiabilityChargeResult.Product)]);
+        builder.Text("sam.l.line", "Line of business", row.Line, given?.Line is { Length: > 0 } ? "Liabilities tab, SAM_Line" : "From the name", Regulation.Sam.PremiumReserve, cells: [nameof(SamLiabilityChargeResult.Line)]);
+        builder.Text("sam.l.component", "Component", row.Component, given?.Component is { Length: > 0 } ? "Liabilities tab, SAM_Component" : "From the name", Regulation.Sam.PremiumReserve, cells: [nameof(SamLiabilityChargeResult.Component)]);
 
         // The source text depends on the ordinal prefix "Prescribed curve" of the valuation basis.
         // Any other basis is reported as the shared valuation.
         var gross = builder.Input("sam.l.be", "Best estimate (gross of reinsurance)", row.BestEstimate, format: ExplanationFormat.Amount,
             source: summary.ValuationBasis.StartsWith("Prescribed curve", StringComparison.Ordinal)
                 ? "Revalued on the SAM RiskFree curve (the PA Government Bond Curve)" : "Shared valuation of the liability",
-            regulation: Regulation.Sam.TechnicalProvisions, expose: nameof(SamLiabilityChargeResult.BestEstimate));
+            reference: Regulation.Sam.TechnicalProvisions, cells: [nameof(SamLiabilityChargeResult.BestEstimate)]);
         // A null ceded share is shown as 0, so the net best estimate equals the gross one.
         var ceded = builder.Input("sam.l.ceded", "Ceded share", row.CededShare ?? 0, format: ExplanationFormat.Percent,
             source: "The reinsurance terms of the liability (quota share)",
-            regulation: Regulation.Sam.TechnicalProvisions, expose: nameof(SamLiabilityChargeResult.CededShare));
+            reference: Regulation.Sam.TechnicalProvisions, cells: [nameof(SamLiabilityChargeResult.CededShare)]);
         var net = CanadaExplainerSupport.Derive(builder, "sam.l.nbe", "Best estimate net of reinsurance", row.NetBestEstimate,
             "{0}*(1-{1})", new[] { gross, ceded }, "Best estimate × (1 − ceded share)", "Best estimate net of reinsurance", ExplanationFormat.Amount,
             Regulation.Sam.TechnicalProvisions, [nameof(SamLiabilityChargeResult.NetBestEstimate)]);
@@ -58,22 +58,22 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         if (row.Duration is { } rowDuration)
         {
             duration = builder.Input("sam.l.duration", "Duration", rowDuration, ExplanationFormat.Years,
-                "Present-value-weighted duration of the shared valuation", Regulation.Sam.TechnicalProvisions, expose: nameof(SamLiabilityChargeResult.Duration));
+                "Present-value-weighted duration of the shared valuation", Regulation.Sam.TechnicalProvisions, cells: [nameof(SamLiabilityChargeResult.Duration)]);
         }
         else
         {
             builder.NotApplicable("sam.l.duration", "Duration", "No duration.", ExplanationFormat.Years, Regulation.Sam.TechnicalProvisions, nameof(SamLiabilityChargeResult.Duration));
         }
         builder.Text("sam.l.indexed", "Inflation-linked", YesNo(row.InflationLinked), given?.InflationLinked is not null ? "Liabilities tab, SAM_InflationLinked"
-            : row.InflationLinked ? "An annuity whose pension follows an inflation index (Liabilities: IndexationIndex)" : "Not inflation-linked (default)", Regulation.Sam.InterestRate, expose: nameof(SamLiabilityChargeResult.InflationLinked));
-        builder.Text("sam.l.ip", "Illiquidity premium applies", YesNo(row.IpEligible), row.ClassSource, Regulation.Sam.IlliquidityPremium, expose: nameof(SamLiabilityChargeResult.IpEligible));
+            : row.InflationLinked ? "An annuity whose pension follows an inflation index (Liabilities: IndexationIndex)" : "Not inflation-linked (default)", Regulation.Sam.InterestRate, cells: [nameof(SamLiabilityChargeResult.InflationLinked)]);
+        builder.Text("sam.l.ip", "Illiquidity premium applies", YesNo(row.IpEligible), row.ClassSource, Regulation.Sam.IlliquidityPremium, cells: [nameof(SamLiabilityChargeResult.IpEligible)]);
         // The derivation is shown only when all three hold: eligible, a nonzero adjustment, and a
         // duration, because the formula needs the duration step. In every other case the stored
         // adjustment is shown as a plain input, which is expected to be 0.
         if (row.IpEligible && Math.Abs(row.IlliquidityAdjustment) > 1e-12 && duration is not null)
         {
             var premium = builder.Input("sam.l.ip.rate", "Illiquidity premium", summary.IlliquidityPremium, format: ExplanationFormat.Rate,
-                source: "Summary: IlliquidityPremium, at most 50 bp", regulation: Regulation.Sam.IlliquidityPremium);
+                source: "Summary: IlliquidityPremium, at most 50 bp", reference: Regulation.Sam.IlliquidityPremium);
             // Example: a net best estimate of 1,000,000, a duration of 8 years and a premium of
             // 0.005 give −1,000,000 × 8 × 0.005 = −40,000. A negative net best estimate is floored
             // at 0, which gives no change.
@@ -85,9 +85,9 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            builder.Input("sam.l.ip.adj", "Change from the illiquidity premium", row.IlliquidityAdjustment, origin: row.IpEligible
-                ? "No illiquidity premium or no duration: 0" : "Not eligible for the illiquidity premium: 0", regulation: Regulation.Sam.IlliquidityPremium,
-                expose: nameof(SamLiabilityChargeResult.IlliquidityAdjustment));
+            builder.Input("sam.l.ip.adj", "Change from the illiquidity premium", row.IlliquidityAdjustment, source: row.IpEligible
+                ? "No illiquidity premium or no duration: 0" : "Not eligible for the illiquidity premium: 0", reference: Regulation.Sam.IlliquidityPremium,
+                cells: [nameof(SamLiabilityChargeResult.IlliquidityAdjustment)]);
         }
 
         // The headline is the net best estimate unless life steps return a different head step.
@@ -99,26 +99,26 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
         builder.Group("Operational risk (FSI 4.4) and the linear MCR (FSI 3)",
             "The earned premiums, the investment business amounts and the MCR class of the block.");
-        var premium12 = builder.Input("sam.l.op.earn", "Earned premiums of the last 12 months", row.EarnedPremium12m, origin: row.PremiumSource, regulation: Regulation.Sam.Operational,
-            expose: nameof(SamLiabilityChargeResult.EarnedPremium12m));
+        var premium12 = builder.Input("sam.l.op.earn", "Earned premiums of the last 12 months", row.EarnedPremium12m, source: row.PremiumSource, reference: Regulation.Sam.Operational,
+            cells: [nameof(SamLiabilityChargeResult.EarnedPremium12m)]);
         // A missing prior-year premium is marked not applicable rather than shown as 0, because it
         // means the growth component is absent, not zero.
         if (row.EarnedPremiumPrior12m is { } prior)
         {
-            builder.Input("sam.l.op.prior", "Earned premiums of the 12 months before", prior, origin: "Liabilities tab, SAM_EarnedPremiumPrior12m × FX", regulation: Regulation.Sam.Operational, expose: nameof(SamLiabilityChargeResult.EarnedPremiumPrior12m));
+            builder.Input("sam.l.op.prior", "Earned premiums of the 12 months before", prior, source: "Liabilities tab, SAM_EarnedPremiumPrior12m × FX", reference: Regulation.Sam.Operational, cells: [nameof(SamLiabilityChargeResult.EarnedPremiumPrior12m)]);
         }
         else
         {
             builder.NotApplicable("sam.l.op.prior", "Earned premiums of the 12 months before", "No SAM_EarnedPremiumPrior12m: no growth component for the block.", ExplanationFormat.Amount, Regulation.Sam.Operational, nameof(SamLiabilityChargeResult.EarnedPremiumPrior12m));
         }
-        builder.Input("sam.l.op.cat", "Investment business category", row.InvestmentCategory, format: ExplanationFormat.Index,
-            origin: row.InvestmentCategory switch { 1 => "1: linked", 2 => "2: market-related", 3 => "3: other investment", _ => "0: not investment business" },
-            regulation: Regulation.Sam.OperationalInvestment, expose: nameof(SamLiabilityChargeResult.InvestmentCategory));
-        builder.Input("sam.l.op.exp", "Expenses of the last 12 months", row.InvestmentExpenses, origin: given?.Expenses12m is not null
-            ? "Liabilities tab, SAM_Expenses12m × FX" : "No SAM_Expenses12m: 0", regulation: Regulation.Sam.OperationalInvestment, expose: nameof(SamLiabilityChargeResult.InvestmentExpenses));
-        var assets = builder.Input("sam.l.op.aum", "Assets under management", row.AssetsUnderManagement, origin: given?.AssetsUnderManagement is not null
-            ? "Liabilities tab, SAM_AssetsUnderManagement × FX" : "No SAM_AssetsUnderManagement: the net best estimate", regulation: Regulation.Sam.OperationalInvestment,
-            expose: nameof(SamLiabilityChargeResult.AssetsUnderManagement));
+        builder.Input("sam.l.op.cat", "Investment business category", row.InvestmentCategory, format: ExplanationFormat.Count,
+            source: row.InvestmentCategory switch { 1 => "1: linked", 2 => "2: market-related", 3 => "3: other investment", _ => "0: not investment business" },
+            reference: Regulation.Sam.OperationalInvestment, cells: [nameof(SamLiabilityChargeResult.InvestmentCategory)]);
+        builder.Input("sam.l.op.exp", "Expenses of the last 12 months", row.InvestmentExpenses, source: given?.Expenses12m is not null
+            ? "Liabilities tab, SAM_Expenses12m × FX" : "No SAM_Expenses12m: 0", reference: Regulation.Sam.OperationalInvestment, cells: [nameof(SamLiabilityChargeResult.InvestmentExpenses)]);
+        var assets = builder.Input("sam.l.op.aum", "Assets under management", row.AssetsUnderManagement, source: given?.AssetsUnderManagement is not null
+            ? "Liabilities tab, SAM_AssetsUnderManagement × FX" : "No SAM_AssetsUnderManagement: the net best estimate", reference: Regulation.Sam.OperationalInvestment,
+            cells: [nameof(SamLiabilityChargeResult.AssetsUnderManagement)]);
         // The share is derived only for investment business that has a positive charge. The
         // category total is summed over Life rows of the same category, not counting IsOther rows,
         // so it has to match the set the engine pooled.
@@ -126,9 +126,9 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         {
             var category = package.Liabilities.Where(x => !IsOther(x) && x.Business == "Life" && x.InvestmentCategory == row.InvestmentCategory).ToList();
             var categoryExpenses = builder.Input("sam.l.op.inv.cat", $"OpInvestment of category {row.InvestmentCategory}", category.Sum(x => x.OperationalInvestment),
-                format: ExplanationFormat.Amount, source: "max(25% × the category's expenses, OpAUM on its assets under management) (Summary)", regulation: Regulation.Sam.OperationalInvestment);
+                format: ExplanationFormat.Amount, source: "max(25% × the category's expenses, OpAUM on its assets under management) (Summary)", reference: Regulation.Sam.OperationalInvestment);
             var categoryAum = builder.Input("sam.l.op.inv.aum", $"Assets under management of category {row.InvestmentCategory}", category.Sum(x => x.AssetsUnderManagement), format: ExplanationFormat.Amount,
-                source: "Σ of the category's blocks", regulation: Regulation.Sam.OperationalInvestment);
+                source: "Σ of the category's blocks", reference: Regulation.Sam.OperationalInvestment);
             // Example: a category OpInvestment of 300,000, this block's assets of 2,000,000 and a
             // category total of 10,000,000 give 300,000 × 2,000,000 / 10,000,000 = 60,000. The row
             // already holds the result, so this formula is only used for display.
@@ -139,16 +139,16 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            builder.Input("sam.l.op.inv", "Share of OpInvestment", row.OperationalInvestment, origin: "Not investment business: 0",
-                regulation: Regulation.Sam.OperationalInvestment, expose: nameof(SamLiabilityChargeResult.OperationalInvestment));
+            builder.Input("sam.l.op.inv", "Share of OpInvestment", row.OperationalInvestment, source: "Not investment business: 0",
+                reference: Regulation.Sam.OperationalInvestment, cells: [nameof(SamLiabilityChargeResult.OperationalInvestment)]);
         }
         // Life steps may already have set capitalSection to their own capital at risk step; ??=
         // adds this input only when they did not, so the MCR formula below always has a reference
         // to use.
-        capitalSection ??= builder.Input("sam.l.car", "Capital at risk", row.CapitalAtRisk, origin: given?.CapitalAtRisk is not null
-            ? "Liabilities tab, SAM_CapitalAtRisk × FX" : "No SAM_CapitalAtRisk: 0", regulation: Regulation.Sam.McrLife, expose: nameof(SamLiabilityChargeResult.CapitalAtRisk));
+        capitalSection ??= builder.Input("sam.l.car", "Capital at risk", row.CapitalAtRisk, source: given?.CapitalAtRisk is not null
+            ? "Liabilities tab, SAM_CapitalAtRisk × FX" : "No SAM_CapitalAtRisk: 0", reference: Regulation.Sam.McrLife, cells: [nameof(SamLiabilityChargeResult.CapitalAtRisk)]);
         builder.Text("sam.l.mcr.class", "MCR class", row.McrClass, life ? "By the product (FSI 3 section 7)" : "By the line (FSI 3 section 8)",
-            life ? Regulation.Sam.McrLife : Regulation.Sam.McrNonLife, expose: nameof(SamLiabilityChargeResult.McrClass));
+            life ? Regulation.Sam.McrLife : Regulation.Sam.McrNonLife, cells: [nameof(SamLiabilityChargeResult.McrClass)]);
         // The participating block (C.1.1) is pooled with the whole life class in the MCR, so it has no own factor
         if (life && row.McrClass != "C.1.1")
         {
@@ -170,17 +170,17 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            builder.Input("sam.l.mcr", "Linear MCR of the block", row.McrLinear, origin: life
+            builder.Input("sam.l.mcr", "Linear MCR of the block", row.McrLinear, source: life
                 ? "Participating (C.1.1): its share of max(6.2% × C.1.1 − 6.7% × C.1.2, the with-profit floor) by net best estimate + 0.1% × capital at risk"
                 : nonLife ? "Its share of max(α × the class's net best estimate, β × its premiums of the last 12 months), by net best estimate + premium"
-                : "Not in the MCR", regulation: life ? Regulation.Sam.McrLife : Regulation.Sam.McrNonLife, expose: nameof(SamLiabilityChargeResult.McrLinear));
+                : "Not in the MCR", reference: life ? Regulation.Sam.McrLife : Regulation.Sam.McrNonLife, cells: [nameof(SamLiabilityChargeResult.McrLinear)]);
         }
 
         builder.Group("Default risk on the reinsurers' share (FSI 4.1 section 9)",
             "Without Reinsurance asset rows, the reinsurers' share of the best estimate is a type 1 exposure at the reinsurer's credit quality step.");
-        var step = builder.Input("sam.l.re.step", "Reinsurer's credit quality step", row.ReinsurerStep, format: ExplanationFormat.Index,
-            origin: given?.ReinsurerCqs is { Length: > 0 } ? "Liabilities tab, SAM_ReinsurerCqs"
-            : row.ReinsurerStep > 0 ? "SAM tab, Items, ReinsurerCqs" : "None", regulation: Regulation.Sam.DefaultType1, expose: nameof(SamLiabilityChargeResult.ReinsurerStep));
+        var step = builder.Input("sam.l.re.step", "Reinsurer's credit quality step", row.ReinsurerStep, format: ExplanationFormat.Count,
+            source: given?.ReinsurerCqs is { Length: > 0 } ? "Liabilities tab, SAM_ReinsurerCqs"
+            : row.ReinsurerStep > 0 ? "SAM tab, Items, ReinsurerCqs" : "None", reference: Regulation.Sam.DefaultType1, cells: [nameof(SamLiabilityChargeResult.ReinsurerStep)]);
         // The asset share belongs to the reinsurance: a longevity swap's fixed leg prices entirely the expected
         // benefits (the ceded share still reduces the life stresses)
         var assetShare = ReinsuranceAsset.Share(ctx.Run.Liabilities.FirstOrDefault(x => Same(x.Id, row.LiabilityId))?.InsuranceTerms);
@@ -191,7 +191,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var assetInput = Math.Abs(assetShare - (row.CededShare ?? 0)) < 1e-12 ? ceded
             : builder.Input("sam.l.re.assetshare", "Reinsurance asset share", assetShare, format: ExplanationFormat.Percent,
                 source: "None for a longevity swap: its fixed leg prices the expected benefits (the ceded share still reduces the life stresses)",
-                regulation: Regulation.Sam.TechnicalProvisions);
+                reference: Regulation.Sam.TechnicalProvisions);
         // The gross best estimate, not the net one, is floored at zero before the share is taken.
         // A negative best estimate therefore creates no exposure.
         var share = CanadaExplainerSupport.Derive(builder, "sam.l.re.share", "Reinsurers' share", row.ReinsurersShare,
@@ -210,9 +210,9 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         else
         {
             builder.Input("sam.l.re.t1", "Loss-given-default (type 1)", row.Type1Lgd,
-                origin: row.ReinsurersShare <= 0 ? "No ceded share" : package.Assets.Any(x => x.Category == "Reinsurance asset")
+                source: row.ReinsurersShare <= 0 ? "No ceded share" : package.Assets.Any(x => x.Category == "Reinsurance asset")
                     ? "The reinsurers' share is on Reinsurance asset rows: the default risk is set on them" : "No SAM_ReinsurerCqs or ReinsurerCqs item: not in the type 1 default risk",
-                regulation: Regulation.Sam.DefaultType1, expose: nameof(SamLiabilityChargeResult.Type1Lgd));
+                reference: Regulation.Sam.DefaultType1, cells: [nameof(SamLiabilityChargeResult.Type1Lgd)]);
         }
 
         // Only linked (1) or market-related (2) business that has a nominal change uses this
@@ -220,10 +220,10 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         if (row.InvestmentCategory is 1 or 2 && row.NominalUpChange is not null)
         {
             builder.Group("Interest rate risk (FSI 4.1 section 5)", "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption).");
-            builder.Input("sam.l.ir.nu", "Change with the nominal rates up", row.NominalUpChange ?? 0, origin: "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption)",
-                regulation: Regulation.Sam.InterestShocks, expose: nameof(SamLiabilityChargeResult.NominalUpChange));
-            builder.Input("sam.l.ir.nd", "Change with the nominal rates down", row.NominalDownChange ?? 0, origin: "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption)",
-                regulation: Regulation.Sam.InterestShocks, expose: nameof(SamLiabilityChargeResult.NominalDownChange));
+            builder.Input("sam.l.ir.nu", "Change with the nominal rates up", row.NominalUpChange ?? 0, source: "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption)",
+                reference: Regulation.Sam.InterestShocks, cells: [nameof(SamLiabilityChargeResult.NominalUpChange)]);
+            builder.Input("sam.l.ir.nd", "Change with the nominal rates down", row.NominalDownChange ?? 0, source: "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption)",
+                reference: Regulation.Sam.InterestShocks, cells: [nameof(SamLiabilityChargeResult.NominalDownChange)]);
             builder.NotApplicable("sam.l.ir.ru", "Change with the real rates up", "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption).", ExplanationFormat.Amount, Regulation.Sam.InterestShocks, nameof(SamLiabilityChargeResult.RealUpChange));
             builder.NotApplicable("sam.l.ir.rd", "Change with the real rates down", "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption).", ExplanationFormat.Amount, Regulation.Sam.InterestShocks, nameof(SamLiabilityChargeResult.RealDownChange));
         }

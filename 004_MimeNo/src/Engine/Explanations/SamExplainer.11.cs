@@ -27,7 +27,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         string NotStressed(string u, string label, double value, string cell, RegulationReference reference) =>
             b.Input(u, label, value, ExplanationFormat.Amount,
                 "Not stressed by the simplified calculation of a " + row.Product.ToLowerInvariant()
-                + " product: 0", reference, refs: [cell]);
+                + " product: 0", reference, cells: [cell]);
 
         // Every one of these step ids must be set on each path below, because the total at the end
         // references all eleven; a new branch that skips one will not compile.
@@ -54,23 +54,23 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         {
             b.Input("sam.l.life.rate", "Discount rate of the projection", row.DiscountRate, ExplanationFormat.Percent,
                 "The SAM RiskFree curve (else the run's risk-free curve) at the block's duration, plus the "
-                + "illiquidity premium of an eligible block", Regulation.Sam.RiskFreeCurve, refs: ["DiscountRate"]);
+                + "illiquidity premium of an eligible block", Regulation.Sam.RiskFreeCurve, cells: ["DiscountRate"]);
             b.Input("sam.l.life.scale", "Model scale", row.ModelScale, ExplanationFormat.Count, row.ModelScaleNote,
-                Regulation.Sam.LifeRisk, refs: ["ModelScale"]);
+                Regulation.Sam.LifeRisk, cells: ["ModelScale"]);
             b.Input("sam.l.life.pv", "Modelled present value", row.ModelPresentValue, ExplanationFormat.Amount,
-                "The projection's present value × scale × FX", Regulation.Sam.LifeRisk, refs: ["ModelPresentValue"]);
+                "The projection's present value × scale × FX", Regulation.Sam.LifeRisk, cells: ["ModelPresentValue"]);
             Factor(b, "sam.l.life.f.mort", "Rise in the mortality rates", package,
                 SamFactors.Mortality(book), Regulation.Sam.Mortality, ExplanationFormat.Percent);
             mortalityStep = b.Input("sam.l.life.mort", "Mortality", row.Mortality, ExplanationFormat.Amount,
                 "The rise in the projected present value under the stress, × scale × FX, not below zero", Regulation.Sam.Mortality,
-                refs: ["Mortality"]);
+                cells: ["Mortality"]);
             Factor(b, "sam.l.life.f.long", "Fall in the mortality rates", package,
                 SamFactors.Longevity(book), Regulation.Sam.Longevity, ExplanationFormat.Percent);
             Factor(b, "sam.l.life.f.impr", "Addition to the mortality improvements", package,
                 SamFactors.LongevityImprovement(book), Regulation.Sam.Longevity, ExplanationFormat.Percent);
             longevityStep = b.Input("sam.l.life.long", "Longevity", row.Longevity, ExplanationFormat.Amount,
                 "The rise in the projected present value under the stress, × scale × FX, not below zero", Regulation.Sam.Longevity,
-                refs: ["Longevity"]);
+                cells: ["Longevity"]);
             // Factor steps are shown only when the stress produced a positive result, so a block
             // without that risk does not list factors that had no effect.
             if (row.DisabilityMedical > 0)
@@ -84,7 +84,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             medicalStep = b.Input("sam.l.life.med", "Disability-morbidity: medical expense", row.DisabilityMedical, ExplanationFormat.Amount,
                 row.Product == "Medical expense"
                     ? "The rise in the projected present value under the stress, × scale × FX, not below zero"
-                    : "Not a medical expense product: 0", Regulation.Sam.Disability, refs: ["DisabilityMedical"]);
+                    : "Not a medical expense product: 0", Regulation.Sam.Disability, cells: ["DisabilityMedical"]);
             if (row.DisabilityIncome > 0)
             {
                 Factor(b, "sam.l.life.f.inc", "Rise in the disability incidence", package,
@@ -96,7 +96,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             incomeStep = b.Input("sam.l.life.inc", "Disability-morbidity: income protection and lump sum", row.DisabilityIncome, ExplanationFormat.Amount,
                 row.DisabilityIncome > 0
                     ? "The rise in the projected present value under the stress, × scale × FX, not below zero"
-                    : "No disability incidence modelled: 0", Regulation.Sam.Disability, refs: ["DisabilityIncome"]);
+                    : "No disability incidence modelled: 0", Regulation.Sam.Disability, cells: ["DisabilityIncome"]);
             // One shared level factor drives both directions, so it is shown once if either lapse
             // result is positive.
             if (row.LapseUp + row.LapseDown > 0)
@@ -107,23 +107,23 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
             lapseUpStep = b.Input("sam.l.life.lup", "Lapse up", row.LapseUp, ExplanationFormat.Amount,
                 "The rise in the projected present value under the stress, × scale × FX, not below zero", Regulation.Sam.Lapse,
-                refs: ["LapseUp"]);
+                cells: ["LapseUp"]);
             lapseDownStep = b.Input("sam.l.life.ldown", "Lapse down", row.LapseDown, ExplanationFormat.Amount,
                 "The rise in the projected present value under the stress, × scale × FX, not below zero", Regulation.Sam.Lapse,
-                refs: ["LapseDown"]);
+                cells: ["LapseDown"]);
             massLapseStep = MassLapseSteps(b, row, line, net, package, book, ctx, groupBusiness,
                 "The rise in the projected present value under the stress, × scale × FX, not below zero");
             Factor(b, "sam.l.life.f.exp", "Rise in the expenses", package,
                 SamFactors.Expense(book), Regulation.Sam.Expense, ExplanationFormat.Percent);
             expenseStep = b.Input("sam.l.life.exp", "Expense", row.Expense, ExplanationFormat.Amount,
                 "The rise in the projected present value under the stress, × scale × FX, not below zero (expense inflation "
-                + "+ max(2 points, 20%))", Regulation.Sam.Expense, refs: ["Expense"]);
+                + "+ max(2 points, 20%))", Regulation.Sam.Expense, cells: ["Expense"]);
             catastropheMortalityStep = b.Input("sam.l.life.catm", "Mortality catastrophe", row.CatastropheMortality, ExplanationFormat.Amount,
                 "The rise when the monthly shock rate 4 × min(max(0.2q + 0.105, 0.125), 0.3) ÷ 1000 is added for three "
-                + "months (annuities: none)", Regulation.Sam.LifeCatastrophe, refs: ["CatastropheMortality"]);
+                + "months (annuities: none)", Regulation.Sam.LifeCatastrophe, cells: ["CatastropheMortality"]);
             catastropheMorbidityStep = b.Input("sam.l.life.catb", "Morbidity catastrophe", row.CatastropheMorbidity, ExplanationFormat.Amount,
                 "The rise when 4 × 70% × the monthly morbidity rate ÷ 1000 is added for three months",
-                Regulation.Sam.LifeCatastrophe, refs: ["CatastropheMorbidity"]);
+                Regulation.Sam.LifeCatastrophe, cells: ["CatastropheMorbidity"]);
             if (row.Retrenchment > 0)
             {
                 Factor(b, "sam.l.life.f.retr", "Rise in the retrenchment inception rates", package,
@@ -136,11 +136,11 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 row.Product == "Credit life"
                     ? "Credit life: the incidence rates read as retrenchment inception, " +
                       "The rise in the projected present value under the stress, × scale × FX, not below zero".ToLowerInvariant()
-                    : "Not credit life: 0", Regulation.Sam.Retrenchment, refs: ["Retrenchment"]);
+                    : "Not credit life: 0", Regulation.Sam.Retrenchment, cells: ["Retrenchment"]);
             b.Input("sam.l.life.fdb", "Future discretionary benefits", row.FutureDiscretionaryBenefits,
                 ExplanationFormat.Amount,
                 "The participating block's modelled discretionary benefits × scale × FX",
-                Regulation.Sam.AdjustmentTechnicalProvisions, refs: ["FutureDiscretionaryBenefits"]);
+                Regulation.Sam.AdjustmentTechnicalProvisions, cells: ["FutureDiscretionaryBenefits"]);
         }
         else if (row.LifeMethod == "Simplified" && line is not null)
         {
@@ -171,7 +171,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
             car = b.Input("sam.l.car", "Capital at risk (CAR)", row.CapitalAtRisk, ExplanationFormat.Amount,
                 line.CapitalAtRisk is not null ? "Liabilities tab, SAM_CapitalAtRisk × FX" : "No SAM_CapitalAtRisk: 0",
-                Regulation.Sam.SimplifiedLife, refs: ["CapitalAtRisk"]);
+                Regulation.Sam.SimplifiedLife, cells: ["CapitalAtRisk"]);
             var g = Factor(b, "sam.l.sim.g", "Growth of the simplified formula", package,
                 SamFactors.SimplifiedGrowth(book), Regulation.Sam.SimplifiedLife);
             var months = Factor(b, "sam.l.sim.months", "Months of the catastrophe shock", package,
@@ -324,13 +324,13 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             else
             {
                 expenseStep = b.Input("sam.l.life.exp", "Expense", row.Expense, ExplanationFormat.Amount,
-                    "No SAM_Expenses12m: no expense stress", Regulation.Sam.Expense, refs: ["Expense"]);
+                    "No SAM_Expenses12m: no expense stress", Regulation.Sam.Expense, cells: ["Expense"]);
             }
 
             lapseUpStep = b.Input("sam.l.life.lup", "Lapse up", row.LapseUp, ExplanationFormat.Amount,
-                "Not stressed by the simplified calculations: 0", Regulation.Sam.Lapse, refs: ["LapseUp"]);
+                "Not stressed by the simplified calculations: 0", Regulation.Sam.Lapse, cells: ["LapseUp"]);
             lapseDownStep = b.Input("sam.l.life.ldown", "Lapse down", row.LapseDown, ExplanationFormat.Amount,
-                "Not stressed by the simplified calculations: 0", Regulation.Sam.Lapse, refs: ["LapseDown"]);
+                "Not stressed by the simplified calculations: 0", Regulation.Sam.Lapse, cells: ["LapseDown"]);
             // Mass lapse is computed whatever the method; only the note for the no-data case
             // differs.
             massLapseStep = MassLapseSteps(b, row, line, net, package, book, ctx, groupBusiness,
@@ -340,36 +340,36 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         {
             mortalityStep = b.Input("sam.l.life.mort", "Mortality", row.Mortality, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.Mortality,
-                refs: ["Mortality"]);
+                cells: ["Mortality"]);
             longevityStep = b.Input("sam.l.life.long", "Longevity", row.Longevity, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.Longevity,
-                refs: ["Longevity"]);
+                cells: ["Longevity"]);
             medicalStep = b.Input("sam.l.life.med", "Disability-morbidity: medical expense", row.DisabilityMedical, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.Disability,
-                refs: ["DisabilityMedical"]);
+                cells: ["DisabilityMedical"]);
             incomeStep = b.Input("sam.l.life.inc", "Disability-morbidity: income protection and lump sum", row.DisabilityIncome, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.Disability,
-                refs: ["DisabilityIncome"]);
+                cells: ["DisabilityIncome"]);
             lapseUpStep = b.Input("sam.l.life.lup", "Lapse up", row.LapseUp, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.Lapse,
-                refs: ["LapseUp"]);
+                cells: ["LapseUp"]);
             lapseDownStep = b.Input("sam.l.life.ldown", "Lapse down", row.LapseDown, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.Lapse,
-                refs: ["LapseDown"]);
+                cells: ["LapseDown"]);
             massLapseStep = MassLapseSteps(b, row, line, net, package, book, ctx, groupBusiness,
                 "Not modelled: no insurance component terms and no simplified inputs.");
             expenseStep = b.Input("sam.l.life.exp", "Expense", row.Expense, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.Expense,
-                refs: ["Expense"]);
+                cells: ["Expense"]);
             catastropheMortalityStep = b.Input("sam.l.life.catm", "Mortality catastrophe", row.CatastropheMortality, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.LifeCatastrophe,
-                refs: ["CatastropheMortality"]);
+                cells: ["CatastropheMortality"]);
             catastropheMorbidityStep = b.Input("sam.l.life.catb", "Morbidity catastrophe", row.CatastropheMorbidity, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.LifeCatastrophe,
-                refs: ["CatastropheMorbidity"]);
+                cells: ["CatastropheMorbidity"]);
             retrenchmentStep = b.Input("sam.l.life.retr", "Retrenchment", row.Retrenchment, ExplanationFormat.Amount,
                 "Not modelled: no insurance component terms and no simplified inputs.", Regulation.Sam.Retrenchment,
-                refs: ["Retrenchment"]);
+                cells: ["Retrenchment"]);
         }
 
         // The total takes only the largest of mass lapse, lapse up and lapse down, since the lapse

@@ -28,7 +28,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 SamFactors.MassLapse(book, group), Regulation.Sam.Lapse, ["MassLapseRate"],
                 group ? "Group business: " : string.Empty, ExplanationFormat.Percent)
             : b.Input("sam.l.life.mlrate", "Mass lapse rate", row.MassLapseRate, ExplanationFormat.Number,
-                "No lapse stress for the block: 0", Regulation.Sam.Lapse, inputNames: ["MassLapseRate"]);
+                "No lapse stress for the block: 0", Regulation.Sam.Lapse, cells: ["MassLapseRate"]);
         // The derivation is used only with a finite surrender value; a missing, NaN or infinite
         // one falls back to the row's reported figure.
         if (line?.SurrenderValue is { } sv && double.IsFinite(sv))
@@ -51,7 +51,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // when the row gives none.
         return b.Input("sam.l.life.mass", "Mass lapse", row.MassLapse, ExplanationFormat.Amount,
             row.MassLapseSource.Length > 0 ? row.MassLapseSource : fallback,
-            Regulation.Sam.Lapse, inputNames: ["MassLapse"]);
+            Regulation.Sam.Lapse, cells: ["MassLapse"]);
     }
 
     /// <summary>
@@ -84,21 +84,21 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             Regulation.Sam.PremiumReserve, null,
             $"{(premiumFromNe ? FlagNote("Model assumption — a reading of the standard or a choice it " +
                                          "leaves to the insurer; override on the SAM tab") : string.Empty)}",
-            inputNames: ["PremiumNext12m"]);
+            cells: ["PremiumNext12m"]);
         b.Input("sam.l.nl.plast", "Net premium of the last 12 months (P_last)", row.PremiumLast12m,
             ExplanationFormat.Amount,
             line?.NetPremiumLast12m is not null ? "Liabilities tab, SAM_NetPremiumLast12m × FX"
-            : "No SAM_NetPremiumLast12m: 0", Regulation.Sam.PremiumReserve, inputNames: ["PremiumLast12m"]);
+            : "No SAM_NetPremiumLast12m: 0", Regulation.Sam.PremiumReserve, cells: ["PremiumLast12m"]);
         b.Input("sam.l.nl.fpe", "Future premiums of existing policies (FP_existing)",
             row.FuturePremiumExisting, ExplanationFormat.Amount,
             line?.FuturePremiumExisting is not null ? "Liabilities tab, SAM_FuturePremiumExisting × FX"
             : "No SAM_FuturePremiumExisting: 0", Regulation.Sam.PremiumReserve,
-            inputNames: ["FuturePremiumExisting"]);
+            cells: ["FuturePremiumExisting"]);
         b.Input("sam.l.nl.fpf", "Future premiums of future policies (FP_future)", row.FuturePremiumFuture,
             ExplanationFormat.Amount,
             line?.FuturePremiumFuture is not null ? "Liabilities tab, SAM_FuturePremiumFuture × FX"
             : "No SAM_FuturePremiumFuture: 0", Regulation.Sam.PremiumReserve,
-            inputNames: ["FuturePremiumFuture"]);
+            cells: ["FuturePremiumFuture"]);
         // A declared Method 2 premium is read as stated; otherwise a line only Method 2 covers, or a line
         // without its sub-line, has its net premium grossed up by the ceded share.
         b.Input("sam.l.nl.cat2", "Gross premium under catastrophe Method 2", row.CatMethod2Premium,
@@ -110,7 +110,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                     : "SAM_Line without its sub-line: the business cannot be segmented, so its premium " +
                       "(grossed up by the ceded share) falls under Method 2 (FSI 4.3 7.4 footnote 10)")
                 : "No SAM_CatMethod2Premium: 0 (the South African exposures fall under Method 1)",
-            Regulation.Sam.CatastropheMethod2, inputNames: ["CatMethod2Premium"]);
+            Regulation.Sam.CatastropheMethod2, cells: ["CatMethod2Premium"]);
         // The component is matched by exact text; any other component, including an unexpected
         // label, takes the premium provision path with no reserve volume.
         if (row.Component == "Claims provision")
@@ -128,7 +128,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
         b.Input("sam.l.nl.vres", "Reserve volume V_res", row.ReserveVolume, ExplanationFormat.Amount,
             "A premium provision: no reserve volume", Regulation.Sam.PremiumReserve,
-            inputNames: ["ReserveVolume"]);
+            cells: ["ReserveVolume"]);
     }
 
     /// <summary>
@@ -150,9 +150,9 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         b.Group("Other liability", string.Empty);
         var v = b.Input("sam.o.value", "Balance sheet value", row.BestEstimate, ExplanationFormat.Amount,
             "Other Liabilities tab amount × FX", Regulation.Sam.OwnFunds,
-            inputNames: new[] { "BestEstimate", "NetBestEstimate" });
+            cells: new[] { "BestEstimate", "NetBestEstimate" });
         b.Text("sam.o.tier", "Own funds tier", counted ? row.OwnFundsTier : "None (a liability)",
-            row.ClassSource, Regulation.Sam.OwnFunds, inputNames: ["OwnFundsTier"]);
+            row.ClassSource, Regulation.Sam.OwnFunds, cells: ["OwnFundsTier"]);
         // Nominal and real changes are both passed for other liabilities; derivatives and
         // financing trades pass only nominal ones.
         RateChanges(b, "sam.o.", row.NominalUpChange, row.NominalDownChange,
@@ -192,15 +192,15 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "A type 1 exposure: LGD = 90% × (replacement cost − collateral), in the counterparty's type " +
             "1 requirement; exchange-traded and centrally cleared contracts have none.");
         b.Text("sam.d.counterparty", "Counterparty", row.Counterparty, "Derivatives tab",
-            Regulation.Sam.DefaultType1, inputNames: ["Counterparty"]);
-        b.Input("sam.d.step", "Credit quality step", row.Step, ExplanationFormat.Integer, row.StepSource,
-            Regulation.Sam.DefaultType1, inputNames: ["Step"]);
+            Regulation.Sam.DefaultType1, cells: ["Counterparty"]);
+        b.Input("sam.d.step", "Credit quality step", row.Step, ExplanationFormat.Count, row.StepSource,
+            Regulation.Sam.DefaultType1, cells: ["Step"]);
         var mv = b.Input("sam.d.mv", "Market value", row.MarketValue, ExplanationFormat.Amount,
-            "Shared valuation of the derivative", null, inputNames: ["MarketValue"]);
+            "Shared valuation of the derivative", null, cells: ["MarketValue"]);
         var collateral = b.Input("sam.d.collateral", "Collateral", row.Collateral, ExplanationFormat.Amount,
             trade?.Collateral is not null ? "Derivatives tab, SAM_Collateral"
             : "The eligible ICS collateral after haircut, else 0", Regulation.Sam.DefaultType1,
-            inputNames: ["Collateral"]);
+            cells: ["Collateral"]);
         string type1;
         if (centrallyCleared)
         {
@@ -210,7 +210,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "Exchange-traded or centrally cleared: no type 1 exposure (model assumption)",
                 Regulation.Sam.DefaultType1, null,
                 FlagNote("Model assumption — a reading of the standard or a choice it leaves to the insurer; " +
-                         "override on the SAM tab"), inputNames: ["Type1Lgd"]);
+                         "override on the SAM tab"), cells: ["Type1Lgd"]);
         }
         else
         {
@@ -237,7 +237,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             var category = DerivativeEquityCategory(ctx, row);
             var delta = b.Input("sam.d.eq.delta", "Delta position", row.EquityDelta,
                 ExplanationFormat.Amount, "Underlying delta exposure of the shared valuation",
-                Regulation.Sam.Equity, inputNames: ["EquityDelta"]);
+                Regulation.Sam.Equity, cells: ["EquityDelta"]);
             var baseShock = Factor(b, "sam.d.eq.base", $"Shock of the {category} category", package,
                 SamFactors.EquityShock(book, category), Regulation.Sam.Equity,
                 ExplanationFormat.Percent);
@@ -256,10 +256,10 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         {
             b.Input("sam.d.eq.delta", "Delta position", row.EquityDelta, ExplanationFormat.Amount,
                 "No equity position (not an equity derivative, or a zero delta).", Regulation.Sam.Equity,
-                inputNames: ["EquityDelta"]);
+                cells: ["EquityDelta"]);
             b.Input("sam.d.eq.loss", "Equity loss", row.EquityLoss, ExplanationFormat.Amount,
                 "No equity position (not an equity derivative, or a zero delta).", Regulation.Sam.Equity,
-                inputNames: ["EquityLoss"]);
+                cells: ["EquityLoss"]);
         }
 
         RateChanges(b, "sam.d.", row.NominalUpChange, row.NominalDownChange, null, null,
@@ -293,22 +293,22 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "A type 1 exposure: LGD = 90% × (gross exposure − collateral), in the counterparty's type 1 " +
             "requirement.");
         b.Text("sam.s.counterparty", "Counterparty", row.Counterparty, "Securities Financing tab",
-            Regulation.Sam.DefaultType1, inputNames: ["Counterparty"]);
-        b.Input("sam.s.step", "Credit quality step", row.Step, ExplanationFormat.Integer, row.StepSource,
-            Regulation.Sam.DefaultType1, inputNames: ["Step"]);
+            Regulation.Sam.DefaultType1, cells: ["Counterparty"]);
+        b.Input("sam.s.step", "Credit quality step", row.Step, ExplanationFormat.Count, row.StepSource,
+            Regulation.Sam.DefaultType1, cells: ["Step"]);
         b.Input("sam.s.asset", "Asset value", row.AssetValue, ExplanationFormat.Amount,
-            "Shared valuation", null, inputNames: ["AssetValue"]);
+            "Shared valuation", null, cells: ["AssetValue"]);
         b.Input("sam.s.liability", "Liability value", row.LiabilityValue, ExplanationFormat.Amount,
-            "Shared valuation", null, inputNames: ["LiabilityValue"]);
+            "Shared valuation", null, cells: ["LiabilityValue"]);
         var exposure = b.Input("sam.s.gross", "Gross counterparty exposure", row.GrossExposure,
             ExplanationFormat.Amount,
             "Shared valuation: cash or securities due from the counterparty, not below zero",
-            Regulation.Sam.DefaultType1, inputNames: ["GrossExposure"]);
+            Regulation.Sam.DefaultType1, cells: ["GrossExposure"]);
         var collateral = b.Input("sam.s.collateral", "Collateral", row.Collateral, ExplanationFormat.Amount,
             trade?.Collateral is not null ? "Securities Financing tab, SAM_Collateral"
             : "The collateral held after haircut plus what the insurer owes the counterparty under the " +
               "transaction (the cash to repay under a repo)", Regulation.Sam.DefaultType1,
-            inputNames: ["Collateral"]);
+            cells: ["Collateral"]);
         var lgd = Factor(b, "sam.s.lgd", "LGD ratio of financing trades", package,
             SamFactors.DerivativeLgd(book), Regulation.Sam.DefaultType1, ExplanationFormat.Percent);
         var type1 = CanadaExplainerSupport.Derive(b, "sam.s.t1", "Loss-given-default (type 1)",

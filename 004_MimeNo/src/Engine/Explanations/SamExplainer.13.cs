@@ -93,7 +93,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // any extra cells are appended after it.
         var path = new List<string> { "Capital:" + id };
         if (cells is not null) path.AddRange(cells);
-        return a.b.Input("sam.cap." + id, label, row?.Amount ?? 0, source: row?.Source ?? source, reference: reference ?? Regulation.Sam.OwnFunds, calculationPath: path);
+        return a.b.Input("sam.cap." + id, label, row?.Amount ?? 0, source: row?.Source ?? source, reference: reference ?? Regulation.Sam.OwnFunds, cells: path);
     }
 
     /// <summary>
@@ -111,7 +111,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // not by the clamped value.
         var value = Math.Max(0, a.inputs.Item(item) ?? 0);
         return a.b.Input(key, label, value, source: a.inputs.Item(item) is not null ? "SAM tab, Items, " + item + " (not below zero)" : "No " + item + " on the SAM tab: 0",
-            reference: reference ?? Regulation.Sam.OwnFunds, calculationPath: cells);
+            reference: reference ?? Regulation.Sam.OwnFunds, cells: cells);
     }
 
     /// <summary>Subordinated Other Liabilities in an own-fund tier, read from the detailed rows (docs §11.5).</summary>
@@ -178,6 +178,6 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
         // With neither the item nor a usable CI/AI pair, the cell records the engine's value but
         // states a zero source; the label and the value are not reconciled here.
-        return a.b.Input(key, label, value, MimeNo.Models.ExplanationFormat.Percent, $"No {item} and no {current} / {average} on the SAM tab: 0", Regulation.Sam.SymmetricAdjustment, calculationPath: [cell]);
+        return a.b.Input(key, label, value, MimeNo.Models.ExplanationFormat.Percent, $"No {item} and no {current} / {average} on the SAM tab: 0", Regulation.Sam.SymmetricAdjustment, cells: [cell]);
     }
 }

@@ -50,8 +50,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         excess.Add(CanadaExplainerSupport.Derive(
             b, "sam.cap.RiskMargin", "Less: risk margin",
             -s.RiskMargin, "-{0}", [riskMargin], "The risk margin as a deduction",
-            outputRow: "Risk margin", citation: Regulation.Sam.RiskMargin,
-            inputs: ["Capital:RiskMargin"]));
+            cells: ["Risk margin"], reference: Regulation.Sam.RiskMargin,
+            cells: ["Capital:RiskMargin"]));
         if (b.Get("ValuationAdjustment")?.Value != null)
             excess.Add(Input(b, "ValuationAdjustment", "Less: valuation adjustment",
                 "SAM tab, ValuationAdjustment",
@@ -62,9 +62,9 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.excess", "Excess of assets over liabilities",
             s.ExcessOfAssetsOverLiabilities, CanadaExplainerSupport.Plus(excess.Count), excess,
             "Net assets + reinsurers' share − prescribed curve change + illiquidity premium − risk margin − valuation adjustment",
-            outputRow: "Excess of assets over liabilities",
-            citation: Regulation.Sam.OwnFunds,
-            inputs: ["ExcessOfAssetsOverLiabilities", "Capital:Excess"]);
+            cells: ["Excess of assets over liabilities"],
+            reference: Regulation.Sam.OwnFunds,
+            cells: ["ExcessOfAssetsOverLiabilities", "Capital:Excess"]);
 
         // FSI 2.3 8: intangible assets 80% (Intangible asset rows), foreseeable dividends, other.
         var deductions = new List<string>
@@ -82,8 +82,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.ded", "Deductions", s.Deductions,
             "-(" + CanadaExplainerSupport.Plus(deductions.Count) + ")", deductions,
             $"80% of the intangible assets + foreseeable dividends + other deductions (FSI 2.3 section 8)",
-            outputRow: "Deductions",
-            citation: Regulation.Sam.Deductions, inputs: ["Deductions"]);
+            cells: ["Deductions"],
+            reference: Regulation.Sam.Deductions, cells: ["Deductions"]);
 
         // This row is shown for reference only and is not used as a term. The amounts per tier
         // enter through the subordinated keys below.
@@ -115,22 +115,22 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.t1", "Tier 1 unrestricted", s.Tier1Unrestricted,
             "{0}-{1}-{2}-{3}-{4}-{5}+{6}", [excessKey, deductionsKey, t1r, t2, t3, intT3, subT1],
             "Excess − deductions − the restricted Tier 1, Tier 2 and Tier 3 items − the intangible assets left after the deduction + subordinated liabilities in Tier 1",
-            outputRow: "Tier 1 unrestricted", citation: Regulation.Sam.OwnFunds, inputs: ["Tier1Unrestricted", "Capital:Tier1"]);
+            cells: ["Tier 1 unrestricted"], reference: Regulation.Sam.OwnFunds, cells: ["Tier1Unrestricted", "Capital:Tier1"]);
         var tier1r = CanadaExplainerSupport.Derive(
             b, "sam.of.t1r", "Tier 1 restricted (other paid-in capital)", s.Tier1Restricted,
             "{0}+{1}", [t1r, subT1r],
             "Tier1RestrictedCapital + subordinated liabilities in restricted Tier 1",
-            outputRow: "Tier 1 restricted", citation: Regulation.Sam.OwnFunds, inputs: ["Tier1Restricted", "Capital:Tier1Restricted"]);
+            cells: ["Tier 1 restricted"], reference: Regulation.Sam.OwnFunds, cells: ["Tier1Restricted", "Capital:Tier1Restricted"]);
         var tier2 = CanadaExplainerSupport.Derive(
             b, "sam.of.t2", "Tier 2 basic own funds", s.Tier2,
             "{0}+{1}", [t2, subT2],
             "Tier2BasicOwnFunds + subordinated liabilities in Tier 2",
-            outputRow: "Tier 2", citation: Regulation.Sam.OwnFunds, inputs: ["Tier2"]);
+            cells: ["Tier 2"], reference: Regulation.Sam.OwnFunds, cells: ["Tier2"]);
         var tier3 = CanadaExplainerSupport.Derive(
             b, "sam.of.t3", "Tier 3", s.Tier3,
             "{0}+{1}+{2}", [t3, subT3, intT3],
             "Tier3BasicOwnFunds + subordinated liabilities in Tier 3 + the intangible assets left after the deduction",
-            outputRow: "Tier 3", citation: Regulation.Sam.OwnFunds, inputs: ["Tier3", "Capital:Tier3"]);
+            cells: ["Tier 3"], reference: Regulation.Sam.OwnFunds, cells: ["Tier3", "Capital:Tier3"]);
         var aof = OutKey(b, "sam.of.aof", "Ancillary own funds (Tier 2)", "Tier2AncillaryOwnFunds",
             citation: Regulation.Sam.AncillaryOwnFunds, inputs: ["AncillaryOwnFunds"]);
         // The combined Tier 2 line is for display only. Eligibility uses basic Tier 2 and the
@@ -138,12 +138,12 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         CanadaExplainerSupport.Derive(
             b, "sam.of.t2.line", "Tier 2 (basic and ancillary)", s.Tier2 + s.AncillaryOwnFunds,
             "{0}+{1}", [tier2, aof], "Basic Tier 2 + ancillary own funds",
-            outputRow: "Tier 2", citation: Regulation.Sam.AncillaryOwnFunds, inputs: ["Capital:Tier2"]);
+            cells: ["Tier 2"], reference: Regulation.Sam.AncillaryOwnFunds, cells: ["Capital:Tier2"]);
         // Ancillary own funds are not basic own funds, so they are kept out of this sum.
         CanadaExplainerSupport.Derive(
             b, "sam.of.bof", "Basic own funds", s.BasicOwnFunds,
             "{0}+{1}+{2}+{3}", [excessRow, tier1r, tier2, tier3], "Tier 1 + restricted Tier 1 + Tier 2 + Tier 3",
-            outputRow: "Basic own funds", citation: Regulation.Sam.OwnFunds, inputs: ["BasicOwnFunds", "Capital:BasicOwnFunds"]);
+            cells: ["Basic own funds"], reference: Regulation.Sam.OwnFunds, cells: ["BasicOwnFunds", "Capital:BasicOwnFunds"]);
 
         // FSI 2.3 9.2: restricted Tier 1 at most 20% of the Tier 1 total (25% of unrestricted
         // Tier 1); Tier 3 at most 15% of the SCR; Tier 2 + Tier 3 at most half the SCR; the
@@ -165,8 +165,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.e.t1r", "Eligible restricted Tier 1", s.EligibleTier1Restricted,
             "MIN(MAX(0,{0}),{1}/(1-{1})*MAX(0,{2}))", [tier1r, factor1R, excessRow],
             "min(restricted Tier 1, 20% of the Tier 1 total: 25% of unrestricted Tier 1); the rest counts as Tier 2 (FSI 2.3 9.2)",
-            outputRow: "Eligible restricted Tier 1", citation: Regulation.Sam.EligibilityScr,
-            inputs: ["EligibleTier1Restricted"]);
+            cells: ["Eligible restricted Tier 1"], reference: Regulation.Sam.EligibilityScr,
+            cells: ["EligibleTier1Restricted"]);
         // The restricted Tier 1 above its limit (restricted Tier 1 less the eligible part) moves
         // into Tier 2 before the cap. For example, Tier 2 of 100, ancillary 20, restricted 250
         // with 200 eligible, and an SCR of 400 at 50% give min(120 + 50, 200) = 170.
@@ -174,8 +174,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.e.t2", "Eligible Tier 2 for the SCR", s.EligibleTier2Scr,
             "MIN(MAX(0,{0}+{1})+MAX(0,{2})-{3},{4}*MAX(0,{5}))", [tier2, aof, tier1r, eT1R, factor23, scr],
             "min(Tier 2 + ancillary + the restricted Tier 1 above its limit, 50% of the SCR)",
-            outputRow: "Eligible Tier 2 for the SCR", citation: Regulation.Sam.EligibilityScr,
-            inputs: ["EligibleTier2Scr"]);
+            cells: ["Eligible Tier 2 for the SCR"], reference: Regulation.Sam.EligibilityScr,
+            cells: ["EligibleTier2Scr"]);
         // Tier 3 takes the smaller of its own limit and what the joint Tier 2 and Tier 3 limit
         // leaves after eligible Tier 2. With an SCR of 400, eligible Tier 2 of 170 and Tier 3 of
         // 90, the result is min(90, 60, 200 − 170) = 30. The leftover is floored at zero, so Tier
@@ -184,8 +184,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.e.t3", "Eligible Tier 3 for the SCR", s.EligibleTier3Scr,
             "MIN(MAX(0,{0}),MIN({1}*MAX(0,{3}),MAX(0,{2}*MAX(0,{3})-{4})))", [tier3, factor3, factor23, scr, eT2],
             "min(Tier 3, 15% of the SCR, 50% of the SCR − eligible Tier 2)",
-            outputRow: "Eligible Tier 3 for the SCR", citation: Regulation.Sam.EligibilityScr,
-            inputs: ["EligibleTier3Scr"]);
+            cells: ["Eligible Tier 3 for the SCR"], reference: Regulation.Sam.EligibilityScr,
+            cells: ["EligibleTier3Scr"]);
 
         var eligibleKeys = new[] { "EligibleOwnFundsScr", "DisplayEligibleOwnFunds", "Capital:EligibleScr" };
         // Unrestricted Tier 1 below zero drops eligible Tier 2 and Tier 3 entirely, leaving Tier 1
@@ -197,13 +197,13 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 b, "sam.of.e", "Eligible own funds for the SCR", s.EligibleOwnFundsScr,
                 "{0}+{1}", [excessRow, eT1R],
                 "Tier 1 is negative: no Tier 2 or Tier 3 counts",
-                outputRow: "Eligible own funds for the SCR", citation: Regulation.Sam.EligibilityScr,
-                inputs: eligibleKeys)
+                cells: ["Eligible own funds for the SCR"], reference: Regulation.Sam.EligibilityScr,
+                cells: eligibleKeys)
             : CanadaExplainerSupport.Derive(
                 b, "sam.of.e", "Eligible own funds for the SCR", s.EligibleOwnFundsScr,
                 "{0}+{1}+{2}+{3}", [excessRow, eT1R, eT2, eT3], "Tier 1 + eligible restricted Tier 1 + eligible Tier 2 + eligible Tier 3 (FSI 2.3 9.2)",
-                outputRow: "Eligible own funds for the SCR", citation: Regulation.Sam.EligibilityScr,
-                inputs: eligibleKeys);
+                cells: ["Eligible own funds for the SCR"], reference: Regulation.Sam.EligibilityScr,
+                cells: eligibleKeys);
         b.GroupResult(eligibleKey);
         // The tuple's names do not match its order: the first element holds the eligible-own-funds
         // key, the second the unrestricted Tier 1 key. Callers must take them by position.
@@ -238,7 +238,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             citation: Regulation.Sam.McrNonLife, inputs: ["McrLinearNonLife"], maxRows: 30);
         var linearKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr.linear", "Linear MCR", s.McrLinear, "{0}+{1}", [lifeKey, nonLifeKey],
-            $"Life + non-life", outputRow: "Linear MCR", citation: Regulation.Sam.Mcr, inputs: ["McrLinear"]);
+            $"Life + non-life", cells: ["Linear MCR"], reference: Regulation.Sam.Mcr, cells: ["McrLinear"]);
 
         // Factor keys are matched by prefix ignoring case. When no key matches, the table is left
         // out rather than shown empty.
@@ -265,17 +265,17 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             SamFactors.McrCap(book), Regulation.Sam.Mcr);
         var floorKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr.floor", "MCR floor", s.McrFloor, "{0}*{1}", [floorF, scr],
-            $"25% × SCR", outputRow: "MCR floor",
-            citation: Regulation.Sam.Mcr, inputs: ["McrFloor"]);
+            $"25% × SCR", cells: ["MCR floor"],
+            reference: Regulation.Sam.Mcr, cells: ["McrFloor"]);
         var capKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr.cap", "MCR cap", s.McrCap, "{0}*{1}", [capF, scr], $"45% × SCR",
-            outputRow: "MCR cap", citation: Regulation.Sam.Mcr, inputs: ["McrCap"]);
+            cells: ["MCR cap"], reference: Regulation.Sam.Mcr, cells: ["McrCap"]);
         // The floor is applied before the cap. If the floor factor ever exceeded the cap factor,
         // the cap would win.
         var combinedKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr.combined", "Combined MCR", s.McrCombined, "MIN(MAX({0},{1}),{2})",
             [linearKey, floorKey, capKey], $"min(max(linear, 25% × SCR), 45% × SCR)",
-            outputRow: "Combined MCR", citation: Regulation.Sam.Mcr, inputs: ["McrCombined"]);
+            cells: ["Combined MCR"], reference: Regulation.Sam.Mcr, cells: ["McrCombined"]);
 
         // The insurer type is matched exactly, case included; any other spelling takes the
         // single-entity rand amount.
@@ -326,19 +326,19 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.mcr.amcr", "Absolute minimum (AMCR)", s.AbsoluteMinimum,
             "MAX({0},{1}*{2})", [amKey, expF, expensesKey],
             "max(R15 million (R30 million for a composite reinsurer), 25% × the operating expenses) (FSI 3)",
-            outputRow: "Absolute minimum", citation: Regulation.Sam.AbsoluteMinimum,
-            inputs: ["AbsoluteMinimum"]);
+            cells: ["Absolute minimum"], reference: Regulation.Sam.AbsoluteMinimum,
+            cells: ["AbsoluteMinimum"]);
         b.Text("sam.mcr.amcr.source", "Absolute minimum basis", s.AbsoluteMinimumSource,
             "FSI 3 sections 5 and 9", Regulation.Sam.AbsoluteMinimum,
-            inputs: ["AbsoluteMinimumSource"]);
+            cells: ["AbsoluteMinimumSource"]);
 
         // The absolute minimum is applied after the floor and cap, so it can lift the MCR above
         // 45% of the SCR.
         var mcrKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr", "Minimum capital requirement (MCR)", s.MinimumCapitalRequirement,
             "MAX({0},{1})", [combinedKey, amcrKey], "max(combined MCR, AMCR) (FSI 3 5)",
-            outputRow: "MCR", citation: Regulation.Sam.Mcr,
-            inputs: ["MinimumCapitalRequirement", "Component:Mcr"]);
+            cells: ["MCR"], reference: Regulation.Sam.Mcr,
+            cells: ["MinimumCapitalRequirement", "Component:Mcr"]);
         b.GroupResult(mcrKey);
         return mcrKey;
     }

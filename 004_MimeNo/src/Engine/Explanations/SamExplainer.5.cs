@@ -53,15 +53,15 @@ namespace MimeNo.Engine.Explanations
             builder.Summary($"SAM market risk, {subrisk}: {Amount(row.Requirement)}.");
             builder.Group(Clip(subrisk, 80), row.Note);
 
-            builder.Input("sam.mr.order", "Row", row.Order, ExplanationFormat.Integer,
+            builder.Input("sam.mr.order", "Row", row.Order, ExplanationFormat.Count,
                 "Order of the market rows: sub-module by sub-module", Regulation.Sam.MarketRisk,
-                reference: "Order");
+                cells: ["Order"]);
 
             string assetRef = builder.Input("sam.mr.asset", "Change in the assets", row.AssetChange,
-                ExplanationFormat.Amount, source: AssetSource(row), regulation: source, reference: "AssetChange");
+                ExplanationFormat.Amount, source: AssetSource(row), reference: source, cells: ["AssetChange"]);
             string liabilityRef = builder.Input("sam.mr.liability", "Change in the liabilities", row.LiabilityChange,
-                ExplanationFormat.Amount, source: LiabilitySource(row), regulation: source,
-                reference: "LiabilityChange");
+                ExplanationFormat.Amount, source: LiabilitySource(row), reference: source,
+                cells: ["LiabilityChange"]);
 
             string requirementRef;
             // Every requirement step carries the same support tag, so each branch ties its final
@@ -76,14 +76,14 @@ namespace MimeNo.Engine.Explanations
                         ExplanationFormat.Amount,
                         inputs.Item("InterestVolatilityRisk") is { } iv
                             ? $"SAM tab, Items, InterestVolatilityRisk ({Amount(iv)}, not below zero)"
-                            : "No InterestVolatilityRisk on the SAM tab: 0", source, reference: requirementSupport);
+                            : "No InterestVolatilityRisk on the SAM tab: 0", source, cells: requirementSupport);
                     break;
                 case "Equity" when row.SubRisk == "Volatility":
                     requirementRef = builder.Input("sam.mr.req", "Requirement", row.Requirement,
                         ExplanationFormat.Amount,
                         inputs.Item("EquityVolatilityRisk") is { } ev
                             ? $"SAM tab, Items, EquityVolatilityRisk ({Amount(ev)}, not below zero)"
-                            : "No EquityVolatilityRisk on the SAM tab: 0", source, reference: requirementSupport);
+                            : "No EquityVolatilityRisk on the SAM tab: 0", source, cells: requirementSupport);
                     break;
                 // The Price row is built from the four category losses, each registered as an
                 // input first so the diversification steps can refer to them by reference.
@@ -213,7 +213,7 @@ namespace MimeNo.Engine.Explanations
                 row.Risk is "Interest rate" or "Currency"
                     ? "The direction or scenario with the larger loss is used"
                     : "The sub-module requirement is used",
-                Regulation.Sam.MarketRisk, reference: "Used");
+                Regulation.Sam.MarketRisk, cells: ["Used"]);
             // Cover is called after every input and step has been added.
             Cover(builder, typeof(SamMarketRiskResult));
             builder.Headline(requirementRef);

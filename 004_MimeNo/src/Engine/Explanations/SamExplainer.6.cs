@@ -65,12 +65,12 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 CanadaExplainerSupport.Clip(row.Risk, 80),
                 row.Note);
 
-            builder.Input("sam.lr.order", "Row", row.Order, ExplanationFormat.Integer,
+            builder.Input("sam.lr.order", "Row", row.Order, ExplanationFormat.Count,
                 "Order of the life risk rows (CorrLife order)", Regulation.Sam.LifeRisk,
-                columns: new[] { "Order" });
-            builder.Input("sam.lr.blocks", "Blocks", row.Blocks, ExplanationFormat.Integer,
+                cells: new[] { "Order" });
+            builder.Input("sam.lr.blocks", "Blocks", row.Blocks, ExplanationFormat.Count,
                 "Life blocks with an amount in this sub-module", regulation,
-                columns: new[] { "Blocks" });
+                cells: new[] { "Blocks" });
 
             // Factor rows are shown only where the shown blocks use them. Projection factors
             // appear only if a projection block exists, and the simplified mortality factor only
@@ -177,12 +177,12 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                         row.Amount, "{0}+{1}", new[] { medical, income },
                         "Medical expense + income protection and lump sum",
                         "Disability-morbidity risk", ExplanationFormat.Amount,
-                        Regulation.Sam.Disability, columns: new[] { "Amount" });
+                        Regulation.Sam.Disability, cells: new[] { "Amount" });
                     break;
                 default:
                     result = Total(builder, "sam.lr.amount", row.Risk + " risk", row.Amount, blocks,
                         selected, x => x.LiabilityId + " " + x.Name,
-                        "the block's stress (Liabilities results)", regulation, columns: new[] { "Amount" });
+                        "the block's stress (Liabilities results)", regulation, cells: new[] { "Amount" });
                     break;
             }
             // Cover is called after every step, so it can check the row type's fields against what
@@ -213,12 +213,12 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 $"3σV {CanadaExplainerSupport.Amount(row.StandAlone)} on its own.");
             builder.Group(CanadaExplainerSupport.Clip(row.Line, 80), row.Note);
 
-            builder.Input("sam.nll.order", "Row", row.Order, ExplanationFormat.Integer,
+            builder.Input("sam.nll.order", "Row", row.Order, ExplanationFormat.Count,
                 "Order of the lines (FSI 4.3 Attachment 3)", Regulation.Sam.PremiumReserve,
-                columns: new[] { "Order" });
-            builder.Input("sam.nll.blocks", "Blocks", row.Blocks, ExplanationFormat.Integer,
+                cells: new[] { "Order" });
+            builder.Input("sam.nll.blocks", "Blocks", row.Blocks, ExplanationFormat.Count,
                 "Non-life blocks of the line", Regulation.Sam.PremiumReserve,
-                columns: new[] { "Blocks" });
+                cells: new[] { "Blocks" });
             if (blocks.Count > 0)
             {
                 builder.Table(new ExplanationTable
@@ -246,51 +246,51 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             var p = builder.Input("sam.nll.p", "Net premium of the next 12 months (P)",
                 row.PremiumNext12m, ExplanationFormat.Amount,
                 "Σ of the blocks' SAM_NetPremiumNext12m", Regulation.Sam.PremiumReserve,
-                columns: new[] { "PremiumNext12m" });
+                cells: new[] { "PremiumNext12m" });
             var pLast = builder.Input("sam.nll.plast", "Net premium of the last 12 months (P_last)",
                 row.PremiumLast12m, ExplanationFormat.Amount,
                 "Σ of the blocks' SAM_NetPremiumLast12m", Regulation.Sam.PremiumReserve,
-                columns: new[] { "PremiumLast12m" });
+                cells: new[] { "PremiumLast12m" });
             var fpExisting = builder.Input("sam.nll.fpe", "Future premiums of existing policies (FP_existing)",
                 row.FuturePremiumExisting, ExplanationFormat.Amount,
                 "Σ of the blocks' SAM_FuturePremiumExisting", Regulation.Sam.PremiumReserve,
-                columns: new[] { "FuturePremiumExisting" });
+                cells: new[] { "FuturePremiumExisting" });
             var fpFuture = builder.Input("sam.nll.fpf", "Future premiums of future policies (FP_future)",
                 row.FuturePremiumFuture, ExplanationFormat.Amount,
                 "Σ of the blocks' SAM_FuturePremiumFuture", Regulation.Sam.PremiumReserve,
-                columns: new[] { "FuturePremiumFuture" });
+                cells: new[] { "FuturePremiumFuture" });
             // Worked example: P 1000, P_last 1200, FP_existing 300, FP_future 100 give max(1000,
             // 1200) + 300 + 100 = 1600.
             var premVol = builder.Derive("sam.nll.vprem", "Premium volume V_prem",
                 row.PremiumVolume, "MAX({0},{1})+{2}+{3}", new[] { p, pLast, fpExisting, fpFuture },
                 "max(P, P_last) + FP_existing + FP_future (FSI 4.3 5.10)",
                 "Premium volume", ExplanationFormat.Amount, Regulation.Sam.PremiumReserve,
-                columns: new[] { "PremiumVolume" });
+                cells: new[] { "PremiumVolume" });
             var resVol = builder.Input("sam.nll.vres", "Reserve volume V_res", row.ReserveVolume,
                 ExplanationFormat.Amount, "Σ of the claims provisions' net best estimate (PCO)",
-                Regulation.Sam.PremiumReserve, columns: new[] { "ReserveVolume" });
+                Regulation.Sam.PremiumReserve, cells: new[] { "ReserveVolume" });
 
             // V = (V_prem + V_res) × (0.75 + 0.25 × DIV) (FSI 4.3 5.19).
             var div = builder.Input("sam.nll.div", "Geographical diversification DIV", row.Diversification,
                 ExplanationFormat.Number, "1: all business in one region (FSI 4.3 5.20)",
-                Regulation.Sam.PremiumReserve, columns: new[] { "Diversification" });
+                Regulation.Sam.PremiumReserve, cells: new[] { "Diversification" });
             // DIV = 1 keeps the full volume, because 0.75 + 0.25 × 1 = 1. DIV = 0.6 scales it by
             // 0.9, so V_prem 1600 and V_res 400 give V = 2000 × 0.9 = 1800.
             var volume = builder.Derive("sam.nll.v", "Volume V", row.Volume,
                 "({0}+{1})*(0.75+0.25*{2})", new[] { premVol, resVol, div },
                 "(V_prem + V_res) × (0.75 + 0.25 × DIV) (FSI 4.3 5.19)",
                 "Volume", ExplanationFormat.Amount, Regulation.Sam.PremiumReserve,
-                columns: new[] { "Volume" });
+                cells: new[] { "Volume" });
 
             // This call discards its result and runs only for whatever effect it has before the
             // sigma keys are looked up.
             SamFactors.LineSigma(book, row.Line);
             var premSigma = FactorByKey(builder, "sam.nll.sp", "Premium risk standard deviation",
                 pkg, book, "NonLife.Sigma.Premium." + SamFactors.SigmaKey(row.Line),
-                Regulation.Sam.NonLifeSigma, ExplanationFormat.Percent, columns: new[] { "PremiumSigma" });
+                Regulation.Sam.NonLifeSigma, ExplanationFormat.Percent, cells: new[] { "PremiumSigma" });
             var resSigma = FactorByKey(builder, "sam.nll.sr", "Reserve risk standard deviation",
                 pkg, book, "NonLife.Sigma.Reserve." + SamFactors.SigmaKey(row.Line),
-                Regulation.Sam.NonLifeSigma, ExplanationFormat.Percent, columns: new[] { "ReserveSigma" });
+                Regulation.Sam.NonLifeSigma, ExplanationFormat.Percent, cells: new[] { "ReserveSigma" });
             var alpha = Factor(builder, "sam.nll.alpha", "Correlation premium – reserve (α)", pkg,
                 SamFactors.PremiumReserveCorrelation(book), Regulation.Sam.PremiumReserve,
                 ExplanationFormat.Factor);
@@ -301,7 +301,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 new[] { premSigma, resSigma, premVol, resVol, alpha },
                 "√(σp² Vp² + 2α σp σr Vp Vr + σr² Vr²) ÷ (Vp + Vr) (FSI 4.3 5.22)",
                 "Standard deviation of the line", ExplanationFormat.Percent,
-                Regulation.Sam.PremiumReserve, columns: new[] { "Sigma" });
+                Regulation.Sam.PremiumReserve, cells: new[] { "Sigma" });
             var multiplier = Factor(builder, "sam.nll.mult", "Multiple of σV", pkg,
                 SamFactors.NonLifeMultiplier(book), Regulation.Sam.PremiumReserve,
                 ExplanationFormat.Factor);
@@ -311,8 +311,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 row.StandAlone, "{0}*{1}*{2}", new[] { multiplier, sigma, volume },
                 "3 × σ × V of the line", "Premium and reserve risk of the line",
                 ExplanationFormat.Amount, Regulation.Sam.PremiumReserve,
-                columns: new[] { "StandAlone" },
-                notes: FactorsNote(pkg, new[] { "NonLife.Sigma." }, "the standard deviations"));
+                cells: new[] { "StandAlone" },
+                note: FactorsNote(pkg, new[] { "NonLife.Sigma." }, "the standard deviations"));
 
             Cover(builder, typeof(SamNonLifeLineResult));
             builder.Headline(standalone);
@@ -349,12 +349,12 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                       "the other events are independent (FSI 4.3 7.30)."
                     : "The events 1–16 are independent: " +
                       "CAT2 = √(Σ (c × P)² + (c17 P17 + c18 P18)²).");
-            builder.Input("sam.ce.order", "Row", row.Order, ExplanationFormat.Integer,
+            builder.Input("sam.ce.order", "Row", row.Order, ExplanationFormat.Count,
                 "Order of the events with a premium", Regulation.Sam.CatastropheMethod2,
-                columns: new[] { "Order" });
-            builder.Input("sam.ce.event", "Event", row.Event, ExplanationFormat.Integer,
+                cells: new[] { "Order" });
+            builder.Input("sam.ce.event", "Event", row.Event, ExplanationFormat.Count,
                 "FSI 4.3 7.30 event number", Regulation.Sam.CatastropheMethod2,
-                columns: new[] { "Event" });
+                cells: new[] { "Event" });
 
             // Method 2 prices an event from the event's premium — a line only Method 2
             // covers included, so the gross premium (FSI 4.3 7.30), not the volume V.
@@ -362,20 +362,20 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 row.GrossPremium, ExplanationFormat.Amount,
                 "Σ of SAM_CatMethod2Premium of the blocks in " + row.Lines +
                 " (a line only Method 2 covers: its gross premium)",
-                Regulation.Sam.CatastropheMethod2, columns: new[] { "GrossPremium" });
+                Regulation.Sam.CatastropheMethod2, cells: new[] { "GrossPremium" });
             var factor = cat is null
                 ? builder.Input("sam.ce.factor", "Factor", row.Factor, ExplanationFormat.Factor,
-                    "FSI 4.3 7.30", Regulation.Sam.CatastropheMethod2, columns: new[] { "Factor" })
+                    "FSI 4.3 7.30", Regulation.Sam.CatastropheMethod2, cells: new[] { "Factor" })
                 : FactorRow(builder, "sam.ce.factor", "Factor", row.Factor, pkg,
                     SamFactors.CatFactor(book, cat), Regulation.Sam.CatastropheMethod2,
-                    columns: new[] { "Factor" });
+                    cells: new[] { "Factor" });
             // Worked example: a factor of 0.4 on a gross premium of 500 gives a loss of 200. This
             // is the event's amount before the events are combined into CAT2.
             var amount = builder.Derive("sam.ce.amount", "Catastrophe loss of the event",
                 row.Amount, "{0}*{1}", new[] { factor, premium },
                 "Factor × gross premium", "Catastrophe loss of the event",
                 ExplanationFormat.Amount, Regulation.Sam.CatastropheMethod2,
-                columns: new[] { "Amount" });
+                cells: new[] { "Amount" });
 
             Cover(builder, typeof(SamCatastropheEventResult));
             builder.Headline(amount);

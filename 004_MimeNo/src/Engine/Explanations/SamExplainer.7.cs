@@ -26,13 +26,13 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b.Group($"{row.Currency} position", "Net position = assets − liabilities + derivative positions in the currency; the currency risk takes the larger loss over all currencies (FSI 4.1 8.3).");
             var assets = b.Input("sam.fx.assets", "Assets", row.Assets, ExplanationFormat.Amount,
                 "Assets in the currency (funds by their look-through currencies) × the share whose risk the insurer bears, and financing assets; no intangible assets, and no Reinsurance asset rows where the blocks carry a ceded share (the liabilities are net of it)",
-                Regulation.Sam.Currency, sourceIds: ["Assets"]);
+                Regulation.Sam.Currency, cells: ["Assets"]);
             var liabilities = b.Input("sam.fx.liabilities", "Liabilities", row.Liabilities, ExplanationFormat.Amount,
                 "Best estimates net of the ceded share (with the illiquidity premium change), other liabilities not in own funds and financing liabilities in the currency",
-                Regulation.Sam.Currency, sourceIds: ["Liabilities"]);
+                Regulation.Sam.Currency, cells: ["Liabilities"]);
             var derivatives = b.Input("sam.fx.derivatives", "Derivatives", row.Derivatives, ExplanationFormat.Amount,
                 "Currency exposure of the derivatives",
-                Regulation.Sam.Currency, sourceIds: ["Derivatives"]);
+                Regulation.Sam.Currency, cells: ["Derivatives"]);
             var net = Derive(b, "sam.fx.net", "Net position", row.NetPosition, "{0}-{1}+{2}", new[] { assets, liabilities, derivatives },
                 "Assets − liabilities + derivatives", "Net position", ExplanationFormat.Amount, Regulation.Sam.Currency, ["NetPosition"]);
             var up = Factor(b, "sam.fx.up", "Rise of the foreign currencies (rand depreciation)", data, CurrencyDepreciation(factors), Regulation.Sam.Currency);
@@ -74,7 +74,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b.Group(Clip(row.Counterparty, 80), row.Note);
             var order = b.Input("sam.cn.order", "Row", row.Order, ExplanationFormat.Count,
                 "Order: the counterparties above their threshold by Conc, then the largest below it",
-                Regulation.Sam.Concentration, sourceIds: ["Order"]);
+                Regulation.Sam.Concentration, cells: ["Order"]);
             // These labels must match the Kind strings of the result rows exactly. Any unmatched
             // text falls through to the single-counterparty description, and the threshold and
             // factor choices below use the same literals.
@@ -94,13 +94,13 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 b.Input("sam.cn.step", "Credit quality step", row.Step, ExplanationFormat.Count,
                     row.Step < 1 ? "Unrated (−1)"
                         : "The average step of the holdings weighted by their exposure-at-default, rounded (FSI 4.1 10.7); an unrated holding at step 18 (model assumption)",
-                    Regulation.Sam.Concentration, sourceIds: ["Step"]);
+                    Regulation.Sam.Concentration, cells: ["Step"]);
             var exposure = b.Input("sam.cn.exposure", "Exposure-at-default E", row.Exposure, ExplanationFormat.Amount,
                 "Σ of the holdings × the share whose risk the insurer bears; debt, cash, deposits and reinsurance × LGD_ratio (FSI 4.1 10.6), equity and property at their value",
-                Regulation.Sam.Concentration, sourceIds: ["Exposure"]);
+                Regulation.Sam.Concentration, cells: ["Exposure"]);
             var assetBase = b.Input("sam.cn.base", "Assets in the scope (Assets_xl)", row.AssetBase, ExplanationFormat.Amount,
                 "Σ of the assets in the scope with no allowance for loss-given-default (FSI 4.1 10.3, 10.5): all assets but the policyholders' share, insurance participations, intangible and tax assets; government bonds included",
-                Regulation.Sam.Concentration, sourceIds: ["AssetBase"]);
+                Regulation.Sam.Concentration, cells: ["AssetBase"]);
             var share = Derive(b, "sam.cn.share", "Share of the assets", row.Share, "{0}/{1}", new[] { exposure, assetBase },
                 "E ÷ Assets_xl", "Share of the assets", ExplanationFormat.Percent, Regulation.Sam.Concentration, ["Share"]);
             // The threshold is chosen in a set order. Property comes first. Covered bonds take
@@ -111,7 +111,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 factor: row.Kind == "Single property" ? PropertyThreshold(factors)
                     : row.Kind == "Covered bonds" && row.Step is >= 1 and <= 3 ? CoveredBondThreshold(factors)
                     : ConcentrationThreshold(factors, row.Step, row.Kind == "Cash and short-term deposits at a South African bank"),
-                source: Regulation.Sam.Concentration, sourceIds: ["Threshold"]);
+                reference: Regulation.Sam.Concentration, cells: ["Threshold"]);
             var excess = Derive(b, "sam.cn.excess", "Excess share XS", row.ExcessShare, "MAX(0,{0}-{1})", new[] { share, threshold },
                 "max(0, share − CT)", "Excess share", ExplanationFormat.Percent, Regulation.Sam.Concentration, ["ExcessShare"]);
             // The factor row is shown only when there is an excess. At or below the threshold the
@@ -119,9 +119,9 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             var factor = row.ExcessShare > 0
                 ? FactorRow(b, "sam.cn.factor", "Concentration factor g", row.Factor, data,
                     factor: row.Kind == "Single property" ? PropertyConcentrationFactor(factors) : ConcentrationFactor(factors, row.Step),
-                    source: Regulation.Sam.ConcentrationFactors, sourceIds: ["Factor"])
+                    reference: Regulation.Sam.ConcentrationFactors, cells: ["Factor"])
                 : b.Input("sam.cn.factor", "Concentration factor g", row.Factor, ExplanationFormat.Percent,
-                    "Below the threshold: no factor applies", Regulation.Sam.ConcentrationFactors, sourceIds: ["Factor"]);
+                    "Below the threshold: no factor applies", Regulation.Sam.ConcentrationFactors, cells: ["Factor"]);
             // Assets_xl is used here a second time, so the charge scales with the whole base, not
             // with E.
             var req = Derive(b, "sam.cn.req", "Conc", row.Requirement, "{0}*{1}*{2}", new[] { excess, factor, assetBase },

@@ -321,10 +321,10 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
         b.Text("sp.type", "Insurer type", r.InsurerType, r.InsurerTypeSource, Regulation.SandP.StressLevels, "");
         b.Text("sp.domicile", "Domicile", r.Domicile, r.DomicileSource, Regulation.SandP.RatingInputs, "");
         b.Input("sp.usd", ctx.ReportingCurrency + " per US dollar", r.UsdRate, ExplanationFormat.Rate,
-            r.UsdRateSource, Regulation.SandP.LifeRisk, cellKeys: ["UsdRate"]);
+            r.UsdRateSource, Regulation.SandP.LifeRisk, cells: ["UsdRate"]);
         b.Input("sp.assumptions", "Model assumptions used", r.ModelAssumptionsUsed, ExplanationFormat.Count,
             "Built-in values that rest on a reading of the criteria (flagged on the Factors used page)",
-            Regulation.SandP.ModelAssumptions, cellKeys: ["ModelAssumptionsUsed"]);
+            Regulation.SandP.ModelAssumptions, cells: ["ModelAssumptionsUsed"]);
 
         // Total adjusted capital.
         b.Group("Total adjusted capital", "Common equity with the adjustments of Table 1, plus hybrids and " +
@@ -360,7 +360,7 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
                 ? Regulation.SandP.HybridLimits
                 : Regulation.SandP.TotalAdjustedCapital;
             var stepKey = b.Input("sp.tac." + line.LineId, CanadaExplainerSupport.Clip(line.Line, 70),
-                line.Amount, ExplanationFormat.Amount, line.Source, reference, cellKeys: cells);
+                line.Amount, ExplanationFormat.Amount, line.Source, reference, cells: cells);
             (line.Tier == "ACE" ? tac : tacDeducted).Add(stepKey);
         }
 
@@ -370,7 +370,7 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
             CanadaExplainerSupport.Plus(tac.Count), tac,
             "Common equity with the adjustments of Table 1", "Table 1", ExplanationFormat.Amount,
             Regulation.SandP.TotalAdjustedCapital,
-            cellKeys: new[] { "AdjustedCommonEquity", "CapitalLine:AdjustedCommonEquity" });
+            cells: new[] { "AdjustedCommonEquity", "CapitalLine:AdjustedCommonEquity" });
         // TAC is shown as ACE plus each non-ACE line as a signed amount, so deductions have to be
         // stored as negative amounts to subtract. The term count is one more than the deducted
         // lines, to include ACE.
@@ -380,15 +380,15 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
             "ACE + hybrids and debt-funded capital within the limits − the holding company haircut − " +
             "noninsurance investments + policyholder capital and the other TAC lines",
             "Tables 1-2", ExplanationFormat.Amount, Regulation.SandP.TotalAdjustedCapital,
-            cellKeys: ["TotalAdjustedCapital", "DisplayTotalAdjustedCapital", "CapitalLine:TotalAdjustedCapital"]);
+            cells: ["TotalAdjustedCapital", "DisplayTotalAdjustedCapital", "CapitalLine:TotalAdjustedCapital"]);
         b.GroupResult(tacKey);
         b.Input("sp.tac.above", "Hybrids and debt-funded capital above the limits (not in TAC)",
             r.HybridsAboveLimits, ExplanationFormat.Amount,
             "The amounts above the tolerance limits of Table 2", Regulation.SandP.HybridLimits,
-            cellKeys: ["HybridsAboveLimits"]);
+            cells: ["HybridsAboveLimits"]);
         b.Input("sp.tac.nohc", "Haircut on the holding company's assets", r.NohcHaircut, ExplanationFormat.Amount,
             "NohcAssets × the haircut, at most the eligible debt-funded capital (the text after Table 2)",
-            Regulation.SandP.HybridLimits, cellKeys: ["NohcHaircut"]);
+            Regulation.SandP.HybridLimits, cells: ["NohcHaircut"]);
 
         // Requirement per level and the capital ratio.
         string atModerate = null;
@@ -403,16 +403,16 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
                 "ring-fenced funds and the value in force.");
             var asset = b.Input($"sp.l{i}.asset", "Asset risks", r.AssetRisk[i], ExplanationFormat.Amount,
                 "Credit, market and other asset risks (model output)", Regulation.SandP.CreditRisk,
-                cellKeys: [$"Level{i}:AssetRisk"]);
+                cells: [$"Level{i}:AssetRisk"]);
             var liability = b.Input($"sp.l{i}.liab", "Liability risks", r.LiabilityRisk[i], ExplanationFormat.Amount,
                 "Non-life, natural catastrophe, life, pandemic and product-specific risks (model output)",
-                Regulation.SandP.NonLifeRisk, cellKeys: [$"Level{i}:LiabilityRisk"]);
+                Regulation.SandP.NonLifeRisk, cells: [$"Level{i}:LiabilityRisk"]);
             // The undiversified requirement is asset risks plus liability risks, for example 300 +
             // 200 = 500.
             var undiv = CanadaExplainerSupport.Derive(b, $"sp.l{i}.und", "Undiversified requirement",
                 r.UndiversifiedRequirement[i], "{0}+{1}", [asset, liability],
                 "Asset risks + liability risks", "Model output", ExplanationFormat.Amount, Regulation.SandP.Requirement,
-                cellKeys: [$"Level{i}:Undiversified", "UndiversifiedRequirement." + stress]);
+                cells: [$"Level{i}:Undiversified", "UndiversifiedRequirement." + stress]);
 
             List<string> divCells =
             [
@@ -435,7 +435,7 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
                 "Diversification credit before the haircut", r.DiversificationBeforeHaircut[i],
                 CanadaExplainerSupport.Plus(divCells.Count), divCells,
                 "Σ the credits of Tables 32-36", "Tables 32-36", ExplanationFormat.Amount,
-                Regulation.SandP.Diversification, cellKeys: [$"Level{i}:BeforeHaircut"]);
+                Regulation.SandP.Diversification, cells: [$"Level{i}:BeforeHaircut"]);
             // The haircut rate shown comes from the factor list when the package holds one for
             // this level. Otherwise it is worked back from the two amounts, for example a haircut
             // of 30 on a credit of 100 gives 0.30. A zero credit gives a rate of 0 rather than a
@@ -462,17 +462,17 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
             var cut = CanadaExplainerSupport.Derive(b, $"sp.l{i}.cut", "Haircut on the credit",
                 r.DiversificationHaircut[i], "{0}*{1}", [beforeHaircut, haircutRateKey],
                 "Credit before the haircut × the haircut", "Model output", ExplanationFormat.Amount,
-                Regulation.SandP.Haircut, cellKeys: [$"Level{i}:Haircut"]);
+                Regulation.SandP.Haircut, cells: [$"Level{i}:Haircut"]);
             var diversification = CanadaExplainerSupport.Derive(b, $"sp.l{i}.div", "Diversification credit",
                 r.Diversification[i], "{0}-{1}", [beforeHaircut, cut],
                 "Credit before the haircut − the haircut", "Model output", ExplanationFormat.Amount,
-                Regulation.SandP.Diversification, cellKeys: [$"Level{i}:Diversification"]);
+                Regulation.SandP.Diversification, cells: [$"Level{i}:Diversification"]);
             var ringFenced = b.Input($"sp.l{i}.rf", "Ring-fenced participating funds", r.RingFencedFundRisk[i],
                 ExplanationFormat.Amount, "S&P tab, RingFencedFunds items (added after diversification)",
-                Regulation.SandP.ProductSpecific, cellKeys: [$"Level{i}:RingFenced"]);
+                Regulation.SandP.ProductSpecific, cells: [$"Level{i}:RingFenced"]);
             var vif = b.Input($"sp.l{i}.vif", "Life value in force", r.ValueInForceRisk[i], ExplanationFormat.Amount,
                 "Table 31 (added after diversification)", Regulation.SandP.ProductSpecific,
-                cellKeys: [$"Level{i}:ValueInForce"]);
+                cells: [$"Level{i}:ValueInForce"]);
             List<string> requirementCells = [$"Level{i}:Requirement", "TotalRequirement." + stress];
             if (i == 0)
             {
@@ -491,12 +491,12 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
                 r.TotalRequirement[i], "{0}-{1}+{2}+{3}", [undiv, diversification, ringFenced, vif],
                 "Undiversified − the diversification credit + ring-fenced funds + value in force",
                 "Model output", ExplanationFormat.Amount, Regulation.SandP.Requirement,
-                cellKeys: requirementCells);
+                cells: requirementCells);
             // Redundancy is TAC minus this level's requirement, for example 600 − 450 = 150. A
             // negative result is the deficiency.
             b.Calc($"sp.l{i}.surplus", "Redundancy (deficiency)", r.Surplus[i], "{0}-{1}", [tacKey, total],
                 ExplanationFormat.Amount, "TAC − requirement", Regulation.SandP.CapitalRatio,
-                cellKeys: [$"Level{i}:Surplus", "Surplus." + stress]);
+                cells: [$"Level{i}:Surplus", "Surplus." + stress]);
             List<string> ratioCells = [$"Level{i}:Ratio"];
             if (i == 0)
             {
@@ -516,7 +516,7 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
                 // The ratio is TAC ÷ requirement, for example 600 ÷ 450 ≈ 1.33.
                 b.Calc($"sp.l{i}.ratio", "Capital ratio at " + levelLabel, ratio, "{0}/{1}", [tacKey, total],
                     ExplanationFormat.Ratio, "TAC ÷ requirement", Regulation.SandP.CapitalRatio,
-                    cellKeys: ratioCells);
+                    cells: ratioCells);
             }
             else
             {
@@ -537,9 +537,9 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
                                         "highest level whose requirement TAC covers, else the shortfall at 99.5%.");
         b.Text("sp.breach", "Risk of breaching the regulatory minimum",
             r.RegulatoryBreachRisk ? "Yes" : "No", r.RegulatoryBreachRiskSource, Regulation.SandP.CapitalAndEarnings,
-            cellKeys: ["RegulatoryBreachRisk"]);
+            cells: ["RegulatoryBreachRisk"]);
         b.Text("sp.category", "Capital and earnings (indicative)", r.CapitalCategoryName,
-            r.CapitalCategorySource, Regulation.SandP.CapitalAndEarnings, cellKeys: ["CapitalCategoryName", "CategoryDisplay"]);
+            r.CapitalCategorySource, Regulation.SandP.CapitalAndEarnings, cells: ["CapitalCategoryName", "CategoryDisplay"]);
         // The headline is the requirement at 99.5%. It is set only after the loop has reached
         // level 3.
         if (atModerate != null)
@@ -631,7 +631,7 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
             {
                 var key = b.Input($"sp.risk.{i}", CanadaExplainerSupport.Clip(row.Risk, 50) + " at " + LevelLabel(i), row.Amounts[i],
                     ExplanationFormat.Amount, string.IsNullOrWhiteSpace(row.Note) ? "Model output, " + row.Category : row.Note, reference,
-                    cellKeys: ["Amounts." + LevelNames[i]]);
+                    cells: ["Amounts." + LevelNames[i]]);
                 if (i == 3)
                 {
                     atModerate = key;
@@ -768,19 +768,19 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
                 "Derivative counterparty" => "Net value of the trades with the counterparty",
                 "Financing trade" => "Shared valuation of the agreement",
                 _ => "Shared valuation, in the reporting currency"
-            }, c, cellKeys: Cell("Value"));
+            }, c, cells: Cell("Value"));
         // Exposure is the value floored at zero, for example a value of −50 gives 0 and no charge.
         var exposure = CanadaExplainerSupport.Derive(b, p + ".exposure", "Exposure", x.Exposure, "MAX(0,{0})", [value],
-            "The value, never below zero", x.ExposureSource, ExplanationFormat.Amount, c, cellKeys: Cell("Exposure"));
+            "The value, never below zero", x.ExposureSource, ExplanationFormat.Amount, c, cells: Cell("Exposure"));
         string last = exposure;
         for (var i = 0; i < 4; i++)
         {
             var factor = b.Input($"{p}.f{i}", "Charge factor at " + LevelLabel(i), x.Factors[i], ExplanationFormat.Factor,
-                x.Basis, c, cellKeys: Cell("Factors." + LevelNames[i]));
+                x.Basis, c, cells: Cell("Factors." + LevelNames[i]));
             // Each level's charge is exposure × factor, for example 1,000 × 0.05 = 50.
             var cell = CanadaExplainerSupport.Derive(b, $"{p}.c{i}", "Charge at " + LevelLabel(i), x.Requirement[i], "{0}*{1}",
                 [exposure, factor], "Exposure × the charge factor", "Model output", ExplanationFormat.Amount, c,
-                cellKeys: Cell("Requirement." + LevelNames[i]));
+                cells: Cell("Requirement." + LevelNames[i]));
             if (i == 3)
             {
                 last = cell;
@@ -812,9 +812,9 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
         b.Input(p + ".cat", "Yield stress category", x.YieldCategory, ExplanationFormat.Count, x.YieldCategorySource,
             Regulation.SandP.InterestRateRisk);
         var exposure = b.Input(p + ".exposure", "Exposure", x.Exposure, ExplanationFormat.Amount, x.ExposureSource,
-            Regulation.SandP.InterestRateRisk, cellKeys: Cell("Exposure"));
+            Regulation.SandP.InterestRateRisk, cells: Cell("Exposure"));
         var mismatch = b.Input(p + ".mismatch", "Duration mismatch", x.Mismatch, ExplanationFormat.Years,
-            x.MismatchSource, Regulation.SandP.InterestRateRisk, cellKeys: Cell("Mismatch"));
+            x.MismatchSource, Regulation.SandP.InterestRateRisk, cells: Cell("Mismatch"));
         // Only the losses at the last level (index 3, 99.5%) are kept for the result. The other
         // levels are shown but never chosen as the headline.
         string onerousUp = null, onerousDown = null;
@@ -823,18 +823,18 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
             var k = LevelNames[i];
             var up = b.Input($"{p}.su{i}", "Up yield stress at " + LevelLabel(i), x.StressUp[i], ExplanationFormat.Percent,
                 $"Table 16, category {x.YieldCategory}", Regulation.SandP.InterestRateRisk,
-                cellKeys: Cell("StressUp." + k));
+                cells: Cell("StressUp." + k));
             var down = b.Input($"{p}.sd{i}", "Down yield stress at " + LevelLabel(i), x.StressDown[i], ExplanationFormat.Percent,
                 $"Table 16, category {x.YieldCategory}", Regulation.SandP.InterestRateRisk,
-                cellKeys: Cell("StressDown." + k));
+                cells: Cell("StressDown." + k));
             // Each loss is exposure × duration mismatch × yield stress, for example 1,000 × 2 ×
             // 0.01 = 20.
             var lossUp = CanadaExplainerSupport.Derive(b, $"{p}.lu{i}", "Up loss at " + LevelLabel(i), x.LossUp[i], "{0}*{1}*{2}",
                 [exposure, mismatch, up], "Exposure × mismatch × up stress", "Model output (chart 5)", ExplanationFormat.Amount,
-                Regulation.SandP.InterestRateRisk, cellKeys: Cell("LossUp." + k));
+                Regulation.SandP.InterestRateRisk, cells: Cell("LossUp." + k));
             var lossDown = CanadaExplainerSupport.Derive(b, $"{p}.ld{i}", "Down loss at " + LevelLabel(i), x.LossDown[i],
                 "{0}*{1}*{2}", [exposure, mismatch, down], "Exposure × mismatch × down stress", "Model output (chart 5)",
-                ExplanationFormat.Amount, Regulation.SandP.InterestRateRisk, cellKeys: Cell("LossDown." + k));
+                ExplanationFormat.Amount, Regulation.SandP.InterestRateRisk, cells: Cell("LossDown." + k));
             if (i == 3)
             {
                 (onerousUp, onerousDown) = (lossUp, lossDown);
@@ -882,15 +882,15 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
         b.Text(p + ".category", "Category", x.Category, "", c);
         b.Text(p + ".basis", "Basis", x.Basis, "", c);
         var exposure = b.Input(p + ".exposure", "Exposure", x.Exposure, ExplanationFormat.Amount, x.ExposureSource, c,
-            cellKeys: Cell("Exposure"));
+            cells: Cell("Exposure"));
         string last = exposure;
         for (var i = 0; i < 4; i++)
         {
             var factor = b.Input($"{p}.f{i}", "Charge factor at " + LevelLabel(i), x.Factors[i], ExplanationFormat.Factor,
-                x.Basis, c, cellKeys: Cell("Factors." + LevelNames[i]));
+                x.Basis, c, cells: Cell("Factors." + LevelNames[i]));
             var cell = CanadaExplainerSupport.Derive(b, $"{p}.c{i}", "Charge at " + LevelLabel(i), x.Requirement[i], "{0}*{1}",
                 [exposure, factor], "Exposure × the charge factor", "Model output", ExplanationFormat.Amount, c,
-                cellKeys: Cell("Requirement." + LevelNames[i]));
+                cells: Cell("Requirement." + LevelNames[i]));
             if (i == 3)
             {
                 last = cell;

@@ -25,7 +25,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         x.Summary($"{direction} requirement of {PortfolioText(row.Fund, row.Portfolio)}: {CanadaExplainerSupport.Amount(row.Loss)}.");
         // The group title is clipped to 80 characters, so long fund or portfolio names may be cut.
         x.Group(CanadaExplainerSupport.Clip($"{direction} — {row.Fund} — {row.Portfolio}", 80), row.Note);
-        x.Input("sg.mr.order", "Row", row.Order, ExplanationFormat.Number, "Order of the market rows: portfolio by portfolio, risk by risk", Regulation.SgRbc.MarketRisk, importedColumns: "Order");
+        x.Input("sg.mr.order", "Row", row.Order, ExplanationFormat.Number, "Order of the market rows: portfolio by portfolio, risk by risk", Regulation.SgRbc.MarketRisk, cells: ["Order"]);
         var(assetText, liabilityText) = row.Risk switch
         {
             "Interest rate" => (
@@ -44,11 +44,11 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 "−the foreign currency mismatch requirement of the portfolio",
                 "No liability change in this scenario (the liabilities are in the net open positions)")
         };
-        var asset = x.Input("sg.mr.asset", "Change in the assets", row.AssetChange, ExplanationFormat.Amount, assetText, chapter, importedColumns: "AssetChange");
-        var liability = x.Input("sg.mr.liability", "Change in the liabilities", row.LiabilityChange, ExplanationFormat.Amount, liabilityText, chapter, importedColumns: "LiabilityChange");
+        var asset = x.Input("sg.mr.asset", "Change in the assets", row.AssetChange, ExplanationFormat.Amount, assetText, chapter, cells: ["AssetChange"]);
+        var liability = x.Input("sg.mr.liability", "Change in the liabilities", row.LiabilityChange, ExplanationFormat.Amount, liabilityText, chapter, cells: ["LiabilityChange"]);
         string loss;
         if (row.Risk == "Equity")
-            loss = EquitySteps(x, "sg.mr.eq.", row.Fund, row.Portfolio, row.Loss, p, b, "Equity investment risk requirement", "Equity investment risk requirement of the portfolio", importedColumns: "Loss");
+            loss = EquitySteps(x, "sg.mr.eq.", row.Fund, row.Portfolio, row.Loss, p, b, "Equity investment risk requirement", "Equity investment risk requirement of the portfolio", cells: ["Loss"]);
         else if (row.Risk == "Foreign currency" && row.Fund != "Outside the insurance funds")
         {
             // Positions are matched on exact fund and portfolio. The asset basis uses InPortfolio,
@@ -75,11 +75,11 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             // 300) − 200 = 300.
             var exposure = x.Calc("sg.mr.fx.exposure", "Foreign currency risk exposure", Math.Max(0, Math.Max(x.Get(longs)?.Value ?? 0, x.Get(shorts)?.Value ?? 0) - (x.Get(threshold)?.Value ?? 0) * (x.Get(basis)?.Value ?? 0)), "MAX(0,MAX({0},{1})-{2}*{3})", new[] { longs, shorts, threshold, basis }, ExplanationFormat.Amount, "max(Σ long, Σ short) − threshold × assets, not below zero (4.3.5.6–4.3.5.7)", Regulation.SgRbc.Currency);
             var factor = Factor(x, "sg.mr.fx.factor", "Foreign currency mismatch factor", p, SgRbcFactors.CurrencyFactor(b), Regulation.SgRbc.Currency, ExplanationFormat.Percent);
-            loss = CanadaExplainerSupport.Derive(x, "sg.mr.loss", "Loss", row.Loss, "{0}*{1}", new[] { factor, exposure }, "12% × the foreign currency risk exposure (4.3.5.3(a))", "Foreign currency mismatch requirement", ExplanationFormat.Amount, Regulation.SgRbc.Currency, importedColumns: "Loss");
+            loss = CanadaExplainerSupport.Derive(x, "sg.mr.loss", "Loss", row.Loss, "{0}*{1}", new[] { factor, exposure }, "12% × the foreign currency risk exposure (4.3.5.3(a))", "Foreign currency mismatch requirement", ExplanationFormat.Amount, Regulation.SgRbc.Currency, cells: ["Loss"]);
         }
         else
-            loss = CanadaExplainerSupport.Derive(x, "sg.mr.loss", "Loss", row.Loss, "MAX(0,{1}-{0})", new[] { asset, liability }, "Fall in net assets: liability change − asset change, not below zero", "Loss of the scenario", ExplanationFormat.Amount, chapter, importedColumns: "Loss");
-        x.Text("sg.mr.used", "Used in the aggregation", YesNo(row.UsedInAggregation), row.Risk == "Interest rate" ? "The dominant scenario of the portfolio's group is used (4.3.1.5)" : "Every market-related requirement other than the interest rate direction not used", Regulation.SgRbc.DominantScenario, importedColumns: "UsedInAggregation");
+            loss = CanadaExplainerSupport.Derive(x, "sg.mr.loss", "Loss", row.Loss, "MAX(0,{1}-{0})", new[] { asset, liability }, "Fall in net assets: liability change − asset change, not below zero", "Loss of the scenario", ExplanationFormat.Amount, chapter, cells: ["Loss"]);
+        x.Text("sg.mr.used", "Used in the aggregation", YesNo(row.UsedInAggregation), row.Risk == "Interest rate" ? "The dominant scenario of the portfolio's group is used (4.3.1.5)" : "Every market-related requirement other than the interest rate direction not used", Regulation.SgRbc.DominantScenario, cells: ["UsedInAggregation"]);
         Cover(x, typeof(SgRbcMarketRiskResult));
         x.Headline(loss);
         return x.Build();
@@ -101,8 +101,8 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // Index 8 is the conversion of options risk, whose amounts are entered per block rather
         // than shocked. That is why it gets its own group note.
         x.Group(CanadaExplainerSupport.Clip($"{row.Risk} — {row.Fund} — {row.Portfolio}", 80), index == 8 ? "The conversion of options risk entered for each block (SGRBC_ConversionOptionRisk), summed over the portfolio's HRGs." : "Each HRG: the liability after the shock − before it, × scale × FX, not below zero (4.2.19); summed over the portfolio's HRGs (4.2.26).");
-        x.Input("sg.lr.order", "Row", row.Order, ExplanationFormat.Number, "Order of the life risk rows: portfolio by portfolio, risk by risk", Regulation.SgRbc.LifeRisk, importedColumns: "Order");
-        x.Input("sg.lr.blocks", "Blocks", row.Blocks, ExplanationFormat.Number, "Life blocks of the portfolio in the C1 life requirement", reference, importedColumns: "Blocks");
+        x.Input("sg.lr.order", "Row", row.Order, ExplanationFormat.Number, "Order of the life risk rows: portfolio by portfolio, risk by risk", Regulation.SgRbc.LifeRisk, cells: ["Order"]);
+        x.Input("sg.lr.blocks", "Blocks", row.Blocks, ExplanationFormat.Number, "Life blocks of the portfolio in the C1 life requirement", reference, cells: ["Blocks"]);
         // Only the factors of this risk type are shown.
         switch (index)
         {
@@ -126,8 +126,8 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // inputs. With none, or with more than 30, it is shown as an imported input against the
         // block count instead.
         var loss = values.Count is > 0 and <= 30
-            ? CanadaExplainerSupport.Derive(x, "sg.lr.amount", "Requirement of the portfolio", row.Amount, CanadaExplainerSupport.Plus(values.Count), values.Select((r, i) => x.Input($"sg.lr.b{i}", CanadaExplainerSupport.Clip(r.LiabilityId + " " + r.Name, 60), LifeStress(r, index), ExplanationFormat.Amount, "The block's requirement (Liabilities results)", reference)).ToList(), "Σ over the HRGs", "Σ over the portfolio's HRGs", ExplanationFormat.Amount, reference, importedColumns: "Amount")
-            : x.Input("sg.lr.amount", "Requirement of the portfolio", row.Amount, ExplanationFormat.Amount, $"Σ over the portfolio's {row.Blocks} HRG(s) (Liabilities results)", reference, importedColumns: "Amount");
+            ? CanadaExplainerSupport.Derive(x, "sg.lr.amount", "Requirement of the portfolio", row.Amount, CanadaExplainerSupport.Plus(values.Count), values.Select((r, i) => x.Input($"sg.lr.b{i}", CanadaExplainerSupport.Clip(r.LiabilityId + " " + r.Name, 60), LifeStress(r, index), ExplanationFormat.Amount, "The block's requirement (Liabilities results)", reference)).ToList(), "Σ over the HRGs", "Σ over the portfolio's HRGs", ExplanationFormat.Amount, reference, cells: ["Amount"])
+            : x.Input("sg.lr.amount", "Requirement of the portfolio", row.Amount, ExplanationFormat.Amount, $"Σ over the portfolio's {row.Blocks} HRG(s) (Liabilities results)", reference, cells: ["Amount"]);
         if (!string.IsNullOrWhiteSpace(row.Note)) x.Issue(row.Note);
         Cover(x, typeof(SgRbcLifeRiskResult));
         x.Headline(loss);

@@ -46,10 +46,10 @@ public sealed partial class
                     row.Note);
                 // Order, blocks and the accident-and-health flag are shown for reference only.
                 // They take no part in the derivations below.
-                b.Input("sg.gr.order", "Row", row.Order, ExplanationFormat.Integer,
+                b.Input("sg.gr.order", "Row", row.Order, ExplanationFormat.Count,
                     "Order of the general business rows: fund by fund, category by category",
                     Regulation.SgRbc.GeneralRisk, null, "", null, ["Order"]);
-                b.Input("sg.gr.blocks", "Blocks", row.Blocks, ExplanationFormat.Integer,
+                b.Input("sg.gr.blocks", "Blocks", row.Blocks, ExplanationFormat.Count,
                     $"General business Liabilities rows of the category ({row.Lines})",
                     Regulation.SgRbc.VolatilityCategory, null, "", null, ["Blocks"]);
                 b.Text("sg.gr.ah", "Accident and health only", YesNo(row.AccidentAndHealth),
@@ -212,7 +212,7 @@ public sealed partial class
                     string.IsNullOrWhiteSpace(row.Note)
                         ? "The exposure above the limit is deducted from the financial resources and left out of C2 (Appendix 5E F, 4.1.8)."
                         : row.Note);
-                b.Input("sg.cn.order", "Row", row.Order, ExplanationFormat.Integer,
+                b.Input("sg.cn.order", "Row", row.Order, ExplanationFormat.Count,
                     "Order of the limits exceeded: fund by fund, Table 2-I then 2-II",
                     Regulation.SgRbc.AssetConcentration, null, "", null, ["Order"]);
                 // The base excludes non-positive values, so negative asset rows cannot lower the

@@ -34,7 +34,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // When every fund was skipped the total is shown as an input instead of an empty sum.
         return addends.Count == 0
             ? b.Input(key, label, total, ExplanationFormat.Amount,
-                "No fund carries an amount: 0 (" + what + ")", reference, note: note, derives: cells)
+                "No fund carries an amount: 0 (" + what + ")", reference, note: note, cells: cells)
             : CanadaExplainerSupport.Derive(b, key, label, total, CanadaExplainerSupport.Plus(addends.Count),
                 addends, "Σ over the funds: " + what, "Σ over the funds (Funds table): " + what,
                 ExplanationFormat.Amount, reference, cells, note);
@@ -215,7 +215,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         var scope = per.Count == 0
             ? b.Input(p + "formula", "Operational risk formula", fund.OperationalRiskFormula,
                 ExplanationFormat.Amount, "No insurance liabilities in the fund: 0", Regulation.SgRbc.Operational,
-                note: "", derives: formulaCells)
+                note: "", cells: formulaCells)
             : CanadaExplainerSupport.Derive(b, p + "formula", "Operational risk formula",
                 fund.OperationalRiskFormula, CanadaExplainerSupport.Plus(per.Count), per,
                 "Σ over the insurance funds within the adjusted fund (4.4.3)",

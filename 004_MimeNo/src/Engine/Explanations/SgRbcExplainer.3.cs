@@ -50,11 +50,11 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "SGRBC tab, Settings, ValuationBasis (blank = Shared valuation)", Regulation.SgRbc.PolicyLiabilities, "",
             "ValuationBasis");
         how.Input("sg.funds", "Adjusted funds", b.FundCount, ExplanationFormat.Count,
-            description: "Adjusted funds with assets or liabilities (SGRBC_Fund on the item rows; the rows outside the insurance funds not counted)",
-            reference: Regulation.SgRbc.AdjustedFunds, statusKeys: ["FundCount"]);
+            source: "Adjusted funds with assets or liabilities (SGRBC_Fund on the item rows; the rows outside the insurance funds not counted)",
+            reference: Regulation.SgRbc.AdjustedFunds, cells: ["FundCount"]);
         how.Input("sg.portfolios", "Non-diversifiable portfolios", b.PortfolioCount, ExplanationFormat.Count,
-            description: "The rest of each adjusted fund and each MA portfolio (SGRBC_MaPortfolio), and the rows outside the insurance funds",
-            reference: Regulation.SgRbc.Portfolios, statusKeys: ["PortfolioCount"]);
+            source: "The rest of each adjusted fund and each MA portfolio (SGRBC_MaPortfolio), and the rows outside the insurance funds",
+            reference: Regulation.SgRbc.Portfolios, cells: ["PortfolioCount"]);
         if (package.Funds.Count > 0)
         {
             how.Table(new ExplanationTable
@@ -153,8 +153,8 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 hasLife ? $"Σ over the HRGs of every fund and MA portfolio of max(the rise in the liability, 0) (Life risks table); {lifeShockNotes[k]}"
                         : "No life business: 0",
                 LifeReference(k),
-                formulaNote: k >= 8 ? string.Empty : FactorsNote(package, [$"Life.{LifeFactorKeys[k]}", k == 7 ? "Life.MassLapse." : $"Life.{LifeFactorKeys[k]}"], "the shocks"),
-                statusKeys: [lifeDriverKeys[k], "Component:" + lifeDriverNames[k]]));
+                note: k >= 8 ? string.Empty : FactorsNote(package, [$"Life.{LifeFactorKeys[k]}", k == 7 ? "Life.MassLapse." : $"Life.{LifeFactorKeys[k]}"], "the shocks"),
+                cells: [lifeDriverKeys[k], "Component:" + lifeDriverNames[k]]));
         }
         if (package.LifeRisks.Count > 0)
         {
@@ -231,8 +231,8 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         else
         {
             lifePadOffsetRef = how.Input("sg.life.padoffset", "PAD set against the diversified C1", b.LifePadOffset,
-                description: "Σ over the portfolios of min(the PAD of the modelled blocks, the diversified C1 for life business) (Portfolios table)",
-                reference: Regulation.SgRbc.PolicyLiabilityRisk, statusKeys: ["LifePadOffset"]);
+                source: "Σ over the portfolios of min(the PAD of the modelled blocks, the diversified C1 for life business) (Portfolios table)",
+                reference: Regulation.SgRbc.PolicyLiabilityRisk, cells: ["LifePadOffset"]);
         }
         // Shown negated so that the PAD reads as a deduction in the chain; the amount itself is
         // b.LifePadOffset.
@@ -294,21 +294,21 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // Premium risk is floored at zero per fund and volatility category. For example, a factor
         // of 1.2 × URR 100 − premium liabilities 110 gives 10.
         var premLia = how.Input("sg.gen.prem", "Premium liability risk requirement", b.PremiumLiabilityRisk,
-            description: hasGeneral
+            source: hasGeneral
                 ? "Σ over the funds and volatility categories of max(premium liability risk factor × unexpired risk reserves − premium liabilities, 0) (General business table)"
                 : "No general business: 0",
             reference: Regulation.SgRbc.PremiumLiabilityRisk,
-            statusKeys: ["PremiumLiabilityRisk", "Component:PremiumLiability"],
-            formulaNote: FactorsNote(package, ["General.Premium."], "the premium liability risk factors"));
+            cells: ["PremiumLiabilityRisk", "Component:PremiumLiability"],
+            note: FactorsNote(package, ["General.Premium."], "the premium liability risk factors"));
         // Claim risk is (factor − 1) × claim liabilities per category. For example, 1.15 × 200 −
         // 200 gives 30.
         var claimLia = how.Input("sg.gen.claim", "Claim liability risk requirement", b.ClaimLiabilityRisk,
-            description: hasGeneral
+            source: hasGeneral
                 ? "Σ over the funds and volatility categories of max(claim liability risk factor × claim liabilities − claim liabilities, 0) (General business table)"
                 : "No general business: 0",
             reference: Regulation.SgRbc.ClaimLiabilityRisk,
-            statusKeys: ["ClaimLiabilityRisk", "Component:ClaimLiability"],
-            formulaNote: FactorsNote(package, ["General.Claim."], "the claim liability risk factors"));
+            cells: ["ClaimLiabilityRisk", "Component:ClaimLiability"],
+            note: FactorsNote(package, ["General.Claim."], "the claim liability risk factors"));
         if (package.GeneralRisks.Count > 0)
         {
             how.Table(new ExplanationTable
@@ -341,10 +341,10 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         if (gir.HasValue)
         {
             genRef = how.Input("sg.gen", "C1 requirement for general business", b.GeneralInsuranceRisk,
-                description: $"SGRBC tab, Items, GeneralInsuranceRiskRequirement ({CanadaExplainerSupport.Amount(gir.Value)}, not below zero), " +
+                source: $"SGRBC tab, Items, GeneralInsuranceRiskRequirement ({CanadaExplainerSupport.Amount(gir.Value)}, not below zero), " +
                              "spread over the funds by the modelled amounts",
                 reference: Regulation.SgRbc.GeneralRisk,
-                statusKeys: ["GeneralInsuranceRisk", "Component:General"]);
+                cells: ["GeneralInsuranceRisk", "Component:General"]);
         }
         else
         {
@@ -375,9 +375,9 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         if (onlyPortfolio is not null)
         {
             var genEx = how.Input("sg.c1.genex", "C1 general excluding accident and health", onlyPortfolio.GeneralExcludingAh,
-                description: "Portfolios table", reference: Regulation.SgRbc.LifeGeneral);
+                source: "Portfolios table", reference: Regulation.SgRbc.LifeGeneral);
             var genAh = how.Input("sg.c1.genah", "C1 general accident and health", onlyPortfolio.GeneralAh,
-                description: "Personal accident and health lines (Portfolios table)", reference: Regulation.SgRbc.LifeGeneral);
+                source: "Personal accident and health lines (Portfolios table)", reference: Regulation.SgRbc.LifeGeneral);
             // LifeGeneralDiversified is set per portfolio (it is false for participating funds, MA
             // portfolios, or when the setting is off). Each part is floored at zero before
             // squaring, so a negative part cannot reduce the result. For example, with life 300,
@@ -405,11 +405,11 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "SGRBC RiskFree curve of each currency (with any supplied AdverseUp and AdverseDown curves), else the run's risk-free curve",
             Regulation.SgRbc.InterestRate, "", "InterestRateCurves");
         var irUpRef = how.Input("sg.mkt.ir.up", "Interest rate mismatch — rates up", b.InterestRateUp,
-            description: "Σ over the portfolios other than the participating funds and MA portfolios of max(0, liability change − asset change) with the Table 4E upward adjustments (Market risk table)",
-            reference: Regulation.SgRbc.InterestRate, statusKeys: ["InterestRateUp"]);
+            source: "Σ over the portfolios other than the participating funds and MA portfolios of max(0, liability change − asset change) with the Table 4E upward adjustments (Market risk table)",
+            reference: Regulation.SgRbc.InterestRate, cells: ["InterestRateUp"]);
         var irDownRef = how.Input("sg.mkt.ir.down", "Interest rate mismatch — rates down", b.InterestRateDown,
-            description: "The same with the Table 4E downward adjustments (Market risk table)",
-            reference: Regulation.SgRbc.InterestRate, statusKeys: ["InterestRateDown"]);
+            source: "The same with the Table 4E downward adjustments (Market risk table)",
+            reference: Regulation.SgRbc.InterestRate, cells: ["InterestRateDown"]);
         // Any value other than "Down", including a blank, counts as rates-up dominant.
         var upDominant = b.DominantScenario != "Down";
         how.Text("sg.mkt.ir.dominant", "Dominant scenario of the insurer", b.DominantScenario,
@@ -451,9 +451,9 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         var csAssets = how.Input("sg.mkt.cs.assets", "Credit spread losses of the debt securities", package.Assets.Sum(a => a.C2Market),
             description: "Σ of the holdings' credit spread loss × the share counted (Assets results)", reference: Regulation.SgRbc.CreditSpread);
         var maReduction = how.Input("sg.mkt.cs.ma", "Reduction for the modified matching adjustment", b.MatchingAdjustmentReduction,
-            description: "Σ over the MA portfolios of the fall in the liabilities when MA′ is added to their discount rate (4.3.3.4)",
-            reference: Regulation.SgRbc.MaPrime, formulaNote: FactorsNote(package, ["MaPrime."], "the Table 4G parameters"),
-            statusKeys: ["MatchingAdjustmentReduction"]);
+            source: "Σ over the MA portfolios of the fall in the liabilities when MA′ is added to their discount rate (4.3.3.4)",
+            reference: Regulation.SgRbc.MaPrime, note: FactorsNote(package, ["MaPrime."], "the Table 4G parameters"),
+            cells: ["MatchingAdjustmentReduction"]);
         var csApplied = new[] { "CreditSpreadRisk", "Component:CreditSpread" };
         var csFormula = FactorsNote(package, ["Market.CreditSpread."], "the credit spread adjustments");
         // The insurer-wide floor is shown only if it reproduces the reported figure. The floor is
@@ -471,17 +471,17 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "SGRBC tab, Settings, CreditSpreadMethod (blank = Revaluation)", Regulation.SgRbc.CreditSpread, "", "CreditSpreadMethod");
 
         var prRef = how.Input("sg.mkt.pr", "Property investment risk requirement", b.PropertyRisk,
-            description: $"Σ of the property holdings × {Pc(FactorValue(package, SgRbcFactors.PropertyFactor(factors)))} " +
+            source: $"Σ of the property holdings × {Pc(FactorValue(package, SgRbcFactors.PropertyFactor(factors)))} " +
                          $"(REITs and property funds without look-through × {Pc(FactorValue(package, SgRbcFactors.PropertyFundFactor(factors)))}) × the share counted",
-            reference: Regulation.SgRbc.Property, statusKeys: ["PropertyRisk", "Component:Property"]);
+            reference: Regulation.SgRbc.Property, cells: ["PropertyRisk", "Component:Property"]);
         // The 10% or 20% threshold depends on where the insurer is incorporated. For example, net
         // open positions of 150 long against assets of 1,000 at 10% leave 50 to be charged at the
         // currency factor.
         var fxRef = how.Input("sg.mkt.fx", "Foreign currency mismatch risk requirement", b.CurrencyRisk,
-            description: $"Σ over the insurance fund portfolios of {Pc(FactorValue(package, SgRbcFactors.CurrencyFactor(factors)))} × " +
+            source: $"Σ over the insurance fund portfolios of {Pc(FactorValue(package, SgRbcFactors.CurrencyFactor(factors)))} × " +
                          $"max(0, max(Σ net long, Σ net short) − 10% (Singapore) or 20% (offshore) of the assets) against {b.HomeCurrency} (Currency table)",
-            reference: Regulation.SgRbc.Currency, formulaNote: FactorsNote(package, ["Market.Currency"], "the currency factors"),
-            statusKeys: ["CurrencyRisk", "Component:Currency"]);
+            reference: Regulation.SgRbc.Currency, note: FactorsNote(package, ["Market.Currency"], "the currency factors"),
+            cells: ["CurrencyRisk", "Component:Currency"]);
         if (package.MarketRisks.Count > 0)
         {
             how.Table(new ExplanationTable
@@ -632,7 +632,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             // index. For example, 2.6 becomes class 3, at index 2. A blank or out-of-range class
             // falls back to "Unrated".
             var qs = cls is >= 1 and <= 7 ? SgRbcItemCatalog.LongTermClasses[(int)Math.Round(cls.Value) - 1] : "Unrated";
-            var exp = how.Input("sg.cp.other.exposure", "Other counterparty exposures", other.Value, description: "SGRBC tab, Items, OtherCounterpartyExposure",
+            var exp = how.Input("sg.cp.other.exposure", "Other counterparty exposures", other.Value, source: "SGRBC tab, Items, OtherCounterpartyExposure",
                 reference: Regulation.SgRbc.Counterparty);
             var day = Factor(how, "sg.cp.other.factor", $"Charge of {ClassText(qs)} (OtherCounterpartyClass{(cls.HasValue ? string.Empty : ", unrated when blank")})",
                 package, SgRbcFactors.DefaultFactor(factors, qs), Regulation.SgRbc.Counterparty);
@@ -652,10 +652,10 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
 
         // -------------------------------------------------------------------------------- C2 miscellaneous
         var miscRef = how.Input("sg.misc", "Miscellaneous risk requirement", b.MiscellaneousRisk,
-            description: $"Σ of the assets' miscellaneous losses × the share counted: {Pc(FactorValue(package, SgRbcFactors.MiscellaneousFactor(factors)))} of " +
+            source: $"Σ of the assets' miscellaneous losses × the share counted: {Pc(FactorValue(package, SgRbcFactors.MiscellaneousFactor(factors)))} of " +
                          $"the other assets (× the time discount factor), {Pc(FactorValue(package, SgRbcFactors.NonStandardFactor(factors)))} of non-standard " +
                          "instruments, the rest of a fund's look-through",
-            reference: Regulation.SgRbc.Miscellaneous, statusKeys: ["MiscellaneousRisk", "Component:Miscellaneous"]);
+            reference: Regulation.SgRbc.Miscellaneous, cells: ["MiscellaneousRisk", "Component:Miscellaneous"]);
         how.Group("C2 requirement (4.3.1.1)", "Each portfolio: C2 misc + √(C2 market² + C2 default² + 2 × 0.5 × C2 market × C2 default); summed over the portfolios.");
         var c2Applied = new[] { "C2", "Component:C2", "Component:TrrC2" };
         // The C2 step formula is used for one portfolio; with more, each portfolio's C2 misc +
@@ -741,9 +741,9 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         how.Text("sg.val.ip.source", "Illiquidity premium", b.IlliquidityPremiumSource,
             "SGRBC tab, IlliquidityPremium and IpCorporateDebtWeight, else Appendix 3G", Regulation.SgRbc.IlliquidityPremium, "", "IlliquidityPremiumSource");
         how.Input("sg.val.ip", "Illiquidity premium for corporate debt", b.IlliquidityPremium, ExplanationFormat.Percent,
-            description: inputs.Item("IlliquidityPremium") is null ? "Appendix 3G paragraph 3, by the valuation date" : "SGRBC tab, Items, IlliquidityPremium",
-            reference: Regulation.SgRbc.IlliquidityPremium, formulaNote: FactorsNote(package, ["Ip."], "the IP parameters"),
-            statusKeys: ["IlliquidityPremium"]);
+            source: inputs.Item("IlliquidityPremium") is null ? "Appendix 3G paragraph 3, by the valuation date" : "SGRBC tab, Items, IlliquidityPremium",
+            reference: Regulation.SgRbc.IlliquidityPremium, note: FactorsNote(package, ["Ip."], "the IP parameters"),
+            cells: ["IlliquidityPremium"]);
 
         // ------------------------------------------------------------------- financial resources (Appendix 5E)
         how.Group("Financial resources (Section 5, Appendix 5E)",
@@ -812,16 +812,16 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "The adjustment as a deduction", "Reinsurance adjustment", ExplanationFormat.Amount, Regulation.SgRbc.ReinsuranceAdjustment,
             ["Capital:ReinsuranceAdjustment"]);
         var finResRef = how.Input("sg.fr.fra", "Financial resource adjustment", b.FinancialResourceAdjustment,
-            description: "Deducted assets and related corporation exposures of each fund (Assets rows) + the SGRBC tab items DeferredTaxAssets, IntangibleAssets, " +
+            source: "Deducted assets and related corporation exposures of each fund (Assets rows) + the SGRBC tab items DeferredTaxAssets, IntangibleAssets, " +
                          "ChargedAssets, CreditEnhancementSecurities, RelatedCorporationEquity and OtherFinancialResourceAdjustments − min(50% of " +
                          "ContingencyReserves, 50% of the fund's C1)",
-            reference: Regulation.SgRbc.FinancialResourceAdjustment, statusKeys: ["FinancialResourceAdjustment"]);
+            reference: Regulation.SgRbc.FinancialResourceAdjustment, cells: ["FinancialResourceAdjustment"]);
         var finRes = how.Derive("sg.cap.FinancialResourceAdjustment", "Less: financial resource adjustment", -b.FinancialResourceAdjustment, "-{0}", [finResRef],
             "The adjustment as a deduction", "Financial resource adjustment", ExplanationFormat.Amount, Regulation.SgRbc.FinancialResourceAdjustment,
             ["Capital:FinancialResourceAdjustment"]);
         var concRef = how.Input("sg.fr.aca", "Adjustment for asset concentration", b.AssetConcentrationAdjustment,
-            description: $"{b.AssetConcentrationSource} (Concentration table)", reference: Regulation.SgRbc.AssetConcentration,
-            formulaNote: FactorsNote(package, ["Concentration."], "the concentration limits"), statusKeys: ["AssetConcentrationAdjustment"]);
+            source: $"{b.AssetConcentrationSource} (Concentration table)", reference: Regulation.SgRbc.AssetConcentration,
+            note: FactorsNote(package, ["Concentration."], "the concentration limits"), cells: ["AssetConcentrationAdjustment"]);
         var conc = how.Derive("sg.cap.AssetConcentration", "Less: adjustment for asset concentration", -b.AssetConcentrationAdjustment, "-{0}", [concRef],
             "The adjustment as a deduction", "Adjustment for asset concentration", ExplanationFormat.Amount, Regulation.SgRbc.AssetConcentration,
             ["Capital:AssetConcentration"]);
@@ -936,14 +936,14 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         how.Group("Reconciliation to the filed return", b.ReconciliationStatus);
         how.Text("sg.rec.status", "Reconciliation", b.ReconciliationStatus, "The filed figures on the SGRBC tab against the calculation", null, "", "ReconciliationStatus");
         if (b.ExpectedTrr is not null)
-            how.Input("sg.rec.trr", "Filed TRR", b.ExpectedTrr.Value, description: "SGRBC tab, Items, ExpectedTrr", statusKeys: ["ExpectedTrr"]);
-        else how.NotApplicable("sg.rec.trr", "Filed TRR", "No ExpectedTrr on the SGRBC tab.", ExplanationFormat.Amount, statusKeys: ["ExpectedTrr"]);
+            how.Input("sg.rec.trr", "Filed TRR", b.ExpectedTrr.Value, source: "SGRBC tab, Items, ExpectedTrr", cells: ["ExpectedTrr"]);
+        else how.NotApplicable("sg.rec.trr", "Filed TRR", "No ExpectedTrr on the SGRBC tab.", ExplanationFormat.Amount, cells: ["ExpectedTrr"]);
         if (b.ExpectedFinancialResources is not null)
-            how.Input("sg.rec.fr", "Filed financial resources", b.ExpectedFinancialResources.Value, description: "SGRBC tab, Items, ExpectedFinancialResources", statusKeys: ["ExpectedFinancialResources"]);
-        else how.NotApplicable("sg.rec.fr", "Filed financial resources", "No ExpectedFinancialResources on the SGRBC tab.", ExplanationFormat.Amount, statusKeys: ["ExpectedFinancialResources"]);
+            how.Input("sg.rec.fr", "Filed financial resources", b.ExpectedFinancialResources.Value, source: "SGRBC tab, Items, ExpectedFinancialResources", cells: ["ExpectedFinancialResources"]);
+        else how.NotApplicable("sg.rec.fr", "Filed financial resources", "No ExpectedFinancialResources on the SGRBC tab.", ExplanationFormat.Amount, cells: ["ExpectedFinancialResources"]);
         if (b.ExpectedCar is not null)
-            how.Input("sg.rec.car", "Filed CAR", b.ExpectedCar.Value, ExplanationFormat.Ratio, description: "SGRBC tab, Items, ExpectedCar", statusKeys: ["ExpectedCar"]);
-        else how.NotApplicable("sg.rec.car", "Filed CAR", "No ExpectedCar on the SGRBC tab.", ExplanationFormat.Ratio, statusKeys: ["ExpectedCar"]);
+            how.Input("sg.rec.car", "Filed CAR", b.ExpectedCar.Value, ExplanationFormat.Ratio, source: "SGRBC tab, Items, ExpectedCar", cells: ["ExpectedCar"]);
+        else how.NotApplicable("sg.rec.car", "Filed CAR", "No ExpectedCar on the SGRBC tab.", ExplanationFormat.Ratio, cells: ["ExpectedCar"]);
 
         // ---------------------------------------------------- which built-in values reflect an interpretation
         var guided = package.Factors.Where(f => f.Reference.StartsWith("Notice 133 ", StringComparison.Ordinal)).ToList();

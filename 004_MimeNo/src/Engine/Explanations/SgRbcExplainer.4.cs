@@ -57,13 +57,13 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "MA portfolio (blank = the rest of the fund)", Regulation.SgRbc.Portfolios);
         builder.Text("sg.a.irs", "Interest-rate sensitive", YesNo(row.InterestRateSensitive),
             "Assets tab: revalued in the interest rate scenarios when it has contractual cash flows",
-            Regulation.SgRbc.InterestRate, inputs: [nameof(row.InterestRateSensitive)]);
+            Regulation.SgRbc.InterestRate, cells: [nameof(row.InterestRateSensitive)]);
         // When there is no duration, the row still appears as not applicable, carrying the row's
         // own reason when it has one.
         if (row.Duration is { } duration)
         {
             builder.Input("sg.a.duration", "Modified duration", duration, ExplanationFormat.Years,
-                row.DurationSource, Regulation.SgRbc.CreditSpread, inputs: [nameof(row.Duration)]);
+                row.DurationSource, Regulation.SgRbc.CreditSpread, cells: [nameof(row.Duration)]);
         }
         else
         {
@@ -78,7 +78,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 row.TermBucket.Length > 0
                     ? "The maturity on the Assets tab; credit spread term band " + row.TermBucket
                     : "The maturity on the Assets tab",
-                Regulation.SgRbc.CreditSpread, inputs: [nameof(row.RemainingTermYears)]);
+                Regulation.SgRbc.CreditSpread, cells: [nameof(row.RemainingTermYears)]);
         }
         else
         {
@@ -87,11 +87,11 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         }
 
         var value = builder.Input("sg.a.value", "Balance sheet value", row.BalanceSheetValue,
-            ExplanationFormat.Amount, "Shared valuation of the asset", inputs: [nameof(row.BalanceSheetValue)]);
+            ExplanationFormat.Amount, "Shared valuation of the asset", cells: [nameof(row.BalanceSheetValue)]);
         // The exposure floors the balance sheet value at zero, so every loss below that multiplies
         // by it is non-negative for a negative value.
         var exposure = CanadaExplainerSupport.Derive(builder, "sg.a.exposure", "Exposure",
-            row.Exposure, "MAX(0,{0})", [value], "Balance sheet value, not below zero", "Exposure", inputs:
+            row.Exposure, "MAX(0,{0})", [value], "Balance sheet value, not below zero", "Exposure", cells:
             [
                 nameof(row.Exposure)
             ]);
@@ -121,7 +121,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             timeDiscount = builder.Input("sg.a.tdf", "Time discount factor", row.TimeDiscountFactor,
                 ExplanationFormat.Factor,
                 "One year or more to run, or no maturity: 1 (4.3.1.3A applies to assets with less than one year to run)",
-                Regulation.SgRbc.TimeDiscount, inputs: [nameof(row.TimeDiscountFactor)]);
+                Regulation.SgRbc.TimeDiscount, cells: [nameof(row.TimeDiscountFactor)]);
         }
 
         builder.Group("What counts in C2 (4.1.6, 4.1.8)",
@@ -136,7 +136,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 : SgRbcItemCatalog.IsInvestmentLinkedFund(row.InsuranceFund)
                     ? "No SGRBC_UnitReserveShare in an investment-linked fund: 100%"
                     : "Not in an investment-linked fund: 0", Regulation.SgRbc.Exclusions,
-            inputs: [nameof(row.UnitReserveShare)]);
+            cells: [nameof(row.UnitReserveShare)]);
         // A positive excess means the asset is over a concentration limit. Zero or less gives the
         // no-limit text.
         var excess = builder.Input("sg.a.excess", "Amount above a concentration limit",
@@ -144,7 +144,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             row.ConcentrationExcess > 0
                 ? "The asset's share of the excess over the largest concentration limit it exceeds (Concentration table)"
                 : "No concentration limit exceeded",
-            Regulation.SgRbc.AssetConcentration, inputs: [nameof(row.ConcentrationExcess)]);
+            Regulation.SgRbc.AssetConcentration, cells: [nameof(row.ConcentrationExcess)]);
         // Only a positive share is described as a related corporation deduction.
         var frShare = builder.Input("sg.a.frshare", "Share in the financial resource adjustment",
             row.FinancialResourceShare, ExplanationFormat.Percent,
@@ -152,7 +152,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ? "Related corporation exposure: the share deducted from the financial resources " +
                   "(Appendix 5E paragraph 13(a)–(b))"
                 : "No related corporation adjustment", Regulation.SgRbc.FinancialResourceAdjustment,
-            inputs: [nameof(row.FinancialResourceShare)]);
+            cells: [nameof(row.FinancialResourceShare)]);
         // The placeholders follow the array order: {0} unit share, {1} excess, {2} exposure, {3}
         // financial resource share. With a zero exposure the excess factor drops out, which avoids
         // a division by zero. Example: unit share 20%, excess 100 on exposure 1,000, FR share 50%
@@ -180,7 +180,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             builder.Input("sg.a.eq.share", "Equity share", row.EquityShare, ExplanationFormat.Percent,
                 category == "Collective investment scheme — look-through"
                     ? "Look-through equity ÷ look-through value"
-                    : "Whole holding", Regulation.SgRbc.Equity, inputs: [nameof(row.EquityShare)]);
+                    : "Whole holding", Regulation.SgRbc.Equity, cells: [nameof(row.EquityShare)]);
             string chargeA;
             string chargeAPrime;
             string chargeB;
@@ -212,10 +212,10 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                             : "No " + yoyKey + " on the SGRBC tab: 0",
                         Regulation.SgRbc.Cca, null,
                         FactorsNote(package, ["Market.Equity.Cca." + ccaKey + "."], "the CCA thresholds"),
-                        inputs: [nameof(row.EquityCca)])
+                        cells: [nameof(row.EquityCca)])
                     : builder.Input("sg.a.eq.cca", "Counter-cyclical adjustment", row.EquityCca,
                         ExplanationFormat.Percent, "Qualifying infrastructure: no counter-cyclical adjustment",
-                        Regulation.SgRbc.Cca, inputs: [nameof(row.EquityCca)]);
+                        Regulation.SgRbc.Cca, cells: [nameof(row.EquityCca)]);
                 var stress = CanadaExplainerSupport.Derive(builder, "sg.a.eq.factor", "Equity stress", row.EquityFactor,
                     "{0}+{1}", [baseFactor, cca],
                     "Segment stress + counter-cyclical adjustment", "Equity stress",
@@ -235,25 +235,25 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 builder.Input("sg.a.eq.cca", "Counter-cyclical adjustment", row.EquityCca,
                     ExplanationFormat.Percent,
                     "Look-through: the MXWO adjustment on type 1 equity and the MXEF adjustment on type 2 " +
-                    "equity (in the charges below)", Regulation.SgRbc.Cca, inputs: [nameof(row.EquityCca)]);
+                    "equity (in the charges below)", Regulation.SgRbc.Cca, cells: [nameof(row.EquityCca)]);
                 chargeA = builder.Input("sg.a.eq.a", "Charge in segment A", row.EquityChargeA,
                     ExplanationFormat.Amount,
                     "Type 1 equity of the look-through, scaled to the holding, × (" +
                     Pc(FactorValue(package, SgRbcFactors.EquitySegmentA(book))) + " + the MXWO CCA)",
-                    Regulation.SgRbc.Cis, inputs: [nameof(row.EquityChargeA)]);
+                    Regulation.SgRbc.Cis, cells: [nameof(row.EquityChargeA)]);
                 chargeAPrime = builder.Input("sg.a.eq.ap", "Charge in segment A′",
                     row.EquityChargeAPrime, ExplanationFormat.Amount,
                     "No qualifying infrastructure in a look-through", Regulation.SgRbc.Equity,
-                    inputs: [nameof(row.EquityChargeAPrime)]);
+                    cells: [nameof(row.EquityChargeAPrime)]);
                 chargeB = builder.Input("sg.a.eq.b", "Charge in segment B", row.EquityChargeB,
                     ExplanationFormat.Amount,
                     "Type 2 equity of the look-through, scaled to the holding, × (" +
                     Pc(FactorValue(package, SgRbcFactors.EquitySegmentB(book))) + " + the MXEF CCA)",
-                    Regulation.SgRbc.Cis, inputs: [nameof(row.EquityChargeB)]);
+                    Regulation.SgRbc.Cis, cells: [nameof(row.EquityChargeB)]);
                 chargeBPrime = builder.Input("sg.a.eq.bp", "Charge in segment B′",
                     row.EquityChargeBPrime, ExplanationFormat.Amount,
                     "No qualifying infrastructure in a look-through", Regulation.SgRbc.Equity,
-                    inputs: [nameof(row.EquityChargeBPrime)]);
+                    cells: [nameof(row.EquityChargeBPrime)]);
             }
             else
             {
@@ -266,13 +266,13 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 builder.Input("sg.a.eq.cca", "Counter-cyclical adjustment", row.EquityCca,
                     ExplanationFormat.Percent,
                     "Not applied to a scheme without look-through (model assumption)",
-                    Regulation.SgRbc.Cca, inputs: [nameof(row.EquityCca)]);
+                    Regulation.SgRbc.Cca, cells: [nameof(row.EquityCca)]);
                 chargeA = builder.Input("sg.a.eq.a", "Charge in segment A", row.EquityChargeA,
                     ExplanationFormat.Amount, "Not in segment A", Regulation.SgRbc.Equity,
-                    inputs: [nameof(row.EquityChargeA)]);
+                    cells: [nameof(row.EquityChargeA)]);
                 chargeAPrime = builder.Input("sg.a.eq.ap", "Charge in segment A′",
                     row.EquityChargeAPrime, ExplanationFormat.Amount, "Not in segment A′", Regulation.SgRbc.Equity,
-                    inputs: [nameof(row.EquityChargeAPrime)]);
+                    cells: [nameof(row.EquityChargeAPrime)]);
                 // The charge in segment B is derived from the factor row returned by FactorRow, so
                 // the cell formula refers to the stress shown above.
                 chargeB = CanadaExplainerSupport.Derive(builder, "sg.a.eq.b", "Charge in segment B",
@@ -281,7 +281,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                     ExplanationFormat.Amount, Regulation.SgRbc.Cis, [nameof(row.EquityChargeB)]);
                 chargeBPrime = builder.Input("sg.a.eq.bp", "Charge in segment B′",
                     row.EquityChargeBPrime, ExplanationFormat.Amount, "Not in segment B′", Regulation.SgRbc.Equity,
-                    inputs: [nameof(row.EquityChargeBPrime)]);
+                    cells: [nameof(row.EquityChargeBPrime)]);
             }
 
             // This per-asset figure is a plain sum of the four segment charges. The correlated
@@ -297,11 +297,11 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         else
         {
             builder.Input("sg.a.eq.share", "Equity share", row.EquityShare, ExplanationFormat.Percent,
-                "Not in the equity investment risk.", Regulation.SgRbc.Equity, inputs: [nameof(row.EquityShare)]);
+                "Not in the equity investment risk.", Regulation.SgRbc.Equity, cells: [nameof(row.EquityShare)]);
             builder.NotApplicable("sg.a.eq.factor", "Equity stress", "Not in the equity investment risk.",
                 ExplanationFormat.Percent, Regulation.SgRbc.Equity, [nameof(row.EquityFactor)]);
             builder.Input("sg.a.eq.cca", "Counter-cyclical adjustment", row.EquityCca, ExplanationFormat.Percent,
-                "Not in the equity investment risk.", Regulation.SgRbc.Cca, inputs: [nameof(row.EquityCca)]);
+                "Not in the equity investment risk.", Regulation.SgRbc.Cca, cells: [nameof(row.EquityCca)]);
             // The four segment rows use the same keys as in the equity branches, so the cells line
             // up across assets.
             foreach (var (key, segment, charge, field) in new[]
@@ -314,11 +314,11 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             {
                 builder.Input(key, "Charge in segment " + segment, charge,
                     ExplanationFormat.Amount, "Not in the equity investment risk.", Regulation.SgRbc.Equity,
-                    inputs: [field]);
+                    cells: [field]);
             }
 
             equityLoss = builder.Input("sg.a.eq.loss", "Equity charge", row.EquityLoss, ExplanationFormat.Amount,
-                "Not in the equity investment risk.", Regulation.SgRbc.Equity, inputs: [nameof(row.EquityLoss)]);
+                "Not in the equity investment risk.", Regulation.SgRbc.Equity, cells: [nameof(row.EquityLoss)]);
         }
 
         builder.Group("Credit spread risk (4.3.3.3)",
@@ -393,7 +393,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                     Regulation.SgRbc.Securitisation, [nameof(row.SecuritisationLoading)])
                 : builder.Input("sg.a.cs.loading", "Securitisation loading", row.SecuritisationLoading,
                     ExplanationFormat.Percent, "Not a securitisation: no loading", Regulation.SgRbc.Securitisation,
-                    inputs: [nameof(row.SecuritisationLoading)]);
+                    cells: [nameof(row.SecuritisationLoading)]);
             // For a look-through scheme the spread loss comes precomputed from the row. Opening
             // and repriced values do not exist for it.
             if (category == "Collective investment scheme — look-through")
@@ -409,7 +409,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 creditSpreadLoss = builder.Input("sg.a.cs.loss", "Credit spread loss", row.CreditSpreadLoss,
                     ExplanationFormat.Amount,
                     "The debt part of the look-through, scaled to the holding, × min(1, max(0, its average " +
-                    "duration × the adjustment))", Regulation.SgRbc.Cis, inputs: [nameof(row.CreditSpreadLoss)]);
+                    "duration × the adjustment))", Regulation.SgRbc.Cis, cells: [nameof(row.CreditSpreadLoss)]);
             }
             else if (row.CreditSpreadMethod == "Revaluation" &&
                      row.SpreadBaseValue is { } baseValue && row.SpreadStressedValue is { } stressedValue)
@@ -417,11 +417,11 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 var opening = builder.Input("sg.a.cs.base", "Model value at the opening spread",
                     baseValue, ExplanationFormat.Amount, "The pricer, at the spread the opening valuation " +
                         "solved (CreditSpreadMethod Revaluation)", Regulation.SgRbc.CreditSpread,
-                    inputs: [nameof(row.SpreadBaseValue)]);
+                    cells: [nameof(row.SpreadBaseValue)]);
                 var repriced = builder.Input("sg.a.cs.stressed", "Model value with the adjustment added",
                     stressedValue, ExplanationFormat.Amount, "The pricer, repriced with the adjustment " +
                         "added to the holding's spread on the same curves and cash flows (4.3.3.3(b)(ii))",
-                    Regulation.SgRbc.CreditSpread, inputs: [nameof(row.SpreadStressedValue)]);
+                    Regulation.SgRbc.CreditSpread, cells: [nameof(row.SpreadStressedValue)]);
                 // repriced ÷ opening is clamped to [0, 1], so a repriced value above the opening
                 // value gives no loss. Example: opening 100, repriced 96, no loading, exposure
                 // 1,000, factor 1 gives 40.
@@ -486,14 +486,14 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Percent, Regulation.SgRbc.CreditSpread, [nameof(row.SpreadShock)]);
             builder.Input("sg.a.cs.loading", "Securitisation loading", row.SecuritisationLoading,
                 ExplanationFormat.Percent, reason, Regulation.SgRbc.Securitisation,
-                inputs: [nameof(row.SecuritisationLoading)]);
+                cells: [nameof(row.SecuritisationLoading)]);
             builder.NotApplicable("sg.a.cs.base", "Model value at the opening spread", reason,
                 ExplanationFormat.Amount, Regulation.SgRbc.CreditSpread, [nameof(row.SpreadBaseValue)]);
             builder.NotApplicable("sg.a.cs.stressed", "Model value with the adjustment added", reason,
                 ExplanationFormat.Amount, Regulation.SgRbc.CreditSpread, [nameof(row.SpreadStressedValue)]);
             creditSpreadLoss = builder.Input("sg.a.cs.loss", "Credit spread loss", row.CreditSpreadLoss,
                 ExplanationFormat.Amount, reason, Regulation.SgRbc.CreditSpread,
-                inputs: [nameof(row.CreditSpreadLoss)]);
+                cells: [nameof(row.CreditSpreadLoss)]);
         }
 
         builder.Group("Property investment risk (4.3.4)",
@@ -513,7 +513,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             propertyLoss = category == "Collective investment scheme — look-through"
                 ? builder.Input("sg.a.pr.loss", "Property loss", row.PropertyLoss, ExplanationFormat.Amount,
                     "The property part of the look-through, scaled to the holding, × the stress",
-                    Regulation.SgRbc.Cis, inputs: [nameof(row.PropertyLoss)])
+                    Regulation.SgRbc.Cis, cells: [nameof(row.PropertyLoss)])
                 : CanadaExplainerSupport.Derive(builder, "sg.a.pr.loss", "Property loss", row.PropertyLoss,
                     "{0}*{1}", [exposure, stress], "Exposure × stress", "Property loss",
                     ExplanationFormat.Amount, Regulation.SgRbc.Property, [nameof(row.PropertyLoss)]);
@@ -523,7 +523,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             builder.NotApplicable("sg.a.pr.factor", "Property stress", "Not property.",
                 ExplanationFormat.Percent, Regulation.SgRbc.Property, [nameof(row.PropertyFactor)]);
             propertyLoss = builder.Input("sg.a.pr.loss", "Property loss", row.PropertyLoss, ExplanationFormat.Amount,
-                "Not property.", Regulation.SgRbc.Property, inputs: [nameof(row.PropertyLoss)]);
+                "Not property.", Regulation.SgRbc.Property, cells: [nameof(row.PropertyLoss)]);
         }
 
         builder.Group("Counterparty default risk (4.3.6)",
@@ -587,7 +587,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             builder.NotApplicable("sg.a.df.factor", "Counterparty default charge", reason,
                 ExplanationFormat.Percent, Regulation.SgRbc.Counterparty, [nameof(row.DefaultFactor)]);
             defaultLoss = builder.Input("sg.a.df.loss", "Counterparty default loss", row.DefaultLoss,
-                ExplanationFormat.Amount, reason, Regulation.SgRbc.Counterparty, inputs: [nameof(row.DefaultLoss)]);
+                ExplanationFormat.Amount, reason, Regulation.SgRbc.Counterparty, cells: [nameof(row.DefaultLoss)]);
         }
 
         builder.Group("Miscellaneous risk (4.3.7, 4.3.1.12)",
@@ -613,7 +613,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 "Collective investment scheme — look-through" => builder.Input("sg.a.misc.loss",
                     "Miscellaneous loss", row.MiscellaneousLoss, ExplanationFormat.Amount,
                     "The rest of the look-through (not equity, property or debt), scaled to the " +
-                    "holding, × 8%", Regulation.SgRbc.Cis, inputs: [nameof(row.MiscellaneousLoss)]),
+                    "holding, × 8%", Regulation.SgRbc.Cis, cells: [nameof(row.MiscellaneousLoss)]),
                 _ => CanadaExplainerSupport.Derive(builder, "sg.a.misc.loss", "Miscellaneous loss",
                     row.MiscellaneousLoss, "{0}*{1}*{2}", [exposure, miscStress, timeDiscount],
                     "Exposure × 8% × time discount factor", "Miscellaneous loss",
@@ -627,7 +627,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Percent, Regulation.SgRbc.Miscellaneous, [nameof(row.MiscellaneousFactor)]);
             miscLoss = builder.Input("sg.a.misc.loss", "Miscellaneous loss", row.MiscellaneousLoss, ExplanationFormat.Amount,
                 "Charged by another C2 requirement, or deducted from the financial resources.",
-                Regulation.SgRbc.Miscellaneous, inputs: [nameof(row.MiscellaneousLoss)]);
+                Regulation.SgRbc.Miscellaneous, cells: [nameof(row.MiscellaneousLoss)]);
         }
 
         builder.Group("Financial resource adjustment (Appendix 5E E)",
@@ -651,7 +651,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                       "C 50%, D and below 100%); deposits with related banks of Class A–C only above " +
                       "5% of the fund's assets"
                     : "No deduction", Regulation.SgRbc.FinancialResourceAdjustment,
-                inputs: [nameof(row.FinancialResourceDeduction)]);
+                cells: [nameof(row.FinancialResourceDeduction)]);
         }
 
         builder.Group("C2 losses in total");

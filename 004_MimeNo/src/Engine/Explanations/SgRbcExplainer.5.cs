@@ -34,7 +34,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         {
             b.Input(p + "ir.up", "Change with the rates up", uv, ExplanationFormat.Amount,
                 "Revalued on the supplied or built AdverseUp curve, else with the risk-free spot rates × (1 + the Table 4E upward adjustment), each move at most 200 bp",
-                Regulation.SgRbc.InterestRate, secChange: new[] { "InterestUpChange" });
+                Regulation.SgRbc.InterestRate, cells: new[] { "InterestUpChange" });
         }
         else
         {
@@ -44,7 +44,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         {
             b.Input(p + "ir.down", "Change with the rates down", dv, ExplanationFormat.Amount,
                 "Revalued on the supplied or built AdverseDown curve, else with the risk-free spot rates × (1 − the Table 4E downward adjustment), each move at most 200 bp; no move on a rate at or below zero",
-                Regulation.SgRbc.InterestRate, secChange: new[] { "InterestDownChange" });
+                Regulation.SgRbc.InterestRate, cells: new[] { "InterestDownChange" });
         }
         else
         {

@@ -268,7 +268,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             var lapse = Derive(builder, "sg.l.lapse", "Lapse", row.Lapse, "MAX({0},{1},{2},0)", [up, down, mass],
                 "The highest of lapse up, lapse down and the mass lapse (4.2.21)",
                 "Lapse", ExplanationFormat.Amount, Regulation.SgRbc.Lapse, ["Lapse"],
-                additionalNote: row.LapseDirection.Length > 0 ? $"Scenario: {row.LapseDirection.ToLowerInvariant()}" : string.Empty);
+                note: row.LapseDirection.Length > 0 ? $"Scenario: {row.LapseDirection.ToLowerInvariant()}" : string.Empty);
             var c = builder.Input("sg.l.conv", "Conversion of options", row.ConversionOfOptions, ExplanationFormat.Amount,
                 liability?.ConversionOptionRisk is { } conv
                     ? "Liabilities tab, SGRBC_ConversionOptionRisk × FX (±50% on the conversion rates, calculated outside the tool)"

@@ -18,7 +18,7 @@ namespace MimeNo.Engine.Explanations
 
             b.Group(CanadaExplainerSupport.Clip(row.Fund + " — " + row.Portfolio, 80),
                 "A non-diversifiable portfolio: its own C1, C2 and dominant interest rate scenario group (4.1.2–4.1.3, 4.3.1.5).");
-            b.Input("sg.p.order", "Row", row.Order, ExplanationFormat.Integer,
+            b.Input("sg.p.order", "Row", row.Order, ExplanationFormat.Count,
                 "By adjusted fund; the rest of the fund first, then the MA portfolios by name", Regulation.SgRbc.Portfolios, null, "", null, ["Order"]);
             b.Text("sg.p.ma", "MA portfolio", YesNo(row.IsMaPortfolio),
                 "SGRBC_MaPortfolio on the item rows names the MA portfolio; blank = the rest of the fund", Regulation.SgRbc.Portfolios, "", ["IsMaPortfolio"]);
