@@ -125,7 +125,7 @@ internal sealed partial class LagicCalculation
     }
 
     /// <summary>Equity share for the charge: funds by their look-through, else by their category; other holdings all or nothing.</summary>
-    private static double EquityShare(string category, AssetResult result)
+    internal static double EquityShare(string category, AssetResult result)
     {
         if (category is "Fund — equity" or "Fund — mixed" or "Fund — fixed income")
         {

@@ -95,6 +95,14 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         }
 
         return b.Input(prefix, label, value, ExplanationFormat.Amount, ModuleRule(row.Module), reference, null, "", null, [cell]);
+
+        // The component modules' own charges (gross or net as above), in the order the formula uses.
+        List<string> ModuleInputs(IReadOnlyList<string> modules) => modules.Select((module, i) =>
+        {
+            var charge = insurance.Charges.FirstOrDefault(x => string.Equals(x.Module, module, StringComparison.Ordinal));
+            return b.Input($"{prefix}.module{i + 1}", module, net ? charge?.NetCharge : charge?.GrossCharge, ExplanationFormat.Amount,
+                ModuleRule(module), reference);
+        }).ToList();
     }
 
     /// <summary>
@@ -273,7 +281,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 var isEquity = string.Equals(part.Module, EquityModule, StringComparison.Ordinal);
                 var target = Fragment(b, $"{prefix}.part{i + 1}", part, isEquity ? Regulation.Bscr.Equity : Regulation.Bscr.FixedIncome, string.Empty, null,
                     "Value of this holding in the look-through valuation of " + fundResult.AssetId,
-                    isEquity ? "Equity charge within the fund" : "Fixed income charge within the fund", part.Charge);
+                    isEquity ? "Equity charge within the fund" : "Fixed income charge within the fund", part.Charge, null);
                 // The first fragment that is built becomes the headline. If no fund workpaper
                 // matches, no headline is set.
                 firstId ??= target;

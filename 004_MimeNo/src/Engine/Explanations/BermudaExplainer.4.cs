@@ -122,7 +122,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             chargeKey = b.Input(prefix + ".charge", module, charge, ExplanationFormat.Amount,
                 "Sum of the " + BermudaExplanationSupport.Count(rows.Count) + " holding charges in the table",
-                reference, cellRef: [cell]);
+                reference, cells: [cell]);
         }
         // The classification table is shown for any multi-holding plan, including those above
         // MaxFragmentSteps where the total is a bare input; for those the table is the only
@@ -230,7 +230,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
     private static void InterestGroup(
         ExplanationBuilder b, string baseKey, double baseValue, double? interestBase, bool applicable,
         double? down, double? up, double? downLoss, double? upLoss, double? charge, bool liability,
-        string downSource, string upSource, string unavailable, string notApplicable, string note)
+        string downSource, string upSource, string unavailable, string notApplicable, string note = "")
     {
         var reference = Regulation.Bscr.Interest;
         b.Group("Interest rate and liquidity risk (C_int)",

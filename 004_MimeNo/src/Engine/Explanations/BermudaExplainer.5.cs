@@ -46,7 +46,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     "Not eligible for the concentration charge under the BMA classification.",
                     ExplanationFormat.Amount,
                     concentration,
-                    "ConcentrationCharge");
+                    ["ConcentrationCharge"]);
             }
             return;
         }
@@ -96,7 +96,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 $"Sum of the {BermudaExplanationSupport.Count(selected.Count)} selected exposures × factors",
                 concentration,
-                resultKeys: "ConcentrationCharge");
+                cells: ["ConcentrationCharge"]);
             return;
         }
 
@@ -137,7 +137,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 "Exposure × factor",
                 concentration,
-                resultKeys: singlePart ? ConcentrationChargeCell : null));
+                cells: singlePart ? ConcentrationChargeCell : null));
         }
 
         // With a single part, the part's own exposure and charge cells stand as the totals. That
@@ -232,7 +232,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             "Fixed income + equity + interest + FX sensitivity + concentration",
             null,
             string.Empty,
-            "DisplaySubtotal");
+            ["DisplaySubtotal"]);
     }
 
     private static string? ItemTotal(ExplanationBuilder b, IReadOnlyList<string> cells, BermudaCalculationStatus status)

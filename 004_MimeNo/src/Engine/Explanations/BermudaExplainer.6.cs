@@ -25,7 +25,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("bscr.conc", "Concentration risk",
                 "Not calculated: the BMA classification of the eligible items is unresolved.",
-                ExplanationFormat.Amount, reference, nameof(BermudaCalculationSummary.DisplayConcentrationRisk));
+                ExplanationFormat.Amount, reference, [nameof(BermudaCalculationSummary.DisplayConcentrationRisk)]);
             return null!;
         }
 
@@ -106,13 +106,13 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         // This is recorded on the incomplete path only, and always before the subtotal, so the
         // full market risk display shows why it has no value.
         b.NotApplicable("bscr.mkt.complete", "Market risk", "Not all market components are complete, so only the subtotal of the calculated components is shown.",
-            ExplanationFormat.Amount, reference, nameof(BermudaCalculationSummary.DisplayMarketRisk));
+            ExplanationFormat.Amount, reference, [nameof(BermudaCalculationSummary.DisplayMarketRisk)]);
 
         if (!s.MarketRiskSubtotalAvailable)
         {
             b.NotApplicable("bscr.mkt.subtotal", "Market risk subtotal", "No market component could be calculated.",
                 ExplanationFormat.Amount, reference,
-                nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk));
+                [nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk)]);
             return null;
         }
 
@@ -123,6 +123,9 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         string irValue = Dry(ir, "Interest rate risk", "int");
         string fxValue = Dry(fx, "Currency risk", "fx");
         string concValue = Dry(conc, "Concentration risk", "conc");
+        // A component without calculated rows enters the subtotal as zero, as in the engine.
+        string Dry(string? key, string label, string part) => key ?? b.Input($"bscr.mkt.{part}.none", label, 0, ExplanationFormat.Amount,
+            "No calculated rows: counted as zero in the subtotal", reference);
 
         b.Calc("bscr.mkt.subtotal", "Market risk subtotal", s.MarketRiskSubtotal, MarketExpression,
             [fiValue, eqValue, irValue, fxValue, concValue, correlation], ExplanationFormat.Amount,
@@ -151,7 +154,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("bscr.gross", label,
                 "Not available: the FX sensitivity of the foreign-currency items could not be calculated.",
-                ExplanationFormat.Amount, reference, nameof(BermudaCalculationSummary.GrossCurrencySensitivity));
+                ExplanationFormat.Amount, reference, [nameof(BermudaCalculationSummary.GrossCurrencySensitivity)]);
         }
         else if (bma is null)
         {
@@ -227,7 +230,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         else
         {
             b.NotApplicable("bscr.cov.capital", "Eligible capital", "No eligible capital is available.",
-                ExplanationFormat.Amount, reference, nameof(BermudaCalculationSummary.EligibleCapital));
+                ExplanationFormat.Amount, reference, [nameof(BermudaCalculationSummary.EligibleCapital)]);
         }
 
         // Denominator: the asset proxy, market risk alone, or the calculated BSCR requirement.
@@ -304,7 +307,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             b.NotApplicable("bscr.cov.supported", "Calculated capital requirement",
                 "Not available: calculated BSCR modules are incomplete and no positive valuation asset base is available.",
                 ExplanationFormat.Amount, reference,
-                nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement));
+                [nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement)]);
         }
 
         // The headline requirement is the complete ECR when there is one (else the calculated ECR, else the calculated requirement).
@@ -381,7 +384,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("bscr.cov.ratio", "BMA coverage",
                 "Not available: eligible capital or a positive capital requirement is missing.",
-                ExplanationFormat.Ratio, reference, nameof(BermudaCalculationSummary.SolvencyRatio));
+                ExplanationFormat.Ratio, reference, [nameof(BermudaCalculationSummary.SolvencyRatio)]);
         }
 
         // The denominator is the supported-scope requirement, not the headline requirement. The
@@ -398,7 +401,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("bscr.cov.scope", "Indicative supported-scope coverage",
                 "Not available: the calculated capital requirement is missing.",
-                ExplanationFormat.Ratio, reference, nameof(BermudaCalculationSummary.SupportedScopeCoverage));
+                ExplanationFormat.Ratio, reference, [nameof(BermudaCalculationSummary.SupportedScopeCoverage)]);
         }
 
         // Runs even when capital or effective is null, receiving the nullable keys as they are.

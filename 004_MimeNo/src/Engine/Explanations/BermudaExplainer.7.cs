@@ -199,7 +199,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
     /// the same value.
     /// </summary>
     private static readonly double[] CreditSpreadUpBps = { 0, 130, 150, 260, 450, 840, 1620, 1620, 1620 };
-    private static readonly string[] ConcentrationChargeCell = { nameof(BermudaSubtotalResult.ConcentrationCharge) };
+    private static readonly string[] ConcentrationChargeCell = { nameof(BermudaAssetChargeResult.ConcentrationCharge) };
     private static readonly double[,] EquityCorrelation =
     {
         { 1.00, 0.75, 0.75, 0.50 },

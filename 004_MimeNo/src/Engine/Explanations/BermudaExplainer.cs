@@ -101,7 +101,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             // Above MaxComponentSteps the per-exposure steps are left out and only the table below
             // carries the detail.
-            pre = b.Input("bscr.credit", "Credit risk", c.CreditRisk, ExplanationFormat.Amount, $"Sum of the {BermudaExplanationSupport.Count(rows.Count)} charges in the table", source, remarks: c.CreditFactorsUseDefaults ? ToValidate : string.Empty, link: ["CreditRisk"]);
+            pre = b.Input("bscr.credit", "Credit risk", c.CreditRisk, ExplanationFormat.Amount, $"Sum of the {BermudaExplanationSupport.Count(rows.Count)} charges in the table", source, note: c.CreditFactorsUseDefaults ? ToValidate : string.Empty, cells: ["CreditRisk"]);
         }
 
         if (rows.Count > 0)
@@ -185,7 +185,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         var basic = b.Calc(
             "bscr.basic", "BSCR before operational risk", c.BasicBscr,
             BermudaExplanationSupport.Quadratic(coefficients, 0), precursors,
-            ExplanationFormat.Amount, c.CorrelationTerms.Count == 0 ? "Square root of the sum of the squared charges (no correlation entered)" : "Charges combined with the entered correlations", source, remarks: ToValidate);
+            ExplanationFormat.Amount, c.CorrelationTerms.Count == 0 ? "Square root of the sum of the squared charges (no correlation entered)" : "Charges combined with the entered correlations", source, note: ToValidate);
         if (c.CorrelationTerms.Count > 0)
         {
             b.Table(BermudaExplanationSupport.Table("Entered correlations", [
@@ -215,7 +215,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             totalParts.Add(b.Input("bscr.adj", "Entered BSCR adjustment", c.BscrAdjustment, ExplanationFormat.Amount, "Capital modules section on the BMA sheet (signed amount)", source));
         }
 
-        return b.Calc("bscr.total", "BSCR (calculated)", c.Bscr, BermudaExplanationSupport.Placeholders(totalParts.Count), totalParts, ExplanationFormat.Amount, "BSCR before operational risk + operational risk + adjustment", source, link: ["CalculatedBscr"]);
+        return b.Calc("bscr.total", "BSCR (calculated)", c.Bscr, BermudaExplanationSupport.Placeholders(totalParts.Count), totalParts, ExplanationFormat.Amount, "BSCR before operational risk + operational risk + adjustment", source, cells: ["CalculatedBscr"]);
     }
 
     private static string EcrGroup(ExplanationBuilder b, BermudaCapitalResult c, ExplanationContext ctx, string bscr)

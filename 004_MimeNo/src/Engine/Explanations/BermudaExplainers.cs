@@ -313,12 +313,12 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 // Sections are cached per summary: the current run's summary shares one key, and
                 // any other summary instance is keyed by its own identity, so explaining a
                 // comparison summary never returns the current run's section.
-                var summarySection = context.GetOrAdd($"BSCR|summary|{(ReferenceEquals(summary, context.Results.BermudaBscr.Summary) ? "current" : BermudaExplanationSupport.Identity(summary))}", () => SummarySection(summary, context, null));
+                var summarySection = context.GetOrAdd($"BSCR|summary|{(ReferenceEquals(summary, context.Results.BermudaBscr.Summary) ? "current" : BermudaExplanationSupport.Identity(summary))}", () => SummarySection(summary, context));
                 return Find(summarySection, summaryKey);
 
             case BermudaFxCurrencyWorkpaper result
                 when Known(row, key) && context.BermudaOn:
-                var currencySection = context.GetOrAdd($"BSCR|currency|{BermudaExplanationSupport.Code(result.Currency)}|{BermudaExplanationSupport.Identity(result)}", () => FxSection(result, context));
+                var currencySection = context.GetOrAdd($"BSCR|currency|{BermudaExplanationSupport.Code(result.Currency)}|{BermudaExplanationSupport.Identity(result)}", () => CurrencySection(result, context));
                 return Find(currencySection, key);
 
             case BermudaInsuranceChargeResult result

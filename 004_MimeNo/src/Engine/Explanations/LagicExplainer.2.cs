@@ -532,7 +532,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         builder.Calc("lagic.arc.div", "Diversification", s.AssetRiskBeforeTax - state,
             "{0}-{1}", [aggregated, used], ExplanationFormat.Amount,
             "Aggregated component − sum of the stresses used", r.AssetRisk,
-            references: ["Component:AssetDiversification"]);
+            cells: ["Component:AssetDiversification"]);
         string taxRef;
         // A tax benefit is only derived when deferred tax liabilities are entered. Without them
         // the benefit node is taken straight from the summary.
@@ -762,14 +762,14 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         // node is expected to carry its own sign.
         var cet1Terms = new List<string>
         {
-            Tc("NetAssets", "Net assets of the shared valuation",
+            CapitalLine("NetAssets", "Net assets of the shared valuation",
                 "Assets with the reinsurers' share of the best estimates, less the risk-free best estimate (gross), other, derivative and financing liabilities", ["NetAssets"])
         };
         // Risk margins reduce CET1 only for general insurers. For a life company they are covered
         // by the liability adjustment.
         if (!life)
         {
-            cet1Terms.Add(Tc("RiskMargins", "Less: GPS 340 risk margins of the insurance liabilities",
+            cet1Terms.Add(CapitalLine("RiskMargins", "Less: GPS 340 risk margins of the insurance liabilities",
                 "Sum of LAGIC_RiskMargin (or RiskMarginRate × central estimate)"));
             builder.Input("lagic.cap.rm", "Risk margins of the insurance liabilities", s.RiskMargins, ExplanationFormat.Amount,
                 "Sum of the blocks' risk margins (LAGIC_RiskMargin, else RiskMarginRate × net central estimate)", Regulation.Lagic.RiskMargin, null, "", cells: ["RiskMargins"]);
@@ -780,42 +780,42 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount, r.CapitalBase, ["RiskMargins"]);
         }
 
-        cet1Terms.Add(Tc("LiabilityAdjustment", life ? "Less: adjusted policy liabilities above the shared best estimate" : "Less: GPS 340 central estimate above the shared best estimate",
+        cet1Terms.Add(CapitalLine("LiabilityAdjustment", life ? "Less: adjusted policy liabilities above the shared best estimate" : "Less: GPS 340 central estimate above the shared best estimate",
             "LAGIC tab, Items, LiabilityAdjustment (net of tax)"));
         builder.Input("lagic.cap.la", "Liability adjustment", s.LiabilityAdjustment, ExplanationFormat.Amount,
             inputs.Item("LiabilityAdjustment") is null ? "None on the LAGIC tab: the shared best estimate is the prudential central estimate" : "LAGIC tab, Items, LiabilityAdjustment (net of tax)",
             r.CapitalBase, null, "", cells: ["LiabilityAdjustment"]);
         var deductions = new List<string>
         {
-            Tc("GoodwillIntangibles", "Less: goodwill and intangibles", "LAGIC tab, Items, GoodwillIntangibles"),
-            Tc("DeferredTaxAssets", "Less: net deferred tax assets", "LAGIC tab, Items, DeferredTaxAssets"),
-            Tc("DefinedBenefitSurplus", "Less: defined benefit superannuation surplus", "LAGIC tab, Items, DefinedBenefitSurplus")
+            CapitalLine("GoodwillIntangibles", "Less: goodwill and intangibles", "LAGIC tab, Items, GoodwillIntangibles"),
+            CapitalLine("DeferredTaxAssets", "Less: net deferred tax assets", "LAGIC tab, Items, DeferredTaxAssets"),
+            CapitalLine("DefinedBenefitSurplus", "Less: defined benefit superannuation surplus", "LAGIC tab, Items, DefinedBenefitSurplus")
         };
         // The failed reinsurance deduction appears only when the capital lines include it.
         // Otherwise the deduction count, and so the formula, is one shorter.
         if (package.CapitalLines.Any(x => x.LineId == "FailedReinsurance"))
         {
-            deductions.Add(Tc("FailedReinsurance", "Less: reinsurance assets failing GPS 230", "LAGIC tab, Items, FailedReinsurance"));
+            deductions.Add(CapitalLine("FailedReinsurance", "Less: reinsurance assets failing GPS 230", "LAGIC tab, Items, FailedReinsurance"));
         }
 
-        deductions.Add(Tc("SubsidiaryInvestments", "Less: investments in regulated subsidiaries", "LAGIC tab, Items, SubsidiaryInvestments"));
-        deductions.Add(Tc("EncumberedAssets", "Less: encumbered assets", "LAGIC tab, Items, EncumberedAssets"));
-        deductions.Add(Tc("ExpectedDividends", "Less: dividends determined or expected", "LAGIC tab, Items, ExpectedDividends"));
+        deductions.Add(CapitalLine("SubsidiaryInvestments", "Less: investments in regulated subsidiaries", "LAGIC tab, Items, SubsidiaryInvestments"));
+        deductions.Add(CapitalLine("EncumberedAssets", "Less: encumbered assets", "LAGIC tab, Items, EncumberedAssets"));
+        deductions.Add(CapitalLine("ExpectedDividends", "Less: dividends determined or expected", "LAGIC tab, Items, ExpectedDividends"));
         // The total deductions are shown negated as a separate node. The individual deduction
         // nodes, not this total, feed CET1.
         C.Derive(builder, "lagic.cap.deductions", "Regulatory deductions", s.Deductions,
             "-(" + C.Plus(deductions.Count) + ")", deductions, "Sum of the deductions above", "Sum of the regulatory deductions",
             ExplanationFormat.Amount, r.CapitalBase, ["Deductions"]);
         cet1Terms.AddRange(deductions);
-        cet1Terms.Add(Tc("FairValueAdjustment", "Fair value adjustments", "LAGIC tab, Items, FairValueAdjustment"));
-        cet1Terms.Add(Tc("OtherCet1Adjustments", "Other CET1 adjustments", "LAGIC tab, Items, OtherCet1Adjustments"));
+        cet1Terms.Add(CapitalLine("FairValueAdjustment", "Fair value adjustments", "LAGIC tab, Items, FairValueAdjustment"));
+        cet1Terms.Add(CapitalLine("OtherCet1Adjustments", "Other CET1 adjustments", "LAGIC tab, Items, OtherCet1Adjustments"));
         var cet1 = C.Derive(builder, "lagic.cap.cet1", "Common Equity Tier 1", s.CommonEquityTier1, C.Plus(cet1Terms.Count), cet1Terms,
             life ? "Net assets − liability adjustment − deductions ± adjustments" : "Net assets − risk margins − liability adjustment − deductions ± adjustments",
             "Common Equity Tier 1", ExplanationFormat.Amount, r.CapitalBase, ["CommonEquityTier1", "Capital:Cet1"]);
-        var at1 = Tc("AdditionalTier1", "Additional Tier 1", "LAGIC tab, Items, AdditionalTier1", ["AdditionalTier1"]);
+        var at1 = CapitalLine("AdditionalTier1", "Additional Tier 1", "LAGIC tab, Items, AdditionalTier1", ["AdditionalTier1"]);
         var tier1 = C.Derive(builder, "lagic.cap.t1", "Tier 1 capital", s.Tier1, "{0}+{1}", [cet1, at1],
             "CET1 + AT1", "Tier 1 capital", ExplanationFormat.Amount, r.CapitalBase, ["Tier1", "Capital:Tier1"]);
-        var t2 = Tc("Tier2", "Tier 2 capital", "LAGIC tab, Items, Tier2", ["Tier2"]);
+        var t2 = CapitalLine("Tier2", "Tier 2 capital", "LAGIC tab, Items, Tier2", ["Tier2"]);
         var capitalBase = C.Derive(builder, "lagic.cap.base", "Capital base", s.CapitalBase, "{0}+{1}", [tier1, t2],
             "Tier 1 + Tier 2", "Capital base", ExplanationFormat.Amount, r.CapitalBase, ["CapitalBase", "DisplayCapitalBase", "Capital:CapitalBase"]);
         // The net assets under AASB 17 are optional. Without them the 120% tests are reported as
@@ -958,5 +958,22 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         // When coverage cannot be computed, the headline falls back to the PCA itself.
         builder.Headline(s.PcaCoverage is null ? model : pcaCoverageNode);
         return builder.Build(s.Calculated ? null : ExplanationStatus.Unavailable);
+
+        // An item of the LAGIC tab; an absent item counts as zero.
+        double Tcf(string item) => inputs.Item(item) ?? 0;
+        string Tc(string item, string label, RegulationReference reference)
+            => builder.Input("lagic.item." + item, label, Tcf(item), ExplanationFormat.Amount,
+                inputs.Item(item) is null ? $"No {item} on the LAGIC tab: 0" : "LAGIC tab, Items, " + item, reference);
+        // The value of a step already recorded.
+        double Tci(string key) => builder.Get(key)?.Value ?? 0;
+        string Orc(LagicFundResult fund) => fund.Fund + ": " + fund.Note;
+        // A line of the capital base as the calculation wrote it, with its sign; each step gets the
+        // cell "Capital:" plus its id, plus any extra cells.
+        string CapitalLine(string id, string label, string source, IReadOnlyList<string>? cells = null)
+        {
+            var line = package.CapitalLines.FirstOrDefault(x => x.LineId == id);
+            return builder.Input("lagic.cap." + id, label, line?.Amount ?? 0D, ExplanationFormat.Amount, line?.Source ?? source,
+                r.CapitalBase, cells: ["Capital:" + id, .. cells ?? []]);
+        }
     }
 }

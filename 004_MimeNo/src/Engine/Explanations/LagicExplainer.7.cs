@@ -100,8 +100,8 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             bool cleared = df == 0.0 && row.Note.Contains("centrally cleared", StringComparison.OrdinalIgnoreCase);
             string factor = b.Input("lagic.d.factor", "Default factor", df, ExplanationFormat.Percent,
                 cleared ? "Exchange-traded or centrally cleared: no default stress" : GradeText(row.Grade)
-                    + ": " + FactorText(pkg, LagicFactors.Default(book, lagic, row.Grade), ExplanationFormat.Percent),
-                c.Default, input: ["DefaultFactor"]);
+                    + ": " + FactorText(pkg, LagicFactors.Default(book, lagic, row.Grade, false), ExplanationFormat.Percent),
+                c.Default, cells: ["DefaultFactor"]);
             charge = CanadaExplainerSupport.Derive(b, "lagic.d.default", "Default charge", row.DefaultCharge,
                 "{0}*{1}", [exposure, factor], "Exposure × default factor", "Default charge",
                 ExplanationFormat.Amount, c.Default, ["DefaultCharge"]);
@@ -128,7 +128,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
                 row.EquityDelta, ExplanationFormat.Amount,
                 "Underlying delta exposure of the shared valuation", c.Equity, cells: ["EquityDelta"]);
             // The equity fall is shown as its own step so the loss formula can refer to it by id.
-            string fall = EquityFallStep(b, "lagic.d.eq.", EquityFallValue(pkg, book, inputs, lagic, true), true, pkg, book, inputs, lagic, c.Equity);
+            string fall = EquityFallStep(b, "lagic.d.eq.", EquityFallValue(pkg, book, inputs, lagic, true), true, pkg, book, inputs, lagic, c.Equity, []);
             CanadaExplainerSupport.Derive(b, "lagic.d.eq.loss", "Equity loss", row.EquityLoss,
                 "{0}*{1}", [position, fall], "Delta × listed equity fall", "Equity loss",
                 ExplanationFormat.Amount, c.Equity, ["EquityLoss"]);
@@ -192,8 +192,8 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             "MAX(0,{0}-{1})", [gross, collateral], "Gross exposure − collateral, not below zero",
             "Net exposure", ExplanationFormat.Amount, c.Default, ["NetExposure"]);
         string factor = b.Input("lagic.s.factor", "Default factor", row.DefaultFactor, ExplanationFormat.Percent,
-            GradeText(row.Grade) + ": " + FactorText(pkg, LagicFactors.Default(book, lagic, row.Grade), ExplanationFormat.Percent),
-            c.Default, input: ["DefaultFactor"]);
+            GradeText(row.Grade) + ": " + FactorText(pkg, LagicFactors.Default(book, lagic, row.Grade, false), ExplanationFormat.Percent),
+            c.Default, cells: ["DefaultFactor"]);
         string charge = CanadaExplainerSupport.Derive(b, "lagic.s.charge", "Default charge", row.DefaultCharge,
             "{0}*{1}", [net, factor], "Net exposure × default factor", "Default charge",
             ExplanationFormat.Amount, c.Default, ["DefaultCharge"]);

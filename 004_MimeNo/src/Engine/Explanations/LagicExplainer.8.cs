@@ -8,6 +8,12 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
 {
     // ----------------------------------------------------------- fund result
 
+    /// <summary>One LPS 115 stress of a life fund: the sum over the fund's liability blocks.</summary>
+    private static string FundLiability(ExplanationBuilder b, string part, string label, List<LagicLiabilityChargeResult> blocks,
+        Func<LagicLiabilityChargeResult, double> stress)
+        => b.Input("lagic.f." + part, label, blocks.Sum(stress), ExplanationFormat.Amount,
+            $"Σ over the fund's {blocks.Count} liability blocks (Liabilities table)", Regulation.Lagic.For(true).InsuranceRisk);
+
     private static ExplanationSection BuildFund(LagicFundResult row, ExplanationContext ctx)
     {
         var package = Package(ctx);
@@ -324,7 +330,7 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
         else
         {
             b.NotApplicable("lagic.f.coverage", "Coverage", "The PCA is zero.",
-                ExplanationFormat.Ratio, r.CapitalTests, "Coverage");
+                ExplanationFormat.Ratio, r.CapitalTests, ["Coverage"]);
         }
 
         // The note is shown both beside the operational risk charge and as an issue of the

@@ -96,7 +96,9 @@ public sealed partial class LagicExplainer : IItemExplainer, ICellExplainer
             // the Table 1 default factor for its grade × (1 − policyholder share). Holdings with
             // an empty asset class are skipped. Example: 1,000,000 fully non-equity at a 2% factor
             // with a 30% policyholder share gives 1,000,000 × 1 × 0.02 × 0.7 = 14,000.
-            var floor = package.Assets.Where(line => line.Fund == row.Fund && line.AssetClass.Length > 0).Sum(line => line.Exposure * LagicFactors.NonEquityShare(line.AssetClass) * LagicFactors.SpreadCreditDefaultFactor(book, line.Grade) * (1 - line.PolicyholderShare));
+            var floor = package.Assets.Where(line => line.Fund == row.Fund && line.AssetClass.Length > 0).Sum(line => line.Exposure * NonEquityShare(line) * (line.SpreadDefaultFactor ?? 0) * (1 - line.PolicyholderShare));
+            // The part of a holding outside the equity stress, as the calculation splits it.
+            double NonEquityShare(LagicAssetChargeResult line) => shared.FirstOrDefault(x => x.Id == line.AssetId) is { } result ? 1 - LagicCalculation.EquityShare(line.Category, result) : 0;
             var min = b.Input("lagic.st.floor", "Default factors of the credit spread stress", floor, ExplanationFormat.Amount,
                 "Σ exposure × non-equity share × Table 1 default factor × (1 − policyholder share): the stress is at least this", reference);
 

@@ -123,10 +123,10 @@ public sealed partial class ProjectionExplainer : ICellExplainer
     private static string SandPRequirementInput(ExplanationBuilder builder, ProjectionScenarioYearResult row, string blank,
         string key, string label, double? value, string level, string cell)
     {
-        if (!value.HasValue) return builder.NotApplicable(key, label, blank, ExplanationFormat.Amount, null, cell);
+        if (!value.HasValue) return builder.NotApplicable(key, label, blank, ExplanationFormat.Amount, null, [cell]);
         return builder.Input(key, label, value.Value, ExplanationFormat.Amount,
             (row.Step == 0 ? "Opening" : "Recalculated at this date:") + " the diversified requirement at " + level,
-            Regulation.SandP.Requirement, null, "", null, cell);
+            Regulation.SandP.Requirement, null, "", null, [cell]);
     }
 
     /// <summary>

@@ -185,12 +185,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             "Derivative assets",
             row.DerivativeAssets,
             source: DerivativeSource(scenario, assets: true),
-            refs: new[] { nameof(ProjectionScenarioYearResult.DerivativeAssets) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.DerivativeAssets) });
         var financing = builder.Input("proj.sft.assets",
             "Securities financing assets",
             row.FinancingAssets,
             source: FinancingSource(scenario, assets: true),
-            refs: new[] { nameof(ProjectionScenarioYearResult.FinancingAssets) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.FinancingAssets) });
         // The asset formula grows with optional components, and Plus(components.Count) must match
         // the list length so that each placeholder has a key.
         var components = new List<string> { physicalTotal, derivatives, financing };
@@ -313,12 +313,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             "Derivative liabilities",
             row.DerivativeLiabilities,
             source: DerivativeSource(scenario, assets: false),
-            refs: new[] { nameof(ProjectionScenarioYearResult.DerivativeLiabilities) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.DerivativeLiabilities) });
         var financingLiabilities = builder.Input("proj.sft.liabilities",
             "Securities financing liabilities",
             row.FinancingLiabilities,
             source: FinancingSource(scenario, assets: false),
-            refs: new[] { nameof(ProjectionScenarioYearResult.FinancingLiabilities) });
+            cells: new[] { nameof(ProjectionScenarioYearResult.FinancingLiabilities) });
         // Liabilities cover only BEL, other, derivative and financing items, so net assets here
         // exclude any risk margin.
         var totalLiabilities = Derive(builder, "proj.liabilities", "Total liabilities",

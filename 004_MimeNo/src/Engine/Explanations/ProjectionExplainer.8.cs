@@ -33,17 +33,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             && row.SolvencyIiRiskMargin is null)
         {
             b.NotApplicable("proj.alvirio.rm", "Risk margin", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, "SolvencyIiRiskMargin");
+                ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, ["SolvencyIiRiskMargin"]);
             b.NotApplicable("proj.alvirio.bridge", "Own-funds bridge", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, "SolvencyIiOwnFundsBridge");
-            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Not projected: Solvency II was switched off when the projection ran.", ExplanationFormat.Amount, null, "SolvencyIiTransitionalDeduction");
-            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Not projected: Solvency II was switched off when the projection ran.", ExplanationFormat.Amount, null, "SolvencyIiDiscountBasisAdjustment");
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, ["SolvencyIiOwnFundsBridge"]);
+            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Not projected: Solvency II was switched off when the projection ran.", ExplanationFormat.Amount, null, ["SolvencyIiTransitionalDeduction"]);
+            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Not projected: Solvency II was switched off when the projection ran.", ExplanationFormat.Amount, null, ["SolvencyIiDiscountBasisAdjustment"]);
             b.NotApplicable("proj.alvirio.of", "Own funds before tiering", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, "SolvencyIiEligibleOwnFunds");
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, ["SolvencyIiEligibleOwnFunds"]);
             b.NotApplicable("proj.alvirio.scr", "Solvency capital requirement", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Amount, Regulation.Alvirio.Scr, "SolvencyIiScr");
+                ExplanationFormat.Amount, Regulation.Alvirio.Scr, ["SolvencyIiScr"]);
             b.NotApplicable("proj.alvirio.ratio", "Solvency ratio", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Ratio, null, "SolvencyIiSolvencyRatio");
+                ExplanationFormat.Ratio, null, ["SolvencyIiSolvencyRatio"]);
             // Callers get nulls here, so anything built on own funds or SCR must accept a missing
             // id.
             return (null, null);
@@ -52,7 +52,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // --- Risk margin ---
         string? rmId = row.SolvencyIiRiskMargin is null
             ? b.NotApplicable("proj.alvirio.rm", "Risk margin", "Not calculated at this date.",
-                ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, "SolvencyIiRiskMargin")
+                ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, ["SolvencyIiRiskMargin"])
             : b.Input("proj.alvirio.rm", "Risk margin", row.SolvencyIiRiskMargin,
                 cells: ["SolvencyIiRiskMargin"],
                 note: opening
@@ -66,7 +66,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         if (row.SolvencyIiOwnFundsBridge is null)
         {
             bridgeId = b.NotApplicable("proj.alvirio.bridge", "Own-funds bridge", "Not calculated at this date.",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, "SolvencyIiOwnFundsBridge");
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, ["SolvencyIiOwnFundsBridge"]);
         }
         else if (opening)
         {
@@ -99,12 +99,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // added again, even when the row carries a value.
         if (opening)
         {
-            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Year 0: included in the Dashboard own funds.", ExplanationFormat.Amount, null, "SolvencyIiTransitionalDeduction");
+            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Year 0: included in the Dashboard own funds.", ExplanationFormat.Amount, null, ["SolvencyIiTransitionalDeduction"]);
             transitionalId = null;
         }
         else if (row.SolvencyIiTransitionalDeduction is null)
         {
-            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Not calculated at this date.", ExplanationFormat.Amount, null, "SolvencyIiTransitionalDeduction");
+            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Not calculated at this date.", ExplanationFormat.Amount, null, ["SolvencyIiTransitionalDeduction"]);
             transitionalId = null;
         }
         else if (Math.Abs(row.SolvencyIiTransitionalDeduction.Value) <= 1e-9)
@@ -128,12 +128,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // this term at year 0 would count it twice.
         if (opening)
         {
-            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Year 0: the Dashboard best estimate already uses the volatility or matching adjustment.", ExplanationFormat.Amount, null, "SolvencyIiDiscountBasisAdjustment");
+            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Year 0: the Dashboard best estimate already uses the volatility or matching adjustment.", ExplanationFormat.Amount, null, ["SolvencyIiDiscountBasisAdjustment"]);
             discountId = null;
         }
         else if (row.SolvencyIiDiscountBasisAdjustment is null)
         {
-            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Not calculated at this date.", ExplanationFormat.Amount, null, "SolvencyIiDiscountBasisAdjustment");
+            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Not calculated at this date.", ExplanationFormat.Amount, null, ["SolvencyIiDiscountBasisAdjustment"]);
             discountId = null;
         }
         else if (Math.Abs(row.SolvencyIiDiscountBasisAdjustment.Value) <= 1e-9)
@@ -157,7 +157,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         if (row.SolvencyIiEligibleOwnFunds is null)
         {
             ofId = b.NotApplicable("proj.alvirio.of", "Own funds before tiering", "Not calculated at this date.",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, "SolvencyIiEligibleOwnFunds");
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, ["SolvencyIiEligibleOwnFunds"]);
         }
         else if (opening && hasFx && Math.Abs(fxAdjustment) > 1e-9)
         {
@@ -205,7 +205,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
 
         string? scrId = row.SolvencyIiScr is null
             ? b.NotApplicable("proj.alvirio.scr", "Solvency capital requirement", "Not calculated at this date.",
-                ExplanationFormat.Amount, Regulation.Alvirio.Scr, "SolvencyIiScr")
+                ExplanationFormat.Amount, Regulation.Alvirio.Scr, ["SolvencyIiScr"])
             : b.Input("proj.alvirio.scr", "Solvency capital requirement", row.SolvencyIiScr,
                 cells: ["SolvencyIiScr"],
                 note: opening
@@ -220,7 +220,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.NotApplicable("proj.alvirio.ratio", "Solvency ratio",
                 "No ratio: the SCR is not positive or the balance sheet lacks an asset or a liability side.",
-                ExplanationFormat.Ratio, null, "SolvencyIiSolvencyRatio");
+                ExplanationFormat.Ratio, null, ["SolvencyIiSolvencyRatio"]);
         }
         else
         {
@@ -273,12 +273,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         if (!opening || !hasIcs)
         {
             string reason = IcsReason(row, projectIcs);
-            b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavAssets");
-            b.NotApplicable("proj.ics.ce", "ICS current estimate", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsCurrentEstimate");
-            b.NotApplicable("proj.ics.moce", "ICS MOCE", reason, ExplanationFormat.Amount, Regulation.Ics.Moce, "IcsMoce");
-            b.NotApplicable("proj.ics.mavliabilities", "ICS MAV liabilities", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavLiabilities");
-            b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", reason, ExplanationFormat.Amount, Regulation.Ics.CapitalResources, "IcsEligibleCapitalResources");
-            b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", reason, ExplanationFormat.Amount, Regulation.Ics.Pcr, "IcsPrescribedCapitalRequirement");
+            b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsMavAssets"]);
+            b.NotApplicable("proj.ics.ce", "ICS current estimate", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsCurrentEstimate"]);
+            b.NotApplicable("proj.ics.moce", "ICS MOCE", reason, ExplanationFormat.Amount, Regulation.Ics.Moce, ["IcsMoce"]);
+            b.NotApplicable("proj.ics.mavliabilities", "ICS MAV liabilities", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsMavLiabilities"]);
+            b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", reason, ExplanationFormat.Amount, Regulation.Ics.CapitalResources, ["IcsEligibleCapitalResources"]);
+            b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", reason, ExplanationFormat.Amount, Regulation.Ics.Pcr, ["IcsPrescribedCapitalRequirement"]);
             // The ratio step is bound to both the display field and the numeric field, so both
             // show the same explanation.
             b.NotApplicable("proj.ics.ratio", "ICS capital ratio", reason, ExplanationFormat.Ratio, Regulation.Ics.Ratio, "IcsCapitalRatioDisplay", "IcsCapitalRatio");
@@ -286,17 +286,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         }
 
         string? mavId = row.IcsMavAssets is null
-            ? b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavAssets")
+            ? b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsMavAssets"])
             : b.Input("proj.ics.mavassets", "ICS MAV assets", row.IcsMavAssets,
                 cells: ["IcsMavAssets"], note: "Opening ICS balance sheet: market-adjusted value of assets (ICS balance-sheet input)",
                 reference: Regulation.Ics.Mav);
         string? ceId = row.IcsCurrentEstimate is null
-            ? b.NotApplicable("proj.ics.ce", "ICS current estimate", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsCurrentEstimate")
+            ? b.NotApplicable("proj.ics.ce", "ICS current estimate", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsCurrentEstimate"])
             : b.Input("proj.ics.ce", "ICS current estimate", row.IcsCurrentEstimate,
                 cells: ["IcsCurrentEstimate"], note: "Opening ICS current estimate of insurance liabilities (ICS balance-sheet input)",
                 reference: Regulation.Ics.Mav);
         string? moceId = row.IcsMoce is null
-            ? b.NotApplicable("proj.ics.moce", "ICS MOCE", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Moce, "IcsMoce")
+            ? b.NotApplicable("proj.ics.moce", "ICS MOCE", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Moce, ["IcsMoce"])
             : b.Input("proj.ics.moce", "ICS MOCE", row.IcsMoce,
                 cells: ["IcsMoce"], note: "Opening ICS margin over current estimate (ICS results)",
                 reference: Regulation.Ics.Moce);
@@ -317,7 +317,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         }
         else if (row.IcsMavLiabilities is null)
         {
-            b.NotApplicable("proj.ics.mavliabilities", "ICS MAV liabilities", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavLiabilities");
+            b.NotApplicable("proj.ics.mavliabilities", "ICS MAV liabilities", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsMavLiabilities"]);
         }
         else
         {
@@ -327,12 +327,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         }
 
         string? capId = row.IcsEligibleCapitalResources is null
-            ? b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", "No complete eligible capital resources are entered on the ICS capital resources input.", ExplanationFormat.Amount, Regulation.Ics.CapitalResources, "IcsEligibleCapitalResources")
+            ? b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", "No complete eligible capital resources are entered on the ICS capital resources input.", ExplanationFormat.Amount, Regulation.Ics.CapitalResources, ["IcsEligibleCapitalResources"])
             : b.Input("proj.ics.capital", "ICS eligible capital resources", row.IcsEligibleCapitalResources,
                 cells: ["IcsEligibleCapitalResources"], note: "Opening eligible capital resources (ICS capital resources input, after deductions)",
                 reference: Regulation.Ics.CapitalResources);
         string? pcrId = row.IcsPrescribedCapitalRequirement is null
-            ? b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Pcr, "IcsPrescribedCapitalRequirement")
+            ? b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Pcr, ["IcsPrescribedCapitalRequirement"])
             : b.Input("proj.ics.pcr", "ICS prescribed capital requirement", row.IcsPrescribedCapitalRequirement,
                 cells: ["IcsPrescribedCapitalRequirement"], note: "Opening ICS prescribed capital requirement (ICS results)",
                 reference: Regulation.Ics.Pcr);

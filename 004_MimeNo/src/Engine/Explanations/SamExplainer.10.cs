@@ -62,7 +62,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            builder.NotApplicable("sam.l.duration", "Duration", "No duration.", ExplanationFormat.Years, Regulation.Sam.TechnicalProvisions, nameof(SamLiabilityChargeResult.Duration));
+            builder.NotApplicable("sam.l.duration", "Duration", "No duration.", ExplanationFormat.Years, Regulation.Sam.TechnicalProvisions, [nameof(SamLiabilityChargeResult.Duration)]);
         }
         builder.Text("sam.l.indexed", "Inflation-linked", YesNo(row.InflationLinked), given?.InflationLinked is not null ? "Liabilities tab, SAM_InflationLinked"
             : row.InflationLinked ? "An annuity whose pension follows an inflation index (Liabilities: IndexationIndex)" : "Not inflation-linked (default)", Regulation.Sam.InterestRate, cells: [nameof(SamLiabilityChargeResult.InflationLinked)]);
@@ -109,7 +109,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            builder.NotApplicable("sam.l.op.prior", "Earned premiums of the 12 months before", "No SAM_EarnedPremiumPrior12m: no growth component for the block.", ExplanationFormat.Amount, Regulation.Sam.Operational, nameof(SamLiabilityChargeResult.EarnedPremiumPrior12m));
+            builder.NotApplicable("sam.l.op.prior", "Earned premiums of the 12 months before", "No SAM_EarnedPremiumPrior12m: no growth component for the block.", ExplanationFormat.Amount, Regulation.Sam.Operational, [nameof(SamLiabilityChargeResult.EarnedPremiumPrior12m)]);
         }
         builder.Input("sam.l.op.cat", "Investment business category", row.InvestmentCategory, format: ExplanationFormat.Count,
             source: row.InvestmentCategory switch { 1 => "1: linked", 2 => "2: market-related", 3 => "3: other investment", _ => "0: not investment business" },
@@ -224,8 +224,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 reference: Regulation.Sam.InterestShocks, cells: [nameof(SamLiabilityChargeResult.NominalUpChange)]);
             builder.Input("sam.l.ir.nd", "Change with the nominal rates down", row.NominalDownChange ?? 0, source: "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption)",
                 reference: Regulation.Sam.InterestShocks, cells: [nameof(SamLiabilityChargeResult.NominalDownChange)]);
-            builder.NotApplicable("sam.l.ir.ru", "Change with the real rates up", "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption).", ExplanationFormat.Amount, Regulation.Sam.InterestShocks, nameof(SamLiabilityChargeResult.RealUpChange));
-            builder.NotApplicable("sam.l.ir.rd", "Change with the real rates down", "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption).", ExplanationFormat.Amount, Regulation.Sam.InterestShocks, nameof(SamLiabilityChargeResult.RealDownChange));
+            builder.NotApplicable("sam.l.ir.ru", "Change with the real rates up", "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption).", ExplanationFormat.Amount, Regulation.Sam.InterestShocks, [nameof(SamLiabilityChargeResult.RealUpChange)]);
+            builder.NotApplicable("sam.l.ir.rd", "Change with the real rates down", "Linked or market-related business: the policyholders bear the investment risk and the value follows the units, so the block is held on the shocked curves (the assets backing it are left out through SAM_PolicyholderShare — model assumption).", ExplanationFormat.Amount, Regulation.Sam.InterestShocks, [nameof(SamLiabilityChargeResult.RealDownChange)]);
         }
         else
         {

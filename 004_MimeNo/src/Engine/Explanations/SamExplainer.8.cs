@@ -152,7 +152,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             else if (category == "Collective investment scheme")
             {
                 shock = b.Input("sam.a.sp.shock", "Spread shock", spreadShock, ExplanationFormat.Percent,
-                    row.SpreadSource, Regulation.Sam.LookThrough, note: FactorsNote(package, "Market.Spread.", "the spread factors"), cells: ["SpreadShock"]);
+                    row.SpreadSource, Regulation.Sam.LookThrough, note: FactorsNote(package, ["Market.Spread."], "the spread factors"), cells: ["SpreadShock"]);
             }
             else
             {

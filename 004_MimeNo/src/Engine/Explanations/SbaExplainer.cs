@@ -22,9 +22,8 @@ public sealed class SbaExplainer : IItemExplainer, ICellExplainer
     public ExplanationSection? Explain(LineItemKind kind, string id, ExplanationContext context)
     {
         ArgumentNullException.ThrowIfNull(context);
-        // Totals and subtotals are not explained here, and no section at all is given while
-        // Bermuda is off.
-        if (!context.BermudaOn || kind is (LineItemKind.Total or LineItemKind.Subtotal))
+        // No section at all is given while Bermuda is off.
+        if (!context.BermudaOn)
         {
             return null;
         }
@@ -180,11 +179,11 @@ public sealed class SbaExplainer : IItemExplainer, ICellExplainer
                     var sales = (sc.Trial?.Ledger ?? []).SelectMany(r => r.Sales
                         .Where(s => BermudaExplanationSupport.Same(s.AssetId, id)).Select(s => (r.Date, Sale: s))).ToList();
                     b.Input("sba.bind.receipts", "Receipts after default and downgrade costs", rows.Sum(r => r.ContractualReceipt),
-                        what: $"Sum of this asset's projected receipts in {binding} (funding ledger)", reference: Regulation.Sba.CreditCosts, unit: BermudaExplanationSupport.Code(pool0.Currency));
+                        source: $"Sum of this asset's projected receipts in {binding} (funding ledger)", reference: Regulation.Sba.CreditCosts, unit: BermudaExplanationSupport.Code(pool0.Currency));
                     b.Input("sba.bind.units", "Units sold", sales.Sum(x => x.Sale.Units), ExplanationFormat.Number,
-                        what: $"Sum of this asset's sales in {binding} (asset sales tab of the funding ledger)", reference: Regulation.Sba.AssetSales);
+                        source: $"Sum of this asset's sales in {binding} (asset sales tab of the funding ledger)", reference: Regulation.Sba.AssetSales);
                     b.Input("sba.bind.proceeds", "Gross sale proceeds", sales.Sum(x => x.Sale.GrossProceeds),
-                        what: $"Sum of this asset's sales in {binding}, before sale costs", reference: Regulation.Sba.AssetSales,
+                        source: $"Sum of this asset's sales in {binding}, before sale costs", reference: Regulation.Sba.AssetSales,
                         unit: BermudaExplanationSupport.Code(pool0.Currency));
                     if (sales.Count > 0)
                     {
@@ -739,7 +738,7 @@ public sealed class SbaExplainer : IItemExplainer, ICellExplainer
             [opening, interest, receipts, settlement, fee, loss, collateral, outgo, sales, saleCosts, purchases], ExplanationFormat.Amount,
             "Opening + interest + receipts + hedge settlement − fee − counterparty loss − collateral change − liability outgo + gross sales − sale costs − purchases",
             "Funding ledger", cells: new[] { "EndingCash" },
-            caption: row.FundingFailure ? "Funding failed: cash is negative after selling every available asset." : string.Empty);
+            note: row.FundingFailure ? "Funding failed: cash is negative after selling every available asset." : string.Empty);
         b.Text("sba.l.failure", "Funding failed", row.FundingFailure ? "Yes" : "No");
 
         if (row.Sales.Count > 0)

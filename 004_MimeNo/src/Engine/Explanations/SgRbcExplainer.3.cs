@@ -38,17 +38,17 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "adjusted fund each MA portfolio is a non-diversifiable portfolio of its own. The TRR adds up the " +
             "portfolios and the funds.");
         how.Text("sg.type", "Company type", b.CompanyType, b.CompanyTypeSource, Regulation.SgRbc.Trr, "",
-            "CompanyType");
+            ["CompanyType"]);
         how.Text("sg.incorporated", "Incorporated in Singapore", YesNo(b.IncorporatedInSingapore),
             "SGRBC tab, Settings, IncorporatedInSingapore: the rows outside the insurance funds are in the TRR, Tier 2 " +
             "counts and the CET1 ratio applies only for an insurer incorporated in Singapore",
-            Regulation.SgRbc.Trr, "", "IncorporatedInSingapore");
+            Regulation.SgRbc.Trr, "", ["IncorporatedInSingapore"]);
         how.Text("sg.home", "Home currency", b.HomeCurrency,
             "SGRBC tab, Settings, HomeCurrency: positions in other currencies carry the foreign currency mismatch risk",
-            Regulation.SgRbc.Currency, "", "HomeCurrency");
+            Regulation.SgRbc.Currency, "", ["HomeCurrency"]);
         how.Text("sg.basis", "Valuation basis of the policy liabilities", b.ValuationBasis,
             "SGRBC tab, Settings, ValuationBasis (blank = Shared valuation)", Regulation.SgRbc.PolicyLiabilities, "",
-            "ValuationBasis");
+            ["ValuationBasis"]);
         how.Input("sg.funds", "Adjusted funds", b.FundCount, ExplanationFormat.Count,
             source: "Adjusted funds with assets or liabilities (SGRBC_Fund on the item rows; the rows outside the insurance funds not counted)",
             reference: Regulation.SgRbc.AdjustedFunds, cells: ["FundCount"]);
@@ -261,7 +261,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount, Regulation.SgRbc.PolicyLiabilityRisk, ["PolicyLiabilityRisk", "Component:PolicyLiability"]);
         }
         how.Text("sg.life.source", "C1 life basis", b.LifeRiskSource,
-            "Modelled blocks, or the LifeInsuranceRiskRequirement item", Regulation.SgRbc.LifeRisk, "", "LifeRiskSource");
+            "Modelled blocks, or the LifeInsuranceRiskRequirement item", Regulation.SgRbc.LifeRisk, "", ["LifeRiskSource"]);
         how.GroupResult(lifeRef);
         // The life shock group appears only when some Life.* factor was actually looked up during
         // the run.
@@ -353,7 +353,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount, Regulation.SgRbc.GeneralRisk, ["GeneralInsuranceRisk", "Component:General"]);
         }
         how.Text("sg.gen.source", "C1 general basis", b.GeneralRiskSource,
-            "General business rows, or the GeneralInsuranceRiskRequirement item", Regulation.SgRbc.GeneralRisk, "", "GeneralRiskSource");
+            "General business rows, or the GeneralInsuranceRiskRequirement item", Regulation.SgRbc.GeneralRisk, "", ["GeneralRiskSource"]);
         OptionalFactor(how, "sg.gen.f.pl", "Premium liability risk factor: low volatility", package, "General.Premium.Low", Regulation.SgRbc.PremiumLiabilityRisk, ExplanationFormat.Percent);
         OptionalFactor(how, "sg.gen.f.pm", "Premium liability risk factor: medium volatility", package, "General.Premium.Medium", Regulation.SgRbc.PremiumLiabilityRisk, ExplanationFormat.Percent);
         OptionalFactor(how, "sg.gen.f.ph", "Premium liability risk factor: high volatility", package, "General.Premium.High", Regulation.SgRbc.PremiumLiabilityRisk, ExplanationFormat.Percent);
@@ -403,7 +403,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "the dominant interest rate scenario of its group; summed over the portfolios.");
         how.Text("sg.mkt.curves", "Interest rate curves", b.InterestRateCurves,
             "SGRBC RiskFree curve of each currency (with any supplied AdverseUp and AdverseDown curves), else the run's risk-free curve",
-            Regulation.SgRbc.InterestRate, "", "InterestRateCurves");
+            Regulation.SgRbc.InterestRate, "", ["InterestRateCurves"]);
         var irUpRef = how.Input("sg.mkt.ir.up", "Interest rate mismatch — rates up", b.InterestRateUp,
             source: "Σ over the portfolios other than the participating funds and MA portfolios of max(0, liability change − asset change) with the Table 4E upward adjustments (Market risk table)",
             reference: Regulation.SgRbc.InterestRate, cells: ["InterestRateUp"]);
@@ -414,7 +414,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         var upDominant = b.DominantScenario != "Down";
         how.Text("sg.mkt.ir.dominant", "Dominant scenario of the insurer", b.DominantScenario,
             "The direction with the higher aggregated loss across the funds other than the participating funds and MA portfolios; each participating fund " +
-            "and MA portfolio has its own (4.3.1.5)", Regulation.SgRbc.DominantScenario, "", "DominantScenario");
+            "and MA portfolio has its own (4.3.1.5)", Regulation.SgRbc.DominantScenario, "", ["DominantScenario"]);
         var irApplied = new[] { "InterestRateRisk", "Component:InterestRate" };
         string irRef;
         // When no portfolio has a Kind (no participating funds and no MA portfolios), one
@@ -446,7 +446,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 Regulation.SgRbc.Equity, eqApplied,
                 FactorsNote(package, ["Market.Equity.", "Market.Cis."], "the equity stresses"));
         how.Text("sg.mkt.eq.cca", "Counter-cyclical adjustment", b.CcaSource,
-            "SGRBC tab, Items, StiYoyReturn, MxwoYoyReturn and MxefYoyReturn (Table 4D-IV)", Regulation.SgRbc.Cca, "", "CcaSource");
+            "SGRBC tab, Items, StiYoyReturn, MxwoYoyReturn and MxefYoyReturn (Table 4D-IV)", Regulation.SgRbc.Cca, "", ["CcaSource"]);
 
         var csAssets = how.Input("sg.mkt.cs.assets", "Credit spread losses of the debt securities", package.Assets.Sum(a => a.C2Market),
             description: "Σ of the holdings' credit spread loss × the share counted (Assets results)", reference: Regulation.SgRbc.CreditSpread);
@@ -468,7 +468,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 "Credit spread risk requirement, max(0, credit spread losses − the reduction for the modified MA)", Regulation.SgRbc.CreditSpread,
                 csApplied, csFormula);
         how.Text("sg.mkt.cs.method", "Credit spread method", b.CreditSpreadMethod,
-            "SGRBC tab, Settings, CreditSpreadMethod (blank = Revaluation)", Regulation.SgRbc.CreditSpread, "", "CreditSpreadMethod");
+            "SGRBC tab, Settings, CreditSpreadMethod (blank = Revaluation)", Regulation.SgRbc.CreditSpread, "", ["CreditSpreadMethod"]);
 
         var prRef = how.Input("sg.mkt.pr", "Property investment risk requirement", b.PropertyRisk,
             source: $"Σ of the property holdings × {Pc(FactorValue(package, SgRbcFactors.PropertyFactor(factors)))} " +
@@ -709,7 +709,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         }
         how.Text("sg.op.capped", "Operational risk capped", YesNo(b.OperationalRiskCapped),
             b.OperationalRiskCapped ? "The cap of 10% of the diversified C1 and C2 applies in at least one fund"
-                : "The 4.4.3 formula is below the cap in every fund", Regulation.SgRbc.Operational, "", "OperationalRiskCapped");
+                : "The 4.4.3 formula is below the cap in every fund", Regulation.SgRbc.Operational, "", ["OperationalRiskCapped"]);
         var trrApplied = new[] { "TotalRiskRequirement", "DisplayTrr", "Component:Trr" };
         // With one fund, TRR = diversified C1 and C2 + operational risk; with several, it is the
         // sum of the fund TRRs.
@@ -739,7 +739,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // ------------------------------------------------------------------------- illiquidity premium
         how.Group("Valuation of the policy liabilities (Section 3, regulations 19–20)", b.ValuationBasis);
         how.Text("sg.val.ip.source", "Illiquidity premium", b.IlliquidityPremiumSource,
-            "SGRBC tab, IlliquidityPremium and IpCorporateDebtWeight, else Appendix 3G", Regulation.SgRbc.IlliquidityPremium, "", "IlliquidityPremiumSource");
+            "SGRBC tab, IlliquidityPremium and IpCorporateDebtWeight, else Appendix 3G", Regulation.SgRbc.IlliquidityPremium, "", ["IlliquidityPremiumSource"]);
         how.Input("sg.val.ip", "Illiquidity premium for corporate debt", b.IlliquidityPremium, ExplanationFormat.Percent,
             source: inputs.Item("IlliquidityPremium") is null ? "Appendix 3G paragraph 3, by the valuation date" : "SGRBC tab, Items, IlliquidityPremium",
             reference: Regulation.SgRbc.IlliquidityPremium, note: FactorsNote(package, ["Ip."], "the IP parameters"),
@@ -826,7 +826,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "The adjustment as a deduction", "Adjustment for asset concentration", ExplanationFormat.Amount, Regulation.SgRbc.AssetConcentration,
             ["Capital:AssetConcentration"]);
         how.Text("sg.fr.aca.source", "Asset concentration basis", b.AssetConcentrationSource,
-            "Tables 2-I and 2-II, or the AssetConcentrationAdjustment item", Regulation.SgRbc.AssetConcentration, "", "AssetConcentrationSource");
+            "Tables 2-I and 2-II, or the AssetConcentrationAdjustment item", Regulation.SgRbc.AssetConcentration, "", ["AssetConcentrationSource"]);
         if (package.Concentrations.Count > 0)
         {
             how.Table(new ExplanationTable
@@ -912,29 +912,29 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "Surplus over the TRR", ExplanationFormat.Amount, Regulation.SgRbc.Car, ["Surplus"]);
         how.Text("sg.test.pcr", "Capital adequacy requirement at the PCR", MetText(b.MeetsPcr),
             $"Financial resources {CanadaExplainerSupport.Amount(b.FinancialResources)} against the TRR {CanadaExplainerSupport.Amount(b.TotalRiskRequirement)} " +
-            "and $5 million, the CET1 and Tier 1 ratios and every fund solvency ratio (2.2.2)", Regulation.SgRbc.Car, "", "MeetsPcr");
+            "and $5 million, the CET1 and Tier 1 ratios and every fund solvency ratio (2.2.2)", Regulation.SgRbc.Car, "", ["MeetsPcr"]);
         how.Text("sg.test.mcr", "Capital adequacy requirement at the MCR", MetText(b.MeetsMcr),
             $"Financial resources {CanadaExplainerSupport.Amount(b.FinancialResources)} against the MCR {CanadaExplainerSupport.Amount(b.MinimumCapitalRequirement)}, " +
-            $"each fund solvency ratio at least 50% and the MCR excluding the participating funds covered by {(b.IncorporatedInSingapore ? "CET1" : "the fund surpluses less the adjustments")} (2.2.3)", Regulation.SgRbc.Mcr, "", "MeetsMcr");
+            $"each fund solvency ratio at least 50% and the MCR excluding the participating funds covered by {(b.IncorporatedInSingapore ? "CET1" : "the fund surpluses less the adjustments")} (2.2.3)", Regulation.SgRbc.Mcr, "", ["MeetsMcr"]);
         how.Text("sg.test.min", "Financial resources at least $5 million", MetText(b.MeetsMinimumFinancialResources),
             $"Financial resources {CanadaExplainerSupport.Amount(b.FinancialResources)} against {CanadaExplainerSupport.Amount(b.MinimumFinancialResources)}",
-            Regulation.SgRbc.MinimumFinancialResources, "", "MeetsMinimumFinancialResources");
+            Regulation.SgRbc.MinimumFinancialResources, "", ["MeetsMinimumFinancialResources"]);
         how.Text("sg.test.cet1", "CET1 ratio at least 60%", MetText(b.MeetsCet1Ratio),
             b.IncorporatedInSingapore ? $"CET1 ratio {b.Cet1RatioDisplay}" : "Not required for an insurer incorporated outside Singapore",
-            Regulation.SgRbc.CapitalRatios, "", "MeetsCet1Ratio");
+            Regulation.SgRbc.CapitalRatios, "", ["MeetsCet1Ratio"]);
         how.Text("sg.test.tier1", "Tier 1 ratio at least 80%", MetText(b.MeetsTier1Ratio), $"Tier 1 ratio {b.Tier1RatioDisplay}",
-            Regulation.SgRbc.CapitalRatios, "", "MeetsTier1Ratio");
+            Regulation.SgRbc.CapitalRatios, "", ["MeetsTier1Ratio"]);
         // An empty join (no fund in the TRR) falls back to a fixed message.
         how.Text("sg.test.funds", "Every fund solvency ratio at least 100%", MetText(b.FundsMeetPcr),
             string.Join("; ", package.Funds.Where(f => f.IncludedInTrr).Select(f => $"{f.Label} {f.FundSolvencyRatioDisplay}")) is { Length: > 0 } funds ? funds : "No fund with a TRR",
             Regulation.SgRbc.FundSolvency, "", "FundsMeetPcr");
         how.Text("sg.ladder", "Supervisory intervention level", b.InterventionLevel, "Below the MCR, below the PCR, or at or above the PCR",
-            Regulation.SgRbc.Intervention, "", "InterventionLevel");
-        how.Text("sg.assessment", "Assessment", b.ComplianceAssessment, "The tests above (Section 2)", Regulation.SgRbc.Car, "", "ComplianceAssessment");
+            Regulation.SgRbc.Intervention, "", ["InterventionLevel"]);
+        how.Text("sg.assessment", "Assessment", b.ComplianceAssessment, "The tests above (Section 2)", Regulation.SgRbc.Car, "", ["ComplianceAssessment"]);
         how.GroupResult(carRef);
 
         how.Group("Reconciliation to the filed return", b.ReconciliationStatus);
-        how.Text("sg.rec.status", "Reconciliation", b.ReconciliationStatus, "The filed figures on the SGRBC tab against the calculation", null, "", "ReconciliationStatus");
+        how.Text("sg.rec.status", "Reconciliation", b.ReconciliationStatus, "The filed figures on the SGRBC tab against the calculation", null, "", ["ReconciliationStatus"]);
         if (b.ExpectedTrr is not null)
             how.Input("sg.rec.trr", "Filed TRR", b.ExpectedTrr.Value, source: "SGRBC tab, Items, ExpectedTrr", cells: ["ExpectedTrr"]);
         else how.NotApplicable("sg.rec.trr", "Filed TRR", "No ExpectedTrr on the SGRBC tab.", ExplanationFormat.Amount, cells: ["ExpectedTrr"]);
