@@ -659,6 +659,21 @@ namespace MimeNo.Engine.Explanations
             Cover(b, typeof(HkRbcSummary));
             b.Headline(s.SolvencyRatio is null ? pca : ratio);
             return b.Build(!s.Calculated ? status.Unavailable : null);
+
+            bool IsUsedFactorKey(string key) => Used(package, key) is not null;
+            // One life risk of the insurer: the parts' stresses summed after the FDB absorption.
+            string LifeRiskStep(string part, string label, double value, string shock, IReadOnlyList<string> factorPrefixes, RegulationReference reference, string cell)
+                => b.Input("hk.life." + part, label, value, ExplanationFormat.Amount,
+                    $"Σ over the parts and their blocks of the stress ({shock}) after the FDB absorption (Life risks table)", reference, null,
+                    FactorsNote(package, factorPrefixes, "the shocks"), null, [cell]);
+            // A line of the capital base as the calculation wrote it, with its sign; each step gets
+            // the cell "Capital:" plus its id, plus any extra cells.
+            string SourceStep(string id, string label, string source, IReadOnlyList<string>? cells, RegulationReference? reference)
+            {
+                var line = package.CapitalLines.FirstOrDefault(x => x.LineId == id);
+                return b.Input("hk.cap." + id, label, line?.Amount ?? 0D, ExplanationFormat.Amount, line?.Source ?? source,
+                    reference ?? Regulation.HkRbc.UnlimitedTier1, cells: ["Capital:" + id, .. cells ?? []]);
+            }
         }
     }
 }

@@ -39,7 +39,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                     + " the relative upward shocks to the specified risk-free"
                     + " curve (each change at most 200 bp) to the last liquid"
                     + " point and the extrapolation to the UFR × 1.1 beyond it",
-                unit: Regulation.HkRbc.InterestRate, cells: ["InterestUpChange"]);
+                reference: Regulation.HkRbc.InterestRate, cells: ["InterestUpChange"]);
         }
         else
         {
@@ -55,7 +55,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                     + " the relative downward shocks (none on rates at or below"
                     + " zero, each change at most 200 bp) to the last liquid"
                     + " point and the extrapolation to the UFR × 0.9 beyond it",
-                unit: Regulation.HkRbc.InterestRate, cells: ["InterestDownChange"]);
+                reference: Regulation.HkRbc.InterestRate, cells: ["InterestDownChange"]);
         }
         else
         {

@@ -8,6 +8,9 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
 {
     #region Liabilities
 
+    /// <summary>The base steps the matching adjustment scenarios of a liability share.</summary>
+    private sealed record HkRbcMaBase(string NetCurrentEstimate, string Duration, string MatchingAdjustment);
+
     private static ExplanationSection LiabilitySection(HkRbcLiabilityChargeResult row, ExplanationContext ctx)
     {
         var package = Package(ctx);
@@ -211,7 +214,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                     Regulation.HkRbc.LifeRisk, cells: ["LifeRiskUndiversified"]);
                 // LifeRiskUndiversified is left out here because it was just added as an input
                 // with the same id.
-                NotApplicable(b, "hk.l.nb.", reason, LifeLiabilityCells.Where(x => x.Member != "LifeRiskUndiversified").ToArray());
+                NotApplicable(b, "hk.l.nb.", reason, LifeLiabilityCells.Where(x => x.Id != "LifeRiskUndiversified").ToArray());
                 NotApplicable(b, "hk.l.na.", "Long-term business: no premium or reserve risk.", GeneralLiabilityCells);
             }
         }
@@ -288,6 +291,28 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         {
             b.Input("hk.l.ma.cs", "Liability change, credit spread scenario", row.MaSpreadChange, ExplanationFormat.Amount, "No matching adjustment portfolio", Regulation.HkRbc.MarketScenarioMa, cells: ["MaSpreadChange"]);
             b.Input("hk.l.ma.eq", "Liability change, equity scenario", row.MaEquityChange, ExplanationFormat.Amount, "No matching adjustment portfolio", Regulation.HkRbc.MarketScenarioMa, cells: ["MaEquityChange"]);
+        }
+
+        // The base steps are recorded once, by the first scenario with a matching adjustment to
+        // compare; a scenario without one shows the calculated change as it stands.
+        void RateScenario(string part, string label, double change, double? scenarioMa, string maColumn, string changeCell)
+        {
+            var name = "Liability change, " + label.ToLowerInvariant();
+            if (scenarioMa is not { } stressed || row.MatchingAdjustment is not { } ma || row.LiabilityDuration is not { } duration || duration <= 0)
+            {
+                b.Input("hk.l.ma." + part, name, change, ExplanationFormat.Amount,
+                    scenarioMa is null ? "No HKRBC_" + maColumn + ": the matching adjustment is not recalculated" : "No matching adjustment or no duration: the scenario's adjustment is not reflected",
+                    Regulation.HkRbc.MarketScenarioMa, cells: [changeCell]);
+                return;
+            }
+            maBase ??= new HkRbcMaBase(
+                b.Input("hk.l.ma.net", "Net current estimate", row.NetCurrentEstimate, ExplanationFormat.Amount, "The block's current estimate net of the ceded share", Regulation.HkRbc.MarketScenarioMa),
+                b.Input("hk.l.ma.duration", "Duration", duration, ExplanationFormat.Years, "Duration of the block's liability cash flows", Regulation.HkRbc.MarketScenarioMa),
+                b.Input("hk.l.ma.base", "Matching adjustment", ma, ExplanationFormat.Rate, "HKRBC_MatchingAdjustment", Regulation.HkRbc.MarketScenarioMa));
+            var scenario = b.Input("hk.l.ma." + part + ".ma", "Matching adjustment, " + label.ToLowerInvariant(), stressed, ExplanationFormat.Rate,
+                "HKRBC_" + maColumn, Regulation.HkRbc.MarketScenarioMa);
+            CanadaExplainerSupport.Derive(b, "hk.l.ma." + part, name, change, "-MAX(0,{0})*{1}*({2}-{3})", [maBase.NetCurrentEstimate, maBase.Duration, scenario, maBase.MatchingAdjustment],
+                "−net current estimate × duration × (scenario MA − MA)", name, ExplanationFormat.Amount, Regulation.HkRbc.MarketScenarioMa, [changeCell]);
         }
 
         RateChanges(b, "hk.l.", row.InterestUpChange, row.InterestDownChange,

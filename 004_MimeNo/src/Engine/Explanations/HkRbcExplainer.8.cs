@@ -82,6 +82,8 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 + ")."
         );
         var marketRows = package.MarketRisks.Where(x => x.Part == row.Part).ToList();
+        // Only the stresses used in the aggregation count, as in the calculation.
+        double MarketLoss(string risk) => marketRows.Where(x => x.Risk == risk && x.UsedInAggregation).Sum(x => x.Loss);
         if (marketRows.Count > 0)
         {
             builder.Table(
@@ -347,7 +349,8 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                     "Reserve and premium risk",
                     package,
                     book,
-                    "√(Σ ρ × C × C) over the part's lines with the Sch. 7 Table 8 correlations (Lines table)"
+                    "√(Σ ρ × C × C) over the part's lines with the Sch. 7 Table 8 correlations (Lines table)",
+                    null
                 );
             }
             else
@@ -578,7 +581,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             package,
             book,
             inputs
-        ).amount;
+        ).Cell;
         var cap = HkRbcFactors.OperationalCap(book);
         var capFactor = Factor(
             builder,

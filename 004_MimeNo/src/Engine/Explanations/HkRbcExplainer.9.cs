@@ -206,45 +206,6 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         _ => x.Expense
     };
 
-    /// <summary>
-    /// The cache key is part and risk, so one section serves every cell of that life risk row.
-    /// </summary>
-    private static ExplanationSection LifeRiskSection(HkRbcLifeRiskResult row, ExplanationContext ctx) =>
-        ctx.GetOrAdd("HKRBC|life|" + row.Part + "|" + row.Risk, () =>
-        {
-            var amended = Amended(ctx);
-            var v = NewBuilder(ctx);
-            v.Summary($"Life insurance stress {row.Risk.ToLowerInvariant()} of {PartText(row.Part)}: gross risk {CanadaExplainerSupport.Amount(row.Gross)}.");
-            v.Group(CanadaExplainerSupport.Clip($"{row.Risk} — {row.Part}", 80), HkRbcItemCatalog.LifeRiskSchedule(row.Risk));
-            v.Input("hk.lf.order", "Row", row.Order, ExplanationFormat.Amount,
-                "Order of the life insurance risk rows: part by part, then affected liabilities, non-affected liabilities and general business", Regulation.HkRbc.PremiumReserve);
-            v.Input("hk.lf.blocks", "Blocks", row.Blocks, ExplanationFormat.Amount,
-                "The life insurance Liabilities rows of the part", Regulation.HkRbc.PremiumReserve);
-            string recoverablesRef = v.Input("hk.lf.recoverables", "Reinsurance recoverables", row.Recoverables, ExplanationFormat.Amount,
-                "Σ of the life insurance Liabilities rows' reinsurance recoverables in the part (each row read straight from its Liabilities tab — the engine's CheckLifeRecoverable sums this same row ID over the parts, which only agrees when one life block row sits in each part)",
-                Regulation.HkRbc.PremiumReserveLife);
-            string adequacyRef = v.Input("hk.lf.adequacy", "Adequacy", row.Adequacy, ExplanationFormat.Percent,
-                "HKRBC_LifeAdequacy", Regulation.HkRbc.PremiumReserve);
-            string lifeStressRef = v.Input("hk.lf.s", "Life insurance risk amount", row.LifeStress, ExplanationFormat.Amount,
-                $"Σ of the life insurance Liabilities rows' HKRBC_MortalityChange (mortality), HKRBC_LongevityChange (longevity), HKRBC_LifeCatastropheChange (life catastrophe), HKRBC_MorbidityChange (morbidity), HKRBC_LapseChange (lapse) or HKRBC_ExpenseChange (expense), as holds for the selected risk",
-                Regulation.HkRbc.LifeInsuranceRisk);
-            // Both branches use the same formula. Only the unamended branch is checked against the
-            // stored Gross. For example, stress 100, adequacy 80% and recoverables 50 give max(0,
-            // 100 − 40) = 60.
-            string gross = amended
-                ? CanadaExplainerSupport.Derive(v, "hk.lf.gross", "Gross risk", row.Gross,
-                    "MAX({0}-{1}*{2},0)", new[] { lifeStressRef, adequacyRef, recoverablesRef },
-                    "max(0, life insurance risk amount − adequacy × reinsurance recoverables)", "Gross life insurance risk", ExplanationFormat.Amount,
-                    Regulation.HkRbc.PremiumReserveLife)
-                : CanadaExplainerSupport.Derive(v, "hk.lf.gross", "Gross risk", row.Gross,
-                    "MAX({0}-{1}*{2},0)", new[] { lifeStressRef, adequacyRef, recoverablesRef },
-                    "max(0, life insurance risk − adequacy × reinsurance recoverables)", "Gross life insurance risk", ExplanationFormat.Amount,
-                    Regulation.HkRbc.PremiumReserveLife, cells: ["Gross"]);
-            Cover(v, typeof(HkRbcLifeRiskResult));
-            v.Headline(gross);
-            return v.Build();
-        });
-
     private static ExplanationSection LineSection(HkRbcLineResult row, ExplanationContext ctx) =>
         ctx.GetOrAdd("HKRBC|line|" + row.Part + "|" + row.Line, () =>
         {
@@ -290,6 +251,49 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             v.Headline(combined);
             return v.Build();
         });
+
+    /// <summary>
+    /// A mortgage insurance line (r.72–80): its reserve and premium risk combined within the line,
+    /// then with the line's catastrophe risk, on the figures the calculation wrote for the line.
+    /// </summary>
+    private static ExplanationSection MortgageLineSection(HkRbcLineResult row, ExplanationContext ctx)
+    {
+        var reference = Regulation.HkRbc.Mortgage;
+        var v = NewBuilder(ctx);
+        v.Summary($"Mortgage insurance risk of {row.Line} in {PartText(row.Part)}.");
+        v.Group(CanadaExplainerSupport.Clip($"{row.Line} — {row.Part}", 80), row.Note);
+        v.Input("hk.ml.order", "Row", row.Order, ExplanationFormat.Count,
+            "Order of the line rows: part by part, line by line", reference, cells: ["Order"]);
+        v.Input("hk.ml.blocks", "Blocks", row.Blocks, ExplanationFormat.Count,
+            "Mortgage insurance Liabilities rows of the line in the part", reference, cells: ["Blocks"]);
+        v.Input("hk.ml.pv", "Premium volume", row.PremiumVolume, ExplanationFormat.Amount,
+            "Σ of the blocks' net premium (offshore business)", reference, cells: ["PremiumVolume"]);
+        v.Input("hk.ml.rv", "Reserve volume", row.ReserveVolume, ExplanationFormat.Amount,
+            "Σ of the blocks' net outstanding claims, or the unsettled recoveries of reverse mortgages", reference, cells: ["ReserveVolume"]);
+        v.Input("hk.ml.pf", "Premium factor", row.PremiumFactor, ExplanationFormat.Percent,
+            "Premium risk ÷ premium volume", reference, cells: ["PremiumFactor"]);
+        v.Input("hk.ml.rf", "Reserve factor", row.ReserveFactor, ExplanationFormat.Percent,
+            "Reserve risk ÷ reserve volume", reference, cells: ["ReserveFactor"]);
+        string p = v.Input("hk.ml.p", "Premium risk", row.PremiumRisk, ExplanationFormat.Amount,
+            "Onshore standard: the r.75 catastrophe and premium risk; offshore: the r.78 premium risk", reference, cells: ["PremiumRisk"]);
+        string r = v.Input("hk.ml.r", "Reserve risk", row.ReserveRisk, ExplanationFormat.Amount,
+            "r.74, r.76 and r.77 reserve risk of the line", reference, cells: ["ReserveRisk"]);
+        string rho = v.Input("hk.ml.rho", "Correlation reserve – premium risk", row.Correlation, ExplanationFormat.Factor,
+            "Sch. 7 Tables 13 and 15", reference, cells: ["Correlation"]);
+        string within = CanadaExplainerSupport.Derive(v, "hk.ml.within", "Reserve and premium risk of the line",
+            HkRbcFactors.Pair(row.ReserveRisk, row.PremiumRisk, row.Correlation), "SQRT(MAX(0,{0})^2+MAX(0,{1})^2+2*{2}*MAX(0,{0})*MAX(0,{1}))", [r, p, rho],
+            "√(R² + P² + 2ρ·R·P)", "Reserve and premium risk of the line", ExplanationFormat.Amount, reference);
+        string cat = v.Input("hk.ml.cat", "Catastrophe risk", row.CatastropheRisk, ExplanationFormat.Amount,
+            "Offshore business: the r.80 catastrophe risk", reference, cells: ["CatastropheRisk"]);
+        string rhoCat = v.Input("hk.ml.rho.cat", "Correlation with the catastrophe risk", row.CatastropheCorrelation, ExplanationFormat.Factor,
+            "Sch. 7 Table 14", reference, cells: ["CatastropheCorrelation"]);
+        string combined = CanadaExplainerSupport.Derive(v, "hk.ml.combined", "Mortgage insurance risk of the line", row.Combined,
+            "SQRT({0}^2+MAX(0,{1})^2+2*{2}*{0}*MAX(0,{1}))", [within, cat, rhoCat],
+            "√(RP² + CAT² + 2ρ·RP·CAT)", "Mortgage insurance risk of the line", ExplanationFormat.Amount, reference, cells: ["Combined"]);
+        Cover(v, typeof(HkRbcLineResult));
+        v.Headline(combined);
+        return v.Build();
+    }
 
     private static ExplanationSection CatastropheSection(HkRbcCatastropheResult row, ExplanationContext ctx) =>
         ctx.GetOrAdd($"HKRBC|catastrophe|{row.Order}|{row.Region}|{row.Peril}|{row.Basis}", () =>

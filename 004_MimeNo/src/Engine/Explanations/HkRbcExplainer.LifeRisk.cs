@@ -25,10 +25,10 @@ public sealed partial class HkRbcExplainer
             _ => Regulation.HkRbc.LifeRisk,
         };
 
-        // Selects the part's blocks for this one risk. These blocks drive the expense regions, the
-        // table and the absorbed sum. An empty list skips the table and gives an absorbed amount
-        // of zero.
-        var blocks = package.Liabilities.Where(x => x.Part == row.Part && x.Risk == row.Risk).ToList();
+        // Selects the part's long-term blocks, as the calculation does. These blocks drive the
+        // expense regions, the table and the absorbed sum. An empty list skips the table and gives
+        // an absorbed amount of zero.
+        var blocks = package.Liabilities.Where(x => x.Part == row.Part && x.LiabilityKind != "Other liability" && x.Business == "Long-term").ToList();
 
         builder.Summary(
             $"{row.Risk} risk of {PartText(row.Part)}: {CanadaExplainerSupport.Amount(row.Amount)} after the FDB absorption.");

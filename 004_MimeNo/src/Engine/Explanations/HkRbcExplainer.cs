@@ -40,7 +40,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             HkRbcSftChargeResult x => ExplanationRegistry.ExplainItemSection(Regime, LineItemKind.Sft, x.TransactionId, context),
             HkRbcPartResult x => PartSection(x, context),
             HkRbcMarketRiskResult x => MarketRiskSection(x, context),
-            HkRbcLifeRiskResult x => LifeRiskSection(x, context),
+            HkRbcLifeRiskResult x => ExplainLifeRisk(context, x),
             HkRbcLineResult x => LineSection(x, context),
             HkRbcCatastropheResult x => CatastropheSection(x, context),
             HkRbcCurrencyPositionResult x => CurrencyPositionSection(x, context),
