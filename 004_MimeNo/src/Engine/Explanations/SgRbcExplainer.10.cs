@@ -55,7 +55,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             // which may match more widely.
             var positions = p.CurrencyPositions.Where(x => x.Fund == row.Fund && x.Portfolio == row.Portfolio).ToList();
             if (positions.Count > 0)
-                x.Table(new ExplanationTable { Title = "Net open positions of the portfolio", Columns = new[] { new ExplanationTableColumn("Currency"), new ExplanationTableColumn("Net open position", ExplanationFormat.Amount, x.Currency) }, Rows = CanadaExplainerSupport.Rows(positions, c => new object[] { c.Currency, c.NetOpenPosition }), Note = "Net open position = assets − liabilities + derivative positions in each currency other than " + p.Summary.HomeCurrency + " (4.3.5.4)." });
+                x.Table(new ExplanationTable { Title = "Net open positions of the portfolio", Columns = new[] { new ExplanationTableColumn("Currency", ExplanationFormat.Text), new ExplanationTableColumn("Net open position", ExplanationFormat.Amount, x.Currency) }, Rows = CanadaExplainerSupport.Rows(positions, c => new object[] { c.Currency, c.NetOpenPosition }), Note = "Net open position = assets − liabilities + derivative positions in each currency other than " + p.Summary.HomeCurrency + " (4.3.5.4)." });
             // When the portfolio has no rows in the currency table, both sums are zero. The
             // exposure then comes out at zero.
             var longs = x.Input("sg.mr.fx.long", "Σ net long positions", positions.Where(x => x.NetOpenPosition > 0).Sum(x => x.NetOpenPosition), ExplanationFormat.Amount, "Currency table", Regulation.SgRbc.Currency);
@@ -118,7 +118,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         if (rows.Count > 0)
             // A workbook of thousands of HRGs does not create a table of thousands of rows;
             // the Σ over the portfolio stays the single check.
-            x.Table(new ExplanationTable { Title = "HRGs of the portfolio", Columns = new[] { new ExplanationTableColumn("Block"), new ExplanationTableColumn("Requirement", ExplanationFormat.Amount, x.Currency) }, Rows = CanadaExplainerSupport.Rows(rows.Take(30), r => new object[] { (r.LiabilityId + " " + r.Name).Trim(), LifeStress(r, index) }), Note = index == 7 ? "Each HRG's lapse requirement is the highest of lapse up, lapse down and the mass lapse (4.2.21)." : "Each HRG's requirement, not below zero." });
+            x.Table(new ExplanationTable { Title = "HRGs of the portfolio", Columns = new[] { new ExplanationTableColumn("Block", ExplanationFormat.Text), new ExplanationTableColumn("Requirement", ExplanationFormat.Amount, x.Currency) }, Rows = CanadaExplainerSupport.Rows(rows.Take(30), r => new object[] { (r.LiabilityId + " " + r.Name).Trim(), LifeStress(r, index) }), Note = index == 7 ? "Each HRG's lapse requirement is the highest of lapse up, lapse down and the mass lapse (4.2.21)." : "Each HRG's requirement, not below zero." });
         // A required amount can be the Σ of fewer than 30 blocks, or of several thousand.
         // Each block gets a named input only when that Σ is still readable.
         var values = rows.Where(r => Math.Abs(LifeStress(r, index)) > 1e-12).ToList();

@@ -25,7 +25,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         var how = NewBuilder(ctx);
         // Only funds in the TRR feed the fund-level sums below. Comparing this count with
         // package.Funds decides whether an insurer-wide C1 + C2 step can be shown.
-        var included = package.Funds.Where(f => f.IncludedInTrr).ToList();
+        var included = package.Funds.Where(f => f.InCompanyTrr).ToList();
         how.Summary(b.Calculated
             ? $"Singapore RBC 2 for {(string.IsNullOrWhiteSpace(b.EntityName) ? "the insurer" : b.EntityName)} " +
               $"({Kind(b.CompanyType)}{(b.IncorporatedInSingapore ? ", incorporated in Singapore" : ", incorporated outside Singapore")}): " +
@@ -74,8 +74,8 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ],
                 Rows = CanadaExplainerSupport.Rows(package.Funds, f => new object?[]
                 {
-                    f.Label, f.C1, f.C2, f.DiversifiedC1AndC2, f.OperationalRisk, f.Trr, f.FinancialResources,
-                    f.FundSolvencyRatio, f.IncludedInTrr ? "Yes" : "No"
+                    f.Fund, f.C1, f.C2, f.DiversifiedC1C2, f.OperationalRisk, f.Trr, f.FinancialResources,
+                    f.FundSolvencyRatio, f.InCompanyTrr ? "Yes" : "No"
                 }),
                 Note = "TRR of a fund = Σ over its portfolios of √(C1² + C2²) + its operational risk; the insurer's TRR adds up the funds (4.1.4–4.1.5)."
             });
@@ -100,8 +100,8 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ],
                 Rows = CanadaExplainerSupport.Rows(package.Portfolios, p => new object?[]
                 {
-                    p.Fund, p.Portfolio, p.Kind, p.C1, p.MarketRisk, p.CounterpartyRisk, p.MiscellaneousRisk,
-                    p.C2, p.DiversifiedC1AndC2
+                    p.Fund, p.Portfolio, p.ScenarioGroup, p.C1, p.Market, p.Counterparty, p.Miscellaneous,
+                    p.C2, p.Diversified
                 }),
                 Note = "No diversification between the portfolios: each MA portfolio and the rest of each fund are aggregated on their own (4.1.2–4.1.3)."
             });
@@ -114,7 +114,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         var onlyPortfolio = package.Portfolios.Count == 1 ? package.Portfolios[0] : null;
 
         // ----------------------------------------------------------------------- C1: life insurance risk
-        var lifeModelled = package.Portfolios.Where(p => p.LifeGeneral).ToList();
+        var lifeModelled = package.Portfolios.Where(p => package.LifeRisks.Any(r => r.Fund == p.Fund && r.Portfolio == p.Portfolio)).ToList();
         var hasLife = lifeModelled.Count > 0;
         how.Group("C1 — life insurance risk (4.2.5–4.2.28)",
             hasLife
@@ -169,7 +169,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                     new ExplanationTableColumn("Amount", ExplanationFormat.Amount, how.Currency),
                     new ExplanationTableColumn("Blocks", ExplanationFormat.Count)
                 ],
-                Rows = CanadaExplainerSupport.Rows(package.LifeRisks.Where(r => r.Modelled),
+                Rows = CanadaExplainerSupport.Rows(package.LifeRisks.Where(r => r.Blocks > 0),
                     r => new object?[] { r.Fund, r.Portfolio, r.Risk, r.Amount, r.Blocks }),
                 Note = "Amount = Σ over the portfolio's HRGs of the rise in the liability under the shock, not below zero for each HRG (4.2.19, 4.2.26)."
             });
@@ -186,7 +186,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // The Table 4B formula is reproducible only when one portfolio carries life business and
         // its risk rows are modelled. With several life portfolios, the diversified figure is a
         // sum of per-portfolio square roots.
-        if (lifeModelled.Count == 1 && package.LifeRisks.Any(r => r.Modelled))
+        if (lifeModelled.Count == 1 && package.LifeRisks.Any(r => r.Blocks > 0))
         {
             var rho = SgRbcFactors.LifeCorrelation(factors);
             // The nine risk references come first, followed by the correlation references.
@@ -202,7 +202,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         else
         {
             lifeDiv = ByPortfolio(how, "sg.life.div", "Diversified C1 for life business", b.LifeRiskDiversified,
-                package.Portfolios, p => p.LifeRisk, "Diversified C1 for life business (Table 4B)", Regulation.SgRbc.LifeRisk,
+                package.Portfolios, p => p.LifeDiversified, "Diversified C1 for life business (Table 4B)", Regulation.SgRbc.LifeRisk,
                 ["LifeRiskDiversified"]);
         }
         // Diversified minus undiversified, so this is zero or negative whenever the correlations
@@ -219,7 +219,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         if (lifeModelled.Count == 1)
         {
             lifePadRef = how.Input("sg.life.pad", "PAD of the modelled life policies", lifeModelled[0].Pad,
-                description: "Σ of the modelled blocks' SGRBC_Pad (else PadRate × the net best estimate) (Portfolios table)",
+                source: "Σ of the modelled blocks' SGRBC_Pad (else PadRate × the net best estimate) (Portfolios table)",
                 reference: Regulation.SgRbc.Pad);
             // For example, PAD 30 against a diversified C1 of 20 offsets only 20, so the life
             // requirement does not go below zero.
@@ -247,7 +247,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         if (lirr.HasValue)
         {
             lifeRef = how.Input("sg.life", "Policy liability risk requirement", b.PolicyLiabilityRisk,
-                description: $"SGRBC tab, Items, LifeInsuranceRiskRequirement ({CanadaExplainerSupport.Amount(lirr.Value)}, not below zero)" +
+                source: $"SGRBC tab, Items, LifeInsuranceRiskRequirement ({CanadaExplainerSupport.Amount(lirr.Value)}, not below zero)" +
                              (lifeModelled.Count > 1 ? ", spread over the portfolios by the modelled amounts" : string.Empty),
                 reference: Regulation.SgRbc.PolicyLiabilityRisk, statusKeys: ["PolicyLiabilityRisk", "Component:PolicyLiability"]);
         }
@@ -265,7 +265,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         how.GroupResult(lifeRef);
         // The life shock group appears only when some Life.* factor was actually looked up during
         // the run.
-        if (package.Factors.Any(f => f.Key.StartsWith("Life.", StringComparison.Ordinal)))
+        if (package.Factors.Any(f => f.FactorKey.StartsWith("Life.", StringComparison.Ordinal)))
         {
             how.Group("Life shocks (Table 4A, 4.2.21, 4.2.24)",
                 "The shocks the HRGs were projected with; each can be replaced on the SGRBC tab (Factor Overrides).");
@@ -327,7 +327,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                     new ExplanationTableColumn("Claim risk", ExplanationFormat.Amount, how.Currency)
                 ],
                 Rows = CanadaExplainerSupport.Rows(package.GeneralRisks,
-                    g => new object?[] { g.Fund, g.Volatility, g.UnexpiredRiskReserves, g.PremiumLiabilities, g.ClaimLiabilities,
+                    g => new object?[] { g.Fund, g.VolatilityCategory, g.UnexpiredRiskReserve, g.PremiumLiability, g.ClaimLiabilities,
                         g.PremiumFactor, g.ClaimFactor, g.PremiumRisk, g.ClaimRisk }),
                 Note = "Premium risk = max(factor × URR − premium liabilities, 0); claim risk = max(factor × CL − CL, 0); by the insurance fund's volatility " +
                        "categories (4.2.31–4.2.35)."
@@ -420,7 +420,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // When no portfolio has a Kind (no participating funds and no MA portfolios), one
         // insurer-wide dominant scenario applies, so the requirement is simply the up or the down
         // loss.
-        if (package.Portfolios.All(p => string.IsNullOrWhiteSpace(p.Kind)))
+        if (package.Portfolios.All(p => string.IsNullOrWhiteSpace(p.ScenarioGroup)))
         {
             irRef = how.Derive("sg.mkt.ir", "Interest rate mismatch risk requirement", b.InterestRateRisk, "{0}",
                 [upDominant ? irUpRef : irDownRef],
@@ -431,25 +431,25 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         else
         {
             irRef = ByPortfolio(how, "sg.mkt.ir", "Interest rate mismatch risk requirement", b.InterestRateRisk, package.Portfolios,
-                p => p.InterestRateRisk, "Interest rate mismatch loss in the dominant scenario of the portfolio's group", Regulation.SgRbc.InterestRate,
+                p => p.InterestRate, "Interest rate mismatch loss in the dominant scenario of the portfolio's group", Regulation.SgRbc.InterestRate,
                 irApplied, FactorsNote(package, ["Market.InterestRate."], "the Table 4E adjustments"));
         }
 
         // These status keys link the equity step to EquityRisk on the summary.
         var eqApplied = new[] { "EquityRisk", "Component:Equity" };
-        var onlyEquity = package.Portfolios.Where(p => p.InterestRateRisk > 0 || true).ToList();
+        var onlyEquity = package.Portfolios.Where(p => p.InterestRate > 0 || true).ToList();
         string eqRef = onlyEquity.Count() == 1
             ? EquitySteps(how, "sg.mkt.eq.", onlyEquity[0].Fund, onlyEquity[0].Portfolio, b.EquityRisk, package, factors,
                 "Equity investment risk requirement", "Σ over the portfolios of the equity investment risk requirement (Portfolios table)", eqApplied)
-            : ByPortfolio(how, "sg.mkt.eq", "Equity investment risk requirement", b.EquityRisk, package.Portfolios, p => p.EquityRisk,
+            : ByPortfolio(how, "sg.mkt.eq", "Equity investment risk requirement", b.EquityRisk, package.Portfolios, p => p.Equity,
                 "Equity investment risk requirement, √(A² + A′² + 2 × 0.9 × A × A′) + √(B² + B′² + 2 × 0.75 × B × B′)",
                 Regulation.SgRbc.Equity, eqApplied,
                 FactorsNote(package, ["Market.Equity.", "Market.Cis."], "the equity stresses"));
         how.Text("sg.mkt.eq.cca", "Counter-cyclical adjustment", b.CcaSource,
             "SGRBC tab, Items, StiYoyReturn, MxwoYoyReturn and MxefYoyReturn (Table 4D-IV)", Regulation.SgRbc.Cca, "", ["CcaSource"]);
 
-        var csAssets = how.Input("sg.mkt.cs.assets", "Credit spread losses of the debt securities", package.Assets.Sum(a => a.C2Market),
-            description: "Σ of the holdings' credit spread loss × the share counted (Assets results)", reference: Regulation.SgRbc.CreditSpread);
+        var csAssets = how.Input("sg.mkt.cs.assets", "Credit spread losses of the debt securities", package.Assets.Sum(a => a.CreditSpreadLoss * a.C2Share),
+            source: "Σ of the holdings' credit spread loss × the share counted (Assets results)", reference: Regulation.SgRbc.CreditSpread);
         var maReduction = how.Input("sg.mkt.cs.ma", "Reduction for the modified matching adjustment", b.MatchingAdjustmentReduction,
             source: "Σ over the MA portfolios of the fall in the liabilities when MA′ is added to their discount rate (4.3.3.4)",
             reference: Regulation.SgRbc.MaPrime, note: FactorsNote(package, ["MaPrime."], "the Table 4G parameters"),
@@ -464,7 +464,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 "Credit spread losses − the reduction for the modified MA, not below zero",
                 "Σ over the portfolios of max(0, credit spread losses − the reduction for the modified MA) (Portfolios table)",
                 ExplanationFormat.Amount, Regulation.SgRbc.CreditSpread, csApplied, csFormula)
-            : ByPortfolio(how, "sg.mkt.cs", "Credit spread risk requirement", b.CreditSpreadRisk, package.Portfolios, p => p.CreditSpreadRisk,
+            : ByPortfolio(how, "sg.mkt.cs", "Credit spread risk requirement", b.CreditSpreadRisk, package.Portfolios, p => p.CreditSpread,
                 "Credit spread risk requirement, max(0, credit spread losses − the reduction for the modified MA)", Regulation.SgRbc.CreditSpread,
                 csApplied, csFormula);
         how.Text("sg.mkt.cs.method", "Credit spread method", b.CreditSpreadMethod,
@@ -500,7 +500,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ],
                 Rows = CanadaExplainerSupport.Rows(package.MarketRisks, r => new object?[]
                 {
-                    r.Fund, r.Portfolio, r.Risk, r.Direction, r.AssetChange, r.LiabilityChange, r.Loss, r.Used ? "Yes" : "No"
+                    r.Fund, r.Portfolio, r.Risk, r.Direction, r.AssetChange, r.LiabilityChange, r.Loss, r.UsedInAggregation ? "Yes" : "No"
                 }),
                 Note = "Loss = liability change − asset change, not below zero; the equity row combines the segments (4.3.2.1); the interest rate row used is the " +
                        "dominant scenario of the portfolio's group (4.3.1.5)."
@@ -539,7 +539,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         var mktRef = onlyPortfolio is not null
             ? MarketAggregate(how, "sg.mkt.", [eqRef, irRef, csRef, prRef, fxRef], onlyPortfolio.Direction != "Down",
                 b.MarketRisk, package, factors, "Σ over the portfolios of √(Σ ρ × M × M) (Portfolios table)", mktApplied)
-            : ByPortfolio(how, "sg.mkt.market", "Market-related C2 requirement", b.MarketRisk, package.Portfolios, p => p.MarketRisk,
+            : ByPortfolio(how, "sg.mkt.market", "Market-related C2 requirement", b.MarketRisk, package.Portfolios, p => p.Market,
                 "Market-related C2 requirement (Table 4C-I or 4C-II by the portfolio's dominant scenario)", Regulation.SgRbc.MarketRisk,
                 mktApplied, FactorsNote(package, ["Market.Correlation."], "the Table 4C correlations"));
         // Diversified minus the plain sum of the five market requirements, so this is normally
@@ -585,13 +585,13 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         OptionalFactor(how, "sg.par.ir.cap", "Interest rate: largest move", package, "Market.InterestRate.MaximumShift", Regulation.SgRbc.InterestRate, ExplanationFormat.Percent);
         // Only factors actually used are listed, selected by key prefix. Interest rate adjustments
         // are left out because they have their own table above.
-        var marketUsed = package.Factors.Where(f => f.Key.StartsWith("Market.Equity", StringComparison.Ordinal) ||
-                                                     f.Key.StartsWith("Market.CreditSpread.", StringComparison.Ordinal) ||
-                                                     f.Key.StartsWith("Market.Property", StringComparison.Ordinal) ||
-                                                     f.Key.StartsWith("Market.Cis.", StringComparison.Ordinal) ||
-                                                     f.Key.StartsWith("Market.Currency", StringComparison.Ordinal) ||
-                                                     f.Key.StartsWith("Cca.", StringComparison.Ordinal) ||
-                                                     f.Key.StartsWith("MaPrime.", StringComparison.Ordinal)).ToList();
+        var marketUsed = package.Factors.Where(f => f.FactorKey.StartsWith("Market.Equity", StringComparison.Ordinal) ||
+                                                     f.FactorKey.StartsWith("Market.CreditSpread.", StringComparison.Ordinal) ||
+                                                     f.FactorKey.StartsWith("Market.Property", StringComparison.Ordinal) ||
+                                                     f.FactorKey.StartsWith("Market.Cis.", StringComparison.Ordinal) ||
+                                                     f.FactorKey.StartsWith("Market.Currency", StringComparison.Ordinal) ||
+                                                     f.FactorKey.StartsWith("Cca.", StringComparison.Ordinal) ||
+                                                     f.FactorKey.StartsWith("MaPrime.", StringComparison.Ordinal)).ToList();
         if (marketUsed.Count > 0)
         {
             how.Table(new ExplanationTable
@@ -603,7 +603,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                     new ExplanationTableColumn("Value", ExplanationFormat.Number),
                     new ExplanationTableColumn("Citation", ExplanationFormat.Text)
                 ],
-                Rows = CanadaExplainerSupport.Rows(marketUsed, f => new object?[] { f.Key, f.Applied, f.Text }),
+                Rows = CanadaExplainerSupport.Rows(marketUsed, f => new object?[] { f.FactorKey, f.Applied, f.Citation }),
                 Note = "Credit spread adjustments and CCA thresholds are decimals (0.0105 = 105 bp); the Factors used page lists every factor with its source."
             });
         }
@@ -613,14 +613,14 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             "Exposures × the Table 4H charge of the counterparty risk class, summed with no diversification; 8% of the assets no other requirement charges " +
             "and 100% of non-standard instruments.");
         var assetsCharge = how.Input("sg.cp.assets", "Deposits, loans, recoverables, premiums, receivables and securitisations",
-            package.Assets.Sum(a => a.C2Counterparty), description: "Σ of the Assets rows' exposure × the class charge (× the time discount factor) × the share counted",
+            package.Assets.Sum(a => a.DefaultLoss * a.C2Share), source: "Σ of the Assets rows' exposure × the class charge (× the time discount factor) × the share counted",
             reference: Regulation.SgRbc.Counterparty);
         var derivativesCharge = how.Input("sg.cp.derivatives", "Derivatives",
-            package.Derivatives.Sum(d => d.C2Counterparty),
-            description: "Σ of the credit equivalent amounts after collateral × the class charge; none for exchange-traded and centrally cleared contracts",
+            package.Derivatives.Sum(d => d.DefaultCharge),
+            source: "Σ of the credit equivalent amounts after collateral × the class charge; none for exchange-traded and centrally cleared contracts",
             reference: Regulation.SgRbc.DerivativeCounterparty);
-        var sftCharge = how.Input("sg.cp.sfts", "Securities financing trades", package.SecuritiesFinancingTransactions.Sum(t => t.C2Counterparty),
-            description: "Σ of (gross exposure − acceptable collateral) × the class charge", reference: Regulation.SgRbc.Counterparty);
+        var sftCharge = how.Input("sg.cp.sfts", "Securities financing trades", package.SecuritiesFinancingTransactions.Sum(t => t.DefaultCharge),
+            source: "Σ of (gross exposure − acceptable collateral) × the class charge", reference: Regulation.SgRbc.Counterparty);
         var cpCharges = new List<string> { assetsCharge, derivativesCharge, sftCharge };
         var other = inputs.Item("OtherCounterpartyExposure");
         // The other-exposure step is added only for a positive OtherCounterpartyExposure; zero or
@@ -678,7 +678,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 "C1 + C2", "Σ over the portfolios in the TRR of C1 + C2", ExplanationFormat.Amount, Regulation.SgRbc.Portfolios,
                 ["C1C2Undiversified"])
             : ByPortfolio(how, "sg.trr.undiv", "C1 + C2 undiversified", b.C1C2Undiversified,
-                package.Portfolios.Where(p => p.IncludedInTrr), p => p.C1 + p.C2, "C1 + C2", Regulation.SgRbc.Portfolios,
+                package.Portfolios.Where(p => included.Any(f => f.Fund == p.Fund)), p => p.C1 + p.C2, "C1 + C2", Regulation.SgRbc.Portfolios,
                 ["C1C2Undiversified"]);
         // √(C1² + C2²) is shown as a formula only when there is one portfolio and every fund is
         // counted. Otherwise the fund sums of per-portfolio square roots are used. For example, C1
@@ -688,7 +688,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 "SQRT(MAX(0,{0})^2+MAX(0,{1})^2)", [c1Ref, c2Ref],
                 "√(C1² + C2²) (4.1.2)", "Σ over the portfolios of √(C1² + C2²) (Portfolios table)", ExplanationFormat.Amount, Regulation.SgRbc.Portfolios,
                 ["C1C2Diversified"])
-            : ByFund(how, "sg.trr.div", "Diversified C1 and C2", b.C1C2Diversified, included, f => f.DiversifiedC1AndC2,
+            : ByFund(how, "sg.trr.div", "Diversified C1 and C2", b.C1C2Diversified, included, f => f.DiversifiedC1C2,
                 "Σ over the fund's portfolios of √(C1² + C2²)", Regulation.SgRbc.Portfolios, ["C1C2Diversified"]);
         how.Derive("sg.trr.diversification", "Diversification between C1 and C2", b.C1C2Diversified - b.C1C2Undiversified,
             "{0}-{1}", [divC12, undivC12], "Diversified C1 and C2 − C1 + C2", "Diversification between C1 and C2", ExplanationFormat.Amount,
@@ -703,7 +703,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            oprRef = ByFund(how, "sg.op", "Operational risk requirement", b.OperationalRisk, included, f => f.MaximumOperationalRisk,
+            oprRef = ByFund(how, "sg.op", "Operational risk requirement", b.OperationalRisk, included, f => f.OperationalRisk,
                 "min(the 4.4.3 formula, 10% of the diversified C1 and C2), not below zero", Regulation.SgRbc.Operational, oprApplied,
                 FactorsNote(package, ["Operational."], "the operational risk factors"));
         }
@@ -721,7 +721,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 "TRR (Σ over the portfolios of √(C1² + C2²) + operational risk)", Regulation.SgRbc.Trr, trrApplied);
         // The participating funds' TRR is removed to give the base of the CET1 and Tier 1 ratios.
         var parFundTrr = ByFund(how, "sg.trr.par", "TRR of the participating funds", b.ParticipatingFundTrr,
-            included.Where(f => f.ParticipatingFund), f => f.Trr, "TRR", Regulation.SgRbc.CapitalRatios, ["ParticipatingFundTrr"]);
+            included.Where(f => f.IsParticipating), f => f.Trr, "TRR", Regulation.SgRbc.CapitalRatios, ["ParticipatingFundTrr"]);
         var trrExcParticipating = how.Derive("sg.trr.expar", "TRR excluding the participating funds", b.TrrExcludingParticipating,
             "{0}-{1}", [trrRef, parFundTrr], "TRR − the TRR of the participating funds (the base of the CET1 and Tier 1 ratios, 5.7)",
             "TRR excluding the participating funds", ExplanationFormat.Amount, Regulation.SgRbc.CapitalRatios, ["TrrExcludingParticipating"]);
@@ -758,7 +758,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         string? curveRef = null;
         // The prescribed-curve line exists only when the valuation basis differs from the shared
         // valuation. The valuation adjustment below includes it only in that case.
-        if (package.CapitalLines.Any(l => l.Key == "PrescribedCurve"))
+        if (package.CapitalLines.Any(l => l.LineId == "PrescribedCurve"))
         {
             capLines.Add(curveRef = Line("PrescribedCurve", "Less: policy liabilities on the prescribed curve", "Net best estimates on the SGRBC curve less the shared values", null, Regulation.SgRbc.RiskFreeCurve));
         }
@@ -771,7 +771,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         capLines.Add(premLiaRef);
         var adjRef = Line("ValuationAdjustment", "Less: valuation adjustment", "SGRBC tab, Items, ValuationAdjustment", null, Regulation.SgRbc.PolicyLiabilities);
         capLines.Add(adjRef);
-        if (package.CapitalLines.Any(l => l.Key == "OutsideFunds"))
+        if (package.CapitalLines.Any(l => l.LineId == "OutsideFunds"))
         {
             capLines.Add(Line("OutsideFunds", "Less: outside the insurance funds (not counted)", "An insurer incorporated outside Singapore (5.2(c))", null, Regulation.SgRbc.Tier1));
         }
@@ -794,7 +794,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 ["ValuationAdjustment"]);
         }
 
-        var surplusLine = package.CapitalLines.FirstOrDefault(l => l.Key == "Surplus");
+        var surplusLine = package.CapitalLines.FirstOrDefault(l => l.LineId == "Surplus");
         // The surplus is the plain sum of every line in capLines, so any line added above joins
         // the sum with its sign.
         var surplusRef = how.Derive("sg.fr.surplus", "Surplus of the insurance funds and capital outside them", b.SurplusBeforeAdjustments,
@@ -803,7 +803,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             ["SurplusBeforeAdjustments", "Capital:Surplus"]);
         var at1Ref = Line("AdditionalTier1", "Add: Additional Tier 1 instruments", "SGRBC tab, AdditionalTier1Instruments", ["AdditionalTier1"], Regulation.SgRbc.Cet1);
         var reinsAdjRef = how.Input("sg.fr.ra", "Reinsurance adjustment", b.ReinsuranceAdjustment,
-            description: package.Assets.Any(a => a.Class == "Reinsurer")
+            source: package.Assets.Any(a => a.Category == "Reinsurers' share of policy liabilities")
                 ? "Σ of the reinsurers' share Assets rows × the Table 4H charge of their class, at most the share, less any ReinsuranceCollateral"
                 : "Σ of the blocks' reinsurers' share × the Table 4H charge of SGRBC_ReinsurerClass (else the ReinsurerClass item, else unrated), at most the share, less any ReinsuranceCollateral",
             reference: Regulation.SgRbc.ReinsuranceAdjustment, statusKeys: ["ReinsuranceAdjustment"]);
@@ -841,7 +841,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                     new ExplanationTableColumn("Exposure", ExplanationFormat.Amount, how.Currency),
                     new ExplanationTableColumn("Excess", ExplanationFormat.Amount, how.Currency)
                 ],
-                Rows = CanadaExplainerSupport.Rows(package.Concentrations, c => new object?[] { c.Fund, c.Label, c.Subject, c.Limit, c.Value, c.Excess }),
+                Rows = CanadaExplainerSupport.Rows(package.Concentrations, c => new object?[] { c.Fund, c.Limit, c.Subject, c.LimitAmount, c.Exposure, c.Excess }),
                 Note = "Each limit is a share of the fund's assets less the reinsurers' share, at least $5 million (paragraph 17B); an asset over several " +
                        "limits counts once, at its largest excess."
             });
@@ -926,7 +926,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             Regulation.SgRbc.CapitalRatios, "", ["MeetsTier1Ratio"]);
         // An empty join (no fund in the TRR) falls back to a fixed message.
         how.Text("sg.test.funds", "Every fund solvency ratio at least 100%", MetText(b.FundsMeetPcr),
-            string.Join("; ", package.Funds.Where(f => f.IncludedInTrr).Select(f => $"{f.Label} {f.FundSolvencyRatioDisplay}")) is { Length: > 0 } funds ? funds : "No fund with a TRR",
+            string.Join("; ", package.Funds.Where(f => f.InCompanyTrr).Select(f => $"{f.Fund} {f.FundSolvencyRatioDisplay}")) is { Length: > 0 } funds ? funds : "No fund with a TRR",
             Regulation.SgRbc.FundSolvency, "", "FundsMeetPcr");
         how.Text("sg.ladder", "Supervisory intervention level", b.InterventionLevel, "Below the MCR, below the PCR, or at or above the PCR",
             Regulation.SgRbc.Intervention, "", ["InterventionLevel"]);
@@ -946,7 +946,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         else how.NotApplicable("sg.rec.car", "Filed CAR", "No ExpectedCar on the SGRBC tab.", ExplanationFormat.Ratio, cells: ["ExpectedCar"]);
 
         // ---------------------------------------------------- which built-in values reflect an interpretation
-        var guided = package.Factors.Where(f => f.Reference.StartsWith("Notice 133 ", StringComparison.Ordinal)).ToList();
+        var guided = package.Factors.Where(f => f.Citation.StartsWith("Notice 133 ", StringComparison.Ordinal)).ToList();
         // Flagged factors are identified by their citation text starting with "Notice 133 "
         // (ordinal comparison).
         if (guided.Count > 0)
@@ -955,7 +955,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                 "These built-in values follow a reading of the Notice where it leaves a choice to the insurer or does not settle the point (model assumptions, listed " +
                 "in the Singapore RBC 2 documentation); replace them on the SGRBC tab (Factor Overrides) where the insurer reads the Notice otherwise.");
             how.Input("sg.flagged", "Flagged factors used", guided.Count, ExplanationFormat.Count,
-                description: "Factors used page: built-in factors whose citation flags them", reference: Regulation.SgRbc.Trr);
+                source: "Factors used page: built-in factors whose citation flags them", reference: Regulation.SgRbc.Trr);
             how.Table(new ExplanationTable
             {
                 Title = "Flagged factors",
@@ -965,7 +965,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
                     new ExplanationTableColumn("Value", ExplanationFormat.Number),
                     new ExplanationTableColumn("Flag", ExplanationFormat.Text)
                 ],
-                Rows = CanadaExplainerSupport.Rows(guided.Take(60), f => new object?[] { f.Key, f.Applied, f.Text }),
+                Rows = CanadaExplainerSupport.Rows(guided.Take(60), f => new object?[] { f.FactorKey, f.Applied, FlagKind(f.Citation) }),
                 Note = guided.Count <= 60 ? "The Factors used page gives each factor's citation." : $"The first 60 of {guided.Count}; the Factors used page lists them all."
             });
             how.Issue($"{guided.Count} built-in value(s) rest on a reading of Notice 133 (model assumptions, flagged): replace them on the SGRBC tab (Factor Overrides) where the insurer reads the Notice otherwise.");
@@ -982,5 +982,15 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // The steps are built even when the result was not calculated; the explanation is then
         // marked Unavailable.
         return how.Build(b.Calculated ? null : ExplanationStatus.Unavailable);
+
+        // A line of the financial resources as the calculation wrote it, with its sign; each step
+        // gets the cell "Capital:" plus its id, plus any extra cells.
+        string Line(string id, string label, string source, IReadOnlyList<string>? cells = null, RegulationReference? reference = null)
+        {
+            var line = package.CapitalLines.FirstOrDefault(x => x.LineId == id);
+            return how.Input("sg.cap." + id, label, line?.Amount ?? 0D, ExplanationFormat.Amount, line?.Source ?? source,
+                reference ?? Regulation.SgRbc.FinancialResources, cells: ["Capital:" + id, .. cells ?? []]);
+        }
+        static bool IsFlaggable(CanadaCoverageIssue issue) => issue.Severity != "Information";
     }
 }

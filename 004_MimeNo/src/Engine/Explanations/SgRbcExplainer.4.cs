@@ -14,6 +14,15 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
     /// counterparty charge, the 4.3.7 miscellaneous charge, the exclusions of 4.1.6 and 4.1.8 and
     /// the Appendix 4B look-through for collective investment schemes.
     /// </summary>
+    /// <summary>
+    /// The charge of one equity segment: exposure × stress in the segment the holding sits in; the
+    /// other segments carry none and are shown as the calculation left them.
+    /// </summary>
+    private static string SectionCharge(ExplanationBuilder b, string key, string segment, double value, string cell, string exposure, string stress)
+        => CanadaExplainerSupport.Derive(b, key, "Charge " + segment, value, "{0}*{1}", [exposure, stress], "Exposure × equity stress",
+            "Equity charge of segment " + segment + " (Assets results): only the holding's own segment carries it", ExplanationFormat.Amount,
+            Regulation.SgRbc.Equity, [cell]);
+
     private static ExplanationSection AssetSection(SgRbcAssetChargeResult row, ExplanationContext ctx)
     {
         // Every branch below emits the same row keys, so each asset shows the same set of rows
@@ -23,7 +32,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         var inputs = Inputs(ctx);
         // result and input may be null when the asset is missing from the results or the inputs.
         // The code reads both only through null checks.
-        var result = ctx.Results.Assets.FirstOrDefault(asset => asset.AssetId == row.AssetId);
+        var result = ctx.Results.Assets.FirstOrDefault(asset => asset.Id == row.AssetId);
         var input = inputs.Assets.FirstOrDefault(asset => asset.AssetId == row.AssetId);
 
         var category = row.Category;

@@ -49,7 +49,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             builder.Table(new ExplanationTable
             {
                 Title = "Portfolios of the fund",
-                Columns = [new ExplanationTableColumn("Portfolio"),
+                Columns = [new ExplanationTableColumn("Portfolio", ExplanationFormat.Text),
                            new ExplanationTableColumn("C1", ExplanationFormat.Amount, builder.Currency),
                            new ExplanationTableColumn("C2", ExplanationFormat.Amount, builder.Currency),
                            new ExplanationTableColumn("√(C1² + C2²)", ExplanationFormat.Amount, builder.Currency)],
