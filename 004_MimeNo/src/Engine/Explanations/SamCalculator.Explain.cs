@@ -181,10 +181,10 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var equityCap = Factor(builder, "sam.eq.sa.cap", "Bound of the symmetric adjustment (±)", package, SamFactors.SymmetricCap(book), Regulation.Sam.SymmetricAdjustment, ExplanationFormat.Percent);
 
         EquitySymmetry(builder, equityCap, "sam.eq.sa.g", "Symmetric adjustment — Global", "SymmetricAdjustmentGlobal",
-            "MsciWorldCurrent", "MsciWorldAverage", () => SamFactors.GlobalPrice(book), s.SymmetricAdjustmentGlobal, nameof(SamSummary.SymmetricAdjustmentGlobal));
+            "MsciWorldCurrent", "MsciWorldAverage", () => SamFactors.SymmetricBGlobal(book), s.SymmetricAdjustmentGlobal, nameof(SamSummary.SymmetricAdjustmentGlobal));
 
         var symSa = EquitySymmetry(builder, equityCap, "sam.eq.sa.s", "Symmetric adjustment — SA and Other", "SymmetricAdjustmentSa",
-            "JseAllShareCurrent", "JseAllShareAverage", () => SamFactors.EquitySa(book), s.SymmetricAdjustmentSa, nameof(SamSummary.SymmetricAdjustmentSa));
+            "JseAllShareCurrent", "JseAllShareAverage", () => SamFactors.SymmetricBSa(book), s.SymmetricAdjustmentSa, nameof(SamSummary.SymmetricAdjustmentSa));
 
         var infrastructureShare = Factor(builder, "sam.eq.sa.i.share", "Infrastructure share of the SA adjustment", package, SamFactors.InfrastructureShare(book), Regulation.Sam.SymmetricAdjustment, ExplanationFormat.Percent);
 
@@ -199,11 +199,12 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // Only look-through collective investment schemes with a non-negligible equity loss (above
         // 1e-12 in absolute size) are passed to the category lines.
         var lookThroughFunds = package.Assets.Where(x => x.Category == "Collective investment scheme" && x.EquityCategory == "Look-through" && Math.Abs(x.EquityLoss) > 1e-12).ToList();
+        var common = new Common(builder, package, book, ctx, inputs, Blocks(package, "Life"), lookThroughFunds);
 
-        var global = EquityCategoryLine(builder, lookThroughFunds, "Global", s.EquityGlobal, nameof(SamSummary.EquityGlobal));
-        var sa = EquityCategoryLine(builder, lookThroughFunds, "SA", s.EquitySa, nameof(SamSummary.EquitySa));
-        var infrastructure = EquityCategoryLine(builder, lookThroughFunds, "Infrastructure", s.EquityInfrastructure, nameof(SamSummary.EquityInfrastructure));
-        var other = EquityCategoryLine(builder, lookThroughFunds, "Other", s.EquityOther, nameof(SamSummary.EquityOther));
+        var global = common.EquityCategoryCharge("Global", s.EquityGlobal, nameof(SamSummary.EquityGlobal));
+        var sa = common.EquityCategoryCharge("SA", s.EquitySa, nameof(SamSummary.EquitySa));
+        var infrastructure = common.EquityCategoryCharge("Infrastructure", s.EquityInfrastructure, nameof(SamSummary.EquityInfrastructure));
+        var other = common.EquityCategoryCharge("Other", s.EquityOther, nameof(SamSummary.EquityOther));
         var categories = new[] { global, sa, infrastructure, other };
 
         CanadaExplainerSupport.Derive(builder, "sam.eq.undiv", "Equity price risk undiversified", s.EquityPriceUndiversified,
@@ -484,15 +485,15 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // The A and B keys switch with the governing scenario. The same A value feeds the interest
         // rate pairs with equity, property and spread and default, and B feeds equity with
         // currency.
-        var marketIl = EdgeKey(builder, aDown ? "A.Down" : "A.Up", "A: interest rate – equity, property and spread");
-        var marketFx = EdgeKey(builder, bDepreciation ? "B.Depreciation" : "B.Appreciation", "B: equity – currency");
-        var marketIc = EdgeKey(builder, "Interest.Currency", "Correlation interest rate – currency");
-        var marketEp = EdgeKey(builder, "Equity.Property", "Correlation equity – property");
-        var marketES = EdgeKey(builder, "Equity.SpreadDefault", "Correlation equity – spread and default");
-        var marketPs = EdgeKey(builder, "Property.SpreadDefault", "Correlation property – spread and default");
-        var marketPc = EdgeKey(builder, "Property.Currency", "Correlation property – currency");
-        var marketSc = EdgeKey(builder, "SpreadDefault.Currency", "Correlation spread and default – currency");
-        var marketSi = EdgeKey(builder, "SpreadDefault.Illiquidity", "Correlation spread and default – illiquidity premium");
+        var marketIl = common.Correlation(aDown ? "A.Down" : "A.Up", "A: interest rate – equity, property and spread");
+        var marketFx = common.Correlation(bDepreciation ? "B.Depreciation" : "B.Appreciation", "B: equity – currency");
+        var marketIc = common.Correlation("Interest.Currency", "Correlation interest rate – currency");
+        var marketEp = common.Correlation("Equity.Property", "Correlation equity – property");
+        var marketES = common.Correlation("Equity.SpreadDefault", "Correlation equity – spread and default");
+        var marketPs = common.Correlation("Property.SpreadDefault", "Correlation property – spread and default");
+        var marketPc = common.Correlation("Property.Currency", "Correlation property – currency");
+        var marketSc = common.Correlation("SpreadDefault.Currency", "Correlation spread and default – currency");
+        var marketSi = common.Correlation("SpreadDefault.Illiquidity", "Correlation spread and default – illiquidity premium");
 
         // The pair indices refer to positions in marketRisks: 0 interest, 1 equity, 2 property, 3
         // spread and default, 4 currency, 5 concentration, 6 illiquidity. Concentration (5)
@@ -566,19 +567,19 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 ? "Each block's net best estimate re-projected under each stress (the rise, not below zero), or the simplified calculations of Attachments 1–7 from the capital at risk; summed over the blocks and combined with CorrLife."
                 : "No life business.");
 
-        var lifeMortality = SimpleTotal(builder, life, "sam.life.mort", "Mortality risk", s.Mortality, x => x.Mortality, Regulation.Sam.Mortality, new[] { nameof(SamSummary.Mortality), "Component:Mortality" });
-        var lifeLongevity = SimpleTotal(builder, life, "sam.life.long", "Longevity risk", s.Longevity, x => x.Longevity, Regulation.Sam.Longevity, new[] { nameof(SamSummary.Longevity), "Component:Longevity" });
-        var medicalExpense = SimpleTotal(builder, life, "sam.life.dis.med", "Disability-morbidity: medical expense", s.DisabilityMedical, x => x.DisabilityMedical, Regulation.Sam.Disability, new[] { nameof(SamSummary.DisabilityMedical) });
-        var incomeProtection = SimpleTotal(builder, life, "sam.life.dis.inc", "Disability-morbidity: income protection and lump sum", s.DisabilityIncome, x => x.DisabilityIncome, Regulation.Sam.Disability, new[] { nameof(SamSummary.DisabilityIncome) });
+        var lifeMortality = common.LifeTotal("sam.life.mort", "Mortality risk", s.Mortality, x => x.Mortality, Regulation.Sam.Mortality, new[] { nameof(SamSummary.Mortality), "Component:Mortality" });
+        var lifeLongevity = common.LifeTotal("sam.life.long", "Longevity risk", s.Longevity, x => x.Longevity, Regulation.Sam.Longevity, new[] { nameof(SamSummary.Longevity), "Component:Longevity" });
+        var medicalExpense = common.LifeTotal("sam.life.dis.med", "Disability-morbidity: medical expense", s.DisabilityMedical, x => x.DisabilityMedical, Regulation.Sam.Disability, new[] { nameof(SamSummary.DisabilityMedical) });
+        var incomeProtection = common.LifeTotal("sam.life.dis.inc", "Disability-morbidity: income protection and lump sum", s.DisabilityIncome, x => x.DisabilityIncome, Regulation.Sam.Disability, new[] { nameof(SamSummary.DisabilityIncome) });
 
         var disability = CanadaExplainerSupport.Derive(builder, "sam.life.dis", "Disability-morbidity risk", s.Disability,
             "{0}+{1}", new[] { medicalExpense, incomeProtection }, "Medical expense + income protection and lump sum (FSI 4.2 7.6)", "Disability-morbidity risk",
             ExplanationFormat.Amount, Regulation.Sam.Disability, new[] { nameof(SamSummary.Disability), "Component:Disability" });
 
         var lifeLapse = LapseSteps(builder, "sam.life.lapse.", s, life, package, book, true, new[] { "Lapse", "Component:Lapse" });
-        var lifeExpense = SimpleTotal(builder, life, "sam.life.exp", "Expense risk", s.Expense, x => x.Expense, Regulation.Sam.Expense, new[] { nameof(SamSummary.Expense), "Component:Expense" });
+        var lifeExpense = common.LifeTotal("sam.life.exp", "Expense risk", s.Expense, x => x.Expense, Regulation.Sam.Expense, new[] { nameof(SamSummary.Expense), "Component:Expense" });
         var catastrophe = CatastropheSteps(builder, "sam.life.cat.", s, life, package, book, true, new[] { "LifeCatastrophe", "Component:LifeCatastrophe" });
-        var retrenchment = SimpleTotal(builder, life, "sam.life.retr", "Retrenchment risk", s.Retrenchment, x => x.Retrenchment, Regulation.Sam.Retrenchment, new[] { nameof(SamSummary.Retrenchment), "Component:Retrenchment" });
+        var retrenchment = common.LifeTotal("sam.life.retr", "Retrenchment risk", s.Retrenchment, x => x.Retrenchment, Regulation.Sam.Retrenchment, new[] { nameof(SamSummary.Retrenchment), "Component:Retrenchment" });
 
         var lifeRisks = new[] { lifeMortality, lifeLongevity, disability, lifeLapse, lifeExpense, catastrophe, retrenchment };
 
@@ -692,7 +693,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
 
         // The volume of each line and the total.
-        var lineTerms = nonLifeLines.Select((x, n) => LineVolume(builder, x, n)).ToList();
+        var lineTerms = nonLifeLines.Select((x, n) => common.NonLifeVolume(x, n)).ToList();
 
         // With no non-life lines, the volume is an input of zero rather than an empty sum.
         var nlVolume = lineTerms.Count > 0
@@ -709,7 +710,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // value with a pointer to the lines table instead. With no lines, σ is 0.
         if (nonLifeLines.Count > 0 && nonLifeLines.Count <= 8)
         {
-            var sigmaTerms = new List<string>(nonLifeLines.Select((x, n) => LineSigma(builder, x, n)).ToList());
+            var sigmaTerms = new List<string>(nonLifeLines.Select((x, n) => common.NonLifeSigma(x, n)).ToList());
             sigmaTerms.AddRange(lineTerms);
             sigmaTerms.Add(volume);
             var radicand = new List<string>();
@@ -838,16 +839,16 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             Regulation.Sam.NonLifeRisk, new[] { "Component:NonLifeDiversification" });
 
         // The risk mitigation and the split.
-        var stopLoss = RiskMitigationItem(builder, "sam.nl.rmsl", "Stop-loss risk mitigation (RM_SL)", "StopLossMitigation", Regulation.Sam.RiskMitigation, null);
-        var otherMitigation = RiskMitigationItem(builder, "sam.nl.rmo", "Other risk mitigation (RM_other)", "OtherRiskMitigation", Regulation.Sam.RiskMitigation, null);
-        var lossAbsorbing = RiskMitigationItem(builder, "sam.nl.lossabs", "Loss-absorbing capacity of risk sharing (ADJ_Lossabs)", "RiskSharingAdjustment", Regulation.Sam.RiskMitigation, null);
+        var stopLoss = common.SamItem("sam.nl.rmsl", "Stop-loss risk mitigation (RM_SL)", "StopLossMitigation", Regulation.Sam.RiskMitigation, null);
+        var otherMitigation = common.SamItem("sam.nl.rmo", "Other risk mitigation (RM_other)", "OtherRiskMitigation", Regulation.Sam.RiskMitigation, null);
+        var lossAbsorbing = common.SamItem("sam.nl.lossabs", "Loss-absorbing capacity of risk sharing (ADJ_Lossabs)", "RiskSharingAdjustment", Regulation.Sam.RiskMitigation, null);
 
         var mitigation = CanadaExplainerSupport.Derive(builder, "sam.nl.mit", "Risk mitigation and risk sharing", s.NonLifeMitigation,
             "{0}+{1}+{2}", new[] { stopLoss, otherMitigation, lossAbsorbing }, "RM_SL + RM_other + ADJ_Lossabs", "Risk mitigation and risk sharing",
             ExplanationFormat.Amount, Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.NonLifeMitigation) });
 
-        var impairment = RiskMitigationItem(builder, "sam.nl.imp", "Impairment of the risk mitigation (IMP_SL_Other)", "RiskMitigationImpairment", Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.RiskMitigationImpairment) });
-        var firstParty = RiskMitigationItem(builder, "sam.nl.fp", "First-party structures (SCR_nl_fp)", "FirstPartyRequirement", Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.FirstPartyRequirement) });
+        var impairment = common.SamItem("sam.nl.imp", "Impairment of the risk mitigation (IMP_SL_Other)", "RiskMitigationImpairment", Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.RiskMitigationImpairment) });
+        var firstParty = common.SamItem("sam.nl.fp", "First-party structures (SCR_nl_fp)", "FirstPartyRequirement", Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.FirstPartyRequirement) });
 
         // The signs follow the non-life formula: mitigation reduces the requirement, while
         // impairment and first-party structures add to it. This line is shown for the component
@@ -950,8 +951,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "The supplied rate, between 0 and 100%", "Tax rate", ExplanationFormat.Percent, Regulation.Sam.DeferredTaxes, new[] { nameof(SamSummary.TaxRate) })
             : Factor(builder, "sam.tax", "Tax rate", package, SamFactors.TaxRate(book), Regulation.Sam.DeferredTaxes, ExplanationFormat.Percent, new[] { nameof(SamSummary.TaxRate) });
 
-        var ndtl = RiskMitigationItem(builder, "sam.dt.ndtl", "Net deferred tax liabilities", "NetDeferredTaxLiabilities", Regulation.Sam.DeferredTaxes, null);
-        var profits = RiskMitigationItem(builder, "sam.dt.profits", "Taxable profits of the next three years", "ProjectedTaxableProfits", Regulation.Sam.DeferredTaxes, null);
+        var ndtl = common.SamItem("sam.dt.ndtl", "Net deferred tax liabilities", "NetDeferredTaxLiabilities", Regulation.Sam.DeferredTaxes, null);
+        var profits = common.SamItem("sam.dt.profits", "Taxable profits of the next three years", "ProjectedTaxableProfits", Regulation.Sam.DeferredTaxes, null);
 
         // Negative deferred tax liabilities and negative profits are each floored at zero before
         // they add to the capacity. Example: NDTL 50, tax rate 28%, profits 100 gives 50 + 28 =
@@ -1175,5 +1176,22 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         builder.Headline(s.ScrCoverRatio is null ? scr : mcrCover);
 
         return builder.Build();
+
+        // The symmetric adjustment of one index (FSI 4.1 6.12): the SAM tab figure when it is
+        // given, else weight × ((CI − AI) ÷ AI − b) within ± the bound, else zero.
+        string EquitySymmetry(ExplanationBuilder b, string bound, string key, string label, string item, string currentItem, string averageItem,
+            Func<MimeNo.Engine.Canada.CanadaFactor> factorB, double value, string cell)
+        {
+            if (inputs.Item(item) is not null)
+                return b.Input(key, label, value, ExplanationFormat.Percent, "SAM tab, Items, " + item, Regulation.Sam.SymmetricAdjustment, cells: [cell]);
+            if (inputs.Item(currentItem) is not { } current || inputs.Item(averageItem) is not { } average || !(average > 0))
+                return b.Input(key, label, value, ExplanationFormat.Percent, $"No {currentItem} and {averageItem} on the SAM tab: 0", Regulation.Sam.SymmetricAdjustment, cells: [cell]);
+            var ci = b.Input(key + ".ci", "Current index level (CI)", current, ExplanationFormat.Number, "SAM tab, Items, " + currentItem, Regulation.Sam.SymmetricAdjustment);
+            var ai = b.Input(key + ".ai", "Average index level (AI)", average, ExplanationFormat.Number, "SAM tab, Items, " + averageItem, Regulation.Sam.SymmetricAdjustment);
+            var level = Factor(b, key + ".b", "b", package, factorB(), Regulation.Sam.SymmetricAdjustment, ExplanationFormat.Percent);
+            var weight = Factor(b, key + ".w", "Weight", package, SamFactors.SymmetricWeight(book), Regulation.Sam.SymmetricAdjustment, ExplanationFormat.Percent);
+            return CanadaExplainerSupport.Derive(b, key, label, value, "MAX(-{4},MIN({4},{3}*(({0}-{1})/{1}-{2})))", [ci, ai, level, weight, bound],
+                "weight × ((CI − AI) ÷ AI − b), within ± the bound", label, ExplanationFormat.Percent, Regulation.Sam.SymmetricAdjustment, [cell]);
+        }
     }
 }

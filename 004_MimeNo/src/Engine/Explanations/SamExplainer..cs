@@ -18,15 +18,15 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // Linked, market-related and other investment business is kept out of the premium and
         // provision measures and charged separately as OpInvestment, so each block lands in
         // exactly one of the two routes.
-        var liabilities = package.Liabilities.Where(static l => l.Investment is not (InvestmentCategory.Linked or InvestmentCategory.MarketRelated or InvestmentCategory.Other)).ToList();
-        var life = liabilities.Where(static l => l.Block.Kind == LiabilityKind.Life).ToList();
-        var nonLife = liabilities.Where(static l => l.Block.Kind != LiabilityKind.Life).ToList();
-        var investment = package.Liabilities.Where(static l => l.Investment is InvestmentCategory.Linked or InvestmentCategory.MarketRelated or InvestmentCategory.Other).ToList();
+        var liabilities = package.Liabilities.Where(static l => (InvestmentCategory)l.InvestmentCategory is not (InvestmentCategory.Linked or InvestmentCategory.MarketRelated or InvestmentCategory.Other)).ToList();
+        var life = liabilities.Where(static l => l.Business == "Life").ToList();
+        var nonLife = liabilities.Where(static l => l.Business != "Life").ToList();
+        var investment = package.Liabilities.Where(static l => (InvestmentCategory)l.InvestmentCategory is InvestmentCategory.Linked or InvestmentCategory.MarketRelated or InvestmentCategory.Other).ToList();
         b.Group("Operational risk (FSI 4.4)", "Op = max(Op_premiums, Op_provisions), at most 30% of the BSCR, plus the requirement of the investment business by category.");
 
-        var lifePremium = b.Input(p + "earn.life", "Earned premiums — life (Earn_life)", life.Sum(static l => l.EarnedPremium), ExplanationFormat.Amount,
+        var lifePremium = b.Input(p + "earn.life", "Earned premiums — life (Earn_life)", life.Sum(static l => l.EarnedPremium12m), ExplanationFormat.Amount,
             $"Σ of {life.Count} life block(s) other than investment business: SAM_EarnedPremium12m, else PolicyCount × PremiumPerPolicy", Regulation.Sam.Operational);
-        var nonLifePremium = b.Input(p + "earn.nl", "Earned premiums — non-life (Earn_NL)", nonLife.Sum(static l => l.EarnedPremium), ExplanationFormat.Amount,
+        var nonLifePremium = b.Input(p + "earn.nl", "Earned premiums — non-life (Earn_NL)", nonLife.Sum(static l => l.EarnedPremium12m), ExplanationFormat.Amount,
             $"Σ of {nonLife.Count} non-life block(s): SAM_EarnedPremium12m, else SAM_NetPremiumLast12m grossed up by the ceded share", Regulation.Sam.Operational);
         var factorLife = Factor(b, p + "f.life", "Factor on the life earned premiums", package, SamFactors.OpPremiumLife(book), Regulation.Sam.Operational, ExplanationFormat.Percent);
         var factorNl = Factor(b, p + "f.nl", "Factor on the non-life earned premiums", package, SamFactors.OpPremiumNonLife(book), Regulation.Sam.Operational, ExplanationFormat.Percent);
@@ -98,14 +98,14 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             // Grouping on the category's integer value and ordering by it gives a stable order and
             // a stable key suffix per category. The null-forgiving access relies on the filter
             // above, which only lets through blocks that have a category.
-            foreach (var group in investment.GroupBy(static l => (int)l.Investment!.Value).OrderBy(static g => g.Key))
+            foreach (var group in investment.GroupBy(static l => l.InvestmentCategory).OrderBy(static g => g.Key))
             {
                 var kind = group.Key switch { (int)InvestmentCategory.Linked => "linked", (int)InvestmentCategory.MarketRelated => "market-related", _ => "other investment" };
                 // The node's value is the summed expenses, while the note describes the charge as
                 // the larger of rate times expenses and the banded AUM charge, so the two can
                 // differ.
-                categories.Add(b.Input(p + "inv." + group.Key, $"OpInvestment — category {group.Key} ({kind})", group.Sum(static l => l.Expenses), ExplanationFormat.Amount,
-                    $"max({Pc(rate)} × expenses {CanadaExplainerSupport.Amount(group.Sum(static l => l.Expenses))}, OpAUM on assets under management {CanadaExplainerSupport.Amount(group.Sum(static l => l.AumFallback))} by the rand bands)", Regulation.Sam.OperationalInvestment));
+                categories.Add(b.Input(p + "inv." + group.Key, $"OpInvestment — category {group.Key} ({kind})", group.Sum(static l => l.InvestmentExpenses), ExplanationFormat.Amount,
+                    $"max({Pc(rate)} × expenses {CanadaExplainerSupport.Amount(group.Sum(static l => l.InvestmentExpenses))}, OpAUM on assets under management {CanadaExplainerSupport.Amount(group.Sum(static l => l.AssetsUnderManagement))} by the rand bands)", Regulation.Sam.OperationalInvestment));
             }
             investmentRef = CanadaExplainerSupport.Derive(b, p + "inv", "OpInvestment", s.OperationalInvestment,
                 CanadaExplainerSupport.Plus(categories.Count), categories, "Σ over the investment business categories (FSI 4.4 6.1)", "OpInvestment", ExplanationFormat.Amount, Regulation.Sam.OperationalInvestment,
@@ -136,4 +136,16 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         b.GroupResult(result);
         return result;
     }
+
+    /// <summary>The investment business categories of SAM_InvestmentCategory (0: not investment business).</summary>
+    private enum InvestmentCategory { None, Linked, MarketRelated, Other }
+
+    /// <summary>
+    /// The prior year's earned premiums of the blocks, a block without SAM_EarnedPremiumPrior12m
+    /// counting its current premium; null when no block gives one.
+    /// </summary>
+    private static double? Growth(List<SamLiabilityChargeResult> blocks)
+        => blocks.Any(static l => l.EarnedPremiumPrior12m is not null)
+            ? blocks.Sum(static l => l.EarnedPremiumPrior12m ?? l.EarnedPremium12m)
+            : null;
 }

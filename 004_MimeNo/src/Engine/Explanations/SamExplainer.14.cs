@@ -9,7 +9,9 @@ namespace MimeNo.Engine.Explanations
 {
     public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
     {
-        private sealed partial class Common
+        /// <summary>The steps of the summary explanation that several of its groups share.</summary>
+        private sealed partial class Common(ExplanationBuilder b, SamCalculationPackage package, CanadaFactorBook book, ExplanationContext ctx,
+            SamInputs inputs, List<SamLiabilityChargeResult> life, List<SamAssetChargeResult> lookThroughFunds)
         {
             internal string EquityCategoryCharge(string category, double value, string cell)
             {
@@ -55,7 +57,7 @@ namespace MimeNo.Engine.Explanations
 
             internal string NonLifeSigma(SamNonLifeLineResult x, int i)
                 => b.Input($"sam.nl.s.{i}", CanadaExplainerSupport.Clip("σ — " + x.Line, 60), x.Sigma, ExplanationFormat.Percent,
-                    "Non-life lines table", Regulation.Sam.NonLifeSigma, notes: FactorsNote(package, new[] { "NonLife.Sigma." }, "the standard deviations"));
+                    "Non-life lines table", Regulation.Sam.NonLifeSigma, note: FactorsNote(package, new[] { "NonLife.Sigma." }, "the standard deviations"));
 
             // A SAM tab number the input sheet may leave blank: 0, and never below zero.
             internal string SamItem(string key, string label, string item, RegulationReference reference, IReadOnlyList<string>? cells = null)

@@ -31,38 +31,38 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         {
             Input(b, "NetAssets", "Net assets of the shared valuation",
                 "Assets with the reinsurers' share of the best estimates, less the risk-free best estimate (gross), other, derivative and financing liabilities",
-                inputs: ["NetAssets"]),
+                cells: ["NetAssets"]),
             Input(b, "ReinsurersShare", "Add: reinsurers' share on the SAM basis less the shared one",
                 "Best estimate × reinsurance share less the shared one",
-                citation: Regulation.Sam.TechnicalProvisions),
+                reference: Regulation.Sam.TechnicalProvisions),
         };
-        // A row is shown only when the builder already holds a value for it. A missing row is then
-        // simply absent from the sum and is not entered as zero.
-        if (b.Get("PrescribedCurve")?.Value != null)
+        // A row is shown only when the calculation wrote its line. A missing row is then simply
+        // absent from the sum and is not entered as zero.
+        if (package.CapitalLines.Any(x => x.LineId == "PrescribedCurve"))
             excess.Add(Input(b, "PrescribedCurve", "Less: best estimates on the PA Government Bond Curve",
                 "Gross best estimates on the SAM curve less the shared values",
-                citation: Regulation.Sam.RiskFreeCurve));
-        if (b.Get("IlliquidityPremium")?.Value != null)
+                reference: Regulation.Sam.RiskFreeCurve));
+        if (package.CapitalLines.Any(x => x.LineId == "IlliquidityPremium"))
             excess.Add(Input(b, "IlliquidityPremium", "Add: illiquidity premium on eligible annuities",
                 "Premium × duration × net best estimate",
-                citation: Regulation.Sam.IlliquidityPremium));
+                reference: Regulation.Sam.IlliquidityPremium));
         // The risk margin is the Capital block's input.
         excess.Add(CanadaExplainerSupport.Derive(
             b, "sam.cap.RiskMargin", "Less: risk margin",
             -s.RiskMargin, "-{0}", [riskMargin], "The risk margin as a deduction",
-            cells: ["Risk margin"], reference: Regulation.Sam.RiskMargin,
+            fallbackSource: "Risk margin", reference: Regulation.Sam.RiskMargin,
             cells: ["Capital:RiskMargin"]));
-        if (b.Get("ValuationAdjustment")?.Value != null)
+        if (package.CapitalLines.Any(x => x.LineId == "ValuationAdjustment"))
             excess.Add(Input(b, "ValuationAdjustment", "Less: valuation adjustment",
                 "SAM tab, ValuationAdjustment",
-                citation: Regulation.Sam.TechnicalProvisions));
+                reference: Regulation.Sam.TechnicalProvisions));
         // The format adds as many terms as the list holds. The optional rows are included only
         // when they carry a value, which keeps the term count and the placeholders aligned.
         var excessKey = CanadaExplainerSupport.Derive(
             b, "sam.of.excess", "Excess of assets over liabilities",
             s.ExcessOfAssetsOverLiabilities, CanadaExplainerSupport.Plus(excess.Count), excess,
             "Net assets + reinsurers' share − prescribed curve change + illiquidity premium − risk margin − valuation adjustment",
-            cells: ["Excess of assets over liabilities"],
+            fallbackSource: "Excess of assets over liabilities",
             reference: Regulation.Sam.OwnFunds,
             cells: ["ExcessOfAssetsOverLiabilities", "Capital:Excess"]);
 
@@ -70,24 +70,24 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var deductions = new List<string>
         {
             Input(b, "Intangibles", "Less: intangible assets deducted",
-                "80% of the Intangible asset rows", citation: Regulation.Sam.Deductions),
+                "80% of the Intangible asset rows", reference: Regulation.Sam.Deductions),
         };
-        if (b.Get("Dividends")?.Value != null)
-            deductions.Add(Input(b, "Dividends", "Less: foreseeable dividends", "SAM tab, ForeseeableDividends", citation: Regulation.Sam.Deductions));
-        if (b.Get("OtherDeductions")?.Value != null)
-            deductions.Add(Input(b, "OtherDeductions", "Less: other deductions", "SAM tab, OtherDeductions", citation: Regulation.Sam.Deductions));
+        if (package.CapitalLines.Any(x => x.LineId == "Dividends"))
+            deductions.Add(Input(b, "Dividends", "Less: foreseeable dividends", "SAM tab, ForeseeableDividends", reference: Regulation.Sam.Deductions));
+        if (package.CapitalLines.Any(x => x.LineId == "OtherDeductions"))
+            deductions.Add(Input(b, "OtherDeductions", "Less: other deductions", "SAM tab, OtherDeductions", reference: Regulation.Sam.Deductions));
         // The whole sum is negated so that the deductions enter the Tier 1 formula as a positive
         // amount that is subtracted.
         var deductionsKey = CanadaExplainerSupport.Derive(
             b, "sam.of.ded", "Deductions", s.Deductions,
             "-(" + CanadaExplainerSupport.Plus(deductions.Count) + ")", deductions,
             $"80% of the intangible assets + foreseeable dividends + other deductions (FSI 2.3 section 8)",
-            cells: ["Deductions"],
+            fallbackSource: "Deductions",
             reference: Regulation.Sam.Deductions, cells: ["Deductions"]);
 
         // This row is shown for reference only and is not used as a term. The amounts per tier
         // enter through the subordinated keys below.
-        if (b.Get("Subordinated")?.Value != null)
+        if (package.CapitalLines.Any(x => x.LineId == "Subordinated"))
             Input(b, "Subordinated", "Subordinated liabilities in own funds",
                 "Other Liabilities rows with SAM_OwnFundsTier");
 
@@ -115,35 +115,35 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.t1", "Tier 1 unrestricted", s.Tier1Unrestricted,
             "{0}-{1}-{2}-{3}-{4}-{5}+{6}", [excessKey, deductionsKey, t1r, t2, t3, intT3, subT1],
             "Excess − deductions − the restricted Tier 1, Tier 2 and Tier 3 items − the intangible assets left after the deduction + subordinated liabilities in Tier 1",
-            cells: ["Tier 1 unrestricted"], reference: Regulation.Sam.OwnFunds, cells: ["Tier1Unrestricted", "Capital:Tier1"]);
+            fallbackSource: "Tier 1 unrestricted", reference: Regulation.Sam.OwnFunds, cells: ["Tier1Unrestricted", "Capital:Tier1"]);
         var tier1r = CanadaExplainerSupport.Derive(
             b, "sam.of.t1r", "Tier 1 restricted (other paid-in capital)", s.Tier1Restricted,
             "{0}+{1}", [t1r, subT1r],
             "Tier1RestrictedCapital + subordinated liabilities in restricted Tier 1",
-            cells: ["Tier 1 restricted"], reference: Regulation.Sam.OwnFunds, cells: ["Tier1Restricted", "Capital:Tier1Restricted"]);
+            fallbackSource: "Tier 1 restricted", reference: Regulation.Sam.OwnFunds, cells: ["Tier1Restricted", "Capital:Tier1Restricted"]);
         var tier2 = CanadaExplainerSupport.Derive(
             b, "sam.of.t2", "Tier 2 basic own funds", s.Tier2,
             "{0}+{1}", [t2, subT2],
             "Tier2BasicOwnFunds + subordinated liabilities in Tier 2",
-            cells: ["Tier 2"], reference: Regulation.Sam.OwnFunds, cells: ["Tier2"]);
+            fallbackSource: "Tier 2", reference: Regulation.Sam.OwnFunds, cells: ["Tier2"]);
         var tier3 = CanadaExplainerSupport.Derive(
             b, "sam.of.t3", "Tier 3", s.Tier3,
             "{0}+{1}+{2}", [t3, subT3, intT3],
             "Tier3BasicOwnFunds + subordinated liabilities in Tier 3 + the intangible assets left after the deduction",
-            cells: ["Tier 3"], reference: Regulation.Sam.OwnFunds, cells: ["Tier3", "Capital:Tier3"]);
+            fallbackSource: "Tier 3", reference: Regulation.Sam.OwnFunds, cells: ["Tier3", "Capital:Tier3"]);
         var aof = OutKey(b, "sam.of.aof", "Ancillary own funds (Tier 2)", "Tier2AncillaryOwnFunds",
-            citation: Regulation.Sam.AncillaryOwnFunds, inputs: ["AncillaryOwnFunds"]);
+            reference: Regulation.Sam.AncillaryOwnFunds, cells: ["AncillaryOwnFunds"]);
         // The combined Tier 2 line is for display only. Eligibility uses basic Tier 2 and the
         // ancillary amount separately.
         CanadaExplainerSupport.Derive(
             b, "sam.of.t2.line", "Tier 2 (basic and ancillary)", s.Tier2 + s.AncillaryOwnFunds,
             "{0}+{1}", [tier2, aof], "Basic Tier 2 + ancillary own funds",
-            cells: ["Tier 2"], reference: Regulation.Sam.AncillaryOwnFunds, cells: ["Capital:Tier2"]);
+            fallbackSource: "Tier 2", reference: Regulation.Sam.AncillaryOwnFunds, cells: ["Capital:Tier2"]);
         // Ancillary own funds are not basic own funds, so they are kept out of this sum.
         CanadaExplainerSupport.Derive(
             b, "sam.of.bof", "Basic own funds", s.BasicOwnFunds,
             "{0}+{1}+{2}+{3}", [excessRow, tier1r, tier2, tier3], "Tier 1 + restricted Tier 1 + Tier 2 + Tier 3",
-            cells: ["Basic own funds"], reference: Regulation.Sam.OwnFunds, cells: ["BasicOwnFunds", "Capital:BasicOwnFunds"]);
+            fallbackSource: "Basic own funds", reference: Regulation.Sam.OwnFunds, cells: ["BasicOwnFunds", "Capital:BasicOwnFunds"]);
 
         // FSI 2.3 9.2: restricted Tier 1 at most 20% of the Tier 1 total (25% of unrestricted
         // Tier 1); Tier 3 at most 15% of the SCR; Tier 2 + Tier 3 at most half the SCR; the
@@ -165,7 +165,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.e.t1r", "Eligible restricted Tier 1", s.EligibleTier1Restricted,
             "MIN(MAX(0,{0}),{1}/(1-{1})*MAX(0,{2}))", [tier1r, factor1R, excessRow],
             "min(restricted Tier 1, 20% of the Tier 1 total: 25% of unrestricted Tier 1); the rest counts as Tier 2 (FSI 2.3 9.2)",
-            cells: ["Eligible restricted Tier 1"], reference: Regulation.Sam.EligibilityScr,
+            fallbackSource: "Eligible restricted Tier 1", reference: Regulation.Sam.EligibilityScr,
             cells: ["EligibleTier1Restricted"]);
         // The restricted Tier 1 above its limit (restricted Tier 1 less the eligible part) moves
         // into Tier 2 before the cap. For example, Tier 2 of 100, ancillary 20, restricted 250
@@ -174,7 +174,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.e.t2", "Eligible Tier 2 for the SCR", s.EligibleTier2Scr,
             "MIN(MAX(0,{0}+{1})+MAX(0,{2})-{3},{4}*MAX(0,{5}))", [tier2, aof, tier1r, eT1R, factor23, scr],
             "min(Tier 2 + ancillary + the restricted Tier 1 above its limit, 50% of the SCR)",
-            cells: ["Eligible Tier 2 for the SCR"], reference: Regulation.Sam.EligibilityScr,
+            fallbackSource: "Eligible Tier 2 for the SCR", reference: Regulation.Sam.EligibilityScr,
             cells: ["EligibleTier2Scr"]);
         // Tier 3 takes the smaller of its own limit and what the joint Tier 2 and Tier 3 limit
         // leaves after eligible Tier 2. With an SCR of 400, eligible Tier 2 of 170 and Tier 3 of
@@ -184,7 +184,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.of.e.t3", "Eligible Tier 3 for the SCR", s.EligibleTier3Scr,
             "MIN(MAX(0,{0}),MIN({1}*MAX(0,{3}),MAX(0,{2}*MAX(0,{3})-{4})))", [tier3, factor3, factor23, scr, eT2],
             "min(Tier 3, 15% of the SCR, 50% of the SCR − eligible Tier 2)",
-            cells: ["Eligible Tier 3 for the SCR"], reference: Regulation.Sam.EligibilityScr,
+            fallbackSource: "Eligible Tier 3 for the SCR", reference: Regulation.Sam.EligibilityScr,
             cells: ["EligibleTier3Scr"]);
 
         var eligibleKeys = new[] { "EligibleOwnFundsScr", "DisplayEligibleOwnFunds", "Capital:EligibleScr" };
@@ -197,17 +197,63 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 b, "sam.of.e", "Eligible own funds for the SCR", s.EligibleOwnFundsScr,
                 "{0}+{1}", [excessRow, eT1R],
                 "Tier 1 is negative: no Tier 2 or Tier 3 counts",
-                cells: ["Eligible own funds for the SCR"], reference: Regulation.Sam.EligibilityScr,
+                fallbackSource: "Eligible own funds for the SCR", reference: Regulation.Sam.EligibilityScr,
                 cells: eligibleKeys)
             : CanadaExplainerSupport.Derive(
                 b, "sam.of.e", "Eligible own funds for the SCR", s.EligibleOwnFundsScr,
                 "{0}+{1}+{2}+{3}", [excessRow, eT1R, eT2, eT3], "Tier 1 + eligible restricted Tier 1 + eligible Tier 2 + eligible Tier 3 (FSI 2.3 9.2)",
-                cells: ["Eligible own funds for the SCR"], reference: Regulation.Sam.EligibilityScr,
+                fallbackSource: "Eligible own funds for the SCR", reference: Regulation.Sam.EligibilityScr,
                 cells: eligibleKeys);
         b.GroupResult(eligibleKey);
         // The tuple's names do not match its order: the first element holds the eligible-own-funds
         // key, the second the unrestricted Tier 1 key. Callers must take them by position.
         return (eligibleKey, excessRow, tier1r, tier2, eT1R);
+
+        // A line of the own funds as the calculation wrote it, with its sign; each step gets the
+        // cell "Capital:" plus its id, plus any extra cells.
+        string Input(ExplanationBuilder b, string id, string label, string source, RegulationReference? reference = null, IReadOnlyList<string>? cells = null)
+        {
+            var line = package.CapitalLines.FirstOrDefault(x => x.LineId == id);
+            return b.Input("sam.cap." + id, label, line?.Amount ?? 0D, ExplanationFormat.Amount, line?.Source ?? source,
+                reference ?? Regulation.Sam.OwnFunds, cells: ["Capital:" + id, .. cells ?? []]);
+        }
+        // An own funds item of the SAM tab, not below zero, as the calculation reads it.
+        string OutKey(ExplanationBuilder b, string key, string label, string item, RegulationReference? reference = null, IReadOnlyList<string>? cells = null)
+            => b.Input(key, label, Math.Max(0d, inputs.Item(item) ?? 0d), ExplanationFormat.Amount,
+                inputs.Item(item) is null ? $"No {item} on the SAM tab: 0" : $"SAM tab, Items, {item} (not below zero)",
+                reference ?? Regulation.Sam.OwnFunds, cells: cells);
+        // The subordinated liabilities counted in one tier (Other Liabilities rows with SAM_OwnFundsTier).
+        string SubordK(ExplanationBuilder b, string key, string tier)
+        {
+            var rows = package.Liabilities.Where(x => x.LiabilityKind == "Other liability" && x.OwnFundsTier == tier).ToList();
+            return b.Input(key, "Subordinated liabilities in " + tier, rows.Sum(x => x.BestEstimate), ExplanationFormat.Amount,
+                rows.Count == 0 ? $"No Other Liabilities rows with SAM_OwnFundsTier {tier}: 0" : $"Σ of the {rows.Count} Other Liabilities row(s) with SAM_OwnFundsTier {tier}",
+                Regulation.Sam.OwnFunds);
+        }
+    }
+
+    /// <summary>
+    /// A total over rows: each row an input and their sum checked against the total, or, above
+    /// <paramref name="maxRows"/> rows, a table of the first of them with the total as given.
+    /// </summary>
+    private static string Total<T>(ExplanationBuilder b, string key, string label, double total, IReadOnlyList<T> rows,
+        Func<T, double> value, Func<T, string> name, string itemSource, RegulationReference? reference = null,
+        IReadOnlyList<string>? cells = null, string note = "", int maxRows = 30)
+    {
+        if (rows.Count > maxRows)
+        {
+            b.Table(new ExplanationTable
+            {
+                Title = label,
+                Columns = [new ExplanationTableColumn("Item", ExplanationFormat.Text), new ExplanationTableColumn("Amount", ExplanationFormat.Amount, b.Currency)],
+                Rows = rows.Take(maxRows).Select(x => (IReadOnlyList<object>)[name(x), value(x)]).ToList(),
+                Note = $"The first {maxRows} of {rows.Count} rows are shown.",
+            });
+            return b.Input(key, label, total, ExplanationFormat.Amount, $"Σ over the {rows.Count} rows of {itemSource}", reference, note: note, cells: cells);
+        }
+        var items = rows.Select((x, i) => b.Input($"{key}.{i + 1}", CanadaExplainerSupport.Clip(name(x)), value(x), ExplanationFormat.Amount, itemSource, reference)).ToList();
+        return CanadaExplainerSupport.Derive(b, key, label, total, CanadaExplainerSupport.Plus(items.Count), items,
+            items.Count == 0 ? "No rows" : "Sum of the rows", $"Σ over the rows of {itemSource}", ExplanationFormat.Amount, reference, cells, note);
     }
 
     // ------------------------------------------------------------ MCR (FSI section 3)
@@ -231,14 +277,14 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var lifeKey = Total(b, "sam.mcr.life", "Linear MCR — life", s.McrLinearLife, life,
             x => x.McrLinear, x => x.LiabilityId + " (" + x.McrClass + ")",
             "the block's factor × net best estimate + 0.1% × the capital at risk (participating: its share of max(6.2% × C.1.1 − 6.7% × C.1.2, 2% × C.1.1), C.1.1 the best estimate less the future discretionary benefits C.1.2)",
-            citation: Regulation.Sam.McrLife, inputs: ["McrLinearLife"], maxRows: 30);
+            reference: Regulation.Sam.McrLife, cells: ["McrLinearLife"], maxRows: 30);
         var nonLifeKey = Total(b, "sam.mcr.nl", "Linear MCR — non-life", s.McrLinearNonLife, nonLife,
             x => x.McrLinear, x => x.LiabilityId + " (" + x.McrClass + ")",
             "the block's share of max(α × the class's net best estimate, β × its premiums of the last 12 months)",
-            citation: Regulation.Sam.McrNonLife, inputs: ["McrLinearNonLife"], maxRows: 30);
+            reference: Regulation.Sam.McrNonLife, cells: ["McrLinearNonLife"], maxRows: 30);
         var linearKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr.linear", "Linear MCR", s.McrLinear, "{0}+{1}", [lifeKey, nonLifeKey],
-            $"Life + non-life", cells: ["Linear MCR"], reference: Regulation.Sam.Mcr, cells: ["McrLinear"]);
+            $"Life + non-life", fallbackSource: "Linear MCR", reference: Regulation.Sam.Mcr, cells: ["McrLinear"]);
 
         // Factor keys are matched by prefix ignoring case. When no key matches, the table is left
         // out rather than shown empty.
@@ -265,17 +311,17 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             SamFactors.McrCap(book), Regulation.Sam.Mcr);
         var floorKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr.floor", "MCR floor", s.McrFloor, "{0}*{1}", [floorF, scr],
-            $"25% × SCR", cells: ["MCR floor"],
+            $"25% × SCR", fallbackSource: "MCR floor",
             reference: Regulation.Sam.Mcr, cells: ["McrFloor"]);
         var capKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr.cap", "MCR cap", s.McrCap, "{0}*{1}", [capF, scr], $"45% × SCR",
-            cells: ["MCR cap"], reference: Regulation.Sam.Mcr, cells: ["McrCap"]);
+            fallbackSource: "MCR cap", reference: Regulation.Sam.Mcr, cells: ["McrCap"]);
         // The floor is applied before the cap. If the floor factor ever exceeded the cap factor,
         // the cap would win.
         var combinedKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr.combined", "Combined MCR", s.McrCombined, "MIN(MAX({0},{1}),{2})",
             [linearKey, floorKey, capKey], $"min(max(linear, 25% × SCR), 45% × SCR)",
-            cells: ["Combined MCR"], reference: Regulation.Sam.Mcr, cells: ["McrCombined"]);
+            fallbackSource: "Combined MCR", reference: Regulation.Sam.Mcr, cells: ["McrCombined"]);
 
         // The insurer type is matched exactly, case included; any other spelling takes the
         // single-entity rand amount.
@@ -326,7 +372,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             b, "sam.mcr.amcr", "Absolute minimum (AMCR)", s.AbsoluteMinimum,
             "MAX({0},{1}*{2})", [amKey, expF, expensesKey],
             "max(R15 million (R30 million for a composite reinsurer), 25% × the operating expenses) (FSI 3)",
-            cells: ["Absolute minimum"], reference: Regulation.Sam.AbsoluteMinimum,
+            fallbackSource: "Absolute minimum", reference: Regulation.Sam.AbsoluteMinimum,
             cells: ["AbsoluteMinimum"]);
         b.Text("sam.mcr.amcr.source", "Absolute minimum basis", s.AbsoluteMinimumSource,
             "FSI 3 sections 5 and 9", Regulation.Sam.AbsoluteMinimum,
@@ -337,7 +383,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var mcrKey = CanadaExplainerSupport.Derive(
             b, "sam.mcr", "Minimum capital requirement (MCR)", s.MinimumCapitalRequirement,
             "MAX({0},{1})", [combinedKey, amcrKey], "max(combined MCR, AMCR) (FSI 3 5)",
-            cells: ["MCR"], reference: Regulation.Sam.Mcr,
+            fallbackSource: "MCR", reference: Regulation.Sam.Mcr,
             cells: ["MinimumCapitalRequirement", "Component:Mcr"]);
         b.GroupResult(mcrKey);
         return mcrKey;

@@ -249,7 +249,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             lifeRef = how.Input("sg.life", "Policy liability risk requirement", b.PolicyLiabilityRisk,
                 source: $"SGRBC tab, Items, LifeInsuranceRiskRequirement ({CanadaExplainerSupport.Amount(lirr.Value)}, not below zero)" +
                              (lifeModelled.Count > 1 ? ", spread over the portfolios by the modelled amounts" : string.Empty),
-                reference: Regulation.SgRbc.PolicyLiabilityRisk, statusKeys: ["PolicyLiabilityRisk", "Component:PolicyLiability"]);
+                reference: Regulation.SgRbc.PolicyLiabilityRisk, cells: ["PolicyLiabilityRisk", "Component:PolicyLiability"]);
         }
         else
         {
@@ -806,7 +806,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
             source: package.Assets.Any(a => a.Category == "Reinsurers' share of policy liabilities")
                 ? "Σ of the reinsurers' share Assets rows × the Table 4H charge of their class, at most the share, less any ReinsuranceCollateral"
                 : "Σ of the blocks' reinsurers' share × the Table 4H charge of SGRBC_ReinsurerClass (else the ReinsurerClass item, else unrated), at most the share, less any ReinsuranceCollateral",
-            reference: Regulation.SgRbc.ReinsuranceAdjustment, statusKeys: ["ReinsuranceAdjustment"]);
+            reference: Regulation.SgRbc.ReinsuranceAdjustment, cells: ["ReinsuranceAdjustment"]);
         // Negated so that Tier 1 can add the five references directly.
         var reinsAdj = how.Derive("sg.cap.ReinsuranceAdjustment", "Less: reinsurance adjustment", -b.ReinsuranceAdjustment, "-{0}", [reinsAdjRef],
             "The adjustment as a deduction", "Reinsurance adjustment", ExplanationFormat.Amount, Regulation.SgRbc.ReinsuranceAdjustment,
