@@ -29,6 +29,10 @@ public sealed partial class ProjectionScenarioEngine
         "LacTp", "LacDtCapacity", "LacDt", "LacDtRecoverabilityCap"
     ];
 
+    /// <summary>The loss-absorbing capacity inputs entered for the run: the projection keeps them at their opening value.</summary>
+    internal static List<string> SolvencyIiInputsHeldAtOpeningValue(RunModel run)
+        => LossAbsorbingScalars.Where(name => run.ScalarParameters.Any(x => x.Regime == run.Regime && x.Name.Equals(name, StringComparison.OrdinalIgnoreCase))).ToList();
+
     // LICAT items that move with the position of the business: the risk adjustment and CSM,
     // the credits, the segregated fund guarantee items and the premium and liability volumes.
     private static readonly string[] LicatItemsFollowingBestEstimate =

@@ -65,7 +65,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // give 0, not a negative requirement. For example, basic 100 + operational 10 −
         // adjustments 15 − 5 gives 90. Which cells it links to depends on the model mode.
         var scr = Derive(b, "alvirio.scr", "Solvency capital requirement (SCR)", s.TotalScr, "MAX(0,{0}+{1}-{2}-{3})",
-            new[] { basicCell, operatorCell, adjustmentCells.taTp, adjustmentCells.taDt }, ExplanationFormat.Amount, "Basic SCR + operational risk − LAC TP − LAC DT, not below zero",
+            new[] { basicCell, operatorCell, adjustmentCells.TpKey, adjustmentCells.DtKey }, ExplanationFormat.Amount, "Basic SCR + operational risk − LAC TP − LAC DT, not below zero",
             CapitalModelSource(context, "Total"), Regulation.Alvirio.Scr, standardFormula ? TotalScrCellsStandardFormula : TotalScrCells);
 
         // The standard formula figure is shown only for comparison when a capital model is used;
@@ -119,8 +119,8 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         var coc = b.Input("alvirio.rm.coc", "Cost-of-capital rate", rm.CostOfCapitalRate, ExplanationFormat.Percent,
             "Scalar parameters: \"RiskMarginCostOfCapitalRate\" (default 4% UK, 4.75% EU)", Regulation.Alvirio.RiskMargin);
         var startScr = AddRiskMarginStartScr(b, context);
-        var lifeScr0 = startScr.life;
-        var nonLifeScr0 = startScr.nonLife;
+        var lifeScr0 = startScr.Life;
+        var nonLifeScr0 = startScr.NonLife;
         b.Input("alvirio.rm.liferunoff", "Life SCR run-off per year", rm.LifeRunoffRate, ExplanationFormat.Percent,
             "Scalar parameters: \"RiskMarginLifeScrRunoffRate\" (default 10%)");
         b.Input("alvirio.rm.nonliferunoff", "Non-life SCR run-off per year", rm.NonLifeRunoffRate, ExplanationFormat.Percent,

@@ -219,7 +219,7 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                 Unit = "bp",
                 Formula = "Weighted spread × 10,000",
                 Expression = "{0}*10000",
-                Operands = new[] { new ExplanationOperand("alvirio.am.spreadrate", "Weighted spread", metrics.WeightedAverageSpread, ExplanationFormat.Rate) },
+                Operands = new[] { new ExplanationOperand("alvirio.am.spreadrate", "Weighted spread", metrics.WeightedAverageSpread, ExplanationFormat.Rate, string.Empty) },
                 CellKeys = new[] { "AssetMetrics.WeightedAverageSpreadDisplay" },
                 Note = "A descriptive market spread; it does not enter the capital calculation.",
             });

@@ -67,8 +67,8 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
         // charge is the larger total, not the sum of each holding's larger loss. Example: holding
         // losses (up 5, down 2) and (up 1, down 6) give a charge of max(6, 8) = 8, not 11.
         b.Group("Interest rate risk", "Sum over the holdings of the losses under the upward and downward shocks; the charge is the larger total (Art 165).");
-        var up = parts.Select((p, i) => ($"h{i.ToString(Inv)}", p.Result.ScrInterestUpLoss)).ToList();
-        var down = parts.Select((p, i) => ($"h{i.ToString(Inv)}", p.Result.ScrInterestDownLoss)).ToList();
+        var up = parts.Select((p, i) => ($"h{i.ToString(Inv)}", Math.Max(0.0, p.Result.BaseValue - p.Result.InterestUpValue))).ToList();
+        var down = parts.Select((p, i) => ($"h{i.ToString(Inv)}", Math.Max(0.0, p.Result.BaseValue - p.Result.InterestDownValue))).ToList();
         double upTotal = up.Sum(x => x.Item2);
         double downTotal = down.Sum(x => x.Item2);
         string u = SumItems(b, "alvirio.f.ir.up", "Loss under the upward shock", upTotal, up, "Holding value − look-through value after the upward shock",
@@ -110,6 +110,23 @@ public sealed partial class AlvirioExplainer : IItemExplainer, ICellExplainer
                   $"from {parts.Count.ToString(Inv)} balance-sheet holding(s) charged on their look-through holdings.");
         // Cells of FundKeys not produced above are filled in under the "alvirio.f.other." prefix.
         return EnsureCells(b.Build(), FundKeys, "alvirio.f.other.");
+
+        // A holding's charges as the engine breaks them down for its item explanation.
+        IReadOnlyList<ItemScrComponentRow> ConstituentRows(AssetResult result, RunModel run)
+            => context.Engine.AssetScrBreakdown(run, holdings.First(h => ReferenceEquals(h.Result, result)).Input, result);
+
+        // One charge of the fund row: the sum over the holdings of that component's capital, and
+        // the charge as a percentage of the fund value.
+        string SumComponent(ExplanationBuilder b, IReadOnlyList<(AssetInput Input, AssetResult Result, IReadOnlyList<ItemScrComponentRow> Rows)> parts,
+            string component, string title, string label, string key, RegulationReference reference, IReadOnlyList<string> cells,
+            IReadOnlyList<string> percentCells, string itemSource)
+        {
+            b.Group(title, $"Sum over the holdings of their {label.ToLowerInvariant()}, each charged on its look-through holdings (Art 84).");
+            var items = parts.Select((p, i) => ($"h{i.ToString(Inv)}", Capital(p.Rows, component))).ToList();
+            var charge = SumItems(b, key, label, items.Sum(x => x.Item2), items, itemSource, "Sum of the holdings' charges", reference, cells);
+            PercentStep(b, key + ".pct", label + " as % of |value|", charge, value, "fund value", percentCells);
+            return charge;
+        }
     }
 
     /// <summary>Explains one constituent row of the fund-constituents table from the holding's look-through.</summary>

@@ -56,7 +56,7 @@ namespace MimeNo.Engine.Explanations
                 context.Engine.StandaloneMarketScr(context.Run, rows, result.BindingDirection),
                 AssetStandaloneCells);
             PercentStep(b, "alvirio.market.pct", "Standalone market charge as % of |value|", standalone, ValueKey, "value",
-                "ScrStandaloneMarketPercent", "StandaloneMarketPercent");
+                ["ScrStandaloneMarketPercent", "StandaloneMarketPercent"]);
 
             // Appended after the standalone step so that the headline and summary still refer to
             // the market charge.
@@ -169,7 +169,7 @@ namespace MimeNo.Engine.Explanations
             string charge = Derive(b, "alvirio.ir", "Interest rate charge", rate?.Capital ?? result.InterestScr, "MAX({0},{1})", new[] { upLoss, downLoss },
                 ExplanationFormat.Amount, "Larger of the up and down losses", "Interest rate charge of this asset", Regulation.Alvirio.Interest, AssetInterestCells,
                 "The " + DirectionWords(result.BindingDirection) + " shock binds. Item amount: the portfolio charge revalues all items together.");
-            PercentStep(b, "alvirio.ir.pct", "Interest rate charge as % of |value|", charge, ValueKey, "value", "ScrInterestPercent", "InterestPercent");
+            PercentStep(b, "alvirio.ir.pct", "Interest rate charge as % of |value|", charge, ValueKey, "value", ["ScrInterestPercent", "InterestPercent"]);
             b.GroupResult(charge);
             return charge;
         }
@@ -189,7 +189,7 @@ namespace MimeNo.Engine.Explanations
                 AddExposureTable(b, result.LookThroughExposures, "Look-through holdings");
                 string total = SumItems(b, "alvirio.sp", "Spread charge", rowCapital, items,
                     "Look-through holding: value × spread factor for its rating and duration", "Sum of the look-through spread charges", Regulation.Alvirio.SpreadBonds, AssetSpreadCells);
-                PercentStep(b, "alvirio.sp.pct", "Spread charge as % of |value|", total, ValueKey, "value", "ScrSpreadPercent", "SpreadPercent");
+                PercentStep(b, "alvirio.sp.pct", "Spread charge as % of |value|", total, ValueKey, "value", ["ScrSpreadPercent", "SpreadPercent"]);
                 b.GroupResult(total);
                 return total;
             }
@@ -246,7 +246,7 @@ namespace MimeNo.Engine.Explanations
             }
             string charge = Derive(b, "alvirio.sp", "Spread charge", rowCapital, "{0}*{1}", new[] { ValueKey, spreadFactor },
                 ExplanationFormat.Amount, "Value × spread factor", "Spread charge of this asset", Regulation.Alvirio.Spread, AssetSpreadCells);
-            PercentStep(b, "alvirio.sp.pct", "Spread charge as % of |value|", charge, ValueKey, "value", "ScrSpreadPercent", "SpreadPercent");
+            PercentStep(b, "alvirio.sp.pct", "Spread charge as % of |value|", charge, ValueKey, "value", ["ScrSpreadPercent", "SpreadPercent"]);
             b.GroupResult(charge);
             return charge;
         }

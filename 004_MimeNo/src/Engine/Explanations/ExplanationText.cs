@@ -34,7 +34,7 @@ public static class ExplanationText
 
         // Steps with no value return early with the note or the status text, so no formula,
         // operands or source are shown beside a missing figure.
-        if (step.Status is ExplanationStatus.NotCalculated or ExplanationStatus.Unavailable)
+        if (step.Status is ExplanationStatus.NotApplicable or ExplanationStatus.Unavailable)
         {
             if (!string.IsNullOrWhiteSpace(step.Note))
                 lines.Add(step.Note);

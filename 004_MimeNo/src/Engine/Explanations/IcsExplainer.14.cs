@@ -308,7 +308,7 @@ public sealed partial class IcsExplainer : IItemExplainer, ICellExplainer
     /// </summary>
     private static void AddNdsrTrace(ExplanationBuilder b, NdsrItem item, ExplanationContext context)
     {
-        if (item != NdsrItem.Bond || context.Snapshot is not { IcsNdsrCashflows.Count: > 0 } snapshot)
+        if (item != NdsrItem.Asset || context.Snapshot is not { IcsNdsrCashflows.Count: > 0 } snapshot)
         {
             return;
         }

@@ -324,8 +324,13 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             "Not projected" => "The S&P capital model is not recalculated at later dates: ProjectSP is FALSE on the S&P tab. The opening result is on the year-0 row.",
             _ => "The S&P calculation did not give a result at this date; see the S&P note of this row.",
         };
-        // TotalNode is a member of this partial class. Only the 99.5% and 99.99% nodes are kept,
-        // because those are the only denominators of the two ratios below.
+        // One requirement level at this date, or the blank reason. Only the 99.5% and 99.99% nodes
+        // are kept, because those are the only denominators of the two ratios below.
+        string TotalNode(string key, string label, double? value, string level, string cell)
+            => value is { } v
+                ? b.Input(key, label, v, ExplanationFormat.Amount, $"S&P total capital requirement at the {level} confidence level at this date",
+                    Regulation.SandP.Requirement, cells: [cell])
+                : b.NotApplicable(key, label, blank, cells: [cell]);
         var requirement = TotalNode("proj.sandp.req", "S&P total requirement at 99.5%", row.SandPProjectedRequirement, "99.5%", "SandPProjectedRequirement");
         TotalNode("proj.sandp.req998", "S&P total requirement at 99.8%", row.SandPProjectedSubstantialRequirement, "99.8%", "SandPProjectedSubstantialRequirement");
         TotalNode("proj.sandp.req9995", "S&P total requirement at 99.95%", row.SandPProjectedSevereRequirement, "99.95%", "SandPProjectedSevereRequirement");

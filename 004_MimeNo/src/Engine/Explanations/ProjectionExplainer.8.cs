@@ -281,7 +281,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", reason, ExplanationFormat.Amount, Regulation.Ics.Pcr, ["IcsPrescribedCapitalRequirement"]);
             // The ratio step is bound to both the display field and the numeric field, so both
             // show the same explanation.
-            b.NotApplicable("proj.ics.ratio", "ICS capital ratio", reason, ExplanationFormat.Ratio, Regulation.Ics.Ratio, "IcsCapitalRatioDisplay", "IcsCapitalRatio");
+            b.NotApplicable("proj.ics.ratio", "ICS capital ratio", reason, ExplanationFormat.Ratio, Regulation.Ics.Ratio, ["IcsCapitalRatioDisplay", "IcsCapitalRatio"]);
             return;
         }
 
@@ -345,7 +345,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 row.IcsEligibleCapitalResources is null
                     ? "No ICS ratio: no complete eligible capital resources are entered."
                     : "No ICS ratio: the opening ICS calculation has neither an effective nor an indicative ratio (see the ICS results).",
-                ExplanationFormat.Ratio, Regulation.Ics.Ratio, "IcsCapitalRatioDisplay", "IcsCapitalRatio");
+                ExplanationFormat.Ratio, Regulation.Ics.Ratio, ["IcsCapitalRatioDisplay", "IcsCapitalRatio"]);
             return;
         }
 

@@ -45,12 +45,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         if (!keys.Contains(requested)) return null;
         ExplanationSection section = row switch
         {
-            ProjectionScenarioYearResult result => Cached(result, Owner(result), context, () => Build(result, requested)),
-            FxOverlayProjectionStepResult result => Cached(result, Owner(result), context, () => FxProjectionBuilder.Build(result, requested)),
-            ProjectionAllocationResult result => Cached(result, Owner(result), context, () => Build(result)),
-            ProjectionCurveResult result => Cached(result, Owner(result), context, () => Build(result)),
-            SensitivityScenarioResult result => Cached(result, null, context, () => Build(result)),
-            SensitivityLineResult result => Cached(result, null, context, () => Build(result)),
+            ProjectionScenarioYearResult result => Cached(result, Owner(result), context, () => BuildYearSection(result, Owner(result), context)),
+            FxOverlayProjectionStepResult result => Cached(result, Owner(result), context, () => BuildFxSection(result, Owner(result), context)),
+            ProjectionAllocationResult result => Cached(result, Owner(result), context, () => BuildAllocationSection(result, Owner(result), context)),
+            ProjectionCurveResult result => Cached(result, Owner(result), context, () => BuildCurveSection(result, Owner(result), context)),
+            SensitivityScenarioResult result => Cached(result, null, context, () => BuildSensitivitySection(result, context)),
+            SensitivityLineResult result => Cached(result, null, context, () => BuildSensitivityLineSection(result, context)),
             _ => null
         };
         var cell = section?.FindByCell(requested);

@@ -927,7 +927,7 @@ public sealed partial class SgRbcExplainer : IItemExplainer, ICellExplainer
         // An empty join (no fund in the TRR) falls back to a fixed message.
         how.Text("sg.test.funds", "Every fund solvency ratio at least 100%", MetText(b.FundsMeetPcr),
             string.Join("; ", package.Funds.Where(f => f.InCompanyTrr).Select(f => $"{f.Fund} {f.FundSolvencyRatioDisplay}")) is { Length: > 0 } funds ? funds : "No fund with a TRR",
-            Regulation.SgRbc.FundSolvency, "", "FundsMeetPcr");
+            Regulation.SgRbc.FundSolvency, "", ["FundsMeetPcr"]);
         how.Text("sg.ladder", "Supervisory intervention level", b.InterventionLevel, "Below the MCR, below the PCR, or at or above the PCR",
             Regulation.SgRbc.Intervention, "", ["InterventionLevel"]);
         how.Text("sg.assessment", "Assessment", b.ComplianceAssessment, "The tests above (Section 2)", Regulation.SgRbc.Car, "", ["ComplianceAssessment"]);
