@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AssetRow = MimeNo.Models.SandPAssetLineInput;
+using LiabilityRow = MimeNo.Models.SandPLiabilityLineInput;
+using TradeRow = MimeNo.Models.SandPTradeLineInput;
 
 namespace MimeNo.Models;
 
