@@ -14,6 +14,32 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
     // The summary itself
     // ---------------------------------------------------------------------------------------
 
+    /// <summary>The summary cells the steps of the summary section are tied to.</summary>
+    private static class Names
+    {
+        public const string AssetConcentrationCharge = nameof(NaicRbcSummary.AssetConcentrationCharge);
+        public const string AuthorizedControlLevelRbc = nameof(NaicRbcSummary.AuthorizedControlLevelRbc);
+        public const string BaseAssetRiskCharge = nameof(NaicRbcSummary.BaseAssetRiskCharge);
+        public const string BondPortfolioAdjustment = nameof(NaicRbcSummary.BondPortfolioAdjustment);
+        public const string BondPortfolioSizeFactor = nameof(NaicRbcSummary.BondPortfolioSizeFactor);
+        public const string C0AssetRiskCharge = nameof(NaicRbcSummary.C0AssetRiskCharge);
+        public const string C1csAssetRiskCharge = nameof(NaicRbcSummary.C1csAssetRiskCharge);
+        public const string C1oAssetRiskCharge = nameof(NaicRbcSummary.C1oAssetRiskCharge);
+        public const string CommonStockConcentrationCharge = nameof(NaicRbcSummary.CommonStockConcentrationCharge);
+        public const string HedgeCredit = nameof(NaicRbcSummary.HedgeCredit);
+        public const string StatutoryAdmittedAssets = nameof(NaicRbcSummary.StatutoryAdmittedAssets);
+        public const string StatutoryAssetValuationReserve = nameof(NaicRbcSummary.StatutoryAssetValuationReserve);
+        public const string StatutoryCapitalAndSurplus = nameof(NaicRbcSummary.StatutoryCapitalAndSurplus);
+        public const string StatutoryGrossAssets = nameof(NaicRbcSummary.StatutoryGrossAssets);
+        public const string StatutoryInterestMaintenanceReserve = nameof(NaicRbcSummary.StatutoryInterestMaintenanceReserve);
+        public const string StatutoryNonAdmittedAssets = nameof(NaicRbcSummary.StatutoryNonAdmittedAssets);
+        public const string StatutoryTotalLiabilities = nameof(NaicRbcSummary.StatutoryTotalLiabilities);
+        public const string SupportedAssetCharge = nameof(NaicRbcSummary.SupportedAssetCharge);
+        public const string SupportedStatutoryExposure = nameof(NaicRbcSummary.SupportedStatutoryExposure);
+    }
+
+    private static ExplanationSection SummarySection(ExplanationContext ctx) => ctx.GetOrAdd("NAIC|summary", () => BuildSummarySection(ctx));
+
     private static ExplanationSection BuildSummarySection(ExplanationContext ctx)
     {
         NaicRbcCalculationPackage package = Package(ctx);
@@ -30,7 +56,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // Only the Life formula has the bond size, concentration and hedging adjustments. The
         // other formulas use the shared asset rows, whose charges already include issuer
         // concentration.
-        if (formula == NaicRbcFormulaType.Life)
+        if (formula == NaicRbcFormulaType.LifeFraternal)
         {
             AddLifeAssetRiskSteps(b, package, year);
         }
@@ -94,7 +120,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // Liability and capital lines are left out, because only these three line types add to
         // gross assets.
         int assetLines = lines.Count(x => x.LineType is NaicStatutoryBalanceSheetLineType.Asset
-            or NaicStatutoryBalanceSheetLineType.Deduction or NaicStatutoryBalanceSheetLineType.Adjustment);
+            or NaicStatutoryBalanceSheetLineType.DeferredTaxAsset or NaicStatutoryBalanceSheetLineType.InsuranceAffiliateAsset);
         RegulationReference reference = Regulation.Naic.StatutoryAccounting(null);
 
         b.Group("Statutory balance sheet", "US statutory (SAP) balance sheet: admitted assets " +

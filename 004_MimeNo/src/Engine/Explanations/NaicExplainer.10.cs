@@ -1,3 +1,4 @@
+using System.Globalization;
 using MimeNo.Models;
 
 namespace MimeNo.Engine.Explanations;
@@ -30,6 +31,11 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
     /// Builds the chain from RBC after covariance to ACL RBC; each amount is rounded to whole
     /// currency units before it feeds the next step.
     /// </summary>
+    /// <summary>One TAC bridge line's contribution (amount × its TAC factor), as the bridge summed it.</summary>
+    static string TacLineRef(ExplanationBuilder b, NaicTacBridgeLineResult line)
+        => b.Input("naic.tac.line" + line.Sequence.ToString(CultureInfo.InvariantCulture), Clip(line.Label, 60), line.PrimaryTacContribution, ExplanationFormat.Amount,
+            $"TAC bridge line {line.Sequence}: {Amount(line.Amount)} × TAC factor {FactorText(line.PrimaryTacFactor)}");
+
     static CapitalKeys AddOperationalAndAcl(ExplanationBuilder b, FactorTable table, NaicRbcSummary s, string covariance,
         string aclFactor, double subsidiaryOffset, string operationalKey, RegulationReference operationalRef,
         RegulationReference aclRef, RegulationReference actionLevels, RegulationReference tacRef,
@@ -43,7 +49,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             "The RBC forms are completed in whole currency units");
         var offset = b.Input("naic.op.offset", "Subsidiary operational-risk offset", subsidiaryOffset,
             ExplanationFormat.Amount,
-            (s.InputMode == NaicInputMode.Table
+            (s.InputMode == NaicInputMode.Workpapers
                 ? "NAIC tab, subsidiary operational-risk offset"
                 : "Company records input, subsidiary operational-risk offset"));
         // Net operational risk is floored at zero, so an offset larger than gross gives 0 rather

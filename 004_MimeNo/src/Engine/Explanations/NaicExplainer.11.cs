@@ -59,7 +59,7 @@ namespace MimeNo.Engine.Explanations
                 // Only tax lines with Complete status are shown, and they are not filtered by
                 // component. The sum is checked against row.TaxEffect as the reconciliation
                 // target.
-                foreach (NaicAssetTaxEffectResult line in pkg.AssetTaxEffects.Where(x => x.Status == RuleStatus.Complete))
+                foreach (NaicAssetTaxEffectResult line in pkg.AssetTaxEffects.Where(x => x.Status == NaicCalculationStatus.Complete))
                 {
                     n++;
                     taxRefs.Add(b.Input("naic.comp.t" + n.ToString(CultureInfo.InvariantCulture),
@@ -92,7 +92,7 @@ namespace MimeNo.Engine.Explanations
                     "{2}+{3}+MAX({4}*{0},{4}*{1},SQRT({0}^2+{1}^2+2*{5}*{0}*{1}))",
                     new List<string> { mortality, longevity, health, stabilization, guardrail, correlation }, ExplanationFormat.Amount,
                     "Health + stabilization + larger of guardrail × each and √(mortality² + longevity² + 2 × correlation × mortality × longevity)", Regulation.Naic.LifeInsuranceRisk(year),
-                    P("PreTaxAmount"), roundingStep: 1, roundingRule: "Rounding to whole currency units", roundingSource: "The RBC forms are completed in whole currency units");
+                    P("PreTaxAmount"), maxAdjustment: 1, adjustmentLabel: "Rounding to whole currency units", adjustmentSource: "The RBC forms are completed in whole currency units");
 
                 b.Group("Tax effect (LR030)", "The same combination applied to the lines' tax effects.");
                 string tMortality = FormulaLine(NaicFormulaLineCategory.InsuranceMortality, "naic.comp.tmortality", "Mortality tax effect", x => x.TaxEffect, ref lines);
@@ -106,7 +106,7 @@ namespace MimeNo.Engine.Explanations
                     "{2}+{3}+MAX({4}*{0},{4}*{1},SQRT({0}^2+{1}^2+2*{5}*{0}*{1}))",
                     new List<string> { tMortality, tLongevity, tHealth, tStabilization, guardrail, correlation }, ExplanationFormat.Amount,
                     "Same combination of the lines' tax effects", Regulation.Naic.LifeTaxEffect(year),
-                    P("TaxEffect"), roundingStep: 1, roundingRule: "Rounding to whole currency units", roundingSource: "The RBC forms are completed in whole currency units");
+                    P("TaxEffect"), maxAdjustment: 1, adjustmentLabel: "Rounding to whole currency units", adjustmentSource: "The RBC forms are completed in whole currency units");
             }
             else
             {
@@ -142,7 +142,7 @@ namespace MimeNo.Engine.Explanations
                 "{0}-{1}", new List<string> { baseRef, taxRef }, ExplanationFormat.Amount,
                 "Pre-tax − tax effect", Regulation.Naic.LifeCovariance(year),
                 P("PostTaxAmount"), "The after-tax amount enters the LR031 covariance on the dashboard.",
-                roundingStep: 1, roundingRule: "Rounding to whole currency units", roundingSource: "The RBC forms are completed in whole currency units");
+                maxAdjustment: 1, adjustmentLabel: "Rounding to whole currency units", adjustmentSource: "The RBC forms are completed in whole currency units");
             // The expected figures are shown next to the calculated ones so the two can be
             // compared. A missing value is shown as not applicable and is not read as zero.
             AddExpected(b, "naic.comp.expected.pretax", "Expected pre-tax (independent control)", row.ExpectedPreTaxAmount, "ExpectedPreTaxAmount");
@@ -151,21 +151,42 @@ namespace MimeNo.Engine.Explanations
             // above.
             b.Headline("naic.comp.posttax");
             return b.Build();
+
+            // The completed formula lines of one insurance category, summed on the given amount.
+            string FormulaLine(NaicFormulaLineCategory category, string key, string label, Func<NaicFormulaLineResult, double?> amount, ref List<NaicFormulaLineResult> lines)
+            {
+                var mine = lines.Where(x => x.Category == category).ToList();
+                return b.Input(key, label, Total(mine, amount), ExplanationFormat.Amount,
+                    $"Sum of the {mine.Count:N0} formula line(s) of the category (formula lines table)", Regulation.Naic.LifeInsuranceRisk(year));
+            }
+        }
+
+        /// <summary>The cells of the component row a step is tied to.</summary>
+        private static IReadOnlyList<string> P(string cell) => [cell];
+
+        private static bool SameComponent(NaicRiskComponent adjustment, NaicRiskComponent component) => adjustment == component;
+
+        /// <summary>One kind of the component's adjustments: their total as one part, when there are any.</summary>
+        private static void FlowGroup(ExplanationBuilder b, string key, string label, IEnumerable<NaicAssetRiskAdjustmentResult> rows,
+            string source, RegulationReference reference, double total, List<string> parts)
+        {
+            var count = rows.Count();
+            if (count == 0) return;
+            parts.Add(b.Input(key, Clip($"{label} ({count:N0} rows)", 60), total, ExplanationFormat.Amount, source + " (asset risk adjustments table)", reference));
         }
 
         /// <summary>The component's asset-risk adjustments, added to its parts.</summary>
         private static void AddAdjustmentInputs(ExplanationBuilder b, NaicRbcCalculationPackage pkg, NaicRiskComponent component, List<string> parts, int year)
         {
-            // Adjustments are matched to the component through SameComponent, not by plain
-            // equality.
+            // Adjustments are matched to the component through SameComponent.
             List<NaicAssetRiskAdjustmentResult> mine = pkg.Adjustments.Where(x => SameComponent(x.RiskComponent, component)).ToList();
             // Bond-size and hedge adjustments are picked by calculation method, and LR010/LR011
             // ones by id prefix ignoring case. An adjustment that fits both rules is counted in
             // both groups, and one that fits neither is left out of the parts.
-            FlowGroup(b, "naic.comp.bondsize", "Bond portfolio size adjustment", mine.Where(x => x.CalculationMethod == NaicAssetCalculationMethod.PortfolioAdjustment), "Charge × (size factor − 1) over eligible bonds", Regulation.Naic.LifeBondSize(year), Total(mine.Where(x => x.CalculationMethod == NaicAssetCalculationMethod.PortfolioAdjustment), x => x.Adjustment), parts);
-            FlowGroup(b, "naic.comp.lr010", "Asset concentration (LR010)", mine.Where(x => x.AdjustmentId.StartsWith("LR010:", StringComparison.OrdinalIgnoreCase)), "Concentration charges of the ten largest eligible issuers", Regulation.Naic.LifeAssetConcentration(year), Total(mine.Where(x => x.AdjustmentId.StartsWith("LR010:", StringComparison.OrdinalIgnoreCase)), x => x.Adjustment), parts);
-            FlowGroup(b, "naic.comp.lr011", "Common-stock concentration (LR011)", mine.Where(x => x.AdjustmentId.StartsWith("LR011:", StringComparison.OrdinalIgnoreCase)), "Charges of the five largest eligible common-stock issuers", Regulation.Naic.LifeCommonStockConcentration(year), Total(mine.Where(x => x.AdjustmentId.StartsWith("LR011:", StringComparison.OrdinalIgnoreCase)), x => x.Adjustment), parts);
-            FlowGroup(b, "naic.comp.hedge", "Hedging credits (LR014)", mine.Where(x => x.CalculationMethod == NaicAssetCalculationMethod.HedgeCredit), "Hedging credits linked to fixed-income exposures", Regulation.Naic.LifeHedgeCredit(year), Total(mine.Where(x => x.CalculationMethod == NaicAssetCalculationMethod.HedgeCredit), x => x.Adjustment), parts);
+            FlowGroup(b, "naic.comp.bondsize", "Bond portfolio size adjustment", mine.Where(x => x.CalculationMethod == NaicAssetCalculationMethod.PortfolioAdjustment), "Charge × (size factor − 1) over eligible bonds", Regulation.Naic.LifeBondSize(year), Total(mine.Where(x => x.CalculationMethod == NaicAssetCalculationMethod.PortfolioAdjustment), x => x.Amount), parts);
+            FlowGroup(b, "naic.comp.lr010", "Asset concentration (LR010)", mine.Where(x => x.AdjustmentId.StartsWith("LR010:", StringComparison.OrdinalIgnoreCase)), "Concentration charges of the ten largest eligible issuers", Regulation.Naic.LifeAssetConcentration(year), Total(mine.Where(x => x.AdjustmentId.StartsWith("LR010:", StringComparison.OrdinalIgnoreCase)), x => x.Amount), parts);
+            FlowGroup(b, "naic.comp.lr011", "Common-stock concentration (LR011)", mine.Where(x => x.AdjustmentId.StartsWith("LR011:", StringComparison.OrdinalIgnoreCase)), "Charges of the five largest eligible common-stock issuers", Regulation.Naic.LifeCommonStockConcentration(year), Total(mine.Where(x => x.AdjustmentId.StartsWith("LR011:", StringComparison.OrdinalIgnoreCase)), x => x.Amount), parts);
+            FlowGroup(b, "naic.comp.hedge", "Hedging credits (LR014)", mine.Where(x => x.CalculationMethod == NaicAssetCalculationMethod.HedgeCredit), "Hedging credits linked to fixed-income exposures", Regulation.Naic.LifeHedgeCredit(year), Total(mine.Where(x => x.CalculationMethod == NaicAssetCalculationMethod.HedgeCredit), x => x.Amount), parts);
         }
 
         private static string TaxLineName(NaicAssetTaxEffectResult line)

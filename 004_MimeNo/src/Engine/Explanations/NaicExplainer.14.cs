@@ -164,11 +164,11 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         if (!Complete(row.Status))
         {
             b.Input("naic.pcomp.inpre", "Projection input (pre-tax)", row.InputPreTaxValue,
-                format: row.Method == NaicProjectionComponentMethod.ScaleFactor
+                format: row.Method == NaicProjectionMethod.ScaleOpening
                     ? ExplanationFormat.Number
                     : ExplanationFormat.Amount, detail: "NAIC projection component input", fields: ["InputPreTaxValue"]);
             b.Input("naic.pcomp.intax", "Projection input (tax effect)", row.InputTaxEffectValue,
-                format: row.Method == NaicProjectionComponentMethod.ScaleFactor
+                format: row.Method == NaicProjectionMethod.ScaleOpening
                     ? ExplanationFormat.Number
                     : ExplanationFormat.Amount, detail: "NAIC projection component input", fields: ["InputTaxEffectValue"]);
             b.NotApplicable("naic.pcomp.pre", "Projected pre-tax amount", IncompleteReason, cells: ["ProjectedPreTaxAmount"]);
@@ -183,7 +183,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // Scaling applies only after year 0, with both factors present and an opening component to
         // scale; e.g. opening pre-tax 200 × factor 1.1 gives 220. Otherwise the rows fall through
         // to the direct-amount or recalculated branches.
-        if (!opening && row.Method == NaicProjectionComponentMethod.ScaleFactor
+        if (!opening && row.Method == NaicProjectionMethod.ScaleOpening
             && row.InputPreTaxValue.HasValue && row.InputTaxEffectValue.HasValue && openingComponent is not null)
         {
             string openingPre = b.Input("naic.pcomp.openpre", "Opening pre-tax amount", openingComponent.PreTaxAmount, source: "Opening annual result (NAIC component table)");

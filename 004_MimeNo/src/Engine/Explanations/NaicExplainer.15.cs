@@ -68,7 +68,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
 
         // For a scalar row the input is a multiplier, not an amount, so it is shown as a factor.
         // Every other method shows it as an amount.
-        ExplanationFormat format = row.Method == NaicProjectionFormulaMethod.Scalar ? ExplanationFormat.Factor : ExplanationFormat.Amount;
+        ExplanationFormat format = row.Method == NaicProjectionMethod.ScaleOpening ? ExplanationFormat.Factor : ExplanationFormat.Amount;
 
         string projectedKey;
         if (!Complete(row.Status))
@@ -82,7 +82,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         }
         // A later year's amount is the opening amount advanced by the input scale factor;
         // direct amounts and the opening row pass through.
-        else if (!opening && row.Method == NaicProjectionFormulaMethod.Scalar && row.InputValue.HasValue && finalAmount.HasValue)
+        else if (!opening && row.Method == NaicProjectionMethod.ScaleOpening && row.InputValue.HasValue && finalAmount.HasValue)
         {
             // The opening amount is the annual result taken from the package, not the row's own
             // input. For example, an opening of 1,000 with a factor of 1.05 gives a projected

@@ -128,7 +128,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
    {
       // Life assets carry their own risk component. P/C and Health assets are classed by schedule
       // instead.
-      if (formula == NaicRbcFormulaType.Life)
+      if (formula == NaicRbcFormulaType.LifeFraternal)
       {
          return ComponentLabel(charge.RiskComponent);
       }
@@ -406,8 +406,8 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
          {
             // For banded lines the factor is the line's charge before rounding divided by its
             // exposure. Each row therefore shows an average factor, not a band factor.
-            var averageFactor = line.LineMethod is NaicFormulaCalculationMethod.BandedFactor
-               or NaicFormulaCalculationMethod.PooledBandedFactor;
+            var averageFactor = line.LineMethod is NaicFormulaCalculationMethod.ProgressiveTierFactor
+               or NaicFormulaCalculationMethod.ProRataTierFactor;
             var factor = builder.Input(
                key + ".factor",
                averageFactor ? "Average line factor across size bands" : "Line factor",

@@ -21,7 +21,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // Only the Life formula with line-item input is explained counterparty by counterparty;
         // every other combination falls through to the sourced-row branch or the aggregate factor
         // on total derivative assets.
-        var holder = formula == NaicRbcFormulaType.Life && summary.InputMode == NaicRbcInputMode.DerivedApproximation;
+        var holder = formula == NaicRbcFormulaType.LifeFraternal && summary.InputMode == NaicInputMode.LineItems;
         builder.Summary(holder
             ? "Derivatives are carried at fair value on the statutory balance sheet. The NAIC counterparty charges are calculated by counterparty: LR012 on the positive net fair value less the collateral held, LR017 on the potential exposure, at the counterparty's designation."
             : "Derivatives are carried at fair value on the statutory balance sheet. The NAIC counterparty charge is calculated on the total of positive fair values, not contract by contract.");
@@ -35,7 +35,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // With sourced input the derivative charge sits inside exposure rows the user supplies, so
         // no per-contract figure can be derived; the section only points to those rows and shows
         // the fair value.
-        if (summary.InputMode != NaicRbcInputMode.DerivedApproximation)
+        if (summary.InputMode != NaicInputMode.LineItems)
         {
             builder.Text("naic.deriv.treatment", "Where it is charged",
                 "Other-asset exposure rows",
@@ -46,7 +46,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         }
         string charge = null;
         double? counterpartyTotal = null;
-        if (formula == NaicRbcFormulaType.Life)
+        if (formula == NaicRbcFormulaType.LifeFraternal)
         {
             var line = ctx.Run.Derivatives.FirstOrDefault(x => Same(x.Id, id));
             // A derivative absent from the run input falls back to its own id as the counterparty,

@@ -70,7 +70,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 lineItems && liabilityLines.Count > 0
                     ? $"Sum of the {measure} of {liabilityLines.Count:N0} liability rows, in whole units (Liabilities tab NAIC_ columns; table below)"
                     : "Exposure of the formula line input", null, null, "", null, ["Exposure"]);
-            if (row.CalculationMethod == NaicFormulaCalculationMethod.CompanyBand)
+            if (row.CalculationMethod == NaicFormulaCalculationMethod.SimpleFactor)
             {
                 taxFactorCell = FactorValue(b, factors, "naic.line.factor", "Factor", row.AppliedFactor, row.FactorKey,
                     "Factor for key " + row.FactorKey, ExplanationFormat.Percent, ["AppliedFactor"], "");

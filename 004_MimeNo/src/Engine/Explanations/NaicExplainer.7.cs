@@ -32,7 +32,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
     /// </summary>
     private static bool IsAssetLine(Models.NaicStatutoryBalanceSheetLineType type) =>
         type is Models.NaicStatutoryBalanceSheetLineType.Asset
-            or Models.NaicStatutoryBalanceSheetLineType.DirectlyDeducted
+            or Models.NaicStatutoryBalanceSheetLineType.DeferredTaxAsset
             or Models.NaicStatutoryBalanceSheetLineType.AssetValuationReserve;
 
     /// <summary>

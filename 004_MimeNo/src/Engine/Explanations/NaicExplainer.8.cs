@@ -183,7 +183,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             if (assetLines.Count > 0)
             {
                 parts.Add(b.Input("naic.hline.assets", Clip($"Asset base charges ({assetLines.Count:N0} rows)", 60),
-                    assetLines.Sum(x => x.BaseCharge), ExplanationFormat.Amount,
+                    assetLines.Sum(x => x.Charge), ExplanationFormat.Amount,
                     "Sum of statutory value × factor of the NAIC asset rows on this line (NAIC asset charges table)"));
             }
             // Only these three line types add a base holding. Every other type relies on its asset
@@ -204,7 +204,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // Each liability row can feed several statement lines. Each matching pair is kept
         // separately, so a single liability can appear more than once in the table.
         var liabilityLines = pkg.LiabilityDerivations
-            .SelectMany(x => x.Lines.Where(line => Same(line.StatementLine, type)).Select(line => (x, line)))
+            .SelectMany(x => x.Lines.Where(line => Same(line.LineId, row.LineId)).Select(line => (x, line)))
             .ToList();
 
         if (parts.Count > 0)
@@ -255,10 +255,10 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // basis counts as zero.
         void Base(string key, string label, string entityId)
         {
-            var holding = pkg.AssetDerivations.Where(x => Same(x.StatementLine, key))
-                .Sum(x => x.StatutoryBasis ?? 0) * Factor(RiskComponent.H1AffiliatedInvestment, entityId, table);
+            var holding = pkg.StatutoryBalanceSheetLines.Where(x => Same(x.LineId, key))
+                .Sum(x => x.StatementAmount ?? 0) * (table.Row(entityId)?.Factor ?? 0);
             parts.Add(b.Input($"naic.hline.{key.ToLowerInvariant()}", label, holding, ExplanationFormat.Amount,
-                $"{label} × the NAIC H-H1 factor ({(Factor(RiskComponent.H1AffiliatedInvestment, entityId, table) * 100).ToString("0.##", CultureInfo.InvariantCulture)}%)"));
+                $"{label} × the NAIC H-H1 factor ({((table.Row(entityId)?.Factor ?? 0) * 100).ToString("0.##", CultureInfo.InvariantCulture)}%)"));
         }
     }
 
@@ -283,4 +283,77 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
     /// <summary>PC component rows: the explanation of each line, built once per line.</summary>
     private static ExplanationSection PcLineSection(NaicPcComponentLineResult row, ExplanationContext ctx)
         => ctx.GetOrAdd($"NAIC|pcline|{row.LineId.Trim().ToUpperInvariant()}", () => BuildPcLineSection(row, ctx));
+
+    /// <summary>A P/C component line (PR030–PR032, PR027) with the source it was taken or derived from.</summary>
+    private static ExplanationSection BuildPcLineSection(NaicPcComponentLineResult row, ExplanationContext ctx)
+    {
+        var year = Year(Package(ctx).Summary);
+        var b = NewBuilder(ctx);
+        var label = Words(row.LineType.ToString());
+        var regulation = Regulation.Naic.Page(NaicRbcFormulaType.PropertyCasualty, year, row.ScheduleCode, Clip(row.StatementLine.Length > 0 ? row.StatementLine : label, 90));
+        b.Summary($"{label}: a {row.ScheduleCode} line of the P/C component table.");
+        b.Group(Clip(label, 90));
+        if (!Complete(row.Status))
+            b.NotApplicable("naic.pcline.amount", Clip(label, 60), IncompleteReason, ExplanationFormat.Amount, regulation, ["Amount"]);
+        else
+            b.Input("naic.pcline.amount", Clip(label, 60), row.Amount, ExplanationFormat.Amount,
+                string.IsNullOrWhiteSpace(row.Source) ? "P/C component line input" : row.Source, regulation, note: row.CoverageNote, cells: ["Amount"]);
+        b.Headline("naic.pcline.amount");
+        return b.Build();
+    }
+
+    /// <summary>
+    /// A PR017/PR018 line of business: its reserve and premium risk after the loss-sensitive
+    /// discounts, before the concentration factor of the whole book.
+    /// </summary>
+    private static ExplanationSection PcUnderwritingSection(NaicPcUnderwritingLineResult row, ExplanationContext ctx)
+        => ctx.GetOrAdd($"NAIC|pcuw|{row.LineCode.Trim().ToUpperInvariant()}", () =>
+        {
+            var year = Year(Package(ctx).Summary);
+            var table = Factors(ctx);
+            var b = NewBuilder(ctx);
+            var label = Clip($"{row.LineCode} {row.LineName}".Trim(), 90);
+            var reserveRef = Regulation.Naic.Page(NaicRbcFormulaType.PropertyCasualty, year, "PR017", "underwriting risk, reserves");
+            var premiumRef = Regulation.Naic.Page(NaicRbcFormulaType.PropertyCasualty, year, "PR018", "underwriting risk, net written premium");
+            b.Summary($"{label}: PR017 reserve risk and PR018 premium risk of the line, before the concentration factor.");
+            b.Group("Reserve risk (PR017)", "(1 + company RBC %) × the investment income factor − 1, on the unpaid losses and expenses, less the loss-sensitive discount.");
+            if (!Complete(row.Status))
+            {
+                var reason = string.IsNullOrWhiteSpace(row.CoverageNote) ? IncompleteReason : row.CoverageNote;
+                b.NotApplicable("naic.uw.reserve", "Reserve RBC after discount", reason, ExplanationFormat.Amount, reserveRef, ["ReserveRbcAfterDiscount"]);
+                b.NotApplicable("naic.uw.premium", "Premium RBC after discount", reason, ExplanationFormat.Amount, premiumRef, ["PremiumRbcAfterDiscount"]);
+                b.Headline("naic.uw.reserve");
+                return b.Build();
+            }
+            var exposure = b.Input("naic.uw.reserve.exposure", "Unpaid losses and expenses + other discount", row.ReserveExposure, ExplanationFormat.Amount,
+                row.Source, reserveRef, cells: ["ReserveExposure"]);
+            b.Input("naic.uw.reserve.development", "Company development factor", row.CompanyDevelopmentFactor, ExplanationFormat.Factor, row.Source, reserveRef, cells: ["CompanyDevelopmentFactor"]);
+            var percent = b.Input("naic.uw.reserve.percent", "Company RBC percent", row.ReserveCompanyRbcPercent, ExplanationFormat.Percent,
+                "Industry RBC % × (credibility weight × company ÷ industry development factor + 1 − weight)", reserveRef, cells: ["ReserveCompanyRbcPercent"]);
+            var investment = FactorInput(b, table, "naic.uw.reserve.investment", "Investment income factor", $"P-PR017-{row.LineCode.Trim()}-INVESTMENT-INCOME", ExplanationFormat.Factor);
+            var reserveBase = CalcR(b, "naic.uw.reserve.base", "Reserve RBC before discount", row.ReserveBaseRbc, "MAX(0,(1+{0})*{1}-1)*{2}",
+                [percent, investment, exposure], ExplanationFormat.Amount, "max(0, (1 + RBC %) × investment income factor − 1) × exposure", reserveRef, ["ReserveBaseRbc"]);
+            var reserveDiscount = b.Input("naic.uw.reserve.discount", "Loss-sensitive discount", row.ReserveLossSensitiveDiscount, ExplanationFormat.Amount,
+                "Direct and assumed loss-sensitive shares × their discounts × the reserve RBC", reserveRef, cells: ["ReserveLossSensitiveDiscount"]);
+            var reserve = CalcR(b, "naic.uw.reserve", "Reserve RBC after discount", row.ReserveRbcAfterDiscount, "{0}-{1}", [reserveBase, reserveDiscount],
+                ExplanationFormat.Amount, "Before discount − loss-sensitive discount", reserveRef, ["ReserveRbcAfterDiscount"]);
+
+            b.Group("Premium risk (PR018)", "Investment income factor × company loss ratio + underwriting expense ratio − 1, on the net written premium, less the loss-sensitive discount.");
+            var premium = b.Input("naic.uw.premium.nwp", "Net written premium", row.NetWrittenPremium, ExplanationFormat.Amount, row.Source, premiumRef, cells: ["NetWrittenPremium"]);
+            b.Input("naic.uw.premium.lossratio", "Company average loss and expense ratio", row.CompanyAverageLossAndExpenseRatio, ExplanationFormat.Percent, row.Source, premiumRef,
+                cells: ["CompanyAverageLossAndExpenseRatio"]);
+            var ratio = b.Input("naic.uw.premium.rbcratio", "Company RBC loss and expense ratio", row.PremiumCompanyRbcLossExpenseRatio, ExplanationFormat.Percent,
+                "Industry RBC loss ratio × (credibility weight × company ÷ industry loss ratio + 1 − weight)", premiumRef, cells: ["PremiumCompanyRbcLossExpenseRatio"]);
+            var premiumInvestment = FactorInput(b, table, "naic.uw.premium.investment", "Investment income factor", $"P-PR018-{row.LineCode.Trim()}-INVESTMENT-INCOME", ExplanationFormat.Factor);
+            var expense = b.Input("naic.uw.premium.expense", "Company underwriting expense ratio", row.CompanyUnderwritingExpenseRatio, ExplanationFormat.Percent, row.Source, premiumRef,
+                cells: ["CompanyUnderwritingExpenseRatio"]);
+            var premiumBase = CalcR(b, "naic.uw.premium.base", "Premium RBC before discount", row.PremiumBaseRbc, "MAX(0,{0}*({1}*{2}+{3}-1))",
+                [premium, premiumInvestment, ratio, expense], ExplanationFormat.Amount, "max(0, premium × (investment income factor × RBC loss ratio + expense ratio − 1))", premiumRef, ["PremiumBaseRbc"]);
+            var premiumDiscount = b.Input("naic.uw.premium.discount", "Loss-sensitive discount", row.PremiumLossSensitiveDiscount, ExplanationFormat.Amount,
+                "Direct and assumed loss-sensitive shares × their discounts × the premium RBC", premiumRef, cells: ["PremiumLossSensitiveDiscount"]);
+            CalcR(b, "naic.uw.premium", "Premium RBC after discount", row.PremiumRbcAfterDiscount, "{0}-{1}", [premiumBase, premiumDiscount],
+                ExplanationFormat.Amount, "Before discount − loss-sensitive discount", premiumRef, ["PremiumRbcAfterDiscount"]);
+            b.Headline(reserve);
+            return b.Build();
+        });
 }

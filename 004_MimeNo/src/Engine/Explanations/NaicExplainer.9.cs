@@ -108,7 +108,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // capital.SubsidiaryC4aOffset.
         var offset = b.Input("naic.op.offset", "Subsidiary operational-risk offset",
             capital.SubsidiaryC4aOffset, ExplanationFormat.Amount,
-            summary.InputMode == NaicInputMode.NaicWorkbook
+            summary.InputMode == NaicInputMode.Workpapers
                 ? "NAIC tab, subsidiary operational-risk offset"
                 : "Company records input, subsidiary C-4a offset");
         // Clamped at zero so the C-4a and subsidiary credits reduce operational risk but never
@@ -120,7 +120,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             1d, "Rounding to whole currency units", "The RBC forms are completed in whole currency units");
         var shortfall = b.Input("naic.ag48.shortfall", "AG 48 primary-security shortfall",
             capital.PrimarySecurityShortfall, ExplanationFormat.Amount,
-            summary.InputMode == NaicInputMode.NaicWorkbook ? "NAIC tab, primary-security shortfall" : "Company records input, primary-security shortfall",
+            summary.InputMode == NaicInputMode.Workpapers ? "NAIC tab, primary-security shortfall" : "Company records input, primary-security shortfall",
             Regulation.Naic.LifePrimarySecurity(year));
         var ps = FactorInput(b, table, "naic.ag48.multiplier", "Shortfall multiplier", "L-LR031-PRIMARY-SECURITY-MULTIPLIER", ExplanationFormat.Factor);
         var ps48 = CalcR(b, "naic.ag48.adjustment", "Primary-security shortfall adjustment",
@@ -162,7 +162,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
     }
     /// <summary>The after-tax amount the engine used, per component.</summary>
     private static double SummaryPostTax(NaicRbcSummary s, NaicRiskComponent component, NaicComponentResult row) =>
-        s.WholeFormulaStatus == NaicWholeFormulaStatus.Complete
+        s.WholeFormulaStatus == NaicCalculationStatus.Complete
             ? row.PostTaxAmount
             : component switch
             {

@@ -318,7 +318,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         var year = Year(summary);
         if (summary.InputMode == NaicInputMode.LineItems)
         {
-            var builtIn = new FactorTable(formula, year, BuiltIn: true);
+            var builtIn = new FactorTable(formula, year, builtIn: true);
             try
             {
                 // The statutory valuation date takes precedence over the run's valuation date.
@@ -344,7 +344,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // empty. Other exception types propagate to the caller.
             return builtIn;
         }
-        var table = new FactorTable(formula, year, BuiltIn: false);
+        var table = new FactorTable(formula, year, builtIn: false);
         // Grid mode: the enabled factor rows entered for the run.
         var packId = summary.FactorPackId?.Trim() ?? string.Empty;
         // The rows are already filtered on Enabled here, and AddRows filters them again. The

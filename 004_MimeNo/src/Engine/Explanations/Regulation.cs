@@ -2673,7 +2673,7 @@ public static class Regulation
 
         /// <summary>The statutory basis annual statement values are reconciled to (US SAP page and line,
         /// or a note).</summary>
-        public static RegulationReference StatutoryAccounting(string authority) =>
+        public static RegulationReference StatutoryAccounting(string? authority = null) =>
             new(Key, string.IsNullOrWhiteSpace(authority) ? "NAIC Accounting Practices and Procedures Manual (US SAP)" : $"US SAP, {authority.Trim()}",
             "statutory value and admitted assets");
     }
