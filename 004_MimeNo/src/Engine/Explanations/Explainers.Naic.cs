@@ -127,12 +127,12 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             "less liabilities gives capital and surplus.");
 
         string gross = b.Input("naic.bs.gross", "Gross statutory assets", r.StatutoryGrossAssets,
-            codes: [Names.StatutoryGrossAssets],
+            cells: [Names.StatutoryGrossAssets],
             evidence: $"Sum of the statement amounts of the {assetLines:N0} asset lines (statutory balance-sheet table)",
             reference: reference);
 
         string nonAdmitted = b.Input("naic.bs.nonadmitted", "Non-admitted assets", r.StatutoryNonAdmittedAssets,
-            codes: [Names.StatutoryNonAdmittedAssets],
+            cells: [Names.StatutoryNonAdmittedAssets],
             evidence: "Sum of the non-admitted amounts of the asset lines (statutory balance-sheet table)",
             reference: reference);
 
@@ -173,17 +173,17 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // This uses the same key as the calculated branch, so exactly one capital and surplus
             // step exists whichever mode applies.
             b.Input("naic.bs.cs", "Capital and surplus", r.StatutoryCapitalAndSurplus,
-                codes: [Names.StatutoryCapitalAndSurplus],
+                cells: [Names.StatutoryCapitalAndSurplus],
                 evidence: "Capital and surplus line of the statutory balance-sheet table",
                 reference: reference,
                 explanation: $"Check: admitted assets less liabilities = {Amount(ss.CalculatedCapitalAndSurplus)}.");
         }
 
         b.Input("naic.bs.avr", "Asset valuation reserve", r.StatutoryAssetValuationReserve,
-            codes: [Names.StatutoryAssetValuationReserve],
+            cells: [Names.StatutoryAssetValuationReserve],
             evidence: fromTab ? "NAIC tab, asset valuation reserve" : "Asset valuation reserve line of the statutory balance-sheet table");
         b.Input("naic.bs.imr", "Interest maintenance reserve", r.StatutoryInterestMaintenanceReserve,
-            codes: [Names.StatutoryInterestMaintenanceReserve],
+            cells: [Names.StatutoryInterestMaintenanceReserve],
             evidence: fromTab ? "NAIC tab, interest maintenance reserve" : "Interest maintenance reserve line of the statutory balance-sheet table");
     }
 
@@ -199,11 +199,11 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         b.Group("Asset risk", "Asset charges of every completed NAIC asset row, plus the portfolio adjustments.");
 
         b.Input("naic.assets.exposure", "Statutory exposure charged", r.SupportedStatutoryExposure,
-            codes: [Names.SupportedStatutoryExposure],
+            cells: [Names.SupportedStatutoryExposure],
             evidence: $"Sum of the statutory exposure of {supported.Count:N0} completed NAIC asset rows (charge-only rows excluded)");
 
         string baseCharge = b.Input("naic.assets.base", "Asset charges before adjustments", r.BaseAssetRiskCharge,
-            codes: [Names.BaseAssetRiskCharge],
+            cells: [Names.BaseAssetRiskCharge],
             evidence: $"Sum of the charges of {supported.Count:N0} completed NAIC asset rows (NAIC asset charges table)");
 
         // The size factor divides by the issuer count, so it is only shown as a calculation when
@@ -227,27 +227,27 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         else
         {
             b.Input("naic.assets.sizefactor", "Bond portfolio size factor", r.BondPortfolioSizeFactor,
-                format: ExplanationFormat.Factor, evidence: "No eligible bond issuers, so the factor is 1",
+                format: ExplanationFormat.Factor, source: "No eligible bond issuers, so the factor is 1",
                 reference: Regulation.Naic.LifeBondSize(year), codes: [Names.BondPortfolioSizeFactor]);
         }
 
         string adjustment = b.Input("naic.assets.bondsize", "Bond portfolio size adjustment",
-            r.BondPortfolioAdjustment, codes: [Names.BondPortfolioAdjustment],
+            r.BondPortfolioAdjustment, cells: [Names.BondPortfolioAdjustment],
             evidence: "Sum over eligible bonds of charge × (size factor − 1)",
             reference: Regulation.Naic.LifeBondSize(year));
 
         string lr010 = b.Input("naic.assets.lr010", "Asset concentration (LR010)", r.AssetConcentrationCharge,
-            codes: [Names.AssetConcentrationCharge],
+            cells: [Names.AssetConcentrationCharge],
             evidence: "Sum of the LR010 concentration charges of the ten largest eligible issuers",
             reference: Regulation.Naic.LifeAssetConcentration(year));
 
         string lr011 = b.Input("naic.assets.lr011", "Common-stock concentration (LR011)",
-            r.CommonStockConcentrationCharge, codes: [Names.CommonStockConcentrationCharge],
+            r.CommonStockConcentrationCharge, cells: [Names.CommonStockConcentrationCharge],
             evidence: "Sum of the LR011 charges of the five largest eligible common-stock issuers",
             reference: Regulation.Naic.LifeCommonStockConcentration(year));
 
         string hedge = b.Input("naic.assets.hedge", "Hedging credits (LR014)", r.HedgeCredit,
-            codes: [Names.HedgeCredit], evidence: "Sum of the hedging credits (negative amounts)",
+            cells: [Names.HedgeCredit], evidence: "Sum of the hedging credits (negative amounts)",
             reference: Regulation.Naic.LifeHedgeCredit(year));
 
         // Hedging credits are stored as negative amounts, so adding them lowers the total.
@@ -255,7 +255,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         b.Calc("naic.assets.total", "Asset risk charge after adjustments", r.SupportedAssetCharge,
             "{0}+{1}+{2}+{3}+{4}", [baseCharge, adjustment, lr010, lr011, hedge], ExplanationFormat.Amount,
             "Charges + size adjustment + concentration + hedging credits",
-            codes: [Names.SupportedAssetCharge],
+            cells: [Names.SupportedAssetCharge],
             explanation: "");
 
         // Each component is paired with its own summary code. The step key is the lower-cased enum
@@ -295,16 +295,16 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         b.Group("Asset risk", "Asset charges of every shared asset row (statutory value × factor, plus issuer concentration).");
 
         b.Input("naic.assets.exposure", "Statutory exposure charged", r.SupportedStatutoryExposure,
-            codes: [Names.SupportedStatutoryExposure],
+            cells: [Names.SupportedStatutoryExposure],
             evidence: $"Sum of the statutory values of {rows:N0} NAIC asset rows (NAIC asset charges table)");
 
         string baseCharge = b.Input("naic.assets.base", "Asset charges", r.BaseAssetRiskCharge,
-            codes: [Names.BaseAssetRiskCharge],
+            cells: [Names.BaseAssetRiskCharge],
             evidence: $"Sum of the charges of {rows:N0} NAIC asset rows, including issuer concentration");
 
         // The total repeats the base charge unchanged, so both cells must carry the same value.
         b.Calc("naic.assets.total", "Asset risk charge", r.SupportedAssetCharge, "{0}", [baseCharge],
             ExplanationFormat.Amount,
-            "Same as the asset charges (no portfolio adjustments in this formula)", codes: [Names.SupportedAssetCharge]);
+            "Same as the asset charges (no portfolio adjustments in this formula)", cells: [Names.SupportedAssetCharge]);
     }
 }

@@ -293,7 +293,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                lineage.StatutoryReserve,
                "MAX(0,{0}*(1+{1}))",
                [curveValue, margin],
-               notes:
+               note:
                "Value on the NAIC valuation curve × (1 + reserve margin), because NAIC_StatutoryReserve is blank",
                reference: Regulation.Naic.StatutoryAccounting());
          }
@@ -312,7 +312,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                lineage.StatutoryReserve,
                "MAX(0,{0}*(1+{1}))",
                [belItem, margin],
-               notes:
+               note:
                "BEL × (1 + reserve margin), because NAIC_StatutoryReserve is blank",
                reference: Regulation.Naic.StatutoryAccounting());
          }
@@ -323,7 +323,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             "naic.liab.reserve",
             "Statutory reserve",
             lineage.StatutoryReserve,
-            notes:
+            note:
             "Liabilities tab, NAIC_StatutoryReserve, in the reporting currency",
             reference: Regulation.Naic.StatutoryAccounting());
       }

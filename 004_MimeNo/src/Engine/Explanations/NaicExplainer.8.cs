@@ -222,7 +222,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // With no asset parts, the amount is taken as given, and the text names the factor
             // tables it comes from.
             b.Input("naic.hline.amount", Clip(label, 60), row.Amount, ExplanationFormat.Amount,
-                HealthLineSource(row.LineType, liabilityLines.Count), regulation, cell: ["Amount"]);
+                HealthLineSource(row.LineType, liabilityLines.Count), regulation, cells: ["Amount"]);
         }
 
         // The per-row lineage behind the pro-rata shares of the line (max 200 rows).
