@@ -128,12 +128,12 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
 
         string gross = b.Input("naic.bs.gross", "Gross statutory assets", r.StatutoryGrossAssets,
             cells: [Names.StatutoryGrossAssets],
-            evidence: $"Sum of the statement amounts of the {assetLines:N0} asset lines (statutory balance-sheet table)",
+            source: $"Sum of the statement amounts of the {assetLines:N0} asset lines (statutory balance-sheet table)",
             reference: reference);
 
         string nonAdmitted = b.Input("naic.bs.nonadmitted", "Non-admitted assets", r.StatutoryNonAdmittedAssets,
             cells: [Names.StatutoryNonAdmittedAssets],
-            evidence: "Sum of the non-admitted amounts of the asset lines (statutory balance-sheet table)",
+            source: "Sum of the non-admitted amounts of the asset lines (statutory balance-sheet table)",
             reference: reference);
 
         // A tolerance of 1 lets the package's whole-unit total differ from the unrounded
@@ -174,17 +174,17 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // step exists whichever mode applies.
             b.Input("naic.bs.cs", "Capital and surplus", r.StatutoryCapitalAndSurplus,
                 cells: [Names.StatutoryCapitalAndSurplus],
-                evidence: "Capital and surplus line of the statutory balance-sheet table",
+                source: "Capital and surplus line of the statutory balance-sheet table",
                 reference: reference,
-                explanation: $"Check: admitted assets less liabilities = {Amount(ss.CalculatedCapitalAndSurplus)}.");
+                source: $"Check: admitted assets less liabilities = {Amount(ss.CalculatedCapitalAndSurplus)}.");
         }
 
         b.Input("naic.bs.avr", "Asset valuation reserve", r.StatutoryAssetValuationReserve,
             cells: [Names.StatutoryAssetValuationReserve],
-            evidence: fromTab ? "NAIC tab, asset valuation reserve" : "Asset valuation reserve line of the statutory balance-sheet table");
+            source: fromTab ? "NAIC tab, asset valuation reserve" : "Asset valuation reserve line of the statutory balance-sheet table");
         b.Input("naic.bs.imr", "Interest maintenance reserve", r.StatutoryInterestMaintenanceReserve,
             cells: [Names.StatutoryInterestMaintenanceReserve],
-            evidence: fromTab ? "NAIC tab, interest maintenance reserve" : "Interest maintenance reserve line of the statutory balance-sheet table");
+            source: fromTab ? "NAIC tab, interest maintenance reserve" : "Interest maintenance reserve line of the statutory balance-sheet table");
     }
 
     // Asset charges of every completed row, plus the bond size, concentration and hedging adjustments.
@@ -200,11 +200,11 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
 
         b.Input("naic.assets.exposure", "Statutory exposure charged", r.SupportedStatutoryExposure,
             cells: [Names.SupportedStatutoryExposure],
-            evidence: $"Sum of the statutory exposure of {supported.Count:N0} completed NAIC asset rows (charge-only rows excluded)");
+            source: $"Sum of the statutory exposure of {supported.Count:N0} completed NAIC asset rows (charge-only rows excluded)");
 
         string baseCharge = b.Input("naic.assets.base", "Asset charges before adjustments", r.BaseAssetRiskCharge,
             cells: [Names.BaseAssetRiskCharge],
-            evidence: $"Sum of the charges of {supported.Count:N0} completed NAIC asset rows (NAIC asset charges table)");
+            source: $"Sum of the charges of {supported.Count:N0} completed NAIC asset rows (NAIC asset charges table)");
 
         // The size factor divides by the issuer count, so it is only shown as a calculation when
         // there is at least one issuer. With zero issuers it is shown as an input.
@@ -228,26 +228,26 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         {
             b.Input("naic.assets.sizefactor", "Bond portfolio size factor", r.BondPortfolioSizeFactor,
                 format: ExplanationFormat.Factor, source: "No eligible bond issuers, so the factor is 1",
-                reference: Regulation.Naic.LifeBondSize(year), codes: [Names.BondPortfolioSizeFactor]);
+                reference: Regulation.Naic.LifeBondSize(year), cells: [Names.BondPortfolioSizeFactor]);
         }
 
         string adjustment = b.Input("naic.assets.bondsize", "Bond portfolio size adjustment",
             r.BondPortfolioAdjustment, cells: [Names.BondPortfolioAdjustment],
-            evidence: "Sum over eligible bonds of charge × (size factor − 1)",
+            source: "Sum over eligible bonds of charge × (size factor − 1)",
             reference: Regulation.Naic.LifeBondSize(year));
 
         string lr010 = b.Input("naic.assets.lr010", "Asset concentration (LR010)", r.AssetConcentrationCharge,
             cells: [Names.AssetConcentrationCharge],
-            evidence: "Sum of the LR010 concentration charges of the ten largest eligible issuers",
+            source: "Sum of the LR010 concentration charges of the ten largest eligible issuers",
             reference: Regulation.Naic.LifeAssetConcentration(year));
 
         string lr011 = b.Input("naic.assets.lr011", "Common-stock concentration (LR011)",
             r.CommonStockConcentrationCharge, cells: [Names.CommonStockConcentrationCharge],
-            evidence: "Sum of the LR011 charges of the five largest eligible common-stock issuers",
+            source: "Sum of the LR011 charges of the five largest eligible common-stock issuers",
             reference: Regulation.Naic.LifeCommonStockConcentration(year));
 
         string hedge = b.Input("naic.assets.hedge", "Hedging credits (LR014)", r.HedgeCredit,
-            cells: [Names.HedgeCredit], evidence: "Sum of the hedging credits (negative amounts)",
+            cells: [Names.HedgeCredit], source: "Sum of the hedging credits (negative amounts)",
             reference: Regulation.Naic.LifeHedgeCredit(year));
 
         // Hedging credits are stored as negative amounts, so adding them lowers the total.
@@ -256,7 +256,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             "{0}+{1}+{2}+{3}+{4}", [baseCharge, adjustment, lr010, lr011, hedge], ExplanationFormat.Amount,
             "Charges + size adjustment + concentration + hedging credits",
             cells: [Names.SupportedAssetCharge],
-            explanation: "");
+            source: "");
 
         // Each component is paired with its own summary code. The step key is the lower-cased enum
         // name, for example C1o becomes naic.assets.c1o, so renaming an enum member changes the
@@ -296,11 +296,11 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
 
         b.Input("naic.assets.exposure", "Statutory exposure charged", r.SupportedStatutoryExposure,
             cells: [Names.SupportedStatutoryExposure],
-            evidence: $"Sum of the statutory values of {rows:N0} NAIC asset rows (NAIC asset charges table)");
+            source: $"Sum of the statutory values of {rows:N0} NAIC asset rows (NAIC asset charges table)");
 
         string baseCharge = b.Input("naic.assets.base", "Asset charges", r.BaseAssetRiskCharge,
             cells: [Names.BaseAssetRiskCharge],
-            evidence: $"Sum of the charges of {rows:N0} NAIC asset rows, including issuer concentration");
+            source: $"Sum of the charges of {rows:N0} NAIC asset rows, including issuer concentration");
 
         // The total repeats the base charge unchanged, so both cells must carry the same value.
         b.Calc("naic.assets.total", "Asset risk charge", r.SupportedAssetCharge, "{0}", [baseCharge],

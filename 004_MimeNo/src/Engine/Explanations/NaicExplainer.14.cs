@@ -166,11 +166,11 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             b.Input("naic.pcomp.inpre", "Projection input (pre-tax)", row.InputPreTaxValue,
                 format: row.Method == NaicProjectionMethod.ScaleOpening
                     ? ExplanationFormat.Number
-                    : ExplanationFormat.Amount, source: "NAIC projection component input", fields: ["InputPreTaxValue"]);
+                    : ExplanationFormat.Amount, source: "NAIC projection component input", cells: ["InputPreTaxValue"]);
             b.Input("naic.pcomp.intax", "Projection input (tax effect)", row.InputTaxEffectValue,
                 format: row.Method == NaicProjectionMethod.ScaleOpening
                     ? ExplanationFormat.Number
-                    : ExplanationFormat.Amount, source: "NAIC projection component input", fields: ["InputTaxEffectValue"]);
+                    : ExplanationFormat.Amount, source: "NAIC projection component input", cells: ["InputTaxEffectValue"]);
             b.NotApplicable("naic.pcomp.pre", "Projected pre-tax amount", IncompleteReason, cells: ["ProjectedPreTaxAmount"]);
             b.NotApplicable("naic.pcomp.tax", "Projected tax effect", IncompleteReason, cells: ["ProjectedTaxEffect"]);
             b.NotApplicable("naic.pcomp.post", "Projected after-tax amount", IncompleteReason, cells: ["ProjectedPostTaxAmount"]);
