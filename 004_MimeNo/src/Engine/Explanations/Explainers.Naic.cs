@@ -176,7 +176,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
                 cells: [Names.StatutoryCapitalAndSurplus],
                 source: "Capital and surplus line of the statutory balance-sheet table",
                 reference: reference,
-                source: $"Check: admitted assets less liabilities = {Amount(ss.CalculatedCapitalAndSurplus)}.");
+                note: $"Check: admitted assets less liabilities = {Amount(ss.CalculatedCapitalAndSurplus)}.");
         }
 
         b.Input("naic.bs.avr", "Asset valuation reserve", r.StatutoryAssetValuationReserve,
