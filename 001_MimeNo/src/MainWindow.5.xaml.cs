@@ -32,7 +32,7 @@ namespace MimeNo
             var hasSupportingWorkbook = !string.IsNullOrWhiteSpace(_supportingInputWorkbookPath) && File.Exists(_supportingInputWorkbookPath);
             // A null tooltip means the licence allows the feature; any other value is the reason
             // it is blocked, and that reason replaces the normal tooltip.
-            var tptBlock = LicenceTooltip(MimeNo.Licensing.LicenceFeature.TptConversion);
+            var tptBlock = LicenceTooltip(MimeNo.Licensing.LicenceFeature.Tpt);
             // The item needs both the feature licence and an existing supporting workbook on disk,
             // since a path that was moved or deleted cannot supply curves.
             ImportTptMenuItem.IsEnabled = hasSupportingWorkbook && tptBlock is null;
@@ -40,7 +40,7 @@ namespace MimeNo
                 ? $"Converts a TPT v7 or v6 holdings report into an input workbook and opens it, with the curves, parameters and assumptions of {Path.GetFileName(_supportingInputWorkbookPath)}."
                 : "Open a calculator workbook first: a TPT report holds the holdings but not the curves, parameters and assumptions, which come from the open workbook.");
 
-            var batchBlock = LicenceTooltip(MimeNo.Licensing.LicenceFeature.BatchValidation);
+            var batchBlock = LicenceTooltip(MimeNo.Licensing.LicenceFeature.Batch);
             BatchImportTestMenuItem.IsEnabled = batchBlock is null;
             BatchImportTestMenuItem.ToolTip = batchBlock
                 ?? "Opens a group of workbooks one after another without loading them, and saves every import error, warning and note (and, if chosen, each regime's result) as one text report.";
@@ -140,7 +140,7 @@ namespace MimeNo
 
         private async void ImportTpt_Click(object sender, RoutedEventArgs e)
         {
-            if (!LicenceAllows(MimeNo.Licensing.LicenceFeature.TptConversion)) return;
+            if (!LicenceAllows(MimeNo.Licensing.LicenceFeature.Tpt)) return;
             // The check is repeated here because the menu state can be stale, or the workbook can
             // have been removed since the menu opened.
             if (string.IsNullOrWhiteSpace(_supportingInputWorkbookPath)
@@ -200,11 +200,11 @@ namespace MimeNo
                 tptBusy = _vm.BeginBusy("tpt", sourcePaths.Length > 1
                     ? $"Reading and converting {sourcePaths.Length} TPT reports…"
                     : "Reading and converting the TPT report…",
-                    workUnits: (int)Math.Min(int.MaxValue, sourcePaths.Sum(path => new FileInfo(path).Length) / 1024L));
-                // The conversion runs on a worker so the window stays responsive; zero-value lines
-                // are left out, and the SCR contribution fields are asked for so that the
-                // completion step below has them to fill.
-                var summary = await Task.Run(() => TptWorkbookAdapter.Convert(sourcePaths, templatePath, saveDialog.FileName, new TptImportOptions(IncludeZeroLines: false, VantageOutputMultiplier: 0.01, WriteScrFields: true)));
+                    size: (int)Math.Min(int.MaxValue, sourcePaths.Sum(path => new FileInfo(path).Length) / 1024L));
+                // The conversion runs on a worker so the window stays responsive; its summary
+                // keeps the report's layout, in which the completion step below writes the SCR
+                // contribution fields.
+                var summary = await Task.Run(() => TptWorkbookAdapter.Convert(sourcePaths, templatePath, saveDialog.FileName, new TptImportOptions()));
                 await SetImportProgressAsync("Reading the converted workbook…", 58);
                 tptBusy.Update("Reading the converted workbook…");
                 var converted = await Task.Run(() => _excel.Import(saveDialog.FileName));
@@ -249,7 +249,7 @@ namespace MimeNo
                 // Loading deliberately does nothing to the regimes: the checkboxes and the
                 // studies keep the customer's standing selection rather than the run's.
                 _vm.LoadImportedRun(converted, package, Path.GetFileName(saveDialog.FileName),
-                    restoreRegulatoryDefaults: false);
+                    regimesFromWorkbook: false);
                 OptimiserView.ViewModel.RunChanged();
                 MatchingAdjustmentPage.ViewModel.RunChanged();
                 // When the summary has no source path, the name falls back to the first file

@@ -16,6 +16,26 @@ public enum YearEndConvention
     YE30_JUN = 1
 }
 
+/// <summary>Day-count basis of a year fraction, as written in the RunParameter columns.</summary>
+public enum DaycountBasis
+{
+    /// <summary>No day count applied (no date detail).</summary>
+    NONE,
+    ACT_365,
+    D30_360
+}
+
+/// <summary>Outcome of the hedge effectiveness test of a derivative.</summary>
+public enum HedgeEffectiveness
+{
+    /// <summary>Fewer than two scenarios were available.</summary>
+    Untested,
+    Effective,
+    Ineffective,
+    /// <summary>The offset regression found a whole-number slope, which is negated.</summary>
+    WholeNumberSlope
+}
+
 /// <summary>The date conventions used when date detail is present in the run.</summary>
 public sealed class ConventionSet
 {
@@ -40,25 +60,6 @@ public sealed class MarkerDateResult
     public DateTime MarkerDate { get; set; }
 
     /// <summary>Year fraction from the valuation date to the marker date.</summary>
-    public double TimeYears { get; set; }
-}
-
-/// <summary>A cash flow in the format consumed by the matching-PV formula:
-/// the amount (signed, inflow +), the date, and the year fraction from valuation.</summary>
-public sealed class Cashflow
-{
-    /// <summary>
-    /// A signed amount: inflows are positive and outflows negative.
-    /// </summary>
-    public double Amount { get; set; }
-
-    /// <summary>The date when drop-cashflow-before-valuation is off.
-    /// Otherwise the amounts paid at or before the valuation date are moved to it
-    /// (undoing their discounting), so they do not enter the discounted value.</summary>
-    public DateTime Date { get; set; }
-
-    /// <summary>Year fraction from the valuation date to the cashflow date,
-    /// on the time-axis basis (DaycountTimes).</summary>
     public double TimeYears { get; set; }
 }
 

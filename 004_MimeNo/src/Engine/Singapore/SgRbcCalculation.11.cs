@@ -1,7 +1,5 @@
 using MimeNo.Engine.Canada;
-using MimeNo.Engine.Common;
 using MimeNo.Models;
-using MimeNo.Validation;
 
 namespace MimeNo.Engine.Singapore;
 
@@ -531,10 +529,10 @@ internal sealed partial class SgRbcCalculation
         {
             return negativeByFund.GetValueOrDefault(x.Fund);
         }
-        internal void AddCapitalLine(string id, string text, string tier, double amount, string source)
+        internal void AddStep(string id, string text, string tier, double amount, string source)
         {
             // The Order value increments before each line is added, so lines are numbered from 1
-            // in the sequence AddCapitalLine is called.
+            // in the sequence AddStep is called.
             calculation._out.CapitalLines.Add(
                 new MimeNo.Models.CanadaCapitalLineResult
                 {
@@ -651,7 +649,7 @@ internal sealed partial class SgRbcCalculation
         /// share-based limits whose share of the base fell below the minimum, so the floor set the
         /// limit.
         /// </summary>
-        internal void ApplyLimit(string label, string subject, System.Collections.Generic.List<MimeNo.Models.SgRbcAssetChargeResult> set, double share, string note, double? absolute, ref SgRbcCalculation.ada a)
+        internal void ApplyLimit(string label, string subject, System.Collections.Generic.List<MimeNo.Models.SgRbcAssetChargeResult> set, double share, string note, double? absolute, ref (double baseValue, System.Collections.Generic.Dictionary<string, double> allocation) a)
         {
             // An empty set returns before summing, so a limit with no assets adds no result row
             // and no allocation.
@@ -659,7 +657,7 @@ internal sealed partial class SgRbcCalculation
             {
                 return;
             }
-            double exposure = set.Sum(SgRbcCalculation.dhd);
+            double exposure = set.Sum(SgRbcCalculation.AssetCurrencyExposure);
             // An explicit absolute limit replaces the share-based one entirely. Otherwise the
             // limit is the share of the base, but never below the minimum floor. For example,
             // share 0.1 of a base of 30 million gives 3 million, so a 5 million floor applies. An
@@ -683,7 +681,7 @@ internal sealed partial class SgRbcCalculation
                 // limits.
                 a.allocation[r.AssetId] = Math.Max(
                     a.allocation.GetValueOrDefault(r.AssetId),
-                    excess * SgRbcCalculation.dhd(r) / exposure);
+                    excess * SgRbcCalculation.AssetCurrencyExposure(r) / exposure);
             }
 
             // A row is added only when there is a real excess, and its Order continues the shared

@@ -18,7 +18,7 @@ internal sealed partial class SgRbcCalculation
         double premiumExcess = liabInScope.Where(x => x.Business == "General" && x.Component == "Premium liability").Sum(x => x.PolicyLiability - x.NetBestEstimate - x.Pad);
         double valuationAdjustment = Item("ValuationAdjustment");
 
-        double mainAdjusted = SgRbcItemCatalog.AdjustedFundOf(_mainFund);
+        string mainAdjusted = SgRbcItemCatalog.AdjustedFundOf(_mainFund);
 
         var derivativesById = CanadaCommon.ById(_shared.Derivatives, x => x.Id);
         var sftsById = CanadaCommon.ById(_shared.SecuritiesFinancingTransactions, x => x.Id);
@@ -266,7 +266,7 @@ internal sealed partial class SgRbcCalculation
             Issue("Information", "Financial resources", string.Empty, $"The fund surpluses ({S.SurplusBeforeAdjustments:N0}) differ from the bridge of the shared net assets ({impliedSurplusBridge:N0}) by {S.SurplusBeforeAdjustments - impliedSurplusBridge:N0}.");
         }
 
-        StepBuilder step = StepBuilder.Start(this);
+        var step = new CapitalLineScope { calculation = this };
         step.AddStep("NetAssets", "Net assets of the shared valuation", string.Empty, netAssets,
             $"Assets with the reinsurers' share of the best estimates ({compositeShortfall:N0}), less the risk-free best estimate (gross), other, derivative and financing liabilities");
         step.AddStep("ReinsurersShare", "Add: reinsurers' share less the shared one", string.Empty, S.ReinsurersShareAdded,
@@ -295,4 +295,7 @@ internal sealed partial class SgRbcCalculation
         step.AddStep("NegativeReserves", "Add: allowance for negative reserves", string.Empty, S.NegativeReserveAllowance, _inputs.Item("NegativeReserveAllowance") is null ? "Negative reserves of the HRGs remaining after the C1 shocks (Appendix 5E C)" : "SGRBC tab, NegativeReserveAllowance");
         step.AddStep("FinancialResources", "Financial resources", string.Empty, S.FinancialResources, "Tier 1 + Tier 2 + regulatory adjustment (5.1(b))");
     }
+
+    /// <summary>An SGRBC tab amount that counts one way only: the item, not below zero.</summary>
+    private double ResidualValue(string key) => Math.Max(0d, Item(key));
 }
