@@ -279,6 +279,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         // The matching adjustment under the market scenarios (r.46).
         b.Group("Matching adjustment under the market scenarios (r.46)",
             "When the matching adjustment is recalculated in a scenario, the liability changes by −net current estimate × duration × (scenario MA − MA).");
+        HkRbcMaBase? maBase = null;
         // Both general rows and rows for which IsOther holds show the scenario changes with fixed
         // "no portfolio" text. Scenario detail is given only for the remaining rows.
         if (!general && !IsOther(row))
