@@ -470,17 +470,29 @@ public static class CrossFactors
 
     public static CanadaFactor LossLapseCorrelation(CanadaFactorBook b) => F(b, "Correlation.Life.Loss.Lapse", 0, $"{Rule5} Art. 17");
 
-    /// <summary>The relative shift of the risk-free rate in the adverse rising-rate scenario of a life insurer.</summary>
-    public static CanadaFactor LifeAdverseUp(CanadaFactorBook b) => F(b, "Market.Interest.Life.Up", 0.2, $"{Rule8} Art. 19");
+    /// <summary>The scale of the Annex 3 rising stresses in the adverse rising-rate scenario of a life insurer.</summary>
+    public static CanadaFactor LifeAdverseUp(CanadaFactorBook b) => F(b, "Market.Interest.Life.Up", 1, $"{Rule8} Art. 19 (× the Annex 3 rising stresses)");
 
-    /// <summary>The relative shift of the risk-free rate in the adverse falling-rate scenario (negative).</summary>
-    public static CanadaFactor LifeAdverseDown(CanadaFactorBook b) => F(b, "Market.Interest.Life.Down", -0.2, $"{Rule8} Art. 19");
+    /// <summary>The scale of the Annex 3 falling stresses in the adverse falling-rate scenario.</summary>
+    public static CanadaFactor LifeAdverseDown(CanadaFactorBook b) => F(b, "Market.Interest.Life.Down", 1, $"{Rule8} Art. 19 (× the Annex 3 falling stresses)");
 
     /// <summary>
-    /// The weight of the adverse shift at term t: the full shift to 20 years, fading linearly to none
-    /// at 40 years, where the curve reaches its ultimate rate unstressed.
+    /// The Annex 3 stresses: the relative rise and fall of the base curve by term, the full stress to
+    /// 20 years, fading linearly to none at 40 years, where the curve reaches its ultimate rate.
     /// </summary>
-    public static double AdverseStress(double t, bool up) => t <= 20 ? 1 : t >= 40 ? 0 : (40 - t) / 20;
+    public static IReadOnlyList<(double Years, double Up, double Down)> AdverseStresses { get; } = [(0, 0.2, 0.2), (20, 0.2, 0.2), (40, 0, 0)];
+
+    /// <summary>The Annex 3 stress at term t, interpolated linearly and flat beyond the table: the rise, or the fall as a negative.</summary>
+    public static double AdverseStress(double t, bool up)
+    {
+        var table = AdverseStresses;
+        double At(int i) => up ? table[i].Up : -table[i].Down;
+        if (t <= table[0].Years) return At(0);
+        for (var i = 1; i < table.Count; i++)
+            if (t <= table[i].Years)
+                return At(i - 1) + (At(i) - At(i - 1)) * (t - table[i - 1].Years) / (table[i].Years - table[i - 1].Years);
+        return At(table.Count - 1);
+    }
 
     // ------------------------------------------------------------------ loss-absorbing effect (Rule 8 Art. 43)
 

@@ -255,7 +255,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
       builder.Text(
          "naic.liab.product",
          "NAIC product",
-         Display(lineage.Product),
+         NaicLineItemCatalog.Display(lineage.Product),
          lineage.ProductDefaulted
             ? "Inferred from the liability class, product type and name, because NAIC_Product is blank"
             : "Liabilities tab, NAIC_Product");
