@@ -4,12 +4,8 @@ using System.Text;
 using ClosedXML.Excel;
 using MimeNo.Core;
 using MimeNo.Engine;
-using MimeNo.Infrastructure.Excel;
-using MimeNo.Infrastructure.Repositories;
 using MimeNo.Models;
 using MimeNo.Optimiser;
-using MimeNo.Reporting;
-using MimeNo.Scenarios;
 
 namespace MimeNo.Services;
 
@@ -148,7 +144,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
                 && !spreadTreatment.Equals("Securitisation tranche", StringComparison.OrdinalIgnoreCase)
                 && run.SecuritisationPools.Any(x => x.StructureId.Equals(asset.SecuritisationStructureId, StringComparison.OrdinalIgnoreCase)))
             {
-                var expected = SecuritisationValuation.RegulatoryClassification(run, asset).Treatment;
+                var expected = SecuritisationValuation.RegulatoryClassification(run, asset).Classification;
                 if (!expected.Equals(spreadTreatment, StringComparison.OrdinalIgnoreCase))
                 {
                     diagnostics.Add(WorkbookIssueSeverity.Information, "Assets", asset.Id,
