@@ -36,7 +36,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     ExplanationFormat.Amount,
                     "Not eligible for the concentration charge under the BMA classification, so the charge is zero",
                     concentration,
-                    resultKeys: "ConcentrationCharge");
+                    cells: ["ConcentrationCharge"]);
             }
             else
             {
@@ -46,7 +46,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     "Not eligible for the concentration charge under the BMA classification.",
                     ExplanationFormat.Amount,
                     concentration,
-                    "ConcentrationCharge");
+                    ["ConcentrationCharge"]);
             }
             return;
         }
@@ -70,7 +70,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 why,
                 concentration,
-                resultKeys: "ConcentrationCharge");
+                cells: ["ConcentrationCharge"]);
             return;
         }
 
@@ -96,7 +96,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 $"Sum of the {BermudaExplanationSupport.Count(selected.Count)} selected exposures × factors",
                 concentration,
-                resultKeys: "ConcentrationCharge");
+                cells: ["ConcentrationCharge"]);
             return;
         }
 
@@ -137,7 +137,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 "Exposure × factor",
                 concentration,
-                resultKeys: singlePart ? ConcentrationChargeCell : null));
+                cells: singlePart ? ConcentrationChargeCell : null));
         }
 
         // With a single part, the part's own exposure and charge cells stand as the totals. That
@@ -159,7 +159,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             ExplanationFormat.Amount,
             "Sum of the charges on each selected exposure",
             concentration,
-            resultKeys: "ConcentrationCharge");
+            cells: ["ConcentrationCharge"]);
         if (effectiveFactor.HasValue)
         {
             var exposureBasis = b.Get(totalExposure)?.Value ?? 0.0;
@@ -219,7 +219,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         // understate the item's charges.
         if (status != BermudaCalculationStatus.Complete || subtotal == null)
         {
-            b.NotApplicable("bscr.subtotal", "Item subtotal", "Blank because at least one of this item's charges could not be calculated.", ExplanationFormat.Amount, resultKeys: "DisplaySubtotal");
+            b.NotApplicable("bscr.subtotal", "Item subtotal", "Blank because at least one of this item's charges could not be calculated.", ExplanationFormat.Amount, cells: ["DisplaySubtotal"]);
             return null;
         }
 
@@ -232,7 +232,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             "Fixed income + equity + interest + FX sensitivity + concentration",
             null,
             string.Empty,
-            "DisplaySubtotal");
+            ["DisplaySubtotal"]);
     }
 
     private static string? ItemTotal(ExplanationBuilder b, IReadOnlyList<string> cells, BermudaCalculationStatus status)

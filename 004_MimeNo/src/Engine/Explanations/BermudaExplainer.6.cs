@@ -25,7 +25,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("bscr.conc", "Concentration risk",
                 "Not calculated: the BMA classification of the eligible items is unresolved.",
-                ExplanationFormat.Amount, reference, nameof(BermudaCalculationSummary.DisplayConcentrationRisk));
+                ExplanationFormat.Amount, reference, [nameof(BermudaCalculationSummary.DisplayConcentrationRisk)]);
             return null!;
         }
 
@@ -41,7 +41,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             return b.Input("bscr.conc", "Concentration risk", s.ConcentrationRisk, ExplanationFormat.Amount,
                 "Calculated concentration risk", reference, note: note,
-                affects: nameof(BermudaCalculationSummary.DisplayConcentrationRisk));
+                cells: [nameof(BermudaCalculationSummary.DisplayConcentrationRisk)]);
         }
 
         // Items with a null concentration charge count as zero. An empty table contributes 0, not
@@ -58,7 +58,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         string result = b.Calc("bscr.conc", "Concentration risk", s.ConcentrationRisk, "{0}+{1}",
             [assets, derivatives], ExplanationFormat.Amount,
             "Asset + derivative concentration charges", reference, note: note,
-            affects: nameof(BermudaCalculationSummary.DisplayConcentrationRisk));
+            cells: [nameof(BermudaCalculationSummary.DisplayConcentrationRisk)]);
 
         // Counterparty group ranking.
         AddGroupRanking(b, bma, []);
@@ -96,7 +96,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             return b.Calc("bscr.mkt", "Market risk", s.MarketRisk, MarketExpression,
                 [fi, eq, ir, fx, conc, correlation], ExplanationFormat.Amount,
                 "Components combined with the market correlation matrix", reference,
-                affects: new[]
+                cells: new[]
                 {
                     nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk),
                     nameof(BermudaCalculationSummary.DisplayMarketRisk)
@@ -106,13 +106,13 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         // This is recorded on the incomplete path only, and always before the subtotal, so the
         // full market risk display shows why it has no value.
         b.NotApplicable("bscr.mkt.complete", "Market risk", "Not all market components are complete, so only the subtotal of the calculated components is shown.",
-            ExplanationFormat.Amount, reference, nameof(BermudaCalculationSummary.DisplayMarketRisk));
+            ExplanationFormat.Amount, reference, [nameof(BermudaCalculationSummary.DisplayMarketRisk)]);
 
         if (!s.MarketRiskSubtotalAvailable)
         {
             b.NotApplicable("bscr.mkt.subtotal", "Market risk subtotal", "No market component could be calculated.",
                 ExplanationFormat.Amount, reference,
-                nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk));
+                [nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk)]);
             return null;
         }
 
@@ -123,12 +123,15 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         string irValue = Dry(ir, "Interest rate risk", "int");
         string fxValue = Dry(fx, "Currency risk", "fx");
         string concValue = Dry(conc, "Concentration risk", "conc");
+        // A component without calculated rows enters the subtotal as zero, as in the engine.
+        string Dry(string? key, string label, string part) => key ?? b.Input($"bscr.mkt.{part}.none", label, 0, ExplanationFormat.Amount,
+            "No calculated rows: counted as zero in the subtotal", reference);
 
         b.Calc("bscr.mkt.subtotal", "Market risk subtotal", s.MarketRiskSubtotal, MarketExpression,
             [fiValue, eqValue, irValue, fxValue, concValue, correlation], ExplanationFormat.Amount,
             "Calculated components combined with the market correlation matrix", reference,
             note: "Supported line items only: this is not the complete market risk.",
-            affects: nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk));
+            cells: [nameof(BermudaCalculationSummary.DisplayDashboardMarketRisk)]);
         // Null even after the subtotal node is built, so later coverage steps do not treat the
         // subtotal as market risk.
         return null;
@@ -151,7 +154,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
         {
             b.NotApplicable("bscr.gross", label,
                 "Not available: the FX sensitivity of the foreign-currency items could not be calculated.",
-                ExplanationFormat.Amount, reference, nameof(BermudaCalculationSummary.GrossCurrencySensitivity));
+                ExplanationFormat.Amount, reference, [nameof(BermudaCalculationSummary.GrossCurrencySensitivity)]);
         }
         else if (bma is null)
         {
@@ -159,7 +162,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             b.Input("bscr.gross", label, s.GrossCurrencySensitivity, ExplanationFormat.Amount,
                 "Sum of the item FX sensitivities", reference,
                 note: "Not capital: currency capital nets assets, liabilities and hedges per currency.",
-                affects: nameof(BermudaCalculationSummary.GrossCurrencySensitivity));
+                cells: [nameof(BermudaCalculationSummary.GrossCurrencySensitivity)]);
         }
         else
         {
@@ -210,7 +213,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     ? "Eligible capital after the tier limits"
                     : "Economic balance sheet available capital",
                 reference, note: "Used because eligible capital is not entered.",
-                affects: nameof(BermudaCalculationSummary.EligibleCapital));
+                cells: [nameof(BermudaCalculationSummary.EligibleCapital)]);
         }
         else if (s.EligibleCapital is not null)
         {
@@ -222,12 +225,12 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 s.EligibleCapitalIsUserSupplied
                     ? "Entered eligible capital (capital-ratio inputs on the dashboard)"
                     : "Valuation net assets (total assets − valuation liabilities), used because eligible capital is blank",
-                reference, affects: nameof(BermudaCalculationSummary.EligibleCapital));
+                reference, cells: [nameof(BermudaCalculationSummary.EligibleCapital)]);
         }
         else
         {
             b.NotApplicable("bscr.cov.capital", "Eligible capital", "No eligible capital is available.",
-                ExplanationFormat.Amount, reference, nameof(BermudaCalculationSummary.EligibleCapital));
+                ExplanationFormat.Amount, reference, [nameof(BermudaCalculationSummary.EligibleCapital)]);
         }
 
         // Denominator: the asset proxy, market risk alone, or the calculated BSCR requirement.
@@ -262,7 +265,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     [market], ExplanationFormat.Amount,
                     "Market risk alone, because Bermuda insurance inputs are switched off", reference,
                     note: "Not a BSCR or ECR.",
-                    affects: nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement));
+                    cells: [nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement)]);
             }
             else
             {
@@ -295,7 +298,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 {
                     requirement = b.Input("bscr.cov.supported", "Calculated capital requirement", denominator, ExplanationFormat.Amount,
                         "Calculated BSCR requirement", reference,
-                        affects: nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement));
+                        cells: [nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement)]);
                 }
             }
         }
@@ -304,7 +307,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             b.NotApplicable("bscr.cov.supported", "Calculated capital requirement",
                 "Not available: calculated BSCR modules are incomplete and no positive valuation asset base is available.",
                 ExplanationFormat.Amount, reference,
-                nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement));
+                [nameof(BermudaCalculationSummary.SupportedScopeCapitalRequirement)]);
         }
 
         // The headline requirement is the complete ECR when there is one (else the calculated ECR, else the calculated requirement).
@@ -336,7 +339,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                     s.FullEcrIsConstructed
                         ? "First-submission ECR excluding currency + calculated currency capital"
                         : "Entered complete ECR (capital-ratio inputs on the dashboard, or FullEcr on the BMA sheet)",
-                    reference, affects: requirementAffects);
+                    reference, cells: requirementAffects);
             }
         }
         else if (s.UsesCalculatedEcr && modules.Ecr is not null)
@@ -346,7 +349,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             effective = b.Calc("bscr.cov.requirement", "Calculated ECR", s.EffectiveCapitalRequirement, "{0}",
                 [modules.Ecr], ExplanationFormat.Amount,
                 "No complete ECR is entered, so the calculated ECR is used", Regulation.Bscr.Ecr,
-                affects: requirementAffects);
+                cells: requirementAffects);
         }
         else if (s.EffectiveCapitalRequirement is not null && requirement is not null)
         {
@@ -355,7 +358,7 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
             effective = b.Calc("bscr.cov.requirement", RequirementLabel(s), s.EffectiveCapitalRequirement, "{0}",
                 [requirement], ExplanationFormat.Amount,
                 "No complete ECR is entered, so the calculated requirement is used", reference,
-                affects: requirementAffects);
+                cells: requirementAffects);
         }
         else
         {
@@ -375,13 +378,13 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 ratioValue, "{0}/{1}", [capital, effective], ExplanationFormat.Ratio,
                 "Eligible capital ÷ capital requirement", reference,
                 note: s.UsesExploratoryCapitalAssumptions ? IndicativeNote(s) : string.Empty,
-                affects: nameof(BermudaCalculationSummary.SolvencyRatio));
+                cells: [nameof(BermudaCalculationSummary.SolvencyRatio)]);
         }
         else
         {
             b.NotApplicable("bscr.cov.ratio", "BMA coverage",
                 "Not available: eligible capital or a positive capital requirement is missing.",
-                ExplanationFormat.Ratio, reference, nameof(BermudaCalculationSummary.SolvencyRatio));
+                ExplanationFormat.Ratio, reference, [nameof(BermudaCalculationSummary.SolvencyRatio)]);
         }
 
         // The denominator is the supported-scope requirement, not the headline requirement. The
@@ -392,13 +395,13 @@ public sealed partial class BermudaExplainer : IItemExplainer, ICellExplainer
                 scopeCoverage, "{0}/{1}", [capital, requirement], ExplanationFormat.Ratio,
                 "Eligible capital ÷ calculated capital requirement", reference,
                 note: "Not comparable with Solvency II or ICS ratios.",
-                affects: nameof(BermudaCalculationSummary.SupportedScopeCoverage));
+                cells: [nameof(BermudaCalculationSummary.SupportedScopeCoverage)]);
         }
         else
         {
             b.NotApplicable("bscr.cov.scope", "Indicative supported-scope coverage",
                 "Not available: the calculated capital requirement is missing.",
-                ExplanationFormat.Ratio, reference, nameof(BermudaCalculationSummary.SupportedScopeCoverage));
+                ExplanationFormat.Ratio, reference, [nameof(BermudaCalculationSummary.SupportedScopeCoverage)]);
         }
 
         // Runs even when capital or effective is null, receiving the nullable keys as they are.

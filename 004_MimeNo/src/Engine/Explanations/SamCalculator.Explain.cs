@@ -43,14 +43,14 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "The insurer and the calculation (Insurance Act 18 of 2017; FSI 4)",
             "The insurer type decides the business in scope and the MCR's absolute minimum; the factors are the built-in values of the Prudential Standards unless replaced on the SAM tab (Factor Overrides).");
 
-        builder.Text("sam.entity", "Entity", s.EntityName, "SAM tab, Settings, EntityName", null, navigation: new[] { nameof(SamSummary.EntityName) });
-        builder.Text("sam.type", "Insurer type", s.InsurerType, s.InsurerTypeSource, Regulation.Sam.Scr, navigation: new[] { nameof(SamSummary.InsurerType) });
-        builder.Text("sam.type.source", "Basis of the insurer type", s.InsurerTypeSource, "SAM tab, Settings, InsurerType (blank = inferred from the liabilities)", null, navigation: new[] { nameof(SamSummary.InsurerTypeSource) });
-        builder.Text("sam.home", "Home currency", s.HomeCurrency, "SAM tab, Settings, HomeCurrency (ZAR): the currency risk shocks every other currency against it", Regulation.Sam.Currency, navigation: new[] { nameof(SamSummary.HomeCurrency) });
-        builder.Text("sam.basis", "Valuation basis of the best estimate", s.ValuationBasis, "SAM tab, Settings, ValuationBasis (blank = Shared valuation)", Regulation.Sam.RiskFreeCurve, navigation: new[] { nameof(SamSummary.ValuationBasis) });
-        builder.Text("sam.curves", "Interest rate curves", s.InterestRateCurves, "The SAM RiskFree curve (the PA Government Bond Curve) and Real curve of each currency, else the run's risk-free curve and the nominal curve less expected inflation", Regulation.Sam.PaCurve, navigation: new[] { nameof(SamSummary.InterestRateCurves) });
+        builder.Text("sam.entity", "Entity", s.EntityName, "SAM tab, Settings, EntityName", null, cells: new[] { nameof(SamSummary.EntityName) });
+        builder.Text("sam.type", "Insurer type", s.InsurerType, s.InsurerTypeSource, Regulation.Sam.Scr, cells: new[] { nameof(SamSummary.InsurerType) });
+        builder.Text("sam.type.source", "Basis of the insurer type", s.InsurerTypeSource, "SAM tab, Settings, InsurerType (blank = inferred from the liabilities)", null, cells: new[] { nameof(SamSummary.InsurerTypeSource) });
+        builder.Text("sam.home", "Home currency", s.HomeCurrency, "SAM tab, Settings, HomeCurrency (ZAR): the currency risk shocks every other currency against it", Regulation.Sam.Currency, cells: new[] { nameof(SamSummary.HomeCurrency) });
+        builder.Text("sam.basis", "Valuation basis of the best estimate", s.ValuationBasis, "SAM tab, Settings, ValuationBasis (blank = Shared valuation)", Regulation.Sam.RiskFreeCurve, cells: new[] { nameof(SamSummary.ValuationBasis) });
+        builder.Text("sam.curves", "Interest rate curves", s.InterestRateCurves, "The SAM RiskFree curve (the PA Government Bond Curve) and Real curve of each currency, else the run's risk-free curve and the nominal curve less expected inflation", Regulation.Sam.PaCurve, cells: new[] { nameof(SamSummary.InterestRateCurves) });
         // The advice text appears only when at least one model assumption is in use.
-        builder.Input("sam.assumptions", "Model assumptions used", s.ModelAssumptionsUsed, ExplanationFormat.Count, "Built-in factors whose citation says Model assumption (Factors used): a reading of a standard or a choice it leaves to the insurer", Regulation.Sam.ModelAssumptions, null, s.ModelAssumptionsUsed > 0 ? "Replace them on the SAM tab (Factor Overrides) where the insurer reads the standards otherwise." : string.Empty, navigation: new[] { nameof(SamSummary.ModelAssumptionsUsed) });
+        builder.Input("sam.assumptions", "Model assumptions used", s.ModelAssumptionsUsed, ExplanationFormat.Count, "Built-in factors whose citation says Model assumption (Factors used): a reading of a standard or a choice it leaves to the insurer", Regulation.Sam.ModelAssumptions, null, s.ModelAssumptionsUsed > 0 ? "Replace them on the SAM tab (Factor Overrides) where the insurer reads the standards otherwise." : string.Empty, cells: new[] { nameof(SamSummary.ModelAssumptionsUsed) });
 
         // Interest rate risk.
         builder.Group(
@@ -74,7 +74,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var interestNominal = CanadaExplainerSupport.Derive(builder, "sam.ir.n", "Nominal level risk", s.InterestNominal,
             "MAX({0},{1})", new[] { nominalUp, nominalDown }, "The larger of the up and down losses", "Nominal level risk",
             ExplanationFormat.Amount, Regulation.Sam.InterestRate, new[] { nameof(SamSummary.InterestNominal) });
-        builder.Text("sam.ir.n.dir", "Nominal direction", s.NominalDirection, "The direction with the larger loss: Down sets A = 0.5 in the market correlation, Up sets A = 0", Regulation.Sam.MarketRisk, navigation: new[] { nameof(SamSummary.NominalDirection) });
+        builder.Text("sam.ir.n.dir", "Nominal direction", s.NominalDirection, "The direction with the larger loss: Down sets A = 0.5 in the market correlation, Up sets A = 0", Regulation.Sam.MarketRisk, cells: new[] { nameof(SamSummary.NominalDirection) });
 
         var realUp = ScenarioSteps(builder, "sam.ir.ru", "Real level up", s.InterestRealUp,
             MarketRow(package, "Interest rate", "Real level", "Up"),
@@ -91,7 +91,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var interestReal = CanadaExplainerSupport.Derive(builder, "sam.ir.r", "Real level risk", s.InterestReal,
             "MAX({0},{1})", new[] { realUp, realDown }, "The larger of the up and down losses", "Real level risk",
             ExplanationFormat.Amount, Regulation.Sam.InterestRate, new[] { nameof(SamSummary.InterestReal) });
-        builder.Text("sam.ir.r.dir", "Real direction", s.RealDirection, "The direction with the larger loss", Regulation.Sam.InterestRate, navigation: new[] { nameof(SamSummary.RealDirection) });
+        builder.Text("sam.ir.r.dir", "Real direction", s.RealDirection, "The direction with the larger loss", Regulation.Sam.InterestRate, cells: new[] { nameof(SamSummary.RealDirection) });
 
         var rhoNR = Factor(builder, "sam.ir.rho.nr", "Correlation nominal – real (CorrIntCurve)", package,
             SamFactors.NominalRealCorrelation(book), Regulation.Sam.InterestRate);
@@ -109,7 +109,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("InterestVolatilityRisk") is double ns
                 ? $"SAM tab, Items, InterestVolatilityRisk ({CanadaExplainerSupport.Amount(ns)}, not below zero)" : "No InterestVolatilityRisk on the SAM tab: 0",
             Regulation.Sam.InterestVolatility,
-            navigation: new[] { nameof(SamSummary.InterestVolatility) });
+            cells: new[] { nameof(SamSummary.InterestVolatility) });
 
         // The same note on overridden shocks goes both on the interest rate risk step and under
         // the shock table.
@@ -181,10 +181,10 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var equityCap = Factor(builder, "sam.eq.sa.cap", "Bound of the symmetric adjustment (±)", package, SamFactors.SymmetricCap(book), Regulation.Sam.SymmetricAdjustment, ExplanationFormat.Percent);
 
         EquitySymmetry(builder, equityCap, "sam.eq.sa.g", "Symmetric adjustment — Global", "SymmetricAdjustmentGlobal",
-            "MsciWorldCurrent", "MsciWorldAverage", () => SamFactors.GlobalPrice(book), s.SymmetricAdjustmentGlobal, nameof(SamSummary.SymmetricAdjustmentGlobal));
+            "MsciWorldCurrent", "MsciWorldAverage", () => SamFactors.SymmetricBGlobal(book), s.SymmetricAdjustmentGlobal, nameof(SamSummary.SymmetricAdjustmentGlobal));
 
         var symSa = EquitySymmetry(builder, equityCap, "sam.eq.sa.s", "Symmetric adjustment — SA and Other", "SymmetricAdjustmentSa",
-            "JseAllShareCurrent", "JseAllShareAverage", () => SamFactors.EquitySa(book), s.SymmetricAdjustmentSa, nameof(SamSummary.SymmetricAdjustmentSa));
+            "JseAllShareCurrent", "JseAllShareAverage", () => SamFactors.SymmetricBSa(book), s.SymmetricAdjustmentSa, nameof(SamSummary.SymmetricAdjustmentSa));
 
         var infrastructureShare = Factor(builder, "sam.eq.sa.i.share", "Infrastructure share of the SA adjustment", package, SamFactors.InfrastructureShare(book), Regulation.Sam.SymmetricAdjustment, ExplanationFormat.Percent);
 
@@ -194,16 +194,17 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "{0}*{1}", new[] { infrastructureShare, symSa }, "77% of the SA adjustment (FSI 4.1 6.12)", "Symmetric adjustment — Infrastructure",
             ExplanationFormat.Percent, Regulation.Sam.SymmetricAdjustment, new[] { nameof(SamSummary.SymmetricAdjustmentInfrastructure) });
 
-        builder.Text("sam.eq.sa.source", "Symmetric adjustment basis", s.SymmetricAdjustmentSource, "SAM tab items or the index values", Regulation.Sam.SymmetricAdjustment, navigation: new[] { nameof(SamSummary.SymmetricAdjustmentSource) });
+        builder.Text("sam.eq.sa.source", "Symmetric adjustment basis", s.SymmetricAdjustmentSource, "SAM tab items or the index values", Regulation.Sam.SymmetricAdjustment, cells: new[] { nameof(SamSummary.SymmetricAdjustmentSource) });
 
         // Only look-through collective investment schemes with a non-negligible equity loss (above
         // 1e-12 in absolute size) are passed to the category lines.
         var lookThroughFunds = package.Assets.Where(x => x.Category == "Collective investment scheme" && x.EquityCategory == "Look-through" && Math.Abs(x.EquityLoss) > 1e-12).ToList();
+        var common = new Common(builder, package, book, ctx, inputs, Blocks(package, "Life"), lookThroughFunds);
 
-        var global = EquityCategoryLine(builder, lookThroughFunds, "Global", s.EquityGlobal, nameof(SamSummary.EquityGlobal));
-        var sa = EquityCategoryLine(builder, lookThroughFunds, "SA", s.EquitySa, nameof(SamSummary.EquitySa));
-        var infrastructure = EquityCategoryLine(builder, lookThroughFunds, "Infrastructure", s.EquityInfrastructure, nameof(SamSummary.EquityInfrastructure));
-        var other = EquityCategoryLine(builder, lookThroughFunds, "Other", s.EquityOther, nameof(SamSummary.EquityOther));
+        var global = common.EquityCategoryCharge("Global", s.EquityGlobal, nameof(SamSummary.EquityGlobal));
+        var sa = common.EquityCategoryCharge("SA", s.EquitySa, nameof(SamSummary.EquitySa));
+        var infrastructure = common.EquityCategoryCharge("Infrastructure", s.EquityInfrastructure, nameof(SamSummary.EquityInfrastructure));
+        var other = common.EquityCategoryCharge("Other", s.EquityOther, nameof(SamSummary.EquityOther));
         var categories = new[] { global, sa, infrastructure, other };
 
         CanadaExplainerSupport.Derive(builder, "sam.eq.undiv", "Equity price risk undiversified", s.EquityPriceUndiversified,
@@ -220,7 +221,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("EquityVolatilityRisk") is double es
                 ? $"SAM tab, Items, EquityVolatilityRisk ({CanadaExplainerSupport.Amount(es)}, not below zero)" : "No EquityVolatilityRisk on the SAM tab: 0",
             Regulation.Sam.EquityVolatility,
-            navigation: new[] { nameof(SamSummary.EquityVolatility) });
+            cells: new[] { nameof(SamSummary.EquityVolatility) });
 
         // The same rule applies here: the price–volatility correlation row appears only when the
         // volatility risk is positive.
@@ -270,7 +271,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             Regulation.Sam.Spread,
             null,
             FactorsNote(package, new[] { "Market.Spread." }, "the spread factors"),
-            navigation: new[] { nameof(SamSummary.SpreadRisk) });
+            cells: new[] { nameof(SamSummary.SpreadRisk) });
 
         var creditSpread = builder.Input(
             "sam.sd.cds",
@@ -280,7 +281,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("CreditDerivativeSpreadRisk") is double cs
                 ? $"SAM tab, Items, CreditDerivativeSpreadRisk ({CanadaExplainerSupport.Amount(cs)}, not below zero)" : "No CreditDerivativeSpreadRisk on the SAM tab: 0",
             Regulation.Sam.CreditDerivatives,
-            navigation: new[] { nameof(SamSummary.CreditDerivativeSpread) });
+            cells: new[] { nameof(SamSummary.CreditDerivativeSpread) });
 
         var type1 = Type1Steps(builder, "sam.sd.t1.", s, package, book, true, new[] { nameof(SamSummary.DefaultType1) });
 
@@ -291,7 +292,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             ExplanationFormat.Amount,
             $"Σ of the receivables × {Pc(FactorValue(package, SamFactors.Type2Factor(book)))} ({Pc(FactorValue(package, SamFactors.Type2PastDueFactor(book)))} if due for more than three months) (Assets results)",
             Regulation.Sam.DefaultType2,
-            navigation: new[] { nameof(SamSummary.DefaultType2) });
+            cells: new[] { nameof(SamSummary.DefaultType2) });
 
         var type3 = builder.Input(
             "sam.sd.t3",
@@ -302,7 +303,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             Regulation.Sam.DefaultType3,
             null,
             FactorsNote(package, new[] { "Market.Default.Type3." }, "the type 3 factors of the intermediate steps"),
-            navigation: new[] { nameof(SamSummary.DefaultType3) });
+            cells: new[] { nameof(SamSummary.DefaultType3) });
 
         // The type 1–type 2 correlation only enters when both are positive; the factor row is
         // added to the explanation only in that case. Type 3 is added outside the root,
@@ -380,7 +381,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "MAX({0},{1})", new[] { currencyUp, currencyDown }, "The larger of the two scenarios", "Currency risk",
             ExplanationFormat.Amount, Regulation.Sam.Currency, new[] { nameof(SamSummary.CurrencyRisk), "Component:Currency" });
 
-        builder.Text("sam.fx.dir", "Currency scenario", s.CurrencyDirection, "Depreciation sets B = 0.5 in the market correlation, Appreciation sets B = 0", Regulation.Sam.MarketRisk, navigation: new[] { nameof(SamSummary.CurrencyDirection) });
+        builder.Text("sam.fx.dir", "Currency scenario", s.CurrencyDirection, "Depreciation sets B = 0.5 in the market correlation, Appreciation sets B = 0", Regulation.Sam.MarketRisk, cells: new[] { nameof(SamSummary.CurrencyDirection) });
         builder.GroupResult(currencyRisk);
 
         // Concentration risk.
@@ -433,7 +434,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         else
         {
             builder.Input("sam.ip", "Illiquidity premium", s.IlliquidityPremium, ExplanationFormat.Rate, "No IlliquidityPremium on the SAM tab: 0", Regulation.Sam.IlliquidityPremium,
-                navigation: new[] { nameof(SamSummary.IlliquidityPremium) });
+                cells: new[] { nameof(SamSummary.IlliquidityPremium) });
         }
 
         // Liabilities treated as "other" are left out, as are blocks with no illiquidity
@@ -484,15 +485,15 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // The A and B keys switch with the governing scenario. The same A value feeds the interest
         // rate pairs with equity, property and spread and default, and B feeds equity with
         // currency.
-        var marketIl = EdgeKey(builder, aDown ? "A.Down" : "A.Up", "A: interest rate – equity, property and spread");
-        var marketFx = EdgeKey(builder, bDepreciation ? "B.Depreciation" : "B.Appreciation", "B: equity – currency");
-        var marketIc = EdgeKey(builder, "Interest.Currency", "Correlation interest rate – currency");
-        var marketEp = EdgeKey(builder, "Equity.Property", "Correlation equity – property");
-        var marketES = EdgeKey(builder, "Equity.SpreadDefault", "Correlation equity – spread and default");
-        var marketPs = EdgeKey(builder, "Property.SpreadDefault", "Correlation property – spread and default");
-        var marketPc = EdgeKey(builder, "Property.Currency", "Correlation property – currency");
-        var marketSc = EdgeKey(builder, "SpreadDefault.Currency", "Correlation spread and default – currency");
-        var marketSi = EdgeKey(builder, "SpreadDefault.Illiquidity", "Correlation spread and default – illiquidity premium");
+        var marketIl = common.Correlation(aDown ? "A.Down" : "A.Up", "A: interest rate – equity, property and spread");
+        var marketFx = common.Correlation(bDepreciation ? "B.Depreciation" : "B.Appreciation", "B: equity – currency");
+        var marketIc = common.Correlation("Interest.Currency", "Correlation interest rate – currency");
+        var marketEp = common.Correlation("Equity.Property", "Correlation equity – property");
+        var marketES = common.Correlation("Equity.SpreadDefault", "Correlation equity – spread and default");
+        var marketPs = common.Correlation("Property.SpreadDefault", "Correlation property – spread and default");
+        var marketPc = common.Correlation("Property.Currency", "Correlation property – currency");
+        var marketSc = common.Correlation("SpreadDefault.Currency", "Correlation spread and default – currency");
+        var marketSi = common.Correlation("SpreadDefault.Illiquidity", "Correlation spread and default – illiquidity premium");
 
         // The pair indices refer to positions in marketRisks: 0 interest, 1 equity, 2 property, 3
         // spread and default, 4 currency, 5 concentration, 6 illiquidity. Concentration (5)
@@ -519,7 +520,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "MAX(0,{0})", new[] { builder.Input("sam.mkt.adjses.item", "AdjustmentSes (SAM tab)", ses, ExplanationFormat.Amount, "SAM tab, Items, AdjustmentSes: Σ max(0, −(BEL_base − BEL_min − SES_delta_BEL)) over the funds with discretionary participation, calculated outside the tool", Regulation.Sam.AdjustmentTechnicalProvisions) },
                 "The item, not below zero (FSI 4.1 Attachment 2)", "Adj_SES", ExplanationFormat.Amount, Regulation.Sam.AdjustmentTechnicalProvisions, new[] { nameof(SamSummary.AdjustmentTechnicalProvisions), "Component:AdjustmentSes" })
             : builder.Input("sam.mkt.adjses", "Adj_SES: double-counting of the loss-absorbing capacity of technical provisions", s.AdjustmentTechnicalProvisions,
-                ExplanationFormat.Amount, "No AdjustmentSes on the SAM tab: 0", Regulation.Sam.AdjustmentTechnicalProvisions, navigation: new[] { nameof(SamSummary.AdjustmentTechnicalProvisions), "Component:AdjustmentSes" });
+                ExplanationFormat.Amount, "No AdjustmentSes on the SAM tab: 0", Regulation.Sam.AdjustmentTechnicalProvisions, cells: new[] { nameof(SamSummary.AdjustmentTechnicalProvisions), "Component:AdjustmentSes" });
 
         // Adj_SES is added to the diversified market risk, and the sum is floored at zero.
         var market = CanadaExplainerSupport.Derive(builder, "sam.mkt", "Market risk", s.MarketRisk,
@@ -566,19 +567,19 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 ? "Each block's net best estimate re-projected under each stress (the rise, not below zero), or the simplified calculations of Attachments 1–7 from the capital at risk; summed over the blocks and combined with CorrLife."
                 : "No life business.");
 
-        var lifeMortality = SimpleTotal(builder, life, "sam.life.mort", "Mortality risk", s.Mortality, x => x.Mortality, Regulation.Sam.Mortality, new[] { nameof(SamSummary.Mortality), "Component:Mortality" });
-        var lifeLongevity = SimpleTotal(builder, life, "sam.life.long", "Longevity risk", s.Longevity, x => x.Longevity, Regulation.Sam.Longevity, new[] { nameof(SamSummary.Longevity), "Component:Longevity" });
-        var medicalExpense = SimpleTotal(builder, life, "sam.life.dis.med", "Disability-morbidity: medical expense", s.DisabilityMedical, x => x.DisabilityMedical, Regulation.Sam.Disability, new[] { nameof(SamSummary.DisabilityMedical) });
-        var incomeProtection = SimpleTotal(builder, life, "sam.life.dis.inc", "Disability-morbidity: income protection and lump sum", s.DisabilityIncome, x => x.DisabilityIncome, Regulation.Sam.Disability, new[] { nameof(SamSummary.DisabilityIncome) });
+        var lifeMortality = common.LifeTotal("sam.life.mort", "Mortality risk", s.Mortality, x => x.Mortality, Regulation.Sam.Mortality, new[] { nameof(SamSummary.Mortality), "Component:Mortality" });
+        var lifeLongevity = common.LifeTotal("sam.life.long", "Longevity risk", s.Longevity, x => x.Longevity, Regulation.Sam.Longevity, new[] { nameof(SamSummary.Longevity), "Component:Longevity" });
+        var medicalExpense = common.LifeTotal("sam.life.dis.med", "Disability-morbidity: medical expense", s.DisabilityMedical, x => x.DisabilityMedical, Regulation.Sam.Disability, new[] { nameof(SamSummary.DisabilityMedical) });
+        var incomeProtection = common.LifeTotal("sam.life.dis.inc", "Disability-morbidity: income protection and lump sum", s.DisabilityIncome, x => x.DisabilityIncome, Regulation.Sam.Disability, new[] { nameof(SamSummary.DisabilityIncome) });
 
         var disability = CanadaExplainerSupport.Derive(builder, "sam.life.dis", "Disability-morbidity risk", s.Disability,
             "{0}+{1}", new[] { medicalExpense, incomeProtection }, "Medical expense + income protection and lump sum (FSI 4.2 7.6)", "Disability-morbidity risk",
             ExplanationFormat.Amount, Regulation.Sam.Disability, new[] { nameof(SamSummary.Disability), "Component:Disability" });
 
         var lifeLapse = LapseSteps(builder, "sam.life.lapse.", s, life, package, book, true, new[] { "Lapse", "Component:Lapse" });
-        var lifeExpense = SimpleTotal(builder, life, "sam.life.exp", "Expense risk", s.Expense, x => x.Expense, Regulation.Sam.Expense, new[] { nameof(SamSummary.Expense), "Component:Expense" });
+        var lifeExpense = common.LifeTotal("sam.life.exp", "Expense risk", s.Expense, x => x.Expense, Regulation.Sam.Expense, new[] { nameof(SamSummary.Expense), "Component:Expense" });
         var catastrophe = CatastropheSteps(builder, "sam.life.cat.", s, life, package, book, true, new[] { "LifeCatastrophe", "Component:LifeCatastrophe" });
-        var retrenchment = SimpleTotal(builder, life, "sam.life.retr", "Retrenchment risk", s.Retrenchment, x => x.Retrenchment, Regulation.Sam.Retrenchment, new[] { nameof(SamSummary.Retrenchment), "Component:Retrenchment" });
+        var retrenchment = common.LifeTotal("sam.life.retr", "Retrenchment risk", s.Retrenchment, x => x.Retrenchment, Regulation.Sam.Retrenchment, new[] { nameof(SamSummary.Retrenchment), "Component:Retrenchment" });
 
         var lifeRisks = new[] { lifeMortality, lifeLongevity, disability, lifeLapse, lifeExpense, catastrophe, retrenchment };
 
@@ -602,7 +603,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 $"SAM tab, Items, LifeUnderwritingRisk ({CanadaExplainerSupport.Amount(life7Given)}, not below zero) replaces the modelled amount",
                 Regulation.Sam.LifeRisk,
-                navigation: life7);
+                cells: life7);
         }
         else if (life.Count > 0)
         {
@@ -630,7 +631,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
         else
         {
-            lifeCovered = builder.Input("sam.life", "Life underwriting risk", s.LifeRisk, ExplanationFormat.Amount, "No life business: 0", Regulation.Sam.LifeRisk, navigation: life7);
+            lifeCovered = builder.Input("sam.life", "Life underwriting risk", s.LifeRisk, ExplanationFormat.Amount, "No life business: 0", Regulation.Sam.LifeRisk, cells: life7);
         }
 
         // The diversification line uses s.LifeRisk. When the override is supplied, this becomes
@@ -639,7 +640,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             "{0}-{1}", new[] { lifeCovered, lifeUndiversified }, "Life underwriting risk − undiversified", "Diversification within the life underwriting risk", ExplanationFormat.Amount,
             Regulation.Sam.LifeRisk, new[] { "Component:LifeDiversification" });
 
-        builder.Text("sam.life.source", "Life underwriting risk basis", s.LifeRiskSource, "The projections and simplified calculations, or the LifeUnderwritingRisk item", Regulation.Sam.SimplifiedLife, navigation: new[] { nameof(SamSummary.LifeRiskSource) });
+        builder.Text("sam.life.source", "Life underwriting risk basis", s.LifeRiskSource, "The projections and simplified calculations, or the LifeUnderwritingRisk item", Regulation.Sam.SimplifiedLife, cells: new[] { nameof(SamSummary.LifeRiskSource) });
 
         if (package.LifeRisks.Count > 0)
         {
@@ -692,14 +693,14 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         }
 
         // The volume of each line and the total.
-        var lineTerms = nonLifeLines.Select((x, n) => LineVolume(builder, x, n)).ToList();
+        var lineTerms = nonLifeLines.Select((x, n) => common.NonLifeVolume(x, n)).ToList();
 
         // With no non-life lines, the volume is an input of zero rather than an empty sum.
         var nlVolume = lineTerms.Count > 0
             ? CanadaExplainerSupport.Derive(builder, "sam.nl.v", "Volume V", s.NonLifeVolume,
                 CanadaExplainerSupport.Plus(lineTerms.Count), lineTerms, "Σ of the lines' volume", "Volume V",
                 ExplanationFormat.Amount, Regulation.Sam.PremiumReserve, new[] { nameof(SamSummary.NonLifeVolume) })
-            : builder.Input("sam.nl.v", "Volume V", s.NonLifeVolume, ExplanationFormat.Amount, "No non-life line: 0", Regulation.Sam.PremiumReserve, navigation: new[] { nameof(SamSummary.NonLifeVolume) });
+            : builder.Input("sam.nl.v", "Volume V", s.NonLifeVolume, ExplanationFormat.Amount, "No non-life line: 0", Regulation.Sam.PremiumReserve, cells: new[] { nameof(SamSummary.NonLifeVolume) });
 
         var volume = nlVolume;
         string sigma;
@@ -709,7 +710,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // value with a pointer to the lines table instead. With no lines, σ is 0.
         if (nonLifeLines.Count > 0 && nonLifeLines.Count <= 8)
         {
-            var sigmaTerms = new List<string>(nonLifeLines.Select((x, n) => LineSigma(builder, x, n)).ToList());
+            var sigmaTerms = new List<string>(nonLifeLines.Select((x, n) => common.NonLifeSigma(x, n)).ToList());
             sigmaTerms.AddRange(lineTerms);
             sigmaTerms.Add(volume);
             var radicand = new List<string>();
@@ -762,7 +763,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         {
             sigma = builder.Input("sam.nl.sigma", "Standard deviation σ", s.NonLifeSigma, ExplanationFormat.Percent,
                 nonLifeLines.Count == 0 ? "No non-life line: 0" : "√(Σ CorrSlb × σ × V × σ × V) ÷ V over the (sub-)lines (Non-life lines table)",
-                Regulation.Sam.NonLifeCorrelation, navigation: new[] { nameof(SamSummary.NonLifeSigma) });
+                Regulation.Sam.NonLifeCorrelation, cells: new[] { nameof(SamSummary.NonLifeSigma) });
         }
 
         string premiumReserve;
@@ -781,7 +782,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         else
         {
             premiumReserve = builder.Input("sam.nl.pr", "Premium and reserve risk", s.PremiumReserveRisk, ExplanationFormat.Amount,
-                "No non-life volume: 0", Regulation.Sam.PremiumReserve, navigation: new[] { nameof(SamSummary.PremiumReserveRisk), "Component:PremiumReserve" });
+                "No non-life volume: 0", Regulation.Sam.PremiumReserve, cells: new[] { nameof(SamSummary.PremiumReserveRisk), "Component:PremiumReserve" });
         }
 
         var nonLifeLapse = builder.Input(
@@ -792,7 +793,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("NonLifeLapseRisk") is double nl
                 ? $"SAM tab, Items, NonLifeLapseRisk ({CanadaExplainerSupport.Amount(nl)}, not below zero)" : "No NonLifeLapseRisk on the SAM tab: 0",
             Regulation.Sam.NonLifeLapse,
-            navigation: new[] { nameof(SamSummary.NonLifeLapse), "Component:NonLifeLapse" });
+            cells: new[] { nameof(SamSummary.NonLifeLapse), "Component:NonLifeLapse" });
 
         var cat1 = builder.Input(
             "sam.nl.cat1",
@@ -802,7 +803,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             inputs.Item("CatastropheMethod1") is double c1
                 ? $"SAM tab, Items, CatastropheMethod1 ({CanadaExplainerSupport.Amount(c1)}, not below zero)" : "No CatastropheMethod1 on the SAM tab: 0",
             Regulation.Sam.CatastropheMethod1,
-            navigation: new[] { nameof(SamSummary.CatastropheMethod1) });
+            cells: new[] { nameof(SamSummary.CatastropheMethod1) });
 
         // Method 2 is built by a separate step; the two methods are combined by a root of the sum
         // of squares with no correlation.
@@ -838,16 +839,16 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             Regulation.Sam.NonLifeRisk, new[] { "Component:NonLifeDiversification" });
 
         // The risk mitigation and the split.
-        var stopLoss = RiskMitigationItem(builder, "sam.nl.rmsl", "Stop-loss risk mitigation (RM_SL)", "StopLossMitigation", Regulation.Sam.RiskMitigation, null);
-        var otherMitigation = RiskMitigationItem(builder, "sam.nl.rmo", "Other risk mitigation (RM_other)", "OtherRiskMitigation", Regulation.Sam.RiskMitigation, null);
-        var lossAbsorbing = RiskMitigationItem(builder, "sam.nl.lossabs", "Loss-absorbing capacity of risk sharing (ADJ_Lossabs)", "RiskSharingAdjustment", Regulation.Sam.RiskMitigation, null);
+        var stopLoss = common.SamItem("sam.nl.rmsl", "Stop-loss risk mitigation (RM_SL)", "StopLossMitigation", Regulation.Sam.RiskMitigation, null);
+        var otherMitigation = common.SamItem("sam.nl.rmo", "Other risk mitigation (RM_other)", "OtherRiskMitigation", Regulation.Sam.RiskMitigation, null);
+        var lossAbsorbing = common.SamItem("sam.nl.lossabs", "Loss-absorbing capacity of risk sharing (ADJ_Lossabs)", "RiskSharingAdjustment", Regulation.Sam.RiskMitigation, null);
 
         var mitigation = CanadaExplainerSupport.Derive(builder, "sam.nl.mit", "Risk mitigation and risk sharing", s.NonLifeMitigation,
             "{0}+{1}+{2}", new[] { stopLoss, otherMitigation, lossAbsorbing }, "RM_SL + RM_other + ADJ_Lossabs", "Risk mitigation and risk sharing",
             ExplanationFormat.Amount, Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.NonLifeMitigation) });
 
-        var impairment = RiskMitigationItem(builder, "sam.nl.imp", "Impairment of the risk mitigation (IMP_SL_Other)", "RiskMitigationImpairment", Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.RiskMitigationImpairment) });
-        var firstParty = RiskMitigationItem(builder, "sam.nl.fp", "First-party structures (SCR_nl_fp)", "FirstPartyRequirement", Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.FirstPartyRequirement) });
+        var impairment = common.SamItem("sam.nl.imp", "Impairment of the risk mitigation (IMP_SL_Other)", "RiskMitigationImpairment", Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.RiskMitigationImpairment) });
+        var firstParty = common.SamItem("sam.nl.fp", "First-party structures (SCR_nl_fp)", "FirstPartyRequirement", Regulation.Sam.RiskMitigation, new[] { nameof(SamSummary.FirstPartyRequirement) });
 
         // The signs follow the non-life formula: mitigation reduces the requirement, while
         // impairment and first-party structures add to it. This line is shown for the component
@@ -871,7 +872,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 ExplanationFormat.Amount,
                 $"SAM tab, Items, NonLifeUnderwritingRisk ({CanadaExplainerSupport.Amount(nl3Given)}, not below zero) replaces the modelled amount",
                 Regulation.Sam.NonLifeRisk,
-                navigation: nl3);
+                cells: nl3);
         }
         else
         {
@@ -883,7 +884,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "Non-life underwriting risk", ExplanationFormat.Amount, Regulation.Sam.NonLifeRisk, nl3);
         }
 
-        builder.Text("sam.nl.source", "Non-life underwriting risk basis", s.NonLifeRiskSource, "The non-life blocks and lines, or the NonLifeUnderwritingRisk item", Regulation.Sam.NonLifeRisk, navigation: new[] { nameof(SamSummary.NonLifeRiskSource) });
+        builder.Text("sam.nl.source", "Non-life underwriting risk basis", s.NonLifeRiskSource, "The non-life blocks and lines, or the NonLifeUnderwritingRisk item", Regulation.Sam.NonLifeRisk, cells: new[] { nameof(SamSummary.NonLifeRiskSource) });
         builder.GroupResult(nonLifeCovered);
 
         // The basic SCR: the three modules combined with CorrBSCR.
@@ -935,7 +936,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 new[] { nameof(SamSummary.ParticipationRisk), "Component:Participations" },
                 participations.Count > 1 ? FlagNote("Model assumption — a reading of the standard or a choice it leaves to the insurer; override on the SAM tab") : string.Empty);
 
-        builder.Text("sam.part.source", "Participations basis", s.ParticipationSource, "The Insurance participation rows, or the ParticipationRisk item", Regulation.Sam.Participations, navigation: new[] { nameof(SamSummary.ParticipationSource) });
+        builder.Text("sam.part.source", "Participations basis", s.ParticipationSource, "The Insurance participation rows, or the ParticipationRisk item", Regulation.Sam.Participations, cells: new[] { nameof(SamSummary.ParticipationSource) });
 
         // SCR_shock is the loss on which the deferred tax adjustment is based, so it excludes
         // Adj_DT itself.
@@ -950,8 +951,8 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "The supplied rate, between 0 and 100%", "Tax rate", ExplanationFormat.Percent, Regulation.Sam.DeferredTaxes, new[] { nameof(SamSummary.TaxRate) })
             : Factor(builder, "sam.tax", "Tax rate", package, SamFactors.TaxRate(book), Regulation.Sam.DeferredTaxes, ExplanationFormat.Percent, new[] { nameof(SamSummary.TaxRate) });
 
-        var ndtl = RiskMitigationItem(builder, "sam.dt.ndtl", "Net deferred tax liabilities", "NetDeferredTaxLiabilities", Regulation.Sam.DeferredTaxes, null);
-        var profits = RiskMitigationItem(builder, "sam.dt.profits", "Taxable profits of the next three years", "ProjectedTaxableProfits", Regulation.Sam.DeferredTaxes, null);
+        var ndtl = common.SamItem("sam.dt.ndtl", "Net deferred tax liabilities", "NetDeferredTaxLiabilities", Regulation.Sam.DeferredTaxes, null);
+        var profits = common.SamItem("sam.dt.profits", "Taxable profits of the next three years", "ProjectedTaxableProfits", Regulation.Sam.DeferredTaxes, null);
 
         // Negative deferred tax liabilities and negative profits are each floored at zero before
         // they add to the capacity. Example: NDTL 50, tax rate 28%, profits 100 gives 50 + 28 =
@@ -973,7 +974,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
                 "-MIN({0}*{1},{2})", new[] { taxRate, shock, capacity }, "−min(tax rate × SCR_shock, the capacity) (FSI 4 Attachment 5)", "Adj_DT",
                 ExplanationFormat.Amount, Regulation.Sam.DeferredTaxes, dtTerms);
 
-        builder.Text("sam.dt.source", "Deferred tax basis", s.DeferredTaxSource, "The calculation of Adj_DT, or the AdjustmentDeferredTaxes item", Regulation.Sam.DeferredTaxes, navigation: new[] { nameof(SamSummary.DeferredTaxSource) });
+        builder.Text("sam.dt.source", "Deferred tax basis", s.DeferredTaxSource, "The calculation of Adj_DT, or the AdjustmentDeferredTaxes item", Regulation.Sam.DeferredTaxes, cells: new[] { nameof(SamSummary.DeferredTaxSource) });
 
         // The SCR is floored at zero, so a deferred tax adjustment larger than the shock cannot
         // produce a negative requirement.
@@ -989,15 +990,15 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var liabilities = package.Liabilities.Where(x => !IsOther(x)).ToList();
 
         builder.Input("sam.tp.be", "Best estimate (gross of reinsurance)", s.BestEstimate, ExplanationFormat.Amount, $"Σ of the {liabilities.Count} insurance blocks' best estimate (Liabilities results)", Regulation.Sam.TechnicalProvisions,
-            navigation: new[] { nameof(SamSummary.BestEstimate) });
+            cells: new[] { nameof(SamSummary.BestEstimate) });
         var netBestEstimate = builder.Input("sam.tp.nbe", "Best estimate net of reinsurance", s.NetBestEstimate, ExplanationFormat.Amount, "Σ of the blocks' best estimate × (1 − ceded share) (Liabilities results)", Regulation.Sam.TechnicalProvisions,
-            navigation: new[] { nameof(SamSummary.NetBestEstimate) });
+            cells: new[] { nameof(SamSummary.NetBestEstimate) });
         // The ordinal prefix test matches the exact casing of the valuation basis text. Any other
         // basis is treated as the shared valuation, with a change of zero.
         builder.Input("sam.tp.curve", "Change from the prescribed curve", s.CurveValuationAdjustment, ExplanationFormat.Amount,
             s.ValuationBasis.StartsWith("Prescribed curve", StringComparison.Ordinal)
                 ? "Σ of the gross best estimates on the SAM RiskFree curve less the shared values (the reinsurers' share is revalued with them)" : "Shared valuation: 0", Regulation.Sam.RiskFreeCurve,
-            navigation: new[] { nameof(SamSummary.CurveValuationAdjustment) });
+            cells: new[] { nameof(SamSummary.CurveValuationAdjustment) });
 
         var costOfCapital = Factor(builder, "sam.rm.coc", "Cost-of-capital rate", package, SamFactors.CostOfCapital(book), Regulation.Sam.RiskMargin, ExplanationFormat.Percent, new[] { "CostOfCapitalRate" });
 
@@ -1008,9 +1009,9 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             ExplanationFormat.Amount,
             "√(CorrBSCR) over the type 1 default risk of the ceded reinsurance, the life and the non-life underwriting risk, plus min(30% of it, Op), plus the participation risk; no avoidable market risk (FSI 2.2 14.9–14.11)",
             Regulation.Sam.RiskMargin,
-            navigation: new[] { nameof(SamSummary.RiskMarginReferenceScr) });
+            cells: new[] { nameof(SamSummary.RiskMarginReferenceScr) });
         var duration = builder.Input("sam.rm.dur", "Modified duration of the best estimate", s.RiskMarginDuration, ExplanationFormat.Number, "Net best estimate-weighted duration of the blocks with a positive best estimate (Liabilities results)", Regulation.Sam.RiskMargin,
-            navigation: new[] { nameof(SamSummary.RiskMarginDuration) });
+            cells: new[] { nameof(SamSummary.RiskMarginDuration) });
 
         // Returns the one-year rate for the home currency together with the note that explains
         // where it came from.
@@ -1020,13 +1021,13 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // supplied RiskMargin item replaces this entirely, and the rate and duration rows are then
         // not used in it.
         var riskMargin = inputs.Item("RiskMargin") is double risk
-            ? builder.Input("sam.rm", "Risk margin", s.RiskMargin, ExplanationFormat.Amount, $"SAM tab, Items, RiskMargin ({CanadaExplainerSupport.Amount(risk)}, not below zero)", Regulation.Sam.RiskMargin, navigation: new[] { nameof(SamSummary.RiskMargin) })
+            ? builder.Input("sam.rm", "Risk margin", s.RiskMargin, ExplanationFormat.Amount, $"SAM tab, Items, RiskMargin ({CanadaExplainerSupport.Amount(risk)}, not below zero)", Regulation.Sam.RiskMargin, cells: new[] { nameof(SamSummary.RiskMargin) })
             : CanadaExplainerSupport.Derive(builder, "sam.rm", "Risk margin", s.RiskMargin, "{0}*{1}*{2}/(1+{3})",
                 new[] { costOfCapital, referenceScr, duration, builder.Input("sam.rm.r1", "One-year risk-free rate", bestEstimate, ExplanationFormat.Rate, sourceNote, Regulation.Sam.RiskFreeCurve) },
                 "6% × the reference SCR × the modified duration ÷ (1 + r1) (FSI 2.2 section 14; a duration simplification of the projected SCRs, which 14.18–14.20 allow — model assumption)", "Risk margin", ExplanationFormat.Amount, Regulation.Sam.RiskMargin, new[] { nameof(SamSummary.RiskMargin) },
                 FlagNote("Model assumption — a reading of the standard or a choice it leaves to the insurer; override on the SAM tab"));
 
-        builder.Text("sam.rm.source", "Risk margin basis", s.RiskMarginSource, "The cost-of-capital estimate, or the RiskMargin item", Regulation.Sam.RiskMargin, navigation: new[] { nameof(SamSummary.RiskMarginSource) });
+        builder.Text("sam.rm.source", "Risk margin basis", s.RiskMarginSource, "The cost-of-capital estimate, or the RiskMargin item", Regulation.Sam.RiskMargin, cells: new[] { nameof(SamSummary.RiskMarginSource) });
 
         // Without the item, the valuation adjustment is shown as zero. It is always one of the
         // four terms of the technical provisions.
@@ -1092,24 +1093,24 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         _ = Factor(builder, "sam.test.t1", "Tier 1 share of the SCR", package, SamFactors.Tier1MinimumScr(book), Regulation.Sam.EligibilityScr, ExplanationFormat.Percent);
 
         builder.Text("sam.test.scr", "SCR covered", MetText(s.MeetsScr), $"Eligible own funds {CanadaExplainerSupport.Amount(s.EligibleOwnFundsScr)} against the SCR {CanadaExplainerSupport.Amount(s.Scr)}", Regulation.Sam.CoverRatio,
-            navigation: new[] { nameof(SamSummary.MeetsScr) });
+            cells: new[] { nameof(SamSummary.MeetsScr) });
         builder.Text("sam.test.mcr", "MCR covered", MetText(s.MeetsMcr), $"Eligible own funds for the MCR {CanadaExplainerSupport.Amount(s.EligibleOwnFundsMcr)} against the MCR {CanadaExplainerSupport.Amount(s.MinimumCapitalRequirement)}", Regulation.Sam.Mcr,
-            navigation: new[] { nameof(SamSummary.MeetsMcr) });
-        builder.Text("sam.ladder", "Supervisory intervention level", s.InterventionLevel, "Below the MCR, below the SCR, or at or above the SCR", Regulation.Sam.Intervention, navigation: new[] { nameof(SamSummary.InterventionLevel) });
-        builder.Text("sam.assessment", "Assessment", s.ComplianceAssessment, "The SCR, the MCR and Tier 1 at least 50% of the SCR", Regulation.Sam.CoverRatio, navigation: new[] { nameof(SamSummary.ComplianceAssessment) });
+            cells: new[] { nameof(SamSummary.MeetsMcr) });
+        builder.Text("sam.ladder", "Supervisory intervention level", s.InterventionLevel, "Below the MCR, below the SCR, or at or above the SCR", Regulation.Sam.Intervention, cells: new[] { nameof(SamSummary.InterventionLevel) });
+        builder.Text("sam.assessment", "Assessment", s.ComplianceAssessment, "The SCR, the MCR and Tier 1 at least 50% of the SCR", Regulation.Sam.CoverRatio, cells: new[] { nameof(SamSummary.ComplianceAssessment) });
 
         builder.GroupResult(mcrCover);
 
         // Reconciliation to the filed return, the flagged built-in values and the coverage.
         builder.Group("Reconciliation to the filed return", s.ReconciliationStatus);
 
-        builder.Text("sam.rec.status", "Reconciliation", s.ReconciliationStatus, "The filed figures on the SAM tab against the calculation", null, navigation: new[] { nameof(SamSummary.ReconciliationStatus) });
+        builder.Text("sam.rec.status", "Reconciliation", s.ReconciliationStatus, "The filed figures on the SAM tab against the calculation", null, cells: new[] { nameof(SamSummary.ReconciliationStatus) });
 
         // Each filed figure is optional. A missing one is shown as not applicable instead of zero,
         // so no difference is implied.
         if (s.ExpectedScr is { } expectedScr)
         {
-            builder.Input("sam.rec.scr", "Filed SCR", expectedScr, ExplanationFormat.Amount, $"SAM tab, Items, {nameof(SamSummary.ExpectedScr)}", null, navigation: new[] { nameof(SamSummary.ExpectedScr) });
+            builder.Input("sam.rec.scr", "Filed SCR", expectedScr, ExplanationFormat.Amount, $"SAM tab, Items, {nameof(SamSummary.ExpectedScr)}", null, cells: new[] { nameof(SamSummary.ExpectedScr) });
         }
         else
         {
@@ -1118,7 +1119,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
         if (s.ExpectedEligibleOwnFunds is { } expectedOwnFunds)
         {
-            builder.Input("sam.rec.of", "Filed eligible own funds", expectedOwnFunds, ExplanationFormat.Amount, $"SAM tab, Items, {nameof(SamSummary.ExpectedEligibleOwnFunds)}", null, navigation: new[] { nameof(SamSummary.ExpectedEligibleOwnFunds) });
+            builder.Input("sam.rec.of", "Filed eligible own funds", expectedOwnFunds, ExplanationFormat.Amount, $"SAM tab, Items, {nameof(SamSummary.ExpectedEligibleOwnFunds)}", null, cells: new[] { nameof(SamSummary.ExpectedEligibleOwnFunds) });
         }
         else
         {
@@ -1127,7 +1128,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
         if (s.ExpectedScrCover is { } expectedCover)
         {
-            builder.Input("sam.rec.cover", "Filed SCR cover", expectedCover, ExplanationFormat.Ratio, $"SAM tab, Items, {nameof(SamSummary.ExpectedScrCover)}", null, navigation: new[] { nameof(SamSummary.ExpectedScrCover) });
+            builder.Input("sam.rec.cover", "Filed SCR cover", expectedCover, ExplanationFormat.Ratio, $"SAM tab, Items, {nameof(SamSummary.ExpectedScrCover)}", null, cells: new[] { nameof(SamSummary.ExpectedScrCover) });
         }
         else
         {
@@ -1175,5 +1176,22 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         builder.Headline(s.ScrCoverRatio is null ? scr : mcrCover);
 
         return builder.Build();
+
+        // The symmetric adjustment of one index (FSI 4.1 6.12): the SAM tab figure when it is
+        // given, else weight × ((CI − AI) ÷ AI − b) within ± the bound, else zero.
+        string EquitySymmetry(ExplanationBuilder b, string bound, string key, string label, string item, string currentItem, string averageItem,
+            Func<MimeNo.Engine.Canada.CanadaFactor> factorB, double value, string cell)
+        {
+            if (inputs.Item(item) is not null)
+                return b.Input(key, label, value, ExplanationFormat.Percent, "SAM tab, Items, " + item, Regulation.Sam.SymmetricAdjustment, cells: [cell]);
+            if (inputs.Item(currentItem) is not { } current || inputs.Item(averageItem) is not { } average || !(average > 0))
+                return b.Input(key, label, value, ExplanationFormat.Percent, $"No {currentItem} and {averageItem} on the SAM tab: 0", Regulation.Sam.SymmetricAdjustment, cells: [cell]);
+            var ci = b.Input(key + ".ci", "Current index level (CI)", current, ExplanationFormat.Number, "SAM tab, Items, " + currentItem, Regulation.Sam.SymmetricAdjustment);
+            var ai = b.Input(key + ".ai", "Average index level (AI)", average, ExplanationFormat.Number, "SAM tab, Items, " + averageItem, Regulation.Sam.SymmetricAdjustment);
+            var level = Factor(b, key + ".b", "b", package, factorB(), Regulation.Sam.SymmetricAdjustment, ExplanationFormat.Percent);
+            var weight = Factor(b, key + ".w", "Weight", package, SamFactors.SymmetricWeight(book), Regulation.Sam.SymmetricAdjustment, ExplanationFormat.Percent);
+            return CanadaExplainerSupport.Derive(b, key, label, value, "MAX(-{4},MIN({4},{3}*(({0}-{1})/{1}-{2})))", [ci, ai, level, weight, bound],
+                "weight × ((CI − AI) ÷ AI − b), within ± the bound", label, ExplanationFormat.Percent, Regulation.Sam.SymmetricAdjustment, [cell]);
+        }
     }
 }
