@@ -77,7 +77,7 @@ public static class CurveBuildScenarios
         var inputs = run.CurveBuild?.SolvencyII;
         // Only a non-prescribed source with data and an error-free base result can be rebuilt;
         // anything else yields an empty list.
-        if (inputs is not { Source: not CurveSource.Prescribed, Data: not null } || inputs.Result is not { HasErrors: false })
+        if (inputs is not { Source: not CurveSource.Supplied, Data: not null } || inputs.Result is not { HasErrors: false })
             return Array.Empty<Rebuilt>();
 
         var built = CurveBuildSelection.BuiltSolvencyIiCurrencies(run);
@@ -138,7 +138,7 @@ public static class CurveBuildScenarios
         try
         {
             // The shock is passed in basis points, converted from the decimal shock.
-            scenario = CurveBuildService.SolvencyIiScenario(run, scenarioName, bucket, shockDecimal * KeyRateBucketCurveShifter.BasisPointsPerDecimal, currency);
+            scenario = CurveBuildService.SolvencyIiScenario(run, scenarioName, bucket, shockDecimal * 10000.0, currency);
         }
         catch (Exception failure) when (CurveBuildService.IsBuildFailure(failure))
         {

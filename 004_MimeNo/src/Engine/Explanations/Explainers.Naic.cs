@@ -14,6 +14,32 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
     // The summary itself
     // ---------------------------------------------------------------------------------------
 
+    /// <summary>The summary cells the steps of the summary section are tied to.</summary>
+    private static class Names
+    {
+        public const string AssetConcentrationCharge = nameof(NaicRbcSummary.AssetConcentrationCharge);
+        public const string AuthorizedControlLevelRbc = nameof(NaicRbcSummary.AuthorizedControlLevelRbc);
+        public const string BaseAssetRiskCharge = nameof(NaicRbcSummary.BaseAssetRiskCharge);
+        public const string BondPortfolioAdjustment = nameof(NaicRbcSummary.BondPortfolioAdjustment);
+        public const string BondPortfolioSizeFactor = nameof(NaicRbcSummary.BondPortfolioSizeFactor);
+        public const string C0AssetRiskCharge = nameof(NaicRbcSummary.C0AssetRiskCharge);
+        public const string C1csAssetRiskCharge = nameof(NaicRbcSummary.C1csAssetRiskCharge);
+        public const string C1oAssetRiskCharge = nameof(NaicRbcSummary.C1oAssetRiskCharge);
+        public const string CommonStockConcentrationCharge = nameof(NaicRbcSummary.CommonStockConcentrationCharge);
+        public const string HedgeCredit = nameof(NaicRbcSummary.HedgeCredit);
+        public const string StatutoryAdmittedAssets = nameof(NaicRbcSummary.StatutoryAdmittedAssets);
+        public const string StatutoryAssetValuationReserve = nameof(NaicRbcSummary.StatutoryAssetValuationReserve);
+        public const string StatutoryCapitalAndSurplus = nameof(NaicRbcSummary.StatutoryCapitalAndSurplus);
+        public const string StatutoryGrossAssets = nameof(NaicRbcSummary.StatutoryGrossAssets);
+        public const string StatutoryInterestMaintenanceReserve = nameof(NaicRbcSummary.StatutoryInterestMaintenanceReserve);
+        public const string StatutoryNonAdmittedAssets = nameof(NaicRbcSummary.StatutoryNonAdmittedAssets);
+        public const string StatutoryTotalLiabilities = nameof(NaicRbcSummary.StatutoryTotalLiabilities);
+        public const string SupportedAssetCharge = nameof(NaicRbcSummary.SupportedAssetCharge);
+        public const string SupportedStatutoryExposure = nameof(NaicRbcSummary.SupportedStatutoryExposure);
+    }
+
+    private static ExplanationSection SummarySection(ExplanationContext ctx) => ctx.GetOrAdd("NAIC|summary", () => BuildSummarySection(ctx));
+
     private static ExplanationSection BuildSummarySection(ExplanationContext ctx)
     {
         NaicRbcCalculationPackage package = Package(ctx);
@@ -30,7 +56,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // Only the Life formula has the bond size, concentration and hedging adjustments. The
         // other formulas use the shared asset rows, whose charges already include issuer
         // concentration.
-        if (formula == NaicRbcFormulaType.Life)
+        if (formula == NaicRbcFormulaType.LifeFraternal)
         {
             AddLifeAssetRiskSteps(b, package, year);
         }
@@ -64,7 +90,7 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             {
                 b.NotApplicable($"naic.na.{key.ToLowerInvariant()}", Clip(Words(key), 60),
                     $"Not used by the {FormulaName(formula)} formula, or not produced for this run.",
-                    ExplanationFormat.Amount, codes: [key]);
+                    ExplanationFormat.Amount, cells: [key]);
             }
         }
 
@@ -94,20 +120,20 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         // Liability and capital lines are left out, because only these three line types add to
         // gross assets.
         int assetLines = lines.Count(x => x.LineType is NaicStatutoryBalanceSheetLineType.Asset
-            or NaicStatutoryBalanceSheetLineType.Deduction or NaicStatutoryBalanceSheetLineType.Adjustment);
+            or NaicStatutoryBalanceSheetLineType.DeferredTaxAsset or NaicStatutoryBalanceSheetLineType.InsuranceAffiliateAsset);
         RegulationReference reference = Regulation.Naic.StatutoryAccounting(null);
 
         b.Group("Statutory balance sheet", "US statutory (SAP) balance sheet: admitted assets " +
             "less liabilities gives capital and surplus.");
 
         string gross = b.Input("naic.bs.gross", "Gross statutory assets", r.StatutoryGrossAssets,
-            codes: [Names.StatutoryGrossAssets],
-            evidence: $"Sum of the statement amounts of the {assetLines:N0} asset lines (statutory balance-sheet table)",
+            cells: [Names.StatutoryGrossAssets],
+            source: $"Sum of the statement amounts of the {assetLines:N0} asset lines (statutory balance-sheet table)",
             reference: reference);
 
         string nonAdmitted = b.Input("naic.bs.nonadmitted", "Non-admitted assets", r.StatutoryNonAdmittedAssets,
-            codes: [Names.StatutoryNonAdmittedAssets],
-            evidence: "Sum of the non-admitted amounts of the asset lines (statutory balance-sheet table)",
+            cells: [Names.StatutoryNonAdmittedAssets],
+            source: "Sum of the non-admitted amounts of the asset lines (statutory balance-sheet table)",
             reference: reference);
 
         // A tolerance of 1 lets the package's whole-unit total differ from the unrounded
@@ -120,9 +146,9 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             "The RBC forms are completed in whole currency units");
 
         string reserves = b.Input("naic.bs.reserves", "Reserve liabilities", ss.ReserveLiabilities,
-            evidence: "Sum of the reserve lines (statutory balance-sheet table)");
+            source: "Sum of the reserve lines (statutory balance-sheet table)");
         string other = b.Input("naic.bs.other", "Other liabilities, AVR, IMR and DTL", ss.OtherLiabilities,
-            evidence: "Sum of the other liability, asset valuation reserve, interest maintenance reserve and deferred tax liability lines");
+            source: "Sum of the other liability, asset valuation reserve, interest maintenance reserve and deferred tax liability lines");
 
         string liabilities = CalcR(b, "naic.bs.liabilities", "Statutory liabilities", r.StatutoryTotalLiabilities,
             "{0}+{1}", [reserves, other], ExplanationFormat.Amount,
@@ -147,18 +173,18 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // This uses the same key as the calculated branch, so exactly one capital and surplus
             // step exists whichever mode applies.
             b.Input("naic.bs.cs", "Capital and surplus", r.StatutoryCapitalAndSurplus,
-                codes: [Names.StatutoryCapitalAndSurplus],
-                evidence: "Capital and surplus line of the statutory balance-sheet table",
+                cells: [Names.StatutoryCapitalAndSurplus],
+                source: "Capital and surplus line of the statutory balance-sheet table",
                 reference: reference,
-                explanation: $"Check: admitted assets less liabilities = {Amount(ss.CalculatedCapitalAndSurplus)}.");
+                note: $"Check: admitted assets less liabilities = {Amount(ss.CalculatedCapitalAndSurplus)}.");
         }
 
         b.Input("naic.bs.avr", "Asset valuation reserve", r.StatutoryAssetValuationReserve,
-            codes: [Names.StatutoryAssetValuationReserve],
-            evidence: fromTab ? "NAIC tab, asset valuation reserve" : "Asset valuation reserve line of the statutory balance-sheet table");
+            cells: [Names.StatutoryAssetValuationReserve],
+            source: fromTab ? "NAIC tab, asset valuation reserve" : "Asset valuation reserve line of the statutory balance-sheet table");
         b.Input("naic.bs.imr", "Interest maintenance reserve", r.StatutoryInterestMaintenanceReserve,
-            codes: [Names.StatutoryInterestMaintenanceReserve],
-            evidence: fromTab ? "NAIC tab, interest maintenance reserve" : "Interest maintenance reserve line of the statutory balance-sheet table");
+            cells: [Names.StatutoryInterestMaintenanceReserve],
+            source: fromTab ? "NAIC tab, interest maintenance reserve" : "Interest maintenance reserve line of the statutory balance-sheet table");
     }
 
     // Asset charges of every completed row, plus the bond size, concentration and hedging adjustments.
@@ -173,19 +199,19 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         b.Group("Asset risk", "Asset charges of every completed NAIC asset row, plus the portfolio adjustments.");
 
         b.Input("naic.assets.exposure", "Statutory exposure charged", r.SupportedStatutoryExposure,
-            codes: [Names.SupportedStatutoryExposure],
-            evidence: $"Sum of the statutory exposure of {supported.Count:N0} completed NAIC asset rows (charge-only rows excluded)");
+            cells: [Names.SupportedStatutoryExposure],
+            source: $"Sum of the statutory exposure of {supported.Count:N0} completed NAIC asset rows (charge-only rows excluded)");
 
         string baseCharge = b.Input("naic.assets.base", "Asset charges before adjustments", r.BaseAssetRiskCharge,
-            codes: [Names.BaseAssetRiskCharge],
-            evidence: $"Sum of the charges of {supported.Count:N0} completed NAIC asset rows (NAIC asset charges table)");
+            cells: [Names.BaseAssetRiskCharge],
+            source: $"Sum of the charges of {supported.Count:N0} completed NAIC asset rows (NAIC asset charges table)");
 
         // The size factor divides by the issuer count, so it is only shown as a calculation when
         // there is at least one issuer. With zero issuers it is shown as an input.
         if (r.BondIssuerCount > 0)
         {
             string issuers = b.Input("naic.assets.issuers", "Eligible bond issuers", r.BondIssuerCount,
-                format: ExplanationFormat.Count, evidence: "Distinct issuers of bonds eligible for the size factor",
+                format: ExplanationFormat.Count, source: "Distinct issuers of bonds eligible for the size factor",
                 reference: Regulation.Naic.LifeBondSize(year));
             // The issuer bands are 50, 50, 400 and the remainder. For example, 60 issuers give (50
             // × 2.40 + 10 × 1.53) ÷ 60 = 135.3 ÷ 60 ≈ 2.255. The tolerance of 0.0005 is half of
@@ -201,27 +227,27 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         else
         {
             b.Input("naic.assets.sizefactor", "Bond portfolio size factor", r.BondPortfolioSizeFactor,
-                format: ExplanationFormat.Factor, evidence: "No eligible bond issuers, so the factor is 1",
-                reference: Regulation.Naic.LifeBondSize(year), codes: [Names.BondPortfolioSizeFactor]);
+                format: ExplanationFormat.Factor, source: "No eligible bond issuers, so the factor is 1",
+                reference: Regulation.Naic.LifeBondSize(year), cells: [Names.BondPortfolioSizeFactor]);
         }
 
         string adjustment = b.Input("naic.assets.bondsize", "Bond portfolio size adjustment",
-            r.BondPortfolioAdjustment, codes: [Names.BondPortfolioAdjustment],
-            evidence: "Sum over eligible bonds of charge × (size factor − 1)",
+            r.BondPortfolioAdjustment, cells: [Names.BondPortfolioAdjustment],
+            source: "Sum over eligible bonds of charge × (size factor − 1)",
             reference: Regulation.Naic.LifeBondSize(year));
 
         string lr010 = b.Input("naic.assets.lr010", "Asset concentration (LR010)", r.AssetConcentrationCharge,
-            codes: [Names.AssetConcentrationCharge],
-            evidence: "Sum of the LR010 concentration charges of the ten largest eligible issuers",
+            cells: [Names.AssetConcentrationCharge],
+            source: "Sum of the LR010 concentration charges of the ten largest eligible issuers",
             reference: Regulation.Naic.LifeAssetConcentration(year));
 
         string lr011 = b.Input("naic.assets.lr011", "Common-stock concentration (LR011)",
-            r.CommonStockConcentrationCharge, codes: [Names.CommonStockConcentrationCharge],
-            evidence: "Sum of the LR011 charges of the five largest eligible common-stock issuers",
+            r.CommonStockConcentrationCharge, cells: [Names.CommonStockConcentrationCharge],
+            source: "Sum of the LR011 charges of the five largest eligible common-stock issuers",
             reference: Regulation.Naic.LifeCommonStockConcentration(year));
 
         string hedge = b.Input("naic.assets.hedge", "Hedging credits (LR014)", r.HedgeCredit,
-            codes: [Names.HedgeCredit], evidence: "Sum of the hedging credits (negative amounts)",
+            cells: [Names.HedgeCredit], source: "Sum of the hedging credits (negative amounts)",
             reference: Regulation.Naic.LifeHedgeCredit(year));
 
         // Hedging credits are stored as negative amounts, so adding them lowers the total.
@@ -229,8 +255,8 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         b.Calc("naic.assets.total", "Asset risk charge after adjustments", r.SupportedAssetCharge,
             "{0}+{1}+{2}+{3}+{4}", [baseCharge, adjustment, lr010, lr011, hedge], ExplanationFormat.Amount,
             "Charges + size adjustment + concentration + hedging credits",
-            codes: [Names.SupportedAssetCharge],
-            explanation: "");
+            cells: [Names.SupportedAssetCharge],
+            source: "");
 
         // Each component is paired with its own summary code. The step key is the lower-cased enum
         // name, for example C1o becomes naic.assets.c1o, so renaming an enum member changes the
@@ -256,8 +282,8 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
             // expected to add up to the pre-adjustment base charge.
             b.Input($"naic.assets.{component.ToString().ToLowerInvariant()}",
                 $"{ComponentCode(component)} asset charges", amount,
-                evidence: $"Charges of {rows:N0} completed rows in {ComponentCode(component)} plus their adjustments",
-                codes: [codeKey]);
+                source: $"Charges of {rows:N0} completed rows in {ComponentCode(component)} plus their adjustments",
+                cells: [codeKey]);
         }
     }
 
@@ -269,16 +295,16 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         b.Group("Asset risk", "Asset charges of every shared asset row (statutory value × factor, plus issuer concentration).");
 
         b.Input("naic.assets.exposure", "Statutory exposure charged", r.SupportedStatutoryExposure,
-            codes: [Names.SupportedStatutoryExposure],
-            evidence: $"Sum of the statutory values of {rows:N0} NAIC asset rows (NAIC asset charges table)");
+            cells: [Names.SupportedStatutoryExposure],
+            source: $"Sum of the statutory values of {rows:N0} NAIC asset rows (NAIC asset charges table)");
 
         string baseCharge = b.Input("naic.assets.base", "Asset charges", r.BaseAssetRiskCharge,
-            codes: [Names.BaseAssetRiskCharge],
-            evidence: $"Sum of the charges of {rows:N0} NAIC asset rows, including issuer concentration");
+            cells: [Names.BaseAssetRiskCharge],
+            source: $"Sum of the charges of {rows:N0} NAIC asset rows, including issuer concentration");
 
         // The total repeats the base charge unchanged, so both cells must carry the same value.
         b.Calc("naic.assets.total", "Asset risk charge", r.SupportedAssetCharge, "{0}", [baseCharge],
             ExplanationFormat.Amount,
-            "Same as the asset charges (no portfolio adjustments in this formula)", codes: [Names.SupportedAssetCharge]);
+            "Same as the asset charges (no portfolio adjustments in this formula)", cells: [Names.SupportedAssetCharge]);
     }
 }

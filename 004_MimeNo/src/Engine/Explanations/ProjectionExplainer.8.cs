@@ -33,17 +33,17 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             && row.SolvencyIiRiskMargin is null)
         {
             b.NotApplicable("proj.alvirio.rm", "Risk margin", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, "SolvencyIiRiskMargin");
+                ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, ["SolvencyIiRiskMargin"]);
             b.NotApplicable("proj.alvirio.bridge", "Own-funds bridge", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, "SolvencyIiOwnFundsBridge");
-            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Not projected: Solvency II was switched off when the projection ran.", ExplanationFormat.Amount, null, "SolvencyIiTransitionalDeduction");
-            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Not projected: Solvency II was switched off when the projection ran.", ExplanationFormat.Amount, null, "SolvencyIiDiscountBasisAdjustment");
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, ["SolvencyIiOwnFundsBridge"]);
+            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Not projected: Solvency II was switched off when the projection ran.", ExplanationFormat.Amount, null, ["SolvencyIiTransitionalDeduction"]);
+            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Not projected: Solvency II was switched off when the projection ran.", ExplanationFormat.Amount, null, ["SolvencyIiDiscountBasisAdjustment"]);
             b.NotApplicable("proj.alvirio.of", "Own funds before tiering", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, "SolvencyIiEligibleOwnFunds");
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, ["SolvencyIiEligibleOwnFunds"]);
             b.NotApplicable("proj.alvirio.scr", "Solvency capital requirement", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Amount, Regulation.Alvirio.Scr, "SolvencyIiScr");
+                ExplanationFormat.Amount, Regulation.Alvirio.Scr, ["SolvencyIiScr"]);
             b.NotApplicable("proj.alvirio.ratio", "Solvency ratio", "Not projected: Solvency II was switched off when the projection ran.",
-                ExplanationFormat.Ratio, null, "SolvencyIiSolvencyRatio");
+                ExplanationFormat.Ratio, null, ["SolvencyIiSolvencyRatio"]);
             // Callers get nulls here, so anything built on own funds or SCR must accept a missing
             // id.
             return (null, null);
@@ -52,9 +52,9 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // --- Risk margin ---
         string? rmId = row.SolvencyIiRiskMargin is null
             ? b.NotApplicable("proj.alvirio.rm", "Risk margin", "Not calculated at this date.",
-                ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, "SolvencyIiRiskMargin")
+                ExplanationFormat.Amount, Regulation.Alvirio.RiskMargin, ["SolvencyIiRiskMargin"])
             : b.Input("proj.alvirio.rm", "Risk margin", row.SolvencyIiRiskMargin,
-                bound: "SolvencyIiRiskMargin",
+                cells: ["SolvencyIiRiskMargin"],
                 note: opening
                     ? "Opening Solvency II risk margin (Dashboard, Base scenario)"
                     : "Recalculated at this date with the Dashboard method on the projected liabilities and curve",
@@ -66,12 +66,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         if (row.SolvencyIiOwnFundsBridge is null)
         {
             bridgeId = b.NotApplicable("proj.alvirio.bridge", "Own-funds bridge", "Not calculated at this date.",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, "SolvencyIiOwnFundsBridge");
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, ["SolvencyIiOwnFundsBridge"]);
         }
         else if (opening)
         {
             bridgeId = b.Input("proj.alvirio.bridge", "Own-funds bridge", row.SolvencyIiOwnFundsBridge,
-                bound: "SolvencyIiOwnFundsBridge",
+                cells: ["SolvencyIiOwnFundsBridge"],
                 note: "Opening own-funds adjustments from the Dashboard own-funds bridge (subordinated debt, deductions and other items)",
                 reference: Regulation.Alvirio.OwnFunds);
         }
@@ -83,12 +83,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             bridgeId = Derive(b, "proj.alvirio.bridge", "Own-funds bridge", row.SolvencyIiOwnFundsBridge,
                 "{0}", [oId],
                 "Held at the opening amount (scenario setting 'Scale reg. OF bridge' is off)",
-                BridgeSource(scenario), bound: ["SolvencyIiOwnFundsBridge"], reference: Regulation.Alvirio.OwnFunds);
+                BridgeSource(scenario), cells: ["SolvencyIiOwnFundsBridge"], reference: Regulation.Alvirio.OwnFunds);
         }
         else
         {
             bridgeId = b.Input("proj.alvirio.bridge", "Own-funds bridge", row.SolvencyIiOwnFundsBridge,
-                bound: "SolvencyIiOwnFundsBridge",
+                cells: ["SolvencyIiOwnFundsBridge"],
                 note: BridgeSource(scenario),
                 reference: Regulation.Alvirio.OwnFunds);
         }
@@ -99,25 +99,25 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // added again, even when the row carries a value.
         if (opening)
         {
-            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Year 0: included in the Dashboard own funds.", ExplanationFormat.Amount, null, "SolvencyIiTransitionalDeduction");
+            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Year 0: included in the Dashboard own funds.", ExplanationFormat.Amount, null, ["SolvencyIiTransitionalDeduction"]);
             transitionalId = null;
         }
         else if (row.SolvencyIiTransitionalDeduction is null)
         {
-            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Not calculated at this date.", ExplanationFormat.Amount, null, "SolvencyIiTransitionalDeduction");
+            b.NotApplicable("proj.alvirio.transitional", "Transitional deduction from technical provisions", "Not calculated at this date.", ExplanationFormat.Amount, null, ["SolvencyIiTransitionalDeduction"]);
             transitionalId = null;
         }
         else if (Math.Abs(row.SolvencyIiTransitionalDeduction.Value) <= 1e-9)
         {
             b.Input("proj.alvirio.transitional", "Transitional deduction from technical provisions", row.SolvencyIiTransitionalDeduction,
-                bound: "SolvencyIiTransitionalDeduction",
+                cells: ["SolvencyIiTransitionalDeduction"],
                 note: "No transitional deduction from technical provisions applies at this date");
             transitionalId = null;
         }
         else
         {
             transitionalId = b.Input("proj.alvirio.transitional", "Transitional deduction from technical provisions", row.SolvencyIiTransitionalDeduction,
-                bound: "SolvencyIiTransitionalDeduction",
+                cells: ["SolvencyIiTransitionalDeduction"],
                 note: "Opening transitional deduction (Solvency II inputs) reduced in a straight line to nil on 1 January 2032",
                 reference: Regulation.Alvirio.OwnFunds);
         }
@@ -128,25 +128,25 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         // this term at year 0 would count it twice.
         if (opening)
         {
-            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Year 0: the Dashboard best estimate already uses the volatility or matching adjustment.", ExplanationFormat.Amount, null, "SolvencyIiDiscountBasisAdjustment");
+            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Year 0: the Dashboard best estimate already uses the volatility or matching adjustment.", ExplanationFormat.Amount, null, ["SolvencyIiDiscountBasisAdjustment"]);
             discountId = null;
         }
         else if (row.SolvencyIiDiscountBasisAdjustment is null)
         {
-            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Not calculated at this date.", ExplanationFormat.Amount, null, "SolvencyIiDiscountBasisAdjustment");
+            b.NotApplicable("proj.alvirio.discount", "Solvency II valuation basis adjustment", "Not calculated at this date.", ExplanationFormat.Amount, null, ["SolvencyIiDiscountBasisAdjustment"]);
             discountId = null;
         }
         else if (Math.Abs(row.SolvencyIiDiscountBasisAdjustment.Value) <= 1e-9)
         {
             b.Input("proj.alvirio.discount", "Solvency II valuation basis adjustment", row.SolvencyIiDiscountBasisAdjustment,
-                bound: "SolvencyIiDiscountBasisAdjustment",
+                cells: ["SolvencyIiDiscountBasisAdjustment"],
                 note: "No liability is discounted with a volatility or matching adjustment or carries a supplied time value of options and guarantees, so the best estimate is the same on both bases");
             discountId = null;
         }
         else
         {
             discountId = b.Input("proj.alvirio.discount", "Solvency II valuation basis adjustment", row.SolvencyIiDiscountBasisAdjustment,
-                bound: "SolvencyIiDiscountBasisAdjustment",
+                cells: ["SolvencyIiDiscountBasisAdjustment"],
                 note: "Remaining liability cash flows discounted on the projected risk-free curve less the same cash flows discounted with the volatility or matching adjustment of the opening date (moved with the scenario spread path when the volatility adjustment is in dynamic mode), less any supplied time value of options and guarantees run off with the liability's best estimate; unit-linked liabilities follow their assets",
                 reference: Regulation.Valuation.BestEstimate,
                 source: "Keeps the Solvency II best estimate on the same basis at every date.");
@@ -157,7 +157,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         if (row.SolvencyIiEligibleOwnFunds is null)
         {
             ofId = b.NotApplicable("proj.alvirio.of", "Own funds before tiering", "Not calculated at this date.",
-                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, "SolvencyIiEligibleOwnFunds");
+                ExplanationFormat.Amount, Regulation.Alvirio.OwnFunds, ["SolvencyIiEligibleOwnFunds"]);
         }
         else if (opening && hasFx && Math.Abs(fxAdjustment) > 1e-9)
         {
@@ -174,12 +174,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 "{0}+{1}", [oId, fxId],
                 "Opening own funds + FX overlay adjustment",
                 "Opening Solvency II own funds with the FX overlay adjustment",
-                bound: ["SolvencyIiEligibleOwnFunds"], reference: Regulation.Alvirio.OwnFunds);
+                cells: ["SolvencyIiEligibleOwnFunds"], reference: Regulation.Alvirio.OwnFunds);
         }
         else if (opening)
         {
             ofId = b.Input("proj.alvirio.of", "Own funds before tiering", row.SolvencyIiEligibleOwnFunds,
-                bound: "SolvencyIiEligibleOwnFunds",
+                cells: ["SolvencyIiEligibleOwnFunds"],
                 note: "Opening Solvency II own funds before tiering (Dashboard, Base scenario)",
                 reference: Regulation.Alvirio.OwnFunds);
         }
@@ -200,14 +200,14 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             ofId = Derive(b, "proj.alvirio.of", "Own funds before tiering", row.SolvencyIiEligibleOwnFunds,
                 formula, terms, source,
                 "Projected Solvency II own funds before tier limits",
-                bound: ["SolvencyIiEligibleOwnFunds"], reference: Regulation.Alvirio.OwnFunds);
+                cells: ["SolvencyIiEligibleOwnFunds"], reference: Regulation.Alvirio.OwnFunds);
         }
 
         string? scrId = row.SolvencyIiScr is null
             ? b.NotApplicable("proj.alvirio.scr", "Solvency capital requirement", "Not calculated at this date.",
-                ExplanationFormat.Amount, Regulation.Alvirio.Scr, "SolvencyIiScr")
+                ExplanationFormat.Amount, Regulation.Alvirio.Scr, ["SolvencyIiScr"])
             : b.Input("proj.alvirio.scr", "Solvency capital requirement", row.SolvencyIiScr,
-                bound: "SolvencyIiScr",
+                cells: ["SolvencyIiScr"],
                 note: opening
                     ? "Opening Solvency II SCR (Dashboard, Base scenario)"
                     : "SCR recalculated with the Dashboard calculation on the projected positions, liabilities and curve of this date",
@@ -220,7 +220,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         {
             b.NotApplicable("proj.alvirio.ratio", "Solvency ratio",
                 "No ratio: the SCR is not positive or the balance sheet lacks an asset or a liability side.",
-                ExplanationFormat.Ratio, null, "SolvencyIiSolvencyRatio");
+                ExplanationFormat.Ratio, null, ["SolvencyIiSolvencyRatio"]);
         }
         else
         {
@@ -228,7 +228,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             // using the row's stored value.
             Derive(b, "proj.alvirio.ratio", "Solvency ratio", row.SolvencyIiSolvencyRatio,
                 "{0}/{1}", [ofId, scrId], "Own funds before tiering ÷ SCR",
-                "Projected Solvency II ratio", ExplanationFormat.Ratio, bound: ["SolvencyIiSolvencyRatio"]);
+                "Projected Solvency II ratio", ExplanationFormat.Ratio, cells: ["SolvencyIiSolvencyRatio"]);
         }
 
         return (ofId, scrId);
@@ -273,32 +273,32 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         if (!opening || !hasIcs)
         {
             string reason = IcsReason(row, projectIcs);
-            b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavAssets");
-            b.NotApplicable("proj.ics.ce", "ICS current estimate", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsCurrentEstimate");
-            b.NotApplicable("proj.ics.moce", "ICS MOCE", reason, ExplanationFormat.Amount, Regulation.Ics.Moce, "IcsMoce");
-            b.NotApplicable("proj.ics.mavliabilities", "ICS MAV liabilities", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavLiabilities");
-            b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", reason, ExplanationFormat.Amount, Regulation.Ics.CapitalResources, "IcsEligibleCapitalResources");
-            b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", reason, ExplanationFormat.Amount, Regulation.Ics.Pcr, "IcsPrescribedCapitalRequirement");
+            b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsMavAssets"]);
+            b.NotApplicable("proj.ics.ce", "ICS current estimate", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsCurrentEstimate"]);
+            b.NotApplicable("proj.ics.moce", "ICS MOCE", reason, ExplanationFormat.Amount, Regulation.Ics.Moce, ["IcsMoce"]);
+            b.NotApplicable("proj.ics.mavliabilities", "ICS MAV liabilities", reason, ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsMavLiabilities"]);
+            b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", reason, ExplanationFormat.Amount, Regulation.Ics.CapitalResources, ["IcsEligibleCapitalResources"]);
+            b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", reason, ExplanationFormat.Amount, Regulation.Ics.Pcr, ["IcsPrescribedCapitalRequirement"]);
             // The ratio step is bound to both the display field and the numeric field, so both
             // show the same explanation.
-            b.NotApplicable("proj.ics.ratio", "ICS capital ratio", reason, ExplanationFormat.Ratio, Regulation.Ics.Ratio, "IcsCapitalRatioDisplay", "IcsCapitalRatio");
+            b.NotApplicable("proj.ics.ratio", "ICS capital ratio", reason, ExplanationFormat.Ratio, Regulation.Ics.Ratio, ["IcsCapitalRatioDisplay", "IcsCapitalRatio"]);
             return;
         }
 
         string? mavId = row.IcsMavAssets is null
-            ? b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavAssets")
+            ? b.NotApplicable("proj.ics.mavassets", "ICS MAV assets", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsMavAssets"])
             : b.Input("proj.ics.mavassets", "ICS MAV assets", row.IcsMavAssets,
-                bound: "IcsMavAssets", note: "Opening ICS balance sheet: market-adjusted value of assets (ICS balance-sheet input)",
+                cells: ["IcsMavAssets"], note: "Opening ICS balance sheet: market-adjusted value of assets (ICS balance-sheet input)",
                 reference: Regulation.Ics.Mav);
         string? ceId = row.IcsCurrentEstimate is null
-            ? b.NotApplicable("proj.ics.ce", "ICS current estimate", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsCurrentEstimate")
+            ? b.NotApplicable("proj.ics.ce", "ICS current estimate", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsCurrentEstimate"])
             : b.Input("proj.ics.ce", "ICS current estimate", row.IcsCurrentEstimate,
-                bound: "IcsCurrentEstimate", note: "Opening ICS current estimate of insurance liabilities (ICS balance-sheet input)",
+                cells: ["IcsCurrentEstimate"], note: "Opening ICS current estimate of insurance liabilities (ICS balance-sheet input)",
                 reference: Regulation.Ics.Mav);
         string? moceId = row.IcsMoce is null
-            ? b.NotApplicable("proj.ics.moce", "ICS MOCE", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Moce, "IcsMoce")
+            ? b.NotApplicable("proj.ics.moce", "ICS MOCE", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Moce, ["IcsMoce"])
             : b.Input("proj.ics.moce", "ICS MOCE", row.IcsMoce,
-                bound: "IcsMoce", note: "Opening ICS margin over current estimate (ICS results)",
+                cells: ["IcsMoce"], note: "Opening ICS margin over current estimate (ICS results)",
                 reference: Regulation.Ics.Moce);
 
         double? mavLiab = row.IcsMavLiabilities;
@@ -313,28 +313,28 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             Derive(b, "proj.ics.mavliabilities", "ICS MAV liabilities", mav,
                 "{0}+{1}+{2}", [ceId, moceId, otherId],
                 "Current estimate + MOCE + other liabilities",
-                "Opening ICS MAV liabilities", bound: ["IcsMavLiabilities"], reference: Regulation.Ics.Mav);
+                "Opening ICS MAV liabilities", cells: ["IcsMavLiabilities"], reference: Regulation.Ics.Mav);
         }
         else if (row.IcsMavLiabilities is null)
         {
-            b.NotApplicable("proj.ics.mavliabilities", "ICS MAV liabilities", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, "IcsMavLiabilities");
+            b.NotApplicable("proj.ics.mavliabilities", "ICS MAV liabilities", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Mav, ["IcsMavLiabilities"]);
         }
         else
         {
             b.Input("proj.ics.mavliabilities", "ICS MAV liabilities", row.IcsMavLiabilities,
-                bound: "IcsMavLiabilities", note: "Opening ICS MAV liabilities (ICS results)",
+                cells: ["IcsMavLiabilities"], note: "Opening ICS MAV liabilities (ICS results)",
                 reference: Regulation.Ics.Mav);
         }
 
         string? capId = row.IcsEligibleCapitalResources is null
-            ? b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", "No complete eligible capital resources are entered on the ICS capital resources input.", ExplanationFormat.Amount, Regulation.Ics.CapitalResources, "IcsEligibleCapitalResources")
+            ? b.NotApplicable("proj.ics.capital", "ICS eligible capital resources", "No complete eligible capital resources are entered on the ICS capital resources input.", ExplanationFormat.Amount, Regulation.Ics.CapitalResources, ["IcsEligibleCapitalResources"])
             : b.Input("proj.ics.capital", "ICS eligible capital resources", row.IcsEligibleCapitalResources,
-                bound: "IcsEligibleCapitalResources", note: "Opening eligible capital resources (ICS capital resources input, after deductions)",
+                cells: ["IcsEligibleCapitalResources"], note: "Opening eligible capital resources (ICS capital resources input, after deductions)",
                 reference: Regulation.Ics.CapitalResources);
         string? pcrId = row.IcsPrescribedCapitalRequirement is null
-            ? b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Pcr, "IcsPrescribedCapitalRequirement")
+            ? b.NotApplicable("proj.ics.pcr", "ICS prescribed capital requirement", "Not available in the opening ICS result.", ExplanationFormat.Amount, Regulation.Ics.Pcr, ["IcsPrescribedCapitalRequirement"])
             : b.Input("proj.ics.pcr", "ICS prescribed capital requirement", row.IcsPrescribedCapitalRequirement,
-                bound: "IcsPrescribedCapitalRequirement", note: "Opening ICS prescribed capital requirement (ICS results)",
+                cells: ["IcsPrescribedCapitalRequirement"], note: "Opening ICS prescribed capital requirement (ICS results)",
                 reference: Regulation.Ics.Pcr);
 
         // The reason given for a missing ratio depends on whether the capital resources were
@@ -345,7 +345,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
                 row.IcsEligibleCapitalResources is null
                     ? "No ICS ratio: no complete eligible capital resources are entered."
                     : "No ICS ratio: the opening ICS calculation has neither an effective nor an indicative ratio (see the ICS results).",
-                ExplanationFormat.Ratio, Regulation.Ics.Ratio, "IcsCapitalRatioDisplay", "IcsCapitalRatio");
+                ExplanationFormat.Ratio, Regulation.Ics.Ratio, ["IcsCapitalRatioDisplay", "IcsCapitalRatio"]);
             return;
         }
 
@@ -354,7 +354,7 @@ public sealed partial class ProjectionExplainer : ICellExplainer
         Derive(b, "proj.ics.ratio", IcsRatioLabel(row), row.IcsCapitalRatio,
             "{0}/{1}", [capId, pcrId], "Eligible capital resources ÷ prescribed capital requirement",
             "Opening ICS capital ratio", ExplanationFormat.Ratio,
-            bound: ["IcsCapitalRatioDisplay", "IcsCapitalRatio"], reference: Regulation.Ics.Ratio,
-            source: IcsRatioNote(row));
+            cells: ["IcsCapitalRatioDisplay", "IcsCapitalRatio"], reference: Regulation.Ics.Ratio,
+            note: IcsRatioNote(row));
     }
 }
