@@ -187,7 +187,7 @@ public sealed partial class ExcelWorkbookService
                 if (key.Equals(DataWorkbookSettingKey(regime), StringComparison.OrdinalIgnoreCase)
                     || (regime == CurveBuildRegime.SolvencyII && key.Equals("AlvirioCurveDataWorkbook", StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (TryConvert(cell, typeof(string), out var file, out _) && file is string { Length: > 0 } named)
+                    if (ReadCell(cell, typeof(string), key, out var file) && file is string { Length: > 0 } named)
                         _curveData[regime] = named;
                     return true;
                 }
@@ -246,7 +246,7 @@ public sealed partial class ExcelWorkbookService
             {
                 var asset = (AssetInput)item;
                 foreach (var (header, column) in table.Headers.Where(h => Rating(h.Key)))
-                    if (TryConvert(sheet.Cell(row, column), typeof(string), out var rating, out _) && rating is string { Length: > 0 } text)
+                    if (ReadCell(sheet.Cell(row, column), typeof(string), header, out var rating) && rating is string { Length: > 0 } text)
                         asset.SetRating(IcsAssetRatingColumnsWorkbook.Source(header["Rating_".Length..]), text);
                 Run.Assets.Add(asset);
             }
@@ -306,14 +306,14 @@ public sealed partial class ExcelWorkbookService
                 }
                 if (!table.Headers.TryGetValue("Leg", out var legColumn)) continue;
                 var legCell = sheet.Cell(row, legColumn);
-                var leg = TryConvert(legCell, typeof(int?), out var number, out _) ? number as int? : null;
+                if (!ReadCell(legCell, typeof(int?), "Leg", out var leg)) continue;
                 if (leg is not (1 or 2))
                 {
                     Error(sheet.Name, At(legCell), $"Leg '{legCell.GetString().Trim()}' of derivative {derivative.Id} is not 1 or 2; the row's leg is not read.",
                         "Enter 1 or 2: one row for each leg of the derivative.");
                     continue;
                 }
-                var target = leg == 1 ? instrument.Leg1 : instrument.Leg2;
+                var target = leg is 1 ? instrument.Leg1 : instrument.Leg2;
                 foreach (var (column, (field, header)) in legColumns)
                     Assign(target, field, sheet.Cell(row, column), header);
             }
@@ -484,29 +484,6 @@ public sealed partial class ExcelWorkbookService
                             Regime = curve.Regime, Currency = curve.Currency, CurveType = curve.CurveType,
                             Scenario = curve.Scenario, TenorYears = years, Rate = rate,
                         });
-            }
-        }
-
-        /// <summary>A cell read as a number; false when blank, and reported when it holds something else.</summary>
-        private bool Number(IXLCell cell, string header, out double value)
-        {
-            value = 0;
-            try
-            {
-                if (!TryConvert(cell, typeof(double?), out var number, out var expected))
-                {
-                    Error(cell.Worksheet.Name, At(cell), $"{header} '{cell.GetString().Trim()}' is not {expected}; it is not read (and not taken as zero).",
-                        $"Enter {expected}, or clear the cell.");
-                    return false;
-                }
-                if (number is not double d) return false;
-                value = d;
-                return true;
-            }
-            catch (InvalidDataException exception)
-            {
-                Error(cell.Worksheet.Name, At(cell), exception.Message, "Recalculate and save the workbook in Excel, or enter the value.");
-                return false;
             }
         }
 
@@ -691,9 +668,11 @@ public sealed partial class ExcelWorkbookService
             var entity = Run.NaicLineItems.Entity;
             if (NaicEntityItems.TryFind(key, out var item))
             {
-                if (Number(cell, key, out var value))
+                // A switch item holds TRUE or FALSE, the others a number.
+                var switchItem = item.Kind == NaicEntityItemKind.Boolean;
+                if (ReadCell(cell, switchItem ? typeof(bool?) : typeof(double?), key, out var value) && value is not null)
                 {
-                    item.Set(entity, value);
+                    item.Set(entity, value is bool on ? (on ? 1 : 0) : (double)value);
                     Run.NaicLineItems.EntitySupplied = true;
                 }
                 return true;

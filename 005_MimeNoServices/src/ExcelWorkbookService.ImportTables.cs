@@ -339,34 +339,50 @@ public sealed partial class ExcelWorkbookService
             return items;
         }
 
-        /// <summary>Reads one cell into one field, reporting a cell that cannot be read under its header.</summary>
-        private bool Assign(object item, Field field, IXLCell cell, string header)
+        /// <summary>
+        /// Reads a cell as a value of the type (null when blank); false, with the cell reported
+        /// under its header, when it holds something the type does not take.
+        /// </summary>
+        private bool ReadCell(IXLCell cell, Type type, string header, out object? value)
         {
-            var sheet = cell.Worksheet.Name;
             try
             {
-                if (!TryConvert(cell, field.Property.PropertyType, out var value, out var expected))
-                {
-                    Error(sheet, At(cell),
-                        $"{header} '{cell.GetString().Trim()}' is not {expected}; it is not read (and not taken as zero).",
-                        $"Enter {expected} in the cell, or clear it.");
-                    return false;
-                }
-                // A blank cell keeps the item's default; an optional (nullable) field stays blank.
-                if (value is null && Nullable.GetUnderlyingType(field.Property.PropertyType) is null)
-                    return true;
-                field.Set(item, value);
-                return true;
+                if (TryConvert(cell, type, out value, out var expected)) return true;
+                Error(cell.Worksheet.Name, At(cell),
+                    $"{header} '{cell.GetString().Trim()}' is not {expected}; it is not read (and not taken as zero).",
+                    $"Enter {expected} in the cell, or clear it.");
             }
             catch (InvalidDataException exception)
             {
-                Error(sheet, At(cell), exception.Message, "Recalculate and save the workbook in Excel, or enter the value.");
+                Error(cell.Worksheet.Name, At(cell), exception.Message, "Recalculate and save the workbook in Excel, or enter the value.");
+            }
+            value = null;
+            return false;
+        }
+
+        /// <summary>A cell read as a number; false when it is blank or cannot be read.</summary>
+        private bool Number(IXLCell cell, string header, out double value)
+        {
+            value = ReadCell(cell, typeof(double?), header, out var number) && number is double d ? d : double.NaN;
+            return !double.IsNaN(value);
+        }
+
+        /// <summary>Reads one cell into one field, reporting a cell that cannot be read under its header.</summary>
+        private bool Assign(object item, Field field, IXLCell cell, string header)
+        {
+            if (!ReadCell(cell, field.Property.PropertyType, header, out var value)) return false;
+            // A blank cell keeps the item's default; an optional (nullable) field stays blank.
+            if (value is null && Nullable.GetUnderlyingType(field.Property.PropertyType) is null) return true;
+            try
+            {
+                field.Set(item, value);
+                return true;
             }
             catch (TargetInvocationException exception) when (exception.InnerException is ArgumentException or InvalidOperationException or FormatException)
             {
-                Error(sheet, At(cell), $"{header}: {exception.InnerException.Message}", "Enter a value the field accepts.");
+                Error(cell.Worksheet.Name, At(cell), $"{header}: {exception.InnerException.Message}", "Enter a value the field accepts.");
+                return false;
             }
-            return false;
         }
 
         /// <summary>Reads a table's rows into a list of the run (or of an object the run holds).</summary>
@@ -469,18 +485,7 @@ public sealed partial class ExcelWorkbookService
         private bool SetItem(IDictionary<string, double?>? items, string key, IXLCell cell)
         {
             if (items is null) return false;
-            try
-            {
-                if (!TryConvert(cell, typeof(double?), out var value, out var expected))
-                    Error(cell.Worksheet.Name, At(cell), $"{key} '{cell.GetString().Trim()}' is not {expected}; it is not read (and not taken as zero).",
-                        $"Enter {expected}, or clear the cell.");
-                else if (value is double number)
-                    items[key] = number;
-            }
-            catch (InvalidDataException exception)
-            {
-                Error(cell.Worksheet.Name, At(cell), exception.Message, "Recalculate and save the workbook in Excel, or enter the value.");
-            }
+            if (Number(cell, key, out var number)) items[key] = number;
             return true;
         }
 

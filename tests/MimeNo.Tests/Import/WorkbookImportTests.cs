@@ -36,8 +36,8 @@ public sealed class WorkbookImportTests : IDisposable
         Assert.Equal("A", corporate.RatingSP);
         var annuity = Assert.Single(run.Liabilities);
         Assert.Equal(900_000, annuity.BaseBel);
-        Assert.Equal(150 * 3, run.Curves.Count);
-        Assert.Equal(0.041, run.Curves.Single(c => c.Scenario == CurveScenario.Base && c.TenorYears == 10).Rate, 12);
+        Assert.Equal(150 * 6, run.Curves.Count);
+        Assert.Equal(0.041, run.Curves.Single(c => c.CurveType == CurveType.RFR && c.Scenario == CurveScenario.Base && c.TenorYears == 10).Rate, 12);
         Assert.False(run.RegulatoryCalculations.SolvencyII);
         Assert.True(run.RegulatoryCalculations.CanadaLicat);
         Assert.True(result.StatedRegimes.SetEquals([RegimeOverlay.SolvencyII, RegimeOverlay.CanadaLicat]));
@@ -150,9 +150,9 @@ public sealed class WorkbookImportTests : IDisposable
         var curves = book.Worksheets.Add("Curves");
         string[] keys = ["Regime", "Currency", "CurveType", "Scenario"];
         Table(curves, [.. keys, .. Enumerable.Range(1, 150).Select(t => $"{t}Y")],
-            [.. Curve("Base"), .. Enumerable.Range(1, 150).Select(t => (object)(0.031 + 0.001 * Math.Min(t, 20)))],
-            [.. Curve("Up"), .. Enumerable.Range(1, 150).Select(t => (object)(0.041 + 0.001 * Math.Min(t, 20)))],
-            [.. Curve("Down"), .. Enumerable.Range(1, 150).Select(t => (object)(0.021 + 0.001 * Math.Min(t, 20)))]);
+            [.. from type in new[] { "RFR", "MarketSwap" }
+                from shift in new[] { ("Base", 0.0), ("Up", 0.01), ("Down", -0.01) }
+                select (object[])[.. Curve(type, shift.Item1), .. Enumerable.Range(1, 150).Select(t => (object)(0.031 + shift.Item2 + 0.001 * Math.Min(t, 20)))]]);
         Table(book.Worksheets.Add("InflationIndexData"), ["IndexType", "Currency", "Month", "Value"]);
         Table(book.Worksheets.Add("InflationCurves"), ["Regime", "Currency", "IndexType", "Scenario", "TenorYears", "Rate"]);
         Table(book.Worksheets.Add("ScalarParameters"), ["Regime", "Name", "Value"]);
@@ -167,7 +167,7 @@ public sealed class WorkbookImportTests : IDisposable
         Table(licat, 9, ["Item", "Value"], ["ContractualServiceMargin", 25_000]);
         return book;
 
-        static object[] Curve(string scenario) => ["UK", "GBP", "RFR", scenario];
+        static object[] Curve(string type, string scenario) => ["UK", "GBP", type, scenario];
     }
 
     private static void Table(IXLWorksheet sheet, string[] headers, params object[][] rows) => Table(sheet, 1, headers, rows);
