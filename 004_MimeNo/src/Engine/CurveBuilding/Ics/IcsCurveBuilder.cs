@@ -656,9 +656,9 @@ public sealed partial class IcsCurveBuilder
                 var up = IcsSmithWilsonBuilder.Rebuild(baseCurve, up_, control, control.TargetFor(scenario), Horizon, cancellation);
                 var pointsByYear = Enumerable.Range(1, Horizon).Select(t => new
                 {
-                    t,
-                    relevant = relevant.Spot(t),
-                    up = up.Spot(t),
+                    time = t,
+                    baseSpot = relevant.Spot(t),
+                    upSpot = up.Spot(t),
                     discountRelevant = relevant.Discount(t),
                     discountUp = up.Discount(t)
                 }).ToArray();

@@ -1,0 +1,170 @@
+using MimeNo.Models;
+using Xunit;
+
+namespace MimeNo.Tests.Core;
+
+/// <summary>
+/// Each regime switched on alone through RegulatoryCalculations on the small run returns its
+/// ratio (its capital over its requirement) and shows one of its rules in the figures: the factor
+/// it puts on the 500 of listed equity, or a fixed amount converted at the run's rate.
+/// </summary>
+public class RegimeTests
+{
+    private static void Close(double? expected, double? actual, double tolerance = 1e-9)
+    {
+        Assert.NotNull(expected);
+        Assert.NotNull(actual);
+        Assert.Equal(expected.Value, actual.Value, tolerance);
+    }
+
+    private static CalculationPackage Calculate(Action<RegulatoryCalculationSettings> regimes, Action<RunModel>? inputs = null)
+    {
+        var run = SmallRun.Build(regimes);
+        inputs?.Invoke(run);
+        return SmallRun.Calculate(run);
+    }
+
+    private static void AddRatesToGbp(RunModel run, params (string Currency, double Rate)[] rates)
+    {
+        foreach (var (currency, rate) in rates)
+            run.FxRates.Add(new FxRateInput { FromCurrency = currency, ToCurrency = "GBP", Rate = rate });
+    }
+
+    [Fact]
+    public void IcsAndItsLocalBasesChargeOtherEquity49Percent()
+    {
+        var package = Calculate(x => x.InsuranceCapitalStandard = x.JapanEsr = x.KoreaKics = x.TaiwanIcs = true, run =>
+        {
+            // An approved balance sheet, the net assets as capital, and sourced totals for the
+            // modules the run has no detailed inputs for.
+            run.IcsBalanceSheetInputs.Add(new IcsBalanceSheetInput { MavAssets = 1500, CurrentEstimate = 1100, Source = "Test" });
+            run.IcsCapitalResources.Add(new IcsCapitalResourceInput { Name = "Net assets", Tier = IcsCapitalTiers.Tier1Unlimited, MavNetAssetsResidual = true, Source = "Test" });
+            foreach (var (module, amount) in new[] { ("Life", 60d), ("NonLife", 0d), ("Catastrophe", 0d), ("Operational", 10d), ("NonInsurance", 0d), ("TaxEffect", 0d) })
+                run.IcsRiskChargeInputs.Add(new IcsRiskChargeInput { Module = module, Amount = amount, Source = "Test" });
+        });
+
+        foreach (var (basis, ics) in new[] { ("ICS", package.InsuranceCapitalStandard), ("ESR", package.JapanEsr), ("KICS", package.KoreaKics), ("TWICS", package.TaiwanIcs) })
+        {
+            var summary = ics.Summary;
+            Assert.Equal(basis, summary.Basis);
+            Close(0.49 * 500, ics.Assets.Single(x => x.AssetId == "E1").EquityCharge);
+            Assert.True(summary.PrescribedCapitalRequirement > 0);
+            Close(summary.EligibleCapitalResources / summary.PrescribedCapitalRequirement, summary.DisplayCapitalRatio);
+        }
+    }
+
+    [Fact]
+    public void NaicChargesPublicCommonStock30Percent()
+    {
+        var naic = Calculate(x => x.NaicRiskBasedCapital = true, run => run.NaicRbcSettings.InputMode = NaicInputMode.LineItems).NaicRiskBasedCapital;
+
+        Close(0.30 * 500, naic.Assets.Single(x => x.AssetId == "E1").Charge);
+        Assert.True(naic.Summary.AuthorizedControlLevelRbc > 0);
+        Close(naic.Summary.TotalAdjustedCapital / naic.Summary.AuthorizedControlLevelRbc, naic.Summary.TotalAdjustedCapitalRatio);
+    }
+
+    [Fact]
+    public void BermudaChargesListedEquity35Percent()
+    {
+        var bermuda = Calculate(x => x.BermudaSolvencyCapitalRequirement = true).BermudaBscr;
+
+        Close(0.35 * 500, bermuda.Assets.Single(x => x.AssetId == "E1").EquityCharge);
+        Assert.True(bermuda.Summary.EffectiveCapitalRequirement > 0);
+        Close(bermuda.Summary.EligibleCapital / bermuda.Summary.EffectiveCapitalRequirement, bermuda.Summary.SolvencyRatio);
+    }
+
+    [Fact]
+    public void LicatChargesListedDevelopedMarketEquity35Percent()
+    {
+        var licat = Calculate(x => x.CanadaLicat = true).Licat;
+
+        Close(0.35 * 500, licat.Assets.Single(x => x.AssetId == "E1").MarketCharge);
+        Assert.True(licat.Summary.BaseSolvencyBuffer > 0);
+        Close(licat.Summary.TotalCapitalResources / licat.Summary.BaseSolvencyBuffer, licat.Summary.TotalRatio);
+    }
+
+    [Fact]
+    public void MctChargesCommonShares30Percent()
+    {
+        var mct = Calculate(x => x.CanadaMct = true).Mct;
+
+        Close(0.30 * 500, mct.Assets.Single(x => x.AssetId == "E1").MarketCharge);
+        Assert.True(mct.Summary.MinimumCapitalRequired > 0);
+        Close(mct.Summary.CapitalAvailable / mct.Summary.MinimumCapitalRequired, mct.Summary.MctRatio);
+    }
+
+    [Fact]
+    public void CrossChargesOverseasListedEquity30Percent()
+    {
+        var cross = Calculate(x => x.ChinaCross = true).Cross;
+
+        Close(0.30 * 500, cross.Assets.Single(x => x.AssetId == "E1").MarketCharge);
+        Assert.True(cross.Summary.MinimumCapital > 0);
+        Close(cross.Summary.ActualCapital / cross.Summary.MinimumCapital, cross.Summary.ComprehensiveRatio);
+    }
+
+    [Fact]
+    public void LagicFloorsThePcaAtAud10MillionAtTheRunsRate()
+    {
+        var lagic = Calculate(x => x.AustraliaLagic = true, run => AddRatesToGbp(run, ("AUD", 0.5))).Lagic.Summary;
+
+        Close(10_000_000 * 0.5, lagic.MinimumPca);
+        Close(Math.Max(lagic.PcaBeforeFloor, lagic.MinimumPca), lagic.PrescribedCapitalAmount);
+        Close(lagic.CapitalBase / lagic.PrescribedCapitalAmount, lagic.PcaCoverage);
+    }
+
+    [Fact]
+    public void HkRbcChargesListedDevelopedMarketEquity40Percent()
+    {
+        var hk = Calculate(x => x.HongKongRbc = true).HkRbc;
+
+        Close(0.40 * 500, hk.Assets.Single(x => x.AssetId == "E1").EquityLoss);
+        Assert.True(hk.Summary.PrescribedCapitalAmount > 0);
+        Close(hk.Summary.CapitalBase / hk.Summary.PrescribedCapitalAmount, hk.Summary.SolvencyRatio);
+    }
+
+    [Fact]
+    public void SgRbcChargesSegmentAEquity35Percent()
+    {
+        var sg = Calculate(x => x.SingaporeRbc = true).SgRbc;
+
+        Close(0.35 * 500, sg.Assets.Single(x => x.AssetId == "E1").EquityLoss);
+        Assert.True(sg.Summary.TotalRiskRequirement > 0);
+        Close(sg.Summary.FinancialResources / sg.Summary.TotalRiskRequirement, sg.Summary.CapitalAdequacyRatio);
+    }
+
+    [Fact]
+    public void SstAddsTheLifeRunOffCostOfChf15MillionAtTheRunsRate()
+    {
+        var sst = Calculate(x => x.SwissSst = true, run => AddRatesToGbp(run, ("CHF", 0.9), ("EUR", 0.85), ("USD", 0.75), ("JPY", 0.005))).Sst.Summary;
+
+        // A life company's run-off cost: CHF 15 million plus 0.075% of the assets in CHF.
+        Close(0.9 * (15_000_000 + 0.00075 * 1500 / 0.9), sst.RunOffDifference, 1e-6);
+        Assert.True(sst.TargetCapital > sst.RunOffDifference);
+        Close(sst.Rtk / sst.TargetCapital, sst.SstRatio);
+    }
+
+    [Fact]
+    public void SamChargesGlobalEquity39Percent()
+    {
+        var sam = Calculate(x => x.SouthAfricaSam = true).Sam;
+
+        Close(0.39 * 500, sam.Assets.Single(x => x.AssetId == "E1").EquityLoss);
+        Assert.True(sam.Summary.Scr > 0);
+        Close(sam.Summary.EligibleOwnFundsScr / sam.Summary.Scr, sam.Summary.ScrCoverRatio);
+    }
+
+    [Fact]
+    public void SandPChargesGroup1ListedEquityAtEachConfidenceLevel()
+    {
+        var sandP = Calculate(x => x.SandPCapital = true).SandP;
+
+        var equity = sandP.Charges.Single(x => x.Id == "E1");
+        double[] factors = [0.55, 0.50, 0.45, 0.40];
+        for (var level = 0; level < factors.Length; level++)
+        {
+            Close(factors[level] * 500, equity.Requirement[level]);
+            Close(sandP.Summary.TotalAdjustedCapital / sandP.Summary.TotalRequirement[level], sandP.Summary.Ratio[level]);
+        }
+    }
+}
