@@ -69,9 +69,10 @@ public class CoreJobTests
     }
 
     [Fact]
-    public void ASensitivityRunRevaluesEachLineUnderItsShock()
+    public void ASensitivityRunRevaluesEachLineUnderItsShockAndCarriesTheRegimes()
     {
-        var run = SmallRun.Build(_ => { });
+        var run = SmallRun.Build(x => x.CanadaLicat = true);
+        var basePackage = SmallRun.Calculate(run);
         var options = new SensitivityRunOptions { Scenarios = { new() { Scenario = "Parallel+100bp" }, new() { Scenario = "Equity down" } } };
         // The same run valued on base curves 100 bp up, the bond at the spread solved on the base curves.
         var shifted = SmallRun.Build(_ => { });
@@ -79,7 +80,7 @@ public class CoreJobTests
             point.Rate += 0.01;
         var shiftedBond = shifted.Assets.Single(x => x.Id == "B1");
         shiftedBond.AutoCalibrateSpread = false;
-        shiftedBond.ValuationSpread = SmallRun.Calculate(run).Assets.Single(x => x.Id == "B1").SolvedValuationSpread;
+        shiftedBond.ValuationSpread = basePackage.Assets.Single(x => x.Id == "B1").SolvedValuationSpread;
         var moved = SmallRun.Calculate(shifted);
 
         var sensitivity = new SolvencyCalculationEngine().CalculateSensitivity(run, options);
@@ -90,6 +91,10 @@ public class CoreJobTests
         {
             var lines = sensitivity.Lines.Where(x => x.Scenario == scenario.Scenario).ToList();
             Assert.Equal(lines.Where(x => x.OwnerType == "Asset").Sum(x => x.Change) - lines.Where(x => x.OwnerType == "Liability").Sum(x => x.Change), scenario.ValuationNetAssetsChange, 1e-9);
+            // A switched-on regime is carried on each scenario beside its base figures.
+            Assert.True(scenario.LicatCalculated);
+            Assert.Equal(scenario.LicatCapitalResources!.Value / scenario.LicatBaseSolvencyBuffer!.Value, scenario.LicatTotalRatio!.Value, 1e-9);
+            Assert.Equal(basePackage.Licat.Summary.TotalRatio!.Value, scenario.LicatBaseTotalRatio!.Value, 1e-9);
             if (scenario.Scenario.StartsWith("Equity down", StringComparison.Ordinal))
             {
                 // The equity falls by the run's equity shock; nothing else moves.
