@@ -15,19 +15,25 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var rows = Payments(liability.Rows);
         if (rows.Count == 0 || section.Find("val.cf.total") == null)
             return null;
-        var type = liability.UseVa ? CurveType.RiskFreeRateWithVa : CurveType.RiskFreeRate;
+        var type = liability.UseVa ? CurveType.RFRVA : CurveType.RFR;
         var nodes = NodesFor(CurveNodes(type, CurveScenario.Base), rows.Max(r => r.TimeYears));
-        // The sheet is built only when this is true. The curve must have nodes, every row must be
-        // a payment to a person, and the row present values must add up to the model's base best
+        // A payment at time 0 or earlier adds the sentence saying that payment is not discounted.
+        var atZero = rows.Any(r => r.TimeYears <= 0);
+        // The sheet is built only when this is true. The curve must have nodes, every row's rate,
+        // discount factor and present value must follow from the curve (a payment at time 0 or
+        // earlier undiscounted), and the row present values must add up to the model's base best
         // estimate to within 1e-9. Otherwise the formulas would show a figure other than the
         // model's own, so the section keeps its plain steps.
-        if (nodes.Length == 0 || !rows.All(r => IsPaymentPerson(r.IncomeCategory))
+        bool Holds(LiabilityValuationRow r) => r.TimeYears <= 0
+            ? r.BaseDiscountRate == 0 && r.BaseDiscountFactor == 1 && Close(r.CalibratedCashflow, r.BasePv, ContractFloor)
+            : Close(Interpolate(nodes, r.TimeYears), r.BaseDiscountRate, LiveTolerance)
+                && Close(LiabilityFactor(r.BaseDiscountRate, r.TimeYears), r.BaseDiscountFactor, LiveTolerance)
+                && Close(r.CalibratedCashflow * r.BaseDiscountFactor, r.BasePv, ContractFloor);
+        if (nodes.Length == 0 || !rows.All(Holds)
             || !Close(rows.Sum(r => r.BasePv), liability.ModelBaseBel, 1e-9))
             return null;
 
         var plan = new SectionPlan();
-        // A payment at time 0 or earlier adds the sentence saying that payment is not discounted.
-        var atZero = rows.Any(r => r.TimeYears <= 0);
         // A blank currency falls back to MoneyUnit. Any other currency is trimmed and upper-cased
         // for the headings.
         var unit = string.IsNullOrWhiteSpace(_currency) ? MoneyUnit : _currency.Trim().ToUpperInvariant();
@@ -38,30 +44,42 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
 
         plan.Tables.Add(new LiveTable(LiabilityCurve, "val.cf.total",
             $"Solvency II {titleCurve} — {unit}, base (Interest curves tab)",
-            new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, locked: true),
-                    new LiveColumn("Discount rate", ExplanationFormat.Percent, locked: true) },
-            nodes.Length, (r, c) => c == 0
-                ? LiveCell.Value(nodes[r].time, "0.##########")
-                : LiveCell.Value(nodes[r].rate, "0.0000%")) {
+            new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, Input: true),
+                    new LiveColumn("Discount rate", ExplanationFormat.Percent, Input: true) },
+            nodes.Length, (r, c) => LiveCell.Of(c == 0 ? nodes[r].Tenor : nodes[r].Rate)) {
             Note = "Input: the curve the payments are discounted at; a payment between two tenors "
                    + "takes the straight-line rate between them, and the end rates beyond the ends.",
         });
         plan.Tables.Add(new LiveTable(ValuationCashflows, "val.cf.total",
             "Projected liability cashflows, each discounted on the curve",
-            new[] { new LiveColumn("Payment", ExplanationFormat.General),
-                    new LiveColumn("Time (years)", ExplanationFormat.Number, locked: workings == null),
-                    new LiveColumn("Payment", ExplanationFormat.Money, unit, locked: workings == null),
+            new[] { new LiveColumn("Payment", ExplanationFormat.Number),
+                    new LiveColumn("Time (years)", ExplanationFormat.Number, Input: workings == null),
+                    new LiveColumn("Payment", ExplanationFormat.Amount, unit, Input: workings == null),
                     new LiveColumn("Discount rate", ExplanationFormat.Percent),
-                    new LiveColumn("Discount factor", ExplanationFormat.Decimal4),
-                    new LiveColumn("Present value", ExplanationFormat.Money, unit, true),
-                    new LiveColumn("Time × present value", ExplanationFormat.Money, unit, true) },
-            rows.Count, (r, c) => c switch {
-                0 => LiveCell.Value(r + 1.0, "0"),
-                1 => Input(rows[r].TimeYears, "0.##########", workings?.RowOf[r]),
-                2 => Input(rows[r].BasePayment, "#,##0.##;(#,##0.##);0", workings?.RowOf[r]),
-                5 => LiveCell.Value(rows[r].BasePv, "#,##0.##;(#,##0.##);0"),
-                6 => LiveCell.Value(rows[r].BasePv * rows[r].TimeYears, "#,##0.##;(#,##0.##);0"),
-                _ => null,
+                    new LiveColumn("Discount factor", ExplanationFormat.Factor),
+                    new LiveColumn("Present value", ExplanationFormat.Amount, unit, true),
+                    new LiveColumn("Time × present value", ExplanationFormat.Amount, unit, true) },
+            rows.Count, (i, c) =>
+            {
+                var row = rows[i];
+                string? Cell(LiveCells x, int column) => x.Cell(ValuationCashflows, i, column);
+                // Times and payments link to the workings where a row of them holds the payment;
+                // the time-value-of-options line, added at time 0, to its term.
+                return c switch
+                {
+                    0 => LiveCell.Of(i + 1d),
+                    1 => workings is null || workings.RowOf[i] < 0 ? LiveCell.Of(row.TimeYears)
+                        : LiveCell.Calc(x => W(x, workings.RowOf[i], workings.TimeColumn), row.TimeYears),
+                    2 => workings is null ? LiveCell.Of(row.CalibratedCashflow)
+                        : workings.RowOf[i] < 0
+                            ? LiveCell.Calc(x => workings.Terms?.Cell(x, "tvog"), row.CalibratedCashflow)
+                            : LiveCell.Calc(x => W(x, workings.RowOf[i], workings.PaymentColumn), row.CalibratedCashflow),
+                    3 => LiveCell.Calc(x => LiabilityRateFormula(x, LiabilityCurve, 1, nodes.Length, Cell(x, 1), atZero), row.BaseDiscountRate),
+                    4 => LiveCell.Calc(x => Join(Cell(x, 3), Cell(x, 1), (a, b) => $"1/(1+{a})^{b}"), row.BaseDiscountFactor),
+                    5 => LiveCell.Calc(x => Join(Cell(x, 2), Cell(x, 4), (a, b) => $"{a}*{b}"), row.BasePv),
+                    6 => LiveCell.Calc(x => Join(Cell(x, 1), Cell(x, 5), (a, b) => $"{a}*{b}")),
+                    _ => LiveCell.Of(null),
+                };
             }) {
             // When workings exist, the note names their basis instead of calling the payments
             // inputs.
@@ -115,18 +133,28 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         if (section.Find("alvirio.l.ir.up.local") is not { IsInput: true }
             || section.Find("alvirio.l.ir.down.local") is not { IsInput: true })
             return null;
-        var liabilityType = liability.UseVa ? CurveType.RiskFreeRateWithVa : CurveType.RiskFreeRate;
+        var liabilityType = liability.UseVa ? CurveType.RFRVA : CurveType.RFR;
         var last = rows.Max(r => r.TimeYears);
-        var nodes = new[] { CurveScenario.Base, CurveScenario.UpwardShock, CurveScenario.DownwardShock }
+        var nodes = new[] { CurveScenario.Base, CurveScenario.Up, CurveScenario.Down }
             .Select(s => NodesFor(CurveNodes(liabilityType, s), last)).ToArray();
         // The tenor column is taken from the base curve alone. Row r of each shocked curve is
         // shown against the base tenor in row r, so all three node lists must have the same
-        // length.
-        if (nodes[0].Length == 0 || nodes.Any(n => n.Length != nodes[0].Length))
+        // length and tenors.
+        if (nodes[0].Length == 0 || nodes.Any(n => n.Length != nodes[0].Length
+                || n.Select((p, i) => Close(p.Tenor, nodes[0][i].Tenor, LiveTolerance)).Any(same => !same)))
             return null;
-        // The shocked sums must match the model's local up and down results to within
-        // WorkTolerance. This is a looser test than the 1e-9 used for the base value.
-        if (!rows.All(r => IsPaymentPerson(r.IncomeCategory))
+        // Each shocked rate and present value must follow from the shocked curves (a payment at
+        // time 0 or earlier undiscounted), and the shocked sums must match the model's local up
+        // and down results to within WorkTolerance. This is a looser test than the 1e-9 used for
+        // the base value.
+        bool Holds(LiabilityValuationRow r) => r.TimeYears <= 0
+            ? r.UpDiscountRate == 0 && r.DownDiscountRate == 0
+                && Close(r.UpCashflow, r.UpPv, ContractFloor) && Close(r.DownCashflow, r.DownPv, ContractFloor)
+            : Close(Interpolate(nodes[1], r.TimeYears), r.UpDiscountRate, LiveTolerance)
+                && Close(Interpolate(nodes[2], r.TimeYears), r.DownDiscountRate, LiveTolerance)
+                && Close(r.UpCashflow * LiabilityFactor(r.UpDiscountRate, r.TimeYears), r.UpPv, ContractFloor)
+                && Close(r.DownCashflow * LiabilityFactor(r.DownDiscountRate, r.TimeYears), r.DownPv, ContractFloor);
+        if (!rows.All(Holds)
             || !Close(rows.Sum(r => r.UpPv), liability.Result.LocalInterestUpBel, WorkTolerance)
             || !Close(rows.Sum(r => r.DownPv), liability.Result.LocalInterestDownBel, WorkTolerance))
             return null;
@@ -137,34 +165,45 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var titleCurve = liability.UseVa ? "risk-free curves with the volatility adjustment" : "risk-free curves";
         plan.Tables.Add(new LiveTable(AlvirioLiabilityCurves, "alvirio.l.ir.up.local",
             "Solvency II " + titleCurve + " — " + unit,
-            new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, locked: true),
-                    new LiveColumn("Base", ExplanationFormat.Percent, locked: true),
-                    new LiveColumn("After the upward shock", ExplanationFormat.Percent, locked: true),
-                    new LiveColumn("After the downward shock", ExplanationFormat.Percent, locked: true) },
-            nodes[0].Length, (r, c) => c == 0
-                ? LiveCell.Value(nodes[0][r].time, "0.##########")
-                : LiveCell.Value(nodes[c - 1][r].rate, "0.0000%")) {
+            new[] { new LiveColumn("Tenor (years)", ExplanationFormat.Number, Input: true),
+                    new LiveColumn("Base", ExplanationFormat.Percent, Input: true),
+                    new LiveColumn("After the upward shock", ExplanationFormat.Percent, Input: true),
+                    new LiveColumn("After the downward shock", ExplanationFormat.Percent, Input: true) },
+            nodes[0].Length, (r, c) => LiveCell.Of(c == 0 ? nodes[0][r].Tenor : nodes[c - 1][r].Rate)) {
             // The shocked curves are inputs, so only discounting and summing happen in the sheet.
             Note = "Input: the base curve and the curves after the Art 166 upward and Art 167 downward shocks.",
         });
         plan.Tables.Add(new LiveTable(AlvirioLiabilityPayments, "alvirio.l.ir.up.local",
             "Each payment discounted on the shocked curves",
-            new[] { new LiveColumn("Payment", ExplanationFormat.General),
+            new[] { new LiveColumn("Payment", ExplanationFormat.Number),
                     new LiveColumn("Time (years)", ExplanationFormat.Number),
-                    new LiveColumn("Payment after the upward shock", ExplanationFormat.Money, unit),
-                    new LiveColumn("Payment after the downward shock", ExplanationFormat.Money, unit),
+                    new LiveColumn("Payment after the upward shock", ExplanationFormat.Amount, unit),
+                    new LiveColumn("Payment after the downward shock", ExplanationFormat.Amount, unit),
                     new LiveColumn("Rate, upward shock", ExplanationFormat.Percent),
                     new LiveColumn("Rate, downward shock", ExplanationFormat.Percent),
-                    new LiveColumn("Present value, upward shock", ExplanationFormat.Money, unit, true),
-                    new LiveColumn("Present value, downward shock", ExplanationFormat.Money, unit, true) },
-            rows.Count, (r, c) => c switch {
-                0 => LiveCell.Value(r + 1.0, "0"),
-                1 => Input(rows[r].TimeYears, "0.##########"),
-                2 => Input(rows[r].UpPayment, "#,##0.##;(#,##0.##);0"),
-                3 => Input(rows[r].DownPayment, "#,##0.##;(#,##0.##);0"),
-                6 => LiveCell.Value(rows[r].UpPv, "#,##0.##;(#,##0.##);0"),
-                7 => LiveCell.Value(rows[r].DownPv, "#,##0.##;(#,##0.##);0"),
-                _ => null,
+                    new LiveColumn("Present value, upward shock", ExplanationFormat.Amount, unit, true),
+                    new LiveColumn("Present value, downward shock", ExplanationFormat.Amount, unit, true) },
+            rows.Count, (i, c) =>
+            {
+                var row = rows[i];
+                string? Cell(LiveCells x, int column) => x.Cell(AlvirioLiabilityPayments, i, column);
+                // A shocked amount equal to the calibrated cashflow links back to the Valuation
+                // sheet; only a changed one is written as a value.
+                LiveCell Amount(double amount) => !Close(amount, row.CalibratedCashflow, LiveTolerance)
+                    ? LiveCell.Of(amount)
+                    : LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, i, 2), amount);
+                return c switch
+                {
+                    0 => LiveCell.Of(i + 1d),
+                    1 => LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, i, 1), row.TimeYears),
+                    2 => Amount(row.UpCashflow),
+                    3 => Amount(row.DownCashflow),
+                    4 => LiveCell.Calc(x => LiabilityRateFormula(x, AlvirioLiabilityCurves, 2, nodes[0].Length, Cell(x, 1), atZero), row.UpDiscountRate),
+                    5 => LiveCell.Calc(x => LiabilityRateFormula(x, AlvirioLiabilityCurves, 3, nodes[0].Length, Cell(x, 1), atZero), row.DownDiscountRate),
+                    6 => LiveCell.Calc(x => Join(Cell(x, 2), Cell(x, 4), Cell(x, 1), (p, rt, t) => $"{p}/(1+{rt})^{t}"), row.UpPv),
+                    7 => LiveCell.Calc(x => Join(Cell(x, 3), Cell(x, 5), Cell(x, 1), (p, rt, t) => $"{p}/(1+{rt})^{t}"), row.DownPv),
+                    _ => LiveCell.Of(null),
+                };
             }) {
             Note = "Times and payments come from the cashflow table of the Valuation sheet (a payment "
                    + "the model projects differently under a shock, for example through dynamic lapses, "
@@ -249,6 +288,238 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     }
 
 
+    /// <summary>
+    /// The workings of a fixed or floating rate asset on the model's regular schedule: payments
+    /// counted back from maturity at the coupon frequency, each period's notional less the
+    /// scheduled amortisation and prepayment, the coupon at the fixed rate (or the index plus the
+    /// margin) on the notional at the start, and the payment.
+    /// </summary>
+    private CashflowWorkings? GenericWorkings(AssetInput a, List<AssetCashflowDetail> details, int[] map,
+        (double Tenor, double Rate)[] swap, bool swapOnSheet)
+    {
+        var n = details.Count;
+        // A frequency of zero or below counts as one coupon a year, as the model has it.
+        var f = Math.Max(1, a.CouponFrequency);
+        var psa = PrepaymentModel.IsPsaRamp(a.PrepaymentRamp);
+        var prepaying = a.AnnualPrepayment > 0;
+        // The term is the time of the last payment, so the payments count back from it.
+        var terms = new WorkTermList()
+            .Number("term", "Time of the last payment (years)", details[^1].TimeYears)
+            .Amount("notional", "Notional", a.Notional)
+            .Number("frequency", "Coupons a year", f);
+        if (a.AnnualAmortisation != 0) terms.Rate("amortisation", "Amortisation a year (share of the notional)", a.AnnualAmortisation);
+        if (prepaying)
+        {
+            terms.Rate("cpr", psa ? "Annual prepayment rate after 30 months (PSA ramp)" : "Annual prepayment rate (CPR)", a.AnnualPrepayment);
+            if (psa) terms.Number("seasoning", "Age at the valuation date (months)", Math.Max(0, a.PrepaymentSeasoningMonths));
+        }
+        if (a.IsFloating)
+        {
+            terms.Rate("margin", "Margin over the index", a.FloatingMargin);
+            if (FloatingRateProjection.KnownFixing(a) is { } fixing) terms.Rate("fixing", "Index fixed for the period in progress", fixing);
+        }
+        else terms.Rate("coupon", "Coupon rate (a year)", a.CouponRate);
+        if (a.CouponRampUp != 0) terms.Rate("rampup", "Coupon step-up a year after the first", a.CouponRampUp);
+        double Term(string key) => terms.Value(key);
+
+        var cols = new WorkColumns();
+        int periods = -1, time = -1, closing = -1;
+        // Works back from maturity: each row's count is the next row's plus one, the last row's 0.
+        periods = cols.Add(new WorkColumn
+        {
+            Header = "Payments after this one", Format = ExplanationFormat.Count, Backward = true,
+            Plain = r => r == n - 1,
+            Formula = (x, r) => W(x, r + 1, periods) is { } next ? next + "+1" : null,
+            Value = (r, v) => r == n - 1 ? 0d : v(r + 1, periods) + 1d,
+            Application = r => n - 1d - r,
+        });
+        // Time = term − payments after ÷ frequency: term 5, frequency 4, 3 after gives 4.25.
+        time = cols.Add(new WorkColumn
+        {
+            Header = "Time (years)", Format = ExplanationFormat.Number,
+            Formula = (x, r) => terms.Cell(x, "term") is { } term && W(x, r, periods) is { } p && terms.Cell(x, "frequency") is { } fr ? $"{term}-{p}/{fr}" : null,
+            Value = (r, v) => Term("term") - v(r, periods) / f,
+            Application = r => details[r].TimeYears,
+        });
+        // Accrual starts one period before the payment time.
+        var start = cols.Add(new WorkColumn
+        {
+            Header = "Accrual start (years)", Format = ExplanationFormat.Number,
+            Formula = (x, r) => W(x, r, time) is { } t && terms.Cell(x, "frequency") is { } fr ? t + "-1/" + fr : null,
+            Value = (r, v) => v(r, time) - 1d / f,
+            Application = r => details[r].AccrualStartYears,
+        });
+        // The first row opens on the notional, each later row on the row before's closing.
+        var opening = cols.Add(new WorkColumn
+        {
+            Header = "Notional at the start", Unit = a.Currency,
+            Formula = (x, r) => r == 0 ? terms.Cell(x, "notional") : W(x, r - 1, closing),
+            Value = (r, v) => r == 0 ? Term("notional") : v(r - 1, closing),
+            Application = r => details[r].OpeningPrincipal,
+        });
+        // The last row repays whatever is open; before it, a bullet repays nothing and an
+        // amortising asset the smaller of the balance and notional × amortisation ÷ frequency.
+        var scheduled = cols.Add(new WorkColumn
+        {
+            Header = "Scheduled principal", Unit = a.Currency,
+            Plain = r => r < n - 1 && a.AnnualAmortisation == 0d,
+            Formula = (x, r) => r == n - 1 ? W(x, r, opening)
+                : W(x, r, opening) is { } o && terms.Cell(x, "notional") is { } no && terms.Cell(x, "amortisation") is { } am && terms.Cell(x, "frequency") is { } fr
+                    ? $"MIN({o},{no}*{am}/{fr})" : null,
+            Value = (r, v) => r == n - 1 ? v(r, opening) : a.AnnualAmortisation == 0d ? 0d : Math.Min(v(r, opening), Term("notional") * Term("amortisation") / f),
+            Application = r => details[r].ScheduledAmortisation,
+        });
+        int cpr = -1, prepayment = -1;
+        if (prepaying)
+        {
+            // The rate is held below 1; under the PSA ramp it rises with the age in months over
+            // 30 (seasoning 6 at time 1 gives (6 + 12) ÷ 30 = 0.6 of the rate).
+            cpr = cols.Add(new WorkColumn
+            {
+                Header = "Annual prepayment rate", Format = ExplanationFormat.Percent,
+                Formula = (x, r) => terms.Cell(x, "cpr") is not { } c ? null
+                    : !psa ? "MIN(0.999999,MAX(0," + c + "))"
+                    : terms.Cell(x, "seasoning") is { } s && W(x, r, time) is { } t
+                        ? $"MIN(0.999999,MAX(0,{c}*MIN(1,MAX(0,({s}+MAX(0,{t})*12)/30))))" : null,
+                Value = (r, v) => Math.Min(0.999999, Math.Max(0d, Term("cpr") * (psa ? Math.Clamp((Term("seasoning") + Math.Max(0d, v(r, time)) * 12d) / 30d, 0d, 1d) : 1d))),
+            });
+            // None on the last row, where the scheduled principal clears the balance; before it
+            // the notional × rate ÷ frequency, at most what is left after the scheduled principal.
+            prepayment = cols.Add(new WorkColumn
+            {
+                Header = "Prepayment", Unit = a.Currency, Plain = r => r == n - 1,
+                Formula = (x, r) => W(x, r, opening) is { } o && W(x, r, scheduled) is { } s && W(x, r, cpr) is { } c && terms.Cell(x, "frequency") is { } fr
+                    ? $"MIN({o}-{s},{o}*{c}/{fr})" : null,
+                Value = (r, v) => r == n - 1 ? 0d : Math.Min(Math.Max(0d, v(r, opening) - v(r, scheduled)), v(r, opening) * v(r, cpr) / f),
+                Application = r => details[r].Prepayment,
+            });
+        }
+        var index = -1;
+        if (a.IsFloating)
+            index = FloatingIndexColumns(cols, terms, a, details, time, start, swap,
+                swapOnSheet && FloatingRateProjection.NormalizeProjectionCurve(a.FloatingProjectionCurve) == "Market swap", null);
+        // The fixed coupon, or the index plus the margin; the step-up applies after the first year.
+        var rate = cols.Add(new WorkColumn
+        {
+            Header = "Coupon rate", Format = ExplanationFormat.Percent,
+            Formula = (x, r) =>
+            {
+                var baseRate = !a.IsFloating ? terms.Cell(x, "coupon")
+                    : W(x, r, index) is { } i && terms.Cell(x, "margin") is { } m ? i + "+" + m : null;
+                if (baseRate == null || a.CouponRampUp == 0d) return baseRate;
+                return terms.Cell(x, "rampup") is { } up && W(x, r, time) is { } t ? $"{baseRate}+{up}*MAX(0,{t}-1)" : null;
+            },
+            Value = (r, v) => (a.IsFloating ? v(r, index) + Term("margin") : Term("coupon"))
+                + (a.CouponRampUp == 0d ? 0d : Term("rampup") * Math.Max(0d, v(r, time) - 1d)),
+            Application = r => details[r].CouponRate,
+        });
+        var coupon = cols.Add(new WorkColumn
+        {
+            Header = "Coupon", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, opening) is { } o && W(x, r, rate) is { } c && terms.Cell(x, "frequency") is { } fr ? $"{o}*{c}/{fr}" : null,
+            Value = (r, v) => v(r, opening) * v(r, rate) / f,
+            Application = r => details[r].CouponCashflow,
+        });
+        var principal = cols.Add(new WorkColumn
+        {
+            Header = "Principal repaid", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, scheduled) is not { } s ? null : !prepaying ? s : W(x, r, prepayment) is { } p ? s + "+" + p : null,
+            Value = (r, v) => v(r, scheduled) + (prepaying ? v(r, prepayment) : 0d),
+            Application = r => details[r].PrincipalCashflow,
+        });
+        // The closing notional never goes below zero.
+        closing = cols.Add(new WorkColumn
+        {
+            Header = "Notional at the end", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, opening) is { } o && W(x, r, principal) is { } p ? $"MAX(0,{o}-{p})" : null,
+            Value = (r, v) => Math.Max(0d, v(r, opening) - v(r, principal)),
+            Application = r => details[r].ClosingPrincipal,
+        });
+        var total = cols.Add(new WorkColumn
+        {
+            Header = "Payment", Unit = a.Currency,
+            Formula = (x, r) => W(x, r, coupon) is { } c && W(x, r, principal) is { } p ? c + "+" + p : null,
+            Value = (r, v) => v(r, coupon) + v(r, principal),
+            Application = r => details[r].TotalCashflow,
+        });
+        return Finish(terms, cols, details, map, time, total, "Contract terms", TermsNote,
+            "Cash flows from the contract terms — coupons and principal on the model's schedule",
+            "Payments count back from the last one at the coupon frequency; each accrues over the period before it. "
+            + "Each period starts with the notional left at the end of the one before. "
+            + (a.AnnualAmortisation != 0 ? "Scheduled principal = MIN(notional left, notional × amortisation ÷ coupons a year), and all that is left at maturity. " : "The notional is repaid at maturity. ")
+            + (prepaying ? (psa ? "The prepayment rate rises in a straight line with the age to the plateau at 30 months (PSA). " : "") + "Prepayment = MIN(notional left after the scheduled principal, notional × annual rate ÷ coupons a year), none at maturity. " : "")
+            + (a.IsFloating ? "Coupon rate = index + margin (the forward rate of the market swap curve over the period, or the fixing already known)" : "Coupon rate = the fixed coupon")
+            + (a.CouponRampUp != 0 ? " plus the step-up × (time − 1 year)" : "") + ". "
+            + "Coupon = notional at the start × coupon rate ÷ coupons a year; payment = coupon + principal repaid. A coupon the seller keeps in its ex-coupon period (0) is an input.",
+            "the payments of the cash-flow workings above (contract terms)");
+    }
+
+    /// <summary>
+    /// The floating index of each period: the fixing already known for a period under way, else
+    /// the forward rate of the market swap curve on the sheet from the period's accrual start (at
+    /// least now) to its payment, (discount factor at the start ÷ discount factor at the end − 1) ÷
+    /// years. Without the curve on the sheet the index is the model's (an input). Returns the index
+    /// column; rows <paramref name="applies"/> rejects are left as they stand.
+    /// </summary>
+    private static int FloatingIndexColumns(WorkColumns columns, WorkTermList terms, AssetInput a,
+        List<AssetCashflowDetail> details, int time, int startYears, (double Tenor, double Rate)[] swap,
+        bool swapLive, Func<int, bool>? applies)
+    {
+        double? known = terms.Has("fixing") ? terms.Value("fixing") : null;
+        bool Applies(int r) => applies?.Invoke(r) ?? true;
+        // A fixing applies only to a period whose accrual has already started.
+        bool Fixed(int r) => details[r].AccrualStartYears <= WorkTolerance && known.HasValue;
+        // Rows outside the applied set give NaN, so no formula is written there.
+        Func<int, Func<int, int, double>, double> Restrict(Func<int, Func<int, int, double>, double> value)
+            => (r, v) => Applies(r) ? value(r, v) : double.NaN;
+        // Times at or before zero discount by 1; the base is kept above zero.
+        double Discount(double t) => t <= LiveTolerance ? 1d : Math.Pow(Math.Max(WorkTolerance, 1d + Interpolate(swap, t)), -t);
+        int from = -1, to = -1, dfFrom = -1, dfTo = -1;
+        if (swapLive && swap.Length > 0)
+        {
+            // A period already under way is projected from now.
+            from = columns.Add(new WorkColumn
+            {
+                Header = "Forward period from (years)", Format = ExplanationFormat.Number, Plain = r => !Applies(r),
+                Formula = (x, r) => W(x, r, startYears) is { } s ? "MAX(0," + s + ")" : null,
+                Value = Restrict((r, v) => Math.Max(0d, v(r, startYears))),
+            });
+            // The end is at least a day after the start, so the forward rate's years are above zero.
+            to = columns.Add(new WorkColumn
+            {
+                Header = "Forward period to (years)", Format = ExplanationFormat.Number, Plain = r => !Applies(r),
+                Formula = (x, r) => W(x, r, from) is { } s && W(x, r, time) is { } t ? $"MAX({s}+1/365.25,{t})" : null,
+                Value = Restrict((r, v) => Math.Max(v(r, from) + 1d / 365.25, v(r, time))),
+            });
+            dfFrom = columns.Add(new WorkColumn
+            {
+                Header = "Discount factor at the start", Format = ExplanationFormat.Factor, Plain = r => !Applies(r),
+                Formula = (x, r) => W(x, r, from) is { } s && InterpolationFormula(x, ValuationCurve, 1, swap.Length, s) is { } rate
+                    ? $"IF({s}<=0.0000000001,1,(1+{rate})^(-{s}))" : null,
+                Value = Restrict((r, v) => Discount(v(r, from))),
+            });
+            dfTo = columns.Add(new WorkColumn
+            {
+                Header = "Discount factor at the end", Format = ExplanationFormat.Factor, Plain = r => !Applies(r),
+                Formula = (x, r) => W(x, r, to) is { } e && InterpolationFormula(x, ValuationCurve, 1, swap.Length, e) is { } rate
+                    ? $"(1+{rate})^(-{e})" : null,
+                Value = Restrict((r, v) => Discount(v(r, to))),
+            });
+        }
+        return columns.Add(new WorkColumn
+        {
+            Header = "Index rate", Format = ExplanationFormat.Percent, Plain = r => !Applies(r),
+            Formula = (x, r) => Fixed(r) ? terms.Cell(x, "fixing")
+                : dfTo < 0 ? null
+                : W(x, r, dfFrom) is { } d0 && W(x, r, dfTo) is { } d1 && W(x, r, from) is { } s && W(x, r, to) is { } e
+                    ? $"({d0}/{d1}-1)/({e}-{s})" : null,
+            Value = Restrict((r, v) => Fixed(r) ? known!.Value
+                : dfTo < 0 ? double.NaN
+                : (v(r, dfFrom) / Math.Max(1e-12, v(r, dfTo)) - 1d) / (v(r, to) - v(r, from))),
+            Application = r => Applies(r) ? details[r].IndexRate : null,
+        });
+    }
+
     private static string PaymentsSource(AssetInput a)
     {
         if (CashflowSpecificationTypes.IsExplicit(a.ValuationCashflowSource)) return "the cash flows entered for the asset";
@@ -274,7 +545,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         double maturityTime = terms.Value("maturity"), valuationTime = terms.Value("valuation");
         int payment = cols.Add(new WorkColumn
         {
-            Header = "Payment", Format = ExplanationFormat.General,
+            Header = "Payment", Format = ExplanationFormat.Number,
             Plain = _ => true,
             Value = (row, _) => row + 1.0,
         });
@@ -283,7 +554,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         // this column's own index once it is known.
         months = cols.Add(new WorkColumn
         {
-            Header = "Months before maturity", Format = ExplanationFormat.General, Backward = true,
+            Header = "Months before maturity", Format = ExplanationFormat.Number, Backward = true,
             Plain = row => row == r - 1,
             Formula = (x, row) => { var p = W(x, row + 1, months); return p == null ? null : p + "+" + m; },
             Value = (row, v) => row == r - 1 ? 0 : v(row + 1, months) + m,
@@ -291,7 +562,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         });
         int coupon = cols.Add(new WorkColumn
         {
-            Header = "Coupon date", Format = ExplanationFormat.Date, Date = true,
+            Header = "Coupon date", Format = ExplanationFormat.Text, Date = true,
             Formula = (x, row) => { var matCell = terms.Cell(x, "maturity"); var mo = matCell == null ? null : W(x, row, months); return matCell == null || mo == null ? null : MonthsFormula(matCell, mo, endOfMonth); },
             Value = (row, v) => MonthsFrom(maturityTime, -(int)Math.Round(v(row, months)), endOfMonth),
             Application = row => Serial(couponDates[row]),
@@ -300,14 +571,14 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         if (accrualStart)
             start = cols.Add(new WorkColumn
             {
-                Header = "Accrual start", Format = ExplanationFormat.Date, Date = true,
+                Header = "Accrual start", Format = ExplanationFormat.Text, Date = true,
                 Formula = (x, row) => { var matCell = terms.Cell(x, "maturity"); var endMonth = matCell == null ? null : W(x, row, months); return matCell == null || endMonth == null ? null : MonthsFormula(matCell, $"({endMonth}+{m})", endOfMonth); },
                 Value = (row, v) => MonthsFrom(maturityTime, -((int)Math.Round(v(row, months)) + m), endOfMonth),
                 Application = row => row <= 0 ? null : Serial(couponDates[row - 1]),
             });
         int paymentDate = cols.Add(new WorkColumn
         {
-            Header = "Payment date", Format = ExplanationFormat.Date, Date = true,
+            Header = "Payment date", Format = ExplanationFormat.Text, Date = true,
             Formula = (x, row) => W(x, row, coupon),
             Value = (row, v) => v(row, coupon),
             Application = row => details[row].PaymentDate is { } d ? Serial(d) : null,

@@ -117,7 +117,7 @@ public sealed partial class NaicProjectionEngine
         if (!(acl > 0 && tac >= companyActionLevelRbc && tac < trendApplicabilityRbc))
         {
             message = string.Empty;
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Life, "LR035:TREND-TEST",
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR035:TREND-TEST",
                 NaicProjectionMethod.DirectAmount, null, 0d, NaicCalculationStatus.Complete, input.Source,
                 "LR035 trend test is not applicable at the projected TAC/ACL level.");
             return true;
@@ -135,7 +135,7 @@ public sealed partial class NaicProjectionEngine
             input.FirstPriorYearAuthorizedControlLevelRbc < 0 || input.ThirdPriorYearAuthorizedControlLevelRbc < 0)
         {
             message = "LR035 trend applies; direct first- and third-prior-year TAC/ACL amounts and sourced company records are required.";
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Life, "LR035:TREND-TEST",
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR035:TREND-TEST",
                 NaicProjectionMethod.DirectAmount, null, null, NaicCalculationStatus.Partial, input.Source, message);
             return false;
         }
@@ -157,7 +157,7 @@ public sealed partial class NaicProjectionEngine
             .Any(x => !double.IsFinite(x)))
         {
             message = "LR035 trend arithmetic produced a non-finite margin or adjusted TAC.";
-            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Life, "LR035:TREND-TEST",
+            AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR035:TREND-TEST",
                 NaicProjectionMethod.DirectAmount, null, null, NaicCalculationStatus.Partial, input.Source, message);
             return false;
         }
@@ -165,7 +165,7 @@ public sealed partial class NaicProjectionEngine
         triggered = tacAfterTrend < trendTriggerRbc;
         if (triggered) actionLevel = "Company Action Level (trend test)";
         message = string.Empty;
-        AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.Life, "LR035:TREND-TEST",
+        AddFormulaAudit(auditRows, scenario, row, NaicRbcFormulaType.LifeFraternal, "LR035:TREND-TEST",
             NaicProjectionMethod.DirectAmount, null, tacAfterTrend, NaicCalculationStatus.Complete, input.Source,
             triggered ? "LR035 projected trend test triggered the company action level."
                       : "LR035 projected trend test did not trigger an action level.");
@@ -179,7 +179,7 @@ public sealed partial class NaicProjectionEngine
         NaicRbcCalculationPackage opening,
         out string message)
     {
-        if (!FiniteProjectionValue(row.NaicTacAclHeadroom))
+        if (!ValidFinite(row.NaicTacAclHeadroom))
         {
             message = "The opening TAC less ACL headroom is non-finite.";
             return false;
@@ -279,13 +279,13 @@ public sealed partial class NaicProjectionEngine
         // Scale factors must be non-negative, and direct amounts may be negative only when the
         // line is signed.
         if (!Enum.IsDefined(method) || !ValidFinite(supplied) || string.IsNullOrWhiteSpace(source) ||
-            (method == NaicProjectionMethod.OpeningScale && supplied < 0) ||
+            (method == NaicProjectionMethod.ScaleOpening && supplied < 0) ||
             (method == NaicProjectionMethod.DirectAmount && !signedDirectAmount && supplied < 0))
         {
             message = "A finite permitted amount/scale and source are required; only capital and surplus may be signed.";
             return false;
         }
-        amount = method == NaicProjectionMethod.OpeningScale ? opening * supplied!.Value : supplied!.Value;
+        amount = method == NaicProjectionMethod.ScaleOpening ? opening * supplied!.Value : supplied!.Value;
         // The check repeats after resolution because a negative opening times a scale can give a
         // negative amount, and the product can overflow.
         if (!double.IsFinite(amount) || !signedDirectAmount && amount < 0)
