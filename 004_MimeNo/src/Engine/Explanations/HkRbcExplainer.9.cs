@@ -44,7 +44,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         v.Summary($"{scenario} scenario of {PartText(row.Part)}: loss {CanadaExplainerSupport.Amount(row.Loss)}.");
         v.Group(CanadaExplainerSupport.Clip($"{scenario} — {row.Part}", 80), row.Note);
         v.Input("hk.mr.order", "Row", row.Order, ExplanationFormat.Count,
-            "Order of the market risk rows: part by part, risk by risk", Regulation.HkRbc.MarketRisk, validated: ["Order"]);
+            "Order of the market risk rows: part by part, risk by risk", Regulation.HkRbc.MarketRisk, cells: ["Order"]);
         var (assetWhat, liabilityWhat) = row.Risk switch
         {
             "Interest rate" =>
@@ -67,9 +67,9 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                  "No liability change in this scenario (the liabilities are in the net positions)")
         };
         string assetChangeRef = v.Input("hk.mr.asset", "Change in the assets", row.AssetChange, ExplanationFormat.Amount,
-            assetWhat, regulation, validated: ["AssetChange"]);
+            assetWhat, regulation, cells: ["AssetChange"]);
         string liabilityChangeRef = v.Input("hk.mr.liability", "Change in the liabilities", row.LiabilityChange, ExplanationFormat.Amount,
-            liabilityWhat, regulation, validated: ["LiabilityChange"]);
+            liabilityWhat, regulation, cells: ["LiabilityChange"]);
         string loss;
         // The lookups match on part and risk only, ignoring direction. When the list holds several
         // matching rows, the first one is used.
@@ -120,7 +120,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             loss = CanadaExplainerSupport.Derive(v, "hk.mr.loss", "Loss", row.Loss,
                 "SQRT({0}^2+{1}^2+2*{2}*{0}*{1})", new[] { riskInfra, riskOther, rho },
                 "√(I² + O² + 2ρ·I·O) (Table 3C)", "Equity risk of the part", ExplanationFormat.Amount,
-                Regulation.HkRbc.EquityInfrastructure, validated: ["Loss"]);
+                Regulation.HkRbc.EquityInfrastructure, cells: ["Loss"]);
         }
         else if (row.Risk == "Equity — eligible infrastructure" && equityRow is not null && System.Math.Abs(equityRow.LiabilityChange) > 1e-12)
         {
@@ -141,7 +141,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             loss = CanadaExplainerSupport.Derive(v, "hk.mr.loss", "Loss", row.Loss,
                 "MAX(0,-{0}+{1}*{2})", new[] { assetChangeRef, eqLiab, load },
                 "max(0, infrastructure loss + its share of the liability change)", "Eligible infrastructure equity risk",
-                ExplanationFormat.Amount, Regulation.HkRbc.EquityInfrastructure, validated: ["Loss"]);
+                ExplanationFormat.Amount, Regulation.HkRbc.EquityInfrastructure, cells: ["Loss"]);
         }
         else
         {
@@ -150,7 +150,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             // assets gives 0.
             loss = CanadaExplainerSupport.Derive(v, "hk.mr.loss", "Loss", row.Loss, "MAX(0,{1}-{0})", new[] { assetChangeRef, liabilityChangeRef },
                 "Fall in net assets: liability change − asset change, not below zero", "Loss of the scenario", ExplanationFormat.Amount,
-                regulation, validated: ["Loss"]);
+                regulation, cells: ["Loss"]);
         }
         // The currency table is added only when the part has positions. With no positions the
         // section shows the loss alone.
@@ -179,14 +179,14 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         // derivation above.
         v.Input("hk.mr.without", "Loss without the loss absorbing capacity", row.LossWithoutLac, ExplanationFormat.Amount,
             "The same scenario with no FDB absorption on the assets (the contractual policy holder share still applies)",
-            Regulation.HkRbc.LossAbsorbingCapacity, validated: ["LossWithoutLac"]);
+            Regulation.HkRbc.LossAbsorbingCapacity, cells: ["LossWithoutLac"]);
         // Only interest rate rows depend on the insurer-wide chosen direction. A blank direction
         // shows as a dash.
         v.Text("hk.mr.used", "Used in the aggregation", YesNo(row.UsedInAggregation),
             row.Risk == "Interest rate" ? "The direction with the larger net loss for the insurer as a whole: " + (string.IsNullOrWhiteSpace(summary.InterestRateDirection) ? "—" : summary.InterestRateDirection)
             : row.Risk == "Equity — eligible infrastructure" ? "Combined with the other equity in the Equity row (Table 3C)"
             : "Every scenario other than the interest rate direction not used", Regulation.HkRbc.MarketRisk,
-            validated: ["UsedInAggregation"]);
+            cells: ["UsedInAggregation"]);
         Cover(v, typeof(HkRbcMarketRiskResult));
         v.Headline(loss);
         return v.Build();
@@ -206,45 +206,6 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
         _ => x.Expense
     };
 
-    /// <summary>
-    /// The cache key is part and risk, so one section serves every cell of that life risk row.
-    /// </summary>
-    private static ExplanationSection LifeRiskSection(HkRbcLifeRiskResult row, ExplanationContext ctx) =>
-        ctx.GetOrAdd("HKRBC|life|" + row.Part + "|" + row.Risk, () =>
-        {
-            var amended = Amended(ctx);
-            var v = NewBuilder(ctx);
-            v.Summary($"Life insurance stress {row.Risk.ToLowerInvariant()} of {PartText(row.Part)}: gross risk {CanadaExplainerSupport.Amount(row.Gross)}.");
-            v.Group(CanadaExplainerSupport.Clip($"{row.Risk} — {row.Part}", 80), HkRbcItemCatalog.LifeRiskSchedule(row.Risk));
-            v.Input("hk.lf.order", "Row", row.Order, ExplanationFormat.Amount,
-                "Order of the life insurance risk rows: part by part, then affected liabilities, non-affected liabilities and general business", Regulation.HkRbc.PremiumReserve);
-            v.Input("hk.lf.blocks", "Blocks", row.Blocks, ExplanationFormat.Amount,
-                "The life insurance Liabilities rows of the part", Regulation.HkRbc.PremiumReserve);
-            string recoverablesRef = v.Input("hk.lf.recoverables", "Reinsurance recoverables", row.Recoverables, ExplanationFormat.Amount,
-                "Σ of the life insurance Liabilities rows' reinsurance recoverables in the part (each row read straight from its Liabilities tab — the engine's CheckLifeRecoverable sums this same row ID over the parts, which only agrees when one life block row sits in each part)",
-                Regulation.HkRbc.PremiumReserveLife);
-            string adequacyRef = v.Input("hk.lf.adequacy", "Adequacy", row.Adequacy, ExplanationFormat.Percent,
-                "HKRBC_LifeAdequacy", Regulation.HkRbc.PremiumReserve);
-            string lifeStressRef = v.Input("hk.lf.s", "Life insurance risk amount", row.LifeStress, ExplanationFormat.Amount,
-                $"Σ of the life insurance Liabilities rows' HKRBC_MortalityChange (mortality), HKRBC_LongevityChange (longevity), HKRBC_LifeCatastropheChange (life catastrophe), HKRBC_MorbidityChange (morbidity), HKRBC_LapseChange (lapse) or HKRBC_ExpenseChange (expense), as holds for the selected risk",
-                Regulation.HkRbc.LifeInsuranceRisk);
-            // Both branches use the same formula. Only the unamended branch is checked against the
-            // stored Gross. For example, stress 100, adequacy 80% and recoverables 50 give max(0,
-            // 100 − 40) = 60.
-            string gross = amended
-                ? CanadaExplainerSupport.Derive(v, "hk.lf.gross", "Gross risk", row.Gross,
-                    "MAX({0}-{1}*{2},0)", new[] { lifeStressRef, adequacyRef, recoverablesRef },
-                    "max(0, life insurance risk amount − adequacy × reinsurance recoverables)", "Gross life insurance risk", ExplanationFormat.Amount,
-                    Regulation.HkRbc.PremiumReserveLife)
-                : CanadaExplainerSupport.Derive(v, "hk.lf.gross", "Gross risk", row.Gross,
-                    "MAX({0}-{1}*{2},0)", new[] { lifeStressRef, adequacyRef, recoverablesRef },
-                    "max(0, life insurance risk − adequacy × reinsurance recoverables)", "Gross life insurance risk", ExplanationFormat.Amount,
-                    Regulation.HkRbc.PremiumReserveLife, validated: ["Gross"]);
-            Cover(v, typeof(HkRbcLifeRiskResult));
-            v.Headline(gross);
-            return v.Build();
-        });
-
     private static ExplanationSection LineSection(HkRbcLineResult row, ExplanationContext ctx) =>
         ctx.GetOrAdd("HKRBC|line|" + row.Part + "|" + row.Line, () =>
         {
@@ -262,34 +223,77 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             v.Group(CanadaExplainerSupport.Clip($"{row.Line} — {row.Part}", 80),
                 $"Sch. 7 Table 8 line {HkRbcFactors.Table8Number(row.Line)}: premium risk = the Table 10 factor × the premium exposure base; reserve risk = the Table 9 factor × net outstanding claims; combined within the line (Table 7).");
             v.Input("hk.ln.order", "Row", row.Order, ExplanationFormat.Count,
-                "Order of the line rows: part by part, line by line", Regulation.HkRbc.PremiumReserve, validated: ["Order"]);
+                "Order of the line rows: part by part, line by line", Regulation.HkRbc.PremiumReserve, cells: ["Order"]);
             v.Input("hk.ln.blocks", "Blocks", row.Blocks, ExplanationFormat.Count,
-                "General business Liabilities rows of the line in the part", Regulation.HkRbc.PremiumReserve, validated: ["Blocks"]);
+                "General business Liabilities rows of the line in the part", Regulation.HkRbc.PremiumReserve, cells: ["Blocks"]);
             string volume = v.Input("hk.ln.pv", "Premium volume", row.PremiumVolume, ExplanationFormat.Amount,
                 "Σ of the blocks: HKRBC_NetPremium (the r.65(2) exposure base), else the net current estimate of premium liability rows",
-                Regulation.HkRbc.PremiumReserve, validated: ["PremiumVolume"]);
+                Regulation.HkRbc.PremiumReserve, cells: ["PremiumVolume"]);
             string rows = v.Input("hk.ln.rv", "Reserve volume", row.ReserveVolume, ExplanationFormat.Amount,
                 "Σ of the outstanding claims rows' net current estimate, not below zero", Regulation.HkRbc.PremiumReserve,
-                validated: ["ReserveVolume"]);
-            string pf = FactorRow(v, "hk.ln.pf", "Premium factor", row.PremiumFactor, package, HkRbcFactors.PremiumFactor(book, row.Line), Regulation.HkRbc.PremiumReserve, validated: ["PremiumFactor"]);
-            string rf = FactorRow(v, "hk.ln.rf", "Reserve factor", row.ReserveFactor, package, HkRbcFactors.ReserveFactor(book, row.Line, basis), Regulation.HkRbc.PremiumReserve, validated: ["ReserveFactor"]);
+                cells: ["ReserveVolume"]);
+            string pf = FactorRow(v, "hk.ln.pf", "Premium factor", row.PremiumFactor, package, HkRbcFactors.PremiumFactor(book, row.Line), Regulation.HkRbc.PremiumReserve, cells: ["PremiumFactor"]);
+            string rf = FactorRow(v, "hk.ln.rf", "Reserve factor", row.ReserveFactor, package, HkRbcFactors.ReserveFactor(book, row.Line, basis), Regulation.HkRbc.PremiumReserve, cells: ["ReserveFactor"]);
             // Premium and reserve risk each show the engine's stored value, with the factor times
             // the volume as the formula.
             string p = CanadaExplainerSupport.Derive(v, "hk.ln.p", "Premium risk", row.PremiumRisk, "{0}*{1}", new[] { pf, volume },
-                "Premium factor × premium volume", "Premium risk", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, validated: ["PremiumRisk"]);
+                "Premium factor × premium volume", "Premium risk", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, cells: ["PremiumRisk"]);
             string r = CanadaExplainerSupport.Derive(v, "hk.ln.r", "Reserve risk", row.ReserveRisk, "{0}*{1}", new[] { rf, rows },
-                "Reserve factor × reserve volume", "Reserve risk", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, validated: ["ReserveRisk"]);
-            string rho = FactorRow(v, "hk.ln.rho", "Correlation reserve – premium risk (Table 7)", row.Correlation, package, HkRbcFactors.PremiumReserveCorrelation(book, basis), Regulation.HkRbc.PremiumReserve, validated: ["Correlation"], format: ExplanationFormat.Factor);
+                "Reserve factor × reserve volume", "Reserve risk", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve, cells: ["ReserveRisk"]);
+            string rho = FactorRow(v, "hk.ln.rho", "Correlation reserve – premium risk (Table 7)", row.Correlation, package, HkRbcFactors.PremiumReserveCorrelation(book, basis), Regulation.HkRbc.PremiumReserve, cells: ["Correlation"], format: ExplanationFormat.Factor);
             // The line combines both risks with the Table 7 correlation. With P = 30, R = 40 and ρ
             // = 0.5, the result is √(900 + 1600 + 1200) ≈ 60.8.
             string combined = CanadaExplainerSupport.Derive(v, "hk.ln.combined", "Premium and reserve risk of the line", row.Combined,
                 "SQRT({0}^2+{1}^2+2*{2}*{0}*{1})", new[] { p, r, rho },
                 "√(P² + R² + 2ρ·P·R)", "Premium and reserve risk of the line", ExplanationFormat.Amount, Regulation.HkRbc.PremiumReserve,
-                validated: ["Combined"]);
+                cells: ["Combined"]);
             Cover(v, typeof(HkRbcLineResult));
             v.Headline(combined);
             return v.Build();
         });
+
+    /// <summary>
+    /// A mortgage insurance line (r.72–80): its reserve and premium risk combined within the line,
+    /// then with the line's catastrophe risk, on the figures the calculation wrote for the line.
+    /// </summary>
+    private static ExplanationSection MortgageLineSection(HkRbcLineResult row, ExplanationContext ctx)
+    {
+        var reference = Regulation.HkRbc.Mortgage;
+        var v = NewBuilder(ctx);
+        v.Summary($"Mortgage insurance risk of {row.Line} in {PartText(row.Part)}.");
+        v.Group(CanadaExplainerSupport.Clip($"{row.Line} — {row.Part}", 80), row.Note);
+        v.Input("hk.ml.order", "Row", row.Order, ExplanationFormat.Count,
+            "Order of the line rows: part by part, line by line", reference, cells: ["Order"]);
+        v.Input("hk.ml.blocks", "Blocks", row.Blocks, ExplanationFormat.Count,
+            "Mortgage insurance Liabilities rows of the line in the part", reference, cells: ["Blocks"]);
+        v.Input("hk.ml.pv", "Premium volume", row.PremiumVolume, ExplanationFormat.Amount,
+            "Σ of the blocks' net premium (offshore business)", reference, cells: ["PremiumVolume"]);
+        v.Input("hk.ml.rv", "Reserve volume", row.ReserveVolume, ExplanationFormat.Amount,
+            "Σ of the blocks' net outstanding claims, or the unsettled recoveries of reverse mortgages", reference, cells: ["ReserveVolume"]);
+        v.Input("hk.ml.pf", "Premium factor", row.PremiumFactor, ExplanationFormat.Percent,
+            "Premium risk ÷ premium volume", reference, cells: ["PremiumFactor"]);
+        v.Input("hk.ml.rf", "Reserve factor", row.ReserveFactor, ExplanationFormat.Percent,
+            "Reserve risk ÷ reserve volume", reference, cells: ["ReserveFactor"]);
+        string p = v.Input("hk.ml.p", "Premium risk", row.PremiumRisk, ExplanationFormat.Amount,
+            "Onshore standard: the r.75 catastrophe and premium risk; offshore: the r.78 premium risk", reference, cells: ["PremiumRisk"]);
+        string r = v.Input("hk.ml.r", "Reserve risk", row.ReserveRisk, ExplanationFormat.Amount,
+            "r.74, r.76 and r.77 reserve risk of the line", reference, cells: ["ReserveRisk"]);
+        string rho = v.Input("hk.ml.rho", "Correlation reserve – premium risk", row.Correlation, ExplanationFormat.Factor,
+            "Sch. 7 Tables 13 and 15", reference, cells: ["Correlation"]);
+        string within = CanadaExplainerSupport.Derive(v, "hk.ml.within", "Reserve and premium risk of the line",
+            HkRbcFactors.Pair(row.ReserveRisk, row.PremiumRisk, row.Correlation), "SQRT(MAX(0,{0})^2+MAX(0,{1})^2+2*{2}*MAX(0,{0})*MAX(0,{1}))", [r, p, rho],
+            "√(R² + P² + 2ρ·R·P)", "Reserve and premium risk of the line", ExplanationFormat.Amount, reference);
+        string cat = v.Input("hk.ml.cat", "Catastrophe risk", row.CatastropheRisk, ExplanationFormat.Amount,
+            "Offshore business: the r.80 catastrophe risk", reference, cells: ["CatastropheRisk"]);
+        string rhoCat = v.Input("hk.ml.rho.cat", "Correlation with the catastrophe risk", row.CatastropheCorrelation, ExplanationFormat.Factor,
+            "Sch. 7 Table 14", reference, cells: ["CatastropheCorrelation"]);
+        string combined = CanadaExplainerSupport.Derive(v, "hk.ml.combined", "Mortgage insurance risk of the line", row.Combined,
+            "SQRT({0}^2+MAX(0,{1})^2+2*{2}*{0}*MAX(0,{1}))", [within, cat, rhoCat],
+            "√(RP² + CAT² + 2ρ·RP·CAT)", "Mortgage insurance risk of the line", ExplanationFormat.Amount, reference, cells: ["Combined"]);
+        Cover(v, typeof(HkRbcLineResult));
+        v.Headline(combined);
+        return v.Build();
+    }
 
     private static ExplanationSection CatastropheSection(HkRbcCatastropheResult row, ExplanationContext ctx) =>
         ctx.GetOrAdd($"HKRBC|catastrophe|{row.Order}|{row.Region}|{row.Peril}|{row.Basis}", () =>
@@ -302,7 +306,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
             v.Group(CanadaExplainerSupport.Clip($"{row.Region} — {row.Peril} — {row.Basis}", 80),
                 "Gross loss = the Table 11 factor of the region, peril and basis × the exposure; net of the recoveries.");
             v.Input("hk.ct.order", "Row", row.Order, ExplanationFormat.Count,
-                "Row of the Catastrophe Exposures section", Regulation.HkRbc.NaturalCatastrophe, validated: ["Order"]);
+                "Row of the Catastrophe Exposures section", Regulation.HkRbc.NaturalCatastrophe, cells: ["Order"]);
             v.Text("hk.ct.region", "Region", row.Region, "Catastrophe Exposures, Region (r.68 Table 11)", Regulation.HkRbc.NaturalCatastrophe);
             v.Text("hk.ct.peril", "Peril", row.Peril, "Catastrophe Exposures, Peril", Regulation.HkRbc.NaturalCatastrophe);
             v.Text("hk.ct.basis", "Basis", row.Basis, "Catastrophe Exposures, Basis", Regulation.HkRbc.NaturalCatastrophe);
@@ -317,7 +321,7 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 _ => "exposure measure"
             };
             string exposure = v.Input("hk.ct.exposure", "Exposure", row.Exposure, ExplanationFormat.Amount,
-                "Catastrophe Exposures, Exposure: the " + what, Regulation.HkRbc.NaturalCatastrophe, validated: ["Exposure"]);
+                "Catastrophe Exposures, Exposure: the " + what, Regulation.HkRbc.NaturalCatastrophe, cells: ["Exposure"]);
             string net;
             // A factor is derived only when region, peril and basis are all catalogued and the
             // region/peril pair has a Table 11 factor. Otherwise the stored values are shown as
@@ -326,29 +330,29 @@ public sealed partial class HkRbcExplainer : IItemExplainer, ICellExplainer
                 && HkRbcItemCatalog.CatastropheBases.Contains(row.Basis) && HkRbcItemCatalog.HasCatastropheFactor(row.Region, row.Peril))
             {
                 string factor = FactorRow(v, "hk.ct.factor", "Table 11 factor", row.Factor, package,
-                    HkRbcFactors.CatastropheFactor(book, row.Region, row.Peril, row.Basis, basis), Regulation.HkRbc.NaturalCatastrophe, validated: ["Factor"]);
+                    HkRbcFactors.CatastropheFactor(book, row.Region, row.Peril, row.Basis, basis), Regulation.HkRbc.NaturalCatastrophe, cells: ["Factor"]);
                 string gross = CanadaExplainerSupport.Derive(v, "hk.ct.gross", "Gross loss", row.GrossLoss, "{0}*{1}", new[] { exposure, factor },
-                    "Exposure × factor", "Gross loss", ExplanationFormat.Amount, Regulation.HkRbc.NaturalCatastrophe, validated: ["GrossLoss"]);
+                    "Exposure × factor", "Gross loss", ExplanationFormat.Amount, Regulation.HkRbc.NaturalCatastrophe, cells: ["GrossLoss"]);
                 string recoveries = v.Input("hk.ct.recoveries", "Recoveries", row.Recoveries, ExplanationFormat.Amount,
                     row.Peril == "Windstorm" ? "Catastrophe Exposures, Recoveries (entered: the net-down recoveries of the two events of r.68 Table 12 — scenario 1 in Hong Kong, the scenario with the greater net loss elsewhere)"
                         : "Catastrophe Exposures, Recoveries (entered: the reinsurance recoverable through the net-down procedures, r.68(8)(b))",
-                    Regulation.HkRbc.NaturalCatastrophe, validated: ["Recoveries"]);
+                    Regulation.HkRbc.NaturalCatastrophe, cells: ["Recoveries"]);
                 // Recoveries above the gross loss give a net loss of zero, not a negative one.
                 net = CanadaExplainerSupport.Derive(v, "hk.ct.net", "Net loss", row.NetLoss, "MAX(0,{0}-{1})", new[] { gross, recoveries },
                     "Gross loss − recoveries, not below zero", "Net loss", ExplanationFormat.Amount, Regulation.HkRbc.NaturalCatastrophe,
-                    validated: ["NetLoss"]);
+                    cells: ["NetLoss"]);
             }
             else
             {
                 // A note on the row replaces the default explanation of why no factor applies.
                 string note = string.IsNullOrWhiteSpace(row.Note) ? "No Table 11 factor for this region, peril and basis: no loss." : row.Note;
-                v.NotApplicable("hk.ct.factor", "Table 11 factor", note, ExplanationFormat.Percent, Regulation.HkRbc.NaturalCatastrophe, validated: ["Factor"]);
+                v.NotApplicable("hk.ct.factor", "Table 11 factor", note, ExplanationFormat.Percent, Regulation.HkRbc.NaturalCatastrophe, cells: ["Factor"]);
                 v.Input("hk.ct.gross", "Gross loss", row.GrossLoss, ExplanationFormat.Amount,
-                    note, Regulation.HkRbc.NaturalCatastrophe, validated: ["GrossLoss"]);
+                    note, Regulation.HkRbc.NaturalCatastrophe, cells: ["GrossLoss"]);
                 v.Input("hk.ct.recoveries", "Recoveries", row.Recoveries, ExplanationFormat.Amount,
-                    note, Regulation.HkRbc.NaturalCatastrophe, validated: ["Recoveries"]);
+                    note, Regulation.HkRbc.NaturalCatastrophe, cells: ["Recoveries"]);
                 net = v.Input("hk.ct.net", "Net loss", row.NetLoss, ExplanationFormat.Amount,
-                    note, Regulation.HkRbc.NaturalCatastrophe, validated: ["NetLoss"]);
+                    note, Regulation.HkRbc.NaturalCatastrophe, cells: ["NetLoss"]);
             }
             // A non-blank note is raised as an issue in both branches, as well as being used as
             // the explanation text.

@@ -18,15 +18,15 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // Linked, market-related and other investment business is kept out of the premium and
         // provision measures and charged separately as OpInvestment, so each block lands in
         // exactly one of the two routes.
-        var liabilities = package.Liabilities.Where(static l => l.Investment is not (InvestmentCategory.Linked or InvestmentCategory.MarketRelated or InvestmentCategory.Other)).ToList();
-        var life = liabilities.Where(static l => l.Block.Kind == LiabilityKind.Life).ToList();
-        var nonLife = liabilities.Where(static l => l.Block.Kind != LiabilityKind.Life).ToList();
-        var investment = package.Liabilities.Where(static l => l.Investment is InvestmentCategory.Linked or InvestmentCategory.MarketRelated or InvestmentCategory.Other).ToList();
+        var liabilities = package.Liabilities.Where(static l => (InvestmentCategory)l.InvestmentCategory is not (InvestmentCategory.Linked or InvestmentCategory.MarketRelated or InvestmentCategory.Other)).ToList();
+        var life = liabilities.Where(static l => l.Business == "Life").ToList();
+        var nonLife = liabilities.Where(static l => l.Business != "Life").ToList();
+        var investment = package.Liabilities.Where(static l => (InvestmentCategory)l.InvestmentCategory is InvestmentCategory.Linked or InvestmentCategory.MarketRelated or InvestmentCategory.Other).ToList();
         b.Group("Operational risk (FSI 4.4)", "Op = max(Op_premiums, Op_provisions), at most 30% of the BSCR, plus the requirement of the investment business by category.");
 
-        var lifePremium = b.Input(p + "earn.life", "Earned premiums — life (Earn_life)", life.Sum(static l => l.EarnedPremium), ExplanationFormat.Amount,
+        var lifePremium = b.Input(p + "earn.life", "Earned premiums — life (Earn_life)", life.Sum(static l => l.EarnedPremium12m), ExplanationFormat.Amount,
             $"Σ of {life.Count} life block(s) other than investment business: SAM_EarnedPremium12m, else PolicyCount × PremiumPerPolicy", Regulation.Sam.Operational);
-        var nonLifePremium = b.Input(p + "earn.nl", "Earned premiums — non-life (Earn_NL)", nonLife.Sum(static l => l.EarnedPremium), ExplanationFormat.Amount,
+        var nonLifePremium = b.Input(p + "earn.nl", "Earned premiums — non-life (Earn_NL)", nonLife.Sum(static l => l.EarnedPremium12m), ExplanationFormat.Amount,
             $"Σ of {nonLife.Count} non-life block(s): SAM_EarnedPremium12m, else SAM_NetPremiumLast12m grossed up by the ceded share", Regulation.Sam.Operational);
         var factorLife = Factor(b, p + "f.life", "Factor on the life earned premiums", package, SamFactors.OpPremiumLife(book), Regulation.Sam.Operational, ExplanationFormat.Percent);
         var factorNl = Factor(b, p + "f.nl", "Factor on the non-life earned premiums", package, SamFactors.OpPremiumNonLife(book), Regulation.Sam.Operational, ExplanationFormat.Percent);
@@ -67,7 +67,7 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // was derived; it must still match the terms the calculator applies.
         var premium = CanadaExplainerSupport.Derive(b, p + "prem", "Op_premiums", s.OperationalPremiums,
             premiumFormula, premiumKids, premiumText + " (FSI 4.4 5.2)", "Op_premiums", ExplanationFormat.Amount, Regulation.Sam.Operational,
-            references: new[] { "OperationalPremiums" });
+            cells: new[] { "OperationalPremiums" });
         var lifeProvisions = b.Input(p + "tp.life", "Technical provisions — life (TP_life)", life.Sum(static l => l.BestEstimate), ExplanationFormat.Amount,
             "Σ of the life blocks' best estimate other than investment business", Regulation.Sam.Operational);
         var nonLifeProvisions = b.Input(p + "tp.nl", "Technical provisions — non-life (TP_NL)", nonLife.Sum(static l => l.BestEstimate), ExplanationFormat.Amount,
@@ -77,18 +77,18 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         var provisions = CanadaExplainerSupport.Derive(b, p + "prov", "Op_provisions", s.OperationalProvisions,
             "{0}*MAX(0,{1})+{2}*MAX(0,{3})", new[] { factorTpLife, lifeProvisions, factorTpNl, nonLifeProvisions },
             "0.45% × TP_life + 3% × TP_NL (FSI 4.4 5.5)", "Op_provisions", ExplanationFormat.Amount, Regulation.Sam.Operational,
-            references: new[] { "OperationalProvisions" });
+            cells: new[] { "OperationalProvisions" });
 
         var formula = CanadaExplainerSupport.Derive(b, p + "formula", "Op", s.OperationalFormula,
             "MAX({0},{1})", new[] { premium, provisions }, "max(Op_premiums, Op_provisions)", "Op", ExplanationFormat.Amount, Regulation.Sam.Operational,
-            references: new[] { "OperationalFormula" });
+            cells: new[] { "OperationalFormula" });
         var factorCap = Factor(b, p + "f.cap", "Cap: share of the BSCR", package, SamFactors.OpCap(book), Regulation.Sam.Operational, ExplanationFormat.Percent);
         // The cap node is shown on its own, but the final formula recomputes the cap from
         // factorCap and bscr rather than referencing this node, which is why its result is not
         // kept.
         CanadaExplainerSupport.Derive(b, p + "cap", "Cap of the operational risk", s.OperationalCap,
             "{0}*{1}", new[] { factorCap, bscr }, "30% × BSCR (FSI 4.4 4.5)", "Cap of the operational risk", ExplanationFormat.Amount, Regulation.Sam.Operational,
-            references: new[] { "OperationalCap" });
+            cells: new[] { "OperationalCap" });
 
         string investmentRef;
         if (investment.Count > 0)
@@ -98,25 +98,25 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
             // Grouping on the category's integer value and ordering by it gives a stable order and
             // a stable key suffix per category. The null-forgiving access relies on the filter
             // above, which only lets through blocks that have a category.
-            foreach (var group in investment.GroupBy(static l => (int)l.Investment!.Value).OrderBy(static g => g.Key))
+            foreach (var group in investment.GroupBy(static l => l.InvestmentCategory).OrderBy(static g => g.Key))
             {
                 var kind = group.Key switch { (int)InvestmentCategory.Linked => "linked", (int)InvestmentCategory.MarketRelated => "market-related", _ => "other investment" };
                 // The node's value is the summed expenses, while the note describes the charge as
                 // the larger of rate times expenses and the banded AUM charge, so the two can
                 // differ.
-                categories.Add(b.Input(p + "inv." + group.Key, $"OpInvestment — category {group.Key} ({kind})", group.Sum(static l => l.Expenses), ExplanationFormat.Amount,
-                    $"max({Pc(rate)} × expenses {CanadaExplainerSupport.Amount(group.Sum(static l => l.Expenses))}, OpAUM on assets under management {CanadaExplainerSupport.Amount(group.Sum(static l => l.AumFallback))} by the rand bands)", Regulation.Sam.OperationalInvestment));
+                categories.Add(b.Input(p + "inv." + group.Key, $"OpInvestment — category {group.Key} ({kind})", group.Sum(static l => l.InvestmentExpenses), ExplanationFormat.Amount,
+                    $"max({Pc(rate)} × expenses {CanadaExplainerSupport.Amount(group.Sum(static l => l.InvestmentExpenses))}, OpAUM on assets under management {CanadaExplainerSupport.Amount(group.Sum(static l => l.AssetsUnderManagement))} by the rand bands)", Regulation.Sam.OperationalInvestment));
             }
             investmentRef = CanadaExplainerSupport.Derive(b, p + "inv", "OpInvestment", s.OperationalInvestment,
                 CanadaExplainerSupport.Plus(categories.Count), categories, "Σ over the investment business categories (FSI 4.4 6.1)", "OpInvestment", ExplanationFormat.Amount, Regulation.Sam.OperationalInvestment,
-                references: new[] { "OperationalInvestment" });
+                cells: new[] { "OperationalInvestment" });
         }
         else
         {
             // With no investment business this is still emitted as an input node, so the final
             // formula always has a {3} to reference.
             investmentRef = b.Input(p + "inv", "OpInvestment", s.OperationalInvestment, ExplanationFormat.Amount,
-                "No investment business (linked, market-related or other investment products): 0", Regulation.Sam.OperationalInvestment, references: new[] { "OperationalInvestment" });
+                "No investment business (linked, market-related or other investment products): 0", Regulation.Sam.OperationalInvestment, cells: new[] { "OperationalInvestment" });
         }
 
         var references = new[] { "OperationalRisk", "Component:Operational" };
@@ -124,10 +124,10 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         // cap nodes above are still built for display but are not children of the result.
         var result = inputs.Item("OperationalRisk") is { } replacement
             ? b.Input(p + "op", "Operational risk (SCR_Op)", s.OperationalRisk, ExplanationFormat.Amount,
-                $"SAM tab, Items, OperationalRisk ({CanadaExplainerSupport.Amount(replacement)}, not below zero) replaces the formula", Regulation.Sam.Operational, references: references)
+                $"SAM tab, Items, OperationalRisk ({CanadaExplainerSupport.Amount(replacement)}, not below zero) replaces the formula", Regulation.Sam.Operational, cells: references)
             : CanadaExplainerSupport.Derive(b, p + "op", "Operational risk (SCR_Op)", s.OperationalRisk,
                 "MIN(MAX(0,{0}),MAX(0,{1})*MAX(0,{2}))+MAX(0,{3})", new[] { formula, factorCap, bscr, investmentRef },
-                "min(Op, 30% × BSCR) + OpInvestment (FSI 4.4 4.5)", "Operational risk", ExplanationFormat.Amount, Regulation.Sam.Operational, references: references);
+                "min(Op, 30% × BSCR) + OpInvestment (FSI 4.4 4.5)", "Operational risk", ExplanationFormat.Amount, Regulation.Sam.Operational, cells: references);
 
         b.Text(p + "capped", "Operational risk capped", YesNo(s.OperationalCapped),
             s.OperationalCapped ? "Op is above 30% of the BSCR: the cap applies" : "Op is within 30% of the BSCR", Regulation.Sam.Operational, "", new[] { "OperationalCapped" });
@@ -136,4 +136,16 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
         b.GroupResult(result);
         return result;
     }
+
+    /// <summary>The investment business categories of SAM_InvestmentCategory (0: not investment business).</summary>
+    private enum InvestmentCategory { None, Linked, MarketRelated, Other }
+
+    /// <summary>
+    /// The prior year's earned premiums of the blocks, a block without SAM_EarnedPremiumPrior12m
+    /// counting its current premium; null when no block gives one.
+    /// </summary>
+    private static double? Growth(List<SamLiabilityChargeResult> blocks)
+        => blocks.Any(static l => l.EarnedPremiumPrior12m is not null)
+            ? blocks.Sum(static l => l.EarnedPremiumPrior12m ?? l.EarnedPremium12m)
+            : null;
 }
