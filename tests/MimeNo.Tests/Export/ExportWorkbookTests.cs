@@ -1,5 +1,6 @@
 using ClosedXML.Excel;
 using MimeNo.Engine;
+using MimeNo.Engine.CurveBuilding;
 using MimeNo.Licensing;
 using MimeNo.Models;
 using MimeNo.Services;
@@ -155,5 +156,25 @@ public sealed class ExportWorkbookTests : IDisposable
         Assert.Throws<InvalidOperationException>(() =>
             _excel.ExportAssetInvestigation(PathOf("other.xlsx"), run, run.Assets[1], investigation, null));
         Assert.False(File.Exists(PathOf("other.xlsx")));
+    }
+
+    [Fact]
+    public void CurveBuildReportHoldsEachRegimesLoadAndBuildBesideTheBuiltCurves()
+    {
+        var (solvencyIi, _) = CurveDataWorkbooks.WriteExamples(_folder);
+        var run = new RunModel();
+        Assert.True(ExcelWorkbookService.LoadCurveData(run, CurveBuildRegime.SolvencyII, solvencyIi, null, []));
+        var built = CurveBuildService.Build(run, CurveBuildRegime.SolvencyII)!;
+        string path = PathOf("report.xlsx");
+
+        _excel.WriteCurveBuildReport(path, run);
+
+        using var book = new XLWorkbook(path);
+        var report = book.Worksheet(1);
+        Assert.Equal("Curve build report", report.Name);
+        Assert.Contains(report.CellsUsed(), c => c.GetString() == run.CurveBuild.SolvencyII.LoadNotes[0]);
+        Assert.Contains(report.CellsUsed(), c => c.GetString() == built.Status);
+        Assert.NotEmpty(BuiltCurvesWorkbook.Read(book.Worksheet(BuiltCurvesTab.SheetName)));
+        Assert.Equal(Licence.LearningStamp, Stamp(book));
     }
 }
