@@ -90,11 +90,14 @@ public sealed partial class ExcelWorkbookService
             IcsAssetRatingsWorkbook.WriteAudit(book, package.InsuranceCapitalStandard);
             IcsWorkbookLayout.CompactAudit(book);
         }
+        int position = 2;
         foreach (var (overlay, sheetName, select) in RegimeResults.Where(r => RegimeDefaultPolicy.Get(settings, r.Overlay)))
         {
             var label = RegimeDefaultPolicy.Switches.First(s => s.Overlay == overlay).Label;
             var regime = select(package);
             var sheet = book.AddWorksheet(sheetName);
+            // The regimes' sheets follow the Results sheet, ahead of the audit sheets.
+            sheet.Position = position++;
             Title(sheet, label + " — results");
             WriteObject(sheet, 3, regime, settableOnly: false);
 
@@ -118,9 +121,9 @@ public sealed partial class ExcelWorkbookService
 
     /// <summary>
     /// The inputs as they stand: the run's settings on the Run sheet, each list of the run that
-    /// has rows on a sheet of its name (headers are the field names, one row per item), the ICS
-    /// insurance tables, ICS asset ratings and liability terms as their own writers lay them out,
-    /// and the Bermuda settings sections on the BMA sheet when Bermuda is on.
+    /// has rows on a sheet of its name (headers are the field names, one row per item), ICS asset
+    /// ratings and liability terms as their own writers lay them out, and, when their regime is
+    /// on, the ICS insurance tables and the Bermuda settings sections on the BMA sheet.
     /// </summary>
     private static void WriteInputs(XLWorkbook book, RunModel run)
     {
@@ -134,7 +137,9 @@ public sealed partial class ExcelWorkbookService
         }
         settings.Columns(1, 2).AdjustToContents(1, 200);
 
-        IcsInsuranceWorkbook.WriteInputs(book, run);
+        var switches = run.RegulatoryCalculations ?? new RegulatoryCalculationSettings();
+        if (RegimeDefaultPolicy.Get(switches, RegimeOverlay.InsuranceCapitalStandard))
+            IcsInsuranceWorkbook.WriteInputs(book, run);
         foreach (var property in Readable.GetOrAdd(typeof(RunModel), Properties))
         {
             // A list another writer has already laid out keeps that layout.
@@ -148,7 +153,7 @@ public sealed partial class ExcelWorkbookService
             InsuranceLiabilityTermsWorkbook.WriteResultAttributes(liabilities, run);
         if (run.Assets.Any(a => a.Ratings.Any(r => r.HasIcsRatingMetadata)))
             IcsAssetRatingsWorkbook.Write(book, run);
-        if (RegimeDefaultPolicy.Get(run.RegulatoryCalculations ?? new RegulatoryCalculationSettings(), RegimeOverlay.BermudaBscr))
+        if (RegimeDefaultPolicy.Get(switches, RegimeOverlay.BermudaBscr))
         {
             var bermuda = book.AddWorksheet(UniqueName(book, BermudaInputSheet));
             Title(bermuda, "Bermuda settings");

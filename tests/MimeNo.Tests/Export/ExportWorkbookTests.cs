@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using MimeNo.Engine;
 using MimeNo.Engine.CurveBuilding;
@@ -36,7 +37,34 @@ public sealed class ExportWorkbookTests : IDisposable
             foreach (var type in new[] { CurveType.RFR, CurveType.RFRVA, CurveType.MarketSwap })
                 foreach (var tenor in new[] { 1.0, 5, 10, 30 })
                     run.Curves.Add(new CurvePoint { Regime = run.Regime, Currency = "GBP", CurveType = type, Scenario = scenario, TenorYears = tenor, Rate = rate });
+        NoOtherRisks(run);
         return run;
+    }
+
+    /// <summary>
+    /// Every input of the Solvency II counterparty and underwriting modules the calculation asks
+    /// for, at zero, so the run's capital is its market risk alone.
+    /// </summary>
+    private static void NoOtherRisks(RunModel run)
+    {
+        var input = new Regex(@"missing required current-format input: \w+ / ([^/]+?) / ([^/]+?) / (.+) / ([^/]+)\.$");
+        var module = new Regex(@"missing the required current-format module '(.+)'");
+        while (true)
+        {
+            try
+            {
+                new SolvencyCalculationEngine().Calculate(run);
+                return;
+            }
+            catch (InvalidOperationException ex) when (input.Match(ex.Message) is { Success: true } asked)
+            {
+                run.OtherScrInputs.Add(new OtherScrInput { Regime = run.Regime, Module = asked.Groups[1].Value, Group = asked.Groups[2].Value, Item = asked.Groups[3].Value, Field = asked.Groups[4].Value });
+            }
+            catch (InvalidOperationException ex) when (module.Match(ex.Message) is { Success: true } asked)
+            {
+                run.OtherScrInputs.Add(new OtherScrInput { Regime = run.Regime, Module = asked.Groups[1].Value, Group = "-", Item = "-", Field = "-" });
+            }
+        }
     }
 
     private string PathOf(string name) => Path.Combine(_folder, name);
@@ -51,6 +79,8 @@ public sealed class ExportWorkbookTests : IDisposable
     public void ResultsWorkbookHoldsTheSwitchedOnRegimesFiguresAndTheInputs()
     {
         var run = Run();
+        run.RegulatoryCalculations.InsuranceCapitalStandard = true;
+        run.RegulatoryCalculations.BermudaSolvencyCapitalRequirement = true;
         var engine = new SolvencyCalculationEngine();
         var package = engine.Calculate(run);
         string path = PathOf("results.xlsx");
@@ -60,7 +90,9 @@ public sealed class ExportWorkbookTests : IDisposable
         using var book = new XLWorkbook(path);
         Assert.Equal(package.Summary.TotalScr, Beside(book.Worksheet("Results"), nameof(CalculationSummary.TotalScr)).GetDouble(), 6);
         Assert.True(book.TryGetWorksheet("Solvency II Results", out _));
-        Assert.False(book.TryGetWorksheet("ICS Results", out _));
+        Assert.True(book.TryGetWorksheet("ICS Results", out _));
+        Assert.True(book.TryGetWorksheet("BSCR Results", out _));
+        Assert.False(book.TryGetWorksheet("NAIC Results", out _));
         Assert.Contains(book.Worksheet("Assets").Column(1).CellsUsed(), c => c.GetString() == "B1");
         Assert.Equal(Licence.LearningStamp, Stamp(book));
     }
