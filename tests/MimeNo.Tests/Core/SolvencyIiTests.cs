@@ -12,7 +12,7 @@ namespace MimeNo.Tests.Core;
 /// </summary>
 public class SolvencyIiTests
 {
-    private static RunModel SolvencyIiRun()
+    internal static RunModel SolvencyIiRun()
     {
         var run = SmallRun.Build(x => x.SolvencyII = true);
         BuiltInTables.CompleteSpreadParameters(run.SpreadParameters);

@@ -1,10 +1,10 @@
-using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using MimeNo.Engine;
 using MimeNo.Engine.CurveBuilding;
 using MimeNo.Licensing;
 using MimeNo.Models;
 using MimeNo.Services;
+using MimeNo.Tests.Core;
 using Xunit;
 
 namespace MimeNo.Tests.Export;
@@ -23,49 +23,8 @@ public sealed class ExportWorkbookTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    /// <summary>A gilt and an equity holding in sterling, on flat curves.</summary>
-    internal static RunModel Run()
-    {
-        var run = new RunModel { RunName = "Export test", ValuationDate = new DateTime(2025, 12, 31), ReportingCurrency = "GBP" };
-        run.Assets.Add(new AssetInput
-        {
-            Id = "B1", Name = "Gilt 2030", AssetClass = "Nominal gilt", Currency = "GBP", Notional = 1000, MarketValue = 1000,
-            DirtyPricePer100 = 100, CouponRate = 0.04, CouponFrequency = 2, MaturityDate = new DateTime(2030, 12, 31), InterestRateSensitive = true,
-        });
-        run.Assets.Add(new AssetInput { Id = "E1", Name = "Equity fund", AssetClass = "Equity", Currency = "GBP", MarketValue = 500 });
-        foreach (var (scenario, rate) in new[] { (CurveScenario.Base, 0.04), (CurveScenario.Up, 0.05), (CurveScenario.Down, 0.03) })
-            foreach (var type in new[] { CurveType.RFR, CurveType.RFRVA, CurveType.MarketSwap })
-                foreach (var tenor in new[] { 1.0, 5, 10, 30 })
-                    run.Curves.Add(new CurvePoint { Regime = run.Regime, Currency = "GBP", CurveType = type, Scenario = scenario, TenorYears = tenor, Rate = rate });
-        NoOtherRisks(run);
-        return run;
-    }
-
-    /// <summary>
-    /// Every input of the Solvency II counterparty and underwriting modules the calculation asks
-    /// for, at zero, so the run's capital is its market risk alone.
-    /// </summary>
-    private static void NoOtherRisks(RunModel run)
-    {
-        var input = new Regex(@"missing required current-format input: \w+ / ([^/]+?) / ([^/]+?) / (.+) / ([^/]+)\.$");
-        var module = new Regex(@"missing the required current-format module '(.+)'");
-        while (true)
-        {
-            try
-            {
-                new SolvencyCalculationEngine().Calculate(run);
-                return;
-            }
-            catch (InvalidOperationException ex) when (input.Match(ex.Message) is { Success: true } asked)
-            {
-                run.OtherScrInputs.Add(new OtherScrInput { Regime = run.Regime, Module = asked.Groups[1].Value, Group = asked.Groups[2].Value, Item = asked.Groups[3].Value, Field = asked.Groups[4].Value });
-            }
-            catch (InvalidOperationException ex) when (module.Match(ex.Message) is { Success: true } asked)
-            {
-                run.OtherScrInputs.Add(new OtherScrInput { Regime = run.Regime, Module = asked.Groups[1].Value, Group = "-", Item = "-", Field = "-" });
-            }
-        }
-    }
+    /// <summary>The core tests' small Solvency II run: a bond, an equity and an annuity in sterling.</summary>
+    private static RunModel Run() => SolvencyIiTests.SolvencyIiRun();
 
     private string PathOf(string name) => Path.Combine(_folder, name);
 
@@ -150,12 +109,12 @@ public sealed class ExportWorkbookTests : IDisposable
 
         using var book = new XLWorkbook(path);
         var sheet = book.Worksheet("Asset Cashflows");
-        var gilt = package.Assets.Single(a => a.Asset.Id == "B1");
+        var bond = package.Assets.Single(a => a.Asset.Id == "B1");
         var row = sheet.Column(1).CellsUsed().First(c => c.GetString() == "B1").WorksheetRow();
         var header = sheet.Column(1).CellsUsed().First(c => c.GetString() == "AssetId").WorksheetRow();
         int total = header.CellsUsed().First(c => c.GetString() == "Total").Address.ColumnNumber;
-        Assert.Equal(gilt.Cashflows.Sum(c => c.Amount) * gilt.FxRateToReportingCurrency, row.Cell(total).GetDouble(), 6);
-        // A five-year gilt paid twice a year from the valuation date falls in five yearly periods.
+        Assert.Equal(bond.Cashflows.Sum(c => c.Amount) * bond.FxRateToReportingCurrency, row.Cell(total).GetDouble(), 6);
+        // A five-year bond's payments from the valuation date fall in five yearly periods.
         Assert.Equal(5, row.CellsUsed().Count(c => c.Address.ColumnNumber > total));
         Assert.Equal(Licence.LearningStamp, Stamp(book));
     }
