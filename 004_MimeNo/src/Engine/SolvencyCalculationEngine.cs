@@ -333,14 +333,15 @@ public sealed partial class SolvencyCalculationEngine
     public AssetCashflowProjectionPackage BuildAssetCashflowProjection(RunModel run,
         IReadOnlyDictionary<string, AssetResult>? precomputedResults = null,
         bool includeLookThroughOnly = true,
-        Action<int, int>? assetProgress = null)
+        Action<int, int>? assetProgress = null,
+        bool throwOnError = true)
     {
         ArgumentNullException.ThrowIfNull(run);
         var scenario = NormalizeScenario(run, run.ActiveScenario);
         var bucket = IsKeyRateScenario(scenario) ? ResolveKeyRateBucket(run, run.ActiveKeyRateBucket) : string.Empty;
         return BuildAssetCashflowProjectionCore(
             PrepareScenarioRun(run, scenario, bucket), scenario, bucket,
-            precomputedResults, includeLookThroughOnly, assetProgress, assetStageProgress: null);
+            precomputedResults, includeLookThroughOnly, assetProgress, assetStageProgress: null, throwOnError);
     }
 
     /// <summary>
@@ -363,7 +364,7 @@ public sealed partial class SolvencyCalculationEngine
 
     private static AssetCashflowProjectionPackage BuildAssetCashflowProjectionCore(RunModel prepared, string scenario, string bucket,
         IReadOnlyDictionary<string, AssetResult>? precomputedResults, bool includeLookThroughOnly,
-        Action<int, int>? assetProgress, Action<int, int, string>? assetStageProgress)
+        Action<int, int>? assetProgress, Action<int, int, string>? assetStageProgress, bool throwOnError = true)
     {
         var curves = new CurveSet(prepared.Curves);
         var spreadRiskCalculator = new SpreadRiskCalculator(prepared.SpreadParameters);
@@ -416,12 +417,16 @@ public sealed partial class SolvencyCalculationEngine
                     Cashflows    = datedCashflows,
                 });
             }
-            catch (Exception ex) when (ex is not OutOfMemoryException)
+            catch (Exception ex) when (ex is not OutOfMemoryException && throwOnError)
             {
                 throw new InvalidDataException($"Cashflow projection failed for asset '{asset.Id}' ({asset.Name}). {ex.Message}", ex);
             }
-            // Numeric progress advances only after an asset succeeds, because a failure throws out
-            // of the loop.
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                // Without throwOnError an asset that fails to project is left out of the package.
+            }
+            // Numeric progress advances after an asset succeeds, or is left out; with throwOnError
+            // a failure throws out of the loop.
             progressIndex++;
             ReportAssetProgress(assetProgress, progressIndex, totalAssets);
         }
