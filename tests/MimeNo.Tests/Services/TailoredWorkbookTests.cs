@@ -1,5 +1,7 @@
 using System.Text;
 using ClosedXML.Excel;
+using MimeNo.Engine;
+using MimeNo.Licensing;
 using MimeNo.Services;
 using MimeNo.Services.Tailoring;
 using Xunit;
@@ -7,8 +9,9 @@ using Xunit;
 namespace MimeNo.Tests.Services;
 
 /// <summary>
-/// A tailored workbook built by TailoredWorkbookBuilder from a small master and manifest made
-/// here, read back with ClosedXML.
+/// A tailored workbook built from the masters the installation carries and imported as the
+/// desktop opens it; and the builder's rules on a small master and manifest made here, read back
+/// with ClosedXML.
 /// </summary>
 public sealed class TailoredWorkbookTests
 {
@@ -62,6 +65,49 @@ public sealed class TailoredWorkbookTests
         var manifest = TailoredWorkbookManifest.Read(new MemoryStream(Encoding.UTF8.GetBytes(Manifest)));
         var master = Master();
         return TailoredWorkbookBuilder.Build(manifest, _ => new MemoryStream(master), choice, "test", new DateTime(2026, 6, 30));
+    }
+
+    [Fact]
+    public void AWorkbookTailoredFromTheInstalledMastersImportsWithJustTheTickedRowsAndTabsAndCalculates()
+    {
+        LicenceContext.Set(Licence.Learning);
+        Assert.True(TailoredWorkbooks.IsAvailable);
+        var choice = new TailoredWorkbookChoice(["GovernmentBonds", "Equity"], ["Annuities"], ["ICS", "LICAT"]);
+        Assert.Empty(TailoredWorkbooks.Problems(choice));
+        var folder = Directory.CreateTempSubdirectory("mimeno-tailored-").FullName;
+        try
+        {
+            var written = TailoredWorkbooks.Write(choice, folder, overwrite: false);
+
+            using (var book = new XLWorkbook(written.Path))
+            {
+                Assert.Contains("LICAT", book.Worksheets.Select(x => x.Name));
+                Assert.DoesNotContain("MCT", book.Worksheets.Select(x => x.Name));
+                Assert.DoesNotContain("SST", book.Worksheets.Select(x => x.Name));
+            }
+            var imported = new ExcelWorkbookService().ImportWithDiagnostics(written.Path);
+            Assert.False(imported.Diagnostics.HasErrors, imported.Diagnostics.BuildFailureMessage());
+            var run = imported.Run;
+            // Only the lines of the ticked asset groups and the blocks of the ticked kind are left.
+            var lines = TailoredWorkbooks.AssetGroups.Where(x => choice.AssetGroups.Contains(x.Id))
+                .SelectMany(x => x.Lines).Select(x => x.Split(" — ")[0]).ToHashSet();
+            Assert.Equal(lines.Order(), run.Assets.Select(x => x.Id).Order());
+            Assert.NotEmpty(run.Liabilities);
+            Assert.All(run.Liabilities, x => Assert.Equal("Life annuities", x.LiabilityClass));
+            Assert.Empty(run.Derivatives);
+            var regimes = run.RegulatoryCalculations;
+            Assert.True(regimes.InsuranceCapitalStandard && regimes.CanadaLicat);
+            Assert.False(regimes.SolvencyII || regimes.CanadaMct || regimes.SwissSst || regimes.BermudaSolvencyCapitalRequirement);
+
+            var package = new SolvencyCalculationEngine().Calculate(run);
+
+            Assert.True(package.Licat.Summary.Calculated, package.Licat.Summary.StatusText);
+            Assert.True(package.InsuranceCapitalStandard.Summary.PrescribedCapitalRequirement > 0);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
     }
 
     [Fact]
