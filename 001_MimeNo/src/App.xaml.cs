@@ -147,7 +147,7 @@ public partial class App : Application
             try { splashWindow?.Close(); } catch (Exception) { }
             var file = AppErrorLog.Write("Start-up failed", ex, "Starting SCR Calculator", true);
             ErrorReportWindow.Show(ErrorReport.Create(ex, new("Starting SCR Calculator", file, true, null, false, null, null,
-                "SCR Calculator could not start", "Nothing was changed. Start SCR Calculator again; if it keeps failing, send the details to your support contact.")));
+                "SCR Calculator could not start", "Nothing was changed. Start SCR Calculator again; if it keeps failing, send the details to your support contact.")), null);
             Shutdown(1);
         }
     }

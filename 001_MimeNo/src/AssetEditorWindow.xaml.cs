@@ -81,7 +81,7 @@ public partial class AssetEditorWindow : Window, INotifyPropertyChanged
 			Draft,
                 Draft.IsDirectLoanMortgage ? 0d : IcsCdrRatingMapper.RemainingMaturity(new RunModel { ValuationDate = _valuationDate }, Draft),
 			string.Equals(legacyOverride?.CreditExposureClass?.Trim(), "Reinsurance", StringComparison.OrdinalIgnoreCase),
-			ConflictingMappingKeys: IcsCdrRatingMapper.ConflictingMappingKeys(assets));
+			conflictingMappings: IcsCdrRatingMapper.ConflictingMappingKeys(assets));
 	}
 
 	public string SelectedIcsRatingPreview
@@ -1171,8 +1171,8 @@ public partial class AssetEditorWindow : Window, INotifyPropertyChanged
 		RunName = _calculationContext?.RunName ?? "Asset editor pricing preview",
 		ValuationDate = _valuationDate,
 		ReportingCurrency = _calculationContext?.ReportingCurrency ?? _baseCurrency,
-		Regime = _calculationContext?.Regime ?? Regime.SolvencyII,
-		CapitalModelMode = _calculationContext?.CapitalModelMode ?? CapitalModelMode.Standard,
+		Regime = _calculationContext?.Regime ?? Regime.UK,
+		CapitalModelMode = _calculationContext?.CapitalModelMode ?? CapitalModelMode.StandardFormula,
 		UseVa = _calculationContext?.UseVa ?? true,
 		RegulatoryCalculations = new RegulatoryCalculationSettings { SolvencyII = false },
 		ActiveScenario = "Base",

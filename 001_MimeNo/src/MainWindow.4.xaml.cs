@@ -658,9 +658,9 @@ namespace MimeNo
 
         private void ClearWorkbookContext()
         {
-            // Passing null with selectDefaultsIfUnset clears the SBA workbook and lets that page
-            // choose its defaults.
-            SbaView.ViewModel.SetWorkbook(null, selectDefaultsIfUnset: true);
+            // Passing null with disable clears the SBA workbook and returns that page to its
+            // default, switched off.
+            SbaView.ViewModel.SetWorkbook(null, disable: true);
             _lastImportDiagnostics = null;
             _lastImportedWorkbookPath = null;
             WorkbookContextPanel.Visibility = Visibility.Collapsed;

@@ -385,13 +385,13 @@ namespace MimeNo
         public bool UseSavedRegimeDefaults
         {
             get => _useSavedRegimeDefaults;
-            // This is init-only, so the saved defaults are applied once, at construction; missing
-            // regimes are restored.
+            // This is init-only, so the saved defaults are applied once, at construction; defaults
+            // changed later are saved again.
             init
             {
                 _useSavedRegimeDefaults = value;
                 // When set, the run starts from the customer's saved default regimes.
-                if (value) _vm.UseRegimeDefaults(RegimeDefaultsStore.Load(), restoreMissing: true);
+                if (value) _vm.UseRegimeDefaults(RegimeDefaultsStore.Load(), persist: true);
             }
         }
 

@@ -66,7 +66,7 @@ public partial class MainWindow : Window, IUserGuideHost
                     // and state are never touched from the worker thread.
                     var exportEngine = new SolvencyCalculationEngine();
                     var package = exportEngine.BuildAssetCashflowProjection(
-                        DetachedRun(exportSnapshotJson), includeValues: true);
+                        DetachedRun(exportSnapshotJson));
                     var exportService = new ExcelWorkbookService();
                     exportService.ExportAssetCashflowMatrix(path, package, frequency, amountBasis);
                 });
@@ -75,9 +75,9 @@ public partial class MainWindow : Window, IUserGuideHost
                 busy.Complete();
             }
 
-            // Sparse output is pairs of payment dates and amounts. Every other frequency is
+            // Daily output is sparse: pairs of payment dates and amounts. Every other frequency is
             // described as aligned period columns.
-            string shapeDescription = frequency == AssetCashflowExportFrequency.Sparse
+            string shapeDescription = frequency == AssetCashflowExportFrequency.Daily
                 ? "sparse payment-date / amount pairs"
                 : "aligned period columns";
             string currencyDescription = amountBasis == AssetCashflowAmountBasis.ReportingCurrency
@@ -230,9 +230,9 @@ partial class MainWindow
             return;
         }
 
-        // With autoName the clone gets a fresh name. The editor is opened in add mode (true) so
+        // With newIdentity the clone gets a fresh id and name. The editor is opened in add mode (true) so
         // the copy is checked against the existing assets as a new row.
-        var copy = InputCloner.CloneAsset(selected, autoName: true);
+        var copy = InputCloner.CloneAsset(selected, newIdentity: true);
         var dialog = new AssetEditorWindow(copy, _vm.Assets, true, _vm.ReportingCurrency, _vm.FxRates, _vm.ValuationDate, _vm.SecuritisationPools, _vm.SecuritisationTranches, _vm.RatingMappings, _vm.Funds, _vm.Snapshot()) { Owner = this };
         if (dialog.ShowDialog() != true)
         {

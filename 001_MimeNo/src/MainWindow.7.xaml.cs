@@ -188,8 +188,7 @@ public partial class MainWindow : Window, MimeNo.Help.IUserGuideHost
             // treated as a failure and reported through the catch below.
             var matchingRun = investigation.CalculationSnapshot?.Run
                 ?? throw new InvalidOperationException("The investigation did not retain its matching snapshot.");
-            var window = new SecuritiesFinancingTransactionInvestigationWindow(matchingRun, investigation.Input, investigation, _excel) { Owner = this };
-            window.OriginRegime = origin;
+            var window = new SecuritiesFinancingTransactionInvestigationWindow(matchingRun, investigation.Input, investigation, _excel) { Owner = this, OriginRegime = origin };
             window.ShowDialog();
         }
         catch (Exception ex)
@@ -283,8 +282,7 @@ public partial class MainWindow : Window, MimeNo.Help.IUserGuideHost
                 (engine, run) => engine.InvestigateDerivative(run, selected));
             var matchingRun = investigation.CalculationSnapshot?.Run
                 ?? throw new InvalidOperationException("The investigation did not retain its matching snapshot.");
-            var window = new DerivativeInvestigationWindow(matchingRun, investigation.Input, investigation, _excel) { Owner = this };
-            window.OriginRegime = origin;
+            var window = new DerivativeInvestigationWindow(matchingRun, investigation.Input, investigation, _excel) { Owner = this, OriginRegime = origin };
             window.ShowDialog();
         }
         catch (Exception ex)
@@ -418,8 +416,7 @@ public partial class MainWindow : Window, MimeNo.Help.IUserGuideHost
                 (engine, run) => engine.InvestigateLiability(run, selected));
             var matchingRun = investigation.CalculationSnapshot?.Run
                 ?? throw new InvalidOperationException("The investigation did not retain its matching snapshot.");
-            var window = new LiabilityInvestigationWindow(matchingRun, investigation.Input, investigation, _excel) { Owner = this };
-            window.OriginRegime = origin;
+            var window = new LiabilityInvestigationWindow(matchingRun, investigation.Input, investigation, _excel) { Owner = this, OriginRegime = origin };
             window.ShowDialog();
         }
         catch (Exception ex)

@@ -449,10 +449,10 @@ public partial class MainWindow : Window, IUserGuideHost
         .Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
     private static bool IsMarketSwapCurve(CurvePoint point)
-        => point.CurveType == CurveType.MarketSwapCurve;
+        => point.CurveType == CurveType.MarketSwap;
 
     private static bool IsSolvencyIiRfrCurve(CurvePoint point)
-        => point.CurveType is CurveType.IndicativeSolvencyIi or CurveType.AdjustedSolvencyIi;
+        => point.CurveType is CurveType.RFR or CurveType.RFRVA;
 
     private void RebuildCurveMatrix()
     {

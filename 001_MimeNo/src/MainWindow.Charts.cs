@@ -82,7 +82,7 @@ public partial class MainWindow
         var capital = summary.Capital;
         // Only NotStarted shows the hint; any later status, including an incomplete run, goes on
         // to draw what is available.
-        if (summary.Status == BermudaCalculationStatus.NotStarted)
+        if (summary.Status == BermudaCalculationStatus.NotCalculated)
         {
             DrawChartMessage(BermudaBalanceSheetChartCanvas, "The economic balance sheet appears after a Bermuda BSCR calculation.");
             DrawChartMessage(BermudaRiskPieCanvas, "The BSCR modules appear after a Bermuda BSCR calculation.");
@@ -157,7 +157,7 @@ public partial class MainWindow
         var summary = _vm.NaicRbcSummary;
         // The hint shows only when neither the RBC totals nor the statutory balance sheet have
         // been started; either one alone is enough to draw the charts below.
-        if (!summary.Calculated && summary.StatutoryBalanceSheetStatus == NaicCalculationStatus.NotStarted)
+        if (!summary.Calculated && summary.StatutoryBalanceSheetStatus == NaicCalculationStatus.NotCalculated)
         {
             DrawChartMessage(NaicBalanceSheetChartCanvas, "The statutory balance sheet appears after a US NAIC RBC calculation.");
             DrawChartMessage(NaicRiskPieCanvas, "The RBC components appear after a US NAIC RBC calculation.");
@@ -193,7 +193,7 @@ public partial class MainWindow
         // post-tax C-series components.
         var risk = summary.FormulaType switch
         {
-            NaicRbcFormulaType.Life => new List<(string Label, double Amount)>
+            NaicRbcFormulaType.LifeFraternal => new List<(string Label, double Amount)>
             {
                 ("R0 affiliates", summary.PcR0), ("R1 fixed income", summary.PcR1), ("R2 equity", summary.PcR2),
                 ("R3 credit", summary.PcR3), ("R4 reserves", summary.PcR4), ("R5 premiums", summary.PcR5),

@@ -206,8 +206,8 @@ internal static class WindowsPackageSmokeTest
             mainViewModel.IcsCurves.Add(new IcsCurvePoint
             {
                 Currency = imported.ReportingCurrency,
-                CurveType = IcsCurveType.Discount,
-                Bucket = IcsLiabilityBucket.Protection,
+                CurveType = IcsCurveType.RFR,
+                Bucket = IcsLiabilityBucket.General,
                 TenorYears = 1,
                 Rate = 0.03,
                 Source = "Package smoke"
@@ -301,7 +301,7 @@ internal static class WindowsPackageSmokeTest
             // catch block rather than failing just this check.
             Check(solvencyCurveGrid.ItemsSource.Cast<CurveSeriesMatrixRow>().All(x => x.CurveType == CurveType.MarketSwap), report,
                 "Shared curve section contains only market-swap curves");
-            Check(solvencyEditorGrid.ItemsSource.Cast<CurveSeriesMatrixRow>().All(x => x.CurveType is CurveType.RiskFreeRate or CurveType.RiskFreeRateVa), report,
+            Check(solvencyEditorGrid.ItemsSource.Cast<CurveSeriesMatrixRow>().All(x => x.CurveType is CurveType.RFR or CurveType.RFRVA), report,
                 "Solvency II curve section contains only RFR/RFRVA curves");
             var dedicatedIcsRows = ((System.Windows.Controls.DataGrid)(mainWindow.FindName("IcsCurveMatrixGrid")
                 ?? throw new InvalidOperationException("MainWindow is missing IcsCurveMatrixGrid."))).ItemsSource.Cast<object>().Count();

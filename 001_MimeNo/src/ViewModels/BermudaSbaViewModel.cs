@@ -213,7 +213,7 @@ namespace MimeNo.ViewModels
                 Changed(nameof(LedgerDescription));
             }
         }
-        public IReadOnlyList<SbaLedgerRow> Ledger => _selectedScenario?.Result.Trial?.Ledger ?? Array.Empty<SbaLedgerRow>();
+        public IReadOnlyList<SbaLedgerRow> Ledger => _selectedScenario?.Result.Trial?.Ledger ?? [];
         /// <summary>
         /// Flattens the sales of every ledger date into one row per sale. It is empty when no
         /// scenario is selected or its trial has no ledger.

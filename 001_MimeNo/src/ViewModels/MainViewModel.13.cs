@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using MimeNo.Engine;
 using MimeNo.Engine.CurveBuilding;
 using MimeNo.Engine.CurveBuilding.SolvencyIi;
@@ -275,7 +276,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
                     AlvirioBuild.Result = null;
                     // The wording depends on whether the curves are built from data or still
                     // supplied until the next build.
-                    Status = "Curve data run changed to " + SolvencyIiCurveDataRun + "; build again to use it" + (AlvirioBuild.Source == CurveSource.BuildFromData ? "." : " (the supplied curves are used until then).");
+                    Status = "Curve data run changed to " + SolvencyIiCurveDataRun + "; build again to use it" + (AlvirioBuild.Source != CurveSource.Supplied ? "." : " (the supplied curves are used until then).");
                     CurveSourceChanged();
                 }
                 else
@@ -291,7 +292,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
     {
         get
         {
-            if (AlvirioBuild.MarketCurvesFrom != MarketCurveOrigin.ThisRun)
+            if (AlvirioBuild.MarketCurvesFrom != MarketCurveOrigin.Run)
             {
                 return "Curve data workbook";
             }
@@ -302,7 +303,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
         {
             // Any text other than the exact "This run's market swap curves" label selects the data
             // workbook.
-            MarketCurveOrigin marketCurvesFrom = ((value == "This run's market swap curves") ? MarketCurveOrigin.ThisRun : MarketCurveOrigin.DataWorkbook);
+            MarketCurveOrigin marketCurvesFrom = ((value == "This run's market swap curves") ? MarketCurveOrigin.Run : MarketCurveOrigin.CurveData);
             if (AlvirioBuild.MarketCurvesFrom != marketCurvesFrom)
             {
                 AlvirioBuild.MarketCurvesFrom = marketCurvesFrom;
@@ -314,7 +315,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
 
     public bool SolvencyIiUsesRunMarketCurve
     {
-        get => AlvirioBuild.MarketCurvesFrom == MarketCurveOrigin.ThisRun;
+        get => AlvirioBuild.MarketCurvesFrom == MarketCurveOrigin.Run;
     }
 
     public double SolvencyIiMarketCurveCraBps
@@ -357,8 +358,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
         get => CurveSources.Display(IcsBuild.Source);
         set
         {
-            // FallbackZero is refused for ICS even when it parses. ICS must use a real source.
-            if (CurveSources.TryParse(value, out var source) && source != CurveSource.FallbackZero && IcsBuild.Source != source)
+            if (CurveSources.TryParse(value, out var source) && IcsBuild.Source != source)
             {
                 IcsBuild.Source = source;
                 CurveSourceChanged();

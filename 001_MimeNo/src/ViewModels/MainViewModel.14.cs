@@ -135,7 +135,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
             if (built.Count > 0)
                 series.Add(new MimeNo.Controls.CurveBuildChartSeries("Built", MimeNo.Controls.CurveBuildChart.BuiltColor, built, Dashed: true));
             if (used.Count > 0)
-                series.Add(new MimeNo.Controls.CurveBuildChartSeries("Used", MimeNo.Controls.CurveBuildChart.UsedColor, used, Emphasised: true));
+                series.Add(new MimeNo.Controls.CurveBuildChartSeries("Used", MimeNo.Controls.CurveBuildChart.UsedColor, used, Emphasis: true));
 
             return series;
         }

@@ -512,7 +512,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
     {
         // A switch of SGRbc is skipped here; any other regime switch can move the SCR that the S&P
         // denominator variant reads. Scenario results are left alone, as in RecalculateSandPOnly.
-        if (switched == RegimeOverlay.SGRbc
+        if (switched == RegimeOverlay.SingaporeRbc
             || !SandPEnabled || _lastCalculationPackage is null || _lastCalculationPackage.ScenarioRun is not null)
         {
             return;

@@ -57,8 +57,8 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
         // written to the run. Assets, liabilities, trades, factor overrides and distribution
         // points are written in full.
         sst.NonLifeLines = _sstNonLifeLines.Where(x => !string.IsNullOrWhiteSpace(x.Line)).ToList();
-        sst.Scenarios = _sstScenarioLines.Where(x => !string.IsNullOrWhiteSpace(x.ScenarioId)).ToList();
-        sst.BaselExposures = _sstBaselExposures.Where(x => !string.IsNullOrWhiteSpace(x.Classification)).ToList();
+        sst.Scenarios = _sstScenarioLines.Where(x => !string.IsNullOrWhiteSpace(x.Label)).ToList();
+        sst.BaselExposures = _sstBaselExposures.Where(x => !string.IsNullOrWhiteSpace(x.PositionClass)).ToList();
         sst.NonLifeDistribution = _sstDistributionPoints.ToList();
     }
     /// <summary>

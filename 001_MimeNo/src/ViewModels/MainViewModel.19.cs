@@ -42,9 +42,9 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
         yield return AmountComparisonRow("Catastrophe risk", ics.CatastropheRisk, family.CatastropheRisk, name);
 
         var result = familyPackage.BasisResult;
-        // The Japan structure adds a general insurance row straight after the catastrophe row, so
+        // The K-ICS structure adds a general insurance row straight after the catastrophe row, so
         // it appears between the insurance risks and market risk.
-        if (basis.Structure == IcsBasisStructure.Japan)
+        if (basis.Structure == IcsBasisStructure.Kics)
         {
             yield return TextComparisonRow("General insurance risk", "Not a module (non-life and catastrophe apart)", FormatAmount(result.GeneralInsuranceRisk), "Non-life and catastrophe risk combined independently (an assumption).", name);
         }
@@ -81,7 +81,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
             yield return TextComparisonRow("Operational risk cap", "None", FormatAmount(cap), result.OperationalRiskCapped ? "The cap applies." : "The cap does not bind.", name);
         }
 
-        if (basis.Structure == IcsBasisStructure.Japan)
+        if (basis.Structure == IcsBasisStructure.Kics)
         {
             // Rows for transitional measures and supplied risks are shown only when they change
             // the result. A share below 1 means only part of the risk is recognised this year. An

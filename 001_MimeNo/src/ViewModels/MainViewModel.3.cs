@@ -76,8 +76,8 @@ private readonly RunRepository _repository = new();
     public IReadOnlyList<CapitalModelModeChoice> CapitalModelModeChoices { get; } =
     [
         new CapitalModelModeChoice(CapitalModelMode.StandardFormula, "Standard Formula"),
-        new CapitalModelModeChoice(CapitalModelMode.PimProxyCalibrated, "PIM proxy / calibrated model"),
-        new CapitalModelModeChoice(CapitalModelMode.ExternalResult, "External capital result")
+        new CapitalModelModeChoice(CapitalModelMode.PimProxy, "PIM proxy / calibrated model"),
+        new CapitalModelModeChoice(CapitalModelMode.ExternalCapital, "External capital result")
     ];
     /// <summary>
     /// Results are labelled "Base" until another scenario is chosen.

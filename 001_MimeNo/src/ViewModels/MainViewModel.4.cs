@@ -124,7 +124,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
             // is kept so the same scenario can be recalculated.
             ResetSensitivityRunSelection();
             ClearSensitivityResults();
-            InvalidateProjectionResults(clearSelection: false);
+            InvalidateProjectionResults(false);
             RaisePropertyChanged();
             RaisePropertyChanged(nameof(SolvencyIiSectionStatus));
             RaisePropertyChanged(nameof(ScenarioChoices));
@@ -163,7 +163,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
             _run.RegulatoryCalculations.InsuranceCapitalStandard = value;
             ResetSensitivityRunSelection();
             ClearSensitivityResults();
-            InvalidateProjectionResults(clearSelection: false);
+            InvalidateProjectionResults(false);
             RaisePropertyChanged();
             RaisePropertyChanged(nameof(InsuranceCapitalStandardSectionStatus));
             RaisePropertyChanged(nameof(IcsFamilyEnabled));
@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
             _run.RegulatoryCalculations.NaicRiskBasedCapital = value;
             ResetSensitivityRunSelection();
             ClearSensitivityResults();
-            InvalidateProjectionResults(clearSelection: false);
+            InvalidateProjectionResults(false);
             RaisePropertyChanged();
             RaisePropertyChanged(nameof(NaicRbcSectionStatus));
             RaisePropertyChanged(nameof(NaicWorkpaperProjectionInputsVisible));
@@ -319,7 +319,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
             }
             ResetSensitivityRunSelection();
             ClearSensitivityResults();
-            InvalidateProjectionResults(clearSelection: false);
+            InvalidateProjectionResults(false);
             RaisePropertyChanged();
             // While regime changes are deferred the caller recalculates once at the end, so
             // neither the Bermuda-only path nor a full recalculation runs here.
@@ -382,13 +382,13 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
     public string CapitalModelModeHelpText
         => CapitalModelMode switch
         {
-            CapitalModelMode.StandardFormulaOnly => "The app uses the calculated Standard Formula SCR. Capital calibration rows are ignored and may be left blank.",
-            CapitalModelMode.StandardFormulaWithCalibration => "Optional rows calibrate selected Standard Formula components. A factor scales the calculated component; an external amount is an exact Base anchor and stressed capital then moves with the recalculated risk profile.",
-            CapitalModelMode.InternalCapitalModelAlignedToAlvirio => "Optional rows use sourced external amounts to replace selected calculated components. A factor may also be used when the external methodology provides a documented scaling calibration. Neither method adds capital on top of SCR.",
+            CapitalModelMode.StandardFormula => "The app uses the calculated Standard Formula SCR. Capital calibration rows are ignored and may be left blank.",
+            CapitalModelMode.PimProxy => "Optional rows calibrate selected Standard Formula components. A factor scales the calculated component; an external amount is an exact Base anchor and stressed capital then moves with the recalculated risk profile.",
+            CapitalModelMode.ExternalCapital => "Optional rows use sourced external amounts to replace selected calculated components. A factor may also be used when the external methodology provides a documented scaling calibration. Neither method adds capital on top of SCR.",
             _ => string.Empty
         };
 
-    public bool CapitalOverrideInputsEnabled => CapitalModelMode != CapitalModelMode.StandardFormulaOnly;
+    public bool CapitalOverrideInputsEnabled => CapitalModelMode != CapitalModelMode.StandardFormula;
 
     public string ActiveScenario
     {

@@ -120,9 +120,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
         // This creates an empty curve-build object first so that Apply below always has one to
         // write into, even for runs that never had one.
         _run.CurveBuild ??= new MimeNo.Models.CurveBuildInputs();
-        // With removeWhenEmpty set, an empty curve selection is removed rather than saved as an
-        // empty entry.
-        CurveBuildSelection.Apply(_run, removeWhenEmpty: true);
+        CurveBuildSelection.Apply(_run);
         return _run;
     }
 

@@ -13,11 +13,11 @@ namespace MimeNo.ViewModels
     {
         public void AddIcsCurvePoint()
         {
-            // Only points for the reporting currency's base risk-free curve, with no bucket and no
+            // Only points for the reporting currency's base risk-free curve, in the default General bucket and with no
             // curve set, count as taken; points of other curves never block a standard tenor here.
             var existingTenors = IcsCurves.Where(x => x.Currency.Equals(ReportingCurrency, StringComparison.OrdinalIgnoreCase)
-                && x.CurveType == IcsCurveType.RiskFree
-                && x.Bucket == IcsLiabilityBucket.None
+                && x.CurveType == IcsCurveType.RFR
+                && x.Bucket == IcsLiabilityBucket.General
                 && string.IsNullOrWhiteSpace(x.CurveSetId)).Select(x => x.TenorYears).ToHashSet();
             // FirstOrDefault on a double array yields 0 when every standard tenor is taken, so the
             // fallback below appends one year past the current maximum, e.g. with 1..50 all
@@ -25,7 +25,7 @@ namespace MimeNo.ViewModels
             var tenor = new[] { 1d, 2, 3, 5, 7, 10, 15, 20, 30, 40, 50 }.FirstOrDefault(x => !existingTenors.Contains(x));
             if (tenor <= 0)
                 tenor = existingTenors.Count == 0 ? 1 : existingTenors.Max() + 1;
-            IcsCurves.Add(new IcsCurvePoint { Currency = ReportingCurrency, CurveType = IcsCurveType.RiskFree, Bucket = IcsLiabilityBucket.None, TenorYears = tenor, Source = "UI" });
+            IcsCurves.Add(new IcsCurvePoint { Currency = ReportingCurrency, CurveType = IcsCurveType.RFR, Bucket = IcsLiabilityBucket.General, TenorYears = tenor, Source = "UI" });
             Recalculate();
         }
 

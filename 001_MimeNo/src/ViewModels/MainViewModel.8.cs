@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
         }
 
         InvalidateRegimeActivation();
-        InvalidateProjectionResults(discardScenarioResult: true);
+        InvalidateProjectionResults(recalculated: true);
         // Bumping the version marks any calculation already in flight as outdated.
         Interlocked.Increment(ref _recalculationVersion);
         IsRecalculationInProgress = false;
@@ -97,7 +97,7 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
                         lock (regimeInputs.CalculationNotes)
                             regimeInputs.CalculationNotes.Clear();
 
-                    package = _engine.Calculate(Snapshot(), progress: null);
+                    package = _engine.Calculate(Snapshot(), assetProgress: null);
                     RaisePropertyChanged(nameof(CurveBuildChecksText));
                 }
 

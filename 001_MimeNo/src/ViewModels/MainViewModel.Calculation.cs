@@ -21,22 +21,22 @@ public sealed partial class MainViewModel
     {
         var current = overlay switch
         {
-            RegimeOverlay.SolvencyIi => SolvencyIiEnabled,
+            RegimeOverlay.SolvencyII => SolvencyIiEnabled,
             RegimeOverlay.InsuranceCapitalStandard => InsuranceCapitalStandardEnabled,
             RegimeOverlay.BermudaBscr => BermudaBscrEnabled,
             RegimeOverlay.NaicRbc => NaicRbcEnabled,
-            RegimeOverlay.Licat => LicatEnabled,
-            RegimeOverlay.Mct => MctEnabled,
-            RegimeOverlay.Cross => CrossEnabled,
-            RegimeOverlay.Lagic => LagicEnabled,
+            RegimeOverlay.CanadaLicat => LicatEnabled,
+            RegimeOverlay.CanadaMct => MctEnabled,
+            RegimeOverlay.ChinaCross => CrossEnabled,
+            RegimeOverlay.AustraliaLagic => LagicEnabled,
             RegimeOverlay.JapanEsr => JapanEsrEnabled,
             RegimeOverlay.KoreaKics => KoreaKicsEnabled,
             RegimeOverlay.TaiwanIcs => TaiwanIcsEnabled,
-            RegimeOverlay.HkRbc => HkRbcEnabled,
-            RegimeOverlay.SgRbc => SgRbcEnabled,
-            RegimeOverlay.Sst => SstEnabled,
-            RegimeOverlay.Sam => SamEnabled,
-            RegimeOverlay.SandP => SandPEnabled,
+            RegimeOverlay.HongKongRbc => HkRbcEnabled,
+            RegimeOverlay.SingaporeRbc => SgRbcEnabled,
+            RegimeOverlay.SwissSst => SstEnabled,
+            RegimeOverlay.SouthAfricaSam => SamEnabled,
+            RegimeOverlay.SandPCapital => SandPEnabled,
             _ => throw new ArgumentOutOfRangeException(nameof(overlay))
         };
         // A disallowed interaction is reported as false; asking for the current state is a no-op
@@ -75,21 +75,21 @@ public sealed partial class MainViewModel
         var cachedPackage = _lastCalculationPackage;
         var label = overlay switch
         {
-            RegimeOverlay.SolvencyIi => "Solvency II",
+            RegimeOverlay.SolvencyII => "Solvency II",
             RegimeOverlay.InsuranceCapitalStandard => "ICS",
             RegimeOverlay.BermudaBscr => "Bermuda BSCR",
-            RegimeOverlay.Licat => "Canada LICAT",
-            RegimeOverlay.Mct => "Canada MCT",
-            RegimeOverlay.Cross => "China C-ROSS",
-            RegimeOverlay.Lagic => "Australia LAGIC",
+            RegimeOverlay.CanadaLicat => "Canada LICAT",
+            RegimeOverlay.CanadaMct => "Canada MCT",
+            RegimeOverlay.ChinaCross => "China C-ROSS",
+            RegimeOverlay.AustraliaLagic => "Australia LAGIC",
             RegimeOverlay.JapanEsr => "Japan ESR",
             RegimeOverlay.KoreaKics => "Korea K-ICS",
             RegimeOverlay.TaiwanIcs => "Taiwan TW-ICS",
-            RegimeOverlay.HkRbc => "Hong Kong RBC",
-            RegimeOverlay.SgRbc => "Singapore RBC 2",
-            RegimeOverlay.Sst => "Swiss SST",
-            RegimeOverlay.Sam => "South Africa SAM",
-            RegimeOverlay.SandP => "S&P capital model",
+            RegimeOverlay.HongKongRbc => "Hong Kong RBC",
+            RegimeOverlay.SingaporeRbc => "Singapore RBC 2",
+            RegimeOverlay.SwissSst => "Swiss SST",
+            RegimeOverlay.SouthAfricaSam => "South Africa SAM",
+            RegimeOverlay.SandPCapital => "S&P capital model",
             _ => "US NAIC RBC"
         };
         var action = enabled ? "Enabling" : "Disabling";
@@ -112,22 +112,22 @@ public sealed partial class MainViewModel
             {
                 switch (overlay)
                 {
-                    case RegimeOverlay.SolvencyIi: SolvencyIiEnabled = enabled; break;
+                    case RegimeOverlay.SolvencyII: SolvencyIiEnabled = enabled; break;
                     case RegimeOverlay.InsuranceCapitalStandard: InsuranceCapitalStandardEnabled = enabled; break;
                     case RegimeOverlay.BermudaBscr: BermudaBscrEnabled = enabled; break;
                     case RegimeOverlay.NaicRbc: NaicRbcEnabled = enabled; break;
-                    case RegimeOverlay.Licat: LicatEnabled = enabled; break;
-                    case RegimeOverlay.Mct: MctEnabled = enabled; break;
-                    case RegimeOverlay.Cross: CrossEnabled = enabled; break;
-                    case RegimeOverlay.Lagic: LagicEnabled = enabled; break;
+                    case RegimeOverlay.CanadaLicat: LicatEnabled = enabled; break;
+                    case RegimeOverlay.CanadaMct: MctEnabled = enabled; break;
+                    case RegimeOverlay.ChinaCross: CrossEnabled = enabled; break;
+                    case RegimeOverlay.AustraliaLagic: LagicEnabled = enabled; break;
                     case RegimeOverlay.JapanEsr: JapanEsrEnabled = enabled; break;
                     case RegimeOverlay.KoreaKics: KoreaKicsEnabled = enabled; break;
                     case RegimeOverlay.TaiwanIcs: TaiwanIcsEnabled = enabled; break;
-                    case RegimeOverlay.HkRbc: HkRbcEnabled = enabled; break;
-                    case RegimeOverlay.SgRbc: SgRbcEnabled = enabled; break;
-                    case RegimeOverlay.Sst: SstEnabled = enabled; break;
-                    case RegimeOverlay.Sam: SamEnabled = enabled; break;
-                    case RegimeOverlay.SandP: SandPEnabled = enabled; break;
+                    case RegimeOverlay.HongKongRbc: HkRbcEnabled = enabled; break;
+                    case RegimeOverlay.SingaporeRbc: SgRbcEnabled = enabled; break;
+                    case RegimeOverlay.SwissSst: SstEnabled = enabled; break;
+                    case RegimeOverlay.SouthAfricaSam: SamEnabled = enabled; break;
+                    case RegimeOverlay.SandPCapital: SandPEnabled = enabled; break;
                 }
             }
             finally
@@ -149,15 +149,15 @@ public sealed partial class MainViewModel
                 switch (overlay)
                 {
                     case RegimeOverlay.BermudaBscr: ClearBermudaResults(); break;
-                    case RegimeOverlay.Licat: ClearLicatResults(); break;
-                    case RegimeOverlay.Mct: ClearMctResults(); break;
-                    case RegimeOverlay.Cross: ClearCrossResults(); break;
-                    case RegimeOverlay.Lagic: ClearLagicResults(); break;
-                    case RegimeOverlay.HkRbc: ClearHkRbcResults(); break;
-                    case RegimeOverlay.SgRbc: ClearSgRbcResults(); break;
-                    case RegimeOverlay.Sst: ClearSstResults(); break;
-                    case RegimeOverlay.Sam: ClearSamResults(); break;
-                    case RegimeOverlay.SandP: ClearSandPResults(); break;
+                    case RegimeOverlay.CanadaLicat: ClearLicatResults(); break;
+                    case RegimeOverlay.CanadaMct: ClearMctResults(); break;
+                    case RegimeOverlay.ChinaCross: ClearCrossResults(); break;
+                    case RegimeOverlay.AustraliaLagic: ClearLagicResults(); break;
+                    case RegimeOverlay.HongKongRbc: ClearHkRbcResults(); break;
+                    case RegimeOverlay.SingaporeRbc: ClearSgRbcResults(); break;
+                    case RegimeOverlay.SwissSst: ClearSstResults(); break;
+                    case RegimeOverlay.SouthAfricaSam: ClearSamResults(); break;
+                    case RegimeOverlay.SandPCapital: ClearSandPResults(); break;
                 }
                 RefreshSandPAfterRegimeSwitch(overlay);
                 RefreshCurveBuildOverview();
@@ -172,7 +172,7 @@ public sealed partial class MainViewModel
             RegimeActivationText = bermudaOnly
                 ? "Enabling Bermuda BSCR — calculating market risk from the existing balance sheet…"
                 : fastPath
-                    ? overlay == RegimeOverlay.Sst
+                    ? overlay == RegimeOverlay.SwissSst
                         ? $"Enabling {label} — simulating the target capital on the existing balance sheet…"
                         : $"Enabling {label} — calculating the requirement from the existing balance sheet…"
                     : $"{action} {label} — recalculating the balance sheet and enabled regimes…";
@@ -191,23 +191,23 @@ public sealed partial class MainViewModel
             // catch block restores the previous selection.
             if (bermudaOnly)
                 ApplyBermudaPackage(result.BermudaOnly ?? throw new InvalidDataException("Missing Bermuda activation result."));
-            else if (fastPath && overlay == RegimeOverlay.Licat)
+            else if (fastPath && overlay == RegimeOverlay.CanadaLicat)
                 ApplyLicatPackage(result.LicatOnly ?? throw new InvalidDataException("Missing LICAT activation result."));
-            else if (fastPath && overlay == RegimeOverlay.Mct)
+            else if (fastPath && overlay == RegimeOverlay.CanadaMct)
                 ApplyMctPackage(result.MctOnly ?? throw new InvalidDataException("Missing MCT activation result."));
-            else if (fastPath && overlay == RegimeOverlay.Cross)
+            else if (fastPath && overlay == RegimeOverlay.ChinaCross)
                 ApplyCrossPackage(result.CrossOnly ?? throw new InvalidDataException("Missing C-ROSS activation result."));
-            else if (fastPath && overlay == RegimeOverlay.Lagic)
+            else if (fastPath && overlay == RegimeOverlay.AustraliaLagic)
                 ApplyLagicPackage(result.LagicOnly ?? throw new InvalidDataException("Missing LAGIC activation result."));
-            else if (fastPath && overlay == RegimeOverlay.HkRbc)
+            else if (fastPath && overlay == RegimeOverlay.HongKongRbc)
                 ApplyHkRbcPackage(result.HkRbcOnly ?? throw new InvalidDataException("Missing HK RBC activation result."));
-            else if (fastPath && overlay == RegimeOverlay.SgRbc)
+            else if (fastPath && overlay == RegimeOverlay.SingaporeRbc)
                 ApplySgRbcPackage(result.SgRbcOnly ?? throw new InvalidDataException("Missing SG RBC 2 activation result."));
-            else if (fastPath && overlay == RegimeOverlay.Sst)
+            else if (fastPath && overlay == RegimeOverlay.SwissSst)
                 ApplySstPackage(result.SstOnly ?? throw new InvalidDataException("Missing SST activation result."));
-            else if (fastPath && overlay == RegimeOverlay.Sam)
+            else if (fastPath && overlay == RegimeOverlay.SouthAfricaSam)
                 ApplySamPackage(result.SamOnly ?? throw new InvalidDataException("Missing SAM activation result."));
-            else if (fastPath && overlay == RegimeOverlay.SandP)
+            else if (fastPath && overlay == RegimeOverlay.SandPCapital)
                 ApplySandPPackage(result.SandPOnly ?? throw new InvalidDataException("Missing S&P activation result."));
             else
                 ApplyCalculationPackage(result.FullPackage ?? throw new InvalidDataException("Missing regime activation result."));

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Text.Json;
 using MimeNo.Automation;
 using MimeNo.Engine.CurveBuilding;
@@ -50,11 +51,11 @@ public sealed partial class MainViewModel
             {
                 // One load serves every regime whose curve this workbook holds.
                 var regimesInWorkbook = workbook.Select(n => n.regime).ToList();
-                var held = LoadCurveData(workbook.Key, regimesInWorkbook, scratch, mainWorkbookPath);
                 var gap = new Dictionary<CurveBuildRegime, List<string>>();
+                var held = ExcelWorkbookService.LoadCurveData(scratch, regimesInWorkbook, workbook.Key, mainWorkbookPath, gap);
                 foreach (var regime in regimesInWorkbook)
                 {
-                    held.Notes.TryGetValue(regime, out var note);
+                    gap.TryGetValue(regime, out var note);
                     // A regime with no notes gets an empty list, so the failure line later can
                     // join it without a null check.
                     gap[regime] = note ?? [];
@@ -147,7 +148,7 @@ public sealed partial class MainViewModel
             var built = BuildCurvesQuietly(regime, out var reason, out var cannotBuild);
             // Only a successful build counts; a regime on supplied curves values the same whatever
             // its build, so it needs no recalculation.
-            if (built && inputs.Source != CurveSource.SuppliedCurves)
+            if (built && inputs.Source != CurveSource.Supplied)
                 engineChanged = true;
             lines.Add(CurveBuildOperations.BuildLine(regime, inputs, built, cannotBuild, reason));
         }
@@ -335,13 +336,13 @@ public sealed partial class MainViewModel
         var keys = string.Join(", ", build.CurveKeys);
         if (keys.Length > 0)
             parts.Add(keys);
-        if (build.Regime == CurveBuildRegime.SolvencyIi && build.SolvencyIi?.Va is { } va)
+        if (build.Regime == CurveBuildRegime.SolvencyII && build.SolvencyIi?.Va is { } va)
         {
             // The currency is named only when the build also covered other currencies.
             parts.Add(string.Create(CultureInfo.InvariantCulture,
                 $"{(build.SolvencyIiOtherCurrencies.Count > 0 ? build.SolvencyIi.Settings?.Currency + " " : string.Empty)}VA {va.AppliedVaBps:0.##} bp, CSSR {va.Cssr:0.###}"));
         }
-        if (build.Regime == CurveBuildRegime.HongKongIcs && build.Ics is { } ics && ics.Table("BucketAssessment").Count > 0)
+        if (build.Regime == CurveBuildRegime.Ics && build.Ics is { } ics && ics.Table("BucketAssessment").Count > 0)
             // Each portfolio's effective dating from the bucket assessment.
             parts.Add(string.Join("; ", ics.Table("BucketAssessment").Select(a =>
                 $"{a.S("portfolioId")} → {a.S("effective")}")));
@@ -450,7 +451,7 @@ public sealed partial class MainViewModel
             // are cleared before the change is published.
             ResetSensitivityRunSelection();
             ClearSensitivityResults();
-            InvalidateProjectionResults(save: false);
+            InvalidateProjectionResults(false);
             RaisePropertyChanged(nameof(HkRbcEnabled));
             RaisePropertyChanged(nameof(HkRbcSectionStatus));
             if (!_deferRegimeRecalculation)

@@ -39,7 +39,7 @@ public sealed partial class MainViewModel
             _run.RegulatoryCalculations.SouthAfricaSam = value;
             ResetSensitivityRunSelection();
             ClearSensitivityResults();
-            InvalidateProjectionResults(clearFinished: false);
+            InvalidateProjectionResults(false);
             RaisePropertyChanged(nameof(SamEnabled));
             RaisePropertyChanged(nameof(SamSectionStatus));
             // While deferred, the flag is stored and announced but SAM is neither recalculated nor
@@ -305,7 +305,7 @@ public sealed partial class MainViewModel
             _run.RegulatoryCalculations.SwissSst = value;
             ResetSensitivityRunSelection();
             ClearSensitivityResults();
-            InvalidateProjectionResults(clearFinished: false);
+            InvalidateProjectionResults(false);
             RaisePropertyChanged(nameof(SstEnabled));
             RaisePropertyChanged(nameof(SstSectionStatus));
             if (_deferRegimeRecalculation)

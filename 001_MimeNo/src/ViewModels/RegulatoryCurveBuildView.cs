@@ -77,12 +77,12 @@ public sealed class RegulatoryCurveBuildView : ObservableObject
     public string SuppliedCurvesNote => Regime switch
     {
         CurveBuildRegime.Bermuda => "Supplied curves: the Bermuda table on the Interest curves page (BMA tab: Base, InterestUp, InterestDown and StandardApproach by currency).",
-        CurveBuildRegime.ChinaLicat => "Supplied curves: LICAT RiskFree and Spread rows of the LICAT, MCT and NAIC table on the Interest curves page (RegimeCurves tab, by region). Without them LICAT uses the run's risk-free curves and the Regions IndexSpreadBp.",
-        CurveBuildRegime.ChinaMct => "Supplied curves: MCT RiskFree and Discount rows of the LICAT, MCT and NAIC table on the Interest curves page (RegimeCurves tab, by currency). Without them MCT uses the run's risk-free curves for assets and liabilities.",
+        CurveBuildRegime.Licat => "Supplied curves: LICAT RiskFree and Spread rows of the LICAT, MCT and NAIC table on the Interest curves page (RegimeCurves tab, by region). Without them LICAT uses the run's risk-free curves and the Regions IndexSpreadBp.",
+        CurveBuildRegime.Mct => "Supplied curves: MCT RiskFree and Discount rows of the LICAT, MCT and NAIC table on the Interest curves page (RegimeCurves tab, by currency). Without them MCT uses the run's risk-free curves for assets and liabilities.",
         CurveBuildRegime.Cross => "Supplied curves: CROSS Valuation, RiskFree, Discount, AdverseUp and AdverseDown rows of the regime curves table on the Interest curves page (RegimeCurves tab, by currency). Without them C-ROSS uses the run's risk-free curve, with the Annex 3 stresses for the adverse scenarios.",
         CurveBuildRegime.Lagic => "Supplied curves: LAGIC RiskFree and Discount rows of the regime curves table on the Interest curves page (RegimeCurves tab, by currency). Without them LAGIC uses the run's risk-free curve, plus the IlliquidityPremium item for annuity blocks (else no premium). An IlliquidityPremium item, when entered, takes precedence over the Discount curve's premium.",
-        CurveBuildRegime.HongKong => "Supplied curves: HKRBC RiskFree, AdverseUp and AdverseDown rows of the regime curves table on the Interest curves page (RegimeCurves tab, by currency; RMB and CNH as CNY) — the base and stressed specified curves the IA publishes each quarter. Without them HK RBC uses the run's risk-free curve; without AdverseUp and AdverseDown it derives them from RiskFree (the r.47 Table 2 factors on the rates to the last liquid point, none on a negative rate, the UFR × (1 ± 10%) beyond it, each point within 200 bp). The built curves follow Sch. 4 Table 1 (rate type, coupon frequency, credit risk adjustment, last liquid point, convergence point) with a Smith–Wilson extrapolation to the G.N. 4006 UFR; the convergence criterion is a model assumption, flagged in the checks.",
-        CurveBuildRegime.Singapore => "Supplied curves: SGRBC RiskFree, AdverseUp and AdverseDown rows of the regime curves table on the Interest curves page (RegimeCurves tab, by currency; RMB and CNH as CNY). Without them SG RBC 2 uses the run's risk-free curve; without AdverseUp and AdverseDown it applies the Table 4E adjustments to RiskFree (each at most 200 bp). The built curve is RiskFree only, by MAS Notice 133 Appendix 3C: government bond spot rates to the last liquid point, Smith–Wilson over the convergence period (alpha the lowest multiple of 0.05 within 0.5 bp of the UFR), the UFR beyond; the engine adds the IP or MA of each liability.",
+        CurveBuildRegime.HkRbc => "Supplied curves: HKRBC RiskFree, AdverseUp and AdverseDown rows of the regime curves table on the Interest curves page (RegimeCurves tab, by currency; RMB and CNH as CNY) — the base and stressed specified curves the IA publishes each quarter. Without them HK RBC uses the run's risk-free curve; without AdverseUp and AdverseDown it derives them from RiskFree (the r.47 Table 2 factors on the rates to the last liquid point, none on a negative rate, the UFR × (1 ± 10%) beyond it, each point within 200 bp). The built curves follow Sch. 4 Table 1 (rate type, coupon frequency, credit risk adjustment, last liquid point, convergence point) with a Smith–Wilson extrapolation to the G.N. 4006 UFR; the convergence criterion is a model assumption, flagged in the checks.",
+        CurveBuildRegime.SgRbc => "Supplied curves: SGRBC RiskFree, AdverseUp and AdverseDown rows of the regime curves table on the Interest curves page (RegimeCurves tab, by currency; RMB and CNH as CNY). Without them SG RBC 2 uses the run's risk-free curve; without AdverseUp and AdverseDown it applies the Table 4E adjustments to RiskFree (each at most 200 bp). The built curve is RiskFree only, by MAS Notice 133 Appendix 3C: government bond spot rates to the last liquid point, Smith–Wilson over the convergence period (alpha the lowest multiple of 0.05 within 0.5 bp of the UFR), the UFR beyond; the engine adds the IP or MA of each liability.",
         CurveBuildRegime.Sst => "Supplied curves: SST RiskFree rows of the regime curves table on the Interest curves page (RegimeCurves tab, by currency: CHF, EUR, USD, GBP). Without them the SST uses FINMA's published risk-free curves at 31 December 2025 (the SST 2026 calibration). The built curve follows the Technische Beschreibung SST-Bilanz 2026 §3: the data curve's zero rates at FINMA's input maturities, a Smith–Wilson fit (alpha 0.1) converging to the UFR (CHF 0.55%, EUR 2.1%; USD and GBP: the last data point). The engine uses ln(1 + r) of each rate.",
         CurveBuildRegime.Sam => "Supplied curves: SAM RiskFree and Real rows of the regime curves table on the Interest curves page (RegimeCurves tab, by currency: ZAR), as annual-effective rates (the PA publishes the nominal curve NACA and the real curve NACC). Without them SAM uses the run's risk-free curve, and for the real rates the nominal curve less the ExpectedInflation item. The built curves follow the PA Government Bond Curve: the overnight rate (ZARONIA from 30 June 2026, SADR1T before), the money market rates and the R-series bonds bootstrapped (each bond taken at par: a model assumption), linear in the zero rates, the forward rates linear from the last liquid bond to the UFR at 120 years (the EIOPA real rate on the SAM row + 4.5%; blank: 1.25%, published in 2023, with a warning), and the real curve from the CPI-linked bonds to a 1.5% UFR. The engine applies the FSI 4.1 nominal and real shocks.",
         _ => "Supplied curves: NAIC Valuation rows of the LICAT, MCT and NAIC table on the Interest curves page (RegimeCurves tab, by currency). Without them the statutory reserve of a liability without NAIC_StatutoryReserve is its best estimate × (1 + reserve margin)."
@@ -97,10 +97,10 @@ public sealed class RegulatoryCurveBuildView : ObservableObject
         get => CurveSources.Display(Inputs.Source);
         set
         {
-            // An unparsable choice, RunHistory or the current source is ignored, so the owner is
+            // An unparsable choice or the current source is ignored, so the owner is
             // told only of a real change this page can make.
             if (!CurveSources.TryParse(value, out CurveSource source)
-                || source == CurveSource.RunHistory || Inputs.Source == source) return;
+                || Inputs.Source == source) return;
             Inputs.Source = source;
             _owner.RegulatoryCurveSourceChanged();
         }
@@ -154,14 +154,14 @@ public sealed class RegulatoryCurveBuildView : ObservableObject
     /// </summary>
     public string MarketCurvesFrom
     {
-        // Any origin other than RunMarketCurves shows as the workbook choice.
-        get => Inputs.MarketCurvesFrom == MarketCurveOrigin.RunMarketCurves ? MarketCurveOriginChoices[1] : MarketCurveOriginChoices[0];
+        // Any origin other than Run shows as the workbook choice.
+        get => Inputs.MarketCurvesFrom == MarketCurveOrigin.Run ? MarketCurveOriginChoices[1] : MarketCurveOriginChoices[0];
         set
         {
             // Any text other than the second choice, including null, selects the curve data
             // workbook.
             MarketCurveOrigin origin = value == MarketCurveOriginChoices[1]
-                ? MarketCurveOrigin.RunMarketCurves : MarketCurveOrigin.CurveDataWorkbook;
+                ? MarketCurveOrigin.Run : MarketCurveOrigin.CurveData;
             if (Inputs.MarketCurvesFrom == origin) return;
             Inputs.MarketCurvesFrom = origin;
             // UsesRunMarketCurve depends on the origin, so both are raised together.
@@ -174,7 +174,7 @@ public sealed class RegulatoryCurveBuildView : ObservableObject
     /// Only Bermuda inputs use the run's market swap curves; other regimes report false whatever
     /// the origin holds.
     /// </summary>
-    public bool UsesRunMarketCurve => IsBermuda && Inputs.MarketCurvesFrom == MarketCurveOrigin.RunMarketCurves;
+    public bool UsesRunMarketCurve => IsBermuda && Inputs.MarketCurvesFrom == MarketCurveOrigin.Run;
 
     public double MarketCurveCraBps
     {
