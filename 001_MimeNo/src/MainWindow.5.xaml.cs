@@ -448,7 +448,7 @@ namespace MimeNo
             run.RegulatoryCalculations.SandPCapital = _vm.SandPEnabled;
         }
 
-        private (CalculationPackage Package, IReadOnlyList<MimeNo.Services.RegimeOverlay> NotCalculated, string Reason) CalculateImportedPackage(
+        private (CalculationPackage Package, IReadOnlyList<MimeNo.Services.RegimeOverlay> Outstanding, string OutstandingReason) CalculateImportedPackage(
             RunModel run, MimeNo.Services.RegimeDefaultOutcome defaults)
         {
             var result = MimeNo.Automation.WorkbookOpener.Calculate(run, defaults, _engine);
