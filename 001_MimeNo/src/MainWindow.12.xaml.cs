@@ -25,13 +25,23 @@ public partial class MainWindow : Window, IUserGuideHost
     private static Color ChartCapital => ChartPalette.Capital;
     private static Brush ChartCapitalText => ChartPalette.Solid(ChartPalette.Capital);
 
-    /// <summary>The name of the page on screen: the header of the most deeply selected visible tab.</summary>
-    internal string CurrentPageName => FindVisualChildren<TabItem>(MainTabs)
-        .Select(tab => (Tab: tab, Depth: SelectedDepth(tab)))
-        .Where(x => x.Depth > 0)
-        .OrderByDescending(x => x.Depth)
-        .Select(x => x.Tab.Header?.ToString())
-        .FirstOrDefault() ?? string.Empty;
+    /// <summary>The name of the page on screen: the header of the innermost selected tab.</summary>
+    internal string CurrentPageName
+    {
+        get
+        {
+            var name = string.Empty;
+            for (var tab = MainTabs.SelectedItem as TabItem; tab is not null; tab = InnerTabs(tab)?.SelectedItem as TabItem)
+                name = tab.Header?.ToString() ?? name;
+            return name;
+        }
+    }
+
+    /// <summary>The first tab control within an element's logical children, depth first.</summary>
+    private static TabControl? InnerTabs(DependencyObject element) =>
+        LogicalTreeHelper.GetChildren(element).OfType<DependencyObject>()
+            .Select(child => child as TabControl ?? InnerTabs(child))
+            .FirstOrDefault(tabs => tabs is not null);
 
     /// <summary>The step the window is busy with, or null when it is idle.</summary>
     internal string? BusyStepTitle => _vm.IsBusy ? _vm.BusyTitle : null;

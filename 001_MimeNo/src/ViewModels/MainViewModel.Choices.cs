@@ -77,11 +77,12 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
     /// <summary>
     /// Links the latest SBA result to the Bermuda figures of the last calculation. Only a converged
     /// SBA on a base-scenario calculation with the BSCR on is linked; otherwise the BSCR is linked
-    /// without it. The explanations then use the SBA result the figures used.
+    /// without it. The explanations then use the SBA result the figures used. Nothing is done
+    /// before a calculation, or while there is neither an SBA result nor a link to undo.
     /// </summary>
     private void ApplyLatestBermudaSbaResult()
     {
-        if (_lastCalculationPackage is not { } package) return;
+        if (_lastCalculationPackage is not { } package || (_latestBermudaSbaResult is null && _explanationSbaResult is null)) return;
         var linked = BermudaBscrEnabled && package.ScenarioRun is null && _latestBermudaSbaResult is { Status: "Converged" }
             ? _latestBermudaSbaResult
             : null;
