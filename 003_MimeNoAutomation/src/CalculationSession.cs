@@ -492,7 +492,7 @@ public sealed class CalculationSession
         LineItemKind.Asset => Run.Assets.Select(x => x.Id).ToList(),
         LineItemKind.Liability => Run.Liabilities.Select(x => x.Id).ToList(),
         LineItemKind.Derivative => Run.Derivatives.Select(x => x.Id).ToList(),
-        LineItemKind.SecuritiesFinancingTransaction => Run.SecuritiesFinancingTransactions.Select(x => x.Id).ToList(),
+        LineItemKind.Sft => Run.SecuritiesFinancingTransactions.Select(x => x.Id).ToList(),
         LineItemKind.OtherLiability => Run.OtherLiabilities.Select(x => x.Id).ToList(),
         _ => throw new ArgumentException($"{kind} items are not edited here.", nameof(kind)),
     };
@@ -506,7 +506,7 @@ public sealed class CalculationSession
         LineItemKind.Asset => FieldEditor.Clone(Find(Run.Assets, id, x => x.Id, "asset")),
         LineItemKind.Liability => FieldEditor.Clone(Find(Run.Liabilities, id, x => x.Id, "liability")),
         LineItemKind.Derivative => FieldEditor.Clone(Find(Run.Derivatives, id, x => x.Id, "derivative")),
-        LineItemKind.SecuritiesFinancingTransaction => FieldEditor.Clone(Find(Run.SecuritiesFinancingTransactions, id, x => x.Id, "securities financing transaction")),
+        LineItemKind.Sft => FieldEditor.Clone(Find(Run.SecuritiesFinancingTransactions, id, x => x.Id, "securities financing transaction")),
         _ => throw new ArgumentException($"{kind} items are not edited here.", nameof(kind)),
     };
 
@@ -691,7 +691,7 @@ public sealed class CalculationSession
             case LineItemKind.Derivative:
                 Run.Derivatives.Remove(Find(Run.Derivatives, id, x => x.Id, "derivative"));
                 break;
-            case LineItemKind.SecuritiesFinancingTransaction:
+            case LineItemKind.Sft:
                 Run.SecuritiesFinancingTransactions.Remove(Find(Run.SecuritiesFinancingTransactions, id, x => x.Id, "securities financing transaction"));
                 break;
             default:
@@ -836,7 +836,7 @@ public sealed class CalculationSession
         LineItemKind.Asset when item is AssetInput asset => FieldEditor.Clone(asset),
         LineItemKind.Liability when item is LiabilityInput liability => FieldEditor.Clone(liability),
         LineItemKind.Derivative when item is DerivativeInput derivative => FieldEditor.Clone(derivative),
-        LineItemKind.SecuritiesFinancingTransaction when item is SecuritiesFinancingTransactionInput repo => FieldEditor.Clone(repo),
+        LineItemKind.Sft when item is SecuritiesFinancingTransactionInput repo => FieldEditor.Clone(repo),
         _ => throw new ArgumentException($"A {item.GetType().Name} is not a {Label(kind).ToLowerInvariant()}.", nameof(item)),
     };
 
@@ -846,7 +846,7 @@ public sealed class CalculationSession
         LineItemKind.Asset => typeof(AssetInput),
         LineItemKind.Liability => typeof(LiabilityInput),
         LineItemKind.Derivative => typeof(DerivativeInput),
-        LineItemKind.SecuritiesFinancingTransaction => typeof(SecuritiesFinancingTransactionInput),
+        LineItemKind.Sft => typeof(SecuritiesFinancingTransactionInput),
         _ => throw new ArgumentException($"{kind} items are not edited here.", nameof(kind)),
     };
 
@@ -864,7 +864,7 @@ public sealed class CalculationSession
         LineItemKind.Asset => "Asset",
         LineItemKind.Liability => "Liability",
         LineItemKind.Derivative => "Derivative",
-        LineItemKind.SecuritiesFinancingTransaction => "Securities financing transaction",
+        LineItemKind.Sft => "Securities financing transaction",
         LineItemKind.OtherLiability => "Other liability",
         _ => kind.ToString(),
     };
@@ -969,7 +969,7 @@ public sealed class CalculationSession
         CurveBuildRegimeInputs section = Run.CurveBuild.Get(regime);
         if (!section.HasData)
         {
-            lines.Add(CurveBuildOperations.BuildLine(regime, section, builds: false, newlyBuilt: false, "No " + section.Label + " curve data workbook is loaded."));
+            lines.Add(CurveBuildOperations.BuildLine(regime, section, recorded: false, built: false, "No " + section.Label + " curve data workbook is loaded."));
             return false;
         }
 
@@ -983,7 +983,7 @@ public sealed class CalculationSession
         }
         catch (Exception ex) when (CurveBuildOperations.IsBuildFailure(ex))
         {
-            lines.Add(CurveBuildOperations.BuildLine(regime, section, builds: false, newlyBuilt: false, "The " + section.Label + " curves could not be built: " + ex.Message));
+            lines.Add(CurveBuildOperations.BuildLine(regime, section, recorded: false, built: false, "The " + section.Label + " curves could not be built: " + ex.Message));
             return false;
         }
         section.Result = outcome;
@@ -996,7 +996,7 @@ public sealed class CalculationSession
 
         Changed();
         string built = CurveBuildOperations.Describe(section, outcome, report);
-        lines.Add(CurveBuildOperations.BuildLine(regime, section, builds: true, newlyBuilt: CurveBuildOperations.IsBuilt(outcome), built));
+        lines.Add(CurveBuildOperations.BuildLine(regime, section, recorded: true, built: CurveBuildOperations.IsBuilt(outcome), built));
         // True only when the regime's source is a build, because a supplied source means the new
         // build doesn't change the calculation.
         return section.Source != CurveSource.Supplied;
@@ -1053,7 +1053,7 @@ public sealed class CalculationSession
         }
         // The check comes after the no-change return, so setting GeneratedBase again on Solvency
         // II is a no-op.
-        if (source == CurveSource.GeneratedBase && regime != CurveBuildRegime.SolvencyII)
+        if (source == CurveSource.BuiltBaseGeneratedStresses && regime != CurveBuildRegime.SolvencyII)
         {
             throw new ArgumentException("Built base with generated stresses is a Solvency II curve source.", nameof(source));
         }
@@ -1087,7 +1087,7 @@ public sealed class CalculationSession
 
         // Make the modelled tables match the current source, so the completed-and-used
         // state is tested against what the run would actually calculate with.
-        CurveBuildSelection.Apply(Run, spreadCurves: false);
+        CurveBuildSelection.Apply(Run, curvesAreOwn: false);
         if (!section.UsesBuiltCurves || !CurveBuildSelection.UsesBuiltCurves(Run, regime))
         {
             throw new InvalidOperationException(
@@ -1150,7 +1150,7 @@ public sealed class CalculationSession
     {
         // Curve selection is applied first, so the serialized copy carries the tables the current
         // source gives.
-        CurveBuildSelection.Apply(Run, spreadCurves: false);
+        CurveBuildSelection.Apply(Run, curvesAreOwn: false);
 
         // A JSON round trip gives a deep copy, and this same text is kept to reproduce the inputs
         // for the workbook export.
@@ -1187,7 +1187,7 @@ public sealed class CalculationSession
         CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(scenarioId);
-        CurveBuildSelection.Apply(Run, spreadCurves: false);
+        CurveBuildSelection.Apply(Run, curvesAreOwn: false);
 
         string json = JsonSerializer.Serialize(Run);
         RunModel copy = JsonSerializer.Deserialize<RunModel>(json) ?? throw new InvalidDataException("Could not copy the inputs for the projection.");
@@ -1297,9 +1297,9 @@ public sealed class CalculationSession
         // none, uses it as calculated.
         string? basis = RegimeCatalog.Find(regime)?.Overlay switch
         {
-            RegimeOverlay.Esr => "ESR",
-            RegimeOverlay.Kics => "KICS",
-            RegimeOverlay.Twics => "TWICS",
+            RegimeOverlay.JapanEsr => "ESR",
+            RegimeOverlay.KoreaKics => "KICS",
+            RegimeOverlay.TaiwanIcs => "TWICS",
             _ => null,
         };
         if (basis is not null)
@@ -1318,7 +1318,7 @@ public sealed class CalculationSession
     {
         // Curve selection is applied so the investigation calculates with the current source's
         // tables.
-        CurveBuildSelection.Apply(Run, spreadCurves: false);
+        CurveBuildSelection.Apply(Run, curvesAreOwn: false);
         return ItemReports.Investigate(Run, kind, id, _engine);
     }
 
@@ -1429,7 +1429,7 @@ public sealed class CalculationSession
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
 
-        CurveBuildSelection.Apply(Run, spreadCurves: false);
+        CurveBuildSelection.Apply(Run, curvesAreOwn: false);
 
         string json = JsonSerializer.Serialize(Run);
         RunModel copy = JsonSerializer.Deserialize<RunModel>(json) ?? throw new InvalidDataException("Could not copy the inputs.");
@@ -1450,7 +1450,7 @@ public sealed class CalculationSession
         }
         // The tables are applied to the current source before saving, so the saved run holds the
         // curves it would calculate with.
-        CurveBuildSelection.Apply(Run, spreadCurves: false);
+        CurveBuildSelection.Apply(Run, curvesAreOwn: false);
         File.WriteAllText(full, JsonSerializer.Serialize(Run, SavedRunJson));
     }
 

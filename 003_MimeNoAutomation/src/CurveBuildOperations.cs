@@ -111,7 +111,7 @@ public static class CurveBuildOperations
         }
 
         var keys = inputs.Result!.CurveKeys;
-        var unit = regime == CurveBuildRegime.Regulatory ? "region(s)" : "currency(ies)";
+        var unit = regime == CurveBuildRegime.Licat ? "region(s)" : "currency(ies)";
         // Only Solvency II appends the extra message after a completed build, for example the note
         // from ForgetBuild about a dropped run.
         return $"{inputs.Label}: {inputs.Result.Status} — {keys.Count} {unit} ({string.Join(", ", keys)})."
@@ -372,7 +372,7 @@ public static class CurveBuildOperations
                 // and reported in neither list.
                 if (inputs.Source == CurveSource.Supplied)
                 {
-                    inputs.Source = CurveSource.BuiltInProgram;
+                    inputs.Source = CurveSource.Built;
                     switched.Add(inputs.Label);
                 }
             }

@@ -17,7 +17,7 @@ public static class ItemReports
     public static IReadOnlyList<LineItemKind> Kinds { get; } =
     [
         LineItemKind.Asset, LineItemKind.Liability, LineItemKind.Derivative,
-        LineItemKind.SecuritiesFinancingTransaction, LineItemKind.OtherLiability,
+        LineItemKind.Sft, LineItemKind.OtherLiability,
     ];
 
     /// <summary>Parses a user-typed kind — "asset", "derivative", "sft", "other-liability", … .</summary>
@@ -35,7 +35,7 @@ public static class ItemReports
             "liability" or "liabilities" => LineItemKind.Liability,
             "derivatives" or "derivative" => LineItemKind.Derivative,
             "sft" or "sfts" or "securitiesfinancingtransaction" or "securitiesfinancingtransactions"
-                => LineItemKind.SecuritiesFinancingTransaction,
+                => LineItemKind.Sft,
             "otherliability" or "otherliabilities" => LineItemKind.OtherLiability,
             _ => throw new ArgumentException(
                 $"Unknown item kind '{text}'. Use asset, liability, derivative, sft or other-liability.", nameof(text)),
@@ -75,7 +75,7 @@ public static class ItemReports
             LineItemKind.Derivative => engine.InvestigateDerivative(detached,
                 detached.Derivatives.FirstOrDefault(x => x.Id.Equals(id.Trim(), StringComparison.OrdinalIgnoreCase))
                 ?? throw NotFound("derivative", id)),
-            LineItemKind.SecuritiesFinancingTransaction => engine.InvestigateSecuritiesFinancingTransaction(detached,
+            LineItemKind.Sft => engine.InvestigateSecuritiesFinancingTransaction(detached,
                 detached.SecuritiesFinancingTransactions.FirstOrDefault(x => x.Id.Equals(id.Trim(), StringComparison.OrdinalIgnoreCase))
                 ?? throw NotFound("securities financing transaction", id)),
             LineItemKind.OtherLiability => engine.InvestigateOtherLiability(detached,
@@ -99,7 +99,7 @@ public static class ItemReports
         LiabilityInvestigation l => new InvestigatedItem(LineItemKind.Liability, l.Input.Id, l.Input.Name, l.Input.Currency, l.CalculationSnapshot),
         DerivativeInvestigation d => new InvestigatedItem(LineItemKind.Derivative, d.Input.Id, d.Input.Name,
             d.Input.Leg1.Currency == d.Input.Leg2.Currency ? d.Input.Leg1.Currency : $"{d.Input.Leg1.Currency}/{d.Input.Leg2.Currency}", d.CalculationSnapshot),
-        SecuritiesFinancingTransactionInvestigation s => new InvestigatedItem(LineItemKind.SecuritiesFinancingTransaction, s.Input.Id, s.Input.Name, s.Input.Currency, s.CalculationSnapshot),
+        SecuritiesFinancingTransactionInvestigation s => new InvestigatedItem(LineItemKind.Sft, s.Input.Id, s.Input.Name, s.Input.Currency, s.CalculationSnapshot),
         OtherLiabilityInvestigation o => new InvestigatedItem(LineItemKind.OtherLiability, o.Input.Id, o.Input.Name, o.Input.Currency, o.CalculationSnapshot),
         _ => null,
     };

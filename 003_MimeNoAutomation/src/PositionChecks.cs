@@ -192,9 +192,9 @@ public static class PositionChecks
             if (draft.LoanRecourse.Length > 0 && DirectLoanMortgageCatalog.Normalize(DirectLoanMortgageCatalog.RecourseTypes, draft.LoanRecourse).Length == 0)
                 messages.Add("Select With recourse or Without recourse, or leave the recourse blank.");
             if (draft.LoanCommitmentFeeRate is < 0 or > 1) messages.Add("Commitment fee rate must be between 0% and 100%.");
-            // Starts as null; the parser fills it through the ref argument when the text is valid.
+            // Starts as null; the parser fills it through the out argument when the text is valid.
             IReadOnlyList<(double, double)>? prepaymentPenaltySchedule = null;
-            if (!LoanPrepaymentPenalties.TryParse(draft.LoanPrepaymentPenalty, ref prepaymentPenaltySchedule)) messages.Add("Enter the prepayment penalty as one rate (0.01 for 1%) or years and rates (1:0.02; 2:0.01).");
+            if (!LoanPrepaymentPenalties.TryParse(draft.LoanPrepaymentPenalty, out prepaymentPenaltySchedule)) messages.Add("Enter the prepayment penalty as one rate (0.01 for 1%) or years and rates (1:0.02; 2:0.01).");
             if (draft.MaturityDate.HasValue && draft.MaturityDate.Value.Date <= context.ValuationDate) messages.Add("Direct-loan / mortgage maturity date must be after the valuation date.");
             // This converts the term to whole months, rounded up, with a minimum of 1. For
             // example, 730 days / 365.25 × 12 = 23.98, giving 24 months. Without a future date the

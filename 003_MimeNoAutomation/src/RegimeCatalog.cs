@@ -14,22 +14,22 @@ namespace MimeNo.Automation
         /// <summary>Every calculation, in the order Settings lists them.</summary>
         public static IReadOnlyList<RegimeInfo> All { get; } =
         [
-            new("alvirio", RegimeOverlay.Alvirio, "Solvency II", ExplainerKey: "ALVIRIO", FailureKey: null),
-            new("ics", RegimeOverlay.Ics, "Insurance Capital Standard", ExplainerKey: "ICS", FailureKey: "ICS"),
-            new("esr", RegimeOverlay.Esr, "Japan ESR", ExplainerKey: "ICS", FailureKey: "Japan ESR"),
-            new("kics", RegimeOverlay.Kics, "Korea K-ICS", ExplainerKey: "ICS", FailureKey: "Korea K-ICS"),
-            new("twics", RegimeOverlay.TwIcs, "Taiwan TW-ICS", ExplainerKey: "ICS", FailureKey: "Taiwan TW-ICS"),
-            new("bscr", RegimeOverlay.Bscr, "Bermuda BSCR", ExplainerKey: "BSCR", FailureKey: "Bermuda"),
-            new("naic", RegimeOverlay.Naic, "US NAIC RBC", ExplainerKey: "NAIC", FailureKey: "NAIC"),
-            new("licat", RegimeOverlay.Licat, "Canada LICAT", ExplainerKey: "LICAT", FailureKey: "LICAT"),
-            new("mct", RegimeOverlay.Mct, "Canada MCT", ExplainerKey: "MCT", FailureKey: "MCT"),
-            new("cross", RegimeOverlay.Cross, "China C-ROSS", ExplainerKey: "CROSS", FailureKey: "CROSS"),
-            new("lagic", RegimeOverlay.Lagic, "Australia LAGIC", ExplainerKey: "LAGIC", FailureKey: "LAGIC"),
-            new("hkrbc", RegimeOverlay.HkRbc, "Hong Kong RBC", ExplainerKey: "HKRBC", FailureKey: "HKRBC"),
-            new("sgrbc", RegimeOverlay.SgRbc, "Singapore RBC 2", ExplainerKey: "SGRBC", FailureKey: "SGRBC"),
-            new("sst", RegimeOverlay.Sst, "Swiss SST", ExplainerKey: "SST", FailureKey: "SST"),
-            new("sam", RegimeOverlay.Sam, "South Africa SAM", ExplainerKey: "SAM", FailureKey: "SAM"),
-            new("sandp", RegimeOverlay.SandP, "S&P capital model", ExplainerKey: "SANDP", FailureKey: "S&P"),
+            new("alvirio", RegimeOverlay.SolvencyII, "Solvency II", ExplainerKey: "ALVIRIO", FailureKey: null),
+            new("ics", RegimeOverlay.InsuranceCapitalStandard, "Insurance Capital Standard", ExplainerKey: "ICS", FailureKey: "ICS"),
+            new("esr", RegimeOverlay.JapanEsr, "Japan ESR", ExplainerKey: "ICS", FailureKey: "Japan ESR"),
+            new("kics", RegimeOverlay.KoreaKics, "Korea K-ICS", ExplainerKey: "ICS", FailureKey: "Korea K-ICS"),
+            new("twics", RegimeOverlay.TaiwanIcs, "Taiwan TW-ICS", ExplainerKey: "ICS", FailureKey: "Taiwan TW-ICS"),
+            new("bscr", RegimeOverlay.BermudaBscr, "Bermuda BSCR", ExplainerKey: "BSCR", FailureKey: "Bermuda"),
+            new("naic", RegimeOverlay.NaicRbc, "US NAIC RBC", ExplainerKey: "NAIC", FailureKey: "NAIC"),
+            new("licat", RegimeOverlay.CanadaLicat, "Canada LICAT", ExplainerKey: "LICAT", FailureKey: "LICAT"),
+            new("mct", RegimeOverlay.CanadaMct, "Canada MCT", ExplainerKey: "MCT", FailureKey: "MCT"),
+            new("cross", RegimeOverlay.ChinaCross, "China C-ROSS", ExplainerKey: "CROSS", FailureKey: "CROSS"),
+            new("lagic", RegimeOverlay.AustraliaLagic, "Australia LAGIC", ExplainerKey: "LAGIC", FailureKey: "LAGIC"),
+            new("hkrbc", RegimeOverlay.HongKongRbc, "Hong Kong RBC", ExplainerKey: "HKRBC", FailureKey: "HKRBC"),
+            new("sgrbc", RegimeOverlay.SingaporeRbc, "Singapore RBC 2", ExplainerKey: "SGRBC", FailureKey: "SGRBC"),
+            new("sst", RegimeOverlay.SwissSst, "Swiss SST", ExplainerKey: "SST", FailureKey: "SST"),
+            new("sam", RegimeOverlay.SouthAfricaSam, "South Africa SAM", ExplainerKey: "SAM", FailureKey: "SAM"),
+            new("sandp", RegimeOverlay.SandPCapital, "S&P capital model", ExplainerKey: "SANDP", FailureKey: "S&P"),
         ];
 
         /// <summary>The calculation a word from the caller names: the id Settings stores it by, the label

@@ -28,9 +28,9 @@ namespace MimeNo.Automation
             // case there throws on switch-off.
             return overlay switch
             {
-                RegimeOverlay.Bscr or RegimeOverlay.Licat or RegimeOverlay.Mct or RegimeOverlay.Cross
-                    or RegimeOverlay.Lagic or RegimeOverlay.HkRbc or RegimeOverlay.SgRbc
-                    or RegimeOverlay.Sst or RegimeOverlay.Sam or RegimeOverlay.SandP => true,
+                RegimeOverlay.BermudaBscr or RegimeOverlay.CanadaLicat or RegimeOverlay.CanadaMct or RegimeOverlay.ChinaCross
+                    or RegimeOverlay.AustraliaLagic or RegimeOverlay.HongKongRbc or RegimeOverlay.SingaporeRbc
+                    or RegimeOverlay.SwissSst or RegimeOverlay.SouthAfricaSam or RegimeOverlay.SandPCapital => true,
                 _ => false,
             };
         }
@@ -54,16 +54,16 @@ namespace MimeNo.Automation
             ArgumentNullException.ThrowIfNull(package);
             switch (overlay)
             {
-                case RegimeOverlay.Bscr: package.BermudaBscr = new BermudaBscrCalculationPackage(); break;
-                case RegimeOverlay.Licat: package.Licat = new LicatCalculationPackage(); break;
-                case RegimeOverlay.Mct: package.Mct = new MctCalculationPackage(); break;
-                case RegimeOverlay.Cross: package.Cross = new CrossCalculationPackage(); break;
-                case RegimeOverlay.Lagic: package.Lagic = new LagicCalculationPackage(); break;
-                case RegimeOverlay.HkRbc: package.HkRbc = new HkRbcCalculationPackage(); break;
-                case RegimeOverlay.SgRbc: package.SgRbc = new SgRbcCalculationPackage(); break;
-                case RegimeOverlay.Sst: package.Sst = new SstCalculationPackage(); break;
-                case RegimeOverlay.Sam: package.Sam = new SamCalculationPackage(); break;
-                case RegimeOverlay.SandP: package.SandP = new SandPCalculationPackage(); break;
+                case RegimeOverlay.BermudaBscr: package.BermudaBscr = new BermudaBscrCalculationPackage(); break;
+                case RegimeOverlay.CanadaLicat: package.Licat = new LicatCalculationPackage(); break;
+                case RegimeOverlay.CanadaMct: package.Mct = new MctCalculationPackage(); break;
+                case RegimeOverlay.ChinaCross: package.Cross = new CrossCalculationPackage(); break;
+                case RegimeOverlay.AustraliaLagic: package.Lagic = new LagicCalculationPackage(); break;
+                case RegimeOverlay.HongKongRbc: package.HkRbc = new HkRbcCalculationPackage(); break;
+                case RegimeOverlay.SingaporeRbc: package.SgRbc = new SgRbcCalculationPackage(); break;
+                case RegimeOverlay.SwissSst: package.Sst = new SstCalculationPackage(); break;
+                case RegimeOverlay.SouthAfricaSam: package.Sam = new SamCalculationPackage(); break;
+                case RegimeOverlay.SandPCapital: package.SandP = new SandPCalculationPackage(); break;
                 default: throw new ArgumentException($"{overlay} is not cleared on its own; recalculate the run.", nameof(overlay));
             }
         }
@@ -80,16 +80,16 @@ namespace MimeNo.Automation
             ArgumentNullException.ThrowIfNull(result);
             switch (overlay)
             {
-                case RegimeOverlay.Bscr: package.BermudaBscr = result.BermudaOnly ?? throw Missing("Bermuda"); break;
-                case RegimeOverlay.Licat: package.Licat = result.LicatOnly ?? throw Missing("LICAT"); break;
-                case RegimeOverlay.Mct: package.Mct = result.MctOnly ?? throw Missing("MCT"); break;
-                case RegimeOverlay.Cross: package.Cross = result.CrossOnly ?? throw Missing("C-ROSS"); break;
-                case RegimeOverlay.Lagic: package.Lagic = result.LagicOnly ?? throw Missing("LAGIC"); break;
-                case RegimeOverlay.HkRbc: package.HkRbc = result.HkRbcOnly ?? throw Missing("HK RBC"); break;
-                case RegimeOverlay.SgRbc: package.SgRbc = result.SgRbcOnly ?? throw Missing("SG RBC 2"); break;
-                case RegimeOverlay.Sst: package.Sst = result.SstOnly ?? throw Missing("SST"); break;
-                case RegimeOverlay.Sam: package.Sam = result.SamOnly ?? throw Missing("SAM"); break;
-                case RegimeOverlay.SandP: package.SandP = result.SandPOnly ?? throw Missing("S&P"); break;
+                case RegimeOverlay.BermudaBscr: package.BermudaBscr = result.BermudaOnly ?? throw Missing("Bermuda"); break;
+                case RegimeOverlay.CanadaLicat: package.Licat = result.LicatOnly ?? throw Missing("LICAT"); break;
+                case RegimeOverlay.CanadaMct: package.Mct = result.MctOnly ?? throw Missing("MCT"); break;
+                case RegimeOverlay.ChinaCross: package.Cross = result.CrossOnly ?? throw Missing("C-ROSS"); break;
+                case RegimeOverlay.AustraliaLagic: package.Lagic = result.LagicOnly ?? throw Missing("LAGIC"); break;
+                case RegimeOverlay.HongKongRbc: package.HkRbc = result.HkRbcOnly ?? throw Missing("HK RBC"); break;
+                case RegimeOverlay.SingaporeRbc: package.SgRbc = result.SgRbcOnly ?? throw Missing("SG RBC 2"); break;
+                case RegimeOverlay.SwissSst: package.Sst = result.SstOnly ?? throw Missing("SST"); break;
+                case RegimeOverlay.SouthAfricaSam: package.Sam = result.SamOnly ?? throw Missing("SAM"); break;
+                case RegimeOverlay.SandPCapital: package.SandP = result.SandPOnly ?? throw Missing("S&P"); break;
                 default: throw new ArgumentException($"{overlay} is not calculated on its own.", nameof(overlay));
             }
         }
@@ -107,7 +107,7 @@ namespace MimeNo.Automation
             ArgumentNullException.ThrowIfNull(results);
             // Skipped when S&P itself was the switch (it was just handled), when S&P is off, or
             // for scenario results, matching the fast-path rule.
-            if (switched == RegimeOverlay.SandP ||
+            if (switched == RegimeOverlay.SandPCapital ||
                 !(run.RegulatoryCalculations?.SandPCapital ?? false) ||
                 results.ScenarioRun is not null)
             {
@@ -117,8 +117,8 @@ namespace MimeNo.Automation
             // results just cleared or merged.
             RegimeActivationResult result =
                 new RegimeActivationService().Calculate(
-                    RegimeActivationService.CreateRequest(run, results, RegimeOverlay.SandP));
-            MergeRegimeOnly(results, RegimeOverlay.SandP, result);
+                    RegimeActivationService.CreateRequest(run, results, RegimeOverlay.SandPCapital));
+            MergeRegimeOnly(results, RegimeOverlay.SandPCapital, result);
         }
 
         /// <summary>Sets the switch and brings the results in line: turning off a regime that clears on its

@@ -73,7 +73,7 @@ namespace MimeNo.Automation
             run.CurveBuild ??= new CurveBuildInputs();
             foreach (CurveBuildRegimeInputs item in run.CurveBuild.All())
                 lock (item.CalculationNotes) item.CalculationNotes.Clear();
-            CurveBuildSelection.Apply(run, throwWhenMissing: false);
+            CurveBuildSelection.Apply(run, curvesAreOwn: false);
             return (engine ?? new SolvencyCalculationEngine()).Calculate(run);
         }
 

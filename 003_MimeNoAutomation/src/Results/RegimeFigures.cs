@@ -204,7 +204,7 @@ public static class RegimeFigures
             Name = c,
             Type = c is "value" or "step" or "year" ? ResultColumnType.Number
                 : c == "date" ? ResultColumnType.Date
-                : ResultColumnType.String,
+                : ResultColumnType.Text,
         }).ToList(),
         Rows = rows,
     };
