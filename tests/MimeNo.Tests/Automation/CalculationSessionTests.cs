@@ -4,13 +4,14 @@ using MimeNo.Automation.Results;
 using MimeNo.Licensing;
 using MimeNo.Models;
 using MimeNo.Services;
+using MimeNo.Tests.Core;
 using Xunit;
 
 namespace MimeNo.Tests.Automation;
 
 /// <summary>
-/// The session's jobs as a script drives them, on a small book made in memory: a corporate bond,
-/// a gilt and a listed equity against an annuity book, GBP curves, the Canadian LICAT switched on.
+/// The session's jobs as a script drives them, on the core tests' small run made in memory (a
+/// corporate bond and a listed equity against an annuity, GBP curves) with the Canadian LICAT on.
 /// </summary>
 public sealed class CalculationSessionTests : IDisposable
 {
@@ -42,9 +43,9 @@ public sealed class CalculationSessionTests : IDisposable
         var session = Open();
         double before = Requirement(session);
 
-        session.Update(LineItemKind.Asset, "A3", new Dictionary<string, object?> { ["MarketValue"] = 2_000.0 });
+        session.Update(LineItemKind.Asset, "E1", new Dictionary<string, object?> { ["MarketValue"] = 2_000.0 });
 
-        Assert.Equal(2_000, session.Run.Assets.Single(a => a.Id == "A3").MarketValue);
+        Assert.Equal(2_000, session.Run.Assets.Single(a => a.Id == "E1").MarketValue);
         Assert.True(session.ResultsAreCurrent);
         Assert.True(Requirement(session) > before);
     }
@@ -53,14 +54,14 @@ public sealed class CalculationSessionTests : IDisposable
     public void UpdateFromCsvSetsTheFieldsOfEachRowAndLeavesBlankCellsAlone()
     {
         var session = Open();
-        string csv = Write("assets.csv", "Id,MarketValue,Name\r\nA1,1500,\r\na3,2000,\"Listed equity, UK\"\r\n");
+        string csv = Write("assets.csv", "Id,MarketValue,Name\r\nB1,1500,\r\ne1,2000,\"Listed equity, UK\"\r\n");
 
         Assert.Equal(2, session.UpdateFromCsv(LineItemKind.Asset, csv));
 
-        var a1 = session.Run.Assets.Single(a => a.Id == "A1");
-        var a3 = session.Run.Assets.Single(a => a.Id == "A3");
-        Assert.Equal((1_500, "Corporate 2032"), (a1.MarketValue, a1.Name));
-        Assert.Equal((2_000, "Listed equity, UK"), (a3.MarketValue, a3.Name));
+        var bond = session.Run.Assets.Single(a => a.Id == "B1");
+        var equity = session.Run.Assets.Single(a => a.Id == "E1");
+        Assert.Equal((1_500, "Bond"), (bond.MarketValue, bond.Name));
+        Assert.Equal((2_000, "Listed equity, UK"), (equity.MarketValue, equity.Name));
         Assert.True(session.ResultsAreCurrent);
     }
 
@@ -116,9 +117,9 @@ public sealed class CalculationSessionTests : IDisposable
     {
         var session = Open();
 
-        string text = session.ExplainText(LineItemKind.Asset, "A1");
+        string text = session.ExplainText(LineItemKind.Asset, "B1");
 
-        Assert.StartsWith("Corporate 2032 (A1)", text);
+        Assert.StartsWith("Bond (B1)", text);
         Assert.Contains("LICAT", text);
     }
 
@@ -136,7 +137,7 @@ public sealed class CalculationSessionTests : IDisposable
         var read = ResultSetWriter.ReadJson(File.ReadAllText(written.Single(f => Path.GetFileName(f) == "results.json")));
         Assert.Equal((shown.Requirement, shown.Capital, shown.Ratio), (read.Regime("licat").Requirement, read.Regime("licat").Capital, read.Regime("licat").Ratio));
         Assert.Equal(Licence.LearningStamp, read.Licence.Stamp);
-        Assert.Contains(read.LongValues(), v => v.Regime == "licat" && v.ItemKind == "asset" && v.Item == "A1");
+        Assert.Contains(read.LongValues(), v => v.Regime == "licat" && v.ItemKind == "asset" && v.Item == "B1");
         string regimes = File.ReadAllText(written.Single(f => Path.GetFileName(f) == "regimes.csv"));
         Assert.Contains(shown.Requirement!.Value.ToString("R", CultureInfo.InvariantCulture), regimes);
     }
@@ -167,7 +168,7 @@ public sealed class CalculationSessionTests : IDisposable
         Assert.Contains("'Martian RBC'", Assert.Throws<ArgumentException>(() => session.SetRegime("Martian RBC", true)).Message);
         Assert.Contains("'Parallel+7bp'", Assert.Throws<ArgumentException>(() => session.SetScenario("Parallel+7bp")).Message);
         Assert.Contains("'Z9'", Assert.Throws<KeyNotFoundException>(() => session.Update(LineItemKind.Asset, "Z9", Set("MarketValue", 1.0))).Message);
-        Assert.Contains("'Colour'", Assert.Throws<ArgumentException>(() => session.Update(LineItemKind.Asset, "A1", Set("Colour", "red"))).Message);
+        Assert.Contains("'Colour'", Assert.Throws<ArgumentException>(() => session.Update(LineItemKind.Asset, "B1", Set("Colour", "red"))).Message);
 
         Assert.False(session.IsEdited);
         Assert.Equal("Base", session.Scenario);
@@ -182,14 +183,14 @@ public sealed class CalculationSessionTests : IDisposable
     public void AnEditListWithABadRowIsRefusedBeforeAnythingChanges()
     {
         var session = Open();
-        string edits = Write("edits.json", """{ "edits": [ { "kind": "asset", "id": "A1", "set": { "MarketValue": 5 } }, { "kind": "asset", "id": "A2", "remove": true, "set": { "Name": "x" } } ] }""");
-        string rows = Write("rows.csv", "Id,MarketValue\nA1,1500\nA3,lots\n");
+        string edits = Write("edits.json", """{ "edits": [ { "kind": "asset", "id": "B1", "set": { "MarketValue": 5 } }, { "kind": "asset", "id": "E1", "remove": true, "set": { "Name": "x" } } ] }""");
+        string rows = Write("rows.csv", "Id,MarketValue\nB1,1500\nE1,lots\n");
 
         Assert.Contains("edit 2", Assert.Throws<InvalidDataException>(() => EditList.Read(edits)).Message);
         var refused = Assert.Throws<PositionCheckException>(() => EditList.Apply(session, [new EditStep("asset", Rows: rows)]));
 
         Assert.Contains("'lots'", refused.Message);
-        Assert.Equal(1_000, session.Run.Assets.Single(a => a.Id == "A1").MarketValue);
+        Assert.Equal(1_000, session.Run.Assets.Single(a => a.Id == "B1").MarketValue);
         Assert.False(session.IsEdited);
     }
 
@@ -211,26 +212,13 @@ public sealed class CalculationSessionTests : IDisposable
         return session;
     }
 
+    /// <summary>The core tests' small run with LICAT on, its assets with the issuer the position checks ask for.</summary>
     private static RunModel Book()
     {
-        var run = new RunModel { RunName = "Session test", ReportingCurrency = "GBP", ValuationDate = new DateTime(2025, 12, 31) };
-        foreach (var type in new[] { CurveType.RFR, CurveType.RFRVA, CurveType.MarketSwap })
-            foreach (var (scenario, shift) in new[] { (CurveScenario.Base, 0), (CurveScenario.Up, 0.01), (CurveScenario.Down, -0.01) })
-                foreach (var tenor in new[] { 1d, 5, 10, 20, 30, 50 })
-                    run.Curves.Add(new CurvePoint { Regime = run.Regime, Currency = "GBP", CurveType = type, Scenario = scenario, TenorYears = tenor, Rate = 0.035 + shift });
-        foreach (var (id, name, assetClass, issuer, spread) in new[]
-                 {
-                     ("A1", "Corporate 2032", "Corporate bond", "Acme plc", "Regular rated bond/loan"),
-                     ("A2", "Gilt 2035", "Sovereign bond", "HM Treasury", "Zero-rated sovereign/public-sector exposure"),
-                     ("A3", "UK equity", "Equity", "Widget plc", "No spread treatment"),
-                 })
-            run.Assets.Add(new AssetInput
-            {
-                Id = id, Name = name, AssetClass = assetClass, Issuer = issuer, IssuerGroup = issuer, SpreadTreatment = spread, Currency = "GBP",
-                MarketValue = 1_000, Notional = 1_000, CouponRate = 0.04, MaturityDate = new DateTime(2032, 6, 30),
-            });
-        run.Liabilities.Add(new LiabilityInput { Id = "L1", Name = "Annuities", LiabilityClass = "Life annuities", Currency = "GBP", BaseBel = 1_200, ProjectionTermYears = 30, InitialAnnualCashflow = 80, AnnualRunoff = 0.05 });
-        run.RegulatoryCalculations = new RegulatoryCalculationSettings { SolvencyII = false, CanadaLicat = true };
+        var run = SmallRun.Build(x => x.CanadaLicat = true);
+        run.RunName = "Session test";
+        foreach (var asset in run.Assets)
+            asset.Issuer = asset.IssuerGroup = asset.Name + " issuer";
         return run;
     }
 }
