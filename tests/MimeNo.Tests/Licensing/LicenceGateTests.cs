@@ -4,6 +4,7 @@ using MimeNo.Engine;
 using MimeNo.Licensing;
 using MimeNo.Models;
 using MimeNo.Optimiser;
+using MimeNo.Tests.Core;
 using Xunit;
 
 namespace MimeNo.Tests.Licensing;
@@ -28,8 +29,7 @@ public class LicenceGateTests
     public void UnderLearningARunWithinTheLimitCalculatesWithTheStampOnItsResultsAndWorkbook()
     {
         LicenceContext.Set(Licence.Learning);
-        var run = new RunModel();
-        run.Assets.Add(new AssetInput { Id = "A1", MarketValue = 100 });
+        var run = SmallRun.Build(_ => { });
         var session = CalculationSession.FromRun(run);
 
         session.Calculate();
