@@ -385,13 +385,13 @@ namespace MimeNo
         public bool UseSavedRegimeDefaults
         {
             get => _useSavedRegimeDefaults;
-            // This is init-only, so the saved defaults are applied once, at construction; missing
-            // regimes are restored.
+            // This is init-only, so the saved defaults are applied once, at construction; defaults
+            // changed later are saved again.
             init
             {
                 _useSavedRegimeDefaults = value;
                 // When set, the run starts from the customer's saved default regimes.
-                if (value) _vm.UseRegimeDefaults(RegimeDefaultsStore.Load(), restoreMissing: true);
+                if (value) _vm.UseRegimeDefaults(RegimeDefaultsStore.Load(), persist: true);
             }
         }
 
@@ -448,7 +448,7 @@ namespace MimeNo
             run.RegulatoryCalculations.SandPCapital = _vm.SandPEnabled;
         }
 
-        private (CalculationPackage Package, IReadOnlyList<MimeNo.Services.RegimeOverlay> NotCalculated, string Reason) CalculateImportedPackage(
+        private (CalculationPackage Package, IReadOnlyList<MimeNo.Services.RegimeOverlay> Outstanding, string OutstandingReason) CalculateImportedPackage(
             RunModel run, MimeNo.Services.RegimeDefaultOutcome defaults)
         {
             var result = MimeNo.Automation.WorkbookOpener.Calculate(run, defaults, _engine);
