@@ -91,7 +91,7 @@ public sealed partial class ExcelWorkbookService
         BermudaCapitalWorkbook.FactorSection, BermudaCapitalWorkbook.CorrelationSection,
         "Insurance settings", "Life exposures", "Insurance shocks", "Insurance cashflows", "VA exposures",
         "Non-life exposures", "Non-life factors", "Non-life correlations", "Catastrophes",
-        "Capital ratio inputs", "FX proxy settings", "FX proxy history", "FX proxy guide",
+        "Capital ratio inputs", "FX proxy settings", "FX proxy history", "FX proxy guide", "Curves",
     };
 
     /// <summary>Sheets a template carries for its reader (guides, checks, audits, results); they hold no inputs.</summary>
@@ -240,7 +240,9 @@ public sealed partial class ExcelWorkbookService
         {
             if (!Sheet(out var sheet, "Assets") || TableOf(sheet, "Id") is not { } table) return;
             static bool Rating(string header) => header.StartsWith("Rating_", StringComparison.OrdinalIgnoreCase);
-            var rows = Items(table, typeof(AssetInput), AssetAliases, h => RegimeColumn(h) || Rating(h), null,
+            // The SBA_ columns are the Bermuda SBA reader's.
+            static bool Sba(string header) => header.StartsWith("SBA_", StringComparison.OrdinalIgnoreCase);
+            var rows = Items(table, typeof(AssetInput), AssetAliases, h => RegimeColumn(h) || Rating(h) || Sba(h), null,
                 table.Headers.ContainsKey("Id") ? "Id" : "AssetId");
             foreach (var (item, row) in rows)
             {

@@ -4,14 +4,14 @@ using MimeNo.Automation.Results;
 using MimeNo.Licensing;
 using MimeNo.Models;
 using MimeNo.Services;
-using MimeNo.Tests.Core;
 using Xunit;
 
 namespace MimeNo.Tests.Automation;
 
 /// <summary>
-/// The session's jobs as a script drives them, on the core tests' small run made in memory (a
-/// corporate bond and a listed equity against an annuity, GBP curves) with the Canadian LICAT on.
+/// The session's jobs as a script drives them, on the bundled Canadian LICAT example workbook
+/// (gilts, corporate bonds, equity, property and cash against annuities, protection, non-life and
+/// health), and on the Bermuda example for the SBA.
 /// </summary>
 public sealed class CalculationSessionTests : IDisposable
 {
@@ -43,9 +43,9 @@ public sealed class CalculationSessionTests : IDisposable
         var session = Open();
         double before = Requirement(session);
 
-        session.Update(LineItemKind.Asset, "E1", new Dictionary<string, object?> { ["MarketValue"] = 2_000.0 });
+        session.Update(LineItemKind.Asset, "E1", new Dictionary<string, object?> { ["MarketValue"] = 60_000_000.0 });
 
-        Assert.Equal(2_000, session.Run.Assets.Single(a => a.Id == "E1").MarketValue);
+        Assert.Equal(60_000_000, session.Run.Assets.Single(a => a.Id == "E1").MarketValue);
         Assert.True(session.ResultsAreCurrent);
         Assert.True(Requirement(session) > before);
     }
@@ -54,14 +54,14 @@ public sealed class CalculationSessionTests : IDisposable
     public void UpdateFromCsvSetsTheFieldsOfEachRowAndLeavesBlankCellsAlone()
     {
         var session = Open();
-        string csv = Write("assets.csv", "Id,MarketValue,Name\r\nB1,1500,\r\ne1,2000,\"Listed equity, UK\"\r\n");
+        string csv = Write("assets.csv", "Id,MarketValue,Name\r\nC1,90000000,\r\ne1,60000000,\"Listed equity, UK\"\r\n");
 
         Assert.Equal(2, session.UpdateFromCsv(LineItemKind.Asset, csv));
 
-        var bond = session.Run.Assets.Single(a => a.Id == "B1");
+        var bond = session.Run.Assets.Single(a => a.Id == "C1");
         var equity = session.Run.Assets.Single(a => a.Id == "E1");
-        Assert.Equal((1_500, "Bond"), (bond.MarketValue, bond.Name));
-        Assert.Equal((2_000, "Listed equity, UK"), (equity.MarketValue, equity.Name));
+        Assert.Equal((90_000_000, "Northern Power 5% 2033"), (bond.MarketValue, bond.Name));
+        Assert.Equal((60_000_000, "Listed equity, UK"), (equity.MarketValue, equity.Name));
         Assert.True(session.ResultsAreCurrent);
     }
 
@@ -113,13 +113,28 @@ public sealed class CalculationSessionTests : IDisposable
     }
 
     [Fact]
+    public void TheSbaRunsOnTheSessionsWorkbookAndIsLinkedToTheBscr()
+    {
+        var session = Open("Bermuda");
+
+        var sba = session.RunSba();
+
+        Assert.Equal("Converged", sba.Status);
+        Assert.True(sba.SbaRequiredAssets >= sba.BaseRequiredAssets);
+        var link = session.Results!.BermudaBscr.Summary.SbaLink!;
+        Assert.True(link.Applied, link.Note);
+        Assert.Equal(sba.SbaRequiredAssets, link.SbaWorstRequiredAssets);
+        Assert.Single(session.ResultSet().Table("sba").Rows);
+    }
+
+    [Fact]
     public void TheExplanationOfAnItemNamesIt()
     {
         var session = Open();
 
-        string text = session.ExplainText(LineItemKind.Asset, "B1");
+        string text = session.ExplainText(LineItemKind.Asset, "C1");
 
-        Assert.StartsWith("Bond (B1)", text);
+        Assert.StartsWith("Northern Power 5% 2033 (C1)", text);
         Assert.Contains("LICAT", text);
     }
 
@@ -137,7 +152,7 @@ public sealed class CalculationSessionTests : IDisposable
         var read = ResultSetWriter.ReadJson(File.ReadAllText(written.Single(f => Path.GetFileName(f) == "results.json")));
         Assert.Equal((shown.Requirement, shown.Capital, shown.Ratio), (read.Regime("licat").Requirement, read.Regime("licat").Capital, read.Regime("licat").Ratio));
         Assert.Equal(Licence.LearningStamp, read.Licence.Stamp);
-        Assert.Contains(read.LongValues(), v => v.Regime == "licat" && v.ItemKind == "asset" && v.Item == "B1");
+        Assert.Contains(read.LongValues(), v => v.Regime == "licat" && v.ItemKind == "asset" && v.Item == "C1");
         string regimes = File.ReadAllText(written.Single(f => Path.GetFileName(f) == "regimes.csv"));
         Assert.Contains(shown.Requirement!.Value.ToString("R", CultureInfo.InvariantCulture), regimes);
     }
@@ -146,7 +161,7 @@ public sealed class CalculationSessionTests : IDisposable
     public void ASavedRunReopensWithTheSameResults()
     {
         var session = Open();
-        session.Update(LineItemKind.Liability, "L1", new Dictionary<string, object?> { ["BaseBel"] = 1_100.0 });
+        session.Update(LineItemKind.Liability, "L1", new Dictionary<string, object?> { ["BaseBel"] = 280_000_000.0 });
         var before = session.ResultSet().Regime("licat");
         string path = Path.Combine(_folder, "run.json");
 
@@ -168,7 +183,7 @@ public sealed class CalculationSessionTests : IDisposable
         Assert.Contains("'Martian RBC'", Assert.Throws<ArgumentException>(() => session.SetRegime("Martian RBC", true)).Message);
         Assert.Contains("'Parallel+7bp'", Assert.Throws<ArgumentException>(() => session.SetScenario("Parallel+7bp")).Message);
         Assert.Contains("'Z9'", Assert.Throws<KeyNotFoundException>(() => session.Update(LineItemKind.Asset, "Z9", Set("MarketValue", 1.0))).Message);
-        Assert.Contains("'Colour'", Assert.Throws<ArgumentException>(() => session.Update(LineItemKind.Asset, "B1", Set("Colour", "red"))).Message);
+        Assert.Contains("'Colour'", Assert.Throws<ArgumentException>(() => session.Update(LineItemKind.Asset, "C1", Set("Colour", "red"))).Message);
 
         Assert.False(session.IsEdited);
         Assert.Equal("Base", session.Scenario);
@@ -183,14 +198,14 @@ public sealed class CalculationSessionTests : IDisposable
     public void AnEditListWithABadRowIsRefusedBeforeAnythingChanges()
     {
         var session = Open();
-        string edits = Write("edits.json", """{ "edits": [ { "kind": "asset", "id": "B1", "set": { "MarketValue": 5 } }, { "kind": "asset", "id": "E1", "remove": true, "set": { "Name": "x" } } ] }""");
-        string rows = Write("rows.csv", "Id,MarketValue\nB1,1500\nE1,lots\n");
+        string edits = Write("edits.json", """{ "edits": [ { "kind": "asset", "id": "C1", "set": { "MarketValue": 5 } }, { "kind": "asset", "id": "E1", "remove": true, "set": { "Name": "x" } } ] }""");
+        string rows = Write("rows.csv", "Id,MarketValue\nC1,1500\nE1,lots\n");
 
         Assert.Contains("edit 2", Assert.Throws<InvalidDataException>(() => EditList.Read(edits)).Message);
         var refused = Assert.Throws<PositionCheckException>(() => EditList.Apply(session, [new EditStep("asset", Rows: rows)]));
 
         Assert.Contains("'lots'", refused.Message);
-        Assert.Equal(1_000, session.Run.Assets.Single(a => a.Id == "B1").MarketValue);
+        Assert.Equal(80_000_000, session.Run.Assets.Single(a => a.Id == "C1").MarketValue);
         Assert.False(session.IsEdited);
     }
 
@@ -205,20 +220,6 @@ public sealed class CalculationSessionTests : IDisposable
         return path;
     }
 
-    private static CalculationSession Open()
-    {
-        var session = CalculationSession.FromRun(Book());
-        session.Calculate();
-        return session;
-    }
-
-    /// <summary>The core tests' small run with LICAT on, its assets with the issuer the position checks ask for.</summary>
-    private static RunModel Book()
-    {
-        var run = SmallRun.Build(x => x.CanadaLicat = true);
-        run.RunName = "Session test";
-        foreach (var asset in run.Assets)
-            asset.Issuer = asset.IssuerGroup = asset.Name + " issuer";
-        return run;
-    }
+    private CalculationSession Open(string example = "LICAT") =>
+        CalculationSession.OpenWorkbook(ExampleWorkbooks.Write(ExampleWorkbooks.All.Single(x => x.Id == example), _folder, overwrite: true));
 }
