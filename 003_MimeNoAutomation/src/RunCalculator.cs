@@ -1,11 +1,13 @@
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MimeNo.Engine;
 using MimeNo.Engine.CurveBuilding;
 using MimeNo.Infrastructure;
+using MimeNo.Licensing;
 using MimeNo.Models;
 
 namespace MimeNo.Automation
@@ -18,6 +20,10 @@ namespace MimeNo.Automation
     /// <summary>Recalculates a run, either on a detached copy of its inputs or on the live run.</summary>
     public static class RunCalculator
     {
+        /// <summary>The licence's limits hold before this library calculates: the services' module initializer installs them.</summary>
+        [ModuleInitializer]
+        internal static void InstallLicence() => RuntimeHelpers.RunModuleConstructor(typeof(LicenceContext).Module.ModuleHandle);
+
         /// <summary>
         /// The JSON is a serialised run, so the engine works on its own copy and the live run is
         /// left untouched while it calculates.

@@ -1,6 +1,7 @@
+using System.Reflection;
+using System.Runtime.Loader;
 using ClosedXML.Excel;
 using MimeNo.Automation;
-using MimeNo.Engine;
 using MimeNo.Licensing;
 using MimeNo.Models;
 using MimeNo.Optimiser;
@@ -13,14 +14,23 @@ namespace MimeNo.Tests.Licensing;
 public class LicenceGateTests
 {
     [Fact]
-    public void UnderLearningARunOverOneHundredPositionsIsRefusedByTheCalculationGate()
+    public void UnderLearningARunOverOneHundredPositionsIsRefusedThroughTheAutomationLibraryInAFreshProcess()
     {
-        LicenceContext.Set(Licence.Learning);
-        var run = new RunModel();
+        // The libraries are loaded anew, so nothing of the services has run before the session calculates.
+        var fresh = new FreshContext();
+        Assembly core = fresh.LoadFromAssemblyName(typeof(RunModel).Assembly.GetName());
+        dynamic run = core.CreateInstance(typeof(RunModel).FullName!)!;
         for (int i = 0; i <= Licence.LearningMaxPositions; i++)
-            run.Assets.Add(new AssetInput { Id = $"A{i}", MarketValue = 100 });
+        {
+            dynamic asset = core.CreateInstance(typeof(AssetInput).FullName!)!;
+            asset.Id = $"A{i}";
+            asset.MarketValue = 100;
+            run.Assets.Add(asset);
+        }
+        dynamic session = fresh.LoadFromAssemblyName(typeof(CalculationSession).Assembly.GetName())
+            .GetType(typeof(CalculationSession).FullName!)!.GetMethod(nameof(CalculationSession.FromRun))!.Invoke(null, [run])!;
 
-        var refused = Assert.Throws<CalculationRefusedException>(() => new SolvencyCalculationEngine().Calculate(run));
+        var refused = Assert.ThrowsAny<InvalidOperationException>(() => { session.Calculate(); });
 
         Assert.Contains($"at most {Licence.LearningMaxPositions} positions", refused.Message);
     }
@@ -46,5 +56,12 @@ public class LicenceGateTests
         {
             File.Delete(path);
         }
+    }
+
+    /// <summary>Loads the project's own assemblies anew, as a fresh process would.</summary>
+    private sealed class FreshContext() : AssemblyLoadContext(nameof(FreshContext))
+    {
+        protected override Assembly? Load(AssemblyName name) =>
+            name.Name!.StartsWith("MimeNo.", StringComparison.Ordinal) ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
     }
 }
