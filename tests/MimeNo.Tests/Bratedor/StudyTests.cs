@@ -51,6 +51,15 @@ public sealed class StudyTests(ExampleStudy study) : IClassFixture<ExampleStudy>
     }
 
     [Fact]
+    public void AMinimumVarianceStudyIsSolvedExactly()
+    {
+        var result = StudyService.Run(BratedorExample.Input(BratedorExample.With(("run_mode", "single"), ("selected_method", "minimum_variance"))));
+
+        // HiGHS comes with the Bratedor project's own output; without it the method falls back to a projected search.
+        Assert.Contains("exact solution", result.Policies.Single(p => p.Policy.Method == "minimum_variance").Policy.Status);
+    }
+
+    [Fact]
     public void TheResultsWorkbookReadsBack()
     {
         var path = Path.Combine(Path.GetTempPath(), $"bratedor-results-{Guid.NewGuid():N}.xlsx");
