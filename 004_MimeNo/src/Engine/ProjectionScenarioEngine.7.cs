@@ -515,13 +515,13 @@ public sealed partial class ProjectionScenarioEngine
         projected.Derivatives = !includeDerivatives
             ? new List<DerivativeInput>()
             : ProjectedDerivatives(template, sourceRun, projected, surface, asOf, projectedRegulationYear);
-        // SFTs are kept when their maturity falls after the source valuation date. A missing
+        // SFTs are kept when their maturity falls after the projected date. A missing
         // maturity is treated as one year out.
         projected.SecuritiesFinancingTransactions = !includeSft
             ? new List<SecuritiesFinancingTransactionInput>()
             : sourceRun.SecuritiesFinancingTransactions
                 .Where(item =>
-                    ProjectionYear(sourceRun.ValuationDate, item.MaturityDate ?? sourceRun.ValuationDate.AddYears(1)) > 0.0)
+                    ProjectionYear(asOf, item.MaturityDate ?? sourceRun.ValuationDate.AddYears(1)) > 0.0)
                 .Select(item => template.Copy(item))
                 .ToList();
 

@@ -108,6 +108,15 @@ public sealed class CalculationSessionTests : IDisposable
 
         Assert.Equal("Runoff", projection.ScenarioId);
         Assert.True(projection.Years.Count >= 3);
+        // The gilt lending S1 matures in the first year: every later step holds no SFT and LICAT
+        // is recalculated at each of them.
+        var afterSft = projection.Years.Where(y => y.ProjectionDate > session.Run.SecuritiesFinancingTransactions.Single().MaturityDate).ToList();
+        Assert.Equal(projection.Years.Count - 1, afterSft.Count);
+        Assert.All(afterSft, y =>
+        {
+            Assert.Equal(0, y.FinancingAssets + y.FinancingLiabilities);
+            Assert.StartsWith("Projected", y.LicatProjectionStatus, StringComparison.Ordinal);
+        });
         var figures = session.ResultSet(includeProjections: true).Table("projection.Runoff.figures");
         Assert.Contains(figures.Rows, r => (string)r[4] == "licat");
     }
