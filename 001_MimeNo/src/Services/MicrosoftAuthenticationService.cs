@@ -14,7 +14,7 @@ public sealed class MicrosoftAuthenticationService
     private const string PersonalAccountsTenant = "9188040d-6c67-4c5b-b112-36a304b66dad";
     private static readonly string[] Scopes = ["User.Read"];
 
-    /// <summary>Null when the sign-in settings are not set: then nobody can be signed in.</summary>
+    /// <summary>Null when the sign-in settings are not set: then the Windows account signs in through <see cref="WindowsAccountSignIn"/>.</summary>
     private readonly IPublicClientApplication? _client;
     /// <summary>The account of the last sign-in, whose ID token the licence check asks for.</summary>
     private IAccount? _account;
@@ -37,7 +37,7 @@ public sealed class MicrosoftAuthenticationService
     /// </summary>
     public async Task<MicrosoftAuthenticationSnapshot?> TrySignInSilentlyAsync(CancellationToken cancellationToken)
     {
-        if (_client is null) return null;
+        if (_client is null) return WindowsAccountSignIn.SignIn();
         try
         {
             var account = (await _client.GetAccountsAsync()).FirstOrDefault() ?? PublicClientApplication.OperatingSystemAccount;
@@ -53,9 +53,7 @@ public sealed class MicrosoftAuthenticationService
     /// <summary>Asks the person to choose their Microsoft account and sign in.</summary>
     public async Task<MicrosoftAuthenticationSnapshot?> SignInInteractiveAsync(CancellationToken cancellationToken)
     {
-        if (_client is null)
-            return MicrosoftAuthenticationSnapshot.SignedOut("Microsoft sign-in is not set up",
-                $"This copy of SCR Calculator has no Microsoft sign-in settings: set ClientId and Authority under MicrosoftSignIn in {MicrosoftSignInSettings.FileName} beside the program.");
+        if (_client is null) return WindowsAccountSignIn.SignIn();
         try
         {
             var result = await _client.AcquireTokenInteractive(Scopes)

@@ -12,7 +12,7 @@ public sealed record MicrosoftSignInSettings(string? ClientId, string? Authority
 {
     public const string FileName = "appsettings.json";
 
-    /// <summary>Whether a client id is set: without one nobody can be signed in.</summary>
+    /// <summary>Whether a client id is set: without one the Windows account signs in through <see cref="WindowsAccountSignIn"/>.</summary>
     public bool IsSet => !string.IsNullOrWhiteSpace(ClientId) && !string.IsNullOrWhiteSpace(Authority);
 
     /// <summary>The settings in appsettings.json beside the program; unset when the file or its section is missing.</summary>
