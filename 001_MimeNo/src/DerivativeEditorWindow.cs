@@ -51,6 +51,9 @@ public partial class DerivativeEditorWindow : Window, INotifyPropertyChanged
         // Validation runs once at open so the headline and messages match the loaded draft before
         // any edit.
         Validate();
+        Title = isNew
+            ? "SCR Calculator — Add derivative"
+            : $"SCR Calculator — Edit derivative — {source.Name}";
     }
 
     public DerivativeInput Draft { get; private set; }
