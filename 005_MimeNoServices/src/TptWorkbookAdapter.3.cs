@@ -32,6 +32,7 @@ public static partial class TptWorkbookAdapter
         ClearBermudaInsuranceSections(workbook, report.Notes);
         ApplyAssetOnlyScalarOverrides(workbook, report.Warnings, report.Notes);
         ApplyAssetOnlyOtherScrOverrides(workbook, report.Warnings, report.Notes);
+        WriteAssetOnlyUnderwritingRows(workbook, report.Notes);
         // The regime must be read from Settings before UpdateSettings runs and before any asset
         // row is written, because SpreadTreatment and EquityListingType both take report.Regime.
         report.Regime = ReadRegime(settings, settingsHeader);

@@ -271,6 +271,23 @@ public static partial class TptWorkbookAdapter
         else warnings.Add("No insurer-specific OtherScrInputs exposure/loss cells were changed; review the asset-only counterparty and underwriting inputs manually.");
     }
 
+    /// <summary>
+    /// The Solvency II underwriting modules each need a row of the underwriting-stress sheet, whose
+    /// template rows were cleared; the fund has no insurance business, so each gets a row without losses.
+    /// </summary>
+    private static void WriteAssetOnlyUnderwritingRows(XLWorkbook workbook, List<string> notes)
+    {
+        if (FindSheet(workbook, "UnderwritingStressInputs") is not { } sheet) return;
+        var header = NativeHeader.Detect(sheet, "Module", "Portfolio");
+        string[] modules = ["Life", "Health", "NonLife"];
+        for (var i = 0; i < modules.Length; i++)
+        {
+            header.Set(header.Row + 1 + i, modules[i], "Module");
+            header.Set(header.Row + 1 + i, "Asset-only TPT conversion", "Portfolio");
+        }
+        notes.Add("Asset-only mode replaced the template's underwriting-stress rows with a Life, a Health and a NonLife row without losses.");
+    }
+
     private static void UpdateSettings(IXLWorksheet sheet, NativeHeader header, TptReport report)
     {
         var nameColumn = header.Find("Setting") ?? throw new InvalidDataException("Settings sheet has no Setting column.");

@@ -231,6 +231,7 @@ public static partial class TptWorkbookAdapter
         {
             "Liabilities", "LiabilityCashflows", "Other Liabilities", "Underwriting Stress",
             "ICSBalanceSheetInputs", "ICSRiskChargeInputs", "ICSOperationalRiskInputs", "ICSCapitalResources", "ICSConcentrationSettings",
+            "UnderwritingStressInputs", "ICSLiabilityAssignments", "ICSConcentrationExposures", "SecuritisationPools", "SecuritisationTranches", "SecuritisationDeals",
             "Cashflows", "Asset Cashflows", "Securities Financing", "Securities Financing Transactions", "SFTs",
             "Securitisation Pools", "Securitisation Tranches", "Securitisation Deals", "CDS Constituents", "Fund Holdings"
         };

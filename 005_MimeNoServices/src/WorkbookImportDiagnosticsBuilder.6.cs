@@ -260,14 +260,14 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         // the portfolio-name check below.
         foreach (var unknown in run.UnderwritingStressInputs.Where(x => !UnderwritingStressModules.IsSupported(x.Module)).Select(x => x.Module).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            diagnostics.Add(WorkbookIssueSeverity.Warning, "Underwriting Stress", unknown, "The underwriting module is not recognised and the row will not be used by Life, Health or Non-life SCR.", "Choose Life, Health or NonLife.");
+            diagnostics.Add(WorkbookIssueSeverity.Warning, "UnderwritingStressInputs", unknown, "The underwriting module is not recognised and the row will not be used by Life, Health or Non-life SCR.", "Choose Life, Health or NonLife.");
         }
 
         // Rows with an unknown module are included here too, so the location shows whatever
         // DisplayName returns for that module.
         foreach (var missing in run.UnderwritingStressInputs.Where(x => string.IsNullOrWhiteSpace(x.Portfolio)).ToList())
         {
-            diagnostics.Add(WorkbookIssueSeverity.Information, "Underwriting Stress", UnderwritingStressModules.DisplayName(missing.Module), "A portfolio-level underwriting row has no portfolio/segment name.", "Enter a meaningful portfolio or segment name.");
+            diagnostics.Add(WorkbookIssueSeverity.Information, "UnderwritingStressInputs", UnderwritingStressModules.DisplayName(missing.Module), "A portfolio-level underwriting row has no portfolio/segment name.", "Enter a meaningful portfolio or segment name.");
         }
 
         // Module names are de-duplicated and sorted so that the route message lists each module
@@ -275,7 +275,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         var activeModules = run.UnderwritingStressInputs.Where(x => UnderwritingStressModules.IsSupported(x.Module)).Select(x => UnderwritingStressModules.DisplayName(x.Module)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
         if (activeModules.Count > 0)
         {
-            diagnostics.Add(WorkbookIssueSeverity.Information, "Underwriting Stress", "Calculation route", "Solvency II: portfolio-level rows replace the detailed underwriting inputs for " + string.Join(", ", activeModules) + "; they are not added on top. The ICS insurance inputs are selected separately in ICSInsuranceSettings.", "Keep these rows when portfolio-level Solvency II stress losses are intended, and check their net/gross basis and source.");
+            diagnostics.Add(WorkbookIssueSeverity.Information, "UnderwritingStressInputs", "Calculation route", "Solvency II: portfolio-level rows replace the detailed underwriting inputs for " + string.Join(", ", activeModules) + "; they are not added on top. The ICS insurance inputs are selected separately in ICSInsuranceSettings.", "Keep these rows when portfolio-level Solvency II stress losses are intended, and check their net/gross basis and source.");
         }
     }
 

@@ -34,6 +34,7 @@ public static class WorkbookTranslator
         "ALVIRIO_Market", "ICS_Market", "FXRates", "RatingMappings", "ScalarParameters", "SpreadParameters",
         "CurrencyParameters", "KeyRateBuckets", "InflationIndexData", "InflationCurves", "InflationSeasonality",
         "PortfolioMix", "OtherScrInputs", "Other SCR Inputs", "Other SCR Matrix", "UnderwritingStress",
+        "UnderwritingStressInputs",
         "Underwriting Stress", "Tailored Stresses", "Volatility Adjustment", "Capital Model", "CapitalModel",
         "Securitisation Deals", "Securitisation Pools", "Securitisation Tranches", "CDS Constituents",
         "ProjectionScenarios", "ProjectionCurveShocks", "ProjectionYieldCurves", "ProjectionBRATEDOR", "ProjectionSpreadShocks",

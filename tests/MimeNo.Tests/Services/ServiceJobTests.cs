@@ -109,6 +109,11 @@ public sealed class ServiceJobTests : IDisposable
         Assert.Equal(["GB00TEST0001", "GB00TEST0002", "GB00TEST0003"], imported.Run.Assets.Select(x => x.Id).Order());
         Assert.Equal(1_815_000, imported.Run.Assets.Sum(x => x.MarketValue), 1e-6);
         Assert.Equal(0, imported.Run.Assets.Single(x => x.Id == "GB00TEST0001").Cqs);
+        // None of the template company's insurance stays: its liabilities, ICS assignments and
+        // underwriting-stress rows give way to the conversion's rows without losses.
+        Assert.Empty(imported.Run.Liabilities);
+        Assert.Empty(imported.Run.IcsLiabilityAssignments);
+        Assert.All(imported.Run.UnderwritingStressInputs, x => Assert.Equal("Asset-only TPT conversion", x.Portfolio));
     }
 
     [Fact]
