@@ -154,7 +154,18 @@ public static class OptimiserSbaCheck
                               double before = asset.MarketValue;
                               asset.MarketValue -= take;
                               demand -= take;
-                              Positions.Add(new(asset.Id, BasePool, poolCurrency, before, asset.MarketValue, before > 0 ? asset.MarketValue / before : 1, "Pays for the trades"));
+                              // Cash spent to zero is handled like a sold asset: removed, or kept at
+                              // the residual fraction when it is the last asset of its pool.
+                              if (asset.MarketValue <= 0 && copy.Assets.Any((a) => !ReferenceEquals(a, asset) && a.Pool == asset.Pool))
+                              {
+                                    copy.Assets.Remove(asset);
+                              }
+                              else if (asset.MarketValue <= 0)
+                              {
+                                    asset.MarketValue = before * Residual;
+                              }
+                              // The cash is already listed by the loop above; its one row shows the payment.
+                              Positions[Positions.FindIndex((p) => p.AssetId == asset.Id)] = new(asset.Id, BasePool, poolCurrency, before, asset.MarketValue, before > 0 ? asset.MarketValue / before : 1, "Pays for the trades");
                               if (demand <= Residual)
                               {
                                     break;

@@ -1,13 +1,16 @@
 using System.IO.Compression;
 using ClosedXML.Excel;
+using MimeNo.Optimiser;
 using MimeNo.Services.BermudaSba;
+using MimeNo.Services.Optimiser;
 using Xunit;
 
 namespace MimeNo.Tests.Services;
 
 /// <summary>
-/// The Bermuda SBA page's service on an SBA workbook made here: a pool of a corporate bond and
-/// cash against ten years of annuity payments, the base and two rate scenarios.
+/// The Bermuda SBA page's service, and the optimiser page's SBA check, on an SBA workbook made
+/// here: a pool of a corporate bond and cash against ten years of annuity payments, the base and
+/// two rate scenarios.
 /// </summary>
 public sealed class BermudaSbaTests : IDisposable
 {
@@ -84,5 +87,19 @@ public sealed class BermudaSbaTests : IDisposable
         File.AppendAllText(path, " ");
         var changed = Assert.Throws<InvalidDataException>(() => service.Calculate(snapshot, CancellationToken.None));
         Assert.Contains("changed since loading", changed.Message);
+    }
+
+    /// <summary>The optimiser page's SBA check of a proposal that buys B1 with all of the pool's cash (K1).</summary>
+    [Fact]
+    public void TheOptimisersSbaCheckOfAProposalSpendingAllThePoolsCashCalculates()
+    {
+        var lot = new Bond { Text = { ["LOT_ID"] = "B1-LOT", ["SCR_ASSET_ID"] = "B1", ["CRNCY"] = "GBP" }, Numbers = { ["PX_DIRTY"] = 100 } };
+        var input = new PortfolioInput { Bonds = [lot] };
+
+        var result = new PortfolioOptimiserDesktopService().SbaCheck(Workbook(), input, [new OptimiserProposalLine("B1-LOT", 1_000, 1_100)], _ => { }, CancellationToken.None);
+
+        var cash = Assert.Single(result.Positions, x => x.AssetId == "K1");
+        Assert.Equal((0, "Pays for the trades"), (cash.ValueAfter, cash.Action));
+        Assert.NotNull(result.After!.SbaRequiredAssets);
     }
 }
