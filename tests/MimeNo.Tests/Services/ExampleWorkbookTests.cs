@@ -42,5 +42,10 @@ public sealed class ExampleWorkbookTests : IDisposable
                 Assert.True(result.Workbook.Regimes.Contains(regime) == result.Summary.Contains(part, StringComparison.Ordinal),
                     $"{result.Workbook.FileName} {(result.Workbook.Regimes.Contains(regime) ? "does not switch on" : "switches on")} {regime}: {result.Summary}");
         }
+
+        // The ESR book's Japan ESR is calculated on its own basis, not taken over from the ICS.
+        var run = new ExcelWorkbookService().ImportWithDiagnostics(results.Single(x => x.Workbook.Id == "ESR").Path).Run;
+        var package = new SolvencyCalculationEngine().Calculate(run, null);
+        Assert.NotEqual(package.InsuranceCapitalStandard.Summary.DisplayCapitalRatio, package.JapanEsr.Summary.DisplayCapitalRatio);
     }
 }
