@@ -47,5 +47,14 @@ public sealed class ExampleWorkbookTests : IDisposable
         var run = new ExcelWorkbookService().ImportWithDiagnostics(results.Single(x => x.Workbook.Id == "ESR").Path).Run;
         var package = new SolvencyCalculationEngine().Calculate(run, null);
         Assert.NotEqual(package.InsuranceCapitalStandard.Summary.DisplayCapitalRatio, package.JapanEsr.Summary.DisplayCapitalRatio);
+
+        // A larger gilt holding moves the ICS capital and ratio: the MAV balance sheet is the positions'.
+        var gilt = run.Assets.Single(x => x.Id == "G1");
+        gilt.MarketValue *= 1.1;
+        gilt.Notional *= 1.1;
+        var before = package.InsuranceCapitalStandard.Summary;
+        var after = new SolvencyCalculationEngine().Calculate(run, null).InsuranceCapitalStandard.Summary;
+        Assert.NotEqual(before.EligibleCapitalResources, after.EligibleCapitalResources);
+        Assert.NotEqual(before.DisplayCapitalRatio, after.DisplayCapitalRatio);
     }
 }
