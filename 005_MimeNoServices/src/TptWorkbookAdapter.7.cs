@@ -231,7 +231,8 @@ public static partial class TptWorkbookAdapter
         {
             "Liabilities", "LiabilityCashflows", "Other Liabilities", "Underwriting Stress",
             "ICSBalanceSheetInputs", "ICSRiskChargeInputs", "ICSOperationalRiskInputs", "ICSCapitalResources", "ICSConcentrationSettings",
-            "UnderwritingStressInputs", "ICSLiabilityAssignments", "ICSConcentrationExposures", "SecuritisationPools", "SecuritisationTranches", "SecuritisationDeals",
+            "UnderwritingStressInputs", "ICSLiabilityAssignments", "ICSConcentrationExposures", "ICSInsuranceSettings", "ICSLifeGroups", "ICSLifeProjection",
+            "SecuritisationPools", "SecuritisationTranches", "SecuritisationDeals",
             "Cashflows", "Asset Cashflows", "Securities Financing", "Securities Financing Transactions", "SFTs",
             "Securitisation Pools", "Securitisation Tranches", "Securitisation Deals", "CDS Constituents", "Fund Holdings"
         };
