@@ -2,6 +2,7 @@ using System.Text;
 using ClosedXML.Excel;
 using MimeNo.Engine;
 using MimeNo.Licensing;
+using MimeNo.Models;
 using MimeNo.Services;
 using MimeNo.Services.Tailoring;
 using Xunit;
@@ -72,7 +73,7 @@ public sealed class TailoredWorkbookTests
     {
         LicenceContext.Set(Licence.Learning);
         Assert.True(TailoredWorkbooks.IsAvailable);
-        var choice = new TailoredWorkbookChoice(["GovernmentBonds", "Equity"], ["Annuities"], ["ICS", "LICAT"]);
+        var choice = new TailoredWorkbookChoice(["GovernmentBonds", "Equity"], ["Annuities"], ["ICS", "LICAT", "LAGIC"]);
         Assert.Empty(TailoredWorkbooks.Problems(choice));
         var folder = Directory.CreateTempSubdirectory("mimeno-tailored-").FullName;
         try
@@ -96,13 +97,23 @@ public sealed class TailoredWorkbookTests
             Assert.All(run.Liabilities, x => Assert.Equal("Life annuities", x.LiabilityClass));
             Assert.Empty(run.Derivatives);
             var regimes = run.RegulatoryCalculations;
-            Assert.True(regimes.InsuranceCapitalStandard && regimes.CanadaLicat);
+            Assert.True(regimes.InsuranceCapitalStandard && regimes.CanadaLicat && regimes.AustraliaLagic);
             Assert.False(regimes.SolvencyII || regimes.CanadaMct || regimes.SwissSst || regimes.BermudaSolvencyCapitalRequirement);
 
             var package = new SolvencyCalculationEngine().Calculate(run);
 
             Assert.True(package.Licat.Summary.Calculated, package.Licat.Summary.StatusText);
             Assert.True(package.InsuranceCapitalStandard.Summary.PrescribedCapitalRequirement > 0);
+            // The government bonds state their LAGIC concentration class, so none is limited with
+            // traded securities or takes a concentration charge.
+            Assert.True(package.Lagic.Summary.Calculated, package.Lagic.Summary.StatusText);
+            var bonds = TailoredWorkbooks.AssetGroups.Single(x => x.Id == "GovernmentBonds").Lines.Select(x => x.Split(" — ")[0]).ToHashSet();
+            Assert.Equal(bonds.Order(), package.Lagic.Assets.Where(x => bonds.Contains(x.AssetId)).Select(x => x.AssetId).Order());
+            Assert.All(package.Lagic.Assets.Where(x => bonds.Contains(x.AssetId)), x =>
+            {
+                Assert.Equal(LagicItemCatalog.LimitGovernment, x.ConcentrationClass);
+                Assert.Equal(0d, x.ConcentrationExcess);
+            });
         }
         finally
         {
