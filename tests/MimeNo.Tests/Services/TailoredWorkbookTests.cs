@@ -108,8 +108,9 @@ public sealed class TailoredWorkbookTests
             // traded securities or takes a concentration charge.
             Assert.True(package.Lagic.Summary.Calculated, package.Lagic.Summary.StatusText);
             var bonds = TailoredWorkbooks.AssetGroups.Single(x => x.Id == "GovernmentBonds").Lines.Select(x => x.Split(" — ")[0]).ToHashSet();
-            Assert.Equal(bonds.Order(), package.Lagic.Assets.Where(x => bonds.Contains(x.AssetId)).Select(x => x.AssetId).Order());
-            Assert.All(package.Lagic.Assets.Where(x => bonds.Contains(x.AssetId)), x =>
+            var lagicBonds = package.Lagic.Assets.Where(x => bonds.Contains(x.AssetId)).ToList();
+            Assert.Equal(bonds.Order(), lagicBonds.Select(x => x.AssetId).Order());
+            Assert.All(lagicBonds, x =>
             {
                 Assert.Equal(LagicItemCatalog.LimitGovernment, x.ConcentrationClass);
                 Assert.Equal(0d, x.ConcentrationExcess);
