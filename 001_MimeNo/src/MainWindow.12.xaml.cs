@@ -74,6 +74,7 @@ public partial class MainWindow : Window, IUserGuideHost
     /// <summary>After an unexpected error the window is made usable again before the report is shown.</summary>
     internal void RecoverAfterUnexpectedError()
     {
+        _vm.ReleaseStaleInteractionLocks();
         EndImportProgress();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         Activate();
