@@ -490,6 +490,11 @@ public partial class AssetEditorWindow : Window, INotifyPropertyChanged
 		else if (e.PropertyName == nameof(AssetInput.AlternativeSubtype)) { ApplyAlternativeSubtypeDefaults(); PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanUseLongTermEquity))); }
 		else if (e.PropertyName == nameof(AssetInput.AlternativeCicCode)) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AlternativeCicDescription)));
 		if (e.PropertyName is nameof(AssetInput.CicCode)) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CicDescription)));
+		if (e.PropertyName == nameof(AssetInput.Currency))
+		{
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentFxRate)));
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(FxPreviewText)));
+		}
 		if (e.PropertyName == nameof(AssetInput.AssetClass) || e.PropertyName == nameof(AssetInput.AlternativeSubtype)) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AssetUsageGuide)));
 		if (e.PropertyName == nameof(AssetInput.AssetClass)) RefreshDerivedRatingPreview();
 		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CreditQualityExplanation)));
@@ -1237,6 +1242,15 @@ public partial class AssetEditorWindow : Window, INotifyPropertyChanged
 		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CicDescription)));
 		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanUseLongTermEquity)));
 		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CreditQualityExplanation)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsInflationLinkedGilt)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsNominalGilt)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsUsTreasury)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsUsTips)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsNominalGovernmentBond)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsInflationLinkedGovernmentBond)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(FundIds)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentFxRate)));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(FxPreviewText)));
 	}
 
 	private void Save_Click(object sender, RoutedEventArgs e)
