@@ -102,6 +102,8 @@ public partial class AssetInvestigationWindow : Window
             // Converts the entered dirty price into the market value the goal seek must hit. For
             // example, a notional of 1,000,000 at 98.5 per 100 gives 985,000.
             var requiredMarketValue = _pricingAsset.Notional * dirtyPricePer100 / 100d;
+            _pricingAuthority = PricingAuthority.None;
+            SavePricingButton.IsEnabled = false;
             _pricingAsset.DirtyPricePer100 = dirtyPricePer100;
             _pricingAsset.MarketValue = requiredMarketValue;
             // With auto-calibration on, the engine solves the spread that reproduces MarketValue
@@ -113,7 +115,7 @@ public partial class AssetInvestigationWindow : Window
             var tolerance = Math.Max(1e-8, requiredMarketValue * 1e-8);
             // A non-finite solved spread or a residual above tolerance means the goal seek did not
             // converge. The asset fields are already overwritten at this point, but the authority
-            // is not set, so Save still has nothing new to write.
+            // was cleared above, so Save has nothing new to write.
             if (!double.IsFinite(preview.Result.SolvedValuationSpread) || Math.Abs(preview.CalibrationDifference) > tolerance)
             {
                 throw new InvalidOperationException("Unable to goal-seek a Z-spread for that market price within the supported spread range. Check the price and cashflows.");
@@ -148,6 +150,8 @@ public partial class AssetInvestigationWindow : Window
         {
             // Basis points become a decimal spread, so 125 bp becomes 0.0125.
             var spread = spreadBasisPoints / 10_000d;
+            _pricingAuthority = PricingAuthority.None;
+            SavePricingButton.IsEnabled = false;
             _pricingAsset.ValuationSpread = spread;
             // Auto-calibration is off so the engine values the cashflows at exactly this spread
             // rather than re-solving it from the old market value.
