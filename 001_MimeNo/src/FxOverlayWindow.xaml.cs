@@ -116,9 +116,9 @@ public partial class FxOverlayWindow : System.Windows.Window
         if(_root==null) return;
         var dp=_root.GetType().GetProperty("Derivatives",BindingFlags.Instance|BindingFlags.Public|BindingFlags.IgnoreCase);
         if(dp?.GetValue(_root) is not IEnumerable derivatives) return;
-        // ToDictionary throws ArgumentException if two rows share a DerivativeId ignoring case;
-        // rows come from LoadDerivativeLinks, which does not deduplicate ids.
-        var map=DerivativeLinks.ToDictionary(x=>x.DerivativeId,StringComparer.OrdinalIgnoreCase);
+        // Rows come from LoadDerivativeLinks, which does not deduplicate ids; when two rows share a
+        // DerivativeId ignoring case, the first row is used.
+        var map=DerivativeLinks.GroupBy(x=>x.DerivativeId,StringComparer.OrdinalIgnoreCase).ToDictionary(g=>g.Key,g=>g.First(),StringComparer.OrdinalIgnoreCase);
         foreach(var d in derivatives.Cast<object>())
         {
             var id=Text(d,"DerivativeId","Id");
@@ -224,7 +224,8 @@ public partial class FxOverlayWindow : System.Windows.Window
             rows.Add(string.Join(",",new[]{f("Projection"),f(p.OverlayId),f(p.ScenarioId),f(p.ProjectionYear),f(""),f(""),f(""),f(p.TargetHedgeBase),f(p.AllocatedActualHedgeBase),f(p.SyntheticHedgeBase),f(p.ResidualExposureBase),f(""),f(p.FxMultiplier),f(p.PhysicalFxTranslationBase),f(p.HedgePnlBase),f(p.TransactionAndRollCostBase),f(p.BasisCarryCostBase),f(p.CollateralFundingCostBase),f(p.CumulativeOverlayResultBase),f(p.TotalProjectionAdjustmentBase),f(p.Notes)}));
         // The UTF-8 byte-order mark helps Excel detect the encoding when the file is opened
         // directly.
-        File.WriteAllLines(d.FileName,rows,new UTF8Encoding(true));
+        try { File.WriteAllLines(d.FileName,rows,new UTF8Encoding(true)); }
+        catch(Exception ex) when(ex is IOException or UnauthorizedAccessException) { System.Windows.MessageBox.Show(this,"The report could not be written: "+ex.Message,"Export FX overlay report",System.Windows.MessageBoxButton.OK,System.Windows.MessageBoxImage.Warning); }
     }
     /// <summary>
     /// Setting DialogResult closes the window and only works when it was opened with ShowDialog.
