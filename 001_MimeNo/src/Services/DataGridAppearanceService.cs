@@ -44,7 +44,7 @@ namespace MimeNo.Services
                 if (!Subscriptions.TryGetValue(grid, out _))
                 {
                     Subscriptions.Add(grid, new Subscription(grid));
-                    RegisteredGrids.Add(new WeakReference<DataGrid>(grid));
+                    lock (RegisteredGrids) RegisteredGrids.Add(new WeakReference<DataGrid>(grid));
                 }
                 Apply(grid);
             }
@@ -61,6 +61,7 @@ namespace MimeNo.Services
         {
             // Walks backwards so that removing dead entries does not shift the indices still to be
             // visited.
+            lock (RegisteredGrids)
             for (int i = RegisteredGrids.Count - 1; i >= 0; i--)
             {
                 if (!RegisteredGrids[i].TryGetTarget(out var grid))
