@@ -626,7 +626,15 @@ namespace MimeNo.Services
             int bracketDepth = 0;
             foreach (var ch in path)
             {
-                if (ch == '[') bracketDepth++;
+                if (ch == '[')
+                {
+                    if (bracketDepth == 0 && sb.Length > 0)
+                    {
+                        yield return sb.ToString();
+                        sb.Clear();
+                    }
+                    bracketDepth++;
+                }
                 if (ch == ']') bracketDepth--;
                 // Dots inside brackets belong to the indexer key, so "A[x.y].B" splits into "A"
                 // and "[x.y]" and "B". Empty segments from doubled dots are dropped.
