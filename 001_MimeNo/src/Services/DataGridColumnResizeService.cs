@@ -143,8 +143,8 @@ public static class DataGridColumnResizeService
             // The button can be released outside the window without an up event reaching the grid;
             // that release commits the width.
             if (e.LeftButton != MouseButtonState.Pressed) { FinishDrag(cancel: false); return; }
-            // Pointer-right edge widens; pointer-left edge is symmetric for RTL tables.
-            var direction = Grid.FlowDirection == FlowDirection.RightToLeft ? -1 : 1;
+            // Pointer coordinates are already mirrored for RTL tables, so moving outward widens in both.
+            var direction = 1;
             // Width follows the pointer's total offset from the press point, not the step since
             // the last move, so rounding does not build up. Example: origin 100 wide at x=50,
             // pointer at x=80 gives 130.
@@ -275,11 +275,10 @@ public static class DataGridColumnResizeService
     {
         if (ColumnResizeUi.Ancestor<DataGrid>(header) != grid || !header.IsEnabled) return null;
         var visible = grid.Columns.Where(c => c.Visibility == Visibility.Visible).OrderBy(c => c.DisplayIndex).ToArray();
-        var rtl = header.FlowDirection == FlowDirection.RightToLeft;
-        // In a right-to-left table the leading edge is on the right of the header, so the two edge
-        // tests swap sides.
-        var leadingEdge = rtl ? x >= header.ActualWidth - EdgeWidth : x <= EdgeWidth;
-        var trailingEdge = rtl ? x <= EdgeWidth : x >= header.ActualWidth - EdgeWidth;
+        // In a right-to-left table the header coordinates are already mirrored, so the edge tests
+        // are the same on both sides.
+        var leadingEdge = x <= EdgeWidth;
+        var trailingEdge = x >= header.ActualWidth - EdgeWidth;
         // A header with no column is the filler past the last column; grabbing its leading edge
         // resizes the last visible column.
         if (header.Column is null)
