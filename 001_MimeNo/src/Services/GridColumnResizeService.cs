@@ -227,8 +227,12 @@ public static class GridColumnResizeService
                 _grips.Clear();
                 // Design minimums are stored divided by the current scale so a reset can multiply
                 // by the scale in force at that time.
+                // Columns already recorded keep their designed width and minimum, since their
+                // current values may be user widths.
+                var previous = _originals;
                 _originals = [.. Grid.ColumnDefinitions.Cast<ColumnDefinition>()
-                    .Select(column => new Original(column, column.Width, column.MinWidth / Scale))];
+                    .Select(column => previous.FirstOrDefault(x => x.Column == column)
+                        ?? new Original(column, column.Width, column.MinWidth / Scale))];
                 // Column overflow now clips; the explicit divider drag remains available.
                 foreach (var child in Grid.Children.OfType<FrameworkElement>())
                     if (Grid.GetColumnSpan(child) == 1) child.ClipToBounds = true;
