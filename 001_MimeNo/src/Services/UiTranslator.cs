@@ -435,7 +435,9 @@ namespace MimeNo.Services
                 _ => BindingMode.OneWay,
             };
 
-            return mode is BindingMode.TwoWay or BindingMode.OneWayToSource;
+            return mode is BindingMode.TwoWay or BindingMode.OneWayToSource
+                || (mode == BindingMode.Default
+                    && property.GetMetadata(element) is FrameworkPropertyMetadata { BindsTwoWayByDefault: true });
         }
 
         /// <summary>
