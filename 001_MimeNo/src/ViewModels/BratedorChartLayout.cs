@@ -130,7 +130,7 @@ public static class BratedorChartLayout
 
     private static BratedorPlotRange Series(ChartSpec spec)
     {
-        var samples = spec.Series.SelectMany(s => s.Samples).Where(s => s.Centre is { } value && double.IsFinite(value)).ToArray();
+        var samples = spec.Series.SelectMany(s => s.Samples).Where(s => s.Centre is { } value && double.IsFinite(value) && double.IsFinite(s.X)).ToArray();
         if (samples.Length == 0) return new(0, 1, 0, 1);
         // A Horizon fixes the X span to 0..Horizon. Otherwise the span covers the samples and at
         // least 0..1.
@@ -138,8 +138,8 @@ public static class BratedorChartLayout
         var low = spec.Horizon is null ? Math.Min(0, samples.Min(s => s.X)) : 0;
         // Interval bounds widen the Y range so envelopes are not clipped. A sample without bounds
         // contributes its centre.
-        var min = samples.Min(s => s.Lower ?? s.Centre!.Value);
-        var max = samples.Max(s => s.Upper ?? s.Centre!.Value);
+        var min = samples.Min(s => s.Lower is { } lo && double.IsFinite(lo) ? lo : s.Centre!.Value);
+        var max = samples.Max(s => s.Upper is { } up && double.IsFinite(up) ? up : s.Centre!.Value);
         if (spec.Reference is { } reference)
         {
             min = Math.Min(min, reference);
@@ -283,8 +283,8 @@ public static class BratedorChartLayout
             if (bars.Length == 0) { Empty(); return; }
             // The bar axis always includes 0 unless fixed, because bars grow from the zero line.
             // Interval bounds and comparisons also widen it.
-            var min = spec.FixedMinimum ?? Math.Min(0d, bars.Min(b => Math.Min(b.Value, b.Lower ?? b.Value)));
-            var max = spec.FixedMaximum ?? Math.Max(0d, bars.Max(b => Math.Max(b.Value, Math.Max(b.Comparison ?? b.Value, b.Upper ?? b.Value))));
+            var min = spec.FixedMinimum ?? Math.Min(0d, bars.Min(b => Math.Min(b.Value, b.Lower is { } lo && double.IsFinite(lo) ? lo : b.Value)));
+            var max = spec.FixedMaximum ?? Math.Max(0d, bars.Max(b => Math.Max(b.Value, Math.Max(b.Comparison ?? b.Value, b.Upper is { } up && double.IsFinite(up) ? up : b.Value))));
             if (spec.Reference is { } reference)
             {
                 min = Math.Min(min, reference);
