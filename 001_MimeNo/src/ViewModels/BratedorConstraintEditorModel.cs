@@ -245,7 +245,7 @@ public sealed partial class BratedorConstraintEditorModel : INotifyPropertyChang
         try
         {
             _editing = -1;
-            Set(ref _selectedRule, -1);
+            Set(ref _selectedRule, -1, nameof(SelectedRule));
             // The default name counts from the current list size, for example "Rule 4" with three
             // rules. It can still clash with an existing name, and CommitRule then rejects it.
             _name = "Rule " + (_rules.Count + 1); _enabled = true; _typeIndex = 0;
