@@ -105,15 +105,14 @@ public sealed partial class MainViewModel : ObservableObject, IExplanationContex
                 fund.SetCalculatedMetrics(string.Join(", ", linked.Select(x => x.Id)), value, "NR", 9.5, "NR", 0, 0, 0, 0, 0, 0, 0, 0, 0);
                 continue;
             }
-            // Only results with look-through exposures count in the denominator, but the numerator
-            // sums every linked result. A fund without look-through still adds its score to the
-            // numerator without adding weight.
+            // Only results with look-through exposures count in the denominator and the numerator.
+            // A holding without look-through adds neither score nor weight.
             var ratedValue = linkedResults.Where(x => x.Result!.LookThroughExposures.Count > 0).Sum(x => Math.Max(0.0, x.Result!.BaseValue));
             // Exposure-weighted average rating score over funds that have look-through exposures;
             // negative base values weigh zero. Example: constituents worth 100 at score 3 and 300
             // at score 5 give (300+1500)/400 = 4.5. If the rated value is effectively zero, the
             // score falls back to 9.5, the same "NR" score used when the fund has no results.
-            var score = ratedValue <= 1.0e-12 ? 9.5 : linkedResults.Sum(x => Math.Max(0.0, x.Result!.BaseValue) * x.Result.AlvirioRatingScore) / ratedValue;
+            var score = ratedValue <= 1.0e-12 ? 9.5 : linkedResults.Where(x => x.Result!.LookThroughExposures.Count > 0).Sum(x => Math.Max(0.0, x.Result!.BaseValue) * x.Result!.AlvirioRatingScore) / ratedValue;
             var rows = linkedResults.Select(x => _engine.AssetScrBreakdown(snapshot, x.Input!, x.Result!)).ToList();
             var interestUp = rows.Sum(r => r.FirstOrDefault(x => x.Key.Equals("Interest", StringComparison.OrdinalIgnoreCase))?.UpLoss ?? 0.0);
             var interestDown = rows.Sum(r => r.FirstOrDefault(x => x.Key.Equals("Interest", StringComparison.OrdinalIgnoreCase))?.DownLoss ?? 0.0);
