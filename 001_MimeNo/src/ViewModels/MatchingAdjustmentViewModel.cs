@@ -29,6 +29,8 @@ public sealed class MatchingAdjustmentViewModel : INotifyPropertyChanged, IDispo
     /// dropped, so only the latest operation writes state.
     /// </summary>
     private long _revision;
+    /// <summary>The revision of the latest analysis, so a run change can drop it while it runs.</summary>
+    private long _analysisRevision;
     private bool _busy;
     private bool _disposed;
     private string _status = "Analyse the current run to see each bond's fundamental spread and matching adjustment spread under the UK and EU rules.";
@@ -148,6 +150,7 @@ public sealed class MatchingAdjustmentViewModel : INotifyPropertyChanged, IDispo
         // Begin cancels any earlier operation, so a second click restarts the work instead of
         // queueing it.
         var (version, operation) = Begin("Working out the fundamental spreads and matching adjustments of a copy of the run…");
+        _analysisRevision = version;
         try
         {
             // the analysis works on a deep copy of the model + inputs: the run itself is never reused or mutated
@@ -286,6 +289,15 @@ public sealed class MatchingAdjustmentViewModel : INotifyPropertyChanged, IDispo
         // Cached table rows are cleared even when there is no report, so the next save reads the
         // table from the new run.
         _tableRows = [];
+        if (_operation != null && _analysisRevision == _revision)
+        {
+            _revision++;
+            _operation.Cancel();
+            _operation = null;
+            _busy = false;
+            _activity = "";
+            _status = "The current run changed. Analyse it again.";
+        }
         if (_report != null)
         {
             _report = null;
