@@ -163,7 +163,9 @@ public static class HighsQuadratic
                 rowLower.Select(Bound).ToArray(), rowUpper.Select(Bound).ToArray(),
                 start.ToArray(), index.ToArray(), aValue.ToArray(),
                 qStart.ToArray(), qIndex.ToArray(), qValue.ToArray(), new int[n]), "passModel");
-            Check(Highs_run(h), "run");
+            int runCode = Highs_run(h);
+            if (runCode < 0 && regularisation is not null) return new ExactSolution($"Run error ({runCode})", false, new double[n], double.NaN);
+            Check(runCode, "run");
 
             int modelStatus = Highs_getModelStatus(h);
             var x = new double[n];
