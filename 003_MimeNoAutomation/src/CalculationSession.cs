@@ -30,6 +30,7 @@ public sealed class CalculationSession
     private readonly List<string> _notes = new();
     private readonly Dictionary<string, (ProjectionScenarioPackage Package, string InputsJson)> _projections =
         new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<object> _placed = new(ReferenceEqualityComparer.Instance);
 
     private ResultSource _source;
     private CalculationPackage? _results;
@@ -731,6 +732,7 @@ public sealed class CalculationSession
         }
 
         // Drafts are put in the order given, after all checks pass.
+        _placed.Clear();
         foreach (var (originalId, draft) in drafts)
         {
             Put(kind, originalId, draft);
@@ -808,21 +810,23 @@ public sealed class CalculationSession
 
         // Ids match case-insensitively here, in Find, and in IsOwner, so "abc" and "ABC" are the
         // same position.
-        int index = items.FindIndex(x => id(x).Equals(originalId, StringComparison.OrdinalIgnoreCase));
+        int index = items.FindIndex(x => !_placed.Contains(x!) && id(x).Equals(originalId, StringComparison.OrdinalIgnoreCase));
         if (index < 0)
         {
             throw new KeyNotFoundException($"There is no item with id '{originalId}' in the run.");
         }
         items[index] = item;
+        _placed.Add(item!);
 
         // An explicit cashflow is owned by the item it belongs to: carry it with the item.
         if (owner is not null && !originalId.Equals(id(item), StringComparison.OrdinalIgnoreCase))
         {
             // Matching uses the old id, so this must run after the replacement and before any
             // other rename in the same batch reuses that id.
-            foreach (var cashflow in Run.Cashflows.Where(c => IsOwner(c, owner, originalId)))
+            foreach (var cashflow in Run.Cashflows.Where(c => IsOwner(c, owner, originalId) && !_placed.Contains(c)))
             {
                 cashflow.OwnerId = id(item);
+                _placed.Add(cashflow);
             }
         }
     }
