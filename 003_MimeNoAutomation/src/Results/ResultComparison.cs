@@ -126,7 +126,7 @@ public sealed class ResultComparison
         // ── Every entity number, by key ──────────────────────────────────
         var left = Numbers(a);
         // Each side is keyed independently, so the keys match across sides only where table name,
-        // row key and column name agree exactly (ordinal comparison).
+        // regime, row key and column name agree exactly (ordinal comparison).
         var right = Numbers(b);
 
         // Figures only; the regime headlines above are compared separately through Same.
@@ -210,7 +210,7 @@ public sealed class ResultComparison
 
     /// <summary>
     /// The key's parts are carried so the output can name the figure. Matching uses the flattened
-    /// string key, which leaves out Regime and ItemKind.
+    /// string key, which leaves out ItemKind.
     /// </summary>
     private sealed record CellKey(string Table, string? Regime, string? ItemKind,
                                   string Row, string? Item, string Metric);
@@ -221,7 +221,7 @@ public sealed class ResultComparison
     private static Dictionary<string, (CellKey Key, double Value)> Numbers(ResultSet results)
     {
         // A later cell with the same flattened key overwrites an earlier one. This can happen when
-        // two tables share a name, such as one table per regime.
+        // two tables share both a name and a regime.
         var map = new Dictionary<string, (CellKey, double)>(StringComparer.Ordinal);
         foreach (var table in results.Tables)
         {
@@ -236,7 +236,7 @@ public sealed class ResultComparison
                 string key;
                 // An empty or null id falls back to the 1-based row position, so such rows are
                 // matched by order rather than by identity.
-                if (idIndex >= 0 && cells[idIndex] is { } raw &&
+                if (idIndex >= 0 && idIndex < cells.Length && cells[idIndex] is { } raw &&
                     Convert.ToString(raw, CultureInfo.InvariantCulture) is { Length: > 0 } id)
                 {
                     item = id;
@@ -260,7 +260,7 @@ public sealed class ResultComparison
                                          key, item, table.Columns[c].Name);
                     // The unit-separator character joins the parts so that a name containing an
                     // ordinary separator cannot run into the next part.
-                    map[$"{table.Name}\u001F{key}\u001F{table.Columns[c].Name}"] = (ck, value);
+                    map[$"{table.Name}\u001F{table.Regime}\u001F{key}\u001F{table.Columns[c].Name}"] = (ck, value);
                 }
             }
         }
