@@ -378,9 +378,10 @@ public static class FxOverlayRuntimeBridge
         if (!string.IsNullOrWhiteSpace(a.Currency) && NormalizeCurrency(a.Currency) != currency) return false;
         if (isLiability && !string.IsNullOrWhiteSpace(a.LiabilityId)) return IdEquals(a.LiabilityId, id);
         if (!isLiability && !string.IsNullOrWhiteSpace(a.AssetId)) return IdEquals(a.AssetId, id);
-        // A FundId is compared with the row's own ID, because the exposure's fund is not read
-        // here.
-        if (!isLiability && !string.IsNullOrWhiteSpace(a.FundId)) return IdEquals(a.FundId, id);
+        // A FundId is compared with the exposure's fund, and with the row's own ID for a row that
+        // is itself the fund.
+        if (!isLiability && !string.IsNullOrWhiteSpace(a.FundId))
+            return IdEquals(a.FundId, GetString(exposure, "FundId")) || IdEquals(a.FundId, id);
         if (!string.IsNullOrWhiteSpace(a.AssetType))
             return GetString(exposure, "AssetType", "AssetClass", "Type", "Category")
                 .Contains(a.AssetType, StringComparison.OrdinalIgnoreCase);
@@ -506,7 +507,11 @@ public static class FxOverlayRuntimeBridge
         string scenarioId = GetString(scenario, "ScenarioId", "Id", "Name");
         // Without any readable projection years, years 0 and 1 are used.
         var years = ExtractProjectionYears(projectionResult); if (years.Count == 0) years.AddRange(DefaultYears);
-        var policies = GetCollection<MimeNo.Models.FxOverlayPolicyInput>(root, "FxOverlayPolicies").Where(x => x.Enabled).ToList();
+        var policies = GetCollection<MimeNo.Models.FxOverlayPolicyInput>(root, "FxOverlayPolicies")
+                       .Where(x => x.Enabled && !string.IsNullOrWhiteSpace(x.OverlayId))
+                       .GroupBy(x => x.OverlayId.Trim(), StringComparer.OrdinalIgnoreCase)
+                       .Select(g => g.Last())
+                       .ToList();
         var paths = GetCollection<MimeNo.Models.ProjectionFxPathInput>(root, "ProjectionFxPaths").Where(x => x.Enabled).ToList();
         var results = new List<MimeNo.Models.FxOverlayProjectionStepResult>();
         foreach (var policy in policies)
