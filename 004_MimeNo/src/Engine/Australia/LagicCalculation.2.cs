@@ -341,8 +341,10 @@ internal sealed partial class LagicCalculation
                     && item.ConcentrationClass == "APRA-regulated — short term (bank bills, NCDs, guarantees)";
                 double deposit = LagicFactors.LifeDepositShare(_book).Value;
                 double bank = LagicFactors.LifeBankShare(_book).Value;
-                // Bank holdings are summed over all asset rows, not only this fund's.
-                double held = _out.Assets.Where(Bank).Sum(item => item.Exposure);
+                // Bank holdings are summed over this fund's asset rows with this counterparty.
+                double held = _out.Assets.Where(Bank)
+                        .Where(item => string.Equals(item.Fund, fund, StringComparison.OrdinalIgnoreCase))
+                        .Sum(item => item.Exposure);
                 return (Math.Max(Math.Max(deposit * assets - held, bank * assets), lifeFloor), $"(d) greatest of {deposit:P0} of the fund's assets less (c) holdings, {bank:P0} of them and A$22m");
             }
 
