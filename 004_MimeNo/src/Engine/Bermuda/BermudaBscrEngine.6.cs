@@ -67,7 +67,7 @@ public sealed partial class BermudaBscrEngine {
     /// This set ignores coverage and keeps non-finite rates. It is used as the fallback curves for
     /// equity revaluation.
     /// </summary>
-    private static CurveSet BuildBermudaBaseCurveSet(RunModel run) {var points=new List<CurvePoint>(); foreach(var p in run.BermudaCurves.Where(x=>BermudaCurveScenarios.Normalize(x.Scenario)=="Base" && x.TenorYears>0)){points.Add(ToCurvePoint(run.Regime,Norm(p.Currency),CurveType.RFR,CurveScenario.Base,p)); points.Add(ToCurvePoint(run.Regime,Norm(p.Currency),CurveType.MarketSwap,CurveScenario.Base,p));} return new CurveSet(points,true);}    
+    private static CurveSet BuildBermudaBaseCurveSet(RunModel run) {var points=new List<CurvePoint>(); foreach(var p in (run.BermudaCurves??[]).Where(x=>BermudaCurveScenarios.Normalize(x.Scenario)=="Base" && x.TenorYears>0)){points.Add(ToCurvePoint(run.Regime,Norm(p.Currency),CurveType.RFR,CurveScenario.Base,p)); points.Add(ToCurvePoint(run.Regime,Norm(p.Currency),CurveType.MarketSwap,CurveScenario.Base,p));} return new CurveSet(points,true);}    
     private static CurvePoint ToCurvePoint(Regime regime,string currency,CurveType type,CurveScenario scenario,BermudaCurvePoint p)=>new(){Regime=regime,Currency=currency,CurveType=type,Scenario=scenario,TenorYears=p.TenorYears,Rate=p.Rate};
     /// <summary>
     /// A currency is covered only if it has at least one usable point (positive tenor, finite rate)
