@@ -214,7 +214,7 @@ public sealed class BermudaInsuranceEngine
             foreach (var r in g) RequireSource(r.Source, r.Id);
             // Mortality-type and morbidity-type lines take 2% of BEL, and every other line takes
             // 0.5%.
-            var factor = g.Key is BermudaLifeProduct.Mortality or BermudaLifeProduct.AccidentalDeath or BermudaLifeProduct.CriticalIllness or BermudaLifeProduct.DisabilityActiveOther or BermudaLifeProduct.DisabilityActiveLtc or BermudaLifeProduct.GroupDisability or BermudaLifeProduct.GroupHealth ? .02 : .005;
+            var factor = g.Key is BermudaLifeProduct.Mortality or BermudaLifeProduct.AccidentalDeath or BermudaLifeProduct.GroupLife or BermudaLifeProduct.CriticalIllness or BermudaLifeProduct.DisabilityActiveOther or BermudaLifeProduct.DisabilityActiveLtc or BermudaLifeProduct.GroupDisability or BermudaLifeProduct.GroupHealth ? .02 : .005;
             var reserve = Math.Max(0, g.Sum(x => Required(x.NetBmaBel, x.Id + " NetBmaBel") * c.Fx(x.Currency))); var charge = reserve * factor; total += charge; c.Detail("Other insurance (2019)", g.Key.ToString(), reserve, factor, charge, charge, "2019 LT aggregate only; excluded from 2024 aggregate."); }
         return total;
     }
