@@ -250,12 +250,23 @@ public static class SbaCreditCostExemption
 
     private static bool IsGovernment(string? assetClass)
     {
-        // Substring matching means any class containing these words, such as "Non-government
-        // agency", also counts as government.
+        // Substring matching means any class containing these words counts as government, unless
+        // the word is negated with a "NON" prefix, such as "Non-government agency".
         var c = (assetClass ?? string.Empty).ToUpperInvariant();
-        return c.Contains("SOVEREIGN", StringComparison.Ordinal) || c.Contains("GOVERNMENT", StringComparison.Ordinal)
-            || c.Contains("TREASURY", StringComparison.Ordinal) || c.Contains("GILT", StringComparison.Ordinal)
-            || c.Contains("PUBLIC SECTOR", StringComparison.Ordinal) || c.Contains("SUPRANATIONAL", StringComparison.Ordinal);
+        return HasUnnegated(c, "SOVEREIGN") || HasUnnegated(c, "GOVERNMENT")
+            || HasUnnegated(c, "TREASURY") || HasUnnegated(c, "GILT")
+            || HasUnnegated(c, "PUBLIC SECTOR") || HasUnnegated(c, "SUPRANATIONAL");
+    }
+
+    private static bool HasUnnegated(string c, string word)
+    {
+        for (var i = c.IndexOf(word, StringComparison.Ordinal); i >= 0;
+             i = c.IndexOf(word, i + 1, StringComparison.Ordinal))
+        {
+            if (!c[..i].TrimEnd(' ', '-', '_').EndsWith("NON", StringComparison.Ordinal))
+                return true;
+        }
+        return false;
     }
 }
 
