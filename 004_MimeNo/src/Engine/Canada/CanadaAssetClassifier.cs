@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text.RegularExpressions;
 using MimeNo.Models;
 
 namespace MimeNo.Engine.Canada;
@@ -203,6 +204,7 @@ public static class CanadaAssetClassifier
     {
         var name = $"{asset.Name} {asset.LoanSubtypeDisplay} {asset.AlternativeSubtypeDisplay}".ToLowerInvariant();
         bool HasAny(params string[] words) => words.Any(x => name.Contains(x, StringComparison.Ordinal));
+        bool HasWord(params string[] words) => words.Any(x => Regex.IsMatch(name, $@"\b{Regex.Escape(x)}\b"));
 
         var assetClass = (asset.AssetClass ?? string.Empty).Trim();
         var basis = $"Inferred from the asset class '{assetClass}'";
@@ -274,7 +276,7 @@ public static class CanadaAssetClassifier
                 // Name keywords count as evidence of insurance only when no MortgageInsurance
                 // value is set. Any other set value skips this and moves on to the residential and
                 // commercial tests.
-                if (insurance.Length == 0 && HasAny("insured", "cmhc", "nha"))
+                if (insurance.Length == 0 && HasWord("insured", "cmhc", "nha"))
                 {
                     return ("Mortgage — insured (CMHC / NHA)", $"{basis}: insured mortgage");
                 }
@@ -371,7 +373,7 @@ public static class CanadaAssetClassifier
 
                 // Debt-like alternatives carry a bond factor; equity-like ones (a private equity or
                 // hedge fund) fall to the common-equity factor.
-                if (HasAny("insurance-linked", "cat bond", "catastrophe bond", "ils", "private debt", "private credit", "direct lending"))
+                if (HasAny("insurance-linked", "cat bond", "catastrophe bond", "private debt", "private credit", "direct lending") || HasWord("ils"))
                 {
                     return ("Bond / loan", $"{basis}: debt-like alternative (bond factor by rating)");
                 }
