@@ -1,6 +1,7 @@
 namespace MimeNo.Engine.Canada;
 
 using MimeNo.Models;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// Pieces shared by the Canadian LICAT and MCT calculations: net assets, the net insurance best estimate, currency
@@ -178,13 +179,14 @@ public static class CanadaCommon
         var lineOfBusiness = (l.LiabilityClass ?? string.Empty).ToLowerInvariant();
         var name = (l.Name ?? string.Empty).ToLowerInvariant();
         bool Has(params string[] words) => words.Any(w => name.Contains(w, StringComparison.Ordinal));
+        bool HasWord(params string[] words) => words.Any(w => Regex.IsMatch(name, $@"\b{Regex.Escape(w)}\b"));
         // Only a non-life or general block is placed by its name. A block named "motor" but
         // labelled life still falls through to the health or life test below.
         if (product.Contains("non-life") || lineOfBusiness.Contains("non-life") || lineOfBusiness.Contains("nonlife") || lineOfBusiness.Contains("general"))
         {
             // The checks run in order and the first match wins, so a name with both "car" and
-            // "cargo" is read as automobile. "car" also matches inside other words.
-            if (Has("motor", "auto", "car"))
+            // "cargo" is read as automobile. "car" matches only as a whole word.
+            if (Has("motor", "auto") || HasWord("car", "cars"))
                 return (Has("personal accident") ? "Automobile — personal accident" : Has("damage", "physical", "other") ? "Automobile — other" : "Automobile — liability", "Inferred from the name (motor / automobile)");
             if (Has("household", "home", "homeowner", "personal property")) return ("Personal property", "Inferred from the name (household / home)");
             if (Has("marine", "cargo", "hull")) return ("Marine", "Inferred from the name (marine)");
