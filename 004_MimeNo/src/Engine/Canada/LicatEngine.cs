@@ -738,11 +738,11 @@ public sealed class LicatEngine
             // best estimate, for example 5% × 2,000,000 = 100,000.
             var riskAdjustment = _inputs.Item("RiskAdjustment") ?? share * bel;
             var csm = Item("ContractualServiceMargin");
-            var grossTier1 = netAssets - riskAdjustment - csm;
+            var equity = netAssets - riskAdjustment - csm;
             // The contractual service margin is taken off to reach IFRS equity and then added
             // back. Gross Tier 1 is therefore net assets less the risk adjustment, so the two
             // steps cancel.
-            var equity = grossTier1 + csm;
+            var grossTier1 = equity + csm;
             var deductions = Item("GoodwillAndIntangibles") + Item("DeferredTaxAssetsNonTemporary") +
                 Item("DefinedBenefitPensionAssets") + Item("CashSurrenderValueDeficiency") + Item("OtherTier1Deductions");
             var dta = Math.Max(0, Item("DeferredTaxAssetsTemporary"));
@@ -781,7 +781,7 @@ public sealed class LicatEngine
             Add("RiskAdjustment", "Less: risk adjustment", "", -riskAdjustment,
                 _inputs.Item("RiskAdjustment") != null ? "LICAT Capital Items, RiskAdjustment" : $"{share:P1} of the best estimate net of proportional reinsurance ({bel:N0})");
             Add("ContractualServiceMargin", "Less: contractual service margin", "", -csm, "LICAT Capital Items, ContractualServiceMargin");
-            Add("IfrsEquity", "Shareholders' equity (IFRS 17 basis)", "", grossTier1, "Net assets − risk adjustment − CSM");
+            Add("IfrsEquity", "Shareholders' equity (IFRS 17 basis)", "", equity, "Net assets − risk adjustment − CSM");
             Add("CsmAddBack", "Add: CSM reported as a liability (adjusted retained earnings, 2.1.1)", "Tier 1", csm, "LICAT 2.1.1");
             Add("GrossTier1", "Gross Tier 1", "Tier 1", grossTier1, "Equity + CSM");
             Add("Deductions", "Less: Tier 1 deductions", "Tier 1", -deductions, "Goodwill and intangibles, non-temporary DTA, pension assets, CSV deficiencies, other (2.1.2)");
@@ -1291,7 +1291,7 @@ public sealed class LicatEngine
             Line("AssumedPremiums", "Assumed reinsurance premiums", Volume("AssumedPremiums", () => 0, out var assumedSource), LicatFactors2025.OperationalAssumedPremiums(_book), assumedSource);
             Line("SegFundAccountValuesWithGuarantees", "Segregated fund account values with guarantees", Volume("SegFundAccountValuesWithGuarantees", () => 0, out var segFundSource), LicatFactors2025.OperationalSegFundGuaranteed(_book), segFundSource);
             Line("PayoutAnnuityLiabilities", "Payout annuity liabilities and longevity swaps", Volume("PayoutAnnuityLiabilities", payoutVolume, out var payoutSource), LicatFactors2025.OperationalPayoutAnnuities(_book), payoutSource);
-            Line("UniversalLifeAccountValues", "Universal life account values", Volume("UniversalLifeAccountValues", () => _run.Liabilities.Where(l => _out.Liabilities.Any(x => x.LiabilityId == l.Id && AnnualCash(x, "Universal life / segregated fund"))).Sum(l => Math.Max(0, l.InsuranceTerms!.PolicyCount * l.InsuranceTerms.UnitLinkedFundValuePerPolicy) * CanadaCommon.Fx(_run, l.Currency) * (_out.Liabilities.FirstOrDefault(x => x.LiabilityId == l.Id)?.ModelScale ?? 1)), out var universalSource), LicatFactors2025.OperationalUniversalLife(_book), universalSource);
+            Line("UniversalLifeAccountValues", "Universal life account values", Volume("UniversalLifeAccountValues", () => _run.Liabilities.Where(l => _out.Liabilities.Any(x => x.LiabilityId == l.Id && AnnualCash(x, "Universal life / segregated fund"))).Sum(l => Math.Max(0, l.InsuranceTerms is { } terms ? terms.PolicyCount * terms.UnitLinkedFundValuePerPolicy : 0) * CanadaCommon.Fx(_run, l.Currency) * (_out.Liabilities.FirstOrDefault(x => x.LiabilityId == l.Id)?.ModelScale ?? 1)), out var universalSource), LicatFactors2025.OperationalUniversalLife(_book), universalSource);
             Line("InvestmentProductLiabilities", "Accumulation annuities and other investment products", Volume("InvestmentProductLiabilities", investmentVolume, out var investmentSource), LicatFactors2025.OperationalInvestmentProducts(_book), investmentSource);
             if (_inputs.Item("PriorYearDirectPremiums") is { } prior)
             {
