@@ -635,9 +635,9 @@ public static class CrossClassifier
     private static (string Line, string Basis) NonLifeLineFromName(string name, string basis)
     {
         bool Has(params string[] words) => words.Any(x => name.Contains(x, StringComparison.Ordinal));
-        // "car" also matches inside words such as "cargo", so a cargo name is classed as motor
-        // before the marine test runs.
-        if (Has("motor", "auto", "car", "vehicle", "车险"))
+        // "car" is not counted where it only appears inside "cargo", so a cargo name reaches the
+        // marine test.
+        if (Has("motor", "auto", "vehicle", "车险") || name.Replace("cargo", string.Empty, StringComparison.Ordinal).Contains("car", StringComparison.Ordinal))
         {
             return ("Motor", basis + " and the name (motor)");
         }
