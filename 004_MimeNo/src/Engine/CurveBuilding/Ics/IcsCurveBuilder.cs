@@ -516,6 +516,10 @@ public sealed partial class IcsCurveBuilder
             foreach (var flow in liabilityRows)
             {
                 var year = (int)Math.Ceiling(flow.N("time") - 1e-10);
+                if (year >= length)
+                {
+                    continue;
+                }
                 liabilities[year] += flow.N("benefit") + flow.N("expense");
                 // Premiums offset matching only outside Top, and only for the Fixed or
                 // Discretionary premium modes.
