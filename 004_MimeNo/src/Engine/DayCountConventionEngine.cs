@@ -106,6 +106,7 @@ public static class DayCountConventionEngine
         return normalized switch
         {
             "ACT/365" => "ACT/365F",
+            "ACT/365 F" => "ACT/365F",
             "ACT/ACT" => "ACT/ACT ICMA",
             "30U/360" => "30/360 US",
             "BOND BASIS" => "30/360 US",
