@@ -133,9 +133,9 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
         }
 
         // Only the life/fraternal formula shows its charge as value × factor. The other formulas
-        // are never calculable here, so their charge and factor rows show the incomplete reason
-        // instead.
-        var calculable = direct && Complete(charge.Status) && charge.Charge.HasValue;
+        // show a base charge plus a concentration charge. An incomplete charge shows the
+        // incomplete reason in its charge and factor rows instead.
+        var calculable = Complete(charge.Status) && charge.Charge.HasValue;
         var factorRow = table.Row(charge.FactorKey);
         var citation = factorRow is null ? null : FactorReference(table, factorRow);
 
