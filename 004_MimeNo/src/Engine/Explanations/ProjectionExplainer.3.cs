@@ -148,11 +148,12 @@ public sealed partial class ProjectionExplainer : ICellExplainer
             // applies only to that scenario.
             if (!string.IsNullOrWhiteSpace(target.ScenarioId) && !Same(target.ScenarioId, row.ScenarioId))
                 continue;
-            // A row matches either by bucket name, or by pool, asset class and currency together,
-            // where a blank field matches anything. A row with every field blank therefore matches
-            // all buckets.
-            var matches = (!string.IsNullOrWhiteSpace(target.Bucket) && Same(target.Bucket, row.Bucket))
-                || ((string.IsNullOrWhiteSpace(target.ProjectionPool) || Same(target.ProjectionPool, row.ProjectionPool))
+            // A row that names a bucket matches by bucket name only; otherwise it matches by pool,
+            // asset class and currency together, where a blank field matches anything. A row with
+            // every field blank therefore matches all buckets.
+            var matches = !string.IsNullOrWhiteSpace(target.Bucket)
+                ? Same(target.Bucket, row.Bucket)
+                : ((string.IsNullOrWhiteSpace(target.ProjectionPool) || Same(target.ProjectionPool, row.ProjectionPool))
                     && (string.IsNullOrWhiteSpace(target.AssetClass) || Same(target.AssetClass, row.AssetClass))
                     && (string.IsNullOrWhiteSpace(target.Currency) || Same(target.Currency, row.Currency)));
             if (!matches)
