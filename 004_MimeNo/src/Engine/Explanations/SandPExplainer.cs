@@ -618,6 +618,7 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
             var reference = row.Category switch
             {
                 "Credit risk" => Regulation.SandP.CreditRisk,
+                _ when row.Category.Contains("non-life", StringComparison.OrdinalIgnoreCase) => Regulation.SandP.NonLifeRisk,
                 _ when row.Category.Contains("life", StringComparison.OrdinalIgnoreCase) => Regulation.SandP.LifeRisk,
                 _ when row.Category.Contains("catastrophe", StringComparison.OrdinalIgnoreCase) => Regulation.SandP.NaturalCatastrophe,
                 "Market risk" => Regulation.SandP.EquityRisk,
@@ -1033,7 +1034,8 @@ public sealed class SandPExplainer : IItemExplainer, ICellExplainer
             // Every interest rate row of the liability writes its steps, but only the first row's
             // result becomes the headline. Each row gets its own prefix ("ir0", "ir1", …) so the
             // step keys do not collide.
-            first ??= InterestSteps(b, $"ir{k}", rates[k], false);
+            var result = InterestSteps(b, $"ir{k}", rates[k], false);
+            first ??= result;
         }
 
         // With only interest rate rows there is nothing to add up per level, because those losses
