@@ -382,18 +382,22 @@ public static class FinancialCentreCalendarEngine
             }
         }
 
-        // Every Sunday holiday gets the next day not already a holiday, Saturdays included; going
+        // Every Sunday national holiday gets the next day not already a national holiday, Saturdays
+        // included; the bank-only closing days neither get nor block a substitute. Going
         // in date order means a later Sunday skips past an earlier substitute. The list is copied
         // first because substitutes are added while iterating.
-        foreach (var sunday in holidays.Where(x => x.DayOfWeek == DayOfWeek.Sunday).OrderBy(x => x).ToList())
+        foreach (var sunday in holidays.Where(x => x.DayOfWeek == DayOfWeek.Sunday && !IsTokyoBankOnlyClosing(x)).OrderBy(x => x).ToList())
         {
             var substitute = sunday.AddDays(1);
-            while (holidays.Contains(substitute)) substitute = substitute.AddDays(1);
+            while (holidays.Contains(substitute) && !IsTokyoBankOnlyClosing(substitute)) substitute = substitute.AddDays(1);
             holidays.Add(substitute);
         }
 
         return holidays;
     }
+
+    private static bool IsTokyoBankOnlyClosing(DateTime date)
+        => (date.Month == 1 && (date.Day == 2 || date.Day == 3)) || (date.Month == 12 && date.Day == 31);
 
     private static HashSet<DateTime> ZurichSicHolidays(int year)
     {
