@@ -174,8 +174,11 @@ public static class FixedIncomeQuoteEngine
             // previous coupon date.
             var accrualStart = asset.AccrualStartDate?.Date ?? previousCoupon.Value;
             // A supplied accrual start after settlement would give negative accrual, so it falls
-            // back to the previous coupon.
-            if (accrualStart > settlement)
+            // back to the previous coupon. One before the previous coupon stands (a long first
+            // coupon) only until the supplied next coupon date has passed; after that it belongs to
+            // an earlier period and falls back too.
+            if (accrualStart > settlement
+                || (accrualStart < previousCoupon.Value && asset.NextCouponDate is { } anchor && nextCoupon.Value > anchor.Date))
             {
                 accrualStart = previousCoupon.Value;
             }
