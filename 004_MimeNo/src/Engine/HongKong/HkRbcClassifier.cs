@@ -687,7 +687,8 @@ public static class HkRbcClassifier
         bool motor = text.IsAny("motor", "vehicle", " car ");
         bool aviation = text.IsAny("aircraft", "aviation");
         bool transit = text.IsAny("cargo", "goods in transit", "transit");
-        bool marine = text.IsAny("marine", "hull", "ship", "vessel");
+        bool marine = text.IsAny("marine", "hull", "vessel")
+                      || Regex.IsMatch(text, "(?<![a-z0-9])ship", RegexOptions.CultureInvariant);
         bool ec = text.IsAny("employees' compensation", "employees compensation", "employee compensation",
             "employees’ compensation", "workers' comp", "workers comp", " ec ");
         bool pecuniary = text.IsAny("credit", "surety", "bond insurance", "guarantee", "pecuniary",
