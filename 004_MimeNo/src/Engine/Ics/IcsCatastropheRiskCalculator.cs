@@ -33,8 +33,8 @@ public static class IcsCatastropheRiskCalculator
             // A 0.01 tolerance absorbs rounding, so net may exceed gross by at most one cent
             // before the row is rejected.
             if(net>gross+.01)throw new ArgumentException("Net catastrophe charge exceeds gross; review mitigation/model output rather than infer a negative recoverable.");
-            // These components are grouped by GroupId later. A null id would make the Trim call in
-            // the grouping fail, so the id is required here.
+            // These components are grouped by GroupId later, so the id is required here for every
+            // row that is not NoExposure.
             if((x.Component=="Surety"||x.Component=="TerrorProperty"||x.Component=="TerrorPeople")&&x.Method!="NoExposure"&&string.IsNullOrWhiteSpace(x.GroupId))throw new ArgumentException("A candidate concentration / principal GroupId is required.");
             // Every amount is converted to the run currency with the same fx before it is stored.
             // Later selection and ordering therefore compare like with like.
@@ -59,7 +59,7 @@ public static class IcsCatastropheRiskCalculator
         // Surety keeps the 10 principals with the largest penal sum, ties broken by ordinal id.
         // Gross and net each take their own top two, so they may come from different principals.
         // Example: nets 5, 4, 3 give 9 whatever the gross order.
-        var property=Concentration("TerrorProperty");var people=Concentration("TerrorPeople");var surety=losses.Where(x=>x.Input.Component=="Surety").GroupBy(x=>x.Input.GroupId.Trim(),StringComparer.OrdinalIgnoreCase).Select(g=>new{Id=g.Key,Exposure=g.Sum(x=>x.Exposure),Gross=g.Sum(x=>x.Gross),Net=g.Sum(x=>x.Net)}).OrderByDescending(g=>g.Exposure).ThenBy(g=>g.Id,StringComparer.Ordinal).Take(10).ToArray();var suretyGross=surety.OrderByDescending(x=>x.Gross).Take(2).Sum(x=>x.Gross);var suretyNet=surety.OrderByDescending(x=>x.Net).Take(2).Sum(x=>x.Net);foreach(var s in surety)result.Audit.Add(new(){Area="Surety selection",RecordId=s.Id,Component="Surety",Exposure=s.Exposure,GrossCharge=s.Gross,WithAllActions=s.Net,Method="Top 10 principals by penal sum; take top 2 losses separately for gross/net basis",Status=IcsCalculationStatus.Complete,Source="L2-198"});
+        var property=Concentration("TerrorProperty");var people=Concentration("TerrorPeople");var surety=losses.Where(x=>x.Input.Component=="Surety").GroupBy(x=>(x.Input.GroupId??"").Trim(),StringComparer.OrdinalIgnoreCase).Select(g=>new{Id=g.Key,Exposure=g.Sum(x=>x.Exposure),Gross=g.Sum(x=>x.Gross),Net=g.Sum(x=>x.Net)}).OrderByDescending(g=>g.Exposure).ThenBy(g=>g.Id,StringComparer.Ordinal).Take(10).ToArray();var suretyGross=surety.OrderByDescending(x=>x.Gross).Take(2).Sum(x=>x.Gross);var suretyNet=surety.OrderByDescending(x=>x.Net).Take(2).Sum(x=>x.Net);foreach(var s in surety)result.Audit.Add(new(){Area="Surety selection",RecordId=s.Id,Component="Surety",Exposure=s.Exposure,GrossCharge=s.Gross,WithAllActions=s.Net,Method="Top 10 principals by penal sum; take top 2 losses separately for gross/net basis",Status=IcsCalculationStatus.Complete,Source="L2-198"});
         var natDistribution=natural.Length==1?(natural[0].Gross,natural[0].Net):(0d,0d);
         var pandemic=Component("Pandemic");var mortgage=Component("Mortgage");var trade=Component("TradeCredit");
         // Terrorism adds the single largest property concentration to the single largest people
@@ -76,6 +76,6 @@ public static class IcsCatastropheRiskCalculator
         (double gross, double net) Component(string key)
         {var rows=losses.Where(x=>x.Input.Component==key); return (rows.Sum(x=>x.Gross),rows.Sum(x=>x.Net));}
         (double gross, double net) Concentration(string key)
-        {var grouped=losses.Where(x=>x.Input.Component==key).GroupBy(x=>x.Input.GroupId.Trim(),StringComparer.OrdinalIgnoreCase).Select(g=>new{Id=g.Key,Gross=g.Sum(x=>x.Gross),Net=g.Sum(x=>x.Net)}).OrderByDescending(g=>g.Gross).ThenBy(g=>g.Id,StringComparer.Ordinal).FirstOrDefault(); if(grouped==null) return(0,0); result.Audit.Add(new IcsInsuranceAuditRow{Area="Catastrophe selection",Component=key,RecordId=grouped.Id,GrossCharge=grouped.Gross,WithAllActions=grouped.Net,Method="Largest gross stressed-loss geographical concentration; same event before/after protection",Status=IcsCalculationStatus.Complete,Source="L2-189–193",Note="Property and people selected separately; no geographic search is inferred from incomplete position data."}); return(grouped.Gross,grouped.Net);}
+        {var grouped=losses.Where(x=>x.Input.Component==key).GroupBy(x=>(x.Input.GroupId??"").Trim(),StringComparer.OrdinalIgnoreCase).Select(g=>new{Id=g.Key,Gross=g.Sum(x=>x.Gross),Net=g.Sum(x=>x.Net)}).OrderByDescending(g=>g.Gross).ThenBy(g=>g.Id,StringComparer.Ordinal).FirstOrDefault(); if(grouped==null) return(0,0); result.Audit.Add(new IcsInsuranceAuditRow{Area="Catastrophe selection",Component=key,RecordId=grouped.Id,GrossCharge=grouped.Gross,WithAllActions=grouped.Net,Method="Largest gross stressed-loss geographical concentration; same event before/after protection",Status=IcsCalculationStatus.Complete,Source="L2-189–193",Note="Property and people selected separately; no geographic search is inferred from incomplete position data."}); return(grouped.Gross,grouped.Net);}
     }
 }
