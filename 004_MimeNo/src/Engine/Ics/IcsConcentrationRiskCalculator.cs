@@ -130,6 +130,8 @@ public static class IcsConcentrationRiskCalculator
         }
         var derivativeById = derivativeRows.ToDictionary(x => x.DerivativeId, StringComparer.OrdinalIgnoreCase);
         var sftById = sftRows.ToDictionary(x => x.TransactionId, StringComparer.OrdinalIgnoreCase);
+        foreach (var dr in derivativeRows) dr.ConcentrationCharge = 0;
+        foreach (var sr in sftRows) sr.ConcentrationCharge = 0;
         var seenDerivativeIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var seenSftIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var supplied in run.IcsConcentrationExposures)
@@ -173,7 +175,7 @@ public static class IcsConcentrationRiskCalculator
                     var creditAudit = d.CreditAudit;
                     // CCP, government and flow-through rows skip reconciliation, since they are
                     // excluded from grouping anyway. The tolerance is an absolute 0.01.
-                    if (creditAudit.Available && !cx.IsCentralCounterparty && !cx.IsNationalGovernment && !cx.IsPolicyholderFlowThroughExcluded && (Math.Abs(cx.NetExposureAmount - (creditAudit.CreditEquivalentAmount ?? 0)) > 0.01 || Math.Abs(cx.CreditChargeBeforeDiversification - creditAudit.Charge!.Value) > 0.01))
+                    if (creditAudit.Available && !cx.IsCentralCounterparty && !cx.IsNationalGovernment && !cx.IsPolicyholderFlowThroughExcluded && (Math.Abs(cx.NetExposureAmount - (creditAudit.CreditEquivalentAmount ?? 0)) > 0.01 || Math.Abs(cx.CreditChargeBeforeDiversification - (creditAudit.Charge ?? 0)) > 0.01))
                     {
                         complete = false; MarkPartial(d, "Concentration exposure/credit inputs differ from the calculated gross derivative Credit. Reconcile the connected-group/mitigation allocation and the full K^cr total; supplied concentration inputs are not overwritten.");
                         Issue(result, cx.RecordId ?? string.Empty, "Concentration exposure/credit inputs differ from the calculated gross derivative Credit. Reconcile the connected-group/mitigation allocation and the full K^cr total; supplied concentration inputs are not overwritten.", "CONCENTRATION_RECONCILIATION", "Reconcile concentration exposures and credit totals with the credit calculation.", IcsIssuePurpose.ActionRequired);
@@ -256,7 +258,7 @@ public static class IcsConcentrationRiskCalculator
             // Derivative and SFT credit is counted from the calculated credit results. A schedule
             // row is therefore added only when no calculated credit exists for its record, so a
             // derivative or SFT with calculated credit is never counted twice.
-            var includedCr = assetRows.Where(x => !lookThroughWrapperIds.Contains(x.AssetId)).Sum(x => Math.Max(0, x.CreditCharge)) + derivativeRows.Where(x => x.CreditAudit.Available).Sum(x => x.CreditAudit.Charge!.Value) + sftRows.Where(x => x.CreditAvailable).Sum(x => Math.Max(0, x.CreditCharge)) + naqAll.Where(x => !((x.ExposureType.Equals("Derivative", StringComparison.OrdinalIgnoreCase) && derivativeById.TryGetValue(x.RecordId, out var d) && d.CreditAudit.Available) || (x.ExposureType.Equals("SFT", StringComparison.OrdinalIgnoreCase) && sftById.TryGetValue(x.RecordId, out var s) && s.CreditAvailable))).Sum(x => Math.Max(0, x.CreditChargeBeforeDiversification));
+            var includedCr = assetRows.Where(x => !lookThroughWrapperIds.Contains(x.AssetId)).Sum(x => Math.Max(0, x.CreditCharge)) + derivativeRows.Where(x => x.CreditAudit.Available).Sum(x => x.CreditAudit.Charge ?? 0) + sftRows.Where(x => x.CreditAvailable).Sum(x => Math.Max(0, x.CreditCharge)) + naqAll.Where(x => !((x.ExposureType.Equals("Derivative", StringComparison.OrdinalIgnoreCase) && derivativeById.TryGetValue(x.RecordId, out var d) && d.CreditAudit.Available) || (x.ExposureType.Equals("SFT", StringComparison.OrdinalIgnoreCase) && sftById.TryGetValue(x.RecordId, out var s) && s.CreditAvailable))).Sum(x => Math.Max(0, x.CreditChargeBeforeDiversification));
             // This comparison runs before the additional credit is added, so it tests the supplied
             // K^cr against the calculated items alone.
             if ((derivativeRows.Any(x => x.CreditAudit.Available) || sftRows.Any(x => x.CreditAvailable)) && settings?.CreditChargeBeforeDiversification is { } suppliedCreditForCheck && suppliedCreditForCheck + .01 < includedCr)
