@@ -524,8 +524,8 @@ public static class IcsCreditRiskCalculator
         if (IcsAssetTreatment.IsHybridDebt(asset)) return "Not applicable";
         if (IcsAssetTreatment.IsDirectOptionalDebt(asset)) return "Corporate";
         // This takes the last classification row, matching the last-row-wins rule in Calculate. A
-        // row with a null AssetId would throw here.
-        var icsClassification = run.IcsAssetClassifications.LastOrDefault(x => x.AssetId.Equals(asset.Id, StringComparison.OrdinalIgnoreCase));
+        // row with a null AssetId never matches.
+        var icsClassification = run.IcsAssetClassifications.LastOrDefault(x => string.Equals(x.AssetId, asset.Id, StringComparison.OrdinalIgnoreCase));
         if (IcsAssetTreatment.IsDirectPrivateEquity(asset, icsClassification)) return "Not applicable";
         if (asset.AssetClass.Contains("corporate", StringComparison.OrdinalIgnoreCase) || asset.AssetClass.Contains("covered bond", StringComparison.OrdinalIgnoreCase) || asset.AssetClass.Contains("direct loan", StringComparison.OrdinalIgnoreCase)) return "Corporate";
         // Equity and property labels are tested only after the corporate, covered-bond and

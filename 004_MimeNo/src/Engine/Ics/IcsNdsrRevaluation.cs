@@ -21,7 +21,7 @@ internal sealed class IcsNdsrRevaluation
         _run = run; _market = new(run.Curves); _ics = IcsCurveSet.ForRun(run);
         _assets = run.Assets.ToDictionary(x => x.Id, StringComparer.OrdinalIgnoreCase);
         _values = valuation.Assets.ToDictionary(x => x.Id, StringComparer.OrdinalIgnoreCase);
-        _classes = run.IcsAssetClassifications.GroupBy(x => x.AssetId, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Key, x => x.ToList(), StringComparer.OrdinalIgnoreCase);
+        _classes = run.IcsAssetClassifications.Where(x => !string.IsNullOrWhiteSpace(x.AssetId)).GroupBy(x => x.AssetId!, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Key, x => x.ToList(), StringComparer.OrdinalIgnoreCase);
     }
 
     private double RiskFree(string currency, double tenor)
