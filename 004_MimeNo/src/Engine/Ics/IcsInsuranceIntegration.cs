@@ -77,6 +77,7 @@ public static class IcsInsuranceIntegration {
                         Note = "Full sub-risk results before Table 16; policyholder response and action costs are included in ScenarioValues. These are externally revalued results, not an automatic behavioural assumption. L2-175 insurance transfer is added separately below."
                     });
                 } catch (ArgumentException exception) {
+                    values[0][i] = values[1][i] = values[2][i] = baseValues[i];
                     IcsInsuranceSupport.Problem(detail, key, exception.Message, IcsIssuePurpose.ActionRequired, "", "");
                 }
             }
