@@ -25,6 +25,11 @@ internal static class IcsLiabilityValuation
             {
                 InputBaseBel = fallbackBase,
                 BaseValue = fallbackBase,
+                MeanReversionValue = fallbackBase,
+                InterestUpValue = fallbackBase,
+                InterestDownValue = fallbackBase,
+                NdsrUpValue = fallbackBase,
+                NdsrDownValue = fallbackBase,
                 Duration = fallbackDuration,
                 Note = "Unresolved liability assignment; no ICS current estimate is available."
             }, null);
@@ -112,6 +117,11 @@ internal static class IcsLiabilityValuation
             {
                 InputBaseBel = fallbackBase,
                 BaseValue = fallbackBase,
+                MeanReversionValue = fallbackBase,
+                InterestUpValue = fallbackBase,
+                InterestDownValue = fallbackBase,
+                NdsrUpValue = fallbackBase,
+                NdsrDownValue = fallbackBase,
                 Duration = fallbackDuration,
                 Method = "Unavailable expected cashflow projection",
                 Note = ex.Message
@@ -125,6 +135,11 @@ internal static class IcsLiabilityValuation
             InputBaseBel = fallbackBase,
             BaseValue = fallbackBase,
             Duration = fallbackDuration,
+            MeanReversionValue = fallbackBase,
+            InterestUpValue = fallbackBase,
+            InterestDownValue = fallbackBase,
+            NdsrUpValue = fallbackBase,
+            NdsrDownValue = fallbackBase,
             HasCashflows = cashflows.Count > 0,
             UsesBelCalibration = false,
             Method = projection.Method,
