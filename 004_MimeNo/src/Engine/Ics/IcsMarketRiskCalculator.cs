@@ -1260,8 +1260,8 @@ public static class IcsMarketRiskCalculator
             localComplete = false;
             AddIssue(output, "Currency risk", "Currency", $"Positions worth {blankCurrencyAmount:N0} have no currency and are excluded from the currency stress; enter their Currency.", purpose: IcsIssuePurpose.ActionRequired);
         }
-        // The caller's flag is replaced by the local result of the currency pass.
-        complete = localComplete;
+        // The caller's flag is combined with the local result of the currency pass.
+        complete = complete && localComplete;
         return Math.Max(AggregateCurrency(up), AggregateCurrency(down));
     }
 
