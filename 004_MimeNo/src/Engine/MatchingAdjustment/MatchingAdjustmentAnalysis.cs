@@ -170,7 +170,7 @@ public static class MatchingAdjustmentAnalysis
             if (portfolioNames.Count == 0)
             {
                 // With no assignments the illustration takes every bond row. Its portfolio filter
-                // then counts only rows that are included.
+                // then counts only rows that pass every check.
                 List<MatchingAdjustmentBondResult> held = bondRows
                     .Select(r => basis == "UK" ? r.Uk : r.Eu).ToList();
                 if (held.Count > 0)
@@ -621,7 +621,7 @@ public static class MatchingAdjustmentAnalysis
     {
         List<string> notes = [];
         List<MatchingAdjustmentBondResult> inPortfolio = illustration
-            ? assets.Where(a => a.Included).ToList()
+            ? assets.Where(a => a.Included || a.Status == "Not in an MA portfolio").ToList()
             : assets.Where(a => a.Portfolio.Equals(name, StringComparison.OrdinalIgnoreCase) && a.Included).ToList();
 
         // Each bond's MA weighted by its market value times its spread duration.
@@ -634,8 +634,8 @@ public static class MatchingAdjustmentAnalysis
 
         if (weightSum > 0)
         {
-            // Only included rows reach here. An included row always has a spread, a fundamental
-            // spread and an MA, so the null-forgiving reads hold.
+            // Only rows that pass every check reach here. Such a row always has a spread, a
+            // fundamental spread and an MA, so the null-forgiving reads hold.
             spread = inPortfolio.Select((a, i) => weights[i] * a.SpreadBp!.Value).Sum() / weightSum;
             fs = inPortfolio.Select((a, i) => weights[i] * a.FundamentalSpreadBp!.Value).Sum() / weightSum;
             double[] contributions = inPortfolio.Select((a, i) => weights[i] * a.MaSpreadBp!.Value).ToArray();
