@@ -268,14 +268,14 @@ public sealed partial class NaicRiskBasedCapitalEngine
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
         {
-            var rows = package.AssetRiskCharges.Where(x => string.Equals(x.StatementSchedule.Trim(), schedule, StringComparison.OrdinalIgnoreCase) && x.Status == NaicCalculationStatus.Complete).ToList();
+            var rows = package.AssetRiskCharges.Where(x => string.Equals(x.StatementSchedule?.Trim(), schedule, StringComparison.OrdinalIgnoreCase) && x.Status == NaicCalculationStatus.Complete).ToList();
             // Exposure counts only rows flagged IncludeInScheduleExposure. Charge counts every
             // complete row, plus all adjustments on the schedule, including hedge credits and
             // concentrations.
             double calculatedExposure = rows.Where(x => x.IncludeInScheduleExposure).Sum(x => x.StatutoryExposure ?? 0d);
             // This must run after the adjustment steps, or their amounts will be missing from the
             // charge total.
-            double calculatedCharge = rows.Sum(x => x.BaseCharge ?? 0d) + package.Adjustments.Where(x => string.Equals(x.StatementSchedule.Trim(), schedule, StringComparison.OrdinalIgnoreCase)).Sum(x => x.Amount);
+            double calculatedCharge = rows.Sum(x => x.BaseCharge ?? 0d) + package.Adjustments.Where(x => string.Equals(x.StatementSchedule?.Trim(), schedule, StringComparison.OrdinalIgnoreCase)).Sum(x => x.Amount);
             var result = new NaicScheduleReconciliationResult { ScheduleCode = schedule, CalculatedExposure = calculatedExposure, CalculatedCharge = calculatedCharge };
             package.ScheduleReconciliations.Add(result);
 
