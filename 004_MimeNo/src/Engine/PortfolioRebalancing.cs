@@ -204,7 +204,12 @@ public static class PortfolioRebalancing
             // keep 0, and the deposit is removed outright.
             var keep = (deposit.MarketValue - take) / deposit.MarketValue;
             if (keep <= 1e-12)
+            {
                 run.Assets.Remove(deposit);
+                RemoveReferences(run, deposit.Id);
+                run.Cashflows.RemoveAll(c => c.OwnerType.Equals("Asset", StringComparison.OrdinalIgnoreCase)
+                    && c.OwnerId.Equals(deposit.Id, StringComparison.OrdinalIgnoreCase));
+            }
             else
                 Scale(run, deposit, keep);
             remaining -= take;
