@@ -264,7 +264,7 @@ public static class ProjectionMarketScenarioEngine
                 // division by zero once the prior rate reaches 100%.
                 var oldSurvival = Math.Max(1e-9, 1.0 - applied.CreditDefaultRate);
                 var newSurvival = Math.Max(0.0, 1.0 - priorDefault);
-                if (oldSurvival - newSurvival > 1e-12)
+                if (applied.CreditDefaultRate < 1.0 && oldSurvival - newSurvival > 1e-12)
                 {
                     var incremental = newSurvival / oldSurvival;
                     var defaultedFraction = 1.0 - incremental;
@@ -515,7 +515,7 @@ public static class ProjectionMarketScenarioEngine
                 double prior = Math.Max(applied.CreditDefaultRate, target.CreditDefaultRate);
                 double oldSurvival = Math.Max(1e-9, 1.0 - applied.CreditDefaultRate);
                 double newSurvival = Math.Max(0.0, 1.0 - prior);
-                if (oldSurvival - newSurvival > 1e-12)
+                if (applied.CreditDefaultRate < 1.0 && oldSurvival - newSurvival > 1e-12)
                 {
                     double incremental = newSurvival / oldSurvival;
                     exact *= incremental;
