@@ -365,7 +365,8 @@ public sealed partial class ProjectionScenarioEngine
             // MCT liability lines scale by their own liability's movement, with the portfolio BEL scale
             // as the fallback for lines without projected cashflows.
             Dictionary<string, double> scaleByLiabilityId = liabilityCashflows
-                .GroupBy(x => x.LiabilityId, StringComparer.OrdinalIgnoreCase)
+                .Where(x => !string.IsNullOrWhiteSpace(x.LiabilityId))
+                .GroupBy(x => x.LiabilityId!.Trim(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, RowScale, StringComparer.OrdinalIgnoreCase);
             foreach (var row in mct.Liabilities)
             {
