@@ -63,12 +63,14 @@ public sealed partial class ProjectionScenarioEngine
 
         foreach (var row in run.ProjectionBratedorTargets.Where(x => x.Enabled && (string.IsNullOrWhiteSpace(x.ScenarioId) || x.ScenarioId.Equals(scenario.ScenarioId, StringComparison.OrdinalIgnoreCase))).ToList())
         {
-            // The first bucket that matches wins. A row matches either by exact bucket name or by
-            // every pool, class and currency it fills in. A blank field matches anything, so a row
+            // A bucket with the exact row name wins; otherwise the first bucket that matches every
+            // pool, class and currency the row fills in wins. A blank field matches anything, so a row
             // with all three blank and no name hits the first bucket.
-            var bucket = buckets.FirstOrDefault(x =>
-                (!string.IsNullOrWhiteSpace(row.Bucket) && x.Name.Equals(row.Bucket, StringComparison.OrdinalIgnoreCase))
-                || ((string.IsNullOrWhiteSpace(row.ProjectionPool) || x.ProjectionPool.Equals(row.ProjectionPool, StringComparison.OrdinalIgnoreCase))
+            var bucket = (string.IsNullOrWhiteSpace(row.Bucket)
+                    ? null
+                    : buckets.FirstOrDefault(x => x.Name.Equals(row.Bucket, StringComparison.OrdinalIgnoreCase)))
+                ?? buckets.FirstOrDefault(x =>
+                ((string.IsNullOrWhiteSpace(row.ProjectionPool) || x.ProjectionPool.Equals(row.ProjectionPool, StringComparison.OrdinalIgnoreCase))
                     && (string.IsNullOrWhiteSpace(row.AssetClass) || x.AssetClass.Equals(row.AssetClass, StringComparison.OrdinalIgnoreCase))
                     && (string.IsNullOrWhiteSpace(row.Currency) || x.Currency.Equals(row.Currency, StringComparison.OrdinalIgnoreCase))));
             // A new bucket is created only when both asset class and currency are given. Rows that
@@ -86,6 +88,8 @@ public sealed partial class ProjectionScenarioEngine
                     Currency = row.Currency,
                     Fx = FxConverter.Rate(run, row.Currency, run.ReportingCurrency),
                     ParticipatesInBratedor = ProjectionAssetPools.ParticipatesInShareholderBratedor(pool),
+                    LowerTolerance = scenario.DefaultLowerTolerance,
+                    UpperTolerance = scenario.DefaultUpperTolerance,
                     IsFixedIncome = fixedIncome,
                     TargetCqs = RepresentativeCqs(positions.Where(x => x.IsFixedIncome && ProjectionAssetPools.ParticipatesInShareholderBratedor(x.ProjectionPool)).ToList()),
                     ReinvestmentTemplateAssetId = fixedIncome
