@@ -271,6 +271,7 @@ namespace MimeNo.Engine
             foreach (var source in sourceRun.Curves.Where(x => x.Regime == sourceRun.Regime))
             {
                 double projected;
+                bool keptSourceRate = false;
                 try
                 {
                     projected = source.CurveType switch
@@ -285,10 +286,11 @@ namespace MimeNo.Engine
                         _ => sourceCurveSet.Rate(sourceRun.Regime, source.Currency, source.CurveType, CurveScenario.Base, source.TenorYears)
                     };
                 }
-                catch { projected = source.Rate; }
+                catch { projected = source.Rate; keptSourceRate = true; }
                 double oas = 0.0;
                 // A shocked curve is re-derived from the projected base plus its source spread over base.
-                if (source.Scenario != CurveScenario.Base)
+                // A point that keeps its source rate already includes its shock.
+                if (source.Scenario != CurveScenario.Base && !keptSourceRate)
                 {
                     try
                     {
