@@ -99,15 +99,15 @@ public static class RatingCreditQualityEngine
                 "No rating-source fields: the entered CQS is used unless overridden.");
         }
 
-        // Article 4(4): rank the usable assessments by score, then CQS, then source name.
+        // Article 4(4): rank the usable assessments by CQS, then score, then source name.
         var ordered = usable
-            .OrderBy(x => x.Score)
-            .ThenBy(x => x.Cqs)
+            .OrderBy(x => x.Cqs)
+            .ThenBy(x => x.Score)
             .ThenBy(x => x.Source, StringComparer.OrdinalIgnoreCase)
             .ToList();
         // A single assessment is used as it stands; otherwise the second entry in the ranking is
         // taken. Different notches can share a CQS (for example Aa1 and Aa3 both give CQS 1),
-        // so the score ranks ahead of the CQS.
+        // so the score breaks ties within a CQS.
         var selected = ordered.Count == 1 ? ordered[0] : ordered[1];
 
         // The rule text depends only on the number of usable assessments; the selection above
