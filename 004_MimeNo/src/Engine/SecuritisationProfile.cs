@@ -68,6 +68,7 @@ public static class SecuritisationProfiles
         // Null is read as empty, which matches none of the markers.
         string t = (text ?? string.Empty).ToLowerInvariant();
         return t.Contains("resecuritis", StringComparison.Ordinal)
+            || t.Contains("resecured", StringComparison.Ordinal)
             || t.Contains("re-securitis", StringComparison.Ordinal)
             || t.Contains("resecuritiz", StringComparison.Ordinal)
             || t.Contains("re-securitiz", StringComparison.Ordinal)
