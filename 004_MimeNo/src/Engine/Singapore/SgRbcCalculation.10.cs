@@ -29,11 +29,12 @@ internal sealed partial class SgRbcCalculation
             // liability values are used only when the second pass gives none for an id.
             results = CanadaInterestRevaluation.Revalue(_run, _shared, controlled, null, _ => true, false);
             failures.AddRange(results.Failures);
-            // Liabilities whose shared best estimate is not finite are revalued again, one group
-            // per normalised currency. RMB, CNH and CNY therefore share one group.
+            // Liabilities whose shared best estimate is finite are revalued again, one group
+            // per normalised currency and spread basis (the matching adjustment, or the IP
+            // eligibility and its fund). RMB, CNH and CNY therefore share a group.
             foreach (var group in _run.Liabilities.Where(x => rows.ContainsKey(x.Id))
-                .Select(x => (input: x, row: rows[x.Id ?? string.Empty])).Where(x => !double.IsFinite(x.row.BestEstimate))
-                .GroupBy(x => NormalizeCurrency(x.input.Currency)))
+                .Select(x => (input: x, row: rows[x.Id ?? string.Empty])).Where(x => double.IsFinite(x.row.BestEstimate))
+                .GroupBy(x => (NormalizeCurrency(x.input.Currency), x.row.MatchingAdjustment, x.row.IpEligible, x.row.IpEligible ? x.row.InsuranceFund : string.Empty)))
             {
                 // Every other collection is emptied so this pass revalues only the group's
                 // liabilities.
@@ -43,9 +44,9 @@ internal sealed partial class SgRbcCalculation
                 subset.SecuritiesFinancingTransactions = [];
                 subset.OtherLiabilities = [];
                 subset.Liabilities = group.Select(x => x.input).ToList();
-                // The first row's matching adjustment, or its default, is used for the whole
-                // group. A tenor that is not finite is returned as it is instead of being
-                // replaced.
+                // Every row of the group has the same spread basis, so the first row's matching
+                // adjustment, or its default, serves the whole group. A tenor that is not finite
+                // is returned as it is instead of being replaced.
                 var sample = group.First().row;
                 Func<string, double, double> matchingAdjustment;
                 if (sample.MatchingAdjustment is double m)
@@ -120,7 +121,8 @@ internal sealed partial class SgRbcCalculation
                 {
                     // The net difference is accumulated. For example, a base of 105, a best
                     // estimate of 100 and a ceded share of 0.2 add 4.
-                    _curveValuationAdjustment += policyValued.Base * share - row.BestEstimate * share;
+                    if (double.IsFinite(row.BestEstimate))
+                        _curveValuationAdjustment += policyValued.Base * share - row.BestEstimate * share;
                     row.PolicyBestEstimate = policyValued.Base;
                     row.NetBestEstimate = policyValued.Base * share;
                 }
