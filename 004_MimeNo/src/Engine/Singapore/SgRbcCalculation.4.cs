@@ -152,13 +152,13 @@ internal sealed partial class SgRbcCalculation
                     var claim = _out.Liabilities.Where(x => x.InsuranceFund == "SIF — General" && x.Component == "Claim liability")
                         .Sum(x => x.ClaimLiabilities);
                     var equity2 = funded.Sum(BalanceSheetValue);
-                    // The measured amount passed below is already this excess. Because the limit
-                    // share is 0, Exceed compares it only against the fixed minimum, and the
-                    // result is spread over the fund's non-liquid assets.
-                    var excess = Math.Max(0, equity2 - SgRbcFactors.ConcentrationGeneralClaimShare(_book).Value * claim);
+                    // The amount below is the limit. It is passed to Exceed as a share of the basis,
+                    // so the fund's non-liquid assets are compared with it (or with the fixed
+                    // minimum, if larger) and any excess is spread over those assets.
+                    var allowed = Math.Max(0, equity2 - SgRbcFactors.ConcentrationGeneralClaimShare(_book).Value * claim);
                     var non = rows.Where(x => x.InsuranceFund == "SIF — General" && !IsLiquid(x)).ToList();
-                    Exceed("(7) Non-liquid assets of the Singapore general fund (Table 2-II)", "SIF — General", non, 0,
-                        $"Limit: the fund's assets {equity2:N0} less 30% of its claim liabilities {claim:N0}", excess);
+                    Exceed("(7) Non-liquid assets of the Singapore general fund (Table 2-II)", "SIF — General", non, allowed / basis,
+                        $"Limit: the fund's assets {equity2:N0} less 30% of its claim liabilities {claim:N0}");
                 }
             }
 
