@@ -472,10 +472,10 @@ namespace MimeNo.Engine.Singapore
             if (MB("mortgage")) return ("Mortgage", false);
             if (MB("political")) return ("Political risk", false);
             if (MB("personal accident", "travel", " pa ")) return ("Personal accident", false);
-            if (MB("health", "medical", "hospital", "sickness")) return ("Health", false);
+            if (MB("health", "medical", "hospital", "sickness") && !MB("medical malpractice")) return ("Health", false);
             if (MB("cargo", "goods in transit")) return ("Cargo", false);
             // Cargo comes first, so marine cargo is cargo and other marine business is hull.
-            if (MB("hull", "marine")) return ("Marine hull", false);
+            if (MB("hull", "marine") && !MB("aviation", "aircraft")) return ("Marine hull", false);
             if (MB("aviation", "aircraft")) return ("Aviation hull", false);
             if (MB("motor", "vehicle", " car ")) return ("Motor", false);
             if (MB("employer", "work injury", "workmen", "workers' comp", "workers comp", "wica")) return ("Employers' liability", false);
