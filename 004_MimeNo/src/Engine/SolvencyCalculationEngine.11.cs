@@ -284,7 +284,7 @@ public sealed partial class SolvencyCalculationEngine
                 total += magnitude / 10000.0;
             else if (TailoredMarketStressTypes.EqualsType(component.StressType, "Parallel interest rate down"))
                 total -= magnitude / 10000.0;
-            else if ((TailoredMarketStressTypes.EqualsType(component.StressType, "Key-rate interest up") || TailoredMarketStressTypes.EqualsType(component.StressType, "Key-rate interest down")) && source.KeyRateBuckets.First(x => x.Name.Equals(component.KeyRateBucket, StringComparison.OrdinalIgnoreCase)) is { } bucket && InBucket(timeYears, bucket))
+            else if ((TailoredMarketStressTypes.EqualsType(component.StressType, "Key-rate interest up") || TailoredMarketStressTypes.EqualsType(component.StressType, "Key-rate interest down")) && source.KeyRateBuckets.FirstOrDefault(x => x.Name.Equals(component.KeyRateBucket, StringComparison.OrdinalIgnoreCase)) is { } bucket && InBucket(timeYears, bucket))
                 total += magnitude / 10000.0 * (TailoredMarketStressTypes.EqualsType(component.StressType, "Key-rate interest down") ? -1.0 : 1.0);
         }
         // Components add: a regulatory up plus a parallel 50bp component gives the regulatory
