@@ -138,7 +138,7 @@ public sealed partial class SolvencyCalculationEngine
         // Owners with a blank id are skipped.
         foreach (var owner in source.Cashflows.Select(x => new { x.OwnerType, x.OwnerId }).Distinct().Where(x => x.OwnerId.Trim().Length > 0))
         {
-            var rows = source.Cashflows.Where(x => x.OwnerType.Equals(owner.OwnerType, StringComparison.OrdinalIgnoreCase) && x.OwnerId.Equals(owner.OwnerId, StringComparison.OrdinalIgnoreCase)).ToList();
+            var rows = source.Cashflows.Where(x => x.Scenario.Equals(scenario, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrWhiteSpace(bucketName) || x.KeyRateBucket.Equals(bucketName, StringComparison.OrdinalIgnoreCase)) && x.OwnerType.Equals(owner.OwnerType, StringComparison.OrdinalIgnoreCase) && x.OwnerId.Equals(owner.OwnerId, StringComparison.OrdinalIgnoreCase)).ToList();
             if (rows.Count == 0)
                 rows = source.Cashflows.Where(x => x.Scenario.Equals("Base", StringComparison.OrdinalIgnoreCase) && x.OwnerType.Equals(owner.OwnerType, StringComparison.OrdinalIgnoreCase) && x.OwnerId.Equals(owner.OwnerId, StringComparison.OrdinalIgnoreCase)).ToList();
             // Every copied row is relabelled Base with no key-rate bucket, so the stress run sees
