@@ -60,7 +60,9 @@ public sealed partial class SolvencyCalculationEngine
         // Matching-adjustment liabilities always take the general path. This fast path discounts
         // only on risk-free or VA curves and has no way to add the adjustment spread.
         if (!UsesExplicitCashflows(liability.ValuationCashflowSource)
-            || SolvencyIiCapitalRules.MatchingAdjustmentRate(run, liability) != 0.0)
+            || SolvencyIiCapitalRules.MatchingAdjustmentRate(run, liability) != 0.0
+            || LiabilityCashflowBasis.TvogAddOn(liability) != 0.0
+            || LiabilityCashflowBasis.ScenarioUnitsChange(liability) != 0.0)
         {
             return CalculateLiability(run, liability, curves);
         }
