@@ -10,7 +10,7 @@ public static class SolvencyIiStandardParameters
     /// </summary>
     public const double NsltHealthSegmentCorrelation = 0.50;
     public const double NonProportionalHealthPremiumSigma = 0.17;
-    public const double NonProportionalHealthReserveSigma = 0.17;
+    public const double NonProportionalHealthReserveSigma = 0.20;
     public const double UnmatchedSegmentCorrelation = 0.50;
     /// <summary>
     /// Used as a label when losses are reported without a scenario name.
@@ -250,7 +250,7 @@ public static class SolvencyIiStandardParameters
         { 0.50, 0.25, 0.25, 0.25, 1.00, 0.50, 0.50, 0.25, 0.50, 0.50, 0.25, 0.25 },
         { 0.25, 0.25, 0.25, 0.25, 0.50, 1.00, 0.50, 0.25, 0.50, 0.50, 0.25, 0.25 },
         { 0.50, 0.50, 0.25, 0.25, 0.50, 0.50, 1.00, 0.25, 0.50, 0.50, 0.25, 0.25 },
-        { 0.25, 0.50, 0.50, 0.25, 0.25, 0.25, 0.25, 1.00, 0.50, 0.25, 0.25, 0.50 },
+        { 0.25, 0.50, 0.50, 0.50, 0.25, 0.25, 0.25, 1.00, 0.50, 0.25, 0.25, 0.50 },
         { 0.50, 0.50, 0.50, 0.50, 0.50, 0.50, 0.50, 0.50, 1.00, 0.25, 0.50, 0.25 },
         { 0.25, 0.25, 0.25, 0.25, 0.50, 0.50, 0.50, 0.25, 0.25, 1.00, 0.25, 0.25 },
         { 0.25, 0.25, 0.50, 0.50, 0.25, 0.25, 0.25, 0.25, 0.50, 0.25, 1.00, 0.25 },
