@@ -963,12 +963,12 @@ public sealed partial class SamExplainer : IItemExplainer, ICellExplainer
 
         var dtTerms = new[] { nameof(SamSummary.AdjustmentDeferredTaxes), "Component:AdjustmentDeferredTaxes" };
 
-        // A supplied AdjustmentDeferredTaxes is a positive reduction, shown here as a negative
+        // A supplied AdjustmentDeferredTaxes is a reduction of either sign, shown here as a negative
         // amount. Without one, Adj_DT = −min(tax rate × SCR_shock, capacity). Example: 28% × 1000
         // = 280 is capped by a capacity of 78, so Adj_DT is −78.
         var deferredTax = inputs.Item("AdjustmentDeferredTaxes") is double dt
             ? CanadaExplainerSupport.Derive(builder, "sam.dt", "Adjustment for deferred taxes (Adj_DT)", s.AdjustmentDeferredTaxes,
-                "-MAX(0,{0})", new[] { builder.Input("sam.dt.item", "SAM tab AdjustmentDeferredTaxes", dt, ExplanationFormat.Amount, "SAM tab, Items, AdjustmentDeferredTaxes (a positive reduction)", Regulation.Sam.DeferredTaxes) }, "The supplied reduction as a negative amount", "Adj_DT",
+                "-ABS({0})", new[] { builder.Input("sam.dt.item", "SAM tab AdjustmentDeferredTaxes", dt, ExplanationFormat.Amount, "SAM tab, Items, AdjustmentDeferredTaxes (a positive reduction)", Regulation.Sam.DeferredTaxes) }, "The supplied reduction as a negative amount", "Adj_DT",
                 ExplanationFormat.Amount, Regulation.Sam.DeferredTaxes, dtTerms)
             : CanadaExplainerSupport.Derive(builder, "sam.dt", "Adjustment for deferred taxes (Adj_DT)", s.AdjustmentDeferredTaxes,
                 "-MIN({0}*{1},{2})", new[] { taxRate, shock, capacity }, "−min(tax rate × SCR_shock, the capacity) (FSI 4 Attachment 5)", "Adj_DT",

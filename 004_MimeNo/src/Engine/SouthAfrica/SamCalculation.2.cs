@@ -245,7 +245,7 @@ internal sealed partial class SamCalculation
         {
             // Any entered value counts as a reduction: its sign is dropped and the result made
             // non-positive.
-            S.AdjustmentDeferredTaxes = -Math.Max(0, v);
+            S.AdjustmentDeferredTaxes = -Math.Abs(v);
             S.DeferredTaxSource = "SAM tab, AdjustmentDeferredTaxes (a reduction; Adj_DT is not positive, FSI 4 Attachment 5)";
         }
         else
