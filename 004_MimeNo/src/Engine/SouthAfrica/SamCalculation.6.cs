@@ -200,6 +200,9 @@ internal sealed partial class SamCalculation
 			// Example: assets 100, liabilities 30 and derivatives −20 give net 50; a depreciation
 			// of 25% gives +12.5 and an appreciation of 30% gives −15.
 			var net = position.Assets - position.Liabilities + position.Derivatives;
+			// Positions in the home currency (the rand unless HomeCurrency says otherwise) carry no
+			// currency shock.
+			if (string.Equals(currency.Trim(), _home, StringComparison.OrdinalIgnoreCase)) continue;
 			// A currency is dropped only when its net, assets and liabilities are all about zero;
 			// derivatives alone that net to zero still leave no row.
 			if (Math.Abs(net) < 1e-9 && Math.Abs(position.Assets) < 1e-9 && Math.Abs(position.Liabilities) < 1e-9) continue;
