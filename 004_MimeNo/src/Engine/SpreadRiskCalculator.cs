@@ -216,17 +216,17 @@ public sealed class SpreadRiskCalculator
     /// tables use a set step, and rated tables cap the CQS at their last row, so CQS 6 on a regular
     /// bond reads the CQS 5 rows.
     /// </summary>
-    private static int MappedCqs(string treatment, int cqs) => treatment switch
+    private static int MappedCqs(string treatment, int cqs) => NormalizeTreatment(treatment) switch
     {
-        "Unrated uncollateralised" or "Unrated collateralised" or "Unrated insurer - MCR failed" or
-        "Senior STS securitisation unrated" or "Non-senior STS securitisation unrated" or "Other securitisation unrated" => 9,
-        "Regional/local authority (CQS2 table)" => 2,
-        "Qualifying infrastructure project unrated" or "Qualifying infrastructure corporate unrated" => 3,
-        "Zero-rated sovereign/public-sector exposure" or "Qualifying residential mortgage" => 0,
-        "Covered bond" => Math.Min(cqs, 1),
-        "Qualifying infrastructure project" or "Qualifying infrastructure corporate" => Math.Min(cqs, 3),
-        "Senior STS securitisation" or "Non-senior STS securitisation" => Math.Min(cqs, 5),
-        "Resecuritisation rated" or "Non-senior non-STS securitisation" or "Senior non-STS securitisation" => Math.Min(cqs, 6),
+        "UNRATED UNCOLLATERALISED" or "UNRATED COLLATERALISED" or "UNRATED INSURER - MCR FAILED" or
+        "SENIOR STS SECURITISATION UNRATED" or "NON-SENIOR STS SECURITISATION UNRATED" or "OTHER SECURITISATION UNRATED" => 9,
+        "REGIONAL/LOCAL AUTHORITY (CQS2 TABLE)" => 2,
+        "QUALIFYING INFRASTRUCTURE PROJECT UNRATED" or "QUALIFYING INFRASTRUCTURE CORPORATE UNRATED" => 3,
+        "ZERO-RATED SOVEREIGN/PUBLIC-SECTOR EXPOSURE" or "QUALIFYING RESIDENTIAL MORTGAGE" => 0,
+        "COVERED BOND" => Math.Min(cqs, 1),
+        "QUALIFYING INFRASTRUCTURE PROJECT" or "QUALIFYING INFRASTRUCTURE CORPORATE" => Math.Min(cqs, 3),
+        "SENIOR STS SECURITISATION" or "NON-SENIOR STS SECURITISATION" => Math.Min(cqs, 5),
+        "RESECURITISATION RATED" or "NON-SENIOR NON-STS SECURITISATION" or "SENIOR NON-STS SECURITISATION" => Math.Min(cqs, 6),
         _ => Math.Min(cqs, 5)
     };
 
