@@ -358,7 +358,7 @@ internal sealed partial class SstCalculation
             // Kreditrisiko §2.4/§2.5: mortgages go into the target capital at 8% of their risk-weighted
             // exposure; all other Basel-portfolio positions into the Basel remainder.
             var exposure = Math.Max(0, Mio(result.BaseValue));
-            if (exposure <= 0)
+            if (exposure <= 0 && LoanCommitments.Undrawn(_run, asset) <= 0)
                 return;
             double rw;
             string rwSource;
@@ -398,8 +398,11 @@ internal sealed partial class SstCalculation
             }
             // RiskWeightedExposure is in reporting units, while the BaselPosition exposure is in
             // millions of the SST currency.
-            row.RiskWeightedExposure = result.BaseValue * rw;
-            _basel.Add(new BaselPosition(p, "Asset " + asset.Id, mortgage ? profile.MortgageClass : "B.6.6", exposure, rw, mortgage, rwSource));
+            if (exposure > 0)
+            {
+                row.RiskWeightedExposure = result.BaseValue * rw;
+                _basel.Add(new BaselPosition(p, "Asset " + asset.Id, mortgage ? profile.MortgageClass : "B.6.6", exposure, rw, mortgage, rwSource));
+            }
             Commitment(p, row, asset, rw, mortgage, mortgage ? profile.MortgageClass : "B.6.6",
                 "the loan's weight (" + rwSource + ")");
             Note(row, $"Basel III: risk weight {rw:P0} ({rwSource}); 8% of the risk-weighted exposure" +
