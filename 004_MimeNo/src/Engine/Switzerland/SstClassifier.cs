@@ -836,10 +836,12 @@ public static class SstClassifier
                         || assetClass == "inflation-linked gilt" || assetClass == "us tips";
         // EUR counts as government only at rating class 1; below that it is EUGO, in line with the
         // asset path.
+        var issuer = country.Length > 0 ? country : currency switch { "CHF" => "CH", "GBP" => "GB", "USD" => "US", _ => string.Empty };
+        var euroIssuer = EuroArea.Contains(issuer) || issuer.Length == 0;
         var government = sovereign
-                         && (currency == "CHF" || currency == "GBP" || currency == "USD"
-                             || (currency == "EUR" && ratingClass == 1));
-        var euGovernment = sovereign && currency == "EUR" && ratingClass > 1;
+                         && ((currency == "CHF" && issuer == "CH") || (currency == "GBP" && issuer == "GB") || (currency == "USD" && issuer == "US")
+                             || (currency == "EUR" && euroIssuer && ratingClass == 1));
+        var euGovernment = sovereign && currency == "EUR" && euroIssuer && ratingClass > 1;
         var spread = government ? "GOVI" : (euGovernment ? "EUGO" : SstItemCatalog.SpreadClassOfRating(ratingClass));
         // No retry with the risk-free row here: a missing template row drops straight to the
         // rating row.
