@@ -138,8 +138,8 @@ public static class SstMvm
             // The first life amount fills its own year as well as the next, so year 1 is covered
             // after the one-year shift.
             shifted[lifeProfile[0].Key] = lifeProfile[0].Value;
-            // Only 49 life amounts are shifted, keeping the merged profile within years 1 to 49.
-            foreach (var p in lifeProfile.Take(49)) shifted[p.Key + 1] = p.Value;
+            // At most 49 life amounts are shifted, and none past year 49, keeping the merged profile within years 1 to 49.
+            foreach (var p in lifeProfile.Take(49)) if (p.Key + 1 <= 49) shifted[p.Key + 1] = p.Value;
         }
         var period = nonLife.Keys.Intersect(health.Keys).Intersect(reinsurance.Keys).Intersect(shifted.Keys).Order().ToArray();
         // All four profiles must share exactly the years 1 to 49.
