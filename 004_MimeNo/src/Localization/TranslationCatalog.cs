@@ -104,6 +104,7 @@ internal sealed class TranslationCatalog
     {
         List<string> order = [];
         List<string> numbers = [];
+        List<List<string>> uses = [];
         // Format items are renumbered by first appearance, so "{3} of {1}" becomes key "{0} of
         // {1}" and order remembers the original items, alignment and format included.
         string key = FormatItem.Replace(template, m =>
@@ -114,8 +115,10 @@ internal sealed class TranslationCatalog
             {
                 numbers.Add(number);
                 order.Add(m.Value);
+                uses.Add([]);
                 position = numbers.Count - 1;
             }
+            uses[position].Add(m.Value);
             return "{" + position.ToString(CultureInfo.InvariantCulture) + "}";
         }).Trim();
         // Without format items the text is unescaped for plain translation, then every brace in
@@ -129,9 +132,10 @@ internal sealed class TranslationCatalog
         string leading = template[..^template.TrimStart().Length];
         string trailing = template[template.TrimEnd().Length..];
         // A translated item numbered past the distinct source items is left as written.
+        int[] seen = new int[order.Count];
         return leading + FormatItem.Replace(translated, m =>
             int.TryParse(m.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out int position) && position < order.Count
-                ? order[position]
+                ? uses[position][Math.Min(seen[position]++, uses[position].Count - 1)]
                 : m.Value) + trailing;
     }
 
