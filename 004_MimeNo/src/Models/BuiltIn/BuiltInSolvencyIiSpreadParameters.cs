@@ -594,7 +594,7 @@ public static class BuiltInSolvencyIiSpreadParameters
         new BuiltInSpreadParameterRow(Regime.EUPostReform, "Senior STS securitisation", "Article 178(3) — 2026/269", 3, 5d, 10d, 0.125d, 0.015d, 5d, 1d),
         new BuiltInSpreadParameterRow(Regime.EUPostReform, "Senior STS securitisation", "Article 178(3) — 2026/269", 3, 10d, 15d, 0.2d, 0.01d, 10d, 1d),
         new BuiltInSpreadParameterRow(Regime.EUPostReform, "Senior STS securitisation", "Article 178(3) — 2026/269", 3, 15d, 20d, 0.25d, 0.01d, 15d, 1d),
-        new BuiltInSpreadParameterRow(Regime.EUPostReform, "Senior STS securitisation", "Article 178(3) — 2026/269", 3, 20d, 1000d, 0.3d, 0.01d, 20d, 1d),
+        new BuiltInSpreadParameterRow(Regime.EUPostReform, "Senior STS securitisation", "Article 178(3) — 2026/269", 3, 20d, 1000d, 0.3d, 0.005d, 20d, 1d),
         new BuiltInSpreadParameterRow(Regime.EUPostReform, "Senior STS securitisation", "Article 178(3) — 2026/269", 4, 0d, 5d, 0d, 0.045d, 0d, 1d),
         new BuiltInSpreadParameterRow(Regime.EUPostReform, "Senior STS securitisation", "Article 178(3) — 2026/269", 4, 5d, 10d, 0.225d, 0.025d, 5d, 1d),
         new BuiltInSpreadParameterRow(Regime.EUPostReform, "Senior STS securitisation", "Article 178(3) — 2026/269", 4, 10d, 15d, 0.35d, 0.018d, 10d, 1d),
