@@ -29,10 +29,10 @@ public sealed class FundInput : ObservableObject
 
     private string _lookThroughMode = "Full Holdings";
     /// <summary>
-    /// Matching ignores case but the caller's spelling is stored as given; anything not in
+    /// Matching ignores case and the known mode's own spelling is stored; anything not in
     /// FundLookThroughModes.All, including null, resets to "Full Holdings".
     /// </summary>
-    public string LookThroughMode { get => _lookThroughMode; set => SetProperty(ref _lookThroughMode, FundLookThroughModes.All.Contains(value ?? string.Empty, StringComparer.OrdinalIgnoreCase) ? value! : "Full Holdings"); }
+    public string LookThroughMode { get => _lookThroughMode; set => SetProperty(ref _lookThroughMode, FundLookThroughModes.All.FirstOrDefault(m => string.Equals(m, value, StringComparison.OrdinalIgnoreCase)) ?? "Full Holdings"); }
 
     private string _domicile = "IE";
     /// <summary>
