@@ -192,7 +192,7 @@ public sealed class LiabilityProductDefinition : ObservableObject
                 ? null
                 // The ISO form first — InvariantCulture parsing of yyyy-mm-dd is unambiguous — then the
                 // current culture's, so a date the user types the local way works too.
-                : DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ||
+                : DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var parsed) ||
                   DateTime.TryParse(value, out parsed)
                     ? parsed.Date
                     : throw new FormatException("Enter a date (yyyy-mm-dd), or leave it blank.");
