@@ -258,7 +258,7 @@ public sealed class OtherScrSeriesMatrixRow : INotifyPropertyChanged
             }
             // Invariant parsing is tried first and current-culture parsing second; on success any
             // stored text is cleared so the number shows.
-            if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var n) || double.TryParse(value, out n))
+            if (double.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var n) || double.TryParse(value, out n))
             {
                 x.Value = n;
                 x.TextValue = string.Empty;
