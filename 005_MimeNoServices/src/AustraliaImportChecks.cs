@@ -59,9 +59,10 @@ internal static class AustraliaImportChecks
         // before the overlay is switched on.
         if (!enabled) return; // Base mode: nothing further reads these inputs.
 
-        // ToDictionary throws on a duplicate LiabilityId, and it treats ids that differ only in
-        // case as duplicates. This relies on each liability having at most one LAGIC_ row.
-        var lines = lagic.Liabilities.ToDictionary(x => x.LiabilityId, StringComparer.OrdinalIgnoreCase);
+        // Ids that differ only in case count as the same LiabilityId. When a liability has
+        // more than one LAGIC_ row, the first one is used.
+        var lines = lagic.Liabilities.GroupBy(x => x.LiabilityId, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         // The class resolves from the block and its LAGIC_ row, and the row may be null when the
         // block has no LAGIC_ values. Only the first item of ResolveClass is kept.
         var liabClasses = run.Liabilities.Select(l => (Block: l, Lagic: lines.GetValueOrDefault(l.Id),
@@ -184,9 +185,10 @@ internal static class AustraliaImportChecks
         // this is advice rather than an error.
         if (!lagic.Item("Asx200DividendYield").HasValue)
         {
-            // ToDictionary throws on a duplicate AssetId, compared without regard to case, in the
+            // A duplicate AssetId, compared without regard to case, keeps its first row, in the
             // same way as the liability lookup above.
-            var assetLines = lagic.Assets.ToDictionary(x => x.AssetId, StringComparer.OrdinalIgnoreCase);
+            var assetLines = lagic.Assets.GroupBy(x => x.AssetId, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             var equities = run.Assets.Count(a =>
             {
                 var category = LagicItemCatalog.NormalizeCategory(assetLines.GetValueOrDefault(a.Id)?.Category,
