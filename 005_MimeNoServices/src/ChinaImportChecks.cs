@@ -86,9 +86,9 @@ internal static class ChinaImportChecks
                 "Enter the SARMRA score of the regulator's most recent assessment and, if known, the sector's base score SarmraBaseScore.");
         }
 
-        // ToDictionary throws if two CROSS liability rows share an Id differing only in case, or
-        // exactly.
-        var lines = cross.Liabilities.ToDictionary(x => x.LiabilityId, StringComparer.OrdinalIgnoreCase);
+        // Rows sharing an Id, exactly or differing only in case, keep the first row.
+        var lines = cross.Liabilities.GroupBy(x => x.LiabilityId, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         var liabilityLines = run.Liabilities
             .Select(l => (Input: l, Line: CrossClassifier.ResolveLine(l, lines.GetValueOrDefault(l.Id)).Line))
             .ToList();
