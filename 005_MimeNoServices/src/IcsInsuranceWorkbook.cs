@@ -182,7 +182,7 @@ public static class IcsInsuranceWorkbook
         {
             // A row is skipped only when every mapped column is empty. Content that appears only
             // in extra note columns does not create an item.
-            if (!columns.Values.Any(c => !row.Cell(c).IsEmpty()))
+            if (!setters.Any(p => columns.TryGetValue(p.Name, out int c) && !row.Cell(c).IsEmpty()))
                 continue;
             var item = new T();
             foreach (var p in setters)
