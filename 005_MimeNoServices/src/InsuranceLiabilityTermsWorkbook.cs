@@ -52,7 +52,7 @@ internal static class InsuranceLiabilityTermsWorkbook
                 string token = raw.IsNumber ? raw.GetNumber().ToString("R", CultureInfo.InvariantCulture) : raw.ToString(CultureInfo.InvariantCulture);
                 // A cell formatted as a date is refused even though it holds a serial number, so
                 // an age cannot quietly come in as a date value.
-                if (raw.IsDateTime || !double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double numeric) || !double.IsFinite(numeric))
+                if (raw.IsDateTime || !RegimeParameterCatalog.TryParseNumber(token, out double numeric) || !double.IsFinite(numeric))
                     throw Error(header, "requires a finite number (age/count fields must use numeric, not date, formatting)");
                 if (type == typeof(int))
                 {
