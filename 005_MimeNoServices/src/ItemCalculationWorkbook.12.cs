@@ -130,7 +130,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         var rows = Payments(liability.Rows);
         // Both shocked values must be reported as inputs. Otherwise there is no step for these
         // formulas to replace.
-        if (section.Find("alvirio.l.ir.up.local") is not { IsInput: true }
+        if (rows.Count == 0 || section.Find("alvirio.l.ir.up.local") is not { IsInput: true }
             || section.Find("alvirio.l.ir.down.local") is not { IsInput: true })
             return null;
         var liabilityType = liability.UseVa ? CurveType.RFRVA : CurveType.RFR;
