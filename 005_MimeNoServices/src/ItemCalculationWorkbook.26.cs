@@ -344,6 +344,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             // Rows past the term continue counting down below zero, one period per row, so dates
             // keep moving before maturity.
             if (!InTerm(r)) return W(x, r - 1, months) is { } previous ? $"{previous}-{periodMonths}" : null;
+            if (IsLast(r)) return "0";
             return W(x, r + 1, months) is { } next ? $"{next}+{periodMonths}" : null;
         }
         /// <summary>
