@@ -280,7 +280,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
                     // tolerance of the captured rate, with an absolute floor of 1e-12. For a
                     // captured rate of 0 the tolerance is exactly 1e-12. A NaN or infinite
                     // captured rate is never linked.
-                    if (!double.IsFinite(r.NativeRate) || Math.Abs(liveRate - r.NativeRate) > Math.Max(1e-12, Math.Abs(r.NativeRate) * LiveTolerance))
+                    if (!double.IsFinite(r.NativeRate) || !double.IsFinite(liveRate) || Math.Abs(liveRate - r.NativeRate) > Math.Max(1e-12, Math.Abs(r.NativeRate) * LiveTolerance))
                         evidenceRows[key] = (null, null, $"Not linked: the curve arithmetic {liveRate:G17} does not match the captured point rate {r.NativeRate:G17}, which stays a fixed input.");
                     else
                         evidenceRows[key] = (result, timeRef, $"Reconciled: the payment rate is linked to the curve arithmetic above; the cashflow schedule stays fixed.");
