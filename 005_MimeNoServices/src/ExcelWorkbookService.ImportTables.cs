@@ -144,7 +144,7 @@ public sealed partial class ExcelWorkbookService
     private static bool TryNumber(string text, out double number)
     {
         var percent = text.EndsWith('%');
-        var ok = double.TryParse(percent ? text[..^1].Trim() : text, NumberStyles.Float | NumberStyles.AllowThousands, Inv, out number);
+        var ok = RegimeParameterCatalog.TryParseNumber(percent ? text[..^1].Trim() : text, out number);
         if (ok && percent) number /= 100d;
         return ok;
     }

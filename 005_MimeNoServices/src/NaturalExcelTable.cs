@@ -119,8 +119,8 @@ internal sealed class NaturalExcelTable
         Headers.TryGetValue(name, out var c) ? row.Cell(c).GetString().Trim() : fallback;
 
     /// <summary>
-    /// Returns the cell's numeric value, then invariant-culture text, then current-culture text,
-    /// and the fallback when none parse or the column is absent.
+    /// Returns the cell's numeric value, then invariant-culture text, then current-culture text
+    /// (thousands separators only in groups of three), and the fallback when none parse or the column is absent.
     /// </summary>
     internal double Number(IXLRow row, string name, double fallback = 0.0)
     {
@@ -128,7 +128,7 @@ internal sealed class NaturalExcelTable
         var cell = row.Cell(c);
         if (cell.TryGetValue(out double d)) return d;
         var raw = cell.GetString().Trim();
-        if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out d)) return d;
-        return double.TryParse(raw, out d) ? d : fallback;
+        if (double.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d)) return d;
+        return RegimeParameterCatalog.TryParseNumber(raw, out d) ? d : fallback;
     }
 }

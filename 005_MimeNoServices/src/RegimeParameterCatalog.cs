@@ -1551,9 +1551,9 @@ public static class RegimeParameterCatalog
             return true;
         }
 
-        // The first group holds one to three digits and every later group exactly three, with an
-        // optional sign. "1,234,567" passes; "12,34" and "1,2345" fail.
-        return Regex.IsMatch(whole, @"^[+-]?\d{1,3}(" + Regex.Escape(groupSeparator) + @"\d{3})+$");
+        // The first group holds one to three digits, not starting with 0, and every later group
+        // exactly three, with an optional sign. "1,234,567" passes; "12,34", "1,2345" and "0,045" fail.
+        return Regex.IsMatch(whole, @"^[+-]?[1-9]\d{0,2}(" + Regex.Escape(groupSeparator) + @"\d{3})+$");
     }
 
     /// <summary>The titles the Settings labels are already proper names for.</summary>

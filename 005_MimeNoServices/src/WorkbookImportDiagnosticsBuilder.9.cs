@@ -123,7 +123,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
         // on both paths.
         if (cell.TryGetValue(out value) && double.IsFinite(value)) return true;
         string text = cell.GetString().Trim();
-        return (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value) ||
+        return (double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) ||
                        double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value)) &&
                double.IsFinite(value);
     }
