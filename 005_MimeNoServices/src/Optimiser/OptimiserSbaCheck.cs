@@ -23,7 +23,7 @@ public static class OptimiserSbaCheck
             Dictionary<string, Bond> BondById = input.Bonds.GroupBy((b) => b.Id, StringComparer.OrdinalIgnoreCase).ToDictionary((g) => g.Key, (g) => g.First(), StringComparer.OrdinalIgnoreCase);
             HashSet<string> AssetIds = copy.Assets.Select((a) => a.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, (double, double)> Mapped = new(StringComparer.OrdinalIgnoreCase);
-            double CashNet = 0;
+            Dictionary<string, double> CashByRef = new(StringComparer.OrdinalIgnoreCase);
             List<string> UnmappedLots = [];
             foreach (OptimiserProposalLine x in proposal)
             {
@@ -48,13 +48,16 @@ public static class OptimiserSbaCheck
                         // Selling brings cash in and buying pays out, and both pay the half
                         // spread. Example: selling 1,000,000 at price 1.0 with 5 bp gives
                         // +1,000,000 - 500 = 999,500.
-                        CashNet += -Delta * Price - (Math.Abs(Delta) * Price * Bond.N("HALF_SPREAD_BP") / 10000);
+                        CashByRef[Ref] = CashByRef.GetValueOrDefault(Ref) + (-Delta * Price - (Math.Abs(Delta) * Price * Bond.N("HALF_SPREAD_BP") / 10000));
                   }
                   else if (Math.Abs(Delta) > 0.005)
                   {
                         UnmappedLots.Add(x.LotId);
                   }
             }
+            // Only assets with a positive total initial nominal are scaled below, so only their
+            // trades count towards the net cash.
+            double CashNet = CashByRef.Where((p) => Mapped[p.Key].Item1 > 0).Sum((p) => p.Value);
             if (UnmappedLots.Count > 0)
             {
                   notes.Add("Lots the SBA input does not hold are left out of the check (with their cash): " + string.Join(", ", UnmappedLots.Take(8)) + (UnmappedLots.Count > 8 ? ", …" : "") + ". Add them to the SBA workbook's Assets with their SBA terms to include them.");
@@ -113,8 +116,8 @@ public static class OptimiserSbaCheck
             }
             else if (Math.Abs(CashNet) > 0.005)
             {
-                  // Safe because a nonzero Mapped means at least one asset was scaled or sold, so
-                  // bucketReinvest is not empty.
+                  // Safe because a nonzero CashNet comes only from assets with a positive initial
+                  // nominal, each of which was scaled or sold, so bucketReinvest is not empty.
                   string BasePool = bucketReinvest.OrderByDescending((p) => p.Value).First().Key;
                   SbaPool? poolDefinition = copy.Pools.FirstOrDefault((p) => p.Id.Equals(BasePool, StringComparison.OrdinalIgnoreCase));
                   // Falls back to the portfolio base currency when the pool is not defined or has
