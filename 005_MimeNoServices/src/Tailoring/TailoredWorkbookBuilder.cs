@@ -122,8 +122,8 @@ internal static class TailoredWorkbookBuilder
         // Liabilities are scaled so the kept liabilities total the company share of the full
         // liability total: with total 300, kept 60 and company 0.25, the factor is 1.25, and 60 ×
         // 1.25 = 75 = 0.25 × 300. When nothing listed is kept, liabilityKept is zero and the
-        // division gives infinity or NaN.
-        var liabilities = company * liabilityTotal / liabilityKept;
+        // factor is 1, leaving the liability figures as the master has them.
+        var liabilities = liabilityKept == 0 ? 1 : company * liabilityTotal / liabilityKept;
         var lifeChosen = choice.LiabilityKinds.Any(manifest.LifeKinds.Contains);
         var nonLifeChosen = choice.LiabilityKinds.Except(manifest.LifeKinds).Any();
         // The profile base is composite only when both life and non-life kinds are ticked; with no
