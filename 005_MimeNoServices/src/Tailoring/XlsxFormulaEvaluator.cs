@@ -364,7 +364,7 @@ internal sealed class XlsxFormulaEvaluator
             // a reference is never followed by "(", which marks a function.
             @"\G\s*(?:"
             + @"(?<str>""(?:[^""]|"""")*"")"
-            + @"|(?<ref>(?:(?:'(?:[^']|'')+'|[A-Za-z_][A-Za-z0-9_.]*)!)?\$?[A-Z]{1,3}\$?\d+(?::\$?[A-Z]{1,3}\$?\d+)?)(?![A-Za-z0-9_(])"
+            + @"|(?<ref>(?:(?:'(?:[^']|'')+'|[\p{L}_][\p{L}\p{N}_.]*)!)?\$?[A-Z]{1,3}\$?\d+(?::\$?[A-Z]{1,3}\$?\d+)?)(?![A-Za-z0-9_(])"
             + @"|(?<func>[A-Z][A-Z0-9.]*)\("
             + @"|(?<num>\d+(?:\.\d*)?(?:[Ee][+-]?\d+)?|\.\d+(?:[Ee][+-]?\d+)?)"
             + @"|(?<bool>TRUE|FALSE)(?![A-Za-z0-9_(])"

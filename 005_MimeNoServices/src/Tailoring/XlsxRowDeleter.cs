@@ -92,7 +92,8 @@ internal static class XlsxRowDeleter
                 // that lacks the name cannot refer to it and is skipped. Formulas on the sheet
                 // itself are always scanned, because unprefixed references mean this sheet.
                 if (formulas.Value.Length == 0 ||
-                    (source != sheet && !formulas.Value.Contains(sheet.Name, StringComparison.Ordinal)))
+                    (source != sheet && !formulas.Value.Contains(sheet.Name, StringComparison.Ordinal) &&
+                     !formulas.Value.Contains(sheet.Name.Replace("'", "''", StringComparison.Ordinal), StringComparison.Ordinal)))
                 {
                     continue;
                 }
@@ -230,7 +231,7 @@ internal static class XlsxRowDeleter
     // sheet name.
     private static readonly Regex Reference = new(
         @"(?<![A-Za-z0-9_.!$])" +
-        @"(?:(?<sheet>'(?:[^']|'')+'|[A-Za-z_][A-Za-z0-9_.]*)!)?" +
+        @"(?:(?<sheet>'(?:[^']|'')+'|[\p{L}_][\p{L}\p{N}_.]*)!)?" +
         @"(?<c1>\$?[A-Z]{1,3})(?<r1>\$?\d+)(?::(?<c2>\$?[A-Z]{1,3})(?<r2>\$?\d+))?(?![\d(A-Za-z_])",
         RegexOptions.CultureInvariant);
 
@@ -311,6 +312,11 @@ internal static class XlsxRowDeleter
         // on this to find a range that held only deleted rows.
         var start = map.New(low) ?? map.Start(low);
         var end = map.New(high) ?? map.End(high);
+        if (end < start && literal)
+        {
+            // Inside a string literal a range of deleted rows resolves to the row standing in.
+            end = start;
+        }
         if (end < start)
         {
             // A range that covered only deleted rows has no extent left.
