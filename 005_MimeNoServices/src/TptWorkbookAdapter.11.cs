@@ -241,7 +241,8 @@ namespace MimeNo.Services
                         terms.Volatility = 0.20;
                         outcomes.Add(new CalibrationOutcome(
                             derivative.Id, derivative.DerivativeType, marketValue, 0.20, rate,
-                            "Market value outside the option's range (below intrinsic value or above the underlying): 20 % volatility kept"));
+                            "Market value outside the option's range (below intrinsic value or above the underlying): 20 % volatility kept",
+                            terms.VolatilityType == "Normal" ? "Normal" : null));
                         calibrationWarnings.Add($"Derivative {derivative.Id}: the reported market value {marketValue:N2} cannot be reproduced by any volatility; the 20 % proxy was kept. Review the option terms.");
                     }
                     else
