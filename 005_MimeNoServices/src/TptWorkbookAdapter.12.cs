@@ -178,7 +178,9 @@ public static partial class TptWorkbookAdapter
             private static (double Nav, string? Warning) FundNav(TptReport fund)
             {
                 var rates = FxMedians(fund.Lines, fund.ReportingCurrency);
-                var fromLines = fund.Lines.Sum(l => PortfolioValue(fund, l, rates));
+                var fromLines = fund.Lines.Sum(l => IsLiabilityFlag(l.Get("asset_liability"))
+                    ? -Math.Abs(PortfolioValue(fund, l, rates))
+                    : PortfolioValue(fund, l, rates));
                 var reported = Number(fund.Portfolio.GetValueOrDefault("portfolio_nav"), 0);
                 // When the lines sum to zero or less, the reported field 5 is used as it stands;
                 // it may also be zero or negative, and PlanFund rejects that case.
