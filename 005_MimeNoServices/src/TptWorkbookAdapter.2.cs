@@ -60,7 +60,7 @@ public static partial class TptWorkbookAdapter
                 line.Action = "Excluded";
                 // The nul character is shown as "?" so that the warning never contains a control
                 // character.
-                line.Warnings.Add($"Unsupported CIC family '{(family == '\0' ? "?" : family)}'.");
+                line.Warnings.Add($"Unsupported CIC family '{(family == '\0' ? "?" : family.ToString())}'.");
             }
             else
             {
