@@ -75,7 +75,7 @@ public static partial class TptWorkbookAdapter
         // If no line is marked Receive, the first line is used instead, and the pay leg then falls
         // back to the second line so the two legs never share a line.
         var receive = legs.FirstOrDefault(x => x.Direction== "Receive") ?? legs.FirstOrDefault();
-        var pay = legs.FirstOrDefault(x => x.Direction== "Pay") ?? legs.Skip(1).FirstOrDefault();
+        var pay = legs.FirstOrDefault(x => x.Direction== "Pay" && !ReferenceEquals(x, receive)) ?? legs.Skip(1).FirstOrDefault();
         receive ??= new DerivativeLeg("Receive", currency, Math.Max(notional, 1e-8), type == "Breakeven Inflation Swap" ? "Inflation" : "Fixed", 0, 0, 2, false, inflationIndexType, string.Empty);
         // The missing pay leg takes the opposite rate type: fixed against inflation for breakeven
         // swaps, and otherwise Floating against a Fixed receive leg or Fixed against anything
