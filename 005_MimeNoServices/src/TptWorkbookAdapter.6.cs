@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using MimeNo.Models;
 
@@ -20,7 +21,7 @@ public static partial class TptWorkbookAdapter
 
         // Order matters: CPI-U and CPIH are tested before the bare "CPI" check, because "CPI" is a
         // substring of both and would otherwise claim them.
-        if (joined.Contains("CPI-U", StringComparison.Ordinal) || joined.Contains("CPI U", StringComparison.Ordinal) ||
+        if (Regex.IsMatch(joined, @"CPI[- ]U\b") ||
             joined.Contains("CPI URBAN", StringComparison.Ordinal) || joined.Contains("US CPI", StringComparison.Ordinal))
             return new(
                 "CPI-U",
