@@ -260,7 +260,7 @@ public static partial class TptWorkbookAdapter
                 var nonEmpty = values.Count(x => !string.IsNullOrWhiteSpace(x));
                 // Counts cells that look like numbered TPT field headers, such as "12_CIC code" or
                 // "7) Market value", which weigh six times a known keyword in the score below.
-                var coded = values.Count(x => Regex.IsMatch(x, @"^\s*\d{1,4}[a-z]?(?:\s*[_\-.):]|\s+)", RegexOptions.IgnoreCase));
+                var coded = values.Count(x => Regex.IsMatch(x, @"^\s*\d{1,4}[a-z]?(?:\s*[_\-.):]+|\s+)\s*[a-z]", RegexOptions.IgnoreCase));
                 var known = values.Count(x =>
                 {
                     var n = Normalise(x);
@@ -398,7 +398,7 @@ public static partial class TptWorkbookAdapter
         }
         var text = Text(value);
         if (string.IsNullOrWhiteSpace(text)) return null;
-        string[] iso = ["yyyy-MM-dd", "dd/MM/yyyy", "dd-MM-yyyy", "yyyyMMdd", "MM/dd/yyyy"];
+        string[] iso = ["yyyy-MM-dd", "dd/MM/yyyy", "dd-MM-yyyy", "d/M/yyyy", "d-M-yyyy", "yyyyMMdd", "MM/dd/yyyy"];
         // Only the first 10 characters are tried against the exact formats, so a trailing time is
         // ignored. "dd/MM" is listed before "MM/dd", so an ambiguous "03/04/2024" reads as 3
         // April.
