@@ -289,9 +289,9 @@ public sealed class ConstraintBuilder
             // current or post-trade holdings only.
             foreach(Bond b in includeOnly.Bonds) b.Numbers["INCLUDE"]=nominal(b)>0?1:0;
             var prepared=Analytics.Prepare(includeOnly);
-            // The group value is not applied here, but grouped rules are only allowed for measures
-            // handled before this point.
-            BondAnalytics[] included=[.. prepared.Where(a=>filter(a.Bond))];
+            // The scope filter and any group value are both applied here, so a grouped rule sees
+            // only its group.
+            BondAnalytics[] included=[.. prepared.Where(a=>matches(a.Bond))];
             return rule.Type switch
             {
                 "TOTAL"=>included.Sum(a=>a.Ie01PerUnit*nominal(a.Bond)/a.UnitNominal),
