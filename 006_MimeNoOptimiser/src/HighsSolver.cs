@@ -185,9 +185,9 @@ public static class HighsSolver
     private static SolverOutcome Run(IntPtr h, LinearModel model, int n, int r, Stopwatch clock, string version, Action<string> log)
     {
         int runStatus = Highs_run(h), modelStatus = Highs_getModelStatus(h);
-        // A negative run status with a definite model status is treated as OK, so the usual
-        // solution and status path still runs.
-        if (runStatus < 0 && modelStatus is (int)HighsModelStatus.Optimal or (int)HighsModelStatus.Infeasible or (int)HighsModelStatus.UnboundedOrInfeasible or (int)HighsModelStatus.Unbounded or (int)HighsModelStatus.TimeLimit or (int)HighsModelStatus.IterationLimit or (int)HighsModelStatus.Interrupt)
+        // A negative run status with a definite model status other than Optimal is treated as OK,
+        // so the usual solution and status path still runs.
+        if (runStatus < 0 && modelStatus is (int)HighsModelStatus.Infeasible or (int)HighsModelStatus.UnboundedOrInfeasible or (int)HighsModelStatus.Unbounded or (int)HighsModelStatus.TimeLimit or (int)HighsModelStatus.IterationLimit or (int)HighsModelStatus.Interrupt)
             runStatus = (int)HighsStatus.OK;
         if (runStatus < 0) {
             // A failed run that still reports Optimal is logged and returned as a solve error,
@@ -232,6 +232,9 @@ public static class HighsSolver
         if (highs == IntPtr.Zero) throw new InvalidOperationException("HiGHS could not create a solver instance.");
         try
         {
+            // A 64-bit HighsInt build would misread every int array passed below, so it is
+            // rejected before any model is passed.
+            if (Highs_getSizeofHighsInt(highs) != 4) throw new InvalidOperationException("This binding requires a HiGHS build with 32-bit HighsInt.");
             var version = Marshal.PtrToStringAnsi(Highs_version()) ?? "unknown";
             // The feasibility LP gets the whole budget; Solve then gives the quadratic solve
             // whatever time remains.
