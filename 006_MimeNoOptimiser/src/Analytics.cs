@@ -158,11 +158,12 @@ public static class Analytics
         var freq = (int)b.N("CPN_FREQ");
         var date = b.D("NXT_CPN_DT");
         // Principal of 100 is paid only on a coupon date equal to MATURITY. With CPN 0.05 and
-        // frequency 2, each flow is 2.5 per 100 every 6 months.
-        while (date <= b.D("MATURITY"))
+        // frequency 2, each flow is 2.5 per 100 every 6 months. Dates are counted from
+        // NXT_CPN_DT, so a month-end schedule clipped in February returns to its day.
+        for (var k = 1; date <= b.D("MATURITY"); k++)
         {
             flows.Add(new BondFlow(date, 100 * b.N("CPN") / freq, date == b.D("MATURITY") ? 100 : 0, 0));
-            date = date.AddMonths(12 / freq);
+            date = b.D("NXT_CPN_DT").AddMonths(k * (12 / freq));
         }
         return flows;
     }

@@ -185,7 +185,7 @@ public static class InputValidator
                 // The guard caps the walk at 2400 steps, which is 200 years of monthly coupons, so
                 // a far-off maturity cannot loop without end.
                 var candidate = b.D("NXT_CPN_DT"); int step = 12 / (int)b.N("CPN_FREQ"); int guard = 0;
-                while (candidate < b.D("MATURITY") && guard++ < 2400) candidate = candidate.AddMonths(step);
+                while (candidate < b.D("MATURITY") && guard++ < 2400) candidate = b.D("NXT_CPN_DT").AddMonths(step * guard);
                 // If the walk steps past MATURITY instead of landing on it, the schedule would
                 // need a stub period, which only overrides can describe.
                 if (candidate != b.D("MATURITY")) e("Bonds", b.ExcelRow, "NXT_CPN_DT", "Maturity must lie on the regular coupon schedule. Supply overrides for stubs.");
