@@ -421,7 +421,7 @@ public static class InputWorkbookWriter
 
         // The title, note and header rows stay visible while scrolling.
         ws.SheetView.FreezeRows(6);
-        for (int c = 1; c <= cols; c++)
+        for (int c = 1; c <= headers.Count; c++)
             ws.Column(c).Width = Math.Clamp(headers[c - 1].Length + 4, 12, 28);
         ws.Row(6).Height = 30;
         ws.Range(6, 1, 6, cols).Style.Alignment.WrapText = true;
