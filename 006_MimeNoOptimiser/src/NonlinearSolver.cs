@@ -3,6 +3,8 @@ using System.Runtime.InteropServices;
 namespace MimeNo.Optimiser;
 
 public static class NonlinearSolver {
+    private static readonly Lazy<string> ExtractDirectory =
+        new(() => Directory.CreateTempSubdirectory("SCRCalculatorOptimiser-nlopt-").FullName);
     private static nint LoadNative() {
         var candidates = new List<string> { "nlopt", "nlopt.dll", "libnlopt.dll", "libnlopt-0.dll",
             "libnlopt.so", "NLopt.x64.dll", "NLopt64.dll" };
@@ -15,16 +17,18 @@ public static class NonlinearSolver {
         var assembly = typeof(NLoptNet.NLoptSolver).Assembly;
         foreach (var name in assembly.GetManifestResourceNames().Where(n => n.Contains("nlopt", StringComparison.OrdinalIgnoreCase) &&
                 (n.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || n.EndsWith(".so", StringComparison.Ordinal)))) {
-            // Embedded libraries are written to a fixed temp folder and overwritten on each load.
-            var dir = Path.Combine(Path.GetTempPath(), "SCRCalculatorOptimiser", "nlopt");
-            Directory.CreateDirectory(dir);
-            var path = Path.Combine(dir, name.Replace('/', '_'));
-            using var stream = assembly.GetManifestResourceStream(name);
-            if (stream != null) {
-                using var output = File.Create(path);
-                stream.CopyTo(output);
-                candidates.Add(path);
+            // Embedded libraries are written once per process to its own private temp folder, so
+            // no other user or process can swap them and a loaded copy is never rewritten.
+            var path = Path.Combine(ExtractDirectory.Value, name.Replace('/', '_'));
+            lock (ExtractDirectory) {
+                if (!File.Exists(path)) {
+                    using var stream = assembly.GetManifestResourceStream(name);
+                    if (stream == null) continue;
+                    using var output = File.Create(path);
+                    stream.CopyTo(output);
+                }
             }
+            candidates.Add(path);
         }
         // Candidates are tried in order; a library is kept only if it exports nlopt_create, so an
         // unrelated file that matches a name is freed and skipped.
