@@ -140,8 +140,12 @@ public static class Optimizer
                 Seconds = outcome.Seconds + leveled.Seconds
             };
         }
-        // The rows added for the cost reduction are removed again.
-        m.Rows.RemoveRange(rowCount, m.Rows.Count - rowCount);
+        // The rows added for the cost reduction are removed again, except in an integer model,
+        // where they hold the risk measures for the integer cost reduction that follows.
+        if (!m.IsMip)
+        {
+            m.Rows.RemoveRange(rowCount, m.Rows.Count - rowCount);
+        }
         log("No portfolio as good as the solution costs less to reach; the solution is kept.");
         return outcome;
     }
