@@ -18,6 +18,7 @@ public static class Reporting
  /// (0.03*10+0.02*4)/0.05 = 7.6.
  /// </summary>
  public static double Cvar(BuiltModel b,double[] x){var p=b.Input;var sorted=b.Input.Scenarios.Select(s=>(loss:b.Assets.Select((a,i)=>a.ScenarioLossPerUnit[s.Id]/p.Scale*x[b.Holdings[i]]).Sum(),w:s.Probability)).OrderByDescending(s=>s.loss);double total=1-p.N("CvarAlpha"),rem=total,sum=0;foreach(var s in sorted){double take=Math.Min(rem,s.w);sum+=take*s.loss;rem-=take;if(rem<=1e-14)break;}return sum/total;}
+ private static double Share(double part,double whole)=>whole==0?0:part/whole;
  public static RunResult Create(BuiltModel b,SolverOutcome outcome)
  {
   var p=b.Input;var x=outcome.Values;
@@ -31,9 +32,9 @@ public static class Reporting
    // Turnover counts both buys and sells at market value; half-spread and fee are in basis points,
    // so 25 bp on 1,000,000 is 2,500.
    double turn=(x[b.Buys[i]]+x[b.Sells[i]])*a.MarketPerUnit,cost=turn*a.Bond.N("HALF_SPREAD_BP")/10000,fee=market*a.Bond.N("MGMT_FEE_BP")/10000,capital=x[b.Holdings[i]]*Analytics.CapitalCostPerUnit(p,a);
-   result.Holdings.Add(new HoldingResult(a.Bond.Id,a.Bond.T("ID_ISIN"),a.Bond.T("SECURITY_NAME"),a.Bond.T("CNTRY_OF_RISK"),a.Bond.T("ISSUER_ID"),a.Bond.T("RTG_SP"),a.Bond.T("CRNCY"),nominal,newNominal,newNominal-nominal,market,book,market/totalMarket,a.Bond.N("BOOK_YIELD"),a.Bond.N("DUR_ADJ_MID"),cost,fee,capital,a.HaircutFlows==null?"":a.Bond.T("CREDIT_COST_TABLE")));
-   result.AnnualManagementFee+=fee;result.CapitalCost+=capital;result.WeightedBookYield+=book/totalBook*a.Bond.N("BOOK_YIELD");result.WeightedMarketYield+=market/totalMarket*a.Bond.N("YLD_YTW");
-   result.WeightedDuration+=market/totalMarket*a.Bond.N("DUR_ADJ_MID");result.AnnualBookIncome+=book*a.Bond.N("BOOK_YIELD");result.ExpectedReturn+=market/totalMarket*a.Bond.N("EXPECTED_RETURN_1Y");result.Turnover+=turn;result.TransactionCost+=cost;}
+   result.Holdings.Add(new HoldingResult(a.Bond.Id,a.Bond.T("ID_ISIN"),a.Bond.T("SECURITY_NAME"),a.Bond.T("CNTRY_OF_RISK"),a.Bond.T("ISSUER_ID"),a.Bond.T("RTG_SP"),a.Bond.T("CRNCY"),nominal,newNominal,newNominal-nominal,market,book,Share(market,totalMarket),a.Bond.N("BOOK_YIELD"),a.Bond.N("DUR_ADJ_MID"),cost,fee,capital,a.HaircutFlows==null?"":a.Bond.T("CREDIT_COST_TABLE")));
+   result.AnnualManagementFee+=fee;result.CapitalCost+=capital;result.WeightedBookYield+=Share(book,totalBook)*a.Bond.N("BOOK_YIELD");result.WeightedMarketYield+=Share(market,totalMarket)*a.Bond.N("YLD_YTW");
+   result.WeightedDuration+=Share(market,totalMarket)*a.Bond.N("DUR_ADJ_MID");result.AnnualBookIncome+=book*a.Bond.N("BOOK_YIELD");result.ExpectedReturn+=Share(market,totalMarket)*a.Bond.N("EXPECTED_RETURN_1Y");result.Turnover+=turn;result.TransactionCost+=cost;}
   result.HoldingCount=result.Holdings.Count(h=>h.MarketValue>.01);
   foreach(var definition in b.Reports)
   {
@@ -77,21 +78,21 @@ public static class Reporting
    foreach(var g in b.Assets.Select((a,i)=>(a,i)).GroupBy(z=>z.a.Bond.T(dimension)))
    {
     double value=g.Sum(z=>x[b.Holdings[z.i]]*z.a.MarketPerUnit);
-    result.Exposures.Add(new ExposureResult(dimension,g.Key,value,value/totalMarket));
+    result.Exposures.Add(new ExposureResult(dimension,g.Key,value,Share(value,totalMarket)));
    }
-  foreach(var s in p.Scenarios){double loss=b.Assets.Select((a,i)=>a.ScenarioLossPerUnit[s.Id]*x[b.Holdings[i]]).Sum();result.Stress.Add(new StressResult(s.Id,s.Probability,loss,loss/totalMarket));}
+  foreach(var s in p.Scenarios){double loss=b.Assets.Select((a,i)=>a.ScenarioLossPerUnit[s.Id]*x[b.Holdings[i]]).Sum();result.Stress.Add(new StressResult(s.Id,s.Probability,loss,Share(loss,totalMarket)));}
   double units=0,variance=0;
   foreach(var c in b.RiskComponents)
   {
    // Exposure is per unit of portfolio market value, so volatility and tracking error are
    // fractions rather than currency.
-   double exposure=c.Coefficients.Select((a,i)=>a*x[b.Holdings[i]]).Sum()*p.Scale/totalMarket;
+   double exposure=Share(c.Coefficients.Select((a,i)=>a*x[b.Holdings[i]]).Sum()*p.Scale,totalMarket);
    units+=exposure*exposure;variance+=Math.Pow(exposure-c.BenchmarkExposure,2);
   }
   result.ModelVolatility=Math.Sqrt(units);result.TrackingError=Math.Sqrt(variance);result.Cvar=Cvar(b,x)*p.Scale;
   foreach(var f in p.RiskFactors)
   {
-   double exposure=b.Assets.Select((a,i)=>a.MarketPerUnit*x[b.Holdings[i]]/totalMarket*Analytics.FactorBeta(f,a.Bond)).Sum();
+   double exposure=b.Assets.Select((a,i)=>Share(a.MarketPerUnit*x[b.Holdings[i]],totalMarket)*Analytics.FactorBeta(f,a.Bond)).Sum();
    double benchmark=b.Assets.Sum(a=>a.Bond.N("BENCHMARK_WEIGHT")*Analytics.FactorBeta(f,a.Bond));
    result.Risk.Add(new RiskResult(f.Id,exposure,benchmark,f.AnnualVolatility));
   }
