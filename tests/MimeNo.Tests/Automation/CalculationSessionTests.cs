@@ -183,6 +183,23 @@ public sealed class CalculationSessionTests : IDisposable
         Assert.Equal((before.Requirement, before.Capital, before.Ratio), (after.Regime("licat").Requirement, after.Regime("licat").Capital, after.Regime("licat").Ratio));
     }
 
+    /// <summary>One batch may rename a position to the id another position gives up in the same batch.</summary>
+    [Fact]
+    public void ABatchThatRenamesAChainOfPositionsKeepsEachOne()
+    {
+        var session = Open();
+        double c1 = session.Run.Assets.Single(a => a.Id == "C1").MarketValue;
+        double e1 = session.Run.Assets.Single(a => a.Id == "E1").MarketValue;
+        int count = session.Run.Assets.Count;
+
+        session.UpdateMany(LineItemKind.Asset, [("C1", Set("Id", "E1")), ("E1", Set("Id", "E2"))], recalculate: false);
+
+        Assert.Equal(count, session.Run.Assets.Count);
+        Assert.DoesNotContain(session.Run.Assets, a => a.Id == "C1");
+        Assert.Equal(c1, session.Run.Assets.Single(a => a.Id == "E1").MarketValue);
+        Assert.Equal(e1, session.Run.Assets.Single(a => a.Id == "E2").MarketValue);
+    }
+
     /// <summary>An unknown regime, scenario, item id or field is refused with its name, and the run is left as it was.</summary>
     [Fact]
     public void UnknownNamesAreRefusedWithAMessageNamingThem()
