@@ -72,6 +72,22 @@ public sealed class OptimiserWorkerTests : IDisposable
     }
 
     [Fact]
+    public async Task A_month_end_coupon_schedule_is_regular_and_redeems_at_maturity()
+    {
+        var input = ExampleInputs.Template(AsOf);
+        var bond = input.Bonds[0];
+        bond.Dates["NXT_CPN_DT"] = new DateTime(2026, 8, 31);
+        bond.Dates["MATURITY"] = new DateTime(2030, 8, 31);
+        bond.Numbers["CPN_FREQ"] = 4;
+        var run = await Worker("--validate", "--input", Workbook(input));
+        Assert.Equal(0, run.Code);
+        Assert.DoesNotContain(run.Event("validation").GetProperty("Issues").EnumerateArray(), i => i.GetProperty("Severity").GetString() == "ERROR");
+        var flows = Analytics.Schedule(input, bond);
+        Assert.Equal(17, flows.Count);
+        Assert.Equal(100, flows.Sum(f => f.PrincipalPer100));
+    }
+
+    [Fact]
     public async Task Solve_writes_the_output_workbook()
     {
         var output = Path("new.xlsx");
