@@ -230,6 +230,19 @@ public sealed class OptimiserWorkerTests : IDisposable
     }
 
     [Fact]
+    public void A_portfolio_held_all_in_cash_reports_zero_weights()
+    {
+        var input = ExampleInputs.Template(AsOf);
+        var model = ModelBuilder.Build(input, Analytics.Prepare(input));
+        var cash = new double[model.Model.Variables.Count];
+        var result = Reporting.Create(model, new SolverOutcome("Optimal", true, true, cash, 0, 0, null, "HiGHS", ""));
+        Assert.Equal(0, result.MarketValue);
+        Assert.Equal(0, result.WeightedDuration);
+        Assert.Equal(0, result.WeightedBookYield);
+        Assert.All(result.Holdings, h => Assert.Equal(0, h.Weight));
+    }
+
+    [Fact]
     public async Task Holdings_count_limit_is_honoured()
     {
         var input = Template(p => p.Constraints.Add(new ConstraintRule { Id = "COUNT", Enabled = true, Type = "HOLDINGS_COUNT", Upper = 2, Description = "At most two lots" }));
