@@ -115,6 +115,27 @@ public sealed class WorkbookImportTests : IDisposable
         Assert.Equal(new IcsRiskChargeInput().SubModule, charge.SubModule);
     }
 
+    /// <summary>
+    /// Two liability rows with the same Id (in different case) carry LAGIC_ and CROSS_ values with
+    /// both overlays on: the duplicate Id is a finding, and the checks still run to the end.
+    /// </summary>
+    [Fact]
+    public void ADuplicateLiabilityIdWithOverlayColumnsIsReportedAndTheChecksRunOn()
+    {
+        var run = new RunModel();
+        run.RegulatoryCalculations.AustraliaLagic = true;
+        run.RegulatoryCalculations.ChinaCross = true;
+        run.Liabilities.Add(new LiabilityInput { Id = "L1", Name = "Annuities" });
+        run.Liabilities.Add(new LiabilityInput { Id = "l1", Name = "Annuities (second block)" });
+        run.Lagic.Liabilities.AddRange([new LagicLiabilityLineInput { LiabilityId = "L1" }, new LagicLiabilityLineInput { LiabilityId = "l1" }]);
+        run.Cross.Liabilities.AddRange([new CrossLiabilityLineInput { LiabilityId = "L1" }, new CrossLiabilityLineInput { LiabilityId = "l1" }]);
+        var diagnostics = new WorkbookImportDiagnostics();
+
+        WorkbookImportDiagnosticsBuilder.EnrichFromRun(diagnostics, run);
+
+        Assert.Contains(diagnostics.Issues, i => i.Sheet == "Liabilities" && i.Location == "L1");
+    }
+
     private WorkbookImportResult Import(XLWorkbook book)
     {
         var path = Path.Combine(_folder, Guid.NewGuid().ToString("N") + ".xlsx");
