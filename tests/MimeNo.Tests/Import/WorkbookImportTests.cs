@@ -96,6 +96,33 @@ public sealed class WorkbookImportTests : IDisposable
     }
 
     /// <summary>
+    /// A number typed as text with a decimal comma is not read with the comma as a thousands
+    /// separator: under a culture whose decimal is a point, 0,045 is an error at its cell, not 45.
+    /// </summary>
+    [Fact]
+    public void ANumberWithADecimalCommaIsNotReadAsThousands()
+    {
+        using var book = Book();
+        var assets = book.Worksheet("Assets");
+        var coupon = assets.Cell(3, Column(assets, "CouponRate"));
+        coupon.Value = "0,045";
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-GB");
+        try
+        {
+            var result = Import(book);
+
+            var number = Assert.Single(result.Diagnostics.Issues, i => i.Sheet == "Assets" && i.Location == $"row 3 / {coupon.Address}");
+            Assert.Equal(WorkbookIssueSeverity.Error, number.Severity);
+            Assert.NotEqual(45, result.Run.Assets.Single(a => a.Id == "B2").CouponRate);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    /// <summary>
     /// The optional headers of a sheet may be left out: the ICS risk charges without Portfolio,
     /// SubModule or Note, and the assets without the later bond terms.
     /// </summary>
