@@ -102,4 +102,21 @@ public sealed class BermudaSbaTests : IDisposable
         Assert.Equal((0, "Pays for the trades"), (cash.ValueAfter, cash.Action));
         Assert.NotNull(result.After!.SbaRequiredAssets);
     }
+
+    /// <summary>
+    /// A proposal that buys into B1 from a lot of zero nominal: B1 cannot be scaled, so it stays as
+    /// it is and the pool's cash (K1) pays nothing for it.
+    /// </summary>
+    [Fact]
+    public void TheOptimisersSbaCheckLeavesAPurchaseFromAZeroNominalLotOutWithItsCash()
+    {
+        var lot = new Bond { Text = { ["LOT_ID"] = "B1-LOT", ["SCR_ASSET_ID"] = "B1", ["CRNCY"] = "GBP" }, Numbers = { ["PX_DIRTY"] = 100 } };
+        var input = new PortfolioInput { Bonds = [lot] };
+
+        var result = new PortfolioOptimiserDesktopService().SbaCheck(Workbook(), input, [new OptimiserProposalLine("B1-LOT", 0, 1_000)], _ => { }, CancellationToken.None);
+
+        var bond = Assert.Single(result.Positions, x => x.AssetId == "B1");
+        Assert.Equal("Unchanged", bond.Action);
+        Assert.DoesNotContain(result.Positions, x => x.AssetId == "K1" && x.ValueAfter != x.ValueBefore);
+    }
 }
