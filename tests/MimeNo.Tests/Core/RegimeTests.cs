@@ -84,6 +84,15 @@ public class RegimeTests
     }
 
     [Fact]
+    public void LicatAddsTheCsmBackToReachGrossTier1()
+    {
+        var licat = Calculate(x => x.CanadaLicat = true, run => run.Licat.Items["ContractualServiceMargin"] = 100).Licat.Summary;
+
+        // Equity is net assets less the risk adjustment and the CSM; Gross Tier 1 adds the CSM back.
+        Close(licat.NetAssets - licat.RiskAdjustment, licat.GrossTier1);
+    }
+
+    [Fact]
     public void MctChargesCommonShares30Percent()
     {
         var mct = Calculate(x => x.CanadaMct = true).Mct;
