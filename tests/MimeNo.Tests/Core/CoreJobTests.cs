@@ -109,4 +109,26 @@ public class CoreJobTests
             }
         }
     }
+
+    [Fact]
+    public void ActualOver365FixedInItsLongSpellingCountsDaysOver365()
+    {
+        var start = new DateTime(2024, 1, 1);
+        var end = new DateTime(2024, 7, 1);
+
+        Assert.Equal((end - start).TotalDays / 365.0, DayCountConventionEngine.YearFraction(start, end, "Actual/365 Fixed"), 1e-12);
+    }
+
+    [Fact]
+    public void AStoredAccrualStartFromAnEarlierCouponPeriodAccruesFromThePreviousCoupon()
+    {
+        AssetInput Bond() => new() { Id = "B", AssetClass = "Government bond", Currency = "GBP", CouponRate = 0.04, CouponFrequency = 2, MaturityDate = new DateTime(2030, 6, 30), DayCountConvention = "ACT/365F", DirtyPricePer100 = 100 };
+        var bond = Bond();
+        // Reconciled at the end of 2025, which stores that period's accrual start and next coupon.
+        FixedIncomeQuoteEngine.ReconcileInPlace(bond, new DateTime(2025, 12, 31));
+
+        var later = new DateTime(2026, 9, 30);
+        Assert.Equal(FixedIncomeQuoteEngine.Calculate(Bond(), later).AccruedInterestPer100,
+            FixedIncomeQuoteEngine.Calculate(bond, later).AccruedInterestPer100, 1e-12);
+    }
 }
