@@ -39,6 +39,25 @@ public class CoreJobTests
     }
 
     [Fact]
+    public void WithoutAnMaPortfolioTheIllustrationShowsTheBondsMatchingAdjustment()
+    {
+        var run = SmallRun.Build(_ => { });
+        var engine = new SolvencyCalculationEngine();
+        var package = engine.Calculate(run);
+        var projection = engine.BuildAssetCashflowProjection(run, package.Assets.ToDictionary(x => x.Id));
+
+        var report = MatchingAdjustmentAnalysis.Build(run, package, projection);
+
+        var bond = report.Bonds.Single();
+        foreach (var result in new[] { bond.Uk, bond.Eu })
+        {
+            Assert.False(result.Included, result.Status);
+            var illustration = report.Portfolios.Single(x => x.Basis == result.Basis && x.IsIllustration);
+            Assert.Equal(result.MaSpreadBp!.Value, illustration.MaBp!.Value, 1e-9);
+        }
+    }
+
+    [Fact]
     public void AProjectionRollsTheCashYearByYearAndRecalculatesTheRegimes()
     {
         var run = SmallRun.Build(x => x.CanadaLicat = true);
