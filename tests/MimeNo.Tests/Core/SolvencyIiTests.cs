@@ -86,6 +86,23 @@ public class SolvencyIiTests
     }
 
     [Fact]
+    public void OfTwoRatingsTheOneGivingTheWorseCqsIsUsedEvenWhenItsNotchIsBetter()
+    {
+        var run = SmallRun.Build(_ => { });
+        // This source's own mapping puts A+ in CQS 3; A- from the other source takes the built-in CQS 2.
+        run.RatingMappings.Add(new RatingMappingInput { Source = "Fitch", Rating = "A+", Cqs = 3 });
+        var bond = run.Assets.Single(x => x.Id == "B1");
+        bond.Ratings.Add(new AssetRatingInput { Source = "Fitch", Rating = "A+" });
+        bond.Ratings.Add(new AssetRatingInput { Source = "S&P", Rating = "A-" });
+
+        var derived = RatingCreditQualityEngine.Derive(run, bond);
+
+        // Art 4(4): of two assessments, the one generating the higher capital requirement.
+        Assert.Equal(3, derived.Cqs);
+        Assert.Equal("Fitch", derived.Source);
+    }
+
+    [Fact]
     public void AnItemExplanationStatesTheItemsChargesInStepsThatRecompute()
     {
         var run = SolvencyIiRun();
