@@ -133,6 +133,18 @@ public class RegimeTests
     }
 
     [Fact]
+    public void HkRbcFilesAPartnershipLiabilityUnderGeneralLiabilityNotShips()
+    {
+        var hk = Calculate(x => x.HongKongRbc = true, run => run.Liabilities.Add(new LiabilityInput
+        {
+            Id = "G1", Name = "Partnership liability", LiabilityClass = "Non-life claims provision", Currency = "GBP",
+            BaseBel = 100, ProjectionTermYears = 5, InitialAnnualCashflow = 20, AnnualRunoff = 0
+        })).HkRbc;
+
+        Assert.Equal("General liability — other liability", hk.Liabilities.Single(x => x.LiabilityId == "G1").Line);
+    }
+
+    [Fact]
     public void SgRbcChargesSegmentAEquity35Percent()
     {
         var sg = Calculate(x => x.SingaporeRbc = true).SgRbc;
