@@ -155,6 +155,18 @@ public class RegimeTests
     }
 
     [Fact]
+    public void SgRbcRevaluesALiabilityAtItsMatchingAdjustment()
+    {
+        double UpChange(double? matchingAdjustment) => Calculate(x => x.SingaporeRbc = true, run => run.SgRbc.Liabilities.Add(
+                new SgRbcLiabilityLineInput { LiabilityId = "L1", MaPortfolio = "MA portfolio 1", MatchingAdjustment = matchingAdjustment }))
+            .SgRbc.Liabilities.Single(x => x.LiabilityId == "L1").InterestUpChange!.Value;
+
+        // A 1% matching adjustment discounts the annuity at a higher rate, so the same 100 bp rise
+        // moves its value less than without one.
+        Assert.True(Math.Abs(UpChange(0.01)) < Math.Abs(UpChange(null)) - 1);
+    }
+
+    [Fact]
     public void SstAddsTheLifeRunOffCostOfChf15MillionAtTheRunsRate()
     {
         var sst = Calculate(x => x.SwissSst = true, run => AddRatesToGbp(run, ("CHF", 0.9), ("EUR", 0.85), ("USD", 0.75), ("JPY", 0.005))).Sst.Summary;
@@ -173,6 +185,28 @@ public class RegimeTests
         Close(0.39 * 500, sam.Assets.Single(x => x.AssetId == "E1").EquityLoss);
         Assert.True(sam.Summary.Scr > 0);
         Close(sam.Summary.EligibleOwnFundsScr / sam.Summary.Scr, sam.Summary.ScrCoverRatio);
+    }
+
+    [Fact]
+    public void SamShocksOnlyTheCurrenciesOtherThanTheRand()
+    {
+        var sam = Calculate(x => x.SouthAfricaSam = true, run =>
+        {
+            AddRatesToGbp(run, ("ZAR", 0.05));
+            run.Assets.Add(new AssetInput { Id = "C1", Name = "Rand deposit", AssetClass = "Cash", Currency = "ZAR", MarketValue = 20_000, InterestRateSensitive = false, AutoCalibrateSpread = false, SpreadTreatment = "No spread treatment" });
+        }).Sam;
+
+        Assert.DoesNotContain(sam.CurrencyPositions, x => x.Currency == "ZAR");
+        Assert.Contains(sam.CurrencyPositions, x => x.Currency == "GBP");
+    }
+
+    [Fact]
+    public void SamTakesAnAdjustmentForDeferredTaxesEnteredAsANegativeAmount()
+    {
+        var sam = Calculate(x => x.SouthAfricaSam = true, run => run.Sam.Items["AdjustmentDeferredTaxes"] = -50).Sam.Summary;
+
+        Close(-50, sam.AdjustmentDeferredTaxes);
+        Close(Math.Max(0, sam.ScrShock - 50), sam.Scr);
     }
 
     [Fact]

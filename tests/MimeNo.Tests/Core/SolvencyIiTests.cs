@@ -103,6 +103,18 @@ public class SolvencyIiTests
     }
 
     [Fact]
+    public void ASpreadTreatmentTypedInAnotherCaseReadsTheSameTable()
+    {
+        var run = SolvencyIiRun();
+        var spread = new SpreadRiskCalculator(run.SpreadParameters);
+        double Stress(string treatment) => spread.Calculate(new AssetInput { Id = "R1", AssetClass = "Corporate bond", Currency = "GBP", Cqs = 5, SpreadTreatment = treatment }, Regime.UK, 7).Stress;
+
+        // A regional authority reads the CQS 2 table whatever its own step: 5.5% + 0.6% a year past 5 years.
+        Assert.Equal(0.055 + 2 * 0.006, Stress("Regional/local authority (CQS2 table)"), 1e-12);
+        Assert.Equal(Stress("Regional/local authority (CQS2 table)"), Stress("regional/local authority (cqs2 table)"), 1e-12);
+    }
+
+    [Fact]
     public void AnItemExplanationStatesTheItemsChargesInStepsThatRecompute()
     {
         var run = SolvencyIiRun();
