@@ -84,6 +84,15 @@ public class RegimeTests
     }
 
     [Fact]
+    public void LicatAddsTheCsmBackToReachGrossTier1()
+    {
+        var licat = Calculate(x => x.CanadaLicat = true, run => run.Licat.Items["ContractualServiceMargin"] = 100).Licat.Summary;
+
+        // Equity is net assets less the risk adjustment and the CSM; Gross Tier 1 adds the CSM back.
+        Close(licat.NetAssets - licat.RiskAdjustment, licat.GrossTier1);
+    }
+
+    [Fact]
     public void MctChargesCommonShares30Percent()
     {
         var mct = Calculate(x => x.CanadaMct = true).Mct;
@@ -124,6 +133,18 @@ public class RegimeTests
     }
 
     [Fact]
+    public void HkRbcFilesAPartnershipLiabilityUnderGeneralLiabilityNotShips()
+    {
+        var hk = Calculate(x => x.HongKongRbc = true, run => run.Liabilities.Add(new LiabilityInput
+        {
+            Id = "G1", Name = "Partnership liability", LiabilityClass = "Non-life claims provision", Currency = "GBP",
+            BaseBel = 100, ProjectionTermYears = 5, InitialAnnualCashflow = 20, AnnualRunoff = 0
+        })).HkRbc;
+
+        Assert.Equal("General liability — other liability", hk.Liabilities.Single(x => x.LiabilityId == "G1").Line);
+    }
+
+    [Fact]
     public void SgRbcChargesSegmentAEquity35Percent()
     {
         var sg = Calculate(x => x.SingaporeRbc = true).SgRbc;
@@ -131,6 +152,18 @@ public class RegimeTests
         Close(0.35 * 500, sg.Assets.Single(x => x.AssetId == "E1").EquityLoss);
         Assert.True(sg.Summary.TotalRiskRequirement > 0);
         Close(sg.Summary.FinancialResources / sg.Summary.TotalRiskRequirement, sg.Summary.CapitalAdequacyRatio);
+    }
+
+    [Fact]
+    public void SgRbcRevaluesALiabilityAtItsMatchingAdjustment()
+    {
+        double UpChange(double? matchingAdjustment) => Calculate(x => x.SingaporeRbc = true, run => run.SgRbc.Liabilities.Add(
+                new SgRbcLiabilityLineInput { LiabilityId = "L1", MaPortfolio = "MA portfolio 1", MatchingAdjustment = matchingAdjustment }))
+            .SgRbc.Liabilities.Single(x => x.LiabilityId == "L1").InterestUpChange!.Value;
+
+        // A 1% matching adjustment discounts the annuity at a higher rate, so the same 100 bp rise
+        // moves its value less than without one.
+        Assert.True(Math.Abs(UpChange(0.01)) < Math.Abs(UpChange(null)) - 1);
     }
 
     [Fact]
@@ -152,6 +185,28 @@ public class RegimeTests
         Close(0.39 * 500, sam.Assets.Single(x => x.AssetId == "E1").EquityLoss);
         Assert.True(sam.Summary.Scr > 0);
         Close(sam.Summary.EligibleOwnFundsScr / sam.Summary.Scr, sam.Summary.ScrCoverRatio);
+    }
+
+    [Fact]
+    public void SamShocksOnlyTheCurrenciesOtherThanTheRand()
+    {
+        var sam = Calculate(x => x.SouthAfricaSam = true, run =>
+        {
+            AddRatesToGbp(run, ("ZAR", 0.05));
+            run.Assets.Add(new AssetInput { Id = "C1", Name = "Rand deposit", AssetClass = "Cash", Currency = "ZAR", MarketValue = 20_000, InterestRateSensitive = false, AutoCalibrateSpread = false, SpreadTreatment = "No spread treatment" });
+        }).Sam;
+
+        Assert.DoesNotContain(sam.CurrencyPositions, x => x.Currency == "ZAR");
+        Assert.Contains(sam.CurrencyPositions, x => x.Currency == "GBP");
+    }
+
+    [Fact]
+    public void SamTakesAnAdjustmentForDeferredTaxesEnteredAsANegativeAmount()
+    {
+        var sam = Calculate(x => x.SouthAfricaSam = true, run => run.Sam.Items["AdjustmentDeferredTaxes"] = -50).Sam.Summary;
+
+        Close(-50, sam.AdjustmentDeferredTaxes);
+        Close(Math.Max(0, sam.ScrShock - 50), sam.Scr);
     }
 
     [Fact]

@@ -86,6 +86,35 @@ public class SolvencyIiTests
     }
 
     [Fact]
+    public void OfTwoRatingsTheOneGivingTheWorseCqsIsUsedEvenWhenItsNotchIsBetter()
+    {
+        var run = SmallRun.Build(_ => { });
+        // This source's own mapping puts A+ in CQS 3; A- from the other source takes the built-in CQS 2.
+        run.RatingMappings.Add(new RatingMappingInput { Source = "Fitch", Rating = "A+", Cqs = 3 });
+        var bond = run.Assets.Single(x => x.Id == "B1");
+        bond.Ratings.Add(new AssetRatingInput { Source = "Fitch", Rating = "A+" });
+        bond.Ratings.Add(new AssetRatingInput { Source = "S&P", Rating = "A-" });
+
+        var derived = RatingCreditQualityEngine.Derive(run, bond);
+
+        // Art 4(4): of two assessments, the one generating the higher capital requirement.
+        Assert.Equal(3, derived.Cqs);
+        Assert.Equal("Fitch", derived.Source);
+    }
+
+    [Fact]
+    public void ASpreadTreatmentTypedInAnotherCaseReadsTheSameTable()
+    {
+        var run = SolvencyIiRun();
+        var spread = new SpreadRiskCalculator(run.SpreadParameters);
+        double Stress(string treatment) => spread.Calculate(new AssetInput { Id = "R1", AssetClass = "Corporate bond", Currency = "GBP", Cqs = 5, SpreadTreatment = treatment }, Regime.UK, 7).Stress;
+
+        // A regional authority reads the CQS 2 table whatever its own step: 5.5% + 0.6% a year past 5 years.
+        Assert.Equal(0.055 + 2 * 0.006, Stress("Regional/local authority (CQS2 table)"), 1e-12);
+        Assert.Equal(Stress("Regional/local authority (CQS2 table)"), Stress("regional/local authority (cqs2 table)"), 1e-12);
+    }
+
+    [Fact]
     public void AnItemExplanationStatesTheItemsChargesInStepsThatRecompute()
     {
         var run = SolvencyIiRun();

@@ -96,6 +96,33 @@ public sealed class WorkbookImportTests : IDisposable
     }
 
     /// <summary>
+    /// A number typed as text with a decimal comma is not read with the comma as a thousands
+    /// separator: under a culture whose decimal is a point, 0,045 is an error at its cell, not 45.
+    /// </summary>
+    [Fact]
+    public void ANumberWithADecimalCommaIsNotReadAsThousands()
+    {
+        using var book = Book();
+        var assets = book.Worksheet("Assets");
+        var coupon = assets.Cell(3, Column(assets, "CouponRate"));
+        coupon.Value = "0,045";
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-GB");
+        try
+        {
+            var result = Import(book);
+
+            var number = Assert.Single(result.Diagnostics.Issues, i => i.Sheet == "Assets" && i.Location == $"row 3 / {coupon.Address}");
+            Assert.Equal(WorkbookIssueSeverity.Error, number.Severity);
+            Assert.NotEqual(45, result.Run.Assets.Single(a => a.Id == "B2").CouponRate);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    /// <summary>
     /// The optional headers of a sheet may be left out: the ICS risk charges without Portfolio,
     /// SubModule or Note, and the assets without the later bond terms.
     /// </summary>
@@ -113,6 +140,27 @@ public sealed class WorkbookImportTests : IDisposable
         var charge = Assert.Single(result.Run.IcsRiskChargeInputs);
         Assert.Equal(1_000, charge.Amount);
         Assert.Equal(new IcsRiskChargeInput().SubModule, charge.SubModule);
+    }
+
+    /// <summary>
+    /// Two liability rows with the same Id (in different case) carry LAGIC_ and CROSS_ values with
+    /// both overlays on: the duplicate Id is a finding, and the checks still run to the end.
+    /// </summary>
+    [Fact]
+    public void ADuplicateLiabilityIdWithOverlayColumnsIsReportedAndTheChecksRunOn()
+    {
+        var run = new RunModel();
+        run.RegulatoryCalculations.AustraliaLagic = true;
+        run.RegulatoryCalculations.ChinaCross = true;
+        run.Liabilities.Add(new LiabilityInput { Id = "L1", Name = "Annuities" });
+        run.Liabilities.Add(new LiabilityInput { Id = "l1", Name = "Annuities (second block)" });
+        run.Lagic.Liabilities.AddRange([new LagicLiabilityLineInput { LiabilityId = "L1" }, new LagicLiabilityLineInput { LiabilityId = "l1" }]);
+        run.Cross.Liabilities.AddRange([new CrossLiabilityLineInput { LiabilityId = "L1" }, new CrossLiabilityLineInput { LiabilityId = "l1" }]);
+        var diagnostics = new WorkbookImportDiagnostics();
+
+        WorkbookImportDiagnosticsBuilder.EnrichFromRun(diagnostics, run);
+
+        Assert.Contains(diagnostics.Issues, i => i.Sheet == "Liabilities" && i.Location == "L1");
     }
 
     private WorkbookImportResult Import(XLWorkbook book)

@@ -72,6 +72,22 @@ public sealed class OptimiserWorkerTests : IDisposable
     }
 
     [Fact]
+    public async Task A_month_end_coupon_schedule_is_regular_and_redeems_at_maturity()
+    {
+        var input = ExampleInputs.Template(AsOf);
+        var bond = input.Bonds[0];
+        bond.Dates["NXT_CPN_DT"] = new DateTime(2026, 8, 31);
+        bond.Dates["MATURITY"] = new DateTime(2030, 8, 31);
+        bond.Numbers["CPN_FREQ"] = 4;
+        var run = await Worker("--validate", "--input", Workbook(input));
+        Assert.Equal(0, run.Code);
+        Assert.DoesNotContain(run.Event("validation").GetProperty("Issues").EnumerateArray(), i => i.GetProperty("Severity").GetString() == "ERROR");
+        var flows = Analytics.Schedule(input, bond);
+        Assert.Equal(17, flows.Count);
+        Assert.Equal(100, flows.Sum(f => f.PrincipalPer100));
+    }
+
+    [Fact]
     public async Task Solve_writes_the_output_workbook()
     {
         var output = Path("new.xlsx");
@@ -211,6 +227,19 @@ public sealed class OptimiserWorkerTests : IDisposable
         Assert.Equal(3, run.Code);
         Assert.StartsWith("Output already exists.", run.Event("failure").GetProperty("message").GetString());
         Assert.Equal("earlier result", File.ReadAllText(output));
+    }
+
+    [Fact]
+    public void A_portfolio_held_all_in_cash_reports_zero_weights()
+    {
+        var input = ExampleInputs.Template(AsOf);
+        var model = ModelBuilder.Build(input, Analytics.Prepare(input));
+        var cash = new double[model.Model.Variables.Count];
+        var result = Reporting.Create(model, new SolverOutcome("Optimal", true, true, cash, 0, 0, null, "HiGHS", ""));
+        Assert.Equal(0, result.MarketValue);
+        Assert.Equal(0, result.WeightedDuration);
+        Assert.Equal(0, result.WeightedBookYield);
+        Assert.All(result.Holdings, h => Assert.Equal(0, h.Weight));
     }
 
     [Fact]
