@@ -80,16 +80,16 @@ internal sealed partial class HkRbcCalculation
         var offCat = HkRbcFactors.MortgageOffshoreCatastropheCorrelation(_book).Value;
         var offRisk = HkRbcFactors.MortgageOffshorePremiumReserveCorrelation(_book).Value;
         var reverseFactor = HkRbcFactors.MortgageReverseReserveFactor(_book).Value;
-        var lines = new LineRows { sbl = this, order = order };
+        var lines = new LineRows { calculation = this, order = order };
         foreach (var part in parts)
         {
-            var detail = new asn { sbp = lines, part = part };
+            var detail = new PartLineRows { lineRows = lines, part = part };
             var partRows = rows.Where(x => string.Equals(x.Part, part, StringComparison.OrdinalIgnoreCase)).ToList();
             var standard = partRows.Where(x => x.Line == "Mortgage — onshore standard").ToList();
             var standardRisk = MortgageReserveRisk(standard, out var standardOutstanding, out var standardBasis);
             var standardCat = string.Equals(part, dominant, StringComparison.OrdinalIgnoreCase) ? catastrophe ?? 0d : 0d;
             var pair = HkRbcFactors.Pair(standardRisk, standardCat, catMort);
-            detail.sbr("Mortgage — onshore standard", 0d, standardOutstanding, 0d, standardOutstanding > 0d ? standardRisk / standardOutstanding : 0d, standardCat, standardRisk, catMort, pair, standard.Count,
+            detail.AddLine("Mortgage — onshore standard", 0d, standardOutstanding, 0d, standardOutstanding > 0d ? standardRisk / standardOutstanding : 0d, standardCat, standardRisk, catMort, pair, standard.Count,
                 $"r.74 reserve risk ({standardBasis} × net outstanding claims; X of r.74(1)(a) not modelled) with the r.75 catastrophe and premium risk {(catastrophe is null ? "(not entered: MortgageCatastrophePremiumRisk)" : $"{standardCat:N0} from MortgageCatastrophePremiumRisk")}, Sch. 7 Table 13 at {catMort:P0}");
             var reverse = partRows.Where(x => x.Line == "Mortgage — onshore reverse").ToList();
             double reverseValue, reverseFactorValue;
@@ -111,7 +111,7 @@ internal sealed partial class HkRbcCalculation
                 reverseExplanation = $"r.76(c): {reverseFactor:P0} × the expected recoveries from property disposal not yet settled, read as the net outstanding claims (enter MortgageReverseUnsettledRecoveries; Model assumption — a reading of the rules or a choice the rules leave to the insurer; override on the HKRBC tab)";
             }
             reverseFactorValue = reverseFactor * reverseValue;
-            detail.sbr("Mortgage — onshore reverse", 0d, reverseValue, 0d, reverseFactor, 0d, reverseFactorValue, 0d, reverseFactorValue, reverse.Count, reverseExplanation);
+            detail.AddLine("Mortgage — onshore reverse", 0d, reverseValue, 0d, reverseFactor, 0d, reverseFactorValue, 0d, reverseFactorValue, reverse.Count, reverseExplanation);
             var onshore = pair + reverseFactorValue;
             var offshoreRows = partRows.Where(x => x.Line == "Mortgage — offshore").ToList();
             // The outstanding claims and explanation returned here are used only in the detail
@@ -134,7 +134,7 @@ internal sealed partial class HkRbcCalculation
             // Reserve and premium risk are paired first, then the result is paired with
             // catastrophe risk, matching the two correlation tables.
             var offshoreValue = HkRbcFactors.Pair(HkRbcFactors.Pair(offshoreReserveBase, reservePremium, offRisk), catastropheOffshore, offCat);
-            detail.sbr("Mortgage — offshore", offshorePremiumBasis, offshoreOutstanding, offshorePremiumBasis > 0d ? reservePremium / offshorePremiumBasis : 0d, offshoreOutstanding > 0d ? offshoreReserveBase / offshoreOutstanding : 0d, reservePremium, offshoreReserveBase, offRisk, offshoreValue, offshoreRows.Count,
+            detail.AddLine("Mortgage — offshore", offshorePremiumBasis, offshoreOutstanding, offshorePremiumBasis > 0d ? reservePremium / offshorePremiumBasis : 0d, offshoreOutstanding > 0d ? offshoreReserveBase / offshoreOutstanding : 0d, reservePremium, offshoreReserveBase, offRisk, offshoreValue, offshoreRows.Count,
                 $"r.77–79 reserve and premium risk at {offRisk:P0} (Table 15) with the r.80 catastrophe risk {catastropheOffshore:N0} at {offCat:P0} (Table 14) on {(nextYearOffshorePremium is null ? "the premium base as the next 12 months' net earned premium (enter MortgageOffshoreNextYearPremium; Model assumption — a reading of the rules or a choice the rules leave to the insurer; override on the HKRBC tab)" : "MortgageOffshoreNextYearPremium")}",
                 catastropheOffshore, offCat);
             // Onshore and offshore are combined per part, so diversification applies within a part
@@ -229,13 +229,13 @@ internal sealed partial class HkRbcCalculation
         S.MoceGeneral = rows.Sum(x => x.Moce);
 
         CalculateCatastrophe();
-        var lines = new LineRows { sbl = this };
+        var lines = new LineRows { calculation = this };
         var mortgageRows = rows.Where(x => HkRbcItemCatalog.IsMortgageLine(x.Line)).ToList();
         double premiumRisk = 0, reserveRisk = 0, premiumReserve = 0, otherThanMortgage = 0;
         var byPart = new Dictionary<string, (double PremiumReserve, double Other)>(StringComparer.OrdinalIgnoreCase);
         foreach (var part in OrderedParts())
         {
-            var detail = new asn { sbp = lines, part = part.Name };
+            var detail = new PartLineRows { lineRows = lines, part = part.Name };
             var combined = new List<(string Line, double Amount)>();
             foreach (var group in rows.Where(x => string.Equals(x.Part, part.Name, StringComparison.OrdinalIgnoreCase) && !HkRbcItemCatalog.IsMortgageLine(x.Line))
                          .GroupBy(x => x.Line).OrderBy(x => HkRbcFactors.Table8Number(x.Key)))
@@ -251,7 +251,7 @@ internal sealed partial class HkRbcCalculation
                 premiumRisk += premium;
                 reserveRisk += reserve;
                 combined.Add((group.Key, amount));
-                detail.sbr(group.Key, premiumVolume, reserveVolume, premiumFactor, reserveFactor, premium, reserve, correlation, amount, group.Count(),
+                detail.AddLine(group.Key, premiumVolume, reserveVolume, premiumFactor, reserveFactor, premium, reserve, correlation, amount, group.Count(),
                     $"Sch. 7 Table 8 line {HkRbcFactors.Table8Number(group.Key)}: Table 10 premium and Table 9 reserve factors, combined at {correlation:P0} (Table 7)");
             }
             // r.63(4): the lines of the part with the Table 8 correlations.

@@ -33,10 +33,10 @@ internal sealed partial class HkRbcCalculation
         RegimeCurveSet curves = new(_run.RegimeCurves);
         DescribeCurves(curves);
         Dictionary<string, (Func<double, double> Up, Func<double, double> Down)> derived = new(StringComparer.OrdinalIgnoreCase);
-        var rates = new asp { curves = curves, derived = derived, sbt = this };
-        CanadaInterestRevaluation.CurveBuilder stressed = rates.sbv;
+        var rates = new CurrencyCurveRates { curves = curves, derived = derived, calculation = this };
+        CanadaInterestRevaluation.CurveBuilder stressed = rates.StressedRates;
         // Only covered currencies are revalued. The rest come back as uncovered currencies.
-        Func<string, bool> covered = rates.sbw;
+        Func<string, bool> covered = rates.CoversCurrency;
         CanadaRevaluation revalued;
         Dictionary<string, CanadaRevaluedValue> perAssetBest = new(StringComparer.OrdinalIgnoreCase);
         List<string> failures = [];
@@ -50,7 +50,7 @@ internal sealed partial class HkRbcCalculation
             // Liabilities with a zero or missing adjustment keep the result of the main
             // revaluation above.
             foreach (IGrouping<double, (LiabilityInput Row, double Ma)> grouping in _run.Liabilities
-                     .Select(x => (Row: x, Ma: rates.sbx(x).Item2))
+                     .Select(x => (Row: x, Ma: rates.WithMatchingAdjustment(x).Item2))
                      .Where(x => Math.Abs(x.Ma) > 1e-12)
                      .GroupBy(x => Math.Round(x.Ma, 10)))
             {
