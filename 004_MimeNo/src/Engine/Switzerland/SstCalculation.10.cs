@@ -17,7 +17,7 @@ internal sealed partial class SstCalculation
 	/// block counts, the run-off drivers and the running order of the block rows.</summary>
 	private sealed class LifeRun
 	{
-		internal SstCalculation kvc = null!;
+		internal SstCalculation calculation = null!;
 		internal int order;
 		internal double[] modelled = [];
 		internal int[] blocks = [];
@@ -26,9 +26,9 @@ internal sealed partial class SstCalculation
 
 	/// <summary>One life block: its unshocked projection, the valuation scale and the conversion to
 	/// millions of the SST currency, from which each shock's change in RTK is measured.</summary>
-	private sealed partial class yz
+	private sealed partial class LifeBlockShocks
 	{
-		internal LifeRun kvd = null!;
+		internal LifeRun lifeRun = null!;
 		internal LiabilityInput l = null!;
 		internal LicatModelKind kind;
 		internal bool participating;
@@ -39,32 +39,32 @@ internal sealed partial class SstCalculation
 
 		/// <summary>The change in RTK under a shock, in millions of the SST currency: the present value
 		/// of the unshocked outflows less that of the shocked ones (a rise in the outflows is a loss).</summary>
-		internal double kvf(SstLifeShock shock, out double shockedPv)
+		internal double ShockChange(SstLifeShock shock, out double shockedPv)
 		{
-			var shocked = SstLifeModel.Project(kvd.kvc._run, l, kind, shock, t => kvd.kvc.ModelDf(rowCurrency, t), participating);
+			var shocked = SstLifeModel.Project(lifeRun.calculation._run, l, kind, shock, t => lifeRun.calculation.ModelDf(rowCurrency, t), participating);
 			shockedPv = shocked.PresentValue;
 			return (baseline.PresentValue - shockedPv) * fx;
 		}
 	}
 
-	private sealed partial class yz
+	private sealed partial class LifeBlockShocks
 	{
-		internal void kvg(int factor, string shockText, SstLifeShock shock, bool adverseOnly)
+		internal void AddShockRow(int factor, string shockText, SstLifeShock shock, bool adverseOnly)
 		{
-			double change = kvf(shock, out var shockedPv);
+			double change = ShockChange(shock, out var shockedPv);
 			// With adverseOnly, only a negative change counts; a favourable shock is still
 			// recorded but contributes zero.
 			bool counted = !adverseOnly || change < 0.0;
 			double countedChange = (counted ? change : 0.0);
-			kvd.kvc._out.LifeBlocks.Add(new SstLifeBlockResult
+			lifeRun.calculation._out.LifeBlocks.Add(new SstLifeBlockResult
 			{
-				Order = ++kvd.order,
+				Order = ++lifeRun.order,
 				LiabilityId = l.Id,
 				Factor = LifeFactorNames[factor],
 				Shock = shockText,
-				BasePresentValue = baseline.PresentValue * scale * kvd.kvc.RepPer(l.Currency),
-				ShockedPresentValue = shockedPv * scale * kvd.kvc.RepPer(l.Currency),
-				ChangeInRtk = kvd.kvc.Rep(change),
+				BasePresentValue = baseline.PresentValue * scale * lifeRun.calculation.RepPer(l.Currency),
+				ShockedPresentValue = shockedPv * scale * lifeRun.calculation.RepPer(l.Currency),
+				ChangeInRtk = lifeRun.calculation.Rep(change),
 				Counted = counted && Math.Abs(change) > 0.0,
 				Note = (counted ? string.Empty : "Favourable: not counted (MortalityAdverseOnly, template Life!D7:D8)")
 			});
@@ -72,8 +72,8 @@ internal sealed partial class SstCalculation
 			// counted shock keeps a zero block count.
 			if (Math.Abs(countedChange) > 0.0)
 			{
-				kvd.modelled[factor] += countedChange;
-				kvd.blocks[factor]++;
+				lifeRun.modelled[factor] += countedChange;
+				lifeRun.blocks[factor]++;
 				double[] driver = factor switch
 				{
 					0 => baseline.CapitalAtRisk, 
@@ -88,18 +88,18 @@ internal sealed partial class SstCalculation
 				// truncated and a shorter one adds to the first Length years only.
 				for (int i = 0; i < Math.Min(50, driver.Length); i++)
 				{
-					kvd.drivers[factor][i] += driver[i] * fx;
+					lifeRun.drivers[factor][i] += driver[i] * fx;
 				}
 			}
 		}
-		internal bool kvh(MimeNo.Models.SstLifeBlockResult x)
+		internal bool IsCountedRow(MimeNo.Models.SstLifeBlockResult x)
 		{ return x.LiabilityId == l.Id && x.Counted;}
 	}
-	private sealed class zb
+	private sealed class NonLifeLineLookup
 	{
 		internal Dictionary<string, SstNonLifeLineData> lines;
-		internal SstCalculation kvk;
-		internal SstNonLifeLineData kvl(string name)
+		internal SstCalculation calculation;
+		internal SstNonLifeLineData DataFor(string name)
 		{
 			string key = MimeNo.Models.SstItemCatalog.NonLifeLineCode(name);
 			if (!lines.TryGetValue(key, out var value))
@@ -126,21 +126,21 @@ internal sealed partial class SstCalculation
 			}
 			return value;
 		}
-		internal double kvm(int t)
-		{return kvk.Df(kvk._sst, t);}
-		internal double kvn(LiabilityProfile x)
-		{return kvk._model.Num("param_creditRiskFactor") * SstFactors.CorporateRiskWeight(kvk._book, kvk.ReinsurerClass(x)) * x.CededPv;}
+		internal double SstDiscountFactor(int t)
+		{return calculation.Df(calculation._sst, t);}
+		internal double CededCreditRisk(LiabilityProfile x)
+		{return calculation._model.Num("param_creditRiskFactor") * SstFactors.CorporateRiskWeight(calculation._book, calculation.ReinsurerClass(x)) * x.CededPv;}
 	}
-	private sealed class zf
+	private sealed class LargeLossDeviation
 	{
 		internal double largeMean;
 		/// <summary>
 		/// Negated deviation from largeMean: with largeMean 10, x = 12 gives -2.
 		/// </summary>
-		internal double kvs(double x)
+		internal double NegatedDeviation(double x)
 		{return -(x - largeMean);}
 	}
 	[StructLayout(LayoutKind.Auto)]
-	private struct xn
+	private struct NameCapture
 	{public string name;}
 }

@@ -21,7 +21,7 @@ private void BuildLife()
     var occasionalOnly = _inputs.Settings.MortalityAdverseOnly;
     var lapseBothWays = _inputs.Settings.LapseAdverseDirection;
 
-    var life = new LifeRun { kvc = this, modelled = modelled, blocks = blocks, drivers = drivers };
+    var life = new LifeRun { calculation = this, modelled = modelled, blocks = blocks, drivers = drivers };
     foreach (var l in _liabilities.Where(x => SstItemCatalog.IsLifeBusiness(x.Business)))
     {
         _ct.ThrowIfCancellationRequested();
@@ -58,11 +58,11 @@ private void BuildLife()
         var fx = RepPer(input.Currency) / _repPerSst / 1e6 * scale;
         var foreign = SstItemCatalog.NormalizeCountry(line?.Country) == "Foreign";
         var terms = input.InsuranceTerms;
-        var block = new yz { kvd = life, l = input, kind = kind, participating = participating, rowCurrency = rowCurrency, baseline = baseline, scale = scale, fx = fx };
+        var block = new LifeBlockShocks { lifeRun = life, l = input, kind = kind, participating = participating, rowCurrency = rowCurrency, baseline = baseline, scale = scale, fx = fx };
 
         void c(int f, string desc, SstLifeShock shock, bool occ)
         {
-            block.kvg(f, desc, shock, occ);
+            block.AddShockRow(f, desc, shock, occ);
         }
 
         if (kind != LicatModelKind.Annuity)
@@ -97,7 +97,7 @@ private void BuildLife()
             var factor = bvg ? SstFactors.LapseBvgShock(_book, false) : SstFactors.LapseShock(_book, foreign, false);
             double pv(SstLifeShock k, out double outflow)
             {
-                return block.kvf(k, out outflow);
+                return block.ShockChange(k, out outflow);
             }
 
             var pvAdverse = pv(new SstLifeShock { Lapse = factor }, out _);
@@ -124,7 +124,7 @@ private void BuildLife()
             posAll[t] += Math.Max(0d, baseline.NetOutflow[t] * fx);
         }
 
-        row.LifeExposure = _out.LifeBlocks.Where(block.kvh).Sum(x => x.ChangeInRtk);
+        row.LifeExposure = _out.LifeBlocks.Where(block.IsCountedRow).Sum(x => x.ChangeInRtk);
         row.CoverageNote = ($"Life shocks on the component projection (annual, year-end, SST curve {rowCurrency}), scale {scale:0.####}." + " " + row.CoverageNote).Trim();
         if (MimeNo.Engine.Canada.LicatLiabilityModel.NonProportionalTreaty(terms))
         {

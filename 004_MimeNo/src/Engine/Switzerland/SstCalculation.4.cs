@@ -19,8 +19,8 @@ internal sealed partial class SstCalculation
         var itemPattern = new Dictionary<string, double[]>(StringComparer.Ordinal);
         var itemPremiumProv = new Dictionary<string, double>(StringComparer.Ordinal);
         // The lines by their code, each with the calibrated current-year and unexpired-risk patterns.
-        var lookup = new zb { lines = itemLines, kvk = this };
-        SstNonLifeLineData LineData(string line) => lookup.kvl(line);
+        var lookup = new NonLifeLineLookup { lines = itemLines, calculation = this };
+        SstNonLifeLineData LineData(string line) => lookup.DataFor(line);
         foreach (var item in _liabilities.Where(x => x.Business == "Non-life"))
         {
             var data = LineData(item.Row.Line);
@@ -216,7 +216,7 @@ internal sealed partial class SstCalculation
         _nonLifeCreditRisk = _inputs.Item("NonLifeCreditRisk") is { } nlcr
             ? Mio(nlcr)
             : _liabilities.Where(x => x.Business == "Non-life" && x.CededPv > 0)
-                .Sum(lookup.kvn);
+                .Sum(lookup.CededCreditRisk);
         (_mvmNonLife, double[] mvmProf, _nonLifeMvmNote) = _nonLife.Mvm(_nonLife.PyEs,
             _nonLife.CyNormalEs + largeEs, _nonLife.UrrEs, _nonLifeCreditRisk,
             _model.Num("param_costOfCapital"));
