@@ -5,11 +5,11 @@ namespace MimeNo.Services;
 
 internal sealed partial class ItemCalculationWorkbook : IDisposable
 {
-    private sealed partial class sy
+    private sealed partial class BmaPaymentsChecksheet
     {
-        internal bool igt((double T, double Rate) p, int i) => Close(p.T, nodes[0][i].Item1, LiveTolerance);
+        internal bool MatchesBaseNodeTime((double T, double Rate) p, int i) => Close(p.T, nodes[0][i].Item1, LiveTolerance);
 
-        internal bool igu(BmaPayment r)
+        internal bool PaymentHolds(BmaPayment r)
         {
             // A payment at or before time zero is only accepted for a liability, must carry zero
             // rates in all three scenarios, and its present values must equal the undiscounted
@@ -25,22 +25,22 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         /// Matches on time alone with a 1e-12 tolerance; FindIndex returns -1 when no valuation row
         /// lies at that time.
         /// </summary>
-        internal int igv(BmaPayment r) => valuationRows.FindIndex(v => Close(v.Item1, r.Time, 1e-12));
+        internal int ValuationRowIndex(BmaPayment r) => valuationRows.FindIndex(v => Close(v.Item1, r.Time, 1e-12));
 
         /// <summary>
         /// A negative map entry marks a payment with no valuation row, so it is never linked.
         /// </summary>
-        internal bool igw(int i, double amount) => map[i] >= 0 && Close(amount, valuationRows[map[i]].Item2, LiveTolerance);
+        internal bool MatchesValuationAmount(int i, double amount) => map[i] >= 0 && Close(amount, valuationRows[map[i]].Item2, LiveTolerance);
 
-        internal bool igx(BmaPayment r, int i) => igw(i, r.Base) && igw(i, r.Up) && igw(i, r.Down);
+        internal bool AllAmountsMatchValuation(BmaPayment r, int i) => MatchesValuationAmount(i, r.Base) && MatchesValuationAmount(i, r.Up) && MatchesValuationAmount(i, r.Down);
 
         /// <summary>
         /// Column 0 always takes times from the base node set; column c takes rates from node set
         /// c-1, so all scenarios are assumed to share the base time grid.
         /// </summary>
-        internal LiveCell igy(int i, int c) => LiveCell.Of(c == 0 ? nodes[0][i].Item1 : nodes[c - 1][i].Item2);
+        internal LiveCell NodeCell(int i, int c) => LiveCell.Of(c == 0 ? nodes[0][i].Item1 : nodes[c - 1][i].Item2);
 
-        internal LiveCell igz(int i, int c)
+        internal LiveCell PaymentCell(int i, int c)
         {
             // Columns run as 1-based row number, time, paid amounts, rates from column rate, then
             // present values from column pv.
@@ -68,7 +68,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             string At(LiveCells x, int column) => x.Cell(BmaPayments, i, column);
             // Links to the valuation sheet only when the amount agrees with the matched valuation
             // row; otherwise the stored value is written.
-            LiveCell Link(double amount) => !igw(i, amount) ? LiveCell.Of(amount) : LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], paymentColumn), amount);
+            LiveCell Link(double amount) => !MatchesValuationAmount(i, amount) ? LiveCell.Of(amount) : LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], paymentColumn), amount);
         }
 
         /// <summary>
@@ -76,30 +76,30 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         /// </summary>
         string FxTotal(LiveCells x, int column) => Join(x.Total(BmaPayments, column), x.Other("VAL", fxKey), (total, r) => total + "*" + r);
 
-        internal string ihb(LiveCells x) => FxTotal(x, pv);
+        internal string BaseTotal(LiveCells x) => FxTotal(x, pv);
 
-        internal string ihc(LiveCells x) => FxTotal(x, pv + 1);
+        internal string UpTotal(LiveCells x) => FxTotal(x, pv + 1);
 
-        internal string ihd(LiveCells x) => FxTotal(x, pv + 2);
+        internal string DownTotal(LiveCells x) => FxTotal(x, pv + 2);
     }
 
-    private sealed class sz
+    private sealed class CurvePointFilter
     {
         public CurveScenario scenario;
-        public sy ihe;
+        public BmaPaymentsChecksheet sheet;
 
         /// <summary>
         /// Currency is compared trimmed and case-insensitively, so " eur" and "EUR" select the same
         /// curve points.
         /// </summary>
-        internal bool ihf(CurvePoint p) => p.Regime == ihe.igo.Run.Regime && p.CurveType == ihe.curveType && p.Scenario == scenario && string.Equals(p.Currency?.Trim(), ihe.currency, StringComparison.OrdinalIgnoreCase);
+        internal bool Matches(CurvePoint p) => p.Regime == sheet.book.Run.Regime && p.CurveType == sheet.curveType && p.Scenario == scenario && string.Equals(p.Currency?.Trim(), sheet.currency, StringComparison.OrdinalIgnoreCase);
     }
 
-    private sealed class tf
+    private sealed class ContractPaymentsChecksheet
     {
         public double bmaAdjustment;
         public ItemValuationEvidence e;
-        public ItemCalculationWorkbook ihs;
+        public ItemCalculationWorkbook book;
         public HashSet<int> used;
         public List<ContractPayment> valuationRows;
         public int[] map;
@@ -120,19 +120,19 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         /// True when a scenario's fixed adjustment differs from the BMA adjustment by more than
         /// 1e-12.
         /// </summary>
-        internal bool iht(ItemValuationScenario x) => !Close(x.FixedAdjustment, bmaAdjustment, 1e-12);
+        internal bool DiffersFromBmaAdjustment(ItemValuationScenario x) => !Close(x.FixedAdjustment, bmaAdjustment, 1e-12);
 
         /// <summary>
         /// Spot points are ordered by tenor before they become nodes, as interpolation expects
         /// ascending times.
         /// </summary>
-        internal (double Time, double Rate)[] ihu(string currency, CurveScenario scenario, double last) => NodesFor(e.PricingCurves.Where(p => p.Regime == ihs.Run.Regime && p.CurveType == CurveType.Spot && p.Scenario == scenario && string.Equals(p.Currency?.Trim(), currency, StringComparison.OrdinalIgnoreCase)).OrderBy(p => p.TenorYears).Select(p => (p.TenorYears, p.Rate)).ToArray(), last);
+        internal (double Time, double Rate)[] SpotNodes(string currency, CurveScenario scenario, double last) => NodesFor(e.PricingCurves.Where(p => p.Regime == book.Run.Regime && p.CurveType == CurveType.Spot && p.Scenario == scenario && string.Equals(p.Currency?.Trim(), currency, StringComparison.OrdinalIgnoreCase)).OrderBy(p => p.TenorYears).Select(p => (p.TenorYears, p.Rate)).ToArray(), last);
 
-        internal bool ihv(int i, double amount) => map[i] >= 0 && Close(amount, valuationRows[map[i]].Base, LiveTolerance);
+        internal bool MatchesValuationBase(int i, double amount) => map[i] >= 0 && Close(amount, valuationRows[map[i]].Base, LiveTolerance);
 
-        internal bool ihw(ContractPayment r, int i) => ihv(i, r.Base) && ihv(i, r.Up) && ihv(i, r.Down);
+        internal bool AllAmountsMatchValuation(ContractPayment r, int i) => MatchesValuationBase(i, r.Base) && MatchesValuationBase(i, r.Up) && MatchesValuationBase(i, r.Down);
 
-        internal LiveCell ihx(int i, int c)
+        internal LiveCell PaymentCell(int i, int c)
         {
             var r = rows[i];
             if (c == 0) return Linked(0, r.Label);
@@ -158,13 +158,13 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
 
             string At(LiveCells x, int column) => x.Cell(BmaPayments, i, column);
             LiveCell Linked(int column, object value) => map[i] < 0 ? LiveCell.Of(value) : LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], column), value);
-            LiveCell Paid(double amount) => !ihv(i, amount) ? LiveCell.Of(amount) : LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], 3), amount);
+            LiveCell Paid(double amount) => !MatchesValuationBase(i, amount) ? LiveCell.Of(amount) : LiveCell.Calc(x => x.OtherCell("VAL", ValuationCashflows, map[i], 3), amount);
         }
 
         /// <summary>
         /// Valuation value minus the sum of base PVs, showing the gap this table leaves.
         /// </summary>
-        internal string ihy(LiveCells x) => Join(x.Other("VAL", keys.Value), x.Total(BmaPayments, pv), (value, total) => value + "-" + total);
+        internal string ValuationGapFormula(LiveCells x) => Join(x.Other("VAL", keys.Value), x.Total(BmaPayments, pv), (value, total) => value + "-" + total);
 
         string AdjustedTotal(LiveCells x, int column)
         {
@@ -183,34 +183,34 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             return addition == null ? null : total + "+" + addition;
         }
 
-        internal string iia(LiveCells x) => AdjustedTotal(x, pv);
+        internal string BaseTotal(LiveCells x) => AdjustedTotal(x, pv);
 
-        internal string iib(LiveCells x) => AdjustedTotal(x, pv + 1);
+        internal string UpTotal(LiveCells x) => AdjustedTotal(x, pv + 1);
 
-        internal string iic(LiveCells x) => AdjustedTotal(x, pv + 2);
+        internal string DownTotal(LiveCells x) => AdjustedTotal(x, pv + 2);
     }
 
-    private sealed class tk
+    private sealed class ValuationRowMatch
     {
         public ContractPayment r;
-        public tf iil;
+        public ContractPaymentsChecksheet sheet;
 
         /// <summary>
         /// The used set ensures each valuation row is matched to at most one payment; label,
         /// currency and time within 1e-12 must all agree.
         /// </summary>
-        internal bool iim(int j) => !iil.used.Contains(j) && iil.valuationRows[j].Label == r.Label && Close(iil.valuationRows[j].Time, r.Time, 1e-12) && iil.valuationRows[j].Currency == r.Currency;
+        internal bool Matches(int j) => !sheet.used.Contains(j) && sheet.valuationRows[j].Label == r.Label && Close(sheet.valuationRows[j].Time, r.Time, 1e-12) && sheet.valuationRows[j].Currency == r.Currency;
     }
 
-    private sealed class tu
+    private sealed class ValuationCashflowsSheet
     {
         public List<ContractPayment> rows;
         public List<string> currencies;
         public Dictionary<string, (double Time, double Rate)[]> curves;
         public ContractKeys keys;
-        public Func<ExplanationStep, bool> ije;
+        public Func<ExplanationStep, bool> itemStepFilter;
 
-        internal LiveCell ijf(int i, int c)
+        internal LiveCell Cell(int i, int c)
         {
             var r = rows[i];
             var curve = currencies.IndexOf(r.Currency);
@@ -230,10 +230,10 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             string At(LiveCells x, int column) => x.Cell(ValuationCashflows, i, column);
         }
 
-        internal bool ijg(ExplanationStep s) => s.Key.StartsWith(keys.Model + ".item", StringComparison.Ordinal);
+        internal bool IsItemStep(ExplanationStep s) => s.Key.StartsWith(keys.Model + ".item", StringComparison.Ordinal);
     }
 
-    private sealed class tx
+    private sealed class AlvirioShockedPayments
     {
         public Dictionary<string, (double Time, double Rate)[]> upCurves;
         public Dictionary<string, (double Time, double Rate)[]> downCurves;
@@ -247,9 +247,9 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         /// True when the up and down curves differ in node count or node times, so they cannot
         /// share one time column of a curve table.
         /// </summary>
-        internal bool ijn(string c) => upCurves[c].Length != downCurves[c].Length || upCurves[c].Select((p, i) => Close(p.Time, downCurves[c][i].Time, LiveTolerance)).Any(same => !same);
+        internal bool GridsDiffer(string c) => upCurves[c].Length != downCurves[c].Length || upCurves[c].Select((p, i) => Close(p.Time, downCurves[c][i].Time, LiveTolerance)).Any(same => !same);
 
-        internal LiveCell ijo(int i, int c)
+        internal LiveCell Cell(int i, int c)
         {
             var r = rows[i];
             var curve = currencies.IndexOf(r.Currency);
@@ -278,7 +278,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             LiveCell Discounted(int payment, int rate, double fallback) => LiveCell.Calc(x => Join(At(x, payment), At(x, rate), At(x, 1), At(x, 5), (p, rt, t, f) => $"{p}/(1+{rt})^MAX(0,{t})*{f}"), fallback);
         }
 
-        internal string ijp(LiveCells x, int column)
+        internal string ShockedTotal(LiveCells x, int column)
         {
             var t = x.Total(AlvirioContractPayments, column);
             if (t == null) return null;
@@ -287,33 +287,33 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             return value == null ? null : t + "+" + value;
         }
 
-        internal string ijq(LiveCells x) => ijp(x, 8);
+        internal string UpTotal(LiveCells x) => ShockedTotal(x, 8);
 
-        internal string ijr(LiveCells x) => ijp(x, 9);
+        internal string DownTotal(LiveCells x) => ShockedTotal(x, 9);
     }
 
-    private sealed class ue
+    private sealed class InputStepFilter
     {
         public ExplanationReport report;
         public string regime;
         public ExplanationSection section;
 
-        internal bool ikj(string key) => report.Plans.TryGetValue(regime, out var p) && p.Formulas.ContainsKey(key);
+        internal bool HasFormula(string key) => report.Plans.TryGetValue(regime, out var p) && p.Formulas.ContainsKey(key);
 
-        internal bool ikk(string k)
+        internal bool IsPlainInput(string k)
         {
             var s = section.Find(k);
             // Only inputs with a value that have no formula of their own in the regime's plan
             // qualify.
-            return s is { IsInput: true, Value: not null } && !ikj(k);
+            return s is { IsInput: true, Value: not null } && !HasFormula(k);
         }
     }
 
-    private sealed class un
+    private sealed class SpreadTableSection
     {
         public ExplanationGroup group;
         public ExplanationStep itemCqs;
-        public ItemCalculationWorkbook ilx;
+        public ItemCalculationWorkbook book;
         public int cqs;
         public double f;
         public double t;
@@ -331,63 +331,63 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         public SectionPlan plan;
         public ExplanationStep cqsStep;
 
-        internal ExplanationStep imb(string suffix) => group.Steps.FirstOrDefault(s => s.Label.EndsWith(suffix, StringComparison.Ordinal) && s.IsInput);
+        internal ExplanationStep InputStep(string suffix) => group.Steps.FirstOrDefault(s => s.Label.EndsWith(suffix, StringComparison.Ordinal) && s.IsInput);
 
-        internal string imc(LiveCells x) => x.Step(itemCqs.Key);
+        internal string ItemCqsCell(LiveCells x) => x.Step(itemCqs.Key);
 
         /// <summary>
         /// Finds the parameter row that matches every field of the selected band within tolerance
         /// for this regime and CQS.
         /// </summary>
-        internal bool imd(SpreadParameter p) => p.Regime == ilx.Run.Regime && p.Cqs == cqs && Close(p.DurationFrom, f, LiveTolerance) && Close(p.DurationTo, t, LiveTolerance) && Close(p.A, av, LiveTolerance) && Close(p.B, bv, LiveTolerance) && Close(p.Anchor, an, LiveTolerance) && Close(p.Cap, cp, LiveTolerance);
+        internal bool MatchesSelectedBand(SpreadParameter p) => p.Regime == book.Run.Regime && p.Cqs == cqs && Close(p.DurationFrom, f, LiveTolerance) && Close(p.DurationTo, t, LiveTolerance) && Close(p.A, av, LiveTolerance) && Close(p.B, bv, LiveTolerance) && Close(p.Anchor, an, LiveTolerance) && Close(p.Cap, cp, LiveTolerance);
 
-        internal bool ime(SpreadParameter p) => p.Regime == ilx.Run.Regime && string.Equals(p.Treatment?.Trim(), selected.Treatment?.Trim(), StringComparison.OrdinalIgnoreCase);
+        internal bool SameTreatment(SpreadParameter p) => p.Regime == book.Run.Regime && string.Equals(p.Treatment?.Trim(), selected.Treatment?.Trim(), StringComparison.OrdinalIgnoreCase);
 
-        internal bool imf(SpreadParameter p) => drives || p.Cqs == cqs;
+        internal bool InTable(SpreadParameter p) => drives || p.Cqs == cqs;
 
         /// <summary>
         /// Column offset-1 holds the CQS, and the parameter columns follow from offset.
         /// </summary>
-        internal LiveCell img(int i, int c) => LiveCell.Of((c - offset) switch { -1 => table[i].Cqs, 0 => table[i].DurationFrom, 1 => table[i].DurationTo, 2 => table[i].A, 3 => table[i].B, 4 => table[i].Anchor, _ => table[i].Cap });
+        internal LiveCell TableCell(int i, int c) => LiveCell.Of((c - offset) switch { -1 => table[i].Cqs, 0 => table[i].DurationFrom, 1 => table[i].DurationTo, 2 => table[i].A, 3 => table[i].B, 4 => table[i].Anchor, _ => table[i].Cap });
 
         /// <summary>
         /// Finds the row for the step's CQS and duration: the first row of that CQS plus the count
         /// of its bands ending below the duration. When not open, MIN keeps the result on that
         /// CQS's last band, so a duration past every band uses the final row.
         /// </summary>
-        internal string imh(LiveCells x) => Join(x.Column(AlvirioSpreadTable, 0), x.Column(AlvirioSpreadTable, 2), x.Footer(AlvirioSpreadTable, "cqs"), x.Step(duration), (q, upper, step, years) => open ? $"MATCH({step},{q},0)+COUNTIFS({q},{step},{upper},\"<\"&{years})" : $"MATCH({step},{q},0)+MIN(COUNTIF({q},{step}),COUNTIFS({q},{step},{upper},\"<\"&{years})+1)-1");
+        internal string RowFormula(LiveCells x) => Join(x.Column(AlvirioSpreadTable, 0), x.Column(AlvirioSpreadTable, 2), x.Footer(AlvirioSpreadTable, "cqs"), x.Step(duration), (q, upper, step, years) => open ? $"MATCH({step},{q},0)+COUNTIFS({q},{step},{upper},\"<\"&{years})" : $"MATCH({step},{q},0)+MIN(COUNTIF({q},{step}),COUNTIFS({q},{step},{upper},\"<\"&{years})+1)-1");
 
-        internal bool imj(SpreadParameter p) => ReferenceEquals(p, selected);
+        internal bool IsSelected(SpreadParameter p) => ReferenceEquals(p, selected);
 
         /// <summary>
         /// Counts bands starting below the duration; when not open it is capped at the table's row
         /// count.
         /// </summary>
-        internal string imk(LiveCells x) => Join(x.Column(AlvirioSpreadTable, 1), x.Step(duration), (range, years) => open ? $"COUNTIF({range},\"<\"&{years})+1" : $"MIN(ROWS({range}),COUNTIF({range},\"<\"&{years})+1)");
+        internal string BandCountFormula(LiveCells x) => Join(x.Column(AlvirioSpreadTable, 1), x.Step(duration), (range, years) => open ? $"COUNTIF({range},\"<\"&{years})+1" : $"MIN(ROWS({range}),COUNTIF({range},\"<\"&{years})+1)");
 
-        internal bool imm(SpreadParameter p) => ReferenceEquals(p, selected);
+        internal bool IsSelectedParameter(SpreadParameter p) => ReferenceEquals(p, selected);
 
-        internal void imn(ExplanationStep step, int column)
+        internal void LinkFactorStep(ExplanationStep step, int column)
         {
             // Each factor step reads its column at the row worked out in the footer.
             plan.Formulas[step.Key] = x => Join(x.Column(AlvirioSpreadTable, column + offset), x.Footer(AlvirioSpreadTable, "row"), (range, row) => $"INDEX({range},{row})");
             plan.Notes[step.Key] = "Factor table above, on the row that applies";
         }
 
-        internal bool imo(ExplanationStep st) => st.Operands.Any(o => o.StepKey == cqsStep.Key);
+        internal bool UsesCqsStep(ExplanationStep st) => st.Operands.Any(o => o.StepKey == cqsStep.Key);
     }
 
-    private sealed class uq
+    private sealed class CqsNumberFormula
     {
         public string shownKey;
-        public un imr;
+        public SpreadTableSection section;
 
-        internal string ims(LiveCells x)
+        internal string Formula(LiveCells x)
         {
             var v = x.Step(shownKey);
             // Strips the "CQS" text to get a number and caps it at top, so "CQS7" with top 6 uses
             // 6.
-            return v == null ? null : $"MIN(VALUE(SUBSTITUTE({v},\"CQS\",\"\")),{imr.top.ToString(CultureInfo.InvariantCulture)})";
+            return v == null ? null : $"MIN(VALUE(SUBSTITUTE({v},\"CQS\",\"\")),{section.top.ToString(CultureInfo.InvariantCulture)})";
         }
     }
 }
