@@ -7,13 +7,13 @@ namespace MimeNo.Services
 {
     internal sealed partial class ItemCalculationWorkbook : IDisposable
     {
-        private sealed partial class vn
+        private sealed partial class LiabilityShockFormulas
         {
             internal string Rate2Formula(LiveCells x)
             {
                 // Looks up the rate for curve index 2 at the time held in column 1. The node count
-                // comes from the first node row of iqg.
-                return LiabilityRateFormula(x, AlvirioLiabilityCurves, 2, iqg.nodes[0].Length, iqh(x, 1), iqg.atZero);
+                // comes from the first node row of sheet.
+                return LiabilityRateFormula(x, AlvirioLiabilityCurves, 2, sheet.nodes[0].Length, Cell(x, 1), sheet.atZero);
             }
 
             /// <summary>
@@ -21,19 +21,19 @@ namespace MimeNo.Services
             /// </summary>
             internal string Rate3Formula(LiveCells x)
             {
-                return LiabilityRateFormula(x, AlvirioLiabilityCurves, 3, iqg.nodes[0].Length, iqh(x, 1), iqg.atZero);
+                return LiabilityRateFormula(x, AlvirioLiabilityCurves, 3, sheet.nodes[0].Length, Cell(x, 1), sheet.atZero);
             }
 
             internal string Discounted2Formula(LiveCells x)
             {
                 // Discounts column 2 by the rate in column 4 over the time in column 1. Example:
                 // 100/(1+0.03)^2 ≈ 94.26.
-                return Join(iqh(x, 2), iqh(x, 4), iqh(x, 1), (p, rt, t) => $"{p}/(1+{rt})^{t}");
+                return Join(Cell(x, 2), Cell(x, 4), Cell(x, 1), (p, rt, t) => $"{p}/(1+{rt})^{t}");
             }
 
             internal string Discounted3Formula(LiveCells x)
             {
-                return Join(iqh(x, 3), iqh(x, 5), iqh(x, 1), (p, rt, t) => $"{p}/(1+{rt})^{t}");
+                return Join(Cell(x, 3), Cell(x, 5), Cell(x, 1), (p, rt, t) => $"{p}/(1+{rt})^{t}");
             }
         }
 
@@ -855,7 +855,7 @@ namespace MimeNo.Services
             }
         }
 
-        private sealed partial class wf
+        private sealed partial class PolicyDecrementColumns
         {
             public WorkTermList terms;
             public int number;

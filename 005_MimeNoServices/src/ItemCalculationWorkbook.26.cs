@@ -8,9 +8,9 @@ namespace MimeNo.Services;
 
 internal sealed partial class ItemCalculationWorkbook : IDisposable
 {
-    private sealed partial class wj
+    private sealed partial class AccountLiabilityColumns
     {
-        public string Guarantee(LiveCells x, int r) => r == n ? "0" : jba(x, r) is { } living && izc(x, "premium") is { } fund && W(x, r, cahead) is { } ratio ? $"IF({living},{fund}*{ratio},0)" : null;
+        public string Guarantee(LiveCells x, int r) => r == n ? "0" : PremiumPayingCondition(x, r) is { } living && TermCell(x, "premium") is { } fund && W(x, r, cahead) is { } ratio ? $"IF({living},{fund}*{ratio},0)" : null;
         public double GuaranteeValue(int r, Func<int, int, double> v) => bought[r];
         public string ExpectedBenefit(LiveCells x, int r)
         {
@@ -19,7 +19,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
             {
                 // Unit-linked business takes the row-zero ratio; otherwise the terminal factor is
                 // the sum of exits over rows 1 to n.
-                var terminal = unitLinked ? W(x, 0, cahead) : baz(x, 1, n, cexits) is { } sum ? $"SUM({sum})" : null;
+                var terminal = unitLinked ? W(x, 0, cahead) : CellRange(x, 1, n, cexits) is { } sum ? $"SUM({sum})" : null;
                 var amount = W(x, 0, caccount);
                 result = amount is not null && terminal is not null ? amount + "*" + terminal : null;
                 if (result is not null && cbonus >= 0) { var bonus = W(x, 0, cbonus); result = bonus is not null ? result + "+" + bonus : null; }
@@ -59,20 +59,20 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         public int cd1;
         public int cweight;
         public int coption;
-        public wj liability;
+        public AccountLiabilityColumns liability;
 
         public string? Option(LiveCells x, int r)
         {
-            if (W(x, r, liability.caccount) is not { } account || liability.izc(x, "guarantee") is not { } guarantee) return null;
+            if (W(x, r, liability.caccount) is not { } account || liability.TermCell(x, "guarantee") is not { } guarantee) return null;
             if (!liability.optionD1) return $"MAX(0,{guarantee}-{account})";
-            if (W(x, r, cd1) is not { } d1 || liability.izc(x, "volatility") is not { } volatility || W(x, r, liability.year) is not { } years) return null;
+            if (W(x, r, cd1) is not { } d1 || liability.TermCell(x, "volatility") is not { } volatility || W(x, r, liability.year) is not { } years) return null;
             // With d1 the option value uses normal-distribution terms instead of the plain
             // intrinsic MAX(0, guarantee - account).
             return $"MAX(0,{guarantee}*NORMSDIST({volatility}*SQRT({years})-{d1})-{account}*NORMSDIST(-{d1}))";
         }
 
         public string? OptionWeightedTime(LiveCells x, int r) =>
-            baz(x, r + 1, liability.n, cweight) is { } weights && liability.izc(x, "charge") is { } charge && W(x, r, liability.year) is { } years
+            CellRange(x, r + 1, liability.n, cweight) is { } weights && liability.TermCell(x, "charge") is { } charge && W(x, r, liability.year) is { } years
                 ? $"SUM({weights})/(1-{charge})^{years}"
                 : null;
 
@@ -90,16 +90,16 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
     {
         public int cd1;
         public int ccredited;
-        public wj liability;
+        public AccountLiabilityColumns liability;
 
         public string? FixedCouponRate(LiveCells x, int r)
         {
-            if (liability.izc(x, "guaranteed") is not { } guaranteed || liability.izc(x, "participation") is not { } participation || W(x, r, liability.cforward) is not { } forward) return null;
+            if (liability.TermCell(x, "guaranteed") is not { } guaranteed || liability.TermCell(x, "participation") is not { } participation || W(x, r, liability.cforward) is not { } forward) return null;
             // When beta is zero or not a number the negated comparison is true, so the rate falls
             // back to the guaranteed rate alone.
             if (!(liability.beta > 1e-12)) return guaranteed;
             if (!liability.optionD1) return $"{guaranteed}+{participation}*MAX(0,{forward}-{guaranteed}/{participation})";
-            if (W(x, r, cd1) is not { } d1 || liability.izc(x, "volatility") is not { } volatility) return null;
+            if (W(x, r, cd1) is not { } d1 || liability.TermCell(x, "volatility") is not { } volatility) return null;
             return $"{guaranteed}+{participation}*MAX(0,(1+{forward})*NORMSDIST({d1})-(1+{guaranteed}/{participation})*NORMSDIST({d1}-{volatility}))";
         }
 
@@ -107,8 +107,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         {
             // Row zero starts from the opening amount; later rows roll the previous account
             // forward by one plus the credited rate.
-            if (r == 0) return liability.izy(x);
-            return W(x, r, ccredited) is { } credited ? liability.izx(x, r, liability.caccount, "(1+" + credited + ")") : null;
+            if (r == 0) return liability.OpeningAccount(x);
+            return W(x, r, ccredited) is { } credited ? liability.RolledForward(x, r, liability.caccount, "(1+" + credited + ")") : null;
         }
     }
 
@@ -151,8 +151,8 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         /// months before the date, are read and interpolated by day.
         /// </summary>
         public IEnumerable<DateTime> ReferenceMonths(DateTime date) => lag == 8
-            ? new[] { bbb(date.AddMonths(-8)) }
-            : new[] { bbb(date.AddMonths(-3)), bbb(date.AddMonths(-2)) };
+            ? new[] { MonthStart(date.AddMonths(-8)) }
+            : new[] { MonthStart(date.AddMonths(-3)), MonthStart(date.AddMonths(-2)) };
 
         /// <summary>
         /// A month up to the latest date with no observation is a gap in the series; months after
@@ -212,14 +212,14 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         public double Referenceformula(double serial) => monthIndex.TryGetValue(FromSerial(serial), out var value) ? value : double.NaN;
 
         public string? FirstReferenceMonth(LiveCells x, int r) =>
-            W(x, r, schedule.CouponDate) is { } date ? bbc(x, $"EOMONTH({date},{(lag == 8 ? -9 : -4)})+1") : null;
+            W(x, r, schedule.CouponDate) is { } date ? CpiLookup(x, $"EOMONTH({date},{(lag == 8 ? -9 : -4)})+1") : null;
         /// <summary>
         /// EOMONTH with -9 or -4 then +1 gives the first day of the month nine or four months back,
         /// e.g. a coupon in July with lag 3 gives the first of March.
         /// </summary>
         public double FirstReferenceValue(int r, Func<int, int, double> v) => Referenceformula(MonthsFrom(v(r, schedule.CouponDate), lag == 8 ? -9 : -4, true) + 1d);
         public string? SecondReferenceMonth(LiveCells x, int r) =>
-            W(x, r, schedule.CouponDate) is { } date ? bbc(x, "EOMONTH(" + date + ",-3)+1") : null;
+            W(x, r, schedule.CouponDate) is { } date ? CpiLookup(x, "EOMONTH(" + date + ",-3)+1") : null;
         public double SecondReferenceValue(int r, Func<int, int, double> v) => Referenceformula(MonthsFrom(v(r, schedule.CouponDate), -3, true) + 1d);
 
         public string? ReferenceIndex(LiveCells x, int r)
@@ -285,7 +285,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         public double? TotalExpected(int r) => details[r].TotalCashflow;
     }
 
-    private sealed partial class wp
+    private sealed partial class LoanProjectionColumns
     {
         public string mode;
         public WorkTermList terms;
