@@ -1,5 +1,0 @@
-namespace MimeNo.Engine.Bermuda;
-
-public sealed partial class BermudaBscrEngine
-{
-}

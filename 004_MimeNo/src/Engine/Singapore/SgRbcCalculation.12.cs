@@ -1,5 +1,0 @@
-namespace MimeNo.Engine.Singapore;
-
-internal sealed partial class SgRbcCalculation
-{
-}

@@ -1,5 +1,0 @@
-namespace MimeNo.Engine.SouthAfrica;
-
-internal sealed partial class SamCalculation
-{
-}

@@ -1,5 +1,0 @@
-namespace MimeNo.Services;
-
-internal static partial class WorkbookImportDiagnosticsBuilder
-{
-}
