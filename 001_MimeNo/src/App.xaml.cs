@@ -164,7 +164,7 @@ public partial class App : Application
         catch (ArgumentException badArguments)
         {
             CaptureOptions.WriteLog(logPath, badArguments.Message);
-            Shutdown(2);
+            Shutdown(CaptureOptions.InvalidOptionsExitCode);
             return;
         }
         // The capture switches control the window and also let a caller choose the
@@ -175,7 +175,7 @@ public partial class App : Application
         if (LicenceKeys.IsProductionBuild)
         {
             CaptureOptions.WriteLog(options.LogPath, "This is a production build: the capture mode needs a test build (Build-SingleExe.cmd -Test, or dotnet build).");
-            Shutdown(3);
+            Shutdown(CaptureOptions.ProductionBuildExitCode);
             return;
         }
         IsCaptureSession = true;
@@ -200,7 +200,7 @@ public partial class App : Application
         {
             AppErrorLog.Write("Start-up failed", ex, "Starting SCR Calculator", true);
             CaptureOptions.WriteLog(options.LogPath, ex.Message);
-            Shutdown(4);
+            Shutdown(CaptureOptions.FailedExitCode);
         }
     }
 

@@ -42,7 +42,7 @@ namespace MimeNo.Controls
             typeof(double),
             typeof(ScrollableWorkspace),
             new FrameworkPropertyMetadata(double.NaN, FrameworkPropertyMetadataOptions.AffectsMeasure),
-            value => value is double height && (double.IsNaN(height) || (double.IsFinite(height) && height >= 112.0 && height <= 10000.0)));
+            value => value is double height && (double.IsNaN(height) || (double.IsFinite(height) && height >= WorkspaceHeightMath.MinimumPageHeight && height <= WorkspaceHeightMath.MaximumPageHeight)));
         public double PageHeight { get; private set; } = 600.0;
         public double ViewportHeight { get; private set; } = 600.0;
         static ScrollableWorkspace() => DefaultStyleKeyProperty.OverrideMetadata(typeof(ScrollableWorkspace), new FrameworkPropertyMetadata(typeof(ScrollableWorkspace)));
@@ -142,7 +142,7 @@ namespace MimeNo.Controls
 
             _invalidEntry = false;
             _entryDirty = false;
-            RequestedPageHeight = System.Math.Clamp(height, 112.0, 10000.0);
+            RequestedPageHeight = System.Math.Clamp(height, WorkspaceHeightMath.MinimumPageHeight, WorkspaceHeightMath.MaximumPageHeight);
             InvalidateMeasure();
         }
 
@@ -156,7 +156,7 @@ namespace MimeNo.Controls
             if (screens <= 1.0)
                 FitPage();
             else
-                ResizePageTo(System.Math.Min(10000.0, ViewportHeight * screens));
+                ResizePageTo(System.Math.Min(WorkspaceHeightMath.MaximumPageHeight, ViewportHeight * screens));
         }
 
         public void GrowPage() => ResizePageTo(WorkspaceHeightMath.ResolveHeight(ViewportHeight, RequestedPageHeight) + 400.0);
@@ -263,7 +263,7 @@ namespace MimeNo.Controls
             // Parsing uses the current culture with thousands separators, matching the "0" format
             // written back into the box, so "1,200" is accepted where comma groups digits.
             if (!double.TryParse(_heightBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var height)
-                || !double.IsFinite(height) || height < 112.0 || height > 10000.0)
+                || !double.IsFinite(height) || height < WorkspaceHeightMath.MinimumPageHeight || height > WorkspaceHeightMath.MaximumPageHeight)
             {
                 _invalidEntry = true;
                 RefreshReadout();

@@ -153,7 +153,7 @@ public static class DataGridColumnResizeService
             // between the floor and 10000.
             if (double.IsFinite(next))
                 DataGridLayoutService.SetUserWidth(Grid, column,
-                    new DataGridLength(Math.Clamp(next, DataGridLayoutService.ManualFloor(column), 10000)));
+                    new DataGridLength(Math.Clamp(next, DataGridLayoutService.ManualFloor(column), DataGridLayoutService.ManualMaximumWidth)));
             e.Handled = true;
         }
         private void MouseUp(object sender, MouseButtonEventArgs e)
