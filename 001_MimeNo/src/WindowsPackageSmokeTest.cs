@@ -278,7 +278,7 @@ internal static class WindowsPackageSmokeTest
                 && Math.Abs(openWorkbookButton.Height - newRunButton.Height) < 0.00000001, report,
                 $"Header action buttons keep the theme's control height after workbook import",
                 $"{newRunButton.Height} and {openWorkbookButton.Height}; the theme's control height is {expectedControlHeight}");
-            var actionToolbarElement = (System.Windows.UIElement)(System.Windows.Controls.WrapPanel)(mainWindow.FindName("ActionToolbar")
+            var actionToolbarElement = (System.Windows.Controls.WrapPanel)(mainWindow.FindName("ActionToolbar")
                 ?? throw new InvalidOperationException("MainWindow is missing ActionToolbar."));
             mainViewModel.SetImportInProgress(true);
             // Invoking an empty action at DataBind priority lets pending binding updates run

@@ -46,7 +46,7 @@ public static class UserGuideHelp
         CommandManager.RegisterClassCommandBinding(typeof(Window), new CommandBinding(
             ApplicationCommands.Help,
             Help_Executed,
-            (_, e) => { e.CanExecute = true; ((RoutedEventArgs)e).Handled = true; }));
+            (_, e) => { e.CanExecute = true; e.Handled = true; }));
     }
 
     private static void Help_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -57,7 +57,7 @@ public static class UserGuideHelp
         {
             return;
         }
-        ((RoutedEventArgs)e).Handled = Open(window);
+        e.Handled = Open(window);
     }
 
     /// <summary>
