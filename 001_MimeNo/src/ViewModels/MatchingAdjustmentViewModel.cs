@@ -188,8 +188,8 @@ public sealed class MatchingAdjustmentViewModel : INotifyPropertyChanged, IDispo
         {
             // Cancellation stops only the start of the read; once ReadSpreads is running the
             // result is just thrown away.
-            var read2 = await Task.Run(() => MatchingAdjustmentWorkbook.ReadSpreads(path), operation.Token);
-            if (Current(version, operation)) read = read2;
+            var loaded = await Task.Run(() => MatchingAdjustmentWorkbook.ReadSpreads(path), operation.Token);
+            if (Current(version, operation)) read = loaded;
         }
         catch (OperationCanceledException) { if (CurrentVersion(version)) _status = "Cancelled."; }
         catch (Exception ex) { if (CurrentVersion(version)) { _error = ex.Message; _status = "The fundamental spreads could not be read; the run's table is unchanged."; } }
