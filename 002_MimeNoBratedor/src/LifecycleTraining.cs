@@ -52,8 +52,8 @@ public static class LifecycleTraining
       if (bestPlan is null || feasible && !bestFeasible || feasible == bestFeasible && (feasible ? objective < bestObjective : violation < bestViolation || violation == bestViolation && objective < bestObjective))
       { bestPlan = plan.Select(w => (double[])w.Clone()).ToArray(); bestObjective = objective; bestViolation = violation; }
     }
-    bool feasible2 = bestViolation <= s.Tolerance;
+    bool bestPlanFeasible = bestViolation <= s.Tolerance;
     // The evaluation count adds one final evaluation per start.
-    return [new("Lifecycle / glidepath", bestPlan![0], feasible2 ? "Training-feasible precommitted lifecycle; local alternating search" : "Lifecycle candidate fails dated or global budgets", RiskAversion: risk, TrainingObjective: bestObjective, Evaluations: runs.Sum(r => r.Evaluations) + s.Integer("lifecycle_multi_starts", 1), TrainingViolation: bestViolation, TrainingFeasible: feasible2, Searches: [.. runs], ObjectiveMode: "lifecycle_schedule", UncertaintyMode: uncertainty, Method: "lifecycle", Controller: new LifecycleController(input.Glidepath, bestPlan))];
+    return [new("Lifecycle / glidepath", bestPlan![0], bestPlanFeasible ? "Training-feasible precommitted lifecycle; local alternating search" : "Lifecycle candidate fails dated or global budgets", RiskAversion: risk, TrainingObjective: bestObjective, Evaluations: runs.Sum(r => r.Evaluations) + s.Integer("lifecycle_multi_starts", 1), TrainingViolation: bestViolation, TrainingFeasible: bestPlanFeasible, Searches: [.. runs], ObjectiveMode: "lifecycle_schedule", UncertaintyMode: uncertainty, Method: "lifecycle", Controller: new LifecycleController(input.Glidepath, bestPlan))];
   }
 }

@@ -74,12 +74,12 @@ public sealed class NeuralVae
     var covariance = new double[m, m]; var explained = new double[m, m];
     for (int i = 0; i < m; i++) for (int j = 0; j <= i; j++)
       {
-        int a = activeColumns[i], b2 = activeColumns[j];
+        int a = activeColumns[i], b = activeColumns[j];
         double history = 0, generated = 0;
         // Normalized covariance, which is the correlation over the training months, in the same
         // units as the decoded draws.
-        for (int t = 0; t < train; t++) history += (samples[t, a] - mean[a]) * (samples[t, b2] - mean[b2]) / (sd[a] * sd[b2] * train);
-        foreach (var x in decoded) generated += (x[a] - decoderMean[a]) * (x[b2] - decoderMean[b2]) / PriorDraws;
+        for (int t = 0; t < train; t++) history += (samples[t, a] - mean[a]) * (samples[t, b] - mean[b]) / (sd[a] * sd[b] * train);
+        foreach (var x in decoded) generated += (x[a] - decoderMean[a]) * (x[b] - decoderMean[b]) / PriorDraws;
         covariance[i, j] = covariance[j, i] = history; explained[i, j] = explained[j, i] = generated;
       }
     decoderScale = 1;
