@@ -278,7 +278,7 @@ public sealed class NeuralVae
     // which aborts training with a message rather than returning NaN scenarios.
     if (ob.Any(v => !double.IsFinite(v))) throw new InputException("Neural generator training became nonfinite; reduce the learning rate.");
   }
-  private double[] Latent(StableRandom random) => Enumerable.Range(0, latent).Select(_ => (double)random.Normal()).ToArray();
+  private double[] Latent(StableRandom random) => Enumerable.Range(0, latent).Select(_ => random.Normal()).ToArray();
   /// <summary>One generated month in the history's units: the decoded latent draw, scaled about the decoder's mean, plus a resampled residual row, both taken back to the training mean and spread.</summary>
   public double[] Draw(StableRandom random)
   {

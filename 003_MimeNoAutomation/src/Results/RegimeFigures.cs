@@ -117,7 +117,7 @@ public static class RegimeFigures
                 {
                     // Step and year are written as doubles to match the number type of their
                     // columns.
-                    rows.Add([projection.ScenarioId, (double)year.Step, (double)year.ProjectionYear, date, regime, metric, value, text]);
+                    rows.Add([projection.ScenarioId, (double)year.Step, year.ProjectionYear, date, regime, metric, value, text]);
                 }
             }
         }
