@@ -74,12 +74,12 @@ public sealed class NeuralVae
     var covariance = new double[m, m]; var explained = new double[m, m];
     for (int i = 0; i < m; i++) for (int j = 0; j <= i; j++)
       {
-        int a = activeColumns[i], b2 = activeColumns[j];
+        int a = activeColumns[i], b = activeColumns[j];
         double history = 0, generated = 0;
         // Normalized covariance, which is the correlation over the training months, in the same
         // units as the decoded draws.
-        for (int t = 0; t < train; t++) history += (samples[t, a] - mean[a]) * (samples[t, b2] - mean[b2]) / (sd[a] * sd[b2] * train);
-        foreach (var x in decoded) generated += (x[a] - decoderMean[a]) * (x[b2] - decoderMean[b2]) / PriorDraws;
+        for (int t = 0; t < train; t++) history += (samples[t, a] - mean[a]) * (samples[t, b] - mean[b]) / (sd[a] * sd[b] * train);
+        foreach (var x in decoded) generated += (x[a] - decoderMean[a]) * (x[b] - decoderMean[b]) / PriorDraws;
         covariance[i, j] = covariance[j, i] = history; explained[i, j] = explained[j, i] = generated;
       }
     decoderScale = 1;
@@ -278,7 +278,7 @@ public sealed class NeuralVae
     // which aborts training with a message rather than returning NaN scenarios.
     if (ob.Any(v => !double.IsFinite(v))) throw new InputException("Neural generator training became nonfinite; reduce the learning rate.");
   }
-  private double[] Latent(StableRandom random) => Enumerable.Range(0, latent).Select(_ => (double)random.Normal()).ToArray();
+  private double[] Latent(StableRandom random) => Enumerable.Range(0, latent).Select(_ => random.Normal()).ToArray();
   /// <summary>One generated month in the history's units: the decoded latent draw, scaled about the decoder's mean, plus a resampled residual row, both taken back to the training mean and spread.</summary>
   public double[] Draw(StableRandom random)
   {
