@@ -890,12 +890,12 @@ public static class BroaderDerivativeValuation
         }
         double sqrt = Math.Sqrt(t), d1 = (Math.Log(spot / strike) + (r - q + 0.5 * vol * vol) * t) / (vol * sqrt), d2 = d1 - vol * sqrt;
         double discQ = Math.Exp(-q * t), discR = Math.Exp(-r * t);
-        double value2 = isCall ? spot * discQ * NormalCdf(d1) - strike * discR * NormalCdf(d2)
+        double price = isCall ? spot * discQ * NormalCdf(d1) - strike * discR * NormalCdf(d2)
             : strike * discR * NormalCdf(-d2) - spot * discQ * NormalCdf(-d1);
-        double delta2 = isCall ? discQ * NormalCdf(d1) : -discQ * NormalCdf(-d1);
+        double spotDelta = isCall ? discQ * NormalCdf(d1) : -discQ * NormalCdf(-d1);
         double gamma = discQ * NormalPdf(d1) / (spot * vol * sqrt);
         double vega = spot * discQ * NormalPdf(d1) * sqrt;
-        return new OptionMetrics(value2, delta2, gamma, vega);
+        return new OptionMetrics(price, spotDelta, gamma, vega);
     }
 
     private static OptionMetrics Black76(double forward, double strike, double t, double vol, bool isCall)
@@ -909,11 +909,11 @@ public static class BroaderDerivativeValuation
             return new OptionMetrics(value, delta, 0, 0);
         }
         double sqrt = Math.Sqrt(t), d1 = (Math.Log(forward / strike) + 0.5 * vol * vol * t) / (vol * sqrt), d2 = d1 - vol * sqrt;
-        double value2 = isCall ? forward * NormalCdf(d1) - strike * NormalCdf(d2) : strike * NormalCdf(-d2) - forward * NormalCdf(-d1);
-        double delta2 = isCall ? NormalCdf(d1) : -NormalCdf(-d1);
+        double price = isCall ? forward * NormalCdf(d1) - strike * NormalCdf(d2) : strike * NormalCdf(-d2) - forward * NormalCdf(-d1);
+        double forwardDelta = isCall ? NormalCdf(d1) : -NormalCdf(-d1);
         double gamma = NormalPdf(d1) / (forward * vol * sqrt);
         double vega = forward * NormalPdf(d1) * sqrt;
-        return new OptionMetrics(value2, delta2, gamma, vega);
+        return new OptionMetrics(price, forwardDelta, gamma, vega);
     }
 
     private static OptionMetrics Bachelier(double forward, double strike, double t, double vol, bool isCall)

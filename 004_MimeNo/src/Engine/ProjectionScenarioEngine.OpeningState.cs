@@ -182,11 +182,11 @@ public sealed partial class ProjectionScenarioEngine
             }
 
             // Scenario names are compared case-insensitively; any other scenario is ignored.
-            int flag = cashflow.Scenario.Equals("Base", StringComparison.OrdinalIgnoreCase) ? 1
+            int scenarioBit = cashflow.Scenario.Equals("Base", StringComparison.OrdinalIgnoreCase) ? 1
                 : cashflow.Scenario.Equals("InterestUp", StringComparison.OrdinalIgnoreCase) ? 2
                 : cashflow.Scenario.Equals("InterestDown", StringComparison.OrdinalIgnoreCase) ? 4
                 : 0;
-            if (flag == 0)
+            if (scenarioBit == 0)
             {
                 continue;
             }
@@ -210,7 +210,7 @@ public sealed partial class ProjectionScenarioEngine
             points.TryGetValue(key, out var point);
             // Amounts in the same scenario at the same time are summed, and the mask records which
             // scenarios have been seen there: 1 base, 2 up, 4 down.
-            points[key] = flag switch
+            points[key] = scenarioBit switch
             {
                 1 => (point.Base + cashflow.Amount, point.Up, point.Down, point.Mask | 1),
                 2 => (point.Base, point.Up + cashflow.Amount, point.Down, point.Mask | 2),
@@ -218,9 +218,9 @@ public sealed partial class ProjectionScenarioEngine
             };
             // Only owners with at least one stressed flow are recorded, so liabilities with base
             // flows alone produce neither a response nor an unmatched entry.
-            if (flag != 1)
+            if (scenarioBit != 1)
             {
-                stressMasks[cashflow.OwnerId] = stressMasks.GetValueOrDefault(cashflow.OwnerId) | flag;
+                stressMasks[cashflow.OwnerId] = stressMasks.GetValueOrDefault(cashflow.OwnerId) | scenarioBit;
             }
         }
 

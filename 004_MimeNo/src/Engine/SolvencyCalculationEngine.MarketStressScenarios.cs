@@ -130,9 +130,9 @@ public sealed partial class SolvencyCalculationEngine
                     var constituent = derivative.Constituents[i];
                     // Constituents are paired with the source by position. Extra constituents, and
                     // constituents that have defaulted, keep their current spreads.
-                    var original2 = i < original.Constituents.Count ? original.Constituents[i] : null;
-                    if (original2 is null || constituent.Defaulted) continue;
-                    var constituentBaseSpreadBps = CdsValuation.ReferenceSpreadBps(source, original, baseCurves, original2);
+                    var originalConstituent = i < original.Constituents.Count ? original.Constituents[i] : null;
+                    if (originalConstituent is null || constituent.Defaulted) continue;
+                    var constituentBaseSpreadBps = CdsValuation.ReferenceSpreadBps(source, original, baseCurves, originalConstituent);
                     constituent.HazardRate = 0d;
                     constituent.MarketSpreadBps = Math.Max(0d, constituentBaseSpreadBps + fundEquityDownFraction * 10000d);
                 }
@@ -221,9 +221,9 @@ public sealed partial class SolvencyCalculationEngine
                     for (var i = 0; i < derivative.Constituents.Count; i++)
                     {
                         var constituent = derivative.Constituents[i];
-                        var original2 = i < original.Constituents.Count ? original.Constituents[i] : null;
-                        if (original2 is null || constituent.Defaulted) continue;
-                        var constituentBaseSpreadBps = CdsValuation.ReferenceSpreadBps(source, original, baseCurves, original2);
+                        var originalConstituent = i < original.Constituents.Count ? original.Constituents[i] : null;
+                        if (originalConstituent is null || constituent.Defaulted) continue;
+                        var constituentBaseSpreadBps = CdsValuation.ReferenceSpreadBps(source, original, baseCurves, originalConstituent);
                         constituent.HazardRate = 0d;
                         constituent.MarketSpreadBps = Math.Max(0d, constituentBaseSpreadBps + shock * 10000d);
                     }

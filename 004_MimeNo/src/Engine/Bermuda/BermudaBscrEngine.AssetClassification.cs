@@ -103,22 +103,22 @@ public sealed partial class BermudaBscrEngine
             return new BmaClassification(string.Empty, null, string.Empty, 0, 0d, false, false, false, true, false, string.Empty);
 
         // 1.1 — insurance-linked securities take the corporate bond factor for their rating.
-        var kind0 = MimeNo.Models.InvestmentKinds.Of(a);
-        if (MimeNo.Models.InvestmentKinds.IsInsuranceLinked(kind0))
+        var investmentKind = MimeNo.Models.InvestmentKinds.Of(a);
+        if (MimeNo.Models.InvestmentKinds.IsInsuranceLinked(investmentKind))
             return Fixed("Corporate & Sovereign Bonds", rank, CorporateFactors[rank]);
 
         // 1.8 — equity-release mortgages insured vs other residential mortgages.
-        if (kind0 == "Equity release mortgage")
+        if (investmentKind == "Equity release mortgage")
             return MimeNo.Models.RealEstateCatalog.MortgageInsuranceOf(a) == "Government"
                 ? Fixed("Insured / guaranteed mortgages", null, MortgageLoansGI)
                 : Fixed("Other residential mortgages", null, MortgageLoansOld);
 
         // Alternative insurance-linked holdings that behave like other equities.
-        if (a.IsAlternativeIls && MimeNo.Models.InvestmentKinds.IsOtherEquityLike(kind0))
+        if (a.IsAlternativeIls && MimeNo.Models.InvestmentKinds.IsOtherEquityLike(investmentKind))
             return Equity("Type 2 — other equities / other assets", 2, Eq45);
 
         // 3.1 — infrastructure equity → Type 3 only when the infra bucket is explicit.
-        if (kind0 == "Infrastructure equity"
+        if (investmentKind == "Infrastructure equity"
             && MimeNo.Models.AlvirioEquityTypes.Normalize(a.AlvirioEquityType) is
                "Qualifying infrastructure" or "Infrastructure corporate")
             return Equity("Type 3 — infrastructure", 3, EqType3Factor);

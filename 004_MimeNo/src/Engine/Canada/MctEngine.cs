@@ -139,8 +139,8 @@ public sealed class MctEngine
                     foreach (var component in shared.LookThroughExposures)
                     {
                         var (category, rating, maturity) = CanadaAssetClassifier.ClassifyLookThrough(component, false);
-                        double exposure2 = Math.Max(0, component.BaseValue);
-                        var (creditCharge, marketCharge) = Charge(category, rating, maturity, exposure2, out double creditFactor, out double marketFactor, out _);
+                        double componentExposure = Math.Max(0, component.BaseValue);
+                        var (creditCharge, marketCharge) = Charge(category, rating, maturity, componentExposure, out double creditFactor, out double marketFactor, out _);
                         result.LookThroughLines.Add(new LicatLookThroughLine
                         {
                             ReferenceId = component.ReferenceId,

@@ -306,12 +306,12 @@ internal sealed class CrossCalculation
         }
 
         // ---- default risk ----
-        var factor2 = CrossFactors.Default(
+        var defaultFactor = CrossFactors.Default(
             _book, category, row.Rating, line?.CapitalRatio, line?.AgeMonths, out var defaultSource);
 
-        if (factor2 is not null)
+        if (defaultFactor is not null)
         {
-            var value = factor2.Value;
+            var value = defaultFactor.Value;
             if (category is "Non-basic asset — debt (looked through)" or "Infrastructure debt investment plan")
             {
                 // Annex 2 Rule 7 Art. 24: non-basic asset credit charge increases as the
@@ -323,7 +323,7 @@ internal sealed class CrossCalculation
                     : 0;
                 // The adjusted default factor is capped at 1, so the charge never exceeds the
                 // exposure.
-                value = Math.Min(1, factor2.Value * (1 + planRelief + layerRelief));
+                value = Math.Min(1, defaultFactor.Value * (1 + planRelief + layerRelief));
                 if (layers > 1) Note(row, $"{layers:0} layers: K_p = {layerRelief:0.0#} (Rule 7).");
             }
 

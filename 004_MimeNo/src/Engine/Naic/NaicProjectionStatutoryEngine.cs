@@ -26,17 +26,17 @@ internal sealed class NaicProjectionStatutoryEngine
 
         // A null opening list is treated as empty. With no opening lines and no projected lines, a
         // year can still reach the calculation, provided it has a single control row.
-        var opField = opening.StatutoryBalanceSheetLines ?? new List<NaicStatutoryBalanceSheetLineResult>();
-        var openingGroups = opField
+        var openingLines = opening.StatutoryBalanceSheetLines ?? new List<NaicStatutoryBalanceSheetLineResult>();
+        var openingGroups = openingLines
             .Where(x => !string.IsNullOrWhiteSpace(x.LineId))
             .GroupBy(x => x.LineId.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(x => x.Key, x => x.ToList(), StringComparer.OrdinalIgnoreCase);
         // A line with a blank ID is dropped by the Where above, and a repeated ID collapses into
         // one group. Either makes the group count differ from the raw count, so this one
         // comparison catches blank IDs as well as duplicates.
-        if (openingGroups.Count != opField.Count
+        if (openingGroups.Count != openingLines.Count
             || openingGroups.Any(x => x.Value.Count != 1)
-            || opField.Any(x => !ValidOpeningLine(x)))
+            || openingLines.Any(x => !ValidOpeningLine(x)))
         {
             SetUnavailable(row, "Opening statutory ledger rows must be Complete with unique nonblank line IDs and finite type-specific amounts.");
             return false;
@@ -47,9 +47,9 @@ internal sealed class NaicProjectionStatutoryEngine
         // unchanged, so no projection inputs are read for it.
         if (row.Step == 0 || Math.Abs(row.ProjectionYear) <= 1e-10)
         {
-            foreach (var opening2 in opField)
+            foreach (var openingLine in openingLines)
             {
-                auditRows.Add(ToAudit(scenario, row, opening2, NaicProjectionMethod.DirectAmount, opening2.Status,
+                auditRows.Add(ToAudit(scenario, row, openingLine, NaicProjectionMethod.DirectAmount, openingLine.Status,
                     "Opening annual-statement row."));
             }
 
@@ -91,7 +91,7 @@ internal sealed class NaicProjectionStatutoryEngine
 
         foreach (var groupPair in openingGroups)
         {
-            var opening2 = groupPair.Value[0];
+            var openingLine = groupPair.Value[0];
             // entries stays null when the opening line has no projected row. In that case the
             // audit row shows the opening amounts under ScaleOpening, with status Partial.
             inputGroups.TryGetValue(groupPair.Key, out var entries);
@@ -103,14 +103,14 @@ internal sealed class NaicProjectionStatutoryEngine
                 issues.Add(issue);
                 if (entries is null)
                 {
-                    auditRows.Add(ToAudit(scenario, row, opening2, NaicProjectionMethod.ScaleOpening,
+                    auditRows.Add(ToAudit(scenario, row, openingLine, NaicProjectionMethod.ScaleOpening,
                         NaicCalculationStatus.Partial, issue));
                 }
                 else
                 {
                     foreach (var duplicate in entries)
                     {
-                        auditRows.Add(ToInputAudit(scenario, row, opening2, duplicate, issue));
+                        auditRows.Add(ToInputAudit(scenario, row, openingLine, duplicate, issue));
                     }
                 }
 
@@ -118,10 +118,10 @@ internal sealed class NaicProjectionStatutoryEngine
             }
 
             var input = entries[0];
-            if (!TryResolve(opening2, input, out var line, out var resolveIssue))
+            if (!TryResolve(openingLine, input, out var line, out var resolveIssue))
             {
                 issues.Add($"{groupPair.Key}: {resolveIssue}");
-                auditRows.Add(ToInputAudit(scenario, row, opening2, input, resolveIssue));
+                auditRows.Add(ToInputAudit(scenario, row, openingLine, input, resolveIssue));
                 continue;
             }
 
@@ -136,21 +136,21 @@ internal sealed class NaicProjectionStatutoryEngine
             issues.Add("Unexpected projected statutory line IDs: " + string.Join(", ", unexpected));
             foreach (var id in unexpected)
             {
-                foreach (var unexpected2 in inputGroups[id])
+                foreach (var unexpectedInput in inputGroups[id])
                 {
                     auditRows.Add(new NaicProjectionStatutoryLineResult
                     {
                         ScenarioId = scenario.ScenarioId,
                         ProjectionYear = row.ProjectionYear,
                         ProjectionDate = row.ProjectionDate,
-                        LineId = unexpected2.LineId,
-                        Method = unexpected2.Method,
-                        StatementAmount = unexpected2.StatementAmountValue,
-                        NonAdmittedAmount = unexpected2.NonAdmittedAmountValue,
-                        ReportedAdmittedAmount = unexpected2.ReportedAdmittedAmountValue,
-                        TacEligibleAmount = unexpected2.TacEligibleAmountValue,
+                        LineId = unexpectedInput.LineId,
+                        Method = unexpectedInput.Method,
+                        StatementAmount = unexpectedInput.StatementAmountValue,
+                        NonAdmittedAmount = unexpectedInput.NonAdmittedAmountValue,
+                        ReportedAdmittedAmount = unexpectedInput.ReportedAdmittedAmountValue,
+                        TacEligibleAmount = unexpectedInput.TacEligibleAmountValue,
                         Status = NaicCalculationStatus.Partial,
-                        Source = unexpected2.Source,
+                        Source = unexpectedInput.Source,
                         CoverageNote = "Line ID does not exist in the opening statutory ledger."
                     });
                 }
@@ -183,7 +183,7 @@ internal sealed class NaicProjectionStatutoryEngine
         // A new RunModel holding only the projected lines and this year's control totals is passed
         // through the same statutory calculation used for the opening ledger. The projected year
         // is therefore totalled and reconciled under the same rules.
-        var input2 = new RunModel
+        var projectedRun = new RunModel
         {
             NaicStatutoryBalanceSheetLines = new System.Collections.ObjectModel.ObservableCollection<NaicStatutoryBalanceSheetLineInput>(projected),
             NaicStatutoryBalanceSheetControl =
@@ -203,7 +203,7 @@ internal sealed class NaicProjectionStatutoryEngine
                 }
         };
         var package = new NaicRbcCalculationPackage();
-        var controlsOk = NaicRiskBasedCapitalEngine.CalculateStatutoryBalanceSheet(input2, package);
+        var controlsOk = NaicRiskBasedCapitalEngine.CalculateStatutoryBalanceSheet(projectedRun, package);
         foreach (var lineResult in package.StatutoryBalanceSheetLines)
         {
             // Single holds here because only IDs with exactly one input row ever reach projected.

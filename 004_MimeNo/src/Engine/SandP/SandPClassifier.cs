@@ -1283,12 +1283,12 @@ public static class SandPClassifier
         foreach (var liability in run.Liabilities)
         {
             // Only the first S&P line with a case-insensitively equal id is used.
-            var entered2 = inputs.Liabilities.FirstOrDefault(
+            var enteredLine = inputs.Liabilities.FirstOrDefault(
                 x => x.LiabilityId.Equals(liability.Id, StringComparison.OrdinalIgnoreCase));
             // Without a valuation, the best estimate and the ceded amount are null, and Classify
             // falls back to the terms.
             var (bestEstimate, ceded) = valuation is null ? default : valuation(liability);
-            var profile = Classify(run, context, liability, entered2, bestEstimate, ceded);
+            var profile = Classify(run, context, liability, enteredLine, bestEstimate, ceded);
             // Life business, liabilities without a premium line, and those with no premium and no
             // reserves are left out.
             if (profile.Business != "Non-life" || profile.PremiumLine is null)

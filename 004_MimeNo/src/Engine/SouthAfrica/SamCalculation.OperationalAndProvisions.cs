@@ -101,13 +101,13 @@ internal sealed partial class SamCalculation
         S.OperationalInvestment = opInv;
 
         (double value, bool capped) op = SamEngine.OperationalRisk(S.OperationalPremiums, S.OperationalProvisions, S.Bscr, cap, opInv);
-        double op_Risk = op.value;
-        bool capped2 = op.capped;
-        S.OperationalCapped = capped2;
-        S.OperationalRisk = op_Risk;
+        double operationalRisk = op.value;
+        bool capped = op.capped;
+        S.OperationalCapped = capped;
+        S.OperationalRisk = operationalRisk;
         S.OperationalSource = $"min({cap:P0} × BSCR {S.Bscr:N0}, max(Op_premiums {S.OperationalPremiums:N0}, Op_provisions {S.OperationalProvisions:N0}))"
             + (opInv > 0 ? $" + OpInvestment {opInv:N0} ({string.Join("; ", opInvParts)})" : string.Empty)
-            + (capped2 ? "; capped" : string.Empty) + " (FSI 4.4)";
+            + (capped ? "; capped" : string.Empty) + " (FSI 4.4)";
 
         // The override replaces the result after the formula, so the source text can still show
         // what the formula gave.
