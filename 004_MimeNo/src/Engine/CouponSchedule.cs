@@ -121,7 +121,7 @@ public static class CouponSchedule
         for (var i = 0; i < periodEndDates.Count; i++)
         {
             var end = periodEndDates[i]!.Value;
-            var start = (DateTime?)periodStartDates[i];
+            var start = periodStartDates[i];
             reversed.Add(new CouponPeriod(
                 Number: 0,
                 StartDate: start,

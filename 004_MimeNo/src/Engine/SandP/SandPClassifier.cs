@@ -703,7 +703,7 @@ public static class SandPClassifier
             "Construction" => SandPCommercialMortgageStatus.Construction,
             "Delinquent" => SandPCommercialMortgageStatus.Delinquent,
             "In foreclosure" => SandPCommercialMortgageStatus.Foreclosure,
-            _ => dscr is { } v ? (SandPCommercialMortgageStatus)SandPFactors.GoodStandingStatus(v)
+            _ => dscr is { } v ? SandPFactors.GoodStandingStatus(v)
                  : SandPCommercialMortgageStatus.DscrBelow110,
         };
         if (assetClass == "Commercial mortgage")

@@ -558,8 +558,8 @@ public sealed partial class IcsCurveBuilder
                     {
                         continue;
                     }
-                    var rate = (double)fx[asset.S("currency")] / (double)fx[p.S("currency")];
-                    var gross = (double)flow.N("amount") * rate;
+                    var rate = fx[asset.S("currency")] / fx[p.S("currency")];
+                    var gross = flow.N("amount") * rate;
                     var hedgeCost = flow.N("hedgeCost") * rate;
                     var mode = asset.S("currency") == p.S("currency") ? "SameCurrency" : asset.S("hedgeMode");
                     // Same-currency and fully hedged assets take any currency stress. Other hedge
@@ -608,7 +608,7 @@ public sealed partial class IcsCurveBuilder
             var liabilityFlows = liabilityRows.Select(f => new CashFlow(f.N("time"), f.N("benefit") + f.N("expense") - f.N("premium"))).ToArray();
             var lifetime = Lifetime(liabilityRows);
             var identified = input.Rows("assets").Where(a => a.S("portfolioId") == id && a.S("side") == "Asset").ToArray();
-            var mv = identified.Sum(a => (double)a.N("marketValue") * (double)fx[a.S("currency")] / (double)fx[currency]);
+            var mv = identified.Sum(a => a.N("marketValue") * fx[a.S("currency")] / fx[currency]);
             // General runs no matching test, so it gets an empty matching result.
             var matching = p.S("bucket") == "General" ? new MatchingResult(0, 0, null, 0, input.Policies.S("matchingDenominator"), lifetime, [], []) : AnnualMatching(p, control);
             if (p.S("bucket") != "General")
@@ -626,20 +626,20 @@ public sealed partial class IcsCurveBuilder
                 row.Choice("group", "GOV", "RC1", "RC2", "RC3", "RC4");
             }
             // The weights must sum to 1 within 1e-9.
-            Guard.Require(Math.Abs((double)general.Sum(w => w.N("weight")) - 1) < 1e-9, "GENERAL_WEIGHT_SUM", currency + ": representative weights must sum to one.");
+            Guard.Require(Math.Abs(general.Sum(w => w.N("weight")) - 1) < 1e-9, "GENERAL_WEIGHT_SUM", currency + ": representative weights must sum to one.");
             // Middle weights group spread-eligible assets by currency, rating group and, for
             // government assets only, jurisdiction. Each group's value is in the portfolio
             // currency.
             var middle = identified.Where(a => eligibility[a.S("id")].SpreadEligible).GroupBy(a => (a.S("currency"), BucketRules.RatingGroup(a), BucketRules.IsGovernment(a) ? a.Text("jurisdiction") : ""))
-                .Select(g => ModelRow.Of(("sourceCurrency", g.Key.Item1), ("group", g.Key.Item2), ("jurisdiction", g.Key.Item3), ("value", g.Sum(a => (double)a.N("marketValue") * (double)fx[a.S("currency")] / (double)fx[currency]))))
+                .Select(g => ModelRow.Of(("sourceCurrency", g.Key.Item1), ("group", g.Key.Item2), ("jurisdiction", g.Key.Item3), ("value", g.Sum(a => a.N("marketValue") * fx[a.S("currency")] / fx[currency]))))
                 .ToArray();
-            var middleMv = middle.Sum(w => (double)w.N("value"));
+            var middleMv = middle.Sum(w => w.N("value"));
             // Top and Middle need a positive eligible market value. For General, zero weights are
             // allowed.
             Guard.Require(p.S("bucket") is not ("Top" or "Middle") || middleMv > 0, "NO_ELIGIBLE_ASSETS", id + ": no positive spread-eligible market-value denominator.");
             foreach (var w in middle)
             {
-                w["weight"] = middleMv == 0 ? 0 : (double)w.N("value") / middleMv;
+                w["weight"] = middleMv == 0 ? 0 : w.N("value") / middleMv;
             }
             result.Table("WAMPWeights").AddRange(general.Select(w => AddFields(w, ("portfolioId", id), ("context", "General"))));
             result.Table("WAMPWeights").AddRange(middle.Select(w => AddFields(w, ("portfolioId", id), ("context", "Middle"))));
@@ -694,7 +694,7 @@ public sealed partial class IcsCurveBuilder
             var mv_l = IcsSmithWilsonBuilder.Pv(liabilityFlows, rfr);
             var gv = IcsSmithWilsonBuilder.Pv(liabilityFlows, portfolio);
             // Retention history is passed only when the rules keep three-year retention.
-            var assessment = BucketRules.Assess(p, matching, mv_l, gv, mv, liabilityRows.Sum(f => (double)f.N("premium")), treatment.EligibilityRetention ? input.Rows("portfolioHistory") : [], int.Parse(input.Run.S("valuationDate").Substring(0, 4), CultureInfo.InvariantCulture));
+            var assessment = BucketRules.Assess(p, matching, mv_l, gv, mv, liabilityRows.Sum(f => f.N("premium")), treatment.EligibilityRetention ? input.Rows("portfolioHistory") : [], int.Parse(input.Run.S("valuationDate").Substring(0, 4), CultureInfo.InvariantCulture));
             var effective = p.S("bucket");
             if (!assessment.Eligible && input.Policies.S("bucketFailure") == "FallbackGeneral")
             {
@@ -845,7 +845,7 @@ public sealed partial class IcsCurveBuilder
             var points = input.Rows("middleTails").Where(t => t.S("portfolioId") == p.S("id") && t.S("scenario") == scenario).OrderBy(t => t.N("time")).ToArray();
             Guard.Require(points.Length >= 2, "MIDDLE_TAIL_MISSING", p.S("id") + "/" + scenario + ": imported tail is missing.");
             Guard.Unique(points.Select(r => r.N("time")), "Middle tail nodes");
-            var nodes = points.Select(r => (time: (double)r.N("time"), spot: (double)r.N("spot"))).ToArray();
+            var nodes = points.Select(r => (time: r.N("time"), spot: r.N("spot"))).ToArray();
             // The imported tail must start exactly at M, match the liquid spot there when M > 0,
             // and reach the output horizon.
             Guard.Require(Math.Abs(nodes[0].time - m) < 1e-9 && nodes[^1].time >= Horizon, "MIDDLE_TAIL_COVERAGE", "Imported tail must start at M and cover the full output horizon.");
