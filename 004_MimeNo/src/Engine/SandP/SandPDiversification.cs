@@ -52,9 +52,8 @@ public static class SandPDiversification
         }
         double va = P(x.VariableAnnuities); double give36 = 0;
         if (va > 0) give36 = GiveBack(m34, six, combined, [0, 1, 4], [2, 3, 5], [six[0], six[1], lifeOnly + P(x.LongTermHealth)], va);
-        var res = new SandPLevelDiversification(market, nonLifeCategories.Sum(), nonLife, market34, corr33x34, combined, give34, give36,
+        return new SandPLevelDiversification(market, nonLifeCategories.Sum(), nonLife, market34, corr33x34, combined, give34, give36,
             marketRisks.Sum() - market, exposure - nonLifeCategories.Sum(), nonLifeCategories.Sum() - nonLife, life.Sum() - lifeOnly, six.Sum() - combined - give34 - give36);
-        return res;
     }
 
     private static double GiveBack(double[,] t36, double[] six, double combined, int[] groupA, int[] groupB, double[] adjustedA, double business)
