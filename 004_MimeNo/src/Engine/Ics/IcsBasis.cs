@@ -497,7 +497,7 @@ public sealed class IcsBasis
             var name = segment?.Trim() ?? string.Empty;
             if (name.Equals("Developed infrastructure", StringComparison.OrdinalIgnoreCase)
                 || name.Equals("Emerging infrastructure", StringComparison.OrdinalIgnoreCase))
-                return 0.20;
+                return KicsInfrastructureStress;
             // K-ICS has no dampener: zero and false are passed whatever the caller supplies.
             return IcsCalibration2024.EquityLevelStress(segment!, ratingCategory, 0, false);
         }

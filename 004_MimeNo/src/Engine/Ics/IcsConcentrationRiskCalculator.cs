@@ -344,8 +344,8 @@ public static class IcsConcentrationRiskCalculator
         var basis = IcsBasis.Of(run);
         var kics = basis.Structure == IcsBasisStructure.Kics;
         // K-ICS uses 20% above 6%; otherwise the constants give 25% above 3%.
-        var propertyFactor = kics ? 0.20 : PropertyExcessFactor;
-        var propertyThreshold = (kics ? 0.06 : PropertyThresholdRate) * result.TotalNetInvestmentAssets;
+        var propertyFactor = kics ? IcsBasis.KicsPropertyConcentrationFactor : PropertyExcessFactor;
+        var propertyThreshold = (kics ? IcsBasis.KicsSinglePropertyThreshold : PropertyThresholdRate) * result.TotalNetInvestmentAssets;
         var propertyGroups = realEstateExposures.GroupBy(x => x.PropertyGroup, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Sum(y => y.Exposure)).ToList();
         var realEstateNet = propertyGroups.Sum(x => x.Sum(y => y.Exposure));
         // The one-property test charges each property group separately on its excess over the
@@ -354,7 +354,7 @@ public static class IcsConcentrationRiskCalculator
         var largestPropertyExcess = propertyGroups.Sum(x => propertyFactor * Math.Max(0, x.Sum(y => y.Exposure) - propertyThreshold));
         // The all-property test exists only under K-ICS: 20% of total real estate above 25% of
         // investment assets. For example, 400 against 1,000 gives 0.20 * 150 = 30.
-        var allPropertyRealEstate = kics ? propertyFactor * Math.Max(0, realEstateNet - 0.25 * result.TotalNetInvestmentAssets) : 0;
+        var allPropertyRealEstate = kics ? propertyFactor * Math.Max(0, realEstateNet - IcsBasis.KicsTotalPropertyThreshold * result.TotalNetInvestmentAssets) : 0;
         // The larger of the two K-ICS tests is used. The all-property amount is then spread over
         // the groups by net exposure, as in the charge below.
         var useAllProperty = kics && allPropertyRealEstate > largestPropertyExcess && realEstateNet > 1e-12;

@@ -1130,7 +1130,7 @@ public static class IcsMarketRiskCalculator
         var correlation = new double[stresses.Length, stresses.Length];
         for (var i = 0; i < stresses.Length; i++)
             for (var j = 0; j < stresses.Length; j++)
-                correlation[i, j] = i == j ? 1 : 0.75;
+                correlation[i, j] = i == j ? 1 : IcsBasis.KicsEquityCorrelation;
         return IcsCalculationMath.Aggregate(stresses, correlation);
     }
 

@@ -529,7 +529,7 @@ public sealed class InsuranceCapitalStandardEngine
             && !summary.BalanceSheetEstimatesPartial
             && summary.HasExplicitCapitalResources
             && summary.HasCapitalRatioBalanceSheet
-            && summary.PrescribedCapitalRequirement > 1e-12
+            && summary.PrescribedCapitalRequirement > FinancialZeroTolerance
             && double.IsFinite(summary.EligibleCapitalResources) && double.IsFinite(summary.PrescribedCapitalRequirement);
         summary.EffectiveCapitalRatio = summary.HasEffectiveCapitalRatio ? summary.EligibleCapitalResources / summary.PrescribedCapitalRequirement : null;
 
@@ -543,7 +543,7 @@ public sealed class InsuranceCapitalStandardEngine
             && ModulesAllowIndicativeRatio(package.Modules, suppliedProblems)
             && summary.HasExplicitCapitalResources
             && summary.HasCapitalRatioBalanceSheet
-            && summary.PrescribedCapitalRequirement > 1e-12
+            && summary.PrescribedCapitalRequirement > FinancialZeroTolerance
             && double.IsFinite(summary.EligibleCapitalResources)
             && double.IsFinite(summary.PrescribedCapitalRequirement);
         summary.IndicativeCapitalRatio = summary.HasIndicativeCapitalRatio
@@ -966,7 +966,7 @@ public sealed class InsuranceCapitalStandardEngine
         if (suppliedProblems.Count > 0) return "Supplied ICS charges need correcting: " + string.Join("; ", suppliedProblems.Take(5)) + (suppliedProblems.Count > 5 ? "; and others" : string.Empty) + ".";
         if (summary.Status != IcsCalculationStatus.Complete) return "Incomplete PCR modules: " + summary.IncompletePcrModules + ". Review their selected input routes and coverage notes.";
         if (summary.BalanceSheetEstimatesPartial) return "The approved balance sheet uses partial current estimates (see the coverage issues).";
-        if (summary.PrescribedCapitalRequirement <= 1e-12) return "No positive complete prescribed capital requirement";
+        if (summary.PrescribedCapitalRequirement <= FinancialZeroTolerance) return "No positive complete prescribed capital requirement";
         if (!double.IsFinite(summary.EligibleCapitalResources) || !double.IsFinite(summary.PrescribedCapitalRequirement)) return "Inputs did not produce a finite capital ratio";
         return usesSuppliedTotals ? "Eligible capital / selected PCR; uses supplied module totals." : "Eligible ICS capital resources / prescribed capital requirement";
     }

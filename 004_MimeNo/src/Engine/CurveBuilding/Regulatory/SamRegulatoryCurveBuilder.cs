@@ -194,7 +194,7 @@ public static class SamRegulatoryCurveBuilder
     /// <param name="valuationDate">The valuation date.</param>
     /// <returns>The convergence point, years.</returns>
     public static double ConvergenceYearsFor(DateTime? valuationDate)
-        => valuationDate is not { } date || date.Date >= UfrFormulaFrom ? DefaultConvergenceYears : 150.0;
+        => valuationDate is not { } date || date.Date >= UfrFormulaFrom ? DefaultConvergenceYears : EarlierConvergenceYears;
 
     /// <summary>
     /// Builds the SAM curves of all SAM rows.
