@@ -281,7 +281,7 @@ public static class HkRbcRegulatoryCurveBuilder
         var craSource = spec.CreditRiskAdjustmentBps is double cra ? sch4 is not null && Math.Abs(cra - sch4.CreditRiskAdjustmentBps) < 1e-9 ? "Sch. 4 Table 1" : "HKRBC sheet" : sch4 is null ? "none" : "Sch. 4 Table 1";
         // The credit risk adjustment comes off the quoted rate before any bootstrapping, so a 10
         // bp adjustment on a 4.00% par swap rate bootstraps from 3.90%.
-        var net = quotes.Select(q => Copy(q, q.Rate - craBps * 1e-4)).ToList();
+        var net = quotes.Select(q => Copy(q, q.Rate - craBps * Bp)).ToList();
         var zeros = ZeroCurve(net, currency);
 
         double llp;
@@ -458,7 +458,7 @@ public static class HkRbcRegulatoryCurveBuilder
         {
             // r.47(2)(a): the shock applies to the observable rate, and the credit risk adjustment
             // is taken off afterwards, as in the base curve.
-            var stressed = quotes.Select(q => Copy(q, HkRbcFactors.ShockedObservableRate(book, q.Rate, q.MaturityYears, upward) - craBps * 1e-4)).ToList();
+            var stressed = quotes.Select(q => Copy(q, HkRbcFactors.ShockedObservableRate(book, q.Rate, q.MaturityYears, upward) - craBps * Bp)).ToList();
             var stressedZeros = ZeroCurve(stressed, $"{currency} {type}");
             double Stress(double t) => Interpolate(stressedZeros, t);
             // The stressed fit uses the same liquid anchors, convergence point, tolerance and
