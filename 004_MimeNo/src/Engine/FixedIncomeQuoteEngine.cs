@@ -4,7 +4,7 @@ using MimeNo.Models;
 namespace MimeNo.Engine;
 
 /// <summary>
-/// FR-01: per-asset dirty/clean/accrued quote handling for FIXED_INCOME assets. Price tables
+/// Per-asset dirty/clean/accrued quote handling for FIXED_INCOME assets. Price tables
 /// of sovereign products often quote a clean price (or a "real clean price" for index-linked
 /// issues); the run works with the dirty (cum-coupon) price and now reconciles the three.
 /// </summary>
@@ -40,7 +40,7 @@ public static class FixedIncomeQuoteEngine
     }
 
     /// <summary>
-    /// FR-01: the ex-coupon business-day count actually used by the quote engine. "Auto by
+    /// The ex-coupon business-day count actually used by the quote engine. "Auto by
     /// product" resolves by class: 7 for nominal gilts and inflation-linked gilts, 0 for
     /// everything else.
     /// </summary>
@@ -66,7 +66,7 @@ public static class FixedIncomeQuoteEngine
     }
 
     /// <summary>
-    /// FR-01: the coupon-payment business-day convention actually applied. Gilt, US Treasury
+    /// The coupon-payment business-day convention actually applied. Gilt, US Treasury
     /// and TIPS coupon payments that fall on a non-business day are adjusted to the next
     /// business day (Following). Other assets keep the configured convention.
     /// </summary>
@@ -138,7 +138,7 @@ public static class FixedIncomeQuoteEngine
 
         if (nextCoupon.HasValue)
         {
-            // FR-01 determination order: the coupon payment date is adjusted for non-business
+            // Determination order: the coupon payment date is adjusted for non-business
             // days FIRST, and the ex-coupon date is counted off the ADJUSTED payment date.
             // The convention on the asset does not govern coupon payment adjustments.
             var paymentConvention = ResolvePaymentBusinessDayConvention(asset);
@@ -170,7 +170,7 @@ public static class FixedIncomeQuoteEngine
         // zero coupon rate, leaves accrued at 0.
         if (previousCoupon.HasValue && nextCoupon.HasValue && settlement > previousCoupon.Value && settlement < nextCoupon.Value && couponRate != 0.0)
         {
-            // FR-09: when no accrual start is supplied the accrual window starts at the
+            // When no accrual start is supplied the accrual window starts at the
             // previous coupon date.
             var accrualStart = asset.AccrualStartDate?.Date ?? previousCoupon.Value;
             // A supplied accrual start after settlement would give negative accrual, so it falls
@@ -214,7 +214,7 @@ public static class FixedIncomeQuoteEngine
         if (priceQuoteBasis.Equals(RealCleanPrice, StringComparison.OrdinalIgnoreCase)
             && InflationLinkedGiltEngine.IsInflationLinkedGovernmentBond(asset))
         {
-            // FR-01: a real price of an index-linked government bond is quoted in REAL terms;
+            // A real price of an index-linked government bond is quoted in REAL terms;
             // multiplying clean and accrued by the settlement index ratio gives the nominal
             // dirty price. If the index ratio is unavailable the real price is used as the
             // nominal price.
@@ -282,7 +282,7 @@ public static class FixedIncomeQuoteEngine
     }
 
     /// <summary>
-    /// FR-01: overwrite the asset's clean price, dirty price and accrued interest with the
+    /// Overwrite the asset's clean price, dirty price and accrued interest with the
     /// reconciled values determined at the valuation date. When the quote is not applicable
     /// the clean price is set to the dirty price and the accrued interest to zero.
     /// </summary>
@@ -329,7 +329,7 @@ public static class FixedIncomeQuoteEngine
 
     private static (DateTime? PreviousCoupon, DateTime? NextCoupon) ResolveCouponPeriod(AssetInput asset, DateTime settlement, int frequency)
     {
-        // FR-09: with a next coupon date on the asset, coupon dates are walked forward from
+        // With a next coupon date on the asset, coupon dates are walked forward from
         // that anchor until they pass settlement; otherwise they are walked back from maturity.
         var monthsPerCoupon = Math.Max(1, 12 / frequency);
         if (asset.NextCouponDate.HasValue)
@@ -338,7 +338,7 @@ public static class FixedIncomeQuoteEngine
             bool endOfMonth;
             if (asset.MaturityDate is not null)
             {
-                // FR-09: with a maturity date the end-of-month rule is resolved from it.
+                // With a maturity date the end-of-month rule is resolved from it.
                 endOfMonth = CouponSchedule.UsesEndOfMonthRule(asset, asset.MaturityDate.Value.Date);
             }
             else
@@ -387,7 +387,7 @@ public static class FixedIncomeQuoteEngine
             return (null, null);
         }
 
-        // FR-09: with a maturity date the end-of-month rule is resolved from it; otherwise the
+        // With a maturity date the end-of-month rule is resolved from it; otherwise the
         // asset's flag applies only when the maturity falls on a month-end date.
         var endOfMonthRule = asset.MaturityDate is not null
             ? CouponSchedule.UsesEndOfMonthRule(asset, maturity)

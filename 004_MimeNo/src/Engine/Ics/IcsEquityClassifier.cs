@@ -3,7 +3,7 @@ using MimeNo.Models;
 namespace MimeNo.Engine.Ics;
 
 /// <summary>
-/// IC-29 derivation of Table 23 segments from a listing market, retaining any
+/// Derivation of Table 23 segments from a listing market, retaining any
 /// explicit equity-segment input.
 /// </summary>
 public static class IcsEquityClassifier
@@ -73,7 +73,7 @@ public static class IcsEquityClassifier
         // ViewModel still uses the old three-state segment list. A supplied
         // explicit segment with no category is therefore a legacy/API payload,
         // not an instruction to drop it; map that segment to the equivalent
-        // IC-29 category before resolving listed-equity hierarchies.
+        // equity category before resolving listed-equity hierarchies.
         var category = IcsEquityCategories.Normalize(input.EquityCategory);
         // A blank category with a recognised segment is promoted to that segment's category, so
         // old three-state payloads keep resolving through the listed or infrastructure path.

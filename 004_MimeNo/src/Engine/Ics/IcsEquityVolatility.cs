@@ -5,7 +5,7 @@ using MimeNo.Models;
 namespace MimeNo.Engine.Ics;
 
 /// <summary>
-/// Independent IC-29 equity volatility risk. The regulatory stress is a
+/// Independent equity volatility risk. The regulatory stress is a
 /// max-loss scenario: increase the implied volatility by the Table 18 stress
 /// for the option's remaining maturity.
 /// </summary>
