@@ -369,14 +369,14 @@ namespace MimeNo.Engine.Explanations
             var mms = b.Input("hk.gen.mms", "Man-made systemic catastrophe net loss", s.ManMadeSystemic, ExplanationFormat.Amount, inputs.Item("ManMadeSystemicNetLoss") is not null ? "HKRBC tab, Items, ManMadeSystemicNetLoss (not below zero)" : "No ManMadeSystemicNetLoss on the HKRBC tab: 0", Regulation.HkRbc.ManMade, null, "", null, ["ManMadeSystemic", "Component:ManMadeSystemic"]);
             // The three catastrophe losses are uncorrelated; for example 30, 40 and 0 give √(900 +
             // 1600) = 50.
-            var cat2 = Derive(b, "hk.gen.cat", "Catastrophe risk", s.CatastropheRisk, "SQRT({0}^2+{1}^2+{2}^2)", new[] { nat, mmns, mms }, "√(natural² + man-made non-systemic² + man-made systemic²): uncorrelated (Sch. 7 Table 9)", "Catastrophe risk", ExplanationFormat.Amount, Regulation.HkRbc.Catastrophe, ["CatastropheRisk", "Component:Catastrophe"]);
+            var generalCat = Derive(b, "hk.gen.cat", "Catastrophe risk", s.CatastropheRisk, "SQRT({0}^2+{1}^2+{2}^2)", new[] { nat, mmns, mms }, "√(natural² + man-made non-systemic² + man-made systemic²): uncorrelated (Sch. 7 Table 9)", "Catastrophe risk", ExplanationFormat.Amount, Regulation.HkRbc.Catastrophe, ["CatastropheRisk", "Component:Catastrophe"]);
             string nonMortgage;
             // The correlation step appears only when there is catastrophe risk; with zero
             // catastrophe risk the combined figure equals the reserve and premium risk.
             if (s.CatastropheRisk > 0)
             {
                 var key = Factor(b, "hk.gen.rho.cat", "Correlation reserve and premium – catastrophe risk (Table 6)", package, HkRbcFactors.CatastropheCorrelation(factors, basis), Regulation.HkRbc.GeneralRisk);
-                nonMortgage = Derive(b, "hk.gen.other", "General insurance risk other than mortgage insurance", s.GeneralOtherThanMortgage, "SQRT({0}^2+{1}^2+2*{2}*{0}*{1})", new[] { premiumReserve, cat2, key }, "√(RP² + CAT² + 2ρ·RP·CAT) (r.62); the catastrophe risk sits with the rest of the business", "Σ over the parts of the reserve and premium risk; the rest of the business combined with the catastrophe risk at ρ (Parts table)", ExplanationFormat.Amount, Regulation.HkRbc.GeneralRisk, ["GeneralOtherThanMortgage", "Component:GeneralOtherThanMortgage"]);
+                nonMortgage = Derive(b, "hk.gen.other", "General insurance risk other than mortgage insurance", s.GeneralOtherThanMortgage, "SQRT({0}^2+{1}^2+2*{2}*{0}*{1})", new[] { premiumReserve, generalCat, key }, "√(RP² + CAT² + 2ρ·RP·CAT) (r.62); the catastrophe risk sits with the rest of the business", "Σ over the parts of the reserve and premium risk; the rest of the business combined with the catastrophe risk at ρ (Parts table)", ExplanationFormat.Amount, Regulation.HkRbc.GeneralRisk, ["GeneralOtherThanMortgage", "Component:GeneralOtherThanMortgage"]);
             }
             else
                 nonMortgage = Derive(b, "hk.gen.other", "General insurance risk other than mortgage insurance", s.GeneralOtherThanMortgage, "{0}", new[] { premiumReserve }, "Reserve and premium risk (no catastrophe risk)", "Σ over the parts (Parts table)", ExplanationFormat.Amount, Regulation.HkRbc.GeneralRisk, ["GeneralOtherThanMortgage", "Component:GeneralOtherThanMortgage"]);

@@ -290,10 +290,10 @@ public sealed class LicatExplainer : IItemExplainer, ICellExplainer
         b.Group("Market risk (chapter 5)", "Interest rate scenarios by region, equity, real estate and currency risk.");
         var ir = b.Input("licat.market.ir", "Interest rate risk", s.InterestRateRisk, ExplanationFormat.Amount, "Sum over regions of the loss in the selected scenario: " + (string.IsNullOrWhiteSpace(s.InterestRateScenarios) ? "none" : s.InterestRateScenarios), Regulation.Licat.InterestRate, cells: ["InterestRateRisk", "Component:InterestRateRisk"]);
         var equity = b.Input("licat.market.equity", "Equity risk", s.EquityRisk, ExplanationFormat.Amount, "Equity and preferred share charges, look-through equities and the equity derivatives' delta positions", Regulation.Licat.Equity, cells: ["EquityRisk", "Component:EquityRisk"]);
-        var re2 = b.Input("licat.market.re", "Real estate risk", s.RealEstateRisk, ExplanationFormat.Amount, "Property charges, including look-through property", Regulation.Licat.RealEstate, cells: ["RealEstateRisk", "Component:RealEstateRisk"]);
+        var realEstate = b.Input("licat.market.re", "Real estate risk", s.RealEstateRisk, ExplanationFormat.Amount, "Property charges, including look-through property", Regulation.Licat.RealEstate, cells: ["RealEstateRisk", "Component:RealEstateRisk"]);
         var fx = b.Input("licat.market.fx", "Currency risk", s.CurrencyRisk, ExplanationFormat.Amount, $"{LicatFactors2025.Currency(book).Value:P0} × the larger of the total long and total short net open positions (LICAT Currency table), or nil when exempt", Regulation.Licat.Currency, cells: ["CurrencyRisk", "Component:CurrencyRisk"]);
         // The market sum cites the interest rate reference for the whole group.
-        var market = b.Sum("licat.market", "Market risk", s.MarketRisk, [ir, equity, re2, fx], ExplanationFormat.Amount, null, Regulation.Licat.InterestRate, cells: ["MarketRisk"]);
+        var market = b.Sum("licat.market", "Market risk", s.MarketRisk, [ir, equity, realEstate, fx], ExplanationFormat.Amount, null, Regulation.Licat.InterestRate, cells: ["MarketRisk"]);
         b.GroupResult(market);
 
         b.Group("Insurance risk (chapter 6)", "Stand-alone requirements by risk, summed over the regions before the correlation matrix.");
@@ -641,8 +641,8 @@ public sealed class LicatExplainer : IItemExplainer, ICellExplainer
         }
 
         b.Group("Total", "");
-        var total2 = b.Calc("licat.a.total", "Total charge", row.TotalCharge, "{0}+{1}", [ccharge, mcharge], ExplanationFormat.Amount, "Credit charge + market charge", null, cells: ["TotalCharge"]);
-        b.GroupResult(total2);
+        var total = b.Calc("licat.a.total", "Total charge", row.TotalCharge, "{0}+{1}", [ccharge, mcharge], ExplanationFormat.Amount, "Credit charge + market charge", null, cells: ["TotalCharge"]);
+        b.GroupResult(total);
         // The interest scenario changes are listed after the total and do not feed the charge.
         CanadaExplainerSupport.InterestChanges(b, "licat.a.", row.InterestDownChange, row.InterestFlattenerChange, row.InterestUpChange, row.InterestSteepenerChange, true, "Change in the asset's value");
         if (!string.IsNullOrWhiteSpace(row.CoverageNote))
@@ -650,7 +650,7 @@ public sealed class LicatExplainer : IItemExplainer, ICellExplainer
             b.Issue(row.CoverageNote);
         }
 
-        b.Headline(total2);
+        b.Headline(total);
         return b.Build();
     }
 

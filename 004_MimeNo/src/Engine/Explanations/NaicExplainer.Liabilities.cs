@@ -109,17 +109,17 @@ public sealed partial class NaicExplainer : IItemExplainer, ICellExplainer
          return "No RBC charge for this asset type";
       }
 
-      var schedule2 = string.IsNullOrWhiteSpace(charge.StatementSchedule)
+      var statementSchedule = string.IsNullOrWhiteSpace(charge.StatementSchedule)
          ? "—"
          : charge.StatementSchedule.Trim();
       // Without a factor row, the schedule and the statement line in words are the only location
       // available.
       if (!string.IsNullOrWhiteSpace(charge.StatementLine))
       {
-         return $"{schedule2} {Words(charge.StatementLine)}";
+         return $"{statementSchedule} {Words(charge.StatementLine)}";
       }
 
-      return schedule2;
+      return statementSchedule;
    }
 
    private static string AssetComponentText(

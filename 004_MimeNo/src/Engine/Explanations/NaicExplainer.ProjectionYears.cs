@@ -15,12 +15,12 @@ private static ExplanationSection BuildProjectionYearSection(ProjectionScenarioY
  b.Summary(open?$"Projection year 0 ({date}) repeats the opening annual NAIC {FormulaName(ft)} result.":$"Projected NAIC {FormulaName(ft)} result at {date} (year {row.ProjectionYear.ToString("0.##",System.Globalization.CultureInfo.InvariantCulture)}): the {year} formula applied to the projected amounts.");
  // Statutory balance sheet
  b.Group("Statutory balance sheet",origin);if(row.NaicStatutoryGrossAssets!=null){
- var a1=b.Input("naic.p.gross","Gross statutory assets",row.NaicStatutoryGrossAssets,ExplanationFormat.Amount,origin,null,null,"",null,["NaicStatutoryGrossAssets"]);
- var a2=b.Input("naic.p.nonadmitted","Non-admitted assets",row.NaicStatutoryNonAdmittedAssets,ExplanationFormat.Amount,origin,null,null,"",null,["NaicStatutoryNonAdmittedAssets"]);
- string admitted=CalcR(b,"naic.p.admitted","Admitted assets",row.NaicStatutoryAdmittedAssets,"{0}-{1}",[a1,a2],ExplanationFormat.Amount,"Gross statutory assets − non-admitted assets",Regulation.Naic.StatutoryAccounting(),["NaicStatutoryAdmittedAssets"]);
- var l1=b.Input("naic.p.reserves","Reserve liabilities",row.NaicStatutoryReserveLiabilities,ExplanationFormat.Amount,origin,null,null,"",null,["NaicStatutoryReserveLiabilities"]);
- var l2=b.Input("naic.p.other","Other liabilities, AVR, IMR and DTL",row.NaicStatutoryOtherLiabilities,ExplanationFormat.Amount,origin,null,null,"",null,["NaicStatutoryOtherLiabilities"]);
- string liabilities=CalcR(b,"naic.p.liabilities","Statutory liabilities",row.NaicStatutoryTotalLiabilities,"{0}+{1}",[l1,l2],ExplanationFormat.Amount,"Reserve liabilities + other liabilities",null,["NaicStatutoryTotalLiabilities"]);
+ var grossAssets=b.Input("naic.p.gross","Gross statutory assets",row.NaicStatutoryGrossAssets,ExplanationFormat.Amount,origin,null,null,"",null,["NaicStatutoryGrossAssets"]);
+ var nonAdmitted=b.Input("naic.p.nonadmitted","Non-admitted assets",row.NaicStatutoryNonAdmittedAssets,ExplanationFormat.Amount,origin,null,null,"",null,["NaicStatutoryNonAdmittedAssets"]);
+ string admitted=CalcR(b,"naic.p.admitted","Admitted assets",row.NaicStatutoryAdmittedAssets,"{0}-{1}",[grossAssets,nonAdmitted],ExplanationFormat.Amount,"Gross statutory assets − non-admitted assets",Regulation.Naic.StatutoryAccounting(),["NaicStatutoryAdmittedAssets"]);
+ var reserves=b.Input("naic.p.reserves","Reserve liabilities",row.NaicStatutoryReserveLiabilities,ExplanationFormat.Amount,origin,null,null,"",null,["NaicStatutoryReserveLiabilities"]);
+ var otherLiabilities=b.Input("naic.p.other","Other liabilities, AVR, IMR and DTL",row.NaicStatutoryOtherLiabilities,ExplanationFormat.Amount,origin,null,null,"",null,["NaicStatutoryOtherLiabilities"]);
+ string liabilities=CalcR(b,"naic.p.liabilities","Statutory liabilities",row.NaicStatutoryTotalLiabilities,"{0}+{1}",[reserves,otherLiabilities],ExplanationFormat.Amount,"Reserve liabilities + other liabilities",null,["NaicStatutoryTotalLiabilities"]);
  // Capital and surplus is derived from the balance sheet only with line-item input. In other input
  // modes it is read directly from the ledger, so admitted assets minus liabilities may not
  // reconcile to it.
@@ -42,24 +42,24 @@ private static ExplanationSection BuildProjectionYearSection(ProjectionScenarioY
  b.Group("Risk components",origin);
  // The rc keys stay in enum order and feed the covariance formula by position.
  var rc=new System.Collections.Generic.List<string>();string? c4aKey=null;
- // V is reused across loop passes. Each pass assigns it before it is read.
- double? V=null;
+ // componentValue is reused across loop passes. Each pass assigns it before it is read.
+ double? componentValue=null;
  switch(ft){
  case NaicRbcFormulaType.PropertyCasualty:
   // Any component other than R0–R5 maps to Rcat, so a new enum member would silently read Rcat.
-  foreach(NaicPcRiskComponent c in Enum.GetValues<NaicPcRiskComponent>()){V=c switch{NaicPcRiskComponent.R0=>row.NaicPcR0,NaicPcRiskComponent.R1=>row.NaicPcR1,NaicPcRiskComponent.R2=>row.NaicPcR2,NaicPcRiskComponent.R3=>row.NaicPcR3,NaicPcRiskComponent.R4=>row.NaicPcR4,NaicPcRiskComponent.R5=>row.NaicPcR5,_=>row.NaicPcRcat};
-   if(V!=null)rc.Add(b.Input("naic.p."+c.ToString().ToLowerInvariant(),PcComponentLabel(c),V,ExplanationFormat.Amount,ProjectionComponentSource(open,fullInput),Regulation.Naic.PcComponents(year),null,"",null,["NaicPc"+c.ToString()]));}
+  foreach(NaicPcRiskComponent c in Enum.GetValues<NaicPcRiskComponent>()){componentValue=c switch{NaicPcRiskComponent.R0=>row.NaicPcR0,NaicPcRiskComponent.R1=>row.NaicPcR1,NaicPcRiskComponent.R2=>row.NaicPcR2,NaicPcRiskComponent.R3=>row.NaicPcR3,NaicPcRiskComponent.R4=>row.NaicPcR4,NaicPcRiskComponent.R5=>row.NaicPcR5,_=>row.NaicPcRcat};
+   if(componentValue!=null)rc.Add(b.Input("naic.p."+c.ToString().ToLowerInvariant(),PcComponentLabel(c),componentValue,ExplanationFormat.Amount,ProjectionComponentSource(open,fullInput),Regulation.Naic.PcComponents(year),null,"",null,["NaicPc"+c.ToString()]));}
   break;
  case NaicRbcFormulaType.Health:
   // Any member other than H0–H3 maps to H4.
-  foreach(NaicHealthRiskComponent c in Enum.GetValues<NaicHealthRiskComponent>()){V=c switch{NaicHealthRiskComponent.H0=>row.NaicHealthH0,NaicHealthRiskComponent.H1=>row.NaicHealthH1,NaicHealthRiskComponent.H2=>row.NaicHealthH2,NaicHealthRiskComponent.H3=>row.NaicHealthH3,_=>row.NaicHealthH4};
-   if(V!=null)rc.Add(b.Input("naic.p."+c.ToString().ToLowerInvariant(),HealthComponentLabel(c),V,ExplanationFormat.Amount,ProjectionComponentSource(open,fullInput),Regulation.Naic.HealthComponents(year),null,"",null,["NaicHealth"+c.ToString()]));}
+  foreach(NaicHealthRiskComponent c in Enum.GetValues<NaicHealthRiskComponent>()){componentValue=c switch{NaicHealthRiskComponent.H0=>row.NaicHealthH0,NaicHealthRiskComponent.H1=>row.NaicHealthH1,NaicHealthRiskComponent.H2=>row.NaicHealthH2,NaicHealthRiskComponent.H3=>row.NaicHealthH3,_=>row.NaicHealthH4};
+   if(componentValue!=null)rc.Add(b.Input("naic.p."+c.ToString().ToLowerInvariant(),HealthComponentLabel(c),componentValue,ExplanationFormat.Amount,ProjectionComponentSource(open,fullInput),Regulation.Naic.HealthComponents(year),null,"",null,["NaicHealth"+c.ToString()]));}
   break;
  default:
   // Any member not named in this switch maps to C-4b.
-  foreach(NaicRiskComponent c in Enum.GetValues<NaicRiskComponent>()){V=c switch{NaicRiskComponent.C0=>row.NaicC0PostTax,NaicRiskComponent.C1o=>row.NaicC1oPostTax,NaicRiskComponent.C1cs=>row.NaicC1csPostTax,NaicRiskComponent.C2=>row.NaicC2PostTax,NaicRiskComponent.C3a=>row.NaicC3aPostTax,NaicRiskComponent.C3b=>row.NaicC3bPostTax,NaicRiskComponent.C3c=>row.NaicC3cPostTax,NaicRiskComponent.C4a=>row.NaicC4aPostTax,_=>row.NaicC4bPostTax};
+  foreach(NaicRiskComponent c in Enum.GetValues<NaicRiskComponent>()){componentValue=c switch{NaicRiskComponent.C0=>row.NaicC0PostTax,NaicRiskComponent.C1o=>row.NaicC1oPostTax,NaicRiskComponent.C1cs=>row.NaicC1csPostTax,NaicRiskComponent.C2=>row.NaicC2PostTax,NaicRiskComponent.C3a=>row.NaicC3aPostTax,NaicRiskComponent.C3b=>row.NaicC3bPostTax,NaicRiskComponent.C3c=>row.NaicC3cPostTax,NaicRiskComponent.C4a=>row.NaicC4aPostTax,_=>row.NaicC4bPostTax};
    // The C-4a key is kept because net operational risk for life subtracts it later.
-   if(V!=null){string i=b.Input("naic.p."+c.ToString().ToLowerInvariant(),Clip(ComponentLabel(c)+" after tax",60),V,ExplanationFormat.Amount,ProjectionComponentSource(open,fullInput),Regulation.Naic.LifeTaxEffect(year),null,"",null,["Naic"+c.ToString()+"PostTax"]);rc.Add(i);if(c==NaicRiskComponent.C4a)c4aKey=i;}}
+   if(componentValue!=null){string componentKey=b.Input("naic.p."+c.ToString().ToLowerInvariant(),Clip(ComponentLabel(c)+" after tax",60),componentValue,ExplanationFormat.Amount,ProjectionComponentSource(open,fullInput),Regulation.Naic.LifeTaxEffect(year),null,"",null,["Naic"+c.ToString()+"PostTax"]);rc.Add(componentKey);if(c==NaicRiskComponent.C4a)c4aKey=componentKey;}}
   break;}
  // Covariance, operational risk, ACL
  b.Group("Covariance and Authorized Control Level","The same covariance, operational risk and ACL factor as the annual formula, applied to the components of this date.");

@@ -474,19 +474,19 @@ public sealed class ValuationExplainer : IItemExplainer, ICellExplainer
         b.Text("val.a.class", "Asset class", result.AssetClass, "Assets tab: asset class");
         var target = AddTargetValue(b, input, local, v);
 
-        string local2;
+        string localValue;
         if (modelValued)
         {
             // The local value of a rate-sensitive asset is the present value of
             // its discounted schedule; it is stated, not re-derived.
-            local2 = b.Input("val.a.local", "Value from discounted cashflows (local)", result.LocalBaseValue,
+            localValue = b.Input("val.a.local", "Value from discounted cashflows (local)", result.LocalBaseValue,
                 ExplanationFormat.Amount,
                 "Projected cashflows discounted at the market curve plus the valuation spread (see the cashflow table in Investigate)",
                 v.Hierarchy, unit: local);
         }
         else
         {
-            local2 = Derive(b, "val.a.local", "Value (local)", result.LocalBaseValue, "{0}", new[] { target },
+            localValue = Derive(b, "val.a.local", "Value (local)", result.LocalBaseValue, "{0}", new[] { target },
                 ExplanationFormat.Amount, "Market value", "Value in local currency", v.MarketValue,
                 unit: local);
         }
@@ -497,7 +497,7 @@ public sealed class ValuationExplainer : IItemExplainer, ICellExplainer
         // The result is always result.BaseValue; it is shown as local × rate only when the two
         // rounded operands reproduce it within the tolerance.
         var baseValue = Derive(b, "val.a.value", "Value in reporting currency", result.BaseValue, "{0}*{1}",
-            new[] { local2, fx }, ExplanationFormat.Amount, "Local value × exchange rate",
+            new[] { localValue, fx }, ExplanationFormat.Amount, "Local value × exchange rate",
             "Value in reporting currency", v.MarketValue, cells: ["BaseCurrencyMarketValue"]);
         b.GroupResult(baseValue);
 
@@ -1086,7 +1086,7 @@ public sealed class ValuationExplainer : IItemExplainer, ICellExplainer
             "Liabilities tab: reference BEL (for comparison only; cashflows are not scaled to it)", unit: local);
 
         var investigation = withCashflows ? LiabilityInvestigationFor(input, context, b) : null;
-        string local2;
+        string localBel;
         if (investigation is not null && investigation.Rows.Count > 0)
         {
             var rows = investigation.Rows;
@@ -1128,24 +1128,24 @@ public sealed class ValuationExplainer : IItemExplainer, ICellExplainer
                 v.BestEstimate, unit: local);
             // "{0}" checks that the model's best estimate equals the sum of the present values;
             // otherwise it is shown as an input.
-            local2 = Derive(b, "val.l.local", "Best estimate (local)", result.LocalBaseBel, "{0}", new[] { bel },
+            localBel = Derive(b, "val.l.local", "Best estimate (local)", result.LocalBaseBel, "{0}", new[] { bel },
                 ExplanationFormat.Amount, "Sum of the present values", "Liability cashflows discounted at the risk-free rate",
                 v.BestEstimate, unit: local);
         }
         else
         {
-            local2 = b.Input("val.l.local", "Best estimate (local)", result.LocalBaseBel, ExplanationFormat.Amount,
+            localBel = b.Input("val.l.local", "Best estimate (local)", result.LocalBaseBel, ExplanationFormat.Amount,
                 "Liability cashflows discounted at the risk-free rate (see the cashflow table in Investigate)", v.BestEstimate, unit: local);
         }
 
         // The value is computed from the two figures, so Derive shows it as a computation whenever
         // both are finite.
         Derive(b, "val.l.difference", "Difference to the reference best estimate", result.LocalBaseBel - input.BaseBel, "{0}-{1}",
-            new[] { local2, reference }, ExplanationFormat.Amount, "Best estimate − reference", "Best estimate less reference BEL", unit: local);
+            new[] { localBel, reference }, ExplanationFormat.Amount, "Best estimate − reference", "Best estimate less reference BEL", unit: local);
         var fx = b.Input("val.l.fx", "Exchange rate to reporting currency", result.FxRateToBase, ExplanationFormat.Factor,
             Same(local, b.Currency) ? "Same currency as the reporting currency" : "FX rates tab: " + local + " to " + b.Currency, cells: ["FxRateToBase"]);
         var value = Derive(b, "val.l.value", "Best estimate in reporting currency", result.BaseBel, "{0}*{1}",
-            new[] { local2, fx }, ExplanationFormat.Amount, "Local best estimate × exchange rate",
+            new[] { localBel, fx }, ExplanationFormat.Amount, "Local best estimate × exchange rate",
             "Best estimate in reporting currency", v.BestEstimate, cells: ["BaseCurrencyBel"]);
         b.Input("val.l.duration", "Present-value-weighted time", result.PvWeightedDuration, ExplanationFormat.Years,
             "Σ time × present value ÷ best estimate");
