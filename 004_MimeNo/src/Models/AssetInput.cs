@@ -791,7 +791,7 @@ public sealed class AssetInput : ObservableObject
         // Only finite ages above 0 are kept, capped at 110. For example, 130 becomes 110, and 0,
         // negatives or NaN become null, the blank default.
         set => SetProperty(ref _equityReleaseBorrowerAge,
-            value is > 0 and var a && double.IsFinite(a) ? Math.Min((double)a, 110.0) : null);
+            value is > 0 and var a && double.IsFinite(a) ? Math.Min(a, 110.0) : null);
     }
     private double? _equityReleaseBorrowerAge;
 
