@@ -59,7 +59,7 @@ internal static partial class WorkbookImportDiagnosticsBuilder
                 SandPImportChecks.Check(diagnostics, run);
                 ReinsuranceImportChecks.Check(diagnostics, run);
                 CurveBuildImportChecks.Check(diagnostics, run);
-                WorkbookInputChecks6093.Check(diagnostics, run);
+                PopulatedModelInputChecks.Check(diagnostics, run);
         CheckUnderwritingStressInputs(diagnostics, run);
         CheckIcsImportedInputs(diagnostics, run);
         CheckNaicImportedInputs(diagnostics, run);

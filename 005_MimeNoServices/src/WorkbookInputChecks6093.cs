@@ -5,9 +5,9 @@ using MimeNo.Models;
 namespace MimeNo.Services;
 
 /// <summary>
-/// Input checks added with #6093 that run against the populated model.
+/// Input checks that run against the populated model.
 /// </summary>
-internal static class WorkbookInputChecks6093
+internal static class PopulatedModelInputChecks
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -25,7 +25,7 @@ internal static class WorkbookInputChecks6093
     }
 
     /// <summary>
-    /// Flag a currency with no quotation against the reporting currency (#6349). TryRate triangulates
+    /// Flag a currency with no quotation against the reporting currency. TryRate triangulates
     /// through other rates, but the ICS calculations need a rate against the reporting currency.
     /// </summary>
     internal static void CheckFxQuotation(WorkbookImportDiagnostics diagnostics, RunModel run)
@@ -58,7 +58,7 @@ internal static class WorkbookInputChecks6093
     }
 
     /// <summary>
-    /// Flag FX rates dated other than the valuation date (#6093).
+    /// Flag FX rates dated other than the valuation date.
     /// </summary>
     internal static void CheckFxAsOfDates(WorkbookImportDiagnostics diagnostics, RunModel run)
     {
@@ -90,7 +90,7 @@ internal static class WorkbookInputChecks6093
     }
 
     /// <summary>
-    /// A supplied rating band outside the known set is used as entered (#6082).
+    /// A supplied rating band outside the known set is used as entered.
     /// </summary>
     internal static void CheckRatingBands(WorkbookImportDiagnostics diagnostics, RunModel run)
     {
