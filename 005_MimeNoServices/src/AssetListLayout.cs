@@ -595,25 +595,25 @@ internal static class AssetListLayout
                 Output target = Output.Open(this.wb, "Fund Holdings", FundIdHeader.Concat(holdings.Columns.Keys.Where(h => h != AssetId && h != "FundId")));
                 foreach (int row in holdings.Rows)
                 {
-                    int out2 = target.NewRow();
+                    int targetRow = target.NewRow();
                     Dictionary<int, int> columns = new();
-                    target.Set(out2, "FundId", FundOf(holdings, row, FundHoldings));
+                    target.Set(targetRow, "FundId", FundOf(holdings, row, FundHoldings));
                     foreach (KeyValuePair<string, int> column in holdings.Columns)
                     {
                         string header = column.Key;
                         if (header != AssetId && header != "FundId")
                         {
-                            target.Copy(out2, header, holdings, row, header, columns);
+                            target.Copy(targetRow, header, holdings, row, header, columns);
                         }
                     }
 
                     // A look-through into a fund position names the fund pool, not the fund position's own row.
                     if (holdings.Text(row, "ReferenceType").Equals("Fund", StringComparison.OrdinalIgnoreCase) && fundOf.TryGetValue(holdings.Text(row, "ReferenceId"), out string? inner))
                     {
-                        target.Set(out2, "ReferenceId", inner);
+                        target.Set(targetRow, "ReferenceId", inner);
                     }
 
-                    this.Record("Fund Holdings", out2, FundHoldings, row, columns);
+                    this.Record("Fund Holdings", targetRow, FundHoldings, row, columns);
                 }
             }
 
@@ -622,19 +622,19 @@ internal static class AssetListLayout
                 Output target = Output.Open(this.wb, "Fund Allocations", FundIdHeader.Concat(allocations.Columns.Keys.Where(h => h != AssetId && h != "FundId")));
                 foreach (int row in allocations.Rows)
                 {
-                    int out2 = target.NewRow();
+                    int targetRow = target.NewRow();
                     Dictionary<int, int> columns = new();
-                    target.Set(out2, "FundId", FundOf(allocations, row, FundAllocations));
+                    target.Set(targetRow, "FundId", FundOf(allocations, row, FundAllocations));
                     foreach (KeyValuePair<string, int> column in allocations.Columns)
                     {
                         string header = column.Key;
                         if (header != AssetId && header != "FundId")
                         {
-                            target.Copy(out2, header, allocations, row, header, columns);
+                            target.Copy(targetRow, header, allocations, row, header, columns);
                         }
                     }
 
-                    this.Record("Fund Allocations", out2, FundAllocations, row, columns);
+                    this.Record("Fund Allocations", targetRow, FundAllocations, row, columns);
                 }
             }
         }
@@ -676,19 +676,19 @@ internal static class AssetListLayout
                 Output output = Output.Open(this.wb, target, StructureIdHeader.Concat(table.Columns.Keys.Where(h => h != AssetId && h != "StructureId")));
                 foreach (int row in table.Rows)
                 {
-                    int target2 = output.NewRow();
+                    int outputRow = output.NewRow();
                     Dictionary<int, int> columns = new();
-                    output.Set(target2, "StructureId", Structure(table, row, name));
+                    output.Set(outputRow, "StructureId", Structure(table, row, name));
                     foreach (KeyValuePair<string, int> column in table.Columns)
                     {
                         string header = column.Key;
                         if (header != AssetId && header != "StructureId")
                         {
-                            output.Copy(target2, header, table, row, header, columns);
+                            output.Copy(outputRow, header, table, row, header, columns);
                         }
                     }
 
-                    this.Record(target, target2, name, row, columns);
+                    this.Record(target, outputRow, name, row, columns);
                 }
             }
         }
@@ -779,15 +779,15 @@ internal static class AssetListLayout
             Output target = Output.Open(this.wb, "LiabilityCashflows", source.Columns.Keys);
             foreach (int row in source.Rows)
             {
-                int target2 = target.NewRow();
+                int targetRow = target.NewRow();
                 Dictionary<int, int> columns = new();
                 foreach (KeyValuePair<string, int> column in source.Columns)
                 {
                     string header = column.Key;
-                    target.Copy(target2, header, source, row, header, columns);
+                    target.Copy(targetRow, header, source, row, header, columns);
                 }
 
-                this.Record("LiabilityCashflows", target2, AssetListLayout.LiabilityCashFlowsByDate, row, columns);
+                this.Record("LiabilityCashflows", targetRow, AssetListLayout.LiabilityCashFlowsByDate, row, columns);
             }
 
             earlier.Delete();

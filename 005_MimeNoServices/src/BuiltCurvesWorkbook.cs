@@ -141,43 +141,43 @@ public static class BuiltCurvesWorkbook
         // Tenor columns start right after the key columns, whose order here (Regime, Key, …,
         // Source in columns 1–9) is what Read looks up by header name.
         int firstTenorColumn = BuiltCurvesTab.KeyHeaders.Count + 1;
-        int row2 = HeaderRow + 1;
+        int sheetRow = HeaderRow + 1;
 
         foreach (BuiltCurveRow row in rows)
         {
-            sheet.Cell(row2, 1).Value = BuiltCurvesTab.RegimeLabel(row.Regime);
-            sheet.Cell(row2, 2).Value = row.Key;
-            sheet.Cell(row2, 3).Value = row.CurveType;
-            sheet.Cell(row2, 4).Value = row.Scenario;
-            sheet.Cell(row2, 5).Value = row.Bucket;
-            sheet.Cell(row2, 6).Value = row.CurveSet;
-            sheet.Cell(row2, 7).Value = row.Basis;
+            sheet.Cell(sheetRow, 1).Value = BuiltCurvesTab.RegimeLabel(row.Regime);
+            sheet.Cell(sheetRow, 2).Value = row.Key;
+            sheet.Cell(sheetRow, 3).Value = row.CurveType;
+            sheet.Cell(sheetRow, 4).Value = row.Scenario;
+            sheet.Cell(sheetRow, 5).Value = row.Bucket;
+            sheet.Cell(sheetRow, 6).Value = row.CurveSet;
+            sheet.Cell(sheetRow, 7).Value = row.Basis;
             // A row without an as-of date leaves the cell blank, which Read takes back as no date.
             if (row.AsOfDate is { } asOf)
             {
-                sheet.Cell(row2, 8).Value = asOf.Date;
-                sheet.Cell(row2, 8).Style.DateFormat.Format = "yyyy-mm-dd";
+                sheet.Cell(sheetRow, 8).Value = asOf.Date;
+                sheet.Cell(sheetRow, 8).Style.DateFormat.Format = "yyyy-mm-dd";
             }
 
-            sheet.Cell(row2, 9).Value = row.Source;
+            sheet.Cell(sheetRow, 9).Value = row.Source;
 
             object[] values = CurveGrid.Values(tenors, row.Points.Select(p => (p.TenorYears, p.Rate)));
             for (int i = 0; i < values.Length; i++)
             {
                 if (values[i] is double v)
                 {
-                    sheet.Cell(row2, firstTenorColumn + i).Value = v;
+                    sheet.Cell(sheetRow, firstTenorColumn + i).Value = v;
                 }
             }
 
-            row2++;
+            sheetRow++;
         }
 
         // The percent format is only applied when there is at least one data row and one tenor, so
         // the range is never empty or inverted.
-        if (row2 > HeaderRow + 1 && tenors.Count > 0)
+        if (sheetRow > HeaderRow + 1 && tenors.Count > 0)
         {
-            sheet.Range(HeaderRow + 1, firstTenorColumn, row2 - 1, firstTenorColumn + tenors.Count - 1).Style
+            sheet.Range(HeaderRow + 1, firstTenorColumn, sheetRow - 1, firstTenorColumn + tenors.Count - 1).Style
                 .NumberFormat.Format = "0.0000%";
         }
 

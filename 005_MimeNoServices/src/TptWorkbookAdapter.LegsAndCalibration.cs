@@ -507,7 +507,7 @@ namespace MimeNo.Services
             CiuAllocation Type2(string reason) =>
                 new("Alternative / ILS", "type 2 equity", 0, false, 9, "No spread treatment", true, reason);
 
-            var cic2 = CicCategory(cic);
+            var cicCategory = CicCategory(cic);
             var code = UnderlyingCategoryCode(underlyingCategory);
             // Without a 0–6 credit quality step, bond buckets use the unrated uncollateralised
             // treatment.
@@ -547,7 +547,7 @@ namespace MimeNo.Services
                 // Only an empty code falls back to the CIC. Any unrecognised but parsed code, such
                 // as A–F or L, goes to the default type 2 branch.
                 case "": // no field 131: the allocation by the fund's CIC
-                    return cic2 switch
+                    return cicCategory switch
                     {
                         "42" => Bond("Corporate bond", "debt", credit, 5,
                             $"CIC 42 debt fund (field 131 not reported): spread risk by the fund's {creditReason} and duration."),
@@ -560,7 +560,7 @@ namespace MimeNo.Services
                         "46" => Type2("CIC 46 alternative fund: type 2 equity (Art 168(3))."),
                         "47" => Type2("CIC 47 private equity fund: type 2 equity (Art 168(3)); a qualifying European venture capital or social entrepreneurship fund can be type 1 (Art 168(6)) with the evidence."),
                         "48" => Type2("CIC 48 infrastructure fund: type 2 equity (Art 168(3)); qualifying infrastructure (Art 164a) needs the fund's holdings."),
-                        _ => Type2("CIC " + (cic2.Length == 0 ? "4?" : cic2) + " fund without an underlying asset category (field 131): type 2 equity (Art 168(3))."),
+                        _ => Type2("CIC " + (cicCategory.Length == 0 ? "4?" : cicCategory) + " fund without an underlying asset category (field 131): type 2 equity (Art 168(3))."),
                     };
                 default:
                     return Type2("Field 131 = " + code + ": no allocation bucket for this category, so type 2 equity (Art 168(3)).");

@@ -216,9 +216,9 @@ public static class OptimiserRunWorkbookBuilder
             // The capital factor is the primary measure's rate clamped to [0, 1].
             var capitalFactor = primaryMeasure == null ? 0 : System.Math.Clamp(byScenario[primaryMeasure], 0d, 1d);
 
-            string id2 = asset.Id + "-BUY";
+            string buyId = asset.Id + "-BUY";
             // If "-BUY" is taken, -BUY2, -BUY3 … are tried until the ID is free.
-            for (int n = 2; heldAssetIds.Contains(id2); n++) id2 = $"{asset.Id}-BUY{n}";
+            for (int n = 2; heldAssetIds.Contains(buyId); n++) buyId = $"{asset.Id}-BUY{n}";
             // A purchase candidate may buy up to the option's share of the holdings' value (at least the
             // holding's own nominal).
             double cap = System.Math.Max(
@@ -284,7 +284,7 @@ public static class OptimiserRunWorkbookBuilder
                 return lot;
             }
 
-            foreach (var (bondId, buy) in new[] { (Id: asset.Id, Buy: false), (Id: id2, Buy: true) })
+            foreach (var (bondId, buy) in new[] { (Id: asset.Id, Buy: false), (Id: buyId, Buy: true) })
             {
                 var bond = MimeNo.Optimiser.GeneratedInputs.Bond(GeneratedBond(bondId, buy));
                 // The BMA per-bond credit-cost table (blank for bonds without one, e.g. sovereigns).
@@ -560,12 +560,12 @@ public static class OptimiserRunWorkbookBuilder
         // Collateral cover: the collateral-eligible government bonds, after each rate scenario's price
         // change and their haircuts, cover at least the bound the user enters.
         if (input.Bonds.Any(b => b.N("COLLATERAL_ELIGIBLE") == 1))
-            foreach (var id2 in RateScenarioIds.Where(s => input.Scenarios.Any(x => x.Id == s)))
+            foreach (var scenarioId in RateScenarioIds.Where(s => input.Scenarios.Any(x => x.Id == s)))
                 input.Constraints.Add(new MimeNo.Optimiser.ConstraintRule
                 {
                     Id = NextId(), Enabled = false, Type = "COLLATERAL", Filter = "COLLATERAL_ELIGIBLE=TRUE",
-                    Basis = "MARKET_VALUE", Metric = "COLLATERAL_HAIRCUT", Scenario = id2, Lower = 0,
-                    Description = $"Collateral: the government bonds, after the {id2} price change and their haircuts, cover at least LOWER — enter the margin the run's derivatives would need in that scenario ({currency}). Switch on to hold it.",
+                    Basis = "MARKET_VALUE", Metric = "COLLATERAL_HAIRCUT", Scenario = scenarioId, Lower = 0,
+                    Description = $"Collateral: the government bonds, after the {scenarioId} price change and their haircuts, cover at least LOWER — enter the margin the run's derivatives would need in that scenario ({currency}). Switch on to hold it.",
                 });
 
         // Portfolio rating score: the run-off portfolio's market-value-weighted rating score at each
