@@ -730,11 +730,11 @@ internal static class ExplanationSheetWriter
                 var argument = _row++;
                 // These are the start columns of the six headers. Columns 4–8, 9–11 and 12–13 are
                 // merged, so each text column spans several widths.
-                var columns = new[] { 1, 2, 3, 4, 9, NotesColumn };
-                _sheet.Range(argument, 4, argument, 8).Merge();
-                _sheet.Range(argument, 9, argument, RuleLast).Merge();
-                _sheet.Range(argument, NotesColumn, argument, 13).Merge();
-                _sheet.Range(argument, 1, argument, 13).Style.Fill.BackgroundColor = XLColor.FromHtml(HeaderFill);
+                var columns = new[] { 1, 2, 3, HowColumn, RuleColumn, NotesColumn };
+                _sheet.Range(argument, HowColumn, argument, HowLast).Merge();
+                _sheet.Range(argument, RuleColumn, argument, RuleLast).Merge();
+                _sheet.Range(argument, NotesColumn, argument, NotesLast).Merge();
+                _sheet.Range(argument, 1, argument, LastColumn).Style.Fill.BackgroundColor = XLColor.FromHtml(HeaderFill);
                 for (var index = 0; index < ExplanationSheetWriter.Headers.Length; index++)
                 {
                     var header = _sheet.Cell(argument, columns[index]);
@@ -989,13 +989,13 @@ internal static class ExplanationSheetWriter
             var referenceText = step.ReferenceText;
             var notes = Notes(step, calculation, source);
             if (choice is not null) notes = (notes + " " + ReportOptions.Hint(choice)).Trim();
-            _sheet.Range(row, 4, row, 8).Merge();
-            _sheet.Range(row, 9, row, RuleLast).Merge();
-            _sheet.Range(row, NotesColumn, row, 13).Merge();
-            _sheet.Cell(row, 4).Value = calculation;
-            _sheet.Cell(row, 9).Value = referenceText;
+            _sheet.Range(row, HowColumn, row, HowLast).Merge();
+            _sheet.Range(row, RuleColumn, row, RuleLast).Merge();
+            _sheet.Range(row, NotesColumn, row, NotesLast).Merge();
+            _sheet.Cell(row, HowColumn).Value = calculation;
+            _sheet.Cell(row, RuleColumn).Value = referenceText;
             _sheet.Cell(row, NotesColumn).Value = notes;
-            foreach (var col in new[] { 4, 9, NotesColumn })
+            foreach (var col in new[] { HowColumn, RuleColumn, NotesColumn })
                 _sheet.Cell(row, col).Style.Alignment.WrapText = true;
             _sheet.Cell(row, NotesColumn).Style.Font.FontColor = XLColor.FromHtml(NoteFont);
             var textRange = _sheet.Range(row, 1, row, ExplanationSheetWriter.Widths.Length);
@@ -1013,7 +1013,7 @@ internal static class ExplanationSheetWriter
             // height when it is wrapped text.
             _sheet.Row(row).Height = ExplanationSheetWriter.Height((caption, ExplanationSheetWriter.Widths[0] - 2),
                 (step.Format == ExplanationFormat.Text ? value.GetString() : null, ExplanationSheetWriter.Widths[1]),
-                (calculation, ExplanationSheetWriter.Span(4, 8)), (referenceText, ExplanationSheetWriter.Span(9, ExplanationSheetWriter.RuleLast)),
+                (calculation, ExplanationSheetWriter.Span(ExplanationSheetWriter.HowColumn, ExplanationSheetWriter.HowLast)), (referenceText, ExplanationSheetWriter.Span(ExplanationSheetWriter.RuleColumn, ExplanationSheetWriter.RuleLast)),
                 (notes, ExplanationSheetWriter.Span(ExplanationSheetWriter.NotesColumn, ExplanationSheetWriter.LastColumn)));
             // A step's row is recorded only after it is written. Formulas and summary links can
             // find it through _rows from then on.

@@ -504,7 +504,7 @@ public static class IcsCurveDataWorkbook
             "Compatible schema of the ICS Curve Tool input.",
             ["Key", "Value"],
             [
-                ["SchemaVersion", data.SchemaVersion], ["WorkbookKind", "ICS curve data"], ["HeaderRow", 4],
+                ["SchemaVersion", data.SchemaVersion], ["WorkbookKind", "ICS curve data"], ["HeaderRow", HeaderRow],
                 ["RateUnits", "Decimal annual effective unless explicitly Continuous/Bps"]
             ]);
         // Run and Policies are written as Key/Value pairs in dictionary order.

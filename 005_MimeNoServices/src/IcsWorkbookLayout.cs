@@ -104,7 +104,7 @@ public static partial class IcsWorkbookLayout
             int columns = sheet.LastColumnUsed(XLCellsUsedOptions.Contents)?.ColumnNumber() ?? 1;
             // Two blank rows separate the section from whatever is above it.
             int start = (master.LastRowUsed(XLCellsUsedOptions.Contents)?.RowNumber() ?? 0) + 3;
-            if (start + (long)rows > 1048576)
+            if (start + (long)rows > XLHelper.MaxRowNumber)
                 throw new InvalidOperationException($"{masterName} exceeds the Excel worksheet row limit. Export a smaller portfolio scope.");
             master.Cell(start, 1).Value = "SECTION — " + name;
             var header = master.Range(start, 1, start, Math.Max(8, columns));

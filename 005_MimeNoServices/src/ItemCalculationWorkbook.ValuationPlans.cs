@@ -248,7 +248,7 @@ namespace MimeNo.Services
         {
             var payments = rows.Select(r => r.TotalCashflow).ToArray();
             var value = rows.Sum(r => r.BasePv);
-            var shifted = rows.Sum(r => r.TotalCashflow / Math.Pow(Math.Max(1e-9, 1 + r.BaseDiscountRate + shift), r.TimeYears));
+            var shifted = rows.Sum(r => r.TotalCashflow / Math.Pow(Math.Max(WorkTolerance, 1 + r.BaseDiscountRate + shift), r.TimeYears));
             var duration = asset.Input.EffectiveDuration ?? 0;
             var convexity = asset.Input.Convexity ?? 0;
             var step = Math.Abs(shift);

@@ -144,7 +144,7 @@ public static partial class TptWorkbookAdapter
                     // and depth tests come before any NAV or holding work, so a cycle never
                     // recurses.
                     var reason = stack.Contains(reportId) ? "the fund holds itself through another fund"
-                        : depth > 3 ? "it is held more than 3 funds deep"
+                        : depth > MaxFundDepth ? "it is held more than 3 funds deep"
                         : value <= 0 ? "the CIU line's market value is not positive"
                         : FundNav(fundReport).Nav <= 0 ? "the fund report's net asset value is not positive"
                         : !fundReport.Lines.Any(l => l.Action == "Asset" && !IsLiabilityFlag(l.Get("asset_liability")) && PortfolioValue(fundReport, l) > 0)
