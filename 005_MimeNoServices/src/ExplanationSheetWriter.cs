@@ -416,7 +416,7 @@ internal static class ExplanationSheetWriter
             // Columns that wide tables push past the step layout take the width of the last
             // standard column.
             for (var column = ExplanationSheetWriter.Widths.Length + 1; column <= _lastColumn; column++)
-                _sheet.Column(column).Width = (double)ExplanationSheetWriter.Widths[ExplanationSheetWriter.Widths.Length - 1];
+                _sheet.Column(column).Width = ExplanationSheetWriter.Widths[ExplanationSheetWriter.Widths.Length - 1];
             var headlineStep = _section.Headline;
             // The headline row is 0 when there is no headline or its step is not on the sheet.
             var headline = headlineStep is not null && _rows.TryGetValue(headlineStep.Key, out var headlineRow) ? headlineRow : 0;

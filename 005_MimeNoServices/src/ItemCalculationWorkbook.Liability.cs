@@ -23,8 +23,7 @@ internal sealed partial class ItemCalculationWorkbook : IDisposable
         if (table == null) return null;
         // The terms table comes first so that named terms such as `annual` or `mortality` exist
         // for the payment formulas in the second table.
-        var result = new CashflowWorkings { TimeColumn = time, PaymentColumn = payment, RowOf = a, Basis = basis, Terms = terms, Tables = { terms.Table("val.cf.total", "Liability terms", "Inputs: the terms the payments below are projected from (Liabilities tab). Change one and every payment, best estimate and charge that depends on it follows."), table } };
-        return result;
+        return new CashflowWorkings { TimeColumn = time, PaymentColumn = payment, RowOf = a, Basis = basis, Terms = terms, Tables = { terms.Table("val.cf.total", "Liability terms", "Inputs: the terms the payments below are projected from (Liabilities tab). Change one and every payment, best estimate and charge that depends on it follows."), table } };
     }
 
     // Run-off: one payment each 1 ÷ payments a year up to the projection term, an amount escalated and run off according to the terms, with the feature columns the terms declare.
