@@ -220,8 +220,7 @@ public static class Optimizer
             {
                 SolverOutcome HoldRows()
                 {
-                    var mip = HighsSolver.Solve(m, p, remaining(), log, warmStart: best, progress: false);
-                    return mip;
+                    return HighsSolver.Solve(m, p, remaining(), log, warmStart: best, progress: false);
                 }
                 SolverOutcome cheaper;
                 try
@@ -478,8 +477,7 @@ public static class Optimizer
 
         SolverOutcome Linear()
         {
-            var c = SectorRisk.Solve(b, () => HighsSolver.Solve(b.Model, p, Remaining(), L), Remaining, L);
-            return c;
+            return SectorRisk.Solve(b, () => HighsSolver.Solve(b.Model, p, Remaining(), L), Remaining, L);
         }
 
         if (b.SoftCosts.Count > 0)
