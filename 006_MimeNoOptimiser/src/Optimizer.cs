@@ -51,7 +51,7 @@ public static class Optimizer
             // The level is measured at the solution, so the row keeps the solution itself
             // feasible. A measure with no holding coefficients adds no row.
             double level = row.Sum(kv => kv.Value * x[kv.Key]);
-            m.AddRow(name, row, atMost ? -1e30 : level, atMost ? level : 1e30, "SYSTEM");
+            m.AddRow(name, row, atMost ? -LinearModel.Infinity : level, atMost ? level : LinearModel.Infinity, "SYSTEM");
         }
         foreach (var c in b.RiskComponents)
         {
@@ -176,7 +176,7 @@ public static class Optimizer
         if (objectiveTerms.Count > 0)
         {
             m.AddRow("PRIMARY_OBJECTIVE_CAP",
-                objectiveTerms, -1e30,
+                objectiveTerms, -LinearModel.Infinity,
                 objectiveTerms.Sum(kv => kv.Value * x[kv.Key])
                 + Math.Min(p.N("FeasibilityTolerance") * 0.01, p.N("FractionalTolerance")),
                 "SYSTEM");
@@ -496,7 +496,7 @@ public static class Optimizer
             }
             // Stage 2 may not raise the weighted soft-violation score by more than SoftTolerance
             // above the proven Stage 1 minimum.
-            b.Model.AddRow("SOFT_PRIORITY_CAP", new Dictionary<int, double>(b.SoftCosts), -1e30, stageOne.Objective + p.N("SoftTolerance"), "SYSTEM");
+            b.Model.AddRow("SOFT_PRIORITY_CAP", new Dictionary<int, double>(b.SoftCosts), -LinearModel.Infinity, stageOne.Objective + p.N("SoftTolerance"), "SYSTEM");
             b.Model.ClearObjective();
             L($"Stage 1 minimum soft score = {stageOne.Objective:G12}. Stage 2 preserves this within SoftTolerance.");
         }
@@ -593,11 +593,11 @@ public static class Optimizer
                 ? SectorRisk.Solve(b, () =>
                 {
                     var reduced = new ContinuousReduction(b, true);
-                    L($"Reduced convex QP: {reduced.Model.Variables.Count:N0} free variables. Risk objective scaled by {10000d:N0} for numerical conditioning.");
+                    L($"Reduced convex QP: {reduced.Model.Variables.Count:N0} free variables. Risk objective scaled by {ContinuousReduction.QuadraticObjectiveScale:N0} for numerical conditioning.");
                     var o = HighsSolver.Solve(reduced.Model, p, Remaining(), L);
                     // The reduced QP's objective is scaled by 10000, so it is divided back, and
                     // values are expanded to the full variable set.
-                    return o with { Values = o.HasSolution ? reduced.Expand(o.Values) : [], Objective = o.Objective / 10000d };
+                    return o with { Values = o.HasSolution ? reduced.Expand(o.Values) : [], Objective = o.Objective / ContinuousReduction.QuadraticObjectiveScale };
                 }, Remaining, L)
                 : Linear();
             if (!outcome.HasSolution)
@@ -671,7 +671,7 @@ public static class Optimizer
             var objectiveTerms = b.Model.Variables.Select((v, i) => (i, v.Cost))
                 .Where(k => k.Cost != 0d).ToDictionary(k => k.i, k => k.Cost);
             double currentObjective = objectiveTerms.Sum(k => k.Value * outcome.Values[k.Key]);
-            b.Model.AddRow("PRIMARY_OBJECTIVE_CAP", objectiveTerms, -1e30,
+            b.Model.AddRow("PRIMARY_OBJECTIVE_CAP", objectiveTerms, -LinearModel.Infinity,
                 currentObjective + Math.Min(p.N("FeasibilityTolerance") * 0.01, p.N("FractionalTolerance")),
                 "SYSTEM");
             b.Model.ClearObjective();

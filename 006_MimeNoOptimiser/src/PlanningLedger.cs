@@ -30,7 +30,7 @@ public static class PlanningLedger
         // both bounds of the self-financing row, fixing them into the base opening.
         if(p.PooledCash){double opening=p.CashAccounts.Where(a=>a.Currency!=p.BaseCurrency).Sum(a=>a.OpeningCash*p.FxFor(a.Currency))/p.Scale;start.Lower+=opening;start.Upper+=opening;}
         foreach(var currency in currencies){
-            int opening=currency==p.BaseCurrency?b.Cash0:model.AddVariable("OPENING_CASH_"+currency,0,1e30);b.OpeningCurrencyCash[currency]=opening;double openingValue=(p.CashAccounts.FirstOrDefault(a=>a.Currency==currency)?.OpeningCash??0)*p.FxFor(currency)/p.Scale;
+            int opening=currency==p.BaseCurrency?b.Cash0:model.AddVariable("OPENING_CASH_"+currency,0,LinearModel.Infinity);b.OpeningCurrencyCash[currency]=opening;double openingValue=(p.CashAccounts.FirstOrDefault(a=>a.Currency==currency)?.OpeningCash??0)*p.FxFor(currency)/p.Scale;
             var baseRow=currency==p.BaseCurrency?start:model.AddRow("OPENING_ACCOUNT_"+currency,new(){[opening]=1},openingValue,openingValue);
             // Legs dated exactly at the as-of date are not on any critical date, so they settle
             // against the opening row instead of a roll row.
@@ -47,7 +47,7 @@ public static class PlanningLedger
                 double[] fees=Fees(b,date,currency,multiplier);
                 double liabilities=p.Liabilities.Where(l=>(p.PooledCash||l.Currency==currency)&&l.Date==date).Sum(l=>l.Amount*(p.PooledCash?PlanningMath.Fx(p,l.Currency,date):1))*multiplier;
                 double factor=p.OptionalS("CashCarryMode","CURVE")=="ZERO"?1:PlanningMath.Growth(p,currency,prevDate,date,credit.CurveId,credit.MarginBp);
-                int next=model.AddVariable("CASH_"+currency+"_"+date.ToString("yyyyMMdd",System.Globalization.CultureInfo.InvariantCulture),credit.MinimumCash*multiplier,1e30);
+                int next=model.AddVariable("CASH_"+currency+"_"+date.ToString("yyyyMMdd",System.Globalization.CultureInfo.InvariantCulture),credit.MinimumCash*multiplier,LinearModel.Infinity);
                 // Per-asset holding coefficients combine -(coupon+principal)+unsplit+fees, so cash
                 // received enters with a negative sign and fees enter positively, matching
                 // next-cash minus carried prior cash.

@@ -143,7 +143,7 @@ public static class SectorRisk
                 // removes a point that meets the cap.
                 double[] coefficients = Enumerable.Range(0, b.Assets.Count).Select(i => c.Components.Select((comp, k) => comp[i] * y[k] / sigma).Sum()).ToArray();
                 // The row count keeps names unique when the same limit is cut in several rounds.
-                b.Model.AddRow("SECTOR_CUT_" + c.Spec.Id + "_" + b.Model.Rows.Count, ModelBuilder.HoldingsCoefficients(b, coefficients), -1e30, c.SigmaCap, c.Spec.Id);
+                b.Model.AddRow("SECTOR_CUT_" + c.Spec.Id + "_" + b.Model.Rows.Count, ModelBuilder.HoldingsCoefficients(b, coefficients), -LinearModel.Infinity, c.SigmaCap, c.Spec.Id);
                 log($"Sector risk {c.Spec.Id}: {sigma * c.Multiplier * b.Input.Scale:N2} vs {c.Spec.UpperBase:N2} {b.Input.BaseCurrency}. Adding a supporting cut.");
             }
         }

@@ -111,7 +111,7 @@ public static class ShadowPrices
                 // An upper cap binds only with a negative reduced cost; a lower floor is reported
                 // only when it is positive, hit, and its reduced cost is positive, so a zero floor
                 // never appears.
-                if (!(side == "UPPER" ? at && cd < -1e-9 : model.Lower > 0 && System.Math.Abs(x[v] - model.Lower) <= Zero * System.Math.Max(1, model.Lower) && cd > Zero))
+                if (!(side == "UPPER" ? at && cd < -Zero : model.Lower > 0 && System.Math.Abs(x[v] - model.Lower) <= Zero * System.Math.Max(1, model.Lower) && cd > Zero))
                     continue;
                 var capNominal = (side == "UPPER" ? model.Upper : model.Lower) * a.UnitNominal;
                 // The column dual is per model unit, so dividing by unit nominal restates it per

@@ -111,12 +111,12 @@ public static class WorkbookTemplate
             existing.Cell(2, 1).Value = name + " local cashflows per 100 nominal";
             existing.Cell(4, 1).Value = "Blank means zero in an explicitly selected matrix row. " +
                 "Date headers are generated from Calendar. Amounts settle at bucket end.";
-            existing.Cell(6, 1).Value = "LOT_ID";
-            existing.Cell(6, 2).Value = "CRNCY";
+            existing.Cell(SchemaRegistry.HeaderRow, 1).Value = "LOT_ID";
+            existing.Cell(SchemaRegistry.HeaderRow, 2).Value = "CRNCY";
             foreach (var p in periods)
             {
-                existing.Cell(6, p.PeriodId + 2).FormulaA1 = CalendarWorkbook.Header(p.PeriodId);
-                existing.Cell(6, p.PeriodId + 2).Style.DateFormat.Format = "yyyy-mm-dd";
+                existing.Cell(SchemaRegistry.HeaderRow, p.PeriodId + 2).FormulaA1 = CalendarWorkbook.Header(p.PeriodId);
+                existing.Cell(SchemaRegistry.HeaderRow, p.PeriodId + 2).Style.DateFormat.Format = "yyyy-mm-dd";
             }
             for (int i = 0; i < lots.Count; i++)
             {
