@@ -225,12 +225,12 @@ public sealed class ConstraintBuilder
         {
             // Nominal is converted to base currency first; prices are per 100 nominal, hence the
             // division by 100.
-            double wsol=nominal(b)*Input.FxFor(b.T("CRNCY"));
+            double baseNominal=nominal(b)*Input.FxFor(b.T("CRNCY"));
             return basis switch
             {
-                "MARKET_VALUE"=>wsol*b.N("PX_DIRTY")/100d,
-                "BOOK_VALUE"=>wsol*b.N("BOOK_PX")/100d,
-                "PAR"=>wsol,
+                "MARKET_VALUE"=>baseNominal*b.N("PX_DIRTY")/100d,
+                "BOOK_VALUE"=>baseNominal*b.N("BOOK_PX")/100d,
+                "PAR"=>baseNominal,
                 _=>throw new InvalidDataException("Unknown weighting basis.")
             };
         }

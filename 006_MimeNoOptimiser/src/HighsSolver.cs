@@ -250,12 +250,12 @@ public static class HighsSolver
                 new double[n], model.Variables.Select(v => v.Lower).ToArray(), model.Variables.Select(v => v.Upper).ToArray(),
                 model.Rows.Select(v => v.Lower).ToArray(), model.Rows.Select(v => v.Upper).ToArray(),
                 start, index, value, null, null, null, null), "passModel");
-            int status = Highs_run(highs), model0 = Highs_getModelStatus(highs);
+            int status = Highs_run(highs), modelStatus = Highs_getModelStatus(highs);
             // Anything short of Optimal, including a time limit, counts as no feasible point, and
             // the quadratic solve is then skipped.
-            if (status < 0 || model0 != (int)HighsModelStatus.Optimal)
+            if (status < 0 || modelStatus != (int)HighsModelStatus.Optimal)
             {
-                string reported = status < 0 && model0 is (int)HighsModelStatus.Notset or (int)HighsModelStatus.Optimal ? SolveError : StatusName(model0);
+                string reported = status < 0 && modelStatus is (int)HighsModelStatus.Notset or (int)HighsModelStatus.Optimal ? SolveError : StatusName(modelStatus);
                 log($"HiGHS: the rules of the quadratic model have no feasible point ({reported}).");
                 return new(false, new(reported, false, false, Array.Empty<double>(), 0,
                     clock.Elapsed.TotalSeconds, null, "HiGHS", version), Array.Empty<double>(), Array.Empty<double>(), Array.Empty<int>(), Array.Empty<int>());

@@ -165,20 +165,20 @@ public static class InputValidator
             }
             // A lot has a dated path if it uses a matrix source or has override rows. Without one,
             // the automatic schedule checks below apply.
-            var dated2 = dated || overrides.Count > 0;
+            var hasDatedPath = dated || overrides.Count > 0;
             var integratedTerms = DerivativeAnalytics.Terms(p, b) != null;
             // Without a dated path, the automatic schedule can only build fixed, non-linked
             // coupons, unless BondTerms supply the terms. Optionality and perpetuity always need a
             // supplied path.
-            if (!dated2 && (b.B("CALLABLE") || b.B("PUTABLE") || b.B("PERPETUAL") || (!integratedTerms && (b.T("COUPON_TYPE") != "FIXED" || b.B("INFLATION_LINKED")))))
+            if (!hasDatedPath && (b.B("CALLABLE") || b.B("PUTABLE") || b.B("PERPETUAL") || (!integratedTerms && (b.T("COUPON_TYPE") != "FIXED" || b.B("INFLATION_LINKED")))))
                 e("Bonds", b.ExcelRow, "COUPON_TYPE", "Floating/linked AUTO bonds need BondTerms. Callable, putable and perpetual bonds need a complete supplied path.");
             // `!integratedTerms && DAY_COUNT != "30/360"` is grouped first. So the frequency must
             // be 1, 2, 4 or 12 for every undated lot, even one that has BondTerms.
-            if (!dated2 && (!integratedTerms && b.T("DAY_COUNT") != "30/360" || b.N("CPN_FREQ") is not (1 or 2 or 4 or 12)))
+            if (!hasDatedPath && (!integratedTerms && b.T("DAY_COUNT") != "30/360" || b.N("CPN_FREQ") is not (1 or 2 or 4 or 12)))
                 e("Bonds", b.ExcelRow, "CPN_FREQ", "Automatic schedules use frequency 1, 2, 4 or 12. Add BondTerms for explicit day-count conventions.");
             // The regular-schedule walk runs only when the step 12 / CPN_FREQ is a whole number of
             // months.
-            if (!dated2 && !integratedTerms && b.N("CPN_FREQ") is 1 or 2 or 4 or 12)
+            if (!hasDatedPath && !integratedTerms && b.N("CPN_FREQ") is 1 or 2 or 4 or 12)
             {
                 // Walks forward from NXT_CPN_DT in steps of 12 / CPN_FREQ months. For example,
                 // frequency 2 steps 6 months, so 2025-03-15 reaches a 2030-09-15 maturity exactly.

@@ -362,9 +362,9 @@ public static class Optimizer
             // holding and trade switches and the buy side.
             for (int k = 0; k < n; k++)
             {
-                string bn = b.Assets[k].Bond.Id;
+                string bondId = b.Assets[k].Bond.Id;
                 double transacting = trial[b.Buys[k]] + trial[b.Sells[k]];
-                int lots = Ix("LOTS_" + bn);
+                int lots = Ix("LOTS_" + bondId);
                 if (lots >= 0)
                 {
                     // The lot count must match the netted holding exactly, because integer
@@ -383,7 +383,7 @@ public static class Optimizer
                 {
                     trial[b.TradeFlags[k]] = transacting > 1e-9 ? 1 : 0;
                 }
-                int side = Ix("BUY_SIDE_" + bn);
+                int side = Ix("BUY_SIDE_" + bondId);
                 if (side >= 0)
                 {
                     // When the asset neither buys nor sells after netting, the buy side keeps its
@@ -538,12 +538,12 @@ public static class Optimizer
                     var asset = b.Assets[i];
                     double basis = objective == "MAX_BOOK_YIELD" ? asset.BookPerUnit : asset.MarketPerUnit;
                     denominator += basis * candidate.Values[b.Holdings[i]] / p.Scale;
-                    double stat = objective == "MAX_SPREAD" ? asset.Bond.N("OAS_SPREAD_BP") / 10000d
+                    double yieldOrSpread = objective == "MAX_SPREAD" ? asset.Bond.N("OAS_SPREAD_BP") / 10000d
                                   : asset.Bond.N(objective == "MAX_BOOK_YIELD" ? "BOOK_YIELD" : "YLD_YTW");
                     // The management fee, in basis points, is taken off each asset's yield or
                     // spread. For example, an OAS of 120 bp with a 20 bp fee adds 0.0100 per unit
                     // of weight.
-                    numerator += basis * candidate.Values[b.Holdings[i]] / p.Scale * (stat - asset.Bond.N("MGMT_FEE_BP") / 10000d);
+                    numerator += basis * candidate.Values[b.Holdings[i]] / p.Scale * (yieldOrSpread - asset.Bond.N("MGMT_FEE_BP") / 10000d);
                 }
                 // The ratio is undefined for a portfolio with no positive value on the chosen
                 // basis.

@@ -119,8 +119,8 @@ public static class PlanningConstraints
                 var (lower, upper) = PlanningMath.Bounds(p, rule, date);
                 // Each date and currency gets its own copy of the rule, holding that date's bounds
                 // and currency, so the original rule is never changed.
-                var icopy = Copy(rule, lower, upper);
-                icopy.Currency = currency;
+                var ruleCopy = Copy(rule, lower, upper);
+                ruleCopy.Currency = currency;
                 Dictionary<int, double> captured;
                 double outgo = 0;
                 if (rule.Type == "CASH_BALANCE")
@@ -157,12 +157,12 @@ public static class PlanningConstraints
                 // Outgo is a constant term of the net cashflow, so it moves to the bound side: it
                 // is added to both limits instead of entering the coefficients. For CASH_BALANCE
                 // outgo stays zero.
-                addBound(b, icopy, group, captured,
+                addBound(b, ruleCopy, group, captured,
                     lower is null ? null : lower / p.Scale + outgo,
                     upper is null ? null : upper / p.Scale + outgo, null);
                 b.Reports.Add(new ReportDefinition
                 {
-                    Rule = icopy, Group = group, Units = currency == "" ? p.BaseCurrency : currency,
+                    Rule = ruleCopy, Group = group, Units = currency == "" ? p.BaseCurrency : currency,
                     Actual = x => (captured.Sum(kv => kv.Value * x[kv.Key]) - outgo) * p.Scale,
                 });
             }
@@ -190,7 +190,7 @@ public static class PlanningConstraints
                                                              && i.StartDate > from && i.StartDate <= date))
                 captured[i.Variable] = captured.GetValueOrDefault(i.Variable) + PlanningMath.Fx(p, i.Currency, i.StartDate) / p.FxFor(i.Currency);
             var (lower, upper) = PlanningMath.Bounds(p, rule, date);
-            var icopy = Copy(rule, lower, upper);
+            var ruleCopy = Copy(rule, lower, upper);
             string group = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             // A period with no starting instruments gets no limit and no report, even when it has
             // liability outgo.
@@ -200,10 +200,10 @@ public static class PlanningConstraints
                 // by the period's scaled liability, e.g. share 0.5 on 2,000,000 outgo with Scale
                 // 1,000 caps the sum at 1,000.
                 double perUnit = liability / p.Scale;
-                addBound(b, icopy, group, captured, lower * perUnit, upper * perUnit, _ => perUnit);
+                addBound(b, ruleCopy, group, captured, lower * perUnit, upper * perUnit, _ => perUnit);
                 b.Reports.Add(new ReportDefinition
                 {
-                    Rule = icopy, Group = group, Units = "share of the period's liability outgo",
+                    Rule = ruleCopy, Group = group, Units = "share of the period's liability outgo",
                     Actual = x => liability <= 0 ? null : captured.Sum(kv => kv.Value * x[kv.Key]) * p.Scale / liability,
                     Tolerance = _ => ModelBuilder.Tolerance(p, perUnit),
                 });

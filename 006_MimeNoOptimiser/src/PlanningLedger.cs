@@ -150,11 +150,11 @@ public static class PlanningLedger
         {
             double scale=p.Scale/p.FxFor(h.FromCurrency);
             int v=m.AddVariable("FX_HEDGE_"+h.Id,h.MinimumNotional/scale,h.MaximumNotional/scale);
-            double out_=h.ToPerFrom*p.FxFor(h.ToCurrency)/p.FxFor(h.FromCurrency);
+            double received=h.ToPerFrom*p.FxFor(h.ToCurrency)/p.FxFor(h.FromCurrency);
             // A hedge pays 1 plus fee in the from-currency and receives ToPerFrom converted into
             // the to-currency's scaled units.
             b.FutureLegs.Add(new(h.Date,h.FromCurrency,v,-1-h.FeeBp/10000,"FX_HEDGE"));
-            b.FutureLegs.Add(new(h.Date,h.ToCurrency,v,out_,"FX_HEDGE"));
+            b.FutureLegs.Add(new(h.Date,h.ToCurrency,v,received,"FX_HEDGE"));
             b.FutureInstruments.Add(new(h.Id,h.Id,"FX_HEDGE",h.FromCurrency,h.ToCurrency,h.Date,h.Date,v,h.ToPerFrom,h.FeeBp,scale));
         }
     }

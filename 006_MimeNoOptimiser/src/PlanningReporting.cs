@@ -93,9 +93,9 @@ public static class PlanningReporting
                 // This is the residual that balances the account: whatever of the closing balance
                 // is not explained by roll, coupon, principal, unsplit flow, liability, funding
                 // and futures.
-                var spotC = ending - opening - roll - coupon - principal - split + liab + funding - fut;
+                var residual = ending - opening - roll - coupon - principal - split + liab + funding - fut;
                 result.CurrencyCashflows.Add(new CurrencyCashResult(n.Date, n.Currency, opening, roll,
-                    coupon, principal, split, liab, fut, ending, rate, ending * rate, spotC, funding));
+                    coupon, principal, split, liab, fut, ending, rate, ending * rate, residual, funding));
                 rollover += roll * rate;
                 reinvestment += coupon * rate;
                 redemption += principal * rate;
