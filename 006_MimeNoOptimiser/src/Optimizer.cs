@@ -51,7 +51,7 @@ public static class Optimizer
             // The level is measured at the solution, so the row keeps the solution itself
             // feasible. A measure with no holding coefficients adds no row.
             double level = row.Sum(kv => kv.Value * x[kv.Key]);
-            m.AddRow(name, row, atMost ? -1e30 : level, atMost ? level : 1e30, "SYSTEM");
+            m.AddRow(name, row, atMost ? -LinearModel.Infinity : level, atMost ? level : LinearModel.Infinity, "SYSTEM");
         }
         foreach (var c in b.RiskComponents)
         {
@@ -176,7 +176,7 @@ public static class Optimizer
         if (objectiveTerms.Count > 0)
         {
             m.AddRow("PRIMARY_OBJECTIVE_CAP",
-                objectiveTerms, -1e30,
+                objectiveTerms, -LinearModel.Infinity,
                 objectiveTerms.Sum(kv => kv.Value * x[kv.Key])
                 + Math.Min(p.N("FeasibilityTolerance") * 0.01, p.N("FractionalTolerance")),
                 "SYSTEM");
@@ -220,8 +220,7 @@ public static class Optimizer
             {
                 SolverOutcome HoldRows()
                 {
-                    var mip = HighsSolver.Solve(m, p, remaining(), log, warmStart: best, progress: false);
-                    return mip;
+                    return HighsSolver.Solve(m, p, remaining(), log, warmStart: best, progress: false);
                 }
                 SolverOutcome cheaper;
                 try
@@ -363,9 +362,9 @@ public static class Optimizer
             // holding and trade switches and the buy side.
             for (int k = 0; k < n; k++)
             {
-                string bn = b.Assets[k].Bond.Id;
+                string bondId = b.Assets[k].Bond.Id;
                 double transacting = trial[b.Buys[k]] + trial[b.Sells[k]];
-                int lots = Ix("LOTS_" + bn);
+                int lots = Ix("LOTS_" + bondId);
                 if (lots >= 0)
                 {
                     // The lot count must match the netted holding exactly, because integer
@@ -384,7 +383,7 @@ public static class Optimizer
                 {
                     trial[b.TradeFlags[k]] = transacting > 1e-9 ? 1 : 0;
                 }
-                int side = Ix("BUY_SIDE_" + bn);
+                int side = Ix("BUY_SIDE_" + bondId);
                 if (side >= 0)
                 {
                     // When the asset neither buys nor sells after netting, the buy side keeps its
@@ -478,8 +477,7 @@ public static class Optimizer
 
         SolverOutcome Linear()
         {
-            var c = SectorRisk.Solve(b, () => HighsSolver.Solve(b.Model, p, Remaining(), L), Remaining, L);
-            return c;
+            return SectorRisk.Solve(b, () => HighsSolver.Solve(b.Model, p, Remaining(), L), Remaining, L);
         }
 
         if (b.SoftCosts.Count > 0)
@@ -498,7 +496,7 @@ public static class Optimizer
             }
             // Stage 2 may not raise the weighted soft-violation score by more than SoftTolerance
             // above the proven Stage 1 minimum.
-            b.Model.AddRow("SOFT_PRIORITY_CAP", new Dictionary<int, double>(b.SoftCosts), -1e30, stageOne.Objective + p.N("SoftTolerance"), "SYSTEM");
+            b.Model.AddRow("SOFT_PRIORITY_CAP", new Dictionary<int, double>(b.SoftCosts), -LinearModel.Infinity, stageOne.Objective + p.N("SoftTolerance"), "SYSTEM");
             b.Model.ClearObjective();
             L($"Stage 1 minimum soft score = {stageOne.Objective:G12}. Stage 2 preserves this within SoftTolerance.");
         }
@@ -540,12 +538,12 @@ public static class Optimizer
                     var asset = b.Assets[i];
                     double basis = objective == "MAX_BOOK_YIELD" ? asset.BookPerUnit : asset.MarketPerUnit;
                     denominator += basis * candidate.Values[b.Holdings[i]] / p.Scale;
-                    double stat = objective == "MAX_SPREAD" ? asset.Bond.N("OAS_SPREAD_BP") / 10000d
+                    double yieldOrSpread = objective == "MAX_SPREAD" ? asset.Bond.N("OAS_SPREAD_BP") / 10000d
                                   : asset.Bond.N(objective == "MAX_BOOK_YIELD" ? "BOOK_YIELD" : "YLD_YTW");
                     // The management fee, in basis points, is taken off each asset's yield or
                     // spread. For example, an OAS of 120 bp with a 20 bp fee adds 0.0100 per unit
                     // of weight.
-                    numerator += basis * candidate.Values[b.Holdings[i]] / p.Scale * (stat - asset.Bond.N("MGMT_FEE_BP") / 10000d);
+                    numerator += basis * candidate.Values[b.Holdings[i]] / p.Scale * (yieldOrSpread - asset.Bond.N("MGMT_FEE_BP") / 10000d);
                 }
                 // The ratio is undefined for a portfolio with no positive value on the chosen
                 // basis.
@@ -595,11 +593,11 @@ public static class Optimizer
                 ? SectorRisk.Solve(b, () =>
                 {
                     var reduced = new ContinuousReduction(b, true);
-                    L($"Reduced convex QP: {reduced.Model.Variables.Count:N0} free variables. Risk objective scaled by {10000d:N0} for numerical conditioning.");
+                    L($"Reduced convex QP: {reduced.Model.Variables.Count:N0} free variables. Risk objective scaled by {ContinuousReduction.QuadraticObjectiveScale:N0} for numerical conditioning.");
                     var o = HighsSolver.Solve(reduced.Model, p, Remaining(), L);
                     // The reduced QP's objective is scaled by 10000, so it is divided back, and
                     // values are expanded to the full variable set.
-                    return o with { Values = o.HasSolution ? reduced.Expand(o.Values) : [], Objective = o.Objective / 10000d };
+                    return o with { Values = o.HasSolution ? reduced.Expand(o.Values) : [], Objective = o.Objective / ContinuousReduction.QuadraticObjectiveScale };
                 }, Remaining, L)
                 : Linear();
             if (!outcome.HasSolution)
@@ -673,7 +671,7 @@ public static class Optimizer
             var objectiveTerms = b.Model.Variables.Select((v, i) => (i, v.Cost))
                 .Where(k => k.Cost != 0d).ToDictionary(k => k.i, k => k.Cost);
             double currentObjective = objectiveTerms.Sum(k => k.Value * outcome.Values[k.Key]);
-            b.Model.AddRow("PRIMARY_OBJECTIVE_CAP", objectiveTerms, -1e30,
+            b.Model.AddRow("PRIMARY_OBJECTIVE_CAP", objectiveTerms, -LinearModel.Infinity,
                 currentObjective + Math.Min(p.N("FeasibilityTolerance") * 0.01, p.N("FractionalTolerance")),
                 "SYSTEM");
             b.Model.ClearObjective();
