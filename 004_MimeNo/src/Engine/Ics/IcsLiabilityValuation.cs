@@ -21,16 +21,8 @@ internal static class IcsLiabilityValuation
         {
             var fx = FxConverter.TryRate(run, liability.Currency, run.ReportingCurrency, out var rate) ? rate : double.NaN;
             var fallbackBase = double.IsFinite(liability.BaseBel * fx) ? liability.BaseBel * fx : 0d;
-            return WithScenarioUnitsChange(run, liability, new Result
+            return WithScenarioUnitsChange(run, liability, AtBase(fallbackBase, fallbackDuration) with
             {
-                InputBaseBel = fallbackBase,
-                BaseValue = fallbackBase,
-                MeanReversionValue = fallbackBase,
-                InterestUpValue = fallbackBase,
-                InterestDownValue = fallbackBase,
-                NdsrUpValue = fallbackBase,
-                NdsrDownValue = fallbackBase,
-                Duration = fallbackDuration,
                 Note = "Unresolved liability assignment; no ICS current estimate is available."
             }, null);
         }
@@ -113,16 +105,8 @@ internal static class IcsLiabilityValuation
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or OverflowException)
         {
-            return new Result
+            return AtBase(fallbackBase, fallbackDuration) with
             {
-                InputBaseBel = fallbackBase,
-                BaseValue = fallbackBase,
-                MeanReversionValue = fallbackBase,
-                InterestUpValue = fallbackBase,
-                InterestDownValue = fallbackBase,
-                NdsrUpValue = fallbackBase,
-                NdsrDownValue = fallbackBase,
-                Duration = fallbackDuration,
                 Method = "Unavailable expected cashflow projection",
                 Note = ex.Message
             };
@@ -130,16 +114,8 @@ internal static class IcsLiabilityValuation
 
         var cashflows = projection.Cashflows;
 
-        Result Unavailable(string reason) => new()
+        Result Unavailable(string reason) => AtBase(fallbackBase, fallbackDuration) with
         {
-            InputBaseBel = fallbackBase,
-            BaseValue = fallbackBase,
-            Duration = fallbackDuration,
-            MeanReversionValue = fallbackBase,
-            InterestUpValue = fallbackBase,
-            InterestDownValue = fallbackBase,
-            NdsrUpValue = fallbackBase,
-            NdsrDownValue = fallbackBase,
             HasCashflows = cashflows.Count > 0,
             UsesBelCalibration = false,
             Method = projection.Method,
@@ -287,6 +263,19 @@ internal static class IcsLiabilityValuation
         duration = Math.Abs(pv) <= 1e-18 ? 0d : weightedTime / pv;
         return double.IsFinite(pv) && double.IsFinite(duration);
     }
+
+    /// <summary>A result with no ICS valuation: the value given stands for the base and every stress.</summary>
+    private static Result AtBase(double value, double duration) => new()
+    {
+        InputBaseBel = value,
+        BaseValue = value,
+        MeanReversionValue = value,
+        InterestUpValue = value,
+        InterestDownValue = value,
+        NdsrUpValue = value,
+        NdsrDownValue = value,
+        Duration = duration
+    };
 
     /// <summary>
     /// Monetary values are in the reporting currency; stress values equal BaseValue whenever the
