@@ -291,10 +291,7 @@ public sealed class MatchingAdjustmentViewModel : INotifyPropertyChanged, IDispo
         _tableRows = [];
         if (_operation != null && _analysisRevision == _revision)
         {
-            _revision++;
-            _operation.Cancel();
-            _operation = null;
-            _busy = false;
+            Abandon();
             _activity = "";
             _status = "The current run changed. Analyse it again.";
         }
@@ -407,17 +404,23 @@ public sealed class MatchingAdjustmentViewModel : INotifyPropertyChanged, IDispo
         operation.Dispose();
     }
 
-    public void Dispose()
+    /// <summary>Drops the operation in progress without waiting for it.</summary>
+    private void Abandon()
     {
-        if (_disposed) return;
         // Bumping the revision makes any operation still running drop its result and skip its End
         // state changes.
         _revision++;
         _operation?.Cancel();
         // The token source is left to the running operation's End to dispose.
         _operation = null;
-        _disposed = true;
         _busy = false;
+    }
+
+    public void Dispose()
+    {
+        if (_disposed) return;
+        Abandon();
+        _disposed = true;
         _report = null;
         _tableRows = [];
     }
