@@ -285,10 +285,9 @@ public partial class AssetInvestigationWindow : Window
 
     private static bool TryReadNumber(string? text, out double value)
     {
-        // The current culture is tried first, and the invariant culture is tried only when that
-        // parse fails.
-        return double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
-            || double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+        // The invariant form is tried first, so a dot decimal is never read as a group separator;
+        // then the current culture, with thousands separators only in groups of three.
+        return RegimeParameterCatalog.TryParseNumber(text, out value);
     }
 
     private void ShowExplanation()
