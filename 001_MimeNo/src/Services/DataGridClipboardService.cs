@@ -698,9 +698,11 @@ namespace MimeNo.Services
             if (percent) trimmed = trimmed[..^1].Trim();
             if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
             {
-                // NumberStyles.Any allows thousands separators and currency symbols; the invariant
-                // culture is a second try for dot decimals on comma locales.
-                if (!double.TryParse(trimmed, NumberStyles.Any, CultureInfo.CurrentCulture, out var number) &&
+                // The invariant culture, without thousands, is tried first so a dot decimal is never
+                // read as grouping; then the current culture, whose NumberStyles.Any allows thousands
+                // separators and currency symbols; then invariant with comma groups.
+                if (!double.TryParse(trimmed, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number) &&
+                    !double.TryParse(trimmed, NumberStyles.Any, CultureInfo.CurrentCulture, out number) &&
                     !double.TryParse(trimmed, NumberStyles.Any, CultureInfo.InvariantCulture, out number))
                     throw new FormatException($"'{text}' is not a valid number.");
                 if (percent) number /= 100d;
