@@ -72,4 +72,20 @@ public class CurveBuildingTests
             Assert.True(outcome.HasCurves, regime.ToString());
         }
     }
+
+    [Fact]
+    public void LicatListsARegionWithoutABuiltCurveAsMissingButNotOtherLocations()
+    {
+        var run = Run();
+        var data = Book.RegulatoryData(CurveBuildRegime.Licat);
+        data.Licat = data.Licat.Where(x => x.Region != "Japan").ToList();
+        run.CurveBuild.Licat.Data = data;
+        foreach (var currency in new[] { "EUR", "JPY", "AUD" })
+            run.Assets.Add(new AssetInput { Id = currency, Currency = currency, MarketValue = 100 });
+
+        CurveBuildService.Build(run, CurveBuildRegime.Licat);
+
+        // Other locations (AUD) stay on their own currency's curve; Japan has no built curve.
+        Assert.Equal("Japan", CurveBuildWorkflow.Row(run, CurveBuildRegime.Licat).MissingKeys);
+    }
 }

@@ -325,7 +325,7 @@ public static class CurveBuildWorkflow
         var missing = usable
             ? wanted.Where(k => !built.Contains(k, StringComparer.OrdinalIgnoreCase)
                 && !(otherLocations
-                    && !string.Equals(k, CanadaItemCatalog.OtherRegion, StringComparison.OrdinalIgnoreCase))).ToList()
+                    && string.Equals(k, CanadaItemCatalog.OtherRegion, StringComparison.OrdinalIgnoreCase))).ToList()
             : [];
         var curvesUsed = CurvesUsed(run, inputs, usable);
         var note = otherLocations
