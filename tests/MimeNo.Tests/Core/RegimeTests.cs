@@ -222,4 +222,19 @@ public class RegimeTests
             Close(sandP.Summary.TotalAdjustedCapital / sandP.Summary.TotalRequirement[level], sandP.Summary.Ratio[level]);
         }
     }
+
+    [Fact]
+    public void SstAddsALifeMvmProfileShorterThan50YearsToTheModelledDrivers()
+    {
+        double MvmLife(double[] profile) => Calculate(x => x.SwissSst = true, run =>
+        {
+            AddRatesToGbp(run, ("CHF", 0.9), ("EUR", 0.85), ("USD", 0.75), ("JPY", 0.005));
+            run.Liabilities[0].InsuranceTerms = new() { ProjectionMode = "Insurance component projection", ProductArchetype = "Immediate annuity", PolicyCount = 100, InitialAverageAge = 70, GuaranteedBenefitPerPolicy = 1000 };
+            run.Sst.Items["LifeAdditionLongevity"] = 50_000;
+            run.Sst.Profiles.Add(new() { Name = "LifeMvm.Longevity", Values = profile });
+        }).Sst.Summary.MvmLife;
+
+        // A one-year profile adds to year 0 only, as the same profile padded with zeros does.
+        Close(MvmLife([1000, .. new double[49]]), MvmLife([1000]), 1e-6);
+    }
 }

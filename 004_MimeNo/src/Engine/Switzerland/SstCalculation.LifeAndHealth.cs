@@ -161,17 +161,17 @@ private void BuildLife()
         if (exposure != 0d)
         {
             driver = drivers[f];
-            // A profile replaces the modelled drivers only when an addition is entered and the
+            // A profile is added to the modelled drivers only when an addition is entered and the
             // profile has a non-zero value; otherwise the addition is not given a run-off shape of
             // its own.
             if (Math.Abs(addition) > 0 && profiles.TryGetValue("LifeMvm." + LifeFactorNames[f], out var profile) && profile.Values.Any(v => v != 0))
             {
-                driver = new double[50];
-                // A profile shorter than 50 years leaves the remaining years at 0, dropping the
-                // modelled drivers there too.
+                driver = (double[])drivers[f].Clone();
+                // A profile shorter than 50 years adds nothing to the remaining years, which keep
+                // the modelled drivers.
                 for (var t = 0; t < 50 && t < profile.Values.Length; t++)
                 {
-                    driver[t] = drivers[f][t] + Mio(profile.Values[t]);
+                    driver[t] += Mio(profile.Values[t]);
                 }
 
                 dNote = "MVM cash flows: the modelled drivers plus the Profiles row LifeMvm." + LifeFactorNames[f];
