@@ -1,5 +1,6 @@
 using MimeNo.Engine;
 using MimeNo.Engine.MatchingAdjustment;
+using MimeNo.Engine.Switzerland.Toolkit;
 using MimeNo.Models;
 using Xunit;
 
@@ -149,5 +150,20 @@ public class CoreJobTests
         var later = new DateTime(2026, 9, 30);
         Assert.Equal(FixedIncomeQuoteEngine.Calculate(Bond(), later).AccruedInterestPer100,
             FixedIncomeQuoteEngine.Calculate(bond, later).AccruedInterestPer100, 1e-12);
+    }
+
+    [Fact]
+    public void TheSstObjectCatalogueReadsBackANonFiniteScalarAndCellAsNumbers()
+    {
+        var input = new SstModelInput();
+        input.Objects["x"] = double.NaN;
+        input.Objects["t"] = new List<SstRow> { new() { ["v"] = double.PositiveInfinity } };
+        var stream = new MemoryStream();
+        using (var writer = new System.Text.Json.Utf8JsonWriter(stream)) SstToolkitJson.WriteObjects(writer, input);
+        var read = new SstModelInput();
+        SstToolkitJson.ReadObjects(System.Text.Json.JsonDocument.Parse(stream.ToArray()).RootElement, read);
+
+        Assert.Equal(double.NaN, Assert.IsType<double>(read.Objects["x"]));
+        Assert.Equal(double.PositiveInfinity, Assert.IsType<double>(read.Table("t")[0]["v"]));
     }
 }

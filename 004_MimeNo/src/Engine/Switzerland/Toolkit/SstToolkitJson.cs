@@ -101,10 +101,13 @@ public static class SstToolkitJson
         }
     }
 
+    /// <summary>
+    /// The non-finite numbers that WriteScalar writes as strings read back as doubles.
+    /// </summary>
     private static object? Scalar(JsonElement value) => value.ValueKind switch
     {
         JsonValueKind.Number => value.GetDouble(),
-        JsonValueKind.String => value.GetString(),
+        JsonValueKind.String => value.GetString() is "NaN" or "Infinity" or "-Infinity" ? Number(value) : value.GetString(),
         JsonValueKind.True => true,
         JsonValueKind.False => false,
         _ => null,
