@@ -166,4 +166,28 @@ public class CoreJobTests
         Assert.Equal(double.NaN, Assert.IsType<double>(read.Objects["x"]));
         Assert.Equal(double.PositiveInfinity, Assert.IsType<double>(read.Table("t")[0]["v"]));
     }
+
+    [Fact]
+    public void TheFxOverlayProjectionTranslatesWhatAPolicyLeavesOfItsCurrency()
+    {
+        var run = SmallRun.Build(_ => { });
+        run.FxOverlayPolicies.Add(new() { OverlayId = "O1", SourceCurrency = "USD", HedgeCurrency = "GBP", IncludeNaturalLiabilityOffset = false });
+        run.FxOverlayAllocations.Add(new() { OverlayId = "O1", AssetId = "U1" });
+        run.ProjectionFxPaths.Add(new() { Currency = "USD", ProjectionYear = 1, ShockPercent = 0.1 });
+        var package = new ProjectionScenarioPackage
+        {
+            Years = { new() { Step = 1, ProjectionYear = 1 } },
+            AssetLines = { new() { Step = 1, ProjectionYear = 1, AssetId = "U1", Currency = "USD", MarketValue = 100 }, new() { Step = 1, ProjectionYear = 1, AssetId = "U2", Currency = "USD", MarketValue = 50 } },
+            LiabilityLines = { new() { Step = 1, ProjectionYear = 1, LiabilityId = "UL", Currency = "USD", BaseBel = 80 } }
+        };
+
+        MimeNo.Core.Engine.FxOverlayRuntimeBridge.AttachProjectionResult(run, null, package);
+
+        // The policy translates its allocated 100 by 10%; the other 50 of assets and the 80 of
+        // liabilities, outside its allocation and offset, are translated as unhedged.
+        var year = package.Years.Single();
+        Assert.Equal(5, year.UnhedgedFxAssetTranslation, 1e-9);
+        Assert.Equal(8, year.UnhedgedFxLiabilityTranslation, 1e-9);
+        Assert.Equal(15, year.PhysicalAssets, 1e-9);
+    }
 }

@@ -137,7 +137,7 @@ public static class FxOverlayRuntimeBridge
         if (!LastEvaluations.TryGetValue(root, out var initial))
             initial = Evaluate(root, false);
         var rows = EvaluateProjection(root, scenario, result, initial);
-        ApplyUnhedgedTranslation(root, scenario, result);
+        ApplyUnhedgedTranslation(root, scenario, result, initial);
         LastProjectionResults.Remove(root);
         LastProjectionResults.Add(root, rows);
         TrySet(result, "FxOverlayProjection", rows);
@@ -596,9 +596,10 @@ public static class FxOverlayRuntimeBridge
     }
 
 
-    private static void ApplyUnhedgedTranslation(object root, object? scenario, object projectionResult)
+    private static void ApplyUnhedgedTranslation(object root, object? scenario, object projectionResult,
+        MimeNo.Models.FxOverlayEvaluationResult evaluation)
     {
-        // Translation of currencies without a policy applies only to ProjectionScenarioPackage
+        // Translation of what no policy translates applies only to ProjectionScenarioPackage
         // results. Other result shapes are left as the overlay projection set them.
         if (projectionResult is not MimeNo.Models.ProjectionScenarioPackage package) return;
 
@@ -609,17 +610,19 @@ public static class FxOverlayRuntimeBridge
 
         var reporting = GetReportingCurrency(root);
         var scenarioId = GetString(scenario, "ScenarioId", "Id", "Name");
-        var policyCurrencies = GetCollection<MimeNo.Models.FxOverlayPolicyInput>(root, "FxOverlayPolicies")
-                               .Where(x => x.Enabled && !string.IsNullOrWhiteSpace(x.OverlayId))
-                               .Select(x => NormalizeCurrency(x.SourceCurrency))
-                               .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Currencies that have an overlay policy are excluded here, because EvaluateProjection has
-        // already translated them.
+        var policies = GetCollection<MimeNo.Models.FxOverlayPolicyInput>(root, "FxOverlayPolicies")
+                       .Where(x => x.Enabled && !string.IsNullOrWhiteSpace(x.OverlayId))
+                       .GroupBy(x => x.OverlayId.Trim(), StringComparer.OrdinalIgnoreCase)
+                       .Select(g => g.Last())
+                       .ToList();
+        // Currencies that have an overlay policy are kept here too. EvaluateProjection has
+        // translated only the policies' allocated assets and natural liability offset, so that
+        // part is taken off below and the rest of the currency is translated here.
         var foreignCurrencies = paths
             .Where(x => string.IsNullOrWhiteSpace(x.ScenarioId) || IdEquals(x.ScenarioId, scenarioId))
             .Where(x => string.IsNullOrWhiteSpace(x.QuoteCurrency) || NormalizeCurrency(x.QuoteCurrency) == reporting)
             .Select(x => NormalizeCurrency(x.Currency))
-            .Where(x => x.Length > 0 && x != reporting && !policyCurrencies.Contains(x))
+            .Where(x => x.Length > 0 && x != reporting)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         // Derivative lines are translated for every shocked currency, including policy currencies.
@@ -675,6 +678,14 @@ public static class FxOverlayRuntimeBridge
                              x.Step == row.Step && Same(x.ScenarioId, row.ScenarioId)
                              && !x.IsPolicyholderLinked && NormalizeCurrency(x.Currency) == currency))
                     liabilityAdjustment += liability.BaseBel * (multiplier - 1.0);
+
+                foreach (var policy in policies.Where(x => NormalizeCurrency(x.SourceCurrency) == currency))
+                {
+                    if (evaluation.Policies.FirstOrDefault(x => IdEquals(x.OverlayId, policy.OverlayId)) is not { } initial) continue;
+                    var covered = ResolveProjectedPolicyState(root, package, policy, initial, row.ProjectionYear, multiplier);
+                    assetAdjustment -= covered.AssetExposureBaseAtInputFx * (multiplier - 1.0);
+                    liabilityAdjustment -= covered.LiabilityExposureBaseAtInputFx * (multiplier - 1.0);
+                }
             }
 
             double linkedLiabilityAdjustment = linkedAssetAdjustment * initialLinkedLiability;
