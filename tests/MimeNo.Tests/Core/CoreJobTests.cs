@@ -1,5 +1,6 @@
 using MimeNo.Engine;
 using MimeNo.Engine.MatchingAdjustment;
+using MimeNo.Engine.Switzerland.Toolkit;
 using MimeNo.Models;
 using Xunit;
 
@@ -149,5 +150,44 @@ public class CoreJobTests
         var later = new DateTime(2026, 9, 30);
         Assert.Equal(FixedIncomeQuoteEngine.Calculate(Bond(), later).AccruedInterestPer100,
             FixedIncomeQuoteEngine.Calculate(bond, later).AccruedInterestPer100, 1e-12);
+    }
+
+    [Fact]
+    public void TheSstObjectCatalogueReadsBackANonFiniteScalarAndCellAsNumbers()
+    {
+        var input = new SstModelInput();
+        input.Objects["x"] = double.NaN;
+        input.Objects["t"] = new List<SstRow> { new() { ["v"] = double.PositiveInfinity } };
+        var stream = new MemoryStream();
+        using (var writer = new System.Text.Json.Utf8JsonWriter(stream)) SstToolkitJson.WriteObjects(writer, input);
+        var read = new SstModelInput();
+        SstToolkitJson.ReadObjects(System.Text.Json.JsonDocument.Parse(stream.ToArray()).RootElement, read);
+
+        Assert.Equal(double.NaN, Assert.IsType<double>(read.Objects["x"]));
+        Assert.Equal(double.PositiveInfinity, Assert.IsType<double>(read.Table("t")[0]["v"]));
+    }
+
+    [Fact]
+    public void TheFxOverlayProjectionTranslatesWhatAPolicyLeavesOfItsCurrency()
+    {
+        var run = SmallRun.Build(_ => { });
+        run.FxOverlayPolicies.Add(new() { OverlayId = "O1", SourceCurrency = "USD", HedgeCurrency = "GBP", IncludeNaturalLiabilityOffset = false });
+        run.FxOverlayAllocations.Add(new() { OverlayId = "O1", AssetId = "U1" });
+        run.ProjectionFxPaths.Add(new() { Currency = "USD", ProjectionYear = 1, ShockPercent = 0.1 });
+        var package = new ProjectionScenarioPackage
+        {
+            Years = { new() { Step = 1, ProjectionYear = 1 } },
+            AssetLines = { new() { Step = 1, ProjectionYear = 1, AssetId = "U1", Currency = "USD", MarketValue = 100 }, new() { Step = 1, ProjectionYear = 1, AssetId = "U2", Currency = "USD", MarketValue = 50 } },
+            LiabilityLines = { new() { Step = 1, ProjectionYear = 1, LiabilityId = "UL", Currency = "USD", BaseBel = 80 } }
+        };
+
+        MimeNo.Core.Engine.FxOverlayRuntimeBridge.AttachProjectionResult(run, null, package);
+
+        // The policy translates its allocated 100 by 10%; the other 50 of assets and the 80 of
+        // liabilities, outside its allocation and offset, are translated as unhedged.
+        var year = package.Years.Single();
+        Assert.Equal(5, year.UnhedgedFxAssetTranslation, 1e-9);
+        Assert.Equal(8, year.UnhedgedFxLiabilityTranslation, 1e-9);
+        Assert.Equal(15, year.PhysicalAssets, 1e-9);
     }
 }
