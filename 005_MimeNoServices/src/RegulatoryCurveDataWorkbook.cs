@@ -941,6 +941,9 @@ public static class RegulatoryCurveDataWorkbook
         if (curveGroups.All(g => CurveGrid.Unique(g.Select(x => x.MaturityYears)) && g.Select(x => (x.Currency, x.Instrument, x.QuoteType, x.Source)).Distinct().Count() == 1))
         {
             List<double> curveTenors = CurveGrid.Tenors(data.MarketCurves.Select(q => q.MaturityYears), false);
+            // Without quotes the sheet starts on the standard 1Y to 30Y grid, so it still has tenor columns.
+            if (curveTenors.Count == 0)
+                curveTenors = [1, 2, 3, 5, 7, 10, 15, 20, 25, 30];
             AppendGrid(
                 workbook,
                 MarketCurvesGridSheet,
@@ -955,7 +958,8 @@ public static class RegulatoryCurveDataWorkbook
         }
 
         List<IGrouping<(string, string), RegTableValue>> tableGroups = [.. data.SpreadTables.GroupBy(q => (q.TableId.Trim(), q.Rating.Trim()))];
-        if (tableGroups.All(g => CurveGrid.Unique(g.Select(x => x.MaturityYears)) && g.Select(x => x.Source).Distinct().Count() == 1))
+        // No table at all gives no tenor to head a grid, so the long table is written instead.
+        if (tableGroups.Count > 0 && tableGroups.All(g => CurveGrid.Unique(g.Select(x => x.MaturityYears)) && g.Select(x => x.Source).Distinct().Count() == 1))
         {
             List<double> tableTenors = CurveGrid.Tenors(data.SpreadTables.Select(q => q.MaturityYears), false);
             AppendGrid(

@@ -1,4 +1,5 @@
 using MimeNo.Engine.CurveBuilding;
+using MimeNo.Engine.CurveBuilding.Regulatory;
 using MimeNo.Licensing;
 using MimeNo.Models;
 using MimeNo.Services;
@@ -47,5 +48,21 @@ public sealed class CurveDataLoadTests : IDisposable
 
         Assert.Same(held, run.CurveBuild.Ics.Data);
         Assert.Contains(notes, n => n.Contains("ICS", StringComparison.Ordinal));
+    }
+
+    /// <summary>Regulatory curve data without spread tables, and then with a curve waiting for data and no market quotes, saved and loaded again.</summary>
+    [Fact]
+    public void RegulatoryCurveDataWithoutSpreadTablesOrQuotesLoadsAgainOnceSaved()
+    {
+        var data = RegulatoryCurveDemoData.Create();
+        var path = Path.Combine(_folder, "regulatory.xlsx");
+        data.SpreadTables.Clear();
+        RegulatoryCurveDataWorkbook.Write(path, data);
+        Assert.True(ExcelWorkbookService.LoadCurveData(new RunModel(), [CurveBuildRegime.Licat], path, null, new Dictionary<CurveBuildRegime, List<string>>()).Loaded.Count > 0);
+
+        data.MarketCurves.Clear();
+        data.CurvesWithoutRates = ["CAD_GOC"];
+        RegulatoryCurveDataWorkbook.Write(path, data);
+        Assert.Equal(["CAD_GOC"], RegulatoryCurveDataWorkbook.Read(path).CurvesWithoutRates);
     }
 }
