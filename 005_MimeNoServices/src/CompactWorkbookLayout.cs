@@ -364,7 +364,7 @@ internal static class CompactWorkbookLayout
                 // The header block ends at the first gap of two or more empty cells, or at any gap
                 // followed within three columns by a navigation cell. For example, with headers in
                 // A–C, an empty D, and a "CONTENTS" cell in E, the result is 3.
-                if (inBlock && (gap >= 2 || NavigationStartsNear(sheet, rowNumber, column, lastUsed)))
+                if (inBlock && (gap >= 2 || gap > 0 && NavigationStartsNear(sheet, rowNumber, column, lastUsed)))
                     return blockStart - 1;
                 inBlock = true; gap = 0; blockStart = 0;
                 continue;

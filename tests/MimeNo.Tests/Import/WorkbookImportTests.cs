@@ -163,6 +163,23 @@ public sealed class WorkbookImportTests : IDisposable
         Assert.Contains(diagnostics.Issues, i => i.Sheet == "Liabilities" && i.Location == "L1");
     }
 
+    /// <summary>
+    /// A compact Setup tab holds the run name in a section whose header has a CONTENTS link one
+    /// empty column after it, as the compact layout's own example has it.
+    /// </summary>
+    [Fact]
+    public void ACompactSectionWithANavigationCellAfterItsHeaderIsRead()
+    {
+        using var book = Book();
+        book.Worksheet("Settings").Row(2).Delete();
+        var setup = book.Worksheets.Add("Setup");
+        setup.Cell(1, 1).Value = "SECTION — Settings — Shared";
+        Table(setup, 2, ["Setting", "Value"], ["RunName", "Compact run"]);
+        setup.Cell(2, 4).Value = "CONTENTS";
+
+        Assert.Equal("Compact run", Import(book).Run.RunName);
+    }
+
     private WorkbookImportResult Import(XLWorkbook book)
     {
         var path = Path.Combine(_folder, Guid.NewGuid().ToString("N") + ".xlsx");
