@@ -127,11 +127,15 @@ internal static class CompactWorkbookLayout
         AssetListLayout.Normalise(workbook);
         // Formulas on surviving original sheets are frozen to their current values, because the
         // compact tabs they may reference are deleted below. Error results become empty cells
-        // rather than stored errors.
+        // rather than stored errors; a formula the library cannot evaluate keeps the result
+        // stored in the file.
         foreach (var output in workbook.Worksheets.Where(x => original.Contains(x) && !compactTabs.Contains(x.Name)))
             foreach (var cell in output.CellsUsed().Where(c => c.HasFormula).ToArray())
             {
-                var cached = cell.Value;
+                XLCellValue cached;
+                try { cached = cell.Value; }
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or
+                    NotImplementedException or NotSupportedException) { cached = cell.CachedValue; }
                 if (cached.IsError)
                     cell.Clear(XLClearOptions.Contents);
                 else

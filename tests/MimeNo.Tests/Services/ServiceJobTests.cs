@@ -116,6 +116,26 @@ public sealed class ServiceJobTests : IDisposable
         Assert.All(imported.Run.UnderwritingStressInputs, x => Assert.Equal("Asset-only TPT conversion", x.Portfolio));
     }
 
+    /// <summary>
+    /// A compact template, as the TPT conversion expands it first, whose Contents sheet links to
+    /// the settings with a caption read from another file.
+    /// </summary>
+    [Fact]
+    public void ACompactTemplateWithALinkCaptionFromAnotherFileExpandsToTheClassicLayout()
+    {
+        using var book = new XLWorkbook();
+        var setup = book.AddWorksheet("Setup");
+        setup.Cell(1, 1).Value = "SECTION — Settings — Shared";
+        setup.Cell(2, 1).Value = "Setting";
+        setup.Cell(2, 2).Value = "Value";
+        setup.Cell(3, 1).Value = "RunName";
+        setup.Cell(3, 2).Value = "Compact run";
+        book.AddWorksheet("Contents").Cell(1, 2).FormulaA1 = "HYPERLINK(\"#Setup!A1\",[1]Setup!B3)";
+
+        Assert.True(CompactWorkbookLayout.ExpandToClassic(book));
+        Assert.Equal("Compact run", book.Worksheet("Settings").Cell(2, 2).GetString());
+    }
+
     [Fact]
     public void TheMatchingAdjustmentIsAnalysedOnACopyOfTheRunAndWrittenToItsReport()
     {
