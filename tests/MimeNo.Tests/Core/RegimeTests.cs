@@ -222,4 +222,19 @@ public class RegimeTests
             Close(sandP.Summary.TotalAdjustedCapital / sandP.Summary.TotalRequirement[level], sandP.Summary.Ratio[level]);
         }
     }
+
+    [Fact]
+    public void SgRbcLimitsUnsecuredLoansInAggregate()
+    {
+        // Two unsecured loans of 4 million, each within the 5 million floor of the limits, exceed
+        // the aggregate limit together by 3 million.
+        var sg = Calculate(x => x.SingaporeRbc = true, run =>
+        {
+            foreach (var id in new[] { "U1", "U2" })
+                run.Assets.Add(new AssetInput { Id = id, Name = "Loan", Issuer = "Borrower " + id, AssetClass = "Direct loan / mortgage", LoanCollateralType = "Unsecured", Currency = "GBP", MarketValue = 4_000_000, Notional = 4_000_000, CouponRate = 0.04, MaturityDate = new DateTime(2030, 12, 31) });
+        }).SgRbc;
+
+        Close(3_000_000, sg.Concentrations.Single(x => x.Limit.StartsWith("(3)(b)")).Excess, 1);
+    }
+
 }

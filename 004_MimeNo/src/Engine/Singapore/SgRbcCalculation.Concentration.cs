@@ -110,7 +110,7 @@ internal sealed partial class SgRbcCalculation
             foreach (var r in rows.Where(x => SgRbcItemCatalog.IsCis(x.Category) || x.Category == "Property — REIT or property fund without look-through"))
                 Exceed("(2)(d) Collective investment scheme", r.AssetName, [r], SgRbcFactors.ConcentrationCis(_book).Value);
 
-            var loans = rows.Where(x => x.Category == "Loan — secured against a property").ToList();
+            var loans = rows.Where(issuers.IsUnsecuredLoan).ToList();
             foreach (var g in loans.GroupBy(issuers.IssuerOf, StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
                 Exceed("(3)(a) Unsecured loans to a single counterparty", g.Key, g.ToList(), SgRbcFactors.ConcentrationUnsecuredLoan(_book).Value);
             Exceed("(3)(b) Unsecured loans in aggregate", "", loans, SgRbcFactors.ConcentrationUnsecuredLoans(_book).Value);
