@@ -237,4 +237,18 @@ public class RegimeTests
         Close(3_000_000, sg.Concentrations.Single(x => x.Limit.StartsWith("(3)(b)")).Excess, 1);
     }
 
+    [Fact]
+    public void SgRbcCountsTheParticipatingFundsAllowanceInTheCompanyFinancialResources()
+    {
+        // The annuity puts the main fund in the non-participating fund; the entered allowance
+        // goes to the participating fund of the second liability.
+        var sg = Calculate(x => x.SingaporeRbc = true, run =>
+        {
+            run.Liabilities.Add(new LiabilityInput { Id = "P1", Name = "Par", LiabilityClass = "Life annuities", Currency = "GBP", BaseBel = 600, ProjectionTermYears = 20, InitialAnnualCashflow = 50, AnnualRunoff = 0.05 });
+            run.SgRbc.Liabilities.Add(new SgRbcLiabilityLineInput { LiabilityId = "P1", Fund = "SIF — Participating" });
+            run.SgRbc.Items["NonGuaranteedBenefitsAllowance"] = 40;
+        }).SgRbc.Summary;
+
+        Close(40, sg.NonGuaranteedBenefitsAllowance);
+    }
 }

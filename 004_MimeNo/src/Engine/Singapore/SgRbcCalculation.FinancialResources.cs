@@ -248,10 +248,9 @@ internal sealed partial class SgRbcCalculation
         S.ReinsuranceAdjustment = insuranceFunds.Sum(x => x.ReinsuranceAdjustment);
         S.FinancialResourceAdjustment = insuranceFunds.Sum(x => x.FinancialResourceAdjustment);
         S.AssetConcentrationAdjustment = insuranceFunds.Sum(x => x.AssetConcentrationAdjustment);
-        // The company allowances count only the main adjusted fund's share, although the fund rows
-        // also carry the shares of the other participating funds.
-        S.NonGuaranteedBenefitsAllowance = insuranceFunds.Sum(x => x.Fund == mainAdjusted ? ngbByFund.GetValueOrDefault(mainAdjusted) : 0d);
-        S.NegativeReserveAllowance = insuranceFunds.Sum(x => x.Fund == mainAdjusted ? negativeByFund.GetValueOrDefault(mainAdjusted) : 0d);
+        // The company allowances add the shares that the insurance funds' rows carry.
+        S.NonGuaranteedBenefitsAllowance = insuranceFunds.Sum(x => ngbByFund.GetValueOrDefault(x.Fund));
+        S.NegativeReserveAllowance = insuranceFunds.Sum(x => negativeByFund.GetValueOrDefault(x.Fund));
         S.RegulatoryAdjustment = S.NonGuaranteedBenefitsAllowance + S.NegativeReserveAllowance;
         S.Tier1 = S.SurplusBeforeAdjustments + S.AdditionalTier1 - S.ReinsuranceAdjustment - S.FinancialResourceAdjustment - S.AssetConcentrationAdjustment;
         // CET1 is Tier 1 without Additional Tier 1, so the deductions fall wholly on CET1.
