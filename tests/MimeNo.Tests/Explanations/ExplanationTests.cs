@@ -1,6 +1,7 @@
 using MimeNo.Engine;
 using MimeNo.Engine.Explanations;
 using MimeNo.Models;
+using MimeNo.Tests.Core;
 using Xunit;
 
 namespace MimeNo.Tests.Explanations;
@@ -78,5 +79,19 @@ public class ExplanationTests
                     $"{row.GetType().Name}.{property.Name} is {value}, its step states {stated}");
             }
         Assert.True(explained > 100);
+    }
+
+    [Fact]
+    public void NaicComponentsAreExplainedByTheirOwnLines()
+    {
+        // Line items give C-1o and C-1cs charges and tax lines for the bond and the equity, and
+        // C-2 and C-3a formula lines; each component's steps recompute from its own lines.
+        var run = SmallRun.Build(x => x.NaicRiskBasedCapital = true);
+        run.NaicRbcSettings.InputMode = NaicInputMode.LineItems;
+        var engine = new SolvencyCalculationEngine();
+        var context = new ExplanationContext(run, engine.Calculate(run), null, engine);
+
+        Assert.All(context.Results.NaicRiskBasedCapital.Components,
+            x => Assert.Empty(ExplanationRegistry.ExplainCell(x, "PostTaxAmount", context)!.Section.Validate()));
     }
 }

@@ -29,12 +29,13 @@ namespace MimeNo.Engine.Explanations
                 b.Group("Asset charges", "Charges of the NAIC asset rows in " + ComponentCode(component) + ", by schedule, plus the portfolio adjustments.");
                 List<string> chargeRefs = new List<string>();
                 int n = 0;
-                // Rows with no statement schedule or a blank one are left out of the grouping.
+                // Rows of other components, and rows with no statement schedule or a blank one,
+                // are left out of the grouping.
                 // Schedule codes that differ only in case or surrounding spaces fall into one
                 // group, and groups are ordered without regard to case, so the numbered keys s1,
                 // s2… stay stable.
                 foreach (IGrouping<string, NaicAssetRiskChargeResult> schedule in pkg.AssetRiskCharges
-                    .Where(x => x.StatementSchedule != null && x.StatementSchedule.Trim().Length > 0)
+                    .Where(x => x.RiskComponent == component && x.StatementSchedule != null && x.StatementSchedule.Trim().Length > 0)
                     .GroupBy(x => x.StatementSchedule.Trim(), StringComparer.OrdinalIgnoreCase)
                     .OrderBy(x => x.Key, StringComparer.OrdinalIgnoreCase))
                 {
@@ -56,10 +57,9 @@ namespace MimeNo.Engine.Explanations
                 b.Group("Tax effect (LR030)", "Schedule charges × LR030 tax factor, rounded per tax line.");
                 List<string> taxRefs = new List<string>();
                 n = 0;
-                // Only tax lines with Complete status are shown, and they are not filtered by
-                // component. The sum is checked against row.TaxEffect as the reconciliation
-                // target.
-                foreach (NaicAssetTaxEffectResult line in pkg.AssetTaxEffects.Where(x => x.Status == NaicCalculationStatus.Complete))
+                // Only the component's tax lines with Complete status are shown. The sum is
+                // checked against row.TaxEffect as the reconciliation target.
+                foreach (NaicAssetTaxEffectResult line in pkg.AssetTaxEffects.Where(x => x.Status == NaicCalculationStatus.Complete && x.RiskComponent == component))
                 {
                     n++;
                     taxRefs.Add(b.Input("naic.comp.t" + n.ToString(CultureInfo.InvariantCulture),
@@ -110,9 +110,9 @@ namespace MimeNo.Engine.Explanations
             }
             else
             {
-                // Only completed formula lines are listed. The pre-tax and tax inputs of a line
-                // share one number, so l3 and t3 always refer to the same line.
-                List<NaicFormulaLineResult> lines = pkg.FormulaLines.Where(x => Complete(x.Status)).ToList();
+                // Only the component's completed formula lines are listed. The pre-tax and tax
+                // inputs of a line share one number, so l3 and t3 always refer to the same line.
+                List<NaicFormulaLineResult> lines = pkg.FormulaLines.Where(x => Complete(x.Status) && x.RiskComponent == component).ToList();
                 b.Group("Formula lines", "Pre-tax charges of the formula lines in " + ComponentCode(component) + ".");
                 List<string> basic = new List<string>();
                 List<string> taxes = new List<string>();
