@@ -251,4 +251,19 @@ public class RegimeTests
 
         Close(40, sg.NonGuaranteedBenefitsAllowance);
     }
+
+    [Fact]
+    public void SgRbcLimitsTheForeignCurrencyExposureOfASingaporeFund()
+    {
+        // Against the Singapore dollar, 20 million of sterling bonds (five issuers, each within its
+        // own limit) are an exposure of 18 million after the 10% threshold, 10 million above 40%
+        // of the fund.
+        var sg = Calculate(x => x.SingaporeRbc = true, run =>
+        {
+            foreach (var id in new[] { "K1", "K2", "K3", "K4", "K5" })
+                run.Assets.Add(new AssetInput { Id = id, Name = "Bond", Issuer = "Issuer " + id, AssetClass = "Corporate bond", Currency = "GBP", MarketValue = 4_000_000, Notional = 4_000_000, CouponRate = 0.04, MaturityDate = new DateTime(2030, 12, 31), Cqs = 2 });
+        }).SgRbc;
+
+        Close(10_000_000, sg.Concentrations.Single(x => x.Limit.StartsWith("(5)")).Excess, 1_000);
+    }
 }

@@ -121,9 +121,9 @@ internal sealed partial class SgRbcCalculation
             {
                 // The currency exposure and its excess are worked out only for these two funds.
                 // The excess is spread over the fund's rows, leaving out look-through rows.
-                var exposure = _currencyExposure.Where(x => x.Key == unit).Sum(x => x.Value.Item1);
+                var exposure = _currencyExposure.Where(x => x.Key.StartsWith(unit + "|", StringComparison.Ordinal)).Sum(x => x.Value.Item1);
                 var requiredExposure = Math.Max(SgRbcFactors.ConcentrationCurrency(_book).Value * basis, min);
-                var fundRows = rows.Where(x => SgRbcItemCatalog.AdjustedFundOf(x.Fund) == unit
+                var fundRows = rows.Where(x => x.Fund == unit
                     && !x.Category.StartsWith("Based on underlying assets", StringComparison.OrdinalIgnoreCase)).ToList();
                 var fundValue = fundRows.Sum(BalanceSheetValue);
                 if (exposure > requiredExposure + 1e-9 && fundValue > 0)
