@@ -237,4 +237,48 @@ public class RegimeTests
         // A one-year profile adds to year 0 only, as the same profile padded with zeros does.
         Close(MvmLife([1000, .. new double[49]]), MvmLife([1000]), 1e-6);
     }
+
+    [Fact]
+    public void SgRbcLimitsUnsecuredLoansInAggregate()
+    {
+        // Two unsecured loans of 4 million, each within the 5 million floor of the limits, exceed
+        // the aggregate limit together by 3 million.
+        var sg = Calculate(x => x.SingaporeRbc = true, run =>
+        {
+            foreach (var id in new[] { "U1", "U2" })
+                run.Assets.Add(new AssetInput { Id = id, Name = "Loan", Issuer = "Borrower " + id, AssetClass = "Direct loan / mortgage", LoanCollateralType = "Unsecured", Currency = "GBP", MarketValue = 4_000_000, Notional = 4_000_000, CouponRate = 0.04, MaturityDate = new DateTime(2030, 12, 31) });
+        }).SgRbc;
+
+        Close(3_000_000, sg.Concentrations.Single(x => x.Limit.StartsWith("(3)(b)")).Excess, 1);
+    }
+
+    [Fact]
+    public void SgRbcCountsTheParticipatingFundsAllowanceInTheCompanyFinancialResources()
+    {
+        // The annuity puts the main fund in the non-participating fund; the entered allowance
+        // goes to the participating fund of the second liability.
+        var sg = Calculate(x => x.SingaporeRbc = true, run =>
+        {
+            run.Liabilities.Add(new LiabilityInput { Id = "P1", Name = "Par", LiabilityClass = "Life annuities", Currency = "GBP", BaseBel = 600, ProjectionTermYears = 20, InitialAnnualCashflow = 50, AnnualRunoff = 0.05 });
+            run.SgRbc.Liabilities.Add(new SgRbcLiabilityLineInput { LiabilityId = "P1", Fund = "SIF — Participating" });
+            run.SgRbc.Items["NonGuaranteedBenefitsAllowance"] = 40;
+        }).SgRbc.Summary;
+
+        Close(40, sg.NonGuaranteedBenefitsAllowance);
+    }
+
+    [Fact]
+    public void SgRbcLimitsTheForeignCurrencyExposureOfASingaporeFund()
+    {
+        // Against the Singapore dollar, 20 million of sterling bonds (five issuers, each within its
+        // own limit) are an exposure of 18 million after the 10% threshold, 10 million above 40%
+        // of the fund.
+        var sg = Calculate(x => x.SingaporeRbc = true, run =>
+        {
+            foreach (var id in new[] { "K1", "K2", "K3", "K4", "K5" })
+                run.Assets.Add(new AssetInput { Id = id, Name = "Bond", Issuer = "Issuer " + id, AssetClass = "Corporate bond", Currency = "GBP", MarketValue = 4_000_000, Notional = 4_000_000, CouponRate = 0.04, MaturityDate = new DateTime(2030, 12, 31), Cqs = 2 });
+        }).SgRbc;
+
+        Close(10_000_000, sg.Concentrations.Single(x => x.Limit.StartsWith("(5)")).Excess, 1_000);
+    }
 }

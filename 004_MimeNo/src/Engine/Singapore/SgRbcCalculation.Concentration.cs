@@ -110,7 +110,7 @@ internal sealed partial class SgRbcCalculation
             foreach (var r in rows.Where(x => SgRbcItemCatalog.IsCis(x.Category) || x.Category == "Property — REIT or property fund without look-through"))
                 Exceed("(2)(d) Collective investment scheme", r.AssetName, [r], SgRbcFactors.ConcentrationCis(_book).Value);
 
-            var loans = rows.Where(x => x.Category == "Loan — secured against a property").ToList();
+            var loans = rows.Where(issuers.IsUnsecuredLoan).ToList();
             foreach (var g in loans.GroupBy(issuers.IssuerOf, StringComparer.OrdinalIgnoreCase).Where(x => x.Key.Length > 0))
                 Exceed("(3)(a) Unsecured loans to a single counterparty", g.Key, g.ToList(), SgRbcFactors.ConcentrationUnsecuredLoan(_book).Value);
             Exceed("(3)(b) Unsecured loans in aggregate", "", loans, SgRbcFactors.ConcentrationUnsecuredLoans(_book).Value);
@@ -121,9 +121,9 @@ internal sealed partial class SgRbcCalculation
             {
                 // The currency exposure and its excess are worked out only for these two funds.
                 // The excess is spread over the fund's rows, leaving out look-through rows.
-                var exposure = _currencyExposure.Where(x => x.Key == unit).Sum(x => x.Value.Item1);
+                var exposure = _currencyExposure.Where(x => x.Key.StartsWith(unit + "|", StringComparison.Ordinal)).Sum(x => x.Value.Item1);
                 var requiredExposure = Math.Max(SgRbcFactors.ConcentrationCurrency(_book).Value * basis, min);
-                var fundRows = rows.Where(x => SgRbcItemCatalog.AdjustedFundOf(x.Fund) == unit
+                var fundRows = rows.Where(x => x.Fund == unit
                     && !x.Category.StartsWith("Based on underlying assets", StringComparison.OrdinalIgnoreCase)).ToList();
                 var fundValue = fundRows.Sum(BalanceSheetValue);
                 if (exposure > requiredExposure + 1e-9 && fundValue > 0)
