@@ -132,10 +132,7 @@ internal static class CompactWorkbookLayout
         foreach (var output in workbook.Worksheets.Where(x => original.Contains(x) && !compactTabs.Contains(x.Name)))
             foreach (var cell in output.CellsUsed().Where(c => c.HasFormula).ToArray())
             {
-                XLCellValue cached;
-                try { cached = cell.Value; }
-                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or
-                    NotImplementedException or NotSupportedException) { cached = cell.CachedValue; }
+                var cached = ValueOrCached(cell);
                 if (cached.IsError)
                     cell.Clear(XLClearOptions.Contents);
                 else
@@ -424,17 +421,21 @@ internal static class CompactWorkbookLayout
             return;
         }
 
-        XLCellValue value;
-        // Evaluating a formula can throw for functions the library cannot compute; the cached
-        // result from the file is used instead.
-        try { value = source.Value; }
-        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or
-            NotImplementedException or NotSupportedException) { value = source.CachedValue; }
+        var value = ValueOrCached(source);
         if (value.IsBlank) { destination.Clear(XLClearOptions.Contents); return; }
         if (!value.IsText) { destination.Value = value; return; }
         // Text that looks like a number or boolean is stored typed, so the model does not read
         // numbers held as text.
         destination.Value = PlainValue(value.GetText());
+    }
+
+    private static XLCellValue ValueOrCached(IXLCell cell)
+    {
+        // Evaluating a formula can throw for functions the library cannot compute; the cached
+        // result from the file is used instead.
+        try { return cell.Value; }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or
+            NotImplementedException or NotSupportedException) { return cell.CachedValue; }
     }
 
     private static XLCellValue PlainValue(string text)
