@@ -507,11 +507,7 @@ public static class FxOverlayRuntimeBridge
         string scenarioId = GetString(scenario, "ScenarioId", "Id", "Name");
         // Without any readable projection years, years 0 and 1 are used.
         var years = ExtractProjectionYears(projectionResult); if (years.Count == 0) years.AddRange(DefaultYears);
-        var policies = GetCollection<MimeNo.Models.FxOverlayPolicyInput>(root, "FxOverlayPolicies")
-                       .Where(x => x.Enabled && !string.IsNullOrWhiteSpace(x.OverlayId))
-                       .GroupBy(x => x.OverlayId.Trim(), StringComparer.OrdinalIgnoreCase)
-                       .Select(g => g.Last())
-                       .ToList();
+        var policies = EnabledPolicies(root);
         var paths = GetCollection<MimeNo.Models.ProjectionFxPathInput>(root, "ProjectionFxPaths").Where(x => x.Enabled).ToList();
         var results = new List<MimeNo.Models.FxOverlayProjectionStepResult>();
         foreach (var policy in policies)
@@ -596,6 +592,17 @@ public static class FxOverlayRuntimeBridge
     }
 
 
+    /// <summary>
+    /// The enabled policies with an ID, one per ID compared trimmed and case-insensitively; with
+    /// duplicates the last row wins.
+    /// </summary>
+    private static List<MimeNo.Models.FxOverlayPolicyInput> EnabledPolicies(object root) =>
+        GetCollection<MimeNo.Models.FxOverlayPolicyInput>(root, "FxOverlayPolicies")
+            .Where(x => x.Enabled && !string.IsNullOrWhiteSpace(x.OverlayId))
+            .GroupBy(x => x.OverlayId.Trim(), StringComparer.OrdinalIgnoreCase)
+            .Select(g => g.Last())
+            .ToList();
+
     private static void ApplyUnhedgedTranslation(object root, object? scenario, object projectionResult,
         MimeNo.Models.FxOverlayEvaluationResult evaluation)
     {
@@ -610,11 +617,7 @@ public static class FxOverlayRuntimeBridge
 
         var reporting = GetReportingCurrency(root);
         var scenarioId = GetString(scenario, "ScenarioId", "Id", "Name");
-        var policies = GetCollection<MimeNo.Models.FxOverlayPolicyInput>(root, "FxOverlayPolicies")
-                       .Where(x => x.Enabled && !string.IsNullOrWhiteSpace(x.OverlayId))
-                       .GroupBy(x => x.OverlayId.Trim(), StringComparer.OrdinalIgnoreCase)
-                       .Select(g => g.Last())
-                       .ToList();
+        var policies = EnabledPolicies(root);
         // Currencies that have an overlay policy are kept here too. EvaluateProjection has
         // translated only the policies' allocated assets and natural liability offset, so that
         // part is taken off below and the rest of the currency is translated here.
